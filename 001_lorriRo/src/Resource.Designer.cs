@@ -1,0 +1,8 @@
+using _Microsoft.Android.Resource.Designer;
+
+namespace lorriRo
+{
+    public class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant
+    {
+    }
+}

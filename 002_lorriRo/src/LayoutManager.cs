@@ -1,0 +1,119 @@
+using System.Collections.Generic;
+using System.Drawing;
+
+using lorriRo.Controls;
+using lorriRo.Themes;
+
+namespace lorriRo
+{
+	//! Provides a way to layout controls
+	public class LayoutManager
+	{
+		public LayoutManager Parent { get; set; }
+		internal IControlContext Context { get; set; }
+		public ThicknessI Padding { get; set; }
+		public int LeftPad { get { return Padding.Left; } }
+		public int RightPad { get { return Padding.Right; } }
+		public int TopPad { get { return Padding.Top; } }
+		public int BottomPad { get { return Padding.Bottom; } }
+
+		/// <summary>
+		/// Offset of this layout's content inside its parent, taken from the left and top padding.
+		/// </summary>
+		public Point OriginInParent { get { return new Point( LeftPad, TopPad ); } }
+
+		public Point OriginInRoot()
+		{
+			if( Parent != null )
+				return Parent.OriginInRoot() + new Size( OriginInParent );
+
+			return OriginInParent;
+		}
+
+		public int XGap { get; set; }
+		public int YGap { get; set; }
+
+		public void BeginLayout()
+		{
+			PrevRowStarter = null;
+			PrevControlInRow = null;
+			CurrentColumn = 0;
+			CurrentRow = 0;
+			
+			CurrentX = LeftPad;
+			CurrentY = TopPad;
+
+			Ctrls.Clear();
+		}
+
+		internal readonly List<iControl> Ctrls = new List<iControl>();
+
+		internal void Lay( LayAt layAt, iControl ctrl )
+		{
+			switch( layAt )
+			{
+				case LayAt.NextDown:
+					CurrentColumn = 0;
+					CurrentX = LeftPad;
+
+					// The first control laid down does not advance the row; later ones start a row
+					// below the previous row starter plus YGap.
+					if( PrevRowStarter != null )
+					{
+						CurrentRow++;
+						// Rows are stacked from the previous row starter's bottom only, so a
+						// taller control later in that row can be overlapped.
+						CurrentY = PrevRowStarter.Bottom + YGap;
+					}
+
+					PrevRowStarter = ctrl;
+					break;
+
+				case LayAt.NextRight:
+					if( PrevRowStarter == null )
+					{
+						// A first control placed to the right still opens row 0, column 0.
+						PrevRowStarter = ctrl; // this is the first row and column
+					}
+					else
+					{
+						CurrentColumn++;
+						CurrentX = PrevControlInRow.Right + XGap;
+					}
+					break;
+				
+				case LayAt.Special: // nothing to do.
+					break;
+			}
+
+			// ctrl.Layout runs after CurrentX, CurrentY, row and column are updated, so the
+			// control can read its position from them.
+			ctrl.Layout( this );
+			Ctrls.Add( ctrl );
+			PrevControlInRow = ctrl;
+		}
+
+		public int CurrentColumn;
+		public int CurrentRow;
+		public int CurrentX;
+		public int CurrentY;
+
+
+		iControl PrevRowStarter;
+		iControl PrevControlInRow;
+
+		public void EndLayout()
+		{
+		}
+
+	}
+
+	public static class UIInitializer
+	{
+		public static void Init()
+		{
+			UI.Initialize();
+		}
+	}
+
+}

@@ -1,0 +1,170 @@
+using System.Collections.Generic;
+using lorriRo.Forms;
+using lorriRo.Utilities.ImageUtility;
+using lorriRoCore;
+using lorriRoCore.Common;
+using Common;
+using Map;
+using SKColor = SkiaSharp.SKColor;
+
+namespace lorriRo.Sketching
+{
+    public partial class SketchLayer : VectorLayer
+    {
+        public static WidthEntry[] PenWidths, HighlighterWidths;
+        public static ColorEntry[][] s_PenColors = new ColorEntry[3][],
+                                     _highlighterColors = new ColorEntry[3][];
+        /// <summary>
+        /// Compact layouts get narrower pens and highlighters.
+        /// </summary>
+        static SketchLayer()
+        {
+            if(Constants.IsCompactLayout)
+            {
+                // Compact
+                PenWidths = new WidthEntry[]{ 
+                    new WidthEntry("Thin", 2), 
+                    new WidthEntry("Medium", 3), 
+                    new WidthEntry("Thick", 5),
+                };
+
+                HighlighterWidths = new WidthEntry[]{ 
+                    new WidthEntry("Thin", 14), 
+                    new WidthEntry("Medium", 25), 
+                    new WidthEntry("Thick", 40),
+                };
+
+            } 
+            else
+            {
+                // Non-Compact
+                PenWidths = new WidthEntry[]{ 
+                    new WidthEntry("Thin", 2), 
+                    new WidthEntry("Medium", 4), 
+                    new WidthEntry("Thick", 7),
+                };
+
+                HighlighterWidths = new WidthEntry[]{ 
+                    new WidthEntry("Thin", 20), 
+                    new WidthEntry("Medium", 36), 
+                    new WidthEntry("Thick", 60),
+                };
+            }
+
+            s_PenColors[0] = new ColorEntry[] {
+                new ColorEntry("Red", Color565.RedLight), 
+				new ColorEntry("Blue", Color565.BlueLight), 
+				new ColorEntry("Yellow", Color565.Yellow),
+				new ColorEntry("Green", Color565.GreenBrighter2), 
+				new ColorEntry("Purple", Color565.PurpleLight), 
+				new ColorEntry("Teal", Color565.TealLight),
+				new ColorEntry("Black", Color565.Black), 
+				new ColorEntry("White", Color565.White), 
+				new ColorEntry("Gray", Color565.Gray),
+			};
+			// The dark pen set halves each channel. Set 2 shares the same array objects as set 1.
+			s_PenColors[1] = _DarkenColors(s_PenColors[0], 1);
+            s_PenColors[2] = s_PenColors[1];
+			
+            _highlighterColors[0] = new ColorEntry[] {
+                new ColorEntry("Yellow", Color565.Yellow),
+                new ColorEntry("Pink",   Color565.MagentaLighter),
+                new ColorEntry("Green",  Color565.GreenLighter2),
+            };
+            _highlighterColors[1] = _DarkenColors(_highlighterColors[0], 1);
+            _highlighterColors[2] = _highlighterColors[1];
+            // Set 2 is the same array as set 1, so this also changes set 1's entries.
+            for(int i = 0; i < 3; i++)
+                _highlighterColors[2][i].InverseColor = System.Drawing.Color.White;
+		}
+
+        static ColorEntry[] _DarkenColors(ColorEntry[] colors, int bitShifts)
+        {
+            var darkenedColors = new ColorEntry[colors.Length];
+            int i = 0;
+            foreach(var color in colors)
+            {
+                ColorEntry ce = _DarkenColor(color, bitShifts);
+                darkenedColors[i++] = ce;
+            } // foreach
+            return darkenedColors;
+        } // _DarkenColors()
+
+
+        static ColorEntry _DarkenColor(ColorEntry ce, int bitShifts)
+        {
+            var sKColor = ce.Color;
+            var r = sKColor.Red >> bitShifts;
+            var g = sKColor.Green >> bitShifts;
+            var b = sKColor.Blue >> bitShifts;
+            Color565 c2 = Color565.FromRGB565Values(r, g, b);
+            return new ColorEntry(ce.Name, c2);
+        } // _DarkenColor()
+
+        /// <summary>
+        /// PenModeIndex, set in GetBaseCanvas, chooses the colour set for the current display mode.
+        /// </summary>
+        public ColorEntry[] PenColors => s_PenColors[PenModeIndex];
+        public ColorEntry[] HighlighterColors => _highlighterColors[PenModeIndex]; 
+        public class WidthEntry
+        {
+            public string Name;
+            public byte   Width;
+            public WidthEntry(string name, byte width)
+            {
+                Name  = name;
+                Width = width;
+            }
+        } // class WidthEntry
+
+
+        public class ColorEntry
+        {
+            public string      Name;
+            public SKColor     Color;
+            public System.Drawing.Color
+                               SDColor;
+            public System.Drawing.Color
+                               InverseColor;
+            public List<iPen>  Pens;
+
+            public ColorEntry(string name, Color565 color)
+            {
+                Name = name;
+                Color   = color.ToSKColor();
+                SDColor = color.ToColor();
+                Pens    = new List<iPen>();
+                int rb = (31 - color.R) << 3;
+                int g  = (63 - color.G) << 2;
+                int b  = (31 - color.B) << 3;
+                InverseColor = System.Drawing.Color.FromArgb(rb, g, b);
+                InverseColor = System.Drawing.Color.Black;
+            }
+
+            public ColorEntry(string name, Color565 color, System.Drawing.Color invColor )
+            {
+                Name = name;
+                Color   = color.ToSKColor();
+                SDColor = color.ToColor();
+                InverseColor = invColor;
+                // The null placeholder keeps Pens[width] aligned with its width.
+                Pens    = new List<iPen>(){ null }; // offset iPen by 1
+            }
+
+            /// <summary>
+            /// Pens grow on demand so that the list index equals the width. For example, GetPen(5)
+            /// on a new entry creates pens for widths 0 to 5. Through the second constructor, slot
+            /// 0 holds null, so width 0 returns null.
+            /// </summary>
+            public iPen GetPen(int width)
+            {
+                while(width >= Pens.Count)
+                {
+                    var pen = new iPen(SDColor, width);
+                    Pens.Add(pen);
+                }
+                return Pens[width];
+            } // GetPen(int width)
+        } // class ColorEntry
+    } // SketchLayer
+} // namespace lorriRo.Sketching
