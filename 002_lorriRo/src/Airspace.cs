@@ -10,11 +10,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using lorriRo;
 using lorriRo.Adsb;
-using lorriRo.Adsb.Layers;
 using lorriRo.Data;
-using iFly.Utilities;
-using iFly.Utilities.Serialization;
-using LibBrilefen.Serialization;
 using Microsoft.VisualBasic;
 
 namespace lorriRo

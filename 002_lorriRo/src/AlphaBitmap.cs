@@ -10,8 +10,6 @@ using SkiaSharp;
 
 using Debug = System.Diagnostics.Debug;
 
-using iFly.Utilities;
-using iFly.UI;
 
 namespace lorriRo
 {

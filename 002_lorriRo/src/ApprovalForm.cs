@@ -3,7 +3,6 @@ using System.Text;
 using lorriRo.Controls;
 using lorriRo.Forms;
 using lorriRo.MapLayers;
-using lorriRo.Shared.LowLevel;
 
 namespace lorriRo {
     partial class RealPlan {

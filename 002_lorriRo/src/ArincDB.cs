@@ -5,7 +5,7 @@ using System.Text;
 using System.Linq;
 
 using lorriRo.Data;
-using lorriRo.Charts;
+using static lorriRo.Charts;
 using MathUtil = Utilities.MathUtil;
 
 namespace lorriRo

@@ -3,17 +3,13 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Drawing;
 using System.Threading;
-using Map;
+using static lorriRo.Map;
 using lorriRo.Data;
-using NavDB;
-using AirNav;
-using ArincDB;
+using static lorriRo.NavDB;
+using static lorriRo.ArincDB;
 using lorriRo.MapLayers;
 using lorriRo.Utility;
-using lorriRo.ExternalModels;
-using iFrames;
 using lorriRo.Forms;
-using lorriRo.DesktopUI.Forms;
 
 namespace lorriRo
 {
@@ -557,10 +553,6 @@ namespace lorriRo
 			return true;
 		}
 
-		float	_pinchScaleOfLastSnapChange;
-		int		_lastPinchSnap;
-
-		Time	_timeOfLastPinchUpdate;
 		public void OnPinchEnded(PinchEventArgs e)
 		{
 			_isPinchEnding = true;

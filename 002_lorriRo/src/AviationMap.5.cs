@@ -5,14 +5,14 @@ using System.Drawing;
 using System.Threading;
 using lorriRo.Data;
 using lorriRo.GPS;
-using NavDB;
+using static lorriRo.NavDB;
 using lorriRo.MapLayers;
 using Microsoft.Maui.Graphics.Platform;
 using Size = System.Drawing.Size;
 
 using System.IO;
 using System.Security.Principal;
-using FBO;
+using static lorriRo.FBO;
 using Location = lorriRo.Data.Location;
 using Color = System.Drawing.Color;
 

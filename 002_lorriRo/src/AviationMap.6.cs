@@ -9,9 +9,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
-using Airspace;
+using static lorriRo.Airspace;
 
-using AirText;
 
 using Angle = Units.Angle;
 using ThreadState = System.Threading.ThreadState;
@@ -19,49 +18,19 @@ using LTN = Units.Time;
 
 using pb = global::Google.Protobuf;
 using MET = MET;
-using MarkerResource;
-using Map.Marker;
-using Metar.Organization;
-using Region.Organization;
-using SmartMenus.Aviation;
 using lorriRo.Data;
-using lorriRo.Timer;
-using lorriRo.Charts;
+using static lorriRo.Charts;
 using lorriRo.Forms;
 using ImageManager = lorriRo.Platform.ImageManager;
 using lorriRo.MapLayers;
-using lorriRo.External;
-using lorriRo.Formats;
-using Map;
-using Coordinate;
-using GeoCodes;
-using lorriRo.Algorithms;
-using Geometry;
-using Math_NET;
-using Units;
-using lorriRo.AviationMath;
-using lorriRo.Charts.Plates.Browsing;
-using lorriRo.Formats.Weather;
-using lorriRo.Nav;
+using static lorriRo.Map;
+using static lorriRo.Coordinate;
 using System.Drawing.Imaging;
-using lorriRo.Charts.Plates.Georef;
-using lorriRo.Collaboration.Chating;
-using lorriRo.Collaboration.Teams;
 using lorriRo.Database;
-using lorriRo.Debugging;
-using lorriRo.Externo;
-using lorriRo.GNS50B;
 using lorriRo.Licensing;
-using lorriRo.Platform;
-using lorriRo.Profiling;
-using lorriRo.Tickers;
-using lorriRo.Tracks;
-using lorriRo.Trips;
-using lorriRo.Useful;
-using Tracks;
+using static lorriRo.Platform;
 using lorriRo.Adsb;
 using lorriRo.Adsb.NOTAM;
-using lorriRo.Debugging.Logging;
 
 namespace lorriRo
 {

@@ -6,21 +6,13 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using lorriRo.Application;
 using lorriRo.Data;
-using lorriRo.Data.Diagnostics;
-using lorriRo.Data.Settings;
 using lorriRo.Geo;
-using lorriRo.Gfx;
-using lorriRo.Gfx.Map;
-using lorriRo.Gfx.Resources;
 using lorriRo.Licensing;
 using lorriRo.MapLayers;
-using lorriRo.Testing;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using SkiaSharp;
 using Color = System.Drawing.Color;
 using Rectangle = System.Drawing.Rectangle;
-using AircraftPanels;
-using lorriRo.GDTracking;
 
 namespace lorriRo
 {

@@ -4,31 +4,17 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 
-using SQLite;
 
-using Airspace;
-using Coordinate;
-using GeoCodes;
-using Geometry;
-using lorriRo.AviationMath;
-using lorriRo.Charts;
+using static lorriRo.Airspace;
+using static lorriRo.Coordinate;
+using static lorriRo.Charts;
 using lorriRo.Data;
 using lorriRo.Database;
-using lorriRo.Debugging;
-using lorriRo.Externo;
-using lorriRo.Formats;
 using lorriRo.Forms;
 using lorriRo.MapLayers;
-using lorriRo.Terrain;
-using Map;
-using Map.Marker;
-using Map.Shapes;
-using Math_NET;
-using MarkerResource;
+using static lorriRo.Map;
 using MET = MET;
 using pb = global::Google.Protobuf;
-using Tracks;
-using Units;
 using Object = System.Object;
 
 namespace lorriRo

@@ -1,14 +1,7 @@
 using lorriRo.Core;
-using lorriRo.Core.Maps.MapSources.Imagery;
-using lorriRo.Core.RouteDraw;
-using iFly.Interfaces.Plugins.GRibs;
-using iFly.Shared;
 
 namespace lorriRo
 {
-    using iFly.App;
-    using iFly.Origins;
-    using iFly.Utilities;
     using SkiaSharp;
     using System;
     using System.Collections.Generic;

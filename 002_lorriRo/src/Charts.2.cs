@@ -7,10 +7,10 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using ArincDB;
+using static lorriRo.ArincDB;
 using lorriRo.Data;
-using NavDB;
-using Utilities;
+using static lorriRo.NavDB;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

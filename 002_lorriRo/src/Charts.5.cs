@@ -2,11 +2,11 @@ using System.Collections.Generic;
 
 using System.Drawing;
 
-using lorriRo.ArincDB;
+using static lorriRo.ArincDB;
 using lorriRo.MapLayers;
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 
-using Utilities;
+using static lorriRo.Utilities;
 
 
 namespace lorriRo

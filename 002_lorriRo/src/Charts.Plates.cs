@@ -11,16 +11,11 @@ using SkiaSharp;
 
 
 
-using iFly.BasicMap;
-using iFly.BasicMap.OpenGL;
-using iFly.Consts.GeoConstants;
 using lorriRo.Data;
 using lorriRo.Application;
 using lorriRo.MapLayers;
-using iFly.SketchModeNS;
 using lorriRo.Updating;
-using iFly.Utilities;
-using ArincDB;
+using static lorriRo.ArincDB;
 
 namespace lorriRo
 {

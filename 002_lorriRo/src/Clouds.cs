@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using isLib;
 using lorriRo.MapLayers;
 using lorriRo.Forms;
 using lorriRo.Elevations;

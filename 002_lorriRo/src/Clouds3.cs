@@ -7,7 +7,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using SkiaSharp;
 
-using isLib;
 using lorriRo.Data;
 using lorriRo.Forms;
 using static lorriRo.Clouds.CloudLayerEntry;

@@ -5,10 +5,8 @@ using System.Data.SqlServerCe;
 using System.Text;
 using System.Threading;
 
-using iFly.Charts;
 using lorriRo.Data;
 using lorriRo.MapLayers;
-using iFly.Utilities;
 using lorriRo.Forms;
 
 // NEW Charts Format, version 3

@@ -8,11 +8,11 @@ using System.Text;
 
 namespace lorriRo
 {
-	using Utilities;
-	using Application;
-	using Licensing;
-	using MapLayers;
-	using Elevations;
+	using static lorriRo.Utilities;
+	using lorriRo.Application;
+	using lorriRo.Licensing;
+	using lorriRo.MapLayers;
+	using lorriRo.Elevations;
 
     public class Constants
     {

@@ -4,7 +4,7 @@ using System.Numerics;
 using System.Text;
 using System.Xml.Serialization;
 
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Xml.Serialization;
-using MathUtil;
-using Core;
+using static lorriRo.MathUtil;
+using lorriRo.Core;
 
 
 namespace lorriRo

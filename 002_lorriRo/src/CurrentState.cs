@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using lorriRo.Data;
 using lorriRo.Application;
 using lorriRo.Forms;
-using iFly.Config;
 using System.Drawing;
 using lorriRo.Updating;
 using Microsoft.Maui.Graphics;

@@ -5,7 +5,6 @@ using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;
 using lorriRo.Application;
 using lorriRo.Elevations;
-using iFly.MiniComponents;
 using lorriRo.MapControls;
 
 using System.Threading;

@@ -1,8 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Xml.Serialization;
-using Core;
-using MathUtil;
+using lorriRo.Core;
+using static lorriRo.MathUtil;
 
 
 namespace lorriRo

@@ -6,9 +6,8 @@ using System.IO;
 using System.Net;
 using System.Threading;
 
-using Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Application;
-using iFly.DataImporting.Scraping;
 using lorriRo.Updating;
 
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using lorriRo.Data;
-using NavDB;
+using static lorriRo.NavDB;
 using SkiaSharp;
 
 namespace lorriRo {

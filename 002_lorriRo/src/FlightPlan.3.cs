@@ -8,11 +8,9 @@ using System.Security;
 using System.Threading;
 using System.Xml.Serialization;
 using System.ComponentModel;
-using iFly.CoreInterfaces;
-using Charts;
+using static lorriRo.Charts;
 using Winds;
-using NavDB;
-using ForeFlight;
+using static lorriRo.NavDB;
 using CO = iFly.CoreInterfaces.ColorUtilCore;
 #endregion
 

@@ -7,12 +7,11 @@ using System.Linq;
 using System.ComponentModel;
 using System.IO;
 using System.Xml.Serialization;
-using ArincDB;
-using Force.DeepCloner;
-using lorriRo.Charts;
+using static lorriRo.ArincDB;
+using static lorriRo.Charts;
 using lorriRo.Data;
 using lorriRo.Forms;
-using Utilities;
+using static lorriRo.Utilities;
 using static lorriRo.FlightPlan.ChangeEventType;
 // P1702 suppress "doesn't correspond to the namespace" warning
 #pragma warning disable 1702, 1591

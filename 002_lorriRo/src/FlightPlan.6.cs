@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 
 
 #if true //IFLY_ADDIN
-using iFly.Addins.ACMI;
 #endif
 
 

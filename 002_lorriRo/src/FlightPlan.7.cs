@@ -5,18 +5,10 @@ using System.Linq;
 
 using System.Diagnostics.Contracts;
 
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using System.ComponentModel;
-using Utilities.Geometry;
-using lorriRoData.Geospatial;
-using lorriRoData.Airports;
-using lorriRoData.Weather;
-using Utilities.Logging;
-using Utilities.SecurityClasses;
-using Utilities;
-using lorriRo.GUI;
-using Airports;
-using ArincDB;
+using static lorriRo.Utilities;
+using static lorriRo.ArincDB;
 using System.Collections.Concurrent;
 
 namespace lorriRo {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using lorriRo.Application.AppLogic;
+using static lorriRo.Application.AppLogic;
 using lorriRo.Data;
 using lorriRo.Forms;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using lorriRo.External;
 
 namespace lorriRo {
 public partial class FlightPlan {

@@ -1,4 +1,4 @@
-using GeoShape;
+using static lorriRo.GeoShape;
 
 namespace lorriRo
 {

@@ -9,8 +9,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using lorriRo.Application;
 using lorriRo.Data;
-using lorriRo.External;
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 
 namespace lorriRo {
 	public partial class FlightPlan {

@@ -1,4 +1,3 @@
-using Wx.Utils;
 
 namespace lorriRo
 {

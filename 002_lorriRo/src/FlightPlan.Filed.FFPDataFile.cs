@@ -1,10 +1,8 @@
-using Wx.Utils;
 using System;
 
-using Wx.Utils.Extensions;
 
 using Math = System.Math;
-using ArincDB;
+using static lorriRo.ArincDB;
 
 namespace lorriRo
 {

@@ -4,7 +4,7 @@
  * but also helpful for generating the automatic/simplified names for more modern filed plans.
  */
 
-using ArincDB;
+using static lorriRo.ArincDB;
 using System.Text;
 
 namespace lorriRo

@@ -1,5 +1,5 @@
 using System;
-using GeoShape;
+using static lorriRo.GeoShape;
 
 namespace lorriRo
 {

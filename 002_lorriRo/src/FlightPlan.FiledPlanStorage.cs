@@ -6,7 +6,6 @@
 
 using System;
 using System.IO;
-using Wx.Utils;
 using System.Collections.Generic;
 
 namespace lorriRo

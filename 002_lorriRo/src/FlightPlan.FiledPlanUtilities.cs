@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using GeoShape;
+using static lorriRo.GeoShape;
 using System.Globalization;
 using System.IO;
 

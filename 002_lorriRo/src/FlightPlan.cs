@@ -6,11 +6,7 @@ using System.Text;
 using System.Xml.Serialization;
 
 using lorriRo.Application;
-using iFly.Databases;
-using iFly.Databases.GPX;
-using iFly.Graphics;
 using lorriRo.Licensing;
-using iFly.Network;
 using lorriRo.Updating;
 
 using Time = iFly.TimeType.Time;

@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using iFly.IO;
 using lorriRo.MapLayers;
 using System.Collections.Generic;
 using Newtonsoft.Json;

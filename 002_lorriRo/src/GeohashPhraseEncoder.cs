@@ -3,7 +3,7 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
-using NavDB;
+using static lorriRo.NavDB;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Drawing;
 
 using lorriRo.Controls;
-using lorriRo.Themes;
 
 namespace lorriRo
 {

@@ -6,7 +6,6 @@ using System.Threading;
 using lorriRo;
 using lorriRo.Licensing;
 using lorriRo.Adsb;
-using iFly.Utilities;
 using System.Runtime.CompilerServices;
 using lorriRo.Application;
 

@@ -5,11 +5,10 @@ using System.IO;
 
 namespace lorriRo
     {
-    using lorriRo.AviationMap;
+    using static lorriRo.AviationMap;
     using lorriRo.Data;
-    using lorriRo.GeoData;
-    using Map;
-    using MapLayers;
+    using static lorriRo.Map;
+    using lorriRo.MapLayers;
 
     public class MET
         {

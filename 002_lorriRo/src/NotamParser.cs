@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using lorriRo.Adsb.AirportNOTAM;
-using Utilities;
+using static lorriRo.Adsb.AirportNOTAM;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

@@ -1,6 +1,3 @@
-using lorriRo.OpenGLControl;
-using lorriRo.Shared.LowLevel;
-using LSG;
 using System.Diagnostics.Contracts;
 
 namespace lorriRo {

@@ -1,4 +1,3 @@
-using lorriRo.Shared.LowLevel;
 
 namespace lorriRo {
     public partial class RealPlan {

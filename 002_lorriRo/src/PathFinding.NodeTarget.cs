@@ -1,6 +1,5 @@
 using System.Diagnostics.Contracts;
 using System.Text;
-using lorriRo.Shared;
 
 namespace lorriRo {
     public partial class RealPlan {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using lorriRo;
 using Newtonsoft.Json;
-using Utilities;
+using static lorriRo.Utilities;
 
 #pragma warning disable 219
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using System.Runtime;
 using System.Dynamic;
-using iFly.ObjectModel;
 using lorriRo.Data;
 using static lorriRo.QuadTree<int>;
 

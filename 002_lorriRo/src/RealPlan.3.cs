@@ -7,13 +7,11 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 
 using lorriRo.Elevations;
-using PowerTextParsing;
 
 using Microsoft.Maui.Graphics;
 
 using IntegerFloats;
 
-using iFlyDataFiles;
 
 
 namespace lorriRo

@@ -1,12 +1,7 @@
 using lorriRo.Controls;
 using lorriRo.Forms;
 using lorriRo.Geo;
-using lorriRo.iBoxing;
 using lorriRo.MapLayers;
-using lorriRo.NOTAMS;
-using lorriRo.Settings;
-using lorriRo.TFRs;
-using lorriRo.WINGS;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;

@@ -1,8 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Utilities;
-using MathUtil;
+using static lorriRo.Utilities;
+using static lorriRo.MathUtil;
 using System.Linq;
 
 namespace lorriRo

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Data;
-using FBO;
+using static lorriRo.FBO;
 
 namespace lorriRo
 {

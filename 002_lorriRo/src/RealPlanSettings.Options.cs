@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using Map;
-using Utilities;
+using static lorriRo.Map;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

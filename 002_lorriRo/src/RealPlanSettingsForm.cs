@@ -4,11 +4,11 @@ using System.Drawing;
 using System.Linq;
 using System.Collections.Concurrent;
 using System.Xml.Serialization;
-using AviationMap;
+using static lorriRo.AviationMap;
 using lorriRo.Controls;
 using lorriRo.Forms;
-using Map;
-using Utilities;
+using static lorriRo.Map;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Data;
 
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using lorriRo.Droid;
 using lorriRo.MapLayers;
 using lorriRo.SKExtensions;
 using SkiaSharp;

@@ -4,7 +4,7 @@ using System.Drawing;
 using lorriRo.Forms;
 using lorriRo.Controls;
 using lorriRo.Sketching;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using Newtonsoft.Json;
 
 namespace lorriRo

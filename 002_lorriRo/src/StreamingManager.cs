@@ -1,13 +1,8 @@
 namespace lorriRo
 {
     using lorriRo.Application;
-    using iFly.Config;
     using lorriRo.Forms;
-    using iFly.GpsD;
     using lorriRo.MapLayers;
-    using iFly.SDK.Location;
-    using iFly.SDK.Maps;
-    using iFly.SDK.Maps.Tiles;
     using lorriRo.Updating;
     using System;
     using System.Collections.Generic;

@@ -6,18 +6,14 @@ using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;
 using lorriRo.Alerting;
 using lorriRo.Application;
-using lorriRo.Application.Tools;
 using lorriRo.Data;
 using lorriRo.Forms;
 using lorriRo.Controls;
 using lorriRo.Licensing;
-using lorriRo.Licensing.Subscriptions;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
-using iFly.Plates;
 using lorriRo.Updating;
 using lorriRo.SerialDevices;
-using iFly.Common;
 using MessageBox = lorriRo.Forms.MessageBox;
 
 namespace lorriRo

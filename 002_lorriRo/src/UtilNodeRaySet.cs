@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using lorriRoData.MFD;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using NavDB;
+using static lorriRo.NavDB;
 using ICSharpCode.SharpZipLib.Core;
 
 namespace lorriRo

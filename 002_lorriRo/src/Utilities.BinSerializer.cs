@@ -4,7 +4,7 @@ using System.Text;
 using System.IO;
 using lorriRo.Data;
 using System.Collections;
-using NavDB;
+using static lorriRo.NavDB;
 
 namespace lorriRo
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using NavDB;
+using static lorriRo.NavDB;
 using lorriRo.Data;
 
 namespace lorriRo

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using NavDB;
+using static lorriRo.NavDB;
 using lorriRo.Data;
 using System.Linq;
 using System.IO;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Globalization;
-using NavDB;
+using static lorriRo.NavDB;
 using lorriRo.Data;
 using System.IO;
 using System.Threading;

@@ -4,10 +4,6 @@ using System.Collections.Generic;
 using System.Collections;
 
 
-using BloomUtil;
-using BloomUtil.MathN;
-using BloomUtil.MathN.Geometry;
-using BloomUtil.MathN.Convert;
 
 
 using Point = System.Drawing.Point;
@@ -16,9 +12,7 @@ using Size = System.Drawing.Size;
 using Rectangle = System.Drawing.Rectangle;
 using Color = System.Drawing.Color;
 
-using iFly.iFlyGPS;
 using lorriRo.Forms;
-using lorriRo.Forms.Controls;
 using lorriRo.Application;
 using Microsoft.Graphics.CanvasNS;
 using Microsoft.Graphics.Drawing;

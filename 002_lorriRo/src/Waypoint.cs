@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
-using ArincDB;
+using static lorriRo.ArincDB;
 using Route = lorriRo.WaypointList;
-using NavDB;
+using static lorriRo.NavDB;
 using Waypoint = lorriRo.Waypoint;
-using Utilities;
-using RealPlan.PathFinding;
-using Charts;
+using static lorriRo.Utilities;
+using static lorriRo.RealPlan.PathFinding;
+using static lorriRo.Charts;
 using Elevs = lorriRo.Elevations.ElevationService;
 using System.Linq;
 using System.Collections;

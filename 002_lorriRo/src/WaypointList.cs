@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using MathUtil;
-using iFly.Winds;
+using static lorriRo.MathUtil;
 using System;
 using Time = iFly.Utilities.Time;
 

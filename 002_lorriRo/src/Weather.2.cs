@@ -4,14 +4,9 @@ using System.IO;
 using System.Text;
 
 using lorriRo.Data;
-using iFly.Datalink;
-using iFly.LevelD.Data;
-using iFly.Local;
-using iFly.Menu;
 
-using NavDB;
+using static lorriRo.NavDB;
 
-using LevelD;
 
 namespace lorriRo
 {

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Net;
-using iFly.OpenGL;
 using lorriRo.Data;
-using iFly.Airport;
 
 namespace lorriRo
 {

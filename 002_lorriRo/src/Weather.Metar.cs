@@ -6,7 +6,6 @@ using lorriRo.Data;
 using System.Text.RegularExpressions;
 using Distance = iFly.Distance;
 using Coordinate = iFly.Coordinate;
-using iFly.Airport;
 
 namespace lorriRo
 {

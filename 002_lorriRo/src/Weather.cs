@@ -5,7 +5,6 @@ using System.Linq;
 
 using lorriRo;
 using lorriRo.Data;
-using lorriRo.Mgmt;
 
 using SkiaSharp;
 

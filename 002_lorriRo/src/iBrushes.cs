@@ -4,12 +4,10 @@ using BrushType = Microsoft.UI.Xaml.Media.SolidColorBrush;
 using ColorType = Windows.UI.Color;
 using BorderThickness = Microsoft.UI.Xaml.Thickness;
 #elif DROID
-using iFlyMaui.Droid;
 using Microsoft.Maui.Platform;
 using System.Drawing;
 using SkiaSharp;
 #elif MACCATALYST
-using iFlyMaui.MacCatalyst;
 using System.Drawing;
 using SkiaSharp;
 using Microsoft.Maui.Platform;
@@ -17,7 +15,6 @@ using CoreGraphics;
 #elif MONOMAC
 using System.Drawing;
 using SkiaSharp;
-using AppKit;
 using CoreGraphics;
 #elif __IOS__
 using Microsoft.Maui.Platform;
@@ -27,7 +24,6 @@ using CoreGraphics;
 #elif NETCOREAPP
 using Microsoft.Maui.Graphics;
 #else
-using Windows.UI;
 #endif
 
 namespace lorriRo

@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
-using Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Adsb;
-using lorriRo.Application.Settings;
+using static lorriRo.Application.Settings;
 
 namespace lorriRo.Adsb
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using lorriRo.Adsb;
-using iFly.Coordinate;
 #if SUPERIFLY
 #endif
 

@@ -1,5 +1,4 @@
 using System;
-using iFly.Coordinate;
 using lorriRo;
 
 namespace lorriRo.Adsb

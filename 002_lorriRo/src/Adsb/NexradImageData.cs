@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using iFly.Coordinate;
 using lorriRo;
 
 namespace lorriRo.Adsb

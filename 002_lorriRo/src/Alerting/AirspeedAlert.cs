@@ -1,8 +1,6 @@
 using System;
 using System.Text;
 
-using iFly.OSDrawing;
-using iFly.Utilities;
 
 namespace lorriRo.Alerting
 {

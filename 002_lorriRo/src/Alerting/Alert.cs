@@ -6,7 +6,6 @@ using MapLayers = lorriRo.MapLayers;
 using Application = lorriRo.Application;
 using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;
-using lorriRo.KML;
 using System.Threading;
 using System.Drawing.Drawing2D;
 

@@ -3,7 +3,7 @@ using System.IO;
 using System.Xml.Serialization;
 
 using lorriRo.Core;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Alerting
 {

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-using iFly.OSDrawing;
 using lorriRo.Database;
-using iFly.Utilities;
 
 using Time = iFly.Time;
 using Rect = iFly.OSDrawing.iFlyRectangle;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 
 using lorriRo.Data;
-using lorriRo.Data.AviationMap;
 
 
 namespace lorriRo.Alerting

@@ -1,22 +1,16 @@
 using System.Drawing;
 using lorriRo.Alerting;
-using lorriRo.Alerting.AlertsWithSpeech;
-using iFly.Billing;
 using lorriRo.Data;
-using lorriRo.Data.Evaluators;
 using lorriRo.Elevations;
 using lorriRo.Forms;
 using lorriRo.Licensing;
 using lorriRo.MapControls;
-using iFly.Providers;
 using lorriRo.SerialDevices;
 using lorriRo.Updating;
 using ImageUtility;
-using NavDB;
-using RouteData;
-using Utilities;
-using Utilities.Debugging;
-using Utilities.Providers;
+using static lorriRo.NavDB;
+using static lorriRo.RouteData;
+using static lorriRo.Utilities;
 using static lorriRo.Alerting.AlertManager;
 
 

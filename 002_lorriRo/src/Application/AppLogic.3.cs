@@ -2,24 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Net.NetworkInformation;
-using lorriRo.Application.Weather;
-using iFly.Charts;
 using lorriRo.Forms;
-using iFly.Interfaces;
-using iFly.Location;
-using iFly.Location.Sim;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
-using iFly.Plates;
 using lorriRo.Sketching;
-using iFly.Gestures;
-using iFly.Location.Serial;
-using iFly.Resources;
-using iFly.Reviews;
-using iFly.Sound;
-using iFly.Interfaces.EventPorts;
-using iFly.Principal;
-using iFly.Configuration;
 
 namespace lorriRo.Application
 {

@@ -4,20 +4,14 @@ using System.Drawing;
 using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
-using VectorTile;
-using ArincDB;
-using AviationMap;
-using Charts;
+using static lorriRo.ArincDB;
+using static lorriRo.AviationMap;
+using static lorriRo.Charts;
 using lorriRo.Data;
-using GpsData;
-using lorriRo.Common;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
-using NavDB;
-using Network;
-using ProcedureData;
-using Utilities;
-using DataAccess;
+using static lorriRo.NavDB;
+using static lorriRo.Utilities;
 using SkiaSharp;
 
 namespace lorriRo.Application

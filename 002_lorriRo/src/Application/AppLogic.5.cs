@@ -1,19 +1,16 @@
 using System;
 using System.Drawing;
-using iFly.Utilities;
 using System.Collections.Generic;
 using System.Diagnostics;
-using ArincDB;
-using Charts;
+using static lorriRo.ArincDB;
+using static lorriRo.Charts;
 using lorriRo.Forms;
 using lorriRo.Sketching;
 using WaypointList = System.Collections.Generic.List<FlightPlan.Waypoint>;
-using NavDB;
+using static lorriRo.NavDB;
 using GPS;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
-using ArincDB.DataSource.FlightPlan;
-using iFly.HoursMiles;
 using SkiaSharp; 
 using AltitudeUnits = FlightPlan.Route.Waypoint.AltitudeUnits;
 using WaypointType = FlightPlan.Route.Waypoint.WaypointType;
@@ -23,7 +20,6 @@ using Debug = System.Diagnostics.Debug;
 using DialogResult = lorriRo.Forms.DialogResult;
 using FlightPlanList = System.Collections.Generic.List<FlightPlan.Plan>;
 using OnDownloadFinishedDelegate = Charts.DownloadHelpers.VfrMapPackager.OnDownloadFinishedDelegate;
-using iFly.OpenGL;
 
 namespace lorriRo.Application
 {

@@ -6,20 +6,15 @@ using System.Threading;
 using System.Diagnostics;
 using System.Linq;
 
-using Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Licensing;
 
 using lorriRo.Updating;
 using lorriRo.Forms;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
-using iFly.Charts;
 using lorriRo.Data;
 using lorriRo.Sketching;
-using iFly.Connectors;
-using iFly.Recording;
-using iFly.Stratus;
-using iFly.Local;
 
 //
 // iFly Application

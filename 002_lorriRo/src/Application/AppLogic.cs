@@ -4,32 +4,23 @@ using System.Drawing;
 using System.Threading;
 using System.IO;
 
-using Utilities;
-using NavDB;
-using NavDB.Authorities;
+using static lorriRo.Utilities;
+using static lorriRo.NavDB;
 
 using lorriRo;
 
 using lorriRo.Adsb;
-using lorriRo.CfProcedure;
-using lorriRo.SpecUtilities;
-using lorriRo.WeatherUtility;
 using lorriRo.MapControls;
 using lorriRo.Forms;
 using lorriRo.Drawing;
 using lorriRo.Data;
 using lorriRo.Elevations;
-using lorriRo.ProcedureDesign;
-using lorriRo.Weather.Nexrad;
 using lorriRo.Updating;
-using Alert;
 using Platform = lorriRo.Platform;
 using Updater = lorriRo.Updating.Updater;
 using lorriRo.Licensing;
 using Plugin.InAppBilling;
-using NanoJSON;
 using System.Net.Http;
-using Javax.Net.Ssl;
 
 
 namespace lorriRo.Application

@@ -1,7 +1,5 @@
 using System;
 using lorriRo.Data;
-using iFly.Charts;
-using iFly.Display;
 using lorriRo.MapLayers;
 
 namespace lorriRo.Application

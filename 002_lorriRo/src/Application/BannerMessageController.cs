@@ -5,7 +5,6 @@ namespace lorriRo.Application
 {
     using lorriRo.Licensing;
     using lorriRo.MapControls;
-    using iFly.Sketchup;
 
     public class BannerMessageController
     {

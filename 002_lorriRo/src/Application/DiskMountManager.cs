@@ -8,7 +8,6 @@ using Android.Widget;
 using Android.OS;
 using Android.OS.Storage;
 using Android.Content.PM;
-using Lurch.Droid;
 
 namespace lorriRo.Application
 {

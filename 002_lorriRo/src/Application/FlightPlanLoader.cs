@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using iFly.ArincDB;
 using lorriRo.Forms;
-using iFly.NavDB;
-using iFly.NavDB.Find;
 
 namespace lorriRo.Application
 {

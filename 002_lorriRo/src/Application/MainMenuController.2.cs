@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Drawing;
 using System.Runtime.InteropServices;
-using ExtensionMethods;
 using lorriRo.Controls;
 using lorriRo.Forms;
 using lorriRo.Alerting;

@@ -4,9 +4,7 @@ using System.IO;
 using System.Drawing;
 using lorriRo.Forms;
 using lorriRo.Alerting;
-using iFly.Util.Strings;
 using lorriRo.MapLayers;
-using lorriRo.MapLayers.AircraftLayers;
 using lorriRo.SerialDevices;
 
 namespace lorriRo.Application

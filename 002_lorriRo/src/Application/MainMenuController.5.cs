@@ -1,22 +1,16 @@
 #region Using
 
 #if WIN32
-using Eto.Drawing;
 #else
 using System.Drawing;
 #endif
 
 #if __OPENGL__
-using iFly.OpenGL;
 #endif
 
 using lorriRo.Application.MapExtensions;
-using iFly.AmptlyLayers;
 using lorriRo.MapLayers;
-using lorriRo.MapLayers.AirplaneLayer;
-using iFly.Shapes;
-using iFly.ShapeCenters;
-using iFly.ShapeFormats.GPS;
+using static lorriRo.MapLayers.AirplaneLayer;
 
 using static lorriRo.Shapes.OverlayShape;
 using static lorriRo.Application.CurrentState;
@@ -29,7 +23,6 @@ using System.Drawing.Imaging;
 #elif __MAC__
 using System.Drawing.Imaging;
 using System.Media;
-using iFly.Imaging.DesktopApp;
 #endif
 
 #endregion

@@ -2,26 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using iFly.Applications.Navigation.Interfaces;
-using lorriRo.Core.Enumerations;
-using lorriRo.Core.Extensions;
-using iFly.Datablocks;
-using iFly.Events;
-using iFly.Format.AFS;
-using iFly.Formats;
 using lorriRo.Forms;
-using lorriRo.Forms.Events;
-using lorriRo.Forms.Interfaces;
-using iFly.InfoForms;
 using lorriRo.Licensing;
-using iFly.Logbook;
-using iFly.Maps;
-using iFly.Models;
-using iFly.NavDB;
-using iFly.NavigationTools;
 using lorriRo.Sketching;
 using lorriRo.Updating;
-using iFly.Utility;
 
 namespace lorriRo.Application
 {

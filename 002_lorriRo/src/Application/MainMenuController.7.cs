@@ -1,12 +1,7 @@
 using System;
 using System.Drawing;
-using iFly.Traffic;
 using lorriRo.Controls;
 using lorriRo.MapControls;
-using iFly.PackagedInstruments;
-using lorriRo.Core.Datafiles.Wx;
-using lorriRo.Data.Planning;
-using iFly.WebServices.i3;
 using lorriRo.Data;
 using lorriRo.MapLayers;
 

@@ -5,22 +5,10 @@ using System.Drawing;
 using System.Net.Sockets;
 using System.Timers;
 
-using lorriRo.Shared;
-using lorriRo.Data.AHRS;
-using lorriRo.Data.Aviation;
-using lorriRo.Gdi.Shared;
 using lorriRo.Alerting;
-using lorriRo.Net;
 using lorriRo.Database;
-using lorriRo.Shared.Commands;
-using lorriRo.Shared.Commands.App;
-using lorriRo.Shared.Commands.EFIS;
-using lorriRo.Shared.Commands.MapView;
-using lorriRo.Data.Outside;
-using lorriRo.Data.Outside.Vatsim;
 using lorriRo.Forms;
 using lorriRo.Data;
-using lorriRo.Shared.Weather;
 using lorriRo.MapControls;
 using lorriRo.Adsb.Messages;
 

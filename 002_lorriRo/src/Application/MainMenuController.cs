@@ -10,12 +10,10 @@ using System.Security.Cryptography;
 using lorriRo.Updating; 
 using lorriRo.SerialDevices;
 
-using NavDB; 
+using static lorriRo.NavDB;
 using lorriRo.MapLayers;
 using lorriRo.Adsb;
-using iFly.Platform; 
 using lorriRo.Data; 
-using iFly.Utilities;
 
 
 namespace lorriRo.Application

@@ -1,5 +1,4 @@
 using System.Drawing;
-using iFly.Charts;
 using lorriRo.MapControls;
 
 namespace lorriRo.Application

@@ -1,6 +1,6 @@
 using System;
 using System.Data.Common;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Application
 {

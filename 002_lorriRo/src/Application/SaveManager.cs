@@ -5,7 +5,7 @@ using System.Linq;
 using System.Data.Common;
 using System.Diagnostics.CodeAnalysis;
 
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Application
 {

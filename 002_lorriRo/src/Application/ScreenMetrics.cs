@@ -1,4 +1,4 @@
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using System;
 
 using SkiaSharp;

@@ -9,7 +9,6 @@ using System.Xml.Serialization;
 using lorriRo.Alerting;
 using lorriRo.Data;
 using lorriRo.MapLayers;
-using lorriRo.WPS;
 #endregion
 
 namespace lorriRo.Application

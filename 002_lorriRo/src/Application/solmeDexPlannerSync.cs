@@ -1,5 +1,4 @@
 using lorriRo.Data;
-using lorriRo.IfrAirspace;
 using lorriRo.Licensing;
 using System;
 using System.Text;
@@ -9,7 +8,6 @@ using lorriRo.Application;
 using System.Net;
 using System.Threading;
 using System.Web;
-using lorriRo.Shared;
 using Newtonsoft.Json.Linq;
 using Utilities = lorriRo.Shared.Utilities;
 using Newtonsoft.Json;

@@ -6,11 +6,8 @@ using System.Drawing;
 
 using SkiaSharp;
 using lorriRo.Forms;
-using lorriRo.Library;
-using lorriRo.Forms.util;
-using lorriRo.Forms._iForm;
+using static lorriRo.Forms._iForm;
 using lorriRo.Library.Utility;
-using lorriRo.Library.DataSource;
 
 #endregion
 

@@ -4,11 +4,9 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using lorriRo.Forms;
-using lorriRo.Forms._iForm;
-using lorriRo.SkyView;
-using lorriRo.lorriRoAviationMap;
+using static lorriRo.Forms._iForm;
 using System.Drawing.Imaging;
-using lorriRo.Controls.Keyboard;
+using static lorriRo.Controls.Keyboard;
 using lorriRo.Platforms;
 
 namespace lorriRo.Controls

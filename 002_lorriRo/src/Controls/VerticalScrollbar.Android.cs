@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using lorriRo.Forms;
 
-using lorriRo.Forms._iForm;
+using static lorriRo.Forms._iForm;
 using System.Reflection.Emit;
 
 namespace lorriRo.Controls

@@ -1,5 +1,4 @@
 using lorriRo.Forms;
-using lorriRo.Library.Services.Weather;
 
 namespace lorriRo.Controls
 {

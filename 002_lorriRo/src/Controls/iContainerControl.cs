@@ -4,9 +4,8 @@ using System.Drawing;
 
 
 
-using iFly.DBaseCore;
 
-using Utilities;
+using static lorriRo.Utilities;
 
 
 

@@ -4,8 +4,8 @@ namespace lorriRo.Controls
   using System.Collections.Generic;
   using System.Drawing;
   using Microsoft.Maui.Graphics;
-  using AviationMap;
-  using Utilities;
+  using static lorriRo.AviationMap;
+  using static lorriRo.Utilities;
 
   
     ///===========================================================================

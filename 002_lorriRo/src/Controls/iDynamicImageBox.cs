@@ -3,7 +3,7 @@ namespace lorriRo.Controls
   using System;
   using System.Drawing;
   using Microsoft.Maui.Graphics;
-  using AviationMap;
+  using static lorriRo.AviationMap;
 
 
   

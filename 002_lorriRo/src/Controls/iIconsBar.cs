@@ -6,7 +6,7 @@ namespace lorriRo.Controls
   using Microsoft.Maui.Graphics;
   using Microsoft.Maui.Graphics;
 
-  using lorriRo.Data.Destination;
+  using static lorriRo.Data.Destination;
 
   /// <summary>
   /// This is a wrapper panel for displaying icons with text.

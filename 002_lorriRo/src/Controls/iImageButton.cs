@@ -3,8 +3,8 @@ namespace lorriRo.Controls
   using System;
   using System.Drawing;
   using Microsoft.Maui.Graphics;
-  using AviationMap;  // Bitmaps
-  using Utilities;
+  using static lorriRo.AviationMap;
+  using static lorriRo.Utilities;
 
 
   

@@ -1,4 +1,3 @@
-using iFly.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +8,7 @@ using lorriRo.Forms;
 using Android.OS;
 using System.Drawing;
 using SkiaSharp;
-using Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Application;
 
 namespace lorriRo.Data {

@@ -7,10 +7,8 @@ using System.Threading;
 using lorriRo.Adsb;
 using lorriRo.Adsb.Dynon;
 using lorriRo.Application;
-using lorriRo.Application.Settings;
-using iFly.Dialogs;
+using static lorriRo.Application.Settings;
 using lorriRo.Licensing;
-using iFly.Runways;
 using lorriRo.SerialDevices;
 
 namespace lorriRo.Data

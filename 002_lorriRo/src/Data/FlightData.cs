@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
-using ArincDB;
-using iFly.Utilities;
+using static lorriRo.ArincDB;
 
 namespace lorriRo.Data
 {

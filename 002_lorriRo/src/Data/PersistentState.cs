@@ -3,11 +3,11 @@ using System.IO;
 using System.Xml.Serialization;
 using System.Drawing;
 using lorriRo.Application;
-using lorriRo.Charts;
+using static lorriRo.Charts;
 using lorriRo.MapLayers;
 using lorriRo.MapControls;
-using lorriRo.MET;
-using lorriRo.Utilities;
+using static lorriRo.MET;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Data
 {

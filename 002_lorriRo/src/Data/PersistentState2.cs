@@ -4,13 +4,11 @@ using System.IO;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using lorriRo.Data;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using System.Text;
 using lorriRo.Application;
-using lorriRo.TimeSync;
-using lorriRo.MET;
+using static lorriRo.MET;
 using lorriRo.MapControls;
-using lorriRo.ET;
 
 using static lorriRo.Application.Settings;
 

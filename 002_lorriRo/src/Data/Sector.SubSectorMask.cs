@@ -1,4 +1,3 @@
-using iFly.Utilities;
 
 using System;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
-using iFly.Utilities;
 
 namespace lorriRo.Data
 {

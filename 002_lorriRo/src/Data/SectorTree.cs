@@ -1,4 +1,3 @@
-using iFly.Util;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 
-using Utilities;
+using static lorriRo.Utilities;
 using CFE = lorriRo.Data.ContentFileEntry;
 using Log = iFly.GetLog;
 

@@ -3,7 +3,7 @@
 using System;
 using System.Collections.Generic;
 
-using Utilities;
+using static lorriRo.Utilities;
 using Coordinate = Utilities.Coordinate;
 
 namespace lorriRo.Database 

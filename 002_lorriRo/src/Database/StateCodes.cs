@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Text;
 
 using lorriRo.Updating;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Database
 {

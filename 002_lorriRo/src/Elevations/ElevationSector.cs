@@ -1,5 +1,5 @@
 using System;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Elevations
 {

@@ -7,13 +7,11 @@ using lorriRo.Controls;
 using IControl = lorriRo.Controls.iControl;
 using Iflysettings = lorriRo.Application.Settings;
 
-using iFly.Graphics;
 using Panel = lorriRo.Controls.iPanel;
 using Label = lorriRo.Controls.iLabel;
 using PictureBox = lorriRo.Controls.iPictureBox;
 using Button = lorriRo.Controls.iButton;
 using System;
-using iFly.Resources;
 using System.Drawing;
 
 namespace lorriRo.Forms

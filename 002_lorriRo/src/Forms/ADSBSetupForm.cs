@@ -2,8 +2,7 @@ using System;
 using System.Drawing;
 using lorriRo.Controls;
 using lorriRo.SerialDevices;
-using lorriRo.Application.Settings.Wifi;
-using lorriRo.Locations;
+using static lorriRo.Application.Settings.Wifi;
 
 namespace lorriRo.Forms
 {

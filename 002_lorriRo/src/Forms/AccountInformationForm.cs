@@ -6,13 +6,9 @@ using System.Text;
 using lorriRo;
 using lorriRo.Application;
 using lorriRo.Controls;
-using iFly.DisplayText;
-using iFly.External.Profile;
-using iFly.Graphics;
 using lorriRo.Licensing;
 using lorriRo.Updating;
 
-using ReadyNavUtil;
 
 namespace lorriRo.Forms
 {

@@ -1,10 +1,7 @@
 using System;
 using System.Drawing;
 using lorriRo.Controls;
-using iFly.Main;
-using iFly.Resources;
 using lorriRo.Licensing;
-using iFly.Util;
 
 namespace lorriRo.Forms
 {

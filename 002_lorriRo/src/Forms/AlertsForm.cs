@@ -5,7 +5,6 @@ using lorriRo.Controls;
 using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;
 using lorriRo.Alerting;
-using iFly.Routes;
 
 
 namespace lorriRo.Forms

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 using lorriRo.Controls;
 using static lorriRo.Controls.iRadioButton;
-using iFly.DatabaseAPI;
-using iFly.ProcessData;
 using lorriRo.Updating;
 
 using System.IO;

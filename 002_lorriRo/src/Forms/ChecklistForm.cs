@@ -7,9 +7,6 @@ using lorriRo.Controls;
 using System.Text;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
-using iFly.Framework.Model.Checklist;
-using iFly.Framework.Utilities;
-using iFly.solmeDex.Checklist;
 
 namespace lorriRo.Forms
 {

@@ -5,8 +5,7 @@ namespace lorriRo.Forms
     using lorriRo.Adsb.NOTAM;
     using lorriRo.Alerting;
     using lorriRo.Application;
-    using lorriRo.Charts;
-    using lorriRo.Collision;
+    using static lorriRo.Charts;
     using lorriRo.Controls;
     using lorriRo.MapLayers;
     using lorriRo.Sketching;

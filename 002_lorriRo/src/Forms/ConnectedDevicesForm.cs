@@ -4,10 +4,10 @@ using System.Linq;
 using System.Security.Cryptography;
 using lorriRo.Adsb;
 using lorriRo.Application;
-using lorriRo.Application.Settings;
+using static lorriRo.Application.Settings;
 using lorriRo.Controls;
 using lorriRo.SerialDevices;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Forms
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using lorriRo.Forms.GenericDialogs;
 using lorriRo.Application;
 using lorriRo.Controls;
 using lorriRo.MapControls;

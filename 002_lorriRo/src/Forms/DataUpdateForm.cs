@@ -13,13 +13,9 @@ using lorriRo.Application;
 using static lorriRo.Application.DiskMountManager;
 using lorriRo.Controls;
 using lorriRo.Data;
-using lorriRo.Data.AviationData;
-using iFly.EFIS;
 using lorriRo.Licensing;
 using lorriRo.Updating;
 using lorriRo.Vision3D;
-using iFly.WX;
-using iFly.WX.Winds;
 
 namespace lorriRo.Forms
 {

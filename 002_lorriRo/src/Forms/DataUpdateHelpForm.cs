@@ -1,5 +1,5 @@
 using Coordinate = System.Drawing.Point;
-using Charts;
+using static lorriRo.Charts;
 using lorriRo.Updating;
 using lorriRo.Controls;
 using Color = System.Drawing.Color;

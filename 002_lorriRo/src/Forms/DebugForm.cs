@@ -6,7 +6,7 @@ using System.Text;
 
 using lorriRo.Application;
 using lorriRo.Controls;
-using Charts;
+using static lorriRo.Charts;
 using Point = System.Drawing.Point;
 
 namespace lorriRo.Forms

@@ -5,7 +5,7 @@ using System.Linq;
 using lorriRo.Controls;
 using static lorriRo.Util.Geo.Utilities;
 using static lorriRo.EFBDraw.iFonts;
-using static NavDB.Constants;
+using static lorriRo.Constants;
 
 
 namespace lorriRo.Forms

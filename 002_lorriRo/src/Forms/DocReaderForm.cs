@@ -1,8 +1,7 @@
 using System;
 
 using lorriRo.Controls;
-using lorriRo.EFBDraw;
-using static NavDB.Constants;
+using static lorriRo.Constants;
 
 namespace lorriRo.Forms
 {

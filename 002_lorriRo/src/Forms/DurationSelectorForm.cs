@@ -1,10 +1,7 @@
 using System.Drawing;
 using lorriRo.Controls;
-using lorriRo.Aviation;
-using lorriRo.AviationMap;
-using lorriRo.iPhone;
+using static lorriRo.AviationMap;
 using lorriRo.Licensing;
-using lorriRo.Printing;
 
 namespace lorriRo.Forms
 {

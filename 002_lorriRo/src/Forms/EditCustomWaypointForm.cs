@@ -2,15 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using lorriRo.Controls;
-using iFly.Mapping;
-using iFly.Mapping.FixedPoints;
-using iFly.Mapping.PointOfInterest;
-using iFly.Sensors;
-using iFly.Utility;
 using lorriRo.Application;
-using iFly.Configuration;
 using lorriRo.Data;
-using iFly.Utility.Bitmaps;
 
 namespace lorriRo.Forms
 {

@@ -8,9 +8,8 @@ using Color = System.Drawing.Color;
 using lorriRo.Forms;
 using lorriRo.Data;
 using lorriRo.Controls;
-using lorriRo.EFBDraw;
 using static lorriRo.Core.Util.Util;
-using static NavDB.Constants;
+using static lorriRo.Constants;
 
 using SWCollections = System.Collections;
 using static lorriRo.Data.Destination.Group;

@@ -1,6 +1,4 @@
 using lorriRo.Controls;
-using iFly.DataModels;
-using iFly.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,12 +1,10 @@
 namespace lorriRo.Forms
 {
     using System;
-    using iFly.Config;
     using lorriRo.Controls;
     using lorriRo.Database;
     using System.Collections.Generic;
     using System.Drawing;
-    using Config.Containers;
 
     class FlightPlanFilingForm : iForm, IVerticalProfileView
     {

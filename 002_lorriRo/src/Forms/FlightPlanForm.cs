@@ -9,10 +9,10 @@ using lorriRo.Licensing;
 using lorriRo.Data;
 using lorriRo.Adsb;
 
-using ArincDB;
-using Charts;
-using NavDB;
-using RealPlan;
+using static lorriRo.ArincDB;
+using static lorriRo.Charts;
+using static lorriRo.NavDB;
+using static lorriRo.RealPlan;
 
 namespace lorriRo.Forms
 {

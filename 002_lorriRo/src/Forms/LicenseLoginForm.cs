@@ -1,9 +1,5 @@
 using lorriRo.Controls;
-using iFly.Drawing;
-using iFly.DrawProc;
 using lorriRo.Licensing;
-using iFly.SOLLAVO;
-using iFly.Util;
 using System;
 using System.Drawing;
 

@@ -3,10 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using AviationSuite.Extensions.Common;
-using AviationSuite.Graphics;
-using iFly.DataAccess;
-using iFly.Platform;
 
 namespace lorriRo.Forms
 {

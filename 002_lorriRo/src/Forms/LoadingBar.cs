@@ -1,7 +1,4 @@
-using AviationSuite.Extensions.Common;
-using AviationSuite.Graphics;
 using lorriRo.Controls;
-using iFly.Platform;
 using System;
 
 

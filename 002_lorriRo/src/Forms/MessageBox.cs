@@ -6,14 +6,6 @@ using System.Threading;
 using lorriRo.Controls;
 using lorriRo.Forms;
 
-using iFly.ACARS;
-using iFly.Classes;
-using iFly.Classes.Procedures;
-using iFly.DataModels;
-using iFly.DisplayUnits;
-using iFly.FlightData;
-using iFly.LcdStyleDisplay;
-using iFly.TouchScreen;
 
 using iMessageBox = iFly.iMessageBox;
 using iDialogResult = iFly.iDialogResult;

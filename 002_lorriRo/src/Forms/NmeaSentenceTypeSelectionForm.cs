@@ -7,7 +7,6 @@ using System.Drawing;
 using lorriRo.Controls;
 using lorriRo.Forms;
 
-using iFly.FlightData;
 using lorriRo.SerialDevices;
 
 

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Drawing;
 using Android.Views;
 using SkiaSharp;
-using iFly.NavDB;
 using lorriRo.SKExtensions;
 
 

@@ -9,9 +9,9 @@ using System.Net;
 using lorriRo.Application;
 using lorriRo.Controls;
 using lorriRo.Licensing;
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 using static lorriRo.NavDB.Find;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 using ResultsList = lorriRo.NavDB.GeoSearchable.ResultsList;
 

@@ -12,7 +12,7 @@ using Android.Content;
 using Android.Net;
 using Android.OS;
 
-using Utilities;
+using static lorriRo.Utilities;
 
 
 using static lorriRo.MapLayers.LinesLayer;

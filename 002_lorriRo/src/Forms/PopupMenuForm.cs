@@ -5,11 +5,9 @@ using System.Linq;
 
 using lorriRo.Application;
 using lorriRo.Controls;
-using iFly.Drawing;
-using iFly.ModelClasses;
 
 using SkiaSharp;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Forms
 {

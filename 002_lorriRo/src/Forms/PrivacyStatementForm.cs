@@ -1,5 +1,4 @@
 using lorriRo.Controls;
-using iFly.Drawing;
 using System.Drawing;
 
 namespace lorriRo.Forms

@@ -4,11 +4,10 @@ using System.Collections.Generic;
 using lorriRo.Data;
 using System.Drawing;
 using lorriRo.MapLayers;
-using NavDB;
+using static lorriRo.NavDB;
 using lorriRo.MapControls;
 using System.Threading;
-using NavDB.FBO;
-using lorriRo.Data.CustomLocation;
+using static lorriRo.Data.CustomLocation;
 using SkiaSharp;
 
 namespace lorriRo.Forms

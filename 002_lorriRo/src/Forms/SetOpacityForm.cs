@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using iFly.Charts;
 using lorriRo.Controls;
 
 namespace lorriRo.Forms {

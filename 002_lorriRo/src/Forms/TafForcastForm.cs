@@ -1,7 +1,6 @@
 namespace lorriRo.Forms
 {
 	using lorriRo.Adsb.Metar;
-	using iFly.Api.WeatherUnderground;
 	using lorriRo.Controls;
 	using lorriRo.MapLayers;
 	using System;

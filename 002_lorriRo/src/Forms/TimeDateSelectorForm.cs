@@ -1,7 +1,6 @@
 namespace lorriRo.Forms
 {
 	using lorriRo.Controls;
-	using iFly.ExtensionMethods;
 	using System;
 	using System.Collections.Generic;
 	using System.Drawing;

@@ -1,6 +1,5 @@
 using lorriRo.Adsb.NOTAM;
 using lorriRo.Controls;
-using iFly.MET;
 using System;
 using System.Drawing;
 

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
 using lorriRo.Maps;
-using lorriRo.Maps.CacheSystem;
-using lorriRo.Charts;
+using static lorriRo.Charts;
 using lorriRo.Controls;
 using lorriRo.Forms;
-using lorriRo.Mapping;
 using lorriRo.Core;
 
 namespace lorriRo.Forms {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 
-using RouteData;
+using static lorriRo.RouteData;
 using lorriRo.MapControls;
 using lorriRo.Elevations;
 using lorriRo.Controls;

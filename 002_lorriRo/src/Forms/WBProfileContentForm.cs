@@ -4,13 +4,9 @@ using System.Drawing;
 using System.IO;
 using System.Xml.Serialization;
 using lorriRo.Application;
-using lorriRo.Application.Plan;
-using lorriRo.Application.Settings;
-using lorriRo.Application.Weather;
+using static lorriRo.Application.Settings;
 using lorriRo.Controls;
 using lorriRo.Database;
-using iFly.Mapping;
-using iFly.Utilities;
 
 namespace lorriRo.Forms
 {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Drawing;
 
 using lorriRo.Controls;
-using iFly.Utilities;
 
 namespace lorriRo.Forms
 {

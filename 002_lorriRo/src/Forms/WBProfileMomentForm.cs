@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Collections.Generic;
 
 using lorriRo.Controls;
-using iFly.Utilities;
 
 namespace lorriRo.Forms
 {

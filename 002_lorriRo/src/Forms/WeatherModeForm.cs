@@ -1,10 +1,10 @@
 using System;
-using static Weather;
-using Charts;
+using static lorriRo.Weather;
+using static lorriRo.Charts;
 using System.Collections.Generic;
 using System.Drawing;
 using lorriRo.Controls;
-using static Clouds;
+using static lorriRo.Clouds;
 
 namespace lorriRo.Forms
 {

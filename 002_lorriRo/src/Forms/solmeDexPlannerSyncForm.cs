@@ -14,21 +14,12 @@ using Android.Webkit;   // WebView
 using lorriRo.Controls;
 using lorriRo.Data;
 using lorriRo.Forms;
-using iFly.Geo;
 using static lorriRo.Geo.GeoPath;
 
-using iFly.Geo.Cifp;
-using iFly.Geo.Kml;
-using iFly.Geo.Navigation;
 
-using iFly.Geo.ShapeFile;
 
-using iFly.Geo.Weather;
-using iFly.Geo.Weather.Json;
-using iFly.Geo.Weather.Parsing;
 using static lorriRo.Geo.Weather.Json.PirepJsonParser;
 
-using iFly.Opt;
 
 namespace lorriRo.Forms
 {

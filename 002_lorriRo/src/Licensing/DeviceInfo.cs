@@ -3,7 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
 
-using Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Data;
 using lorriRo.Application;
 

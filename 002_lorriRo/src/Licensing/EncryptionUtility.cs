@@ -1,6 +1,6 @@
 using System.IO;
 using System.Security.Cryptography;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Licensing
 {

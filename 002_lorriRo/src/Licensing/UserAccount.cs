@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace lorriRo.Licensing
 {
-    using Forms;
+    using lorriRo.Forms;
 
     /// <summary>
     /// Contains information about a user's account.

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 
-using lorriRo.CoreTypes;
 using lorriRo.Forms;
 using lorriRo.Location;
 

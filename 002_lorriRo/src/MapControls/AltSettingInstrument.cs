@@ -4,9 +4,8 @@ using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;
 using lorriRo.Forms;
 using lorriRo.MapControls;
-using lorriRo.Weather;
-using lorriRo.Weather.Controller;
-using Utilities.SerializedObjects;
+using static lorriRo.Weather;
+using static lorriRo.Weather.Controller;
 
 namespace lorriRo.MapControls
 {

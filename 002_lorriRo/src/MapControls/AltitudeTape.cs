@@ -1,7 +1,4 @@
-using AA2.iApp;
-using lorriRo.ImageLib;
 using lorriRo.MapControls;
-using lorriRo.SkiaUtilLib;
 using SkiaSharp;
 
 namespace lorriRo.MapControls

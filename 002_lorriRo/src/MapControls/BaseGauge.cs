@@ -1,8 +1,6 @@
 using System;
-using iFly.ImageUtility;
 #if __IOS__
 using UIKit;
-using iFly.iOS.Coordinators;
 #endif
 using System.Drawing;
 using SkiaSharp;

@@ -1,6 +1,5 @@
 using lorriRo.MapControls;
-using lorriRo.ImageLib;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.MapControls
 {

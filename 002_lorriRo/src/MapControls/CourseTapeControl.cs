@@ -1,13 +1,10 @@
 using Android.Widget;
 using Android.Views;
-using AASharp;
 using lorriRo.MapControls;
-using lorriRo.ImageLib;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using System.Drawing;
 using System.Timers;
 using System.Drawing.Text;
-using lorriRo.SkiaUtilLib;
 
 namespace lorriRo.MapControls
 {

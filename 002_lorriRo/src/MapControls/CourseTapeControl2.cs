@@ -4,13 +4,10 @@ using System.Linq;
 
 using Android.Widget;
 using Android.Views;
-using AASharp;
 using lorriRo.MapControls;
-using lorriRo.ImageLib;
 using System.Drawing;
 using System.Timers;
 using System.Drawing.Text;
-using lorriRo.SkiaUtilLib;
 using SkiaSharp;
 using Color = System.Drawing.Color;
 using lorriRo.SKExtensions;

@@ -1,5 +1,4 @@
 using lorriRo.MapControls;
-using AASharp;
 
 namespace lorriRo.MapControls
 {

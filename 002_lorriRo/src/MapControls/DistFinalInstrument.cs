@@ -1,8 +1,6 @@
 using System.Timers;
 
-using AASharp;
 using lorriRo.Database;
-using lorriRo.MapControls.Instruments;
 
 namespace lorriRo.MapControls
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Xml.Serialization;
 
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.MapControls
 {

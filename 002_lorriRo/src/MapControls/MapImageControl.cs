@@ -1,6 +1,5 @@
 using System.Drawing;
 
-using lorriRo.CoreTypes;
 using lorriRo.Location;
 
 namespace lorriRo.MapControls

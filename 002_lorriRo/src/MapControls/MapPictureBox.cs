@@ -3,8 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Collections.Generic;
 
-using lorriRo.CoreTypes;
-using lorriRo.Platform;
+using static lorriRo.Platform;
 
 namespace lorriRo.MapControls
 {

@@ -1,8 +1,7 @@
 using System;
 using System.Drawing;
 
-using lorriRo.CoreTypes;
-using lorriRo.Platform;
+using static lorriRo.Platform;
 using lorriRo.Forms;
 
 namespace lorriRo.MapControls

@@ -1,4 +1,3 @@
-using lorriRo.CoreTypes;
 using lorriRo.Forms;
 
 namespace lorriRo.MapControls

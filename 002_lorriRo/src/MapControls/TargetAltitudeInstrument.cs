@@ -3,9 +3,8 @@
 using System;
 using System.Drawing;
 
-using ArincDB;
+using static lorriRo.ArincDB;
 
-using iFly.Utilities;
 
 #endregion
 

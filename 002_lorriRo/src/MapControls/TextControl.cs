@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 
-using lorriRo.CoreTypes;
 
 namespace lorriRo.MapControls
 {

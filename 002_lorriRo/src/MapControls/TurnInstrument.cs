@@ -1,6 +1,5 @@
 #region Using directives
 
-using iFly.Map;
 
 using System;
 

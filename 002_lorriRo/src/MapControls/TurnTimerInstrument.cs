@@ -1,8 +1,6 @@
 #region Using directives
 
-using iFly.Utilities;
 
-using iFly.Map;
 
 #endregion
 

@@ -3,11 +3,8 @@
 using System.Drawing;
 using System.Collections.Generic;
 
-using iFly.Charts;
 
 using lorriRo.Elevations;
-using lorriRo.Elevations.Subsystem;
-using iFly.Map;
 
 #endregion
 

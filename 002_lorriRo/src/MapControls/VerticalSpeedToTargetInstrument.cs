@@ -1,15 +1,11 @@
 #region Using directives
 using System;
 
-using iFly.Utilities;
 
-using MapObjects;
 
-using NavDB;
-using NavDB.Utilities;
+using static lorriRo.NavDB;
 
-using ArincDB;
-using iFly.Map;
+using static lorriRo.ArincDB;
 #endregion
 
 namespace lorriRo.MapControls

@@ -1,4 +1,3 @@
-using lorriRo.CoreTypes;
 
 namespace lorriRo.MapControls
 {

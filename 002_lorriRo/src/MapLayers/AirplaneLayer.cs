@@ -6,13 +6,11 @@ namespace lorriRo.MapLayers
     using PointF = global::System.Drawing.PointF;
     using Rectangle = global::System.Drawing.Rectangle;
     using Color = global::System.Drawing.Color;
-    using Charts;
-    using Data;
-    using lorriRo.Utilities;
-    using Data.Entities;
-    using Weather;
+    using static lorriRo.Charts;
+    using lorriRo.Data;
+    using static lorriRo.Utilities;
+    using static lorriRo.Weather;
     using lorriRo.Elevations;
-    using lorriRo.Agg;
     using lorriRo.SKExtensions;
 
     public class AirplaneLayer : Map.VectorLayer

@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.Linq;
 using Android.Graphics;
 using System.Runtime.InteropServices;
-using App1;
 using SkiaSharp;
 using SkiaSharp.Views.Android;
 namespace lorriRo.MapLayers

@@ -1,6 +1,6 @@
 using System;
 using SkiaSharp;
-using Map;
+using static lorriRo.Map;
 using System.Xml.Serialization;
 
 namespace lorriRo.MapLayers

@@ -1,7 +1,6 @@
 #nullable disable
 using System;
 using System.Collections.Generic;
-using lorriRo.iOS;
 
 namespace lorriRo.MapLayers
 {

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using lorriRo.SKExtensions;
-using NavDB;
+using static lorriRo.NavDB;
 using SkiaSharp;
 
 namespace lorriRo.MapLayers

@@ -1,6 +1,6 @@
 using lorriRo.Adsb;
 using System.Collections.Generic;
-using Map;
+using static lorriRo.Map;
 
 namespace lorriRo.MapLayers
 {

@@ -1,5 +1,4 @@
-using lorriRo._Utilities;
-using MathUtil;
+using static lorriRo.MathUtil;
 using lorriRo.Data;
 using System.Collections.Generic;
 using System;
@@ -9,7 +8,7 @@ using Point = System.Drawing.Point;
 using Rectangle = System.Drawing.Rectangle;
 using SkiaSharp;
 using ImageUtility;
-using static Utilities;
+using static lorriRo.Utilities;
 using lorriRo;
 using lorriRo.SKExtensions;
 

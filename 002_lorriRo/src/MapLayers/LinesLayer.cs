@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using iFly.Utilities.Geo;
-using iFly.GPS;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
 
 using SkiaSharp;
-using iFly.Map;
 using lorriRo.SKExtensions;
 
 namespace lorriRo.MapLayers

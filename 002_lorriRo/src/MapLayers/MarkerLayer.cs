@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using iFly.Utilities.Geo;
 using System.Linq;
-using iFly.Map;
 
 namespace lorriRo.MapLayers
 {

@@ -4,15 +4,14 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Threading;
-using AviationMap;
-using Charts;
+using static lorriRo.AviationMap;
+using static lorriRo.Charts;
 using lorriRo.Application;
 using lorriRo.Forms;
-using lorriRo.MapLayers.MapDrawing;
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 using lorriRo.SKExtensions;
-using lorriRo.Utilities;
-using Map;
+using static lorriRo.Utilities;
+using static lorriRo.Map;
 using Time = lorriRo.Utilities.Time;
 
 namespace lorriRo.MapLayers

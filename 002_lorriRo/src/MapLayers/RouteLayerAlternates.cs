@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
 
-using lorriRo.Gps;
 using lorriRo.Forms;
 using lorriRo.Maps;
 using lorriRo.Maps.Drawing;
-using lorriRo.Maps.Info;
-using lorriRo.Maps.Utilities;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using MapExtensions = lorriRo.Maps.MapExtensions;
 
 using AviationMap = lorriRo.Maps.AviationMap;

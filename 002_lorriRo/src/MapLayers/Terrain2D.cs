@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using lorriRo.Elevations;
 using lorriRo.Application;
-using ExpressMap.Core.Algorithms;
 using Color = SkiaSharp.SKColor;
 using SkiaSharp;
 

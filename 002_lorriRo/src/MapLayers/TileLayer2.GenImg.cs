@@ -1,7 +1,4 @@
 using System;
-using lorriRo.AviationData;
-using lorriRo.MapRendering;
-using lorriRo.Geometry;
 
 namespace lorriRo.MapLayers
 {

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using lorriRo.AviationData;
-using lorriRo.MapRendering;
-using lorriRo.Geometry;
 using Bitmap = lorriRo.Platform.Bitmap;
 
 using SkiaSharp;

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using lorriRo.Forms;
-using lorriRo.Weather;
-using Map;
+using static lorriRo.Weather;
+using static lorriRo.Map;
 using SkiaSharp;
 
 namespace lorriRo.MapLayers

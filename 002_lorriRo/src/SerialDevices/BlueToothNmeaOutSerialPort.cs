@@ -7,7 +7,7 @@ using Android.Bluetooth;
 using Android.OS;
 using Android.App;
 using Android.Content;
-using lorriRo.Application.Settings.Wifi;
+using static lorriRo.Application.Settings.Wifi;
 
 namespace lorriRo.SerialDevices
 {

@@ -4,10 +4,9 @@ using System.IO.Ports;
 using System.Linq;
 using System.Text;
 using lorriRo.Application;
-using lorriRo.Application.Settings;
+using static lorriRo.Application.Settings;
 using lorriRo.MapControls;
 using lorriRo.Data;
-using lorriRo.Data.Aviation.Calculations;
 
 namespace lorriRo.SerialDevices
 {

@@ -1,6 +1,6 @@
 using System;
 using lorriRo.Adsb;
-using lorriRo.Application.Settings;
+using static lorriRo.Application.Settings;
 
 namespace lorriRo.SerialDevices
 {

@@ -7,9 +7,8 @@ using System.IO.Ports;
 using System.Net;
 using lorriRo.Data;
 using lorriRo.Application;
-using iFly.Utilities.Filters;
 using Android.Bluetooth;
-using Utilities;
+using static lorriRo.Utilities;
 using GPS;
 
 namespace lorriRo.SerialDevices

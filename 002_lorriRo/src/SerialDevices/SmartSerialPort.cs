@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO.Ports;
-using lorriRo.Application.Settings.Wifi;
+using static lorriRo.Application.Settings.Wifi;
 using System.Text;
 using System.Text.RegularExpressions;
 

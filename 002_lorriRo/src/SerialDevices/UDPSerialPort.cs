@@ -8,7 +8,7 @@ using System.Threading;
 using lorriRo.Adsb;
 using System.Net.NetworkInformation;
 using lorriRo.Application;
-using lorriRo.Application.Settings.Wifi;
+using static lorriRo.Application.Settings.Wifi;
 
 namespace lorriRo.SerialDevices
 {

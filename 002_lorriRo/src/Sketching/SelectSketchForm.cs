@@ -1,6 +1,5 @@
 using lorriRo.Controls;
 using lorriRo.Forms;
-using iFly.Ownship;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

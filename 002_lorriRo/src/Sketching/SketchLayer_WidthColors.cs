@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using lorriRo.Forms;
 using lorriRo.Utilities.ImageUtility;
-using lorriRoCore;
-using lorriRoCore.Common;
-using Common;
-using Map;
+using static lorriRo.Map;
 using SKColor = SkiaSharp.SKColor;
 
 namespace lorriRo.Sketching

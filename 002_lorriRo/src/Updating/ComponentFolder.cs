@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 
 using lorriRo.Data;
-using iFly.Sequencing;
 using lorriRo.Database;
-using Utilities;
+using static lorriRo.Utilities;
 using Log = iFly.GetLog;
 using IOPath = System.IO.Path;
 

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-using Utilities;
+using static lorriRo.Utilities;
 using Log       = iFly.GetLog;
 using IOPath    = System.IO.Path;
 

@@ -1,4 +1,4 @@
-using Utilities;
+using static lorriRo.Utilities;
 using IOPath = System.IO.Path;
 using Log    = iFly.GetLog;
 

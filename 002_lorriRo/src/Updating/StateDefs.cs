@@ -1,4 +1,3 @@
-using iFly.Platform;
 
 namespace lorriRo.Updating
 {

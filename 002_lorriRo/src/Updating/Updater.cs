@@ -5,14 +5,10 @@ using System.IO;
 using System.Threading;
 using System.Security.Cryptography;
 using System.Linq;
-using lorriRo.BaseForms;
 using ETree = lorriRo.Data.Tree<string, System.IO.FileSystemInfo>;
 using EBranch = lorriRo.Data.Tree<string, System.IO.FileSystemInfo>.Branch;
 using lorriRo.Data;
-using lorriRo.Functions;
 using System.Text;
-using lorriRo.BaseViews;
-using lorriRo.Units;
 using PImage = lorriRo.Platform.Image;
 using PPen = lorriRo.Platform.Pen;
 using PColor = lorriRo.Platform.Color;
@@ -20,9 +16,8 @@ using PFont = lorriRo.Platform.Font;
 using PBrush = lorriRo.Platform.Brush;
 using PTransparency = lorriRo.Platform.Transparency;
 using lorriRo.Licensing;
-using lorriRo.Updating.Components.Bins;
 using lorriRo.Updating.Components.ZippedRegion;
-using lorriRo.Platform;
+using static lorriRo.Platform;
 
 
 namespace lorriRo.Updating

@@ -8,7 +8,6 @@ using System.Drawing.Text;
 using System.Drawing.Imaging;
 using System.Diagnostics.CodeAnalysis;
 
-using iFly.Gadget;
 using Utilities = iFly.Gadget.Utilities;
 
 #if MOBILE

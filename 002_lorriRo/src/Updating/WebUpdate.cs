@@ -2,13 +2,8 @@ using System;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 
-using iFly.Platform;
-using iFly.Utilities;
 
 
-using iFly.ServicesCS;
-using iFly.ServicesCS.Web;
-using MapServices;
 
 namespace lorriRo.Updating
 {

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using lorriRo.Data;
 using lorriRo.MapLayers;
 using lorriRo.SerialDevices;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 using OpenTK;
 

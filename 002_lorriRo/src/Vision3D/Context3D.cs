@@ -1,4 +1,3 @@
-using lorriRo.Mapping;
 using lorriRo.Vision3D.Shaders;
 using System;
 using System.Drawing;

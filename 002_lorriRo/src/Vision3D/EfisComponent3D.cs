@@ -7,7 +7,6 @@ using OpenTK.Graphics.ES20;
 using lorriRo.Application;
 using lorriRo.MapControls;
 using lorriRo.OpenGL;
-using lorriRo.Utilities.Math;
 using lorriRo.Vision3D;
 
 namespace lorriRo.Vision3D

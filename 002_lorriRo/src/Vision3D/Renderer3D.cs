@@ -10,12 +10,10 @@ namespace lorriRo.Vision3D
 
     using OpenTK;
     using OpenTK.Graphics.ES20;
-    using Adsb.Messages;
-    using Application;
-    using Data;
-    using Devices;
-    using Input;
-    using Utilities;
+    using lorriRo.Adsb.Messages;
+    using lorriRo.Application;
+    using lorriRo.Data;
+    using static lorriRo.Utilities;
 
 #if __ANDROID__
     using Color = lorriRo.Utilities.iColor;

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using Android.Opengl;
 using lorriRo.Elevations;
-using lorriRo.GeoFiles.Terrain;
 using OpenTK.Graphics.ES20;
 using Vector3 = OpenTK.Vector3;
 using Vector2 = OpenTK.Vector2;

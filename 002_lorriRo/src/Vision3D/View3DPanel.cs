@@ -1,10 +1,4 @@
-using iFly.CommandLine;
-using iFly.Extensions;
-using iFly.FlightBag;
-using iFly.GaiaGpsSdk;
 using lorriRo.MapControls;
-using lorriRo.MapControls.Messages;
-using iFly.Measurement;
 using SkiaSharp;
 using System;
 using System.Drawing;

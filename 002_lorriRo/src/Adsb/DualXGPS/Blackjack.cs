@@ -5,14 +5,13 @@ using System.Collections.Generic;
 using ExternalAccessory;
 using Foundation;
 using UIKit;
-using CoreFoundation;
 
 using Log = lorriRo.Core.Log;
 using Platform = lorriRo.Core.Platform;
 using Time = lorriRo.Core.Time;
 using System.Threading;
 using lorriRo.SerialDevices;
-using lorriRo.Application.Settings;
+using static lorriRo.Application.Settings;
 
 namespace lorriRo.Adsb.DualXGPS
 {

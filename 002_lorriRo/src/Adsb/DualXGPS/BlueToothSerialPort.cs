@@ -3,7 +3,6 @@ using System;
 using ExternalAccessory;
 using Foundation;
 using UIKit;
-using CoreFoundation;
 
 using Log = lorriRo.Core.Log;
 using Platform = lorriRo.Core.Platform;
@@ -12,7 +11,7 @@ using Time = lorriRo.Core.Time;
 using System.IO.Ports;
 using System.Threading;
 using lorriRo.SerialDevices;
-using lorriRo.Application.Settings;
+using static lorriRo.Application.Settings;
 
 namespace lorriRo.Adsb.DualXGPS
 {

@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using System.Threading;
 using Oanp;
 using lorriRo.Application;
-using lorriRo.Application.Settings;
+using static lorriRo.Application.Settings;
 
 namespace lorriRo.Adsb.Dynon
 {
