@@ -459,7 +459,7 @@ namespace lorriRo
                 // falls through to the image, tile or mode text.
                 if (gpChart != null && !gpChart.IsLegend)
                 {
-                    RectangleD? lastRenderedGeoArea = gpChart.LastRenderedGeoArea;
+                    GeoRectangle? lastRenderedGeoArea = gpChart.LastRenderedGeoArea;
                     // A plate with no rendered area yet is treated the same as one that is out of
                     // view.
                     if (lastRenderedGeoArea == null || (!this._map.MapInfo.ExtendedGeoMbr.Intersects(gpChart.LastRenderedGeoArea.Value) || this._map.MapInfo.ZoomLevelEquiv >= 19))
@@ -903,7 +903,7 @@ namespace lorriRo
                     Charts.FileSet gpChart = gpLayer.CurrentChart;
                     if (!gpChart.IsDiagram)
                     {
-                        RectangleD? lastRenderedGeoArea = gpChart.LastRenderedGeoArea;
+                        GeoRectangle? lastRenderedGeoArea = gpChart.LastRenderedGeoArea;
                         if (lastRenderedGeoArea != null && gpChart.LastRenderedGeoArea.Value.ContainsCoord(coord))
                         {
                             flag = false;

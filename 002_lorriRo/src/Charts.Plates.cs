@@ -105,7 +105,7 @@ namespace lorriRo
 									Coordinate geo2 = Coordinate.FromSerializedString(items[6]);
 									if (geo1.IsValid && geo2.IsValid)
 									{
-										fileSet.LastRenderedGeoArea = new Geo.Rectangle(geo1, geo2);
+										fileSet.LastRenderedGeoArea = new GeoRectangle(geo1, geo2);
 
 										fileSet.LastRenderedTopLeftCorner = Coordinate.Null;
 									}
@@ -142,7 +142,7 @@ namespace lorriRo
 									Coordinate geo2 = Coordinate.FromSerializedString(items[6]);
 									if (geo1.IsValid && geo2.IsValid)
 									{
-										fileSet.LastRenderedGeoArea = new Geo.Rectangle(geo1, geo2);
+										fileSet.LastRenderedGeoArea = new GeoRectangle(geo1, geo2);
 
 										fileSet.LastRenderedTopLeftCorner = Coordinate.Null;
 									}
@@ -781,7 +781,7 @@ namespace lorriRo
 			internal bool _isDiagramCloseEnough = false;
 
 
-			internal Geo.Rectangle _lastMapExtendedGeoMbr;
+			internal GeoRectangle _lastMapExtendedGeoMbr;
 			private bool _wasTileLayerSnapDisabled;
 
 			private FileSet _saveFlightPlanAfterNextRender;
@@ -794,12 +794,12 @@ namespace lorriRo
 			{
 				if (IsOnScreen && CurrentChart.LastRenderedGeoArea != null)
 				{
-					Geo.Rectangle mapRect = map.MapInfo.GeoPoly.GeoMbr;
-					Geo.Rectangle usedRect = CurrentChart.LastRenderedGeoArea.Value;
+					GeoRectangle mapRect = map.MapInfo.GeoPoly.GeoMbr;
+					GeoRectangle usedRect = CurrentChart.LastRenderedGeoArea.Value;
 
 					float mapArea = mapRect.AreaBaseUnits();
 
-					var intersect = Geo.Rectangle.FindIntersection(mapRect, usedRect);
+					var intersect = GeoRectangle.FindIntersection(mapRect, usedRect);
 					float intersectArea = intersect.AreaBaseUnits();
 
 					ScreenCoverageRatio = intersectArea / mapArea;
@@ -1107,7 +1107,7 @@ namespace lorriRo
 
 				if (CurrentChart != null && !CurrentChart.HasGeorefInfoAndNotFullscreen && CurrentChart.LastRenderedGeoArea != null)
 				{
-					Geo.Rectangle mapExtendedGeoMbr = map.MapInfo.ExtendedGeoMbr;
+					GeoRectangle mapExtendedGeoMbr = map.MapInfo.ExtendedGeoMbr;
 					if (!mapExtendedGeoMbr.Intersects(CurrentChart.LastRenderedGeoArea.Value))
 					{
 						AviationMap.Instance.SetModifiedCenterLocation(CurrentChart.Airport.Location);

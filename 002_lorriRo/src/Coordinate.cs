@@ -742,11 +742,11 @@ namespace lorriRo
 			public double LatBU;
 			public double LonBU;
 
-			public double LatRad { get { return LatBU * Coordinate1.BaseUnitsToRadians; } }
-			public double LonRad { get { return LonBU * Coordinate1.BaseUnitsToRadians; } }
+			public double LatRad { get { return LatBU * Coordinate1.RadiansPerBaseUnit; } }
+			public double LonRad { get { return LonBU * Coordinate1.RadiansPerBaseUnit; } }
 
-			public double LatDeg { get { return LatBU * Coordinate1.BaseUnitsToDegrees; } }
-			public double LonDeg { get { return LonBU * Coordinate1.BaseUnitsToDegrees; } }
+			public double LatDeg { get { return LatBU * Coordinate1.DegreesPerBaseUnit; } }
+			public double LonDeg { get { return LonBU * Coordinate1.DegreesPerBaseUnit; } }
 
 			public Double(double latBU, double lonBU)
 			{

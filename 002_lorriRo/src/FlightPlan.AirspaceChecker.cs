@@ -33,7 +33,7 @@ namespace lorriRo
 
 				try
 				{
-					var altHolder = new Coordinate() { BaseUnits = CoordinateUnits.Feet };
+					var altHolder = new Coordinate1() { BaseUnits = CoordinateUnits.Feet };
 					Waypoint wp1 = fp.Route.FirstWaypoint;
 					Coordinate loc1 = wp1.Location;
 

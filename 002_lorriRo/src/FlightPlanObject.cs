@@ -494,8 +494,8 @@ namespace lorriRo
 					// unparsed points, and also real points on the equator or prime meridian.
 					if (lat != 0.0 && lon != 0.0)
                     {
-                        Latitude latitude = Latitude.FromDegrees(lat);
-                        Longitude longitude = Longitude.FromDegrees(lon);
+                        Coordinate1 latitude = Coordinate1.FromDegrees(lat);
+                        Coordinate1 longitude = Coordinate1.FromDegrees(lon);
 
                         Waypoint wpt = new Waypoint(plan.Route, new Coordinate(latitude, longitude));
                         // A missing id attribute leaves the derived names at their defaults.

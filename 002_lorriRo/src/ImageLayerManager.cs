@@ -4,7 +4,7 @@ using System.Drawing;
 using SkiaSharp;
 using lorriRo.Application;
 using lorriRo.MapLayers;
-using static IntegerFloats;
+using static lorriRo.IntegerFloats;
 
 namespace lorriRo
 {

@@ -511,7 +511,7 @@ namespace lorriRo
                 // If the corners straddle the antimeridian, the minimum longitude is moved a whole
                 // cycle west so that min is at or below max.
                 while (area.MinCoordinate.Longitude.BaseUnits > area.MaxCoordinate.Longitude.BaseUnits)
-                    area.MinCoordinate.Longitude.BaseUnits -= Coordinate1.Units1Cycle;
+                    area.MinCoordinate.Longitude.BaseUnits -= Coordinate1.BaseUnitsPer360Degrees;
                 
                 var center = area.GetCenter();
                 var wid = area.GetWidth();

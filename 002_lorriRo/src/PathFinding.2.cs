@@ -4,7 +4,7 @@ using System.Linq;
 using lorriRo.Elevations;
 
 namespace lorriRo {
-using Scalar10 = IntegerFloats.Scalar10;
+using Scalar10 = lorriRo.IntegerFloats.Scalar10;
 using DistanceFromLineCalculator = MathUtil.DistanceFromLineCalculator;
 
 #region RealPlan class *

@@ -10,7 +10,7 @@ using lorriRo.Elevations;
 
 using Microsoft.Maui.Graphics;
 
-using IntegerFloats;
+using static lorriRo.IntegerFloats;
 
 
 

@@ -833,7 +833,7 @@ namespace lorriRo
                     double origStartHrs = _startingHrsAhead;
                     double origHrsAhead = _startingHrsAhead; ;
                     double origEte = _CalcETE(_startLoc, apt.Location, Altitude.Null, false, 0, ref origStartHrs, ref origHrsAhead, false, false);
-                    lorriRo.Space.Altitude maxTargetAltitudeForLeg = RP.DetermineMaxTargetAltitude(_startLoc, apt.Location, this.IsStartLanding, true);
+                    Altitude maxTargetAltitudeForLeg = RP.DetermineMaxTargetAltitude(_startLoc, apt.Location, this.IsStartLanding, true);
 
                     parentLeg.CreateNextSubLeg(_startLoc, apt.Location, this.StartCode, resortCode, stopNum, RP._maxFuelStopGuesses);
                     pf.Initialize(RP.PathFinder.ComplexityLevel, parentLeg.CurrentSubLeg, this.StartCode, _startLoc, resortCode, apt.Location, 
@@ -899,7 +899,7 @@ namespace lorriRo
                             //Time needed to actually fuel up.
                             hrsOut += RealPlan.FuelStopIdleTime;
 
-                            lorriRo.Space.Altitude maxAlt = RP.DetermineMaxTargetAltitude(apt.Location, _endLoc, true, this.IsEndLanding);
+                            Altitude maxAlt = RP.DetermineMaxTargetAltitude(apt.Location, _endLoc, true, this.IsEndLanding);
                             parentLeg.CreateNextSubLeg(apt.Location, _endLoc, resortCode, this.EndCode, stopNum, RP._maxFuelStopGuesses);
                             pf.Initialize(RP.PathFinder.ComplexityLevel, parentLeg.CurrentSubLeg, resortCode, apt.Location, this.EndCode, _endLoc,
                                 this.IsEndPointFuelStop, true, this.IsEndLanding, resortElev, Altitude.Null, fuelCapacity, predictFuel, fuelCapacity, MinFuelAtDestinationLanding, MaxRefuelAtDestination,

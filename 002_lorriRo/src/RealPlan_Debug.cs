@@ -1,4 +1,4 @@
-using IntegerFloats;
+using static lorriRo.IntegerFloats;
 using lorriRo.Controls;
 using lorriRo.Forms;
 using Newtonsoft.Json;
