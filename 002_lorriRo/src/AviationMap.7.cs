@@ -820,7 +820,7 @@ namespace lorriRo
 
             // Scale changes within 0.2% (for example 100000 to 100150) only pass this check once
             // 40 ms have gone by since the last pass. Larger changes always pass.
-            if (MathUtil.Abs(ratio - 1) > 0.002 || Time.ApplicationTime > _earliestTimeToRenderSmallScaleChange)
+            if (Math.Abs(ratio - 1) > 0.002 || Time.ApplicationTime > _earliestTimeToRenderSmallScaleChange)
             {
                 _earliestTimeToRenderSmallScaleChange = Time.ApplicationTime + Time.FromMilliseconds(40);
 

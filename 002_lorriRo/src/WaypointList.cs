@@ -510,7 +510,7 @@ namespace lorriRo
             int priorIndex = _selectedIndex;
 
             // The selection is clamped to -1..Count-1, where -1 means nothing is selected.
-            selectedIndex = MathUtil.MathUtil.Clamp(selectedIndex, -1, Count - 1);
+            selectedIndex = MathUtil.Clamp(selectedIndex, -1, Count - 1);
             if (_selectedIndex != selectedIndex)
             {
                 _selectedIndex = selectedIndex;

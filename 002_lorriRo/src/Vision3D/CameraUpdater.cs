@@ -244,7 +244,7 @@ namespace lorriRo.Vision3D {
 				aircraftFacing = (float)(facing.InRadians() - (Math.PI / 2f));
 				MaintainZoomLevel = Int32.MinValue;
 				if(gyro.IsAttached) {
-					aircraftPitch = (float)(gyro.Pitch * MathUtil.RADIANS_PER_DEGREE);
+					aircraftPitch = (float)(gyro.Pitch * MathUtil.RadiansPerDegree);
 				} else {
 					AircraftState ac = CurrentState.Aircraft;
 					if(ac.Speed.Knots > 15) {
@@ -355,7 +355,7 @@ namespace lorriRo.Vision3D {
 					NormalizeAngle(ref newDiff);
 
 					if(gyro.IsAttached) {
-						aircraftRoll = (float)(-gyro.Roll * MathUtil.RADIANS_PER_DEGREE);
+						aircraftRoll = (float)(-gyro.Roll * MathUtil.RadiansPerDegree);
 					} else if(Math.Abs(newDiff) > 0.010f / smoothRate) {
 						aircraftRoll = (float)MathUtil.Clamp(12.0f * newDiff, -.35f, .35f);
 					} else {
@@ -471,9 +471,9 @@ namespace lorriRo.Vision3D {
 				// Unwraps the roll so that smoothing never spins the long way around.
 				if(Math.Abs(rollDiff) > Math.PI) {
 					if(rollDiff > 0) {
-						currentRoll += MathUtil.RADIANS_360;
+						currentRoll += MathUtil.TwoPiF;
 					} else {
-						currentRoll -= MathUtil.RADIANS_360;
+						currentRoll -= MathUtil.TwoPiF;
 					}
 				}
 				aircraftRoll2 = 1f / smoothRate * (currentRoll * (smoothRate - .5f) + 0.5f * loadRoll);

@@ -615,7 +615,7 @@ namespace lorriRo.Vision3D
             EFIS.RotationSinceLastMapRender -= (float) valDiff;
             // The map track-up angle is the camera facing plus a quarter turn, negated, so map
             // rotation matches the 3D view direction.
-            map.EfisTrackUpAngle = Angle.FromRadians(-1 * (cam.Facing + MathUtil.PIOver2));
+            map.EfisTrackUpAngle = Angle.FromRadians(-1 * (cam.Facing + MathUtil.HalfPi));
 
             if (map.Orientation != AviationMap.OrientationMode.NoRotation)
                 map.Rotation = map.EfisTrackUpAngle;

@@ -34,7 +34,7 @@ namespace lorriRo.Vision3D
 				// The shader is static, so every batch uses whichever program was created first
 				// for this name.
 				ShaderProgram.GetOrCreate(shaderName, ref Shader);
-                _texture = TextureManager.Instance.Get(texturePath, load: true);
+                _texture = TextureManager.Instance.Get(texturePath, useMipmaps: true);
             }
 				
 			public void Dispose()

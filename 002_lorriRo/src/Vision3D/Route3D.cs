@@ -582,7 +582,7 @@ namespace lorriRo.Vision3D
                 _OnRender();
             }
 
-            if (!_missingAltitudes && Settings3D.Instance.ShowRouteDropLines > Settings3D.DropLinesMode.Off)
+            if (!_missingAltitudes && Settings3D.Instance.ShowRouteDropLines > Settings3D.DropLinesMode.None)
             {
                 Vector4 color = LegColor;
                 OGL.Uniform4(s_LineColorID, ref color);

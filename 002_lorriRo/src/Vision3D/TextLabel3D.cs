@@ -7,7 +7,7 @@ using OpenTK;
 
 #if ES2
 using OpenTK.Graphics.ES20;
-using OGL = lorriRo.Core.OGL2;
+using OGL = lorriRo.Vision3D.OGL;
 using GL = OpenTK.Graphics.ES20.GL;
 using GLPixelFormat = OpenTK.Graphics.ES20.PixelFormat;
 #else

@@ -4,7 +4,7 @@ using System.Drawing.Imaging;
 
 #if ES2
 using OpenTK.Graphics.ES20;
-using OGL = lorriRo.Core.OGL2;
+using OGL = lorriRo.Vision3D.OGL;
 using GL = OpenTK.Graphics.ES20.GL;
 #else
 using OpenTK.Graphics.OpenGL;
