@@ -502,7 +502,7 @@ namespace lorriRo.Application
             foreach (InstrumentInfo instrumentInfo in instrumentInfos)
             {
                 // An entry of type None holds a slot but adds no control.
-                if (instrumentInfo.Type == InstrumentTypes.None)
+                if (instrumentInfo.Type == InstrumentType.None)
                     continue;
 
                 InstrumentControl instr;
