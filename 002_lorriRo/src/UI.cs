@@ -783,7 +783,8 @@ namespace lorriRo
 		//=================================================================================
 		private bool _CheckLicensing()
 		{
-			return true;
+			License.CheckLicensing();
+			return License.Instance.IsValidForThisDevice;
 		}
 
 		//=================================================================================

@@ -1,4 +1,4 @@
-using Server = iFly.Cloud.Server;
+using Server = lorriRo.Licensing.Server;
 using global::System;
 using global::System.IO;
 using global::System.Globalization;

@@ -1,5 +1,5 @@
 using global::System;
-using UserAccount = iFly.Cloud.UserAccount;
+using UserAccount = lorriRo.Licensing.UserAccount;
 
 namespace lorriRo.Licensing
 {
@@ -68,8 +68,8 @@ namespace lorriRo.Licensing
             EnteredPasswordEncrypted = password;
             LocalSecurityToken = securityToken;
             // These checks run only on the entered text; no server call is involved.
-            CouldEmailBeValid = lorriRo.Cloud.Server.CouldBeValidEmail(email);
-            CouldPasswordBeValid = lorriRo.Cloud.Server.CouldBeValidPassword(password);
+            CouldEmailBeValid = lorriRo.Licensing.Server.CouldBeValidEmail(email);
+            CouldPasswordBeValid = lorriRo.Licensing.Server.CouldBeValidPassword(password);
         }
 
 

@@ -265,7 +265,7 @@ namespace lorriRo.Licensing
         {
             try
             {
-                if( Cloud.Server.SendPurchaseLog( phase, contents ) == LRC.Success ) return true ;
+                if( Server.SendPurchaseLog( phase, contents ) == LRC.Success ) return true ;
             }
             catch( Exception ex )
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using lorriRo.Base;
 using lorriRo.Data;
 
 namespace lorriRo.Licensing

@@ -84,7 +84,7 @@ namespace lorriRo.Licensing
                 return isub.CanOptionBePurchased(purchase, devID);
             }
 
-            return purchase.SubscriptionType == LicenseServerTypes.Base;
+            return purchase.SubscriptionType == LSbT.Base;
         }
 
         private Subscription _subscription;
@@ -350,7 +350,7 @@ namespace lorriRo.Licensing
                     }
                 case "Subscription_04.iOSAddOn":
                     {
-                        var addon = PaidSubscription.GetOption(LicenseServerTypes.Multiplatform);
+                        var addon = PaidSubscription.GetOption(LSbT.Multiplatform);
                         if (addon == null)
                         {
                             return null;

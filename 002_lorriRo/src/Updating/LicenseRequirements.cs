@@ -1,0 +1,11 @@
+namespace lorriRo.Updating
+{
+	/// <summary>
+	/// The licence a data component group needs before it may be downloaded.
+	/// </summary>
+	public enum LicenseRequirements
+	{
+		_None = 0,
+		IFR = 1,
+	}
+}
