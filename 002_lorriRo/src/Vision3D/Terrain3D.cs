@@ -1322,6 +1322,30 @@ namespace lorriRo.Vision3D {
 			}
 
 
+			/// <summary>
+			/// Uploads the tile's grid, (dim + 1)² vertices at this LOD, into its own vertex buffer; the
+			/// index buffers are shared by every tile of the LOD.
+			/// </summary>
+			public void Initialize(Terrain3D.TileID tileID, Terrain3D.Vertex[] vertices) {
+				TileID = tileID;
+				EnsurePrepared();
+				int dim = BaseGridDim >> LOD;
+				int byteSize = (dim + 1) * (dim + 1) * Terrain3D.Vertex.Stride;
+				if (_vertexBufferID == -1) {
+					OGL.GenBuffers("Tile3D", 1, out _vertexBufferID);
+				}
+				if (_renderDataPtr == IntPtr.Zero) {
+					OGL.AllocateMemory("Tile3D", byteSize, ref _renderDataPtr);
+				}
+				unsafe {
+					fixed (Terrain3D.Vertex* src = &vertices[0]) {
+						Platform.Instance.MemoryCopy(_renderDataPtr, (IntPtr)src, (uint) byteSize);
+					}
+				}
+				GL.BindBuffer(BufferTarget.ArrayBuffer, _vertexBufferID);
+				GL.BufferData(BufferTarget.ArrayBuffer, byteSize, _renderDataPtr, BufferUsage.StaticDraw);
+			}
+
 			public void Recycle() {
 				var pool = s_Pools[LOD];
 				pool.Enqueue(this);
