@@ -8,7 +8,6 @@ using lorriRo.Data;
 using static lorriRo.NavDB;
 using static lorriRo.ArincDB;
 using lorriRo.MapLayers;
-using lorriRo.Utility;
 using lorriRo.Forms;
 
 namespace lorriRo

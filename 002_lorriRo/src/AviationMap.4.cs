@@ -46,7 +46,7 @@ public partial class AviationMap
 				}, null, 700);
 				if (_buttonBlock == null)
 				{
-					_buttonBlock = new Bitmap(76, 76, Core.Util.Bitmaps.PixelFormat, mutable: false);
+					_buttonBlock = new Bitmap(76, 76, Bitmaps.PixelFormat, mutable: false);
 					using (Graphics val = Graphics.FromImage(_buttonBlock))
 					{
 						val.Clear(iColors.Black);
@@ -807,7 +807,7 @@ public partial class AviationMap
 		}
 		AddRenderTask("AvMap.InstrPanel", null, delegate
 		{
-			Core.Util.DebugTimer.StartEvent("RenderInstruments");
+			DebugTimer.StartEvent("RenderInstruments");
 			ImageManager.MergedImageG.Clear(iColors.Black);
 			MapControl.UpdateFlicker();
 			lock (MapControlsLock)
@@ -829,7 +829,7 @@ public partial class AviationMap
 			}
 			Presentation.RefreshScreen("RenderInstrumentsPanel_2");
 			this.DrawComplete?.Invoke();
-			Core.Util.DebugTimer.EndEvent("RenderInstruments");
+			DebugTimer.EndEvent("RenderInstruments");
 		});
 		Core.Maps.Map.Renderer.SetTasksReady("RenderInstrMode");
 		Renderer.SetTasksReady("RenderInstrMode");

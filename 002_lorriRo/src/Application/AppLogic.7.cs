@@ -481,7 +481,7 @@ namespace lorriRo.Application
                 Log.Info("PerformWeatherUpdate() - started.");
                 // Serialised with the other updater work through Updater.Lock. The final argument
                 // 300 is passed through unchanged.
-                lorriRo.Utility.Lock.Execute(Updater.Lock, "AppLogic.WeatherUpdate", delegate
+                lorriRo.Lock.Execute(Updater.Lock, "AppLogic.WeatherUpdate", delegate
                 {
                     Updater updater = new Updater("WxUpdater", null);
                     updater.DeployRemainingFilesStarting += updater_DeployRemainingFilesStarting;

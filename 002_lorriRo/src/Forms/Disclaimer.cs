@@ -3,8 +3,8 @@ using System.Drawing;
 using System.Linq;
 
 using lorriRo.Controls;
-using static lorriRo.Util.Geo.Utilities;
-using static lorriRo.EFBDraw.iFonts;
+using static lorriRo.Utilities;
+using static lorriRo.iFonts;
 using static lorriRo.Constants;
 
 

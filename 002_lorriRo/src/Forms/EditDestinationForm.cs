@@ -8,14 +8,13 @@ using Color = System.Drawing.Color;
 using lorriRo.Forms;
 using lorriRo.Data;
 using lorriRo.Controls;
-using static lorriRo.Core.Util.Util;
 using static lorriRo.Constants;
 
 using SWCollections = System.Collections;
 using static lorriRo.Data.Destination.Group;
 using System.Reflection.Metadata;
 using System.Reflection.Emit;
-using static lorriRo.Util.Geo.Utilities;
+using static lorriRo.Utilities;
 using Android.App;
 
 using AndroidThemeResource = Android.Resource;   // Namespace name of many system resources.

@@ -385,7 +385,7 @@ namespace lorriRo.MapLayers
                 if (s_TerrainEffect == null)
                 {
                     string error;
-                    s_TerrainEffect = lorriRo.Util.SKUtil.CreateShader(Terrain2D.SkiaShaderSource, out error);
+                    s_TerrainEffect = lorriRo.SKUtil.CreateShader(Terrain2D.SkiaShaderSource, out error);
                     if (error != null)
                     {
                         throw new Exception($"Terrain Shader Compiler error: {error}");
@@ -555,7 +555,7 @@ namespace lorriRo.MapLayers
                     _terrainShader?.Dispose();
                     // Building the SKShader snapshots the uniforms, so any uniform change needs a
                     // new shader object before it shows.
-                    _terrainShader = lorriRo.Util.SKUtil.ToShader(s_TerrainEffect, isOpaque: true, _shaderUniforms, _children);
+                    _terrainShader = lorriRo.SKUtil.ToShader(s_TerrainEffect, isOpaque: true, _shaderUniforms, _children);
                 }
 
                 _terrainPaint.Shader = _terrainShader;

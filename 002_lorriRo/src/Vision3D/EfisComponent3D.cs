@@ -84,7 +84,7 @@ namespace lorriRo.Vision3D
 			_rotatesWithRoll = rotates;
 
 			// The pitch position is given in degrees and stored in radians.
-			_basePitchPosition = (float)(pitchPosition * MathExt.DegToRad);
+			_basePitchPosition = (float)(pitchPosition * MathUtil.RadiansPerDegree);
 			UpdatePitchPosition();
 
 			_texture = TextureManager.Instance.Get(_texturePath, true);

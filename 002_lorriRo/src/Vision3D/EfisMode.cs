@@ -4,7 +4,6 @@ using System.Threading;
 using lorriRo.Controls;
 using lorriRo.Forms;
 using lorriRo.MapControls;
-using lorriRo.Utility;
 using OpenTK;
 using OpenTK.Graphics;
 

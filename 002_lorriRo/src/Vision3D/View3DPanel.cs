@@ -4,7 +4,6 @@ using System;
 using System.Drawing;
 
 using Color = lorriRo.MapControls.iColor;
-using PointF = Vector;
 
 
 namespace lorriRo.Vision3D
