@@ -10,6 +10,7 @@ using lorriRo.MapLayers;
 using static lorriRo.Controls.Window;
 using Airport = lorriRo.Forms.PlateOverviewForm.Airport;
 using AirportCode = lorriRo.Forms.PlateOverviewForm.AirportCode;
+using GlobalID = lorriRo.lorriRoGlobalID;
 using GNSB = Android.Provider.Settings.Global;
 
 namespace lorriRo.Forms
