@@ -60,6 +60,12 @@ namespace lorriRo
 		}
 
 		/// <summary>The smallest rectangle holding all the points (it may cross the 180 degree line).</summary>
+		public GeoRectangle(params Coordinate[] points)
+			: this(points, true)
+		{
+		}
+
+		/// <summary>The smallest rectangle holding all the points (it may cross the 180 degree line).</summary>
 		public GeoRectangle(IEnumerable<Coordinate> points)
 			: this(points, true)
 		{

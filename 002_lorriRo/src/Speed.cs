@@ -34,6 +34,14 @@ namespace lorriRo
 			return new Speed((int)Math.Round(knots));
 		}
 
+		/// <summary>Meters per second (1 knot = 1852 m per hour).</summary>
+		public double InMetersPerSecond
+		{
+			get { return _Knots * MetersPerSecondPerKnot; }
+		}
+
+		public const double MetersPerSecondPerKnot = 1852.0 / 3600.0;
+
 		/// <summary>The distance covered in one minute at this speed: knots * 6076.11549 / 60 feet.</summary>
 		public Distance ToDistancePerMinute()
 		{

@@ -59,6 +59,17 @@ namespace lorriRo
 			get { return EncodedValue == 0; }
 		}
 
+		/// <summary>The character at <paramref name="index"/> (0 to 4); a space past the end of a shorter identifier.</summary>
+		public char this[int index]
+		{
+			get
+			{
+				if (index < 0 || index >= MaxLength)
+					throw new IndexOutOfRangeException();
+				return (char)(((EncodedValue >> (FirstCharShift - index * BitsPerChar)) & CharMask) + ' ');
+			}
+		}
+
 		/// <summary>The identifier read as a whole number (a data version such as "2412"); 0 when it is not one.</summary>
 		public int IntValue
 		{

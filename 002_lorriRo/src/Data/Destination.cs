@@ -339,8 +339,8 @@ namespace lorriRo.Data
                     if ((LatitudeDegrees != 0) || (LongitudeDegrees != 0))
                     {
                         _location = new Coordinate(
-                            Angle.FromDegrees(LatitudeDegrees),
-                            Angle.FromDegrees(LongitudeDegrees));
+                            Coordinate1.FromDegrees(LatitudeDegrees),
+                            Coordinate1.FromDegrees(LongitudeDegrees));
                     }
                     else if (AirportHeader.IsValid)
                     {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 
-using Utility;
 using iControl = lorriRo.Controls.iControl;
 using Keyboard = lorriRo.Controls.Keyboard;
 using iTextBox = lorriRo.Controls.iTextBox;

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 
-using Utility;
 using iControl = lorriRo.Controls.iControl;
 using iContainerControl = lorriRo.Controls.iContainerControl;
 using Keyboard = lorriRo.Controls.Keyboard;
