@@ -12,9 +12,9 @@ using System.Threading;
 using static lorriRo.Airspace;
 
 
-using Angle = Units.Angle;
+using Angle = lorriRo.Angle;
 using ThreadState = System.Threading.ThreadState;
-using LTN = Units.Time;
+using LTN = lorriRo.Time;
 
 using pb = global::Google.Protobuf;
 using MET = MET;

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using lorriRo.Application;
 using lorriRo.Data;
-using lorriRo.Geo;
+using static lorriRo.Utilities.Geo;
 using lorriRo.Licensing;
 using lorriRo.MapLayers;
 using static lorriRo.Utilities;

@@ -1,6 +1,6 @@
 using lorriRo.Controls;
 using lorriRo.Forms;
-using lorriRo.Geo;
+using static lorriRo.Utilities.Geo;
 using lorriRo.MapLayers;
 using System;
 using System.Collections;

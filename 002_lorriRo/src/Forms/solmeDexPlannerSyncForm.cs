@@ -14,11 +14,9 @@ using Android.Webkit;   // WebView
 using lorriRo.Controls;
 using lorriRo.Data;
 using lorriRo.Forms;
-using static lorriRo.Geo.GeoPath;
 
 
 
-using static lorriRo.Geo.Weather.Json.PirepJsonParser;
 
 
 namespace lorriRo.Forms
