@@ -142,6 +142,9 @@ namespace lorriRo
 		public Distance FindDistance(Coordinate otherPoint)
 		{ return Geo.FindDistance(this, otherPoint, true); }
 
+		public Coordinate FindCoordinateAtDistanceAndBearing(Distance distance, Angle bearing)
+		{ return Geo.FindCoordinateAtDistanceAndBearing(this, distance, bearing); }
+
 		public (double, double) GetNormalizeToOne()
 		{
 			double latBU = Latitude.BaseUnits;

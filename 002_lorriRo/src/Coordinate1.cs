@@ -425,6 +425,16 @@ namespace lorriRo
          return new Coordinate1(left.BaseUnits - right.BaseUnits);
       }
       //=============================================================================================
+      public static bool operator <(Coordinate1 left, Coordinate1 right)
+      {
+         return left.BaseUnits < right.BaseUnits;
+      }
+      //=============================================================================================
+      public static bool operator >(Coordinate1 left, Coordinate1 right)
+      {
+         return left.BaseUnits > right.BaseUnits;
+      }
+      //=============================================================================================
       /// <summary>
       /// Return the ratio "top-over-bottom" of Coordinate objects.
       /// </summary>

@@ -136,6 +136,11 @@ namespace lorriRo
 			return new GeoRectangle(points, true);
 		}
 
+		public static GeoRectangle FromPoints(IEnumerable<IHasLocation> points)
+		{
+			return new GeoRectangle(points.Select(point => point.Location), true);
+		}
+
 		/// <summary>
 		/// The rectangle of two points going the short way round in longitude, with Max longitude
 		/// never below Min (it may pass +180 degrees unnormalized), for use with the _NoShift tests.

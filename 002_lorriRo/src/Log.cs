@@ -953,7 +953,7 @@ namespace lorriRo
                 if (LogFolderPath == null)
                     LogFolderPath = Constants.UserDir + "#Logs/";
 
-                Paths.EnsureDirectoryExists(LogFolderPath);
+                Utilities.Paths.EnsureDirectoryExists(LogFolderPath);
                 _EliminateExcessLogFiles();
 
                 var shortName = System.IO.Path.GetFileName(GetRunningFilename());
@@ -1658,7 +1658,7 @@ namespace lorriRo
             s_ThreadLookup[thread] = index;
             // Each newly seen thread gets the app culture set once, at the time it is first logged
             // from.
-            Utilities.Utilities.SetCulture(thread);
+            Utilities.SetCulture(thread);
 
             // From the 120th thread on, every tenth new one triggers a count of live threads, and
             // more than 40 is reported.

@@ -251,7 +251,7 @@ namespace lorriRo
       bool matched = false;
 
       // Record text lives in one shared byte buffer; StartIndex is this record's offset into it.
-      byte[] buffer = StaticString.CharBuffer;
+      byte* buffer = StaticString.CharBuffer;
       for (int s = 0; s <= lenDif; s++)
       {
         matched = true;
