@@ -338,9 +338,9 @@ namespace lorriRo {
                     while (prev != null) {
                         if (prev.IsTurnEndPoint) {
                             Distance dist = Utilities.Geo.FindDistance(airportWay.Location,
-                                                    CurrentState.Aircraft.Location, IsOnGround: false);
+                                                    CurrentState.Aircraft.Location, useGreatCirclePath: false);
                             Distance dist2 = Utilities.Geo.FindDistance(airportWay.Location,
-                                                    prev.Location, IsOnGround: false);
+                                                    prev.Location, useGreatCirclePath: false);
                             if (dist.Feet <= dist2.Feet - 1000) {
                                 break;
                             }
