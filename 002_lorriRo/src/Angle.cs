@@ -29,6 +29,7 @@ namespace lorriRo
 		#endregion
 
 		/// <summary>The raw base unit (1/16 degree) value of the angle.</summary>
+		[System.Xml.Serialization.XmlAttribute("bu")]
 		public int _BaseUnits;
 
 		private Angle(int baseUnits)
@@ -37,6 +38,7 @@ namespace lorriRo
 		}
 
 		#region Accessors
+		[System.Xml.Serialization.XmlIgnore]
 		public int BaseUnits
 		{
 			get { return _BaseUnits; }
@@ -44,6 +46,7 @@ namespace lorriRo
 		}
 
 		/// <summary>Whole degrees, rounded to the nearest degree. Setting does not normalize.</summary>
+		[System.Xml.Serialization.XmlIgnore]
 		public int Degrees
 		{
 			get { return (int)Math.Round(_BaseUnits * DegreesPerBaseUnit, MidpointRounding.AwayFromZero); }
@@ -51,6 +54,7 @@ namespace lorriRo
 		}
 
 		/// <summary>Degrees with the fraction. Setting rounds to the nearest base unit and does not normalize.</summary>
+		[System.Xml.Serialization.XmlIgnore]
 		public double DegreesD
 		{
 			get { return _BaseUnits * DegreesPerBaseUnit; }
