@@ -23,7 +23,9 @@ using lorriRo.Alerting;
 using Xamarin.Essentials;
 using static lorriRo.Platforms.Platform_Droid;
 using lorriRo.Platforms;
-using Platform = lorriRo.Platforms.Platform;
+using Platform = lorriRo.Platform;
+using Activity = Android.App.Activity;
+using Environment = System.Environment;
 using lorriRo.Application;
 using AndroidX.Core.App;
 using AndroidX.Core.Content;
@@ -191,7 +193,7 @@ namespace lorriRo
           {
             DeepLinkHost = DEEPLINK_HOST;
             DeepLinkFlightPlan = data.Substring(i + 1);
-            lorriRo.Platforms.Platform.Instance.ExecuteOnNextTick(HandleDeepLink);
+            lorriRo.Platform.Instance.ExecuteOnNextTick(HandleDeepLink);
           }
         }
 
