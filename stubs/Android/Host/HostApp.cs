@@ -1,0 +1,103 @@
+// Part of the Android host stand-in (namespace AndroidHost): what Android's ActivityThread does for
+// the app: creates the activity and runs its lifecycle on the main thread, shows its window, and
+// later pauses, resumes, re-delivers intents and stops it.
+using Android.App;
+using Android.Content;
+
+namespace AndroidHost
+{
+	public static class HostApp
+	{
+		public static Activity Activity { get; private set; }
+
+		/// <summary>Creates the activity on the main thread and runs OnCreate, OnStart and OnResume.</summary>
+		public static T Start<T>(Intent intent = null) where T : Activity, new() => (T)Start(typeof(T), intent);
+
+		/// <summary>The same, for an activity class named at run time (as the manifest names it).</summary>
+		public static Activity Start(Type activityType, Intent intent = null)
+		{
+			UiLooper.Start();
+			Activity activity = null;
+			UiLooper.Send(() =>
+			{
+				activity = (Activity)System.Activator.CreateInstance(activityType);
+				if (intent != null)
+					activity.Intent = intent;
+				Activity = activity;
+				activity.OnCreate(null);
+				activity.OnStart();
+				activity.OnResume();
+				Screen.Show(activity.Window);
+			});
+			return activity;
+		}
+
+		/// <summary>The app goes to the background (another app comes in front).</summary>
+		public static void Pause()
+		{
+			UiLooper.Send(() =>
+			{
+				Activity.OnPause();
+				Activity.OnStop();
+				Screen.Hide(Activity.Window);
+			});
+		}
+
+		/// <summary>The app comes back to the front.</summary>
+		public static void Resume()
+		{
+			UiLooper.Send(() =>
+			{
+				Activity.OnRestart();
+				Activity.OnStart();
+				Activity.OnResume();
+				Screen.Show(Activity.Window);
+			});
+		}
+
+		/// <summary>Another app sends an intent to the running activity (launch mode singleTask).</summary>
+		public static void NewIntent(Intent intent)
+		{
+			UiLooper.Send(() =>
+			{
+				Activity.Intent = intent;
+				Activity.OnNewIntent(intent);
+			});
+		}
+
+		/// <summary>The activity is finished: OnPause, OnStop, OnDestroy.</summary>
+		public static void Stop()
+		{
+			if (Activity == null)
+				return;
+			UiLooper.Send(() =>
+			{
+				Activity.OnPause();
+				Activity.OnStop();
+				Activity.OnDestroy();
+				Screen.Remove(Activity.Window);
+			});
+		}
+
+		/// <summary>A finger goes down at (x, y), moves in steps to (x2, y2) and lifts (screen pixels).</summary>
+		public static void Drag(float x, float y, float x2, float y2, int steps = 8, int stepMs = 16)
+		{
+			Screen.Touch(Android.Views.MotionEventActions.Down, new[] { x }, new[] { y });
+			for (int i = 1; i <= steps; i++)
+			{
+				Thread.Sleep(stepMs);
+				float t = (float)i / steps;
+				Screen.Touch(Android.Views.MotionEventActions.Move, new[] { x + (x2 - x) * t }, new[] { y + (y2 - y) * t });
+			}
+			Screen.Touch(Android.Views.MotionEventActions.Up, new[] { x2 }, new[] { y2 });
+		}
+
+		/// <summary>A tap: down and up at one point, 80 ms apart.</summary>
+		public static void Tap(float x, float y)
+		{
+			Screen.Touch(Android.Views.MotionEventActions.Down, new[] { x }, new[] { y });
+			Thread.Sleep(80);
+			Screen.Touch(Android.Views.MotionEventActions.Up, new[] { x }, new[] { y });
+		}
+	}
+}

@@ -1,0 +1,107 @@
+// The start: a console that does Android's part and no more. It creates lorriRo._MainActivity, runs
+// its lifecycle on the main thread (AndroidHost.HostApp), lets the program's own startup and master
+// timer loop run, and then follows the steps given on its command line, in order:
+//
+//   --size WxH          screen size in pixels (before the start; default 1280x800)
+//   --data DIR          the device's storage: the app's files and external folders (default out/device)
+//   --view URI          start with a VIEW intent (a flight-plan file, or a deep link)
+//   --pick FILE         the file the system file picker returns
+//   --wait MS           let the program run
+//   --tap X,Y           tap at a screen point
+//   --drag X,Y,X2,Y2    drag a finger
+//   --key Back|Menu     press a key
+//   --shot FILE.png     write what the screen shows
+//   --pause / --resume  send the app to the background and back
+//
+// It ends after the last step (the activity is stopped first). Example:
+//   dotnet run --project stubs/Host -- --wait 8000 --shot out/1.png --key Menu --wait 1000 --shot out/2.png
+using System.Globalization;
+using AndroidHost;
+
+static class Program
+{
+	static int Main(string[] args)
+	{
+		CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
+		var steps = new List<(string, string)>();
+		for (int i = 0; i < args.Length; i++)
+		{
+			string name = args[i];
+			bool takesValue = name != "--pause" && name != "--resume";
+			if (!name.StartsWith("--") || (takesValue && i + 1 >= args.Length))
+				return _Usage("bad argument: " + name);
+			steps.Add((name, takesValue ? args[++i] : null));
+		}
+
+		HostConfig.DataRoot = Path.GetFullPath(Path.Combine("out", "device"));
+		Android.Content.Intent intent = null;
+		foreach (var (name, value) in steps)
+		{
+			switch (name)
+			{
+				case "--size":
+					var wh = value.Split('x');
+					HostConfig.ScreenWidth = int.Parse(wh[0]);
+					HostConfig.ScreenHeight = int.Parse(wh[1]);
+					break;
+				case "--data": HostConfig.DataRoot = Path.GetFullPath(value); break;
+				case "--pick": HostConfig.PickedFile = Path.GetFullPath(value); break;
+				case "--view":
+					string uri = File.Exists(value) ? "file://" + Path.GetFullPath(value) : value;
+					intent = new Android.Content.Intent(Android.Content.Intent.ActionView, Android.Net.Uri.Parse(uri));
+					break;
+			}
+		}
+		Directory.CreateDirectory(HostConfig.DataRoot);
+		Console.Error.WriteLine($"[host] screen {HostConfig.ScreenWidth}x{HostConfig.ScreenHeight}, storage {HostConfig.DataRoot}");
+
+		// The activity the manifest names as the launcher.
+		var activityType = System.Reflection.Assembly.Load("lorriRo").GetType("lorriRo._MainActivity");
+		if (activityType == null)
+		{
+			Console.Error.WriteLine("[host] lorriRo._MainActivity is not in the build yet (see 001_lorriRo/NotBuilt.props)");
+			return 3;
+		}
+		HostApp.Start(activityType, intent);
+
+		foreach (var (name, value) in steps)
+		{
+			float[] n = value?.Split(',').Select(s => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : float.NaN).ToArray();
+			switch (name)
+			{
+				case "--wait":
+					Thread.Sleep(int.Parse(value));
+					break;
+				case "--tap":
+					HostApp.Tap(n[0], n[1]);
+					break;
+				case "--drag":
+					HostApp.Drag(n[0], n[1], n[2], n[3]);
+					break;
+				case "--key":
+					Screen.Key(Enum.Parse<Android.Views.Keycode>(value, true));
+					break;
+				case "--shot":
+					Screen.SavePng(value);
+					Console.Error.WriteLine("[host] wrote " + value);
+					break;
+				case "--pause":
+					HostApp.Pause();
+					break;
+				case "--resume":
+					HostApp.Resume();
+					break;
+			}
+		}
+
+		HostApp.Stop();
+		return 0;
+	}
+
+	static int _Usage(string message)
+	{
+		Console.Error.WriteLine(message);
+		Console.Error.WriteLine("usage: lorriRo.Host [--size WxH] [--data DIR] [--view URI] [--pick FILE] [--wait MS | --tap X,Y | --drag X,Y,X2,Y2 | --key Back|Menu | --shot FILE.png | --pause | --resume]...");
+		return 2;
+	}
+}
