@@ -32,6 +32,7 @@ namespace lorriRo.Controls
 		#region Misc Utility Functions
 		public void SetDirty(string reason)
 		{
+			_imgView?.SetNeedsDisplay();
 		}
 
 		public static bool IsNextRefreshQueued { get { return _OnNextRefresh != null; } }

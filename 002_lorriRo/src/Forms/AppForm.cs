@@ -155,7 +155,7 @@ namespace lorriRo.Forms
 
             Bitmaps.SetPixelFormat(PixelFormat.Format32bppRgb, 32);
 
-            return App.OnAppForm_Startup();
+            return App.OnAppForm_Startup(null);
         } // bool Startup()
 
         /// <summary>

@@ -382,6 +382,7 @@ namespace lorriRo.Forms
 
             public void Refresh()
             {
+                _imgView?.Invalidate();
             }
 
             /// <summary>
@@ -853,6 +854,7 @@ namespace lorriRo.Forms
 
             public void Refresh()
             {
+                _imgView?.RequestRender();
             }
 
             /// <summary>
@@ -1907,6 +1909,7 @@ namespace lorriRo.Forms
 
             public void SetNeedsDisplay()
             {
+                if (_View is Android.Opengl.GLSurfaceView glView) glView.RequestRender(); else _View?.Invalidate();
             }
 
             public void AddSubview(UIView subview)

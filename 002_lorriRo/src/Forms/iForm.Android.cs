@@ -423,6 +423,7 @@ namespace lorriRo.Forms
 
         public void Invalidate()
         {
+            _dialog?.Refresh();
         }
 
         public bool InvokeRequired
