@@ -5,7 +5,7 @@ using Android.OS;
 using Android.Widget;
 using static lorriRo.Utilities;
 using Android.Content;
-using Log = Utilities.Log;
+using Log = lorriRo.Log;
 using Environment = System.Environment;
 
 namespace lorriRo
@@ -35,7 +35,7 @@ namespace lorriRo
                 StreamReader srd = new StreamReader(MainActivity.Instance.Assets.Open("softwareversion.droid.txt"));
                 string theVersionFromAssets;
                 string szLongVersionString;
-                theVersionFromAssets = Utilities.Constants.ReadSoftwareVersionNumber("Asset:softwareversion.droid.txt", srd, out szLongVersionString);
+                theVersionFromAssets = Constants.ReadSoftwareVersionNumber("Asset:softwareversion.droid.txt", srd, out szLongVersionString);
                 srd.Close();
                 srd.Dispose();
 

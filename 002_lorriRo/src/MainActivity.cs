@@ -526,7 +526,7 @@ namespace lorriRo
 
       _SetBaseDataFolder();
 
-      Constants.Initialize("MainActivity.DelayedStartup2");
+      Constants.Initialize("MainActivity.DelayedStartup2", null);
       CurrentState.MainActivity = this;
       RunOnUiThread(() =>
       {
@@ -843,7 +843,7 @@ If this happens, to remedy it, you must manually close lorriRo EFB and restart i
       if (_pinchHandler == null) return false;
 
       var te = new Forms.TouchEvent(evt);
-      if (te.Action == lorriRo.Forms.TouchEvent.ActionType.Ignored) return true;
+      if (te.Action == lorriRo.Forms.TouchEvent.ActionType._Unknown) return true;
 
       lock (this)
       {
@@ -871,7 +871,7 @@ If this happens, to remedy it, you must manually close lorriRo EFB and restart i
         _lastTouch = te;
 
         _pinchHandler.HandleTouchEvent(te, evt);
-        global::lorriRo.Application.Time.UpdateApplicationTime();
+        global::lorriRo.Time.UpdateApplicationTime();
         lock (_motionEvents)
         {
           _motionEvents.Add(te);
@@ -976,7 +976,7 @@ If this happens, to remedy it, you must manually close lorriRo EFB and restart i
             if (!selPen.Frame.Contains(cX, cY))
             {
               AviationMap.Instance.DisqualifyNextContextOptions(true);
-              lorriRo.Sketching.SketchModeManager.IgnoreNextMouseDown = true;
+              lorriRo.SketchModeManager.IgnoreNextMouseDown = true;
               selPen.Close();
             }
           }

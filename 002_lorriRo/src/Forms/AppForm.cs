@@ -210,13 +210,13 @@ namespace lorriRo.Forms
         {
             if (PopupMenuForm.Instance != null)
             {
-                AviationMap.Instance.DisqualifyNextContextOptions();
+                AviationMap.Instance.DisqualifyNextContextOptions(true);
                 PopupMenuForm.HandleMouseDownOutsideBounds();
             }
 
             if (ConfigureMapModeForm.Instance != null)
             {
-                AviationMap.Instance.DisqualifyNextContextOptions();
+                AviationMap.Instance.DisqualifyNextContextOptions(true);
                 ConfigureMapModeForm.Instance.Close();
             }
 

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 
 using Android.OS;
+using Environment = System.Environment;
 using SkiaSharp;
 
 using lorriRo.Application;

@@ -24,8 +24,8 @@ using Java.Net;
 
 using Plugin.InAppBilling;
 using Activity = Android.App.Activity;
-using Constants = iFly.CoreDroid.Constants;
-using Log = iFly.GNDroid.Utilities.Log;
+using Constants = lorriRo.Constants;
+using Log = lorriRo.Log;
 
 namespace lorriRo.Platforms
 {

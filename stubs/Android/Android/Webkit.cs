@@ -35,6 +35,8 @@ namespace Android.Webkit
 
 		public static void EnableSlowWholeDocumentDraw() { }
 
+		public WebViewClient WebViewClient => _client;
+
 		public void SetWebViewClient(WebViewClient client) => _client = client;
 
 		/// <summary>Height of the page in CSS pixels; 0 until a page is loaded.</summary>
