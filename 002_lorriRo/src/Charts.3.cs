@@ -3,8 +3,6 @@ namespace lorriRo
 	using System.Drawing;
 	using SkiaSharp;
 	using System.Collections.Generic;
-	using IHasOpacity = lorriRo.Drawing.IHasOpacity;
-	using PopupMenu = lorriRo.Gui.PopupMenu;
 	using System;
 	using ArincDB = lorriRo.Flightplanning.ArincDB;
 	using Drawing = lorriRo.Drawing;

@@ -303,13 +303,13 @@ namespace lorriRo {
                     // label.
                     if (waypointInfo != null) {
                         menu.AddItem("Fly Direct To \'" + waypointInfo + "\'", ImPath.UI("DirectTo.png"),
-                                                    item, Menu_FlyDirectTo);
+                                                    item, new PopupMenu.MenuItemSelectedDelegate(Menu_FlyDirectTo));
                         if (insertIndex >= 0) {
                             menu.AddItem("Insert Waypt: \'" + waypointInfo + "\'", Constants.ImagesDir + "InsertWaypoint.png",
-                                                        item, Menu_InsertWaypoint);
+                                                        item, new PopupMenu.MenuItemSelectedDelegate(Menu_InsertWaypoint));
                         }
                         menu.AddItem(operation + ": \'" + waypointInfo + "\'", Constants.ImagesDir + "AddWaypoint.png",
-                                                        item, Menu_AppendWaypoint);
+                                                        item, new PopupMenu.MenuItemSelectedDelegate(Menu_AppendWaypoint));
                     }
                 } else {
                     menu.AddItem("Fly Direct To Here", ImPath.UI("DirectTo.png"), FlyDirectToOptions);

@@ -466,6 +466,22 @@ namespace lorriRo.Controls
       get { return _frame.Bottom; }
     }
 
+    /// <summary>
+    /// Height of a standard button or one-line control: 50 with the enlarged layout, else 45, and
+    /// 40 on compact layouts or screens under 850 px tall, like the form title bar.
+    /// </summary>
+    public static int StandardHeight
+    {
+      get
+      {
+        if(Constants.IsCompactLayout || Constants.Height < 850)
+        {
+          return 40;
+        }
+        return iFonts.IsLayoutEnlarged ? 50 : 45;
+      }
+    }
+
     protected static iControl s_BottommostControl = null;
     public static int BottomOfLastControlConstructed
     {

@@ -8,7 +8,7 @@ using lorriRo.Forms;
 
 
 using iMessageBox = iFly.iMessageBox;
-using iDialogResult = iFly.iDialogResult;
+using iDialogResult = lorriRo.iDialogResult;
 
 
 namespace lorriRo.Forms 

@@ -255,7 +255,7 @@ namespace lorriRo.Forms
             protected override void OnClick(int x, int y)
             {
                 base.OnClick(x, y);
-                var clickPoint = lorriRo.Platform.Platform.Instance.MousePosition;
+                var clickPoint = lorriRo.Platform.Instance.MousePosition;
                 if (this.ClickHandler != null)
                 {
                     // Deferred handlers run on the next tick so the menu can finish its mouse up
@@ -263,7 +263,7 @@ namespace lorriRo.Forms
                     // point at click time.
                     if (this.IsDeferredClickHandling)
                     {
-                        lorriRo.Platform.Platform.Instance.ExecuteFirstOnNextTick(
+                        lorriRo.Platform.Instance.ExecuteFirstOnNextTick(
                             () => this.ClickHandler(this.Menu.ClickCoord, clickPoint, this.Tag));
                     }
                     else
@@ -425,7 +425,7 @@ namespace lorriRo.Forms
             if (Instance != null && Instance != this)
             {
                 // Closed on the next tick, as the other Instance's UI logic may already be running, and closing it directly would put us into a Recursion loop.
-                Platform.Platform.Instance.ExecuteOnNextTick(Instance.Close);
+                Platform.Instance.ExecuteOnNextTick(Instance.Close);
             }
             this.TopMost = true;
             this.Render(0);
@@ -452,7 +452,7 @@ namespace lorriRo.Forms
         {
             if (Instance != null)
             {
-                lorriRo.Application.AviationMap.Instance.ClosedPopupOnMouseDown = true;
+                lorriRo.AviationMap.Instance.ClosedPopupOnMouseDown = true;
                 Instance.SelectedItem = null;
                 Instance.Close();
             }
@@ -765,7 +765,7 @@ namespace lorriRo.Forms
         private void DrawnPanel_MouseUp(lorriRo.Controls.FormPanel arg1, Point arg2)
         {
             // Every mouse up on the panel clears this map flag, even when no item is selected.
-            lorriRo.Application.AviationMap.Instance.IgnoreNextPopupDeactivate = false;
+            lorriRo.AviationMap.Instance.IgnoreNextPopupDeactivate = false;
             if (this.SelectedItem != null)
             {
                 if (this.SelectedItem.CloseMenuWhenSelected)
@@ -778,7 +778,7 @@ namespace lorriRo.Forms
                     // next tick, closing happens at once; otherwise the close waits a tick so the
                     // click handler runs first.
                     if (_DeferCloseOnMouseUp)
-                        Platform.Platform.Instance.ExecuteOnNextTick(this._ClosePlusRaise);
+                        Platform.Instance.ExecuteOnNextTick(this._ClosePlusRaise);
                     else
                         _ClosePlusRaise();
                 }
@@ -905,15 +905,15 @@ namespace lorriRo.Forms
         {
             // Previous and Next run right away and keep the menu open. They re-render in place.
             this.Render(_currentPage - 1);
-            lorriRo.Application.AviationMap.Instance.ReBlitLastMapResultToScreen();
+            lorriRo.AviationMap.Instance.ReBlitLastMapResultToScreen();
         }
 
 
         private void NextPage_Clicked(Coordinate clickCoord, Point clickPoint, object tag)
         {
             this.Render(_currentPage + 1);
-            lorriRo.Application.AviationMap.Instance.SetMapChanged("Menu Next Page");
-            lorriRo.Application.AviationMap.Instance.ReBlitLastMapResultToScreen();
+            lorriRo.AviationMap.Instance.SetMapChanged("Menu Next Page");
+            lorriRo.AviationMap.Instance.ReBlitLastMapResultToScreen();
         }
 
         private void CancelClicked(Coordinate clickCoord, Point clickPoint, object tag)
@@ -929,10 +929,10 @@ namespace lorriRo.Forms
         private void _DetermineScreenLocation()
         {
             int clickPointTop = 0;
-            int appHeight     = lorriRo.Application.CurrentState.AppForm.Height;
-            int appWidth      = lorriRo.Application.CurrentState.AppForm.Width;
+            int appHeight     = lorriRo.CurrentState.AppForm.Height;
+            int appWidth      = lorriRo.CurrentState.AppForm.Width;
 
-            Rectangle screenBounds = new Rectangle(lorriRo.Application.CurrentState.AppForm.Left, clickPointTop, appWidth, appHeight);
+            Rectangle screenBounds = new Rectangle(lorriRo.CurrentState.AppForm.Left, clickPointTop, appWidth, appHeight);
 
             // Moves the panel left by the overflow so its right edge lines up with the app form's
             // right edge. A panel wider than the form can end up with a negative Left.

@@ -1,0 +1,14 @@
+using lorriRo.Forms;
+
+namespace lorriRo.Controls
+{
+    /// <summary>
+    /// Takes two-finger pinch gestures. OnPinchStarted returns false to refuse the gesture.
+    /// </summary>
+    internal interface IPinchEventListener
+    {
+        bool OnPinchStarted(PinchEventArgs e);
+        void OnPinchUpdated(PinchEventArgs e);
+        void OnPinchEnded(PinchEventArgs e);
+    }
+}
