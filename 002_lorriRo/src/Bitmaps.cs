@@ -9,7 +9,7 @@ namespace lorriRo
     using System.IO;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
-    using PixelFormat = global::PixelFormat;
+    using PixelFormat = System.Drawing.Imaging.PixelFormat;
     using Point = System.Drawing.Point;
     using Rectangle = System.Drawing.Rectangle;
     using RectangleF = System.Drawing.RectangleF;

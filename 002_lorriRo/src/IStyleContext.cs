@@ -7,7 +7,7 @@ namespace lorriRo
     /// A container whose UIStyle sets its children inherit. ResolvedVersion goes up each time the
     /// resolved sets are rebuilt, so children can tell that they must resolve again.
     /// </summary>
-    internal interface IStyleContext
+    public interface IStyleContext
     {
         Dictionary<Type, UIStyle_Set> ClassStyleSets { get; }
         Dictionary<string, UIStyle_Set> NamedStyleSets { get; }

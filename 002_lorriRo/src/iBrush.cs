@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Platform = iFly.Utilities.Platform;
+using Platform = lorriRo.Platform;
 
 namespace lorriRo
 {
@@ -48,6 +48,15 @@ namespace lorriRo
                     DayBrush.Color;
                 return returnValue;
             }
+        }
+
+        /// <summary>
+        /// The paint to fill with: the current (day or night) one when followNightMode is set,
+        /// else always the day one.
+        /// </summary>
+        public _SolidBrushStub ToGraphicsBrush(bool followNightMode)
+        {
+            return followNightMode ? CurrentBrush : DayBrush;
         }
 
         public _SolidBrushStub CurrentBrush

@@ -179,6 +179,12 @@ namespace lorriRo
             }
         }
 
+        /// <summary>The pen for the current day or night mode.</summary>
+        public _Pen ToGraphicsPen()
+        {
+            return CurrentPen;
+        }
+
         public _Pen CurrentPen
         {
             get

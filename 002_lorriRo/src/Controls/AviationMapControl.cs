@@ -7,7 +7,6 @@ using System.Drawing;
 using SkiaSharp;
 using lorriRo.Forms;
 using static lorriRo.Forms._iForm;
-using lorriRo.Library.Utility;
 
 #endregion
 

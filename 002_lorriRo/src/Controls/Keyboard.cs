@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-using lorriRo.Drawing;
 using lorriRo.Forms;
 
 namespace lorriRo.Controls
@@ -256,7 +255,7 @@ namespace lorriRo.Controls
 
 		void _QueueFlashCursor (bool isNextFlashOn)
 		{
-			lorriRo.Drawing.iFont.Drawing.IsNextCursorFlashOn = ! isNextFlashOn;
+			lorriRo.iFont.Drawing.IsNextCursorFlashOn = ! isNextFlashOn;
 			_isNextCursorFlashOn = isNextFlashOn;
 			
 			_cursorFlashCount++;
@@ -751,7 +750,7 @@ namespace lorriRo.Controls
 			}
 
 			if (! _isFirstConfigure)
-				lorriRo.Forms.FormPanel.DisableNextQuickDraw = true;
+				lorriRo.Controls.FormPanel.DisableNextQuickDraw = true;
 			
 			_isFirstConfigure = false;
 			RefreshAllKeys();

@@ -315,7 +315,7 @@ namespace lorriRo.Controls
 			_CalculateThumbPosition();
 
 			// Re-clamps Value after a resize may have lowered MaxValue.
-			Value = lorriRo.Controls.MathUtil.Clamp(Value, MinValue, MaxValue);
+			Value = lorriRo.MathUtil.Clamp(Value, MinValue, MaxValue);
 		}
 		private void _CalculateThumbPosition()
 		{

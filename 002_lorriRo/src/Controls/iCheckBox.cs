@@ -36,6 +36,10 @@ namespace lorriRo.Controls
         CheckboxIconPair _iconPair;
 
         public bool ShowCheckboxIcon = true;
+        /// <summary>
+        /// Set to keep the pressed look off, so the icon always shows the real checked state.
+        /// </summary>
+        public bool IsImmunedFromMouseDown = false;
 
         public iPen BorderPen;
 

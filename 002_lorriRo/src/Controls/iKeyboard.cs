@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using lorriRo.Data;
-using lorriRo.Drawing;
 
 namespace lorriRo.Controls
 {

@@ -30,16 +30,16 @@ namespace lorriRo.Controls
             TextIndent = textOffset;
         }
 
-        public iLabel(string text, Rectangle rect, int textOffset, iFont font, iBrush backgroundBrush, iColor textColor)
+        public iLabel(string text, Rectangle rect, int align, iFont font, iBrush backgroundBrush = null, iColor textColor = null)
         {
             Init(text, font, rect, backgroundBrush, textColor);
-            this.TextIndent = textOffset;
+            this.TextIndent = align;
         }
 
         // convenience for accessing color and font from a UIStyle
-        public iLabel(string text, Rectangle rect, int textOffset, UIStyle style)
+        public iLabel(string text, Rectangle rect, int textOffset = 0, UIStyle style = null)
             :
-            this(text, rect, textOffset, style.Font, style.BackgroundBrush, style.TextColor)
+            this(text, rect, textOffset, style?.Font, style?.BackgroundBrush, style?.TextColor)
         {
         }
 
@@ -113,7 +113,7 @@ namespace lorriRo.Controls
                     if (!IsMouseDown)
                     {
                       // Night mode draws a softer gradient, at 60% of GradientFactor.
-                      if (this.CurrentState.IsNightMode)
+                      if (CurrentState.IsNightMode)
                       {
                           ImageUtility.GradientFill(bitmap, frame, (iColor)backgroundBrush.CurrentColor, this.GradientFactor * 0.6f, GradientColor);
                       }

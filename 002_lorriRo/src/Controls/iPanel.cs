@@ -9,9 +9,14 @@ namespace lorriRo.Controls
     {
         public iPen BorderPen;
 
-        public iPanel(Rectangle rect, iBrush backgroundBrush)
+        public iPanel(Rectangle rect, iBrush backgroundBrush = null)
         {
             Init(null, null, rect, backgroundBrush, null);
+        }
+
+        public iPanel(int x, int y, int width, int height, iBrush backgroundBrush = null)
+            : this(new Rectangle(x, y, width, height), backgroundBrush)
+        {
         }
 
         /// <summary> Useful for debugging </summary>

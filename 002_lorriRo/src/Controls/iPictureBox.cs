@@ -17,9 +17,9 @@ namespace lorriRo.Controls
 
 
     // if you do not want to use AlphaBitmaps, the Image parm is a bitmap that may have transparency
-    public iPictureBox(Rectangle rect, iBrush backgroundBrush, Bitmap image = null, AlphaBitmap alphaImage = null)
+    public iPictureBox(Rectangle rect, iBrush bkgnd = null, Bitmap image = null, AlphaBitmap alphaImage = null)
     {
-        Init(null, null, rect, backgroundBrush, null);
+        Init(null, null, rect, bkgnd, null);
 		this.Image = image;
 		this.AlphaBitmap = alphaImage;
     }

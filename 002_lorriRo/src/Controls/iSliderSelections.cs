@@ -1,5 +1,4 @@
 using System;
-using lorriRo.Drawing;
 
 namespace lorriRo.Controls
 {

@@ -7,7 +7,7 @@ using lorriRo.Controls;
 using lorriRo.Forms;
 
 
-using iMessageBox = iFly.iMessageBox;
+using iMessageBox = lorriRo.iMessageBox;
 using iDialogResult = lorriRo.iDialogResult;
 
 

@@ -29,7 +29,7 @@ namespace lorriRo.Forms
             set
             {
                 s_LastMousePositionF = value;
-                s_LastMousePosition = Mig.MathUtil.ConvertToPoint(value);
+                s_LastMousePosition = MathUtil.ConvertToPoint(value);
             }
         }
         public bool WasCancelled; // platform layer must set this, is not auto implemented by hand-off

@@ -82,7 +82,7 @@ namespace lorriRo.MapControls
             if (_form == null)
             {
                 _form = lorriRo.UI.UI.Instance.EmergencyArtificialHorizonForm_Create();
-                lorriRo.Forms.IForm thisForm = (lorriRo.Forms.IForm)_form;
+                lorriRo.IForm thisForm = (lorriRo.IForm)_form;
                 thisForm.Owner = CurrentState.AppForm;
                 thisForm.TopMost = true;
                 thisForm.Show();

@@ -1,11 +1,11 @@
 using lorriRo.Forms;
 
-namespace lorriRo.Controls
+namespace lorriRo
 {
     /// <summary>
     /// Takes two-finger pinch gestures. OnPinchStarted returns false to refuse the gesture.
     /// </summary>
-    internal interface IPinchEventListener
+    public interface IPinchEventListener
     {
         bool OnPinchStarted(PinchEventArgs e);
         void OnPinchUpdated(PinchEventArgs e);

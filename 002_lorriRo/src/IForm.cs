@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 
-namespace lorriRo.Forms
+using lorriRo.Forms;
+
+namespace lorriRo
 {
     /// <summary>
     /// A window of the program: the drawn forms (iForm and its kind) and the activity itself.
