@@ -17,7 +17,7 @@ using WaypointType = FlightPlan.Route.Waypoint.WaypointType;
 using CenterGeoInfo = MapLayers.LocalTraffic.NetworkRecorder.CenterGeoInfo;
 using ChartClosestMatch = Charts.Controller.ChartClosestMatch;
 using Debug = System.Diagnostics.Debug;
-using DialogResult = lorriRo.Forms.DialogResult;
+using DialogResult = lorriRo.Forms.FlightPlanForm.DialogResult;
 using FlightPlanList = System.Collections.Generic.List<FlightPlan.Plan>;
 using OnDownloadFinishedDelegate = Charts.DownloadHelpers.VfrMapPackager.OnDownloadFinishedDelegate;
 

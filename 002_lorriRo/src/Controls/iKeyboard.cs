@@ -118,8 +118,8 @@ namespace lorriRo.Controls
 			TextOffset = textOffset;
 		}
 
-		public iTextBox(string text, System.Drawing.Rectangle rect, int textOffset, iFont font) 
-			: this(text, rect, textOffset, font, DefaultBackgroundBrush, DefaultTextColor)
+		public iTextBox(string text, System.Drawing.Rectangle rect, int align = 0, iFont font = null) 
+			: this(text, rect, align, font, DefaultBackgroundBrush, DefaultTextColor)
 		{
 		}
 

@@ -368,7 +368,7 @@ namespace lorriRo.Forms
 			if (AdsbController.Instance.UDPSerialPort == null)
 			{
 				AdsbDevice.IsPlaybackAutoStarted = true;
-				AdsbController.Instance.BindToDevice(lorriRo.Application.CurrentState.Settings.SelectedWifiDevice);
+				AdsbController.Instance.BindToDevice(lorriRo.CurrentState.Settings.SelectedWifiDevice);
 			}
 			StartAdsbPlaybackNow(Instance, playbackSpeed, int.MaxValue, filepath, null);
 		}

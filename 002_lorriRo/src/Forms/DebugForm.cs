@@ -229,7 +229,7 @@ namespace lorriRo.Forms
         private void btnFileIOTest_Click(iControl btn, Point mouseLoc)
         {
             ThreadHandler.CreateThread("ExecIOTest", ExecIoTest).Start();
-            lorriRo.Controls.MessageBox.Show(this, "IO test running; reboot required to halt test", "Running", iMessageBox.Buttons.OK);
+            lorriRo.Forms.MessageBox.Show(this, "IO test running; reboot required to halt test", "Running", iMessageBox.Buttons.OK);
         }
 
         /// <summary>

@@ -886,16 +886,16 @@ internal class DestinationsForm: iForm
         // past the EFIS viewport when that is active.
         int scrnOrgX = Constants.IsPortraitMode ? 0 : Width;
         int scrnOrgY = Constants.IsPortraitMode ? Height : 0;
-		bool efisIsActive = lorriRo.Forms.EFIS.Instance.IsActive;
+		bool efisIsActive = lorriRo.EFIS.Instance.IsActive;
 		if (efisIsActive)
         {
 			if (Constants.IsPortraitMode)
 			{
-				scrnOrgY = lorriRo.Forms.EFIS.Instance.ViewportBounds.Bottom;
+				scrnOrgY = lorriRo.EFIS.Instance.ViewportBounds.Bottom;
 			}
 			else
 			{
-				scrnOrgX = lorriRo.Forms.EFIS.Instance.ViewportBounds.Right;
+				scrnOrgX = lorriRo.EFIS.Instance.ViewportBounds.Right;
 			}
 		}
 

@@ -4,7 +4,7 @@ using System.Linq;
 
 using lorriRo.Controls;
 using static lorriRo.Util.Geo.Utilities;
-using static lorriRo.EFBDraw.iFonts;
+using static lorriRo.iFonts;
 using static lorriRo.Constants;
 
 

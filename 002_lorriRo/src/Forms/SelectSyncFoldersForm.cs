@@ -513,14 +513,14 @@ namespace lorriRo.Forms
             // Index 1 is highlighted here, while other prompts in this file highlight index 2 to
             // mean cancel.
             iMessageBox.HighlightButtonIndex = 1;
-            if (lorriRo.Forms.iMessageBox.ShowModal(null, text.ToString(),
+            if (lorriRo.iMessageBox.ShowModal(null, text.ToString(),
                                                  "Delete Extra Files on Server?",
                                                  iMessageBox.Buttons.YesNo,
                                                  "Delete Files",
                                                  "Keep Files")
                 == lorriRo.iDialogResult.Yes)
             {
-                if (lorriRo.Forms.iMessageBox.ShowModal(null, "Are you sure you want to delete these '" + extraFiles.Count.ToString() + "' files from the '" + name + "' folder on the server?\n\n" +
+                if (lorriRo.iMessageBox.ShowModal(null, "Are you sure you want to delete these '" + extraFiles.Count.ToString() + "' files from the '" + name + "' folder on the server?\n\n" +
                   "If you answer 'Yes' these files will be deleted permanently and cannot be recovered.  Make sure you really don't want these files before answering 'Yes'.", "Confirm Server File Deletions",
                    iMessageBox.Buttons.OKCancel, "Yes, Delete", "Cancel")
                     == lorriRo.iDialogResult.OK)
@@ -532,9 +532,9 @@ namespace lorriRo.Forms
                         // for every full 15 files. For example, 30 files gives 5 + 5*2 = 15
                         // seconds, and 44 files also gives 15.
                         int timeInSecs = 5 + (5 * (int)(extraFiles.Count / 15));
-                        lorriRo.Forms.iMessageBox.ShowModal(null, "This operation will take approximately '" +
+                        lorriRo.iMessageBox.ShowModal(null, "This operation will take approximately '" +
                             timeInSecs.ToString() + "' seconds to complete.  Please wait patiently while the deletions occur.",
-                            "Please Wait for Deletions to Complete", lorriRo.Forms.iMessageBox.Buttons.OK, "Proceed");
+                            "Please Wait for Deletions to Complete", lorriRo.iMessageBox.Buttons.OK, "Proceed");
                     }
 
                     // The files are deleted one at a time, and the result of each call is not

@@ -78,7 +78,7 @@ namespace lorriRo.Forms
             // The tapped point is projected from the current location along the current course, so
             // it matches the straight-ahead track drawn in the profile.
             var coordTP = CurrentState.PersistentState.CurrentLocation.FindCoordinateAtDistanceAndBearing(distTP, CurrentState.PersistentState.CurrentCourse);
-            global::lorriRo.MapControls.AviationMap.Instance.CropScreenToOwnshipAndPoint(coordTP, true, "airspace", 12);
+            global::lorriRo.AviationMap.Instance.CropScreenToOwnshipAndPoint(coordTP, true, "airspace", 12);
             Close();
         }
 
