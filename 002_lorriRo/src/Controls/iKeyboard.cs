@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using lorriRo.Data;
-using lorriRo.Drawing;
 
 namespace lorriRo.Controls
 {
@@ -119,8 +118,8 @@ namespace lorriRo.Controls
 			TextOffset = textOffset;
 		}
 
-		public iTextBox(string text, System.Drawing.Rectangle rect, int textOffset, iFont font) 
-			: this(text, rect, textOffset, font, DefaultBackgroundBrush, DefaultTextColor)
+		public iTextBox(string text, System.Drawing.Rectangle rect, int align = 0, iFont font = null) 
+			: this(text, rect, align, font, DefaultBackgroundBrush, DefaultTextColor)
 		{
 		}
 
