@@ -6,7 +6,7 @@ using System.Linq;
 
 using lorriRo.Data;
 using static lorriRo.Charts;
-using MathUtil = Utilities.MathUtil;
+using MathUtil = lorriRo.MathUtil;
 
 namespace lorriRo
 {

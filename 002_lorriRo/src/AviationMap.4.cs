@@ -4,7 +4,6 @@ using lorriRo.Adsb;
 using lorriRo.Application;
 using lorriRo.Controls;
 using lorriRo.Data;
-using static lorriRo.Data.SectorTree;
 using lorriRo.Forms;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;

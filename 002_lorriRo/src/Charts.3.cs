@@ -6,10 +6,10 @@ namespace lorriRo
 	using IHasOpacity = lorriRo.Drawing.IHasOpacity;
 	using PopupMenu = lorriRo.Gui.PopupMenu;
 	using System;
-	using ArincDB = lorriRo.Flightplanning.ArincDB;
+	using ArincDB = lorriRo.ArincDB;
 	using Drawing = lorriRo.Drawing;
-	using ILoadedProcedure = lorriRo.Flightplanning.ArincDB.ILoadedProcedure;
-	using IProcedure = lorriRo.Flightplanning.ArincDB.IProcedure;
+	using ILoadedProcedure = lorriRo.ArincDB.ILoadedProcedure;
+	using IProcedure = lorriRo.ArincDB.IProcedure;
     using System.Linq;
     using Timer = Utilities.Timer;
     using Global = lorriRo.Application;

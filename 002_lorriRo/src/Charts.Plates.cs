@@ -16,6 +16,7 @@ using lorriRo.Application;
 using lorriRo.MapLayers;
 using lorriRo.Updating;
 using static lorriRo.ArincDB;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

@@ -8,6 +8,7 @@ using System.Threading;
 using lorriRo.Data;
 using lorriRo.MapLayers;
 using lorriRo.Forms;
+using static lorriRo.Charts;
 
 // NEW Charts Format, version 3
 //

@@ -11,7 +11,6 @@ using System.ComponentModel;
 using static lorriRo.Charts;
 using Winds;
 using static lorriRo.NavDB;
-using CO = iFly.CoreInterfaces.ColorUtilCore;
 #endregion
 
 namespace lorriRo
@@ -40,7 +39,7 @@ namespace lorriRo
 
         public event TargetIndexChangedEventHandler TargetIndexChanged;
 
-        public delegate void FlightPlanChangedEventHandler(FlightPlan.ChangeEvent.Monitor handler, FlightPlan.ChangeEvent eventInfo);
+        public delegate void FlightPlanChangedEventHandler(FlightPlan handler, FlightPlan.ChangeEvent eventInfo);
 
         public event FlightPlanChangedEventHandler FlightPlanChanged;
 

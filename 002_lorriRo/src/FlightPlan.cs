@@ -9,7 +9,7 @@ using lorriRo.Application;
 using lorriRo.Licensing;
 using lorriRo.Updating;
 
-using Time = iFly.TimeType.Time;
+using Time = lorriRo.Time;
 
 namespace lorriRo
 {

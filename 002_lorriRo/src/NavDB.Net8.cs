@@ -10,8 +10,8 @@ using System.Threading;
 using lorriRo.Data;
 using lorriRo.SKExtensions;
 using SkiaSharp;
-using Platform=lorriRo.Application.Platform;
-using Path=iFly.Utilities.Paths;
+using Platform=lorriRo.Platform;
+using Path=lorriRo.Utilities.Paths;
 
 namespace lorriRo
 {

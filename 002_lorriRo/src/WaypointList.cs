@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using static lorriRo.MathUtil;
 using System;
-using Time = iFly.Utilities.Time;
+using Time = lorriRo.Time;
 
 namespace lorriRo
 {

@@ -6,20 +6,12 @@ using static lorriRo.ArincDB;
 using static lorriRo.Charts;
 using lorriRo.Forms;
 using lorriRo.Sketching;
-using WaypointList = System.Collections.Generic.List<FlightPlan.Waypoint>;
 using static lorriRo.NavDB;
 using GPS;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
 using SkiaSharp; 
-using AltitudeUnits = FlightPlan.Route.Waypoint.AltitudeUnits;
-using WaypointType = FlightPlan.Route.Waypoint.WaypointType;
-using CenterGeoInfo = MapLayers.LocalTraffic.NetworkRecorder.CenterGeoInfo;
-using ChartClosestMatch = Charts.Controller.ChartClosestMatch;
 using Debug = System.Diagnostics.Debug;
-using DialogResult = lorriRo.Forms.DialogResult;
-using FlightPlanList = System.Collections.Generic.List<FlightPlan.Plan>;
-using OnDownloadFinishedDelegate = Charts.DownloadHelpers.VfrMapPackager.OnDownloadFinishedDelegate;
 
 namespace lorriRo.Application
 {

@@ -10,7 +10,6 @@ using lorriRo.Forms;
 using DirectoryInfo = System.IO.DirectoryInfo;
 using lorriRo.MapLayers;
 using EventHandler = System.EventHandler;
-using FromStreamOrFileReader = iFly.Utility.FromStreamOrFileReader;
 
 
 namespace lorriRo.Application

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 
 using lorriRo.Forms;
+using static lorriRo.NavDB;
+using static lorriRo.ArincDB;
 
 namespace lorriRo.Application
 {
@@ -202,7 +204,7 @@ namespace lorriRo.Application
                             chart.SetLoadedPathID(fp, procSpec.TransitionName);
 
                             fp.SetProcedure(chart, procedure);
-                            IPathDefinition procPath = procedure.GetPath(procSpec.TransitionName);
+                            IProcedurePathSet procPath = procedure.GetPath(procSpec.TransitionName);
                             procPath.LoadToFlightPlan(fp);
 
                             return true;

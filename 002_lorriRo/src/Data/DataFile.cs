@@ -113,7 +113,7 @@ namespace lorriRo.Data
 
 
         public DataFile(string filepath, ISerializer<H> itemSerializer, IDataSerializer customData, int expectedFormatVersion, 
-            bool areHeaderSearchResultsAlwaysAccurate, Action<DataFile<H, D>> onEnabledMethod = null, Action<DataFile<H, D>> resourceUpdatedHandler = null,
+            bool areHeaderSearchResultsAlwaysAccurate = false, Action<DataFile<H, D>> onEnabledMethod = null, Action<DataFile<H, D>> resourceUpdatedHandler = null,
             bool hasDataVersion = false)
         {
             Config = new Configuration(filepath, itemSerializer, customData, expectedFormatVersion, areHeaderSearchResultsAlwaysAccurate, onEnabledMethod, resourceUpdatedHandler, hasDataVersion);

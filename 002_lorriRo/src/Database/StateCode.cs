@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 
 using static lorriRo.Utilities;
-using CFE = lorriRo.Data.ContentFileEntry;
-using Log = iFly.GetLog;
+using Log = lorriRo.Log;
 
 namespace lorriRo.Database
 {

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 
 using static lorriRo.Utilities;
-using Coordinate = Utilities.Coordinate;
+using Coordinate = lorriRo.Coordinate;
 
 namespace lorriRo.Database 
 {

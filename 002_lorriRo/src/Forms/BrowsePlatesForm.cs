@@ -9,7 +9,6 @@ using lorriRo.Controls;
 using lorriRo.MapLayers;
 using static lorriRo.Controls.Window;
 using Airport = lorriRo.Forms.PlateOverviewForm.Airport;
-using AirportCode = lorriRo.Forms.PlateOverviewForm.AirportCode;
 using GlobalID = lorriRo.lorriRoGlobalID;
 using GNSB = Android.Provider.Settings.Global;
 

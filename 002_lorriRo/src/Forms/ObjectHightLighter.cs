@@ -4,6 +4,7 @@ using System.Drawing;
 using Android.Views;
 using SkiaSharp;
 using lorriRo.SKExtensions;
+using static lorriRo.NavDB;
 
 
 namespace lorriRo.Forms
@@ -201,7 +202,7 @@ namespace lorriRo.Forms
                     }
                 }
 
-            LocationOfInterestImpl locOfInterest = CurrentState.App.LocationOfInterest;
+            lorriRo.Application.AppLogic.FocalPoint locOfInterest = CurrentState.App.LocationOfInterest;
             // This runs only when the circle is actually placed; the early returns above skip it.
             locOfInterest.SetCoordinate(coord, "ObjHighLt-DrawCirc");
 
