@@ -492,7 +492,7 @@ namespace lorriRo
 
                           foreach (Waypoint.RouteSubSegment subSeg in wp.RouteSubSegments)
                           {
-                              if (subSeg.AlertType != lorriRo.Waypoint.RouteSubSegment.AlertLevel.None)
+                              if (subSeg.AlertType != lorriRo.Waypoint.ElevationAlertType.None)
                               {
                                   if (isAtArrival)
                                   {

@@ -564,7 +564,7 @@ namespace lorriRo
                     {
                         Airport.Surface_Class rwy_class = AirportRunway.GetRunwaySurfaceClass(r.SurfaceType1);
 
-                        if (rwy_class == Airport.Surface_Class.Unknown)
+                        if (rwy_class == Airport.Surface_Class._Uknown)
                         {
                             continue;
                         }

@@ -900,7 +900,7 @@ namespace lorriRo
                 {
                     // The mode values are ordered, so anything above IgnoreNone enables some
                     // ignoring.
-                    if (NextIgnoreMode > IgnoreNextCollisionMode.IgnoreNone)
+                    if (NextIgnoreMode > IgnoreNextCollisionMode.NeverIgnore)
                     {
                         if (NextIgnoreMode == IgnoreNextCollisionMode.IgnoreAll)
                         {

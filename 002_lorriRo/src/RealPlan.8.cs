@@ -13,7 +13,11 @@ namespace lorriRo
             Fastest = 0,
             Cheapest = 1,
             Shortest = 2,
-            Custom = 3
+            Custom = 3,
+            // The slot the route as it stood before optimizing is kept in, when it is kept.
+            Baseline = Shortest,
+            // The route the others are compared with when no baseline is kept.
+            Original = Fastest
         }
         public static partial class Stitching
         {

@@ -937,10 +937,10 @@ namespace lorriRo
                             // half are the same airport. The arrival node is therefore dropped,
                             // and the second half's first node takes over its altitude and
                             // previous node.
-                            RealPlan.Pathway.PathNode old = path.Nodes[j];
+                            RealPlan.PathFinding.Pathway.PathNode old = path.Nodes[j];
                             path.Nodes.RemoveAt(j);
                             path.Nodes.AddRange(fast2.Nodes);
-                            RealPlan.Pathway.PathNode resortNode = fast2.Nodes[0];
+                            RealPlan.PathFinding.Pathway.PathNode resortNode = fast2.Nodes[0];
                             resortNode.SourceNode.SetAltitude(old.Altitude, old.AltitudeIndex);
                             resortNode.SetAltitude(old.Altitude, old.AltitudeIndex);
                             resortNode.SourceNode.SetPreviousNode(null, old.SourceNode.PreviousNode);

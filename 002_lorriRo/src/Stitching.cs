@@ -1,6 +1,6 @@
 using System;
-using Coordinate1=Utilities.Coordinate1;
-using Distance=Utilities.Distance;
+using Coordinate1=lorriRo.Coordinate1;
+using Distance=lorriRo.Distance;
 
 namespace lorriRo;
 public partial class RealPlan
