@@ -8,7 +8,7 @@ using System.Threading;
 using Microsoft.VisualBasic;
 using lorriRo.Licensing;
 using lorriRo.Updating;
-using Airport = lorriRo.NavDB.Data.Airport;
+using Airport = lorriRo.Airport;
 
 
 namespace lorriRo

@@ -8,7 +8,7 @@ using lorriRo;
 using lorriRo.Controls;
 using lorriRo.MapLayers;
 using static lorriRo.Controls.Window;
-using Airport = lorriRo.Forms.PlateOverviewForm.Airport;
+using Airport = lorriRo.Airport;
 using GlobalID = lorriRo.lorriRoGlobalID;
 using GNSB = Android.Provider.Settings.Global;
 
