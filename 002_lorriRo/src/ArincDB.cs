@@ -6,6 +6,7 @@ using System.Linq;
 
 using lorriRo.Data;
 using static lorriRo.Charts;
+using File = System.IO.File;
 using MathUtil = lorriRo.MathUtil;
 
 namespace lorriRo

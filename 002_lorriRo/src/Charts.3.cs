@@ -6,7 +6,6 @@ namespace lorriRo
 	using IHasOpacity = lorriRo.Drawing.IHasOpacity;
 	using PopupMenu = lorriRo.Gui.PopupMenu;
 	using System;
-	using ArincDB = lorriRo.ArincDB;
 	using Drawing = lorriRo.Drawing;
 	using ILoadedProcedure = lorriRo.ArincDB.ILoadedProcedure;
 	using IProcedure = lorriRo.ArincDB.IProcedure;

@@ -9,6 +9,8 @@ using lorriRo.Data;
 using lorriRo.MapLayers;
 using lorriRo.Forms;
 using static lorriRo.Charts;
+using static lorriRo.Utilities;
+using File = System.IO.File;
 
 // NEW Charts Format, version 3
 //

@@ -165,7 +165,7 @@ namespace lorriRo
 			}
 
 			// we didn't find an airport, so depart from the current location
-			if (departWP.Type == WaypointType.DirectTo || (departWP.Location.IsNull))
+			if (departWP.Type == Waypoint.WaypointType.DirectTo || (departWP.Location.IsNull))
 				departWP.Location = currentLocation;
 
 			return departWP;
@@ -301,7 +301,7 @@ namespace lorriRo
 			return null;
 		}
 
-		public bool CanProcedureBeLoaded(Charts.FileSet chart, bool includeEmpty)
+		public bool CanProcedureBeLoaded(Charts.FileSet chart, bool includeEmpty = false)
 		{
 			if (chart == null)
 				return false;
@@ -451,7 +451,7 @@ namespace lorriRo
 		{
 			_waypoints = new WaypointList(this);
 
-			this.ProcessInstructionString(name, planString, platesData, loadPlatesSkipIfExists: true, setMaxAcceptableIndex: true);
+			this.ProcessInstructionString(name, planString, platesData, true, true);
 			this.IsIFR = isIFR;
 			if (departureTimeUTC != null)
 				this.SetDepartureTimeUTC("ConstructedWithTime", departureTimeUTC.Value);
@@ -799,7 +799,7 @@ namespace lorriRo
 			Route.UpdateRouteData();
 		}
 
-		public void RemoveRealPlanInsertions(int startIndex, int endIndex)
+		public void RemoveRealPlanInsertions(int startIndex = 0, int endIndex = -1)
 		{
 			Route._RemoveTakeOffEndPoints();
 			if (endIndex < startIndex)

@@ -477,7 +477,7 @@ namespace lorriRo
 			else if (o is NavDB.NavaidInfo.SearchResult)
 			{
 				NavDB.NavaidInfo.SearchResult sr = (NavDB.NavaidInfo.SearchResult)o;
-				Navaid navaid = sr.Navaid;
+				NavDB.NavaidInfo navaid = sr.Navaid;
 				wp.AssociateToNavaid(navaid);
 			}
 			else if (o is NavDB.FixInfo.SearchResult)

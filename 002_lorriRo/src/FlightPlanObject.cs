@@ -692,7 +692,7 @@ namespace lorriRo
 			NavDB.GeoSearchable.ResultsList list = NavDB.Find.ObjectsByLocation(coord, PixelCount.Standard, 6, true, true, false, true);
 
 			// Get all the airports
-			Airport.SearchResult.ResultsList airports = NavDB.Find.AirportsByLocationWithExtension(coord, PixelCount.Standard, 7, true);
+			List<Airport.SearchResult> airports = NavDB.Find.AirportsByLocationWithExtension(coord, PixelCount.Standard, 7, true);
 			
 			// Add any airports that aren't already in the list
 			foreach (var searchResult in airports)

@@ -1404,7 +1404,7 @@ namespace lorriRo
       // This checks that a given plate has been loaded into this flight plan, and retains a valid pointer
       // that matches the FileID for the procedure.
       //
-      public bool IsProcedureLoaded(Charts.FileSet plate, bool checkForWaypoints)
+      public bool IsProcedureLoaded(Charts.FileSet plate, bool checkForWaypoints = true)
       {
           LoadedProcInfo info;
           bool inMap = _loadedProcedures.TryGetValue(plate, out info);

@@ -1233,6 +1233,32 @@ namespace lorriRo
                 }
             }
 
+            /// <summary>
+            /// Objects near a point: airports only, or every kind of object. searchFuturePossibleWaypoints
+            /// also looks at the fixes, so that a pending missed-approach fix can be returned; with
+            /// filterDuplicates an object found twice (same code at the same place) is listed once.
+            /// </summary>
+            public static GeoSearchable.ResultsList ObjectsByLocation(Coordinate geoPoint, PixelCount pixelRadius, int count = 6, bool airportsOnly = false,
+                bool filterDuplicates = false, bool searchFuturePossibleWaypoints = false)
+            {
+                GeoSearchable.ResultsList results = ObjectsByLocation(geoPoint, pixelRadius, count, true, !airportsOnly, !airportsOnly, searchFuturePossibleWaypoints);
+                if (filterDuplicates)
+                {
+                    for (int i = results.Count - 1; i > 0; i--)
+                    {
+                        for (int j = 0; j < i; j++)
+                        {
+                            if (results[j].ObjectCode == results[i].ObjectCode && results[j].ObjectLocation == results[i].ObjectLocation)
+                            {
+                                results.RemoveAt(i);
+                                break;
+                            }
+                        }
+                    }
+                }
+                return results;
+            }
+
             public static GeoSearchable.ResultsList ObjectsByLocation(Coordinate geoPoint, PixelCount pixelRadius, int maxResults, bool includeAirports, bool includeNavaids, bool includeCWP, bool includeOneFix)
             {
                 bool includeFixes = ShouldIncludeFixes;
@@ -2708,16 +2734,17 @@ namespace lorriRo
 
 				static public Header Deserialize(BinaryReader reader)
 				{
-					return new Header
+					var hdr = new Header
 					{
 						FacilityId = StaticString.DeserializeFromBinary(reader),
 						Name = StaticString.DeserializeFromBinary(reader),
 						City = StaticString.DeserializeFromBinary(reader),
                         IsVor = reader.ReadBoolean(),
                         Location = Coordinate.FromDeserialization(reader),
-						LocationID = StaticString.Create(Location.GetUniqueID()),
                         FilePosition = reader.ReadInt32()
 					};
+					hdr.LocationID = StaticString.Create(hdr.Location.GetUniqueID());
+					return hdr;
 				}
 				#endregion
 

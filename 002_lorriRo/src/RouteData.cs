@@ -192,7 +192,7 @@ namespace lorriRo
 				if (airspace.LayerType != Map.VectorLayer.Type.TFRStadium) continue;
 
 				var tfr = (airspace.Airspace as Airspace);
-				if (tfr.HighAltitudeType == Airspace.AltitudeType.NotDefined)
+				if (tfr.HighAltitudeType == Airspace.AltitudeType.None)
 				{
 					tfr.HighAltitudeType = Airspace.AltitudeType.SpecifiedInFeetAGL;
 					tfr.HighAltitude     = Altitude.FromFeet(3000);

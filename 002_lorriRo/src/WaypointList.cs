@@ -2611,7 +2611,7 @@ namespace lorriRo
 
             public object LastHandledChangeEvent { get; private set; }
 
-            public void OnEnded(bool isCommitted, bool wasDragged, object changeEvent)
+            public void OnEnded(bool isCommitted, bool wasDragged, object changeEvent = null)
             {
                 if (Waypoint == null) return;
                 var ed = Waypoint;

@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.Linq;
 
 using static lorriRo.Utilities;
+using static lorriRo.Charts;
 using lorriRo.Licensing;
 
 using lorriRo.Updating;

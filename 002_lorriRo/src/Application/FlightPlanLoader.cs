@@ -88,7 +88,7 @@ namespace lorriRo.Application
 
                 //create a search list with all possible types being valid for this formatted route string
                 GeoSearchable.ResultsList resultsList = new GeoSearchable.ResultsList();
-                Find.Filter.ResultsType = ResultsType.AllTypes;
+                Find.Filter.ResultsType = Find.ResultsType.AllTypes;
                 // The whole route string is searched at once, so every point must resolve in the
                 // navigation database for the plan to match the link.
                 ObjectSearchKeyboard.DoSearch(route, true, true, true, ref resultsList);
@@ -112,7 +112,7 @@ namespace lorriRo.Application
                     // Departure is tied to the first waypoint and both arrival and approach to the
                     // last, so the route's endpoints must be airports for the charts to be found.
                     _LoadProcedure(departure, fp, fp.Route.FirstWaypoint, Charts.Type.Departure);
-                    _LoadProcedure(arrival, fp, fp.Route.LastWaypoint, Charts.Type.Arrival);
+                    _LoadProcedure(arrival, fp, fp.Route.LastWaypoint, Charts.Type.STAR);
                     // Approach is loaded after arrival so its path is added to the plan after the
                     // arrival's.
                     _LoadProcedure(approach, fp, fp.Route.LastWaypoint, Charts.Type.Approach);

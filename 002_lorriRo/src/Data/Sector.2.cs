@@ -156,7 +156,7 @@ namespace lorriRo.Data
 			item.Item.Dispose();
 		}
 
-		public int Unload(bool unloadAll, Dictionary<ushort, T> duplicateItems)
+		public int Unload(bool unloadAll, Dictionary<ushort, T> duplicateItems = null)
 		{
 			int numSectorsUnloaded = 1;
 

@@ -177,7 +177,7 @@ namespace lorriRo.Data {
                 if (TopSector == null)
                     return 0;
                 else
-                    return TopSector.GetLoadedContentByteSize(recurse:true,skipSectorsWithTruncatedData:true) / 1000; 
+                    return TopSector.GetLoadedContentByteSize(true, true) / 1000; 
             }
         }
 
