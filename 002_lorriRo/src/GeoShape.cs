@@ -5,7 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.VisualBasic;
-using lorriRo.Vision3D.FilledShape3D;
+using static lorriRo.Vision3D.FilledShape3D;
 
 #endregion
 

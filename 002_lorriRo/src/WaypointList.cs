@@ -2675,7 +2675,7 @@ namespace lorriRo
                 if (_wasDragged.HasValue) return _wasDragged.Value;
 
                 const int    MinMouseDragPixels = 20;
-                if (lorriRo.Utilities.MathUtil.FindPointDistance(StartMousePosition, currentMousePosition) >= MinMouseDragPixels)
+                if (lorriRo.MathUtil.FindPointDistance(StartMousePosition, currentMousePosition) >= MinMouseDragPixels)
                 {
                     _wasDragged = true;
                     return _wasDragged.Value;

@@ -8,6 +8,7 @@ using System.Linq;
 
 using static lorriRo.Utilities;
 using static lorriRo.Charts;
+using File = System.IO.File;
 using lorriRo.Licensing;
 
 using lorriRo.Updating;

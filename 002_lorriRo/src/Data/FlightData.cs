@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using static lorriRo.ArincDB;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Data
 {
