@@ -165,7 +165,7 @@ namespace lorriRo
 			}
 
 			// we didn't find an airport, so depart from the current location
-			if (departWP.Type == Waypoint.WaypointType.DirectTo || (departWP.Location.IsNull))
+			if (departWP.Type == Waypoint.WaypointType.None || (departWP.Location.IsNull))
 				departWP.Location = currentLocation;
 
 			return departWP;

@@ -527,7 +527,7 @@ namespace lorriRo
 
             foreach (MetShape s in mets)
             {
-                Part p = s._firstPart;
+                GeoShape.Part p = s._firstPart;
                 layerSub++;
                 long crc = 0;
 
