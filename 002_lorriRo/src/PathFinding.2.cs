@@ -341,7 +341,7 @@ public partial class NodeSet {
 	/// A target outside the bounds is dropped rather than rejecting the leaf, unless the leaf would
 	/// then have no target at all.
 	/// </summary>
-	public bool InsertLeafNode(INode newLeaf, INode targetNode, bool isClockwise, bool isPrevClockwise, INodeTarget parentTarget) {
+	public bool InsertLeafNode(INode newLeaf, INode targetNode, bool isClockwise, bool isPrevClockwise, INodeTarget parentTarget = null) {
 		if (newLeaf.PreviousNode == null) {
 			//  Never insert a node that does not come from a leaf.
 			return false;

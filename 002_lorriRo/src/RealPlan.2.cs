@@ -25,7 +25,7 @@ namespace lorriRo
                 var seg = path.FirstNode;
                 Coordinate startCoord = seg.Location;
                 Coordinate coord2;
-                long maxCoordUnits = AllNodes.RowSpacing;
+                long maxCoordUnits = AllNodes.RowSpacing.Feet;
 
                 // Hours of flight left in the tank at the first node, less a 0.1 hour reserve.
                 // With 30 units of fuel and a burn of 10 per hour this gives 2.9 hours.
@@ -119,7 +119,7 @@ namespace lorriRo
                         sourceCoord = curSource.Location;
                         prevNode = curSource.PreviousNode;
                         lastCoord1 = Coordinate.Null;
-                        List<lorriRo.Data.FBO.DisplayedPrice> searchResults2 = new List<FBO.DisplayedPrice>();
+                        List<FBO.DisplayedPrice> searchResults2 = new List<FBO.DisplayedPrice>();
                         List<FuelPriceResult> prices = new List<FuelPriceResult>();
                         prices.Clear();
 
@@ -1073,7 +1073,7 @@ namespace lorriRo
 
                 return result2;
             }
-            public void ProcessPath(INodeTarget target, bool isClockwise, bool isPrevClockwise, INode prevNode, double nextHrsAhead, bool forceNextNode)
+            public void ProcessPath(INodeTarget target, bool isClockwise, bool isPrevClockwise, INode prevNode, double nextHrsAhead, bool forceNextNode = false)
             {
                 if (RealPlan.s_AbortNow)
                 {

@@ -743,7 +743,7 @@ namespace lorriRo
                     // the fuel burn below.
                     double totalCost = PathFinding.CalcETE(pf.RP, prevLoc, loc, altitude, pf.AircraftSpeed.Knots, minHrs, ref hrsAhead, ref priority, pf.UseWinds, prevNode.IsFuelStop, true, true);
 
-                    float expectedBurnRate = pf.Aircraft.FuelBurnRate;
+                    float expectedBurnRate = (float)pf.Aircraft.FuelBurnRate;
                     // Fuel left is the previous node's fuel minus leg cost times the aircraft burn
                     // rate, e.g. 0.5 cost at 10 per unit burn from 30 leaves 25.
                     float newRemaining = prevNode.FuelRemaining - (float)(totalCost * expectedBurnRate);

@@ -1,6 +1,5 @@
 using lorriRo.Controls;
 using lorriRo.Forms;
-using lorriRo.Geo;
 using lorriRo.MapLayers;
 using System;
 using System.Collections;

@@ -112,7 +112,7 @@ namespace lorriRo
                 waterAlt.Feet += _waterAvoidanceModifer * RealPlan.Hydro.FeetPerIndex;
                 if (RealPlan.Hydro.GetHydroBlobs(waterAlt, area, waterShapes))
                 {
-                    Stitching.StitchShapes(null, waterShapes, shapeReductionOnly:false, modifyTerrain:true, altIndex:altIndex);
+                    Stitching.StitchShapes(null, waterShapes, false, true, altIndex);
                     if (s_AbortNow)
                         return;
 
