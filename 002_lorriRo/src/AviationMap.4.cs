@@ -5,7 +5,6 @@ using static lorriRo.Utilities;
 using lorriRo.Application;
 using lorriRo.Controls;
 using lorriRo.Data;
-using static lorriRo.Data.SectorTree;
 using lorriRo.Forms;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;

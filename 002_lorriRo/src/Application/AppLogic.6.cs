@@ -7,6 +7,8 @@ using System.Diagnostics;
 using System.Linq;
 
 using static lorriRo.Utilities;
+using static lorriRo.Charts;
+using File = System.IO.File;
 using lorriRo.Licensing;
 
 using lorriRo.Updating;
