@@ -4,7 +4,7 @@ using lorriRo.Alerting;
 using lorriRo.Data;
 using lorriRo.Elevations;
 using SkiaSharp;
-using ImageUtility;
+using static lorriRo.ImageUtility;
 using System.Drawing;
 using lorriRo.SKExtensions;
 

@@ -139,7 +139,7 @@ namespace lorriRo
         /// </summary>
         public override void Draw(Graphics g, Bitmap targetBitmap, Rectangle bounds)
         {
-            Impl.ImageUtility.GradientFill(targetBitmap, bounds, GradientColor);
+            ImageUtility.GradientFill(targetBitmap, bounds, GradientColor);
         }
     }
 

@@ -7,7 +7,7 @@ using lorriRo.Licensing;
 using lorriRo.MapControls;
 using lorriRo.SerialDevices;
 using lorriRo.Updating;
-using ImageUtility;
+using static lorriRo.ImageUtility;
 using static lorriRo.NavDB;
 using static lorriRo.RouteData;
 using static lorriRo.Utilities;
@@ -568,7 +568,7 @@ namespace lorriRo.Application
 			// The cache key is the full path, so each suffix is loaded from disk once.
 			if (!_alertButtonImages.TryGetValue(src, out AlphaBitmap bmp))
             {
-               bmp = ImageUtility.ImageUtility.LoadBitmapFromFile(src, badSrc + nameSuffix + "_mask.png");
+               bmp = ImageUtility.LoadBitmapFromFile(src, badSrc + nameSuffix + "_mask.png");
                _alertButtonImages.Add(src, bmp);
             }
 
@@ -579,7 +579,7 @@ namespace lorriRo.Application
 				try
 				{
 					var data = bmpDwn.Bitmap.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), System.Drawing.Imaging.ImageLockMode.WriteOnly, Bitmaps.PixelFormat);
-					ImageUtility.ImageUtility.ClearImage(data.Scan0, new Size(bmp.Width, bmp.Height), iColors.Black);
+					ImageUtility.ClearImage(data.Scan0, new Size(bmp.Width, bmp.Height), iColors.Black);
 					bmpDwn.Bitmap.UnlockBits(data);
 				}
 				catch (Exception err)

@@ -141,8 +141,8 @@ namespace lorriRo.MapControls
 
         protected class RotatableImage
         {
-            public ImageUtility.Bitmap Source;
-            public RotatableImage(ImageUtility.Bitmap source)
+            public Bitmap Source;
+            public RotatableImage(Bitmap source)
             {
                 this.Source = source;
             }

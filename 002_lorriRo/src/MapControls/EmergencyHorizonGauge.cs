@@ -8,7 +8,7 @@ namespace lorriRo.MapControls
         static EmergencyHorizonGauge s_Instance;
         lorriRo.Forms.IEmergencyArtificialHorizonForm _form;
         iSKCanvas _screenPixels;
-        ImageUtility.Bitmap _formBitmap;
+        Bitmap _formBitmap;
         public static bool IsInstanceVisible
         {
             get

@@ -7,7 +7,7 @@ using SKPath = SkiaSharp.SKPath;
 using Point = System.Drawing.Point;
 using Rectangle = System.Drawing.Rectangle;
 using SkiaSharp;
-using ImageUtility;
+using static lorriRo.ImageUtility;
 using static lorriRo.Utilities;
 using lorriRo;
 using lorriRo.SKExtensions;

@@ -6,7 +6,7 @@ using lorriRo.Data;
 using lorriRo.Forms;
 using lorriRo.MapLayers;
 using static lorriRo.Utilities;
-using lorriRo.Utilities.ImageUtility;
+using static lorriRo.ImageUtility;
 using static lorriRo.Map;
 using SkiaSharp;
 using SKCanvas = SkiaSharp.SKCanvas;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using lorriRo.Forms;
-using lorriRo.Utilities.ImageUtility;
+using static lorriRo.ImageUtility;
 using static lorriRo.Map;
 using SKColor = SkiaSharp.SKColor;
 
