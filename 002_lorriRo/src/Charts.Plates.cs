@@ -790,7 +790,7 @@ namespace lorriRo
 			public bool IsOnScreen { get; private set; }
 			public float ScreenCoverageRatio { get; private set; }
 
-			private void _CalculateOnScreenCoverage(BasicMap.Map map)
+			private void _CalculateOnScreenCoverage(Map map)
 			{
 				if (IsOnScreen && CurrentChart.LastRenderedGeoArea != null)
 				{
@@ -975,7 +975,7 @@ namespace lorriRo
 			}
 
 
-			public override void Render(BasicMap.Map map)
+			public override void Render(Map map)
 			{
 				IsLastLoadedChart_NonGeoRef = null;
 

@@ -14,7 +14,7 @@ namespace lorriRo.MapLayers
       Instance = this;
     }
 
-    public override void Render(Map.Map map)
+    public override void Render(Map map)
     {
     }
 

@@ -164,7 +164,7 @@ namespace lorriRo.MapLayers
 
 		#region Draw the distance between 2 points on the map
 
-		private void _DrawDistance(Map.Graphics g, Map.Map map, int x1, int y1, Coordinate coord1, int x2, int y2, Coordinate coord2)
+		private void _DrawDistance(Graphics g, Map map, int x1, int y1, Coordinate coord1, int x2, int y2, Coordinate coord2)
 		{
 			int dx = x2 - x1;
 			int dy = y2 - y1;
@@ -213,12 +213,12 @@ namespace lorriRo.MapLayers
 
 		#region Draw the distance between a waypoint and its next and previous waypoint
 
-		private void _DrawEditWaypointDistances(Map.Graphics g)
+		private void _DrawEditWaypointDistances(Graphics g)
 		{
 			Waypoint wpt = _lastEditedWaypoint;
 			if (wpt != null)
 			{
-				Map.Map map = CurrentState.AviationMap._map;
+				Map map = CurrentState.AviationMap._map;
 				int x1, y1;
 				map.Projection.CoordToScreenXY_Precise(wpt.Location, out x1, out y1);
 				if (wpt.NextWaypoint != null)
@@ -241,7 +241,7 @@ namespace lorriRo.MapLayers
 
 		private iFont[] _labelFonts = new iFont[] { iFonts.Tahoma16Bold, iFonts.Tahoma18Bold, iFonts.Tahoma20Bold, iFonts.Tahoma22Bold, iFonts.Tahoma24Bold};
 		#endregion
-		private Map.Map _lastMap;
+		private Map _lastMap;
 		private static iColor _waypointCircle = new iColor(iColors.Black, iColors.Gray_Lighter);
 
 		#region Shared resources for rendering Route
@@ -264,7 +264,7 @@ namespace lorriRo.MapLayers
 		/// Draws the route
 		///</summary>
 		///<param name="map"></param>
-		public override void Render(Map.Map map)
+		public override void Render(Map map)
 		{
 			// If this plate has not yet been converted to a latlon-based chart, don't render the route
 			if (AviationMap.Instance.IsNonGeorefPlatesMode)
@@ -359,7 +359,7 @@ namespace lorriRo.MapLayers
 			}
 		}
 
-		private void _Render(Map.Map map, WaypointList route, Map.Drawing.BitmapGraphics gpx,
+		private void _Render(Map map, WaypointList route, Map.Drawing.BitmapGraphics gpx,
 			Map.Drawing.BitmapGraphics gpxT, bool isThin)
 		{
 			if (route == null)
@@ -446,7 +446,7 @@ namespace lorriRo.MapLayers
 			}
 		}
 
-		private void _RenderTestTurnCircles(Map.Map map, Map.Drawing.BitmapGraphics gpx)
+		private void _RenderTestTurnCircles(Map map, Map.Drawing.BitmapGraphics gpx)
 		{
 			if (FlightPhaseManager.Instance.ActiveTurnWaypoint_Location != Coordinate.Null)
 			{
@@ -466,7 +466,7 @@ namespace lorriRo.MapLayers
 
 		#region Scratch
 
-		private bool _FindScreenLocationToWaypoint(Map.Map map, Waypoint startWP, Angle bearingToEndWP, Waypoint endWP,
+		private bool _FindScreenLocationToWaypoint(Map map, Waypoint startWP, Angle bearingToEndWP, Waypoint endWP,
 			Distance wpDist, Distance spacing, ref Point screenLoc, bool aggressive)
 		{
 			// In non-aggressive mode, the leg must be at least three times the label spacing long.
@@ -500,7 +500,7 @@ namespace lorriRo.MapLayers
 
 		private void _RenderAirwayLabels()
 		{
-			var map = Map.Map.Instance;
+			var map = Map.Instance;
 			if (map.MapInfo.ZoomLevel >= 23)
 			{
 				return;
@@ -616,7 +616,7 @@ namespace lorriRo.MapLayers
 
 		#endregion
 
-		private static Point FindScreenXY(Map.Map map, Coordinate coord)
+		private static Point FindScreenXY(Map map, Coordinate coord)
 		{
 			int x, y;
 			if (s_UsePreciseXY)
@@ -632,7 +632,7 @@ namespace lorriRo.MapLayers
 		}
 
 		#region Render the edited Waypoint
-		public void RenderEditedWaypoint(Map.Graphics g)
+		public void RenderEditedWaypoint(Graphics g)
 		{
 			if (g == null || _lastMap == null || Route == null || _lastEditedWaypoint == null)
 			{
@@ -681,7 +681,7 @@ namespace lorriRo.MapLayers
 				);
 		}
 
-		private void RenderCrossHairs(Map.Graphics solidG, int radius, Map.Map map)
+		private void RenderCrossHairs(Graphics solidG, int radius, Map map)
 		{
 			// Render cross-hairs around editing waypoint
 			iPen red = iPens.Red_Width5;
@@ -953,7 +953,7 @@ namespace lorriRo.MapLayers
 
 		#region etc methods
 
-		private bool _RenderLines(Map.Map map, Map.Drawing.BitmapGraphics gpx, bool isThin,
+		private bool _RenderLines(Map map, Map.Drawing.BitmapGraphics gpx, bool isThin,
 			Map.Drawing.BitmapGraphics gpxT)
 		{
 			var coordPts = new List<Coordinate>();
@@ -1365,7 +1365,7 @@ namespace lorriRo.MapLayers
 			return true;
 		}
 
-		private bool _RenderMarkers(Map.Map map, Map.Drawing.BitmapGraphics solidG, bool isThin)
+		private bool _RenderMarkers(Map map, Map.Drawing.BitmapGraphics solidG, bool isThin)
 		{
 			_altitudeChangeMarkers.Clear();
 			var altChanges = new List<Waypoint.RouteSegment>(_route.GetSegments());
@@ -1440,7 +1440,7 @@ namespace lorriRo.MapLayers
 			return true;
 		}
 
-		private bool _RenderEndpoints(Map.Map map, Map.Drawing.BitmapGraphics gpx, bool isThin,
+		private bool _RenderEndpoints(Map map, Map.Drawing.BitmapGraphics gpx, bool isThin,
 			Map.Drawing.BitmapGraphics gpxT)
 		{
 			var isSettingMapAlt = UI.Instance.IsSettingAltitudeMapMode;
@@ -1865,7 +1865,7 @@ namespace lorriRo.MapLayers
 
 		private void _DrawRouteAltitudes()
 		{
-			var map = Map.Map.Instance;
+			var map = Map.Instance;
 			var isSettingMapAlt = UI.Instance.IsSettingAltitudeMapMode;
 
 			string lastAlt = null;
@@ -2119,13 +2119,13 @@ namespace lorriRo.MapLayers
 					divisor = 14;
 				}
 
-				var renderOpaque = Map.Map.Instance.ImageManager.BaseCanvas;
+				var renderOpaque = Map.Instance.ImageManager.BaseCanvas;
 				iFont.Drawing.DrawTextOutlined(txt, fnt, renderOpaque, fntColor, fntColorOutline, x, y, outlineThickness);
 				// Forced labels (selected or vertical speed) are also stamped on the transparent
 				// overlay. Others go only to the base canvas.
 				if (isForced)
 				{
-					iFont.Drawing.DrawTextOutlined(txt, fnt, Map.Map.Instance.TransOverlayG.Canvas, fntColor, fntColorOutline, x, y, outlineThickness);
+					iFont.Drawing.DrawTextOutlined(txt, fnt, Map.Instance.TransOverlayG.Canvas, fntColor, fntColorOutline, x, y, outlineThickness);
 				}
 			}
 		}
@@ -2156,7 +2156,7 @@ namespace lorriRo.MapLayers
 				get { return Segment.AltitudeRisePerKFeet._QuarterFeet >= 0; }
 			}
 
-			public AltitudeChangeMarker(Map.Map map, Waypoint.RouteSegment segment, bool markStart)
+			public AltitudeChangeMarker(Map map, Waypoint.RouteSegment segment, bool markStart)
 			{
 				Segment = segment;
 				MarksStart = markStart;

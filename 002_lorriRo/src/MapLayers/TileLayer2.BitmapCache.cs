@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using static lorriRo.Platform;
-using Utilities = lorriRo.Platform.Utilities;
-using Bitmap = lorriRo.Platform.Bitmap;
+using Utilities = lorriRo.Utilities;
 using SkiaSharp;
 
 namespace lorriRo.MapLayers
