@@ -379,10 +379,10 @@ namespace lorriRo
         {
             _bootLog.Add(".Load GeorefPlate Layer");
 
-            GeorefPlateLayer _airportDiagramLayer = new GeorefPlateLayer(VectorLayerType.AirportDiagrams, Constants.Width, Constants.Height);
+            Charts.GeorefPlateLayer _airportDiagramLayer = new Charts.GeorefPlateLayer(VectorLayerType.AirportDiagrams, Constants.Width, Constants.Height);
             _AddVectorLayer(VectorLayerType.AirportDiagrams, _airportDiagramLayer);
 
-            GeorefPlateLayer _plateOverlayLayer = new GeorefPlateLayer(VectorLayerType.PlateOverlay, Constants.Width, Constants.Height);
+            Charts.GeorefPlateLayer _plateOverlayLayer = new Charts.GeorefPlateLayer(VectorLayerType.PlateOverlay, Constants.Width, Constants.Height);
             _AddVectorLayer(VectorLayerType.PlateOverlay, _plateOverlayLayer);
 
 
@@ -447,7 +447,7 @@ namespace lorriRo
 
         private void _SetupRealPlanLayers()
         {
-            Visualizer realPlan2D = new Visualizer();
+            RealPlan.Visualizer realPlan2D = new RealPlan.Visualizer();
 
             _AddVectorLayer(VectorLayerType.RealPlan, realPlan2D);
         }

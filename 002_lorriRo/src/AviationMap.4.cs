@@ -9,9 +9,9 @@ using lorriRo.Forms;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
 using SkiaSharp;
-using Map = Core.Maps.Map;
-using MapProjection = Core.Maps.MapProjection;
-using VectorLayer = Core.Maps.Map.VectorLayer;
+using Map = lorriRo.Map;
+using MapProjection = lorriRo.MapProjection;
+using VectorLayer = lorriRo.Map.VectorLayer;
 using Point = System.Drawing.Point;
 using PointF = System.Drawing.PointF;
 
@@ -831,7 +831,7 @@ public partial class AviationMap
 			this.DrawComplete?.Invoke();
 			Core.Util.DebugTimer.EndEvent("RenderInstruments");
 		});
-		Core.Maps.Map.Renderer.SetTasksReady("RenderInstrMode");
+		Map.Renderer.SetTasksReady("RenderInstrMode");
 		Renderer.SetTasksReady("RenderInstrMode");
 	}
 

@@ -56,7 +56,7 @@ namespace lorriRo
 
 		public abstract bool GetFirstFile( string filenameStart, out string filename, ref byte[] bytes, out int dataLength );
 		public abstract string GetFirstFilename( string filenameStart );
-		internal abstract GeoRefData GetGeoRefData( string filename );
+		internal abstract Charts.GeoRefData GetGeoRefData( string filename );
 		public abstract bool IsLoaded { get; }
 
 		internal CoarseDate ActivationDate { get; set; }
@@ -496,7 +496,7 @@ namespace lorriRo
 				throw new System.Exception( "CondoFile.FileIndex.GetFirstFilename() - not supported" );
 			}
 
-			internal override GeoRefData GetGeoRefData( string filename )
+			internal override Charts.GeoRefData GetGeoRefData( string filename )
 			{
 				throw new System.Exception( "CondoFile.FileIndex.GetGeoRefData() - not supported" );
 			}
@@ -681,7 +681,7 @@ namespace lorriRo
 			{
 				throw new System.Exception( "CondoFile.FileIndex.GetFirstFilename() - not supported" );
 			}
-			internal override GeoRefData GetGeoRefData( string filename )
+			internal override Charts.GeoRefData GetGeoRefData( string filename )
 			{
 				throw new System.Exception( "CondoFile.FileIndex.GetGeoRefData() - not supported" );
 			}
@@ -971,7 +971,7 @@ namespace lorriRo
 				}
 			}
 
-			internal override GeoRefData GetGeoRefData( string filename )
+			internal override Charts.GeoRefData GetGeoRefData( string filename )
 			{
 				byte[] bytes = null;
 				using( MemoryStream stream = GetFile( filename, ref bytes ) ) {
@@ -980,7 +980,7 @@ namespace lorriRo
 						return null;
 					}
 					using( BinaryReader reader = new BinaryReader( stream ) ) {
-						var grData = new GeoRefData();
+						var grData = new Charts.GeoRefData();
 						grData.BinDeserialize( reader );
 						return grData;
 					}
@@ -1408,11 +1408,11 @@ namespace lorriRo
 					public int StartPosition;
 					public int DataLength;
 					public string Name;
-					public GeoRefData GeoRefData;
+					public Charts.GeoRefData GeoRefData;
 
 					public byte NameLength { get { return (byte)Name.Length; } }
 					public int SerializedByteSize { get { return GetSerializedByteSize( Name, GeoRefData ); } }
-					public static int GetSerializedByteSize( string name, GeoRefData grData )
+					public static int GetSerializedByteSize( string name, Charts.GeoRefData grData )
 					{
 						// 10 fixed bytes: two Int32 fields, a name-length byte and the geo-ref
 						// flag byte. Then one byte per name char, plus any geo-ref data.
@@ -1453,7 +1453,7 @@ namespace lorriRo
 						item.Name = Encoding.ASCII.GetString( s_NameBytes, 0, nameLen );
 						bool hasGeoRefData = reader.ReadBoolean();
 						if( hasGeoRefData ) {
-							var grData = new GeoRefData();
+							var grData = new Charts.GeoRefData();
 							grData.BinDeserialize( reader );
 							item.GeoRefData = grData;
 						}
@@ -2391,7 +2391,7 @@ namespace lorriRo
 				}
 			}
 
-			internal override GeoRefData GetGeoRefData( string filename )
+			internal override Charts.GeoRefData GetGeoRefData( string filename )
 			{
 				foreach( var idxItem in Index.Items ) {
 					if( idxItem.Name == filename ) {
@@ -2528,7 +2528,7 @@ namespace lorriRo
 			public class DataItemEntry
 			{
 				public string Name;
-				public GeoRefData GeoRefData;
+				public Charts.GeoRefData GeoRefData;
 				public byte[] Data;
 
 				public override string ToString()

@@ -11,7 +11,7 @@ namespace lorriRo.Application
 {
     partial class AppLogic
     {
-        void _SetPicPlateOptionsEnabled(GeorefPlateLayer cl)
+        void _SetPicPlateOptionsEnabled(Charts.GeorefPlateLayer cl)
         {
             // Plate options start enabled when the user chose them or when a visible on-screen
             // georeferenced plate is showing, outside the plate browser and instrument panel, and

@@ -14,12 +14,9 @@ using lorriRo.MapLayers;
 using SkiaSharp; 
 using AltitudeUnits = FlightPlan.Route.Waypoint.AltitudeUnits;
 using WaypointType = FlightPlan.Route.Waypoint.WaypointType;
-using CenterGeoInfo = MapLayers.LocalTraffic.NetworkRecorder.CenterGeoInfo;
-using ChartClosestMatch = Charts.Controller.ChartClosestMatch;
 using Debug = System.Diagnostics.Debug;
 using DialogResult = lorriRo.Forms.DialogResult;
 using FlightPlanList = System.Collections.Generic.List<FlightPlan.Plan>;
-using OnDownloadFinishedDelegate = Charts.DownloadHelpers.VfrMapPackager.OnDownloadFinishedDelegate;
 
 namespace lorriRo.Application
 {

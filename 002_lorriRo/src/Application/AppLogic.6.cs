@@ -255,7 +255,7 @@ namespace lorriRo.Application
                         }
                         else if (line.StartsWith("PLT|"))
                         {
-                            item = FileSet.Deserialize(reader, line);
+                            item = Charts.FileSet.Deserialize(reader, line);
                         }
                         else if (line.StartsWith("SKETCH|"))
                         {
@@ -332,9 +332,9 @@ namespace lorriRo.Application
                     text = code + " - Airport Info";
                     icon = Constants.ImagesDir+"Airport.png";
                 }
-                else if (item is FileSet)
+                else if (item is Charts.FileSet)
                 {
-                    FileSet itemChart = (FileSet)item;
+                    Charts.FileSet itemChart = (Charts.FileSet)item;
 
                     // Without an IFR license only diagrams are listed. Legends are never listed.
                     if (!isIfrLicense && !itemChart.IsDiagram || itemChart.IsLegend)
@@ -366,9 +366,9 @@ namespace lorriRo.Application
                 itemAirport = itemAirport.Load() as AirportHistoryItem;
                 UI.Instance.ShowContextOptions(itemAirport.ActiveAirport.Location, itemAirport.ActiveAirport);
             }
-            else if (tag is FileSet)
+            else if (tag is Charts.FileSet)
             {
-                FileSet itemChart = (FileSet)tag;
+                Charts.FileSet itemChart = (Charts.FileSet)tag;
                 var isLegend = itemChart.IsLegend;
                 lorriRo.Charts.Controller.SetMapModeToChart(itemChart);
             }
@@ -653,7 +653,7 @@ namespace lorriRo.Application
 
                 if (inNonRefPlatesMode)
                 {
-                    GeorefPlateLayer layer = lorriRo.Charts.Controller.ActiveLayer;
+                    Charts.GeorefPlateLayer layer = lorriRo.Charts.Controller.ActiveLayer;
                     // A plate with georeference info is treated as a georeferenced plate, which
                     // re-enables the orientation buttons below.
                     if (layer != null && layer.CurrentChart != null && layer.CurrentChart.HasGeorefInfo)
@@ -692,7 +692,7 @@ namespace lorriRo.Application
                     !AviationMap.Instance.IsSketchMode);
 
                 // Plate Browser
-                GeorefPlateLayer plateLayer = lorriRo.Charts.Controller.ActiveLayer;
+                Charts.GeorefPlateLayer plateLayer = lorriRo.Charts.Controller.ActiveLayer;
                 _SetPicPlateOptionsEnabled(plateLayer);
 
                 if (!_picNorthUp.IsOffScreen && RealPlan.Routes == null)

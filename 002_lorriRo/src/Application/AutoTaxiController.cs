@@ -294,7 +294,7 @@ namespace lorriRo.Application
                     if (!_isDiagramOrRealViewMode && airport.IsValid) 
                     {
                         {
-                            AirportCharts charts = AirportCharts.CreateDiagramsOnly(
+                            Charts.AirportCharts charts = Charts.AirportCharts.CreateDiagramsOnly(
                                                             airport.AirportCode.StringValue,airport.State);
 
                             bool diagramExists = false;

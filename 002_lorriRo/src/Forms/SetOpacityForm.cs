@@ -13,7 +13,7 @@ namespace lorriRo.Forms {
         /// form is current through Instance rather than on a particular form.
         /// </summary>
         static SetOpacityForm() {
-            GeorefPlateLayer.PlateOverlay.ChartChanged += PlateOverlay_ChartChanged;
+            Charts.GeorefPlateLayer.PlateOverlay.ChartChanged += PlateOverlay_ChartChanged;
             CurrentState.AviationMap.MapModeChanged += AviationMap_ModeChanged;
             CurrentState.IsNightModeChanged         += AviationMap_ModeChanged;
         }
@@ -38,9 +38,9 @@ namespace lorriRo.Forms {
         /// Only acts when the panel is editing a plate layer. It stays open only while a chart is
         /// loaded whose plural class name matches OpacityFormChartClass; otherwise it closes.
         /// </summary>
-        private static void PlateOverlay_ChartChanged(GeorefPlateLayer layer) {
-            if(Instance == null || !(Instance.OpacitySetter is GeorefPlateLayer)) return;
-            if(layer.CurrentChart != null && GeorefPlateLayer.OpacityFormChartClass == layer.CurrentChart.ChartClassNamePlural) return;
+        private static void PlateOverlay_ChartChanged(Charts.GeorefPlateLayer layer) {
+            if(Instance == null || !(Instance.OpacitySetter is Charts.GeorefPlateLayer)) return;
+            if(layer.CurrentChart != null && Charts.GeorefPlateLayer.OpacityFormChartClass == layer.CurrentChart.ChartClassNamePlural) return;
             SetOpacityForm.HideForm(Instance.OpacitySetter);
         }
 

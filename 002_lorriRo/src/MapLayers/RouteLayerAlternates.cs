@@ -4,12 +4,9 @@ using System.Linq;
 using System.Drawing;
 
 using lorriRo.Forms;
-using lorriRo.Maps;
-using lorriRo.Maps.Drawing;
+using static lorriRo.Map.Drawing;
 using static lorriRo.Utilities;
-using MapExtensions = lorriRo.Maps.MapExtensions;
 
-using AviationMap = lorriRo.Maps.AviationMap;
 
 // --------------------------------------------------
 
@@ -273,7 +270,7 @@ namespace lorriRo.MapLayers
 
 				coords.Add(waypoint.Location);
 
-				LineType lt = waypoint.LineTypeToThisLocation;
+				Waypoint.RouteLineFlags lt = waypoint.LineTypeToThisLocation;
 
 				Waypoint.TurnInfo turnConfig = null;
 
