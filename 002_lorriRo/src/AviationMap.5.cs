@@ -146,7 +146,7 @@ namespace lorriRo {
                         var autoTrackIntervalMsec = this.AutoTrackIntervalMsec;
                         var autoTrack = this.AutoTracking == AutoTrackMode.Enabled ||
                                         inMotion && this.AutoTracking == AutoTrackMode.EnabledWhenInMotion;
-                        if (inMotion && this.CurrentState.Settings.MapOrientation == Map.OrientationMode.TrackUp) {
+                        if (inMotion && CurrentState.Settings.MapOrientation == Map.OrientationMode.TrackUp) {
                             // In TrackUp with the aircraft moving, auto-tracking is forced on as
                             // long as the aircraft is inside the extended bounds of the map
                             // already shown.

@@ -494,7 +494,7 @@ namespace lorriRo
 							// happened, and, in map modes above P1, until TileLayer2 has had its
 							// first render. Once false, it is never set back to true here.
 							IsLoadingText = AvMap.RenderGisMapCount < 1 ||
-							                TileLayer2.IsAwaitingFirstRender && AvMap.MapModeType > MapModeType.P1;
+							                TileLayer2.IsAwaitingFirstRender && AvMap.MapModeType > AviationMap.ModeType.P1;
 						}
 
                         // Blitting happens every frame, even when neither the UI nor the map

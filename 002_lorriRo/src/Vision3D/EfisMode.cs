@@ -617,14 +617,14 @@ namespace lorriRo.Vision3D
             // rotation matches the 3D view direction.
             map.EfisTrackUpAngle = Angle.FromRadians(-1 * (cam.Facing + MathUtil.HalfPi));
 
-            if (map.Orientation != AviationMap.OrientationMode.NoRotation)
+            if (map.Orientation != Map.OrientationMode.NorthUp)
                 map.Rotation = map.EfisTrackUpAngle;
             else
                 EFIS.RotationSinceLastMapRender = 0;
             
             // Rotating the map moves the screen position of the focal point. The earlier focal
             // coordinate is set again so the map turns around it.
-            if (map.Orientation != AviationMap.OrientationMode.NoRotation)
+            if (map.Orientation != Map.OrientationMode.NorthUp)
             {
                 if (map.TrackingAirplane)
                     map.SetModifiedCenterLocation(coord);
