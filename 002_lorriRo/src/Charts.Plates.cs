@@ -791,7 +791,7 @@ namespace lorriRo
 			public bool IsOnScreen { get; private set; }
 			public float ScreenCoverageRatio { get; private set; }
 
-			private void _CalculateOnScreenCoverage(BasicMap.Map map)
+			private void _CalculateOnScreenCoverage(Map map)
 			{
 				if (IsOnScreen && CurrentChart.LastRenderedGeoArea != null)
 				{
@@ -976,7 +976,7 @@ namespace lorriRo
 			}
 
 
-			public override void Render(BasicMap.Map map)
+			public override void Render(Map map)
 			{
 				IsLastLoadedChart_NonGeoRef = null;
 
