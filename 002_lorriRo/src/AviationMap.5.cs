@@ -4,7 +4,7 @@ using System.Linq;
 using System.Drawing;
 using System.Threading;
 using lorriRo.Data;
-using lorriRo.GPS;
+using static lorriRo.GPS;
 using static lorriRo.NavDB;
 using lorriRo.MapLayers;
 using Microsoft.Maui.Graphics.Platform;

@@ -8,7 +8,7 @@ using lorriRo.Elevations;
 using lorriRo.MapControls;
 
 using System.Threading;
-using GPS;
+using static lorriRo.GPS;
 using Plugin.InAppBilling;
 using static lorriRo.Application.MainMenuController;
 using static lorriRo.Employees.Informant;

@@ -720,7 +720,7 @@ namespace lorriRo
 
           // Location and rendering are paused only on the ground, during taxi or earlier or below
           // 100 ft AGL; in flight they keep running in the background.
-          if ((FlightPhaseManager.Instance.CurrentPhase <= FlightPhaseManager.FlightPhase.Taxiing) || (CurrentState.Aircraft.AGL.Feet < 100))
+          if ((FlightPhaseManager.Instance.CurrentPhase <= FlightPhase.Taxiing) || (CurrentState.Aircraft.AGL.Feet < 100))
           {
             Log.Info("Application Paused while on ground.  Pausing Location Services and Rendering.");
             _wasPaused = true;

@@ -924,7 +924,7 @@ namespace lorriRo
 					}
 				}
 
-				if (DemoController.DemoMode != DemoStates.None)
+				if (DemoController.DemoMode != DemoController.DemoModeEnum.off)
 				{
 					FlightPhaseManager.Instance.Reset();
 					DemoController.TerminateDemoMode();

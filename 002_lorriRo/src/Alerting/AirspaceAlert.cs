@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading;
+using static lorriRo.RouteData;
 
 
 namespace lorriRo.Alerting;

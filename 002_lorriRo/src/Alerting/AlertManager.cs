@@ -119,7 +119,7 @@ namespace lorriRo.Alerting
         {
             // Shared projection route data; the cast yields null if the stored route is of another
             // type.
-            RouteData = RouteData.GetExisting(RouteData.RouteType.CurrentProjection) as RouteData.RouteData_CurrentProjection;
+            RouteData = lorriRo.RouteData.GetExisting(lorriRo.RouteData.RouteType.CurrentProjection) as RouteData.RouteData_CurrentProjection;
             _timeForNextAlertUpdate = Time.Zero;
 
             UI.Instance.AlertsForm_Painted += _OnAlertFormPainted;
@@ -137,6 +137,44 @@ namespace lorriRo.Alerting
         private void _OnAlertFormPainted(IForm form)
         {
             _UpdateSounds();
+        }
+
+        /// <summary>
+        /// Runs every TimerInterval. Alerts are rebuilt every AlertsUpdateInterval, and at once
+        /// when the aircraft leaves or returns to the ground. A tick that comes while the last
+        /// one still runs, or while paused in the background, does nothing.
+        /// </summary>
+        private void _TimerCallbackFunc(object sender, EventArgs e)
+        {
+            if (_inCallback || IsPaused)
+            {
+                return;
+            }
+
+            _inCallback = true;
+            try
+            {
+                var now = Time.ApplicationTime;
+                bool isOnGround = FlightPhaseManager.Instance.CurrentPhase <= FlightPhase.Takeoff;
+
+                if (now >= _timeForNextAlertUpdate || isOnGround != _wasOnGround)
+                {
+                    string reason = (isOnGround != _wasOnGround) ? "PhaseChanged" : "Timer";
+                    _wasOnGround = isOnGround;
+                    _timeForNextAlertUpdate = now + Time.FromMilliseconds(AlertsUpdateInterval);
+                    _timeOfLastQuery = Environment.TickCount;
+
+                    _UpdateAlerts(reason);
+                }
+            }
+            catch (Exception exc)
+            {
+                Log.WarnLimited("AlertManager._TimerCallbackFunc() - exception: {0}", exc);
+            }
+            finally
+            {
+                _inCallback = false;
+            }
         }
 
         /// <summary>

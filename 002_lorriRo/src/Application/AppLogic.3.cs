@@ -737,7 +737,7 @@ namespace lorriRo.Application
                 // Possible Buttons
                 // Sketch on the map has a different set of buttons, which take over the bottom right corner                                                  
                 var sketchMgr = SketchModeManager.Instance;
-                bool isSketchMode = sketchMgr.Mode != SketchMapMode.None;
+                bool isSketchMode = sketchMgr.Mode != SketchMode.Off;
                 // Sketch buttons fill the slots from 0 in order: exit, pen, highlighter, then the
                 // layout's edit buttons, then pan.
                 if (isSketchMode)

@@ -8,7 +8,7 @@ using lorriRo.Forms;
 using lorriRo.Sketching;
 using WaypointList = System.Collections.Generic.List<FlightPlan.Waypoint>;
 using static lorriRo.NavDB;
-using GPS;
+using static lorriRo.GPS;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
 using SkiaSharp; 

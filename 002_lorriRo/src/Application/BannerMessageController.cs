@@ -214,7 +214,7 @@ namespace lorriRo.Application
 
             if (!isMsgHidden)
             {
-                isMsgHidden = UI.Instance.IsPlateBrowserShowing || SketchModeManager.Instance.Mode != SketchupMode.Off;
+                isMsgHidden = UI.Instance.IsPlateBrowserShowing || SketchModeManager.Instance.Mode != SketchMode.Off;
             }
 
             if (_isShowingGpsMsg)

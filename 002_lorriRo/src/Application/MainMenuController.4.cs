@@ -8,7 +8,7 @@ using lorriRo.Platforms;
 using lorriRo.SerialDevices;
 using Time = IntegerFloats.Time;
 using System.IO;
-using GPS;
+using static lorriRo.GPS;
 using IntegerFloats;
 using lorriRo.MapLayers;
 using lorriRo.Forms;

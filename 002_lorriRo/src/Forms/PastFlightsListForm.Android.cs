@@ -6,7 +6,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 
 using lorriRo.Controls;
-using GPS;
+using static lorriRo.GPS;
 using Android.App;
 using Android.Content;
 using Android.Net;

@@ -6,6 +6,7 @@ using System.Linq;
 
 using SkiaSharp;
 using lorriRo.SKExtensions;
+using static lorriRo.GPS;
 
 namespace lorriRo.MapLayers
 {

@@ -9,7 +9,7 @@ using lorriRo.Data;
 using lorriRo.Application;
 using Android.Bluetooth;
 using static lorriRo.Utilities;
-using GPS;
+using static lorriRo.GPS;
 
 namespace lorriRo.SerialDevices
 {
@@ -64,7 +64,7 @@ namespace lorriRo.SerialDevices
         private int _wplIncrementer;
         private int _rteIncrementer;
 
-        public NmeaOutputController(GPS.GPS gps, XmlFileRepository<NmeaOutputPortSettings> portSettingsRepository)
+        public NmeaOutputController(GPS gps, XmlFileRepository<NmeaOutputPortSettings> portSettingsRepository)
         {
             // With every output path disabled, the controller stays inert. No GPS handler is
             // registered, no thread loop is created, and the repository stays null, which makes
@@ -822,12 +822,12 @@ namespace lorriRo.SerialDevices
 
         private string[] GetGPGLL(ref string[] sentence)
         {
-            if (!GPS.GPS.Instance.HasFix)
+            if (!GPS.Instance.HasFix)
             {
                 return null;
             }
 
-            Coordinate loc = GPS.GPS.Instance.Location;
+            Coordinate loc = GPS.Instance.Location;
             if (loc.IsNull)
             {
                 return null;
@@ -849,14 +849,14 @@ namespace lorriRo.SerialDevices
 
         private string[] GetGPVTG(ref string[] sentence)
         {
-            if (!GPS.GPS.Instance.HasFix || !GPS.GPS.Instance.Course.HasValue || !GPS.GPS.Instance.Speed.HasValue)
+            if (!GPS.Instance.HasFix || !GPS.Instance.Course.HasValue || !GPS.Instance.Speed.HasValue)
             {
                 return null;
             }
 
-            Angle course = (Angle)GPS.GPS.Instance.Course;
-            Angle magHeading = Utilities.Geo.ConvertTrueToMagnetic(course, GPS.GPS.Instance.Location);
-            int speedKnots = GPS.GPS.Instance.Speed.Value.Knots;
+            Angle course = (Angle)GPS.Instance.Course;
+            Angle magHeading = Utilities.Geo.ConvertTrueToMagnetic(course, GPS.Instance.Location);
+            int speedKnots = GPS.Instance.Speed.Value.Knots;
             // Speed in knots is an integer, so km/h is rounded from whole knots. For example, 100
             // kn × 1.852 = 185.2, which gives "185.0,K".
             int speedKmh = (int)Math.Round(speedKnots * 1.852);

@@ -825,7 +825,7 @@ namespace lorriRo.Sketching
 				}
 			}
 
-			map.ImageManager.BaseImageG.Clear(blank._Color);
+			map.ImageManager.BaseImageG.Clear(blank.CurrentColor);
 			Map.RenderResults rs	= map.Render(rr);
 
 			if (!realRender)
