@@ -56,8 +56,8 @@ namespace lorriRo
 		public Speed			DescendSpeed { get { return new Speed(DescendSpeedKnots); } }
 		public Speed			BestGlideSpeed { get { return new Speed(BestGlideSpeedKnots); } }
 
-		public VerticalSpeed	ClimbRate { get { return VerticalSpeed.FromFPM((double)ClimbRateFPM); } }
-		public VerticalSpeed	DescentRate { get { return VerticalSpeed.FromFPM((double)DescentRateFPM); } }
+		public VerticalSpeed	ClimbRate { get { return VerticalSpeed.FromFPM(ClimbRateFPM); } }
+		public VerticalSpeed	DescentRate { get { return VerticalSpeed.FromFPM(DescentRateFPM); } }
 		#endregion
 
 		#region --- Runway Types ---

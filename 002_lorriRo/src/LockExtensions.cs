@@ -7,9 +7,9 @@ namespace lorriRo
 	/// </summary>
 	public static class LockExtensions
 	{
-		public static bool Execute(this object lockObj, string reason, Action method, int msecTimeout)
+		public static bool Execute(this object lockObj, string reason, Action method, int toleranceMS)
 		{
-			return Lock.Execute(lockObj, reason, method, msecTimeout);
+			return Lock.Execute(lockObj, reason, method, toleranceMS);
 		}
 	}
 }

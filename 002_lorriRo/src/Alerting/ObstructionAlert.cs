@@ -4,8 +4,7 @@ using System.Text;
 
 using lorriRo.Database;
 
-using Time = iFly.Time;
-using Rect = iFly.OSDrawing.iFlyRectangle;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Alerting
 {

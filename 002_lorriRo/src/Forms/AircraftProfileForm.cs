@@ -759,7 +759,7 @@ namespace lorriRo.Forms
             }
             else
             {   // allow user to 'browse' loads
-                WBProfileForm.EditProfile(this, Profile);
+                WBProfileForm.EditProfile(this, Profile, false);
                 _RefreshForm();
             }
         }

@@ -232,10 +232,10 @@ namespace lorriRo.Forms
 		private static iColor s_TextColor2 = new iColor(iColors.Blue_Dark, iColors.Blue_Lighter_Dim);
 		private static iPen s_GroupBorder = new iPen(new iColor(iColors.Black, iColors.Gray_Lighter2),1);
 		private static Dictionary<string, AlphaBitmap> s_Icons = new Dictionary<string, AlphaBitmap>();
-		private static iFont s_LabelFont = lorriRo.solmeDex.iFonts.Tahoma14Bold;
-		private static iFont s_ValueFont = lorriRo.solmeDex.iFonts.Tahoma14Bold;
-		private static iFont s_MaxAdjFont = lorriRo.solmeDex.iFonts.Tahoma12Bold;
-		private static iFont s_ValueFont_Disabled = lorriRo.solmeDex.iFonts.Tahoma14;
+		private static iFont s_LabelFont = iFonts.Tahoma14Bold;
+		private static iFont s_ValueFont = iFonts.Tahoma14Bold;
+		private static iFont s_MaxAdjFont = iFonts.Tahoma12Bold;
+		private static iFont s_ValueFont_Disabled = iFonts.Tahoma14;
 
 		// Button Texts
 		private lorriRo.Controls.iButton BtnLeft, BtnCenter, BtnRight;
@@ -248,8 +248,8 @@ namespace lorriRo.Forms
 		/// Layout breakpoints: screens narrower than 550 drop the list name from the edit title and
 		/// shorten button labels, and screens 760 or wider show fewer initial rows.
 		/// </summary>
-		private bool _isNarrow = (lorriRo.Framework.Constants.Width < 550);
-		private bool _isWideMode = (lorriRo.Framework.Constants.Width >= 760);
+		private bool _isNarrow = (Constants.Width < 550);
+		private bool _isWideMode = (Constants.Width >= 760);
 		private bool _isDataChanged = false;
 		private Dictionary<Checklist.Group, lorriRo.Controls.iControl> _groupBoxes = new Dictionary<Checklist.Group, lorriRo.Controls.iControl>();
 		private Dictionary<Checklist.IItem, lorriRo.Controls.iTextBox> _itemBoxes = new Dictionary<Checklist.IItem, lorriRo.Controls.iTextBox>();
@@ -265,10 +265,10 @@ namespace lorriRo.Forms
 		/// Both heights are 50 scaled by the font factor. At a factor of 1.2, for example, a row is
 		/// 60 and a row with spacing is 70.
 		/// </summary>
-		private int __doubleRowHeight = (int)Math.Round((50.0f * lorriRo.solmeDex.iFonts.FontSizeFactor));
-		private int __singleRowHeight = (int)Math.Round((50.0f * lorriRo.solmeDex.iFonts.FontSizeFactor));
+		private int __doubleRowHeight = (int)Math.Round((50.0f * iFonts.FontSizeFactor));
+		private int __singleRowHeight = (int)Math.Round((50.0f * iFonts.FontSizeFactor));
 		private int _rowSpace = 10;
-		private int _xMargin = (Framework.Constants.IsCompactLayout ? 10 : 12);
+		private int _xMargin = (Constants.IsCompactLayout ? 10 : 12);
 
 
 		private string Txt_HelpMsg = "Checklist Feature Usage:" +
@@ -786,7 +786,7 @@ namespace lorriRo.Forms
 		/// </summary>
 		bool _DoesItemTextRequireTwoLines(string text)
 		{
-			var txtWidth = lorriRo.solmeDex.iFonts.GetSizedFont(s_ValueFont).MeasureText(text).Width;
+			var txtWidth = iFonts.GetSizedFont(s_ValueFont).MeasureText(text).Width;
 			bool hvLongText = (txtWidth >= this._maxItemTextWidth_SingleLine);
 			return hvLongText;
 		}
@@ -914,7 +914,7 @@ namespace lorriRo.Forms
 			// The header background reflects completion state: green when done, gray for N/A, blue
 			// when partly checked or expanded.
 			iBrush bg = GetIItemBackground(group);
-			lorriRo.Controls.iLabel label = new lorriRo.Controls.iLabel(name, groupRect, (ContentAlignment.BottomLeft | ContentAlignment.MiddleLeft), lorriRo.solmeDex.iFonts.Tahoma16Bold,
+			lorriRo.Controls.iLabel label = new lorriRo.Controls.iLabel(name, groupRect, (ContentAlignment.BottomLeft | ContentAlignment.MiddleLeft), iFonts.Tahoma16Bold,
 																	bg, iColors.UI.FormTitleBarText);
 			label.Tag = group;
 			label.BorderPen = s_GroupBorder;
@@ -1541,7 +1541,7 @@ namespace lorriRo.Forms
 		{
 			foreach (var item in group.Items)
 			{
-				item.CheckAll();
+				item.CheckAll(true);
 			}
 			// Checking everything in a nested group can complete its top section. In that case the
 			// top section is collapsed and the next one opened, instead of only relaying out.
@@ -2101,7 +2101,7 @@ namespace lorriRo.Forms
 		{
 			PopupMenu gearMenu = new PopupMenu("Select Checklist Option", Coordinate.Null, mouseLoc, this);
 			gearMenu.AddItem("Rename Checklist", null, _RenameChecklist);
-			gearMenu.AddItem("Delete this Checklist", lorriRo.Framework.Constants.ImagesDir + "Close.png", _DeleteThisChecklist);
+			gearMenu.AddItem("Delete this Checklist", Constants.ImagesDir + "Close.png", _DeleteThisChecklist);
 			gearMenu.AddItem("Help with Checklist", ImPath.UI("Information.png"), _ShowHelp);
 			gearMenu.Show();
 		}
@@ -2149,7 +2149,7 @@ namespace lorriRo.Forms
 				return;
 			}
 
-			lorriRo.Controls.iEssentials.ShareFile(filePath, "Checklist " + CurrentChecklist.Name, "text/plain");
+			iEssentials.ShareFile(filePath, "Checklist " + CurrentChecklist.Name, "text/plain");
 		}
 
 		static string TempChecklistBaseName = "temp_checklist";
@@ -2236,16 +2236,16 @@ namespace lorriRo.Forms
 
 		private static async Task<bool> _2ImportChecklist()
 		{
-			var (fStream, fileName) = await lorriRo.Controls.iEssentials.FilePicker_Pick("Select Flight Plan to Import");
+			var (fStream, fileName) = await iEssentials.FilePicker_Pick("Select Flight Plan to Import");
 			if (fStream == null)
 			{
-				lorriRo.Forms.iMessageBox.ShowModal(ActiveInstance, "Import cancelled.", "");
+				iMessageBox.ShowModal(ActiveInstance, "Import cancelled.", "");
 				return false;
 			}
 
 			using (var reader1 = new StreamReader(fStream))
 			{
-				var baseFileName = lorriRo.Framework.Utilities.Paths.GetBaseFileNameFromPath(fileName);
+				var baseFileName = Utilities.Paths.GetBaseFileNameFromPath(fileName);
 
 				var cl = Checklist.Import(reader1, baseFileName);
 				if (cl != null)
@@ -2432,7 +2432,7 @@ namespace lorriRo.Forms
 
 		iCheckBox _AddCheckbox(lorriRo.Controls.iPanel pnl, string text, int x, int y, int width, Action<iCheckBox> changeHandler, bool isChecked)
 		{
-			iCheckBox check = pnl.AddControl(new iCheckBox(text, lorriRo.solmeDex.iFonts.Tahoma14Bold, new Rectangle(x, y, width, 30), "Small"));
+			iCheckBox check = pnl.AddControl(new iCheckBox(text, iFonts.Tahoma14Bold, new Rectangle(x, y, width, 30), "Small"));
 			check.Checked = isChecked;
 			// Checkboxes are disabled in edit mode and get no change handler there, so edit mode
 			// cannot change marks.

@@ -442,7 +442,7 @@ internal class CustomWaypointListForm : iForm {
 		// The menu returns display names, so the display name is mapped back to the group's stored
 		// name.
 		string name = Group.GetNameFromDisplayName(_opTarget);
-		cl.SetGroup(name, refreshMap: false);
+		cl.SetGroup(name, true);
 	}
 
 	private void _AddNewGroup(Coordinate coord, Point point, object tag) {

@@ -7,6 +7,7 @@ using lorriRo.Application;
 using static lorriRo.Application.Settings;
 using lorriRo.Controls;
 using lorriRo.Database;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Forms
 {

@@ -1225,9 +1225,9 @@ namespace lorriRo.Forms {
 
             cs.GraphBox.Image = WBProfile.LimitsGrapher.It.GenerateGraph(
                 Profile,
-                size: new Size(cs.GraphBox.Width, cs.GraphBox.Height), 
-                margin: new PixelCount(50),
-                isSide: isSide);
+                imgSize: new Size(cs.GraphBox.Width, cs.GraphBox.Height), 
+                minGraphSpacing: new PixelCount(50),
+                isSideArm: isSide);
 
             _UpdateCalcTable(cs);
         }
@@ -1518,7 +1518,7 @@ namespace lorriRo.Forms {
         private void _EditStation(WBProfile.Station station, iTextBox tb) {
             var maxThen = station.MaxContentCount;
             var used = station.IsFuelTank && station.FixedWeight > 0;
-            if (WBProfileStationForm.EditStation(station, newItem: tb == null, isJetA:_isJetA)) {
+            if (WBProfileStationForm.EditStation(station, isNew: tb == null, isJetA:_isJetA)) {
                 if (station.IsNull) {
                     Profile.Stations.Remove(station);
                     _ReOpenThisForm();
@@ -1648,7 +1648,7 @@ namespace lorriRo.Forms {
         private void _EditCgLimit(bool isSide, WBProfile.IMoment cgLimit, iTextBox tb) {
 
             if (WBProfileMomentForm.EditMoment("Edit CG Limit", cgLimit, 
-                                newItem: tb==null, isSide)) { 
+                                isNew: tb==null, isSide)) { 
                 // A deleted or newly added limit changes the row count, so the form is rebuilt
                 // instead of updating one box.
                 if (cgLimit.IsNull || tb == null) { 

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Drawing;
 
 using lorriRo.Controls;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Forms
 {

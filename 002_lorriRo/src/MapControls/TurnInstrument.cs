@@ -75,7 +75,7 @@ namespace lorriRo.MapControls
     protected override bool _IsFlickering()
     {
       // The display never flickers on the ground, up to and including the take-off roll.
-      if ( FlightPhaseManager.Instance.CurrentPhase <= FlightPhaseManager.Phase.TakeOffRolling )
+      if ( FlightPhaseManager.Instance.CurrentPhase <= FlightPhase.Takeoff )
         return false;
 
       return _isFlickering;

@@ -52,7 +52,7 @@ namespace lorriRo.MapControls
     {
       // On the ground or without GPS altitude, the value is cleared immediately, bypassing the
       // throttle.
-      if ( CurrentState.Aircraft.FlightPhase <= FlightPhaseManager.Phase.TakeOffRolling || (!GPS.Instance.Altitude.HasValue || GPS.Instance.Altitude.Value.IsNull ))
+      if ( CurrentState.Aircraft.FlightPhase <= FlightPhase.Takeoff || (!GPS.Instance.Altitude.HasValue || GPS.Instance.Altitude.Value.IsNull ))
       {
         VerticalSpeedToTargetFPM = null;
         return VerticalSpeedToTargetFPM;

@@ -210,7 +210,7 @@ namespace lorriRo.Sketching
 		/// The icon renderer draws only the clusters in LastGroupIndices. It passes a fixed scale
 		/// of 2,000,000 into the per-cluster IsHiddenForScale test.
 		/// </summary>
-		void _RenderIcon(Map.Map map )
+		void _RenderIcon(Map map )
         {
             if(SkipIconRender)
                 return;
@@ -225,7 +225,7 @@ namespace lorriRo.Sketching
 		/// and plate layers draw in sketch mode only when their mode is active, and outside sketch
 		/// mode only if ShowSketchesOnMap is set.
 		/// </summary>
-		public override void Render(Map.Map map)
+		public override void Render(Map map)
 		{
             if(IsIconRenderer)
             {
@@ -318,7 +318,7 @@ namespace lorriRo.Sketching
         /// With GL on, drawing is queued as a render task and runs later; otherwise it runs right
         /// away. Both paths take SketchLock.
         /// </summary>
-        void _Render(Map.Map map, int mapScale, List<int> specifiedClustIndices)
+        void _Render(Map map, int mapScale, List<int> specifiedClustIndices)
         {
             if(IsGLEnabled)
                 AddRenderTask("SketchLayer", null, () => _2Render(map, mapScale, specifiedClustIndices));
@@ -327,13 +327,13 @@ namespace lorriRo.Sketching
         }
 
 
-        void _2Render(Map.Map map, int mapScale, List<int> specifiedClustIndices)
+        void _2Render(Map map, int mapScale, List<int> specifiedClustIndices)
 	    {
 			lock(SketchLock)
                 _3Render(map, mapScale, specifiedClustIndices);
 		}
 
-        void _3Render(Map.Map map, int mapScale, List<int> specifiedClustIndices)
+        void _3Render(Map map, int mapScale, List<int> specifiedClustIndices)
 	    {
             // Stored so that live stroke redraws between full renders use the same scale for line
             // widths.
@@ -466,7 +466,7 @@ namespace lorriRo.Sketching
 		/// more than half the screen. Index 0 is day, 1 is for a darkened map or an inverted plate,
 		/// and 2 is night with an inverted plate. The pad only follows night mode.
 		/// </summary>
-		iSKCanvas GetBaseCanvas( Map.Map map )
+		iSKCanvas GetBaseCanvas( Map map )
 		{
 			bool inverse;
 			uint highlighterMask;
