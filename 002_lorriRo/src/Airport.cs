@@ -762,6 +762,19 @@ namespace lorriRo
 
 
             Distance _radius;
+            /// <summary>
+            /// Distance from the airport's point to its edge: half the longest runway, or half a
+            /// helipad for shorter ones. Worked out once from MaxRunwayLength.
+            /// </summary>
+            public Distance Radius
+            {
+                get
+                {
+                    if (_radius.Feet <= 0)
+                        _radius = Distance.FromFeet(Math.Max(MaxRunwayLength.Feet, HeliPadMaxLengthFt) / 2);
+                    return _radius;
+                }
+            }
             public Distance? DiagramDiameter = null;
 
             bool? _hasDiagram;

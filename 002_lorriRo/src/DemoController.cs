@@ -11,7 +11,6 @@ using System.Threading;
 using static lorriRo.GPS;
 using Plugin.InAppBilling;
 using static lorriRo.Application.MainMenuController;
-using static lorriRo.Employees.Informant;
 
 
 namespace lorriRo
@@ -219,7 +218,7 @@ namespace lorriRo
                 // with zero speed and AGL, so the last simulated altitude is not left showing.
                 Platform.Instance.ExecuteDelayedAction(Time.FromSeconds(2), () =>
                 {
-                    Altitude alt = ElevationService.Instance.GetElevation(1, useCache: true, location: CurrentState.Gps.Location);
+                    Altitude alt = ElevationService.Instance.GetElevation(1, useFilteredData: true, coord: CurrentState.Gps.Location);
                     CurrentState.Gps.SetAltitude(alt, Time.ApplicationTime);
                     
                     CurrentState.Aircraft.Altitude = alt;
@@ -228,7 +227,7 @@ namespace lorriRo
                     CurrentState.Aircraft.AGL_Displayed = Altitude.Zero;
                     CurrentState.Aircraft.Speed = Speed.Zero;
                     CurrentState.Aircraft.AGL = Altitude.Zero;
-                    CurrentState.Aircraft.Altitude = ElevationService.Instance.GetElevation(0, useCache: false, location: CurrentState.Aircraft.Location);
+                    CurrentState.Aircraft.Altitude = ElevationService.Instance.GetElevation(0, useFilteredData: false, coord: CurrentState.Aircraft.Location);
                     GPS.Instance.RegisterUpdate(CurrentState.Gps.Location, alt, Speed.Zero, Angle.Zero, false, "SimDone");
 
                     FlightPhaseManager.Instance.Reset();
@@ -246,7 +245,7 @@ namespace lorriRo
         /// </summary>
         static void _ShowSimControls(Altitude startAlt)
         {
-            Altitude useAlt = ElevationService.Instance.GetElevation(0, useCache: true, location: CurrentState.PersistentState.CurrentLocation);
+            Altitude useAlt = ElevationService.Instance.GetElevation(0, useFilteredData: true, coord: CurrentState.PersistentState.CurrentLocation);
             var calcAlt = startAlt;
             if (startAlt.IsNull == true || calcAlt < useAlt)
             {

@@ -937,6 +937,41 @@ namespace lorriRo
             }
 			
 			/// <summary>
+			/// Picks the airport being guessed from the query results: the nearest one whose edge
+			/// is within the guessing distance, else the nearest one ahead (within 30 degrees of the
+			/// course) and within the landing distance, else none.
+			/// </summary>
+			private void _UpdateGuess( Coordinate loc )
+			{
+				Airport.Header nearby = lorriRo.Airport.Header.Null;
+				Distance nearbyDist = Distance.Null;
+				Airport.Header ahead = lorriRo.Airport.Header.Null;
+				Distance aheadDist = Distance.Null;
+
+				foreach ( var airport in this.QueryResult )
+				{
+					if ( airport.IsNull ) continue;
+
+					Distance dist = Utilities.Geo.FindDistance( loc, airport.Location, false );
+					Distance radius = airport.MoreInfo != null ? airport.MoreInfo.Radius : Distance.Zero;
+					Distance edgeDist = dist - radius;
+
+					if ( edgeDist < FlightPhaseManager.PhaseThresholds.AirportGuessingDistance )
+					{
+						if ( nearby.IsNull || dist < nearbyDist ) { nearby = airport; nearbyDist = dist; }
+					}
+					else if ( dist < FlightPhaseManager.PhaseThresholds.MaxLandingDistance + radius )
+					{
+						Angle offCourse = Angle.AbsDifference( Utilities.Geo.FindCourse( loc, airport.Location ), this.Course );
+						if ( offCourse.Degrees <= 30 && ( ahead.IsNull || dist < aheadDist ) ) { ahead = airport; aheadDist = dist; }
+					}
+				}
+
+				this.Airport = nearby.IsValid ? nearby : ahead;
+				this.DistanceToAirport = nearby.IsValid ? nearbyDist : aheadDist;
+			}
+
+			/// <summary>
 			/// Updates the distance to airport.
 			/// </summary>
 			private void _UpdateDistanceToAirport( Coordinate loc )
@@ -1260,6 +1295,54 @@ namespace lorriRo
 					Log.Error( "UpdateCurrentAirport() - failed: {0}", ex );
 				}
 			}
+
+            /// <summary>
+            /// Finds the current airport, then the airplane's relation to it: distance and course
+            /// to it, whether it is ahead, whether the airplane is inside its zone (within the
+            /// zone radius of its edge and below the guessing AGL), and the runway it lines up with.
+            /// </summary>
+            private void _UpdateCurrentAirport()
+            {
+                this._DetermineCurrentAirport();
+
+                var airport = this.CurrentAirport;
+                if ( airport.IsNull || this._gpsLocation.IsNull )
+                {
+                    this.CurrentAirportDistance = Distance.Null;
+                    this.CurrentAirportCourse = Angle.Null;
+                    this.CurrentDistanceToLandingThreshold = Distance.Null;
+                    this.IsApproachingCurrentAirport = false;
+                    this.CurrentRunway = null;
+                    this.SetIsInsideCurrentAirportZone( false, "NoAirport" );
+                    return;
+                }
+
+                this.CurrentAirportDistance = Utilities.Geo.FindDistance( this._gpsLocation, airport.Location, false );
+                this.CurrentAirportCourse = Utilities.Geo.FindCourse( this._gpsLocation, airport.Location );
+
+                var info = airport.MoreInfo;
+                Distance radius = info != null ? info.Radius : Distance.Zero;
+                bool isLow = this.AGL.IsNull || this.AGL < FlightPhaseManager.PhaseThresholds.AirportGuessingAGL;
+                this.SetIsInsideCurrentAirportZone( isLow && this.CurrentAirportDistance < FlightPhaseManager.PhaseThresholds.AirportZoneDistance + radius, airport.AirportCode.ToString() );
+
+                // Ahead: the airport lies within 90 degrees of the course and is not already under
+                // the airplane.
+                Angle offCourse = Angle.AbsDifference( this.CurrentAirportCourse, this.Aircraft.Course );
+                this.IsApproachingCurrentAirport = this.CurrentAirportDistance > radius && offCourse.Degrees < 90;
+
+                // The first runway end the candidate analysis accepts; results older than the
+                // candidate interval start over.
+                Time expiration = Time.ApplicationTime - AirportRunway.RunwayCandidateResult.ExpirationInterval;
+                AirportRunway.DirectionalRunway runway = null;
+                if ( info != null ) foreach ( var rwy in info.Runways )
+                {
+                    runway = this._AnalyzeRunwayForLanding( rwy, expiration );
+                    if ( runway != null ) break;
+                }
+
+                this.CurrentRunway = runway;
+                this.CurrentDistanceToLandingThreshold = runway != null ? runway.CandidateResult.Proximity.DistanceFromThreshold : Distance.Null;
+            }
 
             /// <summary>
             /// Picks the planned or the takeoff airport as the current airport, if one is close enough.

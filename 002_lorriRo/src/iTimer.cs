@@ -504,7 +504,7 @@ namespace lorriRo {
       }
     }
 
-    public static void ShowListForm(iTimer timerToExpand) {
+    public static void ShowListForm(iTimer timerToExpand = null) {
       if (ListForm.Instance != null) return;
 
       Platform.Instance.ExecuteOnNextTick(() => {

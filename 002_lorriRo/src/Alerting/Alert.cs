@@ -119,7 +119,7 @@ namespace lorriRo.Alerting
                     break;
 
                 case AlertType.AirportZone:
-                    MainMenuController.CollisionAlerts_SetAirportZoneMode(Coordinate.Null, point);
+                    MainMenuController.CollisionAlerts_SetAirportZoneMode(Coordinate.Null, point, null);
                     break;
 
                 case AlertType.Timer:

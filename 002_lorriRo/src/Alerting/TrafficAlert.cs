@@ -237,7 +237,7 @@ namespace lorriRo.Alerting
             Altitude myAltitude = CurrentState.PersistentState.CurrentAltitude;
             // Any report decoded more than 65 s ago is treated as stale.
             Time staleThreshold = Time.ApplicationTime - Time.FromSeconds(65);
-            int aircraftID = AircraftProfile.Current.AircraftID;
+            string aircraftID = AircraftProfile.Current.AircraftID;
 
             Lock.Execute(ReportsLock, "TrafficAlert.Update", () =>
             {
@@ -296,7 +296,7 @@ namespace lorriRo.Alerting
                 // The list is sorted by distance, nearest first, so Reports[0] is the closest
                 // target, not necessarily the most severe one.
                 Reports.Sort(_CompareAlertPriority);
-            }, toleranceMS: 300);
+            }, msecTimeout: 300);
 
             // This second sweep runs outside the lock. It also drops reports kept from earlier
             // cycles that no longer appear in the layer and so missed the stale check above.

@@ -1251,14 +1251,14 @@ namespace lorriRo.Forms {
                 this);
 
             popupMenu.AddItem<WBProfile.StationType>("Seat(s)", null,
-                WBProfile.StationType.NORMAL, _CreateNewStationType);
+                WBProfile.StationType.Seat, _CreateNewStationType);
 
             popupMenu.AddItem<WBProfile.StationType>("Storage/Compartment", null,
-                    WBProfile.StationType.STORAGE, _CreateNewStationType);
+                    WBProfile.StationType.Storage, _CreateNewStationType);
             popupMenu.AddItem<WBProfile.StationType>("Fuel Tank",
-                null, WBProfile.StationType.FUEL_TANK, _CreateNewStationType);
+                null, WBProfile.StationType.Fuel, _CreateNewStationType);
             popupMenu.AddItem<WBProfile.StationType>("Attached Equipment",
-                null, WBProfile.StationType.AUX, _CreateNewStationType);
+                null, WBProfile.StationType.Equipment, _CreateNewStationType);
             popupMenu.Show();
         }
 
