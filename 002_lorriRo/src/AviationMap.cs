@@ -549,7 +549,7 @@ namespace lorriRo
                 }
                 // Nothing is posted in Preview mode or while a sketch mode other than Normal is
                 // active, even though the text was built above.
-                if (infoText != null && this.MapModeType != AviationMap.ModeType.Preview && SketchModeManager.Instance.Mode == SketchModeManager.ModeType.Normal)
+                if (infoText != null && this.MapModeType != AviationMap.ModeType.Preview && SketchModeManager.Instance.Mode == SketchMode.Off)
                 {
                     CurrentState.App.MessageControl.AddMessage(1.7, infoText);
                 }

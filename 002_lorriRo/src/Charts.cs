@@ -228,7 +228,7 @@ namespace lorriRo
 
 				// Lists are kept 60 seconds from the Taxi phase onward and 12 seconds before it,
 				// so charts are rebuilt less often once the aircraft is moving.
-				int cacheSeconds = FlightPhaseManager.Instance.CurrentPhase >= FlightPhaseManager.PhasesOfFlight.Taxi ? 60 : 12;
+				int cacheSeconds = FlightPhaseManager.Instance.CurrentPhase >= FlightPhase.Taxi ? 60 : 12;
 				ExpirationTime = Time.ApplicationTime + Time.FromSeconds(cacheSeconds);
 			}
 

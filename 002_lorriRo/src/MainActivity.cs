@@ -974,7 +974,7 @@ If this happens, to remedy it, you must manually close lorriRo EFB and restart i
             if (!selPen.Frame.Contains(cX, cY))
             {
               AviationMap.Instance.DisqualifyNextContextOptions(true);
-              lorriRo.Sketching.SketchModeManager.IgnoreNextMouseDown = true;
+              SketchModeManager.IgnoreNextMouseDown = true;
               selPen.Close();
             }
           }

@@ -158,7 +158,7 @@ namespace lorriRo.Application
         // Rendering
         //
         public SketchModeManager Sketch { get { return SketchModeManager.Instance; } }
-        public bool IsSketchMode { get { return SketchModeManager.Instance.Mode != SketchModeManager.Modes.Off; } }
+        public bool IsSketchMode { get { return SketchModeManager.Instance.Mode != SketchMode.Off; } }
 
 
         private bool _hasAppFormStarted = false; //boolean to be true after onStart has been called

@@ -6,10 +6,10 @@ using lorriRo.Data;
 using lorriRo.MapControls;
 using lorriRo.Platforms;
 using lorriRo.SerialDevices;
-using Time = IntegerFloats.Time;
+using Time = lorriRo.Time;
 using System.IO;
 using static lorriRo.GPS;
-using IntegerFloats;
+using static lorriRo.IntegerFloats;
 using lorriRo.MapLayers;
 using lorriRo.Forms;
 

@@ -44,7 +44,7 @@ namespace lorriRo.MapControls
         {            
             // The angle is 0.9 degrees per unit above 200. Example: 300 gives 90 degrees and 0
             // gives -180 degrees. With the clamp at 350, the needle spans -180 to 135 degrees.
-            _needleAngle.TargetValue = ((_speedNow - 200) * 0.9) * MathUtil.DegreesToRadians;    // our gauge is 360 degrees, where 0 = 200 and 360 = 600
+            _needleAngle.TargetValue = MathUtil.DegreesToRadians((_speedNow - 200) * 0.9);    // our gauge is 360 degrees, where 0 = 200 and 360 = 600
         }
 
 
