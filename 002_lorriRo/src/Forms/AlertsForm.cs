@@ -434,7 +434,7 @@ namespace lorriRo.Forms
             if (CurrentState.PersistentState.AlertFormLocation != location)
             {
                 CurrentState.PersistentState.AlertFormLocation = location;
-                CurrentState.PersistentState.SaveIfNeeded(forced:true);
+                CurrentState.PersistentState.SaveIfNeeded(true);
             }
         }
 

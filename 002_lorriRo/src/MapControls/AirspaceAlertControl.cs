@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 
 using lorriRo.Forms;
-using lorriRo.Location;
 
 using Newtonsoft.Json;
 

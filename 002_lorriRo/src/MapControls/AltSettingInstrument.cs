@@ -66,7 +66,7 @@ namespace lorriRo.MapControls
 				// manual values.
 				if (this._selectedMetarPressure != null)	//No matter Manual or Auto, use this value.
 				{
-					text = _selectedMetarPressure.Pressure.DisplayString(alwaysShowFraction: false);
+					text = _selectedMetarPressure.Pressure.DisplayString();
 				}
 				else
 				{
@@ -265,7 +265,7 @@ namespace lorriRo.MapControls
 			foreach(var mp in sorted)
 			{
 				Distance dist = Utilities.Geo.FindDistance(location, mp.Metar.Location);
-				menu.AddItem<MetarPressure>((string)mp.Metar.AirportID + " / " + mp.Pressure.DisplayString(alwaysShowFraction: false) + " (" + dist.ToStringNM() + ")",
+				menu.AddItem<MetarPressure>((string)mp.Metar.AirportID + " / " + mp.Pressure.DisplayString() + " (" + dist.ToStringNM() + ")",
 						null, mp, _SelectMetar
 					);
 				if(mp.Metar.AirportID == this._lastSelectedMetarID || mp.Metar.AirportID == closestMetar)

@@ -135,7 +135,7 @@ namespace lorriRo.MapControls
 
         protected static AlphaBitmap LoadImage(string imageName)
         {
-            string filePath = MapControls.Constants.ImagesDir + "Instruments/" + imageName + ".png";
+            string filePath = Constants.ImagesDir + "Instruments/" + imageName + ".png";
             return new AlphaBitmap(filePath);
         }
 

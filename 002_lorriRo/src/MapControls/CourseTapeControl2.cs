@@ -11,6 +11,7 @@ using System.Drawing.Text;
 using SkiaSharp;
 using Color = System.Drawing.Color;
 using lorriRo.SKExtensions;
+using static lorriRo.Utilities;
 
 namespace lorriRo.MapControls
 {

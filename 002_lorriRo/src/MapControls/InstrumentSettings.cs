@@ -754,7 +754,7 @@ namespace lorriRo.MapControls
 
         private static void _CustomizeInstruments()
         {
-            UI.Instance.InstrumentConfig_Show();
+            UI.Instance.InstrumentConfig_Show(null);
         }
 
         private static void _CustomizeInstruments_CloneLayout(Coordinate coord, System.Drawing.Point point, object tag)

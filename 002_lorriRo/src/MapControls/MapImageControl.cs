@@ -1,6 +1,5 @@
 using System.Drawing;
 
-using lorriRo.Location;
 
 namespace lorriRo.MapControls
 {

@@ -627,7 +627,7 @@ namespace lorriRo.MapControls
 				this._CloseConfigForm();
 			}
 
-			Instrument inst = CurrentState.GetActiveInstrumentByType(InstrumentType.TrafficStatus);
+			InstrumentControl inst = CurrentState.GetActiveInstrumentByType(InstrumentType.TrafficStatus);
 			StatusInstr = (inst as TrafficStatusInstrument);
 			if (StatusInstr == null) {
 				// Without a status instrument one is added, centred on screen, so the radar can
