@@ -246,7 +246,7 @@ namespace lorriRo
       /// <summary>
       /// Good Great circle distance (non-precise) and don't use Slow (Trig) method for really long range
       /// </summary>
-      public static Distance FindDistance(Coordinate from, Coordinate to, bool useGreatCirclePath)
+      public static Distance FindDistance(Coordinate from, Coordinate to, bool useGreatCirclePath = true)
       {
         // Base unit differences up to 1966080 use the flat-earth estimate below, larger ones
         // switch to the great circle formula.
