@@ -986,7 +986,7 @@ public class Checklist
                 sb.Append(" (");
                 sb.Append($"'{Utilities.LimitLengthWithDots(Items[0].Text, 10)}'");
                 if (Items.Count > 2) { sb.Append(", .."); }
-                if (Items.Count > 1) { sb.Append($", '{Utilities.LimitLengthWithDots(Items.LastElement().Text, 10)}'"); }
+                if (Items.Count > 1) { sb.Append($", '{Utilities.LimitLengthWithDots(Utilities.LastElement(Items).Text, 10)}'"); }
                 sb.Append(')');
                 itemsStr = sb.ToString();
             }

@@ -14,8 +14,6 @@ using Color = System.Drawing.Color;
 
 using lorriRo.Forms;
 using lorriRo.Application;
-using Microsoft.Graphics.CanvasNS;
-using Microsoft.Graphics.Drawing;
 
 
 namespace lorriRo
