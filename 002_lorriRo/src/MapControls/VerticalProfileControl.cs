@@ -62,7 +62,7 @@ namespace lorriRo.MapControls
       // removed first so that two are never stacked.
       if ( _renderer == null || _renderer.SizeRating != sizeRating )
       {
-        _renderer = new VerticalProfileRenderer(RouteData.RouteType.CurrentProjection, Size, sizeRating );
+        _renderer = new VerticalProfileRenderer(RouteData.RouteType.CurrentProjection, Size, sizeRating, 0 );
         _renderer.MinMaxElevation = Altitude.FromFeet( 5000 );
 
         AlphaBitmap alphaBitmap = _renderer.FinalAlphaImage;
