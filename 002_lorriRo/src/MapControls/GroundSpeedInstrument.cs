@@ -66,7 +66,7 @@ namespace lorriRo.MapControls
             }
 
             // Values outside 0..350 pin the needle at the end.
-            speed = speed.Clamp(0, 350);  // please...
+            speed = MathUtil.Clamp(speed, 0, 350);  // please...
 
             // The needle target is reset only when the displayed speed changes, so an ongoing
             // animation is not restarted each frame.

@@ -241,7 +241,7 @@ namespace lorriRo.MapControls
                 }
                 int xDelta = (int)(Math.Round(_offsets.CrossPixelsPerNM * cte.InNauticalMiles));
                 // This keeps the bar inside the skew marks in both directions.
-                xDelta = xDelta.Clamp(-_offsets.CrossPixelMax, _offsets.CrossPixelMax);
+                xDelta = MathUtil.Clamp(xDelta, -_offsets.CrossPixelMax, _offsets.CrossPixelMax);
 
                 RotateImage(_routeBearingCtrImage, _routeCourse.InRadians(),
                     ScreenPixels, xDelta + 4, _offsets.BearingCtrSrcY, _offsets.BearingCtrDestXY, _offsets.BearingCtrDestXY,
