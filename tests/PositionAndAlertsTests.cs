@@ -1,6 +1,10 @@
 using System;
+using System.IO;
 using System.Text;
 using Xunit;
+#if POSITION_TESTS_IN_BUILD
+using lorriRo.Sketching;
+#endif
 
 namespace lorriRo.Tests
 {
@@ -23,5 +27,209 @@ namespace lorriRo.Tests
             Assert.Equal(new DateTime(1994, 3, 23, 12, 35, 19, DateTimeKind.Utc), NMEAHelper.DateTimeFromNMEA("123519", "230394"));
             Assert.Equal(new DateTime(2024, 7, 1, 8, 5, 2, 500, DateTimeKind.Utc), NMEAHelper.DateTimeFromNMEA("080502.50", "010724"));
         }
+
+#if POSITION_TESTS_IN_BUILD
+        // These run once GPS and the classes it joins (Coordinate, Time, CurrentState ...)
+        // compile into the build; define POSITION_TESTS_IN_BUILD in the test project then.
+        static string Signed(string body) => body + "*" + NMEAHelper.GetChecksum(new StringBuilder(body));
+
+        static GPS NewGps()
+        {
+            var gps = new GPS();
+            gps.Initialize();
+            return gps;
+        }
+
+        [Fact]
+        public void NmeaSentencesMoveTheOwnShip()
+        {
+            var gps = NewGps();
+            Coordinate reported = Coordinate.Null;
+            gps.LocationChanged += c => reported = c;
+
+            gps.Parse(Signed("$GPGGA,123519,4807.038,N,01131.000,E,2,08,0.9,545.4,M,46.9,M,,"), false, "test");
+            gps.Parse(Rmc + "*6A", false, "test");
+
+            Assert.True(gps.HasFix);
+            Assert.Equal(48.1173, gps.Location.Latitude.Degrees, 4);
+            Assert.Equal(11.5167, gps.Location.Longitude.Degrees, 4);
+            Assert.True(reported.IsEqualTo(gps.Location));
+            Assert.Equal(22, gps.Speed.Value.Knots);
+            Assert.Equal(84, gps.Course.Value.Degrees);
+            Assert.Equal(1789, gps.Altitude.Value.Feet);   // 545.4 m
+            Assert.True(gps.HasWaasLock);                   // GGA quality 2
+        }
+
+        [Fact]
+        public void NmeaSentencesThatCannotBeTrustedChangeNothingOrDropTheFix()
+        {
+            var gps = NewGps();
+            gps.Parse(Rmc + "*6A", false, "test");
+            var before = gps.Location;
+
+            gps.Parse("$GPRMC,123520,A,4907.038,N,01131.000,E,022.4,084.4,230394,003.1,W*00", false, "test");
+            Assert.True(gps.Location.IsEqualTo(before));
+
+            gps.Parse(Signed("$GPRMC,123521,V,,,,,,,230394,,"), false, "test");
+            Assert.False(gps.HasFix);
+            Assert.True(gps.SignalProblem);
+        }
+
+        [Fact]
+        public void GsaDilutionGivesTheSignalBarsUnlessIgnored()
+        {
+            var gps = NewGps();
+            gps.Parse(Rmc + "*6A", false, "test");
+
+            gps.Parse(Signed("$GPGSA,A,3,04,05,,09,12,,,24,,,,,2.5,12.0,2.1"), true, "test");
+            Assert.Equal(3, gps.SignalBars);                // ignored: a fix without accuracy
+
+            gps.Parse(Signed("$GPGSA,A,3,04,05,,09,12,,,24,,,,,2.5,12.0,2.1"), false, "test");
+            Assert.Equal(1, gps.SignalBars);
+            Assert.True(gps.SignalProblem);
+
+            gps.Parse(Signed("$GPGSA,A,3,04,05,,09,12,,,24,,,,,2.5,1.3,2.1"), false, "test");
+            Assert.Equal(4, gps.SignalBars);
+            Assert.False(gps.SignalProblem);
+        }
+
+        [Fact]
+        public void RecordedTrackSavesToTheTrailFolderAndReadsBack()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "trails" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                var gps = NewGps();
+                gps.LogFolder = dir;
+                var start = new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc);
+
+                for (int i = 0; i < 5; i++)
+                {
+                    Time.UtcNow = start.AddSeconds(2 * i);
+                    gps.RegisterUpdate(Coordinate.FromDegrees(47.0 + i * 0.01, -122.0), Altitude.FromFeet(1000 + 100 * i),
+                        Speed.FromKnots(100), Angle.FromDegrees(i < 3 ? 0 : 90), false, "test");
+                }
+
+                var files = GPS.Track.GetSortedLogFileList();
+                Assert.Single(files);
+                Assert.StartsWith("20240501100000", Path.GetFileName(files[0]));
+
+                var points = new GPS.Track().LoadFlightLog(files[0]);
+                Assert.Equal(5, points.Count);
+                Assert.Equal(47.04, points[4].Location.Latitude.Degrees, 5);
+                Assert.Equal(1400, points[4].Altitude.Feet, 1.0);
+                Assert.Equal(8000, points[4].MsecOffset);
+                Assert.Equal(start.AddSeconds(8), points[4].GetTime(start));
+
+                // The drawn trail keeps the first point and the turn only.
+                Assert.Equal(2, gps.ActiveTrack.OptimizedPoints.Count);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void ParkedAircraftRecordsNothing()
+        {
+            var gps = NewGps();
+            gps.LogFolder = null;
+            gps.RegisterUpdate(Coordinate.FromDegrees(47, -122), Altitude.FromFeet(500), Speed.FromKnots(2), Angle.Zero, false, "test");
+            Assert.Empty(gps.ActiveTrack.OptimizedPoints);
+        }
+
+        [Fact]
+        public void PlaybackMovesTheOwnShipAlongThePointsAndStopsAtTheEnd()
+        {
+            var gps = NewGps();
+            var points = new System.Collections.Generic.List<GPS.TrackPoint>
+            {
+                new GPS.TrackPoint { Location = Coordinate.FromDegrees(35.0, -97.0), Altitude = Altitude.FromFeet(3000), Speed = Speed.FromKnots(120), Course = Angle.Zero, MsecOffset = 0 },
+                new GPS.TrackPoint { Location = Coordinate.FromDegrees(35.1, -97.0), Altitude = Altitude.FromFeet(4000), Speed = Speed.FromKnots(120), Course = Angle.Zero, MsecOffset = 10000 },
+            };
+            string shown = null;
+            gps.Playback.TextSetter = s => shown = s;
+            gps.Playback.Start(points, true);
+            gps.Playback.SpeedScalar = new IntegerFloats.Scalar4 { Value = 100 };
+
+            System.Threading.Thread.Sleep(40);
+            gps.Playback.Update();
+            Assert.True(gps.Playback.IsActive);
+            Assert.InRange(gps.Location.Latitude.Degrees, 35.0001, 35.0999);
+            Assert.Equal("100x", shown);
+
+            System.Threading.Thread.Sleep(150);
+            gps.Playback.Update();
+            Assert.False(gps.Playback.IsActive);
+            Assert.Equal(35.1, gps.Location.Latitude.Degrees, 4);
+        }
+
+        [Fact]
+        public void EraseStepHidesStrokesAndUndoRedoFlipThem()
+        {
+            var stroke = new SketchCommand_Lines();
+            var erase = new SketchCommand_Erase();
+            erase.AddEraseCommand(stroke);
+
+            erase.OnRedo();
+            Assert.True(stroke.IsErased);
+            Assert.False(((ISketchCommand)stroke).ShouldBeSerialized);
+
+            erase.OnUndo();
+            Assert.False(stroke.IsErased);
+            Assert.True(((ISketchCommand)stroke).ShouldBeSerialized);
+        }
+
+        [Fact]
+        public void GpxRouteReadsBackAsNamedWaypointsInOrder()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "route" + Guid.NewGuid().ToString("N") + ".gpx");
+            File.WriteAllText(file,
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?><gpx version=\"1.1\" xmlns=\"http://www.topografix.com/GPX/1/1\"><rte>" +
+                "<rtept lat=\"47.45\" lon=\"-122.31\"><name>KSEA</name></rtept>" +
+                "<rtept lat=\"46.50\" lon=\"-122.60\"/>" +
+                "<rtept lat=\"45.59\" lon=\"-122.60\"><name>KPDX</name></rtept></rte></gpx>");
+            try
+            {
+                var list = GpxProcessor.GpxToWaypoints(GpxProcessor.LoadGpxFile(file));
+                Assert.Equal(3, list.Count);
+                Assert.Equal("KSEA", list[0].UserName);
+                Assert.Equal(46.50, list[1].Location.Latitude.Degrees, 4);
+                Assert.Equal("KPDX", list[2].UserName);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void AlertSeverityChoosesSoundAndPopUpAndInhibitionSilences()
+        {
+            var alert = new lorriRo.Alerting.AirspeedAlert();
+
+            alert.Priority = new lorriRo.Alerting.AlertPriority(lorriRo.Alerting.AlertSeverity.Critical);
+            Assert.Equal(lorriRo.Alerting.AlertSoundResponse.Squawk, alert.GetSoundResponse);
+            Assert.Equal(lorriRo.Alerting.WarningMode.PopUp, alert.GetVisualResponse);
+
+            alert.Priority = new lorriRo.Alerting.AlertPriority(lorriRo.Alerting.AlertSeverity.Inform);
+            Assert.Equal(lorriRo.Alerting.AlertSoundResponse.Ding, alert.GetSoundResponse);
+            Assert.Equal(lorriRo.Alerting.WarningMode.Disabled, alert.GetVisualResponse);
+
+            // The strongest response of all alerts wins.
+            var sound = lorriRo.Alerting.AlertSoundResponse.Squawk;
+            var visual = lorriRo.Alerting.WarningMode.Disabled;
+            alert.UpdateResponse(ref sound, ref visual);
+            Assert.Equal(lorriRo.Alerting.AlertSoundResponse.Squawk, sound);
+
+            // Inhibited at this level: silent until it escalates past it.
+            alert.InhibitionExpiration = Time.FromSeconds(60);
+            Assert.Equal(lorriRo.Alerting.AlertSoundResponse.Silent, alert.GetSoundResponse);
+            alert.Priority = new lorriRo.Alerting.AlertPriority(lorriRo.Alerting.AlertSeverity.Critical);
+            Assert.Equal(lorriRo.Alerting.AlertSoundResponse.Squawk, alert.GetSoundResponse);
+        }
+#endif
     }
 }
