@@ -7,7 +7,7 @@ using static lorriRo.Charts;
 using lorriRo.Forms;
 using lorriRo.Sketching;
 using static lorriRo.NavDB;
-using GPS;
+using static lorriRo.GPS;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
 using SkiaSharp; 

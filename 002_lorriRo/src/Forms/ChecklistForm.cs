@@ -268,7 +268,7 @@ namespace lorriRo.Forms
 		private int __doubleRowHeight = (int)Math.Round((50.0f * lorriRo.iFonts.FontSizeFactor));
 		private int __singleRowHeight = (int)Math.Round((50.0f * lorriRo.iFonts.FontSizeFactor));
 		private int _rowSpace = 10;
-		private int _xMargin = (Framework.Constants.IsCompactLayout ? 10 : 12);
+		private int _xMargin = (Constants.IsCompactLayout ? 10 : 12);
 
 
 		private string Txt_HelpMsg = "Checklist Feature Usage:" +
@@ -1541,7 +1541,7 @@ namespace lorriRo.Forms
 		{
 			foreach (var item in group.Items)
 			{
-				item.CheckAll();
+				item.CheckAll(true);
 			}
 			// Checking everything in a nested group can complete its top section. In that case the
 			// top section is collapsed and the next one opened, instead of only relaying out.
