@@ -5,14 +5,14 @@ using System.Linq;
 using System.Text;
 using lorriRo.Controls;
 
-using Naming = iFly.FlightPlan.FiledPlan.Naming;
-using Storage = iFly.FlightPlan.FiledPlan.Storage;
-using Timing = iFly.FlightPlan.FiledPlan.Timing;
+using Naming = lorriRo.FlightPlan.FiledPlan.Naming;
+using Storage = lorriRo.FlightPlan.FiledPlan.Storage;
+using Timing = lorriRo.FlightPlan.FiledPlan.Timing;
 using iFFPForm = lorriRo.Forms.FlightPlanFilingForm;
-using iFPFiled = iFly.FlightPlan.FiledPlan;
-using iMisc = iFly.Utilities;
+using iFPFiled = lorriRo.FlightPlan.FiledPlan;
+using iMisc = lorriRo.Utilities;
 
-using Paths = iFly.Utilities.Paths;
+using Paths = lorriRo.Utilities.Paths;
 
 
 namespace lorriRo.Forms

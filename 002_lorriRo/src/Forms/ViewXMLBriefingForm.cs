@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using lorriRo.Controls;
 
-using Timing = iFly.FlightPlan.FiledPlan.Timing;
+using Timing = lorriRo.FlightPlan.FiledPlan.Timing;
 
 
 namespace lorriRo.Forms

@@ -5,7 +5,7 @@ using System.IO;
 using lorriRo.Data;
 using lorriRo.Database;
 using static lorriRo.Utilities;
-using Log = iFly.GetLog;
+using Log = lorriRo.Log;
 using IOPath = System.IO.Path;
 
 #if __MOBILE__ || __CROSSPLAT__

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 
 using static lorriRo.Utilities;
-using Log       = iFly.GetLog;
+using Log       = lorriRo.Log;
 using IOPath    = System.IO.Path;
 
 #if __MOBILE__ || __CROSSPLAT__

@@ -1,6 +1,6 @@
 using static lorriRo.Utilities;
 using IOPath = System.IO.Path;
-using Log    = iFly.GetLog;
+using Log    = lorriRo.Log;
 
 #if __MOBILE__ || __CROSSPLAT__
 using TextWriter = System.IO.StreamWriter;

@@ -3,7 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Drawing;
 
-using Utilities = iFly.Gadget.Utilities;
+using Utilities = lorriRo.Utilities;
 
 namespace lorriRo.Updating
 {

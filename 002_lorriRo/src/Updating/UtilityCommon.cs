@@ -8,7 +8,7 @@ using System.Drawing.Text;
 using System.Drawing.Imaging;
 using System.Diagnostics.CodeAnalysis;
 
-using Utilities = iFly.Gadget.Utilities;
+using Utilities = lorriRo.Utilities;
 
 #if MOBILE
 using SkiaSharp;
