@@ -455,5 +455,151 @@ namespace lorriRo
 
 			return builder.ToString();
 		}
+
+		#region Direct downloads
+		/// <summary>
+		/// Set to stop the downloads in progress; each one ends (failed) at its next block.
+		/// </summary>
+		public static bool IsCancelRequested { get; set; }
+
+		/// <summary>
+		/// Downloads a file into memory. Returns null when it fails; status is then the HTTP
+		/// status the server answered with, or the WebExceptionStatus when none came.
+		/// useWebClient is kept for the callers: every download goes through HttpWebRequest.
+		/// </summary>
+		public static Stream DownloadFileStream(string url, out int status, bool suppressNotifications, bool useWebClient, int timeOutMilliseconds = 45000)
+		{
+			status = 0;
+			try
+			{
+				var request = (HttpWebRequest)WebRequest.Create(url);
+				request.Method = "GET";
+				request.Timeout = timeOutMilliseconds;
+				using (var response = (HttpWebResponse)request.GetResponse())
+				using (Stream input = response.GetResponseStream())
+				{
+					status = (int)response.StatusCode;
+					var memory = new MemoryStream();
+					_CopyUnlessCancelled(input, memory);
+					memory.Position = 0;
+					return memory;
+				}
+			}
+			catch (WebException ex)
+			{
+				var httpResponse = ex.Response as HttpWebResponse;
+				status = httpResponse != null ? (int)httpResponse.StatusCode : (int)ex.Status;
+				if (!suppressNotifications)
+					Log.Warn("Downloader.DownloadFileStream() - failed: {0}, {1}", url, ex.Message);
+				return null;
+			}
+			catch (Exception ex)
+			{
+				if (!suppressNotifications)
+					Log.Error("Downloader.DownloadFileStream() - failed: {0}, {1}", url, ex);
+				return null;
+			}
+		}
+
+		public static void DownloadFileStreamIntoMemory(string url, out Stream stream)
+		{
+			int status;
+			stream = DownloadFileStream(url, out status, true, true);
+		}
+
+		/// <summary>The text of a web page, or null when it cannot be read.</summary>
+		public static string DownloadFileText(string url)
+		{
+			int status;
+			Stream stream = DownloadFileStream(url, out status, true, true, 10000);
+			if (stream == null)
+				return null;
+			using (var reader = new StreamReader(stream))
+				return reader.ReadToEnd();
+		}
+
+		/// <summary>
+		/// Downloads into folder + fileName, from Manifest.ConvertToGetAspxUrl(baseURL, relativePath)
+		/// with useGetAspx, otherwise from baseURL itself (relativePath is then only the local
+		/// path). The file is written under a temporary name and kept only when it came complete
+		/// and, when expectedCRC is valid, with that CRC; it then moves to finalFolder (when
+		/// given) and is copied to finalPath (when given).
+		/// </summary>
+		public static void DownloadFileASPX(string baseURL, string relativePath, bool useGetAspx, string folder, string fileName, string finalFolder,
+			string tempFolder, string finalPath, Action<long> onProgress, string rezPath, iCRC expectedCRC, bool suppressNotifications)
+		{
+			string url = useGetAspx ? Manifest.ConvertToGetAspxUrl(baseURL, (rezPath ?? "") + relativePath) : baseURL;
+			string targetPath = folder + fileName;
+			string tempPath = (tempFolder ?? folder) + fileName + ".part";
+			try
+			{
+				Paths.EnsureDirectoryExists(Path.GetDirectoryName(tempPath));
+				var request = (HttpWebRequest)WebRequest.Create(url);
+				request.Method = "GET";
+				request.Timeout = 45000;
+				long expected;
+				using (var response = (HttpWebResponse)request.GetResponse())
+				using (Stream input = response.GetResponseStream())
+				using (var output = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
+				{
+					expected = response.ContentLength;
+					byte[] buffer = new byte[64 * 1024];
+					long total = 0;
+					int count;
+					while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
+					{
+						if (IsCancelRequested)
+							throw new OperationCanceledException("Download cancelled: " + url);
+						output.Write(buffer, 0, count);
+						total += count;
+						if (onProgress != null)
+							onProgress(total);
+					}
+					if (expected >= 0 && total != expected)
+						throw new IOException("Incomplete download: " + total + " of " + expected + " bytes");
+				}
+				if (expectedCRC.IsValid && iCRC.GetFileCRC(tempPath) != expectedCRC)
+					throw new IOException("CRC mismatch: " + url);
+
+				if (File.Exists(targetPath))
+					File.Delete(targetPath);
+				Paths.EnsureDirectoryExists(Path.GetDirectoryName(targetPath));
+				File.Move(tempPath, targetPath);
+				if (finalFolder != null)
+				{
+					Paths.EnsureDirectoryExists(finalFolder);
+					string movedPath = finalFolder + fileName;
+					if (File.Exists(movedPath))
+						File.Delete(movedPath);
+					File.Move(targetPath, movedPath);
+					targetPath = movedPath;
+				}
+				if (finalPath != null && finalPath != targetPath)
+					File.Copy(targetPath, finalPath, true);
+			}
+			catch (Exception ex)
+			{
+				if (!suppressNotifications)
+					Log.Warn("Downloader.DownloadFileASPX() - failed: {0}, {1}", url, ex.Message);
+			}
+			finally
+			{
+				if (File.Exists(tempPath))
+					Paths.TryDeleteFile(tempPath);
+			}
+		}
+
+		private static void _CopyUnlessCancelled(Stream input, Stream output)
+		{
+			byte[] buffer = new byte[64 * 1024];
+			int count;
+			while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
+			{
+				if (IsCancelRequested)
+					throw new OperationCanceledException("Download cancelled.");
+				output.Write(buffer, 0, count);
+			}
+		}
+		#endregion
 	}
 }

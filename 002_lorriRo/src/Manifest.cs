@@ -690,7 +690,7 @@ public class Manifest
         try
         {
             int statusCode;
-            System.IO.Stream stream = lorriRo.Updating.Downloader.DownloadFileStream(url, out statusCode, true, useWebClient: true, timeOutMilliseconds: 3000);
+            System.IO.Stream stream = Downloader.DownloadFileStream(url, out statusCode, true, useWebClient: true, timeOutMilliseconds: 3000);
             lines = Utilities.Streams.ReadAllLines(stream);
         }
         catch (System.Net.WebException ex)
@@ -717,7 +717,7 @@ public class Manifest
             if (url.StartsWith("http"))
             {
                 int statusCode;
-                stream = lorriRo.Updating.Downloader.DownloadFileStream(url, out statusCode, suppressNotifications: false, useWebClient: true);
+                stream = Downloader.DownloadFileStream(url, out statusCode, suppressNotifications: false, useWebClient: true);
                 hasInternetConnection = stream != null;
                 Manifest.HasInternetConnection = hasInternetConnection;
                 if (stream == null)

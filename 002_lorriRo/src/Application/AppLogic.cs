@@ -976,7 +976,7 @@ namespace lorriRo.Application
                     Log.Info("Attempting to read latest versions...");
                     // The counter query parameter makes each URL unique so cached responses are
                     // not reused.
-                    request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://www.efbvendor.example/CurrentProductionVersions.txt?nc=" + GetNextWebRequestCount());
+                    request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(lorriRo.Updating.UpdaterConstants.ProductionVersionsUrl + "?nc=" + GetNextWebRequestCount());
                     request.Timeout = 7000;
 
                     using (var response = request.GetResponse())

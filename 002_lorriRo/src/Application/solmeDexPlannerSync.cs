@@ -592,7 +592,7 @@ namespace lorriRo.Application
     }
 
     private static WebResponse __SendWebReq(string methodName, string dataStr, int msecTimeout, CookieContainer cookies) {
-      string url = "https://www.solmedexplanner.com/API/AppService.asmx/" + methodName;
+      string url = lorriRo.Updating.UpdaterConstants.PlannerServiceUrl + methodName;
       var req = (HttpWebRequest)WebRequest.Create(url);
       if (cookies != null)
         req.CookieContainer = cookies;

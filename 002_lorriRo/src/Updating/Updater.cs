@@ -934,7 +934,7 @@ namespace lorriRo.Updating
 		{
 			try
 			{
-				var text = Downloader.DownloadFileText("http://www.efb-updates.example/accesstest.htm");
+				var text = Downloader.DownloadFileText(UpdaterConstants.AccessTestUrl);
                 if (text != null)
                 {
                     if( false == text.Contains("SITEACCESSOKAY"))
@@ -945,7 +945,7 @@ namespace lorriRo.Updating
                             NotifyUser("Unable to access lorriRo servers.  Additional login information may be required.  A browser will be opened to confirm your Internet access.  When done close the browser and select the Update option again.",
                                        "Internet not yet connected");
 
-                            Platform.AppLauncher.LaunchApp(iexplorePath, "http://www.efb-updates.example/accesstest.htm", false);
+                            Platform.AppLauncher.LaunchApp(iexplorePath, UpdaterConstants.AccessTestUrl, false);
                         }
                         else
                         { 

@@ -9,12 +9,17 @@ namespace lorriRo.Updating
         /// <summary>
         /// Reads optional key=value overrides from WebUpdateConstants.txt next to the running file.
         /// Keys are matched case-insensitively and values are trimmed. Lines without '=' or
-        /// starting with '=' are skipped. Only LicenseFileRequestUrl is recognised, and a later
-        /// line overrides an earlier one.
+        /// starting with '=' are skipped, and a later line overrides an earlier one. Recognised:
+        /// LicenseFileRequestUrl; SECURE_PROTOCOL and SITE_BASEURL (the site of the licence and
+        /// sync server: the URLs built on them follow); AccessTestUrl, ProductionVersionsUrl and
+        /// PlannerServiceUrl. This is the setting that points the servers elsewhere (a test or
+        /// the start command points them at 127.0.0.1).
         /// </summary>
         private static bool Initialize()
         {
             string overridesFilename = lorriRo.Utilities.Paths.PathCombine(Path.GetDirectoryName(lorriRo.Platform.Log.GetRunningFilename()), "WebUpdateConstants.txt");
+            string oldSite = SECURE_PROTOCOL + SITE_BASEURL;
+            bool isLicenseUrlSet = false;
             if (File.Exists(overridesFilename))
             {
                 string[] lines = lorriRo.Utilities.TextUtility.ReadTextFileLines(overridesFilename);
@@ -29,9 +34,28 @@ namespace lorriRo.Updating
                         if (lineToken == "LicenseFileRequestUrl".ToLower())
                         {
                             LicenseFileRequestUrl = lineValue;
+                            isLicenseUrlSet = true;
                         }
+                        else if (lineToken == "SECURE_PROTOCOL".ToLower())
+                            SECURE_PROTOCOL = lineValue;
+                        else if (lineToken == "SITE_BASEURL".ToLower())
+                            SITE_BASEURL = lineValue;
+                        else if (lineToken == "AccessTestUrl".ToLower())
+                            AccessTestUrl = lineValue;
+                        else if (lineToken == "ProductionVersionsUrl".ToLower())
+                            ProductionVersionsUrl = lineValue;
+                        else if (lineToken == "PlannerServiceUrl".ToLower())
+                            PlannerServiceUrl = lineValue;
                     }
                 }
+            }
+            string newSite = SECURE_PROTOCOL + SITE_BASEURL;
+            if (newSite != oldSite)
+            {
+                if (!isLicenseUrlSet)
+                    LicenseFileRequestUrl = newSite + LicenseFileRequestUrl.Substring(oldSite.Length);
+                UserUploadRequestUrl = newSite + UserUploadRequestUrl.Substring(oldSite.Length);
+                UserDownloadRequestUrl = newSite + UserDownloadRequestUrl.Substring(oldSite.Length);
             }
             return true;
         }
@@ -48,6 +72,13 @@ namespace lorriRo.Updating
         public static string UserUploadRequestUrl = SECURE_PROTOCOL + SITE_BASEURL + "/DesktopModules/iFlyLicensing/SyncUpload.aspx";
         public static string UserDownloadRequestUrl = SECURE_PROTOCOL + SITE_BASEURL + "/DesktopModules/iFlyLicensing/SyncDownload.aspx";
 
+
+        /// <summary>A page that answers "SITEACCESSOKAY" when the update site can be reached.</summary>
+        public static string AccessTestUrl = "http://www.efb-updates.example/accesstest.htm";
+        /// <summary>The list of the current app versions, read by the new-version check.</summary>
+        public static string ProductionVersionsUrl = "http://www.efbvendor.example/CurrentProductionVersions.txt";
+        /// <summary>The flight-planning web service the flight plans sync with (method name appended).</summary>
+        public static string PlannerServiceUrl = "https://www.solmedexplanner.com/API/AppService.asmx/";
 
         public static string LocalDownloadTestFile = "http://192.168.1.99/dnn5/LocalDownloadsEnabled.txt";
 
