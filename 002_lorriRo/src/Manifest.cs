@@ -8,6 +8,7 @@ using lorriRo.Data;
 using lorriRo.Forms;
 using lorriRo.Updating;
 using lorriRo.Updating.Components.BinCondo;
+using lorriRo.Database;
 
 using Point = System.Drawing.Point;
 using StreamReader = System.IO.StreamReader;

@@ -5,6 +5,7 @@ using System.IO;
 using lorriRo.Data;
 using lorriRo.Licensing;
 using lorriRo.Updating;
+using lorriRo.Database;
 
 namespace lorriRo.Forms
 {

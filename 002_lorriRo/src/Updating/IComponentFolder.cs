@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
+using lorriRo.Database;
 
 namespace lorriRo.Updating
 {

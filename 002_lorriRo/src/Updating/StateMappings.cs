@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Drawing;
+using lorriRo.Database;
 
 using Utilities = lorriRo.Utilities;
 
