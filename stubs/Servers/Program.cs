@@ -1,0 +1,33 @@
+// Console entry of the server stand-ins, for the start command:
+//   Servers <port> <data folder> [<WebUpdateConstants.txt path>]
+// Serves until stdin closes or Ctrl+C. With a third argument it writes there the setting that
+// points the program's server addresses at this machine.
+using System;
+using System.IO;
+using System.Threading;
+
+namespace Servers
+{
+	public static class Program
+	{
+		public static int Main(string[] args)
+		{
+			if (args.Length < 2)
+			{
+				Console.Error.WriteLine("usage: Servers <port> <data folder> [<WebUpdateConstants.txt path>]");
+				return 2;
+			}
+			using (var servers = new StandInServers(args[1], int.Parse(args[0])))
+			{
+				if (args.Length > 2)
+					File.WriteAllText(args[2], servers.GetWebUpdateConstants());
+				Console.WriteLine("Serving on 127.0.0.1:" + servers.Port + " (data: " + servers.DataBaseUrl + ")");
+				var done = new ManualResetEventSlim();
+				Console.CancelKeyPress += (s, e) => { e.Cancel = true; done.Set(); };
+				new Thread(() => { while (Console.In.ReadLine() != null) { } done.Set(); }) { IsBackground = true }.Start();
+				done.Wait();
+			}
+			return 0;
+		}
+	}
+}

@@ -1,0 +1,137 @@
+// Stand-in for the servers the program talks to (its data/weather file server, its licence server
+// and the flight-filing service), all on one port of 127.0.0.1. Paths:
+//   /data/...                 files of the data folder (manifests, databases, charts, weather zips,
+//                             the access-test page, the versions list); /data/Get/Get.aspx?<path>
+//                             serves <path> the same way.
+//   /desktopmodules/...       the licence server: refuses every request (LicenceServer).
+//   /filing/<Command>         the flight-filing service (FilingService).
+// The program is pointed here by its settings: serverOptions.txt (data server) and
+// WebUpdateConstants.txt (SECURE_PROTOCOL=http://, SITE_BASEURL=127.0.0.1:<port>,
+// FilingServiceUrl=http://127.0.0.1:<port>/filing/, AccessTestUrl, ProductionVersionsUrl).
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+
+namespace Servers
+{
+	public sealed class StandInServers : IDisposable
+	{
+		private readonly HttpListener _listener = new HttpListener();
+		private readonly Thread _thread;
+
+		public int Port { get; }
+		public string DataFolder { get; }
+		public FilingService Filing { get; }
+		public LicenceServer Licence { get; } = new LicenceServer();
+
+		/// <summary>The base URL of the data server, as serverOptions.txt wants it.</summary>
+		public string DataBaseUrl { get { return "http://127.0.0.1:" + Port + "/data/"; } }
+		public string FilingBaseUrl { get { return "http://127.0.0.1:" + Port + "/filing/"; } }
+
+		/// <summary>Starts on the given port (0: a free one) serving dataFolder.</summary>
+		public StandInServers(string dataFolder, int port = 0)
+		{
+			DataFolder = Path.GetFullPath(dataFolder);
+			Filing = new FilingService(DataFolder);
+			Port = port != 0 ? port : _FindFreePort();
+			_listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
+			_listener.Start();
+			_thread = new Thread(_Serve) { IsBackground = true, Name = "StandInServers" };
+			_thread.Start();
+		}
+
+		/// <summary>
+		/// The lines of WebUpdateConstants.txt that point the program's server addresses here.
+		/// </summary>
+		public string GetWebUpdateConstants()
+		{
+			return "SECURE_PROTOCOL=http://\n"
+				+ "SITE_BASEURL=127.0.0.1:" + Port + "\n"
+				+ "FilingServiceUrl=" + FilingBaseUrl + "\n"
+				+ "AccessTestUrl=" + DataBaseUrl + "accesstest.htm\n"
+				+ "ProductionVersionsUrl=" + DataBaseUrl + "CurrentProductionVersions.txt\n";
+		}
+
+		private static int _FindFreePort()
+		{
+			var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
+		}
+
+		private void _Serve()
+		{
+			while (_listener.IsListening)
+			{
+				HttpListenerContext ctx;
+				try { ctx = _listener.GetContext(); }
+				catch { return; }
+				ThreadPool.QueueUserWorkItem(_ => _Handle(ctx));
+			}
+		}
+
+		private void _Handle(HttpListenerContext ctx)
+		{
+			try
+			{
+				string path = ctx.Request.Url.AbsolutePath;
+				string body = "";
+				if (ctx.Request.HasEntityBody)
+					using (var reader = new StreamReader(ctx.Request.InputStream, ctx.Request.ContentEncoding))
+						body = reader.ReadToEnd();
+
+				if (path.StartsWith("/data/", StringComparison.Ordinal))
+					_ServeFile(ctx, path.Substring("/data/".Length));
+				else if (path.StartsWith("/desktopmodules/", StringComparison.OrdinalIgnoreCase))
+					_Reply(ctx, 200, "application/json", Licence.Answer(path, body));
+				else if (path.StartsWith("/filing/", StringComparison.Ordinal))
+					_Reply(ctx, 200, "application/json", Filing.Answer(path.Substring("/filing/".Length), body));
+				else
+					_Reply(ctx, 404, "text/plain", "Not found");
+			}
+			catch (Exception e)
+			{
+				try { _Reply(ctx, 500, "text/plain", e.Message); }
+				catch { }
+			}
+		}
+
+		private void _ServeFile(HttpListenerContext ctx, string relPath)
+		{
+			if (relPath == "Get/Get.aspx")
+				relPath = Uri.UnescapeDataString(ctx.Request.Url.Query.TrimStart('?'));
+			string full = Path.GetFullPath(Path.Combine(DataFolder, Uri.UnescapeDataString(relPath)));
+			if (!full.StartsWith(DataFolder + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(full))
+			{
+				_Reply(ctx, 404, "text/plain", "Not found: " + relPath);
+				return;
+			}
+			byte[] bytes = File.ReadAllBytes(full);
+			ctx.Response.StatusCode = 200;
+			ctx.Response.ContentType = "application/octet-stream";
+			ctx.Response.ContentLength64 = bytes.Length;
+			ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+			ctx.Response.Close();
+		}
+
+		private static void _Reply(HttpListenerContext ctx, int status, string contentType, string text)
+		{
+			byte[] bytes = Encoding.UTF8.GetBytes(text);
+			ctx.Response.StatusCode = status;
+			ctx.Response.ContentType = contentType;
+			ctx.Response.ContentLength64 = bytes.Length;
+			ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+			ctx.Response.Close();
+		}
+
+		public void Dispose()
+		{
+			try { _listener.Stop(); _listener.Close(); }
+			catch { }
+		}
+	}
+}
