@@ -297,7 +297,7 @@ namespace lorriRo
 			string path = "";
 			try
 			{
-				path = System.IO.Path.Combine(lorriRo.Config.Constants.BaseUserFolder, _filepath);
+				path = System.IO.Path.Combine(lorriRo.Constants.BaseUserFolder, _filepath);
 
 				Streams.WriteAllBytes(path, response);
 

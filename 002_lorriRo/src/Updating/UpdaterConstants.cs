@@ -17,7 +17,7 @@ namespace lorriRo.Updating
         /// </summary>
         private static bool Initialize()
         {
-            string overridesFilename = lorriRo.Utilities.Paths.PathCombine(Path.GetDirectoryName(lorriRo.Platform.Log.GetRunningFilename()), "WebUpdateConstants.txt");
+            string overridesFilename = lorriRo.Utilities.Paths.PathCombine(Path.GetDirectoryName(lorriRo.Log.GetRunningFilename()), "WebUpdateConstants.txt");
             string oldSite = SECURE_PROTOCOL + SITE_BASEURL;
             bool isLicenseUrlSet = false;
             if (File.Exists(overridesFilename))
@@ -143,7 +143,7 @@ namespace lorriRo.Updating
         /// <summary>
         /// Joined by plain concatenation, so UserDir must already end with a directory separator.
         /// </summary>
-        public static string IgnoredUpdateListFilePath { get { return lorriRo.Platform.Constants.UserDir + IgnoredUpdateListFileName; } }
+        public static string IgnoredUpdateListFilePath { get { return lorriRo.Constants.UserDir + IgnoredUpdateListFileName; } }
         public static string IgnoredUpdateListFileName = "Updates-Ignored.txt";
     }
 }
