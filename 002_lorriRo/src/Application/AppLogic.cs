@@ -494,7 +494,7 @@ namespace lorriRo.Application
                         {
                             UpdateManager.Instance.Updater.PrepareForUpdate();
 
-                            UpdateManager.Instance.SubmitDownloadRequest(UpdateManager.UpdateMode.AllMand, false, true, Manifest.OptionMode.VFR_IFR);
+                            UpdateManager.Instance.SubmitDownloadRequest(5, false, true, Manifest.OptionMode.Mandatory);
 
                             UpdateManager.Instance.Updater.IsDownloadingMandatoryDataNow = true;
 
