@@ -5,9 +5,11 @@
 //                             serves <path> the same way.
 //   /desktopmodules/...       the licence server: refuses every request (LicenceServer).
 //   /filing/<Command>         the flight-filing service (FilingService).
+//   /planner/<Method>         the outside flight-planning service (PlannerService).
 // The program is pointed here by its settings: serverOptions.txt (data server) and
 // WebUpdateConstants.txt (SECURE_PROTOCOL=http://, SITE_BASEURL=127.0.0.1:<port>,
-// FilingServiceUrl=http://127.0.0.1:<port>/filing/, AccessTestUrl, ProductionVersionsUrl).
+// FilingServiceUrl=http://127.0.0.1:<port>/filing/, PlannerServiceUrl, AccessTestUrl,
+// ProductionVersionsUrl).
 using System;
 using System.IO;
 using System.Net;
@@ -25,6 +27,7 @@ namespace Servers
 		public string DataFolder { get; }
 		public FilingService Filing { get; }
 		public LicenceServer Licence { get; } = new LicenceServer();
+		public PlannerService Planner { get; }
 
 		/// <summary>The base URL of the data server, as serverOptions.txt wants it.</summary>
 		public string DataBaseUrl { get { return "http://127.0.0.1:" + Port + "/data/"; } }
@@ -35,6 +38,7 @@ namespace Servers
 		{
 			DataFolder = Path.GetFullPath(dataFolder);
 			Filing = new FilingService(DataFolder);
+			Planner = new PlannerService(DataFolder);
 			Port = port != 0 ? port : _FindFreePort();
 			_listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
 			_listener.Start();
@@ -50,6 +54,7 @@ namespace Servers
 			return "SECURE_PROTOCOL=http://\n"
 				+ "SITE_BASEURL=127.0.0.1:" + Port + "\n"
 				+ "FilingServiceUrl=" + FilingBaseUrl + "\n"
+				+ "PlannerServiceUrl=http://127.0.0.1:" + Port + "/planner/\n"
 				+ "AccessTestUrl=" + DataBaseUrl + "accesstest.htm\n"
 				+ "ProductionVersionsUrl=" + DataBaseUrl + "CurrentProductionVersions.txt\n";
 		}
@@ -90,6 +95,13 @@ namespace Servers
 					_Reply(ctx, 200, "application/json", Licence.Answer(path, body));
 				else if (path.StartsWith("/filing/", StringComparison.Ordinal))
 					_Reply(ctx, 200, "application/json", Filing.Answer(path.Substring("/filing/".Length), body));
+				else if (path.StartsWith("/planner/", StringComparison.Ordinal))
+				{
+					string answer = Planner.Answer(path.Substring("/planner/".Length), body, ctx.Request.Cookies["session"]?.Value, out string setCookie);
+					if (setCookie != null)
+						ctx.Response.SetCookie(new Cookie("session", setCookie, "/"));
+					_Reply(ctx, 200, "application/json", answer);
+				}
 				else
 					_Reply(ctx, 404, "text/plain", "Not found");
 			}
