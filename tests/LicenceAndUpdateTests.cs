@@ -1,3 +1,6 @@
+using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
 using lorriRo.Adsb;
 using Xunit;
 
@@ -5,8 +8,8 @@ namespace lorriRo.Tests
 {
     /// <summary>
     /// Licence, data updates, filing and briefing. The licence gate, billing, update and filing
-    /// jobs get their tests here once their classes are in the build; the FIS-B text (DLAC)
-    /// decoding the briefing products rest on is in it now.
+    /// jobs get their tests here once their classes are in the build; in it now are the FIS-B
+    /// text (DLAC) decoding and the briefing options a briefing is kept with.
     /// </summary>
     public class LicenceAndUpdateTests
     {
@@ -43,6 +46,28 @@ namespace lorriRo.Tests
             byte[] frame = PackDlac(1, 28, 3, 2, 30, 49, 0, 0);
 
             Assert.Equal("A   B\n1", Dlac.Decode(frame, 0, frame.Length));
+        }
+
+        [Fact]
+        public void BriefingOptionsKeptWithThePlanKeepWhatWasSwitchedOff()
+        {
+            var options = new FlightPlan.BriefingOptions { Corridor = 25 };
+            var navaids = FlightPlan.BriefingOptions.eEnrouteNav.GetAll().First();
+            var metars = FlightPlan.BriefingOptions.eOptionalProducts.GetAll().First();
+            options.EnrouteNav.SetFlag(navaids, false);
+            options.OptionalProducts.SetFlag(metars, true);
+            options.Filters.SetFlag(FlightPlan.BriefingOptions.eFilters.HISTORICAL_METARS, true);
+
+            var serializer = new XmlSerializer(typeof(FlightPlan.BriefingOptions));
+            var text = new StringWriter();
+            serializer.Serialize(text, options);
+            var read = (FlightPlan.BriefingOptions)serializer.Deserialize(new StringReader(text.ToString()));
+
+            Assert.Equal(25, read.Corridor);
+            Assert.False(read.EnrouteNav.HasFlag(navaids));
+            Assert.Equal(FlightPlan.BriefingOptions.eEnrouteNav.Count - 1, read.EnrouteNav.Names.Count);
+            Assert.True(read.OptionalProducts.HasFlag(metars));
+            Assert.True(read.Filters.HasFlag(FlightPlan.BriefingOptions.eFilters.HISTORICAL_METARS));
         }
     }
 }
