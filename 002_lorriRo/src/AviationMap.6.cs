@@ -30,7 +30,7 @@ using lorriRo.Database;
 using lorriRo.Licensing;
 using static lorriRo.Platform;
 using lorriRo.Adsb;
-using lorriRo.Adsb.NOTAM;
+using static lorriRo.Adsb.NOTAM;
 
 namespace lorriRo
 {

@@ -801,7 +801,7 @@ namespace lorriRo.Application
                 var list = nmeaOut.GetAll().ToList();
                 foreach (NmeaOutputPortSettings seting in list)
                 {
-                    if (seting.Mode != NmeaOutput.Off)
+                    if (seting.Mode != NmeaOutputMode.Off)
                     {
                         set = true;
                         break;

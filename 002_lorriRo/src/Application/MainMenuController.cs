@@ -430,7 +430,7 @@ namespace lorriRo.Application
       menu.AddItem("NMEA Output", menu.ForwardImgPath, SettingsMenu_NmeaOutput);
 
       string caption;
-      if (AdsbController.Instance.ConnectionStatus == PortListener.ConnectionStatusEnum.NOT_CONNECTED)
+      if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.NotConnected)
       {
         if (CurrentState.Settings.SelectedWifiDevice == Settings.Wifi.Brand.None_Device)
         {

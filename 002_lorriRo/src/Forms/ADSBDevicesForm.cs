@@ -285,7 +285,7 @@ namespace lorriRo.Forms
             GhostTest();
 
 
-            bool isConnected = AdsbController.Instance.ConnectionStatus != ConnectionStatusEnum.Disconnected;
+            bool isConnected = AdsbController.Instance.ConnectionStatus != AdsbController.ConnectionStatusENUM.NotConnected;
 
             // Redraws at most once per 250 ms tick, and only when something changed.
             if (_isDirty)
@@ -304,7 +304,7 @@ namespace lorriRo.Forms
         {
              TestResultENUM pass = TestResultENUM.Waiting;
 
-            if (AdsbController.Instance.ConnectionStatus == ConnectionStatusEnum.Disconnected)
+            if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.NotConnected)
                 pass = TestResultENUM.Nothing;
             else if(AdsbDevice.S.MessagesReceived >= 10 || AdsbDevice.S.ExceptionCount >= 2)
             {
@@ -335,7 +335,7 @@ namespace lorriRo.Forms
 
             int cnt = 0;
  
-            if (AdsbController.Instance.ConnectionStatus == ConnectionStatusEnum.Disconnected)
+            if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.NotConnected)
                 pass = TestResultENUM.Nothing;
             else
             {
@@ -384,7 +384,7 @@ namespace lorriRo.Forms
         {
             TestResultENUM pass;
 
-            if (AdsbController.Instance.ConnectionStatus == ConnectionStatusEnum.Disconnected)
+            if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.NotConnected)
                 pass = TestResultENUM.Nothing;
             else
             {
@@ -492,11 +492,11 @@ namespace lorriRo.Forms
             if(CurrentState.Settings.SelectedWifiDevice == Iflysettings.Wifi.Brand.None)
                 return TestResultENUM.Nothing;
 
-            if(AdsbController.Instance.ConnectionStatus == ConnectionStatusEnum.Disconnected)
+            if(AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.NotConnected)
                 return TestResultENUM.Waiting;
                 
             // When connected, allows 10 seconds after the last reset before reporting a failure.
-            if(AdsbController.Instance.ConnectionStatus != ConnectionStatusEnum.Disconnected)
+            if(AdsbController.Instance.ConnectionStatus != AdsbController.ConnectionStatusENUM.NotConnected)
             {
                 // Give it 10 seconds since the last reset, before we take action:
                 if (SecondsSinceLastReset() < 10)
@@ -509,7 +509,7 @@ namespace lorriRo.Forms
         private void UpdateConnectedStatus()
         {
             string status = "";
-            if(AdsbController.Instance.ConnectionStatus == ConnectionStatusEnum.Disconnected)
+            if(AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.NotConnected)
             {
                 if(CurrentState.Settings.SelectedWifiDevice == Iflysettings.Wifi.Brand.None)
                     status = "Not Connected";
@@ -590,7 +590,7 @@ namespace lorriRo.Forms
             menu.AddItem("Change Selected Device", "ADSB.png", btnChange_Click, null);
             // Highlights the Change option while disconnected to steer the pilot toward picking a
             // device.
-            if (AdsbController.Instance.ConnectionStatus == ConnectionStatusEnum.Disconnected)
+            if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.NotConnected)
                 menu.HighlightLastItem();
 
             menu.AddItem("Reset / Reconnect", "RotateLeft.png", btnResetConnection_Click);

@@ -2,7 +2,7 @@ namespace lorriRo.Forms
 {
     using lorriRo;
     using lorriRo.Adsb;
-    using lorriRo.Adsb.NOTAM;
+    using static lorriRo.Adsb.NOTAM;
     using lorriRo.Alerting;
     using lorriRo.Application;
     using static lorriRo.Charts;

@@ -4,7 +4,7 @@ using System.Text;
 using SkiaSharp;
 using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;
-using lorriRo.Adsb.NOTAM;
+using static lorriRo.Adsb.NOTAM;
 using lorriRo.Controls;
 using lorriRo.Data;
 using lorriRo.Elevations;

@@ -460,7 +460,7 @@ namespace lorriRo.Forms
 				DiskMount currMount = DiskMountManager.CurrentDataMount;
 				DiskMount otherMount = null;
 
-				if (currMount.Type == MountType._Removable)
+				if (currMount.Type == DiskMountManager.DiskMountType.Internal)
 				{
 					otherMount = DiskMountManager.SDCardMount;
 				}

@@ -1,6 +1,5 @@
 namespace lorriRo.Forms
 {
-	using lorriRo.Adsb.Metar;
 	using lorriRo.Controls;
 	using lorriRo.MapLayers;
 	using System;

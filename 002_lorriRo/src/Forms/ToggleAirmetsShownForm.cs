@@ -1,4 +1,4 @@
-using lorriRo.Adsb.NOTAM;
+using static lorriRo.Adsb.NOTAM;
 using lorriRo.Controls;
 using System;
 using System.Drawing;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
-using lorriRo.Maps;
 using static lorriRo.Charts;
 using lorriRo.Controls;
 using lorriRo.Forms;

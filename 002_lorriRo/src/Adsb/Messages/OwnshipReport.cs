@@ -1,5 +1,5 @@
 using System;
-using lorriRo.Adsb.Weather.Metar;
+using static lorriRo.Weather.Metar;
 
 namespace lorriRo.Adsb.Messages
 {
