@@ -9,7 +9,7 @@ using System.Threading;
 using System.Xml.Serialization;
 using System.ComponentModel;
 using static lorriRo.Charts;
-using Winds;
+using static lorriRo.Winds;
 using static lorriRo.NavDB;
 using CO = iFly.CoreInterfaces.ColorUtilCore;
 #endregion

@@ -7,7 +7,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Winds;
+using static lorriRo.Winds;
 using static lorriRo.RealPlan;
 
 namespace lorriRo

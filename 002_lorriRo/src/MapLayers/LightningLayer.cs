@@ -69,7 +69,7 @@ namespace lorriRo.MapLayers
             }
         }
 
-        public override void Render(Map.Map map)
+        public override void Render(Map map)
         {
             if (Strikes == null || Strikes.Count == 0) return;
 

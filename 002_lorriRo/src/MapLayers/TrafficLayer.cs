@@ -194,7 +194,7 @@ namespace lorriRo.MapLayers
 			_adsbDevice = adsbDevice;
 		}
 
-		public override void Render(Map.Map map)
+		public override void Render(Map map)
 		{
 			if (!CurrentState.Settings.ShowTrafficOnMap)
 				return;
@@ -331,7 +331,7 @@ namespace lorriRo.MapLayers
 			_Render(map);
 		}
 
-		void _Render(Map.Map map)
+		void _Render(Map map)
 		{
 			Time minTimeInterval = Time.ApplicationTime - Time.FromSeconds(60);
 			int totalThisFrame = 0;
@@ -568,7 +568,7 @@ namespace lorriRo.MapLayers
 			
 		}
 
-		private void RenderGhostAirplane(Map.Map map, TrafficReport airplane)
+		private void RenderGhostAirplane(Map map, TrafficReport airplane)
 		{
 			airplane.IsFlashOn = !airplane.IsFlashOn;
 			if (map.QuickDrawMode)
@@ -662,7 +662,7 @@ namespace lorriRo.MapLayers
 			return _trackedPoly2;
 		}
 
-		private bool RenderAirplane(Graphics.Graphics g, Map.Map map, TrafficReport airplane, Palette palette, int scaleFactor16,
+		private bool RenderAirplane(Graphics.Graphics g, Map map, TrafficReport airplane, Palette palette, int scaleFactor16,
 			int showLabels, bool useQuickDraw, iFont fnt, int arrowSize, 
 			bool isFlashOn, bool disableProjections, SKPath skPath)
 		{

@@ -18,7 +18,7 @@ namespace lorriRo.MapLayers
 		SKCanvas _canvasT;
 		Graphics _g;
 		Graphics _gT;
-		Map.Map _map;
+		Map _map;
 		bool _doubleStamp;
 
 		List<Metar.Stub> _metarList;
@@ -61,7 +61,7 @@ namespace lorriRo.MapLayers
 				return (uint) Math.Min(zoomLevel - 17, 7);
 			return 0;
 		}
-		public override void Render(Map.Map map)
+		public override void Render(Map map)
 		{
 			try
 			{
@@ -80,7 +80,7 @@ namespace lorriRo.MapLayers
 			}
 			catch (Exception e) { Log.WarnLimited("WeatherLayer.Render() - exception: {0}", e); }
 		}
-		void _Render(Map.Map map)
+		void _Render(Map map)
 		{
 			// Zoom 18 and up maps to LOD 1..7 (zoom 18 gives 1, zoom 24 and above give 7); below
 			// 18 the level is 0.
@@ -174,7 +174,7 @@ namespace lorriRo.MapLayers
 				_2Render(map, quickDrawThreshold, drawTafs);
 			}
 		}
-		void _2Render(Map.Map map, int quickDrawThreshold, bool drawTafs)
+		void _2Render(Map map, int quickDrawThreshold, bool drawTafs)
 		{
 			_map = map;
 			_zoom = map.MapInfo.ZoomLevel;
@@ -413,7 +413,7 @@ namespace lorriRo.MapLayers
 		bool _isShowingMetars = true;
 		bool _isShowingTAFs;
 
-		private void _DrawWindBarbs(Map.Map map, List<Metar.Stub> metars, SKPath path)
+		private void _DrawWindBarbs(Map map, List<Metar.Stub> metars, SKPath path)
 		{
 			iPen barbPen = map.IsNightMode ? iPens.LightGray_Width2 : iPens.Black_Width2;
 			iPen outlinePen = iPens.Gray_Width4;
