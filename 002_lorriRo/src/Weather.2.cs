@@ -889,6 +889,9 @@ namespace lorriRo
 			public static string TafsPath = Constants.WeatherDir + "TAF.DB";
 			#endregion
 
+			/// <summary>How many TAF objects were made (for memory diagnostics).</summary>
+			private static int s_TafConstructedCount;
+
 			public Taf()
 			{
 				s_TafConstructedCount++;

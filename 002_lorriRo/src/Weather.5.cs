@@ -381,7 +381,11 @@ namespace lorriRo
             VFR = 1,
             MVFR = 2,
             IFR = 3,
-            LIFR = 4
+            LIFR = 4,
+            /// <summary>No category asked for: as a minimum it lets every category through.</summary>
+            NotSet = UNKNOWN,
+            /// <summary>A category that could not be worked out (no report gives it).</summary>
+            Unknown = 5,
         }
 
         public enum CloudCoverageMode
@@ -390,7 +394,8 @@ namespace lorriRo
             Low,
             Mid,
             High,
-            _MAXVALUE_
+            _MAXVALUE_,
+            Count = _MAXVALUE_
         }
 
         public enum CloudMode : byte
@@ -404,7 +409,13 @@ namespace lorriRo
             CvgConv,
             Base,
             Top,
-            _MAXVALUE_
+            _MAXVALUE_,
+
+            // The names the mode switch uses.
+            None = _None,
+            IFR = Vis,
+            LIFR = Nexrad,
+            Cient = Ceil,
         }
 
         public enum FullCloudMode : byte
@@ -420,7 +431,17 @@ namespace lorriRo
             CvgHigh,
             CvgConv,
             BaseAlt,
-            TopAlt
+            TopAlt,
+
+            // The names the mode switch and the shaders use.
+            None = _None,
+            IFR = GroundVis,
+            LIFR = Nexrad,
+            /// <summary>First coverage mode; CloudCoverageMode values are offsets from it.</summary>
+            CvgHiLowMid = CvgTot,
+            /// <summary>Vis to VisFR: the modes drawn with the flight-rules palette.</summary>
+            Vis = FR,
+            VisFR = GroundVis,
         }
 
         public enum WeatherLayer : byte

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using lorriRo.Adsb;
+using static lorriRo.Coordinate;
 #if SUPERIFLY
 #endif
 
