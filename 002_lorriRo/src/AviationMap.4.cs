@@ -5,14 +5,13 @@ using static lorriRo.Utilities;
 using lorriRo.Application;
 using lorriRo.Controls;
 using lorriRo.Data;
-using static lorriRo.Data.SectorTree;
 using lorriRo.Forms;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
 using SkiaSharp;
-using Map = Core.Maps.Map;
-using MapProjection = Core.Maps.MapProjection;
-using VectorLayer = Core.Maps.Map.VectorLayer;
+using Map = lorriRo.Map;
+using MapProjection = lorriRo.MapProjection;
+using VectorLayer = lorriRo.Map.VectorLayer;
 using Point = System.Drawing.Point;
 using PointF = System.Drawing.PointF;
 
@@ -832,7 +831,7 @@ public partial class AviationMap
 			this.DrawComplete?.Invoke();
 			DebugTimer.EndEvent("RenderInstruments");
 		});
-		Core.Maps.Map.Renderer.SetTasksReady("RenderInstrMode");
+		Map.Renderer.SetTasksReady("RenderInstrMode");
 		Renderer.SetTasksReady("RenderInstrMode");
 	}
 

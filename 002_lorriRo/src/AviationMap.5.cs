@@ -4,7 +4,7 @@ using System.Linq;
 using System.Drawing;
 using System.Threading;
 using lorriRo.Data;
-using lorriRo.GPS;
+using static lorriRo.GPS;
 using static lorriRo.NavDB;
 using lorriRo.MapLayers;
 using Microsoft.Maui.Graphics.Platform;
@@ -146,7 +146,7 @@ namespace lorriRo {
                         var autoTrackIntervalMsec = this.AutoTrackIntervalMsec;
                         var autoTrack = this.AutoTracking == AutoTrackMode.Enabled ||
                                         inMotion && this.AutoTracking == AutoTrackMode.EnabledWhenInMotion;
-                        if (inMotion && this.CurrentState.Settings.MapOrientation == Map.OrientationMode.TrackUp) {
+                        if (inMotion && CurrentState.Settings.MapOrientation == Map.OrientationMode.TrackUp) {
                             // In TrackUp with the aircraft moving, auto-tracking is forced on as
                             // long as the aircraft is inside the extended bounds of the map
                             // already shown.

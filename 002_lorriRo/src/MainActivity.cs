@@ -23,7 +23,9 @@ using lorriRo.Alerting;
 using Xamarin.Essentials;
 using static lorriRo.Platforms.Platform_Droid;
 using lorriRo.Platforms;
-using Platform = lorriRo.Platforms.Platform;
+using Platform = lorriRo.Platform;
+using Activity = Android.App.Activity;
+using Environment = System.Environment;
 using lorriRo.Application;
 using AndroidX.Core.App;
 using AndroidX.Core.Content;
@@ -191,7 +193,7 @@ namespace lorriRo
           {
             DeepLinkHost = DEEPLINK_HOST;
             DeepLinkFlightPlan = data.Substring(i + 1);
-            lorriRo.Platforms.Platform.Instance.ExecuteOnNextTick(HandleDeepLink);
+            lorriRo.Platform.Instance.ExecuteOnNextTick(HandleDeepLink);
           }
         }
 
@@ -524,7 +526,7 @@ namespace lorriRo
 
       _SetBaseDataFolder();
 
-      Constants.Initialize("MainActivity.DelayedStartup2");
+      Constants.Initialize("MainActivity.DelayedStartup2", null);
       CurrentState.MainActivity = this;
       RunOnUiThread(() =>
       {
@@ -720,7 +722,7 @@ namespace lorriRo
 
           // Location and rendering are paused only on the ground, during taxi or earlier or below
           // 100 ft AGL; in flight they keep running in the background.
-          if ((FlightPhaseManager.Instance.CurrentPhase <= FlightPhaseManager.FlightPhase.Taxiing) || (CurrentState.Aircraft.AGL.Feet < 100))
+          if ((FlightPhaseManager.Instance.CurrentPhase <= FlightPhase.Taxiing) || (CurrentState.Aircraft.AGL.Feet < 100))
           {
             Log.Info("Application Paused while on ground.  Pausing Location Services and Rendering.");
             _wasPaused = true;
@@ -841,7 +843,7 @@ If this happens, to remedy it, you must manually close lorriRo EFB and restart i
       if (_pinchHandler == null) return false;
 
       var te = new Forms.TouchEvent(evt);
-      if (te.Action == lorriRo.Forms.TouchEvent.ActionType.Ignored) return true;
+      if (te.Action == lorriRo.Forms.TouchEvent.ActionType._Unknown) return true;
 
       lock (this)
       {
@@ -869,7 +871,7 @@ If this happens, to remedy it, you must manually close lorriRo EFB and restart i
         _lastTouch = te;
 
         _pinchHandler.HandleTouchEvent(te, evt);
-        global::lorriRo.Application.Time.UpdateApplicationTime();
+        global::lorriRo.Time.UpdateApplicationTime();
         lock (_motionEvents)
         {
           _motionEvents.Add(te);
@@ -974,7 +976,7 @@ If this happens, to remedy it, you must manually close lorriRo EFB and restart i
             if (!selPen.Frame.Contains(cX, cY))
             {
               AviationMap.Instance.DisqualifyNextContextOptions(true);
-              lorriRo.Sketching.SketchModeManager.IgnoreNextMouseDown = true;
+              SketchModeManager.IgnoreNextMouseDown = true;
               selPen.Close();
             }
           }

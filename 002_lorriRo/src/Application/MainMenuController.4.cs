@@ -8,7 +8,7 @@ using lorriRo.Platforms;
 using lorriRo.SerialDevices;
 using Time = lorriRo.Time;
 using System.IO;
-using GPS;
+using static lorriRo.GPS;
 using static lorriRo.IntegerFloats;
 using lorriRo.MapLayers;
 using lorriRo.Forms;

@@ -8,8 +8,7 @@ using lorriRo;
 using lorriRo.Controls;
 using lorriRo.MapLayers;
 using static lorriRo.Controls.Window;
-using Airport = lorriRo.Forms.PlateOverviewForm.Airport;
-using AirportCode = lorriRo.Forms.PlateOverviewForm.AirportCode;
+using Airport = lorriRo.Airport;
 using GlobalID = lorriRo.lorriRoGlobalID;
 using GNSB = Android.Provider.Settings.Global;
 

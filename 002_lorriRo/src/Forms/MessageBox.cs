@@ -7,8 +7,8 @@ using lorriRo.Controls;
 using lorriRo.Forms;
 
 
-using iMessageBox = iFly.iMessageBox;
-using iDialogResult = iFly.iDialogResult;
+using iMessageBox = lorriRo.iMessageBox;
+using iDialogResult = lorriRo.iDialogResult;
 
 
 namespace lorriRo.Forms 

@@ -135,14 +135,14 @@ namespace lorriRo.MapControls
 
         protected static AlphaBitmap LoadImage(string imageName)
         {
-            string filePath = MapControls.Constants.ImagesDir + "Instruments/" + imageName + ".png";
+            string filePath = Constants.ImagesDir + "Instruments/" + imageName + ".png";
             return new AlphaBitmap(filePath);
         }
 
         protected class RotatableImage
         {
-            public ImageUtility.Bitmap Source;
-            public RotatableImage(ImageUtility.Bitmap source)
+            public Bitmap Source;
+            public RotatableImage(Bitmap source)
             {
                 this.Source = source;
             }

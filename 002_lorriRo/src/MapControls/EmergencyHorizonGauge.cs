@@ -8,7 +8,7 @@ namespace lorriRo.MapControls
         static EmergencyHorizonGauge s_Instance;
         lorriRo.Forms.IEmergencyArtificialHorizonForm _form;
         iSKCanvas _screenPixels;
-        ImageUtility.Bitmap _formBitmap;
+        Bitmap _formBitmap;
         public static bool IsInstanceVisible
         {
             get
@@ -81,8 +81,8 @@ namespace lorriRo.MapControls
 
             if (_form == null)
             {
-                _form = lorriRo.UI.UI.Instance.EmergencyArtificialHorizonForm_Create();
-                lorriRo.Forms.IForm thisForm = (lorriRo.Forms.IForm)_form;
+                _form = lorriRo.UI.Instance.EmergencyArtificialHorizonForm_Create();
+                lorriRo.IForm thisForm = (lorriRo.IForm)_form;
                 thisForm.Owner = CurrentState.AppForm;
                 thisForm.TopMost = true;
                 thisForm.Show();
