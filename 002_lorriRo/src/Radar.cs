@@ -1642,7 +1642,7 @@ namespace lorriRo
             {
                 if (IsManualComposite)
                 {
-                    CenterCoord = Coordinate.FromDegrees(67.0, -160.0, true);  // alaska - fudged
+                    CenterCoord = Coordinate.FromDegrees(67.0, -160.0);  // alaska - fudged
                     return;
                 }
 

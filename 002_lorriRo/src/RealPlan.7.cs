@@ -49,7 +49,7 @@ namespace lorriRo
 				int nextIndex = _SetIndex(startIndex + 1);
 				Vertex startPt = s_shape._Points[startIndex];
 				Vertex nextPt = s_shape._Points[nextIndex];
-				MathUtil.DistanceFromLineCalculator dflc = new(startPt.Location, nextPt.Location, Coordinate1.FromDegrees(1));
+				MathUtil.DistanceFromLineCalculator dflc = new(startPt.Location, nextPt.Location, Coordinate1.FromDegrees(1), false);
 				Vertex pt1 = nextPt; 
 				Vertex pt2 = null;
 				bool isRightSideNeg = false;

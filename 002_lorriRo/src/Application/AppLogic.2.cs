@@ -72,7 +72,7 @@ namespace lorriRo.Application
                     // The first sleep always happens before the flag is read, giving the thread
                     // time to start and set the flag; a check right after Start() could see it
                     // still unset and skip the wait.
-                    Utilities.Utilities.ThreadSleep(100); // give it at least a little time to get going
+                    Utilities.ThreadSleep(100); // give it at least a little time to get going
                     if (!Manifest.IsMovingPreviewFiles)
                         break;
                     }
@@ -754,7 +754,7 @@ namespace lorriRo.Application
             Log.Warn("CopyMissingDataFiles(): {0} -> {1}", sourceFolder, targetFolder);
 
             // Copy Sub Folders
-            foreach (DirectoryInfo di in Utilities.Utilities.EnumerateDirectories(dest))
+            foreach (DirectoryInfo di in Utilities.EnumerateDirectories(dest))
             {
                 string folderName = di.Name;
 
@@ -770,7 +770,7 @@ namespace lorriRo.Application
             }
 
             // Copy Files
-            foreach (FileInfo fi in Utilities.Utilities.EnumerateFiles(dest))
+            foreach (FileInfo fi in Utilities.EnumerateFiles(dest))
             {
                 string destFile = targetFolder + fi.Name;
                 try

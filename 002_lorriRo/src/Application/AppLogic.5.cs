@@ -177,7 +177,7 @@ namespace lorriRo.Application
 
                 // The zoom level is kept within the ScalesPerZoomLevel table. It is used only when
                 // GetNextScale returns 0.
-                int nextZoom = MathUtil.Clamp<int>(CurrentState.PersistentState.ZoomLevel + (zoomIncr), 0, AviationMap.ScalesPerZoomLevel.Length - 1);
+                int nextZoom = MathUtil.Clamp(CurrentState.PersistentState.ZoomLevel + (zoomIncr), 0, AviationMap.ScalesPerZoomLevel.Length - 1);
                 // 0.7071 is 1/√2, so a zoom-in multiplies the scale by about 0.707 and a zoom-out
                 // by about 1.414. Two taps halve or double the scale.
                 int nextScale = GetNextScale(isZoomIn, zoomIncr, mapView.Scale, 0.7071067811865476);

@@ -547,7 +547,7 @@ namespace lorriRo.Application
 			{
 				// The distance stored on each report is from the current position, not from the
 				// tap.
-				report.Distance = Utilities.Geo.FindDistance(report.Location, myLoc, includeAltitude: false);
+				report.Distance = Utilities.Geo.FindDistance(report.Location, myLoc, useGreatCirclePath: false);
 
 				AddTrafficAlertText(report, text);
 				text.AppendLine();

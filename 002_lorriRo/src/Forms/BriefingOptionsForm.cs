@@ -758,7 +758,7 @@ namespace lorriRo.Forms
 
 		//-----------------------------------------------------------
 		string GetDepartureText() {
-			return Utilities.GetDateTimeText(_filedPlan.DepartureTimeLocal, hasDate:true);
+			return Utilities.GetDateTimeText(_filedPlan.DepartureTimeLocal, includeDate:true);
 		}
 		//-----------------------------------------------------------
 		string GetFPDesc() {
