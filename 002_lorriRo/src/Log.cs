@@ -1251,7 +1251,7 @@ namespace lorriRo
         // Debug Helpers
         // =========================================================
         [Conditional("DEBUG")]
-        public static void Assert(bool mustBeTrue, string formattedMessageWithArgs, params object[] args)
+        public static void Assert(bool mustBeTrue, string formattedMessageWithArgs = "", params object[] args)
         {
             AssertP(mustBeTrue, formattedMessageWithArgs, args);
         }

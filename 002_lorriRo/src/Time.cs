@@ -555,7 +555,7 @@ namespace lorriRo
 		/// <returns></returns>
 		/// <param name="stopAtMinutes">If set, then this function trims the seconds off of the formatted result.</param>
 		/// <param name="isRelativeTime"></param>
-		public string DisplayHHMMSS( bool stopAtMinutes, bool shorten = false, bool isRelativeTime = false)
+		public string DisplayHHMMSS( bool stopAtMinutes = false, bool shorten = false, bool isRelativeTime = false)
 		{
 			if( Milliseconds == NullMillisecondsValue ) {
 				return "<Null>";
