@@ -8,7 +8,7 @@ namespace lorriRo
 	using ILoadedProcedure = lorriRo.ArincDB.ILoadedProcedure;
 	using IProcedure = lorriRo.ArincDB.IProcedure;
     using System.Linq;
-    using Timer = Utilities.Timer;
+    using Timer = lorriRo.Application.Timer;
     using Global = lorriRo.Application;
 	using ImageLayer = lorriRo.MapLayers.ImageLayer;
 	using ContextOptionsForm = lorriRo.Forms.ContextOptionsForm;

@@ -5,7 +5,7 @@ using lorriRo.Elevations;
 
 namespace lorriRo {
 using Scalar10 = lorriRo.IntegerFloats.Scalar10;
-using DistanceFromLineCalculator = MathUtil.DistanceFromLineCalculator;
+using DistanceFromLineCalculator = lorriRo.MathUtil.DistanceFromLineCalculator;
 
 #region RealPlan class *
 

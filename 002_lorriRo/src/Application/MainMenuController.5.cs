@@ -13,7 +13,7 @@ using lorriRo.MapLayers;
 using static lorriRo.MapLayers.AirplaneLayer;
 
 using static lorriRo.Shapes.OverlayShape;
-using static lorriRo.Application.CurrentState;
+using static lorriRo.CurrentState;
 using System;
 
 #if __IOS__

@@ -9,7 +9,7 @@ using System.Net;
 using System.Threading;
 using System.Web;
 using Newtonsoft.Json.Linq;
-using Utilities = lorriRo.Shared.Utilities;
+using Utilities = lorriRo.Utilities;
 using Newtonsoft.Json;
 
 namespace lorriRo.Application

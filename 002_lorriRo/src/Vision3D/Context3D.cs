@@ -5,7 +5,7 @@ using System.Threading;
 using lorriRo.Elevations;
 using lorriRo.SKExtensions;
 using OpenTK.Graphics.ES20;
-using Platform = lorriRo.Platforms.PlatformManager;
+using Platform = lorriRo.Platform;
 using SkiaSharp;
 
 namespace lorriRo.Vision3D

@@ -6,7 +6,6 @@ using OpenTK;
 using OpenTK.Graphics.ES20;
 using lorriRo.Application;
 using lorriRo.MapControls;
-using lorriRo.OpenGL;
 using lorriRo.Vision3D;
 
 namespace lorriRo.Vision3D

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using OpenTK.Graphics.ES20;
 using OpenTK;
-using Platform = lorriRo.Vision3D.Platform;
+using Platform = lorriRo.Platform;
 using BufferTarget = OpenTK.Graphics.ES20.BufferTarget;
 using EnableCap = lorriRo.Vision3D.OGL.EnableCap;
 

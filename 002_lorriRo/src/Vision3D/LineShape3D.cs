@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using lorriRo.Vision3D;
 using OpenTK;
 using OpenTK.Graphics.ES20;
-using Platform = lorriRo.Vision3D.Platform;
+using Platform = lorriRo.Platform;
 using RenderBufferTarget = lorriRo.Vision3D.OGL.RenderBufferTarget;
 using BufferTarget = OpenTK.Graphics.ES20.BufferTarget;
 using PrimitiveType = OpenTK.Graphics.ES20.BeginMode;

@@ -16,7 +16,7 @@ namespace lorriRo.Vision3D
     using static lorriRo.Utilities;
 
 #if __ANDROID__
-    using Color = lorriRo.Utilities.iColor;
+    using Color = lorriRo.iColor;
 #else
     using Color = OpenTK.Color;
 #endif

@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 using lorriRo.Vision3D;
 using OpenTK;
 using OpenTK.Graphics.ES20;
-using Platform = lorriRo.Vision3D.Platform;
+using Platform = lorriRo.Platform;
 using BufferTarget = OpenTK.Graphics.ES20.BufferTarget;
 using PrimitiveType = OpenTK.Graphics.ES20.BeginMode;
 using EnableCap = lorriRo.Vision3D.OGL.EnableCap;

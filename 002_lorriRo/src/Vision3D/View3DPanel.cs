@@ -3,7 +3,7 @@ using SkiaSharp;
 using System;
 using System.Drawing;
 
-using Color = lorriRo.MapControls.iColor;
+using Color = lorriRo.iColor;
 
 
 namespace lorriRo.Vision3D
