@@ -4,7 +4,6 @@ namespace lorriRo
 	using SkiaSharp;
 	using System.Collections.Generic;
 	using System;
-	using Drawing = lorriRo.Drawing;
 	using ILoadedProcedure = lorriRo.ArincDB.ILoadedProcedure;
 	using IProcedure = lorriRo.ArincDB.IProcedure;
     using System.Linq;

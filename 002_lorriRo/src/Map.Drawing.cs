@@ -1,3 +1,4 @@
+using System.Drawing;
 using SkiaSharp;
 using SkiaSharp.Views.Android;
 using System.Collections;

@@ -1,3 +1,4 @@
+using System.Drawing;
 using lorriRo.MapLayers;
 using SkiaSharp;
 using System.Text;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Runtime;
 using System.Dynamic;
 using lorriRo.Data;
-using static lorriRo.QuadTree<int>;
 
 namespace lorriRo
 {

@@ -1,3 +1,4 @@
+using System.Drawing;
 using lorriRo.Controls;
 using lorriRo.Forms;
 using static lorriRo.Utilities.Geo;

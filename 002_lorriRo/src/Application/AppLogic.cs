@@ -12,7 +12,6 @@ using lorriRo;
 using lorriRo.Adsb;
 using lorriRo.MapControls;
 using lorriRo.Forms;
-using lorriRo.Drawing;
 using lorriRo.Data;
 using lorriRo.Elevations;
 using lorriRo.Updating;

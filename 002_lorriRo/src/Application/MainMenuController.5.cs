@@ -8,11 +8,9 @@ using System.Drawing;
 #if __OPENGL__
 #endif
 
-using lorriRo.Application.MapExtensions;
 using lorriRo.MapLayers;
 using static lorriRo.MapLayers.AirplaneLayer;
 
-using static lorriRo.Shapes.OverlayShape;
 using static lorriRo.CurrentState;
 using System;
 

@@ -1,3 +1,4 @@
+using lorriRo.Updating;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

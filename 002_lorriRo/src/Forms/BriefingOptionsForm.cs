@@ -5,7 +5,6 @@ using System.Linq;
 
 using lorriRo.Controls;
 
-using Drawing;
 
 namespace lorriRo.Forms
 {
@@ -665,7 +664,7 @@ namespace lorriRo.Forms
 		void BtnFormat_Click(iControl ctrl, Point mouseLoc)
 		{
 			var popup = new PopupMenu("Briefing format", Coordinate.Null,
-				Drawing.Platform.Instance.MousePosition,
+				Platform.Instance.MousePosition,
 				CurrentState.AppForm
 				);
 
@@ -770,7 +769,7 @@ namespace lorriRo.Forms
 		void BtnCorridor_Click(iControl control, Point point) {
 			PopupMenu popup = new PopupMenu("Briefing corridor"
 				, Coordinate.Null
-				, Drawing.Platform.Instance.MousePosition
+				, Platform.Instance.MousePosition
 				, CurrentState.AppForm
 				);
 
@@ -799,7 +798,7 @@ namespace lorriRo.Forms
 		void BtnWindsAloft_Click(iControl control, Point point) {
 			PopupMenu popup = new PopupMenu("Winds Aloft Corridor"
 				, Coordinate.Null
-				, Drawing.Platform.Instance.MousePosition
+				, Platform.Instance.MousePosition
 				, CurrentState.AppForm
 				);
 

@@ -7,9 +7,7 @@ using SDT = SkiaSharp;
 using lorriRo;
 using lorriRo.Controls;
 using lorriRo.MapLayers;
-using static lorriRo.Controls.Window;
 using Airport = lorriRo.Airport;
-using GlobalID = lorriRo.lorriRoGlobalID;
 using GNSB = Android.Provider.Settings.Global;
 
 namespace lorriRo.Forms

@@ -1,3 +1,4 @@
+using lorriRo.Database;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

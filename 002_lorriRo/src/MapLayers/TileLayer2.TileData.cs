@@ -1,5 +1,5 @@
 using System;
-using Bitmap = lorriRo.Platform.Bitmap;
+using Bitmap = global::Bitmap;
 using SkiaSharp;
 
 namespace lorriRo.MapLayers

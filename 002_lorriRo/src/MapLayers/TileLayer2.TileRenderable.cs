@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Bitmap = lorriRo.Platform.Bitmap;
+using Bitmap = global::Bitmap;
 
 using SkiaSharp;
 
