@@ -4,11 +4,10 @@ namespace lorriRo
 	using SkiaSharp;
 	using System.Collections.Generic;
 	using System;
-	using Drawing = lorriRo.Drawing;
 	using ILoadedProcedure = lorriRo.ArincDB.ILoadedProcedure;
 	using IProcedure = lorriRo.ArincDB.IProcedure;
     using System.Linq;
-    using Timer = Utilities.Timer;
+    using Timer = lorriRo.Application.Timer;
     using Global = lorriRo.Application;
 	using ImageLayer = lorriRo.MapLayers.ImageLayer;
 	using ContextOptionsForm = lorriRo.Forms.ContextOptionsForm;
