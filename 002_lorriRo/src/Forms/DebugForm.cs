@@ -182,7 +182,7 @@ namespace lorriRo.Forms
             Report("AirportPartialGet");
             NavDB.Find.AirportsByText("DAL", true);
             Report("AirportsGetByText");
-            NavDB.Find.AirportsByLocation(Coordinate.FromDegrees(35,-96), Distance.FromNauticalMiles(50),  1000);
+            NavDB.Find.AirportsByLocation(Coordinate.FromDegrees(35,-96), Distance.FromNauticalMiles(50),  1000, false, false);
             Report("AirportsGetByLocation");
             NavDB.Find.FixByName("MEATA");
             Report("FixGet");
