@@ -212,7 +212,7 @@ public partial class AviationMap
 		{
 			BaseUnits = baseUnits
 		};
-		MathUtil.DistanceFromLineCalculator dfl = new MathUtil.DistanceFromLineCalculator(lineStart, lineEnd, val, findIntersectionPointValues: false);
+		MathUtil.DistanceFromLineCalculator dfl = new MathUtil.DistanceFromLineCalculator(lineStart, lineEnd, val, false);
 		return GetMetaData(dfl, layers);
 	}
 

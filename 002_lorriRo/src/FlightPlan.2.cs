@@ -338,9 +338,9 @@ namespace lorriRo {
                     while (prev != null) {
                         if (prev.IsTurnEndPoint) {
                             Distance dist = Utilities.Geo.FindDistance(airportWay.Location,
-                                                    CurrentState.Aircraft.Location, useGreatCirclePath: false);
+                                                    CurrentState.Aircraft.Location, false);
                             Distance dist2 = Utilities.Geo.FindDistance(airportWay.Location,
-                                                    prev.Location, useGreatCirclePath: false);
+                                                    prev.Location, false);
                             if (dist.Feet <= dist2.Feet - 1000) {
                                 break;
                             }
