@@ -768,7 +768,7 @@ namespace lorriRo
             Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(700), () =>
             {
               iMessageBox.HighlightConfirmButton();
-              int result = iMessageBox.ShowModal(null, $@"Your device is running Android {OsVersion} which is no longer fully supported.
+              var result = iMessageBox.ShowModal(null, $@"Your device is running Android {OsVersion} which is no longer fully supported.
 
 For older versions of Android (anything below 8.0), lorriRo EFB does not recover from being put into the background. Until this device is upgraded to Android OS 8.0 or higher, you must restart lorriRo EFB after putting it to the background.
 
@@ -1362,13 +1362,13 @@ If you wish to retain this data, please insert that SD Card now, and select 'Res
         return true;
       }
 
-      lorriRo.Forms.iForm activeForm = lorriRo.Forms.iForm.CurrentActiveForm;
+      IForm activeForm = lorriRo.Forms.iForm.CurrentActiveForm;
       if (activeForm != null)
       {
         return _FormHandleMenuButton(activeForm);
       }
 
-      lorriRo.Forms.iForm modalForm = lorriRo.Forms.iForm.CurrentModalForm;
+      IForm modalForm = lorriRo.Forms.iForm.CurrentModalForm;
       if (modalForm != null)
       {
         return _FormHandleMenuButton(modalForm);
@@ -1405,13 +1405,13 @@ If you wish to retain this data, please insert that SD Card now, and select 'Res
         return true;
       }
 
-      lorriRo.Forms.iForm activeForm = lorriRo.Forms.iForm.CurrentActiveForm;
+      IForm activeForm = lorriRo.Forms.iForm.CurrentActiveForm;
       if (activeForm != null)
       {
         return _CloseForm(activeForm);
       }
 
-      lorriRo.Forms.iForm modalForm = lorriRo.Forms.iForm.CurrentModalForm;
+      IForm modalForm = lorriRo.Forms.iForm.CurrentModalForm;
       if (modalForm != null)
       {
         return _CloseForm(modalForm);

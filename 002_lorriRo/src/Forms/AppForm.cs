@@ -4,6 +4,8 @@ using SkiaSharp;
 
 using SkiaSharp.Views.Android;
 
+using System.Drawing.Imaging;
+
 using lorriRo.Application;
 
 using lorriRo.Platforms;
