@@ -1181,6 +1181,11 @@ namespace lorriRo.Controls
         {
             Draw ("QuickRefresh");
         }
+        /// <summary>Redraws the panel for the given changed controls.</summary>
+        public void QuickRefresh (IEnumerable<iControl> dirtyControls)
+        {
+            ((IControlContext)this).QuickRefresh (dirtyControls);
+        }
         void IControlContext.RefreshPresentation ()
         {
             Draw ("RefreshPresentation() called");

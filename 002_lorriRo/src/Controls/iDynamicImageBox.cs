@@ -24,6 +24,13 @@ namespace lorriRo.Controls
       this.Init((string)null, null, rect, backgroundBrush, null);
     }
 
+    /// <summary>A box with no background of its own; drawCallback draws all of it.</summary>
+    public iDynamicImageBox(System.Drawing.Rectangle rect,
+      Action<iControl, Graphics, Bitmap, System.Drawing.Point> drawCallback)
+      : this(rect, null, drawCallback)
+    {
+    }
+
     protected override void OnDraw(Graphics g, Bitmap bitmap, Int32 x, Int32 y)
     {
       base.OnDraw(g, bitmap, x, y);

@@ -118,6 +118,23 @@ namespace lorriRo.Controls
 			TextOffset = textOffset;
 		}
 
+		/// <summary>
+		/// A text box whose text is drawn verticalPadding pixels below its top edge instead of
+		/// centred vertically.
+		/// </summary>
+		public iTextBox(string text, System.Drawing.Rectangle rect, iFont font, int verticalPadding)
+			: this(text, rect, 0, font)
+		{
+			IsTextVerticallyCentered = false;
+			TextYOffset = verticalPadding;
+		}
+
+		/// <summary>Text offsets forms pass by name: IndentText keeps the text clear of the box's left edge.</summary>
+		public static class TextFormattingFlags
+		{
+			public const int IndentText = 5;
+		}
+
 		public iTextBox(string text, System.Drawing.Rectangle rect, int align = 0, iFont font = null) 
 			: this(text, rect, align, font, DefaultBackgroundBrush, DefaultTextColor)
 		{

@@ -30,17 +30,63 @@ namespace lorriRo.Controls
             TextIndent = textOffset;
         }
 
-        public iLabel(string text, Rectangle rect, int align, iFont font, iBrush backgroundBrush = null, iColor textColor = null)
+        public iLabel(string text, Rectangle rect, int align, iFont font = null, iBrush backgroundBrush = null, iColor textColor = null)
         {
             Init(text, font, rect, backgroundBrush, textColor);
             this.TextIndent = align;
         }
 
-        // convenience for accessing color and font from a UIStyle
-        public iLabel(string text, Rectangle rect, int textOffset = 0, UIStyle style = null)
-            :
-            this(text, rect, textOffset, style?.Font, style?.BackgroundBrush, style?.TextColor)
+        /// <summary>A label with the default font and colours and no text offset.</summary>
+        public iLabel(string text, Rectangle rect)
+            : this(text, rect, 0, (iFont)null)
         {
+        }
+
+        /// <summary>A label drawn in the given font, optionally in its own text colour.</summary>
+        public iLabel(string text, Rectangle rect, iFont font, iColor fgColor = null, int horzAlignment = 0)
+            : this(text, rect, horzAlignment, font, null, fgColor)
+        {
+        }
+
+        /// <summary>A label placed by position and size; an empty one with a border pen serves as a line.</summary>
+        public iLabel(string text, int x, int y, int width, int height, int textOffset = 0, iFont fonts = null, iBrush fillColor = null, iColor textColor = null)
+            : this(text, new Rectangle(x, y, width, height), textOffset, fonts, fillColor, textColor)
+        {
+        }
+
+        // convenience for accessing color and font from a UIStyle
+        public iLabel(string text, Rectangle rect, int textOffset, UIStyle style)
+            :
+            this(text, rect, textOffset, style.Font, style.BackgroundBrush, style.TextColor)
+        {
+        }
+
+        public iLabel(string text, Rectangle rect, UIStyle style)
+            : this(text, rect, 0, style)
+        {
+        }
+
+        /// <summary>
+        /// Values forms pass as the text offset of a label that sizes its text to the frame. Text
+        /// that does not fit is drawn in a smaller font anyway, so both are the offset 0.
+        /// </summary>
+        public static class AutoSizeOption
+        {
+            public const int None = 0;
+            public const int ShrinkFontToFit = 0;
+        }
+
+        /// <summary>Alignment passed as the text offset: left-aligned text starts at the left edge.</summary>
+        public static class DisplayAlignmentFlags
+        {
+            public const int Left = 0;
+        }
+
+        /// <summary>Sets the text colour and returns the label, so it can be set where the label is added.</summary>
+        public iLabel SetForeColor(iColor color)
+        {
+            TextColor = color;
+            return this;
         }
 
         /// <summary>

@@ -14,6 +14,11 @@ namespace lorriRo.Controls
         public ButtonSet Set { get; private set;} 
         public bool IsSelected { get { return _isSelected; } }
         public bool HasBorder = true;
+        /// <summary>
+        /// Set to keep the pressed look off this button, so its icon always shows the real
+        /// selection, also while another button of the set is pressed.
+        /// </summary>
+        public bool ami = false;
 		static public AlphaBitmap SelectedIcon;
 		static public AlphaBitmap UnSelectedIcon;
 		private AlphaBitmap _currentIcon;

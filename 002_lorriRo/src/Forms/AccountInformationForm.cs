@@ -88,7 +88,7 @@ namespace lorriRo.Forms
 
 			// Narrow layout applies below 748 px, or below 900 px when the user picked a large
 			// font. It stacks expiry text under option names and makes the summary panel taller.
-			bool isVeryNarrowWidth = (Constants.Width < 748 || (Fonts.UserSelectedSize >= Fonts.SizeOption.Large && Constants.Width < 900));
+			bool isVeryNarrowWidth = (Constants.Width < 748 || (Fonts.UserSelectedSize >= FontSizeRating.Large && Constants.Width < 900));
 
 			int panelY = 0;
 			int x = Constants.IsCompactLayout ? 5 : 10;

@@ -11,6 +11,14 @@ using System.Drawing;
 
 namespace lorriRo.Forms {
     class ChartExpirationsForm : iForm {
+        /// <summary>Line break of the expiration text files and of the delete prompt.</summary>
+        const string CrLf = "\r\n";
+
+        /// <summary>Alignment passed as a label's text offset: left-aligned text starts at the left edge.</summary>
+        static class Alignment {
+            public const int Left = 0;
+        }
+
         static Manifest s_Manifest;
         public static ChartExpirationsForm Instance { get; private set; }
         ButtonSet _radioSet;

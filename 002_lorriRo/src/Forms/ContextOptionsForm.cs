@@ -2956,6 +2956,38 @@ namespace lorriRo.Forms
                 this._UpdateAnimateRadarButton(true);
             }
 
+            /// <summary>
+            /// Header row with the flight rules colour, the station and its distance from the
+            /// tapped point, then wind, visibility, clouds and weather from the decoded report.
+            /// A report that cannot be read shows the header only.
+            /// </summary>
+            private void _PopulatePanel_Metar()
+            {
+                int y = 1;
+                Weather.Metar.Stub stub = this.SelectedMetar;
+                string stationID = stub.AirportID.Value;
+
+                string text = "[" + stub.FR.ToString() + "] " + stationID + " (" + DistanceToRptStation(stationID).ToStringNM(0) + ")";
+                iBrush headerBrush = Weather.ReportColorBrushes[1 + (byte)stub.FR];
+                iLabel hdr = AddDataRow(text, headerBrush, HeaderIdStyle.TextColor, ValueStyle.Font, ref y);
+                hdr.TextOutlineColor = (iColor)iColors.Gray_Darker;
+                hdr.UseFullOutline = true;
+
+                Weather.Metar metar = Weather.Metar.DeserializeItem(stub);
+                if (metar == null)
+                    return;
+                metar.ParseDetails();
+
+                if (metar.Winds != null)
+                    AddDataRow("Wind", metar.Winds.DisplayString(false), ref y);
+                if (metar.Visibility != null)
+                    AddDataRow("Vis.", metar.Visibility.DisplayString(), ref y);
+                if (metar.SkyCondition != null)
+                    AddDataRow("Clds", string.Join(", ", metar.SkyCondition.GetDescriptions(false, true)), ref y);
+                if (metar.WeatherConditions != null)
+                    AddDataRow("Wx", metar.WeatherConditions.ToString(), ref y);
+            }
+
             private void _PopulatePanel_TAF()
             {
                 int y = 1;

@@ -77,7 +77,7 @@ namespace lorriRo.Forms
 			{
 				// Two columns only when the panel is wider than 620 px and the user font is no
 				// larger than Large. Otherwise the labels would be cut off.
-				bool isDualColumn = (Width > 620) && !(Fonts.UserSelectedSize > FontSize.Large);
+				bool isDualColumn = (Width > 620) && !(Fonts.UserSelectedSize > FontSizeRating.Large);
 
 				int tx				 = 2;
 				int ty				 = 2;
@@ -883,7 +883,7 @@ namespace lorriRo.Forms
 
 			_labDownloadRate	 = _pnlProgress.AddControl(new iLabel("Rate: Unknown,   Time Left: Unknown", new Rectangle(10, 105, 600, 26), 0, iFonts.Tahoma14));
 
-			iControl p = _pnlProgress;
+			iPanel p = _pnlProgress;
 			if (Constants.IsPortraitMode)
 			{
 				_btnProgressCancel = p.AddControl(new iButton("Abort", new Rectangle(_pnlProgress.Width - 150, _labDownloadRate.Bottom + 5, 140, 45)));
@@ -1200,7 +1200,7 @@ namespace lorriRo.Forms
 
 			_labDownloadRate	 = _pnlProgress.AddControl(new iLabel("Rate: Unknown,   Time Left: Unknown", new Rectangle(10, 125, 600, 30), 0, iFonts.Tahoma14));
 
-			iControl p				 = _pnlProgress;
+			iPanel p				 = _pnlProgress;
 			if (Constants.IsPortraitMode)
 			{
 				_btnProgressCancel = _pnlProgress.AddControl(new iButton("Abort", new Rectangle(_pnlProgress.Width - 165, 131, 155, 45)));

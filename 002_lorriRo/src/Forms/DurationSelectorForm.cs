@@ -8,6 +8,9 @@ namespace lorriRo.Forms
     //-------------------------------------------------------------------
     internal class DurationSelectorForm : iForm
     {
+        /// <summary>Margin between the form edge and the keypad and buttons, and half the gap between the buttons.</summary>
+        private const int _BorderWidth = 5;
+
         public static DurationSelectorForm Instance;
         public static DurationSelectorForm Create(IForm parent, Time initialDuration, string caption)
         {

@@ -4,6 +4,7 @@ using System.Drawing;
 using Android.Views;
 using SkiaSharp;
 using lorriRo.SKExtensions;
+using static lorriRo.NavDB;
 
 
 namespace lorriRo.Forms
@@ -126,6 +127,21 @@ namespace lorriRo.Forms
         public ObjectHightLighter(Boolean disableLine)
             {
             DisableLine = disableLine;
+            }
+
+        /// <summary>
+        /// Circles the airport, with the leader line from the form, and returns true. An airport
+        /// with no valid location is not drawn and gives false. With the fuel price shown beside
+        /// the airport, the circle is made wide enough to take in the price label.
+        /// </summary>
+        public Boolean HighlightAirport(ImageLayerManager ilm, Airport.Header airport, Boolean isFuelPriceShown)
+            {
+            if (!airport.IsValid)
+                {
+                return false;
+                }
+            DrawCircle(ilm, airport.Location, 3000, isFuelPriceShown ? 25 : 12);
+            return true;
             }
 
         public void DrawCircle(ImageLayerManager ilm, Coordinate coord, Int32 radiusFeet, Int32 minPixelRadius)

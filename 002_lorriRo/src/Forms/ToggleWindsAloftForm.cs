@@ -59,7 +59,7 @@ namespace lorriRo.Forms {
             var form = Instance;
             if (showIt) {
                 if (form == null) {
-                    ToggleWindsAloftForm.Log.Info("Hi-Res Winds - form opening now");
+                    Log.Info("Hi-Res Winds - form opening now");
                     form = ShowForm();
                     if (form == null) {
                         Winds.Layer.Enabled = false;
@@ -72,12 +72,12 @@ namespace lorriRo.Forms {
                     }
                 }
                 else {
-                    ToggleWindsAloftForm.Log.Info("Hi-Res Winds - form already opened!");
+                    Log.Info("Hi-Res Winds - form already opened!");
                 }
             }
             else {
                 if (form != null) {
-                    ToggleWindsAloftForm.Log.Info("Hi-Res Winds - Closing form!: {0}", form.ToString());
+                    Log.Info("Hi-Res Winds - Closing form!: {0}", form.ToString());
                     form.Close();
                 }
             }
