@@ -54,7 +54,7 @@ namespace lorriRo
         /// The paint to fill with: the current (day or night) one when followNightMode is set,
         /// else always the day one.
         /// </summary>
-        public _SolidBrushStub ToGraphicsBrush(bool followNightMode)
+        public _SolidBrushStub ToGraphicsBrush(bool followNightMode = true)
         {
             return followNightMode ? CurrentBrush : DayBrush;
         }

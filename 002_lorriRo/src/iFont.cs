@@ -1257,8 +1257,8 @@ namespace lorriRo
 										  	  ,System.Drawing.Color	outlineColor
 										  	  ,float			x
 										  	  ,float			y
-										 	  ,int				borderThickness
-											  ,float			lineSpacing
+										 	  ,int				outlineWidth = 1
+											  ,float			lineSpacing = 1f
 											  , bool			isCentered = false)
 			{
 				font.DrawTextOutlined
@@ -1268,7 +1268,7 @@ namespace lorriRo
 										 ,outlineColor
 										 ,x
 										 ,y
-										 ,borderThickness
+										 ,outlineWidth
 										 ,lineSpacing
 										 ,1
 										 ,isCentered
@@ -1282,8 +1282,8 @@ namespace lorriRo
 										  	  ,System.Drawing.Color	outlineColor
 										  	  ,float			x
 										  	  ,float			y
-										 	  ,int				borderThickness
-											  ,float			lineSpacing
+										 	  ,int				outlineWidth = 1
+											  ,float			lineSpacing = 1f
 											  , bool			isCentered = false)
 			{
 				font.DrawTextOutlined
@@ -1293,7 +1293,7 @@ namespace lorriRo
 										 ,outlineColor
 										 ,x
 										 ,y
-										 ,borderThickness
+										 ,outlineWidth
 										 ,lineSpacing
 										 ,1
 										 ,isCentered
@@ -1307,8 +1307,8 @@ namespace lorriRo
 										  	  ,System.Drawing.Color	outlineColor
 										  	  ,int				x
 										  	  ,int				y
-										 	  ,int				borderThickness
-											  ,float			lineSpacing
+										 	  ,int				outlineWidth = 1
+											  ,float			lineSpacing = 1f
 											  , bool			isCentered = false)
 			{
 				font.DrawTextOutlined
@@ -1318,7 +1318,7 @@ namespace lorriRo
 										 ,outlineColor
 										 ,x
 										 ,y
-										 ,borderThickness
+										 ,outlineWidth
 										 ,lineSpacing
 										 ,1
 										 ,isCentered
@@ -1333,8 +1333,8 @@ namespace lorriRo
 										  	  ,System.Drawing.Color	outlineColor
 										  	  ,int				x
 										  	  ,int				y
-										 	  ,int				borderThickness
-											  ,float			lineSpacing
+										 	  ,int				outlineWidth = 1
+											  ,float			lineSpacing = 1f
 											  ,bool				isCentered = false)
 			{
 				font.DrawTextOutlined
@@ -1344,7 +1344,7 @@ namespace lorriRo
 										 ,outlineColor
 										 ,x
 										 ,y
-										 ,borderThickness
+										 ,outlineWidth
 										 ,lineSpacing
 										 ,1
 										 ,isCentered
@@ -1358,8 +1358,8 @@ namespace lorriRo
 										  	  ,System.Drawing.Color	outlineColor
 										  	  ,System.Drawing.Rectangle
 													rect
-										 	  ,int				borderThickness
-											  ,float			lineSpacing
+										 	  ,int				outlineWidth = 1
+											  ,float			lineSpacing = 1f
 											  , bool			isCentered = false)
 			{
 				font.DrawTextOutlined
@@ -1368,7 +1368,7 @@ namespace lorriRo
 										 ,color
 										 ,outlineColor
 										 ,rect
-										 ,borderThickness
+										 ,outlineWidth
 										 ,lineSpacing
 										 ,1
 										 ,isCentered
@@ -1384,8 +1384,8 @@ namespace lorriRo
 										  	,int			y
 										  	,int			maxWidth
 										  	,int			maxHeight
-										 	,int			borderThickness
-											,float			lineSpacing
+										 	,int			outlineWidth = 1
+											,float			lineSpacing = 1f
 											, bool			isCentered = false)
 			{
 				font.DrawTextOutlined
@@ -1397,7 +1397,7 @@ namespace lorriRo
 										 ,y
 										 ,maxWidth
 										 ,maxHeight
-										 ,borderThickness
+										 ,outlineWidth
 										 ,lineSpacing
 										 ,1
 										 ,isCentered
@@ -1430,7 +1430,7 @@ namespace lorriRo
 
 			public static void DrawText(string text, iFont font, Bitmap bitmap, System.Drawing.Color color
 				, int x, int y
-				, float lineSpacing)
+				, float lineSpacing = 1f)
 			{
 				font.DrawText(text
 					,bitmap
@@ -1470,7 +1470,7 @@ namespace lorriRo
 					,0);
 			}
 
-			public static void DrawText(string text, iFont font, Bitmap bitmap, System.Drawing.Color color, System.Drawing.Rectangle area, float lineSpacing)
+			public static void DrawText(string text, iFont font, Bitmap bitmap, System.Drawing.Color color, System.Drawing.Rectangle area, float lineSpacing = 1f)
 			{
 				font.DrawText(text
 					,bitmap
@@ -1510,7 +1510,7 @@ namespace lorriRo
 					, lineSpacing);
 			}
 
-			public static void DrawText(string text, iFont font, Bitmap bitmap, System.Drawing.Color color, int x, int y, int maxWidth, int maxHeight, float lineSpacing)
+			public static void DrawText(string text, iFont font, Bitmap bitmap, System.Drawing.Color color, int x, int y, int maxWidth, int maxHeight, float lineSpacing = 1f)
 			{
 				font.DrawText(text
 					,bitmap
