@@ -56,8 +56,8 @@ namespace lorriRo
 		public Speed			DescendSpeed { get { return new Speed(DescendSpeedKnots); } }
 		public Speed			BestGlideSpeed { get { return new Speed(BestGlideSpeedKnots); } }
 
-		public VerticalSpeed	ClimbRate { get { return VerticalSpeed.FromFPM((double)ClimbRateFPM); } }
-		public VerticalSpeed	DescentRate { get { return VerticalSpeed.FromFPM((double)DescentRateFPM); } }
+		public VerticalSpeed	ClimbRate { get { return VerticalSpeed.FromFPM(ClimbRateFPM); } }
+		public VerticalSpeed	DescentRate { get { return VerticalSpeed.FromFPM(DescentRateFPM); } }
 		#endregion
 
 		#region --- Runway Types ---
@@ -224,7 +224,7 @@ namespace lorriRo
 		{
 			// Multiplier from knots to the display unit: 1 for nautical, about 1.151 for mph,
 			// 1.852 for km/h.
-			if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.Nautical) return 1.0;
+			if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.NauticalMiles) return 1.0;
 			if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.Miles) return 1.15077945; // knots to mph
 			return 1.852; // knots to kph, from "Flight Planning book"
 		}

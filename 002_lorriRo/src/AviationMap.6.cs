@@ -12,9 +12,9 @@ using System.Threading;
 using static lorriRo.Airspace;
 
 
-using Angle = Units.Angle;
+using Angle = lorriRo.Angle;
 using ThreadState = System.Threading.ThreadState;
-using LTN = Units.Time;
+using LTN = lorriRo.Time;
 
 using pb = global::Google.Protobuf;
 using MET = MET;
@@ -30,7 +30,7 @@ using lorriRo.Database;
 using lorriRo.Licensing;
 using static lorriRo.Platform;
 using lorriRo.Adsb;
-using lorriRo.Adsb.NOTAM;
+using static lorriRo.Adsb.NOTAM;
 
 namespace lorriRo
 {

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 
 using Android.OS;
+using Environment = System.Environment;
 using SkiaSharp;
 
 using lorriRo.Application;
@@ -460,7 +461,7 @@ namespace lorriRo.Forms
 				DiskMount currMount = DiskMountManager.CurrentDataMount;
 				DiskMount otherMount = null;
 
-				if (currMount.Type == MountType._Removable)
+				if (currMount.Type == DiskMountManager.DiskMountType.Internal)
 				{
 					otherMount = DiskMountManager.SDCardMount;
 				}

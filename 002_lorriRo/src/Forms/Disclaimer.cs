@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Linq;
 
 using lorriRo.Controls;
-using static lorriRo.Util.Geo.Utilities;
+using static lorriRo.Utilities;
 using static lorriRo.iFonts;
 using static lorriRo.Constants;
 

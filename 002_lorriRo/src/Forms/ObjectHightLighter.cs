@@ -217,7 +217,7 @@ namespace lorriRo.Forms
                     }
                 }
 
-            LocationOfInterestImpl locOfInterest = CurrentState.App.LocationOfInterest;
+            lorriRo.Application.AppLogic.FocalPoint locOfInterest = CurrentState.App.LocationOfInterest;
             // This runs only when the circle is actually placed; the early returns above skip it.
             locOfInterest.SetCoordinate(coord, "ObjHighLt-DrawCirc");
 

@@ -2,8 +2,9 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Drawing;
+using lorriRo.Database;
 
-using Utilities = iFly.Gadget.Utilities;
+using Utilities = lorriRo.Utilities;
 
 namespace lorriRo.Updating
 {
