@@ -9,6 +9,7 @@ using System.Drawing.Imaging;
 using SkiaSharp;
 
 using Debug = System.Diagnostics.Debug;
+using static lorriRo.Utilities;
 
 
 namespace lorriRo
@@ -324,6 +325,56 @@ namespace lorriRo
 				this.Bitmap?.MarkImageDirty("SKBitmap-Updated");
 			}
 		}
+		/// <summary>
+		/// Writes the mask into the alpha byte of every pixel of the SKBitmap (the bitmap's own
+		/// pixels). Without a mask, pixels of TransparentColor (compared on red, green and blue)
+		/// become fully transparent when UsesTransparentColor is set, and other pixels keep their
+		/// alpha.
+		/// </summary>
+		private unsafe void _RefreshSKBitmapAlphaChannel()
+		{
+			SKBitmap sk = _skBitmap;
+			if (sk == null || sk.BytesPerPixel != 4)
+				return;
+			byte[,] factors = _alphaFactors;
+			if (factors == null && !UsesTransparentColor)
+				return;
+			byte* pixels = (byte*)sk.GetPixels();
+			if (pixels == null)
+				return;
+
+			int rowBytes = sk.RowBytes;
+			int height = sk.Height;
+			int width = sk.Width;
+			if (factors != null)
+			{
+				height = Math.Min(height, factors.GetLength(0));
+				width = Math.Min(width, factors.GetLength(1));
+			}
+			// Bgra8888 keeps blue first; Rgba8888 keeps red first. Alpha is the fourth byte in both.
+			bool isBgra = sk.ColorType == SKColorType.Bgra8888;
+			Color key = TransparentColor;
+			for (int y = 0; y < height; y++)
+			{
+				byte* p = pixels + (y * rowBytes);
+				for (int x = 0; x < width; x++, p += 4)
+				{
+					if (factors != null)
+					{
+						p[3] = factors[y, x];
+					}
+					else
+					{
+						byte r = isBgra ? p[2] : p[0];
+						byte b = isBgra ? p[0] : p[2];
+						if (r == key.R && p[1] == key.G && b == key.B)
+							p[3] = 0;
+					}
+				}
+			}
+			sk.NotifyPixelsChanged();
+		}
+
 		private SKBitmap _CreateSKBitmap()
 		{
 			_skBitmap = __CreateSKBitmap();
@@ -1167,6 +1218,25 @@ namespace lorriRo
 		}
 
 	
+		/// <summary>
+		/// Draws the image with its alpha applied (the darkened copy in night mode), top left at
+		/// atLoc, scaled by scale, or stretched to resizeSize.X by resizeSize.Y pixels when given.
+		/// The image is drawn upright; the callers draw icons that do not turn with the map.
+		/// </summary>
+		private void _PaintV2__Basic(SKCanvas gn, System.Drawing.Point atLoc, bool canRotate, float scale, Point? resizeSize)
+		{
+			if (gn == null)
+				return;
+			Bitmap bitmap = this.Bitmap;
+			SKBitmap src = bitmap?._sbitmap;
+			if (src == null)
+				return;
+
+			float width = resizeSize.HasValue ? resizeSize.Value.X : Width * scale;
+			float height = resizeSize.HasValue ? resizeSize.Value.Y : Height * scale;
+			gn.DrawBitmap(src, SKRect.Create(atLoc.X, atLoc.Y, width, height));
+		}
+
 		public void Paint(SKCanvas gn, System.Drawing.Point atLoc, bool canRotate, float scale, Point? resizeSize = null)
 		{
 			_PaintV2__Basic(gn, atLoc, canRotate, scale, resizeSize);

@@ -10,6 +10,7 @@ namespace lorriRo
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
     using PixelFormat = System.Drawing.Imaging.PixelFormat;
+    using static lorriRo.Utilities;
     using Point = System.Drawing.Point;
     using Rectangle = System.Drawing.Rectangle;
     using RectangleF = System.Drawing.RectangleF;
