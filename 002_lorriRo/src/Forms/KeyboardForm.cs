@@ -33,7 +33,7 @@ namespace lorriRo.Forms
 		public static iPen ForecolorPen = new iPen( new iColor(iColors.Black, lorriRo.iColor.FromGreyscale(200)) );
 		public static iColor BackgroundColor = new iColor(iColors.White, iColors.Black);
 
-		public static string GetInput( IForm parentForm, string promptText, string doneButtonText, string defaultValue, int minChars )
+		public static string GetInput( IForm parentForm, string promptText, string doneButtonText, string defaultValue, int minChars = 0 )
 		{
 			return GetInput( parentForm, promptText, doneButtonText, defaultValue, minChars, false );
 		}

@@ -28,7 +28,7 @@ namespace lorriRo.Forms
 		}
 		
 		// Allow decimal is for the A & B on an ADF, which could be fractional
-		public static string GetInput( IForm parentForm, string promptText, string doneButtonText, string defaultValue, bool allowDecimal, bool allowNegative, int minDigits, int maxDigits ) 
+		public static string GetInput( IForm parentForm, string promptText, string doneButtonText = null, string defaultValue = null, bool allowDecimal = false, bool allowNegative = false, int minDigits = 0, int maxDigits = int.MaxValue ) 
 		{
 			return GetInput( parentForm, promptText, doneButtonText, defaultValue, allowDecimal, allowNegative, minDigits, maxDigits, false );
 		}

@@ -204,7 +204,7 @@ namespace lorriRo.Forms
             SetFrame(left, top, Width, Height);
         }
 
-        protected void ConfigureMoveableDialog(int x, int y, int width, int height, string titlebarText)
+        protected void ConfigureMoveableDialog(int x, int y, int width, int height, string titlebarText = null)
         {
             ConfigureMoveableDialog(x, y, width, height, titlebarText, (_noTitleBarCloseButton == false));
         }
@@ -1072,7 +1072,7 @@ namespace lorriRo.Forms
 
         public delegate iButton AddButtonDeleg(string name, int x, int y, int width, Action<iControl, System.Drawing.Point> clickHandler);
 
-        protected iButton AddButton(string name, int x, int y, int width, Action<iControl, System.Drawing.Point> clickHandler)
+        protected iButton AddButton(string name, int x, int y, int width, Action<iControl, System.Drawing.Point> clickHandler = null)
         {
             iButton btn = new iButton(name, x, y, width);
             btn.Click += clickHandler;
