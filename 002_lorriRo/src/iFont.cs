@@ -8,7 +8,7 @@ using System.Linq;
 using System.Numerics;
 using A = Android;
 using SK = SkiaSharp;
-using U = Utilities;
+using U = lorriRo.Utilities;
 
 namespace lorriRo
 {

@@ -598,7 +598,7 @@ namespace lorriRo.Controls
         }
 
         // ---------------------------
-        protected float _scrollVelocity;
+        internal float _scrollVelocity;
         protected virtual void _OnMouseDown (int x, int y)
         {
             IForm currentForm = iForm.CurrentModalForm;

@@ -60,7 +60,7 @@ namespace lorriRo.Controls
     /// current one.
     /// </summary>
     protected void Init(String text, iFont font, System.Drawing.Rectangle rect,
-      iBrush backgroundBrush, iColor textColor)
+      iBrush backgroundBrush = null, iColor textColor = null)
     {
       this.Text = text;
       this.Frame = rect;

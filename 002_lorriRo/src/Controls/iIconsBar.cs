@@ -44,7 +44,7 @@ namespace lorriRo.Controls
     /// Builds the bar with 3 px horizontal and 2 px vertical gaps and the shared background, and
     /// lays out the icons straight away.
     /// </summary>
-    public static iIconsBar New(List<IconDef> icons, Rectangle rect, TextLocation textLocation, Boolean isClickable)
+    public static iIconsBar New(List<IconDef> icons, Rectangle rect, TextLocation textLocation, Boolean isClickable = false)
     {
       const Int32 xGap = 3;
       const Int32 yGap = 2;

@@ -16,6 +16,7 @@ using lorriRo.Controls;
 using lorriRo.Data;
 using lorriRo.Licensing;
 using lorriRo.Updating;
+using lorriRo.Database;
 using lorriRo.Vision3D;
 
 namespace lorriRo.Forms

@@ -1290,7 +1290,7 @@ namespace lorriRo.Forms
 
 			// Only the first row, placed near the top of the panel, gets almost no top gap. Every
 			// later header gets 15 pixels.
-			int gapTop = this.BottomOfLastControlConstructed < 10 ? 1 : 15;
+			int gapTop = iControl.BottomOfLastControlConstructed < 10 ? 1 : 15;
 
 			var bounds = new Rectangle(x1, this.BottomOfLastControlConstructed + gapTop, MainScrollPanel.Width - leftIndent, txtHgt);
 			var label = new iLabel(headerText, bounds, txtWidthReduction+5, _baseHeaderFont, backgroundBrush, textColor );
