@@ -138,7 +138,7 @@ namespace lorriRo
 
 		//=================================================================================
 		public string GetKeyboardStringInput(IForm parentForm, string caption,
-			string doneBtnText, string defaultValue, int minLength, int maxLength, bool isAllCaps)
+			string doneBtnText, string defaultValue, int minLength, int maxLength, bool isAllCaps = false)
 		{
 			
 				var wasCancelled = false;
@@ -209,8 +209,8 @@ namespace lorriRo
 		}
 		
 		//=================================================================================
-		public void ShowContextOptions(Coordinate coord, object focusItem, bool isOnRouteLine, bool allowSearch,
-			bool isMapClick)
+		public void ShowContextOptions(Coordinate coord, object focusItem, bool isOnRouteLine, bool allowSearch = false,
+			bool isMapClick = false)
 		{
 			if (AviationMap.Instance.MapModeType == AviationMap.ModeType.Preview)
 			{
@@ -1186,7 +1186,7 @@ namespace lorriRo
 
 		//=================================================================================
 		public void CustomLocationForm_Show(IForm parent, Coordinate loc, CustomLocation existingLocation,
-			string groupName, bool showListOnClose)
+			string groupName = null, bool showListOnClose = false)
 		{
 			if (existingLocation != null)
 			{
@@ -1301,7 +1301,7 @@ namespace lorriRo
 
 
 		// Instruments
-		public void InstrumentConfig_Show(InstrumentType? autoAdd)
+		public void InstrumentConfig_Show(InstrumentType? autoAdd = null)
 		{
 			if (CustomizeInstrumentsForm.Instance != null && CustomizeInstrumentsForm.Instance.Visible)
 			{
@@ -1370,7 +1370,7 @@ namespace lorriRo
 		}
 
 		//=================================================================================
-		public void AlertsForm_ShowInstance(bool openedOnlyToAcknowledge)
+		public void AlertsForm_ShowInstance(bool openedOnlyToAcknowledge = false)
 		{
 			AlertsForm.ShowInstance(openedOnlyToAcknowledge);
 		}
@@ -1526,7 +1526,7 @@ namespace lorriRo
 
 
 		//=================================================================================
-		public void ShowPointsOnMap(Coordinate c1, Coordinate c2, int minScale, bool allowZoom, bool centerC1)
+		public void ShowPointsOnMap(Coordinate c1, Coordinate c2, int minScale, bool allowZoom, bool centerC1 = false)
 		{
 			// The default is the full screen. With EFIS active, its map area and shifted center
 			// are used instead.

@@ -467,20 +467,10 @@ namespace lorriRo.Controls
     }
 
     /// <summary>
-    /// Height of a standard button or one-line control: 50 with the enlarged layout, else 45, and
-    /// 40 on compact layouts or screens under 850 px tall, like the form title bar.
+    /// Height of a standard button or one-line control, in pixels. Forms use it in constant
+    /// declarations, so it is a constant; it matches the form title bar's normal height.
     /// </summary>
-    public static int StandardHeight
-    {
-      get
-      {
-        if(Constants.IsCompactLayout || Constants.Height < 850)
-        {
-          return 40;
-        }
-        return iFonts.IsLayoutEnlarged ? 50 : 45;
-      }
-    }
+    public const int StandardHeight = 45;
 
     protected static iControl s_BottommostControl = null;
     public static int BottomOfLastControlConstructed

@@ -1116,15 +1116,15 @@ namespace lorriRo.Forms
             }
 
             int top = lorriRo.Controls.iControl.BottomOfLastControlConstructed + 1;
-            int h = (int)Math.Round(BaseInfoForm.StandardRowHeight * iFonts.ButtonFontSizeFactor);
-            int w = BaseInfoForm.LabelWidth;
+            int h = (int)Math.Round(StandardRowHeight * iFonts.ButtonFontSizeFactor);
+            int w = LabelWidth;
             int x1 = w + 1;
             // Each runway end gets half of the text width. The second column starts 2 px after the
             // first and takes whatever width is left.
-            int halfEntreeWidth = BaseInfoForm.TextWidth / 2 - 2;
+            int halfEntreeWidth = TextWidth / 2 - 2;
             int x2 = w + halfEntreeWidth + 2;
             int w1 = halfEntreeWidth;
-            int w2 = BaseInfoForm.TextWidth - halfEntreeWidth - 2;
+            int w2 = TextWidth - halfEntreeWidth - 2;
 
             if (isHeliPad)
             {

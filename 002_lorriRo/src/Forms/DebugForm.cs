@@ -244,14 +244,14 @@ namespace lorriRo.Forms
                 string filename = Constants.UserDir + "test.txt";
                 try
                 {
-                    if (File.Exists(filename) && new FileInfo(filename).Length > 5000)
+                    if (System.IO.File.Exists(filename) && new FileInfo(filename).Length > 5000)
                     {
                         string buname = filename + "_bu";
-                        if (File.Exists(buname))
+                        if (System.IO.File.Exists(buname))
                         {
-                            File.Delete(buname);
+                            System.IO.File.Delete(buname);
                         }
-                        File.Move(filename, buname);
+                        System.IO.File.Move(filename, buname);
                     }
 
                     StreamWriter sw = new StreamWriter(filename, true);

@@ -79,7 +79,7 @@ namespace lorriRo.Forms
             // Timing collection is enabled only while this form is showing, and _OnClosed turns it
             // off.
             DebugTimer.Enabled = true;
-            this._timer  = new Timer("DebugTimings", 500, Timer1_Tick);
+            this._timer  = new lorriRo.Application.Timer("DebugTimings", 500, Timer1_Tick);
             this._timer.Enabled = true;
             return base._OnShowing();
         }

@@ -850,7 +850,7 @@ namespace lorriRo.Forms
 
 				string fullpath = tempDir + tempFileName;
 				if (!clearDirectoryContents)
-					File.Delete(fullpath);
+					System.IO.File.Delete(fullpath);
 
 				tempPath = fullpath;
 			}

@@ -32,7 +32,7 @@ namespace lorriRo.Forms
                     new Waypoint(_route, GPS.Instance.ProjectedLocation + Coordinate.FromDegrees(0, 1, true)) { _TargetAltitudeSet = trueAlt, TargetAltitude = trueAlt, ExpectedAltitude = trueAlt }
                 });
 
-            const int locX = Constants.Width - (RendererSize.Width + 8);
+            int locX = Constants.Width - (RendererSize.Width + 8);
             int locY = 42; // right below the horiz profile icon
             {
                 var vpc = VerticalProfileControl.Instance;

@@ -1292,7 +1292,7 @@ namespace lorriRo.Forms
 			// later header gets 15 pixels.
 			int gapTop = iControl.BottomOfLastControlConstructed < 10 ? 1 : 15;
 
-			var bounds = new Rectangle(x1, this.BottomOfLastControlConstructed + gapTop, MainScrollPanel.Width - leftIndent, txtHgt);
+			var bounds = new Rectangle(x1, iControl.BottomOfLastControlConstructed + gapTop, MainScrollPanel.Width - leftIndent, txtHgt);
 			var label = new iLabel(headerText, bounds, txtWidthReduction+5, _baseHeaderFont, backgroundBrush, textColor );
 
 			label.BorderPen = iPens.Black_Width4;
