@@ -1,8 +1,8 @@
 namespace lorriRo
 {
     /// <summary>
-    /// Marks the program's images: the Skia-backed Bitmap and the AlphaBitmap icons drawn from
-    /// it. Nothing is read through the interface itself.
+    /// Marks the program's two bitmap kinds, the Skia-backed Bitmap and AlphaBitmap (a bitmap
+    /// with its alpha mask).
     /// </summary>
     public interface IBitmap
     {

@@ -11,12 +11,12 @@ using Environment = System.Environment;
 using SkiaSharp;
 
 using lorriRo.Application;
+using lorriRo.Database;
 using static lorriRo.Application.DiskMountManager;
 using lorriRo.Controls;
 using lorriRo.Data;
 using lorriRo.Licensing;
 using lorriRo.Updating;
-using lorriRo.Database;
 using lorriRo.Vision3D;
 
 namespace lorriRo.Forms
