@@ -5,7 +5,6 @@ using System.Diagnostics;
 using Point = System.Drawing.Point;
 using Rectangle = System.Drawing.Rectangle;
 using Color = System.Drawing.Color;
-using Image = System.Drawing.Image;  // Needed for iMessageBox and possibly other Native dlgs.
 using ColorMatrix = System.Drawing.Imaging.ColorMatrix;
 using GraphicsUnit = System.Drawing.GraphicsUnit;
 using System;

@@ -476,7 +476,7 @@ namespace lorriRo
 
         public abstract void RunExternalProcess(string spanProcessFilename, string spawnProcessCommandLineArgs);
         public abstract void RestartApplication();
-        public abstract void ExitApplication(string spawnProcessFilename, string spawnProcessCommandLineArgs);
+        public abstract void ExitApplication(string spawnProcessFilename = null, string spawnProcessCommandLineArgs = null);
 
         public abstract bool ValidateMemoryPointer(IntPtr ptr);
         public abstract IntPtr VirtualAlloc(IntPtr lpAddress, Int32 dwSize, Int32 flAllocationType, Int32 flProtect);

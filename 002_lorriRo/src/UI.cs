@@ -112,7 +112,7 @@ namespace lorriRo
 			// Preload SearchResult.AirportInfo (which reads in Aptnav.eda, which is EXPENSIVE).
 			var ah = Airport.Header.Null;
 			var junk4 = new SearchResultsView.AirportInfo();
-			var junk5 = SearchResultsView.AirportInfo.GetOrCreate(ref ah, ref junk4);
+			SearchResultsView.AirportInfo.GetOrCreate(ref ah, ref junk4);
 			SearchResultsView.ResultRow.SelectedRow = null;
 		}
 
@@ -251,7 +251,7 @@ namespace lorriRo
 
 			Log.Info("ShowContextOption: {0}, {1}, {2}, {3}", coord, focusItem, isOnRouteLine, allowSearch);
 			// The map is centred on the point at its current zoom before the menu opens over it.
-			AviationMap.Instance.ShowOnMap(coord, AviationMap.Instance.ZoomLevel, 0, 99);
+			AviationMap.Instance.ShowOnMap(coord, AviationMap.Instance.ZoomLevel, 0, 99, true, false);
 			ContextOptionsForm.ShowForm(coord, focusItem, isOnRouteLine, isMapClick);
 		}
 

@@ -457,6 +457,29 @@ namespace lorriRo
 			{
 				QueryLocation = queryLocation;
 			}
+
+			/// <summary>
+			/// Distance from the query point to the nearest METAR or TAF station found, or
+			/// Distance.MaxValue when none is in range. Calling it runs both searches, so the
+			/// results are ready when the popup shows them.
+			/// </summary>
+			public Distance ClosestReportDistance()
+			{
+				Distance closest = Distance.MaxValue;
+				foreach (var metar in Metars)
+				{
+					Distance d = QueryLocation.FindDistance(metar.Location);
+					if (d < closest)
+						closest = d;
+				}
+				foreach (var taf in TAFs)
+				{
+					Distance d = QueryLocation.FindDistance(taf.Location);
+					if (d < closest)
+						closest = d;
+				}
+				return closest;
+			}
 		}
 
 		public partial class Controller
