@@ -92,6 +92,15 @@ namespace lorriRo
             }
         }
 
+        /// <summary>
+        /// A Yes/No box with its own captions: yesText goes on the confirm button (the answer
+        /// Yes) and noText on the other one (No).
+        /// </summary>
+        public static iDialogResult ShowModal(IForm parent, string msg, string caption, Buttons buttons, string yesText, string noText)
+        {
+            return ShowModal(parent, msg, caption, buttons, yesText, noText, null);
+        }
+
         public static void HighlightConfirmButton()
         {
             // Index 2 is the confirm button and index 1 is the cancel button; the value stays set

@@ -947,8 +947,13 @@ namespace lorriRo.Controls
             }
         }
 
-        public bool Draw(string reason)
+        /// <summary>
+        /// Redraws the panel. The reason is logged; callers that only draw for a debug display
+        /// pass it as debugConditionalDraw.
+        /// </summary>
+        public bool Draw(string reason = null, string debugConditionalDraw = null)
         {
+            reason ??= debugConditionalDraw;
             try
             {
                 return _Draw(reason);
