@@ -427,7 +427,7 @@ namespace lorriRo
 			else if (name.StartsWith("Zoom_"))
 			{ }
 			/// allow above cases, else require to show plates
-			else if (!lorriRo.AviationMap.IsNonGeorefPlatesMode)
+			else if (!lorriRo.AviationMap.Instance.IsNonGeorefPlatesMode)
 				return;
 
 			LastRecordedState = name;

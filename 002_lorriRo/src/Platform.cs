@@ -208,7 +208,7 @@ namespace lorriRo
                     {
                         _currentTick.Add(queuedAction);
                     }
-                }, timeoutInMilliseconds: 300);
+                }, 300);
         }
 
 
@@ -275,7 +275,7 @@ namespace lorriRo
                             // block ExecOnTick from touching current tick..
                             currentTick.IsLocked = true;
                         }
-                    }, timeoutInMilliseconds: 300);
+                    }, 300);
 
                 // Tick must run on the main UI thread. Off that thread it is marshalled through
                 // UI.InvokeFromUI.

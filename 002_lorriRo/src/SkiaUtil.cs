@@ -75,7 +75,7 @@ namespace lorriRo
         {
             if (bitmap?.IsImageDirty == true)
             {
-                bitmap.EnsureSKImage(alsoAndroid: true);
+                bitmap.EnsureSKImage(true);
                 return true;
             }
             return false;

@@ -49,7 +49,7 @@ namespace lorriRo.Application
 
     static Point _GetClickPoint()
     {
-      return Platform.Platform.Instance.MousePosition;
+      return Platform.Instance.MousePosition;
     }
 
     public static void OpenPopupMenu()
@@ -247,11 +247,11 @@ namespace lorriRo.Application
       CurrentState.PreviousFlightPlan = null;
       CurrentState.FlightPlan.SaveActive();
 
-      Platform.Platform.Instance.ExitApplication(Constants.StreetsPath);
+      Platform.Instance.ExitApplication(Constants.StreetsPath);
     }
     private static void MainMenu_Close(Coordinate coord, Point point, object o)
     {
-      Platform.Platform.Instance.RunExternalProcess(@"\ResidentFlash\Apps\launcher.exe");
+      Platform.Instance.RunExternalProcess(@"\ResidentFlash\Apps\launcher.exe");
     }
     private static void MainMenu_CloseShutdown(Coordinate coord, Point point, object o)
     {
@@ -303,7 +303,7 @@ namespace lorriRo.Application
       CurrentState.PreviousFlightPlan = null;
       CurrentState.FlightPlan.SaveActive();
 
-      Platform.Platform.Instance.ExitApplication(null, null);
+      Platform.Instance.ExitApplication(null, null);
     }
 
     static void TopMenu_History(Coordinate coord, Point point, object tag)
