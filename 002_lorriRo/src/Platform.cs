@@ -208,7 +208,7 @@ namespace lorriRo
                     {
                         _currentTick.Add(queuedAction);
                     }
-                }, timeoutInMilliseconds: 300);
+                }, 300);
         }
 
 
@@ -275,7 +275,7 @@ namespace lorriRo
                             // block ExecOnTick from touching current tick..
                             currentTick.IsLocked = true;
                         }
-                    }, timeoutInMilliseconds: 300);
+                    }, 300);
 
                 // Tick must run on the main UI thread. Off that thread it is marshalled through
                 // UI.InvokeFromUI.
@@ -476,7 +476,7 @@ namespace lorriRo
 
         public abstract void RunExternalProcess(string spanProcessFilename, string spawnProcessCommandLineArgs);
         public abstract void RestartApplication();
-        public abstract void ExitApplication(string spawnProcessFilename, string spawnProcessCommandLineArgs);
+        public abstract void ExitApplication(string spawnProcessFilename = null, string spawnProcessCommandLineArgs = null);
 
         public abstract bool ValidateMemoryPointer(IntPtr ptr);
         public abstract IntPtr VirtualAlloc(IntPtr lpAddress, Int32 dwSize, Int32 flAllocationType, Int32 flProtect);

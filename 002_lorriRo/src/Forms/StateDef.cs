@@ -1,6 +1,7 @@
 using lorriRo.Database;
 using System;
 using lorriRo.Updating;
+using lorriRo.Database;
 
 namespace lorriRo.Forms
 {
