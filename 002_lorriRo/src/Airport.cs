@@ -762,6 +762,20 @@ namespace lorriRo
 
 
             Distance _radius;
+
+            /// <summary>
+            /// How far the airport reaches from its centre: to the corner of its bounding box, plus a
+            /// margin. Worked out by MBRCalc the first time it is asked for.
+            /// </summary>
+            public Distance Radius
+            {
+                get
+                {
+                    if (_radius.Feet == 0)
+                        MBRCalc();
+                    return _radius;
+                }
+            }
             public Distance? DiagramDiameter = null;
 
             bool? _hasDiagram;

@@ -3954,7 +3954,7 @@ namespace lorriRo
 				} while (wp != null);
 				return (false);
 			}
-			public void ReloadWithDefaultPath(bool keepExit)
+			public void ReloadWithDefaultPath(bool keepExit = false)
 			{
 				if (this.IsLoadedToFlightPlan && (this.FirstWaypoint != null))
 				{
@@ -4423,7 +4423,7 @@ namespace lorriRo
 			{
 				UnloadFromFlightPlan(reason, this.FirstWaypoint, null, updateRoute);
 			}
-            public void UnloadFromFlightPlan(string reason, Waypoint firstWaypointToRemove, AirwayDef.Header unloadToIntersection, bool updateRoute)
+            public void UnloadFromFlightPlan(string reason, Waypoint firstWaypointToRemove, AirwayDef.Header unloadToIntersection, bool updateRoute = true)
             {
                 if (this.IsLoadedToFlightPlan)
                 {

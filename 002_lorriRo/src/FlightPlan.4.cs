@@ -783,7 +783,7 @@ namespace lorriRo
 
 	#endregion
 
-		public void RemoveDirectToInsertions(int startIndex)
+		public void RemoveDirectToInsertions(int startIndex = 0)
 		{
 			Route._RemoveTakeOffEndPoints();
 			for (int i = this.Route.Count - 1; i >= startIndex; i--)

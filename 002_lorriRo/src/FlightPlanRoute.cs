@@ -743,7 +743,7 @@ namespace lorriRo
       /// </summary>
       /// <param name="plate"></param>
       /// <param name="hideIfDeselected">forces the plate TO BE hidden if we are deselecting it.</param>
-      public void TogglePlatePinning(Charts.FileSet plate, bool hideIfDeselected)
+      public void TogglePlatePinning(Charts.FileSet plate, bool hideIfDeselected = false)
       {
           // Null plates are ignored.
           if (plate == null) return;

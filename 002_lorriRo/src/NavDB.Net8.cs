@@ -801,7 +801,7 @@ namespace lorriRo
                 }
             }
 
-            public static void FilteredSearchByText(string searchText, bool includeAirways, Coordinate loc, Coordinate nextLoc, GeoSearchable.ResultsList results, bool alphaSort)
+            public static void FilteredSearchByText(string searchText, bool includeAirways, Coordinate loc, Coordinate nextLoc, GeoSearchable.ResultsList results, bool alphaSort = false)
             {
                 if (String.IsNullOrEmpty(searchText))
                     return;
@@ -1172,7 +1172,7 @@ namespace lorriRo
                 ShowNearbySearchResults(loc, false, null);
             }
 
-            public static void ShowNearbySearchResults(Coordinate loc, bool includeAirways, GeoSearchable.ResultsList searchResults)
+            public static void ShowNearbySearchResults(Coordinate loc, bool includeAirways = false, GeoSearchable.ResultsList searchResults = null)
             {
                 Log.Info("ShowSearchResults: {0}, {1}", loc, searchResults);
                 ((IForm)UI.Instance.ObjectSearchResultsView_GetOrCreate(CurrentState.AppForm, loc, _OnSearchResultsFormClosed, includeAirways, searchResults)).Show();
@@ -1657,7 +1657,7 @@ namespace lorriRo
                 }
             }
 
-            public static List<Airport.SearchResult> AirportsByText(string searchText, bool fullText, GeoRectangle? searchArea)
+            public static List<Airport.SearchResult> AirportsByText(string searchText, bool fullText, GeoRectangle? searchArea = null)
             {
                 _OnSearchBegin();
                 List<Airport.Header> headers = Airport.DataFile.FindTextMatches(searchText, !fullText);
@@ -1730,7 +1730,7 @@ namespace lorriRo
                 return results;
             }
 
-            public static List<NavaidInfo.SearchResult> NavaidsByText(string searchText, bool fullText, GeoRectangle? searchArea)
+            public static List<NavaidInfo.SearchResult> NavaidsByText(string searchText, bool fullText, GeoRectangle? searchArea = null)
             {
                 _OnSearchBegin();
                 if (NavaidInfo.DataFile == null)
@@ -1890,7 +1890,7 @@ namespace lorriRo
                 return AirwaysByText(searchText, prevLoc, nextLoc, 40, true);
             }
 
-            public static List<ArincDB.AirwayDef.SearchResult> AirwaysByText(string searchText, Coordinate prevCoord, Coordinate nextCoord, int minutesRadius, bool amplifyDirectPath)
+            public static List<ArincDB.AirwayDef.SearchResult> AirwaysByText(string searchText, Coordinate prevCoord, Coordinate nextCoord, int minutesRadius, bool amplifyDirectPath = true)
             {
                 List<ArincDB.AirwayDef.SearchResult> results = new List<ArincDB.AirwayDef.SearchResult>();
                 if (ArincDB.Airway.DataFile == null)
@@ -1989,7 +1989,7 @@ namespace lorriRo
                 return results;
             }
 
-            public static List<FixInfo.SearchResult> FixesByText(string searchText, bool fullText, GeoRectangle? searchArea)
+            public static List<FixInfo.SearchResult> FixesByText(string searchText, bool fullText, GeoRectangle? searchArea = null)
             {
                 _OnSearchBegin();
                 List<FixInfo.Header> headers = FixInfo.DataFile.FindTextMatches(searchText, !fullText);

@@ -402,7 +402,7 @@ namespace lorriRo.Application
                 lorriRo.Licensing.DeviceInfo.GetLocalOS(out string osFamily);
                 Log.Info("#### SCREEN ORIENTATION: {0}, OSVer: {1}", Constants.IsPortraitMode ? "PORTRAIT" : "LANDSCAPE", osFamily);
 
-                if (!NavDB.NavDB.IsDatabaseInstalled)
+                if (!NavDB.IsDatabaseInstalled)
                 {
                     Log.Warn("Database not installed, triggering data update...");
                     // Marking the data update incomplete forces the data transfer on this run.

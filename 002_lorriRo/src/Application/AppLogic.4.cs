@@ -231,7 +231,7 @@ namespace lorriRo.Application
                         // previous waypoint to the next one, are added with relevance divided by
                         // 16 (>>= 4). This ranks them below airways found at the drop point
                         // itself.
-                        var moreAirways = Find.AirwaysByText(null, prevWaypoint.Location, coord, lenientAirwayRadius, isSource: true);
+                        var moreAirways = Find.AirwaysByText(null, prevWaypoint.Location, coord, lenientAirwayRadius, true);
                         foreach (AirwayDef.SearchResult sr in moreAirways)
                             sr.Relevance >>= 4;
                         bool sorted = _AddMoreAirways(moreAirways, airways);

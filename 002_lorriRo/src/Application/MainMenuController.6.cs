@@ -685,7 +685,7 @@ namespace lorriRo.Application
 
         private static void TopMenu_TextSearch(Coordinate coord, Point point, object tag)
         {  
-            var results = Find.ObjectsByText(null, null, false, false, null, false, false, CurrentState.PersistentState.CurrentLocation, Coordinate.Null);
+            var results = NavDB.Find.ObjectsByText(null, null, false, false, null, false, false, CurrentState.PersistentState.CurrentLocation, Coordinate.Null);
             // Acts only when exactly one match is found. Zero or several matches do nothing here.
             if (results.Count == 1)
             {

@@ -465,7 +465,7 @@ namespace lorriRo.Forms
 				CurrentState.FlightPlan = new FlightPlan();
 				var dpGuess = FlightPlan.GuessDeparturePoint(Route, CurrentState.Gps.Speed, CurrentState.PersistentState.CurrentLocation);
 				if (dpGuess.IsAirportLanding)
-					CurrentState.FlightPlan.AppendRoutePoint(dpGuess, updateRouteData: true);
+					CurrentState.FlightPlan.AppendRoutePoint(dpGuess, true);
 			}
 			// Leg data is recomputed before binding, so distances, times and fuel are current.
 			Route.UpdateRouteData();
@@ -3330,7 +3330,7 @@ namespace lorriRo.Forms
 					if (dist.Feet < 3000)
 						return;
 					var newWPt = new Waypoint(_waypoint.Route, CurrentState.Aircraft.Location);
-					CurrentState.FlightPlan.InsertRoutePoint(newWPt, -1, updateRouteData:true, fireChangeEvent:false);
+					CurrentState.FlightPlan.InsertRoutePoint(newWPt, -1, false, false);
 					FlightPlanForm.ActiveInstance.BindFormData();
 					FlightPlanForm.ActiveInstance.DrawnPanel.Draw("ModifiedFlightPlan");
 					FlightPlanForm.ActiveInstance.MainScrollPanel.Draw("ModifiedFlightPlan");
