@@ -36,7 +36,7 @@ namespace lorriRo
         public List<WindSample> Winds = new List<WindSample>();
         public List<CloudSample> Clouds = new List<CloudSample>();
 
-        public WaypointList(FlightPlan owner)
+        public WaypointList(FlightPlan owner = null)
         {
             Plan = owner;
             Edited = new EditManager(this);

@@ -846,18 +846,18 @@ namespace lorriRo.Application
 			{
 				// Each runway gives two items, one for the base end and one for the reciprocal
 				// end, each checked if that direction is already extended.
-				bool contained = erl.Contains(runway, AirportRunway.RunwayDirection.Base);
+				bool contained = erl.Contains(runway, AirportRunway.RunwayDirection.BaseToReciprocal);
 
-				menu.AddItem<AirportRunway, AirportRunway.RunwayDirection>(runway.BaseEnd.ID, menu.CheckImage(contained), runway, AirportRunway.RunwayDirection.Base, ExtendRunway_ToggleRunway);
+				menu.AddItem<AirportRunway, AirportRunway.RunwayDirection>(runway.BaseEnd.ID, menu.CheckImage(contained), runway, AirportRunway.RunwayDirection.BaseToReciprocal, ExtendRunway_ToggleRunway);
 
-				contained = erl.Contains(runway, AirportRunway.RunwayDirection.Reciprocal);
-				menu.AddItem<AirportRunway, AirportRunway.RunwayDirection>(runway.ReciprocalEnd.ID, menu.CheckImage(contained), runway, AirportRunway.RunwayDirection.Reciprocal, ExtendRunway_ToggleRunway);
+				contained = erl.Contains(runway, AirportRunway.RunwayDirection.ReciprocalToBase);
+				menu.AddItem<AirportRunway, AirportRunway.RunwayDirection>(runway.ReciprocalEnd.ID, menu.CheckImage(contained), runway, AirportRunway.RunwayDirection.ReciprocalToBase, ExtendRunway_ToggleRunway);
 			}
 			menu.Show();
 		}
 		private void ExtendRunway_ToggleRunway(Coordinate coord, System.Drawing.Point point, AirportRunway runway, AirportRunway.RunwayDirection direction)
 		{
-			AirportRunway.DirectionalRunway drw = direction == AirportRunway.RunwayDirection.Base ? runway.BaseDirection : runway.ReciprocalDirection;
+			AirportRunway.DirectionalRunway drw = direction == AirportRunway.RunwayDirection.BaseToReciprocal ? runway.BaseDirection : runway.ReciprocalDirection;
 			CurrentState.AviationMap.ExtendedRunwayLayer.ToggleRunway(drw);
 			CurrentState.AviationMap.SetMapChanged("ToggleExtendedRunway");
 			ExtendRunway_SelectRunway(coord, point, _lastExtendedRunwayAirport);

@@ -284,7 +284,7 @@ namespace lorriRo.Data
 		// this function is called too frequently - it's called before every map render (and other places)
 		// so we only do most of the stuff once/second because it's constantly updating the screen.
 		//--------------------------------------
-		public bool UpdateFlightPlanStats(bool forced)
+		public bool UpdateFlightPlanStats(bool forced = false)
 		{
 			try
 			{

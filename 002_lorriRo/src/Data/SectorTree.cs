@@ -855,7 +855,7 @@ namespace lorriRo.Data {
         /// Enable opens the file, reads the settings and may schedule PrepareForUse; a missing or
         /// damaged file gives a corrupt, empty tree and does not throw.
         /// </summary>
-        public static SectorTree<T> Create(string name, string repoFilepath, ISerializer<T> serializer, bool useMemoryStream, IDataSerializer dataSerializer) {
+        public static SectorTree<T> Create(string name, string repoFilepath, ISerializer<T> serializer, bool useMemoryStream, IDataSerializer dataSerializer = null) {
             SectorTree<T> tree = new SectorTree<T>();
             tree._Configure(name, repoFilepath, serializer);
             tree.DataSerializer = dataSerializer;

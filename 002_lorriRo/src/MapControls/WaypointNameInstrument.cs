@@ -24,7 +24,7 @@ namespace lorriRo.MapControls
         /// </summary>
         internal static void GetNameText(Waypoint p, ref string text, ref string subText)
         {
-            if (p.Type >= Waypoint.WaypointType.Basic_Airport9 && !p.IsProceduralRunway)
+            if (p.Type >= Waypoint.WaypointType.Airport && !p.IsProceduralRunway)
                 text = p.DisplayName;
             else
                 text = p.ObjectShortName;

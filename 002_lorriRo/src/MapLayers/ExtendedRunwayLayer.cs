@@ -449,7 +449,7 @@ namespace lorriRo.MapLayers
         public bool Contains(AirportRunway runway, AirportRunway.RunwayDirection direction)
         {
             // Any direction other than Primary maps to the reciprocal direction.
-            var dir = direction == AirportRunway.RunwayDirection.Primary ? runway.BaseDirection : runway.ReciprocalDirection;
+            var dir = direction == AirportRunway.RunwayDirection.BaseToReciprocal ? runway.BaseDirection : runway.ReciprocalDirection;
             return Contains(dir);
         }
 

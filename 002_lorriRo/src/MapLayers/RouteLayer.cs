@@ -1209,7 +1209,7 @@ namespace lorriRo.MapLayers
 							// Render alerts, if any
 							if (lastWpt != null)
 							{
-								if (lastWpt.WorstAlertStatus >= Waypoint.AlertSeverity.Minor
+								if (lastWpt.WorstAlertStatus >= Waypoint.ElevationAlertType.Warning
 									&& isThin == false
 									&& isPreviewMode == false)
 								{
@@ -1223,7 +1223,7 @@ namespace lorriRo.MapLayers
 									for (var iSub = 0; iSub < numSub; iSub++)
 									{
 										var subSeg = lastWpt.RouteSubSegments[iSub];
-										if (subSeg.AlertType >= Waypoint.AlertSeverity.Minor)
+										if (subSeg.AlertType >= Waypoint.ElevationAlertType.Warning)
 										{
 											var wptNext = lastWpt.NextWaypoint;
 											if (wptNext != null && wptNext.IsTurnEndPoint && wptNext.TurnConfig != null)
