@@ -762,17 +762,16 @@ namespace lorriRo
 
 
             Distance _radius;
-
             /// <summary>
-            /// How far the airport reaches from its centre: to the corner of its bounding box, plus a
-            /// margin. Worked out by MBRCalc the first time it is asked for.
+            /// Distance from the airport's point to its edge: half the longest runway, or half a
+            /// helipad for shorter ones. Worked out once from MaxRunwayLength.
             /// </summary>
             public Distance Radius
             {
                 get
                 {
-                    if (_radius.Feet == 0)
-                        MBRCalc();
+                    if (_radius.Feet <= 0)
+                        _radius = Distance.FromFeet(Math.Max(MaxRunwayLength.Feet, HeliPadMaxLengthFt) / 2);
                     return _radius;
                 }
             }

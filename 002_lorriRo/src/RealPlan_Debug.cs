@@ -1,4 +1,4 @@
-using IntegerFloats;
+using static lorriRo.IntegerFloats;
 using lorriRo.Controls;
 using lorriRo.Forms;
 using Newtonsoft.Json;
@@ -7,7 +7,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Winds;
+using static lorriRo.Winds;
 using static lorriRo.RealPlan;
 
 namespace lorriRo

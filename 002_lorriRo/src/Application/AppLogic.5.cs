@@ -7,11 +7,12 @@ using static lorriRo.Charts;
 using lorriRo.Forms;
 using lorriRo.Sketching;
 using static lorriRo.NavDB;
-using GPS;
+using static lorriRo.GPS;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
 using SkiaSharp; 
 using Debug = System.Diagnostics.Debug;
+using DialogResult = lorriRo.Forms.FlightPlanForm.DialogResult;
 
 namespace lorriRo.Application
 {

@@ -158,7 +158,7 @@ namespace lorriRo.Application
         // Rendering
         //
         public SketchModeManager Sketch { get { return SketchModeManager.Instance; } }
-        public bool IsSketchMode { get { return SketchModeManager.Instance.Mode != SketchModeManager.Modes.Off; } }
+        public bool IsSketchMode { get { return SketchModeManager.Instance.Mode != SketchMode.Off; } }
 
 
         private bool _hasAppFormStarted = false; //boolean to be true after onStart has been called
@@ -494,7 +494,7 @@ namespace lorriRo.Application
                         {
                             UpdateManager.Instance.Updater.PrepareForUpdate();
 
-                            UpdateManager.Instance.SubmitDownloadRequest(UpdateManager.UpdateMode.AllMand, false, true, Manifest.OptionMode.VFR_IFR);
+                            UpdateManager.Instance.SubmitDownloadRequest(5, false, true, Manifest.OptionMode.Mandatory);
 
                             UpdateManager.Instance.Updater.IsDownloadingMandatoryDataNow = true;
 
@@ -976,7 +976,7 @@ namespace lorriRo.Application
                     Log.Info("Attempting to read latest versions...");
                     // The counter query parameter makes each URL unique so cached responses are
                     // not reused.
-                    request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://www.efbvendor.example/CurrentProductionVersions.txt?nc=" + GetNextWebRequestCount());
+                    request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(lorriRo.Updating.UpdaterConstants.ProductionVersionsUrl + "?nc=" + GetNextWebRequestCount());
                     request.Timeout = 7000;
 
                     using (var response = request.GetResponse())

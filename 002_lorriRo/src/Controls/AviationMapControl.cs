@@ -7,7 +7,6 @@ using System.Drawing;
 using SkiaSharp;
 using lorriRo.Forms;
 using static lorriRo.Forms._iForm;
-using lorriRo.Library.Utility;
 
 #endregion
 
@@ -32,6 +31,7 @@ namespace lorriRo.Controls
 		#region Misc Utility Functions
 		public void SetDirty(string reason)
 		{
+			_imgView?.SetNeedsDisplay();
 		}
 
 		public static bool IsNextRefreshQueued { get { return _OnNextRefresh != null; } }
