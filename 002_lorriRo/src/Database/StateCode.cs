@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 
 using static lorriRo.Utilities;
+using lorriRo.Updating;
 using Log = lorriRo.Log;
 
 namespace lorriRo.Database

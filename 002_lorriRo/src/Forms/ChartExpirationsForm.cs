@@ -8,6 +8,7 @@ using lorriRo.Updating;
 using System.IO;
 using System.Linq;
 using System.Drawing;
+using lorriRo.Database;
 
 namespace lorriRo.Forms {
     class ChartExpirationsForm : iForm {
