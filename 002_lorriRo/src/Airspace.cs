@@ -1570,7 +1570,7 @@ namespace lorriRo
 						if (segment is TFRInfo.BoundaryCircle)
 						{
 							circle = (TFRInfo.BoundaryCircle)(object)segment;
-							tempVertices = Utilities.Geo.CalcGeoCircle( circle.CenterPoint, circle.Radius);
+							tempVertices = Utilities.Geo.CalcGeoCircle( circle.CenterPoint, circle.Radius, true);
 							foreach (Coordinate c in tempVertices)
 							{
 								polygon.Vertices.Add(new TFRPolygon.Vertex(c, false));

@@ -2844,7 +2844,7 @@ namespace lorriRo
 						}
 						else
 						{
-							Log.Assert(this.FixID.Value != path.Procedure.AirportId.Value);
+							Log.Assert(this.FixID.Value != path.Procedure.AirportId.Value, "Procedure fix is the airport itself: {0}", this.FixID);
 						}
 					}
 				}

@@ -338,9 +338,9 @@ namespace lorriRo {
                     while (prev != null) {
                         if (prev.IsTurnEndPoint) {
                             Distance dist = Utilities.Geo.FindDistance(airportWay.Location,
-                                                    CurrentState.Aircraft.Location, IsOnGround: false);
+                                                    CurrentState.Aircraft.Location, false);
                             Distance dist2 = Utilities.Geo.FindDistance(airportWay.Location,
-                                                    prev.Location, IsOnGround: false);
+                                                    prev.Location, false);
                             if (dist.Feet <= dist2.Feet - 1000) {
                                 break;
                             }
@@ -627,11 +627,11 @@ namespace lorriRo {
         }
 
         private static void _SelectBackToMap(Coordinate coord, Point mouseLoc, object tag) {
-            CurrentState.App.GoBackToMapMode(Charts.GeorefPlateLayer.ActiveLayer);
+            CurrentState.App.GoBackToMapMode(Charts.GeorefPlateLayer.ActiveLayer, false);
         }
 
         private static void _SelectEditCustomWaypoint(Coordinate coord, Point mouseLoc, CustomLocation custLoc) {
-            UI.Instance.CustomLocationForm_Show(CurrentState.AppForm, coord, custLoc);
+            UI.Instance.CustomLocationForm_Show(CurrentState.AppForm, coord, custLoc, null, false);
         }
 
         private static void _SelectRemoveMarker(Coordinate coord, Point mouseLoc, lorriRo.MapLayers.Marker marker) {

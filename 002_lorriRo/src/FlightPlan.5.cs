@@ -545,7 +545,7 @@ namespace lorriRo
 			// Expects Route to be non-empty. OnLoaded only calls it with more than one point.
 			var rect = GeoRectangle.FromPoints(cll.ToArray());
 			// The 1.3 factor leaves margin around the route's bounding box.
-			AviationMap.Instance.FitAreaToScreen(rect, 1.3);			
+			AviationMap.Instance.FitAreaToScreen(rect, 1.3, true);			
 		}
 
 		public void OnLoaded()
