@@ -12,6 +12,7 @@ using static lorriRo.RealPlan;
 
 namespace lorriRo
 {
+    using Database = lorriRo.Winds.Database;
     public partial class RealPlan
     {
         internal partial class SettingsForm : iForm

@@ -8,6 +8,7 @@ using static lorriRo.Clouds;
 
 namespace lorriRo.Forms
 {
+    using Database = lorriRo.Winds.Database;
 
     class WeatherModeForm : iForm
     {
