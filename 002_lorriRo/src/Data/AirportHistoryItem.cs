@@ -41,7 +41,7 @@ namespace lorriRo.Data
         /// </summary>
         public static IHistoryItem Deserialize(StreamReader reader, string line)
         {
-            var parts = line.Substring(Prefix.Length).Split('|');
+            var parts = line.Substring(Prefix.Length).Split(new[] { '|' }, 2);
             return new AirportHistoryItem
             {
                 AirportCode = parts[0],

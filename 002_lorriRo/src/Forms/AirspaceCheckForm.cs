@@ -201,7 +201,7 @@ namespace lorriRo.Forms
                     // stadium-TFR layer is rewritten in place to surface-to-3000 ft AGL. This
                     // mutates the shared entry, so the change persists for later views and for the
                     // Info text.
-                    if (checkPoint.Airspace.HighAltitudeType == Airspace.AltitudeType.Specified && checkPoint.Airspace.HighAltitude.Feet == 0)
+                    if (checkPoint.Airspace.HighAltitudeType == Airspace.AltitudeType.SpecifiedInFeetMSL && checkPoint.Airspace.HighAltitude.Feet == 0)
                     {
                         if (checkPoint.Airspace.LowAltitude.Feet == 0 && checkPoint.Airspace.MetaDatas.Count == 1 && checkPoint.Airspace.MetaDatas[0].Layer == AviationMap.Instance.TFRStadiumLayer)
                         {
