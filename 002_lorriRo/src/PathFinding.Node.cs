@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace lorriRo
 {
-	public partial class RealPlan: Base
+	public partial class RealPlan
 	{
 		public partial class PathFinding
 		{

@@ -5,7 +5,7 @@ using static lorriRo.Utilities;
 
 namespace lorriRo
 {
-	public partial class RealPlan : Base
+	public partial class RealPlan
 	{
 		public partial class PathFinding
 		{

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Drawing;
 
 using static lorriRo.Utilities;
-using lorriRo.Updating;
 using Log = lorriRo.Log;
 
 namespace lorriRo.Database

@@ -9,7 +9,6 @@ using lorriRo.Updating;
 using System.IO;
 using System.Linq;
 using System.Drawing;
-using lorriRo.Database;
 
 namespace lorriRo.Forms {
     class ChartExpirationsForm : iForm {

@@ -18,7 +18,6 @@ using lorriRo.Data;
 using lorriRo.Licensing;
 using lorriRo.Updating;
 using lorriRo.Vision3D;
-using lorriRo.Database;
 
 namespace lorriRo.Forms
 {

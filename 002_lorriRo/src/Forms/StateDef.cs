@@ -1,7 +1,6 @@
 using lorriRo.Database;
 using System;
 using lorriRo.Updating;
-using lorriRo.Database;
 
 namespace lorriRo.Forms
 {
