@@ -627,11 +627,11 @@ namespace lorriRo {
         }
 
         private static void _SelectBackToMap(Coordinate coord, Point mouseLoc, object tag) {
-            CurrentState.App.GoBackToMapMode(Charts.GeorefPlateLayer.ActiveLayer);
+            CurrentState.App.GoBackToMapMode(Charts.GeorefPlateLayer.ActiveLayer, false);
         }
 
         private static void _SelectEditCustomWaypoint(Coordinate coord, Point mouseLoc, CustomLocation custLoc) {
-            UI.Instance.CustomLocationForm_Show(CurrentState.AppForm, coord, custLoc);
+            UI.Instance.CustomLocationForm_Show(CurrentState.AppForm, coord, custLoc, null, false);
         }
 
         private static void _SelectRemoveMarker(Coordinate coord, Point mouseLoc, lorriRo.MapLayers.Marker marker) {
