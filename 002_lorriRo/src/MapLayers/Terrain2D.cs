@@ -1107,6 +1107,82 @@ namespace lorriRo.MapLayers
                 private const int ElevArrayDimLt = ElevArrayDim;
                 private const int ElevArrayDimLg = ElevArrayDim;
                 #endregion // Normals
+
+                /// <summary>
+                /// Builds the elevation image of a tile: ElevArrayDim square, the tile's samples
+                /// with a 2-sample margin all round, row 0 at the north edge. Green plus blue hold
+                /// the elevation between MinAlt (0) and MaxAlt (2, so 510 steps); red holds the
+                /// relief brightness, BaseBrightness on level ground, brighter on slopes facing the
+                /// north-west light and darker on slopes facing away.
+                /// </summary>
+                public static TileImage GenerateImage(GeoRectangle area, int lod, Tile owner, out Altitude maxElev)
+                {
+                    int mapIndex = Math.Max(0, Math.Min(s_ElevationsMaps.Length - 1, lod));
+                    var elevMap = s_ElevationsMaps[mapIndex] ?? (s_ElevationsMaps[mapIndex] = lorriRo.Elevations.ElevationService.Instance.GetOrCreateMap(mapIndex, false));
+
+                    double spacing = (area.MaxCoordinate.Longitude.BaseUnits - (double)area.MinCoordinate.Longitude.BaseUnits) / Tile.BaseGridDim;
+                    float minFt = float.MaxValue, maxFt = float.MinValue;
+                    for (int row = 0; row < ElevArrayDimLt; row++)
+                    {
+                        int lt = area.MaxCoordinate.Latitude.BaseUnits - (int)((row - 2) * spacing);
+                        for (int col = 0; col < ElevArrayDimLg; col++)
+                        {
+                            int lg = area.MinCoordinate.Longitude.BaseUnits + (int)((col - 2) * spacing);
+                            float feet = elevMap.GetElevation(Coordinate.FromBaseUnits(lt, lg)).Feet;
+                            s_Heights[row, col] = feet;
+                            if (feet < minFt) minFt = feet;
+                            if (feet > maxFt) maxFt = feet;
+                        }
+                    }
+
+                    var image = TileImage.GetOrCreate(owner);
+                    image.MinAlt = minFt;
+                    image.MaxAlt = maxFt;
+                    float span = maxFt - minFt;
+                    // Feet per sample: a degree of latitude is 1966080 base units and about
+                    // 364567 feet.
+                    float spacingFt = (float)(spacing * 364567.0 / 1966080.0);
+                    var settings = _normalsSettings;
+
+                    unsafe
+                    {
+                        byte* pixels = (byte*)image.ElevationsImage.GetPixels();
+                        int rowBytes = image.ElevationsImage.RowBytes;
+                        for (int row = 0; row < ElevArrayDimLt; row++)
+                        {
+                            byte* p = pixels + row * rowBytes;
+                            for (int col = 0; col < ElevArrayDimLg; col++, p += 4)
+                            {
+                                float h = s_Heights[row, col];
+                                int units = span > 0 ? (int)Math.Round((h - minFt) / span * 510f) : 0;
+                                int green = Math.Min(255, units);
+
+                                // Rows run southwards, so north minus south is the rise to the
+                                // north; the light comes from the north-west.
+                                float east = s_Heights[row, Math.Min(ElevArrayDimLg - 1, col + 1)] - s_Heights[row, Math.Max(0, col - 1)];
+                                float north = s_Heights[Math.Max(0, row - 1), col] - s_Heights[Math.Min(ElevArrayDimLt - 1, row + 1), col];
+                                float slope = SlopeSensitivity * (east - north) / (2f * Math.Max(1f, spacingFt));
+                                float mag = (float)Math.Pow(Math.Abs(slope), settings.Power);
+                                if (Math.Abs(slope) < settings.ThresholdBase)
+                                    mag *= Math.Abs(slope) / settings.ThresholdBase;
+                                float invBase = 1f - settings.BaseBrightness;
+                                float bright = slope > 0
+                                    ? settings.BaseBrightness + invBase * Math.Min(1f, mag * settings.BrightFactor)
+                                    : settings.BaseBrightness - invBase * settings.DarkFactor * Math.Min(1f, mag);
+
+                                p[0] = (byte)MathUtil.Clamp((int)(bright * 255f), 0, 255);
+                                p[1] = (byte)green;
+                                p[2] = (byte)(units - green);
+                                p[3] = 255;
+                            }
+                        }
+                    }
+                    image.ElevationsImage.NotifyPixelsChanged();
+                    image.HasNormals = true;
+                    TilesGenerated++;
+                    maxElev = Altitude.FromFeet((int)Math.Ceiling(maxFt));
+                    return image;
+                }
             }
 
             #endregion // Normal Map generation
