@@ -291,12 +291,12 @@ namespace lorriRo.MapControls
             if (CurrentState.Settings.MagneticBearings)
             {
                 // This reads .Value without checking, unlike the ?? fallback above.
-                bearingToTarget = Geo.ConvertTrueToMagnetic(CurrentState.FlightData.CurrentBearing.Value, CurrentState.PersistentState.CurrentLocation);
+                bearingToTarget = Utilities.Geo.ConvertTrueToMagnetic(CurrentState.FlightData.CurrentBearing.Value, CurrentState.PersistentState.CurrentLocation);
             }
             Angle course = _currentRenderCourse;
             if (CurrentState.Settings.MagneticBearings)
             {
-                course = Geo.ConvertTrueToMagnetic(course, CurrentState.PersistentState.CurrentLocation);
+                course = Utilities.Geo.ConvertTrueToMagnetic(course, CurrentState.PersistentState.CurrentLocation);
             }
             int centerX = Location.X + Size.Width / 2;
             // The fractional degree sets the sub-tick shift, kept within ±half a tick, so 123.6 at

@@ -81,7 +81,7 @@ namespace lorriRo.MapControls
 
             if (_form == null)
             {
-                _form = lorriRo.UI.UI.Instance.EmergencyArtificialHorizonForm_Create();
+                _form = lorriRo.UI.Instance.EmergencyArtificialHorizonForm_Create();
                 lorriRo.Forms.IForm thisForm = (lorriRo.Forms.IForm)_form;
                 thisForm.Owner = CurrentState.AppForm;
                 thisForm.TopMost = true;

@@ -145,7 +145,7 @@ namespace lorriRo.MapControls
                     Overlays[0].Visible = true;
                     // Dimmed to 192 at night. CancelFade also stops any fade-out from an earlier
                     // expiry.
-                    int alpha = this.CurrentState.IsNightMode ? 192 : 255;
+                    int alpha = CurrentState.IsNightMode ? 192 : 255;
                     Overlays[0].CancelFade(alpha);
                 }
             }

@@ -175,10 +175,10 @@ namespace lorriRo.MapControls
         public override bool Render()
         {
             // Also regenerates when night mode flips. Night mode is recorded after drawing.
-            if (_needsRegen || _isNightMode != this.CurrentState.IsNightMode)
+            if (_needsRegen || _isNightMode != CurrentState.IsNightMode)
             {
                 GenerateMessageImage();
-                _isNightMode = this.CurrentState.IsNightMode;
+                _isNightMode = CurrentState.IsNightMode;
                 return true;
             }
 
