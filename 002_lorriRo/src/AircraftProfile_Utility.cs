@@ -224,7 +224,7 @@ namespace lorriRo
 		{
 			// Multiplier from knots to the display unit: 1 for nautical, about 1.151 for mph,
 			// 1.852 for km/h.
-			if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.Nautical) return 1.0;
+			if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.NauticalMiles) return 1.0;
 			if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.Miles) return 1.15077945; // knots to mph
 			return 1.852; // knots to kph, from "Flight Planning book"
 		}

@@ -770,7 +770,7 @@ public partial class Charts
                         }
                         else if (showOtherOptions)
                         {
-                            AddSubMenuItem(idHeader, menu, airportCharts.AirportDiagrams, Type.AirportDiagram, "Airport Diagrams", GetChartMenuIcon(airportCharts.AirportDiagrams), HighlightSubMenu, autoLoad);
+                            AddSubMenuItem(idHeader, menu, airportCharts.AirportDiagrams, Type.Diagram, "Airport Diagrams", GetChartMenuIcon(airportCharts.AirportDiagrams), HighlightSubMenu, autoLoad);
                         }
                         else
                         {
@@ -839,7 +839,7 @@ public partial class Charts
                         return;
                     }
                 }
-                if (chartType == Type.AirportDiagram)
+                if (chartType == Type.Diagram)
                 {
                     menu.AddItem(prefix + "Airport Diagram", imageFile, chartType, mi_action);
                 }

@@ -110,7 +110,7 @@ namespace lorriRo.Application
                     // Departure is tied to the first waypoint and both arrival and approach to the
                     // last, so the route's endpoints must be airports for the charts to be found.
                     _LoadProcedure(departure, fp, fp.Route.FirstWaypoint, Charts.Type.Departure);
-                    _LoadProcedure(arrival, fp, fp.Route.LastWaypoint, Charts.Type.Arrival);
+                    _LoadProcedure(arrival, fp, fp.Route.LastWaypoint, Charts.Type.STAR);
                     // Approach is loaded after arrival so its path is added to the plan after the
                     // arrival's.
                     _LoadProcedure(approach, fp, fp.Route.LastWaypoint, Charts.Type.Approach);

@@ -146,7 +146,7 @@ namespace lorriRo.Elevations
         public WeatherRenderer WeatherR;
 
         //----------
-        public VerticalProfileRenderer(RouteData.RouteType routeType, Size size, SizeRatingType sizeRating, int sidePixelMargin)
+        public VerticalProfileRenderer(RouteData.RouteType routeType, Size size, SizeRatingType sizeRating, int sidePixelMargin = 0)
         {
             this.Data = RouteData.GetExisting(routeType, SampleCount);
 

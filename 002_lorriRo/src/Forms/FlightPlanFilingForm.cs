@@ -1908,7 +1908,7 @@ namespace lorriRo.Forms
         {
             var factor = 1.0;
             // Knots to display units: 120 kt shows as about 138 mph or 222 kph.
-            if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.Nautical)
+            if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.NauticalMiles)
                 factor = 1.0;
             else if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.Miles)
                 factor = 1.15077945;

@@ -51,7 +51,7 @@ namespace lorriRo.MapControls
         protected override void OnRender()
         {
             int speed = CurrentState.Aircraft.Speed.Knots;
-            if (CurrentState.Settings.DistanceDisplayMode != Distance.DisplayModeEnum.Nm)
+            if (CurrentState.Settings.DistanceDisplayMode != Distance.DisplayModeEnum.NauticalMiles)
             {
                 if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.Miles)
                 {

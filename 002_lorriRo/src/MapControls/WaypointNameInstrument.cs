@@ -19,12 +19,12 @@ namespace lorriRo.MapControls
         }
 
         /// <summary>
-        /// Waypoint types from Basic_Airport9 upward use the display name, except procedural
+        /// Waypoint types from Airport upward use the display name, except procedural
         /// runways. Everything else uses the short object name. subText is never written here.
         /// </summary>
         internal static void GetNameText(Waypoint p, ref string text, ref string subText)
         {
-            if (p.Type >= Waypoint.WaypointType.Basic_Airport9 && !p.IsProceduralRunway)
+            if (p.Type >= Waypoint.WaypointType.Airport && !p.IsProceduralRunway)
                 text = p.DisplayName;
             else
                 text = p.ObjectShortName;

@@ -1124,7 +1124,7 @@ namespace lorriRo.MapLayers
                     string text = "";
 
                     var eDisplayMode = CurrentState.Settings.DistanceDisplayMode;
-                    if (eDisplayMode == Distance.DisplayModeEnum.Nm)
+                    if (eDisplayMode == Distance.DisplayModeEnum.NauticalMiles)
                     {
                         distance = Distance.FromNauticalMiles(displayDistance);
                         text = displayDistance + "nm";

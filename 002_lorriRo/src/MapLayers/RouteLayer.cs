@@ -12,7 +12,7 @@ using static lorriRo.NavDB;
 using lorriRo.SKExtensions;
 using static lorriRo.Utilities;
 using static lorriRo.Map;
-using Time = lorriRo.Utilities.Time;
+using Time = lorriRo.Time;
 
 namespace lorriRo.MapLayers
 {
