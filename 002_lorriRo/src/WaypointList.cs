@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using static lorriRo.MathUtil;
 using System;
-using Time = iFly.Utilities.Time;
+using Time = lorriRo.Time;
 
 namespace lorriRo
 {
@@ -2611,7 +2611,7 @@ namespace lorriRo
 
             public object LastHandledChangeEvent { get; private set; }
 
-            public void OnEnded(bool isCommitted, bool wasDragged, object changeEvent)
+            public void OnEnded(bool isCommitted, bool wasDragged, object changeEvent = null)
             {
                 if (Waypoint == null) return;
                 var ed = Waypoint;
@@ -2675,7 +2675,7 @@ namespace lorriRo
                 if (_wasDragged.HasValue) return _wasDragged.Value;
 
                 const int    MinMouseDragPixels = 20;
-                if (lorriRo.Utilities.MathUtil.FindPointDistance(StartMousePosition, currentMousePosition) >= MinMouseDragPixels)
+                if (lorriRo.MathUtil.FindPointDistance(StartMousePosition, currentMousePosition) >= MinMouseDragPixels)
                 {
                     _wasDragged = true;
                     return _wasDragged.Value;

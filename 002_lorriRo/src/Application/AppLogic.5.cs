@@ -6,17 +6,13 @@ using static lorriRo.ArincDB;
 using static lorriRo.Charts;
 using lorriRo.Forms;
 using lorriRo.Sketching;
-using WaypointList = System.Collections.Generic.List<FlightPlan.Waypoint>;
 using static lorriRo.NavDB;
-using GPS;
+using static lorriRo.GPS;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
 using SkiaSharp; 
-using AltitudeUnits = FlightPlan.Route.Waypoint.AltitudeUnits;
-using WaypointType = FlightPlan.Route.Waypoint.WaypointType;
 using Debug = System.Diagnostics.Debug;
-using DialogResult = lorriRo.Forms.DialogResult;
-using FlightPlanList = System.Collections.Generic.List<FlightPlan.Plan>;
+using DialogResult = lorriRo.Forms.FlightPlanForm.DialogResult;
 
 namespace lorriRo.Application
 {
