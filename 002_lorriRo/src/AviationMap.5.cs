@@ -13,7 +13,6 @@ using Size = System.Drawing.Size;
 using System.IO;
 using System.Security.Principal;
 using static lorriRo.FBO;
-using Location = lorriRo.Data.Location;
 using Color = System.Drawing.Color;
 
 namespace lorriRo {

@@ -17,11 +17,10 @@ using ThreadState = System.Threading.ThreadState;
 using LTN = lorriRo.Time;
 
 using pb = global::Google.Protobuf;
-using MET = MET;
+using MET = lorriRo.MET;
 using lorriRo.Data;
 using static lorriRo.Charts;
 using lorriRo.Forms;
-using ImageManager = lorriRo.Platform.ImageManager;
 using lorriRo.MapLayers;
 using static lorriRo.Map;
 using static lorriRo.Coordinate;

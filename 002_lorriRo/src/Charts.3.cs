@@ -4,11 +4,9 @@ namespace lorriRo
 	using SkiaSharp;
 	using System.Collections.Generic;
 	using System;
-	using Drawing = lorriRo.Drawing;
 	using ILoadedProcedure = lorriRo.ArincDB.ILoadedProcedure;
 	using IProcedure = lorriRo.ArincDB.IProcedure;
     using System.Linq;
-    using Timer = Utilities.Timer;
     using Global = lorriRo.Application;
 	using ImageLayer = lorriRo.MapLayers.ImageLayer;
 	using ContextOptionsForm = lorriRo.Forms.ContextOptionsForm;
@@ -161,7 +159,7 @@ namespace lorriRo
 
 						int po = Environment.TickCount;
 						graphics.DrawSurfaceGL(_chartSKSurface, _surfaceSize, topLeftPoint, (float)imageRotation.InRadians(), (float)zoomAmt);
-                        Utilities.Timer.PrintTime(po, "Drawing Plate");
+                        DebugTimer.SetEventResult("Drawing Plate", Environment.TickCount - po);
 
 						// Width and height are the axis-aligned bounding box of the rotated,
 						// scaled image. For example, 1000x800 at 90 degrees and zoom 0.5 gives

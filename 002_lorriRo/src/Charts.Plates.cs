@@ -464,7 +464,7 @@ namespace lorriRo
 		}
 
 
-		public partial class GeorefPlateLayer : VectorLayer, IHasOpacity
+		public partial class GeorefPlateLayer : Map.VectorLayer, IHasOpacity
 		{
 			public readonly Charts.Controller Controller;
 			public static Time EarliestTimeForDiagramToRender;

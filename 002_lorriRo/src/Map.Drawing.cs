@@ -2,6 +2,9 @@ using SkiaSharp;
 using SkiaSharp.Views.Android;
 using System.Collections;
 using System.Threading;
+using Point = System.Drawing.Point;
+using Rectangle = System.Drawing.Rectangle;
+using Size = System.Drawing.Size;
 
 namespace lorriRo;
 

@@ -1,6 +1,9 @@
 using lorriRo.MapLayers;
 using SkiaSharp;
 using System.Text;
+using Point = System.Drawing.Point;
+using Rectangle = System.Drawing.Rectangle;
+using Size = System.Drawing.Size;
 
 namespace lorriRo;
 

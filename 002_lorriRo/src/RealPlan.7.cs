@@ -9,6 +9,8 @@ using System.Linq;
 using System.Runtime;
 using System.Runtime.InteropServices;
 using static lorriRo.RealPlan;
+using Point = System.Drawing.Point;
+using Rectangle = System.Drawing.Rectangle;
 using static System.Collections.Specialized.BitVector32;
 #pragma warning disable CA1416 // Validate platform compatibility
 #pragma warning disable CA1034 // Nested types should not be visible

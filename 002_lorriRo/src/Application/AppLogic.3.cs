@@ -570,7 +570,7 @@ namespace lorriRo.Application
             }
         }
 
-        public void InstrumentClicked(lorriRo.MapControls.MapControl mapControl, Point mousePos)
+        public void InstrumentClicked(lorriRo.MapControl mapControl, Point mousePos)
         {
         }
 

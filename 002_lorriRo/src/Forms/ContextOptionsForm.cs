@@ -13,7 +13,7 @@ using lorriRo.Licensing;
 using lorriRo.MapLayers;
 using lorriRo.SKExtensions;
 using static lorriRo.MET;
-using AviationMap = lorriRo.Map.AviationMap;
+using AviationMap = lorriRo.AviationMap;
 using iPen = lorriRo.iPen;
 using iBrush = lorriRo.iBrush;
 using iFonts = lorriRo.iFonts;

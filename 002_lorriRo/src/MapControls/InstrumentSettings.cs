@@ -4,8 +4,6 @@ using System.Drawing;
 using System.Xml.Serialization;
 using System.IO;
 
-using Platform=iMobileDevice.iMobile;
-using Graphics = System.Drawing.Bitmap;
 using Color = System.Drawing.Color;
 using lorriRo.Forms;
 

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Utilities = lorriRo.Platform.Utilities;
+using Utilities = lorriRo.Utilities;
 
 namespace lorriRo.MapLayers
 {

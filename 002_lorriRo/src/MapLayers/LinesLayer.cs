@@ -13,7 +13,7 @@ namespace lorriRo.MapLayers
 	/// <summary>
 	/// A VectorLayer of lines.	
 	/// </summary>
-	public class LinesLayer : VectorLayer
+	public class LinesLayer : Map.VectorLayer
 	{
 		public enum DebugMode
 		{

@@ -10,7 +10,7 @@ namespace lorriRo.MapLayers
 	/// This VectorLayer Add "Pin" Markers (aka tool tip balloons) at arbitrary locations on the underlying map
 	/// This layer provides the only interface for any other component to show or hide these markers.
 	/// </summary>
-	public class MarkerLayer : VectorLayer
+	public class MarkerLayer : Map.VectorLayer
 	{
 		/// <summary>
 		/// A unique name to use to add/remove an uneditablemarker it's just 1 marker

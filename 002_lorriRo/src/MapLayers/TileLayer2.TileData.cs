@@ -1,5 +1,4 @@
 using System;
-using Bitmap = lorriRo.Platform.Bitmap;
 using SkiaSharp;
 
 namespace lorriRo.MapLayers

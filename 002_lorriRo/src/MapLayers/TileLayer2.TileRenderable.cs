@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Bitmap = lorriRo.Platform.Bitmap;
 
 using SkiaSharp;
 
