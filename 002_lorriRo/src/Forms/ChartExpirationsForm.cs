@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using lorriRo.Controls;
 using static lorriRo.Controls.iRadioButton;
 using lorriRo.Updating;
+using lorriRo.Database;
 
 using System.IO;
 using System.Linq;

@@ -11,6 +11,7 @@ using Environment = System.Environment;
 using SkiaSharp;
 
 using lorriRo.Application;
+using lorriRo.Database;
 using static lorriRo.Application.DiskMountManager;
 using lorriRo.Controls;
 using lorriRo.Data;

@@ -1,5 +1,6 @@
 using System;
 using lorriRo.Updating;
+using lorriRo.Database;
 
 namespace lorriRo.Forms
 {
