@@ -131,7 +131,7 @@ namespace lorriRo
         {
             if (CurrentState.AppForm.InvokeRequired)
             {
-                CurrentState.AppForm.Invoke("AvMap.EndAutoScroll", delegate { CurrentState.App.SetComponentVisibility(); });
+                CurrentState.AppForm.Invoke("AvMap.EndAutoScroll", (Action)delegate { CurrentState.App.SetComponentVisibility(); });
             }
             else
             {
@@ -277,7 +277,7 @@ namespace lorriRo
             if (MapRightClicked != null)
             {
                 Coordinate coord = _projection.ScreenXYToCoord(_lastMousePos.X, _lastMousePos.Y);
-                lorriRo.Forms.iMouseEventArgs args = null;
+                lorriRo.MapLayers.Marker args = null;
                 MapRightClicked(coord, args, _lastMousePos.X, _lastMousePos.Y, showResults);
             }
         }

@@ -844,7 +844,7 @@ namespace lorriRo
 			string shpName = Constants.DoesHiRezHydroDataExist ? "Hydro2_" : "Hydro_";
 
 			LineShapeSectorLayer oceansLakes = LineShapeSectorLayer.Create(
-				VectorLayer.Type.OceansLakes, "", iPens.OceanAndLakes, false, false, true,
+				VectorLayer.Type.Lakes, "", iPens.OceanAndLakes, false, false, true,
 				SectorTreeSettings.SixDetailSet,
 				dataDir + "Hydro/" + shpName, new string[] {
 					"L0", "L1", "L2", "L3", "L4", "L5"}, highScaleThresholds, () => GeoShape.Hydro.ConstructorMethod());

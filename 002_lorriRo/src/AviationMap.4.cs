@@ -40,13 +40,13 @@ public partial class AviationMap
 			_isInstrumentsMode = value;
 			if (_isInstrumentsMode)
 			{
-				Renderer.ExecuteSoloTaskNext(kill: false, "EnableInstrumentsMode", null, delegate
+				Renderer.ExecuteSoloTaskNext(false, "EnableInstrumentsMode", null, delegate
 				{
 					ImageManager.MergedImageG.Clear(iColors.Black);
 				}, null, 700);
 				if (_buttonBlock == null)
 				{
-					_buttonBlock = new Bitmap(76, 76, Bitmaps.PixelFormat, mutable: false);
+					_buttonBlock = new Bitmap(76, 76, Bitmaps.PixelFormat, false);
 					using (Graphics val = Graphics.FromImage(_buttonBlock))
 					{
 						val.Clear(iColors.Black);
@@ -69,7 +69,7 @@ public partial class AviationMap
 		_metarController = metarController;
 		SetupTerrainLayer();
 		SetupHydroLayer(_staticDataDir);
-		LineShapeSectorLayer lineShapeSectorLayer = LineShapeSectorLayer.Create(VectorLayer.Type.LandOutline, "", iPens.StateBoundaries, simplifyLabels: false, allowDeclutter: false, alwaysDrawLabels: false, SectorTreeSettings.OneDetailSet, _staticDataDir + "Hydro\\NALandOutline", new string[1] { "" }, new int[0]);
+		LineShapeSectorLayer lineShapeSectorLayer = LineShapeSectorLayer.Create(VectorLayer.Type.LandOutline, "", iPens.StateBoundaries, false, false, false, SectorTreeSettings.OneDetailSet, _staticDataDir + "Hydro\\NALandOutline", new string[1] { "" }, new int[0]);
 		lineShapeSectorLayer.IsGLEnabled = true;
 		_AddVectorLayer(VectorLayerType.LandOutline, lineShapeSectorLayer);
 		_bootLog.Add(".Load Lake Shapes");
@@ -176,7 +176,7 @@ public partial class AviationMap
 	private void FlightHistoryLoad()
 	{
 		_bootLog.Add(".Setup Flight History Layer");
-		LinesLayer linesLayer = new LinesLayer(VectorLayer.Type.ActiveFlightHistory, iPens.Green_Brighter_Width2, iPens.Black_Width4);
+		LinesLayer linesLayer = new LinesLayer(VectorLayer.Type.FlightHistory, iPens.Green_Brighter_Width2, iPens.Black_Width4);
 		_AddVectorLayer(VectorLayerType.ActiveFlightHistory, linesLayer);
 		LinesLayer linesLayer2 = new LinesLayer(VectorLayer.Type.SavedFlightHistory, iPens.SkyBlue_Width2, iPens.Black_Width4);
 		_AddVectorLayer(VectorLayerType.SavedFlightHistory, linesLayer2);
@@ -212,7 +212,7 @@ public partial class AviationMap
 		{
 			BaseUnits = baseUnits
 		};
-		MathUtil.DistanceFromLineCalculator dfl = new MathUtil.DistanceFromLineCalculator(lineStart, lineEnd, val, ignoreDistanceFromCenter: false);
+		MathUtil.DistanceFromLineCalculator dfl = new MathUtil.DistanceFromLineCalculator(lineStart, lineEnd, val, false);
 		return GetMetaData(dfl, layers);
 	}
 
@@ -404,8 +404,8 @@ public partial class AviationMap
 			_renderingSurface.Dispose();
 		}
 		bootLog.Add("...Create ImageLayerManager");
-		_map = new Map("Main", Width, Height, bootLog, createIfMissing: true, clearWhenLoaded: true, _projection, false);
-		ImageManager = new ImageLayerManager("AvMap", Width, Height, retainFirstLayer: true, createMergedBitmap: false, true);
+		_map = new Map("Main", Width, Height, bootLog, true, true, _projection, false);
+		ImageManager = new ImageLayerManager("AvMap", Width, Height, true, false, true);
 		ImageManager.SetPreviousManager(_map.ImageManager);
 		// Update-only mode builds the map and image manager but loads no layers and starts no
 		// render thread.
@@ -685,7 +685,7 @@ public partial class AviationMap
 		if (point.X != 0 || point.Y != 0)
 		{
 			Coordinate val = proj.ScreenXYToCoord(imageManager.Size.Width / 2 - point.X, imageManager.Size.Height / 2 - point.Y);
-			SetCenterLocation(val, changePosnOffsetOnly: true, "PosMaptoPoint");
+			SetCenterLocation(val, true, "PosMaptoPoint");
 		}
 	}
 
@@ -713,7 +713,7 @@ public partial class AviationMap
 		if (val.X != 0f || val.Y != 0f)
 		{
 			Coordinate val2 = proj.ScreenXYToCoord(imageManager.Size.Width / 2 - val.X, imageManager.Size.Height / 2 - val.Y);
-			SetCenterLocation(val2, changePosnOffsetOnly: true, "PosMaptoPoint");
+			SetCenterLocation(val2, true, "PosMaptoPoint");
 		}
 	}
 

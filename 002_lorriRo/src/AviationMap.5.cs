@@ -30,7 +30,7 @@ namespace lorriRo {
             _map.RenderCallCount++;
             // Every 100th call saves persistent state, so saving rides on the redraw rate instead
             // of its own timer.
-            if ((_callsToRenderAviationMap % 100) == 0) CurrentState.PersistentState.SaveIfNeeded();
+            if ((_callsToRenderAviationMap % 100) == 0) CurrentState.PersistentState.SaveIfNeeded(false);
 
             // Recorded before any early return so MonitorRenderMapLoop sees the caller is alive
             // even while the map is paused or disabled.
@@ -523,7 +523,7 @@ namespace lorriRo {
                     }
                     // Create 'RenderRequest' object that actually is drawn in a different "backgroundThread":
                     var mode = this.Mode;
-                    DetermineRotation();
+                    DetermineRotation(false);
 
                     // 'RenderRequestProjection' is a copy of the 'CurrentProjection'
                     // that is better suited as a multi-thread rendering request object that doesn't allow the 
@@ -550,7 +550,7 @@ namespace lorriRo {
                         var heading = Instance.Rotation;
                         // Rotation is negated to get the heading; in NorthUp the aircraft course
                         // is used instead.
-                        heading.BaseUnits *= -1f;
+                        heading.BaseUnits *= -1;
                         var center = request.GpsLocation;
                         if (Instance.Orientation == Map.OrientationMode.NorthUp) heading = CurrentState.Aircraft.Course;
 
@@ -759,7 +759,7 @@ namespace lorriRo {
         }
         private void SetupInterstates(string dataDir) {
             _bootLog.Add(".Load Interstate Shapes");
-            var layer = LineShapeSectorLayer.Create(lorriRo.Map.VectorLayer.Type.Interstates, "", iPens.Roads, false, false,
+            var layer = LineShapeSectorLayer.Create(lorriRo.Map.VectorLayer.Type.Roads, "", iPens.Roads, false, false,
                 false,
                 SectorTreeSettings.FourDetailSet, dataDir + "Roads/Roads_", new[] { "High", "Med", "Low", "VeryLow" }, new[] { 200, 1000, 4000 });
 

@@ -649,11 +649,11 @@ namespace lorriRo
 
         public bool IsSketchMode
         {
-            get { return CurrentState.App.Sketch.Mode != DrawMode.None; }
+            get { return CurrentState.App.Sketch.Mode != SketchMode.Off; }
         }
         public bool IsSketchModeDrawing
         {
-            get { return CurrentState.App.Sketch.Mode != DrawMode.None && !CurrentState.App.Sketch.IsPanningOn; }
+            get { return CurrentState.App.Sketch.Mode != SketchMode.Off && !CurrentState.App.Sketch.IsPanningOn; }
         }
 
         public String CurrentMapModeClass
@@ -723,7 +723,7 @@ namespace lorriRo
 
                     // True only on the first set, when it was still null.
                     IsFirstMapMode = IsFirstMapMode == null;
-                    if (IsIfrModeType(value) && !License.Instance.IncludesIFR)
+                    if (IsIfrModeType(value) && !Licensing.License.Instance.IncludesIFR)
                         return;
 
                     try

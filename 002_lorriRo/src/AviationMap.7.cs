@@ -621,7 +621,7 @@ namespace lorriRo
             {
                 _zoomLevel = newZoomLevel;
 
-                CurrentState.PersistentState.SaveIfNeeded(forceSave: false);
+                CurrentState.PersistentState.SaveIfNeeded(false);
                 _projection.MarkZoomDirty(_zoomLevel);
                 SetFastAutoRefresh(700);
             }
@@ -857,7 +857,7 @@ namespace lorriRo
                 (Constants.Height - textSize.Height) / 2);
             var bounds = new Rectangle(loadingPoint.X, loadingPoint.Y, textSize.Width + 5, textSize.Height);
             var fclr = (iColor)iColors.Orange_Light;
-            iFont.Drawing.DrawText(msg, drawFont, (SKCanvas)ImageManager.MergedCanvas, fclr, bounds);
+            iFont.Drawing.DrawText(msg, drawFont, (SKCanvas)ImageManager.MergedCanvas, fclr, bounds, 1f);
             Presentation.RefreshPresentation("Zoom");
         }
         #endregion

@@ -610,7 +610,7 @@ namespace lorriRo
             this.LastTouchTime = Time.ApplicationTime + Time.FromSeconds(10);
             this.MapModes = AviationMap.HardCodedMapModes.Defaults();
             this._mapMode = this.MapModes[AviationMap.ModeType.VFR];
-            this._InitializeScales();
+            _InitializeScales();
         }
 
         /// <summary>

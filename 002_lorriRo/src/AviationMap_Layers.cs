@@ -73,7 +73,7 @@ namespace lorriRo
         {
             _bootLog.Add(".Load TFR Layer");
             TFRLayer = LineShapeSectorLayer.Create(
-                                      Map.VectorLayer.Type.TFR,
+                                      Map.VectorLayer.Type.TFRs,
                                       "",
                                       iPens.AirspaceTFR,
                                       true, true, true, 

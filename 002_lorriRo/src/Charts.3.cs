@@ -272,7 +272,7 @@ namespace lorriRo
 					return;
 				}
 
-				PopupMenu m = new("Show Plates", mouseLoc: mouseLoc);
+				PopupMenu m = new("Show Plates", Coordinate.Null, mouseLoc);
 				FileSet chart = PlateOverlay?.LastChart;
 
 				if (chart == null)
@@ -358,7 +358,7 @@ namespace lorriRo
 										ArincDB.AirportProcedures p = ArincDB.Instance.GetProceduresForAirport(airport);
 										if (p != null && p.Approaches.Count > 0 && !UI.Instance.IsPlateBrowserShowing) // the plate browser already shows the approaches
 										{
-											m.AddItem("Load Approach: " + airport.AirportCode, Menu.GetChartMenuIcon(Type.Approach), wp, Menu._SelectLoadApproach);
+											m.AddItem("Load Approach: " + airport.AirportCode, Menu.GetChartMenuIcon(Charts.Type.Approach), wp, Menu._SelectLoadApproach);
 											m.HighlightLastItem();
 										}
 									}
@@ -544,7 +544,7 @@ namespace lorriRo
                 // Options.
                 if (currentChart.IsGeorefDiagram)
                 {
-                    PopupMenu m = new(titleHeaderPrefix + "Diagram Options", mouseLoc: mouseLoc);
+                    PopupMenu m = new(titleHeaderPrefix + "Diagram Options", Coordinate.Null, mouseLoc);
                     if (currentChart.HasGeorefInfoAndNotFullscreen)
                     {
                         if (HideAptDiagram || !isRenderingActiveChart)
@@ -595,7 +595,7 @@ namespace lorriRo
                 }
                 else
                 {
-                    PopupMenu m = new(titleHeaderPrefix + "Plate Options", mouseLoc: mouseLoc);
+                    PopupMenu m = new(titleHeaderPrefix + "Plate Options", Coordinate.Null, mouseLoc);
 
                     if (currentChart.HasGeorefInfoAndNotFullscreen && CurrentState.Settings.ShowPlatesOnMap && !UI.Instance.IsPlateBrowserShowing)
                     {

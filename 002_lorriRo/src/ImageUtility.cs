@@ -306,8 +306,11 @@ namespace lorriRo
         {
             var bb = new Bitmaps.Bitbank(name, source.Width, source.Height);
             var info = new SKImageInfo(source.Width, source.Height, SKColorType.Rgba8888, SKAlphaType.Premul);
-            if (!source.ReadPixels(info, bb.pBits, bb.Pitch, 0, 0))
-                throw new InvalidOperationException("Could not read the pixels of " + name);
+            using (var pixmap = source.PeekPixels())
+            {
+                if (pixmap == null || !pixmap.ReadPixels(info, bb.pBits, bb.Pitch, 0, 0))
+                        throw new InvalidOperationException("Could not read the pixels of " + name);
+            }
             return bb;
         }
 
@@ -326,7 +329,7 @@ namespace lorriRo
                 if (codec == null)
                     return -2;
                 var info = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Rgba8888, SKAlphaType.Premul);
-                var result = codec.GetPixels(info, dst, info.RowBytes);
+                var result = codec.GetPixels(info, dst);
                 if (result != SKCodecResult.Success && result != SKCodecResult.IncompleteInput)
                     return -3;
                 width = info.Width;

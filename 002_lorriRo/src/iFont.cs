@@ -1237,6 +1237,15 @@ namespace lorriRo
 
 		public	class Drawing
 		{
+			/// <summary>
+			/// Outlined text at (x, y) in the font, for the map layers' labels.
+			/// </summary>
+			public static void DrawTextOutlined(string text, iFont font, SK.SKCanvas canvas, System.Drawing.Color color, System.Drawing.Color outlineColor,
+				float x, float y, float borderThickness, float renderScale = 1f, bool isCentered = false)
+			{
+				font.DrawTextOutlined(text, canvas, color, outlineColor, x, y, borderThickness, 1f, renderScale, isCentered);
+			}
+
 			static	SK.SKPaint s_CursorPaint=  new SK.SKPaint()
 											{
 												Color		 = SK.SKColors.Black,

@@ -263,7 +263,7 @@ namespace lorriRo.Elevations
                                 bd.isWindVariable = false;
                                 bd.center = pos;
                                 var c = iBrushes.Black;
-                                bd.SetGraphics(elvPen, null, c, lineWidth: 21);
+                                bd.SetGraphics(elvPen, null, c, 21);
                                 bd.DrawData.Configure_ForVertProfile(cfg, bd, isHeadWind);
                                 Weather.WindBarbRenderer.DrawBarbs(bd, 0, true, false, path);
                             }

@@ -555,7 +555,7 @@ namespace lorriRo.MapLayers
                     _terrainShader?.Dispose();
                     // Building the SKShader snapshots the uniforms, so any uniform change needs a
                     // new shader object before it shows.
-                    _terrainShader = lorriRo.SKUtil.ToShader(s_TerrainEffect, isOpaque: true, _shaderUniforms, _children);
+                    _terrainShader = lorriRo.SKUtil.ToShader(s_TerrainEffect, true, _shaderUniforms, _children);
                 }
 
                 _terrainPaint.Shader = _terrainShader;
@@ -2898,7 +2898,7 @@ float4 main(float2 cf)
                 s_HasInitialized = true;
                 if (ElevationMap == null)
                 {
-                    ElevationMap = ElevationService.Instance.GetOrCreateMap(0, enableFallback: false);
+                    ElevationMap = ElevationService.Instance.GetOrCreateMap(0, false);
 
                     if (ElevationMap == null)
                     {
@@ -2909,7 +2909,7 @@ float4 main(float2 cf)
 
                     for (int i = 0; i < 3; ++i)
                     {
-                        ElevationMaps[i] = ElevationService.Instance.GetOrCreateMap(i, enableFallback: false);
+                        ElevationMaps[i] = ElevationService.Instance.GetOrCreateMap(i, false);
                     }
                 }
             }
