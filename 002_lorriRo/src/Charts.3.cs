@@ -158,7 +158,7 @@ namespace lorriRo
 						}
 
 						int po = Environment.TickCount;
-						graphics.DrawSurfaceGL(_chartSKSurface, _surfaceSize, topLeftPoint, (float)imageRotation.InRadians(), (float)zoomAmt);
+						graphics.DrawSurfaceGL(_chartSKSurface, _surfaceSize, topLeftPoint, (float)imageRotation.InRadians(), (float)zoomAmt, 100);
                         DebugTimer.SetEventResult("Drawing Plate", Environment.TickCount - po);
 
 						// Width and height are the axis-aligned bounding box of the rotated,
@@ -702,7 +702,7 @@ namespace lorriRo
 
 			private void _ToggleProcedureLoading(Coordinate coord, Point mouseLoc, FileSet plate)
 			{
-				UI.Instance.ShowPlateBrowser(plate.Airport, plate.ChartType, plate);
+				UI.Instance.ShowPlateBrowser(plate.Airport, plate.ChartType, plate, false, false);
 			}
 
 			private void menu_Closed(object sender, EventArgs e)

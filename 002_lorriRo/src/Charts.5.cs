@@ -231,7 +231,7 @@ namespace lorriRo
 							message2 = "Airport Diagram";
 							}
 
-						string stateName = lorriRo.Updating.StateCode.Get( charts.StateCode ).Name;
+						string stateName = lorriRo.Database.StateCode.Get( charts.StateCode ).Name;
 
 						string message = "The " + message1 + " for '" + stateName + "' have not been downloaded.  Select \"Check For Updates\" from the main Menu to download these items.";
 						if ( message2 != null )

@@ -486,7 +486,7 @@ namespace lorriRo
 			}
 
 			public GeorefPlateLayer(AviationMap.VectorLayerType type, int width, int height)
-				: base(VectorLayer.Type.AirportProcedures)
+				: base(Map.VectorLayer.Type.AirportProcedures)
 			{
 				IsGLEnabled = true;
 				ChartType = type;

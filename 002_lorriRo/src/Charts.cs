@@ -906,7 +906,7 @@ namespace lorriRo
 			FileSet _lastReqChart;
 
 			string _lastDateStampedKey = null;
-			Bitmaps.Bitbank _lastDateStampedChart = null;
+			Bitmaps.Bitbank _lastDateStampedChart = default;
 			static Bitmap s_DateStampSource;
 
 			Airport.Details _lastAirportOfDiagram;

@@ -32,7 +32,7 @@ namespace lorriRo
 
             static void _SelectShowPlateBrowser(Coordinate coord, Point mouseLoc, Charts.FileSet plate)
             {
-                UI.Instance.ShowPlateBrowser(plate.Airport, plate.ChartType, plate);
+                UI.Instance.ShowPlateBrowser(plate.Airport, plate.ChartType, plate, false, false);
             }
 
             static void _SelectProcedureToLoad(Point clickpoint)
@@ -80,7 +80,7 @@ namespace lorriRo
                     return;
                 }
 
-                Charts.FileSet currentChart = CurrentState.FlightPlan.GetLoadedPlateProcedure(proc.Plate);
+                Charts.FileSet currentChart = CurrentState.FlightPlan.GetLoadedPlateProcedure(proc.Plate)?.Plate;
 
                 string currID = procPath.FullID;
 
@@ -413,7 +413,7 @@ namespace lorriRo
                 if (!UI.Instance.IsPlateBrowserShowing && ActiveLayer != null && ActiveLayer.IsTryingToShow)
                 {
                     // When you select a path while the options menu is showing, redisplay it after changing the name and loading the procedure.
-                    ActiveLayer._ShowActiveChartOptions(mouseLoc);
+                    ActiveLayer._ShowActiveChartOptions(mouseLoc, Airport.Header.Null, false);
                 }
             }
 
@@ -431,7 +431,7 @@ namespace lorriRo
                 CurrentState.FlightPlan.TogglePlatePinning(CurrentChart, false);
                 if (UI.Instance.IsPlateBrowserShowing)
                     UI.Instance.RefreshPlateBrowser();
-                ShowActiveChartOptions(chart, _showOptionsMouseLoc);
+                ShowActiveChartOptions(chart, _showOptionsMouseLoc, Airport.Header.Null, false);
             }
 
 
@@ -459,7 +459,7 @@ namespace lorriRo
             void _ViewAirportInformation(Coordinate coord, Point mouseLoc, Airport.Header airport)
             {
                 UI.Instance.HidePlateBrowser(true);
-                UI.Instance.ShowContextOptions(airport.Location, airport);
+                UI.Instance.ShowContextOptions(airport.Location, airport, false);
             }
 
             #endregion
@@ -635,7 +635,7 @@ namespace lorriRo
 
                 if (null == chart)
                     chart = ActiveLayer.CurrentChart;
-                Menu.SelectPlateType(chart, chart.Airport, null, true, true);
+                Menu.SelectPlateType(chart, chart.Airport, null, true, true, false, false);
             }
 
             #endregion

@@ -482,7 +482,7 @@ namespace lorriRo
         /// 3 give 3/8), then moves towards the pixel's grey by (1 - 1/2^desaturate) when
         /// desaturate is above 0. Alpha is kept.
         /// </summary>
-        public static void DarkenImage(IntPtr src, IntPtr dst, int width, int height, int multiplier, int shift, int desaturate = 0)
+        public static void DarkenImage(IntPtr src, IntPtr dst, int width, int height, uint multiplier, int shift, int desaturate = 0)
         {
             uint* s = (uint*)src;
             uint* d = (uint*)dst;
@@ -490,9 +490,9 @@ namespace lorriRo
             for (int i = 0; i < count; i++)
             {
                 uint c = s[i];
-                int r = (int)((c & 0xFF) * multiplier) >> shift;
-                int g = (int)(((c >> 8) & 0xFF) * multiplier) >> shift;
-                int b = (int)(((c >> 16) & 0xFF) * multiplier) >> shift;
+                int r = (int)((c & 0xFF) * multiplier >> shift);
+                int g = (int)(((c >> 8) & 0xFF) * multiplier >> shift);
+                int b = (int)(((c >> 16) & 0xFF) * multiplier >> shift);
                 if (desaturate > 0)
                 {
                     int grey = (r + g + g + b) >> 2;

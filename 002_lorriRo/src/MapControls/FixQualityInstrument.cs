@@ -206,7 +206,7 @@ namespace lorriRo.MapControls
 				IsDirty = false;
 				_wasSelected = IsSelected;
 
-				using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(_targetReference))
+				using (Graphics g = Graphics.FromImage(_targetReference))
 				{
 					AddSelectionRectangle(g);
 				}
@@ -224,7 +224,7 @@ namespace lorriRo.MapControls
 			if (_targetReference == null || (object)_targetReference != (object)_finalImage.Bitmap)
 			{
 				_targetReference = _finalImage.Bitmap;
-				System.Drawing.Imaging.BitmapData bmpData = _targetReference.LockBits(new System.Drawing.Rectangle(0, 0, _targetReference.Width, _targetReference.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
+				BitmapData bmpData = _targetReference.LockBits(new System.Drawing.Rectangle(0, 0, _targetReference.Width, _targetReference.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
 				_bbTarget = default(Bitmaps.Bitbank);
 				_bbTarget.pBits = bmpData.Scan0;
 				_bbTarget.Width = bmpData.Width;

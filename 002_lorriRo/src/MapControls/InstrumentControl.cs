@@ -618,8 +618,8 @@ namespace lorriRo.MapControls
                             {
                                 if (_mainFont == null || _mainFont.Size != mainTextMaxSize)
                                 {
-                                    _mainFont = iFont.Loading.GetOrCreate("Tahoma", mainTextMaxSize);
-                                    _subFont = iFont.Loading.GetOrCreate("Tahoma", secondaryTextMaxSize);
+                                    _mainFont = iFont.Loading.GetOrCreate("Tahoma", mainTextMaxSize, FontStyle.Regular);
+                                    _subFont = iFont.Loading.GetOrCreate("Tahoma", secondaryTextMaxSize, FontStyle.Regular);
 
                                     if (_subFont == null)
                                     {

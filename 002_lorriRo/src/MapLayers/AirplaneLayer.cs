@@ -1083,7 +1083,7 @@ namespace lorriRo.MapLayers
                         };
                 }
 
-                map.Projection.CoordToScreenXY_Precise(map.MapInfo.GpsLocation, out var cx, out var cy);
+                map.Projection.CoordToScreenXY_Precise(map.MapInfo.GpsLocation, out int cx, out int cy);
                 _centerPoint = new Point(cx, cy);
 
                 // need to move rings if center ownship moves off-center of display

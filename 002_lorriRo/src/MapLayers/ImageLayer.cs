@@ -417,7 +417,7 @@ namespace lorriRo.MapLayers
           return;
 
         gMap.DrawImage(skImage, imagePoint.ToSK(), (float)map.MapInfo.Rotation.InRadiansF(),
-                       (float)zoomAmt);
+                       (float)zoomAmt, 100);
 
         // draw runway outlines and pattern indicators
         foreach (AirportRunway rwy in airport.Runways)
@@ -580,7 +580,7 @@ namespace lorriRo.MapLayers
         // strip out the alpha part
         var c = new iSKCanvas(canvas, false);
         s_FatTransparentPen.CurrentPen.Paint.BlendMode = SKBlendMode.Src;
-        c.DrawPoints(points.ToArray(), s_FatTransparentPen);
+        iSKCanvas.DrawPoints(c, points.ToArray(), s_FatTransparentPen);
       }
     }
 

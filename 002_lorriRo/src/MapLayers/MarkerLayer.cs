@@ -37,7 +37,7 @@ namespace lorriRo.MapLayers
 		bool _layersVisible = false;
 		internal static iFont MainFont;
 		internal static iFont SmallFont;
-		public MarkerLayer(ImageLayerManager imageLayerManager, ImageLayerManager frontmostImageLayerManager) : base(VectorLayer.Type.Markers)
+		public MarkerLayer(ImageLayerManager imageLayerManager, ImageLayerManager frontmostImageLayerManager) : base(Map.VectorLayer.Type.Markers)
 		{
 			Instance = this;
 			_imageManager = imageLayerManager;

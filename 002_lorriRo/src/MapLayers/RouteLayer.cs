@@ -1758,14 +1758,14 @@ namespace lorriRo.MapLayers
 							{
 								txt = wpt.UserName;
 							}
-							var size = fnt.MeasureText(txt, 9999);
-							var x = rect.X + (rect.Width >> 1) - (size.Width >> 1);
+							var labelSize = fnt.MeasureText(txt, 9999);
+							var x = rect.X + (rect.Width >> 1) - (labelSize.Width >> 1);
 							// Labels in the upper half of the screen go above the icon, and labels
 							// in the lower half go below it.
 							var y = (rect.Bottom < (Constants.Height >> 1))
-								? rect.Top - 8 - size.Height
+								? rect.Top - 8 - labelSize.Height
 								: rect.Bottom + 10;
-							var labelRect = new Rectangle(x-2, y+3, size.Width + 4, size.Height - 6);
+							var labelRect = new Rectangle(x-2, y+3, labelSize.Width + 4, labelSize.Height - 6);
 							var iter = 1;
 							var wasOverlap = false;
 							var wasOverlapWithSameString = false;
@@ -1784,9 +1784,9 @@ namespace lorriRo.MapLayers
 											// The retry flips the label to the opposite side of
 											// the icon.
 											y = (rect.Bottom >= (Constants.Height >> 1))
-													? rect.Top - 7 - size.Height
+													? rect.Top - 7 - labelSize.Height
 													: rect.Bottom + 5;
-											labelRect = new Rectangle(x-2, y+3, size.Width + 4, size.Height - 6);
+											labelRect = new Rectangle(x-2, y+3, labelSize.Width + 4, labelSize.Height - 6);
 
 											if (txt == _prevLabelText)
 											{

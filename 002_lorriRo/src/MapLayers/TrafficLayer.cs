@@ -334,8 +334,8 @@ namespace lorriRo.MapLayers
 		{
 			Time minTimeInterval = Time.ApplicationTime - Time.FromSeconds(60);
 			int totalThisFrame = 0;
-			VisibilityRange alpha = CurrentState.Settings.TrafficMapAltitudeThreshold;
-			VisibilityRange aD = CurrentState.Settings.TrafficMapDistanceThreshold;
+			Application.VisibilityRange alpha = CurrentState.Settings.TrafficMapAltitudeThreshold;
+			Application.VisibilityRange aD = CurrentState.Settings.TrafficMapDistanceThreshold;
 
 			int baseLabelFnt = iFonts.IsLayoutEnlarged ? 22 : 20;
 			baseLabelFnt = (baseLabelFnt * _fontScaleFactor16) >> 4;
@@ -430,7 +430,7 @@ namespace lorriRo.MapLayers
 				
 			_trafficRenderLastFrame = renderCountThisFrame;
 			LastNumberOfRenderAircrafts = totalThisFrame;
-			lorriRo.Map.VectorLayer.OnLayerChanged(this);
+			OnLayerChanged(this);
 		}
 
 		void _PreprocessDupes()
