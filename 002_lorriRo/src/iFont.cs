@@ -1246,6 +1246,30 @@ namespace lorriRo
 				font.DrawTextOutlined(text, canvas, color, outlineColor, x, y, borderThickness, 1f, renderScale, isCentered);
 			}
 
+			public static void DrawTextOutlined(string text, iFont font, Bitmap bitmap, System.Drawing.Color color, System.Drawing.Color outlineColor,
+				float x, float y, float borderThickness, float renderScale = 1f, bool isCentered = false)
+			{
+				font.DrawTextOutlined(text, bitmap.GetCanvas(), color, outlineColor, x, y, borderThickness, 1f, renderScale, isCentered);
+			}
+
+			/// <summary>
+			/// Text at (x, y) with normal line spacing.
+			/// </summary>
+			public static void DrawText(string text, iFont font, SK.SKCanvas canvas, System.Drawing.Color color, float x, float y)
+			{
+				font.DrawText(text, canvas, color, x, y, 1f);
+			}
+
+			public static void DrawText(string text, iFont font, Bitmap bitmap, System.Drawing.Color color, int x, int y)
+			{
+				font.DrawText(text, bitmap, color, x, y, 1f);
+			}
+
+			public static void DrawText(string text, iFont font, SK.SKCanvas canvas, System.Drawing.Color color, System.Drawing.Rectangle area)
+			{
+				DrawText(text, font, canvas, color, area, 1f);
+			}
+
 			static	SK.SKPaint s_CursorPaint=  new SK.SKPaint()
 											{
 												Color		 = SK.SKColors.Black,
