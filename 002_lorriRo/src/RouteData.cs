@@ -208,7 +208,7 @@ namespace lorriRo
 		protected void _QueryLineForObstructionsAndAirspaces(Coordinate lineStart, Coordinate lineEnd, IntegerFloats.Scalar10 normalizedStartDistance, IntegerFloats.Scalar10 normalizedDistanceSpan)
 		{
 			var queryPadding = Coordinate1.FromBaseUnits(15360); // 1.5 NM
-			var dfl = new MathUtil.DistanceFromLineCalculator(lineStart, lineEnd, queryPadding, sphericalDistances: true);
+			var dfl = new MathUtil.DistanceFromLineCalculator(lineStart, lineEnd, queryPadding, true);
 			dfl.QueryBeyondEndpoints = true;
 
 			Airspaces   .Query(dfl,                   normalizedStartDistance, normalizedDistanceSpan);
@@ -504,7 +504,7 @@ namespace lorriRo
 						var lonBasis = Coordinate1 .FromBaseUnits((box.MinCoordinate.Longitude.BaseUnits + box.MaxCoordinate.Longitude.BaseUnits) >> 1);
 						var midCoord = new Coordinate(latBasis, lonBasis);
 
-						AglElevationBasis = lorriRo.Elevations.ElevationService.Instance.GetElevation(0, useFilteredElevations: false, coordinate: midCoord);
+						AglElevationBasis = lorriRo.Elevations.ElevationService.Instance.GetElevation(0, false, midCoord);
 					}
 				}
 
@@ -601,7 +601,7 @@ namespace lorriRo
 
 				if (_elevationMap == null)
 				{
-					_elevationMap = lorriRo.Elevations.ElevationService.Instance.GetOrCreateMap(0, useFilteredElevations: this.UseFilteredElevations);
+					_elevationMap = lorriRo.Elevations.ElevationService.Instance.GetOrCreateMap(0, this.UseFilteredElevations);
 				}
 				if (_elevationMap == null)
 				{
@@ -900,7 +900,7 @@ namespace lorriRo
 						if (includeFirst == false || normalizedDistance._Units >= 0)
 						{
 							var MSL_Max  = data.MSL_Max;
-							var groundElevation = lorriRo.Elevations.ElevationService.Instance.GetElevation(0, useFilteredElevations: false, coordinate: data.Location);
+							var groundElevation = lorriRo.Elevations.ElevationService.Instance.GetElevation(0, false, data.Location);
 							var MSL_Base = data.MSL_Max - data.AGL_Max;
 
 							// some of our monopoles are notoriously imprecise regarding the accuracy of the base altitude

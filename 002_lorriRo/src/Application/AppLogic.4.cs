@@ -49,7 +49,7 @@ namespace lorriRo.Application
             pic.Size = size;
             if (!_mapButtons.Contains(pic))
                 _mapButtons.Add(pic);
-            CurrentState.AviationMap.AddMapControl(name, pic, setAutoscale: true);
+            CurrentState.AviationMap.AddMapControl(name, pic, true);
         }
         #endregion
 

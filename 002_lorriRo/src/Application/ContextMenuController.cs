@@ -463,12 +463,12 @@ namespace lorriRo.Application
 			// off or empty.
 			if (MET.Suas.ShowOnMap)  // SUAs are shown, but not rendered on map.  Test to see if the position is within these.
 			{
-				results = CurrentState.AviationMap.GetMetaData(bounds, includePolySearch: false, layersToInclude: MET.ActiveSuas.ClickableLayer);
+				results = CurrentState.AviationMap.GetMetaData(bounds, false, MET.ActiveSuas.ClickableLayer);
 			}
 
 			if (results == null || results.GetResultCount() == 0)
 			{
-				results = CurrentState.AviationMap.GetMetaData(bounds, includePolySearch: false, layersToInclude: Map.VectorLayer.AirspaceLayers);
+				results = CurrentState.AviationMap.GetMetaData(bounds, false, Map.VectorLayer.AirspaceLayers);
 			}
 
 			List<Data.MetaDataResult> list = new List<Data.MetaDataResult>(results.ToFlatList());
