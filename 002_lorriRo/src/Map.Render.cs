@@ -8,9 +8,10 @@ namespace lorriRo
         /// <summary>
         /// One render of the map for a request: the request's view (centre, zoom, scale,
         /// rotation, palette, GPS state) becomes this map's MapInfo and projection, then the
-        /// raster layer and every enabled vector layer prepare their drawing (layers running on
-        /// the renderer queue their work as tasks), the labels and deferred draw actions follow,
-        /// and the renderer is told the frame is ready; onRenderComplete runs once it is drawn.
+        /// raster layer and every enabled vector layer prepare their drawing (on the main map,
+        /// layers running on the renderer queue their work as tasks), the labels and deferred
+        /// draw actions follow, and the renderer is told the frame is ready; onRenderComplete
+        /// runs once it is drawn.
         /// A request carrying its own projection (the main map computes it) is used as it is;
         /// otherwise (a dirty projection, or an AutoZoomToRect) the projection is computed here,
         /// scaled so the rectangle fills the image less the margin factor.
@@ -36,7 +37,11 @@ namespace lorriRo
                 BeforeMapRender?.Invoke(this);
                 _IncrementLinesFrame();
 
-                if (!Renderer.OnBeginPreparations("Map.Render", out int _))
+                // Only the main map goes through the renderer's task queue; another map (an
+                // airport picture, a sketch icon) draws at once, so it neither clears nor waits
+                // for the main map's queued frame.
+                bool isMainMap = ReferenceEquals(this, Instance);
+                if (isMainMap && !Renderer.OnBeginPreparations("Map.Render", out int _))
                 {
                     Renderer.OnPreparationsFailed("Map.Render");
                     result.Aborted = true;
@@ -45,7 +50,7 @@ namespace lorriRo
 
                 var layerResults = result.LayerResults;
                 if (request.RasterLayer != null && request.RasterLayer.Enabled)
-                    _AddLayerResult(layerResults, RenderLayerV(request.RasterLayer, hpTimer));
+                    _AddLayerResult(layerResults, _RenderLayer(request.RasterLayer, hpTimer, isMainMap));
 
                 if (request.VectorLayers != null)
                 {
@@ -56,7 +61,7 @@ namespace lorriRo
                         if (layer == null || ReferenceEquals(layer, request.RasterLayer))
                             continue;
                         if (layer.Enabled)
-                            _AddLayerResult(layerResults, RenderLayerV(layer, hpTimer));
+                            _AddLayerResult(layerResults, _RenderLayer(layer, hpTimer, isMainMap));
                         else
                             layer.DontRender(this);
                     }
@@ -68,16 +73,25 @@ namespace lorriRo
                 _isDeferredDrawAction1 = !_isDeferredDrawAction1;
                 var actions = deferred.ToArray();
                 deferred.Clear();
-                AddRenderTask("Map.LabelsAndDeferred", null, () =>
+                Action finish = () =>
                 {
                     PurgeLabels();
                     foreach (var action in actions)
                         action();
-                });
+                };
 
                 result.Aborted = AbortRendering;
                 AbortRendering = false;
-                Renderer.OnPreparationsComplete("Map.Render", out _awaitingMapGLFrame, onRenderComplete);
+                if (isMainMap)
+                {
+                    AddRenderTask("Map.LabelsAndDeferred", null, finish);
+                    Renderer.OnPreparationsComplete("Map.Render", out _awaitingMapGLFrame, onRenderComplete);
+                }
+                else
+                {
+                    finish();
+                    onRenderComplete?.Invoke();
+                }
 
                 result.Image = ImageManager.BaseImage;
                 result.CenterLocation = MapInfo.CenterLocation;
@@ -96,6 +110,24 @@ namespace lorriRo
             {
                 IsRenderInProgress = false;
                 IsProcessingRequest = false;
+            }
+        }
+
+        /// <summary>
+        /// Off the main map a layer that would queue its drawing as a renderer task draws at once.
+        /// </summary>
+        private Map.LayerResult _RenderLayer(Map.VectorLayer layer, lorriRo.Application.Stopwatch hpTimer, bool isMainMap)
+        {
+            if (isMainMap || !layer.IsGLEnabled)
+                return RenderLayerV(layer, hpTimer);
+            layer.IsGLEnabled = false;
+            try
+            {
+                return RenderLayerV(layer, hpTimer);
+            }
+            finally
+            {
+                layer.IsGLEnabled = true;
             }
         }
 

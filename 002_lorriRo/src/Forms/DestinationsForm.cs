@@ -980,7 +980,7 @@ internal class DestinationsForm: iForm
             minScaleFound = 0;
             scaleRatioX = 1;
         }
-        else if (coordExtent > 42e3 && (int)AviationMap.Instance.MapModeType >= (int)AviationMap.MapMode.FullZoomMap && scaleRatioX < 1.3 && scaleRatioX > 0.42)
+        else if (coordExtent > 42e3 && (int)AviationMap.Instance.MapModeType >= (int)AviationMap.ModeType.Raster && scaleRatioX < 1.3 && scaleRatioX > 0.42)
         {
             scaleRatioX = 1;
         }
