@@ -7,7 +7,6 @@ namespace lorriRo
 	using ILoadedProcedure = lorriRo.ArincDB.ILoadedProcedure;
 	using IProcedure = lorriRo.ArincDB.IProcedure;
     using System.Linq;
-    using Timer = lorriRo.Application.Timer;
     using Global = lorriRo.Application;
 	using ImageLayer = lorriRo.MapLayers.ImageLayer;
 	using ContextOptionsForm = lorriRo.Forms.ContextOptionsForm;
@@ -159,8 +158,8 @@ namespace lorriRo
 						}
 
 						int po = Environment.TickCount;
-						graphics.DrawSurfaceGL(_chartSKSurface, _surfaceSize, topLeftPoint, (float)imageRotation.InRadians(), (float)zoomAmt);
-                        Utilities.Timer.PrintTime(po, "Drawing Plate");
+						graphics.DrawSurfaceGL(_chartSKSurface, _surfaceSize, topLeftPoint, (float)imageRotation.InRadians(), (float)zoomAmt, 100);
+                        DebugTimer.SetEventResult("Drawing Plate", Environment.TickCount - po);
 
 						// Width and height are the axis-aligned bounding box of the rotated,
 						// scaled image. For example, 1000x800 at 90 degrees and zoom 0.5 gives
@@ -273,7 +272,7 @@ namespace lorriRo
 					return;
 				}
 
-				PopupMenu m = new("Show Plates", mouseLoc: mouseLoc);
+				PopupMenu m = new("Show Plates", Coordinate.Null, mouseLoc);
 				FileSet chart = PlateOverlay?.LastChart;
 
 				if (chart == null)
@@ -359,7 +358,7 @@ namespace lorriRo
 										ArincDB.AirportProcedures p = ArincDB.Instance.GetProceduresForAirport(airport);
 										if (p != null && p.Approaches.Count > 0 && !UI.Instance.IsPlateBrowserShowing) // the plate browser already shows the approaches
 										{
-											m.AddItem("Load Approach: " + airport.AirportCode, Menu.GetChartMenuIcon(Type.Approach), wp, Menu._SelectLoadApproach);
+											m.AddItem("Load Approach: " + airport.AirportCode, Menu.GetChartMenuIcon(p.Approaches), wp, Menu._SelectLoadApproach);
 											m.HighlightLastItem();
 										}
 									}
@@ -545,7 +544,7 @@ namespace lorriRo
                 // Options.
                 if (currentChart.IsGeorefDiagram)
                 {
-                    PopupMenu m = new(titleHeaderPrefix + "Diagram Options", mouseLoc: mouseLoc);
+                    PopupMenu m = new(titleHeaderPrefix + "Diagram Options", Coordinate.Null, mouseLoc);
                     if (currentChart.HasGeorefInfoAndNotFullscreen)
                     {
                         if (HideAptDiagram || !isRenderingActiveChart)
@@ -596,7 +595,7 @@ namespace lorriRo
                 }
                 else
                 {
-                    PopupMenu m = new(titleHeaderPrefix + "Plate Options", mouseLoc: mouseLoc);
+                    PopupMenu m = new(titleHeaderPrefix + "Plate Options", Coordinate.Null, mouseLoc);
 
                     if (currentChart.HasGeorefInfoAndNotFullscreen && CurrentState.Settings.ShowPlatesOnMap && !UI.Instance.IsPlateBrowserShowing)
                     {
@@ -703,7 +702,7 @@ namespace lorriRo
 
 			private void _ToggleProcedureLoading(Coordinate coord, Point mouseLoc, FileSet plate)
 			{
-				UI.Instance.ShowPlateBrowser(plate.Airport, plate.ChartType, plate);
+				UI.Instance.ShowPlateBrowser(plate.Airport, plate.ChartType, plate, false, false);
 			}
 
 			private void menu_Closed(object sender, EventArgs e)

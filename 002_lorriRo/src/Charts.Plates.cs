@@ -464,7 +464,7 @@ namespace lorriRo
 		}
 
 
-		public partial class GeorefPlateLayer : VectorLayer, IHasOpacity
+		public partial class GeorefPlateLayer : Map.VectorLayer, IHasOpacity
 		{
 			public readonly Charts.Controller Controller;
 			public static Time EarliestTimeForDiagramToRender;
@@ -486,7 +486,7 @@ namespace lorriRo
 			}
 
 			public GeorefPlateLayer(AviationMap.VectorLayerType type, int width, int height)
-				: base(VectorLayer.Type.AirportProcedures)
+				: base(Map.VectorLayer.Type.AirportProcedures)
 			{
 				IsGLEnabled = true;
 				ChartType = type;

@@ -306,8 +306,11 @@ namespace lorriRo
         {
             var bb = new Bitmaps.Bitbank(name, source.Width, source.Height);
             var info = new SKImageInfo(source.Width, source.Height, SKColorType.Rgba8888, SKAlphaType.Premul);
-            if (!source.ReadPixels(info, bb.pBits, bb.Pitch, 0, 0))
-                throw new InvalidOperationException("Could not read the pixels of " + name);
+            using (var pixmap = source.PeekPixels())
+            {
+                if (pixmap == null || !pixmap.ReadPixels(info, bb.pBits, bb.Pitch, 0, 0))
+                        throw new InvalidOperationException("Could not read the pixels of " + name);
+            }
             return bb;
         }
 
@@ -326,7 +329,7 @@ namespace lorriRo
                 if (codec == null)
                     return -2;
                 var info = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Rgba8888, SKAlphaType.Premul);
-                var result = codec.GetPixels(info, dst, info.RowBytes);
+                var result = codec.GetPixels(info, dst);
                 if (result != SKCodecResult.Success && result != SKCodecResult.IncompleteInput)
                     return -3;
                 width = info.Width;
@@ -479,7 +482,7 @@ namespace lorriRo
         /// 3 give 3/8), then moves towards the pixel's grey by (1 - 1/2^desaturate) when
         /// desaturate is above 0. Alpha is kept.
         /// </summary>
-        public static void DarkenImage(IntPtr src, IntPtr dst, int width, int height, int multiplier, int shift, int desaturate = 0)
+        public static void DarkenImage(IntPtr src, IntPtr dst, int width, int height, uint multiplier, int shift, int desaturate = 0)
         {
             uint* s = (uint*)src;
             uint* d = (uint*)dst;
@@ -487,9 +490,9 @@ namespace lorriRo
             for (int i = 0; i < count; i++)
             {
                 uint c = s[i];
-                int r = (int)((c & 0xFF) * multiplier) >> shift;
-                int g = (int)(((c >> 8) & 0xFF) * multiplier) >> shift;
-                int b = (int)(((c >> 16) & 0xFF) * multiplier) >> shift;
+                int r = (int)((c & 0xFF) * multiplier >> shift);
+                int g = (int)(((c >> 8) & 0xFF) * multiplier >> shift);
+                int b = (int)(((c >> 16) & 0xFF) * multiplier >> shift);
                 if (desaturate > 0)
                 {
                     int grey = (r + g + g + b) >> 2;

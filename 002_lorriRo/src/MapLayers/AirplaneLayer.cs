@@ -1083,7 +1083,7 @@ namespace lorriRo.MapLayers
                         };
                 }
 
-                map.Projection.CoordToScreenXY_Precise(map.MapInfo.GpsLocation, out var cx, out var cy);
+                map.Projection.CoordToScreenXY_Precise(map.MapInfo.GpsLocation, out int cx, out int cy);
                 _centerPoint = new Point(cx, cy);
 
                 // need to move rings if center ownship moves off-center of display
@@ -1124,7 +1124,7 @@ namespace lorriRo.MapLayers
                     string text = "";
 
                     var eDisplayMode = CurrentState.Settings.DistanceDisplayMode;
-                    if (eDisplayMode == Distance.DisplayModeEnum.Nm)
+                    if (eDisplayMode == Distance.DisplayModeEnum.NauticalMiles)
                     {
                         distance = Distance.FromNauticalMiles(displayDistance);
                         text = displayDistance + "nm";

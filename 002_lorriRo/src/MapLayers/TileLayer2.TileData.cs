@@ -1,5 +1,4 @@
 using System;
-using Bitmap = global::Bitmap;
 using SkiaSharp;
 
 namespace lorriRo.MapLayers
