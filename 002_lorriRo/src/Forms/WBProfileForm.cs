@@ -154,7 +154,7 @@ namespace lorriRo.Forms {
         /// </summary>
         public static void CreateProfile(IForm parent, AircraftProfile aircraft, Action callback) {
             _PresetsSelector.ShowUserPresetOptions(aircraft, null, () => {
-                AircraftProfileForm.EditAircraftProfile(parent, editWbProfile:true);
+                AircraftProfileForm.EditAircraftProfile(parent, autoCreateWBProfile: true);
                 callback?.Invoke();
             });
         }
@@ -471,7 +471,7 @@ namespace lorriRo.Forms {
                 var btn = AddButton(btnLabel, Width - btnWidth - 4, _titleBar.Top + 2,
                     btnWidth, (ctrl, pt) => {
                         Close();
-                        AircraftProfileForm.EditAircraftProfile(Owner, editWbProfile: true);
+                        AircraftProfileForm.EditAircraftProfile(Owner, autoCreateWBProfile: true);
                     });
                 btn.Height = TitlebarHeight - 4;
                 _btnEditTemplate = btn;
