@@ -4,10 +4,9 @@ namespace lorriRo
 	using SkiaSharp;
 	using System.Collections.Generic;
 	using System;
-	using ArincDB = lorriRo.Flightplanning.ArincDB;
 	using Drawing = lorriRo.Drawing;
-	using ILoadedProcedure = lorriRo.Flightplanning.ArincDB.ILoadedProcedure;
-	using IProcedure = lorriRo.Flightplanning.ArincDB.IProcedure;
+	using ILoadedProcedure = lorriRo.ArincDB.ILoadedProcedure;
+	using IProcedure = lorriRo.ArincDB.IProcedure;
     using System.Linq;
     using Timer = Utilities.Timer;
     using Global = lorriRo.Application;
