@@ -7,6 +7,7 @@ using System.Linq;
 using SkiaSharp;
 using lorriRo.SKExtensions;
 using static lorriRo.GPS;
+using static lorriRo.Map;
 
 namespace lorriRo.MapLayers
 {
