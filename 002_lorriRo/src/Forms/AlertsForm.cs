@@ -628,7 +628,7 @@ namespace lorriRo.Forms
             _lastSelectedReportID = report.ReportID;
             TrafficReport.ShowTrafficInfo(report);
 
-            UI.Instance.ShowContextOptions(report.Location, report);
+            UI.Instance.ShowContextOptions(report.Location, report, false);
 
             MainScrollPanel.Draw("TrafficReportSelected");
         }
