@@ -144,7 +144,7 @@ namespace lorriRo.Sketching
 										.AddControl(new iPanel(new Rectangle(5, y, MainScrollPanel.Width - 2 * 5, IconDim), iBrushes.Green_LightestPale));
 				panel.BorderPen		= iPens.Black_Width2;
 
-				panel.AddControl(new iLabel("Create New Sketch...", new Rectangle(5, 5, 400, 40), LabelStyle.Normal, iFonts.Tahoma18Bold, backColor: null, foreColor: iColors.Black));
+				panel.AddControl(new iLabel("Create New Sketch...", new Rectangle(5, 5, 400, 40), 0, iFonts.Tahoma18Bold, backgroundBrush: null, textColor: iColors.Black));
 
 				int x				= 6;
 				y					= 46;
@@ -234,7 +234,7 @@ namespace lorriRo.Sketching
 
 				string nameText		= sketch.Name;
 				string displayName	= nameText;
-				iLabel lbl			= MainScrollPanel.AddControl(new iLabel(displayName, new Rectangle(x, y + IconDim + 2, IconDim, 46), LabelStyle.Normal, iFonts.Tahoma13Bold));
+				iLabel lbl			= MainScrollPanel.AddControl(new iLabel(displayName, new Rectangle(x, y + IconDim + 2, IconDim, 46), 0, iFonts.Tahoma13Bold));
 				lbl.Tag				= sketch;
 				lbl.IsClickable		= true;
 				lbl.Click			+= IconName_Click;
@@ -259,7 +259,7 @@ namespace lorriRo.Sketching
 					}
 
 					iBrush brush	= CurrentState.IsNightMode ? iBrushes.Gray : iBrushes.Gray_Lighter;
-					MainScrollPanel.AddControl(new iLabel(s, new Rectangle(x, y + IconDim - 25, IconDim, MaxNameLength), LabelStyle.Normal, iFonts.Tahoma12, brush)).IsTextCentered = true;
+					MainScrollPanel.AddControl(new iLabel(s, new Rectangle(x, y + IconDim - 25, IconDim, MaxNameLength), 0, iFonts.Tahoma12, brush)).IsTextCentered = true;
 				}
 				catch (Exception ex)
 				{
@@ -268,7 +268,7 @@ namespace lorriRo.Sketching
 
 				if (sketch.Mode == SketchMode.Map)
 				{
-					iLabel lblMap	= MainScrollPanel.AddControl(new iLabel("MAP\nSKETCH", new Rectangle(x + 10, y + 25, 100, 70), LabelStyle.Normal, iFonts.Tahoma32Underlined, backColor: null, foreColor: s_mapSketchTextColor));
+					iLabel lblMap	= MainScrollPanel.AddControl(new iLabel("MAP\nSKETCH", new Rectangle(x + 10, y + 25, 100, 70), 0, iFonts.Tahoma32Underlined, backgroundBrush: null, textColor: s_mapSketchTextColor));
 					lblMap.TextOutlineColor	= iColors.Black;
 					lblMap.IsTextCentered = true;
 				}
@@ -388,7 +388,7 @@ namespace lorriRo.Sketching
 		{
 			string name				= sketch.Name;
 			iMessageBox.HighlightButtonIndex = 2;
-			iDialogResult res		= iMessageBox.ShowModal(this, $"Do you want to delete this Sketch?\n\n   {name}", "Delete Sketch?", iMessageBox.Buttons.YesNo, yesText: "Delete", noText: "Cancel");
+			iDialogResult res		= iMessageBox.ShowModal(this, $"Do you want to delete this Sketch?\n\n   {name}", "Delete Sketch?", iMessageBox.Buttons.YesNo, "Delete", "Cancel");
 			if (res == iDialogResult.Yes)
 			{
 				SketchLayer.DeleteSketch(sketch);
@@ -704,7 +704,7 @@ namespace lorriRo.Sketching
 			{
 				if (s_MapSingleton == null)
 				{
-					s_MapSingleton	= new Map("SketchForm", _iconDim, _iconDim);
+					s_MapSingleton	= new Map("SketchForm", _iconDim, _iconDim, null, false, false, null, false);
 					s_MapSingleton.UseGL	= false;
 					s_MapSingleton.MapInfo.CenterLocation = SketchModeManager.CenterCoord;
 					s_MapSingleton.MapInfo.Scale	= SketchModeManager.BaseMapScale;
@@ -831,7 +831,7 @@ namespace lorriRo.Sketching
 			if (!realRender)
 				return;
 
-			gpx.DrawImage(rs._Image, pt.X, pt.Y, transparent: true);
+			gpx.DrawImage(rs._Image, pt.X, pt.Y);
 
 			Rectangle rect			= new Rectangle(pt.X - 2, pt.Y - 2, IconDim + 4, IconDim + 4);
 			iPen pen				= IsEditMode ? iPens.Red_Dark_Width2 : sketch.Mode == SketchMode.Map ? iPens.Blue_Width2 : iPens.Gray;
