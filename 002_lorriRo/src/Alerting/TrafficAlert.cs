@@ -450,7 +450,7 @@ namespace lorriRo.Alerting
                     SetAcknowledged();
                     if (!trafficRadar.IsVisibleNow)
                         trafficRadar.SetVisibility("NewTrafficAlert", true, WorstReport,
-                            forceUpdate: true);
+                            isAutoShown: true);
                 }
                 else
                 {

@@ -70,7 +70,7 @@ internal class CustomWaypointListForm : iForm {
 		ConfigureMoveableDialog(x, y, 480, 480, _GetTitleBarText());
 		// Reserves two button rows of standard height plus 6 pixels spacing at the bottom. The
 		// list ends 5 pixels above them.
-		int num = base.Height - 2 * (iButton.StandardHeight + 6);
+		int num = base.Height - 2 * (lorriRo.Controls.iButton.StandardHeight + 6);
 		int num2 = num - 5;
 		int num3 = 10;
 		int num4 = 9;

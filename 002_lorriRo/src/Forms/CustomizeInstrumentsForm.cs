@@ -175,7 +175,7 @@ namespace lorriRo.Forms
                 // layout is changed.
                 Platform.Instance.ExecuteOnNextTick(() =>
                 {
-                    _AddInstrument(new InstrumentInfo(_autoAdd.Value));
+                    _AddInstrument(new InstrumentInfo(_autoAdd.Value, 0, 0));
                 });
             }
 
@@ -204,7 +204,7 @@ namespace lorriRo.Forms
             // Clear the selection before rebuilding the instruments, because the old selected
             // control does not survive SetupInstruments.
             InstrumentControl.SelectedInstrument = null;
-            CurrentState.App.SetupInstruments(null, isInstrumentsMode: false, setupReason: "CustInstr.BindForm");
+            CurrentState.App.SetupInstruments(null, isInstrumentPanel: false, reason: "CustInstr.BindForm");
 
             _DrawForm();
         }
