@@ -22,7 +22,7 @@ namespace lorriRo.Updating
             bool isLicenseUrlSet = false;
             if (File.Exists(overridesFilename))
             {
-                string[] lines = lorriRo.Utilities.TextUtility.ReadTextFileLines(overridesFilename);
+                string[] lines = TextUtility.ReadTextFileLines(overridesFilename);
                 foreach (string line in lines)
                 {
                     int separatorPos = line.IndexOf("=");
