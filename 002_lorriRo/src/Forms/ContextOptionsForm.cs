@@ -4,7 +4,7 @@ using System.Text;
 using SkiaSharp;
 using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;
-using static lorriRo.Adsb.NOTAM;
+using NotamShape = lorriRo.Adsb.NOTAM.NotamShape;
 using lorriRo.Controls;
 using lorriRo.Data;
 using lorriRo.Elevations;
