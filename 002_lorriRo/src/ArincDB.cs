@@ -6,7 +6,8 @@ using System.Linq;
 
 using lorriRo.Data;
 using static lorriRo.Charts;
-using MathUtil = Utilities.MathUtil;
+using File = System.IO.File;
+using MathUtil = lorriRo.MathUtil;
 
 namespace lorriRo
 {

@@ -1,17 +1,17 @@
 using System;
 using System.Collections.Generic;
 using lorriRo.Adsb;
+using static lorriRo.Utilities;
 using lorriRo.Application;
 using lorriRo.Controls;
 using lorriRo.Data;
-using static lorriRo.Data.SectorTree;
 using lorriRo.Forms;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
 using SkiaSharp;
-using Map = Core.Maps.Map;
-using MapProjection = Core.Maps.MapProjection;
-using VectorLayer = Core.Maps.Map.VectorLayer;
+using Map = lorriRo.Map;
+using MapProjection = lorriRo.MapProjection;
+using VectorLayer = lorriRo.Map.VectorLayer;
 using Point = System.Drawing.Point;
 using PointF = System.Drawing.PointF;
 
@@ -46,7 +46,7 @@ public partial class AviationMap
 				}, null, 700);
 				if (_buttonBlock == null)
 				{
-					_buttonBlock = new Bitmap(76, 76, Core.Util.Bitmaps.PixelFormat, mutable: false);
+					_buttonBlock = new Bitmap(76, 76, Bitmaps.PixelFormat, mutable: false);
 					using (Graphics val = Graphics.FromImage(_buttonBlock))
 					{
 						val.Clear(iColors.Black);
@@ -807,7 +807,7 @@ public partial class AviationMap
 		}
 		AddRenderTask("AvMap.InstrPanel", null, delegate
 		{
-			Core.Util.DebugTimer.StartEvent("RenderInstruments");
+			DebugTimer.StartEvent("RenderInstruments");
 			ImageManager.MergedImageG.Clear(iColors.Black);
 			MapControl.UpdateFlicker();
 			lock (MapControlsLock)
@@ -829,9 +829,9 @@ public partial class AviationMap
 			}
 			Presentation.RefreshScreen("RenderInstrumentsPanel_2");
 			this.DrawComplete?.Invoke();
-			Core.Util.DebugTimer.EndEvent("RenderInstruments");
+			DebugTimer.EndEvent("RenderInstruments");
 		});
-		Core.Maps.Map.Renderer.SetTasksReady("RenderInstrMode");
+		Map.Renderer.SetTasksReady("RenderInstrMode");
 		Renderer.SetTasksReady("RenderInstrMode");
 	}
 

@@ -10,7 +10,6 @@ using lorriRo.Forms;
 using DirectoryInfo = System.IO.DirectoryInfo;
 using lorriRo.MapLayers;
 using EventHandler = System.EventHandler;
-using FromStreamOrFileReader = iFly.Utility.FromStreamOrFileReader;
 
 
 namespace lorriRo.Application
@@ -481,7 +480,7 @@ namespace lorriRo.Application
                 Log.Info("PerformWeatherUpdate() - started.");
                 // Serialised with the other updater work through Updater.Lock. The final argument
                 // 300 is passed through unchanged.
-                lorriRo.Utility.Lock.Execute(Updater.Lock, "AppLogic.WeatherUpdate", delegate
+                lorriRo.Lock.Execute(Updater.Lock, "AppLogic.WeatherUpdate", delegate
                 {
                     Updater updater = new Updater("WxUpdater", null);
                     updater.DeployRemainingFilesStarting += updater_DeployRemainingFilesStarting;

@@ -155,7 +155,7 @@ namespace lorriRo.Forms
 
             Bitmaps.SetPixelFormat(PixelFormat.Format32bppRgb, 32);
 
-            return App.OnAppForm_Startup();
+            return App.OnAppForm_Startup(null);
         } // bool Startup()
 
         /// <summary>
@@ -210,13 +210,13 @@ namespace lorriRo.Forms
         {
             if (PopupMenuForm.Instance != null)
             {
-                AviationMap.Instance.DisqualifyNextContextOptions();
+                AviationMap.Instance.DisqualifyNextContextOptions(true);
                 PopupMenuForm.HandleMouseDownOutsideBounds();
             }
 
             if (ConfigureMapModeForm.Instance != null)
             {
-                AviationMap.Instance.DisqualifyNextContextOptions();
+                AviationMap.Instance.DisqualifyNextContextOptions(true);
                 ConfigureMapModeForm.Instance.Close();
             }
 

@@ -44,14 +44,14 @@ namespace lorriRo.MapControls
         {            
             // The angle is 0.9 degrees per unit above 200. Example: 300 gives 90 degrees and 0
             // gives -180 degrees. With the clamp at 350, the needle spans -180 to 135 degrees.
-            _needleAngle.TargetValue = ((_speedNow - 200) * 0.9) * MathUtil.DegreesToRadians;    // our gauge is 360 degrees, where 0 = 200 and 360 = 600
+            _needleAngle.TargetValue = MathUtil.DegreesToRadians((_speedNow - 200) * 0.9);    // our gauge is 360 degrees, where 0 = 200 and 360 = 600
         }
 
 
         protected override void OnRender()
         {
             int speed = CurrentState.Aircraft.Speed.Knots;
-            if (CurrentState.Settings.DistanceDisplayMode != Distance.DisplayModeEnum.Nm)
+            if (CurrentState.Settings.DistanceDisplayMode != Distance.DisplayModeEnum.NauticalMiles)
             {
                 if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.Miles)
                 {
@@ -66,7 +66,7 @@ namespace lorriRo.MapControls
             }
 
             // Values outside 0..350 pin the needle at the end.
-            speed = speed.Clamp(0, 350);  // please...
+            speed = MathUtil.Clamp(speed, 0, 350);  // please...
 
             // The needle target is reset only when the displayed speed changes, so an ongoing
             // animation is not restarted each frame.

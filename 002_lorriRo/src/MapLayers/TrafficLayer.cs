@@ -346,7 +346,7 @@ namespace lorriRo.MapLayers
 			if (doNightFilter && Controller.ActiveLayer != null)
 				doNightFilter = Controller.ActiveLayer.ScreenCoverageRatio > 0.75f;
 	
-			Graphics.Graphics g = map.ImageManager.BaseImageG;
+			Graphics g = map.ImageManager.BaseImageG;
 
 			int renderCountThisFrame = 0;
 			// Sampled before this frame's evaluation, so a winner recorded during this frame takes
@@ -662,7 +662,7 @@ namespace lorriRo.MapLayers
 			return _trackedPoly2;
 		}
 
-		private bool RenderAirplane(Graphics.Graphics g, Map map, TrafficReport airplane, Palette palette, int scaleFactor16,
+		private bool RenderAirplane(Graphics g, Map map, TrafficReport airplane, Palette palette, int scaleFactor16,
 			int showLabels, bool useQuickDraw, iFont fnt, int arrowSize, 
 			bool isFlashOn, bool disableProjections, SKPath skPath)
 		{

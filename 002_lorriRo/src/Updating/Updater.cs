@@ -9,12 +9,6 @@ using ETree = lorriRo.Data.Tree<string, System.IO.FileSystemInfo>;
 using EBranch = lorriRo.Data.Tree<string, System.IO.FileSystemInfo>.Branch;
 using lorriRo.Data;
 using System.Text;
-using PImage = lorriRo.Platform.Image;
-using PPen = lorriRo.Platform.Pen;
-using PColor = lorriRo.Platform.Color;
-using PFont = lorriRo.Platform.Font;
-using PBrush = lorriRo.Platform.Brush;
-using PTransparency = lorriRo.Platform.Transparency;
 using lorriRo.Licensing;
 using lorriRo.Updating.Components.ZippedRegion;
 using static lorriRo.Platform;
@@ -934,7 +928,7 @@ namespace lorriRo.Updating
 		{
 			try
 			{
-				var text = Downloader.DownloadFileText("http://www.efb-updates.example/accesstest.htm");
+				var text = Downloader.DownloadFileText(UpdaterConstants.AccessTestUrl);
                 if (text != null)
                 {
                     if( false == text.Contains("SITEACCESSOKAY"))
@@ -945,7 +939,7 @@ namespace lorriRo.Updating
                             NotifyUser("Unable to access lorriRo servers.  Additional login information may be required.  A browser will be opened to confirm your Internet access.  When done close the browser and select the Update option again.",
                                        "Internet not yet connected");
 
-                            Platform.AppLauncher.LaunchApp(iexplorePath, "http://www.efb-updates.example/accesstest.htm", false);
+                            Platform.AppLauncher.LaunchApp(iexplorePath, UpdaterConstants.AccessTestUrl, false);
                         }
                         else
                         { 
