@@ -4,8 +4,8 @@ using System.Text;
 using System.IO;
 using lorriRo.Data;
 using System.Text.RegularExpressions;
-using Distance = iFly.Distance;
-using Coordinate = iFly.Coordinate;
+using Distance = lorriRo.Distance;
+using Coordinate = lorriRo.Coordinate;
 
 namespace lorriRo
 {

@@ -4,9 +4,9 @@ using ExternalAccessory;
 using Foundation;
 using UIKit;
 
-using Log = lorriRo.Core.Log;
-using Platform = lorriRo.Core.Platform;
-using Time = lorriRo.Core.Time;
+using Log = lorriRo.Log;
+using Platform = lorriRo.Platform;
+using Time = lorriRo.Time;
 
 using System.IO.Ports;
 using System.Threading;
