@@ -138,7 +138,7 @@ namespace lorriRo.Application
 		/// <param name="cmd">Command.</param>
 		private static bool _SendStratuxCommand(string cmd)
 		{
-			const string _StratuxBaseURL = "http://192.168.10.1/";
+			string _StratuxBaseURL = "http://" + CurrentState.Settings.StratuxAddress + "/";
 			const int _StratuxTimeout = 5000; // ms
 
 			try

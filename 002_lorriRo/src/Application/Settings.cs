@@ -99,6 +99,10 @@ namespace lorriRo.Application
         [XmlElement(ElementName = "LevilNmeaSentences")]
         public List<SerialDevices.NmeaSentenceType> LevilNmeaSentences = new List<SerialDevices.NmeaSentenceType>();
         public bool SendNmeaToLevil;
+        /// <summary>Where NMEA for a Levil device is sent (its WiFi address by default).</summary>
+        public string LevilAddress = "192.168.1.1";
+        /// <summary>Where receiver commands (AHRS calibration, shutdown) are posted (a Stratux's WiFi address by default).</summary>
+        public string StratuxAddress = "192.168.10.1";
         public string AvailableCOMPorts = "";
         public string ExcludedCOMPorts = "";
         [DefaultValue (0)]

@@ -297,7 +297,7 @@ namespace lorriRo.SerialDevices
                     {
                         levilPort = new UDPSerialPort(2000);
                         levilPort.Tag = "LEVIL";
-                        ((UDPSerialPort)levilPort).BroadcastDestination = IPAddress.Parse("192.168.1.1");
+                        ((UDPSerialPort)levilPort).BroadcastDestination = IPAddress.Parse(CurrentState.Settings.LevilAddress);
                         this._serialPorts.Add(levilPort);
                     }
                     else if (levilPort != null && !CurrentState.Settings.SendNmeaToLevil)
