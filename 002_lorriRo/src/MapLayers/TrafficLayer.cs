@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using lorriRo.Adsb.Messages;
 using lorriRo.Alerting;
-using lorriRo.Device.Location;
 using static lorriRo.Map;
 using lorriRo.SKExtensions;
 using SkiaSharp;

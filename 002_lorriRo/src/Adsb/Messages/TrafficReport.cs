@@ -72,7 +72,7 @@ namespace lorriRo.Adsb.Messages
 			{ VisibilityRange.Near, Altitude.FromFeet(2000) },
 			{ VisibilityRange.Moderate, Altitude.FromFeet(3500) },
 			{ VisibilityRange.Far, Altitude.FromFeet(6000) },
-			{ VisibilityRange.Unlimited, Altitude.FromFeet(int.MaxValue / 2) },
+			{ VisibilityRange.Unlimited, Altitude.FromFeet(100000) },
 		};
 		/// <summary>Horizontal distance of each VisibilityRange, in nautical miles.</summary>
 		private static readonly Dictionary<VisibilityRange, int> s_DistRangesNM = new Dictionary<VisibilityRange, int>
