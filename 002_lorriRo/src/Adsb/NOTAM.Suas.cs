@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using lorriRo.Data;
 using lorriRo.MapLayers;
 
 namespace lorriRo.Adsb
