@@ -17,7 +17,7 @@ using ThreadState = System.Threading.ThreadState;
 using LTN = lorriRo.Time;
 
 using pb = global::Google.Protobuf;
-using MET = MET;
+using MET = lorriRo.MET;
 using lorriRo.Data;
 using static lorriRo.Charts;
 using lorriRo.Forms;

@@ -13,7 +13,7 @@ using lorriRo.Database;
 using lorriRo.Forms;
 using lorriRo.MapLayers;
 using static lorriRo.Map;
-using MET = MET;
+using MET = lorriRo.MET;
 using pb = global::Google.Protobuf;
 using Object = System.Object;
 
