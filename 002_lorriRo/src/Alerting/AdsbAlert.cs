@@ -93,7 +93,7 @@ namespace lorriRo.Alerting
 
 		private static AdsbSignalState _UpdateSignalState()
 		{
-			if (CurrentState.Settings.SelectedWifiDevice == DeviceType.Unknown)
+			if (CurrentState.Settings.SelectedWifiDevice == Application.Settings.Wifi.Brand.None)
 				return AdsbSignalState.NoDevice;
 
 			AdsbDevice device = AdsbDevice;
