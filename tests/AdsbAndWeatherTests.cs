@@ -1,5 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using lorriRo.Adsb;
 using Xunit;
+#if ADSB_TESTS_IN_BUILD
+using lorriRo.Adsb.Messages;
+#endif
 
 namespace lorriRo.Tests
 {
@@ -46,5 +52,168 @@ namespace lorriRo.Tests
             Assert.Equal(ProductId.NexradConus, InfoFrame.GetProductId(new byte[] { 0x04, 0x80, 0x01, 0x00, 0x00, 0x00 }));
             Assert.Equal(ProductId._ERROR, InfoFrame.GetProductId(new byte[] { 0x04, 0x80, 0x00, 0xFC, 0x3A }));
         }
+#if ADSB_TESTS_IN_BUILD
+        // These run once the receiver, weather and position classes (Coordinate, Time, AdsbDevice,
+        // Weather ...) compile into the build; define ADSB_TESTS_IN_BUILD in the test project then.
+
+        static byte[] TrafficMessage(uint address, string callSign, double lat, double lon, int feet)
+        {
+            var m = new byte[28];
+            m[0] = 20;
+            m[2] = (byte)(address >> 16); m[3] = (byte)(address >> 8); m[4] = (byte)address;
+            int la = (int)Math.Round(lat / 180.0 * 8388608.0), lo = (int)Math.Round(lon / 180.0 * 8388608.0);
+            m[5] = (byte)(la >> 16); m[6] = (byte)(la >> 8); m[7] = (byte)la;
+            m[8] = (byte)(lo >> 16); m[9] = (byte)(lo >> 8); m[10] = (byte)lo;
+            int alt = (feet + 1000) / 25;
+            m[11] = (byte)(alt >> 4); m[12] = (byte)(((alt & 0x0F) << 4) | 0x09);
+            m[14] = 120 >> 4; m[15] = (byte)((120 & 0x0F) << 4); m[16] = 0;   // 120 kt, level
+            m[17] = 64;                                                        // track 90 degrees
+            System.Text.Encoding.ASCII.GetBytes(callSign.PadRight(8)).CopyTo(m, 19);
+            return m;
+        }
+
+        [Fact]
+        public void TrafficFrameFromAReceiverBecomesTrafficAtItsPositionAndAltitude()
+        {
+            var parser = new AdsbMessageParser();
+            byte[] frame = MessageEncoder.Encode(TrafficMessage(0xA1B2C3, "N123AB", 32.5, -97.25, 5000));
+            parser.Consume(frame, frame.Length);
+            var messages = parser.Parse();
+            Assert.Single(messages);
+
+            var report = TrafficReport.Deserialize(messages[0]);
+            Assert.Equal("N123AB", report.CallSign);
+            Assert.Equal(0xA1B2C3u, report.ID.Address);
+            Assert.Equal(5000, report.Altitude.Feet);
+            Assert.Equal(120, report.HorizontalVelocityKnots);
+            Assert.Equal(90, report.Heading.Degrees360);
+            var expected = Coordinate.FromDegrees(32.5, -97.25);
+            Assert.InRange(report.ReportedLocation.Latitude.BaseUnits - expected.Latitude.BaseUnits, -100, 100);
+            Assert.InRange(report.ReportedLocation.Longitude.BaseUnits - expected.Longitude.BaseUnits, -100, 100);
+            Assert.Same(report, TrafficReport.ExistingReports[0xA1B2C3]);
+        }
+
+        [Fact]
+        public void FrameWithABadCrcOrTooShortIsRefused()
+        {
+            var parser = new AdsbMessageParser();
+            byte[] good = MessageEncoder.Encode(TrafficMessage(1, "GOOD", 30, -90, 1000));
+            byte[] bad = MessageEncoder.Encode(TrafficMessage(2, "BAD", 30, -90, 1000));
+            bad[bad.Length - 3] ^= 0x01;
+            byte[] empty = { 0x7E, 0x7E, 0x12, 0x7E };
+            var stream = new List<byte>(good);
+            stream.AddRange(bad);
+            stream.AddRange(empty);
+            parser.Consume(stream.ToArray(), stream.Count);
+            var messages = parser.Parse();
+            Assert.Single(messages);
+            Assert.Null(TrafficReport.Deserialize(new byte[] { 20, 0, 1 }));
+        }
+
+        // A regional NEXRAD frame (product 63, 14:35 UTC) of block 405123 whose first 4 bins are level 5.
+        static readonly byte[] NexradFrame =
+        {
+            0x00, 0x00, 0x00, 0xFC, 0x3A, 0x30,
+            0x80 | (405123 >> 16), (byte)(405123 >> 8), (byte)405123,
+            (3 << 3) | 5, 31 << 3, 31 << 3, 31 << 3, 27 << 3,
+        };
+
+        static byte[] UplinkMessage(params byte[][] frames)
+        {
+            var m = new byte[4 + 432];
+            m[0] = 7;
+            int uLat = (int)Math.Round(32.5 * 16777216 / 360.0), uLon = (int)Math.Round((360 - 97.0) * 16777216 / 360.0);
+            m[4] = (byte)(uLat >> 15); m[5] = (byte)(uLat >> 7); m[6] = (byte)(((uLat & 0x7F) << 1) | ((uLon >> 23) & 1));
+            m[7] = (byte)(uLon >> 15); m[8] = (byte)(uLon >> 7); m[9] = (byte)(((uLon & 0x7F) << 1) | 1);
+            m[10] = 0x20;
+            int p = 12;
+            foreach (var f in frames)
+            {
+                var framed = (byte[])f.Clone();
+                int length = f.Length - 2;
+                framed[0] = (byte)(length >> 1);
+                framed[1] = (byte)(((length & 1) << 7) | (f[1] & 0x0F));
+                framed.CopyTo(m, p);
+                p += framed.Length;
+            }
+            return m;
+        }
+
+        [Fact]
+        public void UplinkNexradBlockReachesTheRadarImage()
+        {
+            var report = UplinkReport.Deserialize(UplinkMessage(NexradFrame), out uint bytesRead);
+            Assert.Single(report.DataFrames);
+            Assert.Equal(12u + (uint)NexradFrame.Length, bytesRead);
+            Assert.InRange(report.GroundStationLocation.Latitude.Degrees, 32, 33);
+
+            var frame = report.DataFrames[0];
+            Assert.Equal(ProductId.Nexrad, InfoFrame.GetProductId(frame));
+            var block = NexradBlock.Deserialize(false, frame, out int hour, out int minute);
+            Assert.Equal(405123u, block.Identifier.BlockNumber);
+            Assert.Equal((14, 35), (hour, minute));
+            Assert.False(block.IsEmpty);
+            Assert.Equal(5, block.Bins[0]);
+            Assert.Equal(5, block.Bins[3]);
+            Assert.Equal(0, block.Bins[4]);
+        }
+
+        [Fact]
+        public void LightningBlockGivesStrikesWithTheirPolarity()
+        {
+            byte[] frame =
+            {
+                0x00, 0x00, 0x01, 0x9C, 0x3A, 0x30,
+                0x80 | (405123 >> 16), (byte)(405123 >> 8), (byte)405123,
+                0x09, 0x02, 0xF0,
+            };
+            var data = new LightningImageData();
+            LightningBlock.Deserialize(frame, data, out int hour, out int minute);
+            var results = data.GetResults();
+            Assert.Equal(2, results.Count);
+            Assert.Single(results, r => r.IsPositive && r.StrikesIndex == 1);
+            Assert.Single(results, r => !r.IsPositive && r.StrikesIndex == 2);
+        }
+
+        [Fact]
+        public void WindsAloftBetweenTwoLevelsAreInterpolated()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "winds-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, "30N100W1X1.WindDB");
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write(2001); w.Write(2001); w.Write(new DateTime(2026, 1, 1, 12, 0, 0).Ticks);
+                w.Write(Coordinate1.FromDegrees(30).BaseUnits); w.Write(Coordinate1.FromDegrees(-100).BaseUnits);
+                w.Write(Coordinate1.FromDegrees(1).BaseUnits); w.Write((short)2); w.Write((short)2);
+                w.Write((byte)1); w.Write((sbyte)0);
+                w.Write((byte)2); w.Write((ushort)3000); w.Write((ushort)9000);
+                foreach (byte knots in new byte[] { 20, 40 })
+                    for (int cell = 0; cell < 4; cell++) { w.Write((byte)192); w.Write(knots); }   // from 270 degrees
+            }
+            var region = new Winds.Region(path);
+            Assert.False(region.IsCorrupted);
+            var mid = region.GetData(0, Altitude.FromFeet(6000), Coordinate.FromDegrees(30.2, -99.8));
+            Assert.Equal(30, mid.EncodedSpeed);
+            Assert.Equal(270, mid.Direction.Degrees360);
+            Assert.Equal(40, region.GetData(0, Altitude.FromFeet(12000), Coordinate.FromDegrees(30.2, -99.8)).EncodedSpeed);
+            Assert.True(region.GetData(0, Altitude.FromFeet(6000), Coordinate.FromDegrees(35, -90)).IsNull);
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void MetarDecodesWindVisibilityCeilingAndFlightCategory()
+        {
+            var metar = new Weather.Metar();
+            Assert.True(metar.Parse("KDFW 121853Z 18012KT 3SM BR OVC008 18/17 A2992"));
+            metar.ParseDetails();
+            Assert.Equal("KDFW", metar.AirportID.Value);
+            Assert.Equal(180, metar.Winds.Winddir.Degrees360);
+            Assert.Equal(12, metar.Winds.WindSpeed);
+            // Visibility alone is marginal; the 800 ft ceiling makes it IFR.
+            Assert.Equal(Weather.FRType.IFR, metar.FR);
+            Assert.False(new Weather.Metar().Parse("KDFW 1218"));
+        }
+#endif
     }
 }

@@ -359,6 +359,9 @@ namespace lorriRo.Adsb.Messages
 		{
 			DecodedTime = Time.ApplicationTime;
 			_UpdateRelativePosition();
+			// Traffic can arrive before the settings are loaded; it is then only stored.
+			if (CurrentState.Settings == null)
+				return;
 			_UpdateGhostDetection();
 			if (updateAlert)
 				UpdateAlertStatus(false);
@@ -366,6 +369,8 @@ namespace lorriRo.Adsb.Messages
 
 		private void _UpdateRelativePosition()
 		{
+			if (CurrentState.PersistentState == null)
+				return;
 			Coordinate myLocation = CurrentState.PersistentState.CurrentLocation;
 			if (myLocation.IsNull || Location.IsNull)
 				return;
