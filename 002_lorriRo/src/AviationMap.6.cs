@@ -21,7 +21,6 @@ using MET = lorriRo.MET;
 using lorriRo.Data;
 using static lorriRo.Charts;
 using lorriRo.Forms;
-using ImageManager = lorriRo.Platform.ImageManager;
 using lorriRo.MapLayers;
 using static lorriRo.Map;
 using static lorriRo.Coordinate;
