@@ -445,7 +445,7 @@ namespace lorriRo
             public static readonly bool IsLocalServer = false;
             public static string UrlPath = @"wxdata/Radar/";
 
-            public static string lorriRo_ConusFolderURL = "http://radar.weather.gov/Conus/RadarImg/";
+            public static string lorriRo_ConusFolderURL => CurrentState.Settings.RadarImagesUrl;
             public static string TargetFolder = Constants.RadarDir;
 
             // ----------------------------------------------------------------

@@ -408,7 +408,7 @@ namespace lorriRo
       private string _RetrieveSayWeatherData_Online()
       {
         StreamReader sr = null;
-        string url = "https://saywxair.com/api/WeatherStationFeeds/GetLatestMetars?authKey=YOUR_SAYWX_AUTH_KEY";
+        string url = CurrentState.Settings.MetarFeedUrl;
         try
         {
           int status;

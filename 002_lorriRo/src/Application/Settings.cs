@@ -103,6 +103,10 @@ namespace lorriRo.Application
         public string LevilAddress = "192.168.1.1";
         /// <summary>Where receiver commands (AHRS calibration, shutdown) are posted (a Stratux's WiFi address by default).</summary>
         public string StratuxAddress = "192.168.10.1";
+        /// <summary>The folder the CONUS radar images are fetched from.</summary>
+        public string RadarImagesUrl = "http://radar.weather.gov/Conus/RadarImg/";
+        /// <summary>The METAR feed the weather controller polls.</summary>
+        public string MetarFeedUrl = "https://saywxair.com/api/WeatherStationFeeds/GetLatestMetars?authKey=YOUR_SAYWX_AUTH_KEY";
         public string AvailableCOMPorts = "";
         public string ExcludedCOMPorts = "";
         [DefaultValue (0)]
