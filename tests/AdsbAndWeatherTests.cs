@@ -214,6 +214,43 @@ namespace lorriRo.Tests
             Assert.Equal(Weather.FRType.IFR, metar.FR);
             Assert.False(new Weather.Metar().Parse("KDFW 1218"));
         }
+        // DLAC text as a FIS-B sender packs it: 6-bit codes, four in three bytes.
+        static byte[] Dlac(string text)
+        {
+            const string alphabet = "\x03" + "ABCDEFGHIJKLMNOPQRSTUVWXYZ" + "\x1A\t\x1E\n| !\"#$%&'()*+,-./0123456789:;<=>?";
+            var codes = new List<int>();
+            foreach (char c in text) codes.Add(alphabet.IndexOf(c));
+            while (codes.Count % 4 != 0) codes.Add(0);
+            var bytes = new List<byte>();
+            for (int i = 0; i < codes.Count; i += 4)
+            {
+                bytes.Add((byte)((codes[i] << 2) | (codes[i + 1] >> 4)));
+                bytes.Add((byte)(((codes[i + 1] & 0x0F) << 4) | (codes[i + 2] >> 2)));
+                bytes.Add((byte)(((codes[i + 2] & 0x03) << 6) | codes[i + 3]));
+            }
+            return bytes.ToArray();
+        }
+
+        [Fact]
+        public void UplinkNotamIsListedForItsAirport()
+        {
+            byte[] text = Dlac("NOTAM-D RWY 17L/35R CLSD 2612011200-2612012359");
+            int recordLength = 5 + text.Length;
+            var frame = new List<byte> { 0x00, 0x00, 0x00, 8 << 2, 0x3A, 0x30, 0x80, 0x10 };
+            frame.AddRange(Dlac("KDFW"));
+            frame.Add(0);
+            // Report 123 of year 26, active.
+            frame.AddRange(new byte[] { (byte)(recordLength >> 8), (byte)recordLength, 123 >> 6, ((123 & 0x3F) << 2) | (26 >> 5), ((26 & 0x1F) << 3) | 0x04 });
+            frame.AddRange(text);
+
+            var notam = NOTAM.AdsbParser.Decode(frame.ToArray(), 0, frame.Count, ProductId.NOTAM);
+            Assert.Equal("KDFW", notam.AirportCode);
+            Assert.Equal(123, notam.ReferenceID);
+            Assert.Equal(new DateTime(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc), notam.StartTimeUTC);
+            Assert.Null(notam.NextNOTAM);
+            var listed = NOTAM.AdsbParser.AirportNotams[new NOTAM.String4("KDFW").CodedValue];
+            Assert.Contains(listed, r => r.Notam.Text.StringValue.StartsWith("NOTAM-D RWY 17L/35R CLSD"));
+        }
 #endif
     }
 }
