@@ -467,7 +467,7 @@ namespace lorriRo.SerialDevices
         /// Stops the device, then closes and clears every port this controller owns, and detaches
         /// it from the mediator.
         /// </summary>
-        public void ReleasePort(string reason, string portName)
+        public void ReleasePort(string reason, string portName = null)
         {
             Log.Info("Releasing Adsb Port: {0}, {1}", portName, reason);
 

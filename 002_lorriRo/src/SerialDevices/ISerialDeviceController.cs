@@ -8,14 +8,11 @@ namespace lorriRo.SerialDevices
 	/// </summary>
 	public interface ISerialDeviceController
 	{
-		DeviceType DeviceType { get; }
-
 		/// <summary>The controller that gets every port no other controller claims.</summary>
 		bool IsDefaultController { get; }
 
 		IEnumerable<ISerialPortRule> GetRules();
 		void HandlePort(ISmartSerialPort serialPort);
-		void ReleasePort(string reason, string portName);
 		void OnSystemReadyForData();
 		string GetStatusText();
 	}
