@@ -113,8 +113,6 @@ namespace lorriRo.Adsb.Messages
 		public EmitterCategory EmitterCategory { get; set; }
 		public EmergencyPriorityCode EmergencyPriorityCode { get; set; }
 
-		/// <summary>The sender flagged this traffic as an alert to us.</summary>
-		public bool IsTrafficAlert { get; private set; }
 		public bool IsAirborne { get; private set; } = true;
 		public bool IsOnGround => !IsAirborne;
 
@@ -218,7 +216,6 @@ namespace lorriRo.Adsb.Messages
 			TrafficReport report = _GetOrCreate(id);
 			lock (report)
 			{
-				report.IsTrafficAlert = (msg[1] >> 4) == 1;
 				var location = Coordinate.FromDegrees(latDeg, lonDeg);
 				report._CheckForHiccup(location);
 				report.ReportedLocation = location;

@@ -16,9 +16,6 @@ namespace lorriRo.Adsb.Messages
 
 		public MessageType MessageType => MessageType.UplinkData;
 
-		/// <summary>Time of reception, in 80 ns units after the UTC second (0xFFFFFF when unknown).</summary>
-		public uint TimeOfReception { get; private set; }
-
 		/// <summary>Where the sending ground station is; Coordinate.Null when the uplink says its position is not valid.</summary>
 		public Coordinate GroundStationLocation { get; private set; } = Coordinate.Null;
 
@@ -34,8 +31,6 @@ namespace lorriRo.Adsb.Messages
 			bytesRead = 0;
 			if (msg.Length < HeaderLength + UatHeaderLength)
 				return report;
-
-			report.TimeOfReception = (uint)(msg[1] | (msg[2] << 8) | (msg[3] << 16));
 
 			int h = HeaderLength;
 			bool positionValid = (msg[h + 5] & 0x01) != 0;
