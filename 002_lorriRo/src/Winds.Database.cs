@@ -78,8 +78,10 @@ namespace lorriRo
 
 			private bool _IsDataTooOld;
 
+			/// <summary>Makes sure the database is loaded before the winds are shown.</summary>
 			public static void SetEnabled()
 			{
+				EnsureInitialized();
 			}
 
 			public static void UpdateHoursSkew(bool forced = false)
