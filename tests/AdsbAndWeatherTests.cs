@@ -52,6 +52,23 @@ namespace lorriRo.Tests
             Assert.Equal(ProductId.NexradConus, InfoFrame.GetProductId(new byte[] { 0x04, 0x80, 0x01, 0x00, 0x00, 0x00 }));
             Assert.Equal(ProductId._ERROR, InfoFrame.GetProductId(new byte[] { 0x04, 0x80, 0x00, 0xFC, 0x3A }));
         }
+        // Plans sent to panel avionics (protobuf over TCP).
+
+        [Fact]
+        public void FlightPlanForPanelAvionicsSurvivesTheWire()
+        {
+            var plan = new Oanp.PB_Data_FlightPlan { Name = "KDFW-KAUS", ActiveIndex = 1 };
+            plan.Waypoint.Add(new Oanp.PB_Data_FplWpt { Ident = "KDFW", WaypointType = Oanp.PB_WptType.WptTypeAirport });
+            plan.Waypoint.Add(new Oanp.PB_Data_FplWpt { Ident = "CVE", WaypointType = Oanp.PB_WptType.WptTypeVor });
+            var request = new Oanp.PB_Data_TransactionRequest { TransactionRequestType = Oanp.PB_TransactionRequestType.TransactionRequestTypeFlightPlanPush };
+
+            var back = Oanp.PB_Data_FlightPlan.Parser.ParseFrom(Google.Protobuf.MessageExtensions.ToByteArray(plan));
+            Assert.Equal(plan, back);
+            Assert.Equal(Oanp.PB_WptType.WptTypeVor, back.Waypoint[1].WaypointType);
+            Assert.Equal(Oanp.PB_TransactionRequestType.TransactionRequestTypeFlightPlanPush,
+                Oanp.PB_Data_TransactionRequest.Parser.ParseFrom(Google.Protobuf.MessageExtensions.ToByteArray(request)).TransactionRequestType);
+        }
+
 #if ADSB_TESTS_IN_BUILD
         // These run once the receiver, weather and position classes (Coordinate, Time, AdsbDevice,
         // Weather ...) compile into the build; define ADSB_TESTS_IN_BUILD in the test project then.
