@@ -47,7 +47,7 @@ namespace lorriRo
 				GeoRectangle view = map.MapInfo.ExtendedGeoMbr;
 				Coordinate center = map.MapInfo.CenterLocation;
 				var meta = db.MetaData;
-				if (meta == null)
+				if (meta == null || meta.Resolution.BaseUnits <= 0)
 					return;
 
 				// Grid steps between barbs: the pixels one grid step covers on screen decide it.
