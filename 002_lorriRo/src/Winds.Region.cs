@@ -117,7 +117,8 @@ namespace lorriRo
 						_gridBytes = BytesPerRecord * MetaData.NLt * MetaData.NLg;
 						int expected = _gridBytes * MetaData.RelativeHoursAhead.Count * MetaData.AltitudesFeet.Count;
 						_data = reader.ReadBytes(expected);
-						if (_data.Length != expected || MetaData.AltitudesFeet.Count == 0 || MetaData.RelativeHoursAhead.Count == 0)
+						if (_data.Length != expected || MetaData.AltitudesFeet.Count == 0 || MetaData.RelativeHoursAhead.Count == 0
+							|| MetaData.Resolution.BaseUnits <= 0 || MetaData.NLt <= 0 || MetaData.NLg <= 0)
 						{
 							Log.ErrorLimited("Winds.Region - short or empty file: {0}, {1} != {2}", Filename, _data.Length, expected);
 							IsCorrupted = true;
