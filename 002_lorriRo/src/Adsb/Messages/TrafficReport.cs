@@ -72,7 +72,7 @@ namespace lorriRo.Adsb.Messages
 			{ VisibilityRange.Near, Altitude.FromFeet(2000) },
 			{ VisibilityRange.Moderate, Altitude.FromFeet(3500) },
 			{ VisibilityRange.Far, Altitude.FromFeet(6000) },
-			{ VisibilityRange.Unlimited, Altitude.FromFeet(int.MaxValue / 2) },
+			{ VisibilityRange.Unlimited, Altitude.FromFeet(100000) },
 		};
 		/// <summary>Horizontal distance of each VisibilityRange, in nautical miles.</summary>
 		private static readonly Dictionary<VisibilityRange, int> s_DistRangesNM = new Dictionary<VisibilityRange, int>
@@ -113,8 +113,6 @@ namespace lorriRo.Adsb.Messages
 		public EmitterCategory EmitterCategory { get; set; }
 		public EmergencyPriorityCode EmergencyPriorityCode { get; set; }
 
-		/// <summary>The sender flagged this traffic as an alert to us.</summary>
-		public bool IsTrafficAlert { get; private set; }
 		public bool IsAirborne { get; private set; } = true;
 		public bool IsOnGround => !IsAirborne;
 
@@ -218,7 +216,6 @@ namespace lorriRo.Adsb.Messages
 			TrafficReport report = _GetOrCreate(id);
 			lock (report)
 			{
-				report.IsTrafficAlert = (msg[1] >> 4) == 1;
 				var location = Coordinate.FromDegrees(latDeg, lonDeg);
 				report._CheckForHiccup(location);
 				report.ReportedLocation = location;
@@ -359,6 +356,9 @@ namespace lorriRo.Adsb.Messages
 		{
 			DecodedTime = Time.ApplicationTime;
 			_UpdateRelativePosition();
+			// Traffic can arrive before the settings are loaded; it is then only stored.
+			if (CurrentState.Settings == null)
+				return;
 			_UpdateGhostDetection();
 			if (updateAlert)
 				UpdateAlertStatus(false);
@@ -366,6 +366,8 @@ namespace lorriRo.Adsb.Messages
 
 		private void _UpdateRelativePosition()
 		{
+			if (CurrentState.PersistentState == null)
+				return;
 			Coordinate myLocation = CurrentState.PersistentState.CurrentLocation;
 			if (myLocation.IsNull || Location.IsNull)
 				return;
