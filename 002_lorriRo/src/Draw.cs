@@ -9,6 +9,12 @@ namespace lorriRo
   /// </summary>
   public partial class Utilities
   {
+    /// <summary>The middle of the rectangle, rounded down.</summary>
+    public static Point CenterPoint(this Rectangle r)
+    {
+      return new Point(r.X + r.Width / 2, r.Y + r.Height / 2);
+    }
+
     public static class Draw
     {
       private const int DT_CALCRECT = 1024;

@@ -101,7 +101,7 @@ namespace lorriRo
 				if (HudModeController.NetSync.InitializeNetworking())
 				{
 					FlightPlan.IsSharingToOtherDevicesNow = true;
-					DataSharing.Instance.ShareFlightPlan(CurrentState.FlightPlan, shareWaypoints: true);
+					DataSharing.Instance.ShareFlightPlan(CurrentState.FlightPlan, isUserInitiated: true);
 				}
 				else
 				{
@@ -136,7 +136,7 @@ namespace lorriRo
 
 					_outStream.Position = 0;
 					updateData.Serialize(_streamWriter);
-					UDPSerialPort.BroadcastUdpMessage(_updatePacket, NetSync.PortNumber, "SyncUpdate", debug: true);
+					UDPSerialPort.BroadcastUdpMessage(_updatePacket, NetSync.PortNumber, "SyncUpdate", logThis: true);
 
 					_isSyncQueued = false;
 				}
@@ -289,7 +289,7 @@ namespace lorriRo
 				try
 				{
 					_sendPacket[1] = (byte)nt;
-					UDPSerialPort.BroadcastUdpMessage(_sendPacket, PortNumber, "SyncUpdate", debug: true);
+					UDPSerialPort.BroadcastUdpMessage(_sendPacket, PortNumber, "SyncUpdate", logThis: true);
 				}
 				catch (Exception ex)
 				{

@@ -48,7 +48,7 @@ namespace lorriRo
         #endregion
 
 
-        public static int Clamp(int val, int minVal, int maxVal)
+        public static int Clamp(this int val, int minVal, int maxVal)
         {
             if(val < minVal)
             {

@@ -691,7 +691,7 @@ namespace lorriRo
 				var rect5 = new Rectangle(progressBarLeft, rect1.Top, progressBarWidth, rowHeight);
 				AddControl(new iLabel("Elapsed:", rect1, 0, iFonts.Tahoma12, null, null));
 				_txtTimeElapsed = AddControl(new iTextBox("---", rect3));
-				_progressBar = AddControl(new iProgressBar(rect5, iFonts.Tahoma12Bold, textBrush: iBrushes.Gray_Lighter2, background: iColors.Black, foreground: iBrushes.Orange, initialProgress: 0, borderSize: 0.5f));
+				_progressBar = AddControl(new iProgressBar(rect5, iFonts.Tahoma12Bold, backgroundBrush: iBrushes.Gray_Lighter2, textColor: iColors.Black, barBrush: iBrushes.Orange, startingPercent: 0, gradient: 0.5f));
 				#endregion Row 1
 				#region Row 2
 				rect1.Y = rect1.Bottom +gap;

@@ -159,7 +159,7 @@ namespace lorriRo
     }
 
     ////////////////////////////////////////////////////////////////////
-    public static string LimitLengthWithDots(string s, int maxLength)
+    public static string LimitLengthWithDots(this string s, int maxLength)
     {
       var dots = "..";
       // maxLength must be at least 2, or Substring gets a negative length.

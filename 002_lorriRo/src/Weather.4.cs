@@ -122,7 +122,7 @@ namespace lorriRo
                     center = ctr;
                     this.lineLength = lineLength;
 
-                    windSpd = wind.EncodedSpeed;
+                    windSpd = (byte)wind.EncodedSpeed;
 
                     Angle dir = wind.Direction;
                     if (!dir.IsValid)

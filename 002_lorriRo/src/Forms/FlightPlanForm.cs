@@ -975,7 +975,7 @@ namespace lorriRo.Forms
 
 			CurrentState.FlightPlan = fp;
 			// The map zoom and IFR disclaimer follow only when the load returns a disclaimer name.
-			string ifrDisclaimerName = LoadFlightPlanForm.LoadAsCurrentFlightPlan(fp, updateMapView:true);
+			var ifrDisclaimerName = LoadFlightPlanForm.LoadAsCurrentFlightPlan(fp, savePrevious:true);
 			if (ifrDisclaimerName != null)
 			{
 				LoadFlightPlanForm.UpdateMapZoomForFlightPlan();
@@ -1450,7 +1450,7 @@ namespace lorriRo.Forms
 			}
 			
 			if (FlightPlan.IsSharingToOtherDevicesNow)
-				DataSharing.Instance.ShareFlightPlan(CurrentState.FlightPlan, resetIdCounter:false); 
+				DataSharing.Instance.ShareFlightPlan(CurrentState.FlightPlan, isUserInitiated:false); 
 			MainScrollPanel.Draw("PathExpanded");
 		}
 
@@ -1460,7 +1460,7 @@ namespace lorriRo.Forms
 			var flightPlan = FlightPlan.LoadByName(name, false);
 			// A reload counts as success only when the plan loads and the load returns a non-null
 			// name.
-			if (flightPlan != null && LoadFlightPlanForm.LoadAsCurrentFlightPlan(flightPlan, updateMapView:true) != null)
+			if (flightPlan != null && LoadFlightPlanForm.LoadAsCurrentFlightPlan(flightPlan, savePrevious:true) != null)
 			{
 				_OnPlanChanged("FlightPlanReloaded");
 			}
@@ -1980,7 +1980,7 @@ namespace lorriRo.Forms
 					FlightPlan.Select_ToggleLanding(Coordinate.Null, mouseLoc, wp);
 				this.Close();
 
-				UI.Instance.ShowPlateBrowser(fileSet.Airport, fileSet.ChartType, fileSet);
+				UI.Instance.ShowPlateBrowser(fileSet.Airport, fileSet.ChartType, fileSet, false, false);
 			}
 		}
 
@@ -1991,12 +1991,12 @@ namespace lorriRo.Forms
 				 yesText: "Unpin Plates", noText: "Cancel");
 			if (reply == iDialogResult.Yes)
 			{
-				CurrentState.FlightPlan.ClearAllPinnedPlates(removeApproaches:false);
+				CurrentState.FlightPlan.ClearAllPinnedPlates(clearLoaded:false);
 				CurrentState.FlightPlan.SaveActive();
 				_OnPlanChanged("FlightPlanCleared");
 
 				if (FlightPlan.IsSharingToOtherDevicesNow)
-					DataSharing.Instance.ShareFlightPlan(CurrentState.FlightPlan, resetIdCounter:false);
+					DataSharing.Instance.ShareFlightPlan(CurrentState.FlightPlan, isUserInitiated:false);
 			}
 
 		}
@@ -3305,7 +3305,7 @@ namespace lorriRo.Forms
 				{
 					if (FlightPlanForm.ActiveInstance != null)
 						FlightPlanForm.ActiveInstance.Close();
-					AviationMap.Instance.CropScreenToOwnshipAndPoint(_waypoint.Location, crop:true, clickedOn:_waypoint);
+					AviationMap.Instance.CropScreenToOwnshipAndPoint(_waypoint.Location, showQV:true, focusItem:_waypoint);
 				}
 			}
 
@@ -3801,7 +3801,7 @@ namespace lorriRo.Forms
 				{
 					if (FlightPlanForm.ActiveInstance != null)
 						FlightPlanForm.ActiveInstance.Close();
-					AviationMap.Instance.CropScreenToOwnshipAndPoint(Waypoint.Location, crop:true, clickedOn:Waypoint);
+					AviationMap.Instance.CropScreenToOwnshipAndPoint(Waypoint.Location, showQV:true, focusItem:Waypoint);
 				}
 			}
 
@@ -4473,7 +4473,7 @@ namespace lorriRo.Forms
 					if (FlightPlanForm.ActiveInstance != null)
 						FlightPlanForm.ActiveInstance.Close();
 
-					AviationMap.Instance.CropScreenToOwnshipAndPoint(RealPath.Airport.Location, crop:true, clickedOn:RealPath.Airport);
+					AviationMap.Instance.CropScreenToOwnshipAndPoint(RealPath.Airport.Location, showQV:true, focusItem:RealPath.Airport);
 				}
 			}
 

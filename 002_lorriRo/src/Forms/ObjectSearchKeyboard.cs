@@ -77,7 +77,7 @@ namespace lorriRo.Forms
 
 
             public RowControl(int index, bool isMultiEntry, NavDB.GeoSearchable item, string prefix, int textIndent, int resultIndex, Rectangle rect)
-                : base("", rect, textCorner: 50 + textIndent)
+                : base("", rect, align: 50 + textIndent)
             {
                 IsMultiEntryMode = isMultiEntry;
                 Item = item;
@@ -828,7 +828,7 @@ namespace lorriRo.Forms
                 }
 
                 GeoRectangle rect = GeoRectangle.FromPoints(coords.ToArray());
-                AviationMap.Instance.FitAreaToScreen(rect);
+                AviationMap.Instance.FitAreaToScreen(rect, 2.5, true);
                 return;
             }
 
@@ -852,7 +852,7 @@ namespace lorriRo.Forms
                 // The zoom runs on the next tick, after the close has finished.
                 Platform.Instance.ExecuteOnNextTick(() =>
                 {
-                    AviationMap.Instance.FitAreaToScreen(hashAreaRect, 20);
+                    AviationMap.Instance.FitAreaToScreen(hashAreaRect, 2.5, true, 20);
                 });
             }
         }

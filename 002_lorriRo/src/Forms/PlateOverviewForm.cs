@@ -585,7 +585,7 @@ namespace lorriRo.Forms
 		private void _OnClickAddPlatesForAirport(iControl btn, Point mouseLoc)
 			{
 			Airport.Header airport = (Airport.Header)btn.Tag;
-			Charts.Menu.SelectPlateType(null, airport);
+			Charts.Menu.SelectPlateType(null, airport, null, false, true, false, false);
 			}
 		/// <summary>
 		/// Returns a panel with a placeholder height of 100 and sets y to just below the title; the

@@ -1203,7 +1203,7 @@ namespace lorriRo.Forms
         /// </summary>
         protected static bool _MatchFuelType(AirportInfo ai, AircraftProfile acp)
         {
-            if (acp.FuelType == AircraftProfile.FuelTypeOption.Avgas)
+            if (acp.FuelType == AircraftProfile.FuelTypeOption.Default_100LL)
             {
                 return ai.HasFuel100LL;
             }
@@ -2383,7 +2383,7 @@ namespace lorriRo.Forms
 
             private iCheckBox _AddCheckBox(IControlParent parent, string text, Rectangle area, bool isChecked)
             {
-                iCheckBox ret = parent.AddControl(new iCheckBox(text: text, area: area));
+                iCheckBox ret = parent.AddControl(new iCheckBox(text: text, rect: area));
                 if (isChecked)
                 {
                     ret.Checked = isChecked;
@@ -2420,7 +2420,7 @@ namespace lorriRo.Forms
 
                 if (prevFlags != CurrentState.PersistentState.AirportSearchFilterFlags)
                 {
-                    CurrentState.PersistentState.SaveIfNeeded(writeOut: true);
+                    CurrentState.PersistentState.SaveIfNeeded(saveNow: true);
                     return true;
                 }
                 return false;
@@ -2739,7 +2739,7 @@ namespace lorriRo.Forms
                     }
                     else
                     {
-                        UI.Instance.ShowContextOptions(Item.ObjectLocation, "nav", includeWaypoints: false);
+                        UI.Instance.ShowContextOptions(Item.ObjectLocation, "nav", isOnRouteLine: false);
                     }
                     return;
                 }

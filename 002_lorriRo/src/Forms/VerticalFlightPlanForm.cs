@@ -703,7 +703,7 @@ namespace lorriRo.Forms
           }
           Route.UpdateRouteData();
           if (_waypointIndex != 0 && Route.Count > 0)
-            Route.SetSelectedIndex(0, updateRouteData: false);
+            Route.SetSelectedIndex(0, isFocused: false);
         }
         FlightPlan.RaiseChangedEvent(new FlightPlan.ChangeEvent(FlightPlan.ChangeEventType.Edited, null));
       }
@@ -792,7 +792,7 @@ namespace lorriRo.Forms
         this._CenterOnCurrentWaypoint();
         this._OnWaypointIndexSet();
         UI.Instance.ShowContextOptions(CurrentWaypoint.Location, CurrentWaypoint,
-          appendToParentRouteNamePath: false);
+          isOnRouteLine: false);
       }
     }
 
@@ -811,7 +811,7 @@ namespace lorriRo.Forms
         {
           _ignoreNextSelectedIndexChangedEvent = true; // Avoid redundancy
           if (route.Contains(CurrentWaypoint) && CurrentWaypoint.Index > 0)
-            route.SetSelectedIndex(CurrentWaypoint.Index - 1, updateRouteData: false);
+            route.SetSelectedIndex(CurrentWaypoint.Index - 1, isFocused: false);
           else
             route.SelectedIndex = CurrentWaypoint.Index - 1;
         }
@@ -925,7 +925,7 @@ namespace lorriRo.Forms
     {
       Close();
       if (this.ShowFlightPlanOnClose & allowShowFPF)
-        UI.Instance.ShowFlightPlanForm(fromOtherForm: false);
+        UI.Instance.ShowFlightPlanForm(wasManuallySelected: false);
       else
         VerticalFlightPlanForm.RestoreMapWeatherMode();
     }
@@ -934,7 +934,7 @@ namespace lorriRo.Forms
     {
       if (base.HandleBackButton())
       {
-        UI.Instance.ShowFlightPlanForm(fromOtherForm: false);
+        UI.Instance.ShowFlightPlanForm(wasManuallySelected: false);
         return true;
       }
       return false;
@@ -986,7 +986,7 @@ namespace lorriRo.Forms
         if (iMessageBox.ShowModal(this,
           "Do you want to clear all altitudes from this flight plan and close the Altitude Planning form?\n\n(Altitudes will be restored if you select 'Altitude Planning' again.)",
           "Clear All Altitudes?", iMessageBox.Buttons.YesNo,
-          buttonYesText: "Clear Altitudes", buttonNoText: "Keep Altitudes")
+          yesText: "Clear Altitudes", noText: "Keep Altitudes")
         == lorriRo.iDialogResult.Yes)
         { // If you want to clear altitude inheritance & simple altitude mode, we assume you wish to close the menu
           resetToSimpleMode = true;
@@ -1007,7 +1007,7 @@ namespace lorriRo.Forms
         this.Route.Rebuild();
 
         if (isSimpleMode)
-          this.Route.Plan.EnsureReasonableAltitude(forceSet: true);
+          this.Route.Plan.EnsureReasonableAltitude(forced: true);
         this.Route.DoFullAnalysisNextTime = true;
         this.Route.UpdateRouteData();
       }
@@ -1105,7 +1105,7 @@ namespace lorriRo.Forms
       }
       // |= keeps the flag once any call has filled in a default altitude, until a user edit clears
       // it.
-      _wasDefaultAltitudeSet |= Route.Plan.EnsureReasonableAltitude(forceSet: false);
+      _wasDefaultAltitudeSet |= Route.Plan.EnsureReasonableAltitude(forced: false);
     }
 
     /// <summary>
@@ -1156,7 +1156,7 @@ namespace lorriRo.Forms
         return;
       this._waypointIndex = CurrentWaypoint.Index - 1;
 
-      this.FlightPlan.Route.GetInheritedWaypointAltitude(CurrentWaypoint, updateTargetAltitudes: true);
+      this.FlightPlan.Route.GetInheritedWaypointAltitude(CurrentWaypoint, checkBothDirections: true);
       this._wereAllAltitudesNull = this.FlightPlan.Route.AreAllAltitudesNull();
       this.Invalidate();
     }
@@ -1221,7 +1221,7 @@ namespace lorriRo.Forms
       }
       else
       {
-        Waypoint inheritedWaypoint = Route.GetInheritedWaypointAltitude(currentWaypoint, updateTargetAltitudes: true);
+        Waypoint inheritedWaypoint = Route.GetInheritedWaypointAltitude(currentWaypoint, checkBothDirections: true);
         if (inheritedWaypoint != null)
         {
           // Setting the same altitude as the one inherited clears the explicit target on this
@@ -2188,10 +2188,10 @@ namespace lorriRo.Forms
       // The order of these steps sets the layers. Sky goes first, then clouds behind the route,
       // then clouds in front of it, then the route, winds and labels.
       s_Renderer.RenderSky();
-      wx.RenderClouds(beforeRoute: true);
+      wx.RenderClouds(opaque: true);
       Action drawRoute;
       _DrawRoute(_isIncrementButtonHeld, out drawRoute);
-      wx.RenderClouds(beforeRoute: false);
+      wx.RenderClouds(opaque: false);
       drawRoute.Invoke();
       wx.RenderWinds();
       wx.DrawFR();
@@ -2501,7 +2501,7 @@ namespace lorriRo.Forms
       iColor clrText = iColors.Orange_Lightest;
       {
         iFont.Drawing.DrawTextOutlined(txt, fi, s_Renderer_Image, clrText, iColors.Black, x3, yH,
-          outlineWidth: 1, opacityText: 1f);
+          borderThickness: 1, renderScale: 1f);
 
       }
       // The next time label must start at least 5 px after this one.

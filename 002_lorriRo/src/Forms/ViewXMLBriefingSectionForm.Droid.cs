@@ -71,7 +71,7 @@ namespace lorriRo.Forms
 			// This reserves room under the scroll panel for the back button plus 15 px of margin.
 			int mainHeight = this.Height - btnPadY - 15 - iButton.StandardHeight;
 			this.MainScrollPanel = new ScrollablePanel(this, 2, this._titleBar.Height + 2,
-				this.Width - 4, mainHeight, isFlat: true);
+				this.Width - 4, mainHeight, useSlimVscroll: true);
 			
 			_PopulateContent();
 

@@ -52,7 +52,7 @@ namespace lorriRo.Forms
 		//---------------------------------------------------------------
 		#region Constructor
 
-		protected WBProfileStationForm( IForm owner, WBProfile.Station moment, bool isNew, bool isJetA ) : base( owner, modal:true )
+		protected WBProfileStationForm( IForm owner, WBProfile.Station moment, bool isNew, bool isJetA ) : base( owner, allowAutoDispose:true )
 		{
 			_station = moment;
 			_isNew = isNew;
@@ -424,7 +424,7 @@ namespace lorriRo.Forms
 
 		void _EditName()
 		{
-			string newName = UI.Instance.GetKeyboardStringInput( this, "Enter Station Name: " + GetTypeName( _station.Type ), "Done", _tbName.Text, 1, 20, twoLines: false );
+			string newName = UI.Instance.GetKeyboardStringInput( this, "Enter Station Name: " + GetTypeName( _station.Type ), "Done", _tbName.Text, 1, 20, isAllCaps: false );
 			newName = newName.Trim();
 			// An empty name falls back to the existing name, or to the type name when there is
 			// none, so the name never ends up empty.

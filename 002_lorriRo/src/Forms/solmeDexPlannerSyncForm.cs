@@ -198,7 +198,7 @@ namespace lorriRo.Forms
             bool wasCancelled;
             string username = KeyboardForm.GetInput(this,
                 "Enter your solmeDexPlanner Username", "Done",
-                lorriRo.Application.solmeDexPlannerSync.GetUsername(), KeyboardMode.Singleline,
+                lorriRo.Application.solmeDexPlannerSync.GetUsername(), 1,
                 false, 50, KeyboardMode.Normal,
                 out wasCancelled);
 
@@ -208,7 +208,7 @@ namespace lorriRo.Forms
                 KeyboardForm.IsNextGetInputObscured = true;
                 string password = KeyboardForm.GetInput(this,
                     "Enter your solmeDexPlanner Password",
-                    "Submit", "", KeyboardMode.Multiline,
+                    "Submit", "", 1,
                     false, 20, KeyboardMode.Normal,
                     out wasCancelled);
 

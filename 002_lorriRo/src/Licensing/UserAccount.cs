@@ -721,7 +721,7 @@ namespace lorriRo.Licensing
                     }
                     else
                     {
-                        handler.HandlePurchaseCompleted(pd.Option, pd, null);
+                        handler.HandlePurchaseCompleted(pd.Option, pd, null, 3);
                     }
                 }
                 else
@@ -765,7 +765,7 @@ namespace lorriRo.Licensing
 
                 if (showFailureMessages)
                 {
-                    handler.HandlePurchaseCompleted(pd.Option, pd, null);
+                    handler.HandlePurchaseCompleted(pd.Option, pd, null, 3);
                 }
             }
 

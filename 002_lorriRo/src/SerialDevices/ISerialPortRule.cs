@@ -5,6 +5,11 @@ namespace lorriRo.SerialDevices
 	/// </summary>
 	public interface ISerialPortRule
 	{
+		int RequiredBaud { get; }
+		int RequiredDataBits { get; }
+		System.IO.Ports.Parity RequiredParity { get; }
+		System.IO.Ports.StopBits RequiredStopBits { get; }
+
 		bool CanHandle(SerialPortSample sample);
 	}
 }

@@ -59,7 +59,7 @@ namespace lorriRo.SerialDevices
         private int _totalMsecsInPump = 0;
         private bool _inOutputSentences = false;
         private int _noOutputCount = 0;
-        private Time _earliestTimeForNextLog = null;
+        private Time _earliestTimeForNextLog = Time.Zero;
         private bool _inWplMode;
         private int _wplIncrementer;
         private int _rteIncrementer;

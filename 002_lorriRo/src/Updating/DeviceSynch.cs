@@ -120,7 +120,7 @@ namespace lorriRo.Updating
                 if (CurrentState.PersistentState2.LastUserFileSyncDateTicks != 0)
                     return true;
 
-                if (!string.IsNullOrEmpty(Data.AircraftProfile.Current.AircraftID))
+                if (!string.IsNullOrEmpty(lorriRo.AircraftProfile.Current.AircraftID))
                     return true;
 
                 var count = Data.CustomLocation.Controller.Instance.AllCount();
@@ -1136,7 +1136,7 @@ namespace lorriRo.Updating
                 case ServerPath.FiledHistory:
                     return FlightPlan.FiledPlan.Storage.HistoryFolder;
                 case ServerPath.WBRecords:
-                    return lorriRo.WtBal.WBProfile.RecordsFolder;
+                    return lorriRo.WBProfile.RecordsFolder;
                 case ServerPath.Logs:
                     return Log.LogFolderPath;
                 case ServerPath.Sketches:

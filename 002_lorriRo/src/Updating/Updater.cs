@@ -8,6 +8,7 @@ using System.Linq;
 using ETree = lorriRo.Data.Tree<string, System.IO.FileSystemInfo>;
 using EBranch = lorriRo.Data.Tree<string, System.IO.FileSystemInfo>.Branch;
 using lorriRo.Data;
+using lorriRo.Database;
 using System.Text;
 using lorriRo.Licensing;
 using lorriRo.Updating.Components.ZippedRegion;

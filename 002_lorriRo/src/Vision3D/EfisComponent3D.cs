@@ -161,7 +161,7 @@ namespace lorriRo.Vision3D
 		{
 			Roll = -roll;
 			float baseScale = Constants.IsCompactLayout ? 550.0f : 700.0f;
-			int ofsId = EfisMode.IsModeFullScreen ? Settings3D.Instance.OverlaySizeFull : Settings3D.Instance.OverlaySizeSplit;
+			int ofsId = (int)(EfisMode.IsModeFullScreen ? Settings3D.Instance.OverlaySizeFull : Settings3D.Instance.OverlaySizeSplit);
 			// Scales holds five entries, so the overlay size setting must be in the range 0..4.
 			BaseScale = baseScale * Scales[ofsId];
 

@@ -688,7 +688,7 @@ namespace lorriRo.Vision3D
 
             var p = -Vector3.UnitZ;
             Vector4 dir;
-            Vector3.Transform(ref p, ref mtx, out dir);
+            dir = Vector4.Transform(new Vector4(p, 1f), mtx);
             var v = new Vector3(dir);
             v.Normalize();
 
@@ -933,7 +933,7 @@ namespace lorriRo.Vision3D
             _ConvertQuatToMat4(ref yawRot, out mtx);
 
             Vector4 dirV;
-            Vector3.Transform(ref v1_1, ref mtx, out dirV);
+            dirV = Vector4.Transform(new Vector4(v1_1, 1f), mtx);
 
             var dir = new Vector3(dirV);
             var end = start + dir;
@@ -1004,7 +1004,7 @@ namespace lorriRo.Vision3D
                     // 10000 units that is 2200 ft.
                     var dist = Distance.FromFeet(1500 + (int)(_mouseQuery.Distance * 0.07f));
                     var aptResults = NavDB.Find.AirportsByLocation(_mouseQuery.MouseDownLocation, dist, 1, false, false);
-                    var apt = (aptResults.Count > 0) ? aptResults[0].Airport : null;
+                    var apt = (aptResults.Count > 0) ? aptResults[0].Airport : Airport.Header.Null;
                     ContextOptionsForm.ShowForm(_mouseQuery.MouseDownLocation, apt, false, false);
                 }
             }

@@ -85,6 +85,23 @@ namespace lorriRo.Vision3D
             }
         }
 
+        /// <summary>
+        /// The same for callers that keep the address as a number.
+        /// </summary>
+        public static void AllocateMemory(string name, int byteSize, ref long address)
+        {
+            IntPtr ptr = new IntPtr(address);
+            AllocateMemory(name, byteSize, ref ptr);
+            address = ptr.ToInt64();
+        }
+
+        public static void ReleaseMemory(int byteSize, ref long address)
+        {
+            IntPtr ptr = new IntPtr(address);
+            ReleaseMemory(byteSize, ref ptr);
+            address = ptr.ToInt64();
+        }
+
         private static void _Release(int byteSize, ref IntPtr ptr)
         {
             if (ptr == IntPtr.Zero) return;

@@ -832,13 +832,13 @@ namespace lorriRo.Vision3D
                     _obstructions = new Sprite.Batch("Sprite", Sprite.ObstructionUVMaps, 0.5f, "obstructions.png");
                 }
                 if (_airportLabels == null)
-                    _airportLabels = new TextLabel3D(Renderer, align: 2);
+                    _airportLabels = new TextLabel3D(Renderer, uStep: 2);
 
                 if (_cwpLabels == null)
-                    _cwpLabels = new TextLabel3D(Renderer, align: 4);
+                    _cwpLabels = new TextLabel3D(Renderer, uStep: 4);
 
                 if (_wpLabels == null)
-                    _wpLabels = new TextLabel3D(Renderer, align: 2);
+                    _wpLabels = new TextLabel3D(Renderer, uStep: 2);
 
                 // Traffic
                 if (_traffic == null)
@@ -1793,7 +1793,7 @@ namespace lorriRo.Vision3D
                         var ship = CurrentState.Aircraft;
                         if (bounds.ContainsCoord(ship.Location))
                         {
-                            _traffic.AddInstance(ship.Location, ship.Altitude, ship.Course, ship.Speed, ship.VerticalSpeed);
+                            _traffic.AddInstance(ship.Location, ship.Altitude, ship.Course, ship.Speed, ship.VerticalSpeed, 0);
                             _traffic.IsDirty = true;
                         }
                     }

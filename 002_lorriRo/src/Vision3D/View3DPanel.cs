@@ -249,7 +249,7 @@ namespace lorriRo.Vision3D
 
             if (result == iDialogResult.Yes)
             {
-                Settings3D.UI.ConfigureSettings(mouseLoc);
+                Settings3D.UI.ConfigureSettings(mouseLoc, false);
             }
         }
 
