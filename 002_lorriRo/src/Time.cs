@@ -790,7 +790,7 @@ namespace lorriRo
 		/// </summary>
 		/// <param name="maxTries"></param>
 		/// <returns></returns>
-		public static bool TrySynchOnlineUtcTime( int maxTries )
+		public static bool TrySynchOnlineUtcTime( int maxTries = 1 )
 		{
 			if( _wasUtcSynchedOnline == true ) {
 				return true;
