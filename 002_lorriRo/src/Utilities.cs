@@ -35,7 +35,7 @@ namespace lorriRo
     #region Text and Data translation Routines
     ////////////////////////////////////////////////////////////////////////////
 
-    public static string AsStringOrEmpty(object ob)
+    public static string AsStringOrEmpty(this object ob)
     {
       return ob as string ?? "";
     }
@@ -115,7 +115,7 @@ namespace lorriRo
 
     ////////////////////////////////////////////////////////////////////////////
 
-    public static int AsIntDB(object ob)
+    public static int AsIntDB(this object ob)
     {
       // Boxed Int64 values are narrowed with an unchecked cast, so values outside the int range
       // wrap.
