@@ -474,7 +474,7 @@ namespace lorriRo
         public abstract System.Drawing.Point AbsMousePosition { get; }
         public abstract System.Drawing.Point MousePosition { get; }
 
-        public abstract void RunExternalProcess(string spanProcessFilename, string spawnProcessCommandLineArgs);
+        public abstract void RunExternalProcess(string spanProcessFilename, string spawnProcessCommandLineArgs = null);
         public abstract void RestartApplication();
         public abstract void ExitApplication(string spawnProcessFilename = null, string spawnProcessCommandLineArgs = null);
 

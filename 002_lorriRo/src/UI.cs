@@ -209,7 +209,7 @@ namespace lorriRo
 		}
 		
 		//=================================================================================
-		public void ShowContextOptions(Coordinate coord, object focusItem, bool isOnRouteLine, bool allowSearch = false,
+		public void ShowContextOptions(Coordinate coord, object focusItem, bool isOnRouteLine = false, bool allowSearch = false,
 			bool isMapClick = false)
 		{
 			if (AviationMap.Instance.MapModeType == AviationMap.ModeType.Preview)

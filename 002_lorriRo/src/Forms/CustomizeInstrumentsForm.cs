@@ -48,7 +48,7 @@ namespace lorriRo.Forms
         }
 
         public CustomizeInstrumentsForm(InstrumentType? autoAdd)
-            : base(CurrentState.AppForm, noShader: false)
+            : base(CurrentState.AppForm, false)
         {
             _autoAdd = autoAdd;
             OnConstruct();

@@ -52,7 +52,7 @@ namespace lorriRo.Forms
     Action<iControl, bool> _textChangedHandler = null;
 
     protected EditTextBoxKeyboard(IForm owner, string labelText, iTextBox tb, Action<iControl, bool> textChangedHandler)
-      : base(owner, isAutoCalcParentControls: true)
+      : base(owner, true)
     {
       this._lblText = labelText;
       this._srcTextBox = tb;

@@ -52,7 +52,7 @@ namespace lorriRo.Forms
 		//---------------------------------------------------------------
 		#region Constructor
 
-		protected WBProfileStationForm( IForm owner, WBProfile.Station moment, bool isNew, bool isJetA ) : base( owner, modal:true )
+		protected WBProfileStationForm( IForm owner, WBProfile.Station moment, bool isNew, bool isJetA ) : base( owner, true )
 		{
 			_station = moment;
 			_isNew = isNew;
