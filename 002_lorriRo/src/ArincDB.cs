@@ -2844,7 +2844,7 @@ namespace lorriRo
 						}
 						else
 						{
-							Log.Assert(this.FixID.Value != path.Procedure.AirportId.Value);
+							Log.Assert(this.FixID.Value != path.Procedure.AirportId.Value, "Procedure fix is the airport itself: {0}", this.FixID);
 						}
 					}
 				}
@@ -3954,7 +3954,7 @@ namespace lorriRo
 				} while (wp != null);
 				return (false);
 			}
-			public void ReloadWithDefaultPath(bool keepExit)
+			public void ReloadWithDefaultPath(bool keepExit = false)
 			{
 				if (this.IsLoadedToFlightPlan && (this.FirstWaypoint != null))
 				{
@@ -4423,7 +4423,7 @@ namespace lorriRo
 			{
 				UnloadFromFlightPlan(reason, this.FirstWaypoint, null, updateRoute);
 			}
-            public void UnloadFromFlightPlan(string reason, Waypoint firstWaypointToRemove, AirwayDef.Header unloadToIntersection, bool updateRoute)
+            public void UnloadFromFlightPlan(string reason, Waypoint firstWaypointToRemove, AirwayDef.Header unloadToIntersection, bool updateRoute = true)
             {
                 if (this.IsLoadedToFlightPlan)
                 {

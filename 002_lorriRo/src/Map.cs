@@ -2,6 +2,9 @@ using System.Drawing;
 using lorriRo.MapLayers;
 using SkiaSharp;
 using System.Text;
+using Point = System.Drawing.Point;
+using Rectangle = System.Drawing.Rectangle;
+using Size = System.Drawing.Size;
 
 namespace lorriRo;
 

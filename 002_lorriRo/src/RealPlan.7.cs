@@ -10,6 +10,8 @@ using System.Linq;
 using System.Runtime;
 using System.Runtime.InteropServices;
 using static lorriRo.RealPlan;
+using Point = System.Drawing.Point;
+using Rectangle = System.Drawing.Rectangle;
 using static System.Collections.Specialized.BitVector32;
 #pragma warning disable CA1416 // Validate platform compatibility
 #pragma warning disable CA1034 // Nested types should not be visible
@@ -50,7 +52,7 @@ namespace lorriRo
 				int nextIndex = _SetIndex(startIndex + 1);
 				Vertex startPt = s_shape._Points[startIndex];
 				Vertex nextPt = s_shape._Points[nextIndex];
-				MathUtil.DistanceFromLineCalculator dflc = new(startPt.Location, nextPt.Location, Coordinate1.FromDegrees(1));
+				MathUtil.DistanceFromLineCalculator dflc = new(startPt.Location, nextPt.Location, Coordinate1.FromDegrees(1), false);
 				Vertex pt1 = nextPt; 
 				Vertex pt2 = null;
 				bool isRightSideNeg = false;

@@ -49,7 +49,7 @@ namespace lorriRo.Application
             pic.Size = size;
             if (!_mapButtons.Contains(pic))
                 _mapButtons.Add(pic);
-            CurrentState.AviationMap.AddMapControl(name, pic, setAutoscale: true);
+            CurrentState.AviationMap.AddMapControl(name, pic, true);
         }
         #endregion
 
@@ -231,7 +231,7 @@ namespace lorriRo.Application
                         // previous waypoint to the next one, are added with relevance divided by
                         // 16 (>>= 4). This ranks them below airways found at the drop point
                         // itself.
-                        var moreAirways = Find.AirwaysByText(null, prevWaypoint.Location, coord, lenientAirwayRadius, isSource: true);
+                        var moreAirways = Find.AirwaysByText(null, prevWaypoint.Location, coord, lenientAirwayRadius, true);
                         foreach (AirwayDef.SearchResult sr in moreAirways)
                             sr.Relevance >>= 4;
                         bool sorted = _AddMoreAirways(moreAirways, airways);

@@ -7,13 +7,14 @@ using System.Linq;
 using SkiaSharp;
 using lorriRo.SKExtensions;
 using static lorriRo.GPS;
+using static lorriRo.Map;
 
 namespace lorriRo.MapLayers
 {
 	/// <summary>
 	/// A VectorLayer of lines.	
 	/// </summary>
-	public class LinesLayer : VectorLayer
+	public class LinesLayer : Map.VectorLayer
 	{
 		public enum DebugMode
 		{
