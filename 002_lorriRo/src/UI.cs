@@ -137,14 +137,18 @@ namespace lorriRo
 		}
 
 		//=================================================================================
+		/// <summary>
+		/// Text typed on the keyboard form. twoLines gives a text box that takes more than one
+		/// line.
+		/// </summary>
 		public string GetKeyboardStringInput(IForm parentForm, string caption,
-			string doneBtnText, string defaultValue, int minLength, int maxLength, bool isAllCaps = false)
+			string doneBtnText, string defaultValue, int minLength, int maxLength, bool isAllCaps = false, bool twoLines = false)
 		{
 			
 				var wasCancelled = false;
 				string ret = null;
 					var kb = KeyboardForm.GetInput(parentForm, caption, doneBtnText, defaultValue, minLength, isAllCaps, maxLength,
-							KeyboardMode.Normal, out wasCancelled);
+							twoLines ? KeyboardMode.MultiLineText : KeyboardMode.Normal, out wasCancelled);
 					ret = kb;
 			
 			return ret;

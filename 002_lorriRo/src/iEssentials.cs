@@ -138,7 +138,7 @@ namespace lorriRo
         /// Returns (null, null) when the user cancels; otherwise the caller owns the opened stream
         /// and must dispose it.
         /// </summary>
-        public static async Task<(System.IO.Stream, string)> FilePicker_Pick(string caption)
+        public static async Task<(System.IO.Stream fileStream, string fileName)> FilePicker_Pick(string caption)
         {
             var result = await Microsoft.Maui.Storage.FilePicker.PickAsync(new Microsoft.Maui.Storage.PickOptions() { PickerTitle = caption });
 

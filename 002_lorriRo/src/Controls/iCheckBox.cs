@@ -13,7 +13,7 @@ namespace lorriRo.Controls
     /// </summary>
     internal class iCheckBox : iControl
     {
-        public iCheckBox(string text, Rectangle rect) : this(text, null, rect, "")
+        public iCheckBox(string text, Rectangle area) : this(text, null, area, "")
         {
         }
 

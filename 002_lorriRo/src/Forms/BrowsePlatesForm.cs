@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using Rect = System.Drawing.Rectangle;
 using System.Linq;
 using SDT = SkiaSharp;
 
@@ -1087,8 +1088,7 @@ namespace lorriRo.Forms
             {
                 if (!_isFullScreenMode)
                 {
-                    var mode = lorriRo.Application.MapModeController;
-                    mode.SetMode("PlateOptsform-EnsureFSMM", AviationMap.ModeType.Preview);
+                    lorriRo.Application.MapModeController.SetMode("PlateOptsform-EnsureFSMM", AviationMap.ModeType.Preview);
                     AviationMap.Instance.Rotation = Angle.Zero;
                     _QueueFitPreviewToScreen();
                 }

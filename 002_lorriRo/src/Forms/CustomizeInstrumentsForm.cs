@@ -757,8 +757,8 @@ namespace lorriRo.Forms
                 // Highlights the third button, while "Save as New" is passed as button2.
                 iMessageBox.HighlightButtonIndex = 2;
                 var answer = MessageBox.ShowModal(this, "Save changes to the Current Layout '" + group.Name + "', or save to a New Layout?",
-                    "Save Options - " + group.Name, iMessageBox.Buttons.YesNo, location: iMessageBox.Location.Center,
-                    button1: "Save Current", button2: "Save as New", button3: null);
+                    "Save Options - " + group.Name, iMessageBox.Buttons.YesNo, preferredLocation: iMessageBox.Location.Center,
+                    button1Text: "Save Current", button2Text: "Save as New", button0Text: null);
 
                 // Any answer other than Yes, including a dismissed dialog, goes to "Save as New".
                 if (answer == iDialogResult.Yes)

@@ -77,7 +77,7 @@ namespace lorriRo.Forms
 
 
             public RowControl(int index, bool isMultiEntry, NavDB.GeoSearchable item, string prefix, int textIndent, int resultIndex, Rectangle rect)
-                : base("", rect, textCorner: 50 + textIndent)
+                : base("", rect, align: 50 + textIndent)
             {
                 IsMultiEntryMode = isMultiEntry;
                 Item = item;

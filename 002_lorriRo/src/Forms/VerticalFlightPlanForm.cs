@@ -925,7 +925,7 @@ namespace lorriRo.Forms
     {
       Close();
       if (this.ShowFlightPlanOnClose & allowShowFPF)
-        UI.Instance.ShowFlightPlanForm(fromOtherForm: false);
+        UI.Instance.ShowFlightPlanForm(false);
       else
         VerticalFlightPlanForm.RestoreMapWeatherMode();
     }
@@ -934,7 +934,7 @@ namespace lorriRo.Forms
     {
       if (base.HandleBackButton())
       {
-        UI.Instance.ShowFlightPlanForm(fromOtherForm: false);
+        UI.Instance.ShowFlightPlanForm(false);
         return true;
       }
       return false;
@@ -986,7 +986,7 @@ namespace lorriRo.Forms
         if (iMessageBox.ShowModal(this,
           "Do you want to clear all altitudes from this flight plan and close the Altitude Planning form?\n\n(Altitudes will be restored if you select 'Altitude Planning' again.)",
           "Clear All Altitudes?", iMessageBox.Buttons.YesNo,
-          buttonYesText: "Clear Altitudes", buttonNoText: "Keep Altitudes")
+          yesText: "Clear Altitudes", noText: "Keep Altitudes")
         == lorriRo.iDialogResult.Yes)
         { // If you want to clear altitude inheritance & simple altitude mode, we assume you wish to close the menu
           resetToSimpleMode = true;
