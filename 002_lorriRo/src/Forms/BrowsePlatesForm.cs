@@ -897,7 +897,7 @@ namespace lorriRo.Forms
 
             RouteLayer.ShowRouteAltitudes = false;
 
-            CurrentState.App.GoBackToMapMode();
+            CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer, false);
 
             if (_chkLoaded != null && _chkLoaded.Checked)
             {
@@ -1040,7 +1040,7 @@ namespace lorriRo.Forms
             {
                 Platform.Instance.ExecuteOnNextTick(() =>
                 {
-                    CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer);
+                    CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer, false);
                 });
             }
         }
