@@ -2719,7 +2719,7 @@ namespace lorriRo.Forms
                 if (SearchResultsView.Instance != null)
                     Form.Close();
                 if (Form.SelectedAirport.IsValid)
-                    UI.Instance.DisplayAirportInfo(Form.SelectedAirport, isOnRouteLine: false, allowForward: true);
+                    UI.Instance.DisplayAirportInfo(Form.SelectedAirport);
             }
 
 
