@@ -31,7 +31,7 @@ namespace lorriRo
         public static Location? NextLocation = null;
 
 
-        public static iDialogResult ShowModal(IForm parent, string msg, string caption)
+        public static iDialogResult ShowModal(IForm parent, string msg, string caption = "")
         {
             return ShowModal(parent, msg, caption, Buttons.OK);
         }

@@ -432,7 +432,7 @@ namespace lorriRo.Application
       string caption;
       if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.NotConnected)
       {
-        if (CurrentState.Settings.SelectedWifiDevice == Settings.Wifi.Brand.None_Device)
+        if (CurrentState.Settings.SelectedWifiDevice == Settings.Wifi.Brand.None)
         {
           caption = "Off";
         }
