@@ -407,8 +407,8 @@ namespace lorriRo
 		/// <summary>
 		/// Show the Plate Browser without a specific waypoint we sprung from (e.g. we clicked on an airport directly on the map).
 		/// </summary>
-		public void ShowPlateBrowser(Airport.Header airport, Charts.Type chartType, Charts.FileSet chart, bool autoLoadDefault,
-			bool returnToPlatesOverview)
+		public void ShowPlateBrowser(Airport.Header airport, Charts.Type chartType, Charts.FileSet chart, bool autoLoadDefault = false,
+			bool returnToPlatesOverview = false)
 		{
 			this.ShowPlateBrowser(airport, null, chartType, chart, autoLoadDefault, returnToPlatesOverview);
 		}

@@ -1007,7 +1007,7 @@ namespace lorriRo.Forms
         this.Route.Rebuild();
 
         if (isSimpleMode)
-          this.Route.Plan.EnsureReasonableAltitude(forceSet: true);
+          this.Route.Plan.EnsureReasonableAltitude(forced: true);
         this.Route.DoFullAnalysisNextTime = true;
         this.Route.UpdateRouteData();
       }
@@ -1105,7 +1105,7 @@ namespace lorriRo.Forms
       }
       // |= keeps the flag once any call has filled in a default altitude, until a user edit clears
       // it.
-      _wasDefaultAltitudeSet |= Route.Plan.EnsureReasonableAltitude(forceSet: false);
+      _wasDefaultAltitudeSet |= Route.Plan.EnsureReasonableAltitude(forced: false);
     }
 
     /// <summary>

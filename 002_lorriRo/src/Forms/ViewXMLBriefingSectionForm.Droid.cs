@@ -71,7 +71,7 @@ namespace lorriRo.Forms
 			// This reserves room under the scroll panel for the back button plus 15 px of margin.
 			int mainHeight = this.Height - btnPadY - 15 - iButton.StandardHeight;
 			this.MainScrollPanel = new ScrollablePanel(this, 2, this._titleBar.Height + 2,
-				this.Width - 4, mainHeight, isFlat: true);
+				this.Width - 4, mainHeight);
 			
 			_PopulateContent();
 
@@ -341,8 +341,8 @@ namespace lorriRo.Forms
 				Rectangle destRect = new Rectangle(0, 0, destImg.Width, destImg.Height);
 
 				if (rotate) {
-					Point srcCtr = new Rectangle(new Point(0, 0), srcImg.Size).CenterPoint();
-					Point destCtr = new Rectangle(new Point(0, 0), destImg.Size).CenterPoint();
+					Point srcCtr = new Point(srcImg.Width / 2, srcImg.Height / 2);
+					Point destCtr = new Point(destImg.Width / 2, destImg.Height / 2);
 					ImageUtility.RotateFromToIntAccHelper16BitAreaMappedZoom(
 					srcPtr,
 					srcImg.Size.Width, srcImg.Size.Height,
