@@ -59,11 +59,6 @@ namespace lorriRo
             return Constants.ImagesDir + (value ? "CheckBox_Checked.png" : "CheckBox_UnChecked.png");
         }
 
-        public static string GetRadioImage(bool value)
-        {
-            return Constants.ImagesDir + (value ? "Radio_Selected.png" : "Radio_UnSelected.png");
-        }
-
         /// <summary>
         /// How many rows of the given height (0 for the standard row) fit one column under the
         /// header on this screen.
@@ -171,14 +166,11 @@ namespace lorriRo
         /// </summary>
         public bool DefaultDeferredClickHandling { get; set; }
 
-        /// <summary>Set to keep forms that do not belong to the menu from closing it.</summary>
-        public bool SuppressIrrelevantForms { get; set; }
-
-        public string CancelButtonText
-        {
-            get { return _form.CancelButtonText; }
-            set { _form.CancelButtonText = value; }
-        }
+        /// <summary>
+        /// Callers clear this for menus that must leave the other open forms alone. Showing a
+        /// menu closes no other form here (only an earlier popup), so nothing else reads it.
+        /// </summary>
+        public bool SuppressIrrelevantForms { get; set; } = true;
 
         #endregion
 
@@ -206,7 +198,7 @@ namespace lorriRo
 
         public string RadioImage(bool value)
         {
-            return GetRadioImage(value);
+            return Constants.ImagesDir + (value ? "Radio_Selected.png" : "Radio_UnSelected.png");
         }
 
         public string GetItemText(int index)
@@ -246,11 +238,6 @@ namespace lorriRo
                 handler = (clickCoord, clickPoint, itemTag) => callback(clickCoord, clickPoint, (T1)itemTag, tag2);
             _form.AddItem(text, iconFilename, tag1, handler, icon2);
             return this;
-        }
-
-        public void AddSectionHeader(string text)
-        {
-            _form.AddSectionHeader(text);
         }
 
         public void HighlightLastItem()
