@@ -172,6 +172,13 @@ namespace lorriRo
         /// </summary>
         public bool SuppressIrrelevantForms { get; set; } = true;
 
+        /// <summary>Caption of the row that closes the menu without a choice ("Close" unless set).</summary>
+        public string CancelButtonText
+        {
+            get { return _form.CancelButtonText; }
+            set { _form.CancelButtonText = value; }
+        }
+
         #endregion
 
         #region items
