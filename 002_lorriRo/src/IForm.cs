@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Drawing;
 
@@ -24,7 +23,6 @@ namespace lorriRo
         int Width { get; set; }
         int Height { get; set; }
         Size Size { get; set; }
-        Size ClientSize { get; set; }
         bool TopMost { get; set; }
 
         /// <summary>Forms kept above this one while it is shown.</summary>
@@ -33,23 +31,12 @@ namespace lorriRo
         bool Show();
         bool Show(IForm parent);
         iDialogResult ShowDialog();
-        void Hide();
         void Close();
-        void Refresh();
         void Invalidate();
 
         void CenterChildForm(IForm child);
-        void CenterAndMaximizeChildForm(IForm child);
 
-        bool InvokeRequired { get; }
-        object Invoke(string reason, Delegate method);
-        Point PointToClient(Point screenPoint);
-
-        /// <summary>Asks the form to close as if cancelled; false when it refuses.</summary>
-        bool RequestCancel();
-
-        /// <summary>Remote control input: a key, the OK button, a cursor move. True when handled.</summary>
-        bool HandleRemoteKeyInput(iKeys key);
+        /// <summary>Remote control input: the OK button, a cursor move. True when handled.</summary>
         bool RemoteOK();
         bool RemoteCursor(int direction);
 
