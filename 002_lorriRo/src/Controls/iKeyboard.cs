@@ -41,6 +41,13 @@ namespace lorriRo.Controls
 			return Flags.ToString();
 		}
 
+		/// <summary>
+		/// Line counts: one line, or more than one. Where a form passes one as the minimum length
+		/// of the text, an entry needs at least that many characters.
+		/// </summary>
+		public const int Singleline = 1;
+		public const int Multiline = 2;
+
 		static public KeyboardMode _None = new KeyboardMode(ModeFlags._None);
 		static public KeyboardMode NumericOnly = new KeyboardMode(ModeFlags.NumericOnly);
 		static public KeyboardMode Normal = new KeyboardMode(ModeFlags.Normal);
