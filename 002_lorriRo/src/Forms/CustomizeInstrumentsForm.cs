@@ -72,7 +72,7 @@ namespace lorriRo.Forms
             // msgBoxSize falls back to the screen size.
             var loc = new Point((msgBoxSize.Width - size.Width) / 2, Owner.Height - size.Height - minPadForTouch);
 
-            ConfigureMoveableDialog(loc.X, loc.Y, _buttonWidth, _buttonHeight, "Instrument Setup", verticalCenter: false);
+            ConfigureMoveableDialog(loc.X, loc.Y, _buttonWidth, _buttonHeight, "Instrument Setup");
 
             int xpad1 = 9;
             int btnWidth = Constants.IsCompactLayout ? 106 : 190;
