@@ -2739,7 +2739,7 @@ namespace lorriRo.Forms
                     }
                     else
                     {
-                        UI.Instance.ShowContextOptions(Item.ObjectLocation, "nav", includeWaypoints: false);
+                        UI.Instance.ShowContextOptions(Item.ObjectLocation, "nav");
                     }
                     return;
                 }

@@ -791,8 +791,7 @@ namespace lorriRo.Forms
         Route.IsSelectedWaypointFocused = true;
         this._CenterOnCurrentWaypoint();
         this._OnWaypointIndexSet();
-        UI.Instance.ShowContextOptions(CurrentWaypoint.Location, CurrentWaypoint,
-          appendToParentRouteNamePath: false);
+        UI.Instance.ShowContextOptions(CurrentWaypoint.Location, CurrentWaypoint);
       }
     }
 
@@ -2501,7 +2500,7 @@ namespace lorriRo.Forms
       iColor clrText = iColors.Orange_Lightest;
       {
         iFont.Drawing.DrawTextOutlined(txt, fi, s_Renderer_Image, clrText, iColors.Black, x3, yH,
-          outlineWidth: 1, opacityText: 1f);
+          outlineWidth: 1);
 
       }
       // The next time label must start at least 5 px after this one.
