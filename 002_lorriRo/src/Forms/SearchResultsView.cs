@@ -1203,7 +1203,7 @@ namespace lorriRo.Forms
         /// </summary>
         protected static bool _MatchFuelType(AirportInfo ai, AircraftProfile acp)
         {
-            if (acp.FuelType == AircraftProfile.FuelTypeOption.Default_100LL)
+            if (acp.FuelType == AircraftProfile.FuelTypeOption.Avgas)
             {
                 return ai.HasFuel100LL;
             }
@@ -2383,7 +2383,7 @@ namespace lorriRo.Forms
 
             private iCheckBox _AddCheckBox(IControlParent parent, string text, Rectangle area, bool isChecked)
             {
-                iCheckBox ret = parent.AddControl(new iCheckBox(text: text, rect: area));
+                iCheckBox ret = parent.AddControl(new iCheckBox(text: text, area: area));
                 if (isChecked)
                 {
                     ret.Checked = isChecked;
@@ -2420,7 +2420,7 @@ namespace lorriRo.Forms
 
                 if (prevFlags != CurrentState.PersistentState.AirportSearchFilterFlags)
                 {
-                    CurrentState.PersistentState.SaveIfNeeded(saveNow: true);
+                    CurrentState.PersistentState.SaveIfNeeded(writeOut: true);
                     return true;
                 }
                 return false;
@@ -2739,7 +2739,7 @@ namespace lorriRo.Forms
                     }
                     else
                     {
-                        UI.Instance.ShowContextOptions(Item.ObjectLocation, "nav", isOnRouteLine: false);
+                        UI.Instance.ShowContextOptions(Item.ObjectLocation, "nav");
                     }
                     return;
                 }

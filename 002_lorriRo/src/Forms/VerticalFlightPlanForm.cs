@@ -703,7 +703,7 @@ namespace lorriRo.Forms
           }
           Route.UpdateRouteData();
           if (_waypointIndex != 0 && Route.Count > 0)
-            Route.SetSelectedIndex(0, isFocused: false);
+            Route.SetSelectedIndex(0, updateRouteData: false);
         }
         FlightPlan.RaiseChangedEvent(new FlightPlan.ChangeEvent(FlightPlan.ChangeEventType.Edited, null));
       }
@@ -791,8 +791,7 @@ namespace lorriRo.Forms
         Route.IsSelectedWaypointFocused = true;
         this._CenterOnCurrentWaypoint();
         this._OnWaypointIndexSet();
-        UI.Instance.ShowContextOptions(CurrentWaypoint.Location, CurrentWaypoint,
-          isOnRouteLine: false);
+        UI.Instance.ShowContextOptions(CurrentWaypoint.Location, CurrentWaypoint);
       }
     }
 
@@ -811,7 +810,7 @@ namespace lorriRo.Forms
         {
           _ignoreNextSelectedIndexChangedEvent = true; // Avoid redundancy
           if (route.Contains(CurrentWaypoint) && CurrentWaypoint.Index > 0)
-            route.SetSelectedIndex(CurrentWaypoint.Index - 1, isFocused: false);
+            route.SetSelectedIndex(CurrentWaypoint.Index - 1, updateRouteData: false);
           else
             route.SelectedIndex = CurrentWaypoint.Index - 1;
         }
@@ -925,7 +924,7 @@ namespace lorriRo.Forms
     {
       Close();
       if (this.ShowFlightPlanOnClose & allowShowFPF)
-        UI.Instance.ShowFlightPlanForm(wasManuallySelected: false);
+        UI.Instance.ShowFlightPlanForm(false);
       else
         VerticalFlightPlanForm.RestoreMapWeatherMode();
     }
@@ -934,7 +933,7 @@ namespace lorriRo.Forms
     {
       if (base.HandleBackButton())
       {
-        UI.Instance.ShowFlightPlanForm(wasManuallySelected: false);
+        UI.Instance.ShowFlightPlanForm(false);
         return true;
       }
       return false;
@@ -1156,7 +1155,7 @@ namespace lorriRo.Forms
         return;
       this._waypointIndex = CurrentWaypoint.Index - 1;
 
-      this.FlightPlan.Route.GetInheritedWaypointAltitude(CurrentWaypoint, checkBothDirections: true);
+      this.FlightPlan.Route.GetInheritedWaypointAltitude(CurrentWaypoint, updateTargetAltitudes: true);
       this._wereAllAltitudesNull = this.FlightPlan.Route.AreAllAltitudesNull();
       this.Invalidate();
     }
@@ -1221,7 +1220,7 @@ namespace lorriRo.Forms
       }
       else
       {
-        Waypoint inheritedWaypoint = Route.GetInheritedWaypointAltitude(currentWaypoint, checkBothDirections: true);
+        Waypoint inheritedWaypoint = Route.GetInheritedWaypointAltitude(currentWaypoint, updateTargetAltitudes: true);
         if (inheritedWaypoint != null)
         {
           // Setting the same altitude as the one inherited clears the explicit target on this
@@ -2188,10 +2187,10 @@ namespace lorriRo.Forms
       // The order of these steps sets the layers. Sky goes first, then clouds behind the route,
       // then clouds in front of it, then the route, winds and labels.
       s_Renderer.RenderSky();
-      wx.RenderClouds(opaque: true);
+      wx.RenderClouds(beforeRoute: true);
       Action drawRoute;
       _DrawRoute(_isIncrementButtonHeld, out drawRoute);
-      wx.RenderClouds(opaque: false);
+      wx.RenderClouds(beforeRoute: false);
       drawRoute.Invoke();
       wx.RenderWinds();
       wx.DrawFR();
@@ -2501,7 +2500,7 @@ namespace lorriRo.Forms
       iColor clrText = iColors.Orange_Lightest;
       {
         iFont.Drawing.DrawTextOutlined(txt, fi, s_Renderer_Image, clrText, iColors.Black, x3, yH,
-          borderThickness: 1, renderScale: 1f);
+          outlineWidth: 1);
 
       }
       // The next time label must start at least 5 px after this one.
