@@ -69,8 +69,8 @@ namespace lorriRo
                     return FFPCompatibility.ExactMatch;
                 }
 
-                if (FiledPlan.Naming.SplitFilenameBase(baseName1, out var name1) &&
-                    FiledPlan.Naming.SplitFilenameBase(baseName2, out var name2)
+                if (FiledPlan.Naming.SplitFilenameBase(baseName1, out (string date, string speed, string routeEtc, string crc, string ifr) name1) &&
+                    FiledPlan.Naming.SplitFilenameBase(baseName2, out (string date, string speed, string routeEtc, string crc, string ifr) name2)
                 )
                 {
                     if (name1.crc != name2.crc)

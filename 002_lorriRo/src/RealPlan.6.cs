@@ -37,7 +37,7 @@ namespace lorriRo
             {
                 var rp = RealPlan.ActiveInstance;
                 // Make sure we stay within bounds
-                index = index.Clamp(0, HydroBlobSet.Length - 1);
+                index = MathUtil.Clamp(index, 0, HydroBlobSet.Length - 1);
                 var db = HydroBlobSet[index];
                 // Each database is opened once on first use and cached for the life of the
                 // process.

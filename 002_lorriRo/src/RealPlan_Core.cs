@@ -28,8 +28,8 @@ namespace lorriRo
         #region Consts and ReadOnly
         #region First-level Local members
         private static readonly int[] s_GuessCountTable = { 3, 3, 2, 1, 1, 1 };
-        private static ElevationMap s_elev0 = Elevations.ElevationService.Instance.GetOrCreateMap(0);
-        private static ElevationMap s_elev3 = Elevations.ElevationService.Instance.GetOrCreateMap(3);
+        private static ElevationMap s_elev0 = Elevations.ElevationService.Instance.GetOrCreateMap(0, false);
+        private static ElevationMap s_elev3 = Elevations.ElevationService.Instance.GetOrCreateMap(3, false);
         private const bool _DBG_EndPoint = false;
 
         private static iBrush s_DefaultControlBackground = iBrush.Create(new iColor(iColors.White, iColors.Gray_Darker3));
@@ -312,8 +312,8 @@ namespace lorriRo
         public static System.Threading.Thread FindAsync(Waypoint startWP, Waypoint endWP, bool useWinds, double hrsAhead, Action<bool, FlightPlan, FlightPlan, Time, int, Time> onDone)
         {
             // The elevation maps are refetched on each run rather than kept from static init.
-            s_elev0 = Elevations.ElevationService.Instance.GetOrCreateMap(0);
-            s_elev3 = Elevations.ElevationService.Instance.GetOrCreateMap(3);
+            s_elev0 = Elevations.ElevationService.Instance.GetOrCreateMap(0, false);
+            s_elev3 = Elevations.ElevationService.Instance.GetOrCreateMap(3, false);
 
             // An earlier search is signalled to stop, then given up to 40 x 100 ms = 4 s to clear
             // s_FindThread itself before Abort is used.

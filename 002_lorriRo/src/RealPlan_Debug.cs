@@ -12,7 +12,6 @@ using static lorriRo.RealPlan;
 
 namespace lorriRo
 {
-    using Database = lorriRo.Winds.Database;
     public partial class RealPlan
     {
         internal partial class SettingsForm : iForm
@@ -71,7 +70,7 @@ namespace lorriRo
 
             void _SetSliderTimerIndexToClosestIndex()
             {
-                SliderTime.SelectionIndex = Database.Instance.FindClosestTimeIndex(CurrentState.FlightPlan.Route.StartMinutesOffsetFromWindsForecast, SliderTime.Values);
+                SliderTime.SelectionIndex = Winds.Database.Instance.FindClosestTimeIndex(CurrentState.FlightPlan.Route.StartMinutesOffsetFromWindsForecast, SliderTime.Values);
             }
 
             protected override void Dispose(bool disposing)

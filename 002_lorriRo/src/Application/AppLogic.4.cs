@@ -13,6 +13,7 @@ using lorriRo.MapLayers;
 using static lorriRo.NavDB;
 using static lorriRo.Utilities;
 using SkiaSharp;
+using File = System.IO.File;
 
 namespace lorriRo.Application
 {

@@ -121,7 +121,7 @@ namespace lorriRo.Application
             {
                 // The plate's screen coverage is scaled by the base image zoom. 0 means no plate
                 // is visible.
-                return (cl.ScreenCoverageRatio * AviationMap.Instance.ImageManager.BaseZoom);
+                return (float)(cl.ScreenCoverageRatio * AviationMap.Instance.ImageManager.BaseZoom);
             }
             return 0.0f;
         }

@@ -75,7 +75,7 @@ namespace lorriRo.Application
 			// that call.
 			if (CurrentState.FlightPlan != null && CurrentState.FlightPlan.Route != null)
 			{
-				CurrentState.FlightData.UpdateFlightPlanStats(refreshData: true);
+				CurrentState.FlightData.UpdateFlightPlanStats(true);
 
 				// With no waypoint near the tap, or with the tap on a route leg, only add or
 				// insert is offered.

@@ -216,6 +216,9 @@ namespace System.Data.SqlServerCe
     {
         public string CommandText;
 
+        /// <summary> The values the command's @names stand for. </summary>
+        public SqlCeParameterCollection Parameters { get; } = new SqlCeParameterCollection();
+
         public SqlCeDataReader ExecuteReader()
         {
             return new SqlCeDataReader();
@@ -227,6 +230,14 @@ namespace System.Data.SqlServerCe
 
         public void ExecuteNonQuery()
         {
+        }
+    }
+
+    public class SqlCeParameterCollection : Dictionary<string, object>
+    {
+        public void AddWithValue(string parameterName, object value)
+        {
+            this[parameterName] = value;
         }
     }
 

@@ -12,6 +12,7 @@ using System.Text;
 using lorriRo.Licensing;
 using lorriRo.Updating.Components.ZippedRegion;
 using static lorriRo.Platform;
+using lorriRo.Database;
 
 
 namespace lorriRo.Updating
