@@ -145,7 +145,7 @@ namespace lorriRo
                 }
 
                 iMessageBox.ShowModal(
-                    owner: null,
+                    parent: null,
                     $"iFly's attempt to obtain a Briefing because:\n\n  {message}\n\n" +
                         "Please rectify this issue and try again.",
                     "Briefing attempt Failed.");
