@@ -719,7 +719,7 @@ namespace lorriRo
                 _isTooLateForAmends = false;
                 _state = FiledPlanState.NeverFiled;
 
-                SetFilenameBase("ClearOnCreated");
+                SetFilenameBase("ClearOnCreated", null);
                 Filepath = null;
                 FileTime = null;
                 ActivationTime = null;
@@ -816,8 +816,8 @@ namespace lorriRo
                     Destination = startAndEnd.Item2;
                     Route = FiledPlan.RouteBuilder.GetIntermediateRouteDescription(
                                 fp,
-                                point: ref startAndEnd.Item3,
-                                excludeDepartureAndDestination: false);
+                                ref startAndEnd.Item3,
+                                false);
 
                     time = startAndEnd.Item3.TimeOffsetFromStart.ToHours();
                 }
@@ -1117,7 +1117,7 @@ namespace lorriRo
                     if (!isValidforExport)
                     {
                         ShowMessageBoxForInvalidAircraftID("FILE", id, validity);
-                        AircraftProfile.UI.HandleNoAircraft();
+                        AircraftProfile.UI.HandleNoAircraft(null, null);
                         return false;
                     }
 

@@ -1070,7 +1070,7 @@ namespace lorriRo.Application
         {
             if (Manifest.WxBaseURL == null)
             {
-                Manifest.RetryInternetConnection();
+                Manifest.RetryInternetConnection(null);
                 // 3 sec delay
                 for (int i = 0; i < 12; i++)
                 {
