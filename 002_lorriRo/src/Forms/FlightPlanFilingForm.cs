@@ -15,6 +15,15 @@ namespace lorriRo.Forms
         public static FlightPlanFilingForm ActiveInstance { get; private set; }
 
         /// <summary>
+        /// What the form is opened for, passed as its int in the leg argument of ShowDialogAsync.
+        /// </summary>
+        public enum Mode
+        {
+            /// <summary> Showing an active filed plan whose time has run out. </summary>
+            ViewExpiredActive,
+        }
+
+        /// <summary>
         /// Defers the modal dialog to the next UI tick, so a caller that is itself closing a form
         /// can finish before this one opens.
         /// </summary>
