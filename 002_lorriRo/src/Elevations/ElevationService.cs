@@ -20,7 +20,7 @@ namespace lorriRo.Elevations
 
     public void ResetMaps() { _mapsLoaded = new bool[DetailLevelCount]; }
 
-    public ElevationMap GetOrCreateMap(int detailLevel, bool isFiltered)
+    public ElevationMap GetOrCreateMap(int detailLevel, bool isFiltered = false)
     {
       // Out-of-range levels are clamped rather than rejected, so callers can pass a computed level
       // without checking it first.
