@@ -24,14 +24,28 @@ namespace lorriRo
 
             public bool IsAnimating { get; private set; }
 
-            public bool IsCompleted { get; set; }
+            private bool _isCompleted;
+
+            /// <summary>
+            /// True once the hold has lasted HoldMilliseconds; the time is checked on every read
+            /// as well as on every frame, so the hold completes even when no frame is drawn.
+            /// </summary>
+            public bool IsCompleted
+            {
+                get
+                {
+                    _CheckCompleted();
+                    return _isCompleted;
+                }
+                set { _isCompleted = value; }
+            }
 
             public void StartAnimation(int x, int y)
             {
                 _x = x;
                 _y = y;
                 _startTime = Time.ApplicationTime;
-                IsCompleted = false;
+                _isCompleted = false;
                 IsAnimating = true;
                 AviationMap.Instance?.ImageManager?.SetDirty("TapHoldStart");
             }
@@ -55,13 +69,9 @@ namespace lorriRo
                 if (!IsAnimating)
                     return false;
 
+                _CheckCompleted();
                 long elapsed = (Time.ApplicationTime - _startTime).Milliseconds;
                 float progress = Math.Min(1f, Math.Max(0f, elapsed / (float)HoldMilliseconds));
-                if (progress >= 1f && !IsCompleted)
-                {
-                    IsCompleted = true;
-                    TapHoldComplete?.Invoke(_x, _y);
-                }
 
                 var canvas = AviationMap.Instance.ImageManager.MergedImageG.Canvas;
                 float radius = Constants.IsCompactLayout ? 30f : 40f;
@@ -70,10 +80,24 @@ namespace lorriRo
                 {
                     paint.Color = new SKColor(0, 0, 0, 96);
                     canvas.DrawOval(oval, paint);
-                    paint.Color = IsCompleted ? SKColors.LimeGreen : SKColors.Yellow;
+                    paint.Color = _isCompleted ? SKColors.LimeGreen : SKColors.Yellow;
                     canvas.DrawArc(oval, -90f, 360f * progress, false, paint);
                 }
-                return !IsCompleted;
+                return !_isCompleted;
+            }
+
+            /// <summary>
+            /// Completes a running hold whose time is up and raises TapHoldComplete once.
+            /// </summary>
+            private void _CheckCompleted()
+            {
+                if (!IsAnimating || _isCompleted)
+                    return;
+                if ((Time.ApplicationTime - _startTime).Milliseconds >= HoldMilliseconds)
+                {
+                    _isCompleted = true;
+                    TapHoldComplete?.Invoke(_x, _y);
+                }
             }
         }
     }
