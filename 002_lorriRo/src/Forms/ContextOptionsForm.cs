@@ -3199,7 +3199,7 @@ namespace lorriRo.Forms
                         _sb.AppendLine("Stadium TFR - applies during active events. Check schedule.\nAltitude: 0 to 3000 ft");
                         nameText = "FDC NOTAM 4/3621\n" + nameText;
                     }
-                    else if (layerType >= Map.VectorLayer.Type.SATRs && layerType <= Map.VectorLayer.Type.SUA)
+                    else if (layerType >= Map.VectorLayer.Type.Warning && layerType <= Map.VectorLayer.Type.Prohibited)
                     {
                         if(!nameText.Contains(layerType.ToString()))
                             nameText = nameText + " (" + layerType.ToString() + ")";

@@ -74,7 +74,7 @@ namespace lorriRo.Forms
 
             // When a debug mode is already active, the click count starts at the threshold. The
             // title then shows the mode at once, and every tap steps it.
-            if (CurrentDebugMode != DebugMode.None)
+            if (CurrentDebugMode != DebugMode.NORMAL)
                 _titleBarClicks = 3;
             _ShowTitleBarText();
 
