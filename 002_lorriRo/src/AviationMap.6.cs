@@ -307,7 +307,7 @@ namespace lorriRo
                                                        });
         }
 
-        public int FitAreaToScreen(GeoRectangle fullArea, double sizeRatio, bool snapIt)
+        public int FitAreaToScreen(GeoRectangle fullArea, double sizeRatio, bool snapIt = false)
         {
             return FitAreaToScreen(fullArea, sizeRatio, snapIt, 0);
         }

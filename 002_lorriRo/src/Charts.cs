@@ -816,7 +816,7 @@ namespace lorriRo
 				_lastReqChart = null;
 			}
 			
-            public bool ShowChart(Charts.FileSet chart, bool centerMap)
+            public bool ShowChart(Charts.FileSet chart, bool centerMap = false)
             {
                 // This is set before showing so that _ShowChart sees the requested chart; it is
                 // set again afterwards because _ShowChart may replace the chart through its ref

@@ -1241,15 +1241,15 @@ namespace lorriRo
 			/// Outlined text at (x, y) in the font, for the map layers' labels.
 			/// </summary>
 			public static void DrawTextOutlined(string text, iFont font, SK.SKCanvas canvas, System.Drawing.Color color, System.Drawing.Color outlineColor,
-				float x, float y, float borderThickness = 1f, float renderScale = 1f, bool isCentered = false)
+				float x, float y, float outlineWidth = 1f, float renderScale = 1f, bool isCentered = false)
 			{
-				font.DrawTextOutlined(text, canvas, color, outlineColor, x, y, borderThickness, 1f, renderScale, isCentered);
+				font.DrawTextOutlined(text, canvas, color, outlineColor, x, y, outlineWidth, 1f, renderScale, isCentered);
 			}
 
 			public static void DrawTextOutlined(string text, iFont font, Bitmap bitmap, System.Drawing.Color color, System.Drawing.Color outlineColor,
-				float x, float y, float borderThickness = 1f, float renderScale = 1f, bool isCentered = false)
+				float x, float y, float outlineWidth = 1f, float renderScale = 1f, bool isCentered = false)
 			{
-				font.DrawTextOutlined(text, bitmap.GetCanvas(), color, outlineColor, x, y, borderThickness, 1f, renderScale, isCentered);
+				font.DrawTextOutlined(text, bitmap.GetCanvas(), color, outlineColor, x, y, outlineWidth, 1f, renderScale, isCentered);
 			}
 
 			/// <summary>

@@ -3305,7 +3305,7 @@ namespace lorriRo.Forms
 				{
 					if (FlightPlanForm.ActiveInstance != null)
 						FlightPlanForm.ActiveInstance.Close();
-					AviationMap.Instance.CropScreenToOwnshipAndPoint(_waypoint.Location, crop:true, clickedOn:_waypoint);
+					AviationMap.Instance.CropScreenToOwnshipAndPoint(_waypoint.Location, true, _waypoint);
 				}
 			}
 
@@ -3801,7 +3801,7 @@ namespace lorriRo.Forms
 				{
 					if (FlightPlanForm.ActiveInstance != null)
 						FlightPlanForm.ActiveInstance.Close();
-					AviationMap.Instance.CropScreenToOwnshipAndPoint(Waypoint.Location, crop:true, clickedOn:Waypoint);
+					AviationMap.Instance.CropScreenToOwnshipAndPoint(Waypoint.Location, true, Waypoint);
 				}
 			}
 
@@ -4473,7 +4473,7 @@ namespace lorriRo.Forms
 					if (FlightPlanForm.ActiveInstance != null)
 						FlightPlanForm.ActiveInstance.Close();
 
-					AviationMap.Instance.CropScreenToOwnshipAndPoint(RealPath.Airport.Location, crop:true, clickedOn:RealPath.Airport);
+					AviationMap.Instance.CropScreenToOwnshipAndPoint(RealPath.Airport.Location, true, RealPath.Airport);
 				}
 			}
 
