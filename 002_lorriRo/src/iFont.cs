@@ -1246,10 +1246,14 @@ namespace lorriRo
 				font.DrawTextOutlined(text, canvas, color, outlineColor, x, y, outlineWidth, 1f, renderScale, isCentered);
 			}
 
+			/// <summary>
+			/// Outlined text into a bitmap; opacityText (0 to 1) scales the text colour's alpha.
+			/// </summary>
 			public static void DrawTextOutlined(string text, iFont font, Bitmap bitmap, System.Drawing.Color color, System.Drawing.Color outlineColor,
-				float x, float y, float outlineWidth = 1f, float renderScale = 1f, bool isCentered = false)
+				float x, float y, float outlineWidth = 1f, float opacityText = 1f)
 			{
-				font.DrawTextOutlined(text, bitmap.GetCanvas(), color, outlineColor, x, y, outlineWidth, 1f, renderScale, isCentered);
+				int alpha = Math.Max(0, Math.Min(255, (int)(color.A * opacityText)));
+				font.DrawTextOutlined(text, bitmap.GetCanvas(), System.Drawing.Color.FromArgb(alpha, color), outlineColor, x, y, outlineWidth, 1f);
 			}
 
 			/// <summary>
