@@ -112,7 +112,7 @@ namespace lorriRo
 			// Preload SearchResult.AirportInfo (which reads in Aptnav.eda, which is EXPENSIVE).
 			var ah = Airport.Header.Null;
 			var junk4 = new SearchResultsView.AirportInfo();
-			var junk5 = SearchResultsView.AirportInfo.GetOrCreate(ref ah, ref junk4);
+			SearchResultsView.AirportInfo.GetOrCreate(ref ah, ref junk4);
 			SearchResultsView.ResultRow.SelectedRow = null;
 		}
 
@@ -138,7 +138,7 @@ namespace lorriRo
 
 		//=================================================================================
 		public string GetKeyboardStringInput(IForm parentForm, string caption,
-			string doneBtnText, string defaultValue, int minLength, int maxLength, bool isAllCaps)
+			string doneBtnText, string defaultValue, int minLength, int maxLength, bool isAllCaps = false)
 		{
 			
 				var wasCancelled = false;
@@ -209,8 +209,8 @@ namespace lorriRo
 		}
 		
 		//=================================================================================
-		public void ShowContextOptions(Coordinate coord, object focusItem, bool isOnRouteLine, bool allowSearch,
-			bool isMapClick)
+		public void ShowContextOptions(Coordinate coord, object focusItem, bool isOnRouteLine, bool allowSearch = false,
+			bool isMapClick = false)
 		{
 			if (AviationMap.Instance.MapModeType == AviationMap.ModeType.Preview)
 			{
@@ -251,7 +251,7 @@ namespace lorriRo
 
 			Log.Info("ShowContextOption: {0}, {1}, {2}, {3}", coord, focusItem, isOnRouteLine, allowSearch);
 			// The map is centred on the point at its current zoom before the menu opens over it.
-			AviationMap.Instance.ShowOnMap(coord, AviationMap.Instance.ZoomLevel, 0, 99);
+			AviationMap.Instance.ShowOnMap(coord, AviationMap.Instance.ZoomLevel, 0, 99, true, false);
 			ContextOptionsForm.ShowForm(coord, focusItem, isOnRouteLine, isMapClick);
 		}
 
@@ -1186,7 +1186,7 @@ namespace lorriRo
 
 		//=================================================================================
 		public void CustomLocationForm_Show(IForm parent, Coordinate loc, CustomLocation existingLocation,
-			string groupName, bool showListOnClose)
+			string groupName = null, bool showListOnClose = false)
 		{
 			if (existingLocation != null)
 			{
@@ -1301,7 +1301,7 @@ namespace lorriRo
 
 
 		// Instruments
-		public void InstrumentConfig_Show(InstrumentType? autoAdd)
+		public void InstrumentConfig_Show(InstrumentType? autoAdd = null)
 		{
 			if (CustomizeInstrumentsForm.Instance != null && CustomizeInstrumentsForm.Instance.Visible)
 			{
@@ -1370,7 +1370,7 @@ namespace lorriRo
 		}
 
 		//=================================================================================
-		public void AlertsForm_ShowInstance(bool openedOnlyToAcknowledge)
+		public void AlertsForm_ShowInstance(bool openedOnlyToAcknowledge = false)
 		{
 			AlertsForm.ShowInstance(openedOnlyToAcknowledge);
 		}
@@ -1526,7 +1526,7 @@ namespace lorriRo
 
 
 		//=================================================================================
-		public void ShowPointsOnMap(Coordinate c1, Coordinate c2, int minScale, bool allowZoom, bool centerC1)
+		public void ShowPointsOnMap(Coordinate c1, Coordinate c2, int minScale, bool allowZoom, bool centerC1 = false)
 		{
 			// The default is the full screen. With EFIS active, its map area and shifted center
 			// are used instead.

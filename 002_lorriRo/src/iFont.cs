@@ -1294,8 +1294,8 @@ namespace lorriRo
 										  	  ,System.Drawing.Color	outlineColor
 										  	  ,float			x
 										  	  ,float			y
-										 	  ,int				borderThickness
-											  ,float			lineSpacing
+										 	  ,int				outlineWidth = 1
+											  ,float			lineSpacing = 1f
 											  , bool			isCentered = false)
 			{
 				font.DrawTextOutlined
@@ -1305,7 +1305,7 @@ namespace lorriRo
 										 ,outlineColor
 										 ,x
 										 ,y
-										 ,borderThickness
+										 ,outlineWidth
 										 ,lineSpacing
 										 ,1
 										 ,isCentered
@@ -1319,8 +1319,8 @@ namespace lorriRo
 										  	  ,System.Drawing.Color	outlineColor
 										  	  ,float			x
 										  	  ,float			y
-										 	  ,int				borderThickness
-											  ,float			lineSpacing
+										 	  ,int				outlineWidth = 1
+											  ,float			lineSpacing = 1f
 											  , bool			isCentered = false)
 			{
 				font.DrawTextOutlined
@@ -1330,7 +1330,7 @@ namespace lorriRo
 										 ,outlineColor
 										 ,x
 										 ,y
-										 ,borderThickness
+										 ,outlineWidth
 										 ,lineSpacing
 										 ,1
 										 ,isCentered
@@ -1344,8 +1344,8 @@ namespace lorriRo
 										  	  ,System.Drawing.Color	outlineColor
 										  	  ,int				x
 										  	  ,int				y
-										 	  ,int				borderThickness
-											  ,float			lineSpacing
+										 	  ,int				outlineWidth = 1
+											  ,float			lineSpacing = 1f
 											  , bool			isCentered = false)
 			{
 				font.DrawTextOutlined
@@ -1355,7 +1355,7 @@ namespace lorriRo
 										 ,outlineColor
 										 ,x
 										 ,y
-										 ,borderThickness
+										 ,outlineWidth
 										 ,lineSpacing
 										 ,1
 										 ,isCentered
@@ -1370,8 +1370,8 @@ namespace lorriRo
 										  	  ,System.Drawing.Color	outlineColor
 										  	  ,int				x
 										  	  ,int				y
-										 	  ,int				borderThickness
-											  ,float			lineSpacing
+										 	  ,int				outlineWidth = 1
+											  ,float			lineSpacing = 1f
 											  ,bool				isCentered = false)
 			{
 				font.DrawTextOutlined
@@ -1381,7 +1381,7 @@ namespace lorriRo
 										 ,outlineColor
 										 ,x
 										 ,y
-										 ,borderThickness
+										 ,outlineWidth
 										 ,lineSpacing
 										 ,1
 										 ,isCentered
@@ -1395,8 +1395,8 @@ namespace lorriRo
 										  	  ,System.Drawing.Color	outlineColor
 										  	  ,System.Drawing.Rectangle
 													rect
-										 	  ,int				borderThickness
-											  ,float			lineSpacing
+										 	  ,int				outlineWidth = 1
+											  ,float			lineSpacing = 1f
 											  , bool			isCentered = false)
 			{
 				font.DrawTextOutlined
@@ -1405,7 +1405,7 @@ namespace lorriRo
 										 ,color
 										 ,outlineColor
 										 ,rect
-										 ,borderThickness
+										 ,outlineWidth
 										 ,lineSpacing
 										 ,1
 										 ,isCentered
@@ -1421,8 +1421,8 @@ namespace lorriRo
 										  	,int			y
 										  	,int			maxWidth
 										  	,int			maxHeight
-										 	,int			borderThickness
-											,float			lineSpacing
+										 	,int			outlineWidth = 1
+											,float			lineSpacing = 1f
 											, bool			isCentered = false)
 			{
 				font.DrawTextOutlined
@@ -1434,7 +1434,7 @@ namespace lorriRo
 										 ,y
 										 ,maxWidth
 										 ,maxHeight
-										 ,borderThickness
+										 ,outlineWidth
 										 ,lineSpacing
 										 ,1
 										 ,isCentered
@@ -1467,7 +1467,7 @@ namespace lorriRo
 
 			public static void DrawText(string text, iFont font, Bitmap bitmap, System.Drawing.Color color
 				, int x, int y
-				, float lineSpacing)
+				, float lineSpacing = 1f)
 			{
 				font.DrawText(text
 					,bitmap
@@ -1507,7 +1507,7 @@ namespace lorriRo
 					,0);
 			}
 
-			public static void DrawText(string text, iFont font, Bitmap bitmap, System.Drawing.Color color, System.Drawing.Rectangle area, float lineSpacing)
+			public static void DrawText(string text, iFont font, Bitmap bitmap, System.Drawing.Color color, System.Drawing.Rectangle area, float lineSpacing = 1f)
 			{
 				font.DrawText(text
 					,bitmap
@@ -1547,7 +1547,7 @@ namespace lorriRo
 					, lineSpacing);
 			}
 
-			public static void DrawText(string text, iFont font, Bitmap bitmap, System.Drawing.Color color, int x, int y, int maxWidth, int maxHeight, float lineSpacing)
+			public static void DrawText(string text, iFont font, Bitmap bitmap, System.Drawing.Color color, int x, int y, int maxWidth, int maxHeight, float lineSpacing = 1f)
 			{
 				font.DrawText(text
 					,bitmap

@@ -598,7 +598,7 @@ namespace lorriRo.Controls
         }
 
         // ---------------------------
-        protected float _scrollVelocity;
+        internal float _scrollVelocity;
         protected virtual void _OnMouseDown (int x, int y)
         {
             IForm currentForm = iForm.CurrentModalForm;
@@ -1180,6 +1180,11 @@ namespace lorriRo.Controls
         void IControlContext.QuickRefresh (IEnumerable<iControl> dirtyControls)
         {
             Draw ("QuickRefresh");
+        }
+        /// <summary>Redraws the panel for the given changed controls.</summary>
+        public void QuickRefresh (IEnumerable<iControl> dirtyControls)
+        {
+            ((IControlContext)this).QuickRefresh (dirtyControls);
         }
         void IControlContext.RefreshPresentation ()
         {

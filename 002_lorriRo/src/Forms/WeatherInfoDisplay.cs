@@ -1290,9 +1290,9 @@ namespace lorriRo.Forms
 
 			// Only the first row, placed near the top of the panel, gets almost no top gap. Every
 			// later header gets 15 pixels.
-			int gapTop = this.BottomOfLastControlConstructed < 10 ? 1 : 15;
+			int gapTop = iControl.BottomOfLastControlConstructed < 10 ? 1 : 15;
 
-			var bounds = new Rectangle(x1, this.BottomOfLastControlConstructed + gapTop, MainScrollPanel.Width - leftIndent, txtHgt);
+			var bounds = new Rectangle(x1, iControl.BottomOfLastControlConstructed + gapTop, MainScrollPanel.Width - leftIndent, txtHgt);
 			var label = new iLabel(headerText, bounds, txtWidthReduction+5, _baseHeaderFont, backgroundBrush, textColor );
 
 			label.BorderPen = iPens.Black_Width4;
