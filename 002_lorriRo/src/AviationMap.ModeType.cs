@@ -3,35 +3,36 @@ namespace lorriRo
     public partial class AviationMap
     {
         /// <summary>
-        /// The map modes. Callers compare modes by order (for example "at or above Raster" means a
-        /// mode that draws raster charts), so the values are grouped: the modes without a chart
-        /// map first, then the marker values the comparisons use, then Vector, then the raster
-        /// chart modes from Raster up. The override file names modes as text.
+        /// The map modes. The raster chart modes take the numbers 0 to 3 (the burn-in tester's
+        /// default mode list, and VFR as the default value). Callers also compare modes by order
+        /// ("at or above Raster" means a mode that draws raster charts), so the other modes and
+        /// the marker values the comparisons use sort below them: the modes without a chart map
+        /// first, then the markers, then Vector. The override file names modes as text.
         /// </summary>
         public enum ModeType
         {
-            InstrumentsPanel = 0,
-            NonGeorefPlates = 10,
-            Preview = 20,
+            InstrumentsPanel = -70,
+            NonGeorefPlates = -60,
+            Preview = -50,
 
             // Markers: modes from here up show a georeferenced map.
-            Charts = 30,
-            Sketch = 31,
-            _Clouds = 32,
-            Chart = 33,
-            ForeFlightSectional = 34,
+            Charts = -40,
+            Sketch = -39,
+            _Clouds = -38,
+            Chart = -37,
+            ForeFlightSectional = -36,
 
-            Vector = 40,
+            Vector = -20,
 
             // Marker: modes above it draw raster tiles (TileLayer2).
-            P1 = 50,
+            P1 = -10,
 
-            Raster = 60,
-            VFR = 61,
-            VFRSectional = 62,
-            LowIFR = 63,
-            HighIFR = 64,
-            Custom = 65,
+            Raster = -1,
+            VFR = 0,
+            LowIFR = 1,
+            HighIFR = 2,
+            Custom = 3,
+            VFRSectional = 4,
         }
     }
 }

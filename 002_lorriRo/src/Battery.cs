@@ -12,7 +12,7 @@ namespace lorriRo
     public static class Battery
     {
         public static readonly TimeSpan RefreshInterval = TimeSpan.FromSeconds(30);
-        public static string PowerSupplyFolder = "/sys/class/power_supply";
+        private const string PowerSupplyFolder = "/sys/class/power_supply";
 
         private static DateTime s_nextRead = DateTime.MinValue;
 

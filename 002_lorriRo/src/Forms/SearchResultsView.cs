@@ -1477,7 +1477,7 @@ namespace lorriRo.Forms
                 preferredScale = 0;
                 scale = 1d;
             }
-            else if (diag > 42000d && (int)AviationMap.Instance.MapModeType >= 60) // always display least possible area for far away points;
+            else if (diag > 42000d && (int)AviationMap.Instance.MapModeType >= (int)AviationMap.ModeType.Raster) // always display least possible area for far away points;
             {
                 if (scale < 1.3 && scale > 0.42)
                 {
