@@ -516,7 +516,7 @@ public partial class Charts
         /// ends up holding only the synthetic entries, the first plate is run directly instead of
         /// showing a one-choice menu.
         /// </summary>
-        public static void SelectFromPlateList(string headerText, Airport.Header apt, Type chartType, FileSet currentChart, bool isPinnedList, ChartList plateList, bool includePlateHistory, bool showPlateBrowser, bool autoLoad)
+        public static void SelectFromPlateList(string headerText, Airport.Header apt, Type chartType, FileSet currentChart, bool isPinnedList, ChartList plateList, bool includePlateHistory = false, bool showPlateBrowser = true, bool autoLoad = false)
         {
             var popup = new PopupMenu(headerText, Coordinate.Null, Platform.Instance.MousePosition, null);
             // The action defaults to direct selection. With the plate browser, autoLoad picks
@@ -692,7 +692,7 @@ public partial class Charts
                 CurrentState.AviationMap.SetMapChanged("PlatePeerSelected");
             }
         }
-        public static void SelectPlateType(FileSet chart, Airport.Header airport, IForm parentForm, bool defaultToCurrent, bool showOtherOptions, bool autoLoad, bool wasPlatesButtonClicked)
+        public static void SelectPlateType(FileSet chart, Airport.Header airport, IForm parentForm = null, bool defaultToCurrent = false, bool showOtherOptions = true, bool autoLoad = false, bool wasPlatesButtonClicked = false)
         {
             string aptCode = airport.IsValid ? " (" + (string)airport.AirportCode + ")" : "";
             var popup = new PopupMenu("Select Plates" + aptCode, Coordinate.Null, Platform.Instance.MousePosition, parentForm);

@@ -518,7 +518,7 @@ public partial class Map : IDisposable
         return result;
     }
 
-    public Distance ApproxDistancePerPixelX(Coordinate coord, bool logit = false)
+    public Distance ApproxDistancePerPixelX(Coordinate coord, bool useCachedValue = false)
     {
         if (Projection == null || Projection.MapScale <= 0)
         {

@@ -1087,8 +1087,7 @@ namespace lorriRo.Forms
             {
                 if (!_isFullScreenMode)
                 {
-                    var mode = lorriRo.Application.MapModeController;
-                    mode.SetMode("PlateOptsform-EnsureFSMM", AviationMap.ModeType.Preview);
+                    lorriRo.Application.MapModeController.SetMode("PlateOptsform-EnsureFSMM", AviationMap.ModeType.Preview);
                     AviationMap.Instance.Rotation = Angle.Zero;
                     _QueueFitPreviewToScreen();
                 }
