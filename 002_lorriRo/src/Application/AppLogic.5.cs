@@ -592,7 +592,7 @@ namespace lorriRo.Application
             GoBackToMapMode(Controller.ActiveLayer, false);
         }
 
-        public void GoBackToMapMode(GeorefPlateLayer cl, bool showChartOnMap)
+        public void GoBackToMapMode(GeorefPlateLayer cl = null, bool showChartOnMap = false)
         {
             if (CurrentState.App.IsSketchMode)
             {

@@ -112,7 +112,7 @@ namespace lorriRo.Forms
 
             if (AviationMap.Instance.MapModeType == AviationMap.ModeType.InstrumentsPanel)
             {
-                CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer, forceIt: false);
+                CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer, false);
             }
 
             // Raise the zoom level to at least 14 so the clouds are legible, but never while a
