@@ -163,7 +163,7 @@ namespace lorriRo.Application
                 log.Add("Setup Controls");
                 // Must run after the GPS and aviation map are ready, as the controls depend on
                 // both.
-                SetupControls(log, isReload: false, "Startup");
+                SetupControls(log, false, "Startup");
 
                 // Alert Manager
                 log.Add("Configure AlertManager");
@@ -1007,7 +1007,7 @@ namespace lorriRo.Application
         private void picHideInstrumentsPanel_Click(MapControl mapControl)
         {
             CurrentState.AviationMap.IsInstrumentsMode = false;
-            SetupControls(null, isReload: false, "HideInstrPanel");
+            SetupControls(null, false, "HideInstrPanel");
         }
 
         void _SetNexradTimeStamp(string text, int lineCount, bool isAnimating)
