@@ -361,7 +361,7 @@ namespace lorriRo.Application
             // A non-short-circuit OR; both values are ints, so the result is the same as ||. Each
             // scroll unit moves the map 15 pixels per 250 ms tick.
             if (_vScrolling != 0 | _hScrolling != 0)
-                CurrentState.AviationMap.ManualScroll(_hScrolling * 15f, _vScrolling * 15f);
+                CurrentState.AviationMap.ManualScroll(_hScrolling * 15, _vScrolling * 15);
             else
                 _scrollTimer.Enabled = false;
         }

@@ -366,7 +366,7 @@ namespace lorriRo.Application
             {
                 AirportHistoryItem itemAirport = (AirportHistoryItem)tag;
                 itemAirport = itemAirport.Load() as AirportHistoryItem;
-                UI.Instance.ShowContextOptions(itemAirport.ActiveAirport.Location, itemAirport.ActiveAirport);
+                UI.Instance.ShowContextOptions(itemAirport.ActiveAirport.Location, itemAirport.ActiveAirport, false);
             }
             else if (tag is Charts.FileSet)
             {

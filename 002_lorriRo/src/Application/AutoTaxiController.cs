@@ -312,7 +312,7 @@ namespace lorriRo.Application
                                 bool wasTracking = AviationMap.Instance.TrackingAirplane;
                                 // Chart display runs through the app form's Invoke, which is why
                                 // sketch mode is checked again inside it.
-                                CurrentState.AppForm.Invoke("AutoTaxi.ShowChart", delegate
+                                CurrentState.AppForm.Invoke("AutoTaxi.ShowChart", (Action)delegate
                                 {
                                     if (AviationMap.Instance.IsSketchMode)
                                         return;
