@@ -110,7 +110,7 @@ namespace lorriRo.Application
             {
                 LineShapeSectorLayer sua = (LineShapeSectorLayer)layer;
 
-                if (value == Settings.SuaHighlightType.None)
+                if (value == Settings.SuaHighlightType.Hidden)
                 {
                     CurrentState.AviationMap.SetUserDisabled(layerType, true);
                     sua.DrawMode = LineShapeSectorLayer.ShadeMode.None;

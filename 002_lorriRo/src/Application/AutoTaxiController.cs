@@ -319,18 +319,18 @@ namespace lorriRo.Application
                                     bool isShowing;
                                     // If the diagram visibility is unknown, it is turned on and
                                     // treated as showing.
-                                    if (!Controller.GetAirportDiagramShowing(airport.AirportCode.StringValue, out isShowing))
+                                    if (!Charts.Controller.GetAirportDiagramShowing(airport.AirportCode.StringValue, out isShowing))
                                     {
-                                        Controller.SetAirportDiagramVisibility(airport.AirportCode.StringValue, true);
+                                        Charts.Controller.SetAirportDiagramVisibility(airport.AirportCode.StringValue, true);
                                         isShowing = true;
                                     }
                                     if (isShowing)
                                     {
-                                        Controller.SetMapModeToChart(_airportDiagramChart, true);
+                                        Charts.Controller.SetMapModeToChart(_airportDiagramChart, true);
                                     }
                                     else
                                     {
-                                        Controller.GeoDiagramOverlay.ShowChart(_airportDiagramChart, true);
+                                        Charts.Controller.GeoDiagramOverlay.ShowChart(_airportDiagramChart, true);
                                     }
                                     // Restores the tracking state that showing the chart may
                                     // change. When not tracking, the map is re-centred on the
@@ -380,7 +380,7 @@ namespace lorriRo.Application
                     _currentFlightPhase > FlightPhase.OnGround)
                 {
                     if (tempLa.IsValid)
-                        Controller.SetDiagramScale(tempLa.AirportCode);
+                        Charts.Controller.SetDiagramScale(tempLa.AirportCode);
 
                     bool tracking = CurrentState.AviationMap.TrackingAirplane;
                     // Restoring the recorded map state may change tracking, so the current value
