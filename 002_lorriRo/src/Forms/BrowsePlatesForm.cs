@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using SDT = SkiaSharp;
+using Rect = System.Drawing.Rectangle;
 
 using lorriRo;
 using lorriRo.Controls;
