@@ -592,7 +592,7 @@ namespace lorriRo.Application
             GoBackToMapMode(Controller.ActiveLayer, false);
         }
 
-        public void GoBackToMapMode(GeorefPlateLayer cl, bool showChartOnMap)
+        public void GoBackToMapMode(GeorefPlateLayer cl = null, bool showChartOnMap = false)
         {
             if (CurrentState.App.IsSketchMode)
             {
@@ -919,7 +919,7 @@ namespace lorriRo.Application
                 {
                     MessageControl.AddMessage(
                         "Page: " + (pageNum + 1) + " of " + CurrentState.ActiveChartFiles.Filenames.Count +
-                        AviationMap.Instance.LastScreenWidthSuffix, iMessageBoxIcon.Information);
+                        AviationMap.Instance.LastScreenWidthSuffix, iMessageBoxIcon.Information, 4);
                 }
                 // A rotated page keeps its rotation. Orientation is set to Custom and airplane
                 // tracking is stopped so the rotation is not overridden.

@@ -4,6 +4,7 @@ using System.Drawing;
 using Rect = System.Drawing.Rectangle;
 using System.Linq;
 using SDT = SkiaSharp;
+using Rect = System.Drawing.Rectangle;
 
 using lorriRo;
 using lorriRo.Controls;
