@@ -9,6 +9,39 @@ namespace lorriRo.Sketching
     public partial class SketchLayer : VectorLayer
     {
         public static WidthEntry[] PenWidths, HighlighterWidths;
+
+        /// <summary>
+        /// Map scale the stroke widths were last worked out for.
+        /// </summary>
+        int _lineWidthsMapScale;
+
+        /// <summary>
+        /// Scales each stroke's drawn width from the scale its cluster was drawn at to mapScale: a
+        /// stroke drawn at 10000 shows at half width at 20000 and at double width at 5000 (within
+        /// the cluster's caps). Worked out again only when the scale changes or the widths were
+        /// marked dirty (a new sketch or a new stroke).
+        /// </summary>
+        void _FindLineWidths(int mapScale)
+        {
+            if (!IsLineWidthDirty && mapScale == _lineWidthsMapScale)
+                return;
+
+            var sketch = CurrentSketch;
+            if (sketch == null || mapScale <= 0)
+                return;
+
+            lock (sketch.CommandClusters)
+            {
+                foreach (var cluster in sketch.CommandClusters)
+                {
+                    if (cluster.MapScale > 0)
+                        cluster.SetScaledPenWidths((double)cluster.MapScale / mapScale);
+                }
+            }
+
+            _lineWidthsMapScale = mapScale;
+            IsLineWidthDirty = false;
+        }
         public static ColorEntry[][] s_PenColors = new ColorEntry[3][],
                                      _highlighterColors = new ColorEntry[3][];
         /// <summary>
