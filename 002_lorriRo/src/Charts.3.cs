@@ -358,7 +358,7 @@ namespace lorriRo
 										ArincDB.AirportProcedures p = ArincDB.Instance.GetProceduresForAirport(airport);
 										if (p != null && p.Approaches.Count > 0 && !UI.Instance.IsPlateBrowserShowing) // the plate browser already shows the approaches
 										{
-											m.AddItem("Load Approach: " + airport.AirportCode, Menu.GetChartMenuIcon(p.Approaches), wp, Menu._SelectLoadApproach);
+											m.AddItem("Load Approach: " + airport.AirportCode, Menu.GetChartMenuIcon(Charts.Type.Approach, true), wp, Menu._SelectLoadApproach);
 											m.HighlightLastItem();
 										}
 									}

@@ -1879,7 +1879,7 @@ namespace lorriRo
 				try
 				{
 					string fullUrlPath = basePath + subFolder + filename;
-					if (!Updating.Downloader.DownloadFile(baseUrl, fullUrlPath, useGetApsx, targetFolder, filename, subFolder, null, null, null, size, crc, false))
+					if (!Downloader.DownloadFile(baseUrl, fullUrlPath, useGetApsx, targetFolder, filename, subFolder, null, null, null, size, crc, false))
 					{
 						Log.Warn("Clouds.DownloadFile() - failed: {0}", filename);
 						return false;
@@ -3243,8 +3243,8 @@ namespace lorriRo
 
             private unsafe void _SaveBitmap()
 			{
-				System.Drawing.Bitmap image = new System.Drawing.Bitmap(MetaData.NLg, MetaData.NLt);
-				System.Drawing.Imaging.BitmapData data = image.LockBits(new System.Drawing.Rectangle(0, 0, MetaData.NLg, MetaData.NLt),
+				global::Bitmap image = new global::Bitmap(MetaData.NLg, MetaData.NLt);
+				global::BitmapData data = image.LockBits(new System.Drawing.Rectangle(0, 0, MetaData.NLg, MetaData.NLt),
 					 System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
 				int* rgbValues = (int*)data.Scan0;

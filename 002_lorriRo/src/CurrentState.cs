@@ -343,13 +343,13 @@ namespace lorriRo
 				if (Plate == null)
 				{
 					if (ActiveChartFiles != null && MapMode >= AviationMap.ModeType.Vector)
-						Charts.Controller.PlateOverlay.ShowChart(null);
+						Charts.Controller.PlateOverlay.ShowChart(null, false);
 				}
 				else if (!Plate.IsDiagram &&
 						 Charts.Controller.PlateOverlay.CurrentChart != Plate &&
 						 Plate.ChartType != Charts.Type.Sketch)
 				{
-					Charts.Controller.PlateOverlay.ShowChart(Plate);
+					Charts.Controller.PlateOverlay.ShowChart(Plate, false);
 				}
 
 				Settings.SetMapOrientation("StateRecordApply:"+Name, Orientation);

@@ -402,7 +402,7 @@ namespace lorriRo {
             r.IntersectionPoint = item.Location;
             results.AddResult(r);
           }
-        }, msWait: 300);
+        }, msecTimeout: 300);
         return results;
       }
       #endregion
@@ -427,7 +427,7 @@ namespace lorriRo {
               results.AddResult(r);
             }
           }
-        }, msWait: 300);
+        }, msecTimeout: 300);
         return results;
       }
       #endregion

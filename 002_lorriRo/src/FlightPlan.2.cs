@@ -657,8 +657,8 @@ namespace lorriRo {
                 Point pos = Forms.ObjectHightLighter.LastCirclePosition.ToSD() ??
                                                 new Point(Constants.Width / 2, Constants.Height / 2);
                 Point mapPos2 = mapPos;
-                AviationMap.MeasureTool.Instance.UpdatePoints(point1:true, pos, mapPos2);
-                AviationMap.MeasureTool.Instance.UpdatePoints(point1:false, pos, mapPos2);
+                AviationMap.MeasureTool.Instance.UpdatePoints(isFirstUpdate: true, pos, mapPos2);
+                AviationMap.MeasureTool.Instance.UpdatePoints(isFirstUpdate: false, pos, mapPos2);
                 AviationMap.MeasureTool.Instance.IsActive = false;
             }
         }

@@ -947,7 +947,7 @@ namespace lorriRo.Adsb
 				{
 					var octets = defMask.Split('.');
 					var defMask2 = octets[0] + "." + octets[1] + "." + octets[2] + ".1";
-					UDPSerialPort.BroadcastUdpMessage(bytes, port, IPAddress.Parse(defMask2), text);
+					UDPSerialPort.BroadcastUdpMessage(bytes, port, IPAddress.Parse(defMask2), text, false);
 					//and then sleep for 50ms
 					Utilities.ThreadSleep(50);
 				}

@@ -163,7 +163,7 @@ namespace lorriRo.Application
                 log.Add("Setup Controls");
                 // Must run after the GPS and aviation map are ready, as the controls depend on
                 // both.
-                SetupControls(log, isReload: false, "Startup");
+                SetupControls(log, isInstrumentPanel: false, "Startup");
 
                 // Alert Manager
                 log.Add("Configure AlertManager");
@@ -361,7 +361,7 @@ namespace lorriRo.Application
             // A non-short-circuit OR; both values are ints, so the result is the same as ||. Each
             // scroll unit moves the map 15 pixels per 250 ms tick.
             if (_vScrolling != 0 | _hScrolling != 0)
-                CurrentState.AviationMap.ManualScroll(_hScrolling * 15f, _vScrolling * 15f);
+                CurrentState.AviationMap.ManualScroll(_hScrolling * 15, _vScrolling * 15);
             else
                 _scrollTimer.Enabled = false;
         }
@@ -438,7 +438,7 @@ namespace lorriRo.Application
 
                         CurrentState.AviationMap.ImagePainted += lorriRo.SerialDevices.GyroController.RenderInstrument;
 
-	                    AdjustBackLightForDayNightMode(isImmediatePivot: false);
+	                    AdjustBackLightForDayNightMode(CurrentState.IsNightMode);
                         CurrentState.IsNightModeChanged += Settings_IsNightModeChanged;
 
                         BootLog.Instance.Add("Done");
@@ -1007,7 +1007,7 @@ namespace lorriRo.Application
         private void picHideInstrumentsPanel_Click(MapControl mapControl)
         {
             CurrentState.AviationMap.IsInstrumentsMode = false;
-            SetupControls(null, isReload: false, "HideInstrPanel");
+            SetupControls(null, isInstrumentPanel: false, "HideInstrPanel");
         }
 
         void _SetNexradTimeStamp(string text, int lineCount, bool isAnimating)

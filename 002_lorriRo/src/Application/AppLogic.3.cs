@@ -119,7 +119,7 @@ namespace lorriRo.Application
 
                 // The alert button is created and then parked off screen and disabled;
                 // PositionControls later turns it off again.
-                AddButton(ref _picWarnings, "AlertButton", new Point(0, picBtnTop), new Size(MapBtnSize, MapBtnSize), picWarnings_Click, alertImages.manageImage);
+                AddButton(ref _picWarnings, "AlertButton", new Point(0, picBtnTop), new Size(MapBtnSize, MapBtnSize), picWarnings_Click, alertImages.normal);
 
                 _SetPicWarningsEnabled(false);
                 _picWarnings.IsOffScreen = true;
@@ -263,7 +263,7 @@ namespace lorriRo.Application
                     // so taps pass through to the map.
                     _centerScope =
                         new MapImageControl(
-                            new string[] { "Scope.png", "Scope_mask.png" });
+                            "Scope.png", "Scope_mask.png");
                     _centerScope.Clickable = false;
                     _centerScope.Visible = false;
                 }

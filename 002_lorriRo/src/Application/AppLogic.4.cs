@@ -40,7 +40,7 @@ namespace lorriRo.Application
                 pic.ConfigureImage(abm);
                 pic.Enabled = true;
                 // The disabled image loads only if it exists either as .png.bin or as plain .png.
-                if (File.Exists(path + "-disabled.png.bin") || File.Exists(path + "-disabled.png"))
+                if (System.IO.File.Exists(path + "-disabled.png.bin") || System.IO.File.Exists(path + "-disabled.png"))
                     pic.DisabledImage = ImageUtility.LoadBitmapFromFile(path + "-disabled.png", maskPath);
 
                 pic.Click += clickEvent;

@@ -121,7 +121,7 @@ namespace lorriRo.Application
             {
                 // The plate's screen coverage is scaled by the base image zoom. 0 means no plate
                 // is visible.
-                return (cl.ScreenCoverageRatio * AviationMap.Instance.ImageManager.BaseZoom);
+                return (float)(cl.ScreenCoverageRatio * AviationMap.Instance.ImageManager.BaseZoom);
             }
             return 0.0f;
         }
@@ -919,7 +919,7 @@ namespace lorriRo.Application
                 {
                     MessageControl.AddMessage(
                         "Page: " + (pageNum + 1) + " of " + CurrentState.ActiveChartFiles.Filenames.Count +
-                        AviationMap.Instance.LastScreenWidthSuffix, iMessageBoxIcon.Information);
+                        AviationMap.Instance.LastScreenWidthSuffix, iMessageBoxIcon.Information, 4);
                 }
                 // A rotated page keeps its rotation. Orientation is set to Custom and airplane
                 // tracking is stopped so the rotation is not overridden.

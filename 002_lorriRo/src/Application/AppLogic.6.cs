@@ -110,7 +110,7 @@ namespace lorriRo.Application
             {
                 LineShapeSectorLayer sua = (LineShapeSectorLayer)layer;
 
-                if (value == Settings.SuaHighlightType.None)
+                if (value == Settings.SuaHighlightType.Hidden)
                 {
                     CurrentState.AviationMap.SetUserDisabled(layerType, true);
                     sua.DrawMode = LineShapeSectorLayer.ShadeMode.None;
@@ -366,7 +366,7 @@ namespace lorriRo.Application
             {
                 AirportHistoryItem itemAirport = (AirportHistoryItem)tag;
                 itemAirport = itemAirport.Load() as AirportHistoryItem;
-                UI.Instance.ShowContextOptions(itemAirport.ActiveAirport.Location, itemAirport.ActiveAirport);
+                UI.Instance.ShowContextOptions(itemAirport.ActiveAirport.Location, itemAirport.ActiveAirport, false);
             }
             else if (tag is Charts.FileSet)
             {
@@ -1070,7 +1070,7 @@ namespace lorriRo.Application
         {
             if (Manifest.WxBaseURL == null)
             {
-                Manifest.RetryInternetConnection();
+                Manifest.RetryInternetConnection(null);
                 // 3 sec delay
                 for (int i = 0; i < 12; i++)
                 {

@@ -491,7 +491,7 @@ namespace lorriRo.Application
                         // straight to update selection.
                         if (Settings.WasNoSettingsFilesOnStartup || lic.Subscription == null || (lic.IsTrialSubscription && !lic.IsExpired)) //brand new user, seed download
                         {
-                            UpdateManager.Instance.Updater.PrepareForUpdate();
+                            UpdateManager.Instance.Updater.PrepareForUpdate(null);
 
                             UpdateManager.Instance.SubmitDownloadRequest(5, false, true, Manifest.OptionMode.Mandatory);
 
@@ -856,7 +856,7 @@ namespace lorriRo.Application
 
 
             var pollRadarServer = false;
-			Radar.Client.SynchronizeWithServer(ensureMinimumPollFrequency: true, isDataChanged: ref pollRadarServer);
+			Radar.Client.SynchronizeWithServer(false, ref pollRadarServer);
 		}
 
         //This could be more than one day, but more like 30 days, will not run when in Update Only Mode

@@ -1,6 +1,7 @@
 using System;
 using lorriRo.Data;
 using lorriRo.MapLayers;
+using static lorriRo.Charts;
 
 namespace lorriRo.Application
 {
@@ -312,7 +313,7 @@ namespace lorriRo.Application
                                 bool wasTracking = AviationMap.Instance.TrackingAirplane;
                                 // Chart display runs through the app form's Invoke, which is why
                                 // sketch mode is checked again inside it.
-                                CurrentState.AppForm.Invoke("AutoTaxi.ShowChart", delegate
+                                CurrentState.AppForm.Invoke("AutoTaxi.ShowChart", (Action)delegate
                                 {
                                     if (AviationMap.Instance.IsSketchMode)
                                         return;

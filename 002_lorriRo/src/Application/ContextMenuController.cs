@@ -75,7 +75,7 @@ namespace lorriRo.Application
 			// that call.
 			if (CurrentState.FlightPlan != null && CurrentState.FlightPlan.Route != null)
 			{
-				CurrentState.FlightData.UpdateFlightPlanStats(refreshData: true);
+				CurrentState.FlightData.UpdateFlightPlanStats(forced: true);
 
 				// With no waypoint near the tap, or with the tap on a route leg, only add or
 				// insert is offered.
@@ -994,7 +994,7 @@ namespace lorriRo.Application
 		public static void Menu_CreateCustomLocation(Coordinate coord, System.Drawing.Point point, object tag)
 		{
 			var cloc = tag as Data.CustomLocation;
-			UI.Instance.CustomLocationForm_Show(CurrentState.AppForm, coord, cloc, tab: null, showLoadOption: false);
+			UI.Instance.CustomLocationForm_Show(CurrentState.AppForm, coord, cloc, null, false);
 		}
 		private void Menu_ShowAirportInfo(Coordinate coord, System.Drawing.Point point, object tag)
 		{

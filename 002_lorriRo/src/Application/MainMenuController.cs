@@ -251,7 +251,7 @@ namespace lorriRo.Application
     }
     private static void MainMenu_Close(Coordinate coord, Point point, object o)
     {
-      Platform.Instance.RunExternalProcess(@"\ResidentFlash\Apps\launcher.exe");
+      Platform.Instance.RunExternalProcess(@"\ResidentFlash\Apps\launcher.exe", "");
     }
     private static void MainMenu_CloseShutdown(Coordinate coord, Point point, object o)
     {
@@ -432,7 +432,7 @@ namespace lorriRo.Application
       string caption;
       if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.NotConnected)
       {
-        if (CurrentState.Settings.SelectedWifiDevice == Settings.Wifi.Brand.None_Device)
+        if (CurrentState.Settings.SelectedWifiDevice == Settings.Wifi.Brand.None)
         {
           caption = "Off";
         }

@@ -47,7 +47,7 @@ namespace lorriRo.Application
                 // as a chart; every other plate switches to NonGeorefPlates mode.
                 if ( plate.IsDiagram && AviationMap.Instance.MapModeType != AviationMap.ModeType.NonGeorefPlates )
                 {
-                    Charts.Controller.SetMapModeToChart( plate, isResume: true );
+                    Charts.Controller.SetMapModeToChart( plate, true );
                 }
                 else
                 {

@@ -161,7 +161,7 @@ namespace lorriRo.Application
         {
             if ( !AircraftProfile.IsCurrentHeloAllowed && AircraftProfile.Current.IsMapIconHELO )
             {
-                AircraftProfile.Current.PromptUserToEnableHELO( "iFly EFB version 12.1 released in May of 2023 has added support for Heliports and Helicopter Charts.  You currently have a 'Helicopter' map icon", isUpgrade: true );
+                AircraftProfile.Current.PromptUserToEnableHELO( "iFly EFB version 12.1 released in May of 2023 has added support for Heliports and Helicopter Charts.  You currently have a 'Helicopter' map icon", true );
             }
         }
 

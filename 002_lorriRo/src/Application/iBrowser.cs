@@ -21,7 +21,7 @@ namespace lorriRo.Application
       catch (Exception ex)
       {
         Log.Error("OpenBrowser ex: {0}", ex);
-        iMessageBox.ShowModal(null, "Failed to open URL in browser.");
+        iMessageBox.ShowModal(null, "Failed to open URL in browser.", "Browser Error");
       }
     }
   }

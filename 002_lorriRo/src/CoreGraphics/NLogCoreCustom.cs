@@ -216,6 +216,8 @@ namespace System.Data.SqlServerCe
     {
         public string CommandText;
 
+        public readonly SqlCeParameterCollection Parameters = new SqlCeParameterCollection();
+
         public SqlCeDataReader ExecuteReader()
         {
             return new SqlCeDataReader();
@@ -227,6 +229,14 @@ namespace System.Data.SqlServerCe
 
         public void ExecuteNonQuery()
         {
+        }
+    }
+
+    public class SqlCeParameterCollection : Dictionary<string, object>
+    {
+        public void AddWithValue(string parameterName, object value)
+        {
+            this[parameterName] = value;
         }
     }
 

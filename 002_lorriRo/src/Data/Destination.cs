@@ -2952,15 +2952,15 @@ namespace lorriRo.Data
 			/// </summary>
 			public void FromDataRow(DataRow dr)
 			{
-				this.FileID = dr["FileID"].AsIntDB();
-				this.DestinationID = dr["DestinationID"].AsIntDB();
+				this.FileID = Utilities.AsIntDB(dr["FileID"]);
+				this.DestinationID = Utilities.AsIntDB(dr["DestinationID"]);
 				if ((FileID > 0) && (DestinationID > 0))
 				{
 					var owner = Destination.Get(DestinationID);
 					if (owner != null)
 					{
 						owner.AddFile(FileID, this);
-						this.Filename	= dr["Filename"].AsStringOrEmpty();
+						this.Filename	= Utilities.AsStringOrEmpty(dr["Filename"]);
 					}
 				}
 			}
