@@ -1,6 +1,7 @@
 using System;
 using lorriRo.Data;
 using lorriRo.MapLayers;
+using static lorriRo.Charts;
 
 namespace lorriRo.Application
 {

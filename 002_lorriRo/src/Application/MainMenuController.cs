@@ -251,7 +251,7 @@ namespace lorriRo.Application
     }
     private static void MainMenu_Close(Coordinate coord, Point point, object o)
     {
-      Platform.Instance.RunExternalProcess(@"\ResidentFlash\Apps\launcher.exe");
+      Platform.Instance.RunExternalProcess(@"\ResidentFlash\Apps\launcher.exe", "");
     }
     private static void MainMenu_CloseShutdown(Coordinate coord, Point point, object o)
     {
