@@ -318,7 +318,7 @@ namespace lorriRo.Application
 
 					MapModeController.SetMode(
 						"BurnTest2", 
-						lorriRo.Application.AviationMap.ModeType.VFR
+						lorriRo.AviationMap.ModeType.VFR
 						);
 
 					CurrentState.PersistentState.ZoomLevel = 16;

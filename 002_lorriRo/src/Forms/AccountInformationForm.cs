@@ -602,7 +602,7 @@ namespace lorriRo.Forms
 
 		protected void btnServerSync_Click(iControl btn, Point mouseLoc)
 		{
-			SelectSyncFoldersForm.ShowDeviceMenu(this, mouseLoc);
+			SelectSyncFoldersForm.ShowDeviceMenu(this, mouseLoc, true);
 		}
 
 		private void _btnActivationCode_Click(iControl btn, Point mousePos)

@@ -184,7 +184,7 @@ namespace lorriRo.Forms
 
             left = 7;
             top = btnAcknowledge.Bottom + 7; // Dist from bottom of first button row
-            MainScrollPanel = new ScrollablePanel(this, left, top, Width - (left * 2), 200, addBorderToScrollbar: true);
+            MainScrollPanel = new ScrollablePanel(this, left, top, Width - (left * 2), 200);
 
             // The border frame is 2 pixels larger on each side than the scroll panel, plus 42
             // extra pixels of width that cover the scrollbar.
@@ -281,7 +281,7 @@ namespace lorriRo.Forms
 
             left = 7;
             top = btnAcknowledge.Bottom + 7; // Dist from bottom of first button row
-            MainScrollPanel = new ScrollablePanel(this, left, top, Width - (left * 2), 200, addBorderToScrollbar: true);
+            MainScrollPanel = new ScrollablePanel(this, left, top, Width - (left * 2), 200);
 
             var panel = AddControl(new iPanel(new Rectangle(left - 2, top - 2, MainScrollPanel.Width + 42 + 3, MainScrollPanel.Height + 4), null));
             panel.BorderPen = iPens.Black_Width2;

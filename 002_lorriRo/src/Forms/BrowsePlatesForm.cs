@@ -9,6 +9,7 @@ using lorriRo.Controls;
 using lorriRo.MapLayers;
 using Airport = lorriRo.Airport;
 using GNSB = Android.Provider.Settings.Global;
+using Rect = System.Drawing.Rectangle;
 
 namespace lorriRo.Forms
 {
@@ -896,7 +897,7 @@ namespace lorriRo.Forms
 
             RouteLayer.ShowRouteAltitudes = false;
 
-            CurrentState.App.GoBackToMapMode();
+            CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer, false);
 
             if (_chkLoaded != null && _chkLoaded.Checked)
             {
@@ -1039,7 +1040,7 @@ namespace lorriRo.Forms
             {
                 Platform.Instance.ExecuteOnNextTick(() =>
                 {
-                    CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer);
+                    CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer, false);
                 });
             }
         }
@@ -1087,8 +1088,7 @@ namespace lorriRo.Forms
             {
                 if (!_isFullScreenMode)
                 {
-                    var mode = lorriRo.Application.MapModeController;
-                    mode.SetMode("PlateOptsform-EnsureFSMM", AviationMap.ModeType.Preview);
+                    lorriRo.Application.MapModeController.SetMode("PlateOptsform-EnsureFSMM", AviationMap.ModeType.Preview);
                     AviationMap.Instance.Rotation = Angle.Zero;
                     _QueueFitPreviewToScreen();
                 }
@@ -1807,7 +1807,7 @@ namespace lorriRo.Forms
                                             CurrentChart.ChartType,
                                             CurrentChart,
                                             false,
-                                            CurrentPlateList);
+                                            CurrentPlateList, false, false, false);
         }
 
         /// <summary>

@@ -995,7 +995,7 @@ namespace lorriRo.Forms
             // a near hit on a neighbour that is listed first.
             if (IsMapClick && CurrentState.Settings.AreCustomLocationsShown)
             {
-                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible())
+                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible(true, null))
                 {
                     if (cwp.RenderedRectangle.Contains(queryPoint))
                     {
@@ -1012,7 +1012,7 @@ namespace lorriRo.Forms
 
                 if (this.CustomLocation == null)
                 {
-                    foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible())
+                    foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible(true, null))
                     {
                         if (cwp.ExpandedRenderedRectangle.Contains(queryPoint))
                         {
@@ -1353,7 +1353,7 @@ namespace lorriRo.Forms
             if (CustomLocation == null && CurrentState.Settings.AreCustomLocationsShown)
             {
                 var pixelThreshold = PixelCount.Standard.Value;
-                var metersPerPix = CurrentState.AviationMap._map.ApproxDistancePerPixelX(this.Coordinate, useCachedValue: false);
+                var metersPerPix = CurrentState.AviationMap._map.ApproxDistancePerPixelX(this.Coordinate, false);
                 var dirDistance = Distance.FromFeet(pixelThreshold * metersPerPix.Feet);
                 // The pixel threshold is converted to a range, scaled and then squared. That way
                 // it can be compared directly with Utilities.Geo.FindDistance_SquaredUnits
@@ -1364,7 +1364,7 @@ namespace lorriRo.Forms
                 // After that, only a strictly closer location replaces the current pick.
                 long belowThresholdDistSq = long.MaxValue;
 
-                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible())
+                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible(true, null))
                 {
                     var relativeDistance = Utilities.Geo.FindDistance_SquaredUnits(this.Coordinate, cwp.Location);
                     if (relativeDistance < rangeThresholdSq && relativeDistance < belowThresholdDistSq)
@@ -1852,7 +1852,7 @@ namespace lorriRo.Forms
                 if (searchRadius.Feet < 60000)
                     searchRadius = Distance.FromNauticalMiles(10);
 
-                var navaids = NavDB.Find.NavaidsByLocation(coord, searchRadius, 1, computeMaxRadius: false);
+                var navaids = NavDB.Find.NavaidsByLocation(coord, searchRadius, 1, false);
                 if (navaids.Count > 0)
                 {
                     closestNavaid = navaids[0].Navaid;
@@ -2599,7 +2599,7 @@ namespace lorriRo.Forms
                 {
                     // A METAR gives the direction the wind comes from. Adding 180° points the
                     // arrow where it blows.
-                    windDir.Degrees += 180.0; // To be pointing in the direction the wind is blowing.
+                    windDir.DegreesD += 180.0; // To be pointing in the direction the wind is blowing.
                     windDir.Normalize();
                 }
 
@@ -2719,7 +2719,7 @@ namespace lorriRo.Forms
                 if (SearchResultsView.Instance != null)
                     Form.Close();
                 if (Form.SelectedAirport.IsValid)
-                    UI.Instance.DisplayAirportInfo(Form.SelectedAirport, isOnRouteLine: false, allowForward: true);
+                    UI.Instance.DisplayAirportInfo(Form.SelectedAirport);
             }
 
 
@@ -3231,7 +3231,7 @@ namespace lorriRo.Forms
                         _sb.AppendLine("Stadium TFR - applies during active events. Check schedule.\nAltitude: 0 to 3000 ft");
                         nameText = "FDC NOTAM 4/3621\n" + nameText;
                     }
-                    else if (layerType >= Map.VectorLayer.Type.SATRs && layerType <= Map.VectorLayer.Type.SUA)
+                    else if (layerType >= Map.VectorLayer.Type.Warning && layerType <= Map.VectorLayer.Type.Prohibited)
                     {
                         if(!nameText.Contains(layerType.ToString()))
                             nameText = nameText + " (" + layerType.ToString() + ")";

@@ -48,7 +48,7 @@ namespace lorriRo.Forms
         }
 
         public CustomizeInstrumentsForm(InstrumentType? autoAdd)
-            : base(CurrentState.AppForm, noShader: false)
+            : base(CurrentState.AppForm)
         {
             _autoAdd = autoAdd;
             OnConstruct();
@@ -72,7 +72,7 @@ namespace lorriRo.Forms
             // msgBoxSize falls back to the screen size.
             var loc = new Point((msgBoxSize.Width - size.Width) / 2, Owner.Height - size.Height - minPadForTouch);
 
-            ConfigureMoveableDialog(loc.X, loc.Y, _buttonWidth, _buttonHeight, "Instrument Setup", verticalCenter: false);
+            ConfigureMoveableDialog(loc.X, loc.Y, _buttonWidth, _buttonHeight, "Instrument Setup");
 
             int xpad1 = 9;
             int btnWidth = Constants.IsCompactLayout ? 106 : 190;
@@ -757,8 +757,8 @@ namespace lorriRo.Forms
                 // Highlights the third button, while "Save as New" is passed as button2.
                 iMessageBox.HighlightButtonIndex = 2;
                 var answer = MessageBox.ShowModal(this, "Save changes to the Current Layout '" + group.Name + "', or save to a New Layout?",
-                    "Save Options - " + group.Name, iMessageBox.Buttons.YesNo, location: iMessageBox.Location.Center,
-                    button1: "Save Current", button2: "Save as New", button3: null);
+                    "Save Options - " + group.Name, iMessageBox.Buttons.YesNo, iMessageBox.Location.Center,
+                    "Save Current", "Save as New", null);
 
                 // Any answer other than Yes, including a dismissed dialog, goes to "Save as New".
                 if (answer == iDialogResult.Yes)

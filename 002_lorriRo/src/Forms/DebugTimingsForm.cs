@@ -157,7 +157,7 @@ namespace lorriRo.Forms
 
                         if (!String.IsNullOrEmpty(DebugTimer.LogMsg))
                         {
-                            this.MainScrollPanel.AddDrawnControl(new iLabel(DebugTimer.LogMsg, new System.Drawing.Rectangle(_captionXPos, labelY, 400, _labelHeight), 5, iFonts.Tahoma12Bold, color: color));
+                            this.MainScrollPanel.AddDrawnControl(new iLabel(DebugTimer.LogMsg, new System.Drawing.Rectangle(_captionXPos, labelY, 400, _labelHeight), 5, iFonts.Tahoma12Bold, textColor: color));
                             labelY += this._labelHeight;
                         }
 
@@ -175,8 +175,8 @@ namespace lorriRo.Forms
                                 // The number in brackets is how many render frames have passed
                                 // since the event was last recorded.
                                 var textColor = ((renderFrame - timedEventItem.RenderFrame) > 20) ? this._oldColor : color;
-                                this.MainScrollPanel.AddDrawnControl(new iLabel(avgMax, new System.Drawing.Rectangle(_msecXPos, labelY, msecWidth, this._labelHeight), 0, iFonts.Tahoma12, color: textColor));
-                                this.MainScrollPanel.AddDrawnControl(new iLabel($"{name}[{renderFrame - timedEventItem.RenderFrame}]", new System.Drawing.Rectangle(_captionXPos, labelY, captionWidth, this._labelHeight), 0, iFonts.Tahoma12, color: textColor));
+                                this.MainScrollPanel.AddDrawnControl(new iLabel(avgMax, new System.Drawing.Rectangle(_msecXPos, labelY, msecWidth, this._labelHeight), 0, iFonts.Tahoma12, textColor: textColor));
+                                this.MainScrollPanel.AddDrawnControl(new iLabel($"{name}[{renderFrame - timedEventItem.RenderFrame}]", new System.Drawing.Rectangle(_captionXPos, labelY, captionWidth, this._labelHeight), 0, iFonts.Tahoma12, textColor: textColor));
                                 labelY += this._labelHeight;
                             }
                         }

@@ -42,6 +42,7 @@ namespace Android.Graphics
 
 		public Color(int argb) { _argb = (uint)argb; }
 		public Color(byte r, byte g, byte b) : this(r, g, b, 255) { }
+		public Color(int r, int g, int b) : this((byte)r, (byte)g, (byte)b, 255) { }
 		public Color(byte r, byte g, byte b, byte a) { _argb = ((uint)a << 24) | ((uint)r << 16) | ((uint)g << 8) | b; }
 
 		public byte A => (byte)(_argb >> 24);
