@@ -622,15 +622,6 @@ public partial class AviationMap
             Bearing = NextBearing;
         }
 
-        /// <summary>
-        /// Takes the pending coordinates, distance and bearing as the shown ones and redraws.
-        /// </summary>
-        public void RefreshPoints()
-        {
-            _TransferUpdates();
-            AviationMap.Instance.Presentation.RefreshPresentation("MeasureToolRefresh");
-        }
-
         public void UpdateSinglePointDrag(bool isFirstUpdate, Point mp)
         {
             if (DraggedPointIndex == 0)

@@ -994,7 +994,7 @@ namespace lorriRo.Application
 		public static void Menu_CreateCustomLocation(Coordinate coord, System.Drawing.Point point, object tag)
 		{
 			var cloc = tag as Data.CustomLocation;
-			UI.Instance.CustomLocationForm_Show(CurrentState.AppForm, coord, cloc, tab: null, showLoadOption: false);
+			UI.Instance.CustomLocationForm_Show(CurrentState.AppForm, coord, cloc, groupName: null, showListOnClose: false);
 		}
 		private void Menu_ShowAirportInfo(Coordinate coord, System.Drawing.Point point, object tag)
 		{

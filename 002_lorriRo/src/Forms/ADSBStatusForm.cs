@@ -144,7 +144,7 @@ namespace lorriRo.Forms
 
             // The 1-second timer keeps the status and squawk display in step with the controller's
             // state.
-            _timerRefreshBindings = AddTimer(start: true, ms: 1000, handler: this.timerRefreshBindings_Tick);
+            _timerRefreshBindings = AddTimer(enabled: true, msecInterval: 1000, tickMethod: this.timerRefreshBindings_Tick);
 
             _OnConstruct();
         }
@@ -216,7 +216,7 @@ namespace lorriRo.Forms
             _btnClose.DialogResult = iDialogResult.OK;
             _btnClose.Highlighted = true;               // show close as yellow to make user aware there's no need to min
 
-            _timerRefreshBindings = AddTimer(start: true, ms: 1000, handler: this.timerRefreshBindings_Tick);
+            _timerRefreshBindings = AddTimer(enabled: true, msecInterval: 1000, tickMethod: this.timerRefreshBindings_Tick);
 
             _OnConstruct();
         }
@@ -567,11 +567,11 @@ namespace lorriRo.Forms
                     // An IDENT does not use the result of UpdateTransceiver and always reports
                     // success to the caller. A squawk change instead asks for user confirmation
                     // and returns that result.
-                    SkyGuardTWXController.UpdateTransceiver(state, sendIdent: sendIdent, 3, requireUserConfirmation: false);
+                    SkyGuardTWXController.UpdateTransceiver(state, sendIdent: sendIdent, 3, useFallBackIfNeeded: false);
                     return true;
                 }
                 else
-                    return SkyGuardTWXController.UpdateTransceiver(state, sendIdent: sendIdent, 5, requireUserConfirmation: true);
+                    return SkyGuardTWXController.UpdateTransceiver(state, sendIdent: sendIdent, 5, useFallBackIfNeeded: true);
             }
             finally
             {

@@ -1852,7 +1852,7 @@ namespace lorriRo.Forms
                 if (searchRadius.Feet < 60000)
                     searchRadius = Distance.FromNauticalMiles(10);
 
-                var navaids = NavDB.Find.NavaidsByLocation(coord, searchRadius, 1, computeMaxRadius: false);
+                var navaids = NavDB.Find.NavaidsByLocation(coord, searchRadius, 1, vorsOnly: false);
                 if (navaids.Count > 0)
                 {
                     closestNavaid = navaids[0].Navaid;

@@ -334,7 +334,7 @@ internal class CustomWaypointListForm : iForm {
 		}
 		// The checkbox form fills the array in place while the dialog is modal. The selection is
 		// read back from it after the dialog returns.
-		_selectionFrm = new CheckBoxListForm(this, "Select Waypoints to Modify", "Next", useFormHeightToFit: true, captions, array, "Select Type", _SelectWaypointsByType);
+		_selectionFrm = new CheckBoxListForm(this, "Select Waypoints to Modify", "Next", allowSelectAll: true, captions, array, "Select Type", _SelectWaypointsByType);
 		_selectionFrm.ShowDialog();
 		// The list is rebuilt from the array, so anything unchecked is dropped.
 		_multiCwpList.Clear();

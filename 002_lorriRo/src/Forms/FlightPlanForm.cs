@@ -975,7 +975,7 @@ namespace lorriRo.Forms
 
 			CurrentState.FlightPlan = fp;
 			// The map zoom and IFR disclaimer follow only when the load returns a disclaimer name.
-			string ifrDisclaimerName = LoadFlightPlanForm.LoadAsCurrentFlightPlan(fp, updateMapView:true);
+			var ifrDisclaimerName = LoadFlightPlanForm.LoadAsCurrentFlightPlan(fp, savePrevious:true);
 			if (ifrDisclaimerName != null)
 			{
 				LoadFlightPlanForm.UpdateMapZoomForFlightPlan();
@@ -1450,7 +1450,7 @@ namespace lorriRo.Forms
 			}
 			
 			if (FlightPlan.IsSharingToOtherDevicesNow)
-				DataSharing.Instance.ShareFlightPlan(CurrentState.FlightPlan, resetIdCounter:false); 
+				DataSharing.Instance.ShareFlightPlan(CurrentState.FlightPlan, isUserInitiated:false); 
 			MainScrollPanel.Draw("PathExpanded");
 		}
 
@@ -1460,7 +1460,7 @@ namespace lorriRo.Forms
 			var flightPlan = FlightPlan.LoadByName(name, false);
 			// A reload counts as success only when the plan loads and the load returns a non-null
 			// name.
-			if (flightPlan != null && LoadFlightPlanForm.LoadAsCurrentFlightPlan(flightPlan, updateMapView:true) != null)
+			if (flightPlan != null && LoadFlightPlanForm.LoadAsCurrentFlightPlan(flightPlan, savePrevious:true) != null)
 			{
 				_OnPlanChanged("FlightPlanReloaded");
 			}
@@ -1991,12 +1991,12 @@ namespace lorriRo.Forms
 				 yesText: "Unpin Plates", noText: "Cancel");
 			if (reply == iDialogResult.Yes)
 			{
-				CurrentState.FlightPlan.ClearAllPinnedPlates(removeApproaches:false);
+				CurrentState.FlightPlan.ClearAllPinnedPlates(clearLoaded:false);
 				CurrentState.FlightPlan.SaveActive();
 				_OnPlanChanged("FlightPlanCleared");
 
 				if (FlightPlan.IsSharingToOtherDevicesNow)
-					DataSharing.Instance.ShareFlightPlan(CurrentState.FlightPlan, resetIdCounter:false);
+					DataSharing.Instance.ShareFlightPlan(CurrentState.FlightPlan, isUserInitiated:false);
 			}
 
 		}

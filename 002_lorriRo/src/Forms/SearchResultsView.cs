@@ -1203,7 +1203,7 @@ namespace lorriRo.Forms
         /// </summary>
         protected static bool _MatchFuelType(AirportInfo ai, AircraftProfile acp)
         {
-            if (acp.FuelType == AircraftProfile.FuelTypeOption.Avgas)
+            if (acp.FuelType == AircraftProfile.FuelTypeOption.Default_100LL)
             {
                 return ai.HasFuel100LL;
             }
@@ -2420,7 +2420,7 @@ namespace lorriRo.Forms
 
                 if (prevFlags != CurrentState.PersistentState.AirportSearchFilterFlags)
                 {
-                    CurrentState.PersistentState.SaveIfNeeded(writeOut: true);
+                    CurrentState.PersistentState.SaveIfNeeded(saveNow: true);
                     return true;
                 }
                 return false;

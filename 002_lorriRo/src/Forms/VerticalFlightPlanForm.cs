@@ -703,7 +703,7 @@ namespace lorriRo.Forms
           }
           Route.UpdateRouteData();
           if (_waypointIndex != 0 && Route.Count > 0)
-            Route.SetSelectedIndex(0, updateRouteData: false);
+            Route.SetSelectedIndex(0, isFocused: false);
         }
         FlightPlan.RaiseChangedEvent(new FlightPlan.ChangeEvent(FlightPlan.ChangeEventType.Edited, null));
       }
@@ -810,7 +810,7 @@ namespace lorriRo.Forms
         {
           _ignoreNextSelectedIndexChangedEvent = true; // Avoid redundancy
           if (route.Contains(CurrentWaypoint) && CurrentWaypoint.Index > 0)
-            route.SetSelectedIndex(CurrentWaypoint.Index - 1, updateRouteData: false);
+            route.SetSelectedIndex(CurrentWaypoint.Index - 1, isFocused: false);
           else
             route.SelectedIndex = CurrentWaypoint.Index - 1;
         }
@@ -1155,7 +1155,7 @@ namespace lorriRo.Forms
         return;
       this._waypointIndex = CurrentWaypoint.Index - 1;
 
-      this.FlightPlan.Route.GetInheritedWaypointAltitude(CurrentWaypoint, updateTargetAltitudes: true);
+      this.FlightPlan.Route.GetInheritedWaypointAltitude(CurrentWaypoint, checkBothDirections: true);
       this._wereAllAltitudesNull = this.FlightPlan.Route.AreAllAltitudesNull();
       this.Invalidate();
     }
@@ -1220,7 +1220,7 @@ namespace lorriRo.Forms
       }
       else
       {
-        Waypoint inheritedWaypoint = Route.GetInheritedWaypointAltitude(currentWaypoint, updateTargetAltitudes: true);
+        Waypoint inheritedWaypoint = Route.GetInheritedWaypointAltitude(currentWaypoint, checkBothDirections: true);
         if (inheritedWaypoint != null)
         {
           // Setting the same altitude as the one inherited clears the explicit target on this
@@ -2187,10 +2187,10 @@ namespace lorriRo.Forms
       // The order of these steps sets the layers. Sky goes first, then clouds behind the route,
       // then clouds in front of it, then the route, winds and labels.
       s_Renderer.RenderSky();
-      wx.RenderClouds(beforeRoute: true);
+      wx.RenderClouds(opaque: true);
       Action drawRoute;
       _DrawRoute(_isIncrementButtonHeld, out drawRoute);
-      wx.RenderClouds(beforeRoute: false);
+      wx.RenderClouds(opaque: false);
       drawRoute.Invoke();
       wx.RenderWinds();
       wx.DrawFR();

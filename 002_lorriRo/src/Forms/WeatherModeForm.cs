@@ -8,7 +8,7 @@ using static lorriRo.Clouds;
 
 namespace lorriRo.Forms
 {
-    using Database = lorriRo.Winds.Database;
+    using Database = lorriRo.Clouds.Database;
 
     class WeatherModeForm : iForm
     {
