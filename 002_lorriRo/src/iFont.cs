@@ -1241,15 +1241,19 @@ namespace lorriRo
 			/// Outlined text at (x, y) in the font, for the map layers' labels.
 			/// </summary>
 			public static void DrawTextOutlined(string text, iFont font, SK.SKCanvas canvas, System.Drawing.Color color, System.Drawing.Color outlineColor,
-				float x, float y, float borderThickness = 1f, float renderScale = 1f, bool isCentered = false)
+				float x, float y, float outlineWidth = 1f, float renderScale = 1f, bool isCentered = false)
 			{
-				font.DrawTextOutlined(text, canvas, color, outlineColor, x, y, borderThickness, 1f, renderScale, isCentered);
+				font.DrawTextOutlined(text, canvas, color, outlineColor, x, y, outlineWidth, 1f, renderScale, isCentered);
 			}
 
+			/// <summary>
+			/// Outlined text into a bitmap; opacityText (0 to 1) scales the text colour's alpha.
+			/// </summary>
 			public static void DrawTextOutlined(string text, iFont font, Bitmap bitmap, System.Drawing.Color color, System.Drawing.Color outlineColor,
-				float x, float y, float borderThickness = 1f, float renderScale = 1f, bool isCentered = false)
+				float x, float y, float outlineWidth = 1f, float opacityText = 1f)
 			{
-				font.DrawTextOutlined(text, bitmap.GetCanvas(), color, outlineColor, x, y, borderThickness, 1f, renderScale, isCentered);
+				int alpha = Math.Max(0, Math.Min(255, (int)(color.A * opacityText)));
+				font.DrawTextOutlined(text, bitmap.GetCanvas(), System.Drawing.Color.FromArgb(alpha, color), outlineColor, x, y, outlineWidth, 1f);
 			}
 
 			/// <summary>

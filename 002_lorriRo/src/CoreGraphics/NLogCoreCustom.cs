@@ -216,7 +216,8 @@ namespace System.Data.SqlServerCe
     {
         public string CommandText;
 
-        public readonly SqlCeParameterCollection Parameters = new SqlCeParameterCollection();
+        /// <summary> The values the command's @names stand for. </summary>
+        public SqlCeParameterCollection Parameters { get; } = new SqlCeParameterCollection();
 
         public SqlCeDataReader ExecuteReader()
         {

@@ -144,7 +144,7 @@ namespace lorriRo.Forms
 
             // The 1-second timer keeps the status and squawk display in step with the controller's
             // state.
-            _timerRefreshBindings = AddTimer(true, 1000, this.timerRefreshBindings_Tick);
+            _timerRefreshBindings = AddTimer(enabled: true, msecInterval: 1000, tickMethod: this.timerRefreshBindings_Tick);
 
             _OnConstruct();
         }
@@ -216,7 +216,7 @@ namespace lorriRo.Forms
             _btnClose.DialogResult = iDialogResult.OK;
             _btnClose.Highlighted = true;               // show close as yellow to make user aware there's no need to min
 
-            _timerRefreshBindings = AddTimer(true, 1000, this.timerRefreshBindings_Tick);
+            _timerRefreshBindings = AddTimer(enabled: true, msecInterval: 1000, tickMethod: this.timerRefreshBindings_Tick);
 
             _OnConstruct();
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using Rect = System.Drawing.Rectangle;
 using System.Linq;
 using SDT = SkiaSharp;
 

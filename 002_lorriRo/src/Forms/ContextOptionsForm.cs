@@ -995,7 +995,7 @@ namespace lorriRo.Forms
             // a near hit on a neighbour that is listed first.
             if (IsMapClick && CurrentState.Settings.AreCustomLocationsShown)
             {
-                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible(true, null))
+                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible())
                 {
                     if (cwp.RenderedRectangle.Contains(queryPoint))
                     {
@@ -1012,7 +1012,7 @@ namespace lorriRo.Forms
 
                 if (this.CustomLocation == null)
                 {
-                    foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible(true, null))
+                    foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible())
                     {
                         if (cwp.ExpandedRenderedRectangle.Contains(queryPoint))
                         {
@@ -1353,7 +1353,7 @@ namespace lorriRo.Forms
             if (CustomLocation == null && CurrentState.Settings.AreCustomLocationsShown)
             {
                 var pixelThreshold = PixelCount.Standard.Value;
-                var metersPerPix = CurrentState.AviationMap._map.ApproxDistancePerPixelX(this.Coordinate, false);
+                var metersPerPix = CurrentState.AviationMap._map.ApproxDistancePerPixelX(this.Coordinate, useCachedValue: false);
                 var dirDistance = Distance.FromFeet(pixelThreshold * metersPerPix.Feet);
                 // The pixel threshold is converted to a range, scaled and then squared. That way
                 // it can be compared directly with Utilities.Geo.FindDistance_SquaredUnits
@@ -1364,7 +1364,7 @@ namespace lorriRo.Forms
                 // After that, only a strictly closer location replaces the current pick.
                 long belowThresholdDistSq = long.MaxValue;
 
-                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible(true, null))
+                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible())
                 {
                     var relativeDistance = Utilities.Geo.FindDistance_SquaredUnits(this.Coordinate, cwp.Location);
                     if (relativeDistance < rangeThresholdSq && relativeDistance < belowThresholdDistSq)
@@ -1852,7 +1852,7 @@ namespace lorriRo.Forms
                 if (searchRadius.Feet < 60000)
                     searchRadius = Distance.FromNauticalMiles(10);
 
-                var navaids = NavDB.Find.NavaidsByLocation(coord, searchRadius, 1, false);
+                var navaids = NavDB.Find.NavaidsByLocation(coord, searchRadius, 1, vorsOnly: false);
                 if (navaids.Count > 0)
                 {
                     closestNavaid = navaids[0].Navaid;
@@ -2599,7 +2599,7 @@ namespace lorriRo.Forms
                 {
                     // A METAR gives the direction the wind comes from. Adding 180° points the
                     // arrow where it blows.
-                    windDir.DegreesD += 180.0; // To be pointing in the direction the wind is blowing.
+                    windDir.Degrees += 180.0; // To be pointing in the direction the wind is blowing.
                     windDir.Normalize();
                 }
 
