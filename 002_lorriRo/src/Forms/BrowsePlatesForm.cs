@@ -10,7 +10,6 @@ using lorriRo.Controls;
 using lorriRo.MapLayers;
 using Airport = lorriRo.Airport;
 using GNSB = Android.Provider.Settings.Global;
-using Rect = System.Drawing.Rectangle;
 
 namespace lorriRo.Forms
 {
@@ -1808,7 +1807,7 @@ namespace lorriRo.Forms
                                             CurrentChart.ChartType,
                                             CurrentChart,
                                             false,
-                                            CurrentPlateList, false, false, false);
+                                            CurrentPlateList);
         }
 
         /// <summary>

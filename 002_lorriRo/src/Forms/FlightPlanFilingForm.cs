@@ -9,11 +9,6 @@ namespace lorriRo.Forms
     class FlightPlanFilingForm : iForm, IVerticalProfileView
     {
         /// <summary>
-        /// What the form is opened for, passed in the last argument of ShowDialogAsync.
-        /// </summary>
-        public enum Mode { ViewExpiredActive }
-
-        /// <summary>
         /// Set when the form is about to show and cleared in Dispose only if it still points at
         /// this instance, so a later form is never wiped by an earlier one being disposed.
         /// </summary>
