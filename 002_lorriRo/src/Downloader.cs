@@ -589,6 +589,77 @@ namespace lorriRo
 			}
 		}
 
+		/// <summary>
+		/// Fetches a file into folder + fileName from Manifest.ConstructGetFileURL(baseURL,
+		/// relativePath, useGetAspx), and returns whether it is there afterwards. localPath and
+		/// rezPath name where the file belongs on the device and on the server (relativePath
+		/// already holds both); they are only logged. With useCachedHashing, the copy already
+		/// installed at sourcePath is taken instead of a download when its CRC equals a valid
+		/// expectedCRC. A download is written under a temporary name and kept only when it came
+		/// complete, with expectedSize bytes (when given) and, when expectedCRC is valid, with that
+		/// CRC. onProgress gets the byte count of each block and stops the transfer by returning
+		/// false.
+		/// </summary>
+		public static bool DownloadFile(string baseURL, string relativePath, bool useGetAspx, string folder, string fileName, string localPath,
+			string rezPath, string sourcePath, Func<long, bool> onProgress, int? expectedSize, iCRC expectedCRC, bool useCachedHashing)
+		{
+			string targetPath = folder + fileName;
+			string tempPath = targetPath + ".part";
+			if (useCachedHashing && expectedCRC.IsValid && iCRC.GetFileCRC(sourcePath) == expectedCRC)
+			{
+				Paths.EnsureDirectoryExists(Path.GetDirectoryName(targetPath));
+				if (sourcePath != targetPath)
+					File.Copy(sourcePath, targetPath, true);
+				return true;
+			}
+
+			string url = Manifest.ConstructGetFileURL(baseURL, relativePath, useGetAspx);
+			try
+			{
+				Paths.EnsureDirectoryExists(Path.GetDirectoryName(tempPath));
+				var request = (HttpWebRequest)WebRequest.Create(url);
+				request.Method = "GET";
+				request.Timeout = 45000;
+				long total = 0;
+				using (var response = (HttpWebResponse)request.GetResponse())
+				using (Stream input = response.GetResponseStream())
+				using (var output = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
+				{
+					long expected = response.ContentLength;
+					byte[] buffer = new byte[64 * 1024];
+					int count;
+					while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
+					{
+						output.Write(buffer, 0, count);
+						total += count;
+						if (IsCancelRequested || (onProgress != null && !onProgress(count)))
+							throw new OperationCanceledException("Download cancelled: " + url);
+					}
+					if (expected >= 0 && total != expected)
+						throw new IOException("Incomplete download: " + total + " of " + expected + " bytes");
+				}
+				if (expectedSize.HasValue && total != expectedSize.Value)
+					throw new IOException("Size mismatch: " + total + " of " + expectedSize.Value + " bytes");
+				if (expectedCRC.IsValid && iCRC.GetFileCRC(tempPath) != expectedCRC)
+					throw new IOException("CRC mismatch: " + url);
+
+				if (File.Exists(targetPath))
+					File.Delete(targetPath);
+				File.Move(tempPath, targetPath);
+				return true;
+			}
+			catch (Exception ex)
+			{
+				Log.Warn("Downloader.DownloadFile() - failed: {0}, {1}{2}, {3}", url, rezPath, localPath, ex.Message);
+				return false;
+			}
+			finally
+			{
+				if (File.Exists(tempPath))
+					Paths.TryDeleteFile(tempPath);
+			}
+		}
+
 		private static void _CopyUnlessCancelled(Stream input, Stream output)
 		{
 			byte[] buffer = new byte[64 * 1024];
