@@ -1879,7 +1879,7 @@ namespace lorriRo
 				try
 				{
 					string fullUrlPath = basePath + subFolder + filename;
-					if (!Updating.Downloader.DownloadFile(baseUrl, fullUrlPath, useGetApsx, targetFolder, filename, subFolder, null, null, null, size, crc, false))
+					if (!Downloader.DownloadFile(baseUrl, fullUrlPath, useGetApsx, targetFolder, filename, subFolder, null, null, null, size, crc, false))
 					{
 						Log.Warn("Clouds.DownloadFile() - failed: {0}", filename);
 						return false;

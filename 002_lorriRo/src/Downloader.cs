@@ -519,68 +519,99 @@ namespace lorriRo
 		}
 
 		/// <summary>
-		/// Downloads into folder + fileName, from Manifest.ConvertToGetAspxUrl(baseURL, relativePath)
-		/// with useGetAspx, otherwise from baseURL itself (relativePath is then only the local
-		/// path). The file is written under a temporary name and kept only when it came complete
-		/// and, when expectedCRC is valid, with that CRC; it then moves to finalFolder (when
-		/// given) and is copied to finalPath (when given).
+		/// Downloads Manifest.ConstructGetFileURL(baseURL, relativePath, useGetAspx) into
+		/// targetFolder + fileName. With useCachedHashing, an installed file (sourcePath) that
+		/// already has expectedCRC is copied instead. The file is written under a temporary name
+		/// and kept only when it came complete (expectedSize, or the length the server gave) and,
+		/// when expectedCRC is valid, with that CRC. onBytesReceived gets the bytes of each block
+		/// as they come; a false return stops the download. localSubPath and rezPath only name the
+		/// file in the log. True when the file is there.
 		/// </summary>
-		public static void DownloadFileASPX(string baseURL, string relativePath, bool useGetAspx, string folder, string fileName, string finalFolder,
-			string tempFolder, string finalPath, Action<long> onProgress, string rezPath, iCRC expectedCRC, bool suppressNotifications)
+		public static bool DownloadFile(string baseURL, string relativePath, bool useGetAspx, string targetFolder, string fileName, string localSubPath,
+			string rezPath = null, string sourcePath = null, Func<long, bool> onBytesReceived = null, int? expectedSize = null,
+			iCRC expectedCRC = default(iCRC), bool useCachedHashing = false)
 		{
-			string url = useGetAspx ? Manifest.ConvertToGetAspxUrl(baseURL, (rezPath ?? "") + relativePath) : baseURL;
-			string targetPath = folder + fileName;
-			string tempPath = (tempFolder ?? folder) + fileName + ".part";
+			string url = Manifest.ConstructGetFileURL(baseURL, relativePath, useGetAspx);
+			string targetPath = targetFolder + fileName;
 			try
 			{
-				Paths.EnsureDirectoryExists(Path.GetDirectoryName(tempPath));
+				if (useCachedHashing && expectedCRC.IsValid && !string.IsNullOrEmpty(sourcePath) && File.Exists(sourcePath)
+					&& iCRC.GetFileCRC(sourcePath) == expectedCRC)
+				{
+					Paths.EnsureDirectoryExists(targetFolder);
+					if (sourcePath != targetPath)
+						File.Copy(sourcePath, targetPath, true);
+					return true;
+				}
+				if (!_DownloadToFile(url, targetPath, onBytesReceived, expectedSize, expectedCRC))
+					return false;
+				return true;
+			}
+			catch (Exception ex)
+			{
+				Log.Warn("Downloader.DownloadFile() - failed: {0}, {1}{2}, {3}", url, localSubPath, fileName, ex.Message);
+				if (rezPath != null)
+					Log.Warn("Downloader.DownloadFile() - resolution folder: {0}", rezPath);
+				return false;
+			}
+		}
+
+		/// <summary>Downloads url into filePath (kept only when complete).</summary>
+		public static bool DownloadFile(string url, string filePath, Func<long, bool> onBytesReceived)
+		{
+			try
+			{
+				return _DownloadToFile(url, filePath, onBytesReceived, null, iCRC.Null);
+			}
+			catch (Exception ex)
+			{
+				Log.Warn("Downloader.DownloadFile() - failed: {0}, {1}", url, ex.Message);
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// Writes the answer to url into path through a temporary file, moved into place only when
+		/// the download came complete and with the expected CRC. False when cancelled (by
+		/// IsCancelRequested or onBytesReceived); throws when it fails.
+		/// </summary>
+		private static bool _DownloadToFile(string url, string path, Func<long, bool> onBytesReceived, int? expectedSize, iCRC expectedCRC)
+		{
+			string tempPath = path + ".part";
+			Paths.EnsureDirectoryExists(Path.GetDirectoryName(Path.GetFullPath(path)));
+			try
+			{
 				var request = (HttpWebRequest)WebRequest.Create(url);
 				request.Method = "GET";
 				request.Timeout = 45000;
-				long expected;
 				using (var response = (HttpWebResponse)request.GetResponse())
 				using (Stream input = response.GetResponseStream())
 				using (var output = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
 				{
-					expected = response.ContentLength;
+					long expected = expectedSize ?? response.ContentLength;
 					byte[] buffer = new byte[64 * 1024];
 					long total = 0;
 					int count;
 					while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
 					{
-						if (IsCancelRequested)
-							throw new OperationCanceledException("Download cancelled: " + url);
 						output.Write(buffer, 0, count);
 						total += count;
-						if (onProgress != null)
-							onProgress(total);
+						if (IsCancelRequested || (onBytesReceived != null && !onBytesReceived(count)))
+						{
+							Log.Warn("Downloader - download cancelled: {0}", url);
+							return false;
+						}
 					}
 					if (expected >= 0 && total != expected)
 						throw new IOException("Incomplete download: " + total + " of " + expected + " bytes");
 				}
 				if (expectedCRC.IsValid && iCRC.GetFileCRC(tempPath) != expectedCRC)
-					throw new IOException("CRC mismatch: " + url);
+					throw new IOException("CRC mismatch");
 
-				if (File.Exists(targetPath))
-					File.Delete(targetPath);
-				Paths.EnsureDirectoryExists(Path.GetDirectoryName(targetPath));
-				File.Move(tempPath, targetPath);
-				if (finalFolder != null)
-				{
-					Paths.EnsureDirectoryExists(finalFolder);
-					string movedPath = finalFolder + fileName;
-					if (File.Exists(movedPath))
-						File.Delete(movedPath);
-					File.Move(targetPath, movedPath);
-					targetPath = movedPath;
-				}
-				if (finalPath != null && finalPath != targetPath)
-					File.Copy(targetPath, finalPath, true);
-			}
-			catch (Exception ex)
-			{
-				if (!suppressNotifications)
-					Log.Warn("Downloader.DownloadFileASPX() - failed: {0}, {1}", url, ex.Message);
+				if (File.Exists(path))
+					File.Delete(path);
+				File.Move(tempPath, path);
+				return true;
 			}
 			finally
 			{

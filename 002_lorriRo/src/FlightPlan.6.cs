@@ -69,8 +69,8 @@ namespace lorriRo
                     return FFPCompatibility.ExactMatch;
                 }
 
-                if (FiledPlan.Naming.SplitFilenameBase(baseName1, out var name1) &&
-                    FiledPlan.Naming.SplitFilenameBase(baseName2, out var name2)
+                if (FiledPlan.Naming.SplitFilenameBase(baseName1, out (string date, string speed, string routeEtc, string crc, string ifr) name1) &&
+                    FiledPlan.Naming.SplitFilenameBase(baseName2, out (string date, string speed, string routeEtc, string crc, string ifr) name2)
                 )
                 {
                     if (name1.crc != name2.crc)
@@ -145,7 +145,7 @@ namespace lorriRo
                 }
 
                 iMessageBox.ShowModal(
-                    owner: null,
+                    parent: null,
                     $"iFly's attempt to obtain a Briefing because:\n\n  {message}\n\n" +
                         "Please rectify this issue and try again.",
                     "Briefing attempt Failed.");
@@ -719,7 +719,7 @@ namespace lorriRo
                 _isTooLateForAmends = false;
                 _state = FiledPlanState.NeverFiled;
 
-                SetFilenameBase("ClearOnCreated");
+                SetFilenameBase("ClearOnCreated", null);
                 Filepath = null;
                 FileTime = null;
                 ActivationTime = null;
@@ -816,8 +816,8 @@ namespace lorriRo
                     Destination = startAndEnd.Item2;
                     Route = FiledPlan.RouteBuilder.GetIntermediateRouteDescription(
                                 fp,
-                                point: ref startAndEnd.Item3,
-                                excludeDepartureAndDestination: false);
+                                destWP: ref startAndEnd.Item3,
+                                isForNaming: false);
 
                     time = startAndEnd.Item3.TimeOffsetFromStart.ToHours();
                 }
@@ -1058,7 +1058,7 @@ namespace lorriRo
                     }
                     if (lorriRo.Forms.FlightPlanFilingForm.ActiveInstance == null)
                     {
-                        lorriRo.Forms.FlightPlanFilingForm.ShowDialogAsync(null, ffp, null, (int)lorriRo.Forms.FlightPlanFilingForm.Mode.ViewExpiredActive);
+                        lorriRo.Forms.FlightPlanFilingForm.ShowDialogAsync(null, ffp, null);
                     }
                 }
 
@@ -1117,7 +1117,7 @@ namespace lorriRo
                     if (!isValidforExport)
                     {
                         ShowMessageBoxForInvalidAircraftID("FILE", id, validity);
-                        AircraftProfile.UI.HandleNoAircraft();
+                        AircraftProfile.UI.HandleNoAircraft(null, null);
                         return false;
                     }
 

@@ -1159,7 +1159,7 @@ public class Manifest
                 foreach (StateDef stateDef in stateDefs)
                 {
                     if (!stateDef.IsSelected) continue;
-                    if (stateDef.DataState == DataState.None) continue;
+                    if (stateDef.DataState == MapDataStates.None) continue;
                     StateSet stateSet = new StateSet(stateDef.Code, this, mode);
                     yield return stateSet;
                 }

@@ -414,7 +414,7 @@ namespace lorriRo
           int status;
           // Uses a 3000 timeout value. Only WebException is caught; other exceptions reach the
           // caller.
-          sr = new StreamReader(lorriRo.Updating.Downloader.DownloadFileStream(url, out status, true, true, 3000));
+          sr = new StreamReader(Downloader.DownloadFileStream(url, out status, true, true, 3000));
           return sr.ReadToEnd();
         }
         catch (WebException ex)

@@ -563,7 +563,7 @@ namespace lorriRo
 			{
 				try
 				{
-					if (!Updating.Downloader.DownloadFile(Manifest.WxBaseURL, UrlPath + filename, true, targetFolder, filename, "", null, null, null, null, iCRC.Null, false))
+					if (!Downloader.DownloadFile(Manifest.WxBaseURL, UrlPath + filename, true, targetFolder, filename, "", null, null, null, null, iCRC.Null, false))
 					{
 						Log.Warn("Winds.DownloadFile() - failed: {0}", filename);
 						return false;

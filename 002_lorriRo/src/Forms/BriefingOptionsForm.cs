@@ -911,7 +911,7 @@ namespace lorriRo.Forms
 
 		public static readonly UIStyle LabelStyle = new UIStyle(
 			font: iFonts.Tahoma14,
-			textColorNormal: iColors.UI.InfoForms.LabelText);
+			textColor: iColors.UI.InfoForms.LabelText);
 	}
 
 

@@ -49,7 +49,7 @@ namespace lorriRo.Forms
                 fp = fp ?? ffp.AssociatedPlan_IfSimilar(FlightPlan.FFPCompatibility.Similar_3_DiffSpeedSmall);
                 // The online clock is synced before the time check so that "departure in the past"
                 // decisions do not rest on a drifting device clock.
-                Time.TrySynchOnlineUtcTime();
+                Time.TrySynchOnlineUtcTime(2);
 
                 // A false result means the plan and filed plan times could not be brought into
                 // line, so a fresh filed plan is built from the plan, keeping the old one as its

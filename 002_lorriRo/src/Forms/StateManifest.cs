@@ -322,7 +322,7 @@ namespace lorriRo.Forms
 					// A group that is present but has nothing to download gets its local version
 					// file rewritten when it is missing or differs.
 					if (!anySelectedCurrentDownload &&
-						 zGroup.OptionMode != Manifest.OptionMode.Hidden &&
+						 zGroup.OptionMode != Manifest.OptionMode.MetaFiles &&
 						 zGroup.Locality <= ComponentLocality.AlwaysRequired)
 					{
 						// version file might have been deleted - check for differences

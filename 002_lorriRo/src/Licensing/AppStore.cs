@@ -1551,7 +1551,7 @@ namespace lorriRo.Licensing
             }   //  ApplyPurchaseOnServer()
 
 
-            public void HandlePurchaseCompleted(PurchaseOption option, PurchaseData pd, string failureMsg, int autoRetriesOnPending)
+            public void HandlePurchaseCompleted(PurchaseOption option, PurchaseData pd, string failureMsg, int autoRetriesOnPending = 0)
             {
                 try
                 {

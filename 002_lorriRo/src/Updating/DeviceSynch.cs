@@ -120,7 +120,7 @@ namespace lorriRo.Updating
                 if (CurrentState.PersistentState2.LastUserFileSyncDateTicks != 0)
                     return true;
 
-                if (!string.IsNullOrEmpty(Data.AircraftProfile.Current.AircraftID))
+                if (!string.IsNullOrEmpty(AircraftProfile.Current.AircraftID))
                     return true;
 
                 var count = Data.CustomLocation.Controller.Instance.AllCount();
@@ -885,7 +885,7 @@ namespace lorriRo.Updating
         private static void __DownloadFile(string baseURL, string basePath, bool useGetAspx, string folder, string filenameDL, string filepath, string finalFolder)
         {
             var url = basePath + folder + filenameDL;
-            Downloader.DownloadFileASPX(baseURL, url, useGetAspx, folder, filenameDL, finalFolder, null, filepath, null, null, iCRC.Null, false);
+            Downloader.DownloadFile(baseURL, url, useGetAspx, folder, filenameDL, finalFolder, null, filepath, null, null, iCRC.Null, false);
         }
 
         public static bool DeleteFile(ServerPath srvPath, string filename)
@@ -1136,7 +1136,7 @@ namespace lorriRo.Updating
                 case ServerPath.FiledHistory:
                     return FlightPlan.FiledPlan.Storage.HistoryFolder;
                 case ServerPath.WBRecords:
-                    return lorriRo.WtBal.WBProfile.RecordsFolder;
+                    return lorriRo.WBProfile.RecordsFolder;
                 case ServerPath.Logs:
                     return Log.LogFolderPath;
                 case ServerPath.Sketches:

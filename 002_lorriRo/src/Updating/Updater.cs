@@ -10,6 +10,7 @@ using EBranch = lorriRo.Data.Tree<string, System.IO.FileSystemInfo>.Branch;
 using lorriRo.Data;
 using System.Text;
 using lorriRo.Licensing;
+using lorriRo.Database;
 using lorriRo.Updating.Components.ZippedRegion;
 using static lorriRo.Platform;
 
@@ -534,7 +535,7 @@ namespace lorriRo.Updating
 		//----------------------------------------------------------------
 		//
 		//----------------------------------------------------------------
-		public void PrepareForUpdate(Action<bool> onDone)
+		public void PrepareForUpdate(Action<bool> onDone = null)
 		{
 			Log.Info("PrepareForUpdate() - called: {0}", _isPreparingForUpdate);
             EarliestTimeToExpireManifestBuild = Time.ApplicationTime + Time.FromSeconds(60);
