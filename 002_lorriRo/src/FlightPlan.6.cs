@@ -816,8 +816,8 @@ namespace lorriRo
                     Destination = startAndEnd.Item2;
                     Route = FiledPlan.RouteBuilder.GetIntermediateRouteDescription(
                                 fp,
-                                ref startAndEnd.Item3,
-                                false);
+                                destWP: ref startAndEnd.Item3,
+                                isForNaming: false);
 
                     time = startAndEnd.Item3.TimeOffsetFromStart.ToHours();
                 }
@@ -1058,7 +1058,7 @@ namespace lorriRo
                     }
                     if (lorriRo.Forms.FlightPlanFilingForm.ActiveInstance == null)
                     {
-                        lorriRo.Forms.FlightPlanFilingForm.ShowDialogAsync(null, ffp, null, (int)lorriRo.Forms.FlightPlanFilingForm.Mode.ViewExpiredActive);
+                        lorriRo.Forms.FlightPlanFilingForm.ShowDialogAsync(null, ffp, null);
                     }
                 }
 

@@ -11,6 +11,7 @@ using lorriRo.Data;
 using lorriRo.Database;
 using System.Text;
 using lorriRo.Licensing;
+using lorriRo.Database;
 using lorriRo.Updating.Components.ZippedRegion;
 using static lorriRo.Platform;
 using lorriRo.Database;
@@ -536,7 +537,7 @@ namespace lorriRo.Updating
 		//----------------------------------------------------------------
 		//
 		//----------------------------------------------------------------
-		public void PrepareForUpdate(Action<bool> onDone)
+		public void PrepareForUpdate(Action<bool> onDone = null)
 		{
 			Log.Info("PrepareForUpdate() - called: {0}", _isPreparingForUpdate);
             EarliestTimeToExpireManifestBuild = Time.ApplicationTime + Time.FromSeconds(60);
