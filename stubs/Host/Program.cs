@@ -94,7 +94,11 @@ static class Program
 			}
 		}
 
-		HostApp.Stop();
+		// The activity is stopped; a form still waiting for an answer (a modal message box holds
+		// the main thread) is given 5 s, then the process ends, as Android ends an app's process.
+		if (!Task.Run(HostApp.Stop).Wait(5000))
+			Console.Error.WriteLine("[host] the main thread is busy; ending the process");
+		Environment.Exit(0);
 		return 0;
 	}
 

@@ -16,6 +16,12 @@ namespace AndroidHost
 		/// <summary>The same, for an activity class named at run time (as the manifest names it).</summary>
 		public static Activity Start(Type activityType, Intent intent = null)
 		{
+			// As on a device, the app's home (and so its LocalApplicationData folder) is inside its
+			// private files folder.
+			string localData = Path.Combine(HostConfig.FilesDir, ".local", "share");
+			Directory.CreateDirectory(localData);
+			Environment.SetEnvironmentVariable("HOME", HostConfig.FilesDir);
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", localData);
 			UiLooper.Start();
 			Activity activity = null;
 			UiLooper.Send(() =>
