@@ -137,14 +137,18 @@ namespace lorriRo
 		}
 
 		//=================================================================================
+		/// <summary>
+		/// Text typed on the keyboard form. twoLines gives a text box that takes more than one
+		/// line.
+		/// </summary>
 		public string GetKeyboardStringInput(IForm parentForm, string caption,
-			string doneBtnText, string defaultValue, int minLength, int maxLength, bool isAllCaps = false)
+			string doneBtnText, string defaultValue, int minLength, int maxLength, bool isAllCaps = false, bool twoLines = false)
 		{
 			
 				var wasCancelled = false;
 				string ret = null;
 					var kb = KeyboardForm.GetInput(parentForm, caption, doneBtnText, defaultValue, minLength, isAllCaps, maxLength,
-							KeyboardMode.Normal, out wasCancelled);
+							twoLines ? KeyboardMode.MultiLineText : KeyboardMode.Normal, out wasCancelled);
 					ret = kb;
 			
 			return ret;
@@ -209,7 +213,7 @@ namespace lorriRo
 		}
 		
 		//=================================================================================
-		public void ShowContextOptions(Coordinate coord, object focusItem, bool isOnRouteLine, bool allowSearch = false,
+		public void ShowContextOptions(Coordinate coord, object focusItem, bool isOnRouteLine = false, bool allowSearch = false,
 			bool isMapClick = false)
 		{
 			if (AviationMap.Instance.MapModeType == AviationMap.ModeType.Preview)
@@ -403,8 +407,8 @@ namespace lorriRo
 		/// <summary>
 		/// Show the Plate Browser without a specific waypoint we sprung from (e.g. we clicked on an airport directly on the map).
 		/// </summary>
-		public void ShowPlateBrowser(Airport.Header airport, Charts.Type chartType, Charts.FileSet chart, bool autoLoadDefault,
-			bool returnToPlatesOverview)
+		public void ShowPlateBrowser(Airport.Header airport, Charts.Type chartType, Charts.FileSet chart, bool autoLoadDefault = false,
+			bool returnToPlatesOverview = false)
 		{
 			this.ShowPlateBrowser(airport, null, chartType, chart, autoLoadDefault, returnToPlatesOverview);
 		}

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using Rect = System.Drawing.Rectangle;
 using System.Linq;
 using SDT = SkiaSharp;
+using Rect = System.Drawing.Rectangle;
 
 using lorriRo;
 using lorriRo.Controls;
@@ -896,7 +898,7 @@ namespace lorriRo.Forms
 
             RouteLayer.ShowRouteAltitudes = false;
 
-            CurrentState.App.GoBackToMapMode();
+            CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer, false);
 
             if (_chkLoaded != null && _chkLoaded.Checked)
             {
@@ -1039,7 +1041,7 @@ namespace lorriRo.Forms
             {
                 Platform.Instance.ExecuteOnNextTick(() =>
                 {
-                    CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer);
+                    CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer, false);
                 });
             }
         }
@@ -1087,8 +1089,7 @@ namespace lorriRo.Forms
             {
                 if (!_isFullScreenMode)
                 {
-                    var mode = lorriRo.Application.MapModeController;
-                    mode.SetMode("PlateOptsform-EnsureFSMM", AviationMap.ModeType.Preview);
+                    lorriRo.Application.MapModeController.SetMode("PlateOptsform-EnsureFSMM", AviationMap.ModeType.Preview);
                     AviationMap.Instance.Rotation = Angle.Zero;
                     _QueueFitPreviewToScreen();
                 }
