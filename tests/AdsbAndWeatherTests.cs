@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using lorriRo.Adsb;
 using Xunit;
-#if ADSB_TESTS_IN_BUILD
 using lorriRo.Adsb.Messages;
-#endif
 
 namespace lorriRo.Tests
 {
@@ -69,10 +67,6 @@ namespace lorriRo.Tests
                 Oanp.PB_Data_TransactionRequest.Parser.ParseFrom(Google.Protobuf.MessageExtensions.ToByteArray(request)).TransactionRequestType);
         }
 
-#if ADSB_TESTS_IN_BUILD
-        // These run once the receiver, weather and position classes (Coordinate, Time, AdsbDevice,
-        // Weather ...) compile into the build; define ADSB_TESTS_IN_BUILD in the test project then.
-
         static byte[] TrafficMessage(uint address, string callSign, double lat, double lon, int feet)
         {
             var m = new byte[28];
@@ -131,7 +125,7 @@ namespace lorriRo.Tests
         static readonly byte[] NexradFrame =
         {
             0x00, 0x00, 0x00, 0xFC, 0x3A, 0x30,
-            0x80 | (405123 >> 16), (byte)(405123 >> 8), (byte)405123,
+            0x80 | (405123 >> 16), (405123 >> 8) & 0xFF, 405123 & 0xFF,
             (3 << 3) | 5, 31 << 3, 31 << 3, 31 << 3, 27 << 3,
         };
 
@@ -181,7 +175,7 @@ namespace lorriRo.Tests
             byte[] frame =
             {
                 0x00, 0x00, 0x01, 0x9C, 0x3A, 0x30,
-                0x80 | (405123 >> 16), (byte)(405123 >> 8), (byte)405123,
+                0x80 | (405123 >> 16), (405123 >> 8) & 0xFF, 405123 & 0xFF,
                 0x09, 0x02, 0xF0,
             };
             var data = new LightningImageData();
@@ -221,6 +215,12 @@ namespace lorriRo.Tests
         [Fact]
         public void MetarDecodesWindVisibilityCeilingAndFlightCategory()
         {
+            // With no airport database on this machine, the program opens an empty one.
+            if (Airport.DataFile == null)
+            {
+                Airport.DataFilePath = Path.Combine(Path.GetTempPath(), "airports-" + Guid.NewGuid().ToString("N") + ".DB");
+                Airport.Initialize(true);
+            }
             var metar = new Weather.Metar();
             Assert.True(metar.Parse("KDFW 121853Z 18012KT 3SM BR OVC008 18/17 A2992"));
             metar.ParseDetails();
@@ -268,6 +268,5 @@ namespace lorriRo.Tests
             var listed = NOTAM.AdsbParser.AirportNotams[new NOTAM.String4("KDFW").CodedValue];
             Assert.Contains(listed, r => r.Notam.Text.StringValue.StartsWith("NOTAM-D RWY 17L/35R CLSD"));
         }
-#endif
     }
 }
