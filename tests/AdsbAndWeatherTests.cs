@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Text;
 using lorriRo.Adsb;
+using lorriRo.Alerting;
+using lorriRo.SerialDevices;
 using Xunit;
 using lorriRo.Adsb.Messages;
 
@@ -67,6 +71,15 @@ namespace lorriRo.Tests
                 Oanp.PB_Data_TransactionRequest.Parser.ParseFrom(Google.Protobuf.MessageExtensions.ToByteArray(request)).TransactionRequestType);
         }
 
+        // The parts of the running program the receiver code reads: the settings and the GPS.
+        static void ProgramState()
+        {
+            CurrentState.Settings ??= new Application.Settings();
+            if (GPS.Instance == null)
+                new GPS().Initialize();
+            CurrentState.Gps ??= GPS.Instance;
+        }
+
         static byte[] TrafficMessage(uint address, string callSign, double lat, double lon, int feet)
         {
             var m = new byte[28];
@@ -86,6 +99,7 @@ namespace lorriRo.Tests
         [Fact]
         public void TrafficFrameFromAReceiverBecomesTrafficAtItsPositionAndAltitude()
         {
+            ProgramState();
             var parser = new AdsbMessageParser();
             byte[] frame = MessageEncoder.Encode(TrafficMessage(0xA1B2C3, "N123AB", 32.5, -97.25, 5000));
             parser.Consume(frame, frame.Length);
@@ -102,6 +116,104 @@ namespace lorriRo.Tests
             Assert.InRange(report.ReportedLocation.Latitude.BaseUnits - expected.Latitude.BaseUnits, -100, 100);
             Assert.InRange(report.ReportedLocation.Longitude.BaseUnits - expected.Longitude.BaseUnits, -100, 100);
             Assert.Same(report, TrafficReport.ExistingReports[0xA1B2C3]);
+        }
+
+        // Traffic alerts: the severity of a report by its distance from the own ship.
+
+        [Fact]
+        public void CloseAirborneTrafficIsCriticalAndGroundTrafficIsIgnored()
+        {
+            ProgramState();
+            TrafficAlert.UpdateMinMaxAltitudeFilter();
+
+            TrafficReport Seen(uint address, double nm, bool airborne = true)
+            {
+                var m = TrafficMessage(address, "T" + address, 33, -97, 5000);
+                if (!airborne) m[12] &= 0xF7;
+                TrafficReport.Deserialize(m);
+                var report = TrafficReport.Deserialize(m);   // a second report: a first one alone is never trusted
+                report.Distance = Distance.FromNauticalMiles(nm);   // as the map's own-ship position gives it
+                return report;
+            }
+
+            Assert.Equal(AlertSeverity.Critical, TrafficAlert.DetermineReportSeverity(Seen(0x300001, 0.3)));
+            Assert.Equal(AlertSeverity.Warning, TrafficAlert.DetermineReportSeverity(Seen(0x300002, 1)));
+            Assert.Equal(AlertSeverity.Inform, TrafficAlert.DetermineReportSeverity(Seen(0x300003, 3)));
+            Assert.Equal(AlertSeverity.Ignore, TrafficAlert.DetermineReportSeverity(Seen(0x300004, 8)));
+            Assert.Equal(AlertSeverity.Ignore, TrafficAlert.DetermineReportSeverity(Seen(0x300005, 0.3, airborne: false)));
+        }
+
+        // Transceiver control: squawk, tail number and IDENT sent to the transceiver.
+
+        [Fact]
+        public void SquawkAndIdentReachTheTransceiverInOneCheckedFrame()
+        {
+            var state = new AdsbTransceiverState { NNumber = "N123AB", TransponderCode = "A1B2C3", SquawkCode = "1200", TransmitterEnabled = true };
+            SkyGuardTWXController.PrepareSkyGuardUpdateMsgVer1(state, sendIdent: true);
+            var frame = (byte[])typeof(SkyGuardTWXController).GetField("_skyGuardUpdateMsg", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+            var parser = new AdsbMessageParser();
+            parser.Consume(frame, frame.Length);
+            var msg = Assert.Single(parser.Parse());
+            Assert.Equal((byte)MessageType.SkyGuardTWX, msg[0]);
+            Assert.Equal(new byte[] { 0xA1, 0xB2, 0xC3 }, msg[2..5]);
+            Assert.Equal("N123AB  1200", Encoding.ASCII.GetString(msg, 5, 12));
+            Assert.Equal(1, msg[17]);   // transmit
+            Assert.Equal(1, msg[19]);   // IDENT
+        }
+
+        [Fact]
+        public void TransceiverReportConfirmsTheRequestedStateDespitePadding()
+        {
+            var reply = new byte[25];
+            reply[0] = (byte)MessageType.SkyGuardTWX;
+            reply[7] = 1;
+            Encoding.ASCII.GetBytes("N123AB  7000").CopyTo(reply, 10);
+            reply[22] = 0xA1; reply[23] = 0xB2; reply[24] = 0xC3;
+            SkyGuardTWXController.SkyGuardTwxDataReceived(reply);
+
+            var requested = new AdsbTransceiverState { NNumber = "N123AB", TransponderCode = "A1B2C3", SquawkCode = "7000", TransmitterEnabled = true };
+            Assert.Equal(requested.ToString(), SkyGuardTWXController.CurrentTransceiverState.ToString());
+            SkyGuardTWXController.SkyGuardTwxDataReceived(reply[..24]);   // a short report changes nothing
+            Assert.Equal(requested.ToString(), SkyGuardTWXController.CurrentTransceiverState.ToString());
+        }
+
+        // Recording the receiver's raw bytes and replaying them.
+
+        [Fact]
+        public void RecordedReceiverBytesReplayInOrderWithoutTheComments()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "adsblog-" + Guid.NewGuid().ToString("N")) + "/";
+            Directory.CreateDirectory(dir);
+            Log.LogFolderPath = dir;
+            var blocks = new List<byte[]>();
+            for (uint i = 1; i <= 4; i++)
+                blocks.Add(MessageEncoder.Encode(TrafficMessage(0x400000 + i, "R" + i, 32, -97, 3000)));
+
+            var recorder = new AdsbStreamRecorder();
+            recorder.StartRecording();
+            recorder.RecordBytes(blocks[0]);
+            recorder.AddComment("tuned to 978");
+            foreach (var b in blocks.GetRange(1, 3))
+                recorder.RecordBytes(b);
+            recorder.Close();
+
+            AdsbStreamPlayback.FilePath = Assert.Single(Directory.GetFiles(dir, "Adsb_*.bin"));
+            var playback = new AdsbStreamPlayback();
+            playback.Start(360, int.MaxValue, null);
+            Assert.Equal(Application.Settings.Wifi.Brand.UnknownType, playback.WifiDevice);   // recorded with no device
+            var replayed = new List<byte[]>();
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (replayed.Count < 2 && DateTime.UtcNow < until)
+            {
+                Time.UpdateApplicationTime();
+                Assert.True(playback.ReadBytes(out var data));
+                if (data.Length > 0) replayed.Add(data);
+                System.Threading.Thread.Sleep(10);
+            }
+            playback.Reader.Close();
+            Assert.Equal(blocks.GetRange(0, 2), replayed);
+            Directory.Delete(dir, true);
         }
 
         [Fact]
@@ -231,6 +343,33 @@ namespace lorriRo.Tests
             Assert.Equal(Weather.FRType.IFR, metar.FR);
             Assert.False(new Weather.Metar().Parse("KDFW 1218"));
         }
+        // Airport NOTAMs from the downloaded file.
+
+        [Fact]
+        public void DownloadedAirportNotamsAreFoundByAirport()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "notams-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Constants.AirportNotamsFile = Path.Combine(dir, "AirportNotams.DB");
+            AirportNotamDB._dataFile = null;
+            Assert.Null(AirportNotamDB.DataFile);   // nothing downloaded yet
+
+            var kdfw = new AirportNOTAM.AptNotamList { AirportID = "KDFW" };
+            kdfw.Notams.Add(new AirportNOTAM.AptNotam { NotamID = "12/034", CreatedDate = new DateTime(2026, 12, 1), UpdateDate = new DateTime(2026, 12, 2), NotamText = "RWY 17L/35R CLSD" });
+            var kaus = new AirportNOTAM.AptNotamList { AirportID = "KAUS" };
+            kaus.Notams.Add(new AirportNOTAM.AptNotam { NotamID = "12/101", NotamText = "TWY A CLSD" });
+            Data.DataFile<AirportNOTAM.AptNotamHeader, AirportNOTAM.AptNotamList>.CreateFromData(Constants.AirportNotamsFile,
+                new AirportNOTAM.AptNotamHeader.Serializer(), AirportNOTAM.DataFileFormatVersion, null,
+                new List<AirportNOTAM.AptNotamList> { kdfw, kaus }, true).Disable();
+
+            var notams = AirportNotamDB.DataFile.GetItem("KDFW").Notams;
+            var notam = Assert.Single(notams);
+            Assert.Equal("12/034", notam.NotamID);
+            Assert.Equal("RWY 17L/35R CLSD", notam.NotamText);
+            Assert.Equal(new DateTime(2026, 12, 2), notam.UpdateDate);
+            Assert.Equal("TWY A CLSD", AirportNotamDB.DataFile.GetItem("KAUS").Notams[0].NotamText);
+        }
+
         // DLAC text as a FIS-B sender packs it: 6-bit codes, four in three bytes.
         static byte[] Dlac(string text)
         {
