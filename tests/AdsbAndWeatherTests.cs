@@ -178,6 +178,35 @@ namespace lorriRo.Tests
             Assert.Equal(requested.ToString(), SkyGuardTWXController.CurrentTransceiverState.ToString());
         }
 
+        // NMEA position output to other devices.
+
+        [Fact]
+        public void NmeaOutputSentencesCarryThePositionAndTheirChecksums()
+        {
+            ProgramState();
+            CurrentState.Settings.DisableNMEAOutput = true;   // no port or output loop: only the sentences are built
+            static string Signed(string body) => body + "*" + NMEAHelper.GetChecksum(new StringBuilder(body));
+            GPS.Instance.Parse(Signed("$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,"), false, "test");
+            GPS.Instance.Parse(Signed("$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W"), false, "test");
+
+            var controller = new NmeaOutputController(GPS.Instance, null);
+            var sentences = (Dictionary<NmeaSentenceType, string[]>)typeof(NmeaOutputController)
+                .GetMethod("GetSentences", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(controller, null);
+
+            string gga = Assert.Single(sentences[NmeaSentenceType.GPGGA]);
+            string rmc = Assert.Single(sentences[NmeaSentenceType.GPRMC]);
+            Assert.Contains(",4807.0380,N,01131.0000,E,", gga);
+            Assert.Contains(",A,4807.0380,N,01131.0000,E,", rmc);
+            Assert.Contains(",00545.3,M,", gga);   // 545.4 m held as 1789 ft
+            Assert.Contains(",022.0,084.4,", rmc);
+            foreach (var s in new[] { gga, rmc })
+            {
+                int star = s.IndexOf('*');
+                Assert.Equal(NMEAHelper.GetChecksum(new StringBuilder(s[..star])), s[(star + 1)..]);
+            }
+            Assert.Null(sentences[NmeaSentenceType.GPRMB]);   // no route, no navigation sentences
+        }
+
         // Recording the receiver's raw bytes and replaying them.
 
         [Fact]
