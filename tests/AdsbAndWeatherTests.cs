@@ -186,10 +186,13 @@ namespace lorriRo.Tests
             ProgramState();
             CurrentState.Settings.DisableNMEAOutput = true;   // no port or output loop: only the sentences are built
             static string Signed(string body) => body + "*" + NMEAHelper.GetChecksum(new StringBuilder(body));
-            GPS.Instance.Parse(Signed("$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,"), false, "test");
-            GPS.Instance.Parse(Signed("$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W"), false, "test");
+            var gps = new GPS();
+            gps.Initialize();
+            gps.Parse(Signed("$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,"), false, "test");
+            gps.Parse(Signed("$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W"), false, "test");
+            CurrentState.Gps = gps;
 
-            var controller = new NmeaOutputController(GPS.Instance, null);
+            var controller = new NmeaOutputController(gps, null);
             var sentences = (Dictionary<NmeaSentenceType, string[]>)typeof(NmeaOutputController)
                 .GetMethod("GetSentences", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(controller, null);
 
