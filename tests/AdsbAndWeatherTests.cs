@@ -249,6 +249,17 @@ namespace lorriRo.Tests
         }
 
         [Fact]
+        public void FrameSplitAcrossTwoReadsIsJoined()
+        {
+            var parser = new AdsbMessageParser();
+            byte[] frame = MessageEncoder.Encode(TrafficMessage(0x500001, "SPLIT", 31, -96, 2000));
+            parser.Consume(frame[..10], 10);
+            Assert.Empty(parser.Parse());
+            parser.Consume(frame[10..], frame.Length - 10);
+            Assert.Equal(TrafficMessage(0x500001, "SPLIT", 31, -96, 2000), Assert.Single(parser.Parse()));
+        }
+
+        [Fact]
         public void FrameWithABadCrcOrTooShortIsRefused()
         {
             var parser = new AdsbMessageParser();
@@ -356,15 +367,20 @@ namespace lorriRo.Tests
             Directory.Delete(dir, true);
         }
 
-        [Fact]
-        public void MetarDecodesWindVisibilityCeilingAndFlightCategory()
+        // With no airport database on this machine, the program opens an empty one.
+        static void AirportDatabase()
         {
-            // With no airport database on this machine, the program opens an empty one.
             if (Airport.DataFile == null)
             {
                 Airport.DataFilePath = Path.Combine(Path.GetTempPath(), "airports-" + Guid.NewGuid().ToString("N") + ".DB");
                 Airport.Initialize(true);
             }
+        }
+
+        [Fact]
+        public void MetarDecodesWindVisibilityCeilingAndFlightCategory()
+        {
+            AirportDatabase();
             var metar = new Weather.Metar();
             Assert.True(metar.Parse("KDFW 121853Z 18012KT 3SM BR OVC008 18/17 A2992"));
             metar.ParseDetails();
@@ -375,6 +391,20 @@ namespace lorriRo.Tests
             Assert.Equal(Weather.FRType.IFR, metar.FR);
             Assert.False(new Weather.Metar().Parse("KDFW 1218"));
         }
+        [Theory]
+        [InlineData("KAUS 121853Z 18008KT 10SM FEW250 25/10 A3001", Weather.FRType.VFR)]
+        [InlineData("KAUS 121853Z 18008KT 10SM BKN025 25/10 A3001", Weather.FRType.MVFR)]
+        [InlineData("KAUS 121853Z 18008KT 10SM SCT004 25/10 A3001", Weather.FRType.VFR)]      // scattered is no ceiling
+        [InlineData("KAUS 121853Z 18008KT 1/2SM FG VV002 12/12 A3001", Weather.FRType.LIFR)]
+        public void MetarFlightCategoryIsTheWorseOfCeilingAndVisibility(string text, Weather.FRType expected)
+        {
+            AirportDatabase();
+            var metar = new Weather.Metar();
+            Assert.True(metar.Parse(text));
+            metar.ParseDetails();
+            Assert.Equal(expected, metar.FR);
+        }
+
         // Airport NOTAMs from the downloaded file.
 
         [Fact]
