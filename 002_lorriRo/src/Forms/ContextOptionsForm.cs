@@ -995,7 +995,7 @@ namespace lorriRo.Forms
             // a near hit on a neighbour that is listed first.
             if (IsMapClick && CurrentState.Settings.AreCustomLocationsShown)
             {
-                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible())
+                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible(false, null))
                 {
                     if (cwp.RenderedRectangle.Contains(queryPoint))
                     {
@@ -1012,7 +1012,7 @@ namespace lorriRo.Forms
 
                 if (this.CustomLocation == null)
                 {
-                    foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible())
+                    foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible(false, null))
                     {
                         if (cwp.ExpandedRenderedRectangle.Contains(queryPoint))
                         {
@@ -1364,7 +1364,7 @@ namespace lorriRo.Forms
                 // After that, only a strictly closer location replaces the current pick.
                 long belowThresholdDistSq = long.MaxValue;
 
-                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible())
+                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible(false, null))
                 {
                     var relativeDistance = Utilities.Geo.FindDistance_SquaredUnits(this.Coordinate, cwp.Location);
                     if (relativeDistance < rangeThresholdSq && relativeDistance < belowThresholdDistSq)
@@ -2599,7 +2599,7 @@ namespace lorriRo.Forms
                 {
                     // A METAR gives the direction the wind comes from. Adding 180° points the
                     // arrow where it blows.
-                    windDir.Degrees += 180.0; // To be pointing in the direction the wind is blowing.
+                    windDir.Degrees += 180; // To be pointing in the direction the wind is blowing.
                     windDir.Normalize();
                 }
 

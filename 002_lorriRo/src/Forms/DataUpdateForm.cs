@@ -3309,7 +3309,7 @@ namespace lorriRo.Forms
 								int r = 100 * ((2 * c.r + 2 * drawColor.R) >> 2) / 120;
 								int g = 100 * ((2 * c.g + 2 * drawColor.G) >> 2) / 120;
 								int b = 100 * ((2 * c.b + 2 * drawColor.B) >> 2) / 120;
-								Android.Graphics.Color blended = new Android.Graphics.Color(r, g, b);
+								Android.Graphics.Color blended = new Android.Graphics.Color((byte)r, (byte)g, (byte)b);
 								picPixels[idx] = blended.ToArgb();
 							}
 						}
@@ -3318,7 +3318,7 @@ namespace lorriRo.Forms
 							int r = 100 * c.r / 150;
 							int g = 100 * c.g / 150;
 							int b = 100 * c.b / 150;
-							Android.Graphics.Color darkened = new Android.Graphics.Color(r, g, b);
+							Android.Graphics.Color darkened = new Android.Graphics.Color((byte)r, (byte)g, (byte)b);
 							picPixels[idx] = darkened.ToArgb();
 						}
 					}
