@@ -99,7 +99,7 @@ namespace lorriRo.Forms {
                 // Localities ordered above Database each get their own radio button.
                 // Database-or-lower groups are folded into the single Databases button added after
                 // the loop.
-                if (cg.Locality > Manifest.LocalityMode.Regional) {
+                if (cg.Locality > Manifest.LocalityMode.ZippedRegion) {
                     nonDbRowCount++;
                 }
             }
@@ -116,7 +116,7 @@ namespace lorriRo.Forms {
             var databaseIDs = new List<string>();
 
             foreach (var cg in s_Manifest.ComponentGroups) {
-                if (cg.Locality <= Manifest.LocalityMode.Regional) {
+                if (cg.Locality <= Manifest.LocalityMode.ZippedRegion) {
                     databaseGroups.Add(cg);
                     databaseIDs.Add(cg.ID);
                 } else if (cg.Locality == Manifest.LocalityMode.Mapped) {
