@@ -326,14 +326,15 @@ namespace lorriRo
 			}
 		}
 		/// <summary>
-		/// Writes the mask into the alpha byte of every pixel of the SKBitmap (the bitmap's own
-		/// pixels). Without a mask, pixels of TransparentColor (compared on red, green and blue)
-		/// become fully transparent when UsesTransparentColor is set, and other pixels keep their
-		/// alpha.
+		/// Writes the mask into the alpha byte of every pixel of the SKBitmap, which is the
+		/// bitmap's own pixels (the first refresh runs before the SKBitmap is kept, so the
+		/// bitmap's pixels are taken directly). Without a mask, pixels of TransparentColor
+		/// (compared on red, green and blue) become fully transparent when UsesTransparentColor
+		/// is set, and other pixels keep their alpha.
 		/// </summary>
 		private unsafe void _RefreshSKBitmapAlphaChannel()
 		{
-			SKBitmap sk = _skBitmap;
+			SKBitmap sk = _skBitmap ?? __bitmap?._sbitmap;
 			if (sk == null || sk.BytesPerPixel != 4)
 				return;
 			byte[,] factors = _alphaFactors;

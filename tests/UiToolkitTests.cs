@@ -1,0 +1,75 @@
+using System.Drawing;
+using SkiaSharp;
+using Xunit;
+
+namespace lorriRo.Tests
+{
+    // The toolkit's rules that need no Android window: menu and button icons take their
+    // transparency from a mask or a key colour, and the font size steps stay within the sizes the
+    // font tables hold.
+    public class UiToolkitTests
+    {
+        static Bitmap Image(params Color[] pixels)
+        {
+            var b = new Bitmap(pixels.Length, 1, Bitmaps.PixelFormat, SKAlphaType.Unpremul);
+            for (int x = 0; x < pixels.Length; x++)
+                b.SetPixel(x, 0, pixels[x]);
+            return b;
+        }
+
+        [Fact]
+        public void IconMaskBecomesTheAlphaOfEachPixel()
+        {
+            var colour = Color.FromArgb(255, 10, 20, 30);
+            var image = Image(colour, colour, colour);
+            var mask = Image(Color.FromArgb(255, 0, 0, 0), Color.FromArgb(255, 128, 128, 128), Color.FromArgb(255, 255, 255, 255));
+
+            SKBitmap drawn = new AlphaBitmap("mask-test", image, mask).SKBitmap;
+
+            Assert.Equal(0, drawn.GetPixel(0, 0).Alpha);
+            Assert.Equal(128, drawn.GetPixel(1, 0).Alpha);
+            Assert.Equal(255, drawn.GetPixel(2, 0).Alpha);
+            // The colour itself is left alone.
+            Assert.Equal(new SKColor(10, 20, 30, 255), drawn.GetPixel(2, 0));
+        }
+
+        [Fact]
+        public void IconWithoutMaskMakesItsKeyColourTransparent()
+        {
+            Color key = iColors.DefaultTransparent;
+            var image = Image(Color.FromArgb(255, key.R, key.G, key.B), Color.FromArgb(255, 200, 0, 0));
+
+            SKBitmap drawn = new AlphaBitmap("key-test", image).SKBitmap;
+
+            Assert.Equal(0, drawn.GetPixel(0, 0).Alpha);
+            Assert.Equal(255, drawn.GetPixel(1, 0).Alpha);
+        }
+
+        [Fact]
+        public void FontSizeStepsStopAtTheLargestAndSmallestSizes()
+        {
+            FontSizeRating before = Fonts.UserSelectedSize;
+            try
+            {
+                Fonts.UserSelectedSize = FontSizeRating.Larger;
+                Assert.True(Fonts.AdjustUserSelectedSize(+1));
+                Assert.Equal(FontSizeRating.Largest, Fonts.UserSelectedSize);
+                Assert.False(Fonts.AdjustUserSelectedSize(+3));
+                Assert.Equal(FontSizeRating.Largest, Fonts.UserSelectedSize);
+
+                // One step down from Normal is the size between Small and Normal.
+                Fonts.UserSelectedSize = FontSizeRating.Normal;
+                Assert.True(Fonts.AdjustUserSelectedSize(-1));
+                Assert.Equal(FontSizeRating.NormalSmall, Fonts.UserSelectedSize);
+
+                Fonts.UserSelectedSize = Fonts.SmallestFontSize;
+                Assert.False(Fonts.AdjustUserSelectedSize(-1));
+                Assert.Equal(Fonts.SmallestFontSize, Fonts.UserSelectedSize);
+            }
+            finally
+            {
+                Fonts.UserSelectedSize = before;
+            }
+        }
+    }
+}
