@@ -405,6 +405,17 @@ namespace lorriRo.Tests
             Assert.Equal(expected, metar.FR);
         }
 
+        [Fact]
+        public void TafTimesWithoutAMonthLandInTheRightMonthAndYear()
+        {
+            DateTime At(string token, int year, int month, int day) =>
+                Weather.Taf.Parser.ParseDateTime(token, year, month, day).ToDateTime();
+
+            Assert.Equal(new DateTime(2027, 1, 1, 18, 30, 0), At("011830", 2026, 12, 31));   // next month, next year
+            Assert.Equal(new DateTime(2026, 2, 28, 6, 0, 0), At("280600", 2026, 3, 2));     // previous month
+            Assert.Equal(new DateTime(2027, 1, 1, 0, 0, 0), At("312400", 2026, 12, 31));    // hour 24 ends the day
+        }
+
         // Airport NOTAMs from the downloaded file.
 
         [Fact]
