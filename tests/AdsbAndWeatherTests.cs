@@ -71,13 +71,14 @@ namespace lorriRo.Tests
                 Oanp.PB_Data_TransactionRequest.Parser.ParseFrom(Google.Protobuf.MessageExtensions.ToByteArray(request)).TransactionRequestType);
         }
 
-        // The parts of the running program the receiver code reads: the settings and the GPS.
-        static void ProgramState()
+        // The parts of the running program the receiver code reads: the settings and a GPS with no fix yet.
+        static GPS ProgramState()
         {
             CurrentState.Settings ??= new Application.Settings();
-            if (GPS.Instance == null)
-                new GPS().Initialize();
-            CurrentState.Gps ??= GPS.Instance;
+            var gps = new GPS();
+            gps.Initialize();
+            CurrentState.Gps = gps;
+            return gps;
         }
 
         static byte[] TrafficMessage(uint address, string callSign, double lat, double lon, int feet)
@@ -183,14 +184,11 @@ namespace lorriRo.Tests
         [Fact]
         public void NmeaOutputSentencesCarryThePositionAndTheirChecksums()
         {
-            ProgramState();
+            var gps = ProgramState();
             CurrentState.Settings.DisableNMEAOutput = true;   // no port or output loop: only the sentences are built
             static string Signed(string body) => body + "*" + NMEAHelper.GetChecksum(new StringBuilder(body));
-            var gps = new GPS();
-            gps.Initialize();
             gps.Parse(Signed("$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,"), false, "test");
             gps.Parse(Signed("$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W"), false, "test");
-            CurrentState.Gps = gps;
 
             var controller = new NmeaOutputController(gps, null);
             var sentences = (Dictionary<NmeaSentenceType, string[]>)typeof(NmeaOutputController)
@@ -217,6 +215,7 @@ namespace lorriRo.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "adsblog-" + Guid.NewGuid().ToString("N")) + "/";
             Directory.CreateDirectory(dir);
+            string logFolder = Log.LogFolderPath;
             Log.LogFolderPath = dir;
             var blocks = new List<byte[]>();
             for (uint i = 1; i <= 4; i++)
@@ -244,6 +243,7 @@ namespace lorriRo.Tests
                 System.Threading.Thread.Sleep(10);
             }
             playback.Reader.Close();
+            Log.LogFolderPath = logFolder;
             Assert.Equal(blocks.GetRange(0, 2), replayed);
             Directory.Delete(dir, true);
         }
