@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using lorriRo.Application;
+using lorriRo.SerialDevices;
+using Xunit;
+
+namespace lorriRo.Tests
+{
+    /// <summary>One short test for each job no other test file reaches, through the program's own code.</summary>
+    public class JobsTests
+    {
+        static string TempDir(string name) => Directory.CreateTempSubdirectory(name).FullName + Path.DirectorySeparatorChar;
+
+        static void EnsurePlatformAndSettings()
+        {
+            if (Platform.Instance == null)
+                Platform.Instance = new lorriRo.Platforms.Platform_Droid();
+            CurrentState.Settings ??= new Settings();
+        }
+
+        // Job 26: an AHRS on a serial port is recognised by its text, then its data sets pitch and roll.
+        [Fact]
+        public void AhrsLineIsRecognisedAndSetsPitchAndRoll()
+        {
+            EnsurePlatformAndSettings();
+            CurrentState.Settings.AHRSRollAlertThreshold = 1000;    // alerts off: only the attitude is looked at
+            CurrentState.Settings.AHRSPitchAlertThreshold = 1000;
+            var gyro = new GyroController();
+            var rule = (GenericSerialPortRule)gyro.GetRules().Single();
+            Assert.False(rule.CanHandle(new SerialPortSample(Encoding.ASCII.GetBytes("$GPGGA,1,2,3"), null)));
+            Assert.True(rule.CanHandle(new SerialPortSample(Encoding.ASCII.GetBytes("RPYL,-123,45,0,"), null)));
+            Assert.Equal("LEVIL AHRS", gyro.ToString());
+
+            gyro.LevilAhrsReceived(Encoding.ASCII.GetBytes("RPYL,-300,105,0,"));
+            Assert.Equal(30, gyro.Roll);      // roll is sent negated, in tenths
+            Assert.Equal(10, gyro.Pitch);
+
+            // Trim is added, and pitch past vertical folds back.
+            CurrentState.Settings.PitchAdjustment = 90;
+            gyro.LevilAhrsReceived(Encoding.ASCII.GetBytes("RPYL,0,50,0,"));
+            Assert.Equal(85, gyro.Pitch);
+            CurrentState.Settings.PitchAdjustment = 0;
+        }
+
+        // Job 28: timers count down, expire, and survive a save/load of their settings string.
+        [Fact]
+        public void CountDownTimerExpiresAndItsSettingsReload()
+        {
+            EnsurePlatformAndSettings();
+            if (Alerting.TerrainAlert.Updater.Instance == null)
+                new Alerting.TerrainAlert.Updater(null, null);    // the expiry chime asks whether terrain callouts are inhibited
+            var timer = new iTimer("Tank", 2) { RestartMode = iTimer._RestartMode.RunOnce };
+            iTimer.Timers.Add(timer);
+            try
+            {
+                Assert.Equal("0:02", timer.DisplayText);
+                timer.Start();
+                Time.ApplicationTime += Time.FromSeconds(1);
+                iTimer.UpdateAll();             // one second later
+                Assert.Equal(1, timer.SecondsRemaining);
+                Assert.True(timer.IsRunning);
+                Time.ApplicationTime += Time.FromSeconds(1);
+                iTimer.UpdateAll();
+                Assert.True(timer.IsExpired);
+                timer.OnExpirationAcknowledged();
+                Assert.True(timer.IsPaused);    // runs once: stays stopped after the pilot acknowledges
+
+                bool savingWas = Settings.IsSavingDisabled;
+                Settings.IsSavingDisabled = true;
+                iTimer.OnTimerChanged();
+                Settings.IsSavingDisabled = savingWas;
+                Assert.EndsWith("~Tank|2|0|0|False", iTimer.SerializedTimers);
+                iTimer.LoadTimers();
+                var back = iTimer.Timers.Last();
+                Assert.Equal("Tank", back.Name);
+                Assert.Equal(2, back.DurationSeconds);
+                Assert.True(back.IsReset);
+            }
+            finally
+            {
+                iTimer.Timers.Clear();
+            }
+        }
+
+        // Job 36: a checklist made from a sample is exported as text and imported back with its nesting.
+        [Fact]
+        public void SampleChecklistExportsAndImportsWithItsGroups()
+        {
+            Constants.ChecklistDir ??= TempDir("checklists");
+            var list = Checklist.Templates.CreateNamedTemplate(Checklist.Templates.EmergencyName, "Emerg");
+            string path = TempDir("checklist") + "Emerg.txt";
+            Assert.True(list.ExportToFile(path));
+
+            var back = Checklist.ImportFromFile(path);
+            Assert.Equal("Emerg", back.Name);
+            Assert.Equal(list.Groups.Select(g => g.Name), back.Groups.Select(g => g.Name));
+            var sub = back.Groups[0].EnumerateItems().OfType<Checklist.Group>().First();
+            Assert.Equal("IF ENGINE STARTS", sub.Name);
+            Assert.Equal(1, sub.NestedLevel);
+            Assert.Equal(new[] { "Throttle: 1800 RPM", "Engine: SHUTDOWN", "Engine: INSPECT" },
+                sub.EnumerateItems().Cast<Checklist.Item>().Select(i => i.Text));
+
+            // An item before any group header cannot be placed: the import fails.
+            Assert.Null(Checklist.Import(new StringReader("Mixture: RICH\n> Group\n"), "bad"));
+        }
+
+        // Job 37: the preset's loading gives take-off weight and CG, checked against the envelope.
+        [Fact]
+        public void WeightAndBalanceSumsMomentsAndChecksTheEnvelope()
+        {
+            var wb = WBProfile.Presets.CreateNamedPreset(null, WBProfile.PIPER_PA_28_161);
+            wb.ProcessLimits();
+            wb.UpdateResults();
+            var tow = wb.Results.TowResult;
+            Assert.Equal(1520 + 175, tow.Weight);    // empty aircraft plus the front-seat pilot; no fuel without an aircraft
+            Assert.Equal((1520 * 85.4f + 175 * 80.5f) / 1695, tow.Arm, 3);
+            Assert.True(wb.IsCgWeightSafe(tow.Arm, tow.Weight, out _));
+
+            // Too heavy for the envelope, then too far aft.
+            Assert.False(wb.IsCgWeightSafe(88f, 2600, out int max));
+            Assert.Equal(2450, max);
+            Assert.False(wb.IsCgWeightSafe(95f, 2000, out _));
+        }
+
+        // Job 38: an aircraft profile saves to the profile folder and loads back by name, with its W&B.
+        [Fact]
+        public void AircraftProfileSavesAndLoadsBackByName()
+        {
+            Constants.AircraftProfileDir ??= TempDir("aircraft");
+            var acp = new AircraftProfile
+            {
+                AircraftID = "N4821K",
+                AircraftDescription = new FlightPlan.AircraftType.Info("P28A|Cherokee|Piper|L/P"),
+                CruiseSpeedKnots = 112,
+                GlideRatio = 9.5,
+            };
+            acp.WBProfile = WBProfile.Presets.CreateNamedPreset(acp, WBProfile.PIPER_PA_28_161);
+            Assert.True(acp.Save());
+
+            var back = AircraftProfile.GetByName(acp.Name);
+            Assert.NotNull(back);
+            Assert.Equal("N4821K", back.AircraftID);
+            Assert.Equal("P28A", back.AircraftDescription.ICAOCode);
+            Assert.Equal(112, back.CruiseSpeedKnots);
+            Assert.Equal(9.5, back.GlideRatio);
+            Assert.Equal(acp.WBProfile.Stations.Select(s => s.Name), back.WBProfile.Stations.Select(s => s.Name));
+            acp.Delete();
+            Assert.Null(AircraftProfile.GetByName(acp.Name));
+        }
+    }
+}
