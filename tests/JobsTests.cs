@@ -149,5 +149,67 @@ namespace lorriRo.Tests
             acp.Delete();
             Assert.Null(AircraftProfile.GetByName(acp.Name));
         }
+
+        // Job 40: custom waypoints are imported from a KML file into a group and saved with it.
+        [Fact]
+        public void KmlPlacemarksBecomeCustomWaypointsOfTheGroup()
+        {
+            EnsurePlatformAndSettings();
+            Data.CustomLocation.FolderPath ??= TempDir("cwp");
+            string kml = Data.CustomLocation.FolderPath + "Strips.kml";
+            File.WriteAllText(kml, "<?xml version=\"1.0\"?><kml><Document>" +
+                "<Placemark><name>Farm Strip</name><description>grass</description>" +
+                "<Point><coordinates>-121.25,37.125,0</coordinates></Point></Placemark>" +
+                "<Placemark><name>Lake</name><Point><coordinates>-120.5,38.5</coordinates></Point></Placemark>" +
+                "<Placemark><name>Broken</name><Point></Point></Placemark>" +
+                "</Document></kml>");
+            var group = new Data.CustomLocation.Group("Strips");
+            new Data.CustomLocation.KmlImporter().Parse(group, kml);
+
+            Assert.Equal(new[] { "Farm Strip", "Lake" }, group.Locations.Select(l => l.Name));
+            Assert.Equal(Coordinate.FromDegrees(37.125, -121.25), group.Locations[0].Location);   // KML gives longitude first
+            Assert.Equal("grass", group.Locations[0].Description);
+
+            var back = new Data.CustomLocation.Group("Strips");
+            Assert.True(back.Load());
+            Assert.Equal(group.Locations.Select(l => l.Location), back.Locations.Select(l => l.Location));
+        }
+
+        // Job 42: user files are not uploaded for an account without a valid licence.
+        [Fact]
+        public void DeviceSyncRefusesWithoutAValidLicence()
+        {
+            EnsurePlatformAndSettings();
+            Assert.False(Updating.DeviceSynch.UploadFoldersToServer(true, false, true, out int count,
+                Updating.DeviceSynch.ServerPath.Main));
+            Assert.Equal(0, count);
+            Assert.True(Updating.DeviceSynch.IsAutoSynchDisabled);
+        }
+
+        // Job 45: settings are saved to the user folder and read back.
+        [Fact]
+        public void SettingsSaveAndLoadBack()
+        {
+            EnsurePlatformAndSettings();
+            Constants.UserDir ??= TempDir("user");
+            Settings loaded = null;
+            var worker = new System.Threading.Thread(() =>
+            {
+                var saved = CurrentState.MainThread;
+                CurrentState.MainThread = System.Threading.Thread.CurrentThread;   // Save runs on the program's main thread only
+                try
+                {
+                    var s = new Settings { ShowFlightTrails = false, AutoTaxiExitZoom = 7 };
+                    s.Save();
+                    loaded = Settings.Load();
+                }
+                finally { CurrentState.MainThread = saved; }
+            });
+            worker.Start();
+            worker.Join();
+            Assert.True(File.Exists(Settings.FilePath));
+            Assert.False(loaded.ShowFlightTrails);
+            Assert.Equal(7, loaded.AutoTaxiExitZoom);
+        }
     }
 }
