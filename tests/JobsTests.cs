@@ -211,5 +211,45 @@ namespace lorriRo.Tests
             Assert.False(loaded.ShowFlightTrails);
             Assert.Equal(7, loaded.AutoTaxiExitZoom);
         }
+            // Job 44: the published versions are read from the server (here on this machine) and compared with this build.
+        [Fact]
+        public void LatestVersionsAreReadFromTheVersionsFile()
+        {
+            EnsurePlatformAndSettings();
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            string prefix = "http://127.0.0.1:" + ((System.Net.IPEndPoint)l.LocalEndpoint).Port + "/";
+            l.Stop();
+            using var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            var served = System.Threading.Tasks.Task.Run(() =>
+            {
+                var ctx = listener.GetContext();
+                var bytes = Encoding.UTF8.GetBytes("Data:2612\nMaps:7\nCharts:9\nSoftware:9001002\nBeta:0\n");
+                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                ctx.Response.Close();
+            });
+            string savedUrl = Updating.UpdaterConstants.ProductionVersionsUrl;
+            bool savedNet = Constants.IsNetworkCapable;
+            Updating.UpdaterConstants.ProductionVersionsUrl = prefix + "CurrentProductionVersions.txt";
+            Constants.IsNetworkCapable = true;
+            try
+            {
+                var app = new AppLogic();
+                // The body of the "ReadLatestVersions" thread the app starts after its what's-new check.
+                typeof(AppLogic).GetMethod("_ReadLatestVersions", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(app, null);
+                served.Wait(5000);
+                Assert.Equal(2612, app.LatestDataVersion);          // first line
+                Assert.Equal(9001002, app.LatestSoftwareVersion);   // fourth line
+                Assert.Equal(Constants.SoftwareVersionNumber > 9001002, app.IsBetaRelease);
+            }
+            finally
+            {
+                Updating.UpdaterConstants.ProductionVersionsUrl = savedUrl;
+                Constants.IsNetworkCapable = savedNet;
+            }
+        }
     }
 }
