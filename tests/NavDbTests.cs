@@ -1,11 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Text;
 using lorriRo.Adsb.Dynon;
+using lorriRo.Data;
 using Xunit;
 
 namespace lorriRo.Tests
 {
     public class NavDbTests
     {
+        #region Navaid data file, written by the program's writer and searched through NavDB.Find
+
+        static NavDB.NavaidInfo _Navaid(string id, string name, string city, double lat, double lon, string type, string frequency)
+        {
+            var navaid = new NavDB.NavaidInfo
+            {
+                FacilityId = id, Name = name, City = city, Location = Coordinate.FromDegrees(lat, lon),
+                uniqueId = id + "-" + city, TypeCodeStr = type, EffectiveDate = new DateTime(2026, 1, 1),
+                State = "CA", ClassCode = "", Hours = "", MagneticVariation = "", RadioCallName = name, MonitoringCategory = "",
+                TACANChannel = "", Frequency = frequency, FanMarkerType = "", FanMarkerBearing = "", ProtectedFreqAltitude = "",
+                WeatherPhoneNumber = "", FssIdent = "", FssName = "", FssHours = "",
+            };
+            navaid.LocationID = navaid.Location.GetUniqueID();
+            return navaid;
+        }
+
+        static DataFile<NavDB.NavaidInfo.Header, NavDB.NavaidInfo> _WriteNavaids(string folder)
+        {
+            // The program's string store takes its memory from the platform, as it does once the app has started.
+            Constants.AutoInitializeDataFiles = false;
+            if (Platform.Instance == null)
+                Platform.Instance = new lorriRo.Platforms.Platform_Droid();
+            var items = new List<NavDB.NavaidInfo>
+            {
+                _Navaid("SFO", "SAN FRANCISCO", "SAN FRANCISCO", 37.619, -122.374, "VORTAC", "115.80"),
+                _Navaid("OSI", "WOODSIDE", "WOODSIDE", 37.392, -122.281, "VORTAC", "113.90"),
+                _Navaid("PYE", "POINT REYES", "POINT REYES STATION", 38.080, -122.868, "VOR/DME", "113.70"),
+            };
+            var df = DataFile<NavDB.NavaidInfo.Header, NavDB.NavaidInfo>.CreateFromData(Path.Combine(folder, "Navaids2.DB"),
+                new NavDB.NavaidInfo.Header.Serializer(), NavDB.NavaidInfo.DataFileFormatVersion, null, items, false);
+            NavDB.NavaidInfo.DataFile = df;
+            return df;
+        }
+
+        [Fact]
+        public void NavaidSearchFindsTheWrittenRecordsByIdentifierAndByName()
+        {
+            var folder = Directory.CreateTempSubdirectory("navdb").FullName;
+            var df = _WriteNavaids(folder);
+            Assert.Equal(3, df.Headers.Count);
+
+            var byId = NavDB.Find.NavaidsByText("OSI", false);
+            var osi = Assert.Single(byId, r => r.ObjectCode == "OSI");
+            Assert.Equal("113.90", osi.Navaid.Frequency);
+            Assert.Equal(NavaidType.VORTAC, osi.Navaid.TypeCode);
+            Assert.Equal(Coordinate.FromDegrees(37.392, -122.281), osi.ObjectLocation);
+
+            var byName = NavDB.Find.NavaidsByText("POINT REYES", true);
+            Assert.Contains(byName, r => r.ObjectCode == "PYE");
+        }
+
+        [Fact]
+        public void DataFileReadsBackEveryFieldTheWriterStored()
+        {
+            var folder = Directory.CreateTempSubdirectory("navdb").FullName;
+            var df = _WriteNavaids(folder);
+            var item = df.GetItem("PYE");
+            Assert.NotNull(item);
+            Assert.Equal("POINT REYES", item.Name);
+            Assert.Equal("POINT REYES STATION", item.City);
+            Assert.Equal("113.70", item.Frequency);
+            Assert.Equal(NavaidType.VORDME, item.TypeCode);
+            Assert.Equal(new DateTime(2026, 1, 1), item.EffectiveDate);
+            Assert.Null(df.GetItem("XYZ"));
+        }
+
+        [Fact]
+        public void HeaderMatchingRanksIdentifierAboveNameAndCity()
+        {
+            var folder = Directory.CreateTempSubdirectory("navdb").FullName;
+            var df = _WriteNavaids(folder);
+            var osi = df.Headers.Single(h => (string)h.FacilityId == "OSI");
+            var text = NavDB.StaticString.ConvertStringToByteArray("OSI");
+            Assert.Equal(ResultMatchType.Exact, osi.IsTextMatch(text, true));
+            Assert.Equal(ResultMatchType.None, osi.IsTextMatch(NavDB.StaticString.ConvertStringToByteArray("SFO"), true));
+            // In a full-text search a hit on the facility id or the city only counts as partial.
+            Assert.Equal(ResultMatchType.Partial, osi.IsTextMatch(NavDB.StaticString.ConvertStringToByteArray("WOODSIDE"), false));
+        }
+
+        [Fact]
+        public void AFileIsReadOnlyWithTheFormatVersionItWasWrittenWith()
+        {
+            var folder = Directory.CreateTempSubdirectory("navdb").FullName;
+            _WriteNavaids(folder);
+            var path = Path.Combine(folder, "Navaids2.DB");
+            var version = NavDB.NavaidInfo.DataFileFormatVersion;
+            var same = new DataFile<NavDB.NavaidInfo.Header, NavDB.NavaidInfo>(path, new NavDB.NavaidInfo.Header.Serializer(), null, version);
+            var newer = new DataFile<NavDB.NavaidInfo.Header, NavDB.NavaidInfo>(path, new NavDB.NavaidInfo.Header.Serializer(), null, version + 1);
+            Assert.Single(same.FindTextMatches("SFO", true));
+            Assert.Empty(newer.Headers);
+            Assert.Empty(newer.FindTextMatches("SFO", true));
+        }
+
+        #endregion
+
         #region CRC32 (payload blocks to and from the display)
 
         [Fact]
