@@ -106,6 +106,49 @@ namespace lorriRo.Tests
 
         #endregion
 
+        #region FPL flight plan files (import and export)
+
+        const string FplText = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
+            "<flight-plan xmlns=\"http://www8.garmin.com/xmlschemas/FlightPlan/v1\"><created>20260101T10:00:00Z</created><waypoint-table>" +
+            "<waypoint><identifier>KPAO</identifier><type>AIRPORT</type><country-code>K2</country-code><lat>37.461111</lat><lon>-122.115</lon><comment /><elevation>2.1</elevation></waypoint>" +
+            "<waypoint><identifier>OSI</identifier><type>VOR</type><lat>37.392</lat><lon>-122.281</lon><comment>RP|FS</comment></waypoint>" +
+            "<waypoint><identifier>USER1</identifier><type>USER WAYPOINT</type><lat>37.2</lat><lon>-122.0</lon></waypoint>" +
+            "</waypoint-table><route><route-name>KPAO TO USER1</route-name><flight-plan-index>1</flight-plan-index>" +
+            "<route-point><waypoint-identifier>KPAO</waypoint-identifier></route-point><route-point><waypoint-identifier>OSI</waypoint-identifier></route-point>" +
+            "<route-point><waypoint-identifier>USER1</waypoint-identifier></route-point></route></flight-plan>";
+
+        [Fact]
+        public void FplImportReadsTheWaypointTableAndTheRoute()
+        {
+            var fpl = FlightPlan.FPL.Conversion.ParseFPL(new StringReader(FplText), "test");
+            Assert.Equal(new[] { FlightPlan.WaypointType_t.AIRPORT, FlightPlan.WaypointType_t.VOR, FlightPlan.WaypointType_t.USERWAYPOINT },
+                fpl.waypointtable.Select(w => w.WPType));
+            Assert.Equal(37.392m, fpl.waypointtable[1].lat);
+            Assert.True(fpl.waypointtable[0].elevationSpecified);
+            Assert.Equal(2.1m, fpl.waypointtable[0].elevationField);
+            Assert.False(fpl.waypointtable[1].elevationSpecified);
+            Assert.Equal("RP|FS", fpl.waypointtable[1].comment);
+            Assert.Equal("KPAO TO USER1", fpl.route.routename);
+            Assert.Equal(new[] { "KPAO", "OSI", "USER1" }, fpl.route.routepoint.Select(r => r.waypointidentifier));
+        }
+
+        [Fact]
+        public void FplSavedByTheProgramUsesTheFormatsNamesAndReadsBack()
+        {
+            var fpl = FlightPlan.FPL.Conversion.ParseFPL(new StringReader(FplText), "test");
+            var path = Path.Combine(Directory.CreateTempSubdirectory("navdb").FullName, "plan.fpl");
+            Assert.True(FlightPlan.FPL.Conversion.SaveFPLtoFile(fpl, path));
+            var text = File.ReadAllText(path);
+            Assert.Contains("<type>USER WAYPOINT</type>", text);
+            Assert.Contains("<route-name>KPAO TO USER1</route-name>", text);
+            Assert.DoesNotContain("<elevation>", text.Substring(text.IndexOf("OSI")));
+            Assert.True(FlightPlan.FPL.Conversion.IsFPL(path, 999999));
+            var back = FlightPlan.FPL.Conversion.LoadFPL(path);
+            Assert.Equal(fpl.waypointtable.Select(w => (w.identifier, w.WPType, w.lat, w.lon)), back.waypointtable.Select(w => (w.identifier, w.WPType, w.lat, w.lon)));
+        }
+
+        #endregion
+
         #region CRC32 (payload blocks to and from the display)
 
         [Fact]
