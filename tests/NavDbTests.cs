@@ -104,6 +104,25 @@ namespace lorriRo.Tests
             Assert.Empty(newer.FindTextMatches("SFO", true));
         }
 
+        [Fact]
+        public void FixSearchKeepsPrefixMatchesUntilTheWholeNameMatches()
+        {
+            var folder = Directory.CreateTempSubdirectory("navdb").FullName;
+            _WriteNavaids(folder);
+            var fixes = new List<NavDB.FixInfo>
+            {
+                new NavDB.FixInfo { FixName = (String5)"WAGES", Location = Coordinate.FromDegrees(37.5, -122.1) },
+                new NavDB.FixInfo { FixName = (String5)"WAGON", Location = Coordinate.FromDegrees(37.6, -122.2) },
+                new NavDB.FixInfo { FixName = (String5)"SUNOL", Location = Coordinate.FromDegrees(37.6, -121.9) },
+            };
+            NavDB.FixInfo.DataFile = DataFile<NavDB.FixInfo.Header, NavDB.FixInfo>.CreateFromData(Path.Combine(folder, "Fixes2.DB"),
+                new NavDB.FixInfo.Header.Serializer(), NavDB.FixInfo.DataFileFormatVersion, null, fixes, false);
+
+            Assert.Equal(new[] { "WAGES", "WAGON" }, NavDB.Find.FixesByText("WAG", true).Select(r => r.ObjectCode).OrderBy(c => c));
+            Assert.Equal(new[] { "WAGES" }, NavDB.Find.FixesByText("WAGES", true).Select(r => r.ObjectCode));
+            Assert.Equal(Coordinate.FromDegrees(37.6, -121.9), NavDB.Find.FixByName("SUNOL").Location);
+        }
+
         #endregion
 
         #region FPL flight plan files (import and export)
