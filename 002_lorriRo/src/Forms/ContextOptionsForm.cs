@@ -2599,7 +2599,7 @@ namespace lorriRo.Forms
                 {
                     // A METAR gives the direction the wind comes from. Adding 180° points the
                     // arrow where it blows.
-                    windDir.Degrees += 180.0; // To be pointing in the direction the wind is blowing.
+                    windDir.Degrees += 180; // To be pointing in the direction the wind is blowing.
                     windDir.Normalize();
                 }
 
