@@ -23,7 +23,7 @@ namespace lorriRo.Forms
             // menu open for the same point once the dialog has closed.
             if (buttonClicked == iDialogResult.Yes)
             {
-                UI.Instance.ShowContextOptions(clickPoint, null);
+                UI.Instance.ShowContextOptions(clickPoint, null, false);
             }
         }
 
