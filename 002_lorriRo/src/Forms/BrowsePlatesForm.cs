@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using Rect = System.Drawing.Rectangle;
 using System.Linq;
 using SDT = SkiaSharp;
 using Rect = System.Drawing.Rectangle;
@@ -897,7 +898,7 @@ namespace lorriRo.Forms
 
             RouteLayer.ShowRouteAltitudes = false;
 
-            CurrentState.App.GoBackToMapMode();
+            CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer, false);
 
             if (_chkLoaded != null && _chkLoaded.Checked)
             {
@@ -1040,7 +1041,7 @@ namespace lorriRo.Forms
             {
                 Platform.Instance.ExecuteOnNextTick(() =>
                 {
-                    CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer);
+                    CurrentState.App.GoBackToMapMode(Charts.Controller.ActiveLayer, false);
                 });
             }
         }

@@ -15,6 +15,15 @@ namespace lorriRo.Forms
         public static FlightPlanFilingForm ActiveInstance { get; private set; }
 
         /// <summary>
+        /// What the form is opened for, passed as its int in the leg argument of ShowDialogAsync.
+        /// </summary>
+        public enum Mode
+        {
+            /// <summary> Showing an active filed plan whose time has run out. </summary>
+            ViewExpiredActive,
+        }
+
+        /// <summary>
         /// Defers the modal dialog to the next UI tick, so a caller that is itself closing a form
         /// can finish before this one opens.
         /// </summary>
@@ -49,7 +58,7 @@ namespace lorriRo.Forms
                 fp = fp ?? ffp.AssociatedPlan_IfSimilar(FlightPlan.FFPCompatibility.Similar_3_DiffSpeedSmall);
                 // The online clock is synced before the time check so that "departure in the past"
                 // decisions do not rest on a drifting device clock.
-                Time.TrySynchOnlineUtcTime();
+                Time.TrySynchOnlineUtcTime(2);
 
                 // A false result means the plan and filed plan times could not be brought into
                 // line, so a fresh filed plan is built from the plan, keeping the old one as its

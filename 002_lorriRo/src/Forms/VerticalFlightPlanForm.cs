@@ -791,8 +791,7 @@ namespace lorriRo.Forms
         Route.IsSelectedWaypointFocused = true;
         this._CenterOnCurrentWaypoint();
         this._OnWaypointIndexSet();
-        UI.Instance.ShowContextOptions(CurrentWaypoint.Location, CurrentWaypoint,
-          appendToParentRouteNamePath: false);
+        UI.Instance.ShowContextOptions(CurrentWaypoint.Location, CurrentWaypoint);
       }
     }
 
@@ -925,7 +924,7 @@ namespace lorriRo.Forms
     {
       Close();
       if (this.ShowFlightPlanOnClose & allowShowFPF)
-        UI.Instance.ShowFlightPlanForm(fromOtherForm: false);
+        UI.Instance.ShowFlightPlanForm(false);
       else
         VerticalFlightPlanForm.RestoreMapWeatherMode();
     }
@@ -934,7 +933,7 @@ namespace lorriRo.Forms
     {
       if (base.HandleBackButton())
       {
-        UI.Instance.ShowFlightPlanForm(fromOtherForm: false);
+        UI.Instance.ShowFlightPlanForm(false);
         return true;
       }
       return false;
@@ -986,7 +985,7 @@ namespace lorriRo.Forms
         if (iMessageBox.ShowModal(this,
           "Do you want to clear all altitudes from this flight plan and close the Altitude Planning form?\n\n(Altitudes will be restored if you select 'Altitude Planning' again.)",
           "Clear All Altitudes?", iMessageBox.Buttons.YesNo,
-          buttonYesText: "Clear Altitudes", buttonNoText: "Keep Altitudes")
+          yesText: "Clear Altitudes", noText: "Keep Altitudes")
         == lorriRo.iDialogResult.Yes)
         { // If you want to clear altitude inheritance & simple altitude mode, we assume you wish to close the menu
           resetToSimpleMode = true;
@@ -1007,7 +1006,7 @@ namespace lorriRo.Forms
         this.Route.Rebuild();
 
         if (isSimpleMode)
-          this.Route.Plan.EnsureReasonableAltitude(forceSet: true);
+          this.Route.Plan.EnsureReasonableAltitude(forced: true);
         this.Route.DoFullAnalysisNextTime = true;
         this.Route.UpdateRouteData();
       }
@@ -1105,7 +1104,7 @@ namespace lorriRo.Forms
       }
       // |= keeps the flag once any call has filled in a default altitude, until a user edit clears
       // it.
-      _wasDefaultAltitudeSet |= Route.Plan.EnsureReasonableAltitude(forceSet: false);
+      _wasDefaultAltitudeSet |= Route.Plan.EnsureReasonableAltitude(forced: false);
     }
 
     /// <summary>
@@ -2501,7 +2500,7 @@ namespace lorriRo.Forms
       iColor clrText = iColors.Orange_Lightest;
       {
         iFont.Drawing.DrawTextOutlined(txt, fi, s_Renderer_Image, clrText, iColors.Black, x3, yH,
-          outlineWidth: 1, opacityText: 1f);
+          outlineWidth: 1);
 
       }
       // The next time label must start at least 5 px after this one.

@@ -8,10 +8,12 @@ using System.Linq;
 using ETree = lorriRo.Data.Tree<string, System.IO.FileSystemInfo>;
 using EBranch = lorriRo.Data.Tree<string, System.IO.FileSystemInfo>.Branch;
 using lorriRo.Data;
+using lorriRo.Database;
 using System.Text;
 using lorriRo.Licensing;
 using lorriRo.Updating.Components.ZippedRegion;
 using static lorriRo.Platform;
+using lorriRo.Database;
 
 
 namespace lorriRo.Updating
