@@ -4,7 +4,6 @@ using System.Drawing;
 using Rect = System.Drawing.Rectangle;
 using System.Linq;
 using SDT = SkiaSharp;
-using Rect = System.Drawing.Rectangle;
 
 using lorriRo;
 using lorriRo.Controls;
