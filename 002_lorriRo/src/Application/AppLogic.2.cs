@@ -438,7 +438,7 @@ namespace lorriRo.Application
 
                         CurrentState.AviationMap.ImagePainted += lorriRo.SerialDevices.GyroController.RenderInstrument;
 
-	                    AdjustBackLightForDayNightMode(isImmediatePivot: false);
+	                    AdjustBackLightForDayNightMode(false);
                         CurrentState.IsNightModeChanged += Settings_IsNightModeChanged;
 
                         BootLog.Instance.Add("Done");
