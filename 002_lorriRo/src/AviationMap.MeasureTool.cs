@@ -13,6 +13,30 @@ namespace lorriRo
             public static readonly MeasureTool Instance = new MeasureTool();
 
             /// <summary>
+            /// Recomputes the screen points from the measured coordinates and the distance and
+            /// bearing between them (magnetic when the settings say so), then redraws.
+            /// </summary>
+            public void RefreshPoints()
+            {
+                var projection = AviationMap.Instance.Projection;
+                int x1, y1, x2, y2;
+                projection.CoordToScreenXY(Coord1, out x1, out y1);
+                projection.CoordToScreenXY(Coord2, out x2, out y2);
+                Point1 = new Point(x1, y1);
+                Point2 = new Point(x2, y2);
+
+                Utilities.Geo.FindDistanceCourse(Coord1, Coord2, out GeoDistance, out Bearing);
+                if (CurrentState.Settings.MagneticBearings)
+                    Bearing = Utilities.Geo.ConvertTrueToMagnetic(Bearing, Coord1);
+                NextCoord1 = Coord1;
+                NextCoord2 = Coord2;
+                NextGeoDistance = GeoDistance;
+                NextBearing = Bearing;
+
+                AviationMap.Instance.Presentation.RefreshPresentation("MeasureToolRefreshed");
+            }
+
+            /// <summary>
             /// Draws the ruler while it is visible: a line between the two measured points (held
             /// as coordinates, so it follows pans and zooms), the end points (point 1 in red) and
             /// a box with the distance and bearing. Returns true while a gesture is still
