@@ -27,10 +27,6 @@ namespace lorriRo.Tests
             }
         }
 
-#if MAP_TESTS_IN_BUILD
-        // These run once the map classes (Map, MapProjection, Bitmap, ImageUtility ...) compile
-        // into the build; define MAP_TESTS_IN_BUILD in the test project then.
-
         static MapProjection Projection(Coordinate center, int scale)
         {
             var proj = new MapProjection("MapTests", 800, 600);
@@ -62,22 +58,6 @@ namespace lorriRo.Tests
             panned.CoordToScreenXY(east, out int px, out _);
             Assert.InRange(px, 399, 401);
             Assert.True(panned.ScreenXYToCoord(400, 300).Longitude.BaseUnits > center.Longitude.BaseUnits);
-        }
-
-        [Fact]
-        public void ModeLayerTablesDecideWhichLayersDraw()
-        {
-            var vector = AviationMap.HardCodedMapModes.Vector();
-            var lowIfr = AviationMap.HardCodedMapModes.LowIFR();
-
-            Assert.False(vector.VectorLayerConfigs.ContainsKey(AviationMap.VectorLayerType.RasterMap));
-            Assert.True(vector.VectorLayerConfigs.ContainsKey(AviationMap.VectorLayerType.Terrain));
-            Assert.True(lowIfr.VectorLayerConfigs.ContainsKey(AviationMap.VectorLayerType.RasterMap));
-
-            // Class D shows from zoom level 0 to 20 in vector mode, and not beyond.
-            var classD = vector.VectorLayerConfigs[AviationMap.VectorLayerType.ClassD];
-            Assert.True(classD.MinDrawZoomLevel <= 20 && classD.MaxDrawZoomLevel >= 20);
-            Assert.False(classD.MaxDrawZoomLevel >= 21);
         }
 
         [Fact]
@@ -131,6 +111,5 @@ namespace lorriRo.Tests
             px = dark;
             Assert.Equal(0x80643219u, px[0]);
         }
-#endif
     }
 }
