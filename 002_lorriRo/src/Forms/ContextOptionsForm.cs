@@ -995,7 +995,7 @@ namespace lorriRo.Forms
             // a near hit on a neighbour that is listed first.
             if (IsMapClick && CurrentState.Settings.AreCustomLocationsShown)
             {
-                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible())
+                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible(true, null))
                 {
                     if (cwp.RenderedRectangle.Contains(queryPoint))
                     {
@@ -1012,7 +1012,7 @@ namespace lorriRo.Forms
 
                 if (this.CustomLocation == null)
                 {
-                    foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible())
+                    foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible(true, null))
                     {
                         if (cwp.ExpandedRenderedRectangle.Contains(queryPoint))
                         {
@@ -1364,7 +1364,7 @@ namespace lorriRo.Forms
                 // After that, only a strictly closer location replaces the current pick.
                 long belowThresholdDistSq = long.MaxValue;
 
-                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible())
+                foreach (CustomLocation cwp in CustomLocation.Controller.Instance.GetAllVisible(true, null))
                 {
                     var relativeDistance = Utilities.Geo.FindDistance_SquaredUnits(this.Coordinate, cwp.Location);
                     if (relativeDistance < rangeThresholdSq && relativeDistance < belowThresholdDistSq)
