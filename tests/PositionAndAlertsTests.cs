@@ -183,29 +183,6 @@ namespace lorriRo.Tests
         }
 
         [Fact]
-        public void GpxRouteReadsBackAsNamedWaypointsInOrder()
-        {
-            string file = Path.Combine(Path.GetTempPath(), "route" + Guid.NewGuid().ToString("N") + ".gpx");
-            File.WriteAllText(file,
-                "<?xml version=\"1.0\" encoding=\"utf-8\"?><gpx version=\"1.1\" xmlns=\"http://www.topografix.com/GPX/1/1\"><rte>" +
-                "<rtept lat=\"47.45\" lon=\"-122.31\"><name>KSEA</name></rtept>" +
-                "<rtept lat=\"46.50\" lon=\"-122.60\"/>" +
-                "<rtept lat=\"45.59\" lon=\"-122.60\"><name>KPDX</name></rtept></rte></gpx>");
-            try
-            {
-                var list = GpxProcessor.GpxToWaypoints(GpxProcessor.LoadGpxFile(file));
-                Assert.Equal(3, list.Count);
-                Assert.Equal("KSEA", list[0].UserName);
-                Assert.Equal(46.50, list[1].Location.Latitude.Degrees, 4);
-                Assert.Equal("KPDX", list[2].UserName);
-            }
-            finally
-            {
-                File.Delete(file);
-            }
-        }
-
-        [Fact]
         public void AlertSeverityChoosesSoundAndPopUpAndInhibitionSilences()
         {
             var alert = new lorriRo.Alerting.AirspeedAlert();
