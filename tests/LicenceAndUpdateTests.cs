@@ -1,18 +1,221 @@
+using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Xml.Serialization;
 using lorriRo.Adsb;
+using lorriRo.Licensing;
+using lorriRo.Updating;
+using Servers;
 using Xunit;
 
 namespace lorriRo.Tests
 {
     /// <summary>
-    /// Licence, data updates, filing and briefing. The licence gate, billing, update and filing
-    /// jobs get their tests here once their classes are in the build; in it now are the FIS-B
-    /// text (DLAC) decoding and the briefing options a briefing is kept with.
+    /// Licence, data updates, filing and briefing, against the server stand-ins on 127.0.0.1
+    /// (the program's server addresses are pointed there, as the WebUpdateConstants.txt setting
+    /// does).
     /// </summary>
-    public class LicenceAndUpdateTests
+    [Collection("LicenceAndUpdate")]
+    public class LicenceAndUpdateTests : IDisposable
     {
+        private readonly string _dir;
+        private readonly StandInServers _servers;
+
+        public LicenceAndUpdateTests()
+        {
+            _dir = Path.Combine(Path.GetTempPath(), "lic-" + Guid.NewGuid().ToString("N")) + "/";
+            Directory.CreateDirectory(_dir + "data/wx");
+            Directory.CreateDirectory(_dir + "user");
+            Constants.UserDir = _dir + "user/";
+            _servers = new StandInServers(_dir + "data");
+            UpdaterConstants.SECURE_PROTOCOL = "http://";
+            UpdaterConstants.SITE_BASEURL = "127.0.0.1:" + _servers.Port;
+            UpdaterConstants.FilingServiceUrl = _servers.FilingBaseUrl;
+        }
+
+        public void Dispose()
+        {
+            _servers.Dispose();
+            try { Directory.Delete(_dir, true); } catch { }
+        }
+
+        [Fact]
+        public void WithoutALicenceFromTheServerTheProgramStaysUnlicensed()
+        {
+            License.Initialize();
+            License lic = License.Instance;
+
+            LoginResult login = Server.UserLogin("pilot@example.com", UserAccount._MI("secret1"), "");
+            Server.DeviceUpdate(lic.Device);
+
+            Assert.False(login.WasLoginSuccessful);
+            Assert.False(login.DidCommuincationsFail);
+            Assert.Null(lic.Device.TrialSubscription);
+            Assert.False(lic.IsValidForThisDevice);
+            Assert.False(lic.IncludesIFR);
+            Assert.False(lic.SupportsIFRProcedures);
+            Assert.True(lic.NeedsToPurchase);
+            Assert.Contains("UserLogin", _servers.Licence.Requests);
+        }
+
+        [Fact]
+        public void ATrialCoversTheDeviceUntilItEnds()
+        {
+            License.Initialize();
+            License lic = License.Instance;
+            DateTime now = LicenseDate.GetNow();
+
+            lic.Device.TrialSubscription = new Subscription(PlatformType.All, now.AddDays(-5), now.AddDays(25), lic.DeviceID);
+            Assert.True(lic.IsValidForThisDevice);
+            Assert.True(lic.IsTrialSubscription);
+            Assert.True(lic.IncludesIFR);
+            Assert.True(lic.NeedsToPurchase);
+
+            lic.Device.TrialSubscription = new Subscription(PlatformType.All, now.AddDays(-40), now.AddDays(-10), lic.DeviceID);
+            Assert.False(lic.IsValidForThisDevice);
+            Assert.False(lic.IncludesIFR);
+        }
+
+        [Fact]
+        public void ASubscriptionOfOtherDevicesDoesNotCoverThisOne()
+        {
+            License.Initialize();
+            License lic = License.Instance;
+            DateTime now = LicenseDate.GetNow();
+            var user = new UserAccount { Email = "pilot@example.com" };
+            user.PaidSubscription = new Subscription(PlatformType.Android, now.AddDays(-5), now.AddDays(300), "droid.other;1", "droid.other;2");
+            lic.User = user;
+
+            Assert.False(lic.IsValidForThisDevice);
+            Assert.True(lic.NeedsToPurchase);
+            Assert.False(lic.AttachDeviceToAccount(null, user));
+        }
+
+        [Fact]
+        public void BillingTakesNoPayment()
+        {
+            License.Initialize();
+            License.Instance.User = new UserAccount { Email = "pilot@example.com" };
+            var option = PurchaseOption.GetOption(LSbT.Base, SubscriptionDuration.OneYear, DeviceInfo.LocalPlatform);
+
+            AppStore.PurchaseData bought = AppStore.ExecuteInAppPurchase(option, out _);
+
+            Assert.Null(bought);
+            Assert.Contains("No payment can be made", AppStore.Instance.FailureMessage);
+            Assert.Empty(AppStore.Instance.IabWrapper.GetPurchasesInStore());
+        }
+
+        private string _MakeZip(string name, string entry, string text)
+        {
+            string path = _dir + "data/" + name;
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(zip.CreateEntry(entry).Open()))
+                writer.Write(text);
+            return path;
+        }
+
+        [Fact]
+        public void AnUpdateFromTheDataServerUnzipsIntoTheDataFolder()
+        {
+            _MakeZip("charts/WA.zip", "WA/sua.bin", "state airspace");
+            string temp = _dir + "temp/", target = _dir + "user/airspace/";
+
+            bool downloaded = Downloader.DownloadFile(_servers.DataBaseUrl, "charts/WA.zip", true, temp, "WA.zip", "charts/");
+            bool unzipped = Updater.UnzipToFolder(temp + "WA.zip", target, null);
+
+            Assert.True(downloaded);
+            Assert.True(unzipped);
+            Assert.Equal("state airspace", File.ReadAllText(target + "sua.bin"));
+        }
+
+        [Fact]
+        public void ADownloadThatDoesNotMatchItsCrcIsNotKept()
+        {
+            string zip = _MakeZip("charts/OR.zip", "OR/sua.bin", "state airspace");
+            string temp = _dir + "temp/";
+
+            bool downloaded = Downloader.DownloadFile(_servers.DataBaseUrl, "charts/OR.zip", true, temp, "OR.zip", "charts/",
+                expectedCRC: new iCRC(iCRC.GetFileCRC(zip).Value + 1));
+
+            Assert.False(downloaded);
+            Assert.False(File.Exists(temp + "OR.zip"));
+        }
+
+        [Fact]
+        public void ACorruptZipIsRefusedAndLeavesNothing()
+        {
+            string zip = _MakeZip("charts/ID.zip", "ID/sua.bin", new string('x', 4000));
+            byte[] bytes = File.ReadAllBytes(zip);
+            bytes[40] ^= 0xFF;                      // inside the compressed data of the entry
+            File.WriteAllBytes(zip, bytes);
+            string target = _dir + "user/airspace/";
+
+            Assert.False(Updater.UnzipToFolder(zip, target, null));
+            Assert.False(File.Exists(target + "sua.bin"));
+        }
+
+        private static FlightPlan.FiledPlan _ReadPlan(string aircraftID)
+        {
+            string xml = "<FiledPlan><AircraftID>" + aircraftID + "</AircraftID><AircraftType>C172</AircraftType>"
+                + "<DeparturePoint>KSEA</DeparturePoint><Destination>KPDX</Destination><Route>SEA BTG</Route></FiledPlan>";
+            return (FlightPlan.FiledPlan)FlightPlan.FiledPlan.Serializer.Deserialize(new StringReader(xml));
+        }
+
+        [Fact]
+        public void AFiledPlanGoesThroughItsStatesWithTheFlightService()
+        {
+            FlightPlan.FiledPlan ffp = _ReadPlan("N123AB");
+
+            Assert.True(FlightPlan.Filing.FileFlightPlan(ffp));
+            Assert.Equal(FlightPlan.FiledPlanState.Filed, ffp.State);
+            Assert.False(ffp.HasPlanDataChanged());
+            Assert.True(FlightPlan.Filing.ActivateFlightPlan(ffp));
+            Assert.True(FlightPlan.Filing.CloseFlightPlan(ffp));
+
+            var kept = _servers.Filing.Plans[ffp.FlightID];
+            Assert.Equal(FlightPlan.FiledPlanState.Archived_Closed, ffp.State);
+            Assert.Equal(new[] { "File", "Activate", "Close" }, kept.History);
+            Assert.Contains("AircraftID=N123AB", kept.Data);
+        }
+
+        [Fact]
+        public void ChangedPlanDataNeedsAnAmendment()
+        {
+            FlightPlan.FiledPlan ffp = _ReadPlan("N123AB");
+            Assert.True(FlightPlan.Filing.FileFlightPlan(ffp));
+
+            ffp.Destination = "KBFI";
+
+            Assert.True(ffp.HasPlanDataChanged());
+        }
+
+        [Fact]
+        public void ABriefingComesBackInSectionsForTheRoute()
+        {
+            File.WriteAllText(_dir + "data/wx/metars.txt", "KSEA 131853Z 18010KT 10SM FEW030 12/08 A3001\nKLAX 131853Z 00000KT 10SM CLR 20/10 A2990\n");
+            FlightPlan.FiledPlan ffp = _ReadPlan("N123AB");
+
+            var rsp = FlightPlan.Filing.SendWebReq("Briefing", ffp, FlightPlan.Filing.GetFiledPlanDataString("test", ffp));
+
+            Assert.True(rsp.Accepted);
+            var metars = rsp.Sections.Single(x => x.Caption == "METARs").Text;
+            Assert.Contains("KSEA", metars);
+            Assert.DoesNotContain("KLAX", metars);
+        }
+
+        [Theory]
+        [InlineData("N123AB", AircraftIDValidity.Valid)]
+        [InlineData("N", AircraftIDValidity.TooShort)]
+        [InlineData("N-123", AircraftIDValidity.WrongCharacters)]
+        public void AircraftIDsAreCheckedBeforeFiling(string id, AircraftIDValidity expected)
+        {
+            FlightPlan.FiledPlan.Aircraft.EnsureValidIDPattern(id, 7, out _, out AircraftIDValidity validity);
+
+            Assert.Equal(expected, validity);
+        }
+
         /// <summary>Packs 6-bit DLAC codes four to three bytes, as the uplink carries them.</summary>
         private static byte[] PackDlac(params int[] codes)
         {
