@@ -111,5 +111,34 @@ namespace lorriRo.Tests
             px = dark;
             Assert.Equal(0x80643219u, px[0]);
         }
+
+        // Chart tiles arrive as JPEG bytes and are decoded straight into a tile's pixel block.
+        [Fact]
+        public void TileJpegDecodesIntoRgbaRows()
+        {
+            byte[] jpeg;
+            using (var bmp = new SkiaSharp.SKBitmap(4, 3))
+            {
+                bmp.Erase(new SkiaSharp.SKColor(0, 0, 255));
+                using var img = SkiaSharp.SKImage.FromBitmap(bmp);
+                using var data = img.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 95);
+                jpeg = data.ToArray();
+            }
+            IntPtr block = System.Runtime.InteropServices.Marshal.AllocHGlobal(4 * 3 * 4);
+            try
+            {
+                int width = 0, height = 0, pitch = 0;
+                Assert.Equal(0, ImageUtility.JpegDecode(jpeg, jpeg.Length, block, ref width, ref height, ref pitch));
+                Assert.Equal((4, 3, 16), (width, height, pitch));
+                uint pixel = (uint)System.Runtime.InteropServices.Marshal.ReadInt32(block, 16 + 4);
+                Assert.InRange(pixel >> 16 & 0xFF, 240u, 255u);   // blue, R in the low byte
+                Assert.InRange(pixel & 0xFF, 0u, 15u);
+                Assert.NotEqual(0, ImageUtility.JpegDecode(new byte[] { 1, 2, 3 }, 3, block, ref width, ref height, ref pitch));
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(block);
+            }
+        }
     }
 }
