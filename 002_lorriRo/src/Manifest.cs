@@ -34,7 +34,7 @@ public class Manifest
 	public static bool IsGetAspxEnabled = true;
 
 	private static string s_GlobalServerBaseUrl = null;
-	private static string s_DefaultGlobalServerBaseUrl = "http://data.server.example/";
+	private static string s_DefaultGlobalServerBaseUrl = UpdaterConstants.DataServerUrl;
 	private static string s_GlobalUrlOptionsFilePath = AppLogic.PublicUserDir + "serverOptions.txt";
 	internal static string s_GlobalUrlOptionsFileName = "serverOptions.txt";
 	private static string s_GlobalUrlFilePath = Constants.UserDir + "serverUrl.txt";

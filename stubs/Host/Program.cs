@@ -4,6 +4,7 @@
 //
 //   --size WxH          screen size in pixels (before the start; default 1280x800)
 //   --data DIR          the device's storage: the app's files and external folders (default out/device)
+//   --servers DIR       the folder the server stand-ins serve (default out/servers)
 //   --view URI          start with a VIEW intent (a flight-plan file, or a deep link)
 //   --pick FILE         the file the system file picker returns
 //   --wait MS           let the program run
@@ -34,6 +35,7 @@ static class Program
 		}
 
 		HostConfig.DataRoot = Path.GetFullPath(Path.Combine("out", "device"));
+		string serverData = Path.GetFullPath(Path.Combine("out", "servers"));
 		Android.Content.Intent intent = null;
 		foreach (var (name, value) in steps)
 		{
@@ -45,6 +47,7 @@ static class Program
 					HostConfig.ScreenHeight = int.Parse(wh[1]);
 					break;
 				case "--data": HostConfig.DataRoot = Path.GetFullPath(value); break;
+				case "--servers": serverData = Path.GetFullPath(value); break;
 				case "--pick": HostConfig.PickedFile = Path.GetFullPath(value); break;
 				case "--view":
 					string uri = File.Exists(value) ? "file://" + Path.GetFullPath(value) : value;
@@ -53,6 +56,19 @@ static class Program
 			}
 		}
 		Directory.CreateDirectory(HostConfig.DataRoot);
+
+		// The servers the program talks to (stubs/Servers) on 127.0.0.1, and the setting that
+		// points the program's server addresses at them (what WebUpdateConstants.txt holds).
+		Directory.CreateDirectory(serverData);
+		using var servers = new Servers.StandInServers(serverData);
+		lorriRo.Updating.UpdaterConstants.SECURE_PROTOCOL = "http://";
+		lorriRo.Updating.UpdaterConstants.SITE_BASEURL = "127.0.0.1:" + servers.Port;
+		lorriRo.Updating.UpdaterConstants.DataServerUrl = servers.DataBaseUrl;
+		lorriRo.Updating.UpdaterConstants.FilingServiceUrl = servers.FilingBaseUrl;
+		lorriRo.Updating.UpdaterConstants.PlannerServiceUrl = "http://127.0.0.1:" + servers.Port + "/planner/";
+		lorriRo.Updating.UpdaterConstants.AccessTestUrl = servers.DataBaseUrl + "accesstest.htm";
+		lorriRo.Updating.UpdaterConstants.ProductionVersionsUrl = servers.DataBaseUrl + "CurrentProductionVersions.txt";
+		Console.Error.WriteLine($"[host] servers on 127.0.0.1:{servers.Port}, serving {serverData}");
 		Console.Error.WriteLine($"[host] screen {HostConfig.ScreenWidth}x{HostConfig.ScreenHeight}, storage {HostConfig.DataRoot}");
 
 		// The activity the manifest names as the launcher.
@@ -101,7 +117,7 @@ static class Program
 	static int _Usage(string message)
 	{
 		Console.Error.WriteLine(message);
-		Console.Error.WriteLine("usage: lorriRo.Host [--size WxH] [--data DIR] [--view URI] [--pick FILE] [--wait MS | --tap X,Y | --drag X,Y,X2,Y2 | --key Back|Menu | --shot FILE.png | --pause | --resume]...");
+		Console.Error.WriteLine("usage: lorriRo.Host [--size WxH] [--data DIR] [--servers DIR] [--view URI] [--pick FILE] [--wait MS | --tap X,Y | --drag X,Y,X2,Y2 | --key Back|Menu | --shot FILE.png | --pause | --resume]...");
 		return 2;
 	}
 }

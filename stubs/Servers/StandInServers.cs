@@ -55,6 +55,7 @@ namespace Servers
 				+ "SITE_BASEURL=127.0.0.1:" + Port + "\n"
 				+ "FilingServiceUrl=" + FilingBaseUrl + "\n"
 				+ "PlannerServiceUrl=http://127.0.0.1:" + Port + "/planner/\n"
+				+ "DataServerUrl=" + DataBaseUrl + "\n"
 				+ "AccessTestUrl=" + DataBaseUrl + "accesstest.htm\n"
 				+ "ProductionVersionsUrl=" + DataBaseUrl + "CurrentProductionVersions.txt\n";
 		}

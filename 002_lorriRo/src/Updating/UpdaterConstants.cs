@@ -12,7 +12,7 @@ namespace lorriRo.Updating
         /// starting with '=' are skipped, and a later line overrides an earlier one. Recognised:
         /// LicenseFileRequestUrl; SECURE_PROTOCOL and SITE_BASEURL (the site of the licence and
         /// sync server: the URLs built on them follow); AccessTestUrl, ProductionVersionsUrl and
-        /// PlannerServiceUrl, FilingServiceUrl. This is the setting that points the servers elsewhere (a test or
+        /// PlannerServiceUrl, FilingServiceUrl, DataServerUrl. This is the setting that points the servers elsewhere (a test or
         /// the start command points them at 127.0.0.1).
         /// </summary>
         private static bool Initialize()
@@ -48,6 +48,8 @@ namespace lorriRo.Updating
                             PlannerServiceUrl = lineValue;
                         else if (lineToken == "FilingServiceUrl".ToLower())
                             FilingServiceUrl = lineValue;
+                        else if (lineToken == "DataServerUrl".ToLower())
+                            DataServerUrl = lineValue;
                     }
                 }
             }
@@ -81,6 +83,8 @@ namespace lorriRo.Updating
         public static string ProductionVersionsUrl = "http://www.efbvendor.example/CurrentProductionVersions.txt";
         /// <summary>The flight-planning web service the flight plans sync with (method name appended).</summary>
         public static string PlannerServiceUrl = "https://www.solmedexplanner.com/API/AppService.asmx/";
+        /// <summary>The data and weather server, when the user has not chosen one (Manifest.GlobalServerBaseUrl).</summary>
+        public static string DataServerUrl = "http://data.server.example/";
         /// <summary>The flight service that files plans and gives briefings (command appended).</summary>
         public static string FilingServiceUrl = "https://flight-service.example/api/";
 
