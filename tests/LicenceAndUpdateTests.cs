@@ -131,6 +131,51 @@ namespace lorriRo.Tests
         }
 
         [Fact]
+        public void AStateComponentFromTheDataServerInstallsAndTheManifestSeesIt()
+        {
+            Constants.BaseDataDir = _dir + "user/data/";
+            string zip = _MakeZip("rel/airspace/suaWA.zip", "sua.bin", "state airspace");
+            uint crc = iCRC.GetFileCRC(zip).Value;
+            var bytes = new MemoryStream();
+            var w = new BinaryWriter(bytes);
+            w.Write(Manifest.CurrentFormatVersion); w.Write("US"); w.Write(0u); w.Write("rel/"); w.Write("old/");
+            w.Write(0u);                                                    // meta version
+            w.Write(1);                                                     // one group
+            w.Write("Airspace"); w.Write(""); w.Write("airspace");
+            w.Write((byte)Manifest.OptionMode.Optional); w.Write((byte)Manifest.LocalityMode.State); w.Write((ushort)LicenseRequirements._None);
+            w.Write(1u); w.Write(0u); w.Write(0u);                          // version
+            w.Write(true);
+            w.Write("zip"); w.Write("sua"); w.Write(1);                     // main folder: extension, prefix, components
+            w.Write((byte)ComponentReleaseState.CurrentReleaseMax);
+            w.Write(new String5("WA").EncodedValue); w.Write(crc);          // name code, CRC
+            w.Write((int)new FileInfo(zip).Length); w.Write(crc);           // its file: size, CRC
+            w.Write(false);                                                 // no sub-folders
+            bytes.Position = 0;
+
+            Manifest manifest = Manifest.Load(bytes, _servers.DataBaseUrl, DateTime.UtcNow);
+            ComponentGroup group = manifest.ComponentGroups.Single();
+            IComponentFolder folder = group.MainFolder;
+            IComponent wa = folder.GetComponents().Single();
+            ComponentFile file = folder.GetFiles(wa).Single();
+
+            Assert.Equal(ComponentType.ZippedState, group.ComponentType);
+            Assert.Equal("WA", wa.Name);
+            Assert.Equal("suaWA.zip", file.FileName);
+            Assert.True(folder.ProcessLocalFiles());                        // not installed yet
+
+            string temp = _dir + "temp/";
+            Assert.True(Downloader.DownloadFile(manifest.BaseURL, "rel/airspace/" + file.FileName, true, temp, file.FileName, "airspace/",
+                expectedSize: file.Size, expectedCRC: file.CRC));
+            Assert.True(Updater.UnzipToFolder(temp + file.FileName, folder.FullPath + wa.Name + "/", null));
+            wa.OnDownLoadCompleted(folder);
+            folder.OnComponentDownloaded(wa);
+
+            Assert.False(folder.ProcessLocalFiles());                       // installed and current
+            Assert.Equal(ComponentStatus.Current, wa.Status);
+            Assert.Equal("state airspace", File.ReadAllText(folder.FullPath + "WA/sua.bin"));
+        }
+
+        [Fact]
         public void ADownloadThatDoesNotMatchItsCrcIsNotKept()
         {
             string zip = _MakeZip("charts/OR.zip", "OR/sua.bin", "state airspace");
