@@ -250,6 +250,17 @@ namespace lorriRo.Tests
             Assert.DoesNotContain("KLAX", metars);
         }
 
+        [Fact]
+        public void SigningInToThePlanningServiceGivesATokenOnlyForTheRightPassword()
+        {
+            Directory.CreateDirectory(_dir + "data/planner");
+            File.WriteAllText(_dir + "data/planner/users.txt", "pilot:secret1\n");
+            UpdaterConstants.PlannerServiceUrl = "http://127.0.0.1:" + _servers.Port + "/planner/";
+
+            Assert.False(string.IsNullOrEmpty(lorriRo.Application.solmeDexPlannerSync.WebSignIn("pilot", "secret1")));
+            Assert.Null(lorriRo.Application.solmeDexPlannerSync.WebSignIn("pilot", "wrong"));
+        }
+
         [Theory]
         [InlineData("N123AB", AircraftIDValidity.Valid)]
         [InlineData("N", AircraftIDValidity.TooShort)]
