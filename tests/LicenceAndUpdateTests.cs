@@ -21,6 +21,7 @@ namespace lorriRo.Tests
     {
         private readonly string _dir;
         private readonly StandInServers _servers;
+        private readonly string _oldUserDir = Constants.UserDir, _oldBaseDataDir = Constants.BaseDataDir;
 
         public LicenceAndUpdateTests()
         {
@@ -36,6 +37,8 @@ namespace lorriRo.Tests
 
         public void Dispose()
         {
+            Constants.UserDir = _oldUserDir;
+            Constants.BaseDataDir = _oldBaseDataDir;
             _servers.Dispose();
             try { Directory.Delete(_dir, true); } catch { }
         }
