@@ -251,5 +251,21 @@ namespace lorriRo.Tests
                 Constants.IsNetworkCapable = savedNet;
             }
         }
+            // Job 9: fuel prices of an airport's FBOs are packed into the price data and read back for the layer and the FBO panel.
+        [Fact]
+        public void FuelPricesOfEachFboArePackedAndReadBack()
+        {
+            var cheap = new FBO.FuelPrice { Full100LL = 689, Self100LL = 612, AdditionalDaysOld = 3 };
+            var jet = new FBO.FuelPrice { FullJETA = 745 };
+            var header = FBO.FuelPriceHeader.AddPriceToData(4711, new System.Collections.Generic.List<FBO.FuelPrice> { cheap, jet });
+
+            var all = header.GetAllPrices();
+            Assert.Equal(2, all.Length);
+            Assert.True(all[0].IsEqualTo(cheap));
+            Assert.Equal(FBO.FuelType.Full100LL | FBO.FuelType.Self100LL, all[0].TypesAvailable);
+            Assert.Equal(FBO.FuelType.FullJETA, header.GetPricesByIndex(1).TypesAvailable);
+            Assert.Equal("7.45", FBO.FuelPrice.FormatPrice(header.GetPricesByIndex(1).FullJETA));
+            Assert.Equal("6.12", FBO.FuelPrice.FormatPrice(612));
+        }
     }
 }
