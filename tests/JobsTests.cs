@@ -267,5 +267,31 @@ namespace lorriRo.Tests
             Assert.Equal("7.45", FBO.FuelPrice.FormatPrice(header.GetPricesByIndex(1).FullJETA));
             Assert.Equal("6.12", FBO.FuelPrice.FormatPrice(612));
         }
+            // Job 46: a bug report carries the log of the previous run (the newest log is this run's) and the reason.
+        [Fact]
+        public void BugReportAttachesThePreviousRunsLog()
+        {
+            EnsurePlatformAndSettings();
+            string saved = Log.LogFolderPath;
+            Log.LogFolderPath = TempDir("logs");
+            try
+            {
+                foreach (var name in new[] { "log_1.txt", "log_2.txt", "log_3.txt" })
+                {
+                    File.WriteAllText(Log.LogFolderPath + name, name);
+                    System.Threading.Thread.Sleep(30);     // created one after the other, as runs are
+                }
+                var args = new object[] { true, "map froze", null, null, null, null };
+                typeof(BugReporter).GetMethod("_PrepBugReport", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(null, args);
+                Assert.Equal("log@bugreports.example", args[3]);
+                Assert.Contains("Reason = map froze", (string)args[4]);
+                Assert.Equal(new[] { Log.LogFolderPath + "log_2.txt" }, (System.Collections.Generic.List<string>)args[5]);
+            }
+            finally
+            {
+                Log.LogFolderPath = saved;
+            }
+        }
     }
 }
