@@ -293,5 +293,25 @@ namespace lorriRo.Tests
                 Log.LogFolderPath = saved;
             }
         }
+            // Job 21: a plate file name gives its airport, type and name; a plan keeps its pinned plate as a line and finds it again.
+        [Fact]
+        public void PlateFromItsFileNameIsKeptWithThePlanAndMatchedAgain()
+        {
+            var plate = new Charts.FileSet();
+            plate.PopulateFromFilename(@"charts\KSFO_IAP_N_00375IL28L_ILS OR LOC RWY 28L.pdf");
+            Assert.Equal("KSFO", plate.AirportCode);
+            Assert.Equal(Charts.Type.Approach, plate.ChartType);
+            Assert.Equal("ILS OR LOC RWY 28L", plate.NiceName);
+
+            plate.HasGeorefInfo = true;
+            plate.LastRenderedGeoArea = new GeoRectangle(Coordinate.FromDegrees(37.5, -122.5), Coordinate.FromDegrees(37.75, -122.25));
+            string line = plate.ToSerializedString(null, true);
+            Assert.StartsWith("PLT|KSFO|ILS OR LOC RWY 28L|Approach|geo|", line);
+
+            var back = Charts.FileSet.FromSerializedString(null, line);
+            Assert.True(Charts.FileSet.AreEquivalent(plate, back));
+            Assert.Equal(plate.LastRenderedGeoArea, back.LastRenderedGeoArea);
+            Assert.Null(Charts.FileSet.FromSerializedString(null, "PLT|KSFO"));   // too few fields
+        }
     }
 }
