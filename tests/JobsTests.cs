@@ -313,5 +313,30 @@ namespace lorriRo.Tests
             Assert.Equal(plate.LastRenderedGeoArea, back.LastRenderedGeoArea);
             Assert.Null(Charts.FileSet.FromSerializedString(null, "PLT|KSFO"));   // too few fields
         }
+            // Job 25: an instrument layout is written in the settings file's format and loaded back; a corrupt file is dropped.
+        [Fact]
+        public void InstrumentLayoutLoadsBackAndACorruptFileIsDropped()
+        {
+            EnsurePlatformAndSettings();
+            string name = MapControls.InstrumentSettings.GetSavedFilename(isPanelMode: true, isEfisActive: false);
+            Assert.StartsWith("instSettingsPanel", name);
+            string path = TempDir("instr") + name;
+
+            var layout = new MapControls.InstrumentSettings { ConfiguredScreenSize = Constants.Width + "x" + Constants.Height };
+            layout.InstrumentGroups.Add(new MapControls.InstrumentGroup { Name = "Panel", InstrumentInfos = MapControls.InstrumentInfo.GetPanelInstrumentsDefaults(true) });
+            using (var fs = File.Create(path))
+                MapControls.InstrumentSettings.Serializer.Serialize(fs, layout);
+
+            MapControls.InstrumentSettings loaded = null;
+            MapControls.InstrumentSettings.LoadSettingsFromFile(path, true, false, ref loaded, false);
+            var altimeter = loaded.GetGroup("panel").GetInstrument(MapControls.InstrumentType.Altimeter);
+            Assert.Equal(layout.InstrumentGroups[0].GetInstrument(MapControls.InstrumentType.Altimeter).X, altimeter.X);
+            Assert.Equal(layout.InstrumentGroups[0].InstrumentInfos.Count, loaded.InstrumentGroups[0].InstrumentInfos.Count);
+
+            File.WriteAllText(path, "<InstrumentSettings><broken");
+            MapControls.InstrumentSettings bad = null;
+            Assert.Null(MapControls.InstrumentSettings.LoadSettingsFromFile(path, true, false, ref bad, false));
+            Assert.False(File.Exists(path));    // the next start falls back to the defaults
+        }
     }
 }
