@@ -40,10 +40,29 @@ namespace lorriRo
                 return false;
             }
 
+            // A few places are searched from a nearby point; the route is joined to it afterwards.
+            _ModifyWaypointLocation(legStart);
+            _ModifyWaypointLocation(legEnd);
             Coordinate startLoc = legStart.Location;
             Coordinate endLoc = legEnd.Location;
+            _RestoreWaypointLocation(legStart);
+            _RestoreWaypointLocation(legEnd);
             bool isStartLanding = legStart.IsLanding;
             bool isEndLanding = legEnd.IsLanding;
+
+            // The path finder gives no path between points this close; the leg is flown direct.
+            if (startLoc.IsNearTo(endLoc, 3200))
+            {
+                elapsed += startLoc.FindDistance(endLoc).InNauticalMiles / _aircraft.CruiseSpeedKnots;
+                legEnd.FuelInfo = legStart.FuelInfo;
+                legEnd2.FuelInfo = legStart2.FuelInfo;
+                legStart = legEnd;
+                legStart2 = legEnd2;
+                legEnd = legEnd.NextRealWaypoint;
+                legEnd2 = legEnd2.NextRealWaypoint;
+                endOfBranch = legEnd == null || legEnd2 == null;
+                return true;
+            }
 
             int legIndex = progress.Legs.FindIndex(l => l.StartLoc == startLoc);
             if (legIndex >= 0) progress.CurrentLegIndex = legIndex;
@@ -122,6 +141,7 @@ namespace lorriRo
             double startHrs = elapsed;
             double directHrs = startLoc.FindDistance(endLoc).InNauticalMiles / _aircraft.CruiseSpeedKnots;
             Altitude takeOffAlt = isStartLanding ? s_elev0.GetElevation(startLoc) : legStart.GetTargetAltitude();
+            if (!takeOffAlt.IsValid) takeOffAlt = targetMaxMSL;
             Altitude endAlt = isEndLanding ? Altitude.Null : legEnd.GetTargetAltitude();
             float fuelBeforeFillUp = (legStart.FuelInfo != null) ? legStart.FuelInfo.FuelRemainingBeforeFillup : startingFuel;
             bool isEndFuelStop = legEnd.IsFuelStop;
@@ -141,7 +161,7 @@ namespace lorriRo
             {
                 // A path that exists but runs short of fuel is a fuel stop failure, which Find
                 // retries with an alternate start.
-                failedFindingFuelStop = AllowFindFuelStops && origPath != null && origPath.FinalNode != null;
+                failedFindingFuelStop = AllowFindFuelStops && origPath != null && origPath.Nodes.Count > 1;
                 if (errMsg == null || errMsg == "No Error")
                     errMsg = "Unable to find a path from " + legStart.ObjectCodeName + " to " + legEnd.ObjectCodeName + ".";
                 return failedFindingFuelStop;
@@ -151,7 +171,13 @@ namespace lorriRo
 
             _InsertPath(fastestRoute, fastestPath, legEnd);
             _InsertPath(cheapestRoute, cheapestPath, legEnd2);
+            _ModifyFlightPlan(legStart, fastestRoute, true);
+            _ModifyFlightPlan(legEnd, fastestRoute, false);
+            _ModifyFlightPlan(legStart2, cheapestRoute, true);
+            _ModifyFlightPlan(legEnd2, cheapestRoute, false);
             elapsed = fastestPath.FinalNode.HrsAhead;
+            // Fueling up at a planned stop takes its time before the next leg.
+            if (legEnd.IsFuelStop && legEnd.NextRealWaypoint != null) elapsed += FuelStopIdleTime;
 
             legStart = legEnd;
             legStart2 = legEnd2;
@@ -183,18 +209,22 @@ namespace lorriRo
                 else
                 {
                     wp = new Waypoint(route.Route, node.Location);
-                    wp.UserSetTargetAltitude(node.Altitude);
+                    wp.TargetAltitude = node.Altitude;
                 }
                 wp.IsRealPlanPoint = true;
                 wp.FuelInfo = node.FuelInfo;
                 wp.TimeOffsetFromStart = Time.FromHours(node.HrsAhead - _startingHrsAhead);
                 route.Route.Insert(route.Route.IndexOf(legEnd), wp);
             }
-            legEnd.FuelInfo = path.FinalNode.FuelInfo;
+            // A priced stop at legEnd fills the tank up to what the path finder allows there.
+            PathFinding.FuelingInfo endFuel = path.FinalNode.FuelInfo;
+            if (endFuel != null && endFuel.IsValid)
+                endFuel.FuelPurchased = Math.Max(0, PathFinder.MaxRefuelAtDestination - endFuel.FuelRemainingBeforeFillup);
+            legEnd.FuelInfo = endFuel;
             legEnd.TimeOffsetFromStart = Time.FromHours(path.FinalNode.HrsAhead - _startingHrsAhead);
 
             route.MaintCost += (int)Math.Round(path.MaintCost);
-            route.CostEstimateDollars += (int)Math.Round(path.TotalCost);
+            route.CostEstimateDollars += (int)Math.Round(path.TotalCost + (endFuel != null ? endFuel.FuelCost : 0));
             route.NetFuelValueGainedDollars += (int)Math.Round(path.NetFuelValue);
         }
     }
