@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Text;
-using Xunit;
-#if POSITION_TESTS_IN_BUILD
 using lorriRo.Sketching;
-#endif
+using Xunit;
 
 namespace lorriRo.Tests
 {
@@ -28,9 +26,6 @@ namespace lorriRo.Tests
             Assert.Equal(new DateTime(2024, 7, 1, 8, 5, 2, 500, DateTimeKind.Utc), NMEAHelper.DateTimeFromNMEA("080502.50", "010724"));
         }
 
-#if POSITION_TESTS_IN_BUILD
-        // These run once GPS and the classes it joins (Coordinate, Time, CurrentState ...)
-        // compile into the build; define POSITION_TESTS_IN_BUILD in the test project then.
         static string Signed(string body) => body + "*" + NMEAHelper.GetChecksum(new StringBuilder(body));
 
         static GPS NewGps()
@@ -207,6 +202,5 @@ namespace lorriRo.Tests
             alert.Priority = new lorriRo.Alerting.AlertPriority(lorriRo.Alerting.AlertSeverity.Critical);
             Assert.Equal(lorriRo.Alerting.AlertSoundResponse.Squawk, alert.GetSoundResponse);
         }
-#endif
     }
 }
