@@ -25,10 +25,7 @@ namespace lorriRo.Updating
 		//============================================================================
 
 		public abstract ComponentType ComponentType { get; }
-		public abstract bool          GetIsSelected (IComponent c);
-		public abstract void          SetIsSelected (IComponent c, bool isSelected);
 		public abstract StateCodes    GetStateMemberships (IComponent c);
-		public abstract IEnumerable<ComponentFile> GetFiles (IComponent c);
 		public abstract StateCodes    StateMemberships { get; }
 		protected abstract bool       HasStructComponents { get; }
 
@@ -51,6 +48,28 @@ namespace lorriRo.Updating
 		public  int     FilesPerComponent { get; private set; }
 		public  bool    IsWildcard        { get; private set; }
 		public  bool    AreComponentsZipped { get; private set; }
+
+		// Selection is kept by the folder: a component is selected until it is set otherwise;
+		// the null component stands for the whole folder.
+		private bool _isFolderSelected = true;
+		private readonly HashSet<string> _unselected = new HashSet<string> ();
+
+		public bool GetIsSelected (IComponent c)
+		{
+			return _isFolderSelected && ((c == null) || !_unselected.Contains (c.Name));
+		}
+
+		public void SetIsSelected (IComponent c, bool isSelected)
+		{
+			if (c == null) _isFolderSelected = isSelected;
+			else if (isSelected) _unselected.Remove (c.Name);
+			else _unselected.Add (c.Name);
+		}
+
+		public IEnumerable<ComponentFile> GetFiles (IComponent c)
+		{
+			return (c as Components.ComponentBase)?.Files ?? new List<ComponentFile> ();
+		}
 
 		public int ComponentCount
 		{

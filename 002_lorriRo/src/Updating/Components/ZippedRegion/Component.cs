@@ -1,28 +1,12 @@
-using System.Collections.Generic;
-using System.IO;
-
-using lorriRo.Database;
-
 namespace lorriRo.Updating.Components.ZippedRegion
 {
 	/// <summary>
 	/// A zipped regional component (a weather zip). Its single file is the zip.
-	/// In the manifest a component is its name (a String5 name code when the group uses name
-	/// codes), its CRC, then the size and CRC of each of its files (one per file extension of the
-	/// folder, or a file name, size and CRC each for wildcard folders).
 	/// </summary>
-	public class Component : IComponent
+	public class Component : ComponentBase
 	{
-		public NameHash NameHash { get; set; }
-		public string Name { get; set; }
-		public ComponentType ComponentType { get { return ComponentType.ZippedRegion; } }
-		public ComponentReleaseState ReleaseState { get; set; }
-		public bool NeedsUpdate { get { return Manifest.NeedsUpdate(Status); } }
-		public ComponentStatus Status { get; set; }
-		public int Size { get; set; }
-		public int SizeLocal { get; set; }
-		public iCRC CRC { get; set; }
-		public bool IsStruct { get { return false; } }
+		public override ComponentType ComponentType { get { return ComponentType.ZippedRegion; } }
+		protected override bool IsZipped { get { return true; } }
 
 		/// <summary>The zip file of this component.</summary>
 		public ComponentFile File
@@ -34,77 +18,6 @@ namespace lorriRo.Updating.Components.ZippedRegion
 				if (value != null)
 					Files.Add(value);
 			}
-		}
-
-		/// <summary>The files of this component, as the manifest lists them.</summary>
-		public List<ComponentFile> Files = new List<ComponentFile>(1);
-
-		public override string ToString()
-		{
-			return "Component[" + Name + ", " + Status + ", " + Size + "]";
-		}
-
-		public void Deserialize(BinaryReader reader, ComponentReleaseState rs, IComponentFolder folder, bool useNameCodes)
-		{
-			ReleaseState = rs;
-			if (useNameCodes)
-			{
-				NameHash = new NameHash(reader.ReadUInt32());
-				Name = NameHash.Name;
-			}
-			else
-			{
-				Name = reader.ReadString();
-				NameHash = new NameHash(Name);
-			}
-			CRC = iCRC.FromDeserialization(reader);
-
-			int fileCount = folder.IsWildcard ? reader.ReadInt32() : folder.FilesPerComponent;
-			Files = new List<ComponentFile>(fileCount);
-			Size = 0;
-			for (int i = 0; i < fileCount; i++)
-			{
-				string fileName = folder.IsWildcard ? reader.ReadString() : folder.Prefix + Name + folder.FileExtensions[i];
-				int size = reader.ReadInt32();
-				iCRC crc = iCRC.FromDeserialization(reader);
-				Files.Add(new ComponentFile(fileName, size, crc, folder));
-				if (size > 0)
-					Size += size;
-			}
-			if (fileCount > 0 && Files[0].Size < 0)
-				Size = -1;
-		}
-
-		/// <summary>
-		/// The zip itself is not kept: the component is installed when the folder it unpacks into
-		/// holds files.
-		/// </summary>
-		public void OnProcessLocalFiles(IComponentFolder folder)
-		{
-			var dir = new DirectoryInfo(folder.FullPath + Name + "/");
-			int sizeLocal = 0, count = 0;
-			if (dir.Exists)
-			{
-				foreach (FileInfo fi in dir.EnumerateFiles())
-				{
-					sizeLocal += (int)fi.Length;
-					count++;
-				}
-			}
-			SizeLocal = count > 0 ? sizeLocal : -1;
-			Status = count > 0 ? ComponentStatus.Current : ComponentStatus.NotInstalled;
-		}
-
-		public void OnDownLoadCompleted(IComponentFolder folder)
-		{
-			SizeLocal = Size;
-			Status = ComponentStatus.Current;
-		}
-
-		public void SaveToText(StreamWriter writer, IComponentFolder folder)
-		{
-			foreach (ComponentFile file in Files)
-				Manifest.SaveToTextForSingleFileComponent(writer, this, file, folder);
 		}
 	}
 }
