@@ -48,45 +48,61 @@ namespace lorriRo
                 if (!shown || !location.Location.IsValid || !area.ContainsCoord(location.Location))
                     continue;
 
-                int x, y;
-                map.Projection.CoordToScreenXY(location.Location, out x, out y);
-                var icon = location.IconType.Icon.Image;
-                if (icon != null)
-                    icon.Paint(g.Canvas, new Point(x - icon.Width / 2, y - icon.Height / 2), false, 1f);
-
                 var font = location.Size.Font;
-                var color = location.Color;
                 string name = location.Name ?? "";
-                Size textSize = font.MeasureText(name);
-                int iconHalf = icon != null ? icon.Width / 2 : 4;
-                var box = new Rectangle(x + iconHalf + 2, y - textSize.Height / 2 - 2, textSize.Width + 8, textSize.Height + 4);
-
-                CustomLocation overlapped = null;
-                for (int i = 0; i < drawn.Count && overlapped == null; i++)
-                {
-                    if (drawn[i].Key.IntersectsWith(box))
-                        overlapped = drawn[i].Value;
-                }
-                if (overlapped != null)
+                CustomLocation overlapped;
+                Rectangle rendered;
+                if (!DrawIconAndLabel(map, g, location.Location, location.IconType, font, location.Color, name, drawn, location, out overlapped, out rendered))
                 {
                     location.Overlapped = overlapped;
                     continue;
                 }
 
-                g.FillRectangle(color.BackgroundBrush, box);
-                g.DrawRectangle(color.OutlinePen, box);
-                iFont.Drawing.DrawText(name, font, g.Canvas, color.TextColor, box, true, 1f);
-
                 location.RenderedName = name;
                 location.RenderedFont = font;
                 location.IsNightMode = CurrentState.IsNightMode;
                 location.IsRenderedLabelDirty = false;
-                location.RenderedRectangle = Rectangle.Union(box, new Rectangle(x - iconHalf, y - iconHalf, iconHalf * 2, iconHalf * 2));
-                var expanded = location.RenderedRectangle;
-                expanded.Inflate(TapMargin, TapMargin);
-                location.ExpandedRenderedRectangle = expanded;
-                drawn.Add(new KeyValuePair<Rectangle, CustomLocation>(box, location));
+                location.RenderedRectangle = rendered;
+                rendered.Inflate(TapMargin, TapMargin);
+                location.ExpandedRenderedRectangle = rendered;
             }
+        }
+
+        /// <summary>
+        /// Draws an icon on a location and a label box with the name beside it (custom waypoints
+        /// and destinations alike). When the box would cover one in drawn, only the icon is drawn,
+        /// overlapped gives that box's item and the result is false; otherwise the box is added to
+        /// drawn and rendered is the box and icon together.
+        /// </summary>
+        internal static bool DrawIconAndLabel<T>(Map map, Graphics g, Coordinate location, CustomLocation.TypeOption iconType, iFont font,
+            CustomLocation.Settings.ColorOption color, string name, List<KeyValuePair<Rectangle, T>> drawn, T item, out T overlapped, out Rectangle rendered) where T : class
+        {
+            int x, y;
+            map.Projection.CoordToScreenXY(location, out x, out y);
+            var icon = iconType.Icon.Image;
+            if (icon != null)
+                icon.Paint(g.Canvas, new Point(x - icon.Width / 2, y - icon.Height / 2), false, 1f);
+
+            Size textSize = font.MeasureText(name);
+            int iconHalf = icon != null ? icon.Width / 2 : 4;
+            var box = new Rectangle(x + iconHalf + 2, y - textSize.Height / 2 - 2, textSize.Width + 8, textSize.Height + 4);
+
+            overlapped = null;
+            rendered = Rectangle.Empty;
+            for (int i = 0; i < drawn.Count && overlapped == null; i++)
+            {
+                if (drawn[i].Key.IntersectsWith(box))
+                    overlapped = drawn[i].Value;
+            }
+            if (overlapped != null)
+                return false;
+
+            g.FillRectangle(color.BackgroundBrush, box);
+            g.DrawRectangle(color.OutlinePen, box);
+            iFont.Drawing.DrawText(name, font, g.Canvas, color.TextColor, box, true, 1f);
+            rendered = Rectangle.Union(box, new Rectangle(x - iconHalf, y - iconHalf, iconHalf * 2, iconHalf * 2));
+            drawn.Add(new KeyValuePair<Rectangle, T>(box, item));
+            return true;
         }
     }
 }

@@ -52,44 +52,23 @@ namespace lorriRo
                 if (labels >= Destination.MaxDisplayLoops || !dest.Location.IsValid || !map.MapInfo.ExtendedGeoMbr.ContainsCoord(dest.Location))
                     continue;
 
-                int x, y;
-                map.Projection.CoordToScreenXY(dest.Location, out x, out y);
-                var icon = dest.IconType.Icon.Image;
-                if (icon != null)
-                    icon.Paint(g.Canvas, new Point(x - icon.Width / 2, y - icon.Height / 2), false, 1f);
-
                 var font = dest.Size.Font;
-                var color = dest.Color;
                 string name = dest.Name ?? "";
-                Size textSize = font.MeasureText(name);
-                int iconHalf = icon != null ? icon.Width / 2 : 4;
-                var box = new Rectangle(x + iconHalf + 2, y - textSize.Height / 2 - 2, textSize.Width + 8, textSize.Height + 4);
-
-                Destination overlapped = null;
-                for (int i = 0; i < drawn.Count && overlapped == null; i++)
-                {
-                    if (drawn[i].Key.IntersectsWith(box))
-                        overlapped = drawn[i].Value;
-                }
-                if (overlapped != null)
+                Destination overlapped;
+                Rectangle rendered;
+                if (!CustomLocationsLayer.DrawIconAndLabel(map, g, dest.Location, dest.IconType, font, dest.Color, name, drawn, dest, out overlapped, out rendered))
                 {
                     dest.Overlapped = overlapped;
                     continue;
                 }
 
-                g.FillRectangle(color.BackgroundBrush, box);
-                g.DrawRectangle(color.OutlinePen, box);
-                iFont.Drawing.DrawText(name, font, g.Canvas, color.TextColor, box, true, 1f);
-
                 dest.RenderedName = name;
                 dest.RenderedFont = font;
                 dest.IsNightMode = CurrentState.IsNightMode;
                 dest.IsRenderedLabelDirty = false;
-                dest.RenderedRectangle = Rectangle.Union(box, new Rectangle(x - iconHalf, y - iconHalf, iconHalf * 2, iconHalf * 2));
-                var expanded = dest.RenderedRectangle;
-                expanded.Inflate(TapMargin, TapMargin);
-                dest.ExpandedRenderedRectangle = expanded;
-                drawn.Add(new KeyValuePair<Rectangle, Destination>(box, dest));
+                dest.RenderedRectangle = rendered;
+                rendered.Inflate(TapMargin, TapMargin);
+                dest.ExpandedRenderedRectangle = rendered;
                 labels++;
             }
         }
