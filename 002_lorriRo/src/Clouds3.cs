@@ -1256,7 +1256,7 @@ namespace lorriRo
 						StreamReader inx = new StreamReader(_indexPath);
 						string indexContent = inx.ReadToEnd();
 						inx.Close();
-						_ParseIndex(indexContent, out indexTimeStamp);
+						_ParseIndex(indexContent, out indexTimeStamp, _expectedFormat, _includedPackages);
 						Times.SetTimeStampUTC("Clouds.InitFromDF", indexTimeStamp);
 					}
 
@@ -1473,7 +1473,9 @@ namespace lorriRo
 			/// values must be ascending. The last entry is reserved for thresholds at or above
 			/// MaxMinutesThreshold and is skipped by the search.
 			/// </summary>
-			public int FindClosestTimeIndex(int minsAhead, int[] values)
+			public int FindClosestTimeIndex(int minsAhead, int[] values) => _FindClosestTimeIndex(minsAhead, values);
+
+			internal static int _FindClosestTimeIndex(int minsAhead, int[] values)
 			{
 				if (minsAhead >= MaxMinutesThreshold)
 				{
@@ -1714,9 +1716,9 @@ namespace lorriRo
 				}
 			}
 
-			private void _FilterPackages(List<string> packages)
+			internal static void _FilterPackages(List<string> packages, List<string> includedPackages)
 			{
-				_includedPackages.Clear();
+				includedPackages.Clear();
 				string premParts = "";
 				string rawParts = CurrentState.Settings.DownloadSelections;
 				if (rawParts != null)
@@ -1747,11 +1749,11 @@ namespace lorriRo
 						packages.RemoveAt(i);
 						continue;
 					}
-					_includedPackages.Add(parts[0]);
+					includedPackages.Add(parts[0]);
 				}
 			}
 
-			private bool _Unzip(string zipPath, string targetFolder)
+			internal static bool _Unzip(string zipPath, string targetFolder)
 			{
 				Unzip.InflateZipFile unzipper = new Unzip.InflateZipFile();
 				try
@@ -1809,7 +1811,7 @@ namespace lorriRo
 				inx.Close();
 
 
-				if (!_ParseIndex(indexContent, out timeStamp))
+				if (!_ParseIndex(indexContent, out timeStamp, _expectedFormat, _includedPackages))
 				{
 					Log.Warn("Clouds.DB.ParseIndex() - failed!");
 					return false;
@@ -1821,7 +1823,7 @@ namespace lorriRo
 				return ForceNextUpdate | isUpdateNeeded;
 			}
 
-			private bool _ParseIndex(string indexContent, out DateTime timeStamp)
+			internal static bool _ParseIndex(string indexContent, out DateTime timeStamp, string expectedFormat, List<string> includedPackages)
 			{
 				try
 				{
@@ -1849,9 +1851,9 @@ namespace lorriRo
 					{
 						timeStamp = Time.UtcNow;
 					}
-					if (format != _expectedFormat)
+					if (format != expectedFormat)
 					{
-						Log.WarnLimited("Clouds.DownloadIndexFromServer() - wrong format version: {0} != {1}", format, _expectedFormat);
+						Log.WarnLimited("Clouds.DownloadIndexFromServer() - wrong format version: {0} != {1}", format, expectedFormat);
 						return false;
 					}
 					// The stated count only sizes the list. Reading stops at the first empty line.
@@ -1863,7 +1865,7 @@ namespace lorriRo
 						list.Add(fileName);    // package
 					}
 
-					_FilterPackages(list);
+					_FilterPackages(list, includedPackages);
 					return true;
 				}
 				catch (Exception e)
@@ -1874,7 +1876,7 @@ namespace lorriRo
 				}
 			}
 
-			private bool _DownloadFromServer(string baseUrl, string basePath, bool useGetApsx, string targetFolder, string subFolder, string filename, long expectedByteLength, int? size, iCRC crc)
+			internal static bool _DownloadFromServer(string baseUrl, string basePath, bool useGetApsx, string targetFolder, string subFolder, string filename, long expectedByteLength, int? size, iCRC crc)
 			{
 				try
 				{

@@ -15,7 +15,6 @@ namespace lorriRo
 		/// </summary>
 		public class Database
 		{
-			public const int MaxMinutesAhead = 999999999;
 			public const int MaxMinutesThreshold = 999_000_000;
 
 			public static string DataFolder;
@@ -233,24 +232,7 @@ namespace lorriRo
 			/// values must be ascending; the last entry stands for "off" (at or above
 			/// MaxMinutesThreshold) and is skipped by the search.
 			/// </summary>
-			public int FindClosestTimeIndex(int minsAhead, int[] values)
-			{
-				if (minsAhead >= MaxMinutesThreshold)
-					return values.Length - 1;
-				int prevVal = MaxMinutesAhead;
-				for (int i = values.Length - 2; i >= 0; i--)
-				{
-					int val = values[i];
-					if (minsAhead >= val)
-					{
-						if (prevVal - minsAhead < (minsAhead - val))
-							return i + 1;
-						return i;
-					}
-					prevVal = val;
-				}
-				return 0;
-			}
+			public int FindClosestTimeIndex(int minsAhead, int[] values) => Clouds.Database._FindClosestTimeIndex(minsAhead, values);
 
 			private DateTime _DbDateTimeLocal => TimeStampUTC.ToLocalTime();
 
@@ -280,18 +262,7 @@ namespace lorriRo
 				DateTime time = _GetLocalDateTime(minutesAhead);
 				if (time == DateTime.MinValue)
 					return "[OFF]";
-				int hour = time.Hour;
-				string ampm = "am";
-				if (hour >= 12)
-				{
-					if (hour > 12) hour -= 12;
-					ampm = "pm";
-				}
-				else if (hour == 0)
-				{
-					hour = 12;
-				}
-				return hour + ":" + time.Minute.ToString("00") + ampm + (includeDate ? time.ToString(", MMM dd") : "");
+				return Utilities.GetDateTimeText(time, false) + (includeDate ? time.ToString(", MMM dd") : "");
 			}
 
 			public string GetLocalDateOnlyTextFromMinutesAhead(int minutesAhead)
@@ -415,7 +386,7 @@ namespace lorriRo
 					{
 						string zipFile = packName + ".zip";
 						if (_DownloadFromServer(unzipPath, zipFile))
-							unzipped |= _Unzip(unzipPath + zipFile, unzipPath);
+							unzipped |= Clouds.Database._Unzip(unzipPath + zipFile, unzipPath);
 					}
 					if (!unzipped)
 					{
@@ -465,116 +436,12 @@ namespace lorriRo
 
 			private bool _ParseIndex(string indexContent, out DateTime timeStamp)
 			{
-				timeStamp = Time.UtcNow;
-				try
-				{
-					if (indexContent.StartsWith("File not found:"))
-						return false;
-					TextReader lines = new StringReader(indexContent);
-					string format = lines.ReadLine();
-					string stamp = lines.ReadLine();
-					timeStamp = DateTime.SpecifyKind(stamp[4] == '-'
-						? DateTime.ParseExact(stamp, "yyyy-MM-dd_HH", System.Globalization.CultureInfo.InvariantCulture)
-						: DateTime.ParseExact(stamp, "yyyyMMddHH", System.Globalization.CultureInfo.InvariantCulture), DateTimeKind.Utc);
-					if (format != _expectedFormat)
-					{
-						Log.WarnLimited("Winds.ParseIndex() - wrong format version: {0} != {1}", format, _expectedFormat);
-						return false;
-					}
-					var packages = new List<string>(int.Parse(lines.ReadLine()));
-					while (true)
-					{
-						string line = lines.ReadLine();
-						if (string.IsNullOrEmpty(line)) break;
-						packages.Add(line);
-					}
-					_FilterPackages(packages);
-					return true;
-				}
-				catch (Exception e)
-				{
-					Log.ErrorLimited("Winds.ParseIndex() - failed: {0}", e.Message);
-					return false;
-				}
+				return Clouds.Database._ParseIndex(indexContent, out timeStamp, _expectedFormat, _includedPackages);
 			}
 
-			/// <summary>
-			/// Keeps the packages ("name:REQS") this device downloads: REQS is ALWAYS, or a comma list
-			/// matched against the part of the download selections before the first ':'.
-			/// </summary>
-			private void _FilterPackages(List<string> packages)
+			private static bool _DownloadFromServer(string targetFolder, string filename)
 			{
-				_includedPackages.Clear();
-				string premParts = "";
-				string rawParts = CurrentState.Settings.DownloadSelections;
-				if (rawParts != null)
-				{
-					int colon = rawParts.IndexOf(':');
-					if (colon > 0)
-						premParts = rawParts.Substring(0, colon);
-				}
-				foreach (string package in packages)
-				{
-					string[] parts = package.Split(':');
-					bool include = parts.Length > 1 && parts[1] == "ALWAYS";
-					if (!include && parts.Length > 1)
-					{
-						foreach (string req in parts[1].Split(','))
-						{
-							if (premParts.Contains(req))
-							{
-								include = true;
-								break;
-							}
-						}
-					}
-					if (include)
-						_includedPackages.Add(parts[0]);
-				}
-			}
-
-			private bool _Unzip(string zipPath, string targetFolder)
-			{
-				Unzip.InflateZipFile unzipper = new Unzip.InflateZipFile();
-				try
-				{
-					// OpenZipFile and DecompressZipFile return true on failure.
-					if (unzipper.OpenZipFile(zipPath))
-						return false;
-					foreach (var fileHeader in unzipper.ZipDir)
-					{
-						if (unzipper.DecompressZipFile(fileHeader, targetFolder, null, true, true))
-							Log.Error("Winds._Unzip() - Failed: {0}", fileHeader.FileName);
-					}
-					return true;
-				}
-				catch (Exception e)
-				{
-					Log.Error("Winds._Unzip() - Failed: {0}, {1}", zipPath, e);
-					return false;
-				}
-				finally
-				{
-					unzipper.CloseZipFile();
-				}
-			}
-
-			private bool _DownloadFromServer(string targetFolder, string filename)
-			{
-				try
-				{
-					if (!Downloader.DownloadFile(Manifest.WxBaseURL, UrlPath + filename, true, targetFolder, filename, "", null, null, null, null, iCRC.Null, false))
-					{
-						Log.Warn("Winds.DownloadFile() - failed: {0}", filename);
-						return false;
-					}
-					return true;
-				}
-				catch (Exception e)
-				{
-					Log.Error("Winds.DownloadFromServer() - exception: {0}, {1}", filename, e);
-					return false;
-				}
+				return Clouds.Database._DownloadFromServer(Manifest.WxBaseURL, UrlPath, true, targetFolder, "", filename, 0, null, iCRC.Null);
 			}
 
 			#endregion
