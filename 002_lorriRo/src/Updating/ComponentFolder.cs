@@ -25,9 +25,9 @@ namespace lorriRo.Updating
 		//============================================================================
 
 		public abstract ComponentType ComponentType { get; }
-		public abstract StateCodes    GetStateMemberships (IComponent c);
-		public abstract StateCodes    StateMemberships { get; }
-		protected abstract bool       HasStructComponents { get; }
+		public virtual  StateCodes    GetStateMemberships (IComponent c) { return this.StateMemberships; }
+		public virtual  StateCodes    StateMemberships { get { return StateCodes.Null; } }
+		protected virtual  bool       HasStructComponents { get { return false; } }
 
 		public abstract iCRC GetCrcLocal (IComponent c);
 		public abstract void OnDownloadCompleted ();

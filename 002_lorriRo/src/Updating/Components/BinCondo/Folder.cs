@@ -13,8 +13,6 @@ namespace lorriRo.Updating.Components.BinCondo
 		}
 
 		public override ComponentType ComponentType { get { return ComponentType.BinCondo; } }
-		protected override bool HasStructComponents { get { return false; } }
-		public override StateCodes StateMemberships { get { return StateCodes.Null; } }
 
 		public override StateCodes GetStateMemberships(IComponent c)
 		{

@@ -22,8 +22,6 @@ namespace lorriRo.Updating.Components.SearchableCondo
 		}
 
 		public override ComponentType ComponentType { get { return ComponentType.SearchableCondo; } }
-		protected override bool HasStructComponents { get { return false; } }
 		public override StateCodes StateMemberships { get { return _stateMemberships; } }
-		public override StateCodes GetStateMemberships(IComponent c) { return StateMemberships; }
 	}
 }

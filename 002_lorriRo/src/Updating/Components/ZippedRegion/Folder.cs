@@ -1,5 +1,3 @@
-using lorriRo.Database;
-
 namespace lorriRo.Updating.Components.ZippedRegion
 {
 	/// <summary>
@@ -13,8 +11,5 @@ namespace lorriRo.Updating.Components.ZippedRegion
 		}
 
 		public override ComponentType ComponentType { get { return ComponentType.ZippedRegion; } }
-		protected override bool HasStructComponents { get { return false; } }
-		public override StateCodes StateMemberships { get { return StateCodes.Null; } }
-		public override StateCodes GetStateMemberships(IComponent c) { return StateCodes.Null; }
 	}
 }
