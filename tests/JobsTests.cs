@@ -1,0 +1,271 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using lorriRo.Application;
+using lorriRo.SerialDevices;
+using Xunit;
+
+namespace lorriRo.Tests
+{
+    /// <summary>One short test for each job no other test file reaches, through the program's own code.</summary>
+    public class JobsTests
+    {
+        static string TempDir(string name) => Directory.CreateTempSubdirectory(name).FullName + Path.DirectorySeparatorChar;
+
+        static void EnsurePlatformAndSettings()
+        {
+            if (Platform.Instance == null)
+                Platform.Instance = new lorriRo.Platforms.Platform_Droid();
+            CurrentState.Settings ??= new Settings();
+        }
+
+        // Job 26: an AHRS on a serial port is recognised by its text, then its data sets pitch and roll.
+        [Fact]
+        public void AhrsLineIsRecognisedAndSetsPitchAndRoll()
+        {
+            EnsurePlatformAndSettings();
+            CurrentState.Settings.AHRSRollAlertThreshold = 1000;    // alerts off: only the attitude is looked at
+            CurrentState.Settings.AHRSPitchAlertThreshold = 1000;
+            var gyro = new GyroController();
+            var rule = (GenericSerialPortRule)gyro.GetRules().Single();
+            Assert.False(rule.CanHandle(new SerialPortSample(Encoding.ASCII.GetBytes("$GPGGA,1,2,3"), null)));
+            Assert.True(rule.CanHandle(new SerialPortSample(Encoding.ASCII.GetBytes("RPYL,-123,45,0,"), null)));
+            Assert.Equal("LEVIL AHRS", gyro.ToString());
+
+            gyro.LevilAhrsReceived(Encoding.ASCII.GetBytes("RPYL,-300,105,0,"));
+            Assert.Equal(30, gyro.Roll);      // roll is sent negated, in tenths
+            Assert.Equal(10, gyro.Pitch);
+
+            // Trim is added, and pitch past vertical folds back.
+            CurrentState.Settings.PitchAdjustment = 90;
+            gyro.LevilAhrsReceived(Encoding.ASCII.GetBytes("RPYL,0,50,0,"));
+            Assert.Equal(85, gyro.Pitch);
+            CurrentState.Settings.PitchAdjustment = 0;
+        }
+
+        // Job 28: timers count down, expire, and survive a save/load of their settings string.
+        [Fact]
+        public void CountDownTimerExpiresAndItsSettingsReload()
+        {
+            EnsurePlatformAndSettings();
+            if (Alerting.TerrainAlert.Updater.Instance == null)
+                new Alerting.TerrainAlert.Updater(null, null);    // the expiry chime asks whether terrain callouts are inhibited
+            var timer = new iTimer("Tank", 2) { RestartMode = iTimer._RestartMode.RunOnce };
+            iTimer.Timers.Add(timer);
+            try
+            {
+                Assert.Equal("0:02", timer.DisplayText);
+                timer.Start();
+                Time.ApplicationTime += Time.FromSeconds(1);
+                iTimer.UpdateAll();             // one second later
+                Assert.Equal(1, timer.SecondsRemaining);
+                Assert.True(timer.IsRunning);
+                Time.ApplicationTime += Time.FromSeconds(1);
+                iTimer.UpdateAll();
+                Assert.True(timer.IsExpired);
+                timer.OnExpirationAcknowledged();
+                Assert.True(timer.IsPaused);    // runs once: stays stopped after the pilot acknowledges
+
+                bool savingWas = Settings.IsSavingDisabled;
+                Settings.IsSavingDisabled = true;
+                iTimer.OnTimerChanged();
+                Settings.IsSavingDisabled = savingWas;
+                Assert.EndsWith("~Tank|2|0|0|False", iTimer.SerializedTimers);
+                iTimer.LoadTimers();
+                var back = iTimer.Timers.Last();
+                Assert.Equal("Tank", back.Name);
+                Assert.Equal(2, back.DurationSeconds);
+                Assert.True(back.IsReset);
+            }
+            finally
+            {
+                iTimer.Timers.Clear();
+            }
+        }
+
+        // Job 36: a checklist made from a sample is exported as text and imported back with its nesting.
+        [Fact]
+        public void SampleChecklistExportsAndImportsWithItsGroups()
+        {
+            Constants.ChecklistDir ??= TempDir("checklists");
+            var list = Checklist.Templates.CreateNamedTemplate(Checklist.Templates.EmergencyName, "Emerg");
+            string path = TempDir("checklist") + "Emerg.txt";
+            Assert.True(list.ExportToFile(path));
+
+            var back = Checklist.ImportFromFile(path);
+            Assert.Equal("Emerg", back.Name);
+            Assert.Equal(list.Groups.Select(g => g.Name), back.Groups.Select(g => g.Name));
+            var sub = back.Groups[0].EnumerateItems().OfType<Checklist.Group>().First();
+            Assert.Equal("IF ENGINE STARTS", sub.Name);
+            Assert.Equal(1, sub.NestedLevel);
+            Assert.Equal(new[] { "Throttle: 1800 RPM", "Engine: SHUTDOWN", "Engine: INSPECT" },
+                sub.EnumerateItems().Cast<Checklist.Item>().Select(i => i.Text));
+
+            // An item before any group header cannot be placed: the import fails.
+            Assert.Null(Checklist.Import(new StringReader("Mixture: RICH\n> Group\n"), "bad"));
+        }
+
+        // Job 37: the preset's loading gives take-off weight and CG, checked against the envelope.
+        [Fact]
+        public void WeightAndBalanceSumsMomentsAndChecksTheEnvelope()
+        {
+            var wb = WBProfile.Presets.CreateNamedPreset(null, WBProfile.PIPER_PA_28_161);
+            wb.ProcessLimits();
+            wb.UpdateResults();
+            var tow = wb.Results.TowResult;
+            Assert.Equal(1520 + 175, tow.Weight);    // empty aircraft plus the front-seat pilot; no fuel without an aircraft
+            Assert.Equal((1520 * 85.4f + 175 * 80.5f) / 1695, tow.Arm, 3);
+            Assert.True(wb.IsCgWeightSafe(tow.Arm, tow.Weight, out _));
+
+            // Too heavy for the envelope, then too far aft.
+            Assert.False(wb.IsCgWeightSafe(88f, 2600, out int max));
+            Assert.Equal(2450, max);
+            Assert.False(wb.IsCgWeightSafe(95f, 2000, out _));
+        }
+
+        // Job 38: an aircraft profile saves to the profile folder and loads back by name, with its W&B.
+        [Fact]
+        public void AircraftProfileSavesAndLoadsBackByName()
+        {
+            Constants.AircraftProfileDir ??= TempDir("aircraft");
+            var acp = new AircraftProfile
+            {
+                AircraftID = "N4821K",
+                AircraftDescription = new FlightPlan.AircraftType.Info("P28A|Cherokee|Piper|L/P"),
+                CruiseSpeedKnots = 112,
+                GlideRatio = 9.5,
+            };
+            acp.WBProfile = WBProfile.Presets.CreateNamedPreset(acp, WBProfile.PIPER_PA_28_161);
+            Assert.True(acp.Save());
+
+            var back = AircraftProfile.GetByName(acp.Name);
+            Assert.NotNull(back);
+            Assert.Equal("N4821K", back.AircraftID);
+            Assert.Equal("P28A", back.AircraftDescription.ICAOCode);
+            Assert.Equal(112, back.CruiseSpeedKnots);
+            Assert.Equal(9.5, back.GlideRatio);
+            Assert.Equal(acp.WBProfile.Stations.Select(s => s.Name), back.WBProfile.Stations.Select(s => s.Name));
+            acp.Delete();
+            Assert.Null(AircraftProfile.GetByName(acp.Name));
+        }
+
+        // Job 40: custom waypoints are imported from a KML file into a group and saved with it.
+        [Fact]
+        public void KmlPlacemarksBecomeCustomWaypointsOfTheGroup()
+        {
+            EnsurePlatformAndSettings();
+            Data.CustomLocation.FolderPath ??= TempDir("cwp");
+            string kml = Data.CustomLocation.FolderPath + "Strips.kml";
+            File.WriteAllText(kml, "<?xml version=\"1.0\"?><kml><Document>" +
+                "<Placemark><name>Farm Strip</name><description>grass</description>" +
+                "<Point><coordinates>-121.25,37.125,0</coordinates></Point></Placemark>" +
+                "<Placemark><name>Lake</name><Point><coordinates>-120.5,38.5</coordinates></Point></Placemark>" +
+                "<Placemark><name>Broken</name><Point></Point></Placemark>" +
+                "</Document></kml>");
+            var group = new Data.CustomLocation.Group("Strips");
+            new Data.CustomLocation.KmlImporter().Parse(group, kml);
+
+            Assert.Equal(new[] { "Farm Strip", "Lake" }, group.Locations.Select(l => l.Name));
+            Assert.Equal(Coordinate.FromDegrees(37.125, -121.25), group.Locations[0].Location);   // KML gives longitude first
+            Assert.Equal("grass", group.Locations[0].Description);
+
+            var back = new Data.CustomLocation.Group("Strips");
+            Assert.True(back.Load());
+            Assert.Equal(group.Locations.Select(l => l.Location), back.Locations.Select(l => l.Location));
+        }
+
+        // Job 42: user files are not uploaded for an account without a valid licence.
+        [Fact]
+        public void DeviceSyncRefusesWithoutAValidLicence()
+        {
+            EnsurePlatformAndSettings();
+            Assert.False(Updating.DeviceSynch.UploadFoldersToServer(true, false, true, out int count,
+                Updating.DeviceSynch.ServerPath.Main));
+            Assert.Equal(0, count);
+            Assert.True(Updating.DeviceSynch.IsAutoSynchDisabled);
+        }
+
+        // Job 45: settings are saved to the user folder and read back.
+        [Fact]
+        public void SettingsSaveAndLoadBack()
+        {
+            EnsurePlatformAndSettings();
+            Constants.UserDir ??= TempDir("user");
+            Settings loaded = null;
+            var worker = new System.Threading.Thread(() =>
+            {
+                var saved = CurrentState.MainThread;
+                CurrentState.MainThread = System.Threading.Thread.CurrentThread;   // Save runs on the program's main thread only
+                try
+                {
+                    var s = new Settings { ShowFlightTrails = false, AutoTaxiExitZoom = 7 };
+                    s.Save();
+                    loaded = Settings.Load();
+                }
+                finally { CurrentState.MainThread = saved; }
+            });
+            worker.Start();
+            worker.Join();
+            Assert.True(File.Exists(Settings.FilePath));
+            Assert.False(loaded.ShowFlightTrails);
+            Assert.Equal(7, loaded.AutoTaxiExitZoom);
+        }
+            // Job 44: the published versions are read from the server (here on this machine) and compared with this build.
+        [Fact]
+        public void LatestVersionsAreReadFromTheVersionsFile()
+        {
+            EnsurePlatformAndSettings();
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            string prefix = "http://127.0.0.1:" + ((System.Net.IPEndPoint)l.LocalEndpoint).Port + "/";
+            l.Stop();
+            using var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            var served = System.Threading.Tasks.Task.Run(() =>
+            {
+                var ctx = listener.GetContext();
+                var bytes = Encoding.UTF8.GetBytes("Data:2612\nMaps:7\nCharts:9\nSoftware:9001002\nBeta:0\n");
+                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                ctx.Response.Close();
+            });
+            string savedUrl = Updating.UpdaterConstants.ProductionVersionsUrl;
+            bool savedNet = Constants.IsNetworkCapable;
+            Updating.UpdaterConstants.ProductionVersionsUrl = prefix + "CurrentProductionVersions.txt";
+            Constants.IsNetworkCapable = true;
+            try
+            {
+                var app = new AppLogic();
+                // The body of the "ReadLatestVersions" thread the app starts after its what's-new check.
+                typeof(AppLogic).GetMethod("_ReadLatestVersions", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(app, null);
+                served.Wait(5000);
+                Assert.Equal(2612, app.LatestDataVersion);          // first line
+                Assert.Equal(9001002, app.LatestSoftwareVersion);   // fourth line
+                Assert.Equal(Constants.SoftwareVersionNumber > 9001002, app.IsBetaRelease);
+            }
+            finally
+            {
+                Updating.UpdaterConstants.ProductionVersionsUrl = savedUrl;
+                Constants.IsNetworkCapable = savedNet;
+            }
+        }
+            // Job 9: fuel prices of an airport's FBOs are packed into the price data and read back for the layer and the FBO panel.
+        [Fact]
+        public void FuelPricesOfEachFboArePackedAndReadBack()
+        {
+            var cheap = new FBO.FuelPrice { Full100LL = 689, Self100LL = 612, AdditionalDaysOld = 3 };
+            var jet = new FBO.FuelPrice { FullJETA = 745 };
+            var header = FBO.FuelPriceHeader.AddPriceToData(4711, new System.Collections.Generic.List<FBO.FuelPrice> { cheap, jet });
+
+            var all = header.GetAllPrices();
+            Assert.Equal(2, all.Length);
+            Assert.True(all[0].IsEqualTo(cheap));
+            Assert.Equal(FBO.FuelType.Full100LL | FBO.FuelType.Self100LL, all[0].TypesAvailable);
+            Assert.Equal(FBO.FuelType.FullJETA, header.GetPricesByIndex(1).TypesAvailable);
+            Assert.Equal("7.45", FBO.FuelPrice.FormatPrice(header.GetPricesByIndex(1).FullJETA));
+            Assert.Equal("6.12", FBO.FuelPrice.FormatPrice(612));
+        }
+    }
+}
