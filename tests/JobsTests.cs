@@ -6,10 +6,6 @@ using lorriRo.Application;
 using lorriRo.SerialDevices;
 using Xunit;
 
-// The jobs share the program's global state (CurrentState, Constants, Settings, the log folder, Time), as the
-// app does; tests that set it must not run side by side.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace lorriRo.Tests
 {
     /// <summary>One short test for each job no other test file reaches, through the program's own code.</summary>
