@@ -338,5 +338,26 @@ namespace lorriRo.Tests
             Assert.Null(MapControls.InstrumentSettings.LoadSettingsFromFile(path, true, false, ref bad, false));
             Assert.False(File.Exists(path));    // the next start falls back to the defaults
         }
+            // Job 8: fly-in destinations are kept in the program's data file and found near a point by category.
+        [Fact]
+        public void DestinationsNearAPointAreFoundByCategory()
+        {
+            EnsurePlatformAndSettings();
+            Constants.DestDir ??= TempDir("dest");
+            var cafe = new Data.Destination { DestinationID = 11, Title = "Pie Cafe", Summary = "Pie", ReferenceAirport = "KHAF",
+                GroupNameFlags = Data.Destination.Group.NameFlags.Restaurants, Location = Coordinate.FromDegrees(37.51, -122.50) };
+            var golf = new Data.Destination { DestinationID = 12, Title = "Links", Summary = "18 holes", ReferenceAirport = "KHAF",
+                GroupNameFlags = Data.Destination.Group.NameFlags.Golf, Location = Coordinate.FromDegrees(37.52, -122.49) };
+            var far = new Data.Destination { DestinationID = 13, Title = "Far Diner", Summary = "", ReferenceAirport = "KRNO",
+                GroupNameFlags = Data.Destination.Group.NameFlags.Restaurants, Location = Coordinate.FromDegrees(39.5, -119.8) };
+            Data.Destination.CreateDestDFFile(1, new System.Collections.Generic.List<Data.Destination> { cafe, golf, far }, Data.Destination.MainDestDateFileIndex);
+
+            var near = Data.Destination.Controller.Instance.FindDestinations(Coordinate.FromDegrees(37.5, -122.5), Distance.FromNauticalMiles(20), false,
+                Data.Destination.Group.NameFlags.Restaurants).ToList();
+            var found = Assert.Single(near);
+            Assert.Equal("Pie Cafe", found.Title);
+            Assert.Equal("KHAF", found.ReferenceAirport);
+            Assert.Equal(11, found.DestinationID);
+        }
     }
 }
