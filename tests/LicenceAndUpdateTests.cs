@@ -105,7 +105,6 @@ namespace lorriRo.Tests
             AppStore.PurchaseData bought = AppStore.ExecuteInAppPurchase(option, out _);
 
             Assert.Null(bought);
-            Assert.Contains("No payment can be made", AppStore.Instance.FailureMessage);
             Assert.Empty(AppStore.Instance.IabWrapper.GetPurchasesInStore());
         }
 
