@@ -1,0 +1,34 @@
+using System.Drawing;
+using Xunit;
+
+namespace lorriRo.Tests
+{
+    // The program draws its UI text with the bitmap fonts shipped in the APK assets
+    // (Resources/Fonts/<id>.fnt + <id>_0.png); without them the first font request recurses
+    // through _GetNextSmallestFont until the stack overflows.
+    public class FontsTests
+    {
+        [Fact]
+        public void ShippedFontLoadsItsGlyphsAndMeasuresText()
+        {
+            Constants.FontsDir = Path.Combine(AppContext.BaseDirectory, "Assets", "Resources", "Fonts") + "/";
+            // Bitmaps.LoadFromFile compares the atlas path with the data and user folders.
+            Constants.DataDir ??= Path.Combine(Path.GetTempPath(), "lorriRo-tests-data") + "/";
+            Constants.UserDir ??= Constants.DataDir + "User/";
+
+            iFont font = iFont.Loading.LoadFromFile("Tahoma", 16, FontStyle.Bold | FontStyle.Underline);
+
+            Assert.NotNull(font);
+            Assert.True(font.IsLoaded);
+            Assert.True(font.LineHeight > font.BaseHeight && font.BaseHeight > 0);
+            // 'W' is wider than 'i', and its atlas pixels were read: some are lit.
+            iFont.Character w = font['W'];
+            Assert.True(w.XAdvance > font['i'].XAdvance);
+            Assert.Contains(Enumerable.Range(0, w.Width * w.Height), p => w.GetPixelIntensity_4bpp(p % w.Width, p / w.Width, font) > 0);
+            Assert.Equal('°', font['°'].Char);
+
+            Size size = font.MeasureText("N 12°");
+            Assert.True(size.Width > 0 && size.Height > 0);
+        }
+    }
+}
