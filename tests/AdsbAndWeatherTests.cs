@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Text;
 using lorriRo.Adsb;
+using lorriRo.Alerting;
+using lorriRo.SerialDevices;
 using Xunit;
-#if ADSB_TESTS_IN_BUILD
 using lorriRo.Adsb.Messages;
-#endif
 
 namespace lorriRo.Tests
 {
@@ -69,9 +71,15 @@ namespace lorriRo.Tests
                 Oanp.PB_Data_TransactionRequest.Parser.ParseFrom(Google.Protobuf.MessageExtensions.ToByteArray(request)).TransactionRequestType);
         }
 
-#if ADSB_TESTS_IN_BUILD
-        // These run once the receiver, weather and position classes (Coordinate, Time, AdsbDevice,
-        // Weather ...) compile into the build; define ADSB_TESTS_IN_BUILD in the test project then.
+        // The parts of the running program the receiver code reads: the settings and a GPS with no fix yet.
+        static GPS ProgramState()
+        {
+            CurrentState.Settings ??= new Application.Settings();
+            var gps = new GPS();
+            gps.Initialize();
+            CurrentState.Gps = gps;
+            return gps;
+        }
 
         static byte[] TrafficMessage(uint address, string callSign, double lat, double lon, int feet)
         {
@@ -92,6 +100,7 @@ namespace lorriRo.Tests
         [Fact]
         public void TrafficFrameFromAReceiverBecomesTrafficAtItsPositionAndAltitude()
         {
+            ProgramState();
             var parser = new AdsbMessageParser();
             byte[] frame = MessageEncoder.Encode(TrafficMessage(0xA1B2C3, "N123AB", 32.5, -97.25, 5000));
             parser.Consume(frame, frame.Length);
@@ -108,6 +117,146 @@ namespace lorriRo.Tests
             Assert.InRange(report.ReportedLocation.Latitude.BaseUnits - expected.Latitude.BaseUnits, -100, 100);
             Assert.InRange(report.ReportedLocation.Longitude.BaseUnits - expected.Longitude.BaseUnits, -100, 100);
             Assert.Same(report, TrafficReport.ExistingReports[0xA1B2C3]);
+        }
+
+        // Traffic alerts: the severity of a report by its distance from the own ship.
+
+        [Fact]
+        public void CloseAirborneTrafficIsCriticalAndGroundTrafficIsIgnored()
+        {
+            ProgramState();
+            TrafficAlert.UpdateMinMaxAltitudeFilter();
+
+            TrafficReport Seen(uint address, double nm, bool airborne = true)
+            {
+                var m = TrafficMessage(address, "T" + address, 33, -97, 5000);
+                if (!airborne) m[12] &= 0xF7;
+                TrafficReport.Deserialize(m);
+                var report = TrafficReport.Deserialize(m);   // a second report: a first one alone is never trusted
+                report.Distance = Distance.FromNauticalMiles(nm);   // as the map's own-ship position gives it
+                return report;
+            }
+
+            Assert.Equal(AlertSeverity.Critical, TrafficAlert.DetermineReportSeverity(Seen(0x300001, 0.3)));
+            Assert.Equal(AlertSeverity.Warning, TrafficAlert.DetermineReportSeverity(Seen(0x300002, 1)));
+            Assert.Equal(AlertSeverity.Inform, TrafficAlert.DetermineReportSeverity(Seen(0x300003, 3)));
+            Assert.Equal(AlertSeverity.Ignore, TrafficAlert.DetermineReportSeverity(Seen(0x300004, 8)));
+            Assert.Equal(AlertSeverity.Ignore, TrafficAlert.DetermineReportSeverity(Seen(0x300005, 0.3, airborne: false)));
+        }
+
+        // Transceiver control: squawk, tail number and IDENT sent to the transceiver.
+
+        [Fact]
+        public void SquawkAndIdentReachTheTransceiverInOneCheckedFrame()
+        {
+            var state = new AdsbTransceiverState { NNumber = "N123AB", TransponderCode = "A1B2C3", SquawkCode = "1200", TransmitterEnabled = true };
+            SkyGuardTWXController.PrepareSkyGuardUpdateMsgVer1(state, sendIdent: true);
+            var frame = (byte[])typeof(SkyGuardTWXController).GetField("_skyGuardUpdateMsg", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+            var parser = new AdsbMessageParser();
+            parser.Consume(frame, frame.Length);
+            var msg = Assert.Single(parser.Parse());
+            Assert.Equal((byte)MessageType.SkyGuardTWX, msg[0]);
+            Assert.Equal(new byte[] { 0xA1, 0xB2, 0xC3 }, msg[2..5]);
+            Assert.Equal("N123AB  1200", Encoding.ASCII.GetString(msg, 5, 12));
+            Assert.Equal(1, msg[17]);   // transmit
+            Assert.Equal(1, msg[19]);   // IDENT
+        }
+
+        [Fact]
+        public void TransceiverReportConfirmsTheRequestedStateDespitePadding()
+        {
+            var reply = new byte[25];
+            reply[0] = (byte)MessageType.SkyGuardTWX;
+            reply[7] = 1;
+            Encoding.ASCII.GetBytes("N123AB  7000").CopyTo(reply, 10);
+            reply[22] = 0xA1; reply[23] = 0xB2; reply[24] = 0xC3;
+            SkyGuardTWXController.SkyGuardTwxDataReceived(reply);
+
+            var requested = new AdsbTransceiverState { NNumber = "N123AB", TransponderCode = "A1B2C3", SquawkCode = "7000", TransmitterEnabled = true };
+            Assert.Equal(requested.ToString(), SkyGuardTWXController.CurrentTransceiverState.ToString());
+            SkyGuardTWXController.SkyGuardTwxDataReceived(reply[..24]);   // a short report changes nothing
+            Assert.Equal(requested.ToString(), SkyGuardTWXController.CurrentTransceiverState.ToString());
+        }
+
+        // NMEA position output to other devices.
+
+        [Fact]
+        public void NmeaOutputSentencesCarryThePositionAndTheirChecksums()
+        {
+            var gps = ProgramState();
+            CurrentState.Settings.DisableNMEAOutput = true;   // no port or output loop: only the sentences are built
+            static string Signed(string body) => body + "*" + NMEAHelper.GetChecksum(new StringBuilder(body));
+            gps.Parse(Signed("$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,"), false, "test");
+            gps.Parse(Signed("$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W"), false, "test");
+
+            var controller = new NmeaOutputController(gps, null);
+            var sentences = (Dictionary<NmeaSentenceType, string[]>)typeof(NmeaOutputController)
+                .GetMethod("GetSentences", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(controller, null);
+
+            string gga = Assert.Single(sentences[NmeaSentenceType.GPGGA]);
+            string rmc = Assert.Single(sentences[NmeaSentenceType.GPRMC]);
+            Assert.Contains(",4807.0380,N,01131.0000,E,", gga);
+            Assert.Contains(",A,4807.0380,N,01131.0000,E,", rmc);
+            Assert.Contains(",00545.3,M,", gga);   // 545.4 m held as 1789 ft
+            Assert.Contains(",022.0,084.4,", rmc);
+            foreach (var s in new[] { gga, rmc })
+            {
+                int star = s.IndexOf('*');
+                Assert.Equal(NMEAHelper.GetChecksum(new StringBuilder(s[..star])), s[(star + 1)..]);
+            }
+            Assert.Null(sentences[NmeaSentenceType.GPRMB]);   // no route, no navigation sentences
+        }
+
+        // Recording the receiver's raw bytes and replaying them.
+
+        [Fact]
+        public void RecordedReceiverBytesReplayInOrderWithoutTheComments()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "adsblog-" + Guid.NewGuid().ToString("N")) + "/";
+            Directory.CreateDirectory(dir);
+            string logFolder = Log.LogFolderPath;
+            Log.LogFolderPath = dir;
+            var blocks = new List<byte[]>();
+            for (uint i = 1; i <= 4; i++)
+                blocks.Add(MessageEncoder.Encode(TrafficMessage(0x400000 + i, "R" + i, 32, -97, 3000)));
+
+            var recorder = new AdsbStreamRecorder();
+            recorder.StartRecording();
+            recorder.RecordBytes(blocks[0]);
+            recorder.AddComment("tuned to 978");
+            foreach (var b in blocks.GetRange(1, 3))
+                recorder.RecordBytes(b);
+            recorder.Close();
+
+            AdsbStreamPlayback.FilePath = Assert.Single(Directory.GetFiles(dir, "Adsb_*.bin"));
+            var playback = new AdsbStreamPlayback();
+            playback.Start(360, int.MaxValue, null);
+            Assert.Equal(Application.Settings.Wifi.Brand.UnknownType, playback.WifiDevice);   // recorded with no device
+            var replayed = new List<byte[]>();
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (replayed.Count < 2 && DateTime.UtcNow < until)
+            {
+                Time.UpdateApplicationTime();
+                Assert.True(playback.ReadBytes(out var data));
+                if (data.Length > 0) replayed.Add(data);
+                System.Threading.Thread.Sleep(10);
+            }
+            playback.Reader.Close();
+            Log.LogFolderPath = logFolder;
+            Assert.Equal(blocks.GetRange(0, 2), replayed);
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void FrameSplitAcrossTwoReadsIsJoined()
+        {
+            var parser = new AdsbMessageParser();
+            byte[] frame = MessageEncoder.Encode(TrafficMessage(0x500001, "SPLIT", 31, -96, 2000));
+            parser.Consume(frame[..10], 10);
+            Assert.Empty(parser.Parse());
+            parser.Consume(frame[10..], frame.Length - 10);
+            Assert.Equal(TrafficMessage(0x500001, "SPLIT", 31, -96, 2000), Assert.Single(parser.Parse()));
         }
 
         [Fact]
@@ -131,7 +280,7 @@ namespace lorriRo.Tests
         static readonly byte[] NexradFrame =
         {
             0x00, 0x00, 0x00, 0xFC, 0x3A, 0x30,
-            0x80 | (405123 >> 16), (byte)(405123 >> 8), (byte)405123,
+            0x80 | (405123 >> 16), (405123 >> 8) & 0xFF, 405123 & 0xFF,
             (3 << 3) | 5, 31 << 3, 31 << 3, 31 << 3, 27 << 3,
         };
 
@@ -181,7 +330,7 @@ namespace lorriRo.Tests
             byte[] frame =
             {
                 0x00, 0x00, 0x01, 0x9C, 0x3A, 0x30,
-                0x80 | (405123 >> 16), (byte)(405123 >> 8), (byte)405123,
+                0x80 | (405123 >> 16), (405123 >> 8) & 0xFF, 405123 & 0xFF,
                 0x09, 0x02, 0xF0,
             };
             var data = new LightningImageData();
@@ -218,9 +367,20 @@ namespace lorriRo.Tests
             Directory.Delete(dir, true);
         }
 
+        // With no airport database on this machine, the program opens an empty one.
+        static void AirportDatabase()
+        {
+            if (Airport.DataFile == null)
+            {
+                Airport.DataFilePath = Path.Combine(Path.GetTempPath(), "airports-" + Guid.NewGuid().ToString("N") + ".DB");
+                Airport.Initialize(true);
+            }
+        }
+
         [Fact]
         public void MetarDecodesWindVisibilityCeilingAndFlightCategory()
         {
+            AirportDatabase();
             var metar = new Weather.Metar();
             Assert.True(metar.Parse("KDFW 121853Z 18012KT 3SM BR OVC008 18/17 A2992"));
             metar.ParseDetails();
@@ -231,6 +391,58 @@ namespace lorriRo.Tests
             Assert.Equal(Weather.FRType.IFR, metar.FR);
             Assert.False(new Weather.Metar().Parse("KDFW 1218"));
         }
+        [Theory]
+        [InlineData("KAUS 121853Z 18008KT 10SM FEW250 25/10 A3001", Weather.FRType.VFR)]
+        [InlineData("KAUS 121853Z 18008KT 10SM BKN025 25/10 A3001", Weather.FRType.MVFR)]
+        [InlineData("KAUS 121853Z 18008KT 10SM SCT004 25/10 A3001", Weather.FRType.VFR)]      // scattered is no ceiling
+        [InlineData("KAUS 121853Z 18008KT 1/2SM FG VV002 12/12 A3001", Weather.FRType.LIFR)]
+        public void MetarFlightCategoryIsTheWorseOfCeilingAndVisibility(string text, Weather.FRType expected)
+        {
+            AirportDatabase();
+            var metar = new Weather.Metar();
+            Assert.True(metar.Parse(text));
+            metar.ParseDetails();
+            Assert.Equal(expected, metar.FR);
+        }
+
+        [Fact]
+        public void TafTimesWithoutAMonthLandInTheRightMonthAndYear()
+        {
+            DateTime At(string token, int year, int month, int day) =>
+                Weather.Taf.Parser.ParseDateTime(token, year, month, day).ToDateTime();
+
+            Assert.Equal(new DateTime(2027, 1, 1, 18, 30, 0), At("011830", 2026, 12, 31));   // next month, next year
+            Assert.Equal(new DateTime(2026, 2, 28, 6, 0, 0), At("280600", 2026, 3, 2));     // previous month
+            Assert.Equal(new DateTime(2027, 1, 1, 0, 0, 0), At("312400", 2026, 12, 31));    // hour 24 ends the day
+        }
+
+        // Airport NOTAMs from the downloaded file.
+
+        [Fact]
+        public void DownloadedAirportNotamsAreFoundByAirport()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "notams-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Constants.AirportNotamsFile = Path.Combine(dir, "AirportNotams.DB");
+            AirportNotamDB._dataFile = null;
+            Assert.Null(AirportNotamDB.DataFile);   // nothing downloaded yet
+
+            var kdfw = new AirportNOTAM.AptNotamList { AirportID = "KDFW" };
+            kdfw.Notams.Add(new AirportNOTAM.AptNotam { NotamID = "12/034", CreatedDate = new DateTime(2026, 12, 1), UpdateDate = new DateTime(2026, 12, 2), NotamText = "RWY 17L/35R CLSD" });
+            var kaus = new AirportNOTAM.AptNotamList { AirportID = "KAUS" };
+            kaus.Notams.Add(new AirportNOTAM.AptNotam { NotamID = "12/101", NotamText = "TWY A CLSD" });
+            Data.DataFile<AirportNOTAM.AptNotamHeader, AirportNOTAM.AptNotamList>.CreateFromData(Constants.AirportNotamsFile,
+                new AirportNOTAM.AptNotamHeader.Serializer(), AirportNOTAM.DataFileFormatVersion, null,
+                new List<AirportNOTAM.AptNotamList> { kdfw, kaus }, true).Disable();
+
+            var notams = AirportNotamDB.DataFile.GetItem("KDFW").Notams;
+            var notam = Assert.Single(notams);
+            Assert.Equal("12/034", notam.NotamID);
+            Assert.Equal("RWY 17L/35R CLSD", notam.NotamText);
+            Assert.Equal(new DateTime(2026, 12, 2), notam.UpdateDate);
+            Assert.Equal("TWY A CLSD", AirportNotamDB.DataFile.GetItem("KAUS").Notams[0].NotamText);
+        }
+
         // DLAC text as a FIS-B sender packs it: 6-bit codes, four in three bytes.
         static byte[] Dlac(string text)
         {
@@ -268,6 +480,5 @@ namespace lorriRo.Tests
             var listed = NOTAM.AdsbParser.AirportNotams[new NOTAM.String4("KDFW").CodedValue];
             Assert.Contains(listed, r => r.Notam.Text.StringValue.StartsWith("NOTAM-D RWY 17L/35R CLSD"));
         }
-#endif
     }
 }

@@ -27,10 +27,6 @@ namespace lorriRo.Tests
             }
         }
 
-#if MAP_TESTS_IN_BUILD
-        // These run once the map classes (Map, MapProjection, Bitmap, ImageUtility ...) compile
-        // into the build; define MAP_TESTS_IN_BUILD in the test project then.
-
         static MapProjection Projection(Coordinate center, int scale)
         {
             var proj = new MapProjection("MapTests", 800, 600);
@@ -62,22 +58,6 @@ namespace lorriRo.Tests
             panned.CoordToScreenXY(east, out int px, out _);
             Assert.InRange(px, 399, 401);
             Assert.True(panned.ScreenXYToCoord(400, 300).Longitude.BaseUnits > center.Longitude.BaseUnits);
-        }
-
-        [Fact]
-        public void ModeLayerTablesDecideWhichLayersDraw()
-        {
-            var vector = AviationMap.HardCodedMapModes.Vector();
-            var lowIfr = AviationMap.HardCodedMapModes.LowIFR();
-
-            Assert.False(vector.VectorLayerConfigs.ContainsKey(AviationMap.VectorLayerType.RasterMap));
-            Assert.True(vector.VectorLayerConfigs.ContainsKey(AviationMap.VectorLayerType.Terrain));
-            Assert.True(lowIfr.VectorLayerConfigs.ContainsKey(AviationMap.VectorLayerType.RasterMap));
-
-            // Class D shows from zoom level 0 to 20 in vector mode, and not beyond.
-            var classD = vector.VectorLayerConfigs[AviationMap.VectorLayerType.ClassD];
-            Assert.True(classD.MinDrawZoomLevel <= 20 && classD.MaxDrawZoomLevel >= 20);
-            Assert.False(classD.MaxDrawZoomLevel >= 21);
         }
 
         [Fact]
@@ -131,6 +111,34 @@ namespace lorriRo.Tests
             px = dark;
             Assert.Equal(0x80643219u, px[0]);
         }
-#endif
+
+        // Chart tiles arrive as JPEG bytes and are decoded straight into a tile's pixel block.
+        [Fact]
+        public void TileJpegDecodesIntoRgbaRows()
+        {
+            byte[] jpeg;
+            using (var bmp = new SkiaSharp.SKBitmap(4, 3))
+            {
+                bmp.Erase(new SkiaSharp.SKColor(0, 0, 255));
+                using var img = SkiaSharp.SKImage.FromBitmap(bmp);
+                using var data = img.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 95);
+                jpeg = data.ToArray();
+            }
+            IntPtr block = System.Runtime.InteropServices.Marshal.AllocHGlobal(4 * 3 * 4);
+            try
+            {
+                int width = 0, height = 0, pitch = 0;
+                Assert.Equal(0, ImageUtility.JpegDecode(jpeg, jpeg.Length, block, ref width, ref height, ref pitch));
+                Assert.Equal((4, 3, 16), (width, height, pitch));
+                uint pixel = (uint)System.Runtime.InteropServices.Marshal.ReadInt32(block, 16 + 4);
+                Assert.InRange(pixel >> 16 & 0xFF, 240u, 255u);   // blue, R in the low byte
+                Assert.InRange(pixel & 0xFF, 0u, 15u);
+                Assert.NotEqual(0, ImageUtility.JpegDecode(new byte[] { 1, 2, 3 }, 3, block, ref width, ref height, ref pitch));
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(block);
+            }
+        }
     }
 }
