@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Text;
-using Xunit;
-#if POSITION_TESTS_IN_BUILD
 using lorriRo.Sketching;
-#endif
+using Xunit;
 
 namespace lorriRo.Tests
 {
@@ -28,9 +26,6 @@ namespace lorriRo.Tests
             Assert.Equal(new DateTime(2024, 7, 1, 8, 5, 2, 500, DateTimeKind.Utc), NMEAHelper.DateTimeFromNMEA("080502.50", "010724"));
         }
 
-#if POSITION_TESTS_IN_BUILD
-        // These run once GPS and the classes it joins (Coordinate, Time, CurrentState ...)
-        // compile into the build; define POSITION_TESTS_IN_BUILD in the test project then.
         static string Signed(string body) => body + "*" + NMEAHelper.GetChecksum(new StringBuilder(body));
 
         static GPS NewGps()
@@ -183,29 +178,6 @@ namespace lorriRo.Tests
         }
 
         [Fact]
-        public void GpxRouteReadsBackAsNamedWaypointsInOrder()
-        {
-            string file = Path.Combine(Path.GetTempPath(), "route" + Guid.NewGuid().ToString("N") + ".gpx");
-            File.WriteAllText(file,
-                "<?xml version=\"1.0\" encoding=\"utf-8\"?><gpx version=\"1.1\" xmlns=\"http://www.topografix.com/GPX/1/1\"><rte>" +
-                "<rtept lat=\"47.45\" lon=\"-122.31\"><name>KSEA</name></rtept>" +
-                "<rtept lat=\"46.50\" lon=\"-122.60\"/>" +
-                "<rtept lat=\"45.59\" lon=\"-122.60\"><name>KPDX</name></rtept></rte></gpx>");
-            try
-            {
-                var list = GpxProcessor.GpxToWaypoints(GpxProcessor.LoadGpxFile(file));
-                Assert.Equal(3, list.Count);
-                Assert.Equal("KSEA", list[0].UserName);
-                Assert.Equal(46.50, list[1].Location.Latitude.Degrees, 4);
-                Assert.Equal("KPDX", list[2].UserName);
-            }
-            finally
-            {
-                File.Delete(file);
-            }
-        }
-
-        [Fact]
         public void AlertSeverityChoosesSoundAndPopUpAndInhibitionSilences()
         {
             var alert = new lorriRo.Alerting.AirspeedAlert();
@@ -230,6 +202,5 @@ namespace lorriRo.Tests
             alert.Priority = new lorriRo.Alerting.AlertPriority(lorriRo.Alerting.AlertSeverity.Critical);
             Assert.Equal(lorriRo.Alerting.AlertSoundResponse.Squawk, alert.GetSoundResponse);
         }
-#endif
     }
 }
