@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using lorriRo.Application;
+using lorriRo.Data;
+using Xunit;
+
+namespace lorriRo.Tests
+{
+    /// <summary>The flight-planning jobs (10–14, 35) through the program's own plan code.</summary>
+    public class FlightPlanJobsTests
+    {
+        static void Setup()
+        {
+            // The app's start sets every folder from the app and data roots (the route's elevation lookup does so too when
+            // nothing has): here the app is the test output, which carries the fonts, and the data root a temp folder.
+            if (!Constants.WasInitialized)
+            {
+                AppLogic.AppDir = AppContext.BaseDirectory.TrimEnd('/') + "/";
+                Constants.Initialize("tests", Directory.CreateTempSubdirectory("fproot").FullName + "/");
+            }
+            Constants.AutoInitializeDataFiles = false;
+            // The folders the map's cloud and wind layers give their databases when the map is set up.
+            Clouds.Database.DataFolder ??= Constants.CloudsDir;
+            Winds.Database.DataFolder ??= Constants.WindsDir;
+            if (Platform.Instance == null)
+                Platform.Instance = new lorriRo.Platforms.Platform_Droid();
+            CurrentState.Settings ??= new Settings();
+            if (CurrentState.AviationMap == null)
+            {
+                // The map without its screen (the screen needs the app's form and GL): plan edits only mark it changed.
+                var map = (AviationMap)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(AviationMap));
+                typeof(AviationMap).GetProperty(nameof(AviationMap.Instance)).SetValue(null, map);
+                CurrentState.AviationMap = map;
+            }
+            CurrentState.App ??= new AppLogic();
+        }
+
+        static NavDB.NavaidInfo _Navaid(string id, double lat, double lon)
+        {
+            var n = new NavDB.NavaidInfo
+            {
+                FacilityId = id, Name = id, City = id, Location = Coordinate.FromDegrees(lat, lon), uniqueId = id, TypeCodeStr = "VORTAC",
+                EffectiveDate = new DateTime(2026, 1, 1), State = "CA", ClassCode = "", Hours = "", MagneticVariation = "", RadioCallName = id,
+                MonitoringCategory = "", TACANChannel = "", Frequency = "113.90", FanMarkerType = "", FanMarkerBearing = "",
+                ProtectedFreqAltitude = "", WeatherPhoneNumber = "", FssIdent = "", FssName = "", FssHours = "",
+            };
+            n.LocationID = n.Location.GetUniqueID();
+            return n;
+        }
+
+        /// <summary>Three VORs on a line north to south, written with the program's data-file writer.</summary>
+        static void WriteNavaids()
+        {
+            var folder = Directory.CreateTempSubdirectory("fpnav").FullName;
+            NavDB.NavaidInfo.DataFile = DataFile<NavDB.NavaidInfo.Header, NavDB.NavaidInfo>.CreateFromData(Path.Combine(folder, "Navaids2.DB"),
+                new NavDB.NavaidInfo.Header.Serializer(), NavDB.NavaidInfo.DataFileFormatVersion, null,
+                new List<NavDB.NavaidInfo> { _Navaid("NRT", 38.0, -122.0), _Navaid("MID", 37.5, -122.0), _Navaid("STH", 37.0, -122.0) }, false);
+        }
+
+        static string[] Ids(FlightPlan plan) => plan.Route.Select(w => w.ObjectShortName).ToArray();
+
+        // Job 11: a plan is built from navaids, a point is inserted where it fits, one removed, the plan reversed; it saves and reloads.
+        [Fact]
+        public void PlanOfNavaidsIsEditedReversedAndReloaded()
+        {
+            Setup();
+            WriteNavaids();
+            var plan = CurrentState.FlightPlan = new FlightPlan();   // the plan being edited is the active one
+            plan.ProcessInstructions("AN:NRT;AN:STH;");
+            Assert.Equal(new[] { "NRT", "STH" }, Ids(plan));
+
+            plan.ProcessInstructions("IN:MID;");        // inserted between the two, not appended
+            Assert.Equal(new[] { "NRT", "MID", "STH" }, Ids(plan));
+            plan.Route.UpdateRouteData();
+            Assert.Equal(60, plan.Route.TotalDistance.InNauticalMiles, 0);
+
+            plan.Reverse();
+            Assert.Equal(new[] { "STH", "MID", "NRT" }, Ids(plan));
+            plan.RemoveRoutePoint(1, true);
+            Assert.Null(plan.RemoveRoutePoint(5, true));
+            string saved = plan.ToSaveString();
+            Assert.StartsWith("AN:", saved);     // navaids are kept by their location key
+
+            var back = new FlightPlan();
+            back.ProcessInstructions(saved);
+            Assert.Equal(new[] { "STH", "NRT" }, Ids(back));
+            Assert.Equal(plan.Route[1].Location, back.Route[1].Location);
+        }
+    }
+}
