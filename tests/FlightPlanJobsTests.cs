@@ -27,14 +27,26 @@ namespace lorriRo.Tests
             if (Platform.Instance == null)
                 Platform.Instance = new lorriRo.Platforms.Platform_Droid();
             CurrentState.Settings ??= new Settings();
+            CurrentState.PersistentState ??= new PersistentState();
             if (CurrentState.AviationMap == null)
             {
-                // The map without its screen (the screen needs the app's form and GL): plan edits only mark it changed.
-                var map = (AviationMap)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(AviationMap));
-                typeof(AviationMap).GetProperty(nameof(AviationMap.Instance)).SetValue(null, map);
-                CurrentState.AviationMap = map;
+                // The map on the host's view, as the start makes it (nothing is drawn here).
+                UI.Initialize();
+                MainActivity._imgView ??= new SkiaSharp.Views.Android.SKGLSurfaceView(null);
+                CurrentState.AviationMap = new AviationMap();
+                CurrentState.AviationMap.Initialize();
             }
-            CurrentState.App ??= new AppLogic();
+            if (CurrentState.Gps == null)
+            {
+                var gps = new GPS();      // a GPS with no fix yet
+                gps.Initialize();
+                CurrentState.Gps = gps;
+            }
+            if (CurrentState.App == null)
+            {
+                CurrentState.App = new AppLogic();
+                CurrentState.App.Init2();        // the aircraft state and the flight data, as at start
+            }
         }
 
         static NavDB.NavaidInfo _Navaid(string id, double lat, double lon)
@@ -87,6 +99,27 @@ namespace lorriRo.Tests
             back.ProcessInstructions(saved);
             Assert.Equal(new[] { "STH", "NRT" }, Ids(back));
             Assert.Equal(plan.Route[1].Location, back.Route[1].Location);
+        }
+    
+        // Job 10: direct-to a later waypoint from where the aircraft is drops the legs before it and starts at the aircraft.
+        [Fact]
+        public void DirectToStartsAtTheAircraftAndDropsTheSkippedLegs()
+        {
+            Setup();
+            WriteNavaids();
+            var plan = CurrentState.FlightPlan = new FlightPlan();
+            plan.ProcessInstructions("AN:NRT;AN:MID;AN:STH;");
+            CurrentState.Aircraft.Location = Coordinate.FromDegrees(37.6, -122.4);
+            var target = plan.Route[2];
+
+            var d2 = plan.ExecuteDirectTo(target);
+            Assert.NotNull(d2);
+            Assert.Same(d2, plan.Route[0]);
+            Assert.Equal(CurrentState.Aircraft.Location, d2.Location);
+            Assert.Equal(new[] { "STH" }, Ids(plan).Skip(1));
+            Assert.Same(target, plan.CurrentTargetWaypoint);
+            // The plan as it was is kept, to be restored once the direct-to leg is done with.
+            Assert.Equal(3, plan.RestorePlanDef.FlightPlanDataString.Split("AN:").Length - 1);
         }
     }
 }
