@@ -121,5 +121,35 @@ namespace lorriRo.Tests
             // The plan as it was is kept, to be restored once the direct-to leg is done with.
             Assert.Equal(3, plan.RestorePlanDef.FlightPlanDataString.Split("AN:").Length - 1);
         }
+    
+        // Job 35: the demo flies the active plan: the GPS is moved along the route to its last waypoint.
+        [Fact]
+        public void DemoPlaybackFliesThePlanToItsLastWaypoint()
+        {
+            Setup();
+            WriteNavaids();
+            var plan = CurrentState.FlightPlan = new FlightPlan();
+            plan.ProcessInstructions("AN:NRT;AN:MID;AN:STH;");
+            DemoController.DemoModeControl ??= new MapControls.SimulationControl();
+            try
+            {
+                DemoController.SetDemoMode_FPPlayback(5000);
+                Assert.True(DemoController.IsActive);
+                Assert.Equal(plan.Route[0].Location, DemoController._demoLocation);    // starts at the first waypoint
+                CurrentState.Gps.Playback.SpeedScalar.Value = 1000;   // the sim controls' fast-forward: the whole plan in the first step
+                var until = DateTime.UtcNow.AddSeconds(10);
+                while (CurrentState.Gps.Playback.IsActive && DateTime.UtcNow < until)
+                    System.Threading.Thread.Sleep(50);
+                Assert.False(CurrentState.Gps.Playback.IsActive);
+                // Free flight goes on from the end of the replay: a few hundred feet at most by now.
+                Assert.True(Utilities.Geo.FindDistance(plan.Route[2].Location, CurrentState.Gps.Location, false).InNauticalMiles < 1,
+                    CurrentState.Gps.Location.ToString());
+            }
+            finally
+            {
+                DemoController.TerminateDemoMode();
+            }
+            Assert.False(DemoController.IsActive);
+        }
     }
 }

@@ -92,6 +92,7 @@ namespace lorriRo
             }
 
             var wps = CurrentState.FlightPlan.Route.ToArray();
+            WaypointList.RouteLine lastLine = null;
             // The last waypoint is skipped, because its route lines would have no following leg to
             // time.
             for (int i = 0; i < wps.Length - 1; i++)
@@ -113,8 +114,12 @@ namespace lorriRo
                     // division infinite.
                     double hours = line.Length.InNauticalMiles / DemoSpeed.Knots;
                     offsetMsec += (int)(hours * 3600000);
+                    lastLine = line;
                 }
             }
+            // The replay ends at the end of the last line, so the last leg is flown too.
+            if (lastLine != null)
+                points_.Add(new TrackPoint() { Altitude = lastLine.EndAltitude, Location = lastLine.EndLocation, MsecOffset = offsetMsec, Course = lastLine.Course, Speed = DemoSpeed });
 
             CurrentState.Gps.Playback.Start(points_, true);
             // Demo mode starts at the first track point. This needs at least one route line, or
