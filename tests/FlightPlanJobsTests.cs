@@ -13,12 +13,19 @@ namespace lorriRo.Tests
     {
         static void Setup()
         {
-            // The app's start sets every folder from the app and data roots (the route's elevation lookup does so too when
-            // nothing has): here the app is the test output, which carries the fonts, and the data root a temp folder.
+            // The folders the app's start sets (Constants.Initialize); marked done so nothing resets them (the route's
+            // elevation lookup would): the app is the test output, which carries the fonts, and the data a temp folder.
             if (!Constants.WasInitialized)
             {
-                AppLogic.AppDir = AppContext.BaseDirectory.TrimEnd('/') + "/";
-                Constants.Initialize("tests", Directory.CreateTempSubdirectory("fproot").FullName + "/");
+                string root = Directory.CreateTempSubdirectory("fproot").FullName + "/";
+                Constants.ResourcesDir ??= Path.Combine(AppContext.BaseDirectory, "Assets", "Resources") + "/";
+                Constants.FontsDir = Constants.ResourcesDir + "Fonts/";
+                Constants.DataDir ??= root + "data/";
+                Constants.UserDir ??= root + "User/";
+                Constants.AircraftProfileDir ??= root + "User/Aircraft/";
+                Constants.CloudsDir ??= root + "wxdata/clouds/";
+                Constants.WindsDir ??= root + "wxdata/winds/";
+                Constants.WasInitialized = true;
             }
             Constants.AutoInitializeDataFiles = false;
             // The folders the map's cloud and wind layers give their databases when the map is set up.
