@@ -42,6 +42,8 @@ namespace lorriRo.Tests
                 MainActivity._imgView ??= new SkiaSharp.Views.Android.SKGLSurfaceView(null);
                 CurrentState.AviationMap = new AviationMap();
                 CurrentState.AviationMap.Initialize();
+                // Without a UI thread here, the UI is not left in place for other code to wait on.
+                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, null);
             }
             if (CurrentState.Gps == null)
             {
