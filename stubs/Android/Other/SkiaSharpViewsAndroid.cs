@@ -1,8 +1,10 @@
 // Stand-in for SkiaSharp.Views.Android (and Android.Opengl.GLSurfaceView): views the program draws
-// on with SkiaSharp. There is no GPU here: GRContext is null and each view paints into a raster
-// SKSurface of its size. SKCanvasView paints on the main thread when invalidated; SKGLSurfaceView
-// paints on its own render thread, as GLSurfaceView does: when its surface is made or resized, on
-// RequestRender (RenderMode WhenDirty), or all the time (Continuously).
+// on with SkiaSharp. SKCanvasView paints into a raster SKSurface of its size on the main thread when
+// invalidated. SKGLSurfaceView paints on its own render thread, as GLSurfaceView does: when its
+// surface is made or resized, on RequestRender (RenderMode WhenDirty), or all the time
+// (Continuously). That thread holds a software OpenGL ES context (SoftwareGl: Mesa EGL, llvmpipe)
+// whose GRContext the view hands out; it paints into a GPU SKSurface and reads the pixels back for
+// the screen. Without EGL on the machine, GRContext is null and it paints into a raster SKSurface.
 using Android.Content;
 using Android.Opengl;
 using Android.Views;
@@ -55,9 +57,10 @@ namespace SkiaSharp.Views.Android
 			return _surface;
 		}
 
-		public void Publish()
+		public void Publish() => Publish(_surface.Snapshot());
+
+		public void Publish(SKImage snap)
 		{
-			var snap = _surface.Snapshot();
 			lock (this)
 			{
 				_shown?.Dispose();
@@ -125,23 +128,70 @@ namespace SkiaSharp.Views.Android
 	public class SKGLSurfaceView : GLSurfaceView
 	{
 		readonly RasterTarget _target = new RasterTarget();
+		readonly ManualResetEventSlim _glReady = new ManualResetEventSlim();
+		SoftwareGl _gl;
+		SKSurface _gpuSurface;
+		SKBitmap _readBack;
 
 		public SKGLSurfaceView(Context context) : base(context) { }
 
 		public event EventHandler<SKPaintGLSurfaceEventArgs> PaintSurface;
 
-		/// <summary>No GPU on this host.</summary>
-		public GRContext GRContext => null;
+		/// <summary>The render thread's software GL context (started and waited for here); null
+		/// without EGL.</summary>
+		public GRContext GRContext
+		{
+			get
+			{
+				StartRenderThread();
+				_glReady.Wait(TimeSpan.FromSeconds(30));
+				return _gl?.GRContext;
+			}
+		}
 
 		public SKSize CanvasSize => Width > 0 && Height > 0 ? new SKSize(Width, Height) : SKSize.Empty;
 
+		internal override void OnRenderThreadStart()
+		{
+			_gl = SoftwareGl.Create();
+			_glReady.Set();
+		}
+
+		internal override void OnRenderThreadEnd()
+		{
+			_gpuSurface?.Dispose();
+			_gpuSurface = null;
+			_gl?.Dispose();
+			_gl = null;
+		}
+
 		internal override bool RenderFrame(int width, int height)
 		{
-			var surface = _target.Ensure(width, height, out bool made);
-			PaintSurface?.Invoke(this, new SKPaintGLSurfaceEventArgs(surface, null, GRSurfaceOrigin.BottomLeft, SKColorType.Rgba8888));
-			surface.Canvas.Flush();
-			_target.Publish();
-			return made;
+			if (_gl == null)
+			{
+				var surface = _target.Ensure(width, height, out bool made);
+				PaintSurface?.Invoke(this, new SKPaintGLSurfaceEventArgs(surface, null, GRSurfaceOrigin.BottomLeft, SKColorType.Rgba8888));
+				surface.Canvas.Flush();
+				_target.Publish();
+				return made;
+			}
+
+			var info = new SKImageInfo(width, height, SKColorType.Rgba8888, SKAlphaType.Premul);
+			bool remade = false;
+			if (_gpuSurface == null || _readBack.Width != width || _readBack.Height != height)
+			{
+				_gpuSurface?.Dispose();
+				_readBack?.Dispose();
+				_gpuSurface = SKSurface.Create(_gl.GRContext, false, info);
+				_readBack = new SKBitmap(info);
+				remade = true;
+			}
+			PaintSurface?.Invoke(this, new SKPaintGLSurfaceEventArgs(_gpuSurface, null, GRSurfaceOrigin.TopLeft, SKColorType.Rgba8888));
+			_gpuSurface.Flush();
+			// What the GL context drew, read back for the host's screen image.
+			if (_gpuSurface.ReadPixels(info, _readBack.GetPixels(), _readBack.RowBytes, 0, 0))
+				_target.Publish(SKImage.FromBitmap(_readBack));
+			return remade;
 		}
 
 		internal override void Compose(SKCanvas screen, int x, int y)
@@ -199,6 +249,23 @@ namespace Android.Opengl
 		/// <summary>Paints one frame on the render thread.</summary>
 		internal virtual bool RenderFrame(int width, int height) => false;
 
+		/// <summary>On the render thread before its first frame / after its last.</summary>
+		internal virtual void OnRenderThreadStart() { }
+		internal virtual void OnRenderThreadEnd() { }
+
+		/// <summary>Starts the render thread (once); it renders when the view has a size.</summary>
+		internal void StartRenderThread()
+		{
+			lock (_lock)
+			{
+				if (_renderThread == null)
+				{
+					_renderThread = new Thread(_RenderLoop) { Name = "GLThread " + Handle, IsBackground = true };
+					_renderThread.Start();
+				}
+			}
+		}
+
 		/// <summary>At each frame on the main thread: the surface follows the view's size.</summary>
 		internal override void Paint()
 		{
@@ -213,23 +280,32 @@ namespace Android.Opengl
 					_h = Height;
 					_renderRequested = true;
 				}
-				if (_renderThread == null)
-				{
-					_renderThread = new Thread(_RenderLoop) { Name = "GLThread " + Handle, IsBackground = true };
-					_renderThread.Start();
-				}
+				StartRenderThread();
 				Monitor.PulseAll(_lock);
 			}
 		}
 
 		void _RenderLoop()
 		{
+			try
+			{
+				OnRenderThreadStart();
+				_RenderFrames();
+			}
+			finally
+			{
+				OnRenderThreadEnd();
+			}
+		}
+
+		void _RenderFrames()
+		{
 			while (true)
 			{
 				int w, h;
 				lock (_lock)
 				{
-					while (!_exit && !_renderRequested && _renderMode == Rendermode.WhenDirty)
+					while (!_exit && (_w <= 0 || (!_renderRequested && _renderMode == Rendermode.WhenDirty)))
 						Monitor.Wait(_lock);
 					if (_exit)
 						return;
