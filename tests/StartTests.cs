@@ -40,12 +40,22 @@ namespace lorriRo.Tests
                 Assert.Contains("[BOOT-UP]", log);
                 Assert.DoesNotContain("Exception on Startup2()", log);
                 Assert.DoesNotContain("Resources/Images/", string.Join("\n", log.Split('\n').Where(l => l.Contains("not found"))));
+                // The map view hands its software GL context to the program, which draws the map
+                // through it: no GPU surface is refused for want of a context.
+                Assert.Contains("UIViewGL.Init() - create GRContext", log);
+                Assert.DoesNotContain("no context yet", log);
 
                 // The first screen is not one flat colour: the program drew on it; Menu changed it.
                 using var first = SKBitmap.Decode(Path.Combine(work, "1.png"));
                 using var second = SKBitmap.Decode(Path.Combine(work, "2.png"));
                 var counts = first.Pixels.GroupBy(c => c).Select(g => g.Count()).OrderByDescending(n => n).ToArray();
                 Assert.True(counts.Length > 16 && counts[0] < first.Pixels.Length * 0.9, "first screen is blank");
+                // The map area (the screen's corners, outside any dialog) is drawn, not left black.
+                foreach (var (x, y) in new[] { (8, 8), (first.Width - 8, 8), (8, first.Height - 8), (first.Width - 8, first.Height - 8) })
+                {
+                    var c = first.GetPixel(x, y);
+                    Assert.True(Math.Max(c.Red, Math.Max(c.Green, c.Blue)) > 32, $"map area black at {x},{y}: {c}");
+                }
                 Assert.NotEqual(first.Pixels, second.Pixels);
             }
             finally
