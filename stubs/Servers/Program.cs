@@ -1,5 +1,6 @@
 // Console entry of the server stand-ins, for the start command:
 //   Servers <port> <data folder> [<WebUpdateConstants.txt path>]
+//   Servers --sample <data folder>      writes a small sample data folder there (SampleData) and ends
 // Serves until stdin closes or Ctrl+C. With a third argument it writes there the setting that
 // points the program's server addresses at this machine.
 using System;
@@ -12,9 +13,15 @@ namespace Servers
 	{
 		public static int Main(string[] args)
 		{
+			if (args.Length == 2 && args[0] == "--sample")
+			{
+				SampleData.Write(args[1]);
+				Console.WriteLine("Sample data written to " + Path.GetFullPath(args[1]));
+				return 0;
+			}
 			if (args.Length < 2)
 			{
-				Console.Error.WriteLine("usage: Servers <port> <data folder> [<WebUpdateConstants.txt path>]");
+				Console.Error.WriteLine("usage: Servers <port> <data folder> [<WebUpdateConstants.txt path>] | Servers --sample <data folder>");
 				return 2;
 			}
 			using (var servers = new StandInServers(args[1], int.Parse(args[0])))

@@ -2,7 +2,9 @@
 // and the flight-filing service), all on one port of 127.0.0.1. Paths:
 //   /data/...                 files of the data folder (manifests, databases, charts, weather zips,
 //                             the access-test page, the versions list); /data/Get/Get.aspx?<path>
-//                             serves <path> the same way.
+//                             serves <path> the same way. In Main/latest.txt and WxData/latest.txt
+//                             (the release folder, then the servers to take data from) {this}
+//                             stands for this server's data address.
 //   /desktopmodules/...       the licence server: refuses every request (LicenceServer).
 //   /filing/<Command>         the flight-filing service (FilingService).
 //   /planner/<Method>         the outside flight-planning service (PlannerService).
@@ -32,6 +34,9 @@ namespace Servers
 		/// <summary>The base URL of the data server, as serverOptions.txt wants it.</summary>
 		public string DataBaseUrl { get { return "http://127.0.0.1:" + Port + "/data/"; } }
 		public string FilingBaseUrl { get { return "http://127.0.0.1:" + Port + "/filing/"; } }
+
+		/// <summary>What stands for this server in latest.txt; the program adds "http://" and "/".</summary>
+		public const string ThisServer = "{this}";
 
 		/// <summary>Starts on the given port (0: a free one) serving dataFolder.</summary>
 		public StandInServers(string dataFolder, int port = 0)
@@ -124,6 +129,8 @@ namespace Servers
 				return;
 			}
 			byte[] bytes = File.ReadAllBytes(full);
+			if (Path.GetFileName(full) == "latest.txt")
+				bytes = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(bytes).Replace(ThisServer, "127.0.0.1:" + Port + "/data"));
 			ctx.Response.StatusCode = 200;
 			ctx.Response.ContentType = "application/octet-stream";
 			ctx.Response.ContentLength64 = bytes.Length;
