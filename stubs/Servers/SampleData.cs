@@ -2,6 +2,7 @@
 // (its data-file writer for the navigation databases, its version and CRC writers for the
 // manifest), so no binary files are kept and the formats always match the program:
 //   Main/latest.txt                 the release sub-folder, then the data server ({this}: this server)
+//   WxData/latest.txt               the same for weather (wx/; the program waits for it on first start)
 //   rel/_manifest/Manifest.bin      the manifest (also ifrManifest.bin): one mandatory group "data"
 //   rel/data/*.DB                   a few airports (runways, frequencies), navaids and fixes
 // The console writes it with: Servers --sample <folder>.
@@ -18,6 +19,7 @@ namespace Servers
 	{
 		public const string ReleaseFolder = "rel/";
 		public const string GroupID = "data";
+		public const string WeatherFolder = "wx/";
 
 		/// <summary>Writes the sample into folder (made if missing).</summary>
 		public static void Write(string folder)
@@ -32,6 +34,8 @@ namespace Servers
 			Directory.CreateDirectory(dataDir);
 			Directory.CreateDirectory(Path.Combine(folder, "Main"));
 			File.WriteAllText(Path.Combine(folder, "Main", "latest.txt"), ReleaseFolder + "\n" + StandInServers.ThisServer + "\n");
+			Directory.CreateDirectory(Path.Combine(folder, "WxData"));
+			File.WriteAllText(Path.Combine(folder, "WxData", "latest.txt"), WeatherFolder + "\n" + StandInServers.ThisServer + "\n");
 
 			var files = new List<string>();
 			files.Add(_WriteAirports(Path.Combine(dataDir, "Airports4H.DB")));
