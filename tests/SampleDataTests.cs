@@ -60,7 +60,7 @@ namespace lorriRo.Tests
                 Assert.Equal("PAO", pao.AirportCode);
                 Assert.Equal(new[] { "13", "31" }, new[] { pao.Runways[0].BaseEnd.ID, pao.Runways[0].ReciprocalEnd.ID });
                 Assert.Contains(pao.Communications, c => c.Frequencies.Contains("118.600"));
-                Assert.Single(NavDB.Find.AirportsByText("HWD", false));
+                Assert.Equal("HWD", Assert.Single(NavDB.Find.AirportsByText("KHWD", false)).ObjectCode);   // through its ICAO code
 
                 var navaids = new DataFile<NavDB.NavaidInfo.Header, NavDB.NavaidInfo>(folder.FullPath + "Navaids2.DB",
                     new NavDB.NavaidInfo.Header.Serializer(), null, NavDB.NavaidInfo.DataFileFormatVersion);

@@ -142,9 +142,9 @@ namespace Servers
 			hwd.Runways.Add(_Runway(hwd, "10R", "28L", 5694, 150, 37.6612, -122.1318, 37.6577, -122.1113));
 			hwd.Runways.Add(_Runway(hwd, "10L", "28R", 3107, 75, 37.6634, -122.1287, 37.6615, -122.1178));
 			var items = new List<Airport.Details> { pao, sql, hwd };
-			// The ICAO code table is the file's custom data (the reader passes Airport.ICAO_Codes); K codes
-			// are also found from their 3-letter form, so the sample keeps it empty.
-			var icaoCodes = new Airport.ICAO_CodesTable(new List<string>(), new List<int>());
+			// The ICAO code table is the file's custom data (the reader passes Airport.ICAO_Codes): each
+			// code with the index of its header, the headers being written in the items' order.
+			var icaoCodes = new Airport.ICAO_CodesTable(items.ConvertAll(a => a.ICAO_Code), items.ConvertAll(a => items.IndexOf(a)));
 			DataFile<Airport.Header, Airport.Details>.CreateFromData(path, new Airport.Header.Serializer(), Airport.DataFileFormatVersion, icaoCodes, items, true);
 			return path;
 		}
