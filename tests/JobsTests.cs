@@ -267,5 +267,97 @@ namespace lorriRo.Tests
             Assert.Equal("7.45", FBO.FuelPrice.FormatPrice(header.GetPricesByIndex(1).FullJETA));
             Assert.Equal("6.12", FBO.FuelPrice.FormatPrice(612));
         }
+            // Job 46: a bug report carries the log of the previous run (the newest log is this run's) and the reason.
+        [Fact]
+        public void BugReportAttachesThePreviousRunsLog()
+        {
+            EnsurePlatformAndSettings();
+            string saved = Log.LogFolderPath;
+            Log.LogFolderPath = TempDir("logs");
+            try
+            {
+                foreach (var name in new[] { "log_1.txt", "log_2.txt", "log_3.txt" })
+                {
+                    File.WriteAllText(Log.LogFolderPath + name, name);
+                    System.Threading.Thread.Sleep(30);     // created one after the other, as runs are
+                }
+                var args = new object[] { true, "map froze", null, null, null, null };
+                typeof(BugReporter).GetMethod("_PrepBugReport", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(null, args);
+                Assert.Equal("log@bugreports.example", args[3]);
+                Assert.Contains("Reason = map froze", (string)args[4]);
+                Assert.Equal(new[] { Log.LogFolderPath + "log_2.txt" }, (System.Collections.Generic.List<string>)args[5]);
+            }
+            finally
+            {
+                Log.LogFolderPath = saved;
+            }
+        }
+            // Job 21: a plate file name gives its airport, type and name; a plan keeps its pinned plate as a line and finds it again.
+        [Fact]
+        public void PlateFromItsFileNameIsKeptWithThePlanAndMatchedAgain()
+        {
+            var plate = new Charts.FileSet();
+            plate.PopulateFromFilename(@"charts\KSFO_IAP_N_00375IL28L_ILS OR LOC RWY 28L.pdf");
+            Assert.Equal("KSFO", plate.AirportCode);
+            Assert.Equal(Charts.Type.Approach, plate.ChartType);
+            Assert.Equal("ILS OR LOC RWY 28L", plate.NiceName);
+
+            plate.HasGeorefInfo = true;
+            plate.LastRenderedGeoArea = new GeoRectangle(Coordinate.FromDegrees(37.5, -122.5), Coordinate.FromDegrees(37.75, -122.25));
+            string line = plate.ToSerializedString(null, true);
+            Assert.StartsWith("PLT|KSFO|ILS OR LOC RWY 28L|Approach|geo|", line);
+
+            var back = Charts.FileSet.FromSerializedString(null, line);
+            Assert.True(Charts.FileSet.AreEquivalent(plate, back));
+            Assert.Equal(plate.LastRenderedGeoArea, back.LastRenderedGeoArea);
+            Assert.Null(Charts.FileSet.FromSerializedString(null, "PLT|KSFO"));   // too few fields
+        }
+            // Job 25: an instrument layout is written in the settings file's format and loaded back; a corrupt file is dropped.
+        [Fact]
+        public void InstrumentLayoutLoadsBackAndACorruptFileIsDropped()
+        {
+            EnsurePlatformAndSettings();
+            string name = MapControls.InstrumentSettings.GetSavedFilename(isPanelMode: true, isEfisActive: false);
+            Assert.StartsWith("instSettingsPanel", name);
+            string path = TempDir("instr") + name;
+
+            var layout = new MapControls.InstrumentSettings { ConfiguredScreenSize = Constants.Width + "x" + Constants.Height };
+            layout.InstrumentGroups.Add(new MapControls.InstrumentGroup { Name = "Panel", InstrumentInfos = MapControls.InstrumentInfo.GetPanelInstrumentsDefaults(true) });
+            using (var fs = File.Create(path))
+                MapControls.InstrumentSettings.Serializer.Serialize(fs, layout);
+
+            MapControls.InstrumentSettings loaded = null;
+            MapControls.InstrumentSettings.LoadSettingsFromFile(path, true, false, ref loaded, false);
+            var altimeter = loaded.GetGroup("panel").GetInstrument(MapControls.InstrumentType.Altimeter);
+            Assert.Equal(layout.InstrumentGroups[0].GetInstrument(MapControls.InstrumentType.Altimeter).X, altimeter.X);
+            Assert.Equal(layout.InstrumentGroups[0].InstrumentInfos.Count, loaded.InstrumentGroups[0].InstrumentInfos.Count);
+
+            File.WriteAllText(path, "<InstrumentSettings><broken");
+            MapControls.InstrumentSettings bad = null;
+            Assert.Null(MapControls.InstrumentSettings.LoadSettingsFromFile(path, true, false, ref bad, false));
+            Assert.False(File.Exists(path));    // the next start falls back to the defaults
+        }
+            // Job 8: fly-in destinations are kept in the program's data file and found near a point by category.
+        [Fact]
+        public void DestinationsNearAPointAreFoundByCategory()
+        {
+            EnsurePlatformAndSettings();
+            Constants.DestDir ??= TempDir("dest");
+            var cafe = new Data.Destination { DestinationID = 11, Title = "Pie Cafe", Summary = "Pie", ReferenceAirport = "KHAF",
+                GroupNameFlags = Data.Destination.Group.NameFlags.Restaurants, Location = Coordinate.FromDegrees(37.51, -122.50) };
+            var golf = new Data.Destination { DestinationID = 12, Title = "Links", Summary = "18 holes", ReferenceAirport = "KHAF",
+                GroupNameFlags = Data.Destination.Group.NameFlags.Golf, Location = Coordinate.FromDegrees(37.52, -122.49) };
+            var far = new Data.Destination { DestinationID = 13, Title = "Far Diner", Summary = "", ReferenceAirport = "KRNO",
+                GroupNameFlags = Data.Destination.Group.NameFlags.Restaurants, Location = Coordinate.FromDegrees(39.5, -119.8) };
+            Data.Destination.CreateDestDFFile(1, new System.Collections.Generic.List<Data.Destination> { cafe, golf, far }, Data.Destination.MainDestDateFileIndex);
+
+            var near = Data.Destination.Controller.Instance.FindDestinations(Coordinate.FromDegrees(37.5, -122.5), Distance.FromNauticalMiles(20), false,
+                Data.Destination.Group.NameFlags.Restaurants).ToList();
+            var found = Assert.Single(near);
+            Assert.Equal("Pie Cafe", found.Title);
+            Assert.Equal("KHAF", found.ReferenceAirport);
+            Assert.Equal(11, found.DestinationID);
+        }
     }
 }
