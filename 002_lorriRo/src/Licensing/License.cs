@@ -177,7 +177,7 @@ namespace lorriRo.Licensing
 			License lic = _LoadFromDevice();
 			if (lic == null)
 			{
-				lic = new License(DeviceInfo.CreateLocal(), null);
+				lic = new License(DeviceInfo.CreateLocal(), new UserAccount());
 			}
 			lic.Device.ID = DeviceInfo.GetLocalDeviceID();
 			Instance = lic;
