@@ -485,7 +485,7 @@ namespace lorriRo
             // RenderComplete fires and the render count rises before the result is applied, so
             // handlers see the count include this render even when it was aborted.
             RenderComplete?.Invoke(result);
-            _gisMapRenderCount++;
+            RenderGisMapCount = ++_gisMapRenderCount;
 
             _ApplyAsyncResults(result);
 
