@@ -213,5 +213,80 @@ namespace lorriRo.Tests
             Assert.True(new FlightPlan.AltitudeOptimizer(plan, data).Optimize(true, true));
             Assert.Equal(4000, plan.Route[1].TargetAltitude.Feet);
         }
+
+        static Airspace _Square(string name, double south, double west, double north, double east)
+        {
+            var a = new Airspace
+            {
+                Name = name, LowAltitude = Altitude.FromFeet(0), LowAltitudeType = Airspace.AltitudeType.SpecifiedInFeetMSL,
+                HighAltitude = Altitude.FromFeet(10000), HighAltitudeType = Airspace.AltitudeType.SpecifiedInFeetMSL,
+            };
+            a.AddPart(new GeoShape.Part { Points = new[] { Coordinate.FromDegrees(south, west), Coordinate.FromDegrees(north, west),
+                Coordinate.FromDegrees(north, east), Coordinate.FromDegrees(south, east), Coordinate.FromDegrees(south, west) } });
+            a.CalcMBR();
+            return a;
+        }
+
+        /// <summary>
+        /// The class B airspace file as the map's class B layer opens it (a sector tree of one sector, the shapes written by the
+        /// layer's own shape serializer): one square over the middle navaid, one about 25 nm east of the route. The layer then reopens it.
+        /// </summary>
+        static void WriteClassBAirspaces()
+        {
+            if (!Map.VectorLayer.AirspaceLayers.Any())
+            {
+                // The map's class B/C/D layers, set up by the map's own loader as the start does (Setup's map has no layers).
+                var map = CurrentState.AviationMap;
+                const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+                typeof(AviationMap).GetField("_bootLog", flags).SetValue(map, new Application.BootLog(Path.Combine(Constants.UserDir, "boot.txt")));
+                typeof(AviationMap).GetMethod("AirspaceLayersLoad", flags).Invoke(map, new object[] { Constants.DataDir });
+                // The map's projection and image manager, as its start makes them: the map-popup lookup the check uses for the
+                // departure point reads both.
+                var bootLog = (Application.BootLog)typeof(AviationMap).GetField("_bootLog", flags).GetValue(map);
+                map._map ??= new Map("Main", 100, 100, bootLog, true, true, null, false);
+                map.GetType().GetProperty(nameof(AviationMap.ImageManager)).SetValue(map, new ImageLayerManager("AvMap", 100, 100, true, false, true));
+            }
+            var layer = (MapLayers.LineShapeSectorLayer)Map.VectorLayer.AirspaceLayers.First(l => ((MapLayers.LineShapeSectorLayer)l).LayerType == Map.VectorLayer.Type.Class_B);
+            var tree = (SectorTree<GeoShape>)layer.HiRezData.TreeData;
+            Directory.CreateDirectory(Path.GetDirectoryName(tree.RepositoryFile.Filepath));
+            var serializer = new GeoShape.Database.GeoShapeSerializer(GeoShape.Database.GetCurrentSerializationFormat(Airspace.ConstructorMethod), Airspace.ConstructorMethod, true);
+            using (var w = new BinaryWriter(File.Create(tree.RepositoryFile.Filepath)))
+            {
+                w.Write(serializer.SerializationFormat);
+                new GeoRectangle(GeoRectangle.FullBoundingArea.MinCoordinate, Coordinate.FromDegrees(40.0, -120.0)).Serialize(w);   // sectors start at the settings' minimum corner
+                SectorTreeSettings.DefaultSingleResolution.Serialize(w);
+                long pointer = w.BaseStream.Position;
+                w.Write(0u);                                   // where the header table starts, filled in below
+                uint top = (uint)w.BaseStream.Position;
+                w.Write((ushort)0); w.Write(0u);               // no sub-sectors
+                var shapes = new[] { _Square("BRAVO", 37.4, -122.1, 37.6, -121.9), _Square("ECHO", 37.4, -121.5, 37.6, -121.3) };
+                w.Write((ushort)shapes.Length);
+                foreach (var shape in shapes)
+                {
+                    w.Write(ushort.MaxValue); w.Write((ushort)0);   // in every sub-sector, no duplicate
+                    serializer.Serialize(shape, w);
+                }
+                w.Write((ushort)0);                            // no large items
+                uint headers = (uint)w.BaseStream.Position;
+                w.Write(1); new Sector<GeoShape>.HeaderRecord(0, top).Serialize(w);
+                w.BaseStream.Position = pointer;
+                w.Write(headers);
+            }
+            tree.Enable();
+        }
+
+        // Job 14: the airspace check lists the airspace the route crosses and not the one beside it.
+        [Fact]
+        public void AirspaceCheckListsTheAirspaceTheRouteCrosses()
+        {
+            Setup();
+            WriteNavaids();
+            WriteClassBAirspaces();
+            var plan = CurrentState.FlightPlan = new FlightPlan();
+            plan.ProcessInstructions("AN:NRT;AN:STH;");
+            var names = FlightPlan.AirspaceChecker.FindAirspaces(plan).Select(e => e.Name).ToList();
+            Assert.Single(names);
+            Assert.Equal("BRAVO", names[0]);
+        }
     }
 }
