@@ -1,8 +1,8 @@
 // Stand-in for the servers the program talks to (its data/weather file server, its licence server
 // and the flight-filing service), all on one port of 127.0.0.1. Paths:
 //   /data/...                 files of the data folder (manifests, databases, charts, weather zips,
-//                             the access-test page, the versions list); /data/Get/Get.aspx?<path>
-//                             serves <path> the same way. In Main/latest.txt and WxData/latest.txt
+//                             the access-test page, the versions list); /data/[dir/]Get/Get.aspx?<path>
+//                             serves dir/<path> the same way. In Main/latest.txt and WxData/latest.txt
 //                             (the release folder, then the servers to take data from) {this}
 //                             stands for this server's data address.
 //   /desktopmodules/...       the licence server: refuses every request (LicenceServer).
@@ -120,8 +120,11 @@ namespace Servers
 
 		private void _ServeFile(HttpListenerContext ctx, string relPath)
 		{
-			if (relPath == "Get/Get.aspx")
-				relPath = Uri.UnescapeDataString(ctx.Request.Url.Query.TrimStart('?'));
+			// Get.aspx serves the path in its query from the folder it sits in (the program puts it
+			// after whichever base URL it uses, e.g. /data/wx/Get/Get.aspx?wxdata/...).
+			if (relPath == "Get/Get.aspx" || relPath.EndsWith("/Get/Get.aspx", StringComparison.Ordinal))
+				relPath = relPath.Substring(0, relPath.Length - "Get/Get.aspx".Length)
+					+ Uri.UnescapeDataString(ctx.Request.Url.Query.TrimStart('?'));
 			string full = Path.GetFullPath(Path.Combine(DataFolder, Uri.UnescapeDataString(relPath)));
 			if (!full.StartsWith(DataFolder + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(full))
 			{
