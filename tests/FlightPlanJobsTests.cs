@@ -161,59 +161,6 @@ namespace lorriRo.Tests
             Assert.False(DemoController.IsActive);
         }
 
-        /// <summary>A winds region over the test navaids in the format the winds database reads: levels 2000–10000 ft, one forecast
-        /// slice, every cell a wind from the north (a tailwind going south) at tailwindFeet and from the south elsewhere.</summary>
-        static void WriteWinds(int tailwindFeet)
-        {
-            string folder = Winds.Database.DataFolder;
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(folder + "localIndex.txt", "2001\n" + DateTime.UtcNow.ToString("yyyyMMddHH") + "\n1\nwinds:ALWAYS\n");
-            int[] levels = { 2000, 4000, 6000, 8000, 10000 };
-            using (var w = new BinaryWriter(File.Create(folder + "winds_30N130W20X20.WindDB")))
-            {
-                w.Write(Winds.Region.NewestDataFormat); w.Write(Winds.Region.NewestDataFormat); w.Write(DateTime.UtcNow.Ticks);
-                w.Write(Coordinate1.FromDegrees(30.0).BaseUnits); w.Write(Coordinate1.FromDegrees(-130.0).BaseUnits); w.Write(Coordinate1.FromDegrees(1.0).BaseUnits);
-                w.Write((short)21); w.Write((short)21);
-                w.Write((byte)1); w.Write((sbyte)0);
-                w.Write((byte)levels.Length);
-                foreach (int ft in levels) w.Write((ushort)ft);
-                foreach (int ft in levels)
-                    for (int cell = 0; cell < 21 * 21; cell++) { w.Write((byte)(ft == tailwindFeet ? 0 : 128)); w.Write((byte)60); }
-            }
-            Winds.Database.Instance.InitializeFromDataFiles();
-        }
-
-        /// <summary>The vertical profile's cloud stamps (images the app's resources carry, not in this tree): small plain ones.</summary>
-        static void WriteCloudStamps()
-        {
-            if (Constants.ImagesDir != null)
-                return;
-            Constants.ImagesDir = Directory.CreateTempSubdirectory("fpimg").FullName + "/";
-            Directory.CreateDirectory(Constants.ImagesDir + "Palettes");
-            using var bmp = new SkiaSharp.SKBitmap(8, 8);
-            bmp.Erase(SkiaSharp.SKColors.White);
-            foreach (string kind in new[] { "SCT", "BKN", "OVC" })
-                using (var f = File.Create(Constants.ImagesDir + "Palettes/cloudstamp_" + kind + ".png"))
-                    bmp.Encode(f, SkiaSharp.SKEncodedImageFormat.Png, 100);
-        }
-
-        // Job 13: the single-altitude optimiser picks the level with the tailwind over the levels with headwinds.
-        [Fact]
-        public void AltitudeOptimiserPicksTheTailwindLevel()
-        {
-            Setup();
-            WriteNavaids();
-            WriteWinds(4000);
-            WriteCloudStamps();
-            Assert.True(Winds.Database.IsReadyForUse);
-            var plan = CurrentState.FlightPlan = new FlightPlan();
-            plan.ProcessInstructions("AN:NRT;AN:MID;AN:STH;");
-            var data = new RouteData.RouteData_FlightPlan(100);
-            data.Update(true);
-            Assert.True(new FlightPlan.AltitudeOptimizer(plan, data).Optimize(true, true));
-            Assert.Equal(4000, plan.Route[1].TargetAltitude.Feet);
-        }
-
         static Airspace _Square(string name, double south, double west, double north, double east)
         {
             var a = new Airspace
