@@ -7,11 +7,12 @@ namespace lorriRo.Tests
     // The start as stubs/Host runs it (its own process: the program keeps its state in statics and
     // ends the process itself): the asset copy, both launch stages, AppForm and the master timer
     // loop must reach a first screen the program drew, with every image it loads on the way
-    // found in the APK assets, and the Menu key must change what the screen shows.
+    // found in the APK assets, and the Menu key must change what the screen shows; the next start
+    // on that device must reach the main map.
     public class StartTests
     {
         [Fact]
-        public void StartReachesFirstScreenWithItsImages()
+        public void StartReachesFirstScreenThenTheMainMap()
         {
             string baseDir = AppContext.BaseDirectory;
             string root = baseDir;
@@ -23,20 +24,12 @@ namespace lorriRo.Tests
 
             string work = Path.Combine(Path.GetTempPath(), "lorriRo-start-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(work);
+            Servers.SampleData.Write(Path.Combine(work, "servers"));
             try
             {
-                var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardError = true, RedirectStandardOutput = true };
-                foreach (var a in new[] { host, "--data", "device", "--servers", "servers", "--wait", "9000", "--shot", "1.png", "--key", "Menu", "--wait", "1500", "--shot", "2.png" })
-                    psi.ArgumentList.Add(a);
-                using var p = Process.Start(psi);
-                p.OutputDataReceived += (s, e) => { };
-                p.BeginOutputReadLine();
-                string err = p.StandardError.ReadToEnd();
-                Assert.True(p.WaitForExit(60000), "the start did not end");
-                Assert.True(p.ExitCode == 0, err);
+                string log = Start(host, work, "--wait", "9000", "--shot", "1.png", "--key", "Menu", "--wait", "1500", "--shot", "2.png");
 
                 // Every image the start loaded was found.
-                string log = string.Join("\n", Directory.GetFiles(Path.Combine(work, "device"), "log_*.txt", SearchOption.AllDirectories).Select(File.ReadAllText));
                 Assert.Contains("[BOOT-UP]", log);
                 Assert.DoesNotContain("Exception on Startup2()", log);
                 Assert.DoesNotContain("Resources/Images/", string.Join("\n", log.Split('\n').Where(l => l.Contains("not found"))));
@@ -57,11 +50,45 @@ namespace lorriRo.Tests
                     Assert.True(Math.Max(c.Red, Math.Max(c.Green, c.Blue)) > 32, $"map area black at {x},{y}: {c}");
                 }
                 Assert.NotEqual(first.Pixels, second.Pixels);
+
+                // The first start copied the databases the program ships (Resources/Required), so
+                // the next start on the same device renders the map: through the first-run
+                // prompts (Next, VFR Only, No Thanks) and the licence server's refusals (Back
+                // closes each), to the main map screen, where Menu opens the main menu.
+                log = Start(host, work, "--wait", "4000", "--tap", "640,560", "--wait", "2000", "--tap", "509,456", "--wait", "2000", "--tap", "509,628", "--wait", "8000",
+                    "--key", "Back", "--wait", "1500", "--key", "Back", "--wait", "1500", "--key", "Back", "--wait", "1500", "--key", "Back", "--wait", "1500",
+                    "--key", "Back", "--wait", "1500", "--key", "Back", "--wait", "3000", "--shot", "3.png", "--key", "Menu", "--wait", "2000", "--shot", "4.png");
+                Assert.DoesNotContain("Databases are INVALID", log);
+                Assert.Contains("No Valid Subscription", log);
+                Assert.Contains("TileLayer2.Render() - first called", log);
+                Assert.Contains("FORM SHOWN!: Form[PopupMenuForm", log);
+                using var map = SKBitmap.Decode(Path.Combine(work, "3.png"));
+                using var menu = SKBitmap.Decode(Path.Combine(work, "4.png"));
+                Assert.NotEqual(map.Pixels, menu.Pixels);
             }
             finally
             {
                 try { Directory.Delete(work, true); } catch (IOException) { }
             }
         }
+
+        /// <summary>Runs stubs/Host in work (device storage "device") with the steps; the log of this start.</summary>
+        static string Start(string host, string work, params string[] steps)
+        {
+            var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardError = true, RedirectStandardOutput = true };
+            foreach (var a in new[] { host, "--data", "device", "--servers", "servers" }.Concat(steps))
+                psi.ArgumentList.Add(a);
+            var before = _Logs(work);
+            using var p = Process.Start(psi);
+            p.OutputDataReceived += (s, e) => { };
+            p.BeginOutputReadLine();
+            string err = p.StandardError.ReadToEnd();
+            Assert.True(p.WaitForExit(90000), "the start did not end");
+            Assert.True(p.ExitCode == 0, err);
+            return string.Join("\n", _Logs(work).Except(before).Select(File.ReadAllText));
+        }
+
+        static string[] _Logs(string work) => Directory.Exists(Path.Combine(work, "device"))
+            ? Directory.GetFiles(Path.Combine(work, "device"), "log_*.txt", SearchOption.AllDirectories) : new string[0];
     }
 }

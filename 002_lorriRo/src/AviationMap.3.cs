@@ -847,7 +847,7 @@ namespace lorriRo
 				VectorLayer.Type.Lakes, "", iPens.OceanAndLakes, false, false, true,
 				SectorTreeSettings.SixDetailSet,
 				dataDir + "Hydro/" + shpName, new string[] {
-					"L0", "L1", "L2", "L3", "L4", "L5"}, highScaleThresholds, () => GeoShape.Hydro.ConstructorMethod());
+					"L0", "L1", "L2", "L3", "L4", "L5"}, highScaleThresholds, GeoShape.Hydro.GetConstructorMethod());
 			_HydroLayer = oceansLakes;
 			oceansLakes.IsGLEnabled = true;
 

@@ -463,8 +463,10 @@ namespace lorriRo
 		public static bool IsCancelRequested { get; set; }
 
 		/// <summary>
-		/// Downloads a file into memory. Returns null when it fails; status is then the HTTP
-		/// status the server answered with, or the WebExceptionStatus when none came.
+		/// Downloads a file into memory. On a failure, status is the HTTP status the server
+		/// answered with, or the WebExceptionStatus when none came; with suppressNotifications
+		/// the failure is thrown on to the caller (a WebException when the server or network
+		/// failed), otherwise it is logged and null is returned.
 		/// useWebClient is kept for the callers: every download goes through HttpWebRequest.
 		/// </summary>
 		public static Stream DownloadFileStream(string url, out int status, bool suppressNotifications, bool useWebClient, int timeOutMilliseconds = 45000)
@@ -489,14 +491,16 @@ namespace lorriRo
 			{
 				var httpResponse = ex.Response as HttpWebResponse;
 				status = httpResponse != null ? (int)httpResponse.StatusCode : (int)ex.Status;
-				if (!suppressNotifications)
-					Log.Warn("Downloader.DownloadFileStream() - failed: {0}, {1}", url, ex.Message);
+				if (suppressNotifications)
+					throw;
+				Log.Warn("Downloader.DownloadFileStream() - failed: {0}, {1}", url, ex.Message);
 				return null;
 			}
 			catch (Exception ex)
 			{
-				if (!suppressNotifications)
-					Log.Error("Downloader.DownloadFileStream() - failed: {0}, {1}", url, ex);
+				if (suppressNotifications)
+					throw;
+				Log.Error("Downloader.DownloadFileStream() - failed: {0}, {1}", url, ex);
 				return null;
 			}
 		}
@@ -504,14 +508,14 @@ namespace lorriRo
 		public static void DownloadFileStreamIntoMemory(string url, out Stream stream)
 		{
 			int status;
-			stream = DownloadFileStream(url, out status, true, true);
+			stream = DownloadFileStream(url, out status, false, true);
 		}
 
 		/// <summary>The text of a web page, or null when it cannot be read.</summary>
 		public static string DownloadFileText(string url)
 		{
 			int status;
-			Stream stream = DownloadFileStream(url, out status, true, true, 10000);
+			Stream stream = DownloadFileStream(url, out status, false, true, 10000);
 			if (stream == null)
 				return null;
 			using (var reader = new StreamReader(stream))

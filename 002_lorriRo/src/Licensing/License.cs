@@ -355,6 +355,8 @@ namespace lorriRo.Licensing
 			if (Instance == null)
 				Initialize();
 			License lic = Instance;
+			if (lic.User == null)
+				lic.User = new UserAccount();	// a device whose account was cleared starts again with the anonymous one
 
 			lic.Device.TotalUsages++;
 			Server.DeviceUpdate(lic.Device);
