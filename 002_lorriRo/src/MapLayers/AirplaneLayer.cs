@@ -1723,7 +1723,7 @@ namespace lorriRo.MapLayers
                 long locDistSq = Utilities.Geo.FindDistance_SquaredUnits(acLoc, loc);
                 Angle course = Utilities.Geo.FindCourse(acLoc, loc);
 
-                int index = MathUtil.SnapToIncrement(course.Degrees360, 3) / 3;
+                int index = MathUtil.SnapToIncrement(course.Degrees360, 6) / 6;
                 while (index >= PointCount)
                     index -= PointCount;
 

@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using lorriRo.Application;
+using lorriRo.Data;
+using lorriRo.Elevations;
+using lorriRo.Forms;
+using lorriRo.MapLayers;
+using Xunit;
+
+namespace lorriRo.Tests
+{
+    /// <summary>Airport information (job 6); terrain and glide range (job 22).</summary>
+    public class InfoAndTerrainTests
+    {
+        static void Setup()
+        {
+            // The folders the app's start sets, marked done so nothing resets them.
+            if (!Constants.WasInitialized)
+            {
+                string root = Directory.CreateTempSubdirectory("itroot").FullName + "/";
+                Constants.ResourcesDir ??= Path.Combine(AppContext.BaseDirectory, "Assets", "Resources") + "/";
+                Constants.FontsDir = Constants.ResourcesDir + "Fonts/";
+                Constants.DataDir ??= root + "data/";
+                Constants.UserDir ??= root + "User/";
+                Constants.AircraftProfileDir ??= root + "User/Aircraft/";
+                Constants.CloudsDir ??= root + "wxdata/clouds/";
+                Constants.WindsDir ??= root + "wxdata/winds/";
+                Constants.WasInitialized = true;
+            }
+            Directory.CreateDirectory(Constants.UserDir);
+            if (Constants.FboDir == null || Constants.StaticDataDir == null)
+            {
+                string root = Directory.CreateTempSubdirectory("itdata").FullName + "/";
+                Constants.FboDir ??= root + "wxdata/fboinfo/";      // no fuel prices downloaded
+                Constants.StaticDataDir ??= root + "static/";
+            }
+            Constants.ImagesDir ??= Constants.ResourcesDir + "Images/";
+            Constants.UIImagesDir ??= Constants.ImagesDir + "UI/";
+            Constants.AutoInitializeDataFiles = false;
+            if (Constants.Width == 0)
+                Constants.SetScreenDimensions(1280, 800);           // the host's screen, as the start sets it
+            Clouds.Database.DataFolder ??= Constants.CloudsDir;
+            Winds.Database.DataFolder ??= Constants.WindsDir;
+            if (Platform.Instance == null)
+                Platform.Instance = new lorriRo.Platforms.Platform_Droid();
+            CurrentState.Settings ??= new Settings();
+            CurrentState.PersistentState ??= new PersistentState();
+            if (CurrentState.AviationMap == null)
+            {
+                UI.Initialize();
+                MainActivity._imgView ??= new SkiaSharp.Views.Android.SKGLSurfaceView(null);
+                CurrentState.AviationMap = new AviationMap();
+                CurrentState.AviationMap.Initialize();
+                // Without a UI thread here, the UI is not left in place for other code to wait on.
+                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, null);
+            }
+            if (CurrentState.Gps == null)
+            {
+                var gps = new GPS();
+                gps.Initialize();
+                CurrentState.Gps = gps;
+            }
+            // The weather controller as the main module makes it (no weather downloaded).
+            CurrentState.WeatherController ??= new Weather.Controller(Constants.DataDir + "metars.qtr", Constants.DataDir + "tafs2.qtr", Constants.DataDir + "winds.qtr");
+            if (Licensing.License.Instance == null)
+                Licensing.License.Initialize();     // this device's licence as the start loads it: none
+            if (CurrentState.App == null)
+            {
+                CurrentState.App = new AppLogic();
+                CurrentState.App.Init2();
+            }
+            CurrentState.FlightPlan ??= new FlightPlan();
+        }
+
+        /// <summary>Runs the action as the program's UI thread (the activity and the UI in place), where forms are built.</summary>
+        static void OnUiThread(Action action)
+        {
+            Exception failure = null;
+            var ui = new System.Threading.Thread(() =>
+            {
+                var savedUiThread = CurrentState.MainUIThread;
+                var savedActivity = MainActivity.Instance;
+                bool hadUi = UI.Instance != null;
+                CurrentState.MainUIThread = System.Threading.Thread.CurrentThread;
+                MainActivity.Instance ??= new _MainActivity();
+                UI.Initialize();
+                try { action(); }
+                catch (Exception ex) { failure = ex; }
+                finally
+                {
+                    CurrentState.MainUIThread = savedUiThread;
+                    MainActivity.Instance = savedActivity;
+                    if (!hadUi)
+                        typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, null);
+                }
+            });
+            ui.Start();
+            ui.Join();
+            if (failure != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
+        // Job 6: the airport information form lists the sample airport's runways and frequencies, offers to call a number
+        // among them, and its charts button reads "View Diagram" on a device without an IFR licence.
+        [Fact]
+        public void AirportInfoListsRunwaysAndFrequenciesAndItsChartsButtonFollowsTheLicence()
+        {
+            Setup();
+            string dir = Directory.CreateTempSubdirectory("itapt").FullName + "/";
+            Servers.SampleData.Write(dir);
+            var oldAirports = (Airport.DataFile, Airport.DataFilePath);
+            try
+            {
+                Airport.DataFile = null;
+                Airport.DataFilePath = dir + Servers.SampleData.ReleaseFolder + Servers.SampleData.GroupID + "/Airports4H.DB";
+                Airport.Initialize(true);
+                var pao = NavDB.Find.AirportsByText("PAO", false).Single().Airport;
+                pao.MoreInfo.Communications.Add(new Airport.CommInfo { Name = "CD", Frequencies = { "PHONE 650-555-0142 (WHEN TWR CLSD)" } });
+
+                AirportInfoDisplay form = null;
+                OnUiThread(() =>
+                {
+                    // Built as UI.DisplayAirportInfo builds it, then laid out as showing it does.
+                    form = (AirportInfoDisplay)Activator.CreateInstance(typeof(AirportInfoDisplay), BindingFlags.Instance | BindingFlags.NonPublic, null,
+                        new object[] { CurrentState.AppForm, false, pao, false }, null);
+                    form.RefreshLayout(pao, true);
+                    form.RefreshLayout(true);
+                });
+
+                var rows = form.MainScrollPanel.DrawnControls.Select(c => c.Text).ToList();
+                string Row(string label) => rows[rows.IndexOf(label) + 1];
+                Assert.Equal("13/31, 2443 x 70 ft, Unknown", Row("Rwy Summary"));
+                Assert.Contains("Runway 13/31 Details", rows);
+                Assert.Equal("2443 x 70 ft", Row("Size"));
+                Assert.Equal(("118.600", "125.000", "135.275"), (Row("TWR"), Row("GND"), Row("ATIS")));
+                Assert.Contains(form.MainScrollPanel.DrawnControls, c => c is Controls.iButton && c.Text == "Call: 650-555-0142");
+
+                Assert.False(Licensing.License.Instance.IncludesIFR);
+                var buttons = form.DrawnPanel.DrawnControls.OfType<Controls.iButton>().Select(b => b.Text).ToList();
+                Assert.Contains("View Diagram", buttons);
+                Assert.DoesNotContain("View Plates", buttons);
+            }
+            finally
+            {
+                (Airport.DataFile, Airport.DataFilePath) = oldAirports;
+            }
+        }
+
+        #region A small elevation database, in the format ElevationMap reads (the sectors by its own sector writers)
+
+        /// <summary>Base units a hi-res region (256 x 256 samples) spans on each side.</summary>
+        const int RegionUnits = ElevationRegion.RegionSampleDimension << BaseElevationMap.BaseCoordinateBaseUnitBitShiftsToSampleIndex;
+        const int RegionBytes = 3 * 256 + (4 + 2) + 3 * 4 + 4 + 4;
+
+        /// <summary>One region of constant elevation: its 16 x 16 sectors all name one constant sector.</summary>
+        static void WriteConstantRegion(BinaryWriter w, short feet)
+        {
+            for (int i = 0; i < ElevationRegion.RegionSectorDimension * ElevationRegion.RegionSectorDimension; i++)
+            {
+                w.Write((byte)ElevationSector.BitCount.Zero);
+                w.Write((ushort)0);
+            }
+            int count = 3 * 256;
+            count += ElevationSector.Sector_0_Bits.WriteArray(new[] { new ElevationSector.Sector_0_Bits(feet) }, w);
+            count += ElevationSector.Sector_4_Bits.WriteArray(new ElevationSector.Sector_4_Bits[0], w);
+            count += ElevationSector.Sector_8_Bits.WriteArray(new ElevationSector.Sector_8_Bits[0], w);
+            count += ElevationSector.Sector_16_Bits.WriteArray(new ElevationSector.Sector_16_Bits[0], w);
+            w.Write(0);                 // no data bytes
+            w.Write(count + 4 + 4);     // the region's byte count, itself included
+        }
+
+        /// <summary>The hi-res elevation file: one region wide, regions stacked north from the south-west corner.</summary>
+        static string WriteElevations(Coordinate southWest, params short[] regionsSouthToNorth)
+        {
+            var northEast = Coordinate.FromBaseUnits(southWest.Latitude.BaseUnits + regionsSouthToNorth.Length * RegionUnits, southWest.Longitude.BaseUnits + RegionUnits);
+            string path = ElevationMap.DataFolder + ElevationMap.GetSavedFilename(0, false);
+            Directory.CreateDirectory(ElevationMap.DataFolder);
+            using var w = new BinaryWriter(File.Create(path));
+            foreach (double radians in new[] { southWest.Latitude.Radians, southWest.Longitude.Radians, northEast.Latitude.Radians, northEast.Longitude.Radians })
+                w.Write(radians);
+            w.Write(regionsSouthToNorth.Length * ElevationRegion.RegionSampleDimension);
+            w.Write(ElevationRegion.RegionSampleDimension);
+            int header = 4 * 8 + 2 * 4 + regionsSouthToNorth.Length * 4;
+            for (int i = 0; i < regionsSouthToNorth.Length; i++)
+                w.Write(header + i * RegionBytes);
+            foreach (short feet in regionsSouthToNorth)
+                WriteConstantRegion(w, feet);
+            return path;
+        }
+
+        #endregion
+
+        // Job 22: the glide ring reaches as far as the glide carries over low ground and stops at high ground, and a place is
+        // judged against the ring in its own direction (as the nearest-airports list colours them in an emergency).
+        [Fact]
+        public void GlideRangeStopsAtHighGroundAndEachPlaceIsJudgedInItsDirection()
+        {
+            Setup();
+            Time.UpdateApplicationTime();
+            // Sea-level ground, and 5000 ft high ground from 3 NM north of the aircraft on.
+            var southWest = Coordinate.FromDegrees(36.0, -120.0);
+            string elevations = WriteElevations(southWest, 0, 5000);
+            var aircraft = Coordinate.FromDegrees(Coordinate1.FromBaseUnits(southWest.Latitude.BaseUnits + RegionUnits).Degrees - 3 / 60.0, -119.5);
+            ElevationMap.DoesDataFileExist(0, false, false);
+            ElevationService.Instance.ResetMaps();
+
+            var state = CurrentState.Aircraft;
+            var profile = AircraftProfile.Current;
+            var saved = (state.Location, state.Altitude, state.AGL, state.Course, state.Speed, profile.GlideRatio, profile.BestGlideSpeedKnots, CurrentState.Settings.ShowGlideRingOnMap);
+            try
+            {
+                profile.GlideRatio = 10;
+                profile.BestGlideSpeedKnots = 70;
+                CurrentState.Settings.ShowGlideRingOnMap = true;
+                state.Location = aircraft;
+                state.Altitude = state.AGL = Altitude.FromFeet(3000);
+                state.Course = Angle.Zero;          // heading north, towards the high ground
+                state.Speed = Speed.FromKnots(70);
+
+                // The aircraft layer as the map loads it; its glide range takes the elevation map. A map to draw on.
+                new AirplaneLayer(Constants.ImagesDir + "PositionIcons/", "Airplane", new Dictionary<int, int[]> { { 10, new[] { 1 } } });
+                var glide = AirplaneLayer.GlideRange.It;
+                var map = new Map("GlideTest", 800, 600, null, false, false);
+                map.Projection.PreCompute(10, aircraft, 800, 600, Map.PIXELS_PER_METER, 100000, Angle.Zero);
+                bool ready = false;
+                for (int frame = 0; frame < 4 && !ready; frame++)      // a quarter of the ring each frame
+                    ready = glide.PrepareToDraw(map);
+                Assert.True(ready);
+
+                Coordinate At(double nm, int bearing) => Utilities.Geo.FindCoordinateAtDistanceAndBearing(aircraft, Distance.FromNauticalMiles(nm), Angle.FromDegrees(bearing));
+                Assert.Equal(0, glide.FindLocationGlideStatus(At(2, 0)));      // short of the high ground
+                Assert.NotEqual(0, glide.FindLocationGlideStatus(At(4, 0)));   // on it
+                Assert.Equal(0, glide.FindLocationGlideStatus(At(4, 90)));     // as far, over low ground (a turn away)
+                Assert.Equal(0, glide.FindLocationGlideStatus(At(3, 180)));    // behind: the turn back costs height
+                Assert.NotEqual(0, glide.FindLocationGlideStatus(At(4, 180)));
+                Assert.NotEqual(0, glide.FindLocationGlideStatus(At(8, 90)));  // beyond the glide
+            }
+            finally
+            {
+                (state.Location, state.Altitude, state.AGL, state.Course, state.Speed, profile.GlideRatio, profile.BestGlideSpeedKnots, CurrentState.Settings.ShowGlideRingOnMap) = saved;
+                // No elevation data is left behind for other tests.
+                File.Delete(elevations);
+                var maps = (ElevationMap[])typeof(ElevationService).GetField("_mapArray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ElevationService.Instance);
+                maps[0]?.Disable();
+                maps[0] = null;
+            }
+        }
+    }
+}
