@@ -53,12 +53,15 @@ namespace lorriRo.Tests
 
                 // The first start copied the databases the program ships (Resources/Required), so
                 // the next start on the same device renders the map: through the first-run
-                // prompts (Next, VFR Only, No Thanks) and the licence server's refusals (Back
-                // closes each), to the main map screen, where Menu opens the main menu.
-                log = Start(host, work, "--wait", "4000", "--tap", "640,560", "--wait", "2000", "--tap", "509,456", "--wait", "2000", "--tap", "509,628", "--wait", "8000",
-                    "--key", "Back", "--wait", "1500", "--key", "Back", "--wait", "1500", "--key", "Back", "--wait", "1500", "--key", "Back", "--wait", "1500",
-                    "--key", "Back", "--wait", "1500", "--key", "Back", "--wait", "3000", "--shot", "3.png", "--key", "Menu", "--wait", "2000", "--shot", "4.png");
+                // prompts and the licence server's refusals (Back closes whichever dialog is on
+                // top, whatever the timers' order), to the main map, where Menu opens the main menu.
+                var steps = new List<string> { "--wait", "4000" };
+                for (int i = 0; i < 12; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                steps.AddRange(new[] { "--wait", "1500", "--shot", "3.png", "--key", "Menu", "--wait", "2000", "--shot", "4.png" });
+                log = Start(host, work, steps.ToArray());
                 Assert.DoesNotContain("Databases are INVALID", log);
+                Assert.Contains("Caption = Include HELO", log);
                 Assert.Contains("No Valid Subscription", log);
                 Assert.Contains("TileLayer2.Render() - first called", log);
                 Assert.Contains("FORM SHOWN!: Form[PopupMenuForm", log);
