@@ -27,7 +27,7 @@ namespace lorriRo.Tests
             Servers.SampleData.Write(Path.Combine(work, "servers"));
             try
             {
-                string log = Start(host, work, "--wait", "9000", "--shot", "1.png", "--key", "Menu", "--wait", "1500", "--shot", "2.png");
+                string log = Start(host, work, new[] { "--wait", "9000", "--shot", "1.png", "--key", "Menu", "--wait", "1500", "--shot", "2.png" });
 
                 // Every image the start loaded was found.
                 Assert.Contains("[BOOT-UP]", log);
@@ -59,7 +59,9 @@ namespace lorriRo.Tests
                 for (int i = 0; i < 12; i++)
                     steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
                 steps.AddRange(new[] { "--wait", "1500", "--shot", "3.png", "--key", "Menu", "--wait", "2000", "--shot", "4.png" });
-                log = Start(host, work, steps.ToArray());
+                // Exit Application, then "Yes, Shutdown": the program ends its own process.
+                steps.AddRange(new[] { "--tap", "140,729", "--wait", "2000", "--tap", "768,456", "--wait", "10000" });
+                log = Start(host, work, steps.ToArray(), endsItself: true);
                 Assert.DoesNotContain("Databases are INVALID", log);
                 Assert.Contains("Caption = Include HELO", log);
                 Assert.Contains("No Valid Subscription", log);
@@ -75,8 +77,9 @@ namespace lorriRo.Tests
             }
         }
 
-        /// <summary>Runs stubs/Host in work (device storage "device") with the steps; the log of this start.</summary>
-        static string Start(string host, string work, params string[] steps)
+        /// <summary>Runs stubs/Host in work (device storage "device") with the steps; the log of this start.
+        /// endsItself: the program ends its process before the steps run out.</summary>
+        static string Start(string host, string work, string[] steps, bool endsItself = false)
         {
             var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardError = true, RedirectStandardOutput = true };
             foreach (var a in new[] { host, "--data", "device", "--servers", "servers" }.Concat(steps))
@@ -87,7 +90,7 @@ namespace lorriRo.Tests
             p.BeginOutputReadLine();
             string err = p.StandardError.ReadToEnd();
             Assert.True(p.WaitForExit(90000), "the start did not end");
-            Assert.True(p.ExitCode == 0, err);
+            Assert.True(endsItself ? p.ExitCode == 137 && err.Contains("the app ended itself") : p.ExitCode == 0, err);
             return string.Join("\n", _Logs(work).Except(before).Select(File.ReadAllText));
         }
 
