@@ -192,6 +192,9 @@ namespace lorriRo.Tests
         {
             EnsurePlatformAndSettings();
             Constants.UserDir ??= TempDir("user");
+            // The start makes the user folder before the settings are read or saved (Constants), and Save
+            // writes to the path it first took from it; without the folder the save fails and is only logged.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(Settings.FilePath)));
             Settings loaded = null;
             var worker = new System.Threading.Thread(() =>
             {
