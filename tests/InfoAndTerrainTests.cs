@@ -202,6 +202,7 @@ namespace lorriRo.Tests
             Time.UpdateApplicationTime();
             // Sea-level ground, and 5000 ft high ground from 3 NM north of the aircraft on.
             var southWest = Coordinate.FromDegrees(36.0, -120.0);
+            ReleaseElevationMap();          // one an earlier test left loaded
             string elevations = WriteElevations(southWest, 0, 5000);
             var aircraft = Coordinate.FromDegrees(Coordinate1.FromBaseUnits(southWest.Latitude.BaseUnits + RegionUnits).Degrees - 3 / 60.0, -119.5);
             ElevationMap.DoesDataFileExist(0, false, false);
@@ -243,10 +244,15 @@ namespace lorriRo.Tests
                 (state.Location, state.Altitude, state.AGL, state.Course, state.Speed, profile.GlideRatio, profile.BestGlideSpeedKnots, CurrentState.Settings.ShowGlideRingOnMap) = saved;
                 // No elevation data is left behind for other tests.
                 File.Delete(elevations);
-                var maps = (ElevationMap[])typeof(ElevationService).GetField("_mapArray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ElevationService.Instance);
-                maps[0]?.Disable();
-                maps[0] = null;
+                ReleaseElevationMap();
             }
+        }
+
+        static void ReleaseElevationMap()
+        {
+            var maps = (ElevationMap[])typeof(ElevationService).GetField("_mapArray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ElevationService.Instance);
+            maps[0]?.Disable();
+            maps[0] = null;
         }
     }
 }
