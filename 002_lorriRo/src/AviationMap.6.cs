@@ -635,9 +635,9 @@ namespace lorriRo
         {
             get
             {
-                // Mode values 50 and up count as georeferenced.
+                // Modes from Charts up show a georeferenced map.
                 return
-                    (int)MapModeType >= 50 ||
+                    MapModeType >= ModeType.Charts ||
                     IsProcedureSelectionMode;
             }
         }
