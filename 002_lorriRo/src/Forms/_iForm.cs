@@ -1983,8 +1983,8 @@ namespace lorriRo.Forms
 
             /// <summary>
             /// Skips frames until the map and message control exist. After a frame is rendered, it
-            /// advances application time and drains queued input, so input is processed once per
-            /// drawn frame.
+            /// marks rendering as started (the 3D view renders only from then on), advances
+            /// application time and drains queued input, so input is processed once per drawn frame.
             /// </summary>
             void _sImgView_PaintSurface(object sender, global::SkiaSharp.Views.Android.SKPaintGLSurfaceEventArgs e)
             {
@@ -1994,6 +1994,7 @@ namespace lorriRo.Forms
                 }
 
                 SKGLRenderer.RenderNextFrameNow(e.Surface, null);
+                CurrentState.HasRenderingStarted = true;
 
                 Time.UpdateApplicationTime();
                 Controls.AviationMapControl.ProcessInputEvents();

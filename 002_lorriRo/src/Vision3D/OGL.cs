@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Runtime.InteropServices;
+using Android.Opengl;
 using OpenTK;
 using OpenTK.Graphics.ES20;
 
@@ -260,34 +261,81 @@ namespace lorriRo.Vision3D
         #endregion
 
         /// <summary>
-        /// The GL surface the 3D view renders into. On Android the surface view owns the context
-        /// and keeps it current on its render thread, so this only tracks the surface size and
-        /// whether the view asked for the context.
+        /// The GL surface the 3D view renders into: an OpenGL ES 2.0 context of its own with an
+        /// offscreen (pbuffer) surface of the view's size, current on the thread that initializes
+        /// it, which is the 3D render thread.
         /// </summary>
         public class Control : IDisposable
         {
+            private EGLDisplay _display;
+            private EGLConfig _config;
+            private EGLContext _context;
+            private EGLSurface _surface;
+
             public Size Size { get; private set; }
             public bool IsInitialized { get; private set; }
             public bool IsCurrent { get; private set; }
 
             public void Initialize(Size size)
             {
-                Size = size;
-                IsInitialized = true;
+                _display = EGL14.EglGetDisplay(EGL14.EglDefaultDisplay);
+                var configs = new EGLConfig[1];
+                var count = new int[1];
+                if (EGL14.EglInitialize(_display, new int[1], 0, new int[1], 0) &&
+                    EGL14.EglChooseConfig(_display, new[]
+                    {
+                        EGL14.EglRedSize, 8, EGL14.EglGreenSize, 8, EGL14.EglBlueSize, 8,
+                        EGL14.EglAlphaSize, 8, EGL14.EglDepthSize, 16,
+                        EGL14.EglSurfaceType, EGL14.EglPbufferBit,
+                        EGL14.EglRenderableType, EGL14.EglOpenglEs2Bit, EGL14.EglNone
+                    }, 0, configs, 0, 1, count, 0) && count[0] > 0)
+                {
+                    _config = configs[0];
+                    _context = EGL14.EglCreateContext(_display, _config, EGL14.EglNoContext,
+                        new[] { EGL14.EglContextClientVersion, 2, EGL14.EglNone }, 0);
+                }
+                IsInitialized = _context != null && _context.NativeHandle != 0;
+                if (!IsInitialized)
+                {
+                    Log.Error("OGL.Control.Initialize() - no GL context: EGL error 0x{0:X}", EGL14.EglGetError());
+                }
+                Configure(size);
             }
 
+            /// <summary>
+            /// A new surface of the given size, made current.
+            /// </summary>
             public void Configure(Size size)
             {
+                if (IsInitialized && (size != Size || _surface == null))
+                {
+                    if (_surface != null)
+                    {
+                        EGL14.EglDestroySurface(_display, _surface);
+                    }
+                    _surface = EGL14.EglCreatePbufferSurface(_display, _config,
+                        new[] { EGL14.EglWidth, size.Width, EGL14.EglHeight, size.Height, EGL14.EglNone }, 0);
+                    IsCurrent = false;
+                }
                 Size = size;
+                MakeCurrent(true);
             }
 
+            /// <summary>
+            /// Makes the context and its surface current on the calling thread.
+            /// </summary>
             public void MakeCurrent(bool current)
             {
-                IsCurrent = current && IsInitialized;
+                IsCurrent = IsInitialized && EGL14.EglMakeCurrent(_display, _surface, _surface, _context);
             }
 
             public void Dispose()
             {
+                if (IsInitialized)
+                {
+                    EGL14.EglDestroySurface(_display, _surface);
+                    EGL14.EglDestroyContext(_display, _context);
+                }
                 IsCurrent = false;
                 IsInitialized = false;
             }
