@@ -233,7 +233,7 @@ namespace lorriRo
 
 		public void RebuildContent()
 		{
-			Instance?.RebuildContent();
+			Renderer3D.Instance?.RebuildContent();
 		}
 
 		//##############################################################
