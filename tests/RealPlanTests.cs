@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using lorriRo.Application;
+using lorriRo.Data;
+using lorriRo.Elevations;
+using Xunit;
+
+namespace lorriRo.Tests
+{
+    /// <summary>
+    /// Job 12, Real Plan, run as the options form's Go runs it, with the activity's UI thread and its master timer loop in
+    /// place, over terrain written in the program's elevation file format at the detail levels the search reads.
+    /// </summary>
+    public class RealPlanTests
+    {
+        static void Setup()
+        {
+            // The folders the app's start sets (Constants.Initialize), marked done so nothing resets them.
+            if (!Constants.WasInitialized)
+            {
+                string root = Directory.CreateTempSubdirectory("rproot").FullName + "/";
+                Constants.ResourcesDir ??= Path.Combine(AppContext.BaseDirectory, "Assets", "Resources") + "/";
+                Constants.FontsDir = Constants.ResourcesDir + "Fonts/";
+                Constants.DataDir ??= root + "data/";
+                Constants.UserDir ??= root + "User/";
+                Constants.AircraftProfileDir ??= root + "User/Aircraft/";
+                Constants.CloudsDir ??= root + "wxdata/clouds/";
+                Constants.WindsDir ??= root + "wxdata/winds/";
+                Constants.WasInitialized = true;
+            }
+            Directory.CreateDirectory(Constants.UserDir);
+            if (Constants.FboDir == null || Constants.StaticDataDir == null)
+            {
+                string root = Directory.CreateTempSubdirectory("rpdata").FullName + "/";
+                Constants.FboDir ??= root + "wxdata/fboinfo/";      // no fuel prices downloaded
+                Constants.StaticDataDir ??= root + "static/";
+            }
+            if (ElevationMap.DataFolder != Constants.StaticDataDir + "Elevations/")
+                typeof(ElevationMap).GetField("s_DataFolder", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Constants.ImagesDir ??= Constants.ResourcesDir + "Images/";
+            Constants.UIImagesDir ??= Constants.ImagesDir + "UI/";
+            Constants.AutoInitializeDataFiles = false;
+            if (Constants.Width == 0)
+                Constants.SetScreenDimensions(1280, 800);
+            Clouds.Database.DataFolder ??= Constants.CloudsDir;
+            Winds.Database.DataFolder ??= Constants.WindsDir;
+            if (Platform.Instance == null)
+                Platform.Instance = new lorriRo.Platforms.Platform_Droid();
+            CurrentState.Settings ??= new Settings();
+            if (CurrentState.Settings.Alerts == null)
+                CurrentState.Settings.SetAlerts(Alerting.AlertSettingsStore.LoadBaseline(CurrentState.Settings.CollisionAlertBaseline));
+            CurrentState.PersistentState ??= new PersistentState();
+            if (CurrentState.AviationMap == null)
+            {
+                UI.Initialize();
+                MainActivity._imgView ??= new SkiaSharp.Views.Android.SKGLSurfaceView(null);
+                CurrentState.AviationMap = new AviationMap();
+                CurrentState.AviationMap.Initialize();
+                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, null);
+            }
+            // The plate overlay layer the map's start loads (showing a plan on the map asks whether plates are browsed).
+            if (Charts.GeorefPlateLayer.PlateOverlay == null)
+                new Charts.GeorefPlateLayer(AviationMap.VectorLayerType.PlateOverlay, Constants.Width, Constants.Height);
+            if (CurrentState.Gps == null)
+            {
+                var gps = new GPS();
+                gps.Initialize();
+                CurrentState.Gps = gps;
+            }
+            CurrentState.WeatherController ??= new Weather.Controller(Constants.DataDir + "metars.qtr", Constants.DataDir + "tafs2.qtr", Constants.DataDir + "winds.qtr");
+            if (Licensing.License.Instance == null)
+                Licensing.License.Initialize();
+            if (CurrentState.App == null)
+            {
+                CurrentState.App = new AppLogic();
+                CurrentState.App.Init2();
+            }
+        }
+
+        #region Terrain: flat ground and one ridge, in the elevation file format, at the detail levels the search reads
+
+        // A ridge 6000 ft high running east-west between the sample airports PAO (south) and HWD (north).
+        const short Ground = 0, Ridge = 6000;
+        const double RidgeSouth = 37.54, RidgeNorth = 37.58, RidgeWest = -122.20, RidgeEast = -122.04;
+        static short Height(double lat, double lon) => lat >= RidgeSouth && lat < RidgeNorth && lon >= RidgeWest && lon < RidgeEast ? Ridge : Ground;
+
+        /// <summary>
+        /// The elevation file of one detail level: one region of 256 x 256 samples from the given south-west corner, spaced as
+        /// the level's reader expects (15" at level 0, doubling each level), its 16 x 16 sectors encoded by the program's
+        /// 16-bit encoder (as PlanningTests writes level 0).
+        /// </summary>
+        static string WriteTerrain(int level, double minLat, double minLon)
+        {
+            string path = ElevationMap.DataFolder + ElevationMap.GetSavedFilename(level, false);
+            Directory.CreateDirectory(ElevationMap.DataFolder);
+            double spacing = (1 << level) / 240.0, rad = Math.PI / 180;
+            var samples = new short[256, 256];
+            for (int lt = 0; lt < 256; lt++)
+                for (int lg = 0; lg < 256; lg++)
+                    samples[lt, lg] = Height(minLat + (lt + 0.5) * spacing, minLon + (lg + 0.5) * spacing);
+            var data = new byte[256 * ElevationSector.Sector_16_Bits.ByteCount];
+            var sectors = new ElevationSector.Sector_16_Bits[256];
+            int offset = 0;
+            for (int i = 0; i < 256; i++)
+                sectors[i] = new ElevationSector.Sector_16_Bits((i >> 4) << 4, (i & 15) << 4, Altitude.FromFeet(Ground), Altitude.FromFeet(Ridge), samples, data, ref offset);
+
+            using var w = new BinaryWriter(File.Create(path));
+            w.Write(minLat * rad); w.Write(minLon * rad); w.Write((minLat + 256 * spacing) * rad); w.Write((minLon + 256 * spacing) * rad);
+            w.Write(256); w.Write(256);                   // samples: one region
+            w.Write((int)w.BaseStream.Position + 4);      // where the region starts: right after this offset
+            int count = 0;
+            for (int i = 0; i < 256; i++, count += 3)
+            {
+                w.Write((byte)ElevationSector.BitCount.Sixteen);
+                w.Write((ushort)i);
+            }
+            count += ElevationSector.Sector_0_Bits.WriteArray(Array.Empty<ElevationSector.Sector_0_Bits>(), w);
+            count += ElevationSector.Sector_4_Bits.WriteArray(Array.Empty<ElevationSector.Sector_4_Bits>(), w);
+            count += ElevationSector.Sector_8_Bits.WriteArray(Array.Empty<ElevationSector.Sector_8_Bits>(), w);
+            count += ElevationSector.Sector_16_Bits.WriteArray(sectors, w);
+            w.Write(data.Length); w.Write(data); count += 4 + data.Length;
+            w.Write(count + 4);                           // the region's byte count, itself included
+            return path;
+        }
+
+        static ElevationMap[] Maps => (ElevationMap[])typeof(ElevationService).GetField("_mapArray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ElevationService.Instance);
+
+        /// <summary>Closes the maps of the levels and lets them be looked for again (what a data update does).</summary>
+        static void ReloadMaps(int levels)
+        {
+            for (int level = 0; level < levels; level++)
+            {
+                Maps[level]?.Disable();
+                Maps[level] = null;
+                ElevationMap.DoesDataFileExist(level, false, false);
+            }
+            ElevationService.Instance.ResetMaps();
+        }
+
+        #endregion
+
+        // Job 12: with a ceiling below the ridge top, Real Plan started as Go starts it (its search thread showing its status
+        // form through the master timer's ticks) routes PAO to HWD around the ridge between them: the new active plan has
+        // points inserted, none of its legs crosses the ridge, it ends at HWD, and the approval form comes up with it.
+        [Fact]
+        public void RealPlanRoutesAroundARidgeBelowTheCeiling()
+        {
+            Setup();
+            string dir = Directory.CreateTempSubdirectory("rpapt").FullName + "/";
+            Servers.SampleData.Write(dir);
+            var saved = (Airport.DataFile, Airport.DataFilePath, CurrentState.AviationMap._map, CurrentState.App.MessageControl, CurrentState.MainThread, CurrentState.FlightPlan);
+            var files = new List<string>();
+            var filesFound = (Array)typeof(ElevationMap).GetField("s_DataFilesFound", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var filesFoundBefore = (Array)filesFound.Clone();
+            try
+            {
+                Airport.DataFile = null;
+                Airport.DataFilePath = dir + Servers.SampleData.ReleaseFolder + Servers.SampleData.GroupID + "/Airports4H.DB";
+                Airport.Initialize(true);
+                ReloadMaps(4);      // the files may be open (another test's terrain)
+                // The levels the search reads: 0 (ground under points), 2 (terrain outlines, over the leg's scope and 0.4
+                // degree around it), 3 (ground under nodes).
+                files.Add(WriteTerrain(0, 37.0, -122.5));
+                files.Add(WriteTerrain(2, 36.0, -124.0));
+                files.Add(WriteTerrain(3, 36.0, -124.0));
+                ReloadMaps(4);
+
+                var settings = RealPlan.Settings.Current;
+                settings.CeilingAltitude = Altitude.FromFeet(4500);
+                settings.MinAGL = Altitude.FromFeet(1000);
+                settings.AvoidWater = false;
+                settings.FindFuelStops = false;
+                var plan = CurrentState.FlightPlan = new FlightPlan();
+                plan.ProcessInstructions("AA:PAO;AA:HWD;");
+
+                RunOnUiThreadWithTicks(() =>
+                {
+                    // The main map as the map's start first makes it (not laid out yet), and the message line the start's
+                    // SetupControls adds to it.
+                    CurrentState.AviationMap._map ??= new Map("Main", Constants.Width, Constants.Height, null, true, true, CurrentState.AviationMap.Projection, false);
+                    if (CurrentState.App.MessageControl == null)
+                        typeof(AppLogic).GetProperty(nameof(AppLogic.MessageControl)).SetValue(CurrentState.App, new MapControls.MessageControl { Size = new System.Drawing.Size(440, 40) });
+                    RealPlan.SettingsForm.StartRealPlan();
+                }, () => !RealPlan.IsActive && (RealPlan.Routes[0] == null || RealPlan.ApprovalForm.ActiveInstance != null), 60000);
+
+                var route = RealPlan.Routes[0];
+                Assert.NotNull(route);
+                Assert.Same(route, CurrentState.FlightPlan);
+                Assert.NotNull(RealPlan.ApprovalForm.ActiveInstance);
+                Assert.Equal("HWD", route.Route.LastWaypoint.ObjectCodeName.ToString());
+                Assert.True(route.Route.Count > 2, route.ToSaveString(false));
+                var points = route.Route.Select(w => (lat: w.Location.Latitude.Degrees, lon: w.Location.Longitude.Degrees)).ToList();
+                for (int i = 1; i < points.Count; i++)
+                    for (int step = 0; step <= 50; step++)
+                    {
+                        double lat = points[i - 1].lat + (points[i].lat - points[i - 1].lat) * step / 50;
+                        double lon = points[i - 1].lon + (points[i].lon - points[i - 1].lon) * step / 50;
+                        Assert.True(Height(lat, lon) == Ground, $"leg {i} crosses the ridge at {lat:F4}, {lon:F4}");
+                    }
+            }
+            finally
+            {
+                if (RealPlan.ApprovalForm.ActiveInstance != null)
+                    AndroidHost.UiLooper.Send(() => RealPlan.ApprovalForm.ActiveInstance.Close());
+                CurrentState.AviationMap._map = saved.Item3;
+                typeof(AppLogic).GetProperty(nameof(AppLogic.MessageControl)).SetValue(CurrentState.App, saved.Item4);
+                CurrentState.MainThread = saved.Item5;
+                CurrentState.FlightPlan = saved.Item6;
+                (Airport.DataFile, Airport.DataFilePath) = (saved.Item1, saved.Item2);
+                // No elevation data is left behind for other tests.
+                foreach (string f in files)
+                    File.Delete(f);
+                ReloadMaps(4);
+                Array.Copy(filesFoundBefore, filesFound, filesFound.Length);      // which levels have files, as before
+            }
+        }
+
+        /// <summary>
+        /// Runs start on the host's main thread marked as the program's UI thread (the activity and the UI in place), then
+        /// does what the activity's update loop does, ticking the program's master timer, until done() or the timeout.
+        /// </summary>
+        static void RunOnUiThreadWithTicks(Action start, Func<bool> done, int timeoutMs)
+        {
+            var savedUiThread = CurrentState.MainUIThread;
+            var savedActivity = MainActivity.Instance;
+            bool hadUi = UI.Instance != null;
+            try
+            {
+                AndroidHost.UiLooper.Send(() =>
+                {
+                    CurrentState.MainUIThread = Thread.CurrentThread;
+                    MainActivity.Instance ??= new _MainActivity();
+                    UI.Initialize();
+                    start();
+                });
+                long until = Environment.TickCount64 + timeoutMs;
+                while (!done() && Environment.TickCount64 < until)
+                {
+                    lorriRo.Platforms.Platform_Droid.iTimer.MasterTimerTick(1);
+                    Thread.Sleep(4);
+                }
+                Assert.True(done(), "Real Plan did not finish");
+            }
+            finally
+            {
+                AndroidHost.UiLooper.Send(() =>
+                {
+                    CurrentState.MainUIThread = savedUiThread;
+                    MainActivity.Instance = savedActivity;
+                    if (!hadUi)
+                        typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, null);
+                });
+            }
+        }
+    }
+}
