@@ -186,6 +186,8 @@ namespace lorriRo.Tests
         {
             var gps = ProgramState();
             CurrentState.Settings.DisableNMEAOutput = true;   // no port or output loop: only the sentences are built
+            if (CurrentState.HasFlightPlan)
+                CurrentState.FlightPlan = new FlightPlan();   // no route: a route an earlier test made gives way to an empty plan
             static string Signed(string body) => body + "*" + NMEAHelper.GetChecksum(new StringBuilder(body));
             gps.Parse(Signed("$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,"), false, "test");
             gps.Parse(Signed("$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W"), false, "test");

@@ -25,14 +25,19 @@ namespace lorriRo.Tests
             Servers.SampleData.Write(Path.Combine(work, "servers"));
             try
             {
-                // The first start copies the seed databases; then the data a completed download leaves.
+                // The first start copies the seed databases (a slower machine that stopped before it had
+                // starts again); then the data a completed download leaves.
+                string dir = Path.Combine(work, "device", "files", ".local", "share", "iFly") + "/";
                 Start(host, work, "--wait", "3000");
-                _WriteGeographicData(Path.Combine(work, "device", "files", ".local", "share", "iFly") + "/");
+                for (int i = 0; i < 2 && !File.Exists(dir + "Data/data/Airports4H.DB"); i++)
+                    Start(host, work, "--wait", "3000");
+                _WriteGeographicData(dir);
 
-                // Accept the warnings, Back closes the licence refusals and "Composite Map Not Found",
-                // then the MapMode button (second slot) and "3D EFIS" in the map-mode form.
+                // Accept the warnings, Back closes the licence refusals and "Composite Map Not Found"
+                // (on the main map it does nothing: two more presses than dialogs), then the MapMode
+                // button (second slot) and "3D EFIS" in the map-mode form.
                 var steps = new List<string> { "--wait", "10000", "--tap", "550,760", "--wait", "1500" };
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < 7; i++)
                     steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
                 steps.AddRange(new[] { "--shot", "map.png", "--tap", "94,740", "--wait", "2000", "--tap", "240,140", "--wait", "5000", "--shot", "efis.png" });
                 string log = Start(host, work, steps.ToArray());

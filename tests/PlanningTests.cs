@@ -13,8 +13,18 @@ namespace lorriRo.Tests
     /// The planning jobs 13 and 24 through the program's own code, over terrain written in the program's elevation file
     /// format and winds installed as the winds update installs them, stamped from the program's own clock.
     /// </summary>
-    public class PlanningTests
+    public class PlanningTests : IDisposable
     {
+        /// <summary>
+        /// The winds a test installed are taken away again (an install that brings no region files empties the folder and
+        /// unloads the regions), so no other test flies in a 60 kt wind it never asked for.
+        /// </summary>
+        public void Dispose()
+        {
+            if (Winds.Database.IsReadyForUse)
+                Winds.Database.Instance.InstallDatafiles(Directory.CreateTempSubdirectory("plnowinds").FullName + "/", Winds.Database.Instance.TimeStampUTC, "");
+        }
+
         static void Setup()
         {
             // The folders the app's start sets (Constants.Initialize), marked done so nothing resets them.

@@ -54,9 +54,11 @@ namespace lorriRo.Tests
                 // The first start copied the databases the program ships (Resources/Required), so
                 // the next start on the same device renders the map: through the first-run
                 // prompts and the licence server's refusals (Back closes whichever dialog is on
-                // top, whatever the timers' order), to the main map, where Menu opens the main menu.
+                // top, whatever the timers' order; on the main map it does nothing, so a few more
+                // presses than dialogs leave room for a slower machine), to the main map, where
+                // Menu opens the main menu.
                 var steps = new List<string> { "--wait", "4000" };
-                for (int i = 0; i < 12; i++)
+                for (int i = 0; i < 15; i++)
                     steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
                 steps.AddRange(new[] { "--wait", "1500", "--shot", "3.png", "--key", "Menu", "--wait", "2000", "--shot", "4.png" });
                 // Exit Application, then "Yes, Shutdown": the program ends its own process.
