@@ -13,7 +13,8 @@ namespace lorriRo.Tests
         {
             Constants.FontsDir = Path.Combine(AppContext.BaseDirectory, "Assets", "Resources", "Fonts") + "/";
             // Bitmaps.LoadFromFile compares the atlas path with the data and user folders.
-            Constants.DataDir ??= Path.Combine(Path.GetTempPath(), "lorriRo-tests-data-" + Environment.ProcessId) + "/";
+            // A new folder: one named after the process id may hold what an earlier run of that id left.
+            Constants.DataDir ??= Directory.CreateTempSubdirectory("fontsdata").FullName + "/";
             Constants.UserDir ??= Constants.DataDir + "User/";
 
             iFont font = iFont.Loading.LoadFromFile("Tahoma", 16, FontStyle.Bold | FontStyle.Underline);
