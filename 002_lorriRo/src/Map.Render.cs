@@ -47,6 +47,10 @@ namespace lorriRo
                     result.Aborted = true;
                     return LastResult = result;
                 }
+                // The main map's frame starts on the request's background, so nothing of the
+                // last frame shows where no chart or layer draws.
+                if (isMainMap)
+                    AddRenderTask("Map.Background", null, () => ImageManager.BaseCanvas.Clear(request.BackgroundColor));
 
                 var layerResults = result.LayerResults;
                 if (request.RasterLayer != null && request.RasterLayer.Enabled)
@@ -78,6 +82,8 @@ namespace lorriRo
                     PurgeLabels();
                     foreach (var action in actions)
                         action();
+                    // The base image is drawn: the manager combines it on the next frame.
+                    ImageManager.SetDirty("Map.Render");
                 };
 
                 result.Aborted = AbortRendering;
