@@ -1,4 +1,5 @@
 using System;
+using SkiaSharp;
 using Xunit;
 
 namespace lorriRo.Tests
@@ -140,5 +141,140 @@ namespace lorriRo.Tests
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(block);
             }
         }
+
+        #region The map's screen, through the start (stubs/Host in its own process)
+
+        // Job 1: over the sample airports (a plan opened from a file puts them on the map, a pan
+        // brings them to the middle, ZoomIn to where labels show), the switch to Vector shows in
+        // the next PNG without a touch (the airports' labels appear), a pan and a zoom leave one
+        // set of what the map draws (each frame starts on the background: no rose, line or label
+        // of an earlier frame stays), and the own ship the simulation puts at the map's centre
+        // shows with its rose.
+        [Fact]
+        public void MapShowsModeSwitchPanZoomAndOwnShipEachOnce()
+        {
+            string work = _NewWork("map");
+            try
+            {
+                File.WriteAllText(Path.Combine(work, "plan.fpl"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
+                    "<flight-plan xmlns=\"http://www8.garmin.com/xmlschemas/FlightPlan/v1\"><created>20260101T10:00:00Z</created><waypoint-table>" +
+                    "<waypoint><identifier>KPAO</identifier><type>AIRPORT</type><lat>37.461111</lat><lon>-122.115</lon><comment /></waypoint>" +
+                    "<waypoint><identifier>KHWD</identifier><type>AIRPORT</type><lat>37.6589</lat><lon>-122.1217</lon><comment /></waypoint>" +
+                    "</waypoint-table><route><route-name>KPAO TO KHWD</route-name><flight-plan-index>1</flight-plan-index>" +
+                    "<route-point><waypoint-identifier>KPAO</waypoint-identifier></route-point><route-point><waypoint-identifier>KHWD</waypoint-identifier></route-point></route></flight-plan>");
+                var steps = new List<string> { "--drag", "208,349,640,400", "--wait", "2000" };
+                for (int i = 0; i < 9; i++)
+                    steps.AddRange(new[] { "--tap", "1220,584", "--wait", "1500" });
+                steps.AddRange(new[] { "--wait", "1000", "--shot", "vfr.png",
+                    "--tap", "94,740", "--wait", "2000", "--tap", "80,97", "--wait", "2500", "--shot", "vector.png",
+                    "--drag", "500,300,700,400", "--wait", "2500", "--shot", "pan.png",
+                    "--tap", "1220,584", "--wait", "2500", "--shot", "zoom.png",
+                    // Main menu, Start Simulation Mode, Show Simulation Controls; Back takes the default altitude.
+                    "--key", "Menu", "--wait", "2000", "--tap", "177,637", "--wait", "2000", "--tap", "330,545", "--wait", "1500",
+                    "--key", "Back", "--wait", "1500", "--shot", "ownship.png" });
+                string log = _StartToMainMap(work, new[] { "--view", "plan.fpl" }, steps);
+
+                Assert.Contains("StatusMessage[1.7]: 'Vector [width", log);
+                Assert.Contains("Starting SIM Mode at:", log);
+                int vfr = _Drawn(work, "vfr.png"), vector = _Drawn(work, "vector.png"), pan = _Drawn(work, "pan.png"), zoom = _Drawn(work, "zoom.png");
+                Assert.True(vector > vfr + 1000, $"the mode switch did not show: {vfr} -> {vector}");
+                Assert.True(pan < vector * 1.3 && zoom < pan * 1.3, $"earlier frames stay: {vector}, {pan}, {zoom}");
+                Assert.True(_Drawn(work, "ownship.png") > zoom + 3000, "the own ship did not show");
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
+
+        // Job 39: Tools -> Sketch -> "On Map", a pen stroke dragged over the map shows in the next
+        // PNG (the sketch layer draws it into the map's base image), and stays once sketch mode is
+        // left; the sketch is saved.
+        [Fact]
+        public void PenStrokeOnTheMapShowsAndStaysAfterSketchMode()
+        {
+            string work = _NewWork("sketch");
+            try
+            {
+                string log = _StartToMainMap(work, new string[0], new List<string> {
+                    "--tap", "990,740", "--wait", "2000", "--tap", "1060,729", "--wait", "2500", "--tap", "80,125", "--wait", "2500", "--shot", "sketch.png",
+                    "--drag", "400,300,800,500", "--wait", "2500", "--shot", "stroke.png",
+                    "--tap", "18,740", "--wait", "2500", "--shot", "after.png" });
+
+                Assert.Contains("FORM SHOWN!: Form[SelectSketchForm", log);
+                Assert.True(File.Exists(Path.Combine(work, "device", "files", ".local", "share", "iFly", "Assets", "User", "#Sketches", "Map.ism")));
+                using var sketch = SKBitmap.Decode(Path.Combine(work, "sketch.png"));
+                using var stroke = SKBitmap.Decode(Path.Combine(work, "stroke.png"));
+                using var after = SKBitmap.Decode(Path.Combine(work, "after.png"));
+                // Points along the stroke clear of the rose's ring, letters and own ship: the pen's red
+                // is there after the stroke and after sketch mode, not before.
+                foreach (double t in new[] { 0.05, 0.35, 0.65, 0.8 })
+                {
+                    int x = (int)(400 + 400 * t), y = (int)(300 + 200 * t);
+                    Assert.False(_PenNear(sketch, x, y), $"red at {x},{y} before the stroke");
+                    Assert.True(_PenNear(stroke, x, y), $"the stroke does not show at {x},{y}");
+                    Assert.True(_PenNear(after, x, y), $"the stroke is gone after sketch mode at {x},{y}");
+                }
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
+
+        static string _NewWork(string name)
+        {
+            string work = Path.Combine(Path.GetTempPath(), "lorriRo-" + name + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(work);
+            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            return work;
+        }
+
+        /// <summary>The first start (it copies the seed databases; a slower machine that stopped before
+        /// starts again), then the next start with the steps once the main map shows: Back closes the
+        /// first-run prompts, the licence refusals and the location prompt that follows them (on the
+        /// main map it does nothing). The log of that start.</summary>
+        static string _StartToMainMap(string work, string[] before, List<string> steps)
+        {
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            string config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name;
+            string host = Path.Combine(root, "stubs", "Host", "bin", config, "net10.0", "lorriRo.Host.dll");
+            string db = Path.Combine(work, "device", "files", ".local", "share", "iFly", "Data", "data", "Airports4H.DB");
+            for (int i = 0; i < 3 && !File.Exists(db); i++)
+                StartTests.Start(host, work, new[] { "--wait", "3000" });
+            var all = new List<string>(before) { "--wait", "4000" };
+            for (int i = 0; i < 24; i++)
+                all.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+            all.AddRange(steps);
+            return StartTests.Start(host, work, all.ToArray());
+        }
+
+        /// <summary>Pixels of the map's middle (clear of the instruments, buttons and status line) not of
+        /// its most common colour, the background.</summary>
+        static int _Drawn(string work, string png)
+        {
+            using var shot = SKBitmap.Decode(Path.Combine(work, png));
+            var pixels = new List<SKColor>();
+            for (int y = 200; y < 680; y++)
+                for (int x = 150; x < 1150; x++)
+                    pixels.Add(shot.GetPixel(x, y));
+            var bg = pixels.GroupBy(c => c).OrderByDescending(g => g.Count()).First().Key;
+            return pixels.Count(c => Math.Max(Math.Abs(c.Red - bg.Red), Math.Max(Math.Abs(c.Green - bg.Green), Math.Abs(c.Blue - bg.Blue))) > 40);
+        }
+
+        static bool _PenNear(SKBitmap shot, int x, int y)
+        {
+            for (int dy = -4; dy <= 4; dy++)
+            {
+                var c = shot.GetPixel(x, y + dy);
+                if (c.Red > 200 && c.Green < 160 && c.Blue < 160)
+                    return true;
+            }
+            return false;
+        }
+
+        #endregion
     }
 }
