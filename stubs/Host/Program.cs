@@ -10,6 +10,10 @@
 //   --wait MS           let the program run
 //   --tap X,Y           tap at a screen point
 //   --drag X,Y,X2,Y2    drag a finger
+//   --hold X,Y,MS       hold a finger still (a long press)
+//   --hold2 X1,Y1,X2,Y2,MS   hold two fingers (they tremble by a pixel)
+//   --pinch X1,Y1,X2,Y2,X1b,Y1b,X2b,Y2b   two fingers move apart or together
+//   --gps LAT,LON,ALTFT,TRACK,KT   the tablet's GPS has this fix, given each second until the next --gps
 //   --key Back|Menu     press a key
 //   --shot FILE.png     write what the screen shows
 //   --pause / --resume  send the app to the background and back
@@ -49,6 +53,7 @@ static class Program
 				case "--data": HostConfig.DataRoot = Path.GetFullPath(value); break;
 				case "--servers": serverData = Path.GetFullPath(value); break;
 				case "--pick": HostConfig.PickedFile = Path.GetFullPath(value); break;
+				case "--gps": Gps.Present = true; break;
 				case "--view":
 					string uri = File.Exists(value) ? "file://" + Path.GetFullPath(value) : value;
 					intent = new Android.Content.Intent(Android.Content.Intent.ActionView, Android.Net.Uri.Parse(uri));
@@ -79,6 +84,8 @@ static class Program
 			return 3;
 		}
 		HostApp.Start(activityType, intent);
+		// The receivers' commands go to the device stand-in (stubs/Devices) on this machine.
+		_Settings(s => { s.StratuxAddress = "127.0.0.1"; s.SkyGuardTWXAddress = "127.0.0.1"; });
 
 		foreach (var (name, value) in steps)
 		{
@@ -93,6 +100,18 @@ static class Program
 					break;
 				case "--drag":
 					HostApp.Drag(n[0], n[1], n[2], n[3]);
+					break;
+				case "--hold":
+					HostApp.Hold(n[0], n[1], (int)n[2]);
+					break;
+				case "--hold2":
+					HostApp.TwoFingers(n[0], n[1], n[2], n[3], n[0], n[1], n[2], n[3], (int)n[4]);
+					break;
+				case "--pinch":
+					HostApp.TwoFingers(n[0], n[1], n[2], n[3], n[4], n[5], n[6], n[7], 400);
+					break;
+				case "--gps":
+					Gps.Fix(n[0], n[1], n[2], n[3], n[4]);
 					break;
 				case "--key":
 					Screen.Key(Enum.Parse<Android.Views.Keycode>(value, true));
@@ -118,10 +137,21 @@ static class Program
 		return 0;
 	}
 
+	/// <summary>Changes the user settings once the program has loaded them.</summary>
+	static void _Settings(Action<lorriRo.Application.Settings> change)
+	{
+		new Thread(() =>
+		{
+			while (lorriRo.CurrentState.Settings == null)
+				Thread.Sleep(20);
+			change(lorriRo.CurrentState.Settings);
+		}) { IsBackground = true }.Start();
+	}
+
 	static int _Usage(string message)
 	{
 		Console.Error.WriteLine(message);
-		Console.Error.WriteLine("usage: lorriRo.Host [--size WxH] [--data DIR] [--servers DIR] [--view URI] [--pick FILE] [--wait MS | --tap X,Y | --drag X,Y,X2,Y2 | --key Back|Menu | --shot FILE.png | --pause | --resume]...");
+		Console.Error.WriteLine("usage: lorriRo.Host [--size WxH] [--data DIR] [--servers DIR] [--view URI] [--pick FILE] [--wait MS | --tap X,Y | --drag X,Y,X2,Y2 | --hold X,Y,MS | --hold2 X1,Y1,X2,Y2,MS | --pinch X1,Y1,X2,Y2,X1b,Y1b,X2b,Y2b | --gps LAT,LON,ALTFT,TRACK,KT | --key Back|Menu | --shot FILE.png | --pause | --resume]...");
 		return 2;
 	}
 }

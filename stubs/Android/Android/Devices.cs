@@ -1,7 +1,8 @@
 // Stand-in for Android.Hardware, Android.Locations, Android.Bluetooth, Android.Media, Android.Net and
 // Android.Net.Wifi of Mono.Android: only the members the program calls. They answer as a device
-// with nothing attached: no orientation sensor, no location provider, a Bluetooth adapter with no
-// paired devices, no Wi-Fi connection, and no loudspeaker (sounds play silently for their length).
+// with nothing attached: no orientation sensor, no location provider (unless the host gives the
+// device a GPS receiver, AndroidHost.Gps), a Bluetooth adapter with no paired devices, no Wi-Fi
+// connection, and no loudspeaker (sounds play silently for their length).
 using Android.OS;
 
 namespace Android.Hardware
@@ -117,25 +118,28 @@ namespace Android.Locations
 		}
 	}
 
-	/// <summary>This device has no location provider: the lists are empty and nothing is reported.</summary>
+	/// <summary>The device's location providers: none, or "gps" when it has a GPS receiver
+	/// (AndroidHost.Gps), whose fixes go to the listeners that ask for updates.</summary>
 	public class LocationManager : Java.Lang.Object
 	{
 		public const string GpsProvider = "gps";
 		public const string NetworkProvider = "network";
 		public const string PassiveProvider = "passive";
 
-		public IList<string> GetProviders(bool enabledOnly) => new List<string>();
-		public string GetBestProvider(Criteria criteria, bool enabledOnly) => null;
-		public bool IsProviderEnabled(string provider) => false;
+		public IList<string> GetProviders(bool enabledOnly) => AndroidHost.Gps.Present ? new List<string> { GpsProvider } : new List<string>();
+		public string GetBestProvider(Criteria criteria, bool enabledOnly) => AndroidHost.Gps.Present ? GpsProvider : null;
+		public bool IsProviderEnabled(string provider) => AndroidHost.Gps.Present && provider == GpsProvider;
 
 		public void RequestLocationUpdates(string provider, long minTimeMs, float minDistanceM, ILocationListener listener)
 		{
 			if (provider == null)
 				throw new Java.Lang.IllegalArgumentException("invalid provider: null");
-			throw new Java.Lang.IllegalArgumentException("provider doesn't exist: " + provider);
+			if (!IsProviderEnabled(provider))
+				throw new Java.Lang.IllegalArgumentException("provider doesn't exist: " + provider);
+			AndroidHost.Gps.Add(listener);
 		}
 
-		public void RemoveUpdates(ILocationListener listener) { }
+		public void RemoveUpdates(ILocationListener listener) => AndroidHost.Gps.Remove(listener);
 		public bool AddNmeaListener(GpsStatus.INmeaListener listener) => false;
 		public void RemoveNmeaListener(GpsStatus.INmeaListener listener) { }
 		public bool AddGpsStatusListener(GpsStatus.IListener listener) => false;

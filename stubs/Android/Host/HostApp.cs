@@ -98,6 +98,35 @@ namespace AndroidHost
 			Screen.Touch(Android.Views.MotionEventActions.Up, new[] { x2 }, new[] { y2 });
 		}
 
+		/// <summary>A long press: a finger held still at (x, y) for ms milliseconds.</summary>
+		public static void Hold(float x, float y, int ms)
+		{
+			Screen.Touch(Android.Views.MotionEventActions.Down, new[] { x }, new[] { y });
+			Thread.Sleep(ms);
+			Screen.Touch(Android.Views.MotionEventActions.Up, new[] { x }, new[] { y });
+		}
+
+		/// <summary>Two fingers: the first goes down at (x1, y1), the second at (x2, y2); both move to
+		/// (x1b, y1b) and (x2b, y2b) in steps over ms milliseconds (a finger held still trembles by a
+		/// pixel, as a real one does); then the second lifts, then the first.</summary>
+		public static void TwoFingers(float x1, float y1, float x2, float y2, float x1b, float y1b, float x2b, float y2b, int ms)
+		{
+			Screen.Touch(Android.Views.MotionEventActions.Down, new[] { x1 }, new[] { y1 });
+			Thread.Sleep(16);
+			Screen.Touch(Android.Views.MotionEventActions.Pointer2Down, new[] { x1, x2 }, new[] { y1, y2 });
+			int steps = Math.Max(1, ms / 50);
+			for (int i = 1; i <= steps; i++)
+			{
+				Thread.Sleep(ms / steps);
+				float t = (float)i / steps, d = i % 2;
+				Screen.Touch(Android.Views.MotionEventActions.Move,
+					new[] { x1 + (x1b - x1) * t + d, x2 + (x2b - x2) * t - d }, new[] { y1 + (y1b - y1) * t, y2 + (y2b - y2) * t });
+			}
+			Screen.Touch(Android.Views.MotionEventActions.Pointer2Up, new[] { x1b, x2b }, new[] { y1b, y2b });
+			Thread.Sleep(16);
+			Screen.Touch(Android.Views.MotionEventActions.Up, new[] { x1b }, new[] { y1b });
+		}
+
 		/// <summary>A tap: down and up at one point, 80 ms apart.</summary>
 		public static void Tap(float x, float y)
 		{
