@@ -119,6 +119,48 @@ namespace lorriRo.Tests
             Assert.Same(report, TrafficReport.ExistingReports[0xA1B2C3]);
         }
 
+        // Job 29: what the receiver stand-in sends over UDP (stubs/Devices) is taken by the program's
+        // frame parser and decoders: the own ship's position, speed and geometric altitude, a
+        // traffic target, and a METAR of a FIS-B uplink.
+        [Fact]
+        public void ReceiverDatagramGivesOwnshipTrafficAndUplinkMetar()
+        {
+            ProgramState();
+            using var listener = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+            int port = ((System.Net.IPEndPoint)listener.Client.LocalEndPoint).Port;
+            var own = new Devices.Target { Address = 0xA12345, CallSign = "N22OWN", Latitude = 37.4611, Longitude = -122.115, AltitudeFeet = 3500, TrackDegrees = 90, SpeedKnots = 110 };
+            var other = new Devices.Target { Address = 0xA1B2C3, CallSign = "N123AB", Latitude = 37.48, Longitude = -122.08, AltitudeFeet = 4000, TrackDegrees = 270, SpeedKnots = 120 };
+            using (var receiver = new Devices.GdlReceiver(port))
+            {
+                receiver.Send(Devices.GdlReceiver.Heartbeat(DateTime.UtcNow), Devices.GdlReceiver.Report(10, own),
+                    Devices.GdlReceiver.GeometricAltitude(3500), Devices.GdlReceiver.Report(20, other));
+                receiver.Send(Devices.GdlReceiver.Uplinks(37.46, -122.11, DateTime.UtcNow, new[] { "METAR KPAO 131753Z 31008KT 10SM FEW030 18/08 A3002" }).ToArray());
+            }
+            var parser = new AdsbMessageParser();
+            for (int i = 0; i < 2; i++)
+            {
+                var from = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
+                byte[] datagram = listener.Receive(ref from);
+                parser.Consume(datagram, datagram.Length);
+            }
+            var messages = parser.Parse();
+            Assert.Equal(new byte[] { 0, 10, 11, 20, 7 }, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(messages, m => m[0])));
+
+            // The ownship report has the traffic report's layout (the program's ownship decoder
+            // also reads the altimeter state of the running program).
+            var ownship = TrafficReport.Deserialize(messages[1]);
+            Assert.Equal(110, ownship.HorizontalVelocityKnots);
+            Assert.Equal(90, ownship.Heading.Degrees360);
+            Assert.InRange(ownship.ReportedLocation.Latitude.Degrees - 37.4611, -0.0001, 0.0001);
+            OwnshipReport.DeserializeGA(messages[2]);
+            Assert.Equal(3500, OwnshipReport.Current.Altitude.Feet);
+            Assert.Equal("N123AB", TrafficReport.Deserialize(messages[3]).CallSign);
+
+            var frame = Assert.Single(UplinkReport.Deserialize(messages[4], out _).DataFrames);
+            Assert.Equal(ProductId.Dlac, InfoFrame.GetProductId(frame));
+            Assert.Equal("METAR KPAO 131753Z 31008KT 10SM FEW030 18/08 A3002", lorriRo.Adsb.Dlac.Decode(frame, 6, frame.Length - 6));
+        }
+
         // Traffic alerts: the severity of a report by its distance from the own ship.
 
         [Fact]
