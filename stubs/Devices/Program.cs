@@ -1,5 +1,5 @@
 // Console entry of the receiver stand-in, for the README example:
-//   Devices <port> <targets file> [<weather file>] [--skyguard]
+//   Devices <port> <targets file> [<weather file>] [--skyguard[=SQUAWK]]
 // The targets file has one target a line: address(hex) callsign lat lon altitudeFt track speedKt
 // verticalFpm; the first line is the own ship, which may add roll pitch heading (degrees) for the
 // AHRS. The weather file has one text product a line ("METAR KPAO 131753Z ...", "TAF KPAO ...").
@@ -10,7 +10,7 @@
 //   POST to /cageAHRS levels the AHRS at the attitude it has then (later attitudes are sent
 //   relative to it);
 // - with --skyguard, as a SkyGuardTWX transceiver: its status (tail number and transponder code of
-//   the own ship line, squawk 1200 at first) and, on UDP 127.0.0.1:2000, the update messages the
+//   the own ship line, the squawk it was last set to: 1200, or the one given) and, on UDP 127.0.0.1:2000, the update messages the
 //   program sends: a checked one sets tail number, code, squawk and transmitter, an IDENT is
 //   written out, and it is acknowledged (0x9A).
 using System;
@@ -36,10 +36,13 @@ namespace Devices
 		public static int Main(string[] args)
 		{
 			var files = args.Where(a => !a.StartsWith("--")).ToList();
-			bool skyGuard = args.Contains("--skyguard");
+			string skyGuardArg = args.FirstOrDefault(a => a.StartsWith("--skyguard"));
+			bool skyGuard = skyGuardArg != null;
+			if (skyGuardArg != null && skyGuardArg.StartsWith("--skyguard="))
+				s_squawk = skyGuardArg.Substring("--skyguard=".Length);
 			if (files.Count < 2)
 			{
-				Console.Error.WriteLine("usage: Devices <port> <targets file> [<weather file>] [--skyguard]");
+				Console.Error.WriteLine("usage: Devices <port> <targets file> [<weather file>] [--skyguard[=SQUAWK]]");
 				return 2;
 			}
 			string targetsFile = files[1], weatherFile = files.Count > 2 ? files[2] : null;
