@@ -1,4 +1,5 @@
 using lorriRo.Alerting;
+using SkiaSharp;
 using Xunit;
 
 namespace lorriRo.Tests
@@ -48,6 +49,55 @@ namespace lorriRo.Tests
                 Assert.True(phase.AirTraffic.Critical.Distance.InNauticalMiles < phase.AirTraffic.Warning.Distance.InNauticalMiles);
             }
             Assert.Equal(1000, store.Cruise.AirTraffic.Warning.Clearance.Feet);
+        }
+    
+        // From the start as stubs/Host runs it: the next start shows What's New from the release
+        // notes, and Map Mode > Instrmnts draws the panel the shipped layout places, with every
+        // image, setting and font it loads found in the assets.
+        [Fact]
+        public void FromTheStartWhatsNewOpensAndInstrmntsDrawsThePanel()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            string config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name;
+            string host = Path.Combine(root, "stubs", "Host", "bin", config, "net10.0", "lorriRo.Host.dll");
+            string work = Directory.CreateTempSubdirectory("lorriRo-assets-").FullName;
+            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            try
+            {
+                string log = StartTests.Start(host, work, new[] { "--wait", "9000" });
+                // Back closes the start's dialogs, What's New and the location prompt; then Map
+                // Mode (the second map button) and its Instrmnts choice.
+                var steps = new List<string> { "--wait", "4000" };
+                for (int i = 0; i < 20; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                steps.AddRange(new[] { "--tap", "94,740", "--wait", "2500", "--tap", "90,140", "--wait", "3000", "--shot", "panel.png" });
+                log += StartTests.Start(host, work, steps.ToArray());
+
+                Assert.Contains("FORM SHOWN!: Form[WhatsNewForm", log);
+                Assert.Contains("DefaultSettings/instSettingsPanel.xml", log);
+                Assert.DoesNotContain("Missing Font", log);
+                Assert.DoesNotContain("AlertStore._LoadBaselineStore() - failed", log);
+                var missing = log.Split('\n').Where(l => l.Contains("not found") && (l.Contains("Resources/") || l.Contains("DefaultSettings/")));
+                Assert.Empty(missing);
+
+                // The panel's gauges (faces and rims) fill much of the top half of the black
+                // panel screen.
+                using var panel = SKBitmap.Decode(Path.Combine(work, "panel.png"));
+                int drawn = 0, all = 0;
+                for (int y = 0; y < 400; y += 4)
+                    for (int x = 260; x < 900; x += 4, all++)
+                    {
+                        var c = panel.GetPixel(x, y);
+                        if (Math.Max(c.Red, Math.Max(c.Green, c.Blue)) > 16) drawn++;
+                    }
+                Assert.True(drawn > all / 3, $"panel drawn at {drawn} of {all} points");
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
         }
     }
 }

@@ -81,7 +81,7 @@ namespace lorriRo.Tests
 
         /// <summary>Runs stubs/Host in work (device storage "device") with the steps; the log of this start.
         /// endsItself: the program ends its process before the steps run out.</summary>
-        static string Start(string host, string work, string[] steps, bool endsItself = false)
+        internal static string Start(string host, string work, string[] steps, bool endsItself = false)
         {
             var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardError = true, RedirectStandardOutput = true };
             foreach (var a in new[] { host, "--data", "device", "--servers", "servers" }.Concat(steps))
