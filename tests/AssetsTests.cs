@@ -1,3 +1,4 @@
+using System.Reflection;
 using lorriRo.Alerting;
 using SkiaSharp;
 using Xunit;
@@ -8,24 +9,44 @@ namespace lorriRo.Tests
     // beside the tests by the build), read through the program's own readers.
     public class AssetsTests
     {
-        static AssetsTests()
-        {
-            Constants.AssetsDir ??= Path.Combine(AppContext.BaseDirectory, "Assets") + "/";
-        }
+        static readonly string Assets = Path.Combine(AppContext.BaseDirectory, "Assets") + "/";
 
         [Fact]
         public void MagneticVariationAtPaloAltoComesFromTheIgrfModel()
         {
             // Without IGRF13.COF the variation is 0 everywhere; at Palo Alto it is about 13° E.
-            Angle variation = Utilities.Geo.Variation(Coordinate.FromDegrees(37.461, -122.115));
+            // The model file Geo keeps and the place it caches are put back afterwards, so tests
+            // written for a process without the assets keep their zero variation.
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            var file = typeof(Utilities.Geo).GetField("IGRF_Filename", flags);
+            var cache = (Dictionary<string, double>)typeof(Utilities.Geo).GetField("variationCache", flags).GetValue(null);
+            object fileWas = file.GetValue(null);
+            var keysWere = cache.Keys.ToHashSet();
+            file.SetValue(null, Assets + "IGRF13.COF");
+            try
+            {
+                Angle variation = Utilities.Geo.Variation(Coordinate.FromDegrees(37.461, -122.115));
 
-            Assert.InRange(variation.Degrees, 12.5, 14.0);
+                Assert.InRange(variation.Degrees, 12.5, 14.0);
+            }
+            finally
+            {
+                file.SetValue(null, fileWas);
+                foreach (var key in cache.Keys.Except(keysWere).ToList())
+                    cache.Remove(key);
+            }
         }
 
         [Fact]
         public void TypeSearchFindsTheC172WithWhatAProfileTakes()
         {
-            var found = FlightPlan.AircraftType.FindMatches("C172", out bool tooMany);
+            // The reader takes its file from the assets folder when its class first loads.
+            string assetsWere = Constants.AssetsDir;
+            Constants.AssetsDir = Assets;
+            List<FlightPlan.AircraftType.Info> found;
+            bool tooMany;
+            try { found = FlightPlan.AircraftType.FindMatches("C172", out tooMany); }
+            finally { Constants.AssetsDir = assetsWere; }
 
             var c172 = Assert.Single(found, i => i.ICAOCode == "C172");
             Assert.False(tooMany);
@@ -40,7 +61,7 @@ namespace lorriRo.Tests
         {
             // Traffic alerts are made only where a phase has traffic settings; EnsureComplete
             // never creates them.
-            AlertSettingsStore store = AlertSettingsStore.Load(Constants.AssetsDir + "DefaultSettings/CollisionAlerts-Moderate.xml");
+            AlertSettingsStore store = AlertSettingsStore.Load(Assets + "DefaultSettings/CollisionAlerts-Moderate.xml");
 
             Assert.NotNull(store);
             foreach (var phase in new[] { store.Cruise, store.Takeoff_Low, store.Takeoff_Aligned, store.Takeoff_High, store.Landing_Low, store.Landing_Aligned, store.Landing_High })
