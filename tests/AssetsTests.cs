@@ -1,0 +1,124 @@
+using System.Reflection;
+using lorriRo.Alerting;
+using SkiaSharp;
+using Xunit;
+
+namespace lorriRo.Tests
+{
+    // The data and settings files the program reads from its assets (001_lorriRo/Assets, copied
+    // beside the tests by the build), read through the program's own readers.
+    public class AssetsTests
+    {
+        static readonly string Assets = Path.Combine(AppContext.BaseDirectory, "Assets") + "/";
+
+        [Fact]
+        public void MagneticVariationAtPaloAltoComesFromTheIgrfModel()
+        {
+            // Without IGRF13.COF the variation is 0 everywhere; at Palo Alto it is about 13° E.
+            // The model file Geo keeps and the place it caches are put back afterwards, so tests
+            // written for a process without the assets keep their zero variation.
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            var file = typeof(Utilities.Geo).GetField("IGRF_Filename", flags);
+            var cache = (Dictionary<string, double>)typeof(Utilities.Geo).GetField("variationCache", flags).GetValue(null);
+            object fileWas = file.GetValue(null);
+            var keysWere = cache.Keys.ToHashSet();
+            file.SetValue(null, Assets + "IGRF13.COF");
+            try
+            {
+                Angle variation = Utilities.Geo.Variation(Coordinate.FromDegrees(37.461, -122.115));
+
+                Assert.InRange(variation.Degrees, 12.5, 14.0);
+            }
+            finally
+            {
+                file.SetValue(null, fileWas);
+                foreach (var key in cache.Keys.Except(keysWere).ToList())
+                    cache.Remove(key);
+            }
+        }
+
+        [Fact]
+        public void TypeSearchFindsTheC172WithWhatAProfileTakes()
+        {
+            // The reader takes its file from the assets folder when its class first loads.
+            string assetsWere = Constants.AssetsDir;
+            Constants.AssetsDir = Assets;
+            List<FlightPlan.AircraftType.Info> found;
+            bool tooMany;
+            try { found = FlightPlan.AircraftType.FindMatches("C172", out tooMany); }
+            finally { Constants.AssetsDir = assetsWere; }
+
+            var c172 = Assert.Single(found, i => i.ICAOCode == "C172");
+            Assert.False(tooMany);
+            Assert.Equal("Cessna", c172.Manufacturer);
+            Assert.Equal(122, c172.OptimumSpeedKt);
+            Assert.Equal(53, c172.FuelCapacity);
+            Assert.Equal(640, c172.MaxRangeNm);
+        }
+
+        [Fact]
+        public void CollisionBaselineHoldsTrafficLimitsForEveryPhase()
+        {
+            // Traffic alerts are made only where a phase has traffic settings; EnsureComplete
+            // never creates them.
+            AlertSettingsStore store = AlertSettingsStore.Load(Assets + "DefaultSettings/CollisionAlerts-Moderate.xml");
+
+            Assert.NotNull(store);
+            foreach (var phase in new[] { store.Cruise, store.Takeoff_Low, store.Takeoff_Aligned, store.Takeoff_High, store.Landing_Low, store.Landing_Aligned, store.Landing_High })
+            {
+                Assert.NotNull(phase.AirTraffic);
+                Assert.True(phase.AirTraffic.Critical.Distance.InNauticalMiles < phase.AirTraffic.Warning.Distance.InNauticalMiles);
+            }
+            Assert.Equal(1000, store.Cruise.AirTraffic.Warning.Clearance.Feet);
+        }
+    
+        // From the start as stubs/Host runs it: the next start shows What's New from the release
+        // notes, and Map Mode > Instrmnts draws the panel the shipped layout places, with every
+        // image, setting and font it loads found in the assets.
+        [Fact]
+        public void FromTheStartWhatsNewOpensAndInstrmntsDrawsThePanel()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            string config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name;
+            string host = Path.Combine(root, "stubs", "Host", "bin", config, "net10.0", "lorriRo.Host.dll");
+            string work = Directory.CreateTempSubdirectory("lorriRo-assets-").FullName;
+            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            try
+            {
+                string log = StartTests.Start(host, work, new[] { "--wait", "9000" });
+                // Back closes the start's dialogs, What's New and the location prompt; then Map
+                // Mode (the second map button) and its Instrmnts choice.
+                var steps = new List<string> { "--wait", "4000" };
+                for (int i = 0; i < 20; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                steps.AddRange(new[] { "--tap", "94,740", "--wait", "2500", "--tap", "90,140", "--wait", "3000", "--shot", "panel.png" });
+                log += StartTests.Start(host, work, steps.ToArray());
+
+                Assert.Contains("FORM SHOWN!: Form[WhatsNewForm", log);
+                Assert.Contains("DefaultSettings/instSettingsPanel.xml", log);
+                Assert.DoesNotContain("Missing Font", log);
+                Assert.DoesNotContain("AlertStore._LoadBaselineStore() - failed", log);
+                var missing = log.Split('\n').Where(l => l.Contains("not found") && (l.Contains("Resources/") || l.Contains("DefaultSettings/")));
+                Assert.Empty(missing);
+
+                // The panel's gauges (faces and rims) fill much of the top half of the black
+                // panel screen.
+                using var panel = SKBitmap.Decode(Path.Combine(work, "panel.png"));
+                int drawn = 0, all = 0;
+                for (int y = 0; y < 400; y += 4)
+                    for (int x = 260; x < 900; x += 4, all++)
+                    {
+                        var c = panel.GetPixel(x, y);
+                        if (Math.Max(c.Red, Math.Max(c.Green, c.Blue)) > 16) drawn++;
+                    }
+                Assert.True(drawn > all / 3, $"panel drawn at {drawn} of {all} points");
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
+    }
+}
