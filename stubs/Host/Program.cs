@@ -79,6 +79,8 @@ static class Program
 			return 3;
 		}
 		HostApp.Start(activityType, intent);
+		// The METAR feed and the radar images (user settings, set once the started program has loaded them) come from the stand-in too.
+		new Thread(() => { while (lorriRo.CurrentState.Settings == null) Thread.Sleep(20); lorriRo.CurrentState.Settings.MetarFeedUrl = "http://127.0.0.1:" + servers.Port + "/metars"; lorriRo.CurrentState.Settings.RadarImagesUrl = servers.DataBaseUrl + "wx/wxdata/Radar/"; }) { IsBackground = true }.Start();
 
 		foreach (var (name, value) in steps)
 		{

@@ -8,6 +8,7 @@
 //   /desktopmodules/...       the licence server: refuses every request (LicenceServer).
 //   /filing/<Command>         the flight-filing service (FilingService).
 //   /planner/<Method>         the outside flight-planning service (PlannerService).
+//   /metars                   the METAR feed (MetarFeed): the folder's wx/metars.txt.
 // The program is pointed here by its settings: serverOptions.txt (data server) and
 // WebUpdateConstants.txt (SECURE_PROTOCOL=http://, SITE_BASEURL=127.0.0.1:<port>,
 // FilingServiceUrl=http://127.0.0.1:<port>/filing/, PlannerServiceUrl, AccessTestUrl,
@@ -95,7 +96,9 @@ namespace Servers
 					using (var reader = new StreamReader(ctx.Request.InputStream, ctx.Request.ContentEncoding))
 						body = reader.ReadToEnd();
 
-				if (path.StartsWith("/data/", StringComparison.Ordinal))
+				if (path == "/metars")
+					_Reply(ctx, 200, "application/json", MetarFeed.Answer(DataFolder));
+				else if (path.StartsWith("/data/", StringComparison.Ordinal))
 					_ServeFile(ctx, path.Substring("/data/".Length));
 				else if (path.StartsWith("/desktopmodules/", StringComparison.OrdinalIgnoreCase))
 					_Reply(ctx, 200, "application/json", Licence.Answer(path, body));

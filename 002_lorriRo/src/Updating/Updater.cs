@@ -195,10 +195,10 @@ namespace lorriRo.Updating
 			// succeeds.
 			if(success)
 			{
-			    _GetWxVersion("fbo/fboversion.txt", ref s_FboVer);
+			    _GetWxVersion("fboinfo/fboinfoversion.txt", ref s_FboVer);
                 UpdateWxZipFileFromInternet("fboinfo", ref s_FboVer);
 
-			    _GetWxVersion("airportnotams/airportnotamversion.txt", ref s_NotamsVer);
+			    _GetWxVersion("airportnotams/airportnotamsversion.txt", ref s_NotamsVer);
                 UpdateWxZipFileFromInternet("airportnotams", ref s_NotamsVer);
 			}
 
