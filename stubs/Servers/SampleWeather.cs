@@ -269,10 +269,12 @@ namespace Servers
 			Directory.CreateDirectory(serverDir);
 			Directory.CreateDirectory(dir);
 			// One region 36N-39N, 124W-121W, a cell every quarter degree; forecasts every 3 hours
-			// for a day; winds from the west, stronger with height.
+			// for a day: a northerly at 3000 ft, a southerly at 6000 ft, westerlies above, stronger
+			// with height.
 			int[] hours = { 0, 3, 6, 9, 12, 15, 18, 21, 24 };
 			int[] levels = { 3000, 6000, 9000, 12000, 18000, 24000 };
-			int[] knots = { 8, 15, 30, 45, 60, 75 };
+			int[] from = { 350, 190, 250, 260, 270, 270 };
+			int[] knots = { 25, 35, 45, 55, 65, 75 };
 			var res = Coordinate1.FromDegrees(0.25);
 			const short n = 13;
 			using (var w = new BinaryWriter(File.Create(dir + "Conus_36N124W3X3.WindDB")))
@@ -289,7 +291,7 @@ namespace Servers
 					for (int a = 0; a < levels.Length; a++)
 						for (int cell = 0; cell < n * n; cell++)
 						{
-							w.Write((byte)Math.Round((270 + h) * 256.0 / 360.0));       // from the west, veering a degree an hour
+							w.Write((byte)Math.Round((from[a] + h) % 360 * 256.0 / 360.0));    // veering a degree an hour
 							w.Write((byte)knots[a]);
 						}
 			}

@@ -1,0 +1,66 @@
+using System.Diagnostics;
+using Xunit;
+
+namespace lorriRo.Tests
+{
+    // Job 19/20/9: the weather the data server serves (Servers --sample: weather.zip, fboinfo.zip,
+    // airportnotams.zip with their version files, the winds-aloft index and package, a radar frame),
+    // fetched by the program's own weather update from the start as stubs/Host runs it.
+    public class WeatherTests
+    {
+        [Fact]
+        public void StartDownloadsAndDeploysTheServedWeatherOnceAndLoadsWindsAndRadar()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            string config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name;
+            string host = Path.Combine(root, "stubs", "Host", "bin", config, "net10.0", "lorriRo.Host.dll");
+            string work = Directory.CreateTempSubdirectory("lorriRo-wx-").FullName;
+            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            try
+            {
+                // The first start copies the seed databases and runs the first weather update.
+                string first = Start(host, work, "--wait", "12000");
+                foreach (string type in new[] { "weather", "fboinfo", "airportnotams" })
+                    Assert.Contains("Deploying Zip folder: " + Path.Combine(work, "device") + "/files/.local/share/iFly/Data/wxdata/" + type + "/", first);
+                Assert.Contains("DataFile.Enable(): 3 Hdrs (" + Path.Combine(work, "device") + "/files/.local/share/iFly/Data/wxdata/weather/Metars.DB)", first);
+                Assert.Contains("Winds.InitFromFiles() - completed: 1", first);
+
+                // The next start finds every package's local version equal to the server's and
+                // downloads none again; once Back has closed the start's dialogs the map renders,
+                // and the radar frame is fetched.
+                var steps = new List<string> { "--wait", "4000" };
+                for (int i = 0; i < 12; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                steps.AddRange(new[] { "--wait", "20000" });
+                string next = Start(host, work, steps.ToArray());
+                Assert.Contains("PerformWeatherUpdate() - started.", next);
+                Assert.DoesNotContain("Unzipping to folder", next);
+                Assert.Contains("Nexrad Update Complete [1]", next);
+                Assert.Single(Directory.GetFiles(Path.Combine(work, "device/files/.local/share/iFly/Data/wxdata/Radar/Conus"), "Conus_*.pix"));
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
+
+        /// <summary>Runs stubs/Host in work (device storage "device", servers "servers"); the log of this start.</summary>
+        static string Start(string host, string work, params string[] steps)
+        {
+            var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardError = true, RedirectStandardOutput = true };
+            foreach (var a in new[] { host, "--data", "device", "--servers", "servers" }.Concat(steps))
+                psi.ArgumentList.Add(a);
+            string logs = Path.Combine(work, "device");
+            var before = Directory.Exists(logs) ? Directory.GetFiles(logs, "log_*.txt", SearchOption.AllDirectories) : new string[0];
+            using var p = Process.Start(psi);
+            p.OutputDataReceived += (s, e) => { };
+            p.BeginOutputReadLine();
+            string err = p.StandardError.ReadToEnd();
+            Assert.True(p.WaitForExit(120000), "the start did not end");
+            Assert.True(p.ExitCode == 0, err);
+            return string.Join("\n", Directory.GetFiles(logs, "log_*.txt", SearchOption.AllDirectories).Except(before).Select(File.ReadAllText));
+        }
+    }
+}
