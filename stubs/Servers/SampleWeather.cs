@@ -4,7 +4,7 @@
 // weather folder (wx/) where the program's weather update (Updating/Updater.cs) and its layers
 // fetch them through Get.aspx:
 //   wx/WxData/{weather|fboinfo|airportnotams}version.txt   the versions the updater compares
-//   wx/wxdata/weather.zip         Metars.DB, TAF.DB and weatherversion.txt  -> wxdata/weather/
+//   wx/wxdata/weather.zip         Metars.DB, TAF.DB, winds.str and weatherversion.txt  -> wxdata/weather/
 //   wx/wxdata/fboinfo.zip         FBO.DB, FuelPrices.DB, FuelPrices_{100LL|JetA}_<level>.STR, fboinfoversion.txt
 //   wx/wxdata/airportnotams.zip   AirportNotams.DB and airportnotamsversion.txt
 //   wx/wxdata/Winds/index.txt     the winds-aloft index, and Conus.zip with one region file (*.WindDB)
@@ -144,6 +144,17 @@ namespace Servers
 				(Airport.DataFile, Airport.DataFilePath) = airports;
 				Directory.Delete(stations, true);
 			}
+			// The winds-aloft forecasts of two stations, as the forecast text gives them (3000 ft up to 39000 ft).
+			var windsParser = new Weather.WindsAloft.Parser();
+			var winds = new List<Weather.WindsAloft>();
+			foreach (var (text, lat, lon) in new[] { ("SFO 3525 1935+12 2545+06 2655-01 2765-14 2775-26 277941 278052 278761", 37.619, -122.375),
+				("SJC 3420 2030+13 2440+07 2650-01 2760-14 2770-26 277541 278052 278561", 37.363, -121.929) })
+			{
+				var w = windsParser.ParseFromWeb(text, Time.UtcNow);
+				w.Location = Coordinate.FromDegrees(lat, lon);
+				winds.Add(w);
+			}
+			_WriteOneSectorTree(dir + "winds.str", new Weather.WindsAloft.SectorSerializer(), winds);
 			File.WriteAllText(dir + "weatherversion.txt", version + "\n");
 			return dir;
 		}
@@ -225,7 +236,7 @@ namespace Servers
 					shown[i] = p;
 				}
 				foreach (FBO.MapData.DetailLevel level in Enum.GetValues(typeof(FBO.MapData.DetailLevel)))
-					_WriteOneSectorTree(dir + "FuelPrices_" + fuel + "_" + level + ".STR", shown);
+					_WriteOneSectorTree(dir + "FuelPrices_" + fuel + "_" + level + ".STR", new FBO.MapData.DisplayedPriceSerializer(), shown);
 			}
 			File.WriteAllText(dir + "fboinfoversion.txt", version + "\n");
 			return dir;
@@ -236,9 +247,9 @@ namespace Servers
 		/// the serializer's format, the bounding area, the settings, where the header table starts,
 		/// the top sector (no sub-sectors, the items, no large items), then the header table.
 		/// </summary>
-		private static void _WriteOneSectorTree(string path, List<FBO.DisplayedPrice> items)
+		private static void _WriteOneSectorTree<T>(string path, ISerializer<T> serializer, List<T> items)
+			where T : IHasBoundingRegion, IHasByteSize, IDisposable, IIsDisposed
 		{
-			var serializer = new FBO.MapData.DisplayedPriceSerializer();
 			using var w = new BinaryWriter(File.Create(path));
 			w.Write(serializer.SerializationFormat);
 			new GeoRectangle(GeoRectangle.FullBoundingArea.MinCoordinate, Coordinate.FromDegrees(40.0, -120.0)).Serialize(w);   // sectors start at the settings' minimum corner
@@ -255,7 +266,7 @@ namespace Servers
 			}
 			w.Write((ushort)0);                            // no large items
 			uint headers = (uint)w.BaseStream.Position;
-			w.Write(1); new Sector<FBO.DisplayedPrice>.HeaderRecord(0, top).Serialize(w);
+			w.Write(1); new Sector<T>.HeaderRecord(0, top).Serialize(w);
 			w.BaseStream.Position = pointer;
 			w.Write(headers);
 		}
@@ -313,7 +324,7 @@ namespace Servers
 			const int width = 400, height = 300;
 			double minLat = 36.0, maxLat = 39.0, minLon = -124.0, maxLon = -120.0;
 			int cx = (int)((-121.95 - minLon) / (maxLon - minLon) * width), cy = (int)((maxLat - 37.30) / (maxLat - minLat) * height);
-			int[] palette = { 0, _Bgra(0x00, 0xC0, 0x00), _Bgra(0xFF, 0xE0, 0x00), _Bgra(0xE0, 0x00, 0x00) };
+			int[] palette = { 0, _Palette(0x00, 0xC0, 0x00), _Palette(0xFF, 0xE0, 0x00), _Palette(0xE0, 0x00, 0x00) };
 			var buffer = new List<byte>();
 			int runIndex = -1, runLength = 0;
 			for (int y = 0; y < height; y++)
@@ -346,7 +357,7 @@ namespace Servers
 		}
 
 		/// <summary>A palette entry as BinImage reads it (its low byte the red, then green, blue, alpha).</summary>
-		private static int _Bgra(int red, int green, int blue)
+		private static int _Palette(int red, int green, int blue)
 		{
 			return red | (green << 8) | (blue << 16) | unchecked((int)0xFF000000);
 		}
