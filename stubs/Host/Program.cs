@@ -84,8 +84,13 @@ static class Program
 			return 3;
 		}
 		HostApp.Start(activityType, intent);
-		// The receivers' commands go to the device stand-in (stubs/Devices) on this machine.
-		_Settings(s => { s.StratuxAddress = "127.0.0.1"; s.SkyGuardTWXAddress = "127.0.0.1"; });
+		// The receivers' commands go to the device stand-in (stubs/Devices) on this machine; the METAR
+		// feed and the radar images come from the server stand-in.
+		_Settings(s =>
+		{
+			s.StratuxAddress = "127.0.0.1"; s.SkyGuardTWXAddress = "127.0.0.1";
+			s.MetarFeedUrl = "http://127.0.0.1:" + servers.Port + "/metars"; s.RadarImagesUrl = servers.DataBaseUrl + "wx/wxdata/Radar/";
+		});
 
 		foreach (var (name, value) in steps)
 		{
