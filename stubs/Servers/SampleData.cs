@@ -4,7 +4,9 @@
 //   Main/latest.txt                 the release sub-folder, then the data server ({this}: this server)
 //   WxData/latest.txt               the same for weather (wx/; the program waits for it on first start)
 //   rel/_manifest/Manifest.bin      the manifest (also ifrManifest.bin): one mandatory group "data"
-//   rel/data/*.DB                   a few airports (runways, frequencies), navaids and fixes
+//   rel/data/*.DB                   a few airports (runways, frequencies; also as the hi-rez airports), navaids and fixes
+//   rel/data, staticdata, meta      the geographic data of the airports' area (SampleGeography.cs); the seed
+//                                   001_lorriRo/Assets/Resources/Required is a copy of these three folders
 // The console writes it with: Servers --sample <folder>.
 using System;
 using System.Collections.Generic;
@@ -41,6 +43,10 @@ namespace Servers
 			files.Add(_WriteAirports(Path.Combine(dataDir, "Airports4H.DB")));
 			files.Add(_WriteNavaids(Path.Combine(dataDir, "Navaids2.DB")));
 			files.Add(_WriteFixes(Path.Combine(dataDir, "Fixes2.DB")));
+			files.Add(_WriteAirports(Path.Combine(dataDir, "AirportsHiRez.DB")));
+			// The data's version (one 28-day cycle, long expired), then the geographic data (SampleGeography).
+			new Manifest.VersionData { DataVersion = new String5("1"), ActivationDate = new CoarseDate(2026, 1, 22), ExpirationDate = new CoarseDate(2026, 2, 19) }.SerializeToText(dataDir + "/");
+			files.AddRange(SampleGeography.Write(Path.Combine(folder, ReleaseFolder), Manifest.VersionData.DeserializeFromText(dataDir + "/")));
 
 			string manifestDir = Path.Combine(folder, ReleaseFolder, "_manifest");
 			Directory.CreateDirectory(manifestDir);

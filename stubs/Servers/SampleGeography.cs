@@ -1,0 +1,250 @@
+// The sample's geographic data for the area of its three airports (PAO, SQL, HWD), in the program's
+// formats: with its own writers where it has them (shapes, navaid stubs, elevation sectors, version
+// data), else in the layout its readers read (sector trees, elevation files, the state table, the
+// reporting stations):
+//   data/Navaids.STR                       the navaid layer's stubs of the sample's navaids
+//   data/Shapes/AirspaceB|C|D.str          airspace shapes: one class D around SQL (B and C empty)
+//   data/WeatherReportingStations.bin      PAO, SQL, HWD (3- and 4-letter codes)
+//   data/AirportsHiRez.DB                  the hi-rez airports (the sample's airports)
+//   data/_version.bin, staticdata/_version.bin   the data's dates (as _version.txt has them)
+//   staticdata/Elevations/ElevationMap2-U0..6.bin   one region a level around the airports: flat
+//                                          ground with one ridge between PAO and HWD
+//   staticdata/Hydro/Hydro2_L0..5.str      the water layer's trees (no water)
+//   meta/resources/StatesConfig.bin        the state table (California); the seed copies meta/ to _meta/
+// The seed (001_lorriRo/Assets/Resources/Required) is a copy of rel/data, rel/staticdata and rel/meta.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using lorriRo;
+using lorriRo.Data;
+using lorriRo.Elevations;
+
+namespace Servers
+{
+	public static class SampleGeography
+	{
+		/// <summary>The ridge: 6000 ft high, east-west between PAO (south) and HWD (north); the ground elsewhere at sea level.</summary>
+		public const short Ground = 0, Ridge = 6000;
+		public const double RidgeSouth = 37.54, RidgeNorth = 37.58, RidgeWest = -122.20, RidgeEast = -122.04;
+		/// <summary>The centre of the elevation files' area.</summary>
+		public const double CentreLat = 37.56, CentreLon = -122.12;
+
+		public static short Height(double lat, double lon) => lat >= RidgeSouth && lat < RidgeNorth && lon >= RidgeWest && lon < RidgeEast ? Ridge : Ground;
+
+		/// <summary>Writes the data files under rel/ (data/, staticdata/, meta/); the data folder's files the manifest lists.</summary>
+		public static List<string> Write(string releaseFolder, Manifest.VersionData version)
+		{
+			string data = Path.Combine(releaseFolder, "data"), statics = Path.Combine(releaseFolder, "staticdata");
+			Directory.CreateDirectory(Path.Combine(data, "Shapes"));
+			var files = new List<string>
+			{
+				_WriteNavaidStubs(Path.Combine(data, "Navaids.STR")),
+				_WriteReportingStations(Path.Combine(data, "WeatherReportingStations.bin")),
+			};
+			_WriteAirspaces(Path.Combine(data, "Shapes") + "/");
+			WriteElevations(Path.Combine(statics, "Elevations") + "/");
+			Directory.CreateDirectory(Path.Combine(statics, "Hydro"));
+			for (int level = 0; level < 6; level++)
+				WriteTree(Path.Combine(statics, "Hydro", "Hydro2_L" + level + ".str"), GeoShape.Database.GetCurrentSerializationFormat(GeoShape.Hydro.GetConstructorMethod()),
+					new GeoShape.Database.GeoShapeSerializer(2, GeoShape.Hydro.GetConstructorMethod(), false), new List<GeoShape>());
+			version.SerializeToPath(data + "/");
+			version.SerializeToPath(statics + "/");
+			File.WriteAllText(Path.Combine(statics, "_version.txt"), File.ReadAllText(Path.Combine(data, "_version.txt")));
+			_WriteStateTable(Path.Combine(releaseFolder, "meta", "resources") + "/");
+			return files;
+		}
+
+		#region Sector trees (read by SectorTree.Enable/PrepareForUse and Sector.Deserialize)
+
+		/// <summary>
+		/// A sector tree of one top sector holding every item as its local content (each in all 16 sub-sectors, so any
+		/// search that meets the item's box finds it): format, bounds (from the settings' minimum corner, where sectors
+		/// start, to 40N 120W: the tree squares them to 136.5 degrees, over North America), settings, the header table's
+		/// position, the top sector, the header table (one header: the top sector's).
+		/// </summary>
+		public static string WriteTree<T>(string path, ushort format, ISerializer<T> serializer, List<T> items) where T : IHasBoundingRegion, IHasByteSize, IDisposable, IIsDisposed
+		{
+			using var w = new BinaryWriter(File.Create(path));
+			w.Write(format);
+			new GeoRectangle(GeoRectangle.FullBoundingArea.MinCoordinate, Coordinate.FromDegrees(40.0, -120.0)).Serialize(w);
+			SectorTreeSettings.DefaultSingleResolution.Serialize(w);
+			long pointer = w.BaseStream.Position;
+			w.Write(0u);
+			uint top = (uint)w.BaseStream.Position;
+			w.Write((ushort)0); w.Write(0u);                      // no sub-sectors
+			w.Write((ushort)items.Count);
+			foreach (T item in items)
+			{
+				w.Write((ushort)0xFFFF); w.Write((ushort)0);       // in every sub-sector, not a duplicate
+				serializer.Serialize(item, w);
+			}
+			w.Write((ushort)0);                                  // no large items
+			uint headers = (uint)w.BaseStream.Position;
+			w.Write(1); new Sector<T>.HeaderRecord(0, top).Serialize(w);
+			w.BaseStream.Position = pointer;
+			w.Write(headers);
+			return path;
+		}
+
+		private static string _WriteNavaidStubs(string path)
+		{
+			var stubs = new List<NavDB.NavaidStub>
+			{
+				new NavDB.NavaidStub { ID = "SFO", TypeCode = NavaidType.VORTAC, Location = Coordinate.FromDegrees(37.619, -122.374) },
+				new NavDB.NavaidStub { ID = "OSI", TypeCode = NavaidType.VORTAC, Location = Coordinate.FromDegrees(37.392, -122.281) },
+				new NavDB.NavaidStub { ID = "OAK", TypeCode = NavaidType.VORTAC, Location = Coordinate.FromDegrees(37.726, -122.224) },
+			};
+			return WriteTree(path, 1, new NavDB.NavaidStub.SectorSerializer(), stubs);
+		}
+
+		/// <summary>Class D around SQL (a 4 NM circle, surface to 1500 ft MSL), crossed by a PAO-SQL route; no class B or C.</summary>
+		private static void _WriteAirspaces(string folder)
+		{
+			var sql = Coordinate.FromDegrees(37.5119, -122.2495);
+			var points = new Coordinate[37];
+			for (int i = 0; i <= 36; i++)
+				points[i] = Utilities.Geo.FindCoordinateAtDistanceAndBearing(sql, Distance.FromNauticalMiles(4), Angle.FromDegrees(i * 10 % 360));
+			var classD = new Airspace
+			{
+				Name = "SAN CARLOS CLASS D", LowAltitudeType = Airspace.AltitudeType.Surface,
+				HighAltitude = Altitude.FromFeet(1500), HighAltitudeType = Airspace.AltitudeType.SpecifiedInFeetMSL,
+			};
+			classD.AddPart(new GeoShape.Part { Points = points });
+			classD.CalcMBR();
+			ushort format = GeoShape.Database.GetCurrentSerializationFormat(Airspace.ConstructorMethod);
+			var serializer = new GeoShape.Database.GeoShapeSerializer(format, Airspace.ConstructorMethod, true);
+			WriteTree(folder + "AirspaceB.str", format, serializer, new List<GeoShape>());
+			WriteTree(folder + "AirspaceC.str", format, serializer, new List<GeoShape>());
+			WriteTree(folder + "AirspaceD.str", format, serializer, new List<GeoShape> { classD });
+		}
+
+		#endregion
+
+		#region Elevations (read by ElevationMap._AttachToDataFileReader and ElevationRegion.ReadFromStream)
+
+		/// <summary>
+		/// The elevation files of every level the code opens (0-6): one region of 256 x 256 samples, centred on the sample
+		/// area, spaced as the level's reader expects (15" at level 0, doubling each level). Sectors of one height are the
+		/// program's constant sectors, the others its 16-bit sectors.
+		/// </summary>
+		public static void WriteElevations(string folder)
+		{
+			Directory.CreateDirectory(folder);
+			for (int level = 0; level < ElevationService.DetailLevelCount; level++)
+			{
+				double spacing = (1 << level) / 240.0, rad = Math.PI / 180;
+				double minLat = CentreLat - 128 * spacing, minLon = CentreLon - 128 * spacing;
+				var samples = new short[256, 256];
+				for (int lt = 0; lt < 256; lt++)
+					for (int lg = 0; lg < 256; lg++)
+						samples[lt, lg] = Height(minLat + (lt + 0.5) * spacing, minLon + (lg + 0.5) * spacing);
+
+				var constants = new List<ElevationSector.Sector_0_Bits>();
+				var varied = new List<ElevationSector.Sector_16_Bits>();
+				var descriptions = new List<(ElevationSector.BitCount, ushort)>();
+				var data = new byte[256 * ElevationSector.Sector_16_Bits.ByteCount];
+				int offset = 0;
+				for (int i = 0; i < 256; i++)
+				{
+					int lt0 = (i >> 4) << 4, lg0 = (i & 15) << 4;
+					short low = short.MaxValue, high = short.MinValue;
+					for (int lt = lt0; lt < lt0 + 16; lt++)
+						for (int lg = lg0; lg < lg0 + 16; lg++)
+						{
+							low = Math.Min(low, samples[lt, lg]);
+							high = Math.Max(high, samples[lt, lg]);
+						}
+					if (low == high)
+					{
+						int index = constants.FindIndex(s => s.ConstantElevation == low);
+						if (index < 0)
+						{
+							index = constants.Count;
+							constants.Add(new ElevationSector.Sector_0_Bits(low));
+						}
+						descriptions.Add((ElevationSector.BitCount.Zero, (ushort)index));
+					}
+					else
+					{
+						descriptions.Add((ElevationSector.BitCount.Sixteen, (ushort)varied.Count));
+						varied.Add(new ElevationSector.Sector_16_Bits(lt0, lg0, Altitude.FromFeet(low), Altitude.FromFeet(high), samples, data, ref offset));
+					}
+				}
+
+				using var w = new BinaryWriter(File.Create(folder + ElevationMap.GetSavedFilename(level, false)));
+				w.Write(minLat * rad); w.Write(minLon * rad); w.Write((minLat + 256 * spacing) * rad); w.Write((minLon + 256 * spacing) * rad);
+				w.Write(256); w.Write(256);                   // samples: one region
+				w.Write((int)w.BaseStream.Position + 4);      // where the region starts: right after this offset
+				int count = 0;
+				foreach (var (bits, index) in descriptions)
+				{
+					w.Write((byte)bits);
+					w.Write(index);
+					count += 3;
+				}
+				count += ElevationSector.Sector_0_Bits.WriteArray(constants.ToArray(), w);
+				count += ElevationSector.Sector_4_Bits.WriteArray(Array.Empty<ElevationSector.Sector_4_Bits>(), w);
+				count += ElevationSector.Sector_8_Bits.WriteArray(Array.Empty<ElevationSector.Sector_8_Bits>(), w);
+				count += ElevationSector.Sector_16_Bits.WriteArray(varied.ToArray(), w);
+				w.Write(offset); w.Write(data, 0, offset); count += 4 + offset;
+				w.Write(count + 4);                           // the region's byte count, itself included
+			}
+		}
+
+		#endregion
+
+		#region Reporting stations (read by Weather.ReportingStationsKludge._LoadEntries)
+
+		private static string _WriteReportingStations(string path)
+		{
+			var stations = new (string id, double lat, double lon)[] { ("PAO", 37.4611, -122.1150), ("SQL", 37.5119, -122.2495), ("HWD", 37.6589, -122.1217) };
+			using var w = new BinaryWriter(File.Create(path));
+			foreach (string prefix in new[] { "", "K" })
+			{
+				w.Write(stations.Length);
+				foreach (var (id, lat, lon) in stations)
+				{
+					w.Write(new String5(prefix + id).EncodedValue);
+					Coordinate.FromDegrees(lat, lon).SerializeBaseUnits(w);
+				}
+			}
+			return path;
+		}
+
+		#endregion
+
+		#region State table (read by Updating.StateMappings.ReadBinStateMappings)
+
+		/// <summary>The state definitions (index 0 the null state, then California), no clusters, no groups.</summary>
+		private static void _WriteStateTable(string folder)
+		{
+			Directory.CreateDirectory(folder);
+			using var w = new BinaryWriter(File.Create(folder + "StatesConfig.bin"));
+			w.Write(1001);
+			var states = new (string id, string name, short minLt, short minLg, short maxLt, short maxLg)[]
+			{
+				("--", "<None>", 0, 0, 0, 0),
+				("CA", "California", 32 * 60 + 30, -124 * 60 - 30, 42 * 60, -114 * 60),
+			};
+			w.Write((byte)states.Length);
+			foreach (var (id, name, minLt, minLg, maxLt, maxLg) in states)
+			{
+				w.Write(id); w.Write(name);
+				foreach (short minutes in new[] { minLt, minLg, maxLt, maxLg })
+					w.Write(minutes);
+				for (int rect = 0; rect < 2; rect++)                   // screen areas (plain, fancy) on the selection map
+					foreach (short v in new short[] { 10, 200, 110, 420 })
+						w.Write(v);
+				for (int colour = 0; colour < 2; colour++)             // mask colours (plain, fancy)
+				{
+					w.Write((byte)(id == "CA" ? 200 : 0)); w.Write((byte)0); w.Write((byte)0);
+				}
+				w.Write((byte)0);                                      // no exclusions
+			}
+			w.Write((byte)0); w.Write((byte)0);                        // no clusters (either layout)
+			w.Write(0);                                                // no groups
+		}
+
+		#endregion
+	}
+}
