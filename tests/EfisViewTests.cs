@@ -1,15 +1,14 @@
 using System.Diagnostics;
 using lorriRo.Data;
-using lorriRo.Elevations;
 using SkiaSharp;
 using Xunit;
 
 namespace lorriRo.Tests
 {
     // Job 27, as a user reaches it through the start (stubs/Host, its own process): on a device whose
-    // geographic data is installed, Map Mode -> "3D EFIS" turns the left half of the main map into the
-    // synthetic-vision view, drawn on its own render thread through its own GL context: sky above
-    // the ground.
+    // geographic data is installed (the sample's, from the seed), with the map at PAO, Map Mode -> "3D EFIS"
+    // turns the left half of the main map into the synthetic-vision view, drawn on its own render thread
+    // through its own GL context: sky above the ground.
     public class EfisViewTests
     {
         [Fact]
@@ -25,8 +24,8 @@ namespace lorriRo.Tests
             Servers.SampleData.Write(Path.Combine(work, "servers"));
             try
             {
-                // The first start copies the seed databases (a slower machine that stopped before it had
-                // starts again); then the data a completed download leaves.
+                // The first start copies the seed databases and geographic data (a slower machine that
+                // stopped before it had starts again); then the mark a completed download leaves.
                 string dir = Path.Combine(work, "device", "files", ".local", "share", "iFly") + "/";
                 Start(host, work, "--wait", "3000");
                 for (int i = 0; i < 2 && !File.Exists(dir + "Data/data/Airports4H.DB"); i++)
@@ -39,7 +38,10 @@ namespace lorriRo.Tests
                 var steps = new List<string> { "--wait", "10000", "--tap", "550,760", "--wait", "1500" };
                 for (int i = 0; i < 7; i++)
                     steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
-                steps.AddRange(new[] { "--shot", "map.png", "--tap", "94,740", "--wait", "2000", "--tap", "240,140", "--wait", "5000", "--shot", "efis.png" });
+                // Text Search (main menu) finds PAO, whose airport form shows it on the map: the sample's area.
+                steps.AddRange(new[] { "--shot", "map.png", "--key", "Menu", "--wait", "1500", "--tap", "140,499", "--wait", "2500", "--tap", "1208,602", "--wait", "500",
+                    "--tap", "128,657", "--wait", "500", "--tap", "1080,602", "--wait", "2500", "--tap", "400,81", "--wait", "2500", "--tap", "1090,249", "--wait", "3000" });
+                steps.AddRange(new[] { "--tap", "94,740", "--wait", "2000", "--tap", "240,140", "--wait", "5000", "--shot", "efis.png" });
                 string log = Start(host, work, steps.ToArray());
 
                 Assert.Contains("FORM SHOWN!: Form[ConfigureMapModeForm", log);
@@ -63,53 +65,13 @@ namespace lorriRo.Tests
         }
 
         /// <summary>
-        /// What the EFIS checks for and loads: the download-complete mark, the high-resolution airports
-        /// database, the hi-rez water (sector trees of one sector and no shapes) and the elevations of
-        /// levels 0-2 (one region of 256 x 256 samples, level n 15" x 2^n apart, around the map centre
-        /// at 35.11N 96.48W; every sector one 0-bit constant: flat ground at 500 ft).
+        /// The download-complete mark a completed data download leaves (the device cannot complete one: the licence
+        /// server refuses it); the geographic data the EFIS loads (elevations, hi-rez water and airports) is the sample's,
+        /// which the first start copies from the seed.
         /// </summary>
         static void _WriteGeographicData(string dir)
         {
             File.WriteAllText(dir + "Assets/User/IsDataDownloadComplete.txt", "");
-            File.Copy(dir + "Data/data/Airports4H.DB", dir + "Data/data/AirportsHiRez.DB");
-
-            Directory.CreateDirectory(dir + "Data/staticdata/Hydro");
-            foreach (string level in new[] { "L0", "L3" })
-            {
-                using var w = new BinaryWriter(File.Create(dir + "Data/staticdata/Hydro/Hydro2_" + level + ".str"));
-                w.Write(GeoShape.Database.GetCurrentSerializationFormat(GeoShape.Hydro.GetConstructorMethod()));
-                new GeoRectangle(Coordinate.FromDegrees(34.0, -98.0), Coordinate.FromDegrees(36.0, -96.0)).Serialize(w);
-                SectorTreeSettings.DefaultSingleResolution.Serialize(w);
-                long pointer = w.BaseStream.Position;
-                w.Write(0u);                                           // where the header table starts, filled in below
-                uint top = (uint)w.BaseStream.Position;
-                w.Write((ushort)0); w.Write(0u); w.Write((ushort)0); w.Write((ushort)0);   // no sub-sectors, shapes or large items
-                uint headers = (uint)w.BaseStream.Position;
-                w.Write(1); new Sector<GeoShape>.HeaderRecord(0, top).Serialize(w);
-                w.BaseStream.Position = pointer;
-                w.Write(headers);
-            }
-
-            Directory.CreateDirectory(dir + "Data/staticdata/Elevations");
-            for (int lod = 0; lod < 3; lod++)
-            {
-                using var w = new BinaryWriter(File.Create(dir + "Data/staticdata/Elevations/" + ElevationMap.GetSavedFilename(lod, false)));
-                double rad = Math.PI / 180, span = (1 << lod) * 256 / 240.0;
-                w.Write(34.6 * rad); w.Write(-97.0 * rad); w.Write((34.6 + span) * rad); w.Write((-97.0 + span) * rad);
-                w.Write(256); w.Write(256);                            // samples: one region
-                w.Write((int)w.BaseStream.Position + 4);               // where the region starts
-                for (int i = 0; i < 256; i++)
-                {
-                    w.Write((byte)ElevationSector.BitCount.Zero);
-                    w.Write((ushort)0);
-                }
-                int count = 256 * 3 + ElevationSector.Sector_0_Bits.WriteArray(new[] { new ElevationSector.Sector_0_Bits(500) }, w)
-                    + ElevationSector.Sector_4_Bits.WriteArray(Array.Empty<ElevationSector.Sector_4_Bits>(), w)
-                    + ElevationSector.Sector_8_Bits.WriteArray(Array.Empty<ElevationSector.Sector_8_Bits>(), w)
-                    + ElevationSector.Sector_16_Bits.WriteArray(Array.Empty<ElevationSector.Sector_16_Bits>(), w);
-                w.Write(0);                                            // no data bytes
-                w.Write(count + 8);                                    // the region's byte count, itself included
-            }
         }
 
         /// <summary>Runs stubs/Host in work (device storage "device") with the steps; the log of this start.</summary>

@@ -149,50 +149,6 @@ namespace lorriRo.Tests
             }
         }
 
-        #region A small elevation database, in the format ElevationMap reads (the sectors by its own sector writers)
-
-        /// <summary>Base units a hi-res region (256 x 256 samples) spans on each side.</summary>
-        const int RegionUnits = ElevationRegion.RegionSampleDimension << BaseElevationMap.BaseCoordinateBaseUnitBitShiftsToSampleIndex;
-        const int RegionBytes = 3 * 256 + (4 + 2) + 3 * 4 + 4 + 4;
-
-        /// <summary>One region of constant elevation: its 16 x 16 sectors all name one constant sector.</summary>
-        static void WriteConstantRegion(BinaryWriter w, short feet)
-        {
-            for (int i = 0; i < ElevationRegion.RegionSectorDimension * ElevationRegion.RegionSectorDimension; i++)
-            {
-                w.Write((byte)ElevationSector.BitCount.Zero);
-                w.Write((ushort)0);
-            }
-            int count = 3 * 256;
-            count += ElevationSector.Sector_0_Bits.WriteArray(new[] { new ElevationSector.Sector_0_Bits(feet) }, w);
-            count += ElevationSector.Sector_4_Bits.WriteArray(new ElevationSector.Sector_4_Bits[0], w);
-            count += ElevationSector.Sector_8_Bits.WriteArray(new ElevationSector.Sector_8_Bits[0], w);
-            count += ElevationSector.Sector_16_Bits.WriteArray(new ElevationSector.Sector_16_Bits[0], w);
-            w.Write(0);                 // no data bytes
-            w.Write(count + 4 + 4);     // the region's byte count, itself included
-        }
-
-        /// <summary>The hi-res elevation file: one region wide, regions stacked north from the south-west corner.</summary>
-        static string WriteElevations(Coordinate southWest, params short[] regionsSouthToNorth)
-        {
-            var northEast = Coordinate.FromBaseUnits(southWest.Latitude.BaseUnits + regionsSouthToNorth.Length * RegionUnits, southWest.Longitude.BaseUnits + RegionUnits);
-            string path = ElevationMap.DataFolder + ElevationMap.GetSavedFilename(0, false);
-            Directory.CreateDirectory(ElevationMap.DataFolder);
-            using var w = new BinaryWriter(File.Create(path));
-            foreach (double radians in new[] { southWest.Latitude.Radians, southWest.Longitude.Radians, northEast.Latitude.Radians, northEast.Longitude.Radians })
-                w.Write(radians);
-            w.Write(regionsSouthToNorth.Length * ElevationRegion.RegionSampleDimension);
-            w.Write(ElevationRegion.RegionSampleDimension);
-            int header = 4 * 8 + 2 * 4 + regionsSouthToNorth.Length * 4;
-            for (int i = 0; i < regionsSouthToNorth.Length; i++)
-                w.Write(header + i * RegionBytes);
-            foreach (short feet in regionsSouthToNorth)
-                WriteConstantRegion(w, feet);
-            return path;
-        }
-
-        #endregion
-
         // Job 22: the glide ring reaches as far as the glide carries over low ground and stops at high ground, and a place is
         // judged against the ring in its own direction (as the nearest-airports list colours them in an emergency).
         [Fact]
@@ -200,12 +156,12 @@ namespace lorriRo.Tests
         {
             Setup();
             Time.UpdateApplicationTime();
-            // Sea-level ground, and 5000 ft high ground from 3 NM north of the aircraft on.
-            var southWest = Coordinate.FromDegrees(36.0, -120.0);
+            // The sample's terrain: sea-level ground, and its 6000 ft ridge from 3 NM north of the aircraft on.
             ReleaseElevationMap();          // one an earlier test left loaded
-            string elevations = WriteElevations(southWest, 0, 5000);
-            var aircraft = Coordinate.FromDegrees(Coordinate1.FromBaseUnits(southWest.Latitude.BaseUnits + RegionUnits).Degrees - 3 / 60.0, -119.5);
-            ElevationMap.DoesDataFileExist(0, false, false);
+            Servers.SampleGeography.WriteElevations(ElevationMap.DataFolder);
+            var aircraft = Coordinate.FromDegrees(Servers.SampleGeography.RidgeSouth - 3 / 60.0, (Servers.SampleGeography.RidgeWest + Servers.SampleGeography.RidgeEast) / 2);
+            for (int level = 0; level < ElevationService.DetailLevelCount; level++)
+                ElevationMap.DoesDataFileExist(level, false, false);
             ElevationService.Instance.ResetMaps();
 
             var state = CurrentState.Aircraft;
@@ -243,16 +199,20 @@ namespace lorriRo.Tests
             {
                 (state.Location, state.Altitude, state.AGL, state.Course, state.Speed, profile.GlideRatio, profile.BestGlideSpeedKnots, CurrentState.Settings.ShowGlideRingOnMap) = saved;
                 // No elevation data is left behind for other tests.
-                File.Delete(elevations);
                 ReleaseElevationMap();
+                for (int level = 0; level < ElevationService.DetailLevelCount; level++)
+                    File.Delete(ElevationMap.DataFolder + ElevationMap.GetSavedFilename(level, false));
             }
         }
 
         static void ReleaseElevationMap()
         {
             var maps = (ElevationMap[])typeof(ElevationService).GetField("_mapArray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ElevationService.Instance);
-            maps[0]?.Disable();
-            maps[0] = null;
+            for (int level = 0; level < maps.Length; level++)
+            {
+                maps[level]?.Disable();
+                maps[level] = null;
+            }
         }
     }
 }

@@ -225,31 +225,55 @@ namespace lorriRo.Tests
         public void ProfileAheadDrawsTheRidgeAboveTheAircraftInTheCriticalColour()
         {
             Setup();
-            WriteTerrain();
-            // The start hands the projection its aircraft-state updater (AppLogic.Startup_2).
-            RouteData.RouteData_CurrentProjection.AirplaneStateUpdater ??= (Action<AircraftState>)Delegate.CreateDelegate(typeof(Action<AircraftState>),
-                CurrentState.App, typeof(AppLogic).GetMethod("_UpdateCurrentProjectionAirplaneState", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance));
-            // Where the GPS puts the aircraft: 3000 ft, heading east at 120 kt, about 10 nm west of the ridge.
-            var state = CurrentState.PersistentState;
-            state.CurrentLocation = Coordinate.FromDegrees(43.5, -112.25);
-            state.CurrentCourse = Angle.FromDegrees(90);
-            state.CurrentAltitude = Altitude.FromFeet(3000);
-            CurrentState.Aircraft.Speed = Speed.FromKnots(120);
+            // The sample's terrain (Servers --sample): sea-level ground and a 6000 ft ridge running east-west, in place of
+            // the terrain above while this test runs.
+            var maps = (ElevationMap[])typeof(ElevationService).GetField("_mapArray", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(ElevationService.Instance);
+            void ReloadMaps()
+            {
+                for (int level = 0; level < maps.Length; level++)
+                {
+                    maps[level]?.Disable();
+                    maps[level] = null;
+                    ElevationMap.DoesDataFileExist(level, false, false);
+                }
+                ElevationService.Instance.ResetMaps();
+            }
+            ReloadMaps();
+            Servers.SampleGeography.WriteElevations(ElevationMap.DataFolder);
+            ReloadMaps();
+            try
+            {
+                // The start hands the projection its aircraft-state updater (AppLogic.Startup_2).
+                RouteData.RouteData_CurrentProjection.AirplaneStateUpdater ??= (Action<AircraftState>)Delegate.CreateDelegate(typeof(Action<AircraftState>),
+                    CurrentState.App, typeof(AppLogic).GetMethod("_UpdateCurrentProjectionAirplaneState", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance));
+                // Where the GPS puts the aircraft: 3000 ft, heading north at 120 kt, 10.5 nm south of the ridge.
+                var state = CurrentState.PersistentState;
+                state.CurrentLocation = Coordinate.FromDegrees(Servers.SampleGeography.RidgeSouth - 10.5 / 60, -122.12);
+                state.CurrentCourse = Angle.Zero;
+                state.CurrentAltitude = Altitude.FromFeet(3000);
+                CurrentState.Aircraft.Speed = Speed.FromKnots(120);
 
-            var renderer = new VerticalProfileRenderer(RouteData.RouteType.CurrentProjection, VerticalProfileRenderer.GetFullSize(false),     // the form's size
-                VerticalProfileRenderer.SizeRatingType.FullForm, 0);
-            var data = (RouteData.RouteData_CurrentProjection)renderer.Data;
-            data.ZoomIndex = 1;      // 25 nm ahead
-            renderer.RenderSky();
-            renderer.Render(true, false, false);
+                var renderer = new VerticalProfileRenderer(RouteData.RouteType.CurrentProjection, VerticalProfileRenderer.GetFullSize(false),     // the form's size
+                    VerticalProfileRenderer.SizeRatingType.FullForm, 0);
+                var data = (RouteData.RouteData_CurrentProjection)renderer.Data;
+                data.ZoomIndex = 1;      // 25 nm ahead
+                renderer.RenderSky();
+                renderer.Render(true, false, false);
 
-            int At(double nmAhead) => renderer.FindX(renderer.PaddingSampleCount + (int)Math.Round(nmAhead / data.SampleSpacing.InNauticalMiles));
-            var overRidge = renderer.FinalImage.GetPixel(At(11), renderer.FindY(Altitude.FromFeet(4000)));
-            Assert.True(overRidge.R > 150 && overRidge.G < 100, overRidge.ToString());
-            var beforeRidge = renderer.FinalImage.GetPixel(At(5), renderer.FindY(Altitude.FromFeet(300)));
-            Assert.True(beforeRidge.G > 100 && beforeRidge.R < 100, beforeRidge.ToString());
-            var skyBeforeRidge = renderer.FinalImage.GetPixel(At(5), renderer.FindY(Altitude.FromFeet(4000)));
-            Assert.NotEqual(overRidge, skyBeforeRidge);
+                int At(double nmAhead) => renderer.FindX(renderer.PaddingSampleCount + (int)Math.Round(nmAhead / data.SampleSpacing.InNauticalMiles));
+                var overRidge = renderer.FinalImage.GetPixel(At(11), renderer.FindY(Altitude.FromFeet(4000)));
+                Assert.True(overRidge.R > 150 && overRidge.G < 100, overRidge.ToString());
+                var beforeRidge = renderer.FinalImage.GetPixel(At(5), renderer.FindY(Altitude.Zero) + 2);     // the ground at sea level
+                Assert.True(beforeRidge.G > 100 && beforeRidge.R < 100, beforeRidge.ToString());
+                var skyBeforeRidge = renderer.FinalImage.GetPixel(At(5), renderer.FindY(Altitude.FromFeet(4000)));
+                Assert.NotEqual(overRidge, skyBeforeRidge);
+            }
+            finally
+            {
+                for (int level = 0; level < maps.Length; level++)
+                    File.Delete(ElevationMap.DataFolder + ElevationMap.GetSavedFilename(level, false));
+                ReloadMaps();
+            }
         }
     }
 }

@@ -13,7 +13,7 @@ namespace lorriRo.Tests
 {
     /// <summary>
     /// Job 12, Real Plan, run as the options form's Go runs it, with the activity's UI thread and its master timer loop in
-    /// place, over terrain written in the program's elevation file format at the detail levels the search reads.
+    /// place, over the sample's terrain (Servers --sample).
     /// </summary>
     public class RealPlanTests
     {
@@ -81,51 +81,7 @@ namespace lorriRo.Tests
             }
         }
 
-        #region Terrain: flat ground and one ridge, in the elevation file format, at the detail levels the search reads
-
-        // A ridge 6000 ft high running east-west between the sample airports PAO (south) and HWD (north).
-        const short Ground = 0, Ridge = 6000;
-        const double RidgeSouth = 37.54, RidgeNorth = 37.58, RidgeWest = -122.20, RidgeEast = -122.04;
-        static short Height(double lat, double lon) => lat >= RidgeSouth && lat < RidgeNorth && lon >= RidgeWest && lon < RidgeEast ? Ridge : Ground;
-
-        /// <summary>
-        /// The elevation file of one detail level: one region of 256 x 256 samples from the given south-west corner, spaced as
-        /// the level's reader expects (15" at level 0, doubling each level), its 16 x 16 sectors encoded by the program's
-        /// 16-bit encoder (as PlanningTests writes level 0).
-        /// </summary>
-        static string WriteTerrain(int level, double minLat, double minLon)
-        {
-            string path = ElevationMap.DataFolder + ElevationMap.GetSavedFilename(level, false);
-            Directory.CreateDirectory(ElevationMap.DataFolder);
-            double spacing = (1 << level) / 240.0, rad = Math.PI / 180;
-            var samples = new short[256, 256];
-            for (int lt = 0; lt < 256; lt++)
-                for (int lg = 0; lg < 256; lg++)
-                    samples[lt, lg] = Height(minLat + (lt + 0.5) * spacing, minLon + (lg + 0.5) * spacing);
-            var data = new byte[256 * ElevationSector.Sector_16_Bits.ByteCount];
-            var sectors = new ElevationSector.Sector_16_Bits[256];
-            int offset = 0;
-            for (int i = 0; i < 256; i++)
-                sectors[i] = new ElevationSector.Sector_16_Bits((i >> 4) << 4, (i & 15) << 4, Altitude.FromFeet(Ground), Altitude.FromFeet(Ridge), samples, data, ref offset);
-
-            using var w = new BinaryWriter(File.Create(path));
-            w.Write(minLat * rad); w.Write(minLon * rad); w.Write((minLat + 256 * spacing) * rad); w.Write((minLon + 256 * spacing) * rad);
-            w.Write(256); w.Write(256);                   // samples: one region
-            w.Write((int)w.BaseStream.Position + 4);      // where the region starts: right after this offset
-            int count = 0;
-            for (int i = 0; i < 256; i++, count += 3)
-            {
-                w.Write((byte)ElevationSector.BitCount.Sixteen);
-                w.Write((ushort)i);
-            }
-            count += ElevationSector.Sector_0_Bits.WriteArray(Array.Empty<ElevationSector.Sector_0_Bits>(), w);
-            count += ElevationSector.Sector_4_Bits.WriteArray(Array.Empty<ElevationSector.Sector_4_Bits>(), w);
-            count += ElevationSector.Sector_8_Bits.WriteArray(Array.Empty<ElevationSector.Sector_8_Bits>(), w);
-            count += ElevationSector.Sector_16_Bits.WriteArray(sectors, w);
-            w.Write(data.Length); w.Write(data); count += 4 + data.Length;
-            w.Write(count + 4);                           // the region's byte count, itself included
-            return path;
-        }
+        #region Terrain: the sample's elevation files (flat ground and one ridge between PAO and HWD)
 
         static ElevationMap[] Maps => (ElevationMap[])typeof(ElevationService).GetField("_mapArray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ElevationService.Instance);
 
@@ -161,13 +117,13 @@ namespace lorriRo.Tests
                 Airport.DataFile = null;
                 Airport.DataFilePath = dir + Servers.SampleData.ReleaseFolder + Servers.SampleData.GroupID + "/Airports4H.DB";
                 Airport.Initialize(true);
-                ReloadMaps(4);      // the files may be open (another test's terrain)
-                // The levels the search reads: 0 (ground under points), 2 (terrain outlines, over the leg's scope and 0.4
-                // degree around it), 3 (ground under nodes).
-                files.Add(WriteTerrain(0, 37.0, -122.5));
-                files.Add(WriteTerrain(2, 36.0, -124.0));
-                files.Add(WriteTerrain(3, 36.0, -124.0));
-                ReloadMaps(4);
+                ReloadMaps(ElevationService.DetailLevelCount);      // the files may be open (another test's terrain)
+                // The sample's levels; the search reads 0 (ground under points), 2 (terrain outlines, over the leg's scope and
+                // 0.4 degree around it), 3 (ground under nodes).
+                Servers.SampleGeography.WriteElevations(ElevationMap.DataFolder);
+                for (int level = 0; level < ElevationService.DetailLevelCount; level++)
+                    files.Add(ElevationMap.DataFolder + ElevationMap.GetSavedFilename(level, false));
+                ReloadMaps(ElevationService.DetailLevelCount);
 
                 var settings = RealPlan.Settings.Current;
                 settings.CeilingAltitude = Altitude.FromFeet(4500);
@@ -199,7 +155,7 @@ namespace lorriRo.Tests
                     {
                         double lat = points[i - 1].lat + (points[i].lat - points[i - 1].lat) * step / 50;
                         double lon = points[i - 1].lon + (points[i].lon - points[i - 1].lon) * step / 50;
-                        Assert.True(Height(lat, lon) == Ground, $"leg {i} crosses the ridge at {lat:F4}, {lon:F4}");
+                        Assert.True(Servers.SampleGeography.Height(lat, lon) == Servers.SampleGeography.Ground, $"leg {i} crosses the ridge at {lat:F4}, {lon:F4}");
                     }
             }
             finally
@@ -214,7 +170,7 @@ namespace lorriRo.Tests
                 // No elevation data is left behind for other tests.
                 foreach (string f in files)
                     File.Delete(f);
-                ReloadMaps(4);
+                ReloadMaps(ElevationService.DetailLevelCount);
                 Array.Copy(filesFoundBefore, filesFound, filesFound.Length);      // which levels have files, as before
             }
         }
