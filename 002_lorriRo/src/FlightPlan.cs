@@ -1120,7 +1120,7 @@ Log.Warn("FlightPlan._LoadFromPath() - founded old format -- updating to new: {0
 		public static Time		EarliestTimeToAcceptSharedPlan;
 		public static bool		IsAutoUpdatingToSharedFlightPlanInProgress;
 		public static string	SharedFlightPlanSourceDevice;
-		public static List<string>		SharedPlanRejectionList;
+		public static List<string>		SharedPlanRejectionList = new List<string>();
 		public static bool		IsAcceptingSharedPlansPaused;
 		public static bool		IsSharingToOtherDevicesNow;
 
