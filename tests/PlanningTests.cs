@@ -241,6 +241,7 @@ namespace lorriRo.Tests
             ReloadMaps();
             Servers.SampleGeography.WriteElevations(ElevationMap.DataFolder);
             ReloadMaps();
+            var saved = (CurrentState.PersistentState.CurrentLocation, CurrentState.PersistentState.CurrentCourse, CurrentState.PersistentState.CurrentAltitude, CurrentState.Aircraft.Speed);
             try
             {
                 // The start hands the projection its aircraft-state updater (AppLogic.Startup_2).
@@ -270,6 +271,8 @@ namespace lorriRo.Tests
             }
             finally
             {
+                // The aircraft is put back where it was (other tests fly near the sample's area).
+                (CurrentState.PersistentState.CurrentLocation, CurrentState.PersistentState.CurrentCourse, CurrentState.PersistentState.CurrentAltitude, CurrentState.Aircraft.Speed) = saved;
                 for (int level = 0; level < maps.Length; level++)
                     File.Delete(ElevationMap.DataFolder + ElevationMap.GetSavedFilename(level, false));
                 ReloadMaps();

@@ -150,12 +150,17 @@ namespace lorriRo.Tests
                 Assert.Equal("HWD", route.Route.LastWaypoint.ObjectCodeName.ToString());
                 Assert.True(route.Route.Count > 2, route.ToSaveString(false));
                 var points = route.Route.Select(w => (lat: w.Location.Latitude.Degrees, lon: w.Location.Longitude.Degrees)).ToList();
+                // Legs run node to node past the ridge's corners: they may graze a corner by less than one level-0 sample (15").
+                const double sample = 1 / 240.0;
+                bool OnRidge(double lat, double lon) => Servers.SampleGeography.Height(lat, lon) != Servers.SampleGeography.Ground
+                    && Servers.SampleGeography.Height(lat - sample, lon) != Servers.SampleGeography.Ground && Servers.SampleGeography.Height(lat + sample, lon) != Servers.SampleGeography.Ground
+                    && Servers.SampleGeography.Height(lat, lon - sample) != Servers.SampleGeography.Ground && Servers.SampleGeography.Height(lat, lon + sample) != Servers.SampleGeography.Ground;
                 for (int i = 1; i < points.Count; i++)
                     for (int step = 0; step <= 50; step++)
                     {
                         double lat = points[i - 1].lat + (points[i].lat - points[i - 1].lat) * step / 50;
                         double lon = points[i - 1].lon + (points[i].lon - points[i - 1].lon) * step / 50;
-                        Assert.True(Servers.SampleGeography.Height(lat, lon) == Servers.SampleGeography.Ground, $"leg {i} crosses the ridge at {lat:F4}, {lon:F4}");
+                        Assert.False(OnRidge(lat, lon), $"leg {i} crosses the ridge at {lat:F4}, {lon:F4}");
                     }
             }
             finally

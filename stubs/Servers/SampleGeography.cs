@@ -23,11 +23,14 @@ namespace Servers
 {
 	public static class SampleGeography
 	{
-		/// <summary>The ridge: 6000 ft high, east-west between PAO (south) and HWD (north); the ground elsewhere at sea level.</summary>
-		public const short Ground = 0, Ridge = 6000;
-		public const double RidgeSouth = 37.54, RidgeNorth = 37.58, RidgeWest = -122.20, RidgeEast = -122.04;
 		/// <summary>The centre of the elevation files' area.</summary>
 		public const double CentreLat = 37.56, CentreLon = -122.12;
+		/// <summary>
+		/// The ridge: 6000 ft high, east-west between PAO (south) and HWD (north), its edges on the sample grid of levels
+		/// 0-3 (2' and 6' from the centre), so those levels hold it whole; the ground elsewhere at sea level.
+		/// </summary>
+		public const short Ground = 0, Ridge = 6000;
+		public const double RidgeSouth = CentreLat - 1.0 / 30, RidgeNorth = CentreLat + 1.0 / 30, RidgeWest = CentreLon - 0.1, RidgeEast = CentreLon + 0.1;
 
 		public static short Height(double lat, double lon) => lat >= RidgeSouth && lat < RidgeNorth && lon >= RidgeWest && lon < RidgeEast ? Ridge : Ground;
 
