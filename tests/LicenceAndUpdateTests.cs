@@ -129,7 +129,7 @@ namespace lorriRo.Tests
 
             Assert.True(downloaded);
             Assert.True(unzipped);
-            Assert.Equal("state airspace", File.ReadAllText(target + "sua.bin"));
+            Assert.Equal("state airspace", File.ReadAllText(target + "WA/sua.bin"));
         }
 
         [Fact]

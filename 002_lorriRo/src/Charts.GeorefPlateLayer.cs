@@ -757,6 +757,11 @@ namespace lorriRo {
                             _lastChart = copyChart;
                         }
                     }
+                    // The loaded diagram is handed on: asking again for the chart last requested
+                    // takes its result and shows it.
+                    if (copyChart != null && chart == _lastReqChart) {
+                        Platform.Instance.ExecuteOnNextTick(() => ShowChart(chart, ensureVisible));
+                    }
                 });
                 return null;
             }

@@ -47,6 +47,7 @@ namespace Servers
 			byte[] manifest = _Manifest(files);
 			File.WriteAllBytes(Path.Combine(manifestDir, "Manifest.bin"), manifest);
 			File.WriteAllBytes(Path.Combine(manifestDir, "ifrManifest.bin"), manifest);
+			SampleCharts.Write(folder);
 		}
 
 		#region Manifest (read by Manifest.Load, ComponentGroup.Deserialize, Regional.Component.Deserialize)

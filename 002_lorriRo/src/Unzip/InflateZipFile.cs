@@ -74,8 +74,9 @@ namespace lorriRo.Unzip
 
 		/// <summary>
 		/// Inflates one entry into targetFolder. outputFileName, when given, replaces the entry's
-		/// name. With ignorePaths the entry's folders are dropped and the file lands directly in
-		/// targetFolder; folder entries then do nothing. An existing file is kept unless
+		/// name. A file keeps the folders its entry names under targetFolder (the callers read them
+		/// there: the streamed chart descriptions' type folders, an update's sub-folders); with
+		/// ignorePaths folder entries do nothing, the folders being made for the files. An existing file is kept unless
 		/// overwrite. Entries that would land outside targetFolder are refused.
 		/// </summary>
 		public bool DecompressZipFile(FileHeader header, string targetFolder, string outputFileName, bool overwrite, bool ignorePaths)
@@ -94,7 +95,7 @@ namespace lorriRo.Unzip
 					return false;
 				}
 
-				string name = outputFileName ?? (ignorePaths ? Path.GetFileName(entryName) : entryName);
+				string name = outputFileName ?? entryName;
 				string folderFull = Path.GetFullPath(targetFolder);
 				string targetPath = Path.GetFullPath(Path.Combine(folderFull, name));
 				if (!targetPath.StartsWith(folderFull.TrimEnd('/', '\\') + Path.DirectorySeparatorChar, StringComparison.Ordinal))
