@@ -8,6 +8,7 @@
 //                                            per zoom level, named and indexed as TileLayer2.BitmapCache reads
 //                                            them (five Int32 offsets, then the tiles); _crc.bin for the cache check
 //   rel/__stream/diagrams/CA/A_CA.six, A_CA-PAO.dat   PAO's airport diagram (CondoFile.SearchableIndex2.Build)
+//   rel/__stream/plates/CA/P_CA.six, P_CA-PAO.dat      one PAO plate, which only an IFR licence lists
 //   rel/data/Legends/VfrLegends.fil, .dat    the VFR legends as CondoFile.TextFileIndex reads them ("name,offset,
 //                                            length" lines over the PNGs); the program finds them in its data
 //                                            folder, where the seed (Resources/Required) puts them
@@ -53,7 +54,9 @@ namespace Servers
 			// StreamingManager._GetCurrentReleasePath: "yyyy-MM-dd HH:mm" it holds until, then the folder.
 			File.WriteAllText(Path.Combine(rel, "RELEASE.txt"), "2099-12-31 00:00\n" + SampleData.ReleaseFolder + "\n");
 			_WriteChart(stream);
-			_WriteDiagram(Path.Combine(stream, "diagrams", "CA"));
+			_WriteDiagram(Path.Combine(stream, "diagrams", "CA"), "A_", "pao_apd_n_00375ad_airport diagram.pdf", "AIRPORT DIAGRAM");
+			// A plate beside it, which the program lists only with an IFR licence (AirportCharts).
+			_WriteDiagram(Path.Combine(stream, "plates", "CA"), "P_", "pao_iap_n_00375r31_rnav (gps) rwy 31.pdf", "RNAV (GPS) RWY 31");
 			_WriteLegends(Path.Combine(rel, SampleData.GroupID, "Legends"));
 		}
 
@@ -208,9 +211,9 @@ namespace Servers
 
 		#endregion
 
-		#region PAO's airport diagram (CondoFile.SearchableIndex2)
+		#region PAO's airport diagram and a plate (CondoFile.SearchableIndex2)
 
-		private static void _WriteDiagram(string folder)
+		private static void _WriteDiagram(string folder, string prefix, string itemName, string heading)
 		{
 			// Runway 13/31 as the sample's navigation data has it.
 			var (lat1, lon1, lat2, lon2) = (37.4654, -122.1190, 37.4571, -122.1111);
@@ -237,7 +240,7 @@ namespace Servers
 				canvas.DrawText("31", b.X + 20, b.Y + 60, title, ink);
 				canvas.DrawText("2443 X 70", (a.X + b.X) / 2 + 40, (a.Y + b.Y) / 2, font, ink);
 				canvas.DrawText("PALO ALTO (PAO)", 40, 70, title, ink);
-				canvas.DrawText("AIRPORT DIAGRAM", 40, 120, font, ink);
+				canvas.DrawText(heading, 40, 120, font, ink);
 				canvas.DrawText("ELEV 7   TWR 118.6   GND 125.0   ATIS 135.275", 40, h - 50, font, ink);
 				using var image = surface.Snapshot();
 				using var data = image.Encode(SKEncodedImageFormat.Png, 100);
@@ -252,10 +255,10 @@ namespace Servers
 			{
 				AirportCode = new String5("PAO"),
 				// The name the chart lists parse (Charts.FileSet.PopulateFromFilename): airport, type, flag, FAA name, title.
-				DataItems = new[] { new CondoFile.SearchableIndex2.DataItemEntry { Name = "pao_apd_n_00375ad_airport diagram.pdf", Data = png } },
+				DataItems = new[] { new CondoFile.SearchableIndex2.DataItemEntry { Name = itemName, Data = png } },
 			};
 			Directory.CreateDirectory(folder);
-			CondoFile.SearchableIndex2.Build(header.DataVersion, folder, "CA", "A_", header, new List<CondoFile.SearchableIndex2.AirportEntry> { pao });
+			CondoFile.SearchableIndex2.Build(header.DataVersion, folder, "CA", prefix, header, new List<CondoFile.SearchableIndex2.AirportEntry> { pao });
 		}
 
 		#endregion
@@ -290,13 +293,14 @@ namespace Servers
 			using var ink = new SKPaint { Color = SKColors.Black, IsAntialias = true };
 			using var blue = new SKPaint { Color = new SKColor(0x1E, 0x4C, 0xB0), IsStroke = true, StrokeWidth = 6, IsAntialias = true };
 			using var magenta = new SKPaint { Color = new SKColor(0xB0, 0x20, 0x90), IsStroke = true, StrokeWidth = 6, IsAntialias = true };
+			using var purple = new SKPaint { Color = new SKColor(0x60, 0x20, 0x60), IsStroke = true, StrokeWidth = 6, IsAntialias = true };
 			using var title = new SKFont(SKTypeface.FromFamilyName(null, SKFontStyle.Bold), 48);
 			using var font = new SKFont(SKTypeface.Default, 38);
 			canvas.DrawText(heading, 40, 80, title, ink);
 			for (int i = 0; i < rows.Length; i++)
 			{
 				float y = 170 + i * 110;
-				var paint = rows[i].symbol == 1 || rows[i].symbol >= 5 ? magenta : blue;
+				var paint = rows[i].symbol == 1 || rows[i].symbol >= 5 ? magenta : rows[i].symbol == 3 ? purple : blue;
 				switch (rows[i].symbol)
 				{
 					case 0: case 1: canvas.DrawCircle(100, y - 12, 26, paint); break;
