@@ -1,0 +1,99 @@
+using System.Diagnostics;
+using SkiaSharp;
+using Xunit;
+
+namespace lorriRo.Tests
+{
+    // Charts on a device without a licence (jobs 2 and 21), from the start as stubs/Host runs it: the
+    // data server's sample sectional streams over PAO and a pan streams its next tiles, the map legends
+    // open, PAO's airport diagram streams and opens; the IFR modes and the plates stay locked.
+    public class ChartsTests
+    {
+        [Fact]
+        public void FromTheStartTheSectionalStreamsAndPansTheLegendsAndPaoDiagramOpenAndIfrStaysLocked()
+        {
+            string baseDir = AppContext.BaseDirectory;
+            string root = baseDir;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            string config = new DirectoryInfo(baseDir.TrimEnd('/')).Parent.Name;
+            string host = Path.Combine(root, "stubs", "Host", "bin", config, "net10.0", "lorriRo.Host.dll");
+
+            string work = Path.Combine(Path.GetTempPath(), "lorriRo-charts-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(work);
+            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            try
+            {
+                Start(host, work, new[] { "--wait", "8000" });
+
+                // The next start: the first-run prompts (VFR only), Back past the licence server's refusals and
+                // the other dialogs, then Text Search "PAO" and its airport information.
+                var steps = new List<string> { "--wait", "4000", "--tap", "640,560", "--wait", "2000", "--tap", "509,456", "--wait", "2000", "--tap", "509,628", "--wait", "8000" };
+                for (int i = 0; i < 16; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                string[] searchPao = { "--key", "Menu", "--wait", "1500", "--tap", "118,499", "--wait", "2500", "--tap", "1207,602", "--wait", "400",
+                    "--tap", "128,657", "--wait", "400", "--tap", "1080,602", "--wait", "2500", "--tap", "340,81", "--wait", "3000" };
+                steps.AddRange(searchPao);
+                // Show on Map; pan north; Switch Maps → Browse Map Legends → Airports; Back; Map Mode → IFR Low, Close.
+                steps.AddRange(new[] { "--tap", "1090,249", "--wait", "6000", "--shot", "map.png", "--drag", "640,200,640,700", "--wait", "6000", "--shot", "pan.png",
+                    "--tap", "16,580", "--wait", "2000", "--tap", "170,642", "--wait", "2000", "--tap", "266,683", "--wait", "4000", "--shot", "legend.png",
+                    "--key", "Back", "--wait", "2000", "--tap", "94,740", "--wait", "2000", "--tap", "260,53", "--wait", "2000", "--tap", "282,776", "--wait", "2000" });
+                // PAO's information again: View Diagram.
+                steps.AddRange(searchPao);
+                steps.AddRange(new[] { "--tap", "1136,637", "--wait", "8000", "--shot", "diagram.png" });
+                string log = Start(host, work, steps.ToArray());
+
+                // The chart's description came in the streamed GTJ zip, its tiles are streamed, and they draw.
+                Assert.Contains("TileLayer2.LoadChartInfos() - found in cache: +1", log);
+                Assert.Contains("CondoFile Not Local - Must be Streamed: Sec_SanFrancisco.dat", log);
+                Assert.DoesNotContain("Shader Compiler error", log);
+                using (var map = SKBitmap.Decode(Path.Combine(work, "map.png")))
+                using (var pan = SKBitmap.Decode(Path.Combine(work, "pan.png")))
+                {
+                    Assert.True(_Share(map, c => Math.Abs(c.Red - 0xF2) < 8 && Math.Abs(c.Green - 0xEC) < 8 && Math.Abs(c.Blue - 0xD8) < 8) > 0.3, "no chart over PAO");
+                    Assert.NotEqual(map.Pixels, pan.Pixels);
+                }
+                // The pan north asked for the top row's tiles, which the first view did not need.
+                Assert.Single(Directory.GetFiles(Path.Combine(work, "device"), "10000", SearchOption.AllDirectories));
+
+                Assert.Contains("'Legend: Airports", log);
+                using (var legend = SKBitmap.Decode(Path.Combine(work, "legend.png")))
+                    Assert.True(_Share(legend, c => c.Red > 250 && c.Green > 250 && c.Blue > 250) > 0.3, "no legend shown");
+
+                // The licence check stays: IFR Low is not taken and no plate is fetched.
+                Assert.DoesNotContain("=> LowIFR", log);
+                Assert.Empty(Directory.GetFiles(Path.Combine(work, "device"), "P_CA*", SearchOption.AllDirectories));
+
+                Assert.Contains("LoadChartImage(): False, False, pao_apd_n_00375ad_airport diagram.pdf", log);
+                Assert.Contains("VFR => NonGeorefPlates, True : ShowNonGeorefChart", log);
+                using (var diagram = SKBitmap.Decode(Path.Combine(work, "diagram.png")))
+                    Assert.True(_Share(diagram, c => c.Red > 250 && c.Green > 250 && c.Blue > 250) > 0.2, "no diagram shown");
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
+
+        static double _Share(SKBitmap bitmap, Func<SKColor, bool> match) => bitmap.Pixels.Count(match) / (double)bitmap.Pixels.Length;
+
+        /// <summary>Runs stubs/Host in work (device storage "device") with the steps; the log of this start.</summary>
+        static string Start(string host, string work, string[] steps)
+        {
+            var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardError = true, RedirectStandardOutput = true };
+            foreach (var a in new[] { host, "--data", "device", "--servers", "servers" }.Concat(steps))
+                psi.ArgumentList.Add(a);
+            var before = _Logs(work);
+            using var p = Process.Start(psi);
+            p.OutputDataReceived += (s, e) => { };
+            p.BeginOutputReadLine();
+            string err = p.StandardError.ReadToEnd();
+            Assert.True(p.WaitForExit(180000), "the start did not end");
+            Assert.True(p.ExitCode == 0, err);
+            return string.Join("\n", _Logs(work).Except(before).Select(File.ReadAllText));
+        }
+
+        static string[] _Logs(string work) => Directory.Exists(Path.Combine(work, "device"))
+            ? Directory.GetFiles(Path.Combine(work, "device"), "log_*.txt", SearchOption.AllDirectories) : new string[0];
+    }
+}
