@@ -76,8 +76,8 @@ namespace lorriRo.Unzip
 		/// Inflates one entry into targetFolder. outputFileName, when given, replaces the entry's
 		/// name. A file keeps the folders its entry names under targetFolder (the callers read them
 		/// there: the streamed chart descriptions' type folders, an update's sub-folders); with
-		/// ignorePaths folder entries do nothing, the folders being made for the files. An existing file is kept unless
-		/// overwrite. Entries that would land outside targetFolder are refused.
+		/// ignorePaths folder entries do nothing, the folders being made for the files. An existing
+		/// file is kept unless overwrite. Entries that would land outside targetFolder are refused.
 		/// </summary>
 		public bool DecompressZipFile(FileHeader header, string targetFolder, string outputFileName, bool overwrite, bool ignorePaths)
 		{
