@@ -32,6 +32,7 @@ namespace Servers
 
 			string dataDir = Path.Combine(folder, ReleaseFolder, GroupID);
 			Directory.CreateDirectory(dataDir);
+			SampleCharts.Write(folder);
 			Directory.CreateDirectory(Path.Combine(folder, "Main"));
 			File.WriteAllText(Path.Combine(folder, "Main", "latest.txt"), ReleaseFolder + "\n" + StandInServers.ThisServer + "\n");
 			Directory.CreateDirectory(Path.Combine(folder, "WxData"));
@@ -47,7 +48,6 @@ namespace Servers
 			byte[] manifest = _Manifest(files);
 			File.WriteAllBytes(Path.Combine(manifestDir, "Manifest.bin"), manifest);
 			File.WriteAllBytes(Path.Combine(manifestDir, "ifrManifest.bin"), manifest);
-			SampleCharts.Write(folder);
 		}
 
 		#region Manifest (read by Manifest.Load, ComponentGroup.Deserialize, Regional.Component.Deserialize)
