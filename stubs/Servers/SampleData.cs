@@ -34,6 +34,7 @@ namespace Servers
 
 			string dataDir = Path.Combine(folder, ReleaseFolder, GroupID);
 			Directory.CreateDirectory(dataDir);
+			SampleCharts.Write(folder);
 			Directory.CreateDirectory(Path.Combine(folder, "Main"));
 			File.WriteAllText(Path.Combine(folder, "Main", "latest.txt"), ReleaseFolder + "\n" + StandInServers.ThisServer + "\n");
 			Directory.CreateDirectory(Path.Combine(folder, "WxData"));
