@@ -16,7 +16,7 @@ namespace lorriRo
 	[XmlRootAttribute]
 	public partial class FlightPlan
 	{
-		public static readonly bool IsOnlineFilingSupported;
+		public static readonly bool IsOnlineFilingSupported = true;
 
 		const string FPDeepLinkURL = "foreflightmobile://maps/search?q=";
 		const string FF_Separator = "+";
@@ -1120,7 +1120,7 @@ Log.Warn("FlightPlan._LoadFromPath() - founded old format -- updating to new: {0
 		public static Time		EarliestTimeToAcceptSharedPlan;
 		public static bool		IsAutoUpdatingToSharedFlightPlanInProgress;
 		public static string	SharedFlightPlanSourceDevice;
-		public static List<string>		SharedPlanRejectionList;
+		public static List<string>		SharedPlanRejectionList = new List<string>();
 		public static bool		IsAcceptingSharedPlansPaused;
 		public static bool		IsSharingToOtherDevicesNow;
 

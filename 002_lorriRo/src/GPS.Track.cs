@@ -194,7 +194,7 @@ namespace lorriRo
 			/// </summary>
 			private static string _ToNmeaSentences(TrackPoint point, DateTime utc)
 			{
-				string time = utc.ToString("HHmmss.ff", CultureInfo.InvariantCulture);
+				string time = utc.ToString("HHmmss", CultureInfo.InvariantCulture);
 				string location = point.Location.ToNMEAString();
 				string altitude = point.Altitude.IsValid ? (point.Altitude.Feet * 0.3048).ToString("0.0", CultureInfo.InvariantCulture) : "";
 				string course = point.Course.IsValid ? point.Course.Degrees360D.ToString("0.0", CultureInfo.InvariantCulture) : "";

@@ -924,7 +924,7 @@ namespace lorriRo
 			HttpWebRequest req = null;
 			try {
 				Log.Info( "Attempting SynchOnlineUtcTime...");
-				req = (HttpWebRequest)WebRequest.Create( "http://www.timeserver.example/timesimple.aspx?nc=" + CurrentState.App.GetNextWebRequestCount() );
+				req = (HttpWebRequest)WebRequest.Create( Updating.UpdaterConstants.TimeServerUrl + "?nc=" + CurrentState.App.GetNextWebRequestCount() );
 				req.Timeout = 3 * 1000;
 				s_SynchTimeExpiration = Time.ApplicationTime + Time.FromSeconds( 8 );
 

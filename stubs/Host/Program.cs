@@ -58,16 +58,12 @@ static class Program
 		Directory.CreateDirectory(HostConfig.DataRoot);
 
 		// The servers the program talks to (stubs/Servers) on 127.0.0.1, and the setting that
-		// points the program's server addresses at them (what WebUpdateConstants.txt holds).
+		// points the program's server addresses at them: WebUpdateConstants.txt in the working
+		// folder, written before the program first reads it (UpdaterConstants builds its addresses
+		// from it when the class is first used).
 		Directory.CreateDirectory(serverData);
 		using var servers = new Servers.StandInServers(serverData);
-		lorriRo.Updating.UpdaterConstants.SECURE_PROTOCOL = "http://";
-		lorriRo.Updating.UpdaterConstants.SITE_BASEURL = "127.0.0.1:" + servers.Port;
-		lorriRo.Updating.UpdaterConstants.DataServerUrl = servers.DataBaseUrl;
-		lorriRo.Updating.UpdaterConstants.FilingServiceUrl = servers.FilingBaseUrl;
-		lorriRo.Updating.UpdaterConstants.PlannerServiceUrl = "http://127.0.0.1:" + servers.Port + "/planner/";
-		lorriRo.Updating.UpdaterConstants.AccessTestUrl = servers.DataBaseUrl + "accesstest.htm";
-		lorriRo.Updating.UpdaterConstants.ProductionVersionsUrl = servers.DataBaseUrl + "CurrentProductionVersions.txt";
+		File.WriteAllText("WebUpdateConstants.txt", servers.GetWebUpdateConstants());
 		Console.Error.WriteLine($"[host] servers on 127.0.0.1:{servers.Port}, serving {serverData}");
 		Console.Error.WriteLine($"[host] screen {HostConfig.ScreenWidth}x{HostConfig.ScreenHeight}, storage {HostConfig.DataRoot}");
 

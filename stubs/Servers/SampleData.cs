@@ -36,6 +36,7 @@ namespace Servers
 			File.WriteAllText(Path.Combine(folder, "Main", "latest.txt"), ReleaseFolder + "\n" + StandInServers.ThisServer + "\n");
 			Directory.CreateDirectory(Path.Combine(folder, "WxData"));
 			File.WriteAllText(Path.Combine(folder, "WxData", "latest.txt"), WeatherFolder + "\n" + StandInServers.ThisServer + "\n");
+			GeocodingService.WriteSample(folder);
 
 			var files = new List<string>();
 			files.Add(_WriteAirports(Path.Combine(dataDir, "Airports4H.DB")));

@@ -8,10 +8,12 @@
 //   /desktopmodules/...       the licence server: refuses every request (LicenceServer).
 //   /filing/<Command>         the flight-filing service (FilingService).
 //   /planner/<Method>         the outside flight-planning service (PlannerService).
+//   /timesimple.aspx          the time server: this machine's UTC time as "yyyy.MM.dd.HH.mm.ss".
+//   /geocode/json?...&address= the address geocoding service (GeocodingService).
 // The program is pointed here by its settings: serverOptions.txt (data server) and
 // WebUpdateConstants.txt (SECURE_PROTOCOL=http://, SITE_BASEURL=127.0.0.1:<port>,
 // FilingServiceUrl=http://127.0.0.1:<port>/filing/, PlannerServiceUrl, AccessTestUrl,
-// ProductionVersionsUrl).
+// ProductionVersionsUrl, TimeServerUrl, GeocodingUrl).
 using System;
 using System.IO;
 using System.Net;
@@ -30,6 +32,7 @@ namespace Servers
 		public FilingService Filing { get; }
 		public LicenceServer Licence { get; } = new LicenceServer();
 		public PlannerService Planner { get; }
+		public GeocodingService Geocoding { get; }
 
 		/// <summary>The base URL of the data server, as serverOptions.txt wants it.</summary>
 		public string DataBaseUrl { get { return "http://127.0.0.1:" + Port + "/data/"; } }
@@ -44,6 +47,7 @@ namespace Servers
 			DataFolder = Path.GetFullPath(dataFolder);
 			Filing = new FilingService(DataFolder);
 			Planner = new PlannerService(DataFolder);
+			Geocoding = new GeocodingService(DataFolder);
 			Port = port != 0 ? port : _FindFreePort();
 			_listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
 			_listener.Start();
@@ -62,7 +66,9 @@ namespace Servers
 				+ "PlannerServiceUrl=http://127.0.0.1:" + Port + "/planner/\n"
 				+ "DataServerUrl=" + DataBaseUrl + "\n"
 				+ "AccessTestUrl=" + DataBaseUrl + "accesstest.htm\n"
-				+ "ProductionVersionsUrl=" + DataBaseUrl + "CurrentProductionVersions.txt\n";
+				+ "ProductionVersionsUrl=" + DataBaseUrl + "CurrentProductionVersions.txt\n"
+				+ "TimeServerUrl=http://127.0.0.1:" + Port + "/timesimple.aspx\n"
+				+ "GeocodingUrl=http://127.0.0.1:" + Port + "/geocode/json?key=\n";
 		}
 
 		private static int _FindFreePort()
@@ -108,6 +114,10 @@ namespace Servers
 						ctx.Response.SetCookie(new Cookie("session", setCookie, "/"));
 					_Reply(ctx, 200, "application/json", answer);
 				}
+				else if (path == "/timesimple.aspx")
+					_Reply(ctx, 200, "text/plain", DateTime.UtcNow.ToString("yyyy.MM.dd.HH.mm.ss"));
+				else if (path == "/geocode/json")
+					_Reply(ctx, 200, "application/json", Geocoding.Answer(ctx.Request.QueryString["address"]));
 				else
 					_Reply(ctx, 404, "text/plain", "Not found");
 			}

@@ -103,6 +103,8 @@ namespace lorriRo.Application
         public string LevilAddress = "192.168.1.1";
         /// <summary>Where receiver commands (AHRS calibration, shutdown) are posted (a Stratux's WiFi address by default).</summary>
         public string StratuxAddress = "192.168.10.1";
+        /// <summary>Where transceiver commands (squawk, IDENT) are sent (a SkyGuard TWX's WiFi address by default).</summary>
+        public string SkyGuardTWXAddress = "10.1.1.1";
         /// <summary>The folder the CONUS radar images are fetched from.</summary>
         public string RadarImagesUrl = "http://radar.weather.gov/Conus/RadarImg/";
         /// <summary>The METAR feed the weather controller polls.</summary>

@@ -638,7 +638,7 @@ namespace lorriRo.Forms
                 // Only the end of the text is trimmed before escaping, and the lookup is limited
                 // to US addresses.
                 string escapedString = Uri.EscapeDataString(PnlText.Text.TrimEnd());
-                var requestUri = "https://maps.googleapis.com/maps/api/geocode/json?key=YOUR_GOOGLE_MAPS_API_KEY&address=" + escapedString + "&components=country%3AUS";
+                var requestUri = Updating.UpdaterConstants.GeocodingUrl + "&address=" + escapedString + "&components=country%3AUS";
 
                 var httpRequest = (HttpWebRequest)WebRequest.Create(requestUri);
                 httpRequest.Method = "POST";

@@ -291,8 +291,7 @@ namespace lorriRo.MapControls
             Angle bearingToTarget = CurrentState.FlightData.CurrentBearing ?? Angle.Zero;
             if (CurrentState.Settings.MagneticBearings)
             {
-                // This reads .Value without checking, unlike the ?? fallback above.
-                bearingToTarget = Utilities.Geo.ConvertTrueToMagnetic(CurrentState.FlightData.CurrentBearing.Value, CurrentState.PersistentState.CurrentLocation);
+                bearingToTarget = Utilities.Geo.ConvertTrueToMagnetic(bearingToTarget, CurrentState.PersistentState.CurrentLocation);
             }
             Angle course = _currentRenderCourse;
             if (CurrentState.Settings.MagneticBearings)

@@ -228,7 +228,7 @@ namespace lorriRo.SerialDevices
             {
                 if (_skyGuardEndPoint == null)
                 {
-                    _skyGuardEndPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Parse("10.1.1.1"), 2000);
+                    _skyGuardEndPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(CurrentState.Settings.SkyGuardTWXAddress), 2000);
                     _skyGuardSocket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
                 }
             }

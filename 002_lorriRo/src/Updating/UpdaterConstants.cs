@@ -12,7 +12,7 @@ namespace lorriRo.Updating
         /// starting with '=' are skipped, and a later line overrides an earlier one. Recognised:
         /// LicenseFileRequestUrl; SECURE_PROTOCOL and SITE_BASEURL (the site of the licence and
         /// sync server: the URLs built on them follow); AccessTestUrl, ProductionVersionsUrl and
-        /// PlannerServiceUrl, FilingServiceUrl, DataServerUrl. This is the setting that points the servers elsewhere (a test or
+        /// PlannerServiceUrl, FilingServiceUrl, DataServerUrl, TimeServerUrl, GeocodingUrl. This is the setting that points the servers elsewhere (a test or
         /// the start command points them at 127.0.0.1).
         /// </summary>
         private static bool Initialize()
@@ -50,6 +50,10 @@ namespace lorriRo.Updating
                             FilingServiceUrl = lineValue;
                         else if (lineToken == "DataServerUrl".ToLower())
                             DataServerUrl = lineValue;
+                        else if (lineToken == "TimeServerUrl".ToLower())
+                            TimeServerUrl = lineValue;
+                        else if (lineToken == "GeocodingUrl".ToLower())
+                            GeocodingUrl = lineValue;
                     }
                 }
             }
@@ -87,6 +91,10 @@ namespace lorriRo.Updating
         public static string DataServerUrl = "http://data.server.example/";
         /// <summary>The flight service that files plans and gives briefings (command appended).</summary>
         public static string FilingServiceUrl = "https://flight-service.example/api/";
+        /// <summary>The page that answers the UTC time as "yyyy.M.d.H.m.s" (Time.SynchOnlineUtcTime).</summary>
+        public static string TimeServerUrl = "http://www.timeserver.example/timesimple.aspx";
+        /// <summary>The address geocoding service, with its key ("&amp;address=..." appended).</summary>
+        public static string GeocodingUrl = "https://maps.googleapis.com/maps/api/geocode/json?key=YOUR_GOOGLE_MAPS_API_KEY";
 
         public static string LocalDownloadTestFile = "http://192.168.1.99/dnn5/LocalDownloadsEnabled.txt";
 
