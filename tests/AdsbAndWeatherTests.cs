@@ -151,7 +151,15 @@ namespace lorriRo.Tests
         {
             var state = new AdsbTransceiverState { NNumber = "N123AB", TransponderCode = "A1B2C3", SquawkCode = "1200", TransmitterEnabled = true };
             SkyGuardTWXController.PrepareSkyGuardUpdateMsgVer1(state, sendIdent: true);
-            var frame = (byte[])typeof(SkyGuardTWXController).GetField("_skyGuardUpdateMsg", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            // Sent where the SkyGuardTWXAddress setting points (the transceiver's port 2000).
+            CurrentState.Settings ??= new Application.Settings();
+            CurrentState.Settings.SkyGuardTWXAddress = "127.0.0.1";
+            typeof(SkyGuardTWXController).GetField("_skyGuardEndPoint", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            using var transceiver = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 2000));
+            transceiver.Client.ReceiveTimeout = 5000;
+            SkyGuardTWXController.SendUpdateMessage(false);
+            var from = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
+            var frame = transceiver.Receive(ref from);
 
             var parser = new AdsbMessageParser();
             parser.Consume(frame, frame.Length);

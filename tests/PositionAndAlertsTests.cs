@@ -117,6 +117,13 @@ namespace lorriRo.Tests
                 Assert.Equal(8000, points[4].MsecOffset);
                 Assert.Equal(start.AddSeconds(8), points[4].GetTime(start));
 
+                // The past-flights list reads the trail's first and last RMC times and shows the flight time.
+                var appendFlightTime = (Func<lorriRo.Forms.PastFlightsListForm, lorriRo.Forms.PastFlightsListForm.ListItem, string, string>)Delegate.CreateDelegate(
+                    typeof(Func<lorriRo.Forms.PastFlightsListForm, lorriRo.Forms.PastFlightsListForm.ListItem, string, string>),
+                    typeof(lorriRo.Forms.PastFlightsListForm).GetMethod("_AppendFlightTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance));
+                var shown = appendFlightTime(null, new lorriRo.Forms.PastFlightsListForm.ListItem(files[0], "May 01 (1 KB)\n  x"), "May 01 (1 KB)\n  x");
+                Assert.Matches(@"^May 01 \(1 KB\) \[0:0[0-8]m\]\n  x$", shown);   // it reads the end time in the file's last 300 bytes
+
                 // The drawn trail keeps the first point and the turn only.
                 Assert.Equal(2, gps.ActiveTrack.OptimizedPoints.Count);
             }
