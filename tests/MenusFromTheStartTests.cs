@@ -8,8 +8,8 @@ namespace lorriRo.Tests
     // prompts to the main map, then as a user taps them: Setup → Units → Compass → Magnetic North
     // (the course tape keeps drawing); Text Search of an address, geocoded by the stand-in the
     // GeocodingUrl setting points at; Register / Login, where the form refuses an empty e-mail and
-    // the licence stand-in refuses the login; a flight plan typed in, its More Options menu and
-    // Altitude Planning. The clock is synched from the time-server stand-in on the way.
+    // the licence stand-in refuses the login; a flight plan typed in, its More Options menu and its
+    // Briefing / Filing button. The clock is synched from the time-server stand-in on the way.
     public class MenusFromTheStartTests
     {
         [Fact]
@@ -27,9 +27,11 @@ namespace lorriRo.Tests
             {
                 Start(host, work, new List<string> { "--wait", "8000" });
 
-                // Welcome, VFR only, no HELO; Back closes the licence server's refusals.
+                // Welcome, VFR only, no HELO; Back closes the licence server's refusals and the
+                // location prompt (shown about half a minute in), whatever their order.
                 var s = new List<string> { "--wait", "4000", "--tap", "640,560", "--wait", "2000", "--tap", "509,456", "--wait", "2000", "--tap", "509,628", "--wait", "8000" };
-                Back(s, 14);
+                Back(s, 18);
+                s.AddRange(new[] { "--wait", "2000" });
                 s.AddRange(new[] { "--key", "Menu", "--wait", "1500", "--tap", "84,545", "--wait", "1500", "--tap", "230,453", "--wait", "1500",
                     "--tap", "384,561", "--wait", "1500", "--tap", "538,669", "--wait", "3000" });
                 Back(s, 3);
@@ -46,7 +48,9 @@ namespace lorriRo.Tests
                 Back(s, 3);
                 s.AddRange(new[] { "--tap", "246,740", "--wait", "2000", "--tap", "134,127", "--wait", "2000" });
                 Type(s, "KPAO KHWD");
-                s.AddRange(new[] { "--wait", "1500", "--tap", "1210,343", "--wait", "2500", "--tap", "213,772", "--wait", "1500", "--tap", "366,453", "--wait", "3000" });
+                // More Options (closed by its Close item), then Briefing / Filing.
+                s.AddRange(new[] { "--wait", "1500", "--tap", "1210,343", "--wait", "2500", "--tap", "213,772", "--wait", "1500", "--tap", "366,774", "--wait", "1500",
+                    "--tap", "480,772", "--wait", "2000" });
                 string log = Start(host, work, s);
 
                 Assert.Contains("SynchOnlineUtcTime completed", log);
@@ -67,8 +71,10 @@ namespace lorriRo.Tests
                 Assert.Contains("'Login Failed'", log);
                 Assert.DoesNotContain("FormPanel.OnMouseUp() - exception", log);
                 string plan = log.Substring(log.LastIndexOf("FORM SHOWN!: Form[FlightPlanForm", StringComparison.Ordinal));
+                // More Options opens; Briefing / Filing runs to its first check (no aircraft profile yet).
                 Assert.Contains("FORM SHOWN!: Form[PopupMenuForm", plan);
-                Assert.Contains("FORM SHOWN!: Form[VerticalFlightPlanForm", plan);
+                Assert.Contains("iButton[Briefing / Filing]", plan);
+                Assert.Contains("Invalid Aircraft Tail Number", plan);
             }
             finally
             {

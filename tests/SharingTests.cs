@@ -12,6 +12,20 @@ namespace lorriRo.Tests
 {
     public class SharingTests
     {
+        // A device whose shared plan was declined is ignored until the user clears the list
+        // (More Options → "Stop Rejecting Shared Plans").
+        [Fact]
+        public void DeclinedDeviceIsRejectedUntilTheListIsCleared()
+        {
+            FlightPlan.RejectPlansFromDevice("DEV-A");
+            FlightPlan.RejectPlansFromDevice("DEV-A");
+            Assert.True(FlightPlan.IsRejectingSharedPlan("DEV-A"));
+            Assert.False(FlightPlan.IsRejectingSharedPlan("DEV-B"));
+            Assert.Single(FlightPlan.SharedPlanRejectionList);
+            FlightPlan.SharedPlanRejectionList.Clear();
+            Assert.False(FlightPlan.IsRejectingSharedPlan("DEV-A"));
+        }
+
         static int FreeTcpPort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
