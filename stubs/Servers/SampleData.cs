@@ -5,6 +5,7 @@
 //   WxData/latest.txt               the same for weather (wx/; the program waits for it on first start)
 //   rel/_manifest/Manifest.bin      the manifest (also ifrManifest.bin): one mandatory group "data"
 //   rel/data/*.DB                   a few airports (runways, frequencies), navaids and fixes
+//   geocode/addresses.txt           the addresses the geocoding stand-in answers (GeocodingService)
 // The console writes it with: Servers --sample <folder>.
 using System;
 using System.Collections.Generic;
