@@ -16,7 +16,7 @@ namespace lorriRo
 	[XmlRootAttribute]
 	public partial class FlightPlan
 	{
-		public static readonly bool IsOnlineFilingSupported;
+		public static readonly bool IsOnlineFilingSupported = true;
 
 		const string FPDeepLinkURL = "foreflightmobile://maps/search?q=";
 		const string FF_Separator = "+";

@@ -7,6 +7,7 @@
 //   rel/data/*.DB                   a few airports (runways, frequencies; also as the hi-rez airports), navaids and fixes
 //   rel/data, staticdata, meta      the geographic data of the airports' area (SampleGeography.cs); the seed
 //                                   001_lorriRo/Assets/Resources/Required is a copy of these three folders
+//   geocode/addresses.txt           the addresses the geocoding stand-in answers (GeocodingService)
 // The console writes it with: Servers --sample <folder>.
 using System;
 using System.Collections.Generic;
@@ -39,6 +40,7 @@ namespace Servers
 			File.WriteAllText(Path.Combine(folder, "Main", "latest.txt"), ReleaseFolder + "\n" + StandInServers.ThisServer + "\n");
 			Directory.CreateDirectory(Path.Combine(folder, "WxData"));
 			File.WriteAllText(Path.Combine(folder, "WxData", "latest.txt"), WeatherFolder + "\n" + StandInServers.ThisServer + "\n");
+			GeocodingService.WriteSample(folder);
 
 			var files = new List<string>();
 			files.Add(_WriteAirports(Path.Combine(dataDir, "Airports4H.DB")));
