@@ -146,7 +146,7 @@ namespace lorriRo.Tests
 
         // Job 1: over the sample airports (a plan opened from a file puts them on the map, a pan
         // brings them to the middle, ZoomIn to where labels show), the switch to Vector shows in
-        // the next PNG without a touch (the airports' labels appear), a pan and a zoom leave one
+        // the next PNG without a touch (the streamed chart gives way to the airports' vector drawing), a pan and a zoom leave one
         // set of what the map draws (each frame starts on the background: no rose, line or label
         // of an earlier frame stays), and the own ship the simulation puts at the map's centre
         // shows with its rose.
@@ -177,7 +177,7 @@ namespace lorriRo.Tests
                 Assert.Contains("StatusMessage[1.7]: 'Vector [width", log);
                 Assert.Contains("Starting SIM Mode at:", log);
                 int vfr = _Drawn(work, "vfr.png"), vector = _Drawn(work, "vector.png"), pan = _Drawn(work, "pan.png"), zoom = _Drawn(work, "zoom.png");
-                Assert.True(vector > vfr + 1000, $"the mode switch did not show: {vfr} -> {vector}");
+                Assert.True(Math.Abs(vector - vfr) > 1000, $"the mode switch did not show: {vfr} -> {vector}");
                 Assert.True(pan < vector * 1.3 && zoom < pan * 1.3, $"earlier frames stay: {vector}, {pan}, {zoom}");
                 Assert.True(_Drawn(work, "ownship.png") > zoom + 3000, "the own ship did not show");
             }

@@ -241,6 +241,7 @@ namespace lorriRo.Updating
 
                     //
                     Updater.UpdateFromInternet(request.Retries, request.IncludePreview, request.IsRegional, request.Mode);
+                    IsDownloadingNow = false;
                     if (request.Mode == Manifest.OptionMode.Mandatory)
                     { 
                         Updater.IsDownloadingMandatoryDataNow    = false;
