@@ -155,6 +155,7 @@ namespace lorriRo.Alerting
             try
             {
                 var now = Time.ApplicationTime;
+                Alert.CurrentTime = now;
                 bool isOnGround = FlightPhaseManager.Instance.CurrentPhase <= FlightPhase.Takeoff;
 
                 if (now >= _timeForNextAlertUpdate || isOnGround != _wasOnGround)
