@@ -24,7 +24,7 @@ namespace lorriRo.Tests
             Servers.SampleData.Write(Path.Combine(work, "servers"));
             try
             {
-                Start(host, work, new[] { "--wait", "8000" });
+                StartTests.Start(host, work, new[] { "--wait", "8000" });
 
                 // The next start: the first-run prompts (VFR only), Back past the licence server's refusals and
                 // the other dialogs, then Text Search "PAO" and its airport information.
@@ -41,7 +41,7 @@ namespace lorriRo.Tests
                 // PAO's information again: View Diagram.
                 steps.AddRange(searchPao);
                 steps.AddRange(new[] { "--tap", "1136,637", "--wait", "8000", "--shot", "diagram.png" });
-                string log = Start(host, work, steps.ToArray());
+                string log = StartTests.Start(host, work, steps.ToArray());
 
                 // The chart's description came in the streamed GTJ zip, its tiles are streamed, and they draw.
                 Assert.Contains("TileLayer2.LoadChartInfos() - found in cache: +1", log);
@@ -76,24 +76,5 @@ namespace lorriRo.Tests
         }
 
         static double _Share(SKBitmap bitmap, Func<SKColor, bool> match) => bitmap.Pixels.Count(match) / (double)bitmap.Pixels.Length;
-
-        /// <summary>Runs stubs/Host in work (device storage "device") with the steps; the log of this start.</summary>
-        static string Start(string host, string work, string[] steps)
-        {
-            var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardError = true, RedirectStandardOutput = true };
-            foreach (var a in new[] { host, "--data", "device", "--servers", "servers" }.Concat(steps))
-                psi.ArgumentList.Add(a);
-            var before = _Logs(work);
-            using var p = Process.Start(psi);
-            p.OutputDataReceived += (s, e) => { };
-            p.BeginOutputReadLine();
-            string err = p.StandardError.ReadToEnd();
-            Assert.True(p.WaitForExit(180000), "the start did not end");
-            Assert.True(p.ExitCode == 0, err);
-            return string.Join("\n", _Logs(work).Except(before).Select(File.ReadAllText));
-        }
-
-        static string[] _Logs(string work) => Directory.Exists(Path.Combine(work, "device"))
-            ? Directory.GetFiles(Path.Combine(work, "device"), "log_*.txt", SearchOption.AllDirectories) : new string[0];
     }
 }

@@ -27,9 +27,9 @@ namespace lorriRo.Tests
                 // The first start copies the seed databases and geographic data (a slower machine that
                 // stopped before it had starts again); then the mark a completed download leaves.
                 string dir = Path.Combine(work, "device", "files", ".local", "share", "iFly") + "/";
-                Start(host, work, "--wait", "3000");
+                StartTests.Start(host, work, new[] { "--wait", "3000" });
                 for (int i = 0; i < 2 && !File.Exists(dir + "Data/data/Airports4H.DB"); i++)
-                    Start(host, work, "--wait", "3000");
+                    StartTests.Start(host, work, new[] { "--wait", "3000" });
                 _WriteGeographicData(dir);
 
                 // Accept the warnings, Back closes the licence refusals and "Composite Map Not Found"
@@ -42,7 +42,7 @@ namespace lorriRo.Tests
                 steps.AddRange(new[] { "--shot", "map.png", "--key", "Menu", "--wait", "1500", "--tap", "140,499", "--wait", "2500", "--tap", "1208,602", "--wait", "500",
                     "--tap", "128,657", "--wait", "500", "--tap", "1080,602", "--wait", "2500", "--tap", "400,81", "--wait", "2500", "--tap", "1090,249", "--wait", "3000" });
                 steps.AddRange(new[] { "--tap", "94,740", "--wait", "2000", "--tap", "240,140", "--wait", "5000", "--shot", "efis.png" });
-                string log = Start(host, work, steps.ToArray());
+                string log = StartTests.Start(host, work, steps.ToArray());
 
                 Assert.Contains("FORM SHOWN!: Form[ConfigureMapModeForm", log);
                 Assert.Contains("Renderer3D.Load() - completed", log);
@@ -72,23 +72,6 @@ namespace lorriRo.Tests
         static void _WriteGeographicData(string dir)
         {
             File.WriteAllText(dir + "Assets/User/IsDataDownloadComplete.txt", "");
-        }
-
-        /// <summary>Runs stubs/Host in work (device storage "device") with the steps; the log of this start.</summary>
-        static string Start(string host, string work, params string[] steps)
-        {
-            var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardError = true, RedirectStandardOutput = true };
-            foreach (var a in new[] { host, "--data", "device", "--servers", "servers" }.Concat(steps))
-                psi.ArgumentList.Add(a);
-            string logs = Path.Combine(work, "device");
-            var before = Directory.Exists(logs) ? Directory.GetFiles(logs, "log_*.txt", SearchOption.AllDirectories) : new string[0];
-            using var p = Process.Start(psi);
-            p.OutputDataReceived += (s, e) => { };
-            p.BeginOutputReadLine();
-            string err = p.StandardError.ReadToEnd();
-            Assert.True(p.WaitForExit(90000), "the start did not end");
-            Assert.True(p.ExitCode == 0, err);
-            return string.Join("\n", Directory.GetFiles(logs, "log_*.txt", SearchOption.AllDirectories).Except(before).Select(File.ReadAllText));
         }
     }
 }

@@ -25,7 +25,7 @@ namespace lorriRo.Tests
             Servers.SampleData.Write(Path.Combine(work, "servers"));
             try
             {
-                Start(host, work, new List<string> { "--wait", "8000" });
+                StartTests.Start(host, work, new[] { "--wait", "8000" });
 
                 // Welcome, VFR only, no HELO; Back closes the licence server's refusals and the
                 // location prompt (shown about half a minute in), whatever their order.
@@ -51,7 +51,7 @@ namespace lorriRo.Tests
                 // More Options (closed by its Close item), then Briefing / Filing.
                 s.AddRange(new[] { "--wait", "1500", "--tap", "1210,343", "--wait", "2500", "--tap", "213,772", "--wait", "1500", "--tap", "366,774", "--wait", "1500",
                     "--tap", "480,772", "--wait", "2000" });
-                string log = Start(host, work, s);
+                string log = StartTests.Start(host, work, s.ToArray());
 
                 Assert.Contains("SynchOnlineUtcTime completed", log);
                 Assert.DoesNotContain("SynchOnlineUtcTime() - server connect failed", log);
@@ -101,24 +101,5 @@ namespace lorriRo.Tests
                 steps.AddRange(new[] { "--tap", at, "--wait", "250" });
             }
         }
-
-        /// <summary>Runs stubs/Host in work (device storage "device") with the steps; the log of this start.</summary>
-        static string Start(string host, string work, List<string> steps)
-        {
-            var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardError = true, RedirectStandardOutput = true };
-            foreach (var a in new[] { host, "--data", "device", "--servers", "servers" }.Concat(steps))
-                psi.ArgumentList.Add(a);
-            var before = _Logs(work);
-            using var p = Process.Start(psi);
-            p.OutputDataReceived += (s, e) => { };
-            p.BeginOutputReadLine();
-            string err = p.StandardError.ReadToEnd();
-            Assert.True(p.WaitForExit(180000), "the start did not end");
-            Assert.True(p.ExitCode == 0, err);
-            return string.Join("\n", _Logs(work).Except(before).Select(File.ReadAllText));
-        }
-
-        static string[] _Logs(string work) => Directory.Exists(Path.Combine(work, "device"))
-            ? Directory.GetFiles(Path.Combine(work, "device"), "log_*.txt", SearchOption.AllDirectories) : new string[0];
     }
 }

@@ -91,7 +91,7 @@ namespace lorriRo.Tests
             p.OutputDataReceived += (s, e) => { };
             p.BeginOutputReadLine();
             string err = p.StandardError.ReadToEnd();
-            Assert.True(p.WaitForExit(90000), "the start did not end");
+            Assert.True(p.WaitForExit(180000), "the start did not end");
             Assert.True(endsItself ? p.ExitCode == 137 && err.Contains("the app ended itself") : p.ExitCode == 0, err);
             return string.Join("\n", _Logs(work).Except(before).Select(File.ReadAllText));
         }

@@ -21,7 +21,7 @@ namespace lorriRo.Tests
             try
             {
                 // The first start copies the seed databases and runs the first weather update.
-                string first = Start(host, work, "--wait", "12000");
+                string first = StartTests.Start(host, work, new[] { "--wait", "12000" });
                 foreach (string type in new[] { "weather", "fboinfo", "airportnotams" })
                     Assert.Contains("Deploying Zip folder: " + Path.Combine(work, "device") + "/files/.local/share/iFly/Data/wxdata/" + type + "/", first);
                 Assert.Contains("DataFile.Enable(): 3 Hdrs (" + Path.Combine(work, "device") + "/files/.local/share/iFly/Data/wxdata/weather/Metars.DB)", first);
@@ -34,7 +34,7 @@ namespace lorriRo.Tests
                 for (int i = 0; i < 12; i++)
                     steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
                 steps.AddRange(new[] { "--wait", "20000" });
-                string next = Start(host, work, steps.ToArray());
+                string next = StartTests.Start(host, work, steps.ToArray());
                 Assert.Contains("PerformWeatherUpdate() - started.", next);
                 Assert.DoesNotContain("Unzipping to folder", next);
                 Assert.Contains("Nexrad Update Complete [1]", next);
@@ -44,23 +44,6 @@ namespace lorriRo.Tests
             {
                 try { Directory.Delete(work, true); } catch (IOException) { }
             }
-        }
-
-        /// <summary>Runs stubs/Host in work (device storage "device", servers "servers"); the log of this start.</summary>
-        static string Start(string host, string work, params string[] steps)
-        {
-            var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardError = true, RedirectStandardOutput = true };
-            foreach (var a in new[] { host, "--data", "device", "--servers", "servers" }.Concat(steps))
-                psi.ArgumentList.Add(a);
-            string logs = Path.Combine(work, "device");
-            var before = Directory.Exists(logs) ? Directory.GetFiles(logs, "log_*.txt", SearchOption.AllDirectories) : new string[0];
-            using var p = Process.Start(psi);
-            p.OutputDataReceived += (s, e) => { };
-            p.BeginOutputReadLine();
-            string err = p.StandardError.ReadToEnd();
-            Assert.True(p.WaitForExit(120000), "the start did not end");
-            Assert.True(p.ExitCode == 0, err);
-            return string.Join("\n", Directory.GetFiles(logs, "log_*.txt", SearchOption.AllDirectories).Except(before).Select(File.ReadAllText));
         }
     }
 }
