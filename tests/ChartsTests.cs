@@ -12,16 +12,7 @@ namespace lorriRo.Tests
         [Fact]
         public void FromTheStartTheSectionalStreamsAndPansTheLegendsAndPaoDiagramOpenAndIfrStaysLocked()
         {
-            string baseDir = AppContext.BaseDirectory;
-            string root = baseDir;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            string config = new DirectoryInfo(baseDir.TrimEnd('/')).Parent.Name;
-            string host = Path.Combine(root, "stubs", "Host", "bin", config, "net10.0", "lorriRo.Host.dll");
-
-            string work = Path.Combine(Path.GetTempPath(), "lorriRo-charts-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(work);
-            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            string host = TestSetup.Host, work = TestSetup.NewWork("charts");
             try
             {
                 StartTests.Start(host, work, new[] { "--wait", "8000" });

@@ -14,14 +14,7 @@ namespace lorriRo.Tests
         [Fact]
         public void MapModeThreeDEfisDrawsSkyAboveTheGround()
         {
-            string root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            string config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name;
-            string host = Path.Combine(root, "stubs", "Host", "bin", config, "net10.0", "lorriRo.Host.dll");
-            string work = Path.Combine(Path.GetTempPath(), "lorriRo-efis-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(work);
-            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            string host = TestSetup.Host, work = TestSetup.NewWork("efis");
             try
             {
                 // The first start copies the seed databases and geographic data (a slower machine that

@@ -11,74 +11,10 @@ namespace lorriRo.Tests
     /// <summary>The flight-planning jobs (10–14, 35) through the program's own plan code.</summary>
     public class FlightPlanJobsTests
     {
-        static void Setup()
-        {
-            // The folders the app's start sets (Constants.Initialize); marked done so nothing resets them (the route's
-            // elevation lookup would): the app is the test output, which carries the fonts, and the data a temp folder.
-            if (!Constants.WasInitialized)
-            {
-                string root = Directory.CreateTempSubdirectory("fproot").FullName + "/";
-                Constants.ResourcesDir ??= Path.Combine(AppContext.BaseDirectory, "Assets", "Resources") + "/";
-                Constants.FontsDir = Constants.ResourcesDir + "Fonts/";
-                Constants.DataDir ??= root + "data/";
-                Constants.UserDir ??= root + "User/";
-                Constants.AircraftProfileDir ??= root + "User/Aircraft/";
-                Constants.CloudsDir ??= root + "wxdata/clouds/";
-                Constants.WindsDir ??= root + "wxdata/winds/";
-                Constants.WasInitialized = true;
-            }
-            Constants.AutoInitializeDataFiles = false;
-            // The folders the map's cloud and wind layers give their databases when the map is set up.
-            Clouds.Database.DataFolder ??= Constants.CloudsDir;
-            Winds.Database.DataFolder ??= Constants.WindsDir;
-            if (Platform.Instance == null)
-                Platform.Instance = new lorriRo.Platforms.Platform_Droid();
-            CurrentState.Settings ??= new Settings();
-            CurrentState.PersistentState ??= new PersistentState();
-            if (CurrentState.AviationMap == null)
-            {
-                // The map on the host's view, as the start makes it (nothing is drawn here).
-                UI.Initialize();
-                MainActivity._imgView ??= new SkiaSharp.Views.Android.SKGLSurfaceView(null);
-                CurrentState.AviationMap = new AviationMap();
-                CurrentState.AviationMap.Initialize();
-                // Without a UI thread here, the UI is not left in place for other code to wait on.
-                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, null);
-            }
-            if (CurrentState.Gps == null)
-            {
-                var gps = new GPS();      // a GPS with no fix yet
-                gps.Initialize();
-                CurrentState.Gps = gps;
-            }
-            if (CurrentState.App == null)
-            {
-                CurrentState.App = new AppLogic();
-                CurrentState.App.Init2();        // the aircraft state and the flight data, as at start
-            }
-        }
+        static void Setup() => TestSetup.StartApp();
 
-        static NavDB.NavaidInfo _Navaid(string id, double lat, double lon)
-        {
-            var n = new NavDB.NavaidInfo
-            {
-                FacilityId = id, Name = id, City = id, Location = Coordinate.FromDegrees(lat, lon), uniqueId = id, TypeCodeStr = "VORTAC",
-                EffectiveDate = new DateTime(2026, 1, 1), State = "CA", ClassCode = "", Hours = "", MagneticVariation = "", RadioCallName = id,
-                MonitoringCategory = "", TACANChannel = "", Frequency = "113.90", FanMarkerType = "", FanMarkerBearing = "",
-                ProtectedFreqAltitude = "", WeatherPhoneNumber = "", FssIdent = "", FssName = "", FssHours = "",
-            };
-            n.LocationID = n.Location.GetUniqueID();
-            return n;
-        }
-
-        /// <summary>Three VORs on a line north to south, written with the program's data-file writer.</summary>
-        static void WriteNavaids()
-        {
-            var folder = Directory.CreateTempSubdirectory("fpnav").FullName;
-            NavDB.NavaidInfo.DataFile = DataFile<NavDB.NavaidInfo.Header, NavDB.NavaidInfo>.CreateFromData(Path.Combine(folder, "Navaids2.DB"),
-                new NavDB.NavaidInfo.Header.Serializer(), NavDB.NavaidInfo.DataFileFormatVersion, null,
-                new List<NavDB.NavaidInfo> { _Navaid("NRT", 38.0, -122.0), _Navaid("MID", 37.5, -122.0), _Navaid("STH", 37.0, -122.0) }, false);
-        }
+        /// <summary>Three VORs on a line north to south.</summary>
+        static void WriteNavaids() => TestSetup.WriteNavaids(("NRT", 38.0, -122.0), ("MID", 37.5, -122.0), ("STH", 37.0, -122.0));
 
         static string[] Ids(FlightPlan plan) => plan.Route.Select(w => w.ObjectShortName).ToArray();
 
@@ -175,8 +111,9 @@ namespace lorriRo.Tests
         }
 
         /// <summary>
-        /// The class B airspace file as the map's class B layer opens it (a sector tree of one sector, the shapes written by the
-        /// layer's own shape serializer): one square over the middle navaid, one about 25 nm east of the route. The layer then reopens it.
+        /// The class B airspace file as the map's class B layer opens it (a sector tree of one sector as the sample writes its
+        /// airspaces, the shapes written by the layer's own shape serializer): one square over the middle navaid, one about 25 nm
+        /// east of the route. The layer then reopens it.
         /// </summary>
         static void WriteClassBAirspaces()
         {
@@ -197,28 +134,8 @@ namespace lorriRo.Tests
             var tree = (SectorTree<GeoShape>)layer.HiRezData.TreeData;
             Directory.CreateDirectory(Path.GetDirectoryName(tree.RepositoryFile.Filepath));
             var serializer = new GeoShape.Database.GeoShapeSerializer(GeoShape.Database.GetCurrentSerializationFormat(Airspace.ConstructorMethod), Airspace.ConstructorMethod, true);
-            using (var w = new BinaryWriter(File.Create(tree.RepositoryFile.Filepath)))
-            {
-                w.Write(serializer.SerializationFormat);
-                new GeoRectangle(GeoRectangle.FullBoundingArea.MinCoordinate, Coordinate.FromDegrees(40.0, -120.0)).Serialize(w);   // sectors start at the settings' minimum corner
-                SectorTreeSettings.DefaultSingleResolution.Serialize(w);
-                long pointer = w.BaseStream.Position;
-                w.Write(0u);                                   // where the header table starts, filled in below
-                uint top = (uint)w.BaseStream.Position;
-                w.Write((ushort)0); w.Write(0u);               // no sub-sectors
-                var shapes = new[] { _Square("BRAVO", 37.4, -122.1, 37.6, -121.9), _Square("ECHO", 37.4, -121.5, 37.6, -121.3) };
-                w.Write((ushort)shapes.Length);
-                foreach (var shape in shapes)
-                {
-                    w.Write(ushort.MaxValue); w.Write((ushort)0);   // in every sub-sector, no duplicate
-                    serializer.Serialize(shape, w);
-                }
-                w.Write((ushort)0);                            // no large items
-                uint headers = (uint)w.BaseStream.Position;
-                w.Write(1); new Sector<GeoShape>.HeaderRecord(0, top).Serialize(w);
-                w.BaseStream.Position = pointer;
-                w.Write(headers);
-            }
+            Servers.SampleGeography.WriteTree(tree.RepositoryFile.Filepath, serializer.SerializationFormat, serializer,
+                new List<GeoShape> { _Square("BRAVO", 37.4, -122.1, 37.6, -121.9), _Square("ECHO", 37.4, -121.5, 37.6, -121.3) });
             tree.Enable();
         }
 

@@ -9,15 +9,7 @@ namespace lorriRo.Tests
         [Fact]
         public void TabletGpsFixesBecomeTheProgramsPosition()
         {
-            string baseDir = AppContext.BaseDirectory;
-            string root = baseDir;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            string config = new DirectoryInfo(baseDir.TrimEnd('/')).Parent.Name;
-            string host = Path.Combine(root, "stubs", "Host", "bin", config, "net10.0", "lorriRo.Host.dll");
-            string work = Path.Combine(Path.GetTempPath(), "lorriRo-gps-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(work);
-            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            string host = TestSetup.Host, work = TestSetup.NewWork("gps");
             try
             {
                 string log = StartTests.Start(host, work, new[] { "--gps", "37.4611,-122.115,3500,90,110", "--wait", "25000" });

@@ -17,61 +17,7 @@ namespace lorriRo.Tests
     {
         static void Setup()
         {
-            // The folders the app's start sets, marked done so nothing resets them.
-            if (!Constants.WasInitialized)
-            {
-                string root = Directory.CreateTempSubdirectory("itroot").FullName + "/";
-                Constants.ResourcesDir ??= Path.Combine(AppContext.BaseDirectory, "Assets", "Resources") + "/";
-                Constants.FontsDir = Constants.ResourcesDir + "Fonts/";
-                Constants.DataDir ??= root + "data/";
-                Constants.UserDir ??= root + "User/";
-                Constants.AircraftProfileDir ??= root + "User/Aircraft/";
-                Constants.CloudsDir ??= root + "wxdata/clouds/";
-                Constants.WindsDir ??= root + "wxdata/winds/";
-                Constants.WasInitialized = true;
-            }
-            Directory.CreateDirectory(Constants.UserDir);
-            if (Constants.FboDir == null || Constants.StaticDataDir == null)
-            {
-                string root = Directory.CreateTempSubdirectory("itdata").FullName + "/";
-                Constants.FboDir ??= root + "wxdata/fboinfo/";      // no fuel prices downloaded
-                Constants.StaticDataDir ??= root + "static/";
-            }
-            Constants.ImagesDir ??= Constants.ResourcesDir + "Images/";
-            Constants.UIImagesDir ??= Constants.ImagesDir + "UI/";
-            Constants.AutoInitializeDataFiles = false;
-            if (Constants.Width == 0)
-                Constants.SetScreenDimensions(1280, 800);           // the host's screen, as the start sets it
-            Clouds.Database.DataFolder ??= Constants.CloudsDir;
-            Winds.Database.DataFolder ??= Constants.WindsDir;
-            if (Platform.Instance == null)
-                Platform.Instance = new lorriRo.Platforms.Platform_Droid();
-            CurrentState.Settings ??= new Settings();
-            CurrentState.PersistentState ??= new PersistentState();
-            if (CurrentState.AviationMap == null)
-            {
-                UI.Initialize();
-                MainActivity._imgView ??= new SkiaSharp.Views.Android.SKGLSurfaceView(null);
-                CurrentState.AviationMap = new AviationMap();
-                CurrentState.AviationMap.Initialize();
-                // Without a UI thread here, the UI is not left in place for other code to wait on.
-                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, null);
-            }
-            if (CurrentState.Gps == null)
-            {
-                var gps = new GPS();
-                gps.Initialize();
-                CurrentState.Gps = gps;
-            }
-            // The weather controller as the main module makes it (no weather downloaded).
-            CurrentState.WeatherController ??= new Weather.Controller(Constants.DataDir + "metars.qtr", Constants.DataDir + "tafs2.qtr", Constants.DataDir + "winds.qtr");
-            if (Licensing.License.Instance == null)
-                Licensing.License.Initialize();     // this device's licence as the start loads it: none
-            if (CurrentState.App == null)
-            {
-                CurrentState.App = new AppLogic();
-                CurrentState.App.Init2();
-            }
+            TestSetup.StartApp();
             CurrentState.FlightPlan ??= new FlightPlan();
         }
 
@@ -157,12 +103,8 @@ namespace lorriRo.Tests
             Setup();
             Time.UpdateApplicationTime();
             // The sample's terrain: sea-level ground, and its 6000 ft ridge from 3 NM north of the aircraft on.
-            ReleaseElevationMap();          // one an earlier test left loaded
-            Servers.SampleGeography.WriteElevations(ElevationMap.DataFolder);
+            TestSetup.WriteTerrain();
             var aircraft = Coordinate.FromDegrees(Servers.SampleGeography.RidgeSouth - 3 / 60.0, (Servers.SampleGeography.RidgeWest + Servers.SampleGeography.RidgeEast) / 2);
-            for (int level = 0; level < ElevationService.DetailLevelCount; level++)
-                ElevationMap.DoesDataFileExist(level, false, false);
-            ElevationService.Instance.ResetMaps();
 
             var state = CurrentState.Aircraft;
             var profile = AircraftProfile.Current;
@@ -198,20 +140,7 @@ namespace lorriRo.Tests
             finally
             {
                 (state.Location, state.Altitude, state.AGL, state.Course, state.Speed, profile.GlideRatio, profile.BestGlideSpeedKnots, CurrentState.Settings.ShowGlideRingOnMap) = saved;
-                // No elevation data is left behind for other tests.
-                ReleaseElevationMap();
-                for (int level = 0; level < ElevationService.DetailLevelCount; level++)
-                    File.Delete(ElevationMap.DataFolder + ElevationMap.GetSavedFilename(level, false));
-            }
-        }
-
-        static void ReleaseElevationMap()
-        {
-            var maps = (ElevationMap[])typeof(ElevationService).GetField("_mapArray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ElevationService.Instance);
-            for (int level = 0; level < maps.Length; level++)
-            {
-                maps[level]?.Disable();
-                maps[level] = null;
+                TestSetup.RemoveTerrain();
             }
         }
     }

@@ -222,13 +222,7 @@ namespace lorriRo.Tests
             }
         }
 
-        static string _NewWork(string name)
-        {
-            string work = Path.Combine(Path.GetTempPath(), "lorriRo-" + name + "-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(work);
-            Servers.SampleData.Write(Path.Combine(work, "servers"));
-            return work;
-        }
+        static string _NewWork(string name) => TestSetup.NewWork(name);
 
         /// <summary>The first start (it copies the seed databases; a slower machine that stopped before
         /// starts again), then the next start with the steps once the main map shows: Back closes the
@@ -236,11 +230,7 @@ namespace lorriRo.Tests
         /// main map it does nothing). The log of that start.</summary>
         static string _StartToMainMap(string work, string[] before, List<string> steps)
         {
-            string root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            string config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name;
-            string host = Path.Combine(root, "stubs", "Host", "bin", config, "net10.0", "lorriRo.Host.dll");
+            string host = TestSetup.Host;
             string db = Path.Combine(work, "device", "files", ".local", "share", "iFly", "Data", "data", "Airports4H.DB");
             for (int i = 0; i < 3 && !File.Exists(db); i++)
                 StartTests.Start(host, work, new[] { "--wait", "3000" });

@@ -30,37 +30,9 @@ namespace lorriRo.Tests
 
         static void Setup()
         {
-            // The folders and the screen the app's start sets (Constants.Initialize, _ConfigureScreen).
-            if (!Constants.WasInitialized)
-            {
-                string root = Directory.CreateTempSubdirectory("maproot").FullName + "/";
-                Constants.ResourcesDir ??= Path.Combine(AppContext.BaseDirectory, "Assets", "Resources") + "/";
-                Constants.FontsDir = Constants.ResourcesDir + "Fonts/";
-                Constants.DataDir ??= root + "data/";
-                Constants.UserDir ??= root + "User/";
-                Constants.AircraftProfileDir ??= root + "User/Aircraft/";
-                Constants.CloudsDir ??= root + "wxdata/clouds/";
-                Constants.WindsDir ??= root + "wxdata/winds/";
-                Constants.WasInitialized = true;
-            }
-            Directory.CreateDirectory(Constants.UserDir);     // the start makes the user folder (settings and logs go there)
-            Constants.ImagesDir ??= Constants.ResourcesDir + "Images/";
-            Constants.UIImagesDir ??= Constants.ImagesDir + "UI/";
-            Constants.AutoInitializeDataFiles = false;
-            if (Constants.Width == 0)
-                Constants.SetScreenDimensions(1280, 800);
-            if (Platform.Instance == null)
-                Platform.Instance = new lorriRo.Platforms.Platform_Droid();
+            TestSetup.StartApp();
             BootLog.Instance ??= new BootLog(Constants.UserDir + "bootlog.log");
-            CurrentState.Settings ??= new Settings();
-            CurrentState.PersistentState ??= new PersistentState();
             UI.Initialize();
-            if (CurrentState.AviationMap == null)
-            {
-                MainActivity._imgView ??= new SkiaSharp.Views.Android.SKGLSurfaceView(null);
-                CurrentState.AviationMap = new AviationMap();
-                CurrentState.AviationMap.Initialize();
-            }
             var map = CurrentState.AviationMap;
             if (map._map == null)
             {
@@ -83,25 +55,9 @@ namespace lorriRo.Tests
                 layers.Add(AviationMap.VectorLayerType.ExtendedRunway, new MapLayers.ExtendedRunwayLayer());
             if (map.MarkerLayer == null)
                 typeof(AviationMap).GetMethod("SetupMarkerLayer", Private).Invoke(map, null);
-            if (CurrentState.Gps == null)
-            {
-                var gps = new GPS();
-                gps.Initialize();
-                CurrentState.Gps = gps;
-            }
-            if (CurrentState.App == null)
-            {
-                CurrentState.App = new AppLogic();
-                CurrentState.App.Init2();
-            }
-            // The weather controller the main module makes (no weather here); the quick view looks for reports near the point.
-            CurrentState.WeatherController ??= new Weather.Controller(Constants.DataDir + "metars.qtr", Constants.DataDir + "tafs2.qtr",
-                Constants.DataDir + "winds.qtr");
             // The serial device mediator the start makes (no devices attached here); the main menu asks it for an ADS-B device.
             if (SerialDevices.SerialDeviceControllerMediator.Instance == null)
                 new SerialDevices.SerialDeviceControllerMediator(null, new SerialDevices.ISerialDeviceController[0]);
-            if (Licensing.License.Instance == null)
-                Licensing.License.Initialize();     // as the app form's start does; menus read what the licence includes
             CurrentState.FlightPlan = new FlightPlan();
         }
 

@@ -15,14 +15,7 @@ namespace lorriRo.Tests
         [Fact]
         public void MagneticNorthAddressSearchLoginAndMoreOptionsRunFromTheStart()
         {
-            string baseDir = AppContext.BaseDirectory;
-            string root = baseDir;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            string host = Path.Combine(root, "stubs", "Host", "bin", new DirectoryInfo(baseDir.TrimEnd('/')).Parent.Name, "net10.0", "lorriRo.Host.dll");
-            string work = Path.Combine(Path.GetTempPath(), "lorriRo-menus-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(work);
-            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            string host = TestSetup.Host, work = TestSetup.NewWork("menus");
             try
             {
                 StartTests.Start(host, work, new[] { "--wait", "8000" });

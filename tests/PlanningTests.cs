@@ -10,148 +10,35 @@ using Xunit;
 namespace lorriRo.Tests
 {
     /// <summary>
-    /// The planning jobs 13 and 24 through the program's own code, over terrain written in the program's elevation file
-    /// format and winds installed as the winds update installs them, stamped from the program's own clock.
+    /// The planning jobs 13 and 24 through the program's own code, over the sample's terrain (Servers --sample) and winds
+    /// installed as the winds update installs them, stamped from the program's own clock.
     /// </summary>
     public class PlanningTests : IDisposable
     {
         /// <summary>
         /// The winds a test installed are taken away again (an install that brings no region files empties the folder and
-        /// unloads the regions), so no other test flies in a 60 kt wind it never asked for.
+        /// unloads the regions), so no other test flies in a 60 kt wind it never asked for; so is the terrain.
         /// </summary>
         public void Dispose()
         {
             if (Winds.Database.IsReadyForUse)
                 Winds.Database.Instance.InstallDatafiles(Directory.CreateTempSubdirectory("plnowinds").FullName + "/", Winds.Database.Instance.TimeStampUTC, "");
+            TestSetup.RemoveTerrain();
         }
 
-        static void Setup()
-        {
-            // The folders the app's start sets (Constants.Initialize), marked done so nothing resets them.
-            if (!Constants.WasInitialized)
-            {
-                string root = Directory.CreateTempSubdirectory("plroot").FullName + "/";
-                Constants.ResourcesDir ??= Path.Combine(AppContext.BaseDirectory, "Assets", "Resources") + "/";
-                Constants.FontsDir = Constants.ResourcesDir + "Fonts/";
-                Constants.DataDir ??= root + "data/";
-                Constants.UserDir ??= root + "User/";
-                Constants.AircraftProfileDir ??= root + "User/Aircraft/";
-                Constants.CloudsDir ??= root + "wxdata/clouds/";
-                Constants.WindsDir ??= root + "wxdata/winds/";
-                Constants.WasInitialized = true;
-            }
-            Constants.StaticDataDir ??= Constants.DataDir + "static/";
-            // The elevation folder is taken from StaticDataDir the first time it is asked for; a route in an earlier test may
-            // have asked before any was set (giving a folder relative to the working directory): let it be taken again.
-            if (ElevationMap.DataFolder != Constants.StaticDataDir + "Elevations/")
-                typeof(ElevationMap).GetField("s_DataFolder", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-            Constants.ImagesDir ??= Constants.ResourcesDir + "Images/";
-            Constants.AutoInitializeDataFiles = false;
-            if (Constants.Width == 0)
-                Constants.SetScreenDimensions(1280, 800);     // the host's default screen, as the activity sets it
-            Clouds.Database.DataFolder ??= Constants.CloudsDir;
-            Winds.Database.DataFolder ??= Constants.WindsDir;
-            if (Platform.Instance == null)
-                Platform.Instance = new lorriRo.Platforms.Platform_Droid();
-            CurrentState.Settings ??= new Settings();
-            // The alert settings the start's Settings.OnConstructed builds from the baseline (the profile's terrain thresholds).
-            if (CurrentState.Settings.Alerts == null)
-                CurrentState.Settings.SetAlerts(Alerting.AlertSettingsStore.LoadBaseline(CurrentState.Settings.CollisionAlertBaseline));
-            CurrentState.PersistentState ??= new PersistentState();
-            if (CurrentState.AviationMap == null)
-            {
-                UI.Initialize();
-                MainActivity._imgView ??= new SkiaSharp.Views.Android.SKGLSurfaceView(null);
-                CurrentState.AviationMap = new AviationMap();
-                CurrentState.AviationMap.Initialize();
-                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, null);
-            }
-            if (CurrentState.Gps == null)
-            {
-                var gps = new GPS();
-                gps.Initialize();
-                CurrentState.Gps = gps;
-            }
-            if (CurrentState.App == null)
-            {
-                CurrentState.App = new AppLogic();
-                CurrentState.App.Init2();
-            }
-        }
+        static void Setup() => TestSetup.StartApp();
 
-        // The terrain: flat ground but for a ridge 6000 ft high between 43.3N and 43.7N, 112.033W and 111.967W (away from the
-        // places other tests use, so the elevation data left in place changes nothing for them).
-        const short Ground = 496, Ridge = 6000;
-        static short Height(double lat, double lon) => lat >= 43.3 && lat < 43.7 && lon >= -112.0333 && lon < -111.9667 ? Ridge : Ground;
+        static void WriteTerrain() => TestSetup.WriteTerrain();
+
+        /// <summary>The sample's ridge top (Servers --sample: between PAO and HWD, from 37.527N to 37.593N, 122.22W to 122.02W).</summary>
+        const short Ridge = Servers.SampleGeography.Ridge;
 
         /// <summary>
-        /// The finest elevation file (level 0, the one the route profiles read), written in the layout its reader reads: one
-        /// region of 256 x 256 samples 15" apart from 43N 112.5W, its 16 x 16 sectors encoded by the program's 16-bit encoder.
+        /// VORs: three on a line north to south over the flat ground east of the sample's ridge, and three on a line north to
+        /// south over the ridge.
         /// </summary>
-        static void WriteTerrain()
-        {
-            string path = ElevationMap.DataFolder + ElevationMap.GetSavedFilename(0, false);
-            if (!File.Exists(path))
-            {
-                Directory.CreateDirectory(ElevationMap.DataFolder);
-                double spacing = 1 / 240.0, minLat = 43.0, minLon = -112.5, rad = Math.PI / 180;
-                var samples = new short[256, 256];
-                for (int lt = 0; lt < 256; lt++)
-                    for (int lg = 0; lg < 256; lg++)
-                        samples[lt, lg] = Height(minLat + lt * spacing, minLon + lg * spacing);
-                var data = new byte[256 * ElevationSector.Sector_16_Bits.ByteCount];
-                var sectors = new ElevationSector.Sector_16_Bits[256];
-                int offset = 0;
-                for (int i = 0; i < 256; i++)
-                    sectors[i] = new ElevationSector.Sector_16_Bits((i >> 4) << 4, (i & 15) << 4, Altitude.FromFeet(Ground), Altitude.FromFeet(Ridge), samples, data, ref offset);
-
-                using var w = new BinaryWriter(File.Create(path));
-                w.Write(minLat * rad); w.Write(minLon * rad); w.Write((minLat + 256 * spacing) * rad); w.Write((minLon + 256 * spacing) * rad);
-                w.Write(256); w.Write(256);                   // samples: one region
-                w.Write((int)w.BaseStream.Position + 4);      // where the region starts: right after this offset
-                int count = 0;
-                for (int i = 0; i < 256; i++, count += 3)
-                {
-                    w.Write((byte)ElevationSector.BitCount.Sixteen);
-                    w.Write((ushort)i);
-                }
-                count += ElevationSector.Sector_0_Bits.WriteArray(Array.Empty<ElevationSector.Sector_0_Bits>(), w);
-                count += ElevationSector.Sector_4_Bits.WriteArray(Array.Empty<ElevationSector.Sector_4_Bits>(), w);
-                count += ElevationSector.Sector_8_Bits.WriteArray(Array.Empty<ElevationSector.Sector_8_Bits>(), w);
-                count += ElevationSector.Sector_16_Bits.WriteArray(sectors, w);
-                w.Write(data.Length); w.Write(data); count += 4 + data.Length;
-                w.Write(count + 4);                           // the region's byte count, itself included
-            }
-            // What a data update does once new files are in: look for the file again and reload the maps.
-            ElevationMap.DoesDataFileExist(0, false, false);
-            ElevationService.Instance.ResetMaps();
-        }
-
-        static NavDB.NavaidInfo _Navaid(string id, double lat, double lon)
-        {
-            var n = new NavDB.NavaidInfo
-            {
-                FacilityId = id, Name = id, City = id, Location = Coordinate.FromDegrees(lat, lon), uniqueId = id, TypeCodeStr = "VORTAC",
-                EffectiveDate = new DateTime(2026, 1, 1), State = "CA", ClassCode = "", Hours = "", MagneticVariation = "", RadioCallName = id,
-                MonitoringCategory = "", TACANChannel = "", Frequency = "113.90", FanMarkerType = "", FanMarkerBearing = "",
-                ProtectedFreqAltitude = "", WeatherPhoneNumber = "", FssIdent = "", FssName = "", FssHours = "",
-            };
-            n.LocationID = n.Location.GetUniqueID();
-            return n;
-        }
-
-        /// <summary>
-        /// VORs written with the program's data-file writer: three on a line north to south over the flat ground east of
-        /// the ridge, and three on a line north to south over the ridge.
-        /// </summary>
-        static void WriteNavaids()
-        {
-            var folder = Directory.CreateTempSubdirectory("plnav").FullName;
-            NavDB.NavaidInfo.DataFile = DataFile<NavDB.NavaidInfo.Header, NavDB.NavaidInfo>.CreateFromData(Path.Combine(folder, "Navaids2.DB"),
-                new NavDB.NavaidInfo.Header.Serializer(), NavDB.NavaidInfo.DataFileFormatVersion, null,
-                new List<NavDB.NavaidInfo> { _Navaid("ALF", 44.0, -111.6), _Navaid("BRV", 43.55, -111.6), _Navaid("CHL", 43.1, -111.6),
-                    _Navaid("RNO", 44.0, -112.0), _Navaid("RMD", 43.5, -112.0), _Navaid("RSO", 43.1, -112.0) }, false);
-        }
+        static void WriteNavaids() => TestSetup.WriteNavaids(("ALF", 38.3, -121.7), ("BRV", 37.6, -121.7), ("CHL", 36.9, -121.7),
+            ("RNO", 38.0, -122.12), ("RMD", 37.56, -122.12), ("RSO", 37.1, -122.12));
 
         /// <summary>
         /// A winds region over the navaids, installed as the winds update installs a download (index and region files).
@@ -225,22 +112,8 @@ namespace lorriRo.Tests
         public void ProfileAheadDrawsTheRidgeAboveTheAircraftInTheCriticalColour()
         {
             Setup();
-            // The sample's terrain (Servers --sample): sea-level ground and a 6000 ft ridge running east-west, in place of
-            // the terrain above while this test runs.
-            var maps = (ElevationMap[])typeof(ElevationService).GetField("_mapArray", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(ElevationService.Instance);
-            void ReloadMaps()
-            {
-                for (int level = 0; level < maps.Length; level++)
-                {
-                    maps[level]?.Disable();
-                    maps[level] = null;
-                    ElevationMap.DoesDataFileExist(level, false, false);
-                }
-                ElevationService.Instance.ResetMaps();
-            }
-            ReloadMaps();
-            Servers.SampleGeography.WriteElevations(ElevationMap.DataFolder);
-            ReloadMaps();
+            // The sample's terrain: sea-level ground and a 6000 ft ridge running east-west.
+            WriteTerrain();
             var saved = (CurrentState.PersistentState.CurrentLocation, CurrentState.PersistentState.CurrentCourse, CurrentState.PersistentState.CurrentAltitude, CurrentState.Aircraft.Speed);
             try
             {
@@ -273,9 +146,6 @@ namespace lorriRo.Tests
             {
                 // The aircraft is put back where it was (other tests fly near the sample's area).
                 (CurrentState.PersistentState.CurrentLocation, CurrentState.PersistentState.CurrentCourse, CurrentState.PersistentState.CurrentAltitude, CurrentState.Aircraft.Speed) = saved;
-                for (int level = 0; level < maps.Length; level++)
-                    File.Delete(ElevationMap.DataFolder + ElevationMap.GetSavedFilename(level, false));
-                ReloadMaps();
             }
         }
     }

@@ -19,85 +19,11 @@ namespace lorriRo.Tests
     {
         static void Setup()
         {
-            // The folders the app's start sets (Constants.Initialize), marked done so nothing resets them.
-            if (!Constants.WasInitialized)
-            {
-                string root = Directory.CreateTempSubdirectory("rproot").FullName + "/";
-                Constants.ResourcesDir ??= Path.Combine(AppContext.BaseDirectory, "Assets", "Resources") + "/";
-                Constants.FontsDir = Constants.ResourcesDir + "Fonts/";
-                Constants.DataDir ??= root + "data/";
-                Constants.UserDir ??= root + "User/";
-                Constants.AircraftProfileDir ??= root + "User/Aircraft/";
-                Constants.CloudsDir ??= root + "wxdata/clouds/";
-                Constants.WindsDir ??= root + "wxdata/winds/";
-                Constants.WasInitialized = true;
-            }
-            Directory.CreateDirectory(Constants.UserDir);
-            if (Constants.FboDir == null || Constants.StaticDataDir == null)
-            {
-                string root = Directory.CreateTempSubdirectory("rpdata").FullName + "/";
-                Constants.FboDir ??= root + "wxdata/fboinfo/";      // no fuel prices downloaded
-                Constants.StaticDataDir ??= root + "static/";
-            }
-            if (ElevationMap.DataFolder != Constants.StaticDataDir + "Elevations/")
-                typeof(ElevationMap).GetField("s_DataFolder", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            Constants.ImagesDir ??= Constants.ResourcesDir + "Images/";
-            Constants.UIImagesDir ??= Constants.ImagesDir + "UI/";
-            Constants.AutoInitializeDataFiles = false;
-            if (Constants.Width == 0)
-                Constants.SetScreenDimensions(1280, 800);
-            Clouds.Database.DataFolder ??= Constants.CloudsDir;
-            Winds.Database.DataFolder ??= Constants.WindsDir;
-            if (Platform.Instance == null)
-                Platform.Instance = new lorriRo.Platforms.Platform_Droid();
-            CurrentState.Settings ??= new Settings();
-            if (CurrentState.Settings.Alerts == null)
-                CurrentState.Settings.SetAlerts(Alerting.AlertSettingsStore.LoadBaseline(CurrentState.Settings.CollisionAlertBaseline));
-            CurrentState.PersistentState ??= new PersistentState();
-            if (CurrentState.AviationMap == null)
-            {
-                UI.Initialize();
-                MainActivity._imgView ??= new SkiaSharp.Views.Android.SKGLSurfaceView(null);
-                CurrentState.AviationMap = new AviationMap();
-                CurrentState.AviationMap.Initialize();
-                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, null);
-            }
+            TestSetup.StartApp();
             // The plate overlay layer the map's start loads (showing a plan on the map asks whether plates are browsed).
             if (Charts.GeorefPlateLayer.PlateOverlay == null)
                 new Charts.GeorefPlateLayer(AviationMap.VectorLayerType.PlateOverlay, Constants.Width, Constants.Height);
-            if (CurrentState.Gps == null)
-            {
-                var gps = new GPS();
-                gps.Initialize();
-                CurrentState.Gps = gps;
-            }
-            CurrentState.WeatherController ??= new Weather.Controller(Constants.DataDir + "metars.qtr", Constants.DataDir + "tafs2.qtr", Constants.DataDir + "winds.qtr");
-            if (Licensing.License.Instance == null)
-                Licensing.License.Initialize();
-            if (CurrentState.App == null)
-            {
-                CurrentState.App = new AppLogic();
-                CurrentState.App.Init2();
-            }
         }
-
-        #region Terrain: the sample's elevation files (flat ground and one ridge between PAO and HWD)
-
-        static ElevationMap[] Maps => (ElevationMap[])typeof(ElevationService).GetField("_mapArray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ElevationService.Instance);
-
-        /// <summary>Closes the maps of the levels and lets them be looked for again (what a data update does).</summary>
-        static void ReloadMaps(int levels)
-        {
-            for (int level = 0; level < levels; level++)
-            {
-                Maps[level]?.Disable();
-                Maps[level] = null;
-                ElevationMap.DoesDataFileExist(level, false, false);
-            }
-            ElevationService.Instance.ResetMaps();
-        }
-
-        #endregion
 
         // Job 12: with a ceiling below the ridge top, Real Plan started as Go starts it (its search thread showing its status
         // form through the master timer's ticks) routes PAO to HWD around the ridge between them: the new active plan has
@@ -109,21 +35,14 @@ namespace lorriRo.Tests
             string dir = Directory.CreateTempSubdirectory("rpapt").FullName + "/";
             Servers.SampleData.Write(dir);
             var saved = (Airport.DataFile, Airport.DataFilePath, CurrentState.AviationMap._map, CurrentState.App.MessageControl, CurrentState.MainThread, CurrentState.FlightPlan);
-            var files = new List<string>();
-            var filesFound = (Array)typeof(ElevationMap).GetField("s_DataFilesFound", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var filesFoundBefore = (Array)filesFound.Clone();
             try
             {
                 Airport.DataFile = null;
                 Airport.DataFilePath = dir + Servers.SampleData.ReleaseFolder + Servers.SampleData.GroupID + "/Airports4H.DB";
                 Airport.Initialize(true);
-                ReloadMaps(ElevationService.DetailLevelCount);      // the files may be open (another test's terrain)
-                // The sample's levels; the search reads 0 (ground under points), 2 (terrain outlines, over the leg's scope and
-                // 0.4 degree around it), 3 (ground under nodes).
-                Servers.SampleGeography.WriteElevations(ElevationMap.DataFolder);
-                for (int level = 0; level < ElevationService.DetailLevelCount; level++)
-                    files.Add(ElevationMap.DataFolder + ElevationMap.GetSavedFilename(level, false));
-                ReloadMaps(ElevationService.DetailLevelCount);
+                // The sample's terrain; the search reads levels 0 (ground under points), 2 (terrain outlines, over the leg's scope
+                // and 0.4 degree around it), 3 (ground under nodes).
+                TestSetup.WriteTerrain();
 
                 var settings = RealPlan.Settings.Current;
                 settings.CeilingAltitude = Altitude.FromFeet(4500);
@@ -172,11 +91,7 @@ namespace lorriRo.Tests
                 CurrentState.MainThread = saved.Item5;
                 CurrentState.FlightPlan = saved.Item6;
                 (Airport.DataFile, Airport.DataFilePath) = (saved.Item1, saved.Item2);
-                // No elevation data is left behind for other tests.
-                foreach (string f in files)
-                    File.Delete(f);
-                ReloadMaps(ElevationService.DetailLevelCount);
-                Array.Copy(filesFoundBefore, filesFound, filesFound.Length);      // which levels have files, as before
+                TestSetup.RemoveTerrain();
             }
         }
 

@@ -14,17 +14,10 @@ namespace lorriRo.Tests
         [Fact]
         public void StartReachesFirstScreenThenTheMainMap()
         {
-            string baseDir = AppContext.BaseDirectory;
-            string root = baseDir;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            string config = new DirectoryInfo(baseDir.TrimEnd('/')).Parent.Name;
-            string host = Path.Combine(root, "stubs", "Host", "bin", config, "net10.0", "lorriRo.Host.dll");
+            string host = TestSetup.Host;
             Assert.True(File.Exists(host), host);
 
-            string work = Path.Combine(Path.GetTempPath(), "lorriRo-start-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(work);
-            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            string work = TestSetup.NewWork("start");
             try
             {
                 string log = Start(host, work, new[] { "--wait", "9000", "--shot", "1.png", "--key", "Menu", "--wait", "1500", "--shot", "2.png" });

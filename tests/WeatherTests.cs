@@ -11,13 +11,7 @@ namespace lorriRo.Tests
         [Fact]
         public void StartDownloadsAndDeploysTheServedWeatherOnceAndLoadsWindsAndRadar()
         {
-            string root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            string config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name;
-            string host = Path.Combine(root, "stubs", "Host", "bin", config, "net10.0", "lorriRo.Host.dll");
-            string work = Directory.CreateTempSubdirectory("lorriRo-wx-").FullName;
-            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            string host = TestSetup.Host, work = TestSetup.NewWork("wx");
             try
             {
                 // The first start copies the seed databases and runs the first weather update.

@@ -1,0 +1,161 @@
+using System.Reflection;
+using lorriRo.Application;
+using lorriRo.Data;
+using lorriRo.Elevations;
+
+namespace lorriRo.Tests
+{
+    /// <summary>
+    /// The set-up the test classes share. The program keeps its state in statics, so what the app's start sets is set once
+    /// for the test process, the same whichever class comes first (StartApp); what a test puts in place for itself (the
+    /// sample's terrain, navaids) it takes away or replaces. The start-driven tests run stubs/Host (Host, NewWork).
+    /// </summary>
+    static class TestSetup
+    {
+        /// <summary>stubs/Host as the build put it, in the configuration of these tests.</summary>
+        internal static readonly string Host = _FindHost();
+
+        static string _FindHost()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            string config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name;
+            return Path.Combine(root, "stubs", "Host", "bin", config, "net10.0", "lorriRo.Host.dll");
+        }
+
+        /// <summary>A new working folder for stubs/Host, the sample's servers (Servers --sample) in its "servers" folder.</summary>
+        internal static string NewWork(string name)
+        {
+            string work = Directory.CreateTempSubdirectory("lorriRo-" + name + "-").FullName;
+            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            return work;
+        }
+
+        /// <summary>What the app's start sets up that the in-process tests reach, in this process (nothing is drawn).</summary>
+        internal static void StartApp()
+        {
+            // The folders the app's start sets (Constants.Initialize), marked done so nothing resets them (the route's
+            // elevation lookup would): the app is the test output, which carries the fonts and images, the data a temp folder.
+            if (!Constants.WasInitialized)
+            {
+                string root = Directory.CreateTempSubdirectory("approot").FullName + "/";
+                Constants.ResourcesDir ??= Path.Combine(AppContext.BaseDirectory, "Assets", "Resources") + "/";
+                Constants.FontsDir = Constants.ResourcesDir + "Fonts/";
+                Constants.DataDir ??= root + "data/";
+                Constants.UserDir ??= root + "User/";
+                Constants.AircraftProfileDir ??= root + "User/Aircraft/";
+                Constants.CloudsDir ??= root + "wxdata/clouds/";
+                Constants.WindsDir ??= root + "wxdata/winds/";
+                Constants.WasInitialized = true;
+            }
+            Directory.CreateDirectory(Constants.UserDir);     // the start makes the user folder (settings and logs go there)
+            if (Constants.FboDir == null || Constants.StaticDataDir == null)
+            {
+                string root = Directory.CreateTempSubdirectory("appdata").FullName + "/";
+                Constants.FboDir ??= root + "wxdata/fboinfo/";      // no fuel prices downloaded
+                Constants.StaticDataDir ??= root + "static/";
+            }
+            // The elevation folder is taken from StaticDataDir the first time it is asked for; a route in an earlier test may
+            // have asked before any was set (giving a folder relative to the working directory): let it be taken again.
+            if (ElevationMap.DataFolder != Constants.StaticDataDir + "Elevations/")
+                typeof(ElevationMap).GetField("s_DataFolder", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Constants.ImagesDir ??= Constants.ResourcesDir + "Images/";
+            Constants.UIImagesDir ??= Constants.ImagesDir + "UI/";
+            Constants.AutoInitializeDataFiles = false;
+            if (Constants.Width == 0)
+                Constants.SetScreenDimensions(1280, 800);     // the host's screen, as the activity sets it
+            // The folders the map's cloud and wind layers give their databases when the map is set up.
+            Clouds.Database.DataFolder ??= Constants.CloudsDir;
+            Winds.Database.DataFolder ??= Constants.WindsDir;
+            if (Platform.Instance == null)
+                Platform.Instance = new lorriRo.Platforms.Platform_Droid();
+            CurrentState.Settings ??= new Settings();
+            // The alert settings the start's Settings.OnConstructed builds from the baseline (the profile's terrain thresholds).
+            if (CurrentState.Settings.Alerts == null)
+                CurrentState.Settings.SetAlerts(Alerting.AlertSettingsStore.LoadBaseline(CurrentState.Settings.CollisionAlertBaseline));
+            CurrentState.PersistentState ??= new PersistentState();
+            if (CurrentState.AviationMap == null)
+            {
+                // The map on the host's view, as the start makes it.
+                UI.Initialize();
+                MainActivity._imgView ??= new SkiaSharp.Views.Android.SKGLSurfaceView(null);
+                CurrentState.AviationMap = new AviationMap();
+                CurrentState.AviationMap.Initialize();
+                // Without a UI thread here, the UI is not left in place for other code to wait on.
+                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, null);
+            }
+            if (CurrentState.Gps == null)
+            {
+                var gps = new GPS();      // a GPS with no fix yet
+                gps.Initialize();
+                CurrentState.Gps = gps;
+            }
+            // The weather controller as the main module makes it (no weather downloaded).
+            CurrentState.WeatherController ??= new Weather.Controller(Constants.DataDir + "metars.qtr", Constants.DataDir + "tafs2.qtr", Constants.DataDir + "winds.qtr");
+            if (Licensing.License.Instance == null)
+                Licensing.License.Initialize();     // this device's licence as the start loads it: none
+            if (CurrentState.App == null)
+            {
+                CurrentState.App = new AppLogic();
+                CurrentState.App.Init2();        // the aircraft state and the flight data, as at start
+            }
+        }
+
+        /// <summary>VORTACs written with the program's data-file writer, as the navaid database the program reads.</summary>
+        internal static void WriteNavaids(params (string Id, double Lat, double Lon)[] navaids)
+        {
+            var folder = Directory.CreateTempSubdirectory("navaids").FullName;
+            NavDB.NavaidInfo.DataFile = DataFile<NavDB.NavaidInfo.Header, NavDB.NavaidInfo>.CreateFromData(Path.Combine(folder, "Navaids2.DB"),
+                new NavDB.NavaidInfo.Header.Serializer(), NavDB.NavaidInfo.DataFileFormatVersion, null, navaids.Select(v => _Navaid(v.Id, v.Lat, v.Lon)).ToList(), false);
+        }
+
+        static NavDB.NavaidInfo _Navaid(string id, double lat, double lon)
+        {
+            var n = new NavDB.NavaidInfo
+            {
+                FacilityId = id, Name = id, City = id, Location = Coordinate.FromDegrees(lat, lon), uniqueId = id, TypeCodeStr = "VORTAC",
+                EffectiveDate = new DateTime(2026, 1, 1), State = "CA", ClassCode = "", Hours = "", MagneticVariation = "", RadioCallName = id,
+                MonitoringCategory = "", TACANChannel = "", Frequency = "113.90", FanMarkerType = "", FanMarkerBearing = "",
+                ProtectedFreqAltitude = "", WeatherPhoneNumber = "", FssIdent = "", FssName = "", FssHours = "",
+            };
+            n.LocationID = n.Location.GetUniqueID();
+            return n;
+        }
+
+        /// <summary>
+        /// The sample's terrain (Servers --sample: sea-level ground and one 6000 ft ridge between PAO and HWD), its elevation
+        /// files of every level written to the elevation folder; the maps are reloaded as a data update does once new files are in.
+        /// </summary>
+        internal static void WriteTerrain()
+        {
+            _ReloadMaps();          // the files may be open (another test's terrain)
+            Servers.SampleGeography.WriteElevations(ElevationMap.DataFolder);
+            _ReloadMaps();
+        }
+
+        /// <summary>Takes the terrain away again, as if none had been looked for: no elevation data is left behind for other tests.</summary>
+        internal static void RemoveTerrain()
+        {
+            _ReloadMaps();
+            if (Directory.Exists(ElevationMap.DataFolder))
+                for (int level = 0; level < ElevationService.DetailLevelCount; level++)
+                    File.Delete(ElevationMap.DataFolder + ElevationMap.GetSavedFilename(level, false));
+            Array.Clear((Array)typeof(ElevationMap).GetField("s_DataFilesFound", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            ElevationService.Instance.ResetMaps();
+        }
+
+        /// <summary>Closes the maps of every level and lets them be looked for again.</summary>
+        static void _ReloadMaps()
+        {
+            var maps = (ElevationMap[])typeof(ElevationService).GetField("_mapArray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ElevationService.Instance);
+            for (int level = 0; level < maps.Length; level++)
+            {
+                maps[level]?.Disable();
+                maps[level] = null;
+                ElevationMap.DoesDataFileExist(level, false, false);
+            }
+            ElevationService.Instance.ResetMaps();
+        }
+    }
+}
