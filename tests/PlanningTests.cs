@@ -34,8 +34,8 @@ namespace lorriRo.Tests
         const short Ridge = Servers.SampleGeography.Ridge;
 
         /// <summary>
-        /// VORs: three on a line north to south over the flat ground east of the sample's ridge, and three on a line north to
-        /// south over the ridge.
+        /// VORs: three on a line north to south over the flat ground east of the sample's ridge (84 nm, long enough for the
+        /// optimiser to try 6000 ft), and three on a line north to south over the ridge.
         /// </summary>
         static void WriteNavaids() => TestSetup.WriteNavaids(("ALF", 38.3, -121.7), ("BRV", 37.6, -121.7), ("CHL", 36.9, -121.7),
             ("RNO", 38.0, -122.12), ("RMD", 37.56, -122.12), ("RSO", 37.1, -122.12));
