@@ -32,6 +32,7 @@ namespace lorriRo
 			{
 				Instance = this;
 				Database.DataFolder = dataFolder;
+				IsGLEnabled = true;
 			}
 
 			public override void Render(Map map)
@@ -39,7 +40,11 @@ namespace lorriRo
 				if (!Enabled || !Database.IsEnabled || map.QuickDrawMode)
 					return;
 				var db = Database.Instance;
-				Lock.Execute(Database.DataLock, "Winds.Layer.Render", () => _Render(map, db), 300);
+				// The barbs draw on the map's base image, whose GL canvas only the GL thread may use.
+				if (IsGLEnabled)
+					AddRenderTask("Winds", null, () => Lock.Execute(Database.DataLock, "Winds.Layer.Render", () => _Render(map, db), 300));
+				else
+					Lock.Execute(Database.DataLock, "Winds.Layer.Render", () => _Render(map, db), 300);
 			}
 
 			private void _Render(Map map, Database db)
