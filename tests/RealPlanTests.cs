@@ -180,6 +180,54 @@ namespace lorriRo.Tests
             }
         }
 
+        // Job 12 from the start (stubs/Host): with the plan PAO-HWD opened from a file and an aircraft chosen in the flight plan
+        // form (tail, type C172, its performance, Save), More Options -> Real Plan -> Run Real Plan zooms the map to the route,
+        // where the streamed chart and the winds draw; the host survives it, the plan is made with points inserted around the
+        // ridge and the approval form shows, and Done leaves the route on the map.
+        [Fact]
+        public void RealPlanFromTheFlightPlanFormRunsAndTheHostSurvives()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            string host = Path.Combine(root, "stubs", "Host", "bin", new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name, "net10.0", "lorriRo.Host.dll");
+            string work = Directory.CreateTempSubdirectory("lorriRo-rp-").FullName;
+            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            File.WriteAllText(Path.Combine(work, "plan.fpl"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
+                "<flight-plan xmlns=\"http://www8.garmin.com/xmlschemas/FlightPlan/v1\"><created>20260101T10:00:00Z</created><waypoint-table>" +
+                "<waypoint><identifier>KPAO</identifier><type>AIRPORT</type><lat>37.461111</lat><lon>-122.115</lon><comment /></waypoint>" +
+                "<waypoint><identifier>KHWD</identifier><type>AIRPORT</type><lat>37.6589</lat><lon>-122.1217</lon><comment /></waypoint>" +
+                "</waypoint-table><route><route-name>KPAO TO KHWD</route-name><flight-plan-index>1</flight-plan-index>" +
+                "<route-point><waypoint-identifier>KPAO</waypoint-identifier></route-point><route-point><waypoint-identifier>KHWD</waypoint-identifier></route-point></route></flight-plan>");
+            try
+            {
+                string db = Path.Combine(work, "device", "files", ".local", "share", "iFly", "Data", "data", "Airports4H.DB");
+                for (int i = 0; i < 3 && !File.Exists(db); i++)
+                    StartTests.Start(host, work, new[] { "--wait", "3000" });
+                var steps = new List<string> { "--view", "plan.fpl", "--wait", "4000" };
+                for (int i = 0; i < 24; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                // The flight plan button; Aircraft, tail "n123", Done; type search "C172", Search; the first match, Select;
+                // YES (its performance); Save.
+                steps.AddRange("--tap 246,740 --wait 2500 --tap 634,264 --wait 2500 --tap 826,712 --wait 300 --tap 64,547 --wait 300 --tap 191,547 --wait 300 --tap 318,547 --wait 500 --tap 1128,767 --wait 2500".Split(' '));
+                steps.AddRange("--tap 445,711 --wait 300 --tap 64,547 --wait 300 --tap 826,547 --wait 300 --tap 191,547 --wait 300 --tap 1128,767 --wait 2500 --tap 500,72 --wait 500 --tap 712,743 --wait 2500 --tap 768,473 --wait 2500 --tap 1060,767 --wait 2500".Split(' '));
+                // Back closes what the map shows after Save; the flight plan form again, More Options, Real Plan, Run Real Plan; Done.
+                steps.AddRange("--key Back --wait 1500 --tap 246,740 --wait 2500 --tap 163,772 --wait 2500 --tap 267,729 --wait 2500 --tap 357,771 --wait 6000 --tap 824,169 --wait 3000 --shot route.png".Split(' '));
+                string log = StartTests.Start(host, work, steps.ToArray());
+
+                Assert.Contains("FORM SHOWN!: Form[SettingsForm, 'Real Plan'", log);
+                var done = System.Text.RegularExpressions.Regex.Match(log, @"RealPlan\.Find\(\) - completed: (\d+) waypoints");
+                Assert.True(done.Success, "Real Plan made no plan");
+                Assert.True(int.Parse(done.Groups[1].Value) > 2, done.Value);
+                Assert.Contains("FORM SHOWN!: Form[ApprovalForm", log);
+                Assert.True(File.Exists(Path.Combine(work, "route.png")));
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
+
         /// <summary>
         /// Runs start on the host's main thread marked as the program's UI thread (the activity and the UI in place), then
         /// does what the activity's update loop does, ticking the program's master timer, until done() or the timeout.
