@@ -102,12 +102,8 @@ namespace lorriRo.Tests
         [Fact]
         public void RealPlanFromTheFlightPlanFormRunsAndTheHostSurvives()
         {
-            string root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            string host = Path.Combine(root, "stubs", "Host", "bin", new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name, "net10.0", "lorriRo.Host.dll");
-            string work = Directory.CreateTempSubdirectory("lorriRo-rp-").FullName;
-            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            string host = TestSetup.Host;
+            string work = TestSetup.NewWork("rp");
             File.WriteAllText(Path.Combine(work, "plan.fpl"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
                 "<flight-plan xmlns=\"http://www8.garmin.com/xmlschemas/FlightPlan/v1\"><created>20260101T10:00:00Z</created><waypoint-table>" +
                 "<waypoint><identifier>KPAO</identifier><type>AIRPORT</type><lat>37.461111</lat><lon>-122.115</lon><comment /></waypoint>" +
