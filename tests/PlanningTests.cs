@@ -79,49 +79,17 @@ namespace lorriRo.Tests
             }
         }
 
-        // The terrain: flat ground but for a ridge 6000 ft high between 43.3N and 43.7N, 112.033W and 111.967W (away from the
-        // places other tests use, so the elevation data left in place changes nothing for them).
-        const short Ground = 496, Ridge = 6000;
-        static short Height(double lat, double lon) => lat >= 43.3 && lat < 43.7 && lon >= -112.0333 && lon < -111.9667 ? Ridge : Ground;
+        // The terrain: the sample's (Servers --sample): sea-level ground but for a ridge 6000 ft high, east-west between PAO and HWD.
+        const short Ridge = Servers.SampleGeography.Ridge;
 
         /// <summary>
-        /// The finest elevation file (level 0, the one the route profiles read), written in the layout its reader reads: one
-        /// region of 256 x 256 samples 15" apart from 43N 112.5W, its 16 x 16 sectors encoded by the program's 16-bit encoder.
+        /// The sample's elevation files, written by its writer (SampleGeography.WriteElevations) where the route profiles read them.
         /// </summary>
         static void WriteTerrain()
         {
             string path = ElevationMap.DataFolder + ElevationMap.GetSavedFilename(0, false);
             if (!File.Exists(path))
-            {
-                Directory.CreateDirectory(ElevationMap.DataFolder);
-                double spacing = 1 / 240.0, minLat = 43.0, minLon = -112.5, rad = Math.PI / 180;
-                var samples = new short[256, 256];
-                for (int lt = 0; lt < 256; lt++)
-                    for (int lg = 0; lg < 256; lg++)
-                        samples[lt, lg] = Height(minLat + lt * spacing, minLon + lg * spacing);
-                var data = new byte[256 * ElevationSector.Sector_16_Bits.ByteCount];
-                var sectors = new ElevationSector.Sector_16_Bits[256];
-                int offset = 0;
-                for (int i = 0; i < 256; i++)
-                    sectors[i] = new ElevationSector.Sector_16_Bits((i >> 4) << 4, (i & 15) << 4, Altitude.FromFeet(Ground), Altitude.FromFeet(Ridge), samples, data, ref offset);
-
-                using var w = new BinaryWriter(File.Create(path));
-                w.Write(minLat * rad); w.Write(minLon * rad); w.Write((minLat + 256 * spacing) * rad); w.Write((minLon + 256 * spacing) * rad);
-                w.Write(256); w.Write(256);                   // samples: one region
-                w.Write((int)w.BaseStream.Position + 4);      // where the region starts: right after this offset
-                int count = 0;
-                for (int i = 0; i < 256; i++, count += 3)
-                {
-                    w.Write((byte)ElevationSector.BitCount.Sixteen);
-                    w.Write((ushort)i);
-                }
-                count += ElevationSector.Sector_0_Bits.WriteArray(Array.Empty<ElevationSector.Sector_0_Bits>(), w);
-                count += ElevationSector.Sector_4_Bits.WriteArray(Array.Empty<ElevationSector.Sector_4_Bits>(), w);
-                count += ElevationSector.Sector_8_Bits.WriteArray(Array.Empty<ElevationSector.Sector_8_Bits>(), w);
-                count += ElevationSector.Sector_16_Bits.WriteArray(sectors, w);
-                w.Write(data.Length); w.Write(data); count += 4 + data.Length;
-                w.Write(count + 4);                           // the region's byte count, itself included
-            }
+                Servers.SampleGeography.WriteElevations(ElevationMap.DataFolder);
             // What a data update does once new files are in: look for the file again and reload the maps.
             ElevationMap.DoesDataFileExist(0, false, false);
             ElevationService.Instance.ResetMaps();
@@ -142,15 +110,15 @@ namespace lorriRo.Tests
 
         /// <summary>
         /// VORs written with the program's data-file writer: three on a line north to south over the flat ground east of
-        /// the ridge, and three on a line north to south over the ridge.
+        /// the ridge, and three on a line north to south across the ridge.
         /// </summary>
         static void WriteNavaids()
         {
             var folder = Directory.CreateTempSubdirectory("plnav").FullName;
             NavDB.NavaidInfo.DataFile = DataFile<NavDB.NavaidInfo.Header, NavDB.NavaidInfo>.CreateFromData(Path.Combine(folder, "Navaids2.DB"),
                 new NavDB.NavaidInfo.Header.Serializer(), NavDB.NavaidInfo.DataFileFormatVersion, null,
-                new List<NavDB.NavaidInfo> { _Navaid("ALF", 44.0, -111.6), _Navaid("BRV", 43.55, -111.6), _Navaid("CHL", 43.1, -111.6),
-                    _Navaid("RNO", 44.0, -112.0), _Navaid("RMD", 43.5, -112.0), _Navaid("RSO", 43.1, -112.0) }, false);
+                new List<NavDB.NavaidInfo> { _Navaid("ALF", 38.08, -121.7), _Navaid("BRV", 37.56, -121.7), _Navaid("CHL", 37.04, -121.7),
+                    _Navaid("RNO", 38.08, -122.12), _Navaid("RMD", 37.56, -122.12), _Navaid("RSO", 37.04, -122.12) }, false);
         }
 
         /// <summary>
