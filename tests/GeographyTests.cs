@@ -1,0 +1,60 @@
+using SkiaSharp;
+using Xunit;
+
+namespace lorriRo.Tests
+{
+    // The sample's geographic data from the start (stubs/Host, its own process; jobs 22 and 14): flying
+    // at 3000 ft towards the 6000 ft ridge between PAO and HWD, Vector mode draws the ridge in the terrain
+    // warning colour and a terrain alert is raised, with no exception on the glide range's or the terrain
+    // layer's path; Check Airspaces on a PAO-SQL plan lists the one airspace it crosses (SQL's class D).
+    public class GeographyTests
+    {
+        [Fact]
+        public void NearTheRidgeTheMapWarnsAndCheckAirspacesListsTheClassD()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "Host")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            string config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name;
+            string host = Path.Combine(root, "stubs", "Host", "bin", config, "net10.0", "lorriRo.Host.dll");
+            string work = Path.Combine(Path.GetTempPath(), "lorriRo-geo-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(work);
+            Servers.SampleData.Write(Path.Combine(work, "servers"));
+            try
+            {
+                File.WriteAllText(Path.Combine(work, "plan.fpl"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
+                    "<flight-plan xmlns=\"http://www8.garmin.com/xmlschemas/FlightPlan/v1\"><created>20260101T10:00:00Z</created><waypoint-table>" +
+                    "<waypoint><identifier>KPAO</identifier><type>AIRPORT</type><lat>37.461111</lat><lon>-122.115</lon><comment /></waypoint>" +
+                    "<waypoint><identifier>KSQL</identifier><type>AIRPORT</type><lat>37.5119</lat><lon>-122.2495</lon><comment /></waypoint>" +
+                    "</waypoint-table><route><route-name>KPAO TO KSQL</route-name><flight-plan-index>1</flight-plan-index>" +
+                    "<route-point><waypoint-identifier>KPAO</waypoint-identifier></route-point><route-point><waypoint-identifier>KSQL</waypoint-identifier></route-point></route></flight-plan>");
+                string db = Path.Combine(work, "device", "files", ".local", "share", "iFly", "Data", "data", "Airports4H.DB");
+                for (int i = 0; i < 3 && !File.Exists(db); i++)
+                    StartTests.Start(host, work, new[] { "--wait", "3000" });
+
+                // 1.6 NM south of the ridge, 3000 ft, heading north at 100 kt. Back closes the first-run prompts and the
+                // licence refusals; zoom in; Map Mode -> Vector; the flight plan's More Options -> Check Airspaces.
+                var steps = new List<string> { "--view", "plan.fpl", "--gps", "37.50,-122.12,3000,0,100", "--wait", "4000" };
+                for (int i = 0; i < 24; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                for (int i = 0; i < 9; i++)
+                    steps.AddRange(new[] { "--tap", "1220,584", "--wait", "1000" });
+                steps.AddRange(new[] { "--tap", "94,740", "--wait", "2000", "--tap", "80,97", "--wait", "3000", "--shot", "vector.png",
+                    "--tap", "246,740", "--wait", "2500", "--tap", "163,772", "--wait", "2500", "--tap", "307,499", "--wait", "3000" });
+                string log = StartTests.Start(host, work, steps.ToArray());
+
+                Assert.Contains("MapModeCtrl.SetMode(): VFR => Vector", log);
+                Assert.Contains("AlertSeverity Changed: Ignore => Warning,  => TerrainAlert", log);
+                Assert.DoesNotContain(log.Split("\n["), e => e.Contains("xception") && (e.Contains("GlideRange") || e.Contains("Terrain2D")));
+                // The ridge ahead, above the aircraft, in the warning colour (on the ground it is drawn in relief colours).
+                using var vector = SKBitmap.Decode(Path.Combine(work, "vector.png"));
+                Assert.True(vector.Pixels.Count(c => c.Red > 180 && c.Green < 130 && c.Blue < 110) > 5000, "the ridge is not in the warning colour");
+                Assert.Contains("FORM SHOWN!: Form[AirspaceCheckForm, 'Flight Plan - Airspace Check    [1 of 1]'", log);
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
+    }
+}
