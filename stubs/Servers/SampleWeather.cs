@@ -8,6 +8,7 @@
 //   wx/wxdata/fboinfo.zip         FBO.DB, FuelPrices.DB, FuelPrices_{100LL|JetA}_<level>.STR, fboinfoversion.txt
 //   wx/wxdata/airportnotams.zip   AirportNotams.DB and airportnotamsversion.txt
 //   wx/wxdata/Winds/index.txt     the winds-aloft index, and Conus.zip with one region file (*.WindDB)
+//   wx/wxdata/Clouds/index.txt    the cloud-forecast index, and Conus.zip with one region file (*.CloudDB)
 //   wx/wxdata/Radar/imageindex.txt and Radar/Conus/Conus_<yyyyMMdd_HHmm>.pix.zip: one radar frame
 //   wx/metars.txt, wx/tafs.txt    the raw reports (the METAR feed and the filing service read them)
 // METARs and TAFs for PAO and SQL (VFR) and HWD (IFR), NOTAMs for PAO, FBOs at PAO and SQL.
@@ -67,6 +68,7 @@ namespace Servers
 					File.WriteAllText(Path.Combine(wx, "WxData", type + "version.txt"), version + "\n");
 
 				_WriteWinds(Path.Combine(wxdata, "Winds"), work + "winds/", from);
+				_WriteClouds(Path.Combine(wxdata, "Clouds"), work + "clouds/", from);
 				_WriteRadar(Path.Combine(wxdata, "Radar"), work + "radar/", obs);
 			}
 			finally
@@ -312,6 +314,45 @@ namespace Servers
 
 		#endregion
 
+		#region Cloud forecast (Clouds.Database: index.txt and a zip of region files, as Clouds.Region reads them)
+
+		private static void _WriteClouds(string serverDir, string dir, DateTime stamp)
+		{
+			Directory.CreateDirectory(serverDir);
+			Directory.CreateDirectory(dir);
+			// One region 36N-39N, 124W-120W, a cell every quarter degree; forecasts every 3 hours
+			// for a day: few clouds, 10 miles, but an overcast at 600 ft and 2 miles of mist within
+			// about 20 nm of HWD, drifting a cell east every 3 hours.
+			int[] hours = { 0, 3, 6, 9, 12, 15, 18, 21, 24 };
+			var area = new GeoRectangle(Coordinate.FromDegrees(36.0, -124.0), Coordinate.FromDegrees(39.0, -120.0));
+			var res = Coordinate1.FromDegrees(0.25);
+			const int nLt = 13, nLg = 17;
+			byte ceiling600 = (byte)Array.FindIndex(Clouds.Region.CeilingByteToFt, ft => ft >= 600), ceilingNone = 255;
+			using (var w = new BinaryWriter(File.Create(dir + "Conus_36N124W4X3.CloudDB")))
+			{
+				Clouds.Region.SerializeHeader(w, stamp, hours.Length);
+				for (int i = 0; i < hours.Length; i++)
+					new Clouds.MetaData { Coverage = area, CenterCoord = Coordinate.FromDegrees(37.5, -122.0), Resolution = res, HoursAhead = (byte)hours[i],
+						DataStartPosition = i * nLt * nLg * Clouds.Cloud.SerializedByteSize }.Serialize(w);
+				for (int i = 0; i < hours.Length; i++)
+					for (int lt = 0; lt < nLt; lt++)
+						for (int lg = 0; lg < nLg; lg++)
+						{
+							double dLat = 36.0 + lt * 0.25 - 37.6589, dLon = (-124.0 + lg * 0.25 - (-122.1217 + i * 0.25)) * 0.79;
+							bool deck = dLat * dLat + dLon * dLon < 0.35 * 0.35;
+							var cloud = new Clouds.Cloud { _vis = (byte)(deck ? 42 : 210), _cloudCeiling = deck ? ceiling600 : ceilingNone, _totalCoverage16 = (byte)(deck ? 15 : 2) };
+							if (deck)
+								foreach (int layer in new[] { 14, 15 })
+									cloud.SetLayerValue(layer, new Clouds.CloudLayerEntry { _Coverage256 = 0b1110_0000 });
+							cloud.Serialize(w);
+						}
+			}
+			_Zip(Path.Combine(serverDir, "Conus.zip"), dir);
+			File.WriteAllText(Path.Combine(serverDir, "index.txt"), "1001\n" + stamp.ToString("yyyyMMddHH") + "\n1\nConus:ALWAYS\n");
+		}
+
+		#endregion
+
 		#region Radar (Radar.Client's imageindex.txt, Radar.BinImage's run-length .pix frame)
 
 		private static void _WriteRadar(string serverDir, string dir, DateTime frameTime)
@@ -356,10 +397,10 @@ namespace Servers
 				FormattableString.Invariant($"1\nConus|1.0|{minLat},{minLon}|{maxLat},{maxLon}|{suffix},|\n"));
 		}
 
-		/// <summary>A palette entry as BinImage reads it (its low byte the red, then green, blue, alpha).</summary>
+		/// <summary>A palette entry as BinImage reads it: ARGB (Radar.Color32: blue in the low byte, then green, red, alpha).</summary>
 		private static int _Palette(int red, int green, int blue)
 		{
-			return red | (green << 8) | (blue << 16) | unchecked((int)0xFF000000);
+			return new Radar.Color32 { Alpha = 0xFF, Red = (byte)red, Green = (byte)green, Blue = (byte)blue }.ARGB;
 		}
 
 		#endregion
