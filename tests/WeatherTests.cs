@@ -45,5 +45,31 @@ namespace lorriRo.Tests
                 try { Directory.Delete(work, true); } catch (IOException) { }
             }
         }
+
+        // Job 19's cloud forecast: the region the sample serves (wxdata/Clouds/Conus.zip), read by the
+        // program's own region reader for the current hour, holds the overcast and mist at HWD and
+        // few clouds with 10 miles at PAO.
+        [Fact]
+        public void ServedCloudForecastHoldsTheOvercastAtHayward()
+        {
+            string work = Directory.CreateTempSubdirectory("lorriRo-clouds-").FullName;
+            try
+            {
+                Servers.SampleData.Write(work);
+                System.IO.Compression.ZipFile.ExtractToDirectory(Path.Combine(work, "wx", "wxdata", "Clouds", "Conus.zip"), work);
+                var region = new Clouds.Region(Path.Combine(work, "Conus_36N124W4X3.CloudDB"));
+                Assert.False(region.IsCorrupted);
+                var hwd = region.GetData(0, Coordinate.FromDegrees(37.6589, -122.1217));
+                Assert.Equal(2.0, hwd.VisibilityMiles);
+                Assert.Equal(600, hwd.CloudCeiling);
+                var pao = region.GetData(0, Coordinate.FromDegrees(37.4611, -122.1150));
+                Assert.True(pao.VisibilityMiles >= 9.9 && pao.TotalCoverage < 20, pao.ToString());
+                region.Dispose();
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
     }
 }

@@ -340,7 +340,7 @@ namespace Servers
 						{
 							double dLat = 36.0 + lt * 0.25 - 37.6589, dLon = (-124.0 + lg * 0.25 - (-122.1217 + i * 0.25)) * 0.79;
 							bool deck = dLat * dLat + dLon * dLon < 0.35 * 0.35;
-							var cloud = new Clouds.Cloud { _vis = (byte)(deck ? 42 : 210), _cloudCeiling = deck ? ceiling600 : ceilingNone, _totalCoverage16 = (byte)(deck ? 15 : 2) };
+							var cloud = new Clouds.Cloud { VisibilityMeters = deck ? 3200 : 16000, _cloudCeiling = deck ? ceiling600 : ceilingNone, TotalCoverage = deck ? 100 : 10 };
 							if (deck)
 								foreach (int layer in new[] { 14, 15 })
 									cloud.SetLayerValue(layer, new Clouds.CloudLayerEntry { _Coverage256 = 0b1110_0000 });
