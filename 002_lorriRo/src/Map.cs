@@ -184,7 +184,10 @@ public partial class Map : IDisposable
             // Without transparent layers a 1x1 bitmap still gives callers a non-null overlay.
             Size newimagesSize = (hasTransparentLayers ? ImageManager.Size : new Size(1, 1));
 
-            Bitmap transBitmap = Bitmap.CreateGL("MapTransOvly", newimagesSize.Width, newimagesSize.Height, (GRContext)null, SKAlphaType.Unpremul);
+            // As ImageLayerManager's images: GL only for a GL-only map (made on the GL thread); the
+            // picture-box maps (airport info, sketches, runway info) make theirs now, on their own thread.
+            Bitmap transBitmap = IsGLOnly ? Bitmap.CreateGL("MapTransOvly", newimagesSize.Width, newimagesSize.Height, (GRContext)null, SKAlphaType.Unpremul)
+                : Bitmaps.Create("MapTransOvly", newimagesSize.Width, newimagesSize.Height, Bitmaps.PixelFormat);
 
             TransOverlay = new TransparentLayer(CurrentState.Settings.MapAirspaceOpacity256, transBitmap);
             TransOverlayG = Graphics.FromImage(transBitmap);
