@@ -85,7 +85,7 @@ namespace lorriRo.Tests
                 // Back closes the start's dialogs, What's New and the location prompt; then Map
                 // Mode (the second map button) and its Instrmnts choice.
                 var steps = new List<string> { "--wait", "4000" };
-                for (int i = 0; i < 20; i++)
+                for (int i = 0; i < 24; i++)
                     steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
                 steps.AddRange(new[] { "--tap", "94,740", "--wait", "2500", "--tap", "90,140", "--wait", "3000", "--shot", "panel.png" });
                 log += StartTests.Start(host, work, steps.ToArray());
