@@ -65,5 +65,17 @@ namespace lorriRo.Tests
                 try { Directory.Delete(work, true); } catch (IOException) { }
             }
         }
+
+        // The forecast's Flight Rule shader (Clouds3.SkiaShaderSource) gives no alpha to values up to
+        // Weather.GetMinVis() but keeps the palette colour, which the map then adds under every VFR cell;
+        // and _InitPalettes draws this palette over the altitude one: up to there it is opaque black.
+        [Fact]
+        public void FlightRulePaletteAddsNoColourWhereTheForecastIsVfr()
+        {
+            TestSetup.StartApp();
+            using var palette = Bitmap.SKDecode(Constants.ImagesDir + "Palettes/FR_Palette.png", SkiaSharp.SKAlphaType.Unpremul);
+            for (int i = 0; i <= Weather.GetMinVis(); i++)
+                Assert.Equal(SkiaSharp.SKColors.Black, palette.GetPixel(i, 0));
+        }
     }
 }
