@@ -2322,6 +2322,26 @@ namespace lorriRo.Forms
       s_Renderer.Render(false, isQuick, false);
       s_Renderer_KeepLastMinMaxElevations = false;
       drawRoute = () => {
+        // The plan's altitude line, sub-segment by sub-segment (outlines first), coloured by terrain alert.
+        for (int pass = 0; pass < 2; pass++)
+          foreach (Waypoint w in Route)
+            for (int i = 1; w.RouteSubSegments != null && i < w.RouteSubSegments.Length; i++)
+            {
+              Waypoint.RouteSubSegment a = w.RouteSubSegments[i - 1], b = w.RouteSubSegments[i];
+              PenPair pens = s_RoutePens[(int)b.AlertType];
+              mainGpx.DrawLine(pass == 0 ? pens.Outline : pens.Main,
+                s_RendererFindX(w.DistanceFromStart + a.DistanceFromPreviousWaypoint), s_RendererFindY(a.RouteAltitude),
+                s_RendererFindX(w.DistanceFromStart + b.DistanceFromPreviousWaypoint), s_RendererFindY(b.RouteAltitude));
+            }
+        _wpTextRequests.Clear();
+        _wpDrawSpacesX.Clear();
+        _minWpTimeX = -100;
+        int xThreshold = 0;
+        foreach (Waypoint w in Route)
+          _DrawWaypoint(w, w.DistanceFromStart, _IsSimpleMode, mainGpx, ref xThreshold);
+        _wpTextRequests.Sort((r1, r2) => r2.Priority.CompareTo(r1.Priority));
+        foreach (DrawWaypointTextRequest req in _wpTextRequests)
+          _DrawWaypointLabel(req);
       };
       int t1 = Environment.TickCount;
       int dt = t1 - t0;
