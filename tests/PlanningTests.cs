@@ -5,6 +5,7 @@ using System.Linq;
 using lorriRo.Application;
 using lorriRo.Data;
 using lorriRo.Elevations;
+using lorriRo.Forms;
 using Xunit;
 
 namespace lorriRo.Tests
@@ -146,6 +147,39 @@ namespace lorriRo.Tests
             {
                 // The aircraft is put back where it was (other tests fly near the sample's area).
                 (CurrentState.PersistentState.CurrentLocation, CurrentState.PersistentState.CurrentCourse, CurrentState.PersistentState.CurrentAltitude, CurrentState.Aircraft.Speed) = saved;
+            }
+        }
+
+        // Job 13: the altitude-planning form, shown as the flight plan form shows it, draws the plan's altitude line in its
+        // profile: halfway along the last leg, at the plan's cruise level, the route pen's magenta.
+        [Fact]
+        public void AltitudePlanningDrawsThePlansAltitudeLine()
+        {
+            Setup();
+            WriteTerrain();
+            WriteNavaids();
+            var plan = CurrentState.FlightPlan = new FlightPlan();
+            plan.ProcessInstructions("AN:ALF;AN:BRV;AN:CHL;");
+            UI.Initialize();
+            if (MapLayers.RouteLayer.Instance == null)
+                new MapLayers.RouteLayer(AviationMap.VectorLayerType.Route);     // the map's route layer, as the map's start makes it
+            var saved = (CurrentState.MainUIThread, MainActivity.Instance, CurrentState.AppForm);
+            CurrentState.MainUIThread = System.Threading.Thread.CurrentThread;
+            MainActivity.Instance ??= new _MainActivity();
+            var form = VerticalFlightPlanForm.Show(null, false);
+            try
+            {
+                Assert.True((bool)typeof(VerticalFlightPlanForm).GetMethod("_DrawForm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, new object[] { "test" }));
+                var renderer = VerticalProfileRenderer.GetFlightPlanRenderer();
+                int x = renderer.FindX(Distance.FromFeet((plan.Route[1].DistanceFromStart.Feet + plan.Route[2].DistanceFromStart.Feet) / 2));
+                int y = renderer.FindY(plan.Route[1].ExpectedAltitude);
+                var column = Enumerable.Range(y - 3, 7).Select(yy => renderer.FinalImage.GetPixel(x, yy)).ToList();
+                Assert.Contains(column, px => px.R > 150 && px.B > 150 && px.G < 100);
+            }
+            finally
+            {
+                form.Close();
+                (CurrentState.MainUIThread, MainActivity.Instance, CurrentState.AppForm) = saved;
             }
         }
     }
