@@ -244,34 +244,10 @@ namespace Servers
 			return dir;
 		}
 
-		/// <summary>
-		/// A sector tree of one sector holding every item, laid out as SectorTree / Sector read it:
-		/// the serializer's format, the bounding area, the settings, where the header table starts,
-		/// the top sector (no sub-sectors, the items, no large items), then the header table.
-		/// </summary>
+		/// <summary>A sector tree of one sector holding every item (SampleGeography.WriteTree) in the serializer's format.</summary>
 		private static void _WriteOneSectorTree<T>(string path, ISerializer<T> serializer, List<T> items)
 			where T : IHasBoundingRegion, IHasByteSize, IDisposable, IIsDisposed
-		{
-			using var w = new BinaryWriter(File.Create(path));
-			w.Write(serializer.SerializationFormat);
-			new GeoRectangle(GeoRectangle.FullBoundingArea.MinCoordinate, Coordinate.FromDegrees(40.0, -120.0)).Serialize(w);   // sectors start at the settings' minimum corner
-			SectorTreeSettings.DefaultSingleResolution.Serialize(w);
-			long pointer = w.BaseStream.Position;
-			w.Write(0u);                                   // where the header table starts, filled in below
-			uint top = (uint)w.BaseStream.Position;
-			w.Write((ushort)0); w.Write(0u);               // no sub-sectors
-			w.Write((ushort)items.Count);
-			foreach (var item in items)
-			{
-				w.Write(ushort.MaxValue); w.Write((ushort)0);   // in every sub-sector, no duplicate
-				serializer.Serialize(item, w);
-			}
-			w.Write((ushort)0);                            // no large items
-			uint headers = (uint)w.BaseStream.Position;
-			w.Write(1); new Sector<T>.HeaderRecord(0, top).Serialize(w);
-			w.BaseStream.Position = pointer;
-			w.Write(headers);
-		}
+			=> SampleGeography.WriteTree(path, serializer.SerializationFormat, serializer, items);
 
 		#endregion
 
