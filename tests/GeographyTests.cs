@@ -16,12 +16,7 @@ namespace lorriRo.Tests
             string work = TestSetup.NewWork("geo");
             try
             {
-                File.WriteAllText(Path.Combine(work, "plan.fpl"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
-                    "<flight-plan xmlns=\"http://www8.garmin.com/xmlschemas/FlightPlan/v1\"><created>20260101T10:00:00Z</created><waypoint-table>" +
-                    "<waypoint><identifier>KPAO</identifier><type>AIRPORT</type><lat>37.461111</lat><lon>-122.115</lon><comment /></waypoint>" +
-                    "<waypoint><identifier>KSQL</identifier><type>AIRPORT</type><lat>37.5119</lat><lon>-122.2495</lon><comment /></waypoint>" +
-                    "</waypoint-table><route><route-name>KPAO TO KSQL</route-name><flight-plan-index>1</flight-plan-index>" +
-                    "<route-point><waypoint-identifier>KPAO</waypoint-identifier></route-point><route-point><waypoint-identifier>KSQL</waypoint-identifier></route-point></route></flight-plan>");
+                TestSetup.WritePlan(work, "KPAO", "KSQL");
                 string db = Path.Combine(work, "device", "files", ".local", "share", "iFly", "Data", "data", "Airports4H.DB");
                 for (int i = 0; i < 3 && !File.Exists(db); i++)
                     StartTests.Start(host, work, new[] { "--wait", "3000" });

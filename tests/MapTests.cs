@@ -156,12 +156,7 @@ namespace lorriRo.Tests
             string work = _NewWork("map");
             try
             {
-                File.WriteAllText(Path.Combine(work, "plan.fpl"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
-                    "<flight-plan xmlns=\"http://www8.garmin.com/xmlschemas/FlightPlan/v1\"><created>20260101T10:00:00Z</created><waypoint-table>" +
-                    "<waypoint><identifier>KPAO</identifier><type>AIRPORT</type><lat>37.461111</lat><lon>-122.115</lon><comment /></waypoint>" +
-                    "<waypoint><identifier>KHWD</identifier><type>AIRPORT</type><lat>37.6589</lat><lon>-122.1217</lon><comment /></waypoint>" +
-                    "</waypoint-table><route><route-name>KPAO TO KHWD</route-name><flight-plan-index>1</flight-plan-index>" +
-                    "<route-point><waypoint-identifier>KPAO</waypoint-identifier></route-point><route-point><waypoint-identifier>KHWD</waypoint-identifier></route-point></route></flight-plan>");
+                TestSetup.WritePlan(work, "KPAO", "KHWD");
                 var steps = new List<string> { "--drag", "208,349,640,400", "--wait", "2000" };
                 for (int i = 0; i < 9; i++)
                     steps.AddRange(new[] { "--tap", "1220,584", "--wait", "1500" });

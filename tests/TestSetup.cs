@@ -32,6 +32,20 @@ namespace lorriRo.Tests
             return work;
         }
 
+        /// <summary>The plan file a start opens with --view (plan.fpl in the working folder): a direct route between two of the
+        /// sample's airports, in the Garmin flight plan form the program imports.</summary>
+        internal static void WritePlan(string work, string from, string to)
+        {
+            var places = new Dictionary<string, string> { ["KPAO"] = "37.461111|-122.115", ["KSQL"] = "37.5119|-122.2495", ["KHWD"] = "37.6589|-122.1217" };
+            string Waypoint(string id) => "<waypoint><identifier>" + id + "</identifier><type>AIRPORT</type><lat>" + places[id].Split('|')[0] +
+                "</lat><lon>" + places[id].Split('|')[1] + "</lon><comment /></waypoint>";
+            File.WriteAllText(Path.Combine(work, "plan.fpl"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
+                "<flight-plan xmlns=\"http://www8.garmin.com/xmlschemas/FlightPlan/v1\"><created>20260101T10:00:00Z</created><waypoint-table>" +
+                Waypoint(from) + Waypoint(to) + "</waypoint-table><route><route-name>" + from + " TO " + to + "</route-name><flight-plan-index>1</flight-plan-index>" +
+                "<route-point><waypoint-identifier>" + from + "</waypoint-identifier></route-point><route-point><waypoint-identifier>" + to +
+                "</waypoint-identifier></route-point></route></flight-plan>");
+        }
+
         /// <summary>What the app's start sets up that the in-process tests reach, in this process (nothing is drawn).</summary>
         internal static void StartApp()
         {
