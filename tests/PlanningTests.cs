@@ -160,6 +160,7 @@ namespace lorriRo.Tests
             WriteNavaids();
             var plan = CurrentState.FlightPlan = new FlightPlan();
             plan.ProcessInstructions("AN:ALF;AN:BRV;AN:CHL;");
+            var uiBefore = UI.Instance;
             UI.Initialize();
             if (MapLayers.RouteLayer.Instance == null)
                 new MapLayers.RouteLayer(AviationMap.VectorLayerType.Route);     // the map's route layer, as the map's start makes it
@@ -180,6 +181,8 @@ namespace lorriRo.Tests
             {
                 form.Close();
                 (CurrentState.MainUIThread, MainActivity.Instance, CurrentState.AppForm) = saved;
+                // Without a UI thread here, the UI is not left in place for other code to wait on (a later modal box would).
+                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, uiBefore);
             }
         }
     }
