@@ -156,7 +156,8 @@ namespace Servers
 				w.Location = Coordinate.FromDegrees(lat, lon);
 				winds.Add(w);
 			}
-			_WriteOneSectorTree(dir + "winds.str", new Weather.WindsAloft.SectorSerializer(), winds);
+			var serializer = new Weather.WindsAloft.SectorSerializer();
+			SampleGeography.WriteTree(dir + "winds.str", serializer.SerializationFormat, serializer, winds);
 			File.WriteAllText(dir + "weatherversion.txt", version + "\n");
 			return dir;
 		}
@@ -237,17 +238,13 @@ namespace Servers
 					p.Ranking = i == 0 ? 0 : 2;
 					shown[i] = p;
 				}
+				var serializer = new FBO.MapData.DisplayedPriceSerializer();
 				foreach (FBO.MapData.DetailLevel level in Enum.GetValues(typeof(FBO.MapData.DetailLevel)))
-					_WriteOneSectorTree(dir + "FuelPrices_" + fuel + "_" + level + ".STR", new FBO.MapData.DisplayedPriceSerializer(), shown);
+					SampleGeography.WriteTree(dir + "FuelPrices_" + fuel + "_" + level + ".STR", serializer.SerializationFormat, serializer, shown);
 			}
 			File.WriteAllText(dir + "fboinfoversion.txt", version + "\n");
 			return dir;
 		}
-
-		/// <summary>A sector tree of one sector holding every item (SampleGeography.WriteTree) in the serializer's format.</summary>
-		private static void _WriteOneSectorTree<T>(string path, ISerializer<T> serializer, List<T> items)
-			where T : IHasBoundingRegion, IHasByteSize, IDisposable, IIsDisposed
-			=> SampleGeography.WriteTree(path, serializer.SerializationFormat, serializer, items);
 
 		#endregion
 
