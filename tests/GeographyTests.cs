@@ -6,7 +6,8 @@ namespace lorriRo.Tests
     // The sample's geographic data from the start (stubs/Host, its own process; jobs 22 and 14): flying
     // at 3000 ft towards the 6000 ft ridge between PAO and HWD, Vector mode draws the ridge in the terrain
     // warning colour and a terrain alert is raised, with no exception on the glide range's or the terrain
-    // layer's path; Check Airspaces on a PAO-SQL plan lists the one airspace it crosses (SQL's class D).
+    // layer's path, and it draws the creek (rivers layer) and the bay shore (land outline) by PAO; Check
+    // Airspaces on a PAO-SQL plan lists the one airspace it crosses (SQL's class D).
     public class GeographyTests
     {
         [Fact]
@@ -38,6 +39,9 @@ namespace lorriRo.Tests
                 // The ridge ahead, above the aircraft, in the warning colour (on the ground it is drawn in relief colours).
                 using var vector = SKBitmap.Decode(Path.Combine(work, "vector.png"));
                 Assert.True(vector.Pixels.Count(c => c.Red > 180 && c.Green < 130 && c.Blue < 110) > 5000, "the ridge is not in the warning colour");
+                // The creek in the water colour, the shore in the boundaries' green (the data's files found: no RepoFileMissing).
+                Assert.True(vector.Pixels.Count(c => c == new SKColor(80, 144, 192)) > 100, "no creek");
+                Assert.True(vector.Pixels.Count(c => c == new SKColor(0, 150, 0)) > 100, "no shore");
                 Assert.Contains("FORM SHOWN!: Form[AirspaceCheckForm, 'Flight Plan - Airspace Check    [1 of 1]'", log);
             }
             finally

@@ -10,6 +10,8 @@
 //   staticdata/Elevations/ElevationMap2-U0..6.bin   one region a level around the airports: flat
 //                                          ground with one ridge between PAO and HWD
 //   staticdata/Hydro/Hydro2_L0..5.str      the water layer's trees (no water)
+//   staticdata/Hydro/Rivers_L0..3.str      the rivers layer's trees: one creek running to the bay shore at PAO
+//   staticdata/Hydro/NALandOutline.str     the land outline: the bay's west shore from PAO past SQL
 //   meta/resources/StatesConfig.bin        the state table (California); the seed copies meta/ to _meta/
 // The seed (001_lorriRo/Assets/Resources/Required) is a copy of rel/data, rel/staticdata and rel/meta.
 using System;
@@ -50,6 +52,7 @@ namespace Servers
 			for (int level = 0; level < 6; level++)
 				WriteTree(Path.Combine(statics, "Hydro", "Hydro2_L" + level + ".str"), GeoShape.Database.GetCurrentSerializationFormat(GeoShape.Hydro.GetConstructorMethod()),
 					new GeoShape.Database.GeoShapeSerializer(2, GeoShape.Hydro.GetConstructorMethod(), false), new List<GeoShape>());
+			_WriteRiversAndShore(Path.Combine(statics, "Hydro") + "/");
 			version.SerializeToPath(data + "/");
 			version.SerializeToPath(statics + "/");
 			File.WriteAllText(Path.Combine(statics, "_version.txt"), File.ReadAllText(Path.Combine(data, "_version.txt")));
@@ -119,6 +122,30 @@ namespace Servers
 			WriteTree(folder + "AirspaceB.str", format, serializer, new List<GeoShape>());
 			WriteTree(folder + "AirspaceC.str", format, serializer, new List<GeoShape>());
 			WriteTree(folder + "AirspaceD.str", format, serializer, new List<GeoShape> { classD });
+		}
+
+		/// <summary>
+		/// The rivers layer's four levels (one creek from the hills south-west of PAO to the shore by PAO) and the land
+		/// outline (the bay's west shore from south-east of PAO past SQL to San Mateo), lines without names as the layers read them.
+		/// </summary>
+		private static void _WriteRiversAndShore(string folder)
+		{
+			GeoShape Line(params double[] latLons)
+			{
+				var points = new Coordinate[latLons.Length / 2];
+				for (int i = 0; i < points.Length; i++)
+					points[i] = Coordinate.FromDegrees(latLons[2 * i], latLons[2 * i + 1]);
+				GeoShape shape = GeoShape.ConstructorMethod();
+				shape.AddPart(new GeoShape.Part { Points = points });
+				shape.CalcMBR();
+				return shape;
+			}
+			ushort format = GeoShape.Database.GetCurrentSerializationFormat(GeoShape.ConstructorMethod);
+			var serializer = new GeoShape.Database.GeoShapeSerializer(format, GeoShape.ConstructorMethod, false);
+			for (int level = 0; level < 4; level++)
+				WriteTree(folder + "Rivers_L" + level + ".str", format, serializer, new List<GeoShape> { Line(37.40, -122.21, 37.43, -122.17, 37.45, -122.14, 37.465, -122.11) });
+			WriteTree(folder + "NALandOutline.str", format, serializer,
+				new List<GeoShape> { Line(37.42, -122.05, 37.465, -122.11, 37.49, -122.18, 37.52, -122.235, 37.56, -122.28, 37.60, -122.32) });
 		}
 
 		#endregion
