@@ -30,6 +30,12 @@ namespace lorriRo.Tests
 
             Size size = font.MeasureText("N 12°");
             Assert.True(size.Width > 0 && size.Height > 0);
+
+            // An italic label (Tahoma10Italic) asks for the italic font of each size it is given
+            // (iControl.ScaledFont): the Large, Very Large and Extra Large text sizes scale it to
+            // 12, 16 and 20, and text fitting steps down from there through the sizes iFonts has.
+            foreach (int italicSize in new[] { 9, 11, 12, 13, 14, 16, 18, 20 })
+                Assert.True(iFont.Loading.LoadFromFile("Tahoma", italicSize, FontStyle.Italic)?.IsLoaded == true, "Tahoma_" + italicSize + "i");
         }
     }
 }
