@@ -12,7 +12,7 @@ using Xunit;
 
 namespace lorriRo.Tests
 {
-    /// <summary>Airport information (job 6); terrain and glide range (job 22).</summary>
+    /// <summary>Airport information (job 6), the map popup's diagram and the airport images (jobs 7, 2); terrain and glide range (job 22).</summary>
     public class InfoAndTerrainTests
     {
         static void Setup()
@@ -92,6 +92,43 @@ namespace lorriRo.Tests
             finally
             {
                 (Airport.DataFile, Airport.DataFilePath) = oldAirports;
+            }
+        }
+
+        // Jobs 7 and 2, from the start as stubs/Host runs it: a tap on PAO on the map opens the popup, whose View Diagram
+        // opens PAO's streamed diagram; zoomed in on PAO, the airport images layer streams PAO's RealView image and draws it.
+        [Fact]
+        public void FromTheStartThePopupOpensPaoDiagramAndZoomedInPaoRealViewDraws()
+        {
+            string host = TestSetup.Host, work = TestSetup.NewWork("realview");
+            try
+            {
+                StartTests.Start(host, work, new[] { "--wait", "8000" });
+                // The first-run prompts (VFR only), Back past the licence server's refusals and the other dialogs, Text Search
+                // "PAO", its information's Show on Map; a tap on PAO, View Diagram; Back, a pinch out on PAO.
+                var steps = new List<string> { "--wait", "4000", "--tap", "640,560", "--wait", "2000", "--tap", "509,456", "--wait", "2000", "--tap", "509,628", "--wait", "8000" };
+                for (int i = 0; i < 16; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                steps.AddRange(new[] { "--key", "Menu", "--wait", "1500", "--tap", "118,499", "--wait", "2500", "--tap", "1207,602", "--wait", "400",
+                    "--tap", "128,657", "--wait", "400", "--tap", "1080,602", "--wait", "2500", "--tap", "340,81", "--wait", "3000", "--tap", "1090,249", "--wait", "6000",
+                    "--tap", "640,390", "--wait", "2500", "--tap", "1150,203", "--wait", "8000", "--shot", "diagram.png", "--key", "Back", "--wait", "2000",
+                    "--key", "Back", "--wait", "1500", "--pinch", "600,400,680,400,300,400,980,400", "--wait", "8000", "--shot", "realview.png" });
+                string log = StartTests.Start(host, work, steps.ToArray());
+
+                Assert.Contains("FORM SHOWN!: Form[ContextOptionsForm", log);
+                Assert.Contains("LoadChartImage(): False, False, pao_apd_n_00375ad_airport diagram.pdf", log);
+                using (var diagram = SkiaSharp.SKBitmap.Decode(Path.Combine(work, "diagram.png")))
+                    Assert.True(diagram.Pixels.Count(c => c.Red > 250 && c.Green > 250 && c.Blue > 250) > diagram.Pixels.Length / 5, "no diagram shown");
+
+                Assert.Contains("RealView Image Prepared: PAO, 1024x1024, I_CA-PAO.dat", log);
+                Assert.DoesNotContain(log.Split('\n'), l => l.Contains("realviews/") && l.Contains("failed"));
+                // The picture's grass around PAO (the centre).
+                using (var shot = SkiaSharp.SKBitmap.Decode(Path.Combine(work, "realview.png")))
+                    Assert.True(shot.Pixels.Count(c => Math.Abs(c.Red - 0x6E) < 10 && Math.Abs(c.Green - 0x8C) < 10 && Math.Abs(c.Blue - 0x50) < 10) > shot.Pixels.Length / 20, "no RealView drawn");
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
             }
         }
 

@@ -9,6 +9,8 @@
 //                                            them (five Int32 offsets, then the tiles); _crc.bin for the cache check
 //   rel/__stream/diagrams/CA/A_CA.six, A_CA-PAO.dat   PAO's airport diagram (CondoFile.SearchableIndex2.Build)
 //   rel/__stream/plates/CA/P_CA.six, P_CA-PAO.dat      one PAO plate, which only an IFR licence lists
+//   rel/__stream/realviews/CA/I_CA.six, I_CA-PAO.dat   PAO's RealView image, a JPEG named as ImageLayer.DecodeLatLon
+//                                            reads it ("pao_<metres a pixel>_<lat><lon>", radians)
 //   rel/data/Legends/VfrLegends.fil, .dat    the VFR legends as CondoFile.TextFileIndex reads them ("name,offset,
 //                                            length" lines over the PNGs); the program finds them in its data
 //                                            folder, where the seed (Resources/Required) puts them
@@ -57,6 +59,7 @@ namespace Servers
 			_WriteDiagram(Path.Combine(stream, "diagrams", "CA"), "A_", "pao_apd_n_00375ad_airport diagram.pdf", "AIRPORT DIAGRAM");
 			// A plate beside it, which the program lists only with an IFR licence (AirportCharts).
 			_WriteDiagram(Path.Combine(stream, "plates", "CA"), "P_", "pao_iap_n_00375r31_rnav (gps) rwy 31.pdf", "RNAV (GPS) RWY 31");
+			_WriteRealView(Path.Combine(stream, "realviews", "CA"));
 			_WriteLegends(Path.Combine(rel, SampleData.GroupID, "Legends"));
 		}
 
@@ -211,7 +214,7 @@ namespace Servers
 
 		#endregion
 
-		#region PAO's airport diagram and a plate (CondoFile.SearchableIndex2)
+		#region PAO's airport diagram, a plate and its RealView image (CondoFile.SearchableIndex2)
 
 		private static void _WriteDiagram(string folder, string prefix, string itemName, string heading)
 		{
@@ -246,6 +249,40 @@ namespace Servers
 				using var data = image.Encode(SKEncodedImageFormat.Png, 100);
 				png = data.ToArray();
 			}
+			_WriteCondo(folder, prefix, itemName, png);
+		}
+
+		private static void _WriteRealView(string folder)
+		{
+			// A plain picture of PAO's runway 13/31 on a disc of grass, 1.5 m a pixel on the ground, the magenta around it
+			// the layer makes transparent (ImageLayer.FixTransparentColor); the name's metres a pixel are the ground's
+			// over cos(lat) (ImageLayer: scale = cos(lat) * metres a pixel).
+			const double lat0 = 37.4611, lon0 = -122.1150, ground = 1.5;
+			const int size = 1024;
+			double cosLat = Math.Cos(lat0 * Math.PI / 180), perDegree = _MetersPerDegreeLat() / ground;
+			SKPoint P(double lat, double lon) => new SKPoint((float)(size / 2 + (lon - lon0) * cosLat * perDegree), (float)(size / 2 - (lat - lat0) * perDegree));
+			byte[] jpeg;
+			using (var surface = SKSurface.Create(new SKImageInfo(size, size, SKColorType.Rgba8888, SKAlphaType.Opaque)))
+			{
+				var canvas = surface.Canvas;
+				canvas.Clear(new SKColor(0xFF, 0x00, 0xFF));
+				using var grass = new SKPaint { Color = new SKColor(0x6E, 0x8C, 0x50), IsAntialias = true };
+				canvas.DrawCircle(size / 2, size / 2, size / 2 - 16, grass);
+				using var runway = new SKPaint { Color = new SKColor(0x50, 0x50, 0x50), StrokeWidth = (float)(70 * 0.3048 / ground), IsAntialias = true };
+				using var ink = new SKPaint { Color = SKColors.White, IsAntialias = true };
+				using var font = new SKFont(SKTypeface.FromFamilyName(null, SKFontStyle.Bold), 40);
+				canvas.DrawLine(P(37.4654, -122.1190), P(37.4571, -122.1111), runway);
+				canvas.DrawText("PAO REALVIEW (SAMPLE)", 240, 200, font, ink);
+				using var image = surface.Snapshot();
+				using var data = image.Encode(SKEncodedImageFormat.Jpeg, 100);
+				jpeg = data.ToArray();
+			}
+			string Radians(double degrees) => (degrees < 0 ? "0" : "1") + Math.Abs(degrees * Math.PI / 180).ToString("0.0000000", System.Globalization.CultureInfo.InvariantCulture).Replace(".", "");
+			_WriteCondo(folder, "I_", FormattableString.Invariant($"pao_{ground / cosLat:0.####}_") + Radians(lat0) + Radians(lon0), jpeg);
+		}
+
+		private static void _WriteCondo(string folder, string prefix, string itemName, byte[] bytes)
+		{
 			var header = new CondoFile.SearchableIndex2.DatHeader
 			{
 				FormatVersion = CondoFile.SearchableIndex2.FormatVersion, DataVersion = new String5("1"),
@@ -254,8 +291,8 @@ namespace Servers
 			var pao = new CondoFile.SearchableIndex2.AirportEntry
 			{
 				AirportCode = new String5("PAO"),
-				// The name the chart lists parse (Charts.FileSet.PopulateFromFilename): airport, type, flag, FAA name, title.
-				DataItems = new[] { new CondoFile.SearchableIndex2.DataItemEntry { Name = itemName, Data = png } },
+				// A chart's name as the chart lists parse it (Charts.FileSet.PopulateFromFilename): airport, type, flag, FAA name, title.
+				DataItems = new[] { new CondoFile.SearchableIndex2.DataItemEntry { Name = itemName, Data = bytes } },
 			};
 			Directory.CreateDirectory(folder);
 			CondoFile.SearchableIndex2.Build(header.DataVersion, folder, "CA", prefix, header, new List<CondoFile.SearchableIndex2.AirportEntry> { pao });

@@ -135,7 +135,7 @@ namespace Servers
 				AirportType = Airport.Type.AIRPORT, IsPublic = true, Elevation = elevation, Location = Coordinate.FromDegrees(lat, lon),
 				ClosestWeatherLocation = Coordinate.FromDegrees(lat, lon), CTAFFrequency = ctaf, UnicomFrequencies = "122.950",
 				ActivationDateTicks = s_Effective.Ticks,
-				HasRealviewImage = false, HasDiagram = false, HasPlates = false,     // the sample has no charts
+				HasRealviewImage = false, HasDiagram = false, HasPlates = false,     // the sample's charts are PAO's (below)
 			});
 			foreach (var (commName, freq) in comms)
 				apt.Communications.Add(new Airport.CommInfo { Name = commName, Frequencies = { freq } });
@@ -146,6 +146,7 @@ namespace Servers
 		{
 			var pao = _Airport("PAO", "KPAO", "PALO ALTO", "PALO ALTO", 37.4611, -122.1150, 7, "118.600", ("TWR", "118.600"), ("GND", "125.000"), ("ATIS", "135.275"));
 			pao.Runways.Add(_Runway(pao, "13", "31", 2443, 70, 37.4654, -122.1190, 37.4571, -122.1111));
+			pao.HasDiagram = pao.HasRealviewImage = true;                         // SampleCharts: its diagram and RealView image
 			var sql = _Airport("SQL", "KSQL", "SAN CARLOS", "SAN CARLOS", 37.5119, -122.2495, 5, "119.000", ("TWR", "119.000"), ("GND", "121.600"), ("ATIS", "125.900"));
 			sql.Runways.Add(_Runway(sql, "12", "30", 2621, 75, 37.5152, -122.2541, 37.5085, -122.2449));
 			var hwd = _Airport("HWD", "KHWD", "HAYWARD EXECUTIVE", "HAYWARD", 37.6589, -122.1217, 52, "120.200", ("TWR", "120.200"), ("GND", "121.400"), ("ATIS", "126.700"));
