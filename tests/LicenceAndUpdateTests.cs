@@ -241,15 +241,22 @@ namespace lorriRo.Tests
         [Fact]
         public void ABriefingComesBackInSectionsForTheRoute()
         {
-            File.WriteAllText(_dir + "data/wx/metars.txt", "KSEA 131853Z 18010KT 10SM FEW030 12/08 A3001\nKLAX 131853Z 00000KT 10SM CLR 20/10 A2990\n");
+            SampleData.Write(_dir + "data");   // its wx/metars.txt and wx/tafs.txt: KPAO, KSQL, KHWD
             FlightPlan.FiledPlan ffp = _ReadPlan("N123AB");
+            ffp.DeparturePoint = "KPAO";
+            ffp.Destination = "KHWD";
+            string data = FlightPlan.Filing.GetFiledPlanDataString("test", ffp);
 
-            var rsp = FlightPlan.Filing.SendWebReq("Briefing", ffp, FlightPlan.Filing.GetFiledPlanDataString("test", ffp));
+            var rsp = FlightPlan.Filing.SendWebReq("Briefing", ffp, data);
+            var pdf = FlightPlan.Filing.SendWebReq("Briefing", ffp, data, new Dictionary<string, object> { { "AsPDF", true } });
 
             Assert.True(rsp.Accepted);
             var metars = rsp.Sections.Single(x => x.Caption == "METARs").Text;
-            Assert.Contains("KSEA", metars);
-            Assert.DoesNotContain("KLAX", metars);
+            Assert.Contains("KPAO", metars);
+            Assert.DoesNotContain("KSQL", metars);
+            string text = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(pdf.Pdf));
+            Assert.Contains("(TAF KPAO ", text);
+            Assert.Contains("(TAF KHWD ", text);
         }
 
         [Fact]

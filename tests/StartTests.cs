@@ -47,12 +47,12 @@ namespace lorriRo.Tests
                 // The first start copied the databases the program ships (Resources/Required), so
                 // the next start on the same device renders the map: through the first-run
                 // prompts and the licence server's refusals (Back closes whichever dialog is on
-                // top, whatever the timers' order; on the main map it does nothing, so a few more
-                // presses than dialogs leave room for a slower machine), to the main map, where
-                // Menu opens the main menu.
+                // top, whatever the timers' order; on the main map it does nothing, so, as in the
+                // README's steps, the presses go on for a minute: "Enable Location Access?" comes
+                // 20 to 60 s in on a busy machine), to the main map, where Menu opens the main menu.
                 var steps = new List<string> { "--wait", "4000" };
-                for (int i = 0; i < 15; i++)
-                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                for (int i = 0; i < 30; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "2000" });
                 steps.AddRange(new[] { "--wait", "1500", "--shot", "3.png", "--key", "Menu", "--wait", "2000", "--shot", "4.png" });
                 // Exit Application, then "Yes, Shutdown": the program ends its own process.
                 steps.AddRange(new[] { "--tap", "140,729", "--wait", "2000", "--tap", "768,456", "--wait", "10000" });

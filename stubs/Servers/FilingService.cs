@@ -1,8 +1,9 @@
 // Stand-in for the flight-filing service (file, amend, activate, close, cancel, briefing). It keeps
 // every plan it is sent, with its state and the history of requests, and answers with the plan's
 // state. A briefing is built from the weather files the data folder holds (wx/metars.txt and
-// wx/tafs.txt, one report per line starting with the station ID): the reports for the plan's
-// departure and destination, as text sections, or as a one-page PDF of the same text.
+// wx/tafs.txt, one report per line starting with the station ID, or with "TAF " and the station ID):
+// the reports for the plan's departure and destination, as text sections, or as a one-page PDF of
+// the same text.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -142,7 +143,7 @@ namespace Servers
 			string path = Path.Combine(_dataFolder, "wx", fileName);
 			if (!File.Exists(path))
 				return "";
-			return string.Join("\n", File.ReadAllLines(path).Where(l => stations.Any(s => l.StartsWith(s + " ", StringComparison.Ordinal))));
+			return string.Join("\n", File.ReadAllLines(path).Where(l => stations.Any(s => l.StartsWith(s + " ", StringComparison.Ordinal) || l.StartsWith("TAF " + s + " ", StringComparison.Ordinal))));
 		}
 
 		/// <summary>A one-page PDF showing the text, one line per text line.</summary>

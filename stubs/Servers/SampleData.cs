@@ -57,6 +57,7 @@ namespace Servers
 			File.WriteAllBytes(Path.Combine(manifestDir, "Manifest.bin"), manifest);
 			File.WriteAllBytes(Path.Combine(manifestDir, "ifrManifest.bin"), manifest);
 			SampleWeather.Write(folder);
+			_WriteProductionVersions(folder);
 		}
 
 		#region Manifest (read by Manifest.Load, ComponentGroup.Deserialize, Regional.Component.Deserialize)
@@ -195,5 +196,21 @@ namespace Servers
 		}
 
 		#endregion
+
+		/// <summary>
+		/// CurrentProductionVersions.txt, which the new-version check reads (AppLogic._ReadLatestVersions):
+		/// five "name:value" lines, the data version first, the software version fourth as
+		/// Constants.InitializeSoftwareVersion packs it: the program's own (its softwareversion.droid.txt),
+		/// so no newer one is offered.
+		/// </summary>
+		private static void _WriteProductionVersions(string folder)
+		{
+			string asset = Path.Combine(AppContext.BaseDirectory, "Assets", "softwareversion.droid.txt");
+			string[] parts;
+			using (var reader = File.OpenText(asset))
+				parts = Constants.ReadSoftwareVersionNumber(asset, reader, out _).Split('.');
+			int software = int.Parse(parts[0]) * 1000000 + int.Parse(parts[1]) * 1000 + int.Parse(parts[2]);
+			File.WriteAllText(Path.Combine(folder, "CurrentProductionVersions.txt"), "Data:1\nUnused:0\nUnused:0\nSoftware:" + software + "\nUnused:0\n");
+		}
 	}
 }
