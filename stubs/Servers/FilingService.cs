@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -146,11 +147,12 @@ namespace Servers
 			return string.Join("\n", File.ReadAllLines(path).Where(l => stations.Any(s => l.StartsWith(s + " ", StringComparison.Ordinal) || l.StartsWith("TAF " + s + " ", StringComparison.Ordinal))));
 		}
 
-		/// <summary>A one-page PDF showing the text, one line per text line.</summary>
+		/// <summary>A one-page PDF showing the text, one line per text line, a long one wrapped at its spaces to the page width
+		/// (85 characters of 10 pt Courier, 6 pt each, between margins of 40 pt).</summary>
 		private static byte[] _MakePdf(string text)
 		{
 			var content = new StringBuilder("BT /F1 10 Tf 40 800 Td 12 TL\n");
-			foreach (string line in text.Split('\n'))
+			foreach (string line in Regex.Replace(text, @"(?m)(.{1,85})(?: +|$\n?)", "$1\n").Split('\n'))
 				content.Append('(').Append(line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)")).Append(") Tj T*\n");
 			content.Append("ET");
 			string[] objects =
