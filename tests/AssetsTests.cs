@@ -82,11 +82,14 @@ namespace lorriRo.Tests
             try
             {
                 string log = StartTests.Start(host, work, new[] { "--wait", "9000" });
-                // Back closes the start's dialogs, What's New and the location prompt; then Map
+                // Back closes the start's dialogs, What's New and the location prompt; Menu > About >
+                // Version & Contact > What's New? opens it again (OK and Close close both); then Map
                 // Mode (the second map button) and its Instrmnts choice.
                 var steps = new List<string> { "--wait", "4000" };
                 for (int i = 0; i < 24; i++)
                     steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                steps.AddRange(new[] { "--key", "Menu", "--wait", "2000", "--tap", "85,683", "--wait", "2500", "--tap", "240,545", "--wait", "2500",
+                    "--tap", "540,630", "--wait", "2500", "--shot", "whatsnew.png", "--tap", "740,667", "--wait", "1500", "--tap", "740,630", "--wait", "1500" });
                 steps.AddRange(new[] { "--tap", "94,740", "--wait", "2500", "--tap", "90,140", "--wait", "3000", "--shot", "panel.png" });
                 log += StartTests.Start(host, work, steps.ToArray());
 
@@ -96,6 +99,14 @@ namespace lorriRo.Tests
                 Assert.DoesNotContain("AlertStore._LoadBaselineStore() - failed", log);
                 var missing = log.Split('\n').Where(l => l.Contains("not found") && (l.Contains("Resources/") || l.Contains("DefaultSettings/")));
                 Assert.Empty(missing);
+
+                // What's New wraps its notes within the text area its scrollbar leaves: no word runs
+                // into the bar (the three columns before it hold no text).
+                using var notes = SKBitmap.Decode(Path.Combine(work, "whatsnew.png"));
+                var rows = Enumerable.Range(150, 480);
+                int bar = Enumerable.Range(600, 350).Last(x => rows.Any(y => notes.GetPixel(x, y) == new SKColor(225, 225, 225))) + 1;
+                Assert.InRange(bar, 880, 948);
+                Assert.Empty(rows.Where(y => Enumerable.Range(bar - 3, 3).Any(x => notes.GetPixel(x, y).Red < 120)));
 
                 // The panel's gauges (faces and rims) fill much of the top half of the black
                 // panel screen.

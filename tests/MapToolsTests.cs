@@ -7,6 +7,7 @@ using lorriRo.Application;
 using lorriRo.Data;
 using lorriRo.Forms;
 using Servers;
+using SkiaSharp;
 using Xunit;
 
 namespace lorriRo.Tests
@@ -24,6 +25,8 @@ namespace lorriRo.Tests
         {
             // Without a UI thread here, the UI is not left in place for other code to wait on.
             typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, _uiBefore);
+            if (CurrentState.Settings == null)
+                return;     // the start-driven test sets nothing in this process
             CurrentState.Settings.SimpleMarkerTap = _simpleMarkerTapBefore;
             CurrentState.Settings.MagneticBearings = _magneticBearingsBefore;
         }
@@ -167,6 +170,43 @@ namespace lorriRo.Tests
                 MainMenuController.OpenPopupMenu(Point.Empty);
                 Assert.DoesNotContain("Remove All Markers", MenuItems());
             });
+        }
+
+        // Job 4 from the start: a tap on the map, More Options, Add Marker draws the marker's balloon with its pin at the point;
+        // Menu → Remove All Markers takes it away. The tap is at the map's centre: the map may be centred on a tapped point.
+        [Fact]
+        public void FromTheStartAMarkerAddedAtATapShowsThereUntilRemoved()
+        {
+            string host = TestSetup.Host, work = TestSetup.NewWork("marker");
+            try
+            {
+                StartTests.Start(host, work, new[] { "--wait", "9000" });
+                var steps = new List<string> { "--wait", "4000" };
+                for (int i = 0; i < 24; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                steps.AddRange(new[] { "--tap", "640,400", "--wait", "2500", "--tap", "1150,253", "--wait", "2000", "--tap", "1100,315", "--wait", "3000",
+                    "--shot", "marker.png", "--key", "Menu", "--wait", "2000", "--tap", "164,545", "--wait", "3000", "--shot", "gone.png" });
+                string log = StartTests.Start(host, work, steps.ToArray());
+                Assert.Contains("MarkerLayer.AddMarker()", log);
+                Assert.Contains("Main Menu ==> Remove All Markers", log);
+
+                // The balloon's dark body right of its text, above the pin: plain map without the marker.
+                int Dark(string shot)
+                {
+                    using var bitmap = SKBitmap.Decode(Path.Combine(work, shot));
+                    int dark = 0;
+                    for (int y = 270; y < 390; y += 2)
+                        for (int x = 650; x < 720; x += 2)
+                            if (bitmap.GetPixel(x, y).Red < 60) dark++;
+                    return dark;
+                }
+                Assert.True(Dark("marker.png") > 1000, $"balloon drawn at {Dark("marker.png")} of 2100 points");
+                Assert.True(Dark("gone.png") < 200, $"balloon left at {Dark("gone.png")} of 2100 points");
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
         }
 
         // Job 7: a tap beside an airport opens the quick view on that airport (only in a mode showing a georeferenced map,

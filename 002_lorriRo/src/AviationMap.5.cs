@@ -783,7 +783,7 @@ namespace lorriRo {
                             : _HydroLayer.NextHiRezData;
         private void SetupMarkerLayer() {
             var layer = new MarkerLayer(_map.ImageManager, this.ImageManager);
-            
+            _AddVectorLayer(VectorLayerType.Marker, layer);
             _markerLayer = layer;
         }
 

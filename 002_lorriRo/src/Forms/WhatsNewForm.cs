@@ -58,7 +58,7 @@ namespace lorriRo.Forms
             // of the scroll area.
             msgSize.Height += mf.MeasureText("X").Height; //Measure some empty space to pad the text
             
-            MainScrollPanel = new ScrollablePanel(this, x-1, y, msgsWidth, msgsHeight);
+            MainScrollPanel = new ScrollablePanel(this, x-1, y, msgsWidth, msgsHeight, true);
 
             var mlabel = MainScrollPanel.AddDrawnControl(new iLabel(VersionText, new Rectangle(5, 5, msgWidth, msgSize.Height), 0, messageFont, null, iColors.UI.MessageBoxText));
             mlabel.TextLineSpacing = lineSpacing;
