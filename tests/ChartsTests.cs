@@ -6,7 +6,8 @@ namespace lorriRo.Tests
 {
     // Charts on a device without a licence (jobs 2 and 21), from the start as stubs/Host runs it: the
     // data server's sample sectional streams over PAO and a pan streams its next tiles, the map legends
-    // open, PAO's airport diagram streams and opens; the IFR modes and the plates stay locked.
+    // open (the map's long press, Switch Maps), PAO's airport diagram streams and opens; the IFR modes and
+    // the plates stay locked.
     public class ChartsTests
     {
         [Fact]
@@ -25,10 +26,14 @@ namespace lorriRo.Tests
                 string[] searchPao = { "--key", "Menu", "--wait", "1500", "--tap", "118,499", "--wait", "2500", "--tap", "1207,602", "--wait", "400",
                     "--tap", "128,657", "--wait", "400", "--tap", "1080,602", "--wait", "2500", "--tap", "340,81", "--wait", "3000" };
                 steps.AddRange(searchPao);
-                // Show on Map; pan north; Switch Maps → Browse Map Legends → Airports; Back; Map Mode → IFR Low, Close.
+                // Show on Map; pan north; Switch Maps → Browse Map Legends → Airports; Back; a long press → QuickView Options →
+                // More Options → Browse Map Legends → Airspace; Back twice; Map Mode → IFR Low, Close.
                 steps.AddRange(new[] { "--tap", "1090,249", "--wait", "6000", "--shot", "map.png", "--drag", "640,200,640,700", "--wait", "6000", "--shot", "pan.png",
                     "--tap", "16,580", "--wait", "2000", "--tap", "170,642", "--wait", "2000", "--tap", "266,683", "--wait", "4000", "--shot", "legend.png",
-                    "--key", "Back", "--wait", "2000", "--tap", "94,740", "--wait", "2000", "--tap", "260,53", "--wait", "2000", "--tap", "282,776", "--wait", "2000" });
+                    "--key", "Back", "--wait", "2000",
+                    "--hold", "900,300,1500", "--wait", "2000", "--tap", "1050,454", "--wait", "2500", "--tap", "1150,253", "--wait", "2000", "--tap", "1140,361",
+                    "--wait", "2000", "--tap", "1070,469", "--wait", "4000", "--key", "Back", "--wait", "2000", "--key", "Back", "--wait", "2000",
+                    "--tap", "94,740", "--wait", "2000", "--tap", "260,53", "--wait", "2000", "--tap", "282,776", "--wait", "2000" });
                 // PAO's information again: View Diagram.
                 steps.AddRange(searchPao);
                 steps.AddRange(new[] { "--tap", "1136,637", "--wait", "8000", "--shot", "diagram.png" });
@@ -50,6 +55,9 @@ namespace lorriRo.Tests
                 Assert.Contains("'Legend: Airports", log);
                 using (var legend = SKBitmap.Decode(Path.Combine(work, "legend.png")))
                     Assert.True(_Share(legend, c => c.Red > 250 && c.Green > 250 && c.Blue > 250) > 0.3, "no legend shown");
+                // The map's long press offers the legends in VFR mode (AviationMap.IsVFRorIFR) and opens the one chosen.
+                Assert.Contains("Select Option ==> Browse Map Legends", log);
+                Assert.Contains("'Legend: Airspace", log);
 
                 // The licence check stays: IFR Low is not taken and no plate is fetched.
                 Assert.DoesNotContain("=> LowIFR", log);

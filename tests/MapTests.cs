@@ -8,7 +8,7 @@ namespace lorriRo.Tests
     {
         // The code compares map modes by order ("at or above Raster" means raster charts are
         // drawn; loading waits for the tile layer only above P1; radar and weather controls show
-        // from Chart/_Clouds up), so the order is a rule of its own.
+        // from Chart/_Clouds up), so the order is a rule of its own; VFR and IFR are also read by number.
         [Fact]
         public void ModeOrderSeparatesMapFreeVectorAndRasterModes()
         {
@@ -25,6 +25,26 @@ namespace lorriRo.Tests
             {
                 Assert.True(mode < AviationMap.ModeType.Chart, mode + " shows no radar");
                 Assert.True(mode < AviationMap.ModeType._Clouds, mode + " hides the weather form");
+                Assert.True(mode < AviationMap.ModeType.Charts, mode + " shows no georeferenced map");
+            }
+
+            // IsVFRorIFR reads VFR and the IFR modes as the values 60 to 62 (the long press's Browse Map Legends).
+            TestSetup.StartApp();
+            var map = CurrentState.AviationMap;
+            var field = typeof(AviationMap).GetField("_mapMode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var before = field.GetValue(map);
+            try
+            {
+                foreach (var mode in new[] { AviationMap.ModeType.VFR, AviationMap.ModeType.LowIFR, AviationMap.ModeType.HighIFR, AviationMap.ModeType.Custom,
+                    AviationMap.ModeType.Vector, AviationMap.ModeType.InstrumentsPanel })
+                {
+                    field.SetValue(map, map.MapModes[mode]);
+                    Assert.True(map.IsVFRorIFR == (mode == AviationMap.ModeType.VFR || AviationMap.IsIfrModeType(mode)), mode + " is VFR or IFR");
+                }
+            }
+            finally
+            {
+                field.SetValue(map, before);
             }
         }
 
