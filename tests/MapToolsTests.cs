@@ -172,8 +172,9 @@ namespace lorriRo.Tests
             });
         }
 
-        // Job 4 from the start: a tap on the map, More Options, Add Marker draws the marker's balloon with its pin at the point;
-        // Menu → Remove All Markers takes it away. The tap is at the map's centre: the map may be centred on a tapped point.
+        // Job 4 from the start: a tap on the map, More Options, Add Marker draws the marker's balloon with its pin at the point,
+        // the map showing beside the pin; Menu → Remove All Markers takes it away. The tap is at the map's centre: the map may
+        // be centred on a tapped point.
         [Fact]
         public void FromTheStartAMarkerAddedAtATapShowsThereUntilRemoved()
         {
@@ -190,18 +191,21 @@ namespace lorriRo.Tests
                 Assert.Contains("MarkerLayer.AddMarker()", log);
                 Assert.Contains("Main Menu ==> Remove All Markers", log);
 
-                // The balloon's dark body right of its text, above the pin: plain map without the marker.
-                int Dark(string shot)
+                // The balloon's light body and button right of its text, above the pin: plain map without the marker. Beside
+                // the pin's tail, below the body, the balloon's mask leaves the map showing.
+                int Count(string shot, int y0, int y1, int x0, int x1, Func<SKColor, bool> match)
                 {
                     using var bitmap = SKBitmap.Decode(Path.Combine(work, shot));
-                    int dark = 0;
-                    for (int y = 270; y < 390; y += 2)
-                        for (int x = 650; x < 720; x += 2)
-                            if (bitmap.GetPixel(x, y).Red < 60) dark++;
-                    return dark;
+                    int count = 0;
+                    for (int y = y0; y < y1; y += 2)
+                        for (int x = x0; x < x1; x += 2)
+                            if (match(bitmap.GetPixel(x, y))) count++;
+                    return count;
                 }
-                Assert.True(Dark("marker.png") > 1000, $"balloon drawn at {Dark("marker.png")} of 2100 points");
-                Assert.True(Dark("gone.png") < 200, $"balloon left at {Dark("gone.png")} of 2100 points");
+                int Balloon(string shot) => Count(shot, 270, 370, 650, 720, c => c.Red > 190 && Math.Abs(c.Red - c.Blue) < 10);
+                Assert.True(Balloon("marker.png") > 1000, $"balloon drawn at {Balloon("marker.png")} of 1750 points");
+                Assert.Equal(0, Count("marker.png", 378, 398, 560, 616, c => c.Red < 60));
+                Assert.True(Balloon("gone.png") < 200, $"balloon left at {Balloon("gone.png")} of 1750 points");
             }
             finally
             {
