@@ -32,7 +32,7 @@ namespace lorriRo.Tests
                     "--tap", "16,580", "--wait", "2000", "--tap", "170,642", "--wait", "2000", "--tap", "266,683", "--wait", "4000", "--shot", "legend.png",
                     "--key", "Back", "--wait", "2000",
                     "--hold", "900,300,1500", "--wait", "2000", "--tap", "1050,454", "--wait", "2500", "--tap", "1150,253", "--wait", "2000", "--tap", "1140,361",
-                    "--wait", "2000", "--tap", "1070,469", "--wait", "4000", "--key", "Back", "--wait", "2000", "--key", "Back", "--wait", "2000",
+                    "--wait", "2000", "--tap", "1070,469", "--wait", "4000", "--shot", "airspace.png", "--key", "Back", "--wait", "2000", "--key", "Back", "--wait", "2000",
                     "--tap", "94,740", "--wait", "2000", "--tap", "260,53", "--wait", "2000", "--tap", "282,776", "--wait", "2000" });
                 // PAO's information again: View Diagram.
                 steps.AddRange(searchPao);
@@ -55,9 +55,12 @@ namespace lorriRo.Tests
                 Assert.Contains("'Legend: Airports", log);
                 using (var legend = SKBitmap.Decode(Path.Combine(work, "legend.png")))
                     Assert.True(_Share(legend, c => c.Red > 250 && c.Green > 250 && c.Blue > 250) > 0.3, "no legend shown");
-                // The map's long press offers the legends in VFR mode (AviationMap.IsVFRorIFR) and opens the one chosen.
+                // The map's long press offers the legends in VFR mode (AviationMap.IsVFRorIFR) and opens the one chosen; this
+                // second legend of the start draws too (the legend has no airport to center the map on).
                 Assert.Contains("Select Option ==> Browse Map Legends", log);
                 Assert.Contains("'Legend: Airspace", log);
+                using (var airspace = SKBitmap.Decode(Path.Combine(work, "airspace.png")))
+                    Assert.True(_Share(airspace, c => c.Red > 250 && c.Green > 250 && c.Blue > 250) > 0.3, "no second legend shown");
 
                 // The licence check stays: IFR Low is not taken and no plate is fetched.
                 Assert.DoesNotContain("=> LowIFR", log);

@@ -402,9 +402,10 @@ namespace lorriRo {
                 }
                 else {
                     // No rendered area yet: when the plate is fully off screen, centers on the
-                    // airport, then retries without the cache on the next render.
+                    // airport, then retries without the cache on the next render. A legend has no
+                    // airport (its null location would move the map off the legend).
                     if (ActiveLayer is { CurrentChart: { }, ScreenCoverageRatio: 0 } &&
-                        !UI.Instance.IsPlateBrowserShowing) {
+                        !UI.Instance.IsPlateBrowserShowing && plate.Airport.IsValid) {
                         map.CenterLocation = plate.Airport.Location;
                         map.SetMapChanged("PlateNotOnScreen");
                     }
