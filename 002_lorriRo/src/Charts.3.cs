@@ -142,7 +142,8 @@ namespace lorriRo
 						{
 							_lastOpacity = opacity100;
 							IsSKBitmapAlphaDirty = false;
-							Controller.ApplyOpacityToPlate(opacity100, Controller.OpacityMask, _chartImage.pBits);
+							if (!Controller.IsOpacityMaskDisabled)		// no mask of this image's size (a legend, a chart too large for it)
+								Controller.ApplyOpacityToPlate(opacity100, Controller.OpacityMask, _chartImage.pBits);
 							if (_chartSKSurface != null)
 							{
 								// The old surface is disposed before it is replaced so its native
