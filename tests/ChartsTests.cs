@@ -20,12 +20,8 @@ namespace lorriRo.Tests
 
                 // The next start: the first-run prompts (VFR only), Back past the licence server's refusals and
                 // the other dialogs, then Text Search "PAO" and its airport information.
-                var steps = new List<string> { "--wait", "4000", "--tap", "640,560", "--wait", "2000", "--tap", "509,456", "--wait", "2000", "--tap", "509,628", "--wait", "8000" };
-                for (int i = 0; i < 16; i++)
-                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
-                string[] searchPao = { "--key", "Menu", "--wait", "1500", "--tap", "118,499", "--wait", "2500", "--tap", "1207,602", "--wait", "400",
-                    "--tap", "128,657", "--wait", "400", "--tap", "1080,602", "--wait", "2500", "--tap", "340,81", "--wait", "3000" };
-                steps.AddRange(searchPao);
+                var steps = TestSetup.FirstRunToMap();
+                steps.AddRange(SearchPao);
                 // Show on Map; pan north; Switch Maps → Browse Map Legends → Airports; Back; a long press → QuickView Options →
                 // More Options → Browse Map Legends → Airspace; Back twice; Map Mode → IFR Low, Close.
                 steps.AddRange(new[] { "--tap", "1090,249", "--wait", "6000", "--shot", "map.png", "--drag", "640,200,640,700", "--wait", "6000", "--shot", "pan.png",
@@ -35,7 +31,7 @@ namespace lorriRo.Tests
                     "--wait", "2000", "--tap", "1070,469", "--wait", "4000", "--shot", "airspace.png", "--key", "Back", "--wait", "2000", "--key", "Back", "--wait", "2000",
                     "--tap", "94,740", "--wait", "2000", "--tap", "260,53", "--wait", "2000", "--tap", "282,776", "--wait", "2000" });
                 // PAO's information again: View Diagram.
-                steps.AddRange(searchPao);
+                steps.AddRange(SearchPao);
                 steps.AddRange(new[] { "--tap", "1136,637", "--wait", "8000", "--shot", "diagram.png" });
                 string log = StartTests.Start(host, work, steps.ToArray());
 
@@ -76,6 +72,10 @@ namespace lorriRo.Tests
                 try { Directory.Delete(work, true); } catch (IOException) { }
             }
         }
+
+        /// <summary>Menu → Text Search "PAO" on the keyboard → its airport information.</summary>
+        internal static readonly string[] SearchPao = { "--key", "Menu", "--wait", "1500", "--tap", "118,499", "--wait", "2500", "--tap", "1207,602", "--wait", "400",
+            "--tap", "128,657", "--wait", "400", "--tap", "1080,602", "--wait", "2500", "--tap", "340,81", "--wait", "3000" };
 
         static double _Share(SKBitmap bitmap, Func<SKColor, bool> match) => bitmap.Pixels.Count(match) / (double)bitmap.Pixels.Length;
     }

@@ -106,11 +106,9 @@ namespace lorriRo.Tests
                 StartTests.Start(host, work, new[] { "--wait", "8000" });
                 // The first-run prompts (VFR only), Back past the licence server's refusals and the other dialogs, Text Search
                 // "PAO", its information's Show on Map; a tap on PAO, View Diagram; Back, a pinch out on PAO.
-                var steps = new List<string> { "--wait", "4000", "--tap", "640,560", "--wait", "2000", "--tap", "509,456", "--wait", "2000", "--tap", "509,628", "--wait", "8000" };
-                for (int i = 0; i < 16; i++)
-                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
-                steps.AddRange(new[] { "--key", "Menu", "--wait", "1500", "--tap", "118,499", "--wait", "2500", "--tap", "1207,602", "--wait", "400",
-                    "--tap", "128,657", "--wait", "400", "--tap", "1080,602", "--wait", "2500", "--tap", "340,81", "--wait", "3000", "--tap", "1090,249", "--wait", "6000",
+                var steps = TestSetup.FirstRunToMap();
+                steps.AddRange(ChartsTests.SearchPao);
+                steps.AddRange(new[] { "--tap", "1090,249", "--wait", "6000",
                     "--tap", "640,390", "--wait", "2500", "--tap", "1150,203", "--wait", "8000", "--shot", "diagram.png", "--key", "Back", "--wait", "2000",
                     "--key", "Back", "--wait", "1500", "--pinch", "600,400,680,400,300,400,980,400", "--wait", "8000", "--shot", "realview.png" });
                 string log = StartTests.Start(host, work, steps.ToArray());

@@ -32,6 +32,16 @@ namespace lorriRo.Tests
             return work;
         }
 
+        /// <summary>A second start's steps to the bare map: the first-run prompts (Welcome, VFR only, no HELO), then Back past
+        /// the licence server's refusals and the other dialogs, whatever their order.</summary>
+        internal static List<string> FirstRunToMap()
+        {
+            var steps = new List<string> { "--wait", "4000", "--tap", "640,560", "--wait", "2000", "--tap", "509,456", "--wait", "2000", "--tap", "509,628", "--wait", "8000" };
+            for (int i = 0; i < 16; i++)
+                steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+            return steps;
+        }
+
         /// <summary>The plan file a start opens with --view (plan.fpl in the working folder): a direct route between two of the
         /// sample's airports, in the Garmin flight plan form the program imports.</summary>
         internal static void WritePlan(string work, string from, string to)
