@@ -6,7 +6,8 @@ namespace lorriRo.Tests
     // The sample's geographic data from the start (stubs/Host, its own process; jobs 22 and 14): flying
     // at 3000 ft towards the 6000 ft ridge between PAO and HWD, Vector mode draws the ridge in the terrain
     // warning colour and a terrain alert is raised, with no exception on the glide range's or the terrain
-    // layer's path, and it draws the creek (rivers layer) and the bay shore (land outline) by PAO; Check
+    // layer's path, and it draws the creek (rivers layer), the bay shore (land outline), the highway (roads layer) by
+    // PAO and the state line; Check
     // Airspaces on a PAO-SQL plan lists the one airspace it crosses (SQL's class D).
     public class GeographyTests
     {
@@ -42,6 +43,9 @@ namespace lorriRo.Tests
                 // The creek in the water colour, the shore in the boundaries' green (the data's files found: no RepoFileMissing).
                 Assert.True(vector.Pixels.Count(c => c == new SKColor(80, 144, 192)) > 100, "no creek");
                 Assert.True(vector.Pixels.Count(c => c == new SKColor(0, 150, 0)) > 100, "no shore");
+                // The highway in the roads' colour; the state line (California's coast, left of the shore) in the same green.
+                Assert.True(vector.Pixels.Count(c => c == new SKColor(153, 148, 156)) > 100, "no road");
+                Assert.True(vector.Pixels.Where((c, i) => i % vector.Width < 400).Count(c => c == new SKColor(0, 150, 0)) > 100, "no state line");
                 Assert.Contains("FORM SHOWN!: Form[AirspaceCheckForm, 'Flight Plan - Airspace Check    [1 of 1]'", log);
             }
             finally

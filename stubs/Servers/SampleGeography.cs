@@ -12,6 +12,8 @@
 //   staticdata/Hydro/Hydro2_L0..5.str      the water layer's trees (no water)
 //   staticdata/Hydro/Rivers_L0..3.str      the rivers layer's trees: one creek running to the bay shore at PAO
 //   staticdata/Hydro/NALandOutline.str     the land outline: the bay's west shore from PAO past SQL
+//   staticdata/Roads/Roads_High|Med|Low|VeryLow.str   the roads layer's trees: one highway along the bay past PAO and SQL
+//   staticdata/States/States.str           the state boundaries: California's, one coarse line
 //   meta/resources/StatesConfig.bin        the state table (California); the seed copies meta/ to _meta/
 // The seed (001_lorriRo/Assets/Resources/Required) is a copy of rel/data, rel/staticdata and rel/meta.
 using System;
@@ -53,6 +55,7 @@ namespace Servers
 				WriteTree(Path.Combine(statics, "Hydro", "Hydro2_L" + level + ".str"), GeoShape.Database.GetCurrentSerializationFormat(GeoShape.Hydro.GetConstructorMethod()),
 					new GeoShape.Database.GeoShapeSerializer(2, GeoShape.Hydro.GetConstructorMethod(), false), new List<GeoShape>());
 			_WriteRiversAndShore(Path.Combine(statics, "Hydro") + "/");
+			_WriteRoadsAndStates(statics + "/");
 			version.SerializeToPath(data + "/");
 			version.SerializeToPath(statics + "/");
 			File.WriteAllText(Path.Combine(statics, "_version.txt"), File.ReadAllText(Path.Combine(data, "_version.txt")));
@@ -130,22 +133,43 @@ namespace Servers
 		/// </summary>
 		private static void _WriteRiversAndShore(string folder)
 		{
-			GeoShape Line(params double[] latLons)
-			{
-				var points = new Coordinate[latLons.Length / 2];
-				for (int i = 0; i < points.Length; i++)
-					points[i] = Coordinate.FromDegrees(latLons[2 * i], latLons[2 * i + 1]);
-				GeoShape shape = GeoShape.ConstructorMethod();
-				shape.AddPart(new GeoShape.Part { Points = points });
-				shape.CalcMBR();
-				return shape;
-			}
 			ushort format = GeoShape.Database.GetCurrentSerializationFormat(GeoShape.ConstructorMethod);
 			var serializer = new GeoShape.Database.GeoShapeSerializer(format, GeoShape.ConstructorMethod, false);
 			for (int level = 0; level < 4; level++)
-				WriteTree(folder + "Rivers_L" + level + ".str", format, serializer, new List<GeoShape> { Line(37.40, -122.21, 37.43, -122.17, 37.45, -122.14, 37.465, -122.11) });
+				WriteTree(folder + "Rivers_L" + level + ".str", format, serializer, new List<GeoShape> { _Line(37.40, -122.21, 37.43, -122.17, 37.45, -122.14, 37.465, -122.11) });
 			WriteTree(folder + "NALandOutline.str", format, serializer,
-				new List<GeoShape> { Line(37.42, -122.05, 37.465, -122.11, 37.49, -122.18, 37.52, -122.235, 37.56, -122.28, 37.60, -122.32) });
+				new List<GeoShape> { _Line(37.42, -122.05, 37.465, -122.11, 37.49, -122.18, 37.52, -122.235, 37.56, -122.28, 37.60, -122.32) });
+		}
+
+		/// <summary>
+		/// The roads layer's four levels (one highway along the bay's west side, south-west of PAO and west of SQL, from
+		/// Mountain View to SFO) and the state boundaries (California's, one coarse closed line round the state by its
+		/// coast, the Mexican border, the Colorado River and the Nevada and Oregon lines), lines without names as the
+		/// roads layer, the 3D view and the states layer read them.
+		/// </summary>
+		private static void _WriteRoadsAndStates(string folder)
+		{
+			ushort format = GeoShape.Database.GetCurrentSerializationFormat(GeoShape.ConstructorMethod);
+			var serializer = new GeoShape.Database.GeoShapeSerializer(format, GeoShape.ConstructorMethod, false);
+			Directory.CreateDirectory(folder + "Roads");
+			foreach (string level in new[] { "High", "Med", "Low", "VeryLow" })
+				WriteTree(folder + "Roads/Roads_" + level + ".str", format, serializer,
+					new List<GeoShape> { _Line(37.40, -122.07, 37.452, -122.125, 37.48, -122.19, 37.51, -122.258, 37.55, -122.29, 37.62, -122.39) });
+			Directory.CreateDirectory(folder + "States");
+			WriteTree(folder + "States/States.str", format, serializer, new List<GeoShape> { _Line(42.0, -124.2, 40.44, -124.4, 38.0, -123.0,
+				37.81, -122.51, 37.46, -122.45, 36.95, -122.05, 36.6, -121.9, 34.45, -120.47, 34.0, -118.5, 32.53, -117.12, 32.72, -114.72,
+				35.0, -114.63, 39.0, -120.0, 42.0, -120.0, 42.0, -124.2) });
+		}
+
+		private static GeoShape _Line(params double[] latLons)
+		{
+			var points = new Coordinate[latLons.Length / 2];
+			for (int i = 0; i < points.Length; i++)
+				points[i] = Coordinate.FromDegrees(latLons[2 * i], latLons[2 * i + 1]);
+			GeoShape shape = GeoShape.ConstructorMethod();
+			shape.AddPart(new GeoShape.Part { Points = points });
+			shape.CalcMBR();
+			return shape;
 		}
 
 		#endregion
