@@ -36,6 +36,9 @@ namespace lorriRo.Tests
             // 12, 16 and 20, and text fitting steps down from there through the sizes iFonts has.
             foreach (int italicSize in new[] { 9, 11, 12, 13, 14, 16, 18, 20 })
                 Assert.True(iFont.Loading.LoadFromFile("Tahoma", italicSize, FontStyle.Italic)?.IsLoaded == true, "Tahoma_" + italicSize + "i");
+            // At the Smallest text size a bold label gets plain Tahoma 8, and ScaledFont asks again with the
+            // label's own style (the flight plan form's underlined bold "VFR Plan:").
+            Assert.True(iFont.Loading.LoadFromFile("Tahoma", 8, FontStyle.Bold | FontStyle.Underline)?.IsLoaded == true, "Tahoma_8b");
         }
     }
 }
