@@ -119,13 +119,13 @@ namespace Servers
 
 		private string _Briefing(JObject req, string data)
 		{
-			string dep = _Field(data, "Departure"), dest = _Field(data, "Destination");
+			string dep = _Field(data, "Departure"), dest = _Field(data, "Destination"), route = _Field(data, "Route");
 			if (dep == "" || dest == "")
 				return _Refuse("The briefing needs a departure and a destination.");
 
 			var sections = new List<object>
 			{
-				new { Caption = "Route", Text = dep + " to " + dest + " via " + _Field(data, "Route") + ", departing " + _Field(data, "DepartureTimeUTC") },
+				new { Caption = "Route", Text = dep + " to " + dest + " via " + (route == "" ? "direct" : route) + ", departing " + _Field(data, "DepartureTimeUTC") },
 				new { Caption = "METARs", Text = _Reports("metars.txt", dep, dest) },
 				new { Caption = "TAFs", Text = _Reports("tafs.txt", dep, dest) },
 			};
