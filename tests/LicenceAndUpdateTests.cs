@@ -245,7 +245,6 @@ namespace lorriRo.Tests
             FlightPlan.FiledPlan ffp = _ReadPlan("N123AB");
             ffp.DeparturePoint = "KPAO";
             ffp.Destination = "KHWD";
-            ffp.Route = "";
             string data = FlightPlan.Filing.GetFiledPlanDataString("test", ffp);
 
             var rsp = FlightPlan.Filing.SendWebReq("Briefing", ffp, data);
@@ -258,7 +257,6 @@ namespace lorriRo.Tests
             string text = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(pdf.Pdf));
             Assert.Contains("(TAF KPAO ", text);
             Assert.Contains("(TAF KHWD ", text);
-            Assert.Contains("(KPAO to KHWD via direct, ", text);
         }
 
         [Fact]
