@@ -44,6 +44,11 @@ namespace lorriRo.Tests
                 {
                     Assert.True(_Share(map, c => Math.Abs(c.Red - 0xF2) < 8 && Math.Abs(c.Green - 0xEC) < 8 && Math.Abs(c.Blue - 0xD8) < 8) > 0.3, "no chart over PAO");
                     Assert.NotEqual(map.Pixels, pan.Pixels);
+                    // The chart's PAO ring (its blue) lies where the program puts PAO: the map's centre after Show on Map.
+                    var ring = (from x in Enumerable.Range(604, 73) from y in Enumerable.Range(360, 81) let c = map.GetPixel(x, y)
+                                where Math.Abs(c.Red - 0x1E) < 30 && Math.Abs(c.Green - 0x4C) < 30 && Math.Abs(c.Blue - 0xB0) < 30 select (x, y)).ToList();
+                    Assert.True(Math.Abs(ring.Average(p => p.x) - 640) < 3 && Math.Abs(ring.Average(p => p.y) - 400) < 3,
+                        $"the chart's PAO is drawn at {ring.Average(p => p.x):0.#},{ring.Average(p => p.y):0.#}, not at 640,400");
                 }
                 // The pan north asked for the top row's tiles, which the first view did not need.
                 Assert.Single(Directory.GetFiles(Path.Combine(work, "device"), "10000", SearchOption.AllDirectories));

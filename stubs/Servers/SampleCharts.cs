@@ -31,7 +31,10 @@ namespace Servers
 		public const string ChartName = "Sec_SanFrancisco";
 		public const int ChartSize = 2048;                           // pixels at full size, square
 		public static readonly double[] ZoomFactors = { 1, 0.5, 0.25 };
-		public const double North = 37.95, West = -122.6, South = 37.15, East = -121.6;
+		public const double North = 37.95, West = -122.6, South = 37.15;
+		// The renderer steps rows by the columns' screen size in the map's Mercator projection (TileLayer2._RenderChart):
+		// the chart's pixels are square there when its longitude span is as long as its latitude span's Mercator height.
+		public static readonly double East = West + (_MercatorY(North) - _MercatorY(South)) / MapProjection.R_MAJOR * MapProjection.RAD2Deg;
 
 		private static readonly (string id, double lat, double lon)[] s_Airports =
 			{ ("PAO", 37.4611, -122.1150), ("SQL", 37.5119, -122.2495), ("HWD", 37.6589, -122.1217) };
@@ -124,8 +127,15 @@ namespace Servers
 
 		private static SKPoint _Pixel(double lat, double lon)
 		{
-			// Rows are even steps of latitude, columns of longitude (the renderer's tile steps).
-			return new SKPoint((float)((lon - West) / (East - West) * ChartSize), (float)((North - lat) / (North - South) * ChartSize));
+			// Columns are even steps of longitude, rows of the map's Mercator y (the renderer's tile steps).
+			return new SKPoint((float)((lon - West) / (East - West) * ChartSize), (float)((_MercatorY(North) - _MercatorY(lat)) / (_MercatorY(North) - _MercatorY(South)) * ChartSize));
+		}
+
+		/// <summary>The map's Mercator y in metres (MapProjection.LatLonToMeters).</summary>
+		private static double _MercatorY(double lat)
+		{
+			double latR = lat * MapProjection.DEG2RAD, initial = MapProjection.ECCENT * Math.Sin(latR);
+			return -MapProjection.R_MAJOR * Math.Log(Math.Tan(.5 * (MapProjection.PI_2 - latR)) / Math.Pow((1.0 - initial) / (1.0 + initial), MapProjection.COM));
 		}
 
 		private static SKPath _Shape((double lat, double lon)[] points)
