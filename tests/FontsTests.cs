@@ -11,6 +11,7 @@ namespace lorriRo.Tests
         [Fact]
         public void ShippedFontLoadsItsGlyphsAndMeasuresText()
         {
+            Constants.ResourcesDir ??= Path.Combine(AppContext.BaseDirectory, "Assets", "Resources") + "/";
             Constants.FontsDir = Path.Combine(AppContext.BaseDirectory, "Assets", "Resources", "Fonts") + "/";
             // Bitmaps.LoadFromFile compares the atlas path with the data and user folders.
             // A new folder: one named after the process id may hold what an earlier run of that id left.
@@ -21,6 +22,8 @@ namespace lorriRo.Tests
 
             Assert.NotNull(font);
             Assert.True(font.IsLoaded);
+            // Text is drawn with the typeface iFont loads from Fonts/Tahoma-Bold.TTF for a bold font (null without it).
+            Assert.True(font.Paint.Typeface?.IsBold == true);
             Assert.True(font.LineHeight > font.BaseHeight && font.BaseHeight > 0);
             // 'W' is wider than 'i', and its atlas pixels were read: some are lit.
             iFont.Character w = font['W'];
