@@ -20,6 +20,8 @@ namespace lorriRo.Tests
                     Assert.Contains("Deploying Zip folder: " + Path.Combine(work, "device") + "/files/.local/share/iFly/Data/wxdata/" + type + "/", first);
                 Assert.Contains("DataFile.Enable(): 3 Hdrs (" + Path.Combine(work, "device") + "/files/.local/share/iFly/Data/wxdata/weather/Metars.DB)", first);
                 Assert.Contains("Winds.InitFromFiles() - completed: 1", first);
+                // The TFR layer's tree comes with the weather too, beside Metars.DB.
+                Assert.True(File.Exists(Path.Combine(work, "device/files/.local/share/iFly/Data/wxdata/weather/tfrs.str")), "no tfrs.str");
 
                 // The next start finds every package's local version equal to the server's and
                 // downloads none again; once Back has closed the start's dialogs the map renders,

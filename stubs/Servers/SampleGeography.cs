@@ -5,6 +5,7 @@
 //   data/Navaids.STR                       the navaid layer's stubs of the sample's navaids
 //   data/Shapes/AirspaceB|C|D.str          airspace shapes: one class D around SQL (B and C empty)
 //   data/WeatherReportingStations.bin      PAO, SQL, HWD (3- and 4-letter codes)
+//   data/tfrstadium.str                    the stadium TFR layer's tree (no stadiums)
 //   data/AirportsHiRez.DB                  the hi-rez airports (the sample's airports)
 //   data/_version.bin, staticdata/_version.bin   the data's dates (as _version.txt has them)
 //   staticdata/Elevations/ElevationMap2-U0..6.bin   one region a level around the airports: flat
@@ -49,6 +50,7 @@ namespace Servers
 				_WriteReportingStations(Path.Combine(data, "WeatherReportingStations.bin")),
 			};
 			_WriteAirspaces(Path.Combine(data, "Shapes") + "/");
+			_WriteStadiums(Path.Combine(data, "tfrstadium.str"));
 			WriteElevations(Path.Combine(statics, "Elevations") + "/");
 			Directory.CreateDirectory(Path.Combine(statics, "Hydro"));
 			for (int level = 0; level < 6; level++)
@@ -263,6 +265,17 @@ namespace Servers
 				}
 			}
 			return path;
+		}
+
+		#endregion
+
+		#region Stadium TFRs (the TFR stadium layer's tree, read as airspaces)
+
+		/// <summary>The stadium TFRs: none in the sample (an empty tree of airspaces with names).</summary>
+		private static string _WriteStadiums(string path)
+		{
+			ushort format = GeoShape.Database.GetCurrentSerializationFormat(Airspace.ConstructorMethod);
+			return WriteTree(path, format, new GeoShape.Database.GeoShapeSerializer(format, Airspace.ConstructorMethod, true), new List<GeoShape>());
 		}
 
 		#endregion

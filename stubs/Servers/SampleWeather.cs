@@ -4,14 +4,14 @@
 // weather folder (wx/) where the program's weather update (Updating/Updater.cs) and its layers
 // fetch them through Get.aspx:
 //   wx/WxData/{weather|fboinfo|airportnotams}version.txt   the versions the updater compares
-//   wx/wxdata/weather.zip         Metars.DB, TAF.DB, winds.str and weatherversion.txt  -> wxdata/weather/
+//   wx/wxdata/weather.zip         Metars.DB, TAF.DB, winds.str, tfrs.str and weatherversion.txt  -> wxdata/weather/
 //   wx/wxdata/fboinfo.zip         FBO.DB, FuelPrices.DB, FuelPrices_{100LL|JetA}_<level>.STR, fboinfoversion.txt
 //   wx/wxdata/airportnotams.zip   AirportNotams.DB and airportnotamsversion.txt
 //   wx/wxdata/Winds/index.txt     the winds-aloft index, and Conus.zip with one region file (*.WindDB)
 //   wx/wxdata/Clouds/index.txt    the cloud-forecast index, and Conus.zip with one region file (*.CloudDB)
 //   wx/wxdata/Radar/imageindex.txt and Radar/Conus/Conus_<yyyyMMdd_HHmm>.pix.zip: one radar frame
 //   wx/metars.txt, wx/tafs.txt    the raw reports (the METAR feed and the filing service read them)
-// METARs and TAFs for PAO and SQL (VFR) and HWD (IFR), NOTAMs for PAO, FBOs at PAO and SQL.
+// METARs and TAFs for PAO and SQL (VFR) and HWD (IFR), a TFR over Moffett Field, NOTAMs for PAO, FBOs at PAO and SQL.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -61,7 +61,7 @@ namespace Servers
 				File.WriteAllLines(Path.Combine(wx, "metars.txt"), metars);
 				File.WriteAllLines(Path.Combine(wx, "tafs.txt"), tafs);
 
-				_Zip(Path.Combine(wxdata, "weather.zip"), _WriteWeather(work + "weather/", Path.Combine(folder, SampleData.ReleaseFolder, SampleData.GroupID, "Airports4H.DB"), metars, tafs, version));
+				_Zip(Path.Combine(wxdata, "weather.zip"), _WriteTfrs(_WriteWeather(work + "weather/", Path.Combine(folder, SampleData.ReleaseFolder, SampleData.GroupID, "Airports4H.DB"), metars, tafs, version), now));
 				_Zip(Path.Combine(wxdata, "fboinfo.zip"), _WriteFbo(work + "fboinfo/", version));
 				_Zip(Path.Combine(wxdata, "airportnotams.zip"), _WriteNotams(work + "airportnotams/", now, version));
 				foreach (string type in new[] { "weather", "fboinfo", "airportnotams" })
@@ -159,6 +159,33 @@ namespace Servers
 			var serializer = new Weather.WindsAloft.SectorSerializer();
 			SampleGeography.WriteTree(dir + "winds.str", serializer.SerializationFormat, serializer, winds);
 			File.WriteAllText(dir + "weatherversion.txt", version + "\n");
+			return dir;
+		}
+
+		#endregion
+
+		#region TFRs (Airspace.TFR, tfrs.str: the TFR layer's tree, its dates read by Airspace.TFR.ParseDatesIfNeeded)
+
+		/// <summary>
+		/// One TFR, a 3 NM circle round Moffett Field (south-east of PAO, clear of the PAO-SQL, PAO-HWD and SQL-HWD
+		/// lines), surface to 3000 ft, active from the start of the day the sample is written to the end of the next.
+		/// </summary>
+		private static string _WriteTfrs(string dir, DateTime now)
+		{
+			var moffett = Coordinate.FromDegrees(37.4161, -122.0491);
+			var points = new Coordinate[37];
+			for (int i = 0; i <= 36; i++)
+				points[i] = Utilities.Geo.FindCoordinateAtDistanceAndBearing(moffett, Distance.FromNauticalMiles(3), Angle.FromDegrees(i * 10 % 360));
+			var tfr = new Airspace.TFR
+			{
+				Name = "FDC " + now.Year % 10 + "/1234 ZOA CA MOFFETT FIELD", ID = 1234, LowAltitudeType = Airspace.AltitudeType.Surface,
+				HighAltitude = Altitude.FromFeet(3000), HighAltitudeType = Airspace.AltitudeType.SpecifiedInFeetMSL,
+				Active = FormattableString.Invariant($"{now.Date:MM/dd/yy HH:mm}Z - {now.Date.AddDays(2):MM/dd/yy HH:mm}Z"),    // "MM/DD/YY HH" at 0 and 18
+			};
+			tfr.AddPart(new GeoShape.Part { Points = points });
+			tfr.CalcMBR();
+			ushort format = GeoShape.Database.GetCurrentSerializationFormat(Airspace.TFR.ConstructorMethod);
+			SampleGeography.WriteTree(dir + "tfrs.str", format, new GeoShape.Database.GeoShapeSerializer(format, Airspace.TFR.ConstructorMethod, true), new List<GeoShape> { tfr });
 			return dir;
 		}
 
