@@ -8,7 +8,7 @@ namespace lorriRo.Tests
     // warning colour and a terrain alert is raised, with no exception on the glide range's or the terrain
     // layer's path, and it draws the creek (rivers layer), the bay shore (land outline), the highway (roads layer) by
     // PAO and the state line; Check
-    // Airspaces on a PAO-SQL plan lists the one airspace it crosses (SQL's class D).
+    // Airspaces on a PAO-SQL plan lists the one airspace it crosses (SQL's class D), on a HWD-OAK plan the restricted area R-2599.
     public class GeographyTests
     {
         [Fact]
@@ -47,6 +47,34 @@ namespace lorriRo.Tests
                 Assert.True(vector.Pixels.Count(c => c == new SKColor(153, 148, 156)) > 100, "no road");
                 Assert.True(vector.Pixels.Where((c, i) => i % vector.Width < 400).Count(c => c == new SKColor(0, 150, 0)) > 100, "no state line");
                 Assert.Contains("FORM SHOWN!: Form[AirspaceCheckForm, 'Flight Plan - Airspace Check    [1 of 1]'", log);
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
+        public void CheckAirspacesNamesTheRestrictedAreaBetweenHwdAndOak()
+        {
+            string host = TestSetup.Host;
+            string work = TestSetup.NewWork("sua");
+            try
+            {
+                TestSetup.WritePlan(work, "KHWD", "OAK");
+                string db = Path.Combine(work, "device", "files", ".local", "share", "iFly", "Data", "data", "Airports4H.DB");
+                for (int i = 0; i < 3 && !File.Exists(db); i++)
+                    StartTests.Start(host, work, new[] { "--wait", "3000" });
+
+                // Back past the first-run prompts; the flight plan's More Options -> Check Airspaces, then its Info.
+                var steps = new List<string> { "--view", "plan.fpl", "--wait", "4000" };
+                for (int i = 0; i < 24; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                steps.AddRange(new[] { "--tap", "246,740", "--wait", "2500", "--tap", "163,772", "--wait", "2500", "--tap", "307,499", "--wait", "3000", "--tap", "460,69", "--wait", "2000" });
+                string log = StartTests.Start(host, work, steps.ToArray());
+
+                Assert.Contains("FORM SHOWN!: Form[AirspaceCheckForm, 'Flight Plan - Airspace Check    [1 of 1]'", log);
+                Assert.Contains("MsgBox.ShowModal(): 'Airspace Information', ** Restricted R-2599 **", log);
             }
             finally
             {

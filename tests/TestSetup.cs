@@ -43,11 +43,11 @@ namespace lorriRo.Tests
         }
 
         /// <summary>The plan file a start opens with --view (plan.fpl in the working folder): a direct route between two of the
-        /// sample's airports, in the Garmin flight plan form the program imports.</summary>
+        /// sample's airports (or an airport and the OAK VORTAC), in the Garmin flight plan form the program imports.</summary>
         internal static void WritePlan(string work, string from, string to)
         {
-            var places = new Dictionary<string, string> { ["KPAO"] = "37.461111|-122.115", ["KSQL"] = "37.5119|-122.2495", ["KHWD"] = "37.6589|-122.1217" };
-            string Waypoint(string id) => "<waypoint><identifier>" + id + "</identifier><type>AIRPORT</type><lat>" + places[id].Split('|')[0] +
+            var places = new Dictionary<string, string> { ["KPAO"] = "37.461111|-122.115", ["KSQL"] = "37.5119|-122.2495", ["KHWD"] = "37.6589|-122.1217", ["OAK"] = "37.726|-122.224" };
+            string Waypoint(string id) => "<waypoint><identifier>" + id + "</identifier><type>" + (id == "OAK" ? "VOR" : "AIRPORT") + "</type><lat>" + places[id].Split('|')[0] +
                 "</lat><lon>" + places[id].Split('|')[1] + "</lon><comment /></waypoint>";
             File.WriteAllText(Path.Combine(work, "plan.fpl"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
                 "<flight-plan xmlns=\"http://www8.garmin.com/xmlschemas/FlightPlan/v1\"><created>20260101T10:00:00Z</created><waypoint-table>" +

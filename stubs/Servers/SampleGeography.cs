@@ -3,7 +3,8 @@
 // data), else in the layout its readers read (sector trees, elevation files, the state table, the
 // reporting stations):
 //   data/Navaids.STR                       the navaid layer's stubs of the sample's navaids
-//   data/Shapes/AirspaceB|C|D.str          airspace shapes: one class D around SQL (B and C empty)
+//   data/Shapes/AirspaceB|C|D.str          airspace shapes: one class D around SQL (B and C empty); the special-use airspace's
+//     Warning|MOA|Alert|Restricted|ProhibitedAirspaces.str, data/Sua.DB: one restricted area between HWD and OAK, the rest empty
 //   data/WeatherReportingStations.bin      PAO, SQL, HWD (3- and 4-letter codes)
 //   data/AirportsHiRez.DB                  the hi-rez airports (the sample's airports)
 //   data/_version.bin, staticdata/_version.bin   the data's dates (as _version.txt has them)
@@ -106,7 +107,13 @@ namespace Servers
 			return WriteTree(path, 1, new NavDB.NavaidStub.SectorSerializer(), stubs);
 		}
 
-		/// <summary>Class D around SQL (a 4 NM circle, surface to 1500 ft MSL), crossed by a PAO-SQL route; no class B or C.</summary>
+		/// <summary>
+		/// Class D around SQL (a 4 NM circle, surface to 1500 ft MSL), crossed by a PAO-SQL route; no class B or C. The special-use
+		/// airspace: one restricted area, R-2599 (surface to 4000 ft MSL), a square of some 2 NM half-way from HWD to the OAK
+		/// VORTAC, crossed by a HWD-OAK route but by none between the sample's airports, with its description in data/Sua.DB (the
+		/// navigation data's SUA file, which Check Airspaces and a tap's information read by its ID); no warning, MOA, alert or
+		/// prohibited area.
+		/// </summary>
 		private static void _WriteAirspaces(string folder)
 		{
 			var sql = Coordinate.FromDegrees(37.5119, -122.2495);
@@ -125,6 +132,23 @@ namespace Servers
 			WriteTree(folder + "AirspaceB.str", format, serializer, new List<GeoShape>());
 			WriteTree(folder + "AirspaceC.str", format, serializer, new List<GeoShape>());
 			WriteTree(folder + "AirspaceD.str", format, serializer, new List<GeoShape> { classD });
+
+			var restricted = new Airspace.SUA
+			{
+				Name = "R-2599", ID = 2599, LowAltitudeType = Airspace.AltitudeType.Surface,
+				HighAltitude = Altitude.FromFeet(4000), HighAltitudeType = Airspace.AltitudeType.SpecifiedInFeetMSL,
+			};
+			restricted.AddPart(new GeoShape.Part { Points = new[] { Coordinate.FromDegrees(37.680, -122.190), Coordinate.FromDegrees(37.705, -122.190),
+				Coordinate.FromDegrees(37.705, -122.155), Coordinate.FromDegrees(37.680, -122.155), Coordinate.FromDegrees(37.680, -122.190) } });
+			restricted.CalcMBR();
+			format = GeoShape.Database.GetCurrentSerializationFormat(Airspace.SUA.ConstructorMethod);
+			serializer = new GeoShape.Database.GeoShapeSerializer(format, Airspace.SUA.ConstructorMethod, true);
+			foreach (string type in new[] { "Warning", "MOA", "Alert", "Prohibited" })
+				WriteTree(folder + type + "Airspaces.str", format, serializer, new List<GeoShape>());
+			WriteTree(folder + "RestrictedAirspaces.str", format, serializer, new List<GeoShape> { restricted });
+			DataFile<NavDB.SuaInfo.Header, NavDB.SuaInfo>.CreateFromData(folder + "../Sua.DB", new NavDB.SuaInfo.Header.Serializer(), NavDB.SuaInfo.DataFileFormatVersion, null,
+				new List<NavDB.SuaInfo> { new NavDB.SuaInfo { ID = restricted.ID, AirspaceType = "Restricted", Name = restricted.Name, TimesOfUseText = "Continuous",
+					AltitudeText = "Surface to 4000 ft MSL", ExclusionText = "", Remarks = "" } }, false);
 		}
 
 		/// <summary>
