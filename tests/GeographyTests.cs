@@ -8,7 +8,8 @@ namespace lorriRo.Tests
     // warning colour and a terrain alert is raised, with no exception on the glide range's or the terrain
     // layer's path, and it draws the creek (rivers layer), the bay shore (land outline), the highway (roads layer) by
     // PAO and the state line; Check
-    // Airspaces on a PAO-SQL plan lists the one airspace it crosses (SQL's class D).
+    // Airspaces on a PAO-SQL plan lists the one airspace it crosses (SQL's class D); flying low at the sample's tower on
+    // the ridge raises the obstruction alert.
     public class GeographyTests
     {
         [Fact]
@@ -47,6 +48,31 @@ namespace lorriRo.Tests
                 Assert.True(vector.Pixels.Count(c => c == new SKColor(153, 148, 156)) > 100, "no road");
                 Assert.True(vector.Pixels.Where((c, i) => i % vector.Width < 400).Count(c => c == new SKColor(0, 150, 0)) > 100, "no state line");
                 Assert.Contains("FORM SHOWN!: Form[AirspaceCheckForm, 'Flight Plan - Airspace Check    [1 of 1]'", log);
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
+        public void FlyingLowAtTheTowerOnTheRidgeRaisesTheObstructionAlert()
+        {
+            string host = TestSetup.Host;
+            string work = TestSetup.NewWork("obst");
+            try
+            {
+                string db = Path.Combine(work, "device", "files", ".local", "share", "iFly", "Data", "data", "Airports4H.DB");
+                for (int i = 0; i < 3 && !File.Exists(db); i++)
+                    StartTests.Start(host, work, new[] { "--wait", "3000" });
+
+                // 0.5 NM south of the 1000 ft tower (7020 ft MSL, its error added), 6600 ft, heading at it at 100 kt.
+                var steps = new List<string> { "--gps", "37.532,-122.08,6600,0,100", "--wait", "4000" };
+                for (int i = 0; i < 24; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                string log = StartTests.Start(host, work, steps.ToArray());
+
+                Assert.Contains("=> Alert<Obstruction, Warning", log);
             }
             finally
             {

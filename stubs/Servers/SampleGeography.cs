@@ -3,6 +3,7 @@
 // data), else in the layout its readers read (sector trees, elevation files, the state table, the
 // reporting stations):
 //   data/Navaids.STR                       the navaid layer's stubs of the sample's navaids
+//   data/Obstructions_Highest..Lowest.STR  the obstruction database's five levels: a tall tower on the ridge, a short one by the bay at PAO
 //   data/Shapes/AirspaceB|C|D.str          airspace shapes: one class D around SQL (B and C empty)
 //   data/WeatherReportingStations.bin      PAO, SQL, HWD (3- and 4-letter codes)
 //   data/AirportsHiRez.DB                  the hi-rez airports (the sample's airports)
@@ -56,6 +57,7 @@ namespace Servers
 					new GeoShape.Database.GeoShapeSerializer(2, GeoShape.Hydro.GetConstructorMethod(), false), new List<GeoShape>());
 			_WriteRiversAndShore(Path.Combine(statics, "Hydro") + "/");
 			_WriteRoadsAndStates(statics + "/");
+			_WriteObstructions(data + "/");
 			version.SerializeToPath(data + "/");
 			version.SerializeToPath(statics + "/");
 			File.WriteAllText(Path.Combine(statics, "_version.txt"), File.ReadAllText(Path.Combine(data, "_version.txt")));
@@ -68,15 +70,16 @@ namespace Servers
 		/// <summary>
 		/// A sector tree of one top sector holding every item as its local content (each in all 16 sub-sectors, so any
 		/// search that meets the item's box finds it): format, bounds (from the settings' minimum corner, where sectors
-		/// start, to 40N 120W: the tree squares them to 136.5 degrees, over North America), settings, the header table's
-		/// position, the top sector, the header table (one header: the top sector's).
+		/// start, to 40N 120W: the tree squares them to 136.5 degrees, over North America), settings, the database's own
+		/// data (if it has any), the header table's position, the top sector, the header table (one header: the top sector's).
 		/// </summary>
-		public static string WriteTree<T>(string path, ushort format, ISerializer<T> serializer, List<T> items) where T : IHasBoundingRegion, IHasByteSize, IDisposable, IIsDisposed
+		public static string WriteTree<T>(string path, ushort format, ISerializer<T> serializer, List<T> items, IDataSerializer data = null) where T : IHasBoundingRegion, IHasByteSize, IDisposable, IIsDisposed
 		{
 			using var w = new BinaryWriter(File.Create(path));
 			w.Write(format);
 			new GeoRectangle(GeoRectangle.FullBoundingArea.MinCoordinate, Coordinate.FromDegrees(40.0, -120.0)).Serialize(w);
 			SectorTreeSettings.DefaultSingleResolution.Serialize(w);
+			data?.Serialize(w);
 			long pointer = w.BaseStream.Position;
 			w.Write(0u);
 			uint top = (uint)w.BaseStream.Position;
@@ -170,6 +173,24 @@ namespace Servers
 			shape.AddPart(new GeoShape.Part { Points = points });
 			shape.CalcMBR();
 			return shape;
+		}
+
+		/// <summary>
+		/// The obstruction database's five levels (Obstruction.Database), each with the same two towers, as its importer
+		/// encodes them (MSL with the altitude error added, in 20 ft steps): a 1000 ft tower on the ridge north of PAO (7000 ft
+		/// MSL) and a 200 ft one on the bay shore east of PAO; the type names (the database's own data) lead each file.
+		/// </summary>
+		private static void _WriteObstructions(string folder)
+		{
+			Obstruction.ObstructionType.ClearTypes();
+			Obstruction.ObstructionType.NameList.Add("TOWER");
+			var towers = new List<Obstruction>();
+			foreach (var (lat, lon, agl, msl) in new[] { (37.54, -122.08, 1000, 7000), (37.468, -122.105, 200, 200) })
+				towers.Add(new Obstruction(Coordinate.FromDegrees(lat, lon), 1, (ushort)Obstruction.ConvertElevationToMSLEncoded(msl + Obstruction.AltitudeTolerances[2]),
+					Altitude.FromFeet(agl), Obstruction.LightingTypeCode.R, Obstruction.MarkingTypeCode.P, true, 1, 0, 2));
+			var serializer = new Obstruction.Database.ObstructionSerializer();
+			foreach (var level in Enum.GetNames(typeof(Obstruction.Database.DetailLevel)))
+				WriteTree(folder + "Obstructions_" + level + ".STR", serializer.SerializationFormat, serializer, towers, Obstruction.Database.Instance);
 		}
 
 		#endregion
