@@ -129,6 +129,7 @@ namespace lorriRo.Tests
             }
             finally
             {
+                Time.UtcNow = DateTime.UtcNow;      // the program's clock back to now for the tests after this one
                 Directory.Delete(dir, true);
             }
         }
