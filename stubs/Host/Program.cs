@@ -134,6 +134,7 @@ static class Program
 		// the main thread) is given 5 s, then the process ends, as Android ends an app's process.
 		if (!Task.Run(HostApp.Stop).Wait(5000))
 			Console.Error.WriteLine("[host] the main thread is busy; ending the process");
+		HostApp.EndRenderThreads();
 		Environment.Exit(0);
 		return 0;
 	}

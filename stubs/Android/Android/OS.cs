@@ -51,6 +51,7 @@ namespace Android.OS
 				return;
 			Console.Error.WriteLine("[host] Process.KillProcess: the app ended itself");
 			Console.Error.Flush();
+			Android.Opengl.GLSurfaceView.EndRenderThreads(3000);
 			System.Environment.Exit(137);
 		}
 	}

@@ -85,6 +85,9 @@ namespace AndroidHost
 			});
 		}
 
+		/// <summary>The process ends: as Android destroys the window's surfaces first, the GL views' render threads end.</summary>
+		public static void EndRenderThreads() => Android.Opengl.GLSurfaceView.EndRenderThreads(3000);
+
 		/// <summary>A finger goes down at (x, y), moves in steps to (x2, y2) and lifts (screen pixels).</summary>
 		public static void Drag(float x, float y, float x2, float y2, int steps = 8, int stepMs = 16)
 		{

@@ -262,7 +262,34 @@ namespace Android.Opengl
 				{
 					_renderThread = new Thread(_RenderLoop) { Name = "GLThread " + Handle, IsBackground = true };
 					_renderThread.Start();
+					lock (s_Started)
+						s_Started.Add(this);
 				}
+			}
+		}
+
+		static readonly List<GLSurfaceView> s_Started = new List<GLSurfaceView>();
+
+		/// <summary>
+		/// The activity's window is gone: as Android destroys the views' surfaces, each render thread ends its frame and
+		/// its GL context and is waited for, so the process does not end under a frame the GL library is still drawing.
+		/// </summary>
+		internal static void EndRenderThreads(int timeoutMs)
+		{
+			GLSurfaceView[] views;
+			lock (s_Started)
+			{
+				views = s_Started.ToArray();
+				s_Started.Clear();
+			}
+			foreach (GLSurfaceView view in views)
+			{
+				lock (view._lock)
+				{
+					view._exit = true;
+					Monitor.PulseAll(view._lock);
+				}
+				view._renderThread.Join(timeoutMs);
 			}
 		}
 
