@@ -20,9 +20,7 @@ namespace lorriRo.Tests
                 // The first start copies the seed databases and geographic data (a slower machine that
                 // stopped before it had starts again); then the mark a completed download leaves.
                 string dir = Path.Combine(work, "device", "files", ".local", "share", "iFly") + "/";
-                StartTests.Start(host, work, new[] { "--wait", "3000" });
-                for (int i = 0; i < 2 && !File.Exists(dir + "Data/data/Airports4H.DB"); i++)
-                    StartTests.Start(host, work, new[] { "--wait", "3000" });
+                StartTests.FirstStart(host, work);
                 _WriteGeographicData(dir);
 
                 // Accept the warnings, Back closes the licence refusals and "Composite Map Not Found"

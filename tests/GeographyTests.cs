@@ -20,9 +20,7 @@ namespace lorriRo.Tests
             try
             {
                 TestSetup.WritePlan(work, "KPAO", "KSQL");
-                string db = Path.Combine(work, "device", "files", ".local", "share", "iFly", "Data", "data", "Airports4H.DB");
-                for (int i = 0; i < 3 && !File.Exists(db); i++)
-                    StartTests.Start(host, work, new[] { "--wait", "3000" });
+                StartTests.FirstStart(host, work);
 
                 // 1.6 NM south of the ridge, 3000 ft, heading north at 100 kt. Back closes the first-run prompts and the
                 // licence refusals; zoom in; Map Mode -> Vector; the flight plan's More Options -> Check Airspaces.
@@ -63,9 +61,7 @@ namespace lorriRo.Tests
             try
             {
                 TestSetup.WritePlan(work, "KHWD", "OAK");
-                string db = Path.Combine(work, "device", "files", ".local", "share", "iFly", "Data", "data", "Airports4H.DB");
-                for (int i = 0; i < 3 && !File.Exists(db); i++)
-                    StartTests.Start(host, work, new[] { "--wait", "3000" });
+                StartTests.FirstStart(host, work);
 
                 // Back past the first-run prompts; the flight plan's More Options -> Check Airspaces, then its Info.
                 var steps = new List<string> { "--view", "plan.fpl", "--wait", "4000" };
@@ -90,9 +86,7 @@ namespace lorriRo.Tests
             string work = TestSetup.NewWork("obst");
             try
             {
-                string db = Path.Combine(work, "device", "files", ".local", "share", "iFly", "Data", "data", "Airports4H.DB");
-                for (int i = 0; i < 3 && !File.Exists(db); i++)
-                    StartTests.Start(host, work, new[] { "--wait", "3000" });
+                StartTests.FirstStart(host, work);
 
                 // 0.5 NM south of the 1000 ft tower (7020 ft MSL, its error added), 6600 ft, heading at it at 100 kt.
                 var steps = new List<string> { "--gps", "37.532,-122.08,6600,0,100", "--wait", "4000" };

@@ -246,9 +246,7 @@ namespace lorriRo.Tests
         static string _StartToMainMap(string work, string[] before, List<string> steps)
         {
             string host = TestSetup.Host;
-            string db = Path.Combine(work, "device", "files", ".local", "share", "iFly", "Data", "data", "Airports4H.DB");
-            for (int i = 0; i < 3 && !File.Exists(db); i++)
-                StartTests.Start(host, work, new[] { "--wait", "3000" });
+            StartTests.FirstStart(host, work);
             var all = new List<string>(before) { "--wait", "4000" };
             for (int i = 0; i < 24; i++)
                 all.AddRange(new[] { "--key", "Back", "--wait", "1500" });

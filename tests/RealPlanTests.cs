@@ -107,9 +107,7 @@ namespace lorriRo.Tests
             TestSetup.WritePlan(work, "KPAO", "KHWD");
             try
             {
-                string db = Path.Combine(work, "device", "files", ".local", "share", "iFly", "Data", "data", "Airports4H.DB");
-                for (int i = 0; i < 3 && !File.Exists(db); i++)
-                    StartTests.Start(host, work, new[] { "--wait", "3000" });
+                StartTests.FirstStart(host, work);
                 var steps = new List<string> { "--view", "plan.fpl", "--wait", "4000" };
                 for (int i = 0; i < 24; i++)
                     steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });

@@ -72,6 +72,15 @@ namespace lorriRo.Tests
             }
         }
 
+        /// <summary>A new device's first start, which copies the seed databases and geographic data; again (up to three
+        /// starts) while a slower machine stopped it before they were in place.</summary>
+        internal static void FirstStart(string host, string work)
+        {
+            string db = Path.Combine(work, "device", "files", ".local", "share", "iFly", "Data", "data", "Airports4H.DB");
+            for (int i = 0; i < 3 && !File.Exists(db); i++)
+                Start(host, work, new[] { "--wait", "3000" });
+        }
+
         /// <summary>Runs stubs/Host in work (device storage "device") with the steps; the log of this start.
         /// endsItself: the program ends its process before the steps run out.</summary>
         internal static string Start(string host, string work, string[] steps, bool endsItself = false)

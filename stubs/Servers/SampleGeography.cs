@@ -121,16 +121,12 @@ namespace Servers
 		/// </summary>
 		private static void _WriteAirspaces(string folder)
 		{
-			var sql = Coordinate.FromDegrees(37.5119, -122.2495);
-			var points = new Coordinate[37];
-			for (int i = 0; i <= 36; i++)
-				points[i] = Utilities.Geo.FindCoordinateAtDistanceAndBearing(sql, Distance.FromNauticalMiles(4), Angle.FromDegrees(i * 10 % 360));
 			var classD = new Airspace
 			{
 				Name = "SAN CARLOS CLASS D", LowAltitudeType = Airspace.AltitudeType.Surface,
 				HighAltitude = Altitude.FromFeet(1500), HighAltitudeType = Airspace.AltitudeType.SpecifiedInFeetMSL,
 			};
-			classD.AddPart(new GeoShape.Part { Points = points });
+			classD.AddPart(new GeoShape.Part { Points = Circle(Coordinate.FromDegrees(37.5119, -122.2495), 4) });
 			classD.CalcMBR();
 			ushort format = GeoShape.Database.GetCurrentSerializationFormat(Airspace.ConstructorMethod);
 			var serializer = new GeoShape.Database.GeoShapeSerializer(format, Airspace.ConstructorMethod, true);
@@ -154,6 +150,15 @@ namespace Servers
 			DataFile<NavDB.SuaInfo.Header, NavDB.SuaInfo>.CreateFromData(folder + "../Sua.DB", new NavDB.SuaInfo.Header.Serializer(), NavDB.SuaInfo.DataFileFormatVersion, null,
 				new List<NavDB.SuaInfo> { new NavDB.SuaInfo { ID = restricted.ID, AirspaceType = "Restricted", Name = restricted.Name, TimesOfUseText = "Continuous",
 					AltitudeText = "Surface to 4000 ft MSL", ExclusionText = "", Remarks = "" } }, false);
+		}
+
+		/// <summary>A closed circle of radius nm round centre, a point every 10 degrees.</summary>
+		public static Coordinate[] Circle(Coordinate centre, double nm)
+		{
+			var points = new Coordinate[37];
+			for (int i = 0; i <= 36; i++)
+				points[i] = Utilities.Geo.FindCoordinateAtDistanceAndBearing(centre, Distance.FromNauticalMiles(nm), Angle.FromDegrees(i * 10 % 360));
+			return points;
 		}
 
 		/// <summary>

@@ -172,17 +172,13 @@ namespace Servers
 		/// </summary>
 		private static string _WriteTfrs(string dir, DateTime now)
 		{
-			var moffett = Coordinate.FromDegrees(37.4161, -122.0491);
-			var points = new Coordinate[37];
-			for (int i = 0; i <= 36; i++)
-				points[i] = Utilities.Geo.FindCoordinateAtDistanceAndBearing(moffett, Distance.FromNauticalMiles(3), Angle.FromDegrees(i * 10 % 360));
 			var tfr = new Airspace.TFR
 			{
 				Name = "FDC " + now.Year % 10 + "/1234 ZOA CA MOFFETT FIELD", ID = 1234, LowAltitudeType = Airspace.AltitudeType.Surface,
 				HighAltitude = Altitude.FromFeet(3000), HighAltitudeType = Airspace.AltitudeType.SpecifiedInFeetMSL,
 				Active = FormattableString.Invariant($"{now.Date:MM/dd/yy HH:mm}Z - {now.Date.AddDays(2):MM/dd/yy HH:mm}Z"),    // "MM/DD/YY HH" at 0 and 18
 			};
-			tfr.AddPart(new GeoShape.Part { Points = points });
+			tfr.AddPart(new GeoShape.Part { Points = SampleGeography.Circle(Coordinate.FromDegrees(37.4161, -122.0491), 3) });
 			tfr.CalcMBR();
 			ushort format = GeoShape.Database.GetCurrentSerializationFormat(Airspace.TFR.ConstructorMethod);
 			SampleGeography.WriteTree(dir + "tfrs.str", format, new GeoShape.Database.GeoShapeSerializer(format, Airspace.TFR.ConstructorMethod, true), new List<GeoShape> { tfr });
