@@ -48,7 +48,7 @@ namespace lorriRo.Tests
         [Fact]
         public void CountDownTimerExpiresAndItsSettingsReload()
         {
-            EnsurePlatformAndSettings();
+            TestSetup.StartApp();       // the expiry chime makes the alert sounds from the start's sounds folder
             if (Alerting.TerrainAlert.Updater.Instance == null)
                 new Alerting.TerrainAlert.Updater(null, null);    // the expiry chime asks whether terrain callouts are inhibited
             var timer = new iTimer("Tank", 2) { RestartMode = iTimer._RestartMode.RunOnce };

@@ -210,5 +210,25 @@ namespace lorriRo.Tests
             alert.Priority = new lorriRo.Alerting.AlertPriority(lorriRo.Alerting.AlertSeverity.Critical);
             Assert.Equal(lorriRo.Alerting.AlertSoundResponse.Squawk, alert.GetSoundResponse);
         }
+
+        [Fact]
+        public void TerrainCautionPlaysItsCalloutFromTheShippedSounds()
+        {
+            TestSetup.StartApp();
+            if (lorriRo.Alerting.TerrainAlert.Updater.Instance == null)
+                new lorriRo.Alerting.TerrainAlert.Updater(null, null);    // the callouts ask whether terrain alerts are inhibited
+            var sounds = lorriRo.Alerting.AlertSounds.Instance;
+
+            // The terrain caution's callout, as the alert manager starts it; a chime queued before (a timer's) plays out first.
+            sounds.PlaySound(lorriRo.Alerting.AlertSounds.SoundID.CautionTerrain);
+            for (int i = 0; i < 30 && sounds.CurrentSound?.ID != lorriRo.Alerting.AlertSounds.SoundID.CautionTerrain; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                sounds.Update();
+            }
+            Assert.Equal(lorriRo.Alerting.AlertSounds.SoundID.CautionTerrain, sounds.CurrentSound?.ID);
+            // Its clip plays (Resources/Sounds/AudioCallouts/CautionTerrain.wav found): a missing file turns it off for good.
+            Assert.True(sounds.CurrentSound.Sequence[0].IsPlaying);
+        }
     }
 }

@@ -86,6 +86,7 @@ namespace lorriRo.Tests
                 typeof(ElevationMap).GetField("s_DataFolder", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Constants.ImagesDir ??= Constants.ResourcesDir + "Images/";
             Constants.UIImagesDir ??= Constants.ImagesDir + "UI/";
+            Constants.SoundsDir ??= Constants.ResourcesDir + "Sounds/";     // read once, when the alert sounds are first made
             Constants.AutoInitializeDataFiles = false;
             if (Constants.Width == 0)
                 Constants.SetScreenDimensions(1280, 800);     // the host's screen, as the activity sets it

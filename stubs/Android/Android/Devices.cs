@@ -226,7 +226,8 @@ namespace Android.Media
 	}
 
 	/// <summary>Plays a sound file. With no loudspeaker here, playing only runs the clock: IsPlaying
-	/// stays true for the sound's length (read from WAV headers; other formats are taken as 1 s).</summary>
+	/// stays true for the sound's length (read from WAV headers; other formats are taken as 1 s), and
+	/// Start writes the file's name (below the Sounds folder) on the host's error output.</summary>
 	public class MediaPlayer : Java.Lang.Object
 	{
 		string _path;
@@ -262,6 +263,8 @@ namespace Android.Media
 			if (_startPosition >= _duration)
 				_startPosition = 0;
 			_startedAt = System.Environment.TickCount64;
+			int sounds = _path.LastIndexOf("/Sounds/");
+			Console.Error.WriteLine("[host] Sound: " + (sounds < 0 ? System.IO.Path.GetFileName(_path) : _path.Substring(sounds + 8)));
 		}
 
 		public void Pause()
