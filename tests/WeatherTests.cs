@@ -22,6 +22,18 @@ namespace lorriRo.Tests
                 Assert.Contains("Winds.InitFromFiles() - completed: 1", first);
                 // The TFR layer's tree comes with the weather too, beside Metars.DB.
                 Assert.True(File.Exists(Path.Combine(work, "device/files/.local/share/iFly/Data/wxdata/weather/tfrs.str")), "no tfrs.str");
+                // And the AIRMET: the program's MET source reads the deployed METs.bin as the update does, its count enabling
+                // Map Mode's AIRMET/SIGMET; the MET layer's search finds it round HWD, with the text a tap there shows.
+                TestSetup.StartApp();
+                MET.Suas.DataFilePath = Path.Combine(work, "device/files/.local/share/iFly/Data/wxdata/weather/METs.bin");
+                Assert.True(MET.Suas.LoadMets());
+                Assert.Equal(1, MET.Suas.Instance.MetCount);
+                var hwd = Coordinate.FromDegrees(37.6589, -122.1217);
+                var shapes = new List<GeoShape>();
+                MET.Suas.Instance.Search(hwd, ref shapes);
+                var airmet = Assert.Single(shapes);
+                Assert.True(GeoPoly.ContainsCoordinate(hwd, airmet.Box, airmet._firstPart.Points));
+                Assert.StartsWith("** Active: AIRMET: IFR **", Airspace.Processing.GetText(new Data.MetaDataResult { Item = airmet }, true));
 
                 // The next start finds every package's local version equal to the server's and
                 // downloads none again; once Back has closed the start's dialogs the map renders,

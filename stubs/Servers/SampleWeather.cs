@@ -4,14 +4,14 @@
 // weather folder (wx/) where the program's weather update (Updating/Updater.cs) and its layers
 // fetch them through Get.aspx:
 //   wx/WxData/{weather|fboinfo|airportnotams}version.txt   the versions the updater compares
-//   wx/wxdata/weather.zip         Metars.DB, TAF.DB, winds.str, tfrs.str and weatherversion.txt  -> wxdata/weather/
+//   wx/wxdata/weather.zip         Metars.DB, TAF.DB, winds.str, tfrs.str, METs.bin and weatherversion.txt  -> wxdata/weather/
 //   wx/wxdata/fboinfo.zip         FBO.DB, FuelPrices.DB, FuelPrices_{100LL|JetA}_<level>.STR, fboinfoversion.txt
 //   wx/wxdata/airportnotams.zip   AirportNotams.DB and airportnotamsversion.txt
 //   wx/wxdata/Winds/index.txt     the winds-aloft index, and Conus.zip with one region file (*.WindDB)
 //   wx/wxdata/Clouds/index.txt    the cloud-forecast index, and Conus.zip with one region file (*.CloudDB)
 //   wx/wxdata/Radar/imageindex.txt and Radar/Conus/Conus_<yyyyMMdd_HHmm>.pix.zip: one radar frame
 //   wx/metars.txt, wx/tafs.txt    the raw reports (the METAR feed and the filing service read them)
-// METARs and TAFs for PAO and SQL (VFR) and HWD (IFR), a TFR over Moffett Field, NOTAMs for PAO, FBOs at PAO and SQL.
+// METARs and TAFs for PAO and SQL (VFR) and HWD (IFR), a TFR over Moffett Field, an AIRMET for IFR over HWD, NOTAMs for PAO, FBOs at PAO and SQL.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -61,7 +61,7 @@ namespace Servers
 				File.WriteAllLines(Path.Combine(wx, "metars.txt"), metars);
 				File.WriteAllLines(Path.Combine(wx, "tafs.txt"), tafs);
 
-				_Zip(Path.Combine(wxdata, "weather.zip"), _WriteTfrs(_WriteWeather(work + "weather/", Path.Combine(folder, SampleData.ReleaseFolder, SampleData.GroupID, "Airports4H.DB"), metars, tafs, version), now));
+				_Zip(Path.Combine(wxdata, "weather.zip"), _WriteMets(_WriteTfrs(_WriteWeather(work + "weather/", Path.Combine(folder, SampleData.ReleaseFolder, SampleData.GroupID, "Airports4H.DB"), metars, tafs, version), now), now));
 				_Zip(Path.Combine(wxdata, "fboinfo.zip"), _WriteFbo(work + "fboinfo/", version));
 				_Zip(Path.Combine(wxdata, "airportnotams.zip"), _WriteNotams(work + "airportnotams/", now, version));
 				foreach (string type in new[] { "weather", "fboinfo", "airportnotams" })
@@ -182,6 +182,29 @@ namespace Servers
 			tfr.CalcMBR();
 			ushort format = GeoShape.Database.GetCurrentSerializationFormat(Airspace.TFR.ConstructorMethod);
 			SampleGeography.WriteTree(dir + "tfrs.str", format, new GeoShape.Database.GeoShapeSerializer(format, Airspace.TFR.ConstructorMethod, true), new List<GeoShape> { tfr });
+			return dir;
+		}
+
+		#endregion
+
+		#region AIRMET/SIGMETs (MET.MetShape, METs.bin: MET.Suas.SaveMets, read by MET.Suas.LoadMets)
+
+		/// <summary>
+		/// One AIRMET for IFR, a box of about 11 by 10 NM round HWD (north of SQL, PAO and the TFR), surface to 8000 ft,
+		/// valid as the TFR is, from the start of the day the sample is written to the end of the next.
+		/// </summary>
+		private static string _WriteMets(string dir, DateTime now)
+		{
+			var met = new MET.MetShape
+			{
+				ID = 1, MetClass = MET.ClassTypes.IFR, Condition = "IFR", MinMSL = Altitude.FromFeet(0), MaxMSL = Altitude.FromFeet(8000),
+				StartTime = new CoarseDate(now.Date), EndTime = new CoarseDate(now.Date.AddDays(2)),
+				RawText = System.Text.Encoding.ASCII.GetBytes("AIRMET SIERRA FOR IFR VALID UNTIL " + now.Date.AddDays(2).ToString("ddHHmm") + "Z\nAIRMET IFR...CA\nCIG BLW 010/VIS BLW 3SM BR."),
+			};
+			met.AddPart(new GeoShape.Part { Points = new[] { Coordinate.FromDegrees(37.75, -122.22), Coordinate.FromDegrees(37.75, -122.02),
+				Coordinate.FromDegrees(37.57, -122.02), Coordinate.FromDegrees(37.57, -122.22), Coordinate.FromDegrees(37.75, -122.22) } });
+			met.CalcMBR();
+			MET.Suas.SaveMets(dir + "METs.bin", new List<MET.MetShape> { met });
 			return dir;
 		}
 
