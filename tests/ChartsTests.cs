@@ -7,7 +7,7 @@ namespace lorriRo.Tests
     // Charts on a device without a licence (jobs 2 and 21), from the start as stubs/Host runs it: the
     // data server's sample sectional streams over PAO and a pan streams its next tiles, the map legends
     // open (the map's long press, Switch Maps), PAO's airport diagram streams and opens; the IFR modes and
-    // the plates stay locked.
+    // the plates stay locked. Zoomed out past the sectional, the VFR map draws the seed's composite.
     public class ChartsTests
     {
         [Fact]
@@ -78,9 +78,47 @@ namespace lorriRo.Tests
             }
         }
 
+        [Fact]
+        public void FromTheStartTheVfrMapZoomedOutPastTheSectionalDrawsTheComposite()
+        {
+            string host = TestSetup.Host, work = TestSetup.NewWork("composite");
+            try
+            {
+                StartTests.FirstStart(host, work);
+                // The next start to the map, PAO's Show on Map, then Zoom Out seven times: past the sectional's zooms.
+                var steps = TestSetup.FirstRunToMap();
+                steps.AddRange(SearchPao);
+                steps.AddRange(new[] { "--tap", "1090,249", "--wait", "6000" });
+                for (int i = 0; i < 7; i++)
+                    steps.AddRange(new[] { "--tap", "1220,660", "--wait", "2500" });
+                steps.AddRange(new[] { "--shot", "composite.png" });
+                string log = StartTests.Start(host, work, steps.ToArray());
+
+                // The seed's composite is found (no prompt to download it), and zoomed out the map shows it.
+                Assert.Contains("LoadChartInfos() - found: 1, Composite, VFR", log);
+                Assert.DoesNotContain("Charts Folder Missing: Composite", log);
+                Assert.DoesNotContain("Composite Map Not Found", log);
+                Assert.Contains("StatusMessage[1.7]: 'Composite: US [width", log);
+                // Its picture (land and water) lies where the program puts its corners: PAO, at the map's centre, at its place in it.
+                using var shot = SKBitmap.Decode(Path.Combine(work, "composite.png"));
+                var chart = (from x in Enumerable.Range(540, 200) from y in Enumerable.Range(300, 200) let c = shot.GetPixel(x, y)
+                             where _Near(c, 0xF2, 0xEC, 0xD8) || _Near(c, 0xB8, 0xD8, 0xEC) select (x, y)).ToList();
+                int left = chart.Min(p => p.x), top = chart.Min(p => p.y), width = chart.Max(p => p.x) - left + 1, height = chart.Max(p => p.y) - top + 1;
+                double paoX = left + (-122.1150 - Servers.SampleCharts.West) / (Servers.SampleCharts.East - Servers.SampleCharts.West) * width;
+                double paoY = top + (Servers.SampleCharts.North - 37.4611) / (Servers.SampleCharts.North - Servers.SampleCharts.South) * height;
+                Assert.True(width > 40 && Math.Abs(paoX - 640) < 3 && Math.Abs(paoY - 400) < 3, $"the composite ({width} x {height} at {left},{top}) puts PAO at {paoX:0.#},{paoY:0.#}");
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
+
         /// <summary>Menu → Text Search "PAO" on the keyboard → its airport information.</summary>
         internal static readonly string[] SearchPao = { "--key", "Menu", "--wait", "1500", "--tap", "118,499", "--wait", "2500", "--tap", "1207,602", "--wait", "400",
             "--tap", "128,657", "--wait", "400", "--tap", "1080,602", "--wait", "2500", "--tap", "340,81", "--wait", "3000" };
+
+        static bool _Near(SKColor c, byte r, byte g, byte b) => Math.Abs(c.Red - r) < 12 && Math.Abs(c.Green - g) < 12 && Math.Abs(c.Blue - b) < 12;
 
         static double _Share(SKBitmap bitmap, Func<SKColor, bool> match) => bitmap.Pixels.Count(match) / (double)bitmap.Pixels.Length;
     }

@@ -23,8 +23,8 @@ namespace lorriRo.Tests
                 StartTests.FirstStart(host, work);
                 _WriteGeographicData(dir);
 
-                // Accept the warnings, Back closes the licence refusals and "Composite Map Not Found"
-                // (on the main map it does nothing: two more presses than dialogs), then the MapMode
+                // Accept the warnings, Back closes the licence refusals (on the main map it does
+                // nothing: more presses than dialogs), then the MapMode
                 // button (second slot) and "3D EFIS" in the map-mode form.
                 var steps = new List<string> { "--wait", "10000", "--tap", "550,760", "--wait", "1500" };
                 for (int i = 0; i < 7; i++)

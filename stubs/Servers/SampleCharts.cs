@@ -7,6 +7,10 @@
 //   rel/__stream/vfrsec/Sec_SanFrancisco/    the chart's tiles: one file a 2 x 2 block of 256-pixel JPEG tiles
 //                                            per zoom level, named and indexed as TileLayer2.BitmapCache reads
 //                                            them (five Int32 offsets, then the tiles); _crc.bin for the cache check
+//   rel/staticdata/CompositeMaps/WacComp_US.gtj, .dat, .fil2   the VFR composite (TileLayer2's last VFR list, which
+//                                            it requires): the chart's picture at a coarser scale, a local chart as
+//                                            CondoFile.BinFileIndex reads it (the tiles in the .dat, the .fil2 their
+//                                            keys and offsets); the program finds it where the seed puts it
 //   rel/__stream/diagrams/CA/A_CA.six, A_CA-PAO.dat   PAO's airport diagram (CondoFile.SearchableIndex2.Build)
 //   rel/__stream/plates/CA/P_CA.six, P_CA-PAO.dat      one PAO plate, which only an IFR licence lists
 //   rel/__stream/realviews/CA/I_CA.six, I_CA-PAO.dat   PAO's RealView image, a JPEG named as ImageLayer.DecodeLatLon
@@ -31,6 +35,9 @@ namespace Servers
 		public const string ChartName = "Sec_SanFrancisco";
 		public const int ChartSize = 2048;                           // pixels at full size, square
 		public static readonly double[] ZoomFactors = { 1, 0.5, 0.25 };
+		public const string CompositeName = "WacComp_US";           // the name AppLogic's patch of the composites keeps
+		public const int CompositeSize = 256;                        // an eighth of the chart's
+		public static readonly double[] CompositeZoomFactors = { 1, 0.5 };
 		public const double North = 37.95, West = -122.6, South = 37.15;
 		// The renderer steps rows by the columns' screen size in the map's Mercator projection (TileLayer2._RenderChart):
 		// the chart's pixels are square there when its longitude span is as long as its latitude span's Mercator height.
@@ -59,6 +66,7 @@ namespace Servers
 			// StreamingManager._GetCurrentReleasePath: "yyyy-MM-dd HH:mm" it holds until, then the folder.
 			File.WriteAllText(Path.Combine(rel, "RELEASE.txt"), "2099-12-31 00:00\n" + SampleData.ReleaseFolder + "\n");
 			_WriteChart(stream);
+			_WriteComposite(Path.Combine(rel, "staticdata", "CompositeMaps"));
 			_WriteDiagram(Path.Combine(stream, "diagrams", "CA"), "A_", "pao_apd_n_00375ad_airport diagram.pdf", "AIRPORT DIAGRAM");
 			// A plate beside it, which the program lists only with an IFR licence (AirportCharts).
 			_WriteDiagram(Path.Combine(stream, "plates", "CA"), "P_", "pao_iap_n_00375r31_rnav (gps) rwy 31.pdf", "RNAV (GPS) RWY 31");
@@ -77,9 +85,7 @@ namespace Servers
 				for (int level = 0; level < ZoomFactors.Length; level++)
 				{
 					int size = (int)Math.Round(ChartSize * ZoomFactors[level]);
-					using var levelSurface = SKSurface.Create(new SKImageInfo(size, size, SKColorType.Rgba8888, SKAlphaType.Opaque));
-					levelSurface.Canvas.DrawImage(chart, SKRect.Create(size, size), new SKSamplingOptions(SKCubicResampler.Mitchell));
-					using var scaled = levelSurface.Snapshot();
+					using var scaled = _Scaled(chart, size);
 					int count = (size + 255) / 256;
 					// A cache file holds the tiles (col, row), (col, row + 1), (col + 1, row), (col + 1, row + 1)
 					// of an even col and row, as BitmapCache.GetCacheFilename numbers them.
@@ -102,10 +108,7 @@ namespace Servers
 			}
 			iCRC.GetStringCRC(ChartName + ChartSize).SerializeToPath(tiles);
 
-			// The chart's description, line by line as ChartInfoM.LoadFromFile reads it.
-			string gtj = FormattableString.Invariant($"Sec_San Francisco\n{ChartSize}\n{ChartSize}\n{_MetersPerDegreeLat() * (North - South) / ChartSize:0.###}\n")
-				+ FormattableString.Invariant($"{North}\n{West}\n{South}\n{East}\n{(North + South) / 2}\n{(West + East) / 2}\n01/01/2026\n12/31/2099\n1\n")
-				+ string.Join(",", Array.ConvertAll(ZoomFactors, f => f.ToString(System.Globalization.CultureInfo.InvariantCulture))) + "\n";
+			string gtj = _Gtj("Sec_San Francisco", ChartSize, ZoomFactors);
 			string gtjFolder = Path.Combine(stream, "_gtj");
 			Directory.CreateDirectory(gtjFolder);
 			string zipPath = Path.Combine(gtjFolder, "gtj.zip");
@@ -114,6 +117,55 @@ namespace Servers
 			using (var writer = new StreamWriter(zip.CreateEntry("vfrsec/" + ChartName + ".gtj").Open()))
 				writer.Write(gtj);
 			iCRC.GetFileCRC(zipPath).SerializeToPath(gtjFolder);
+		}
+
+		private static void _WriteComposite(string folder)
+		{
+			Directory.CreateDirectory(folder);
+			// The tiles in the order of their keys (BinFileIndex.GetKeyValue of the renderer's names: level, column, row),
+			// so the offsets rise; a last key marks the end, which gives the last tile its length (BinFileIndex.GetInfo).
+			var index = new List<(uint key, int offset)>();
+			using (var chart = _DrawChart())
+			using (var dat = File.Create(Path.Combine(folder, CompositeName + ".dat")))
+			{
+				for (int level = 0; level < CompositeZoomFactors.Length; level++)
+				{
+					int size = (int)Math.Round(CompositeSize * CompositeZoomFactors[level]);
+					using var scaled = _Scaled(chart, size);
+					for (int col = 0; col < (size + 255) / 256; col++)
+						for (int row = 0; row < (size + 255) / 256; row++)
+						{
+							index.Add((CondoFile.BinFileIndex.GetKeyValue((level + 1).ToString("x") + col.ToString("x2") + row.ToString("x2")), (int)dat.Position));
+							dat.Write(_Tile(scaled, col, row));
+						}
+				}
+				index.Add((uint.MaxValue, (int)dat.Position));
+			}
+			using (var fil2 = new BinaryWriter(File.Create(Path.Combine(folder, CompositeName + ".fil2"))))
+			{
+				fil2.Write(index.Count);
+				foreach (var (key, offset) in index)
+				{
+					fil2.Write(key);
+					fil2.Write(offset);
+				}
+			}
+			File.WriteAllText(Path.Combine(folder, CompositeName + ".gtj"), _Gtj(CompositeName, CompositeSize, CompositeZoomFactors));
+		}
+
+		/// <summary>A chart's description, line by line as ChartInfoM.LoadFromFile reads it.</summary>
+		private static string _Gtj(string name, int size, double[] zoomFactors)
+		{
+			return FormattableString.Invariant($"{name}\n{size}\n{size}\n{_MetersPerDegreeLat() * (North - South) / size:0.###}\n")
+				+ FormattableString.Invariant($"{North}\n{West}\n{South}\n{East}\n{(North + South) / 2}\n{(West + East) / 2}\n01/01/2026\n12/31/2099\n1\n")
+				+ string.Join(",", Array.ConvertAll(zoomFactors, f => f.ToString(System.Globalization.CultureInfo.InvariantCulture))) + "\n";
+		}
+
+		private static SKImage _Scaled(SKImage chart, int size)
+		{
+			using var surface = SKSurface.Create(new SKImageInfo(size, size, SKColorType.Rgba8888, SKAlphaType.Opaque));
+			surface.Canvas.DrawImage(chart, SKRect.Create(size, size), new SKSamplingOptions(SKCubicResampler.Mitchell));
+			return surface.Snapshot();
 		}
 
 		private static double _MetersPerDegreeLat() { return 1852.0 * 60; }
