@@ -152,5 +152,61 @@ namespace lorriRo.Tests
             Assert.Single(names);
             Assert.Equal("BRAVO", names[0]);
         }
+
+        // Job 11 with an airway: after a waypoint on the sample's airway (OSI, then OAK), the plan form's search finds V87 by its
+        // name and nothing for an unknown one; picked (as the form's Insert Before loads it) it is expanded from OSI past the fix
+        // MENLO to the exit OAK, through the climb's end point, and the plan saves and loads back with the airway whole.
+        [Fact]
+        public void SampleAirwayIsFoundByNameAndExpandedIntoThePlan()
+        {
+            Setup();
+            string data = Directory.CreateTempSubdirectory("airway").FullName + "/";
+            Servers.SampleData.Write(data);
+            data += Servers.SampleData.ReleaseFolder + Servers.SampleData.GroupID + "/";
+            var old = (Airport.DataFile, Airport.DataFilePath, NavDB.NavaidInfo.DataFile, NavDB.FixInfo.DataFile, ArincDB.Airway.s_DataFile, ArincDB.Airway.DatabaseFilepath, NavDB.Find.Filter.ResultsType);
+            try
+            {
+                // The sample's databases as the program opens them, the airways on first use. The airway headers number repeats
+                // of one ID across reads (AirwayDef.Header's statics); the sample's writer read V87 already: the count starts
+                // afresh, as at the program's one read of the file.
+                (Airport.DataFile, Airport.DataFilePath) = (null, data + "Airports4H.DB");
+                Airport.Initialize(true);
+                NavDB.NavaidInfo.DataFile = new DataFile<NavDB.NavaidInfo.Header, NavDB.NavaidInfo>(data + "Navaids2.DB", new NavDB.NavaidInfo.Header.Serializer(), null, NavDB.NavaidInfo.DataFileFormatVersion);
+                NavDB.FixInfo.DataFile = new DataFile<NavDB.FixInfo.Header, NavDB.FixInfo>(data + "Fixes2.DB", new NavDB.FixInfo.Header.Serializer(), null, NavDB.FixInfo.DataFileFormatVersion);
+                (ArincDB.Airway.s_DataFile, ArincDB.Airway.DatabaseFilepath) = (null, data + "airways2.DB");
+                typeof(ArincDB.AirwayDef.Header).GetField("s_LastDeserializedID", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, default(String5));
+                var plan = CurrentState.FlightPlan = new FlightPlan();
+                plan.ProcessInstructions("AA:PAO;AN:OSI;AN:OAK;");
+
+                // The search keyboard as the form opens it: all types, airways included, from OSI towards OAK.
+                NavDB.Find.Filter.ResultsType = NavDB.Find.ResultsType.AllTypes;
+                var results = new NavDB.GeoSearchable.ResultsList();
+                lorriRo.Forms.ObjectSearchKeyboard.DoSearch("V99", false, true, true, plan.Route[1].Location, plan.Route[2].Location, ref results);
+                Assert.Empty(results);
+                lorriRo.Forms.ObjectSearchKeyboard.DoSearch("V87", false, true, true, plan.Route[1].Location, plan.Route[2].Location, ref results);
+                var airway = new ArincDB.Airway(plan, ((ArincDB.AirwayDef.SearchResult)Assert.Single(results)).Airway);
+                int insertIndex = plan.Route[1].Index;
+                airway.LoadToFlightPlan(ref insertIndex, true);
+
+                string[] RealIds(FlightPlan p) => p.Route.Where(w => !w.IsPseudoWaypoint).Select(w => w.ObjectShortName).ToArray();
+                Assert.Equal(new[] { "KPAO", "OSI", "MENLO", "OAK" }, RealIds(plan));
+                Assert.Equal(("OSI", "OAK"), (airway.FirstWaypoint.ObjectShortName, airway.LastWaypoint.ObjectShortName));
+                Assert.All(plan.Route.Where(w => !w.IsPseudoWaypoint).Skip(1), w => Assert.Same(airway, w.AirwayOwner));
+                Assert.Equal(32.4, plan.Route.TotalDistance.InNauticalMiles, 0);     // PAO-OSI 8.9, the airway's legs 7.4 and 16.1
+                string saved = plan.ToSaveString();
+                Assert.Contains("AS:V87;", saved);
+
+                var back = new FlightPlan();
+                back.ProcessInstructions(saved);
+                Assert.Equal(RealIds(plan), RealIds(back));
+                var backAirway = back.Route[1].AirwayOwner;
+                Assert.Equal(("OSI", "OAK"), (backAirway.FirstWaypoint.ObjectShortName, backAirway.LastWaypoint.ObjectShortName));
+            }
+            finally
+            {
+                (Airport.DataFile, Airport.DataFilePath, NavDB.NavaidInfo.DataFile, NavDB.FixInfo.DataFile, ArincDB.Airway.s_DataFile, ArincDB.Airway.DatabaseFilepath,
+                    NavDB.Find.Filter.ResultsType) = old;
+            }
+        }
     }
 }

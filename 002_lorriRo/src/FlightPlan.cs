@@ -1094,6 +1094,9 @@ Log.Warn("FlightPlan._LoadFromPath() - founded old format -- updating to new: {0
 					sb.Append(_SS_Delimeter);
 				}
 			}
+			// An airway still open at the route's end is closed too: the parser sets its exit only on "AE".
+			if (s_CurrentAirway != null)
+				sb.Append(_SS_AddAirway_End + _SS_Separator + s_CurrentAirway.ID.Value + _SS_Delimeter);
 			s_CurrentAirway = null;
 
 			return sb.ToString();

@@ -847,6 +847,8 @@ namespace lorriRo
             for (int i = 0; i < Count; ++i)
             {
                 Waypoint wp = this[i];
+                // A take-off end point (the climb's end, placed on a leg) does not end the airway run it falls in.
+                if (wp.IsTakeOffEndPoint) continue;  // ignore the synthetic wps
 
                 // The airway run ended at the previous waypoint, so that is its last waypoint.
                 if (curArwy != null && wp.AirwayOwner != curArwy)

@@ -4,7 +4,7 @@
 //   Main/latest.txt                 the release sub-folder, then the data server ({this}: this server)
 //   WxData/latest.txt               the same for weather (wx/; the program waits for it on first start)
 //   rel/_manifest/Manifest.bin      the manifest (also ifrManifest.bin): one mandatory group "data"
-//   rel/data/*.DB                   a few airports (runways, frequencies; also as the hi-rez airports), navaids and fixes
+//   rel/data/*.DB                   a few airports (runways, frequencies; also as the hi-rez airports), navaids, fixes, an airway
 //   rel/data, staticdata, meta      the geographic data of the airports' area (SampleGeography.cs); the seed
 //                                   001_lorriRo/Assets/Resources/Required is a copy of these three folders
 //   geocode/addresses.txt           the addresses the geocoding stand-in answers (GeocodingService)
@@ -46,6 +46,7 @@ namespace Servers
 			files.Add(_WriteAirports(Path.Combine(dataDir, "Airports4H.DB")));
 			files.Add(_WriteNavaids(Path.Combine(dataDir, "Navaids2.DB")));
 			files.Add(_WriteFixes(Path.Combine(dataDir, "Fixes2.DB")));
+			files.Add(_WriteAirways(Path.Combine(dataDir, "airways2.DB")));
 			files.Add(_WriteAirports(Path.Combine(dataDir, "AirportsHiRez.DB")));
 			// The data's version (one 28-day cycle, long expired), then the geographic data (SampleGeography).
 			new Manifest.VersionData { DataVersion = new String5("1"), ActivationDate = new CoarseDate(2026, 1, 22), ExpirationDate = new CoarseDate(2026, 2, 19) }.SerializeToText(dataDir + "/");
@@ -193,6 +194,25 @@ namespace Servers
 				new NavDB.FixInfo { FixName = (String5)"MENLO", Location = Coordinate.FromDegrees(37.464, -122.154) },
 			};
 			DataFile<NavDB.FixInfo.Header, NavDB.FixInfo>.CreateFromData(path, new NavDB.FixInfo.Header.Serializer(), NavDB.FixInfo.DataFileFormatVersion, null, items, false);
+			return path;
+		}
+
+		/// <summary>
+		/// One victor airway, V87: OSI, MENLO, OAK at the navaid's and the fix's locations (a plan's airway legs look its
+		/// points up by these IDs), with minimum altitudes (the leg MENLO-OAK crosses the ridge, SampleGeography).
+		/// </summary>
+		private static string _WriteAirways(string path)
+		{
+			var items = new List<ArincDB.AirwayDef>
+			{
+				new ArincDB.AirwayDef("V87", new List<ArincDB.AirwayWaypointDef>
+				{
+					new ArincDB.AirwayWaypointDef("OSI", Coordinate.FromDegrees(37.392, -122.281), 3000, 0, 0),
+					new ArincDB.AirwayWaypointDef("MENLO", Coordinate.FromDegrees(37.464, -122.154), 8000, 0, 0),
+					new ArincDB.AirwayWaypointDef("OAK", Coordinate.FromDegrees(37.726, -122.224), 8000, 0, 0),
+				}),
+			};
+			DataFile<ArincDB.AirwayDef.Header, ArincDB.AirwayDef>.CreateFromData(path, new ArincDB.AirwayDef.Header.Serializer(), ArincDB.Airway.DataFileFormatVersion, null, items, true);
 			return path;
 		}
 
