@@ -31,9 +31,48 @@ namespace lorriRo.Tests
         [Fact]
         public void RealPlanRoutesAroundARidgeBelowTheCeiling()
         {
+            var route = _RunRealPlan("AA:PAO;AA:HWD;", 4500, false);
+            Assert.Equal("HWD", route.Route.LastWaypoint.ObjectCodeName.ToString());
+            Assert.True(route.Route.Count > 2, route.ToSaveString(false));
+            // Legs run node to node past the ridge's corners: they may graze a corner by less than one level-0 sample (15").
+            const double sample = 1 / 240.0;
+            bool OnRidge(double lat, double lon) => Servers.SampleGeography.Height(lat, lon) != Servers.SampleGeography.Ground
+                && Servers.SampleGeography.Height(lat - sample, lon) != Servers.SampleGeography.Ground && Servers.SampleGeography.Height(lat + sample, lon) != Servers.SampleGeography.Ground
+                && Servers.SampleGeography.Height(lat, lon - sample) != Servers.SampleGeography.Ground && Servers.SampleGeography.Height(lat, lon + sample) != Servers.SampleGeography.Ground;
+            _AssertNoLegCrosses(route, OnRidge, "the ridge");
+        }
+
+        // Job 12 over the sample's water (staticdata/Hydro/HB0-HB31): with Avoid Water ticked and a 2500 ft ceiling, Real Plan
+        // from the SFO VORTAC to HWD, whose direct line crosses the bay north of the ridge, goes round the water: none of its
+        // legs crosses HB2's blob (2000 ft, which every lower step's blob holds), as the program reads it.
+        [Fact]
+        public void RealPlanGoesRoundTheWaterWhenAvoidingIt()
+        {
+            var route = _RunRealPlan("AG:37.619,-122.374;AA:HWD;", 2500, true);
+            Assert.Equal("HWD", route.Route.LastWaypoint.ObjectCodeName.ToString());
+            var blobs = new List<RealPlan.Shape>();
+            Assert.True(RealPlan.Hydro.GetHydroBlobs(Altitude.FromFeet(2000), new GeoRectangle(Coordinate.FromDegrees(37.55, -122.4), Coordinate.FromDegrees(37.8, -122.1)), blobs));
+            // Legs run node to node past the blob's corners: they may graze one by less than 15".
+            const double margin = 1 / 240.0;
+            _AssertNoLegCrosses(route, (lat, lon) => blobs.Exists(b => RealPlan.Shape.IsPointInsideShape(Coordinate.FromDegrees(lat - margin, lon), b)
+                && RealPlan.Shape.IsPointInsideShape(Coordinate.FromDegrees(lat + margin, lon), b) && RealPlan.Shape.IsPointInsideShape(Coordinate.FromDegrees(lat, lon - margin), b)
+                && RealPlan.Shape.IsPointInsideShape(Coordinate.FromDegrees(lat, lon + margin), b)), "the water");
+        }
+
+        /// <summary>
+        /// Real Plan (Min AGL 1000 ft, the ceiling given, no fuel stops) on the plan the instructions make, over the sample's
+        /// airports, terrain and water (Servers --sample), run as Go runs it; the new active plan it makes, the approval form up with it.
+        /// </summary>
+        static FlightPlan _RunRealPlan(string instructions, int ceilingFt, bool avoidWater)
+        {
             Setup();
             string dir = Directory.CreateTempSubdirectory("rpapt").FullName + "/";
             Servers.SampleData.Write(dir);
+            // The water blobs where the program reads them (it keeps each open once read: copies already there stay).
+            Directory.CreateDirectory(Constants.StaticDataDir + "Hydro");
+            foreach (string file in Directory.GetFiles(dir + Servers.SampleData.ReleaseFolder + "staticdata/Hydro", "HB*.str"))
+                if (!File.Exists(Constants.StaticDataDir + "Hydro/" + Path.GetFileName(file)))
+                    File.Copy(file, Constants.StaticDataDir + "Hydro/" + Path.GetFileName(file));
             var saved = (Airport.DataFile, Airport.DataFilePath, CurrentState.AviationMap._map, CurrentState.App.MessageControl, CurrentState.MainThread, CurrentState.FlightPlan);
             try
             {
@@ -45,12 +84,12 @@ namespace lorriRo.Tests
                 TestSetup.WriteTerrain();
 
                 var settings = RealPlan.Settings.Current;
-                settings.CeilingAltitude = Altitude.FromFeet(4500);
+                settings.CeilingAltitude = Altitude.FromFeet(ceilingFt);
                 settings.MinAGL = Altitude.FromFeet(1000);
-                settings.AvoidWater = false;
+                settings.AvoidWater = avoidWater;
                 settings.FindFuelStops = false;
                 var plan = CurrentState.FlightPlan = new FlightPlan();
-                plan.ProcessInstructions("AA:PAO;AA:HWD;");
+                plan.ProcessInstructions(instructions);
 
                 RunOnUiThreadWithTicks(() =>
                 {
@@ -66,21 +105,7 @@ namespace lorriRo.Tests
                 Assert.NotNull(route);
                 Assert.Same(route, CurrentState.FlightPlan);
                 Assert.NotNull(RealPlan.ApprovalForm.ActiveInstance);
-                Assert.Equal("HWD", route.Route.LastWaypoint.ObjectCodeName.ToString());
-                Assert.True(route.Route.Count > 2, route.ToSaveString(false));
-                var points = route.Route.Select(w => (lat: w.Location.Latitude.Degrees, lon: w.Location.Longitude.Degrees)).ToList();
-                // Legs run node to node past the ridge's corners: they may graze a corner by less than one level-0 sample (15").
-                const double sample = 1 / 240.0;
-                bool OnRidge(double lat, double lon) => Servers.SampleGeography.Height(lat, lon) != Servers.SampleGeography.Ground
-                    && Servers.SampleGeography.Height(lat - sample, lon) != Servers.SampleGeography.Ground && Servers.SampleGeography.Height(lat + sample, lon) != Servers.SampleGeography.Ground
-                    && Servers.SampleGeography.Height(lat, lon - sample) != Servers.SampleGeography.Ground && Servers.SampleGeography.Height(lat, lon + sample) != Servers.SampleGeography.Ground;
-                for (int i = 1; i < points.Count; i++)
-                    for (int step = 0; step <= 50; step++)
-                    {
-                        double lat = points[i - 1].lat + (points[i].lat - points[i - 1].lat) * step / 50;
-                        double lon = points[i - 1].lon + (points[i].lon - points[i - 1].lon) * step / 50;
-                        Assert.False(OnRidge(lat, lon), $"leg {i} crosses the ridge at {lat:F4}, {lon:F4}");
-                    }
+                return route;
             }
             finally
             {
@@ -93,6 +118,19 @@ namespace lorriRo.Tests
                 (Airport.DataFile, Airport.DataFilePath) = (saved.Item1, saved.Item2);
                 TestSetup.RemoveTerrain();
             }
+        }
+
+        /// <summary>Fails if a point of a leg of the route (50 a leg) is on the obstacle.</summary>
+        static void _AssertNoLegCrosses(FlightPlan route, Func<double, double, bool> onObstacle, string obstacle)
+        {
+            var points = route.Route.Select(w => (lat: w.Location.Latitude.Degrees, lon: w.Location.Longitude.Degrees)).ToList();
+            for (int i = 1; i < points.Count; i++)
+                for (int step = 0; step <= 50; step++)
+                {
+                    double lat = points[i - 1].lat + (points[i].lat - points[i - 1].lat) * step / 50;
+                    double lon = points[i - 1].lon + (points[i].lon - points[i - 1].lon) * step / 50;
+                    Assert.False(onObstacle(lat, lon), $"leg {i} crosses {obstacle} at {lat:F4}, {lon:F4}");
+                }
         }
 
         // Job 12 from the start (stubs/Host): with the plan PAO-HWD opened from a file and an aircraft chosen in the flight plan

@@ -15,6 +15,7 @@
 //   staticdata/Hydro/Hydro2_L0..5.str      the water layer's trees (no water)
 //   staticdata/Hydro/Rivers_L0..3.str      the rivers layer's trees: one creek running to the bay shore at PAO
 //   staticdata/Hydro/NALandOutline.str     the land outline: the bay's west shore from PAO past SQL
+//   staticdata/Hydro/HB0..31.str           Real Plan's water, a 1000 ft step a file: the open bay north of the ridge beyond gliding reach of land
 //   staticdata/Roads/Roads_High|Med|Low|VeryLow.str   the roads layer's trees: one highway along the bay past PAO and SQL
 //   staticdata/States/States.str           the state boundaries: California's, one coarse line
 //   meta/resources/StatesConfig.bin        the state table (California); the seed copies meta/ to _meta/
@@ -59,6 +60,7 @@ namespace Servers
 				WriteTree(Path.Combine(statics, "Hydro", "Hydro2_L" + level + ".str"), GeoShape.Database.GetCurrentSerializationFormat(GeoShape.Hydro.GetConstructorMethod()),
 					new GeoShape.Database.GeoShapeSerializer(2, GeoShape.Hydro.GetConstructorMethod(), false), new List<GeoShape>());
 			_WriteRiversAndShore(Path.Combine(statics, "Hydro") + "/");
+			_WriteWaterBlobs(Path.Combine(statics, "Hydro") + "/");
 			_WriteRoadsAndStates(statics + "/");
 			_WriteObstructions(data + "/");
 			version.SerializeToPath(data + "/");
@@ -173,6 +175,23 @@ namespace Servers
 				WriteTree(folder + "Rivers_L" + level + ".str", format, serializer, new List<GeoShape> { _Line(37.40, -122.21, 37.43, -122.17, 37.45, -122.14, 37.465, -122.11) });
 			WriteTree(folder + "NALandOutline.str", format, serializer,
 				new List<GeoShape> { _Line(37.42, -122.05, 37.465, -122.11, 37.49, -122.18, 37.52, -122.235, 37.56, -122.28, 37.60, -122.32) });
+		}
+
+		/// <summary>
+		/// Real Plan's water blobs (RealPlan.Hydro: HB0-HB31, one a 1000 ft step), closed shapes without names: the open bay north
+		/// of the ridge (east of the shore's end, south of OAK, west of R-2599) where it is beyond gliding reach of land (1 NM a
+		/// 1000 ft) from the step's floor: the whole of it at HB0, 1 NM less on every side each step up, none from HB3.
+		/// </summary>
+		private static void _WriteWaterBlobs(string folder)
+		{
+			ushort format = GeoShape.Database.GetCurrentSerializationFormat(GeoShape.ConstructorMethod);
+			var serializer = new GeoShape.Database.GeoShapeSerializer(format, GeoShape.ConstructorMethod, false);
+			for (int step = 0; step < 32; step++)
+			{
+				double south = RidgeNorth + step / 60.0, north = 37.72 - step / 60.0, west = -122.31 + step / 47.5, east = -122.19 - step / 47.5;
+				WriteTree(folder + "HB" + step + ".str", format, serializer, south < north && west < east
+					? new List<GeoShape> { _Line(south, west, north, west, north, east, south, east, south, west) } : new List<GeoShape>());
+			}
 		}
 
 		/// <summary>
