@@ -169,5 +169,67 @@ namespace lorriRo.Tests
                 });
             }
         }
+
+        // Job 12 with "ADSB Equipped" unticked (More Options): Real Plan routes PAO to HWD round the sample's ADS-B-required
+        // area (data/ADSBRequired.str, as the seed brings it), which the route round the ridge's east end crosses when it is ticked.
+        [Fact]
+        public void RealPlanWithoutAdsbGoesRoundTheAdsbRequiredArea()
+        {
+            Setup();
+            string dir = Directory.CreateTempSubdirectory("rpadsb").FullName + "/";
+            Servers.SampleData.Write(dir);
+            var saved = (Airport.DataFile, Airport.DataFilePath, CurrentState.AviationMap._map, CurrentState.App.MessageControl, CurrentState.MainThread, CurrentState.FlightPlan);
+            var settings = RealPlan.Settings.Current;
+            try
+            {
+                Airport.DataFile = null;
+                Airport.DataFilePath = dir + Servers.SampleData.ReleaseFolder + Servers.SampleData.GroupID + "/Airports4H.DB";
+                Airport.Initialize(true);
+                TestSetup.WriteTerrain();
+                Directory.CreateDirectory(Constants.DataDir);
+                File.Copy(dir + Servers.SampleData.ReleaseFolder + "data/ADSBRequired.str", Constants.DataDir + "ADSBRequired.str", true);
+                // The settings the start's Real Plan form shows for the C172 (README), the box unticked.
+                settings.CeilingAltitude = Altitude.FromFeet(14000);
+                settings.MinAGL = Altitude.FromFeet(2500);
+                settings.AvoidWater = false;
+                settings.FindFuelStops = false;
+                settings.AdsbEquipped = false;
+                CurrentState.FlightPlan = new FlightPlan();
+                CurrentState.FlightPlan.ProcessInstructions("AA:PAO;AA:HWD;");
+                RunOnUiThreadWithTicks(() =>
+                {
+                    CurrentState.AviationMap._map ??= new Map("Main", Constants.Width, Constants.Height, null, true, true, CurrentState.AviationMap.Projection, false);
+                    if (CurrentState.App.MessageControl == null)
+                        typeof(AppLogic).GetProperty(nameof(AppLogic.MessageControl)).SetValue(CurrentState.App, new MapControls.MessageControl { Size = new System.Drawing.Size(440, 40) });
+                    RealPlan.SettingsForm.StartRealPlan();
+                }, () => !RealPlan.IsActive && (RealPlan.Routes[0] == null || RealPlan.ApprovalForm.ActiveInstance != null), 60000);
+
+                var route = RealPlan.Routes[0];
+                Assert.NotNull(route);
+                Assert.Equal("HWD", route.Route.LastWaypoint.ObjectCodeName.ToString());
+                // No leg enters the circle (legs may run along the sides of its 36-sided outline, a little inside the circle).
+                var centre = Coordinate.FromDegrees(Servers.SampleGeography.AdsbLat, Servers.SampleGeography.AdsbLon);
+                var points = route.Route.Select(w => w.Location).ToList();
+                for (int i = 1; i < points.Count; i++)
+                    for (int step = 0; step <= 50; step++)
+                    {
+                        var at = Coordinate.Lerp(points[i - 1], points[i], step / 50.0);
+                        Assert.True(at.FindDistance(centre).InNauticalMiles > Servers.SampleGeography.AdsbNm * 0.99, $"leg {i} enters the ADS-B area at {at}: {route.ToSaveString(false)}");
+                    }
+            }
+            finally
+            {
+                settings.AdsbEquipped = true;
+                if (RealPlan.ApprovalForm.ActiveInstance != null)
+                    AndroidHost.UiLooper.Send(() => RealPlan.ApprovalForm.ActiveInstance.Close());
+                CurrentState.AviationMap._map = saved.Item3;
+                typeof(AppLogic).GetProperty(nameof(AppLogic.MessageControl)).SetValue(CurrentState.App, saved.Item4);
+                CurrentState.MainThread = saved.Item5;
+                CurrentState.FlightPlan = saved.Item6;
+                (Airport.DataFile, Airport.DataFilePath) = (saved.Item1, saved.Item2);
+                File.Delete(Constants.DataDir + "ADSBRequired.str");
+                TestSetup.RemoveTerrain();
+            }
+        }
     }
 }

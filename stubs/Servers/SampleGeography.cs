@@ -18,6 +18,7 @@
 //   staticdata/Roads/Roads_High|Med|Low|VeryLow.str   the roads layer's trees: one highway along the bay past PAO and SQL
 //   staticdata/States/States.str           the state boundaries: California's, one coarse line
 //   meta/resources/StatesConfig.bin        the state table (California); the seed copies meta/ to _meta/
+//   data/ADSBRequired.str                  Real Plan's ADS-B-required areas: one circle between the ridge and HWD
 // The seed (001_lorriRo/Assets/Resources/Required) is a copy of rel/data, rel/staticdata and rel/meta.
 using System;
 using System.Collections.Generic;
@@ -61,6 +62,7 @@ namespace Servers
 			_WriteRiversAndShore(Path.Combine(statics, "Hydro") + "/");
 			_WriteRoadsAndStates(statics + "/");
 			_WriteObstructions(data + "/");
+			_WriteAdsbRequired(Path.Combine(data, "ADSBRequired.str"));
 			version.SerializeToPath(data + "/");
 			version.SerializeToPath(statics + "/");
 			File.WriteAllText(Path.Combine(statics, "_version.txt"), File.ReadAllText(Path.Combine(data, "_version.txt")));
@@ -222,6 +224,22 @@ namespace Servers
 			var serializer = new Obstruction.Database.ObstructionSerializer();
 			foreach (var level in Enum.GetNames(typeof(Obstruction.Database.DetailLevel)))
 				WriteTree(folder + "Obstructions_" + level + ".STR", serializer.SerializationFormat, serializer, towers, Obstruction.Database.Instance);
+		}
+
+		/// <summary>
+		/// Real Plan's ADS-B-required areas (shapes without names or altitudes), which it goes round when "ADSB Equipped" is
+		/// unticked: one circle of 1.5 NM between the ridge's north-east corner and HWD, on the last leg of the PAO-HWD route
+		/// round the ridge's east end (past the climb out of PAO, whose ramps check shapes by their ceilings, which these lack).
+		/// </summary>
+		public const double AdsbLat = 37.629, AdsbLon = -122.056, AdsbNm = 1.5;
+
+		private static void _WriteAdsbRequired(string path)
+		{
+			GeoShape area = GeoShape.ConstructorMethod();
+			area.AddPart(new GeoShape.Part { Points = Circle(Coordinate.FromDegrees(AdsbLat, AdsbLon), AdsbNm) });
+			area.CalcMBR();
+			ushort format = GeoShape.Database.GetCurrentSerializationFormat(GeoShape.ConstructorMethod);
+			WriteTree(path, format, new GeoShape.Database.GeoShapeSerializer(format, GeoShape.ConstructorMethod, false), new List<GeoShape> { area });
 		}
 
 		#endregion
