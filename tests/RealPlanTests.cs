@@ -60,10 +60,11 @@ namespace lorriRo.Tests
         }
 
         /// <summary>
-        /// Real Plan (Min AGL 1000 ft, the ceiling given, no fuel stops) on the plan the instructions make, over the sample's
-        /// airports, terrain and water (Servers --sample), run as Go runs it; the new active plan it makes, the approval form up with it.
+        /// Real Plan (the ceiling and Min AGL given, no fuel stops) on the plan the instructions make, over the sample's airports,
+        /// terrain, water and ADS-B-required area (Servers --sample, where the seed brings them), run as Go runs it; the new active
+        /// plan it makes, the approval form up with it.
         /// </summary>
-        static FlightPlan _RunRealPlan(string instructions, int ceilingFt, bool avoidWater)
+        static FlightPlan _RunRealPlan(string instructions, int ceilingFt, bool avoidWater, int minAglFt = 1000, bool adsbEquipped = true)
         {
             Setup();
             string dir = Directory.CreateTempSubdirectory("rpapt").FullName + "/";
@@ -73,6 +74,8 @@ namespace lorriRo.Tests
             foreach (string file in Directory.GetFiles(dir + Servers.SampleData.ReleaseFolder + "staticdata/Hydro", "HB*.str"))
                 if (!File.Exists(Constants.StaticDataDir + "Hydro/" + Path.GetFileName(file)))
                     File.Copy(file, Constants.StaticDataDir + "Hydro/" + Path.GetFileName(file));
+            Directory.CreateDirectory(Constants.DataDir);
+            File.Copy(dir + Servers.SampleData.ReleaseFolder + "data/ADSBRequired.str", Constants.DataDir + "ADSBRequired.str", true);
             var saved = (Airport.DataFile, Airport.DataFilePath, CurrentState.AviationMap._map, CurrentState.App.MessageControl, CurrentState.MainThread, CurrentState.FlightPlan);
             try
             {
@@ -85,9 +88,10 @@ namespace lorriRo.Tests
 
                 var settings = RealPlan.Settings.Current;
                 settings.CeilingAltitude = Altitude.FromFeet(ceilingFt);
-                settings.MinAGL = Altitude.FromFeet(1000);
+                settings.MinAGL = Altitude.FromFeet(minAglFt);
                 settings.AvoidWater = avoidWater;
                 settings.FindFuelStops = false;
+                settings.AdsbEquipped = adsbEquipped;
                 var plan = CurrentState.FlightPlan = new FlightPlan();
                 plan.ProcessInstructions(instructions);
 
@@ -109,6 +113,7 @@ namespace lorriRo.Tests
             }
             finally
             {
+                RealPlan.Settings.Current.AdsbEquipped = true;
                 if (RealPlan.ApprovalForm.ActiveInstance != null)
                     AndroidHost.UiLooper.Send(() => RealPlan.ApprovalForm.ActiveInstance.Close());
                 CurrentState.AviationMap._map = saved.Item3;
@@ -213,61 +218,18 @@ namespace lorriRo.Tests
         [Fact]
         public void RealPlanWithoutAdsbGoesRoundTheAdsbRequiredArea()
         {
-            Setup();
-            string dir = Directory.CreateTempSubdirectory("rpadsb").FullName + "/";
-            Servers.SampleData.Write(dir);
-            var saved = (Airport.DataFile, Airport.DataFilePath, CurrentState.AviationMap._map, CurrentState.App.MessageControl, CurrentState.MainThread, CurrentState.FlightPlan);
-            var settings = RealPlan.Settings.Current;
-            try
-            {
-                Airport.DataFile = null;
-                Airport.DataFilePath = dir + Servers.SampleData.ReleaseFolder + Servers.SampleData.GroupID + "/Airports4H.DB";
-                Airport.Initialize(true);
-                TestSetup.WriteTerrain();
-                Directory.CreateDirectory(Constants.DataDir);
-                File.Copy(dir + Servers.SampleData.ReleaseFolder + "data/ADSBRequired.str", Constants.DataDir + "ADSBRequired.str", true);
-                // The settings the start's Real Plan form shows for the C172 (README), the box unticked.
-                settings.CeilingAltitude = Altitude.FromFeet(14000);
-                settings.MinAGL = Altitude.FromFeet(2500);
-                settings.AvoidWater = false;
-                settings.FindFuelStops = false;
-                settings.AdsbEquipped = false;
-                CurrentState.FlightPlan = new FlightPlan();
-                CurrentState.FlightPlan.ProcessInstructions("AA:PAO;AA:HWD;");
-                RunOnUiThreadWithTicks(() =>
+            // The settings the start's Real Plan form shows for the C172 (README), the box unticked.
+            var route = _RunRealPlan("AA:PAO;AA:HWD;", 14000, false, 2500, false);
+            Assert.Equal("HWD", route.Route.LastWaypoint.ObjectCodeName.ToString());
+            // No leg enters the circle (legs may run along the sides of its 36-sided outline, a little inside the circle).
+            var centre = Coordinate.FromDegrees(Servers.SampleGeography.AdsbLat, Servers.SampleGeography.AdsbLon);
+            var points = route.Route.Select(w => w.Location).ToList();
+            for (int i = 1; i < points.Count; i++)
+                for (int step = 0; step <= 50; step++)
                 {
-                    CurrentState.AviationMap._map ??= new Map("Main", Constants.Width, Constants.Height, null, true, true, CurrentState.AviationMap.Projection, false);
-                    if (CurrentState.App.MessageControl == null)
-                        typeof(AppLogic).GetProperty(nameof(AppLogic.MessageControl)).SetValue(CurrentState.App, new MapControls.MessageControl { Size = new System.Drawing.Size(440, 40) });
-                    RealPlan.SettingsForm.StartRealPlan();
-                }, () => !RealPlan.IsActive && (RealPlan.Routes[0] == null || RealPlan.ApprovalForm.ActiveInstance != null), 60000);
-
-                var route = RealPlan.Routes[0];
-                Assert.NotNull(route);
-                Assert.Equal("HWD", route.Route.LastWaypoint.ObjectCodeName.ToString());
-                // No leg enters the circle (legs may run along the sides of its 36-sided outline, a little inside the circle).
-                var centre = Coordinate.FromDegrees(Servers.SampleGeography.AdsbLat, Servers.SampleGeography.AdsbLon);
-                var points = route.Route.Select(w => w.Location).ToList();
-                for (int i = 1; i < points.Count; i++)
-                    for (int step = 0; step <= 50; step++)
-                    {
-                        var at = Coordinate.Lerp(points[i - 1], points[i], step / 50.0);
-                        Assert.True(at.FindDistance(centre).InNauticalMiles > Servers.SampleGeography.AdsbNm * 0.99, $"leg {i} enters the ADS-B area at {at}: {route.ToSaveString(false)}");
-                    }
-            }
-            finally
-            {
-                settings.AdsbEquipped = true;
-                if (RealPlan.ApprovalForm.ActiveInstance != null)
-                    AndroidHost.UiLooper.Send(() => RealPlan.ApprovalForm.ActiveInstance.Close());
-                CurrentState.AviationMap._map = saved.Item3;
-                typeof(AppLogic).GetProperty(nameof(AppLogic.MessageControl)).SetValue(CurrentState.App, saved.Item4);
-                CurrentState.MainThread = saved.Item5;
-                CurrentState.FlightPlan = saved.Item6;
-                (Airport.DataFile, Airport.DataFilePath) = (saved.Item1, saved.Item2);
-                File.Delete(Constants.DataDir + "ADSBRequired.str");
-                TestSetup.RemoveTerrain();
-            }
+                    var at = Coordinate.Lerp(points[i - 1], points[i], step / 50.0);
+                    Assert.True(at.FindDistance(centre).InNauticalMiles > Servers.SampleGeography.AdsbNm * 0.99, $"leg {i} enters the ADS-B area at {at}: {route.ToSaveString(false)}");
+                }
         }
     }
 }
