@@ -23,11 +23,12 @@ namespace lorriRo.Tests
                 StartTests.FirstStart(host, work);
 
                 // 1.6 NM south of the ridge, 3000 ft, heading north at 100 kt. Back closes the first-run prompts and the
-                // licence refusals; zoom in; Map Mode -> Vector; the flight plan's More Options -> Check Airspaces.
+                // licence refusals; zoom in (the composite's zooms, then the sectional's, to 60 nm); Map Mode -> Vector; the flight
+                // plan's More Options -> Check Airspaces.
                 var steps = new List<string> { "--view", "plan.fpl", "--gps", "37.50,-122.12,3000,0,100", "--wait", "4000" };
                 for (int i = 0; i < 24; i++)
                     steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
-                for (int i = 0; i < 9; i++)
+                for (int i = 0; i < 7; i++)
                     steps.AddRange(new[] { "--tap", "1220,584", "--wait", "1000" });
                 steps.AddRange(new[] { "--tap", "94,740", "--wait", "2000", "--tap", "80,97", "--wait", "3000", "--shot", "vector.png",
                     "--tap", "246,740", "--wait", "2500", "--tap", "163,772", "--wait", "2500", "--tap", "307,499", "--wait", "3000" });

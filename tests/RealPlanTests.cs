@@ -69,13 +69,15 @@ namespace lorriRo.Tests
             Setup();
             string dir = Directory.CreateTempSubdirectory("rpapt").FullName + "/";
             Servers.SampleData.Write(dir);
-            // The water blobs where the program reads them (it keeps each open once read: copies already there stay).
+            // The water blobs and the ADS-B-required area where the program reads them (it keeps each open once read: copies
+            // already there stay).
             Directory.CreateDirectory(Constants.StaticDataDir + "Hydro");
-            foreach (string file in Directory.GetFiles(dir + Servers.SampleData.ReleaseFolder + "staticdata/Hydro", "HB*.str"))
-                if (!File.Exists(Constants.StaticDataDir + "Hydro/" + Path.GetFileName(file)))
-                    File.Copy(file, Constants.StaticDataDir + "Hydro/" + Path.GetFileName(file));
             Directory.CreateDirectory(Constants.DataDir);
-            File.Copy(dir + Servers.SampleData.ReleaseFolder + "data/ADSBRequired.str", Constants.DataDir + "ADSBRequired.str", true);
+            string rel = dir + Servers.SampleData.ReleaseFolder;
+            foreach (var (from, to) in Directory.GetFiles(rel + "staticdata/Hydro", "HB*.str").Select(f => (f, Constants.StaticDataDir + "Hydro/" + Path.GetFileName(f)))
+                .Append((rel + "data/ADSBRequired.str", Constants.DataDir + "ADSBRequired.str")))
+                if (!File.Exists(to))
+                    File.Copy(from, to);
             var saved = (Airport.DataFile, Airport.DataFilePath, CurrentState.AviationMap._map, CurrentState.App.MessageControl, CurrentState.MainThread, CurrentState.FlightPlan);
             try
             {
