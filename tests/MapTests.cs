@@ -178,7 +178,7 @@ namespace lorriRo.Tests
             {
                 TestSetup.WritePlan(work, "KPAO", "KHWD");
                 var steps = new List<string> { "--drag", "208,349,640,400", "--wait", "2000" };
-                for (int i = 0; i < 9; i++)
+                for (int i = 0; i < 7; i++)       // the composite's zooms, then the sectional's, to 60 nm
                     steps.AddRange(new[] { "--tap", "1220,584", "--wait", "1500" });
                 steps.AddRange(new[] { "--wait", "1000", "--shot", "vfr.png",
                     "--tap", "94,740", "--wait", "2000", "--tap", "80,97", "--wait", "2500", "--shot", "vector.png",
