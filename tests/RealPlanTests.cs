@@ -225,13 +225,7 @@ namespace lorriRo.Tests
             Assert.Equal("HWD", route.Route.LastWaypoint.ObjectCodeName.ToString());
             // No leg enters the circle (legs may run along the sides of its 36-sided outline, a little inside the circle).
             var centre = Coordinate.FromDegrees(Servers.SampleGeography.AdsbLat, Servers.SampleGeography.AdsbLon);
-            var points = route.Route.Select(w => w.Location).ToList();
-            for (int i = 1; i < points.Count; i++)
-                for (int step = 0; step <= 50; step++)
-                {
-                    var at = Coordinate.Lerp(points[i - 1], points[i], step / 50.0);
-                    Assert.True(at.FindDistance(centre).InNauticalMiles > Servers.SampleGeography.AdsbNm * 0.99, $"leg {i} enters the ADS-B area at {at}: {route.ToSaveString(false)}");
-                }
+            _AssertNoLegCrosses(route, (lat, lon) => Coordinate.FromDegrees(lat, lon).FindDistance(centre).InNauticalMiles <= Servers.SampleGeography.AdsbNm * 0.99, "the ADS-B area");
         }
     }
 }
