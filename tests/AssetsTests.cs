@@ -125,5 +125,33 @@ namespace lorriRo.Tests
                 try { Directory.Delete(work, true); } catch (IOException) { }
             }
         }
+
+        // From the start: the layout list offers the file's second layout, Extended; chosen, on a Direct-To KSQL from
+        // 6000 ft 8.5 NM east-south-east at 120 kt, its VST instrument asks for the descent to KSQL's pattern altitude
+        // and the VST alert comes.
+        [Fact]
+        public void FromTheStartTheExtendedLayoutGivesTheDescentToADirectToAndItsAlert()
+        {
+            string host = TestSetup.Host, work = TestSetup.NewWork("vst");
+            try
+            {
+                StartTests.FirstStart(host, work);
+                // Back past the start's dialogs; the InstGroup button, its second entry; Find Airport, KSQL's DT (second nearest).
+                var steps = new List<string> { "--gps", "37.45,-122.09,6000,295,120", "--wait", "4000" };
+                for (int i = 0; i < 24; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                steps.AddRange(new[] { "--tap", "1142,740", "--wait", "2500", "--tap", "1080,728", "--wait", "2500",
+                    "--tap", "170,740", "--wait", "2500", "--tap", "222,199", "--wait", "12000" });
+                string log = StartTests.Start(host, work, steps.ToArray());
+
+                Assert.Contains("SelectInstrumentGroup: 1, Extended", log);
+                Assert.Contains("VST First Calc: 1005 ft, Waypoint#2([KSQL] SAN CARLOS)<AptLanding>(6000 ft), FPM(-1540)", log);
+                Assert.Contains("=> Alert<VST, Inform", log);
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
     }
 }
