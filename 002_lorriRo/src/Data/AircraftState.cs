@@ -66,7 +66,17 @@ namespace lorriRo.Data
 
 		#region Air Data and Attitude
 
-		public Speed? IndicatedAirspeed;
+		/// <summary>
+		/// Null again when no reading has come for 5 seconds.
+		/// </summary>
+		public Speed? IndicatedAirspeed
+		{
+			get { return Time.ApplicationTime < _indicatedAirspeedTime + Time.FromSeconds(5) ? _indicatedAirspeed : null; }
+			set { _indicatedAirspeed = value; _indicatedAirspeedTime = Time.ApplicationTime; }
+		}
+		private Speed? _indicatedAirspeed;
+		private Time _indicatedAirspeedTime;
+
 		public Altitude? PressureAltitude;
 		public VerticalSpeed VerticalAirspeedPressure = VerticalSpeed.Null;
 
