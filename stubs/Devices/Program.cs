@@ -2,7 +2,8 @@
 //   Devices <port> <targets file> [<weather file>] [--skyguard[=SQUAWK]]
 // The targets file has one target a line: address(hex) callsign lat lon altitudeFt track speedKt
 // verticalFpm; the first line is the own ship, which may add roll pitch heading (degrees) for the
-// AHRS. The weather file has one text product a line ("METAR KPAO 131753Z ...", "TAF KPAO ...").
+// AHRS and after them airspeedKt, the AHRS's airspeed ("no value" without it). The weather file
+// has one text product a line ("METAR KPAO 131753Z ...", "TAF KPAO ...").
 // Both are read again every second, so a change to them is sent from then on. Every second it sends
 // to 127.0.0.1:<port> a heartbeat, the ownship report and geometric altitude, the traffic reports,
 // the uplinks of the weather file, and the device's own messages, until it is ended:
@@ -90,7 +91,7 @@ namespace Devices
 							{
 								s_roll = attitude[0];
 								s_pitch = attitude[1];
-								messages.Add(GdlReceiver.Ahrs(s_roll - s_rollLevel, s_pitch - s_pitchLevel, attitude[2]));
+								messages.Add(GdlReceiver.Ahrs(s_roll - s_rollLevel, s_pitch - s_pitchLevel, attitude[2], attitude.Length > 3 ? attitude[3] : null));
 							}
 						}
 					}
@@ -112,7 +113,7 @@ namespace Devices
 				.Select(l => l.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
 				.Where(p => p.Length >= 8).ToList();
 			attitude = lines.Count > 0 && lines[0].Length >= 11
-				? lines[0].Skip(8).Take(3).Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray() : null;
+				? lines[0].Skip(8).Take(4).Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray() : null;
 			return lines.Select(p => new Target
 			{
 				Address = uint.Parse(p[0], NumberStyles.HexNumber),
