@@ -161,6 +161,60 @@ namespace lorriRo.Tests
             Assert.Equal("METAR KPAO 131753Z 31008KT 10SM FEW030 18/08 A3002", lorriRo.Adsb.Dlac.Decode(frame, 6, frame.Length - 6));
         }
 
+        // Issue 48: the airspeed of the receiver stand-in's AHRS, through a UDP port of the program's and its ADS-B decode
+        // loop, handed to the AHRS as the start joins them, shows on the speed instrument; once it stops coming, "Airspeed
+        // Data Lost" is raised and the instrument falls back to the GPS speed.
+        [Fact]
+        public void AirspeedThatStopsComingRaisesAirspeedDataLostAndTheSpeedFallsBackToGps()
+        {
+            TestSetup.StartApp();
+            CurrentState.Settings.SupportAirspeed = true;
+            int port;
+            using (var free = new System.Net.Sockets.UdpClient(0))
+                port = ((System.Net.IPEndPoint)free.Client.LocalEndPoint).Port;
+            var device = new AdsbDevice();
+            device.Initialize(new AdsbMessageParser(), CurrentState.WeatherController);
+            device.iLEVILDataReceived += new GyroController().iLevilDataReceived;
+            device.SerialPort = new UDPSerialPort(port);
+            var speed = new MapControls.SpeedInstrument();
+            var alerts = new AirspeedAlert.Updater();
+            var saved = (CurrentState.MainUIThread, MainActivity.Instance, CurrentState.AppForm, UI.Instance);
+            UI.Initialize();
+            Application.BootLog.Instance ??= new Application.BootLog(Constants.UserDir + "bootlog.log");
+            CurrentState.MainUIThread = System.Threading.Thread.CurrentThread;
+            MainActivity.Instance ??= new _MainActivity();
+            CurrentState.AppForm ??= new Forms.AppForm();     // the AHRS found is announced from the app form
+            try
+            {
+                device.Start();
+                using (var receiver = new Devices.GdlReceiver(port))
+                    receiver.Send(Devices.GdlReceiver.Ahrs(0, 0, 0, 95));
+                for (int i = 0; i < 200 && CurrentState.Aircraft.IndicatedAirspeed == null; i++)
+                    System.Threading.Thread.Sleep(50);
+                alerts.Update();
+                Assert.Equal(95, CurrentState.Aircraft.IndicatedAirspeed?.Knots);
+                Assert.Equal("Airspeed", speed.LabelText);
+                Assert.False(alerts.HasActiveAlerts);
+
+                // None since: within a few seconds (the decode loop keeps the program's clock) it lapses.
+                for (int i = 0; i < 200 && CurrentState.Aircraft.IndicatedAirspeed != null; i++)
+                    System.Threading.Thread.Sleep(50);
+                alerts.Update();
+                Assert.Equal(AlertSeverity.Critical, alerts.AlertInstance.Severity);
+                Assert.Equal("Airspeed Data Lost", Assert.Single(alerts.ActiveAlerts).GetHeaderText());
+                Assert.Equal("Gnd Speed", speed.LabelText);
+            }
+            finally
+            {
+                device.Stop();
+                device.SerialPort.Close();
+                AdsbDevice.ActiveInstance = null;     // no device for the tests after
+                CurrentState.Settings.SupportAirspeed = false;
+                (CurrentState.MainUIThread, MainActivity.Instance, CurrentState.AppForm) = (saved.Item1, saved.Item2, saved.Item3);
+                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, saved.Item4);
+            }
+        }
+
         // Traffic alerts: the severity of a report by its distance from the own ship.
 
         [Fact]
