@@ -20,12 +20,12 @@ namespace lorriRo
 
                 /// <summary>
                 /// Builds the path that ends at finalNode by following the previous nodes back to the
-                /// start.
+                /// start; an end the search never reached (no time yet) gives no path.
                 /// </summary>
                 public Pathway(INode finalNode)
                 {
                     Nodes = new List<PathNode>();
-                    for (INode node = finalNode; node != null; node = node.PreviousNode)
+                    for (INode node = finalNode?.HrsAhead < double.MaxValue ? finalNode : null; node != null; node = node.PreviousNode)
                     {
                         if (Nodes.Count >= MaxNodes)
                         {

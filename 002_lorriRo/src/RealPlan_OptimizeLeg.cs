@@ -189,11 +189,13 @@ namespace lorriRo
 
         /// <summary>
         /// Inserts the inner nodes of path before legEnd as Real Plan points (fuel stops as
-        /// landings at their airport), gives each its altitude, arrival time and fuel, and adds the
-        /// path's costs to the route.
+        /// landings at their airport), gives each (and the leg's start) the altitude of the segment
+        /// out of it, from its layer (a path node's is that of the segment into it, the ground at a
+        /// landing end), and its arrival time and fuel, and adds the path's costs to the route.
         /// </summary>
         private void _InsertPath(FlightPlan route, PathFinding.Pathway path, Waypoint legEnd)
         {
+            legEnd.PreviousRealWaypoint.TargetAltitude = ObstructionDataSet[path.Nodes[1].AltitudeIndex].Altitude;
             for (int n = 1; n < path.Nodes.Count - 1; n++)
             {
                 PathFinding.Pathway.PathNode node = path.Nodes[n];
@@ -209,7 +211,7 @@ namespace lorriRo
                 else
                 {
                     wp = new Waypoint(route.Route, node.Location);
-                    wp.TargetAltitude = node.Altitude;
+                    wp.TargetAltitude = ObstructionDataSet[path.Nodes[n + 1].AltitudeIndex].Altitude;
                 }
                 wp.IsRealPlanPoint = true;
                 wp.FuelInfo = node.FuelInfo;
