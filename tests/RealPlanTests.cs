@@ -42,13 +42,14 @@ namespace lorriRo.Tests
             _AssertNoLegCrosses(route, OnRidge, "the ridge");
         }
 
-        // Job 12 over the sample's water (staticdata/Hydro/HB0-HB31): with Avoid Water ticked and a 2500 ft ceiling, Real Plan
-        // from the SFO VORTAC to HWD, whose direct line crosses the bay north of the ridge, goes round the water: none of its
-        // legs crosses HB2's blob (2000 ft, which every lower step's blob holds), as the program reads it.
+        // Job 12 over the sample's water (staticdata/Hydro/HB0-HB31): with Avoid Water ticked, a 2500 ft ceiling and the form's
+        // 2500 ft Min AGL, where no search reaches HWD (the plan retries with 1000 ft), Real Plan from the SFO VORTAC to HWD,
+        // whose direct line crosses the bay north of the ridge, goes round the water: none of its legs crosses HB2's blob
+        // (2000 ft, which every lower step's blob holds), as the program reads it.
         [Fact]
         public void RealPlanGoesRoundTheWaterWhenAvoidingIt()
         {
-            var route = _RunRealPlan("AG:37.619,-122.374;AA:HWD;", 2500, true);
+            var route = _RunRealPlan("AG:37.619,-122.374;AA:HWD;", 2500, true, 2500);
             Assert.Equal("HWD", route.Route.LastWaypoint.ObjectCodeName.ToString());
             var blobs = new List<RealPlan.Shape>();
             Assert.True(RealPlan.Hydro.GetHydroBlobs(Altitude.FromFeet(2000), new GeoRectangle(Coordinate.FromDegrees(37.55, -122.4), Coordinate.FromDegrees(37.8, -122.1)), blobs));
@@ -143,7 +144,8 @@ namespace lorriRo.Tests
         // Job 12 from the start (stubs/Host): with the plan PAO-HWD opened from a file and an aircraft chosen in the flight plan
         // form (tail, type C172, its performance, Save), More Options -> Real Plan -> Run Real Plan zooms the map to the route,
         // where the streamed chart and the winds draw; the host survives it, the plan is made with points inserted around the
-        // ridge and the approval form shows, and Done leaves the route on the map.
+        // ridge and the approval form shows, and Done leaves the route on the map; the plan, saved as the plan form closes, holds
+        // the path finder's altitudes: 2500 ft out of PAO, 6000 ft over the ridge.
         [Fact]
         public void RealPlanFromTheFlightPlanFormRunsAndTheHostSurvives()
         {
@@ -160,8 +162,9 @@ namespace lorriRo.Tests
                 // YES (its performance); Save.
                 steps.AddRange("--tap 246,740 --wait 2500 --tap 634,264 --wait 2500 --tap 826,712 --wait 300 --tap 64,547 --wait 300 --tap 191,547 --wait 300 --tap 318,547 --wait 500 --tap 1128,767 --wait 2500".Split(' '));
                 steps.AddRange("--tap 445,711 --wait 300 --tap 64,547 --wait 300 --tap 826,547 --wait 300 --tap 191,547 --wait 300 --tap 1128,767 --wait 2500 --tap 500,72 --wait 500 --tap 712,743 --wait 2500 --tap 768,473 --wait 2500 --tap 1060,767 --wait 2500".Split(' '));
-                // Back closes what the map shows after Save; the flight plan form again, More Options, Real Plan, Run Real Plan; Done.
-                steps.AddRange("--key Back --wait 1500 --tap 246,740 --wait 2500 --tap 163,772 --wait 2500 --tap 267,729 --wait 2500 --tap 357,771 --wait 6000 --tap 824,169 --wait 3000 --shot route.png".Split(' '));
+                // Back closes what the map shows after Save; the flight plan form again, More Options, Real Plan, Run Real Plan; Done;
+                // the flight plan form again and Close (which saves the plan).
+                steps.AddRange("--key Back --wait 1500 --tap 246,740 --wait 2500 --tap 163,772 --wait 2500 --tap 267,729 --wait 2500 --tap 357,771 --wait 6000 --tap 824,169 --wait 3000 --shot route.png --tap 246,740 --wait 2500 --tap 1113,772 --wait 2500".Split(' '));
                 string log = StartTests.Start(host, work, steps.ToArray());
 
                 Assert.Contains("FORM SHOWN!: Form[SettingsForm, 'Real Plan'", log);
@@ -170,6 +173,8 @@ namespace lorriRo.Tests
                 Assert.True(int.Parse(done.Groups[1].Value) > 2, done.Value);
                 Assert.Contains("FORM SHOWN!: Form[ApprovalForm", log);
                 Assert.True(File.Exists(Path.Combine(work, "route.png")));
+                string saved = File.ReadAllText(Path.Combine(work, "device", "files", ".local", "share", "iFly", "Assets", "User", "ActiveFlightPlan.ifp"));
+                Assert.Matches(@"AA:PAO;SA:2500 ft;RP:[^;]+;SA:6000 ft;", saved);
             }
             finally
             {
