@@ -212,23 +212,55 @@ namespace lorriRo.Tests
         }
 
         [Fact]
-        public void TerrainCautionPlaysItsCalloutFromTheShippedSounds()
+        public void TerrainCalloutPlaysAllItsClipsFromTheShippedSoundsAndRepeats()
         {
-            TestSetup.StartApp();
-            if (lorriRo.Alerting.TerrainAlert.Updater.Instance == null)
-                new lorriRo.Alerting.TerrainAlert.Updater(null, null);    // the callouts ask whether terrain alerts are inhibited
-            var sounds = lorriRo.Alerting.AlertSounds.Instance;
-
-            // The terrain caution's callout, as the alert manager starts it; a chime queued before (a timer's) plays out first.
-            sounds.PlaySound(lorriRo.Alerting.AlertSounds.SoundID.CautionTerrain);
-            for (int i = 0; i < 30 && sounds.CurrentSound?.ID != lorriRo.Alerting.AlertSounds.SoundID.CautionTerrain; i++)
+            string host = TestSetup.Host, work = TestSetup.NewWork("callout");
+            try
             {
-                System.Threading.Thread.Sleep(100);
-                sounds.Update();
+                StartTests.FirstStart(host, work);
+
+                // Far from the ridge while Back closes the first-run prompts (it would close the alerts form too), then 0.4 NM
+                // south of it at 3000 ft, heading at it: the Critical terrain alert opens the form, whose paint asks for "Terrain, Terrain".
+                var steps = new List<string> { "--gps", "37.2,-122.9,2500,90,120", "--wait", "4000" };
+                for (int i = 0; i < 24; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                steps.AddRange(new[] { "--gps", "37.52,-122.12,3000,0,100", "--wait", "35000" });
+                string log = StartTests.Start(host, work, steps.ToArray());
+
+                // The program's own tick plays the callout's clips to its end, so it plays again after its 10 s repeat.
+                Assert.True(log.Split("executing: TerrainTerrain").Length > 2, "the terrain callout did not play again");
+                // Its clips play (Resources/Sounds/AudioCallouts/Terrain.wav found).
+                Assert.DoesNotContain("Sound file not found", log);
             }
-            Assert.Equal(lorriRo.Alerting.AlertSounds.SoundID.CautionTerrain, sounds.CurrentSound?.ID);
-            // Its clip plays (Resources/Sounds/AudioCallouts/CautionTerrain.wav found): a missing file turns it off for good.
-            Assert.True(sounds.CurrentSound.Sequence[0].IsPlaying);
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
+        public void NewWarningAlertOpensTheAlertsFormAndChimes()
+        {
+            string host = TestSetup.Host, work = TestSetup.NewWork("popup");
+            try
+            {
+                StartTests.FirstStart(host, work);
+
+                // 0.5 NM south of the sample's tall tower on the ridge, 6600 ft, heading at it: its obstruction alert is a Warning.
+                var steps = new List<string> { "--gps", "37.532,-122.08,6600,0,100", "--wait", "4000" };
+                for (int i = 0; i < 24; i++)
+                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
+                steps.AddRange(new[] { "--wait", "8000" });
+                string log = StartTests.Start(host, work, steps.ToArray());
+
+                Assert.Contains("=> Alert<Obstruction, Warning", log);
+                Assert.Contains("Showing Alerts Form: New Alert or Update", log);
+                Assert.Contains("AlertSounds.PlayNextSound() executing: NewAlert", log);
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
         }
     }
 }

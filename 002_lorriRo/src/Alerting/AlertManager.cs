@@ -141,8 +141,9 @@ namespace lorriRo.Alerting
 
         /// <summary>
         /// Runs every TimerInterval. Alerts are rebuilt every AlertsUpdateInterval, and at once
-        /// when the aircraft leaves or returns to the ground. A tick that comes while the last
-        /// one still runs, or while paused in the background, does nothing.
+        /// when the aircraft leaves or returns to the ground; every tick moves the alert sounds on
+        /// to their next clip. A tick that comes while the last one still runs, or while paused in
+        /// the background, does nothing.
         /// </summary>
         private void _TimerCallbackFunc(object sender, EventArgs e)
         {
@@ -167,6 +168,8 @@ namespace lorriRo.Alerting
 
                     _UpdateAlerts(reason);
                 }
+
+                AlertSounds.Instance.Update();
             }
             catch (Exception exc)
             {
@@ -332,6 +335,10 @@ namespace lorriRo.Alerting
             // derived lists.
             _activeAlerts.Sort(_CompareAlertPriority);
 
+            // The strongest response over this pass's new alerts.
+            var sound = AlertSoundResponse.Silent;
+            var visual = WarningMode.Disabled;
+
             Lock.Execute("AlertMgr._UpdateAlerts", () =>
             {
                 // Clearing and refilling happen inside one lock so readers never see a half-built
@@ -381,6 +388,7 @@ namespace lorriRo.Alerting
                             if (al.IsNew)
                             {
                                 NewAlerts.Add(al);
+                                al.UpdateResponse(ref sound, ref visual);
                             }
 
                             if (al.IsAcknowledged)
@@ -417,6 +425,16 @@ namespace lorriRo.Alerting
 
             // Raised outside the lock; handlers run asynchronously on the UI thread.
             RaiseAlertsUpdated();
+
+            if (visual == WarningMode.PopUp)
+            {
+                UI.InvokeAsyncFromUI("AlertMgr.PopUp", () => UI.Instance.AlertsForm_ShowInstance(true));
+            }
+
+            if (sound != AlertSoundResponse.Silent)
+            {
+                AlertSounds.Instance.PlaySound(AlertSounds.SoundID.NewAlert);
+            }
         }
 
         private Alert _lastHighestAlert;
