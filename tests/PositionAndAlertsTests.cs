@@ -211,26 +211,19 @@ namespace lorriRo.Tests
             Assert.Equal(lorriRo.Alerting.AlertSoundResponse.Squawk, alert.GetSoundResponse);
         }
 
-        [Fact]
-        public void TerrainCalloutPlaysAllItsClipsFromTheShippedSoundsAndRepeats()
+        // The log of a start on a fresh device, its GPS at gps while Back closes the first-run prompts and the licence
+        // refusals, then the steps after.
+        static string _LogOfAFlightFromTheStart(string name, string gps, params string[] after)
         {
-            string host = TestSetup.Host, work = TestSetup.NewWork("callout");
+            string host = TestSetup.Host, work = TestSetup.NewWork(name);
             try
             {
                 StartTests.FirstStart(host, work);
-
-                // Far from the ridge while Back closes the first-run prompts (it would close the alerts form too), then 0.4 NM
-                // south of it at 3000 ft, heading at it: the Critical terrain alert opens the form, whose paint asks for "Terrain, Terrain".
-                var steps = new List<string> { "--gps", "37.2,-122.9,2500,90,120", "--wait", "4000" };
+                var steps = new List<string> { "--gps", gps, "--wait", "4000" };
                 for (int i = 0; i < 24; i++)
                     steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
-                steps.AddRange(new[] { "--gps", "37.52,-122.12,3000,0,100", "--wait", "35000" });
-                string log = StartTests.Start(host, work, steps.ToArray());
-
-                // The program's own tick plays the callout's clips to its end, so it plays again after its 10 s repeat.
-                Assert.True(log.Split("executing: TerrainTerrain").Length > 2, "the terrain callout did not play again");
-                // Its clips play (Resources/Sounds/AudioCallouts/Terrain.wav found).
-                Assert.DoesNotContain("Sound file not found", log);
+                steps.AddRange(after);
+                return StartTests.Start(host, work, steps.ToArray());
             }
             finally
             {
@@ -239,28 +232,27 @@ namespace lorriRo.Tests
         }
 
         [Fact]
+        public void TerrainCalloutPlaysAllItsClipsFromTheShippedSoundsAndRepeats()
+        {
+            // Far from the ridge while Back closes the first-run prompts (it would close the alerts form too), then 0.4 NM
+            // south of it at 3000 ft, heading at it: the Critical terrain alert opens the form, whose paint asks for "Terrain, Terrain".
+            string log = _LogOfAFlightFromTheStart("callout", "37.2,-122.9,2500,90,120", "--gps", "37.52,-122.12,3000,0,100", "--wait", "35000");
+
+            // The program's own tick plays the callout's clips to its end, so it plays again after its 10 s repeat.
+            Assert.True(log.Split("executing: TerrainTerrain").Length > 2, "the terrain callout did not play again");
+            // Its clips play (Resources/Sounds/AudioCallouts/Terrain.wav found).
+            Assert.DoesNotContain("Sound file not found", log);
+        }
+
+        [Fact]
         public void NewWarningAlertOpensTheAlertsFormAndChimes()
         {
-            string host = TestSetup.Host, work = TestSetup.NewWork("popup");
-            try
-            {
-                StartTests.FirstStart(host, work);
+            // 0.5 NM south of the sample's tall tower on the ridge, 6600 ft, heading at it: its obstruction alert is a Warning.
+            string log = _LogOfAFlightFromTheStart("popup", "37.532,-122.08,6600,0,100", "--wait", "8000");
 
-                // 0.5 NM south of the sample's tall tower on the ridge, 6600 ft, heading at it: its obstruction alert is a Warning.
-                var steps = new List<string> { "--gps", "37.532,-122.08,6600,0,100", "--wait", "4000" };
-                for (int i = 0; i < 24; i++)
-                    steps.AddRange(new[] { "--key", "Back", "--wait", "1500" });
-                steps.AddRange(new[] { "--wait", "8000" });
-                string log = StartTests.Start(host, work, steps.ToArray());
-
-                Assert.Contains("=> Alert<Obstruction, Warning", log);
-                Assert.Contains("Showing Alerts Form: New Alert or Update", log);
-                Assert.Contains("AlertSounds.PlayNextSound() executing: NewAlert", log);
-            }
-            finally
-            {
-                try { Directory.Delete(work, true); } catch (IOException) { }
-            }
+            Assert.Contains("=> Alert<Obstruction, Warning", log);
+            Assert.Contains("Showing Alerts Form: New Alert or Update", log);
+            Assert.Contains("AlertSounds.PlayNextSound() executing: NewAlert", log);
         }
     }
 }
