@@ -156,8 +156,9 @@ namespace lorriRo.Adsb.DualXGPS
 
             if ( manager.ConnectedAccessories == null ) return false;
 
-            // Accessories are added to the list and never removed, so ones that have been
-            // unplugged stay listed.
+            // The list is rebuilt from the accessories connected now, so ones that have been
+            // unplugged are dropped.
+            _attachedAccessories.Clear();
             foreach ( EAAccessory accessory in manager.ConnectedAccessories )
             {
                 // is this accessory already in our list of attached ones?
@@ -215,9 +216,10 @@ namespace lorriRo.Adsb.DualXGPS
                     } 
 
                     // Once a protocol ending in "170" is chosen it is kept; any other matched
-                    // protocol is replaced by later strings of the same accessory, even strings
-                    // that do not contain the target protocol.
+                    // protocol is replaced by later strings of the same accessory that contain
+                    // the target protocol.
                     if  (   accessory == matchedAccessory
+                        &&  protocolString.Contains( targetProtocol )
                         &&  (   _matchedProtocol == null  
                             ||  !_matchedProtocol.EndsWith( "170" )
                             )
@@ -336,6 +338,10 @@ namespace lorriRo.Adsb.DualXGPS
             catch ( Exception ex )
             {
                 Log.Error( "Blackjack._Listen() - failed: {0}", ex );
+            }
+            finally
+            {
+                s_ListenThread = null;
             }
         }
 
