@@ -43,6 +43,7 @@ namespace lorriRo.Adsb.DualXGPS
         private Thread      _listenThread = null;
         private Blackjack   _blackjack    = null; 
         private bool        _isReadInProgress = false;
+        private bool        _isRestartQueued  = false;
 
         public void ListenOnce( string reason, Action<byte[]> callback )
         {
@@ -101,7 +102,7 @@ namespace lorriRo.Adsb.DualXGPS
                             }
                         }
 
-                        _listenThread = null;
+                        if ( _listenThread == Thread.CurrentThread ) _listenThread = null;
                         Log.Info( "BlueToothSerialPort.Listen - Thread ending." );
                     }
                     catch
@@ -110,7 +111,7 @@ namespace lorriRo.Adsb.DualXGPS
                     }
                     finally
                     {
-                        _listenThread = null;
+                        if ( _listenThread == Thread.CurrentThread ) _listenThread = null;
                     }
                 } );
 
@@ -182,14 +183,22 @@ namespace lorriRo.Adsb.DualXGPS
         {
             byte[] bytes = null;
 
-            // A disconnected accessory schedules a restart of the active device on the next tick;
+            // A disconnected accessory schedules one restart of the active device on the next tick;
             // reading still goes on below until the session is closed.
             if ( _blackjack.Accessory.Connected == false && AdsbDevice.ActiveInstance != null )
             {
-                Platform.Instance.ExecuteOnNextTick( () =>
+                if ( !_isRestartQueued )
                 {
-                    AdsbDevice.ActiveInstance.RestartConnection( "AccessoryNotConnected" );
-                } );
+                    _isRestartQueued = true;
+                    Platform.Instance.ExecuteOnNextTick( () =>
+                    {
+                        AdsbDevice.ActiveInstance.RestartConnection( "AccessoryNotConnected" );
+                    } );
+                }
+            }
+            else if ( _blackjack.Accessory.Connected )
+            {
+                _isRestartQueued = false;
             }
 
             if ( _blackjack.Session == null ) return bytes;
