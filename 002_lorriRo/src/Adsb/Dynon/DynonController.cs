@@ -497,8 +497,8 @@ namespace lorriRo.Adsb.Dynon
         /// <summary>
         /// The loop stores the newest GPS, attitude and heartbeat messages and appends raw ADS-B
         /// bytes, all under s_MessagesLock. Each message moves the stale timeout 15 s ahead. On
-        /// exit the socket is closed and configuration is flagged for redo, so the next listener
-        /// reopens and reconfigures.
+        /// exit, unless a newer listener has taken over, the socket is closed and configuration is
+        /// flagged for redo, so the next listener reopens and reconfigures.
         /// </summary>
         private static void __Listen()
         {
@@ -569,9 +569,12 @@ namespace lorriRo.Adsb.Dynon
             }
 
             Log.Warn($"DynonController._Listen() - exiting loop...");
-            s_UdpClient.Close();
-            s_UdpClient = null;
-            s_IsConfigured = false;
+            if (s_ListenThread == null || s_ListenThread == Thread.CurrentThread)
+            {
+                s_UdpClient.Close();
+                s_UdpClient = null;
+                s_IsConfigured = false;
+            }
         }
 
         #endregion
