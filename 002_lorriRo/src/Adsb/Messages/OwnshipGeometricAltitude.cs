@@ -20,7 +20,7 @@ namespace lorriRo.Adsb.Messages
             byte[] data = new byte[6];
             // Altitude travels in 5 ft units, so 1234 ft encodes as 246 and reads back as 1230;
             // the fraction is dropped, not rounded.
-            ushort altitude = (ushort)(AltitudeFeet / 5.0);
+            ushort altitude = unchecked((ushort)(AltitudeFeet / 5));
             data[2] = (byte) (altitude >> 8);
             data[3] = (byte) altitude;
             if (IsVerticalWarning)
