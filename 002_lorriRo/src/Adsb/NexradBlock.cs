@@ -142,7 +142,7 @@ namespace lorriRo.Adsb
 
             // Above the latitude cutoff bins are twice as wide, so each block covers twice the
             // longitude.
-            int blockHeightBaseUnits = (ltAbs.BaseUnits < 176947200) ? 32 * BinWidthBaseUnitsLo : 32 * BinWidthBaseUnitsHi;
+            int blockHeightBaseUnits = (ltAbs.BaseUnits < 900 * BlockHeightBaseUnits) ? 32 * BinWidthBaseUnitsLo : 32 * BinWidthBaseUnitsHi;
             ushort lgIndex = (ushort)(lg.BaseUnits / blockHeightBaseUnits);
 
             ushort ltIndex = (ushort)(ltAbs.BaseUnits >> BlockHeightBaseUnitShifts);
