@@ -17,8 +17,8 @@ namespace lorriRo.Adsb.OpenSky
     {
         // Singleton.
         private static OpenSkyController _instance;
-        private bool _enabled;
-        private Thread _serviceThread;
+        private volatile bool _enabled;
+        private volatile Thread _serviceThread;
 
         public static OpenSkyController Instance
         {
@@ -41,12 +41,12 @@ namespace lorriRo.Adsb.OpenSky
                 // while already on starts nothing.
                 if (_enabled != value)
                 {
+                    _enabled = value;
                     if (value)
                     {
                         StartService();
                     }
                 }
-                _enabled = value;
             }
         }
 
@@ -58,7 +58,7 @@ namespace lorriRo.Adsb.OpenSky
 
         private void OpenSkyLoop()
         {
-            while (true)
+            while (_enabled && _serviceThread == Thread.CurrentThread)
             {
                 // Bounds are reread on every pass so each query follows the current map view.
                 double maxLat = CurrentState.AviationMap._map.MapInfo.GeoPoly.GeoMbr.MaxCoordinate.Latitude.Degrees;
@@ -72,11 +72,17 @@ namespace lorriRo.Adsb.OpenSky
                 request.Method = "GET";
                 request.ContentType = "application/json";
 
-                using (var response = request.GetResponse())
+                try
                 {
-                    StreamReader sr = new StreamReader(response.GetResponseStream());
-                    string responseBody = sr.ReadToEnd();
-                    new OpenSkyTrafficResponse(responseBody);
+                    using (var response = request.GetResponse())
+                    {
+                        StreamReader sr = new StreamReader(response.GetResponseStream());
+                        string responseBody = sr.ReadToEnd();
+                        new OpenSkyTrafficResponse(responseBody);
+                    }
+                }
+                catch (System.Exception)
+                {
                 }
 
                 // The ten-second wait starts after the reply is read, so each cycle takes ten
