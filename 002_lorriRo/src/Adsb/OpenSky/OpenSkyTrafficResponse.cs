@@ -141,7 +141,7 @@ namespace lorriRo.Adsb.OpenSky
         {
             if (str == "null")
                 return null;
-            return float.Parse(str);
+            return float.Parse(str, CultureInfo.InvariantCulture);
         }
 
     }
