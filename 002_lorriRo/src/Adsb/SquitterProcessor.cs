@@ -264,7 +264,7 @@ namespace lorriRo.Adsb
                 case 3:
                 case 4:
                 {
-                    heading = ((data[6] & 0b00000011) << 8) | data[7];
+                    heading = (((data[6] & 0b00000011) << 8) | data[7]) * 360.0 / 1024.0;
                     airspeed = ((data[8] & 0b01111111) << 3) | ((data[9] & 0b11100000) >> 5);
                     if (stype == 4 && airspeed > 0)
                         airspeed = (airspeed - 1) * 4 + 1;
