@@ -1,6 +1,7 @@
 using lorriRo.SerialDevices;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -211,7 +212,7 @@ namespace lorriRo.Adsb.XPlane
                 var indx = index > startPos && bytes[index - 1] == CloseParenChar ? index - 1 : index;
 
                 var str = Encoding.UTF8.GetString(bytes, startPos, indx - startPos);
-                var success = double.TryParse(str, out value);
+                var success = double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
 
                 if( success )
                 {
