@@ -400,7 +400,7 @@ namespace lorriRo
 			{
 				// Enables Helo on Current, not necessarily on this instance.
 				var acp = Current;
-				if (acp.EnableHeloNow(true)) return true;
+				if (acp.EnableHeloNow(downloadUpdates)) return true;
 			}
 			return false;
 		}
@@ -783,7 +783,7 @@ namespace lorriRo
 				}
 				
 				if (showCreateNew)
-					popup.AddItem("Create New Profile", null, (x, y, tag) => CreateAircraftProfile(owner));
+					popup.AddItem("Create New Profile", null, (x, y, tag) => CreateAircraftProfile(owner, callback));
 
 				popup.Show();
 			}
