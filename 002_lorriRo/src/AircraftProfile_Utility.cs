@@ -255,9 +255,8 @@ namespace lorriRo
 			// Returns null when the target name exists, so an existing profile is never
 			// overwritten.
 			if (SaveMgr.DoesNameExist(name)) return null;
-			// This overload reads the first line as the format version, but Serialize writes none,
-			// so the tail number is read as the version and parsing fails.
-			var acp = Deserialize(name, reader);
+			// Serialize writes no format line, so Deserialize is given FormatVersion directly.
+			var acp = Deserialize(name, FormatVersion, reader);
 			acp.Alias = modeName;
 			acp.Save();
 			return acp;
