@@ -1151,9 +1151,10 @@ namespace lorriRo
 			{
 				if (LandingHeadingAlignment.Rating != AlignmentRating._Undefined) return;
 
-				// The skew is not normalized before the absolute value is taken. Callers rely on
-				// Angle arithmetic to keep it within range.
+				// The skew is normalized before the absolute value is taken, so courses on either
+				// side of north compare correctly.
 				Angle skew = (_airplane.Course - Runway.TrueAngle);
+				skew.Normalize();
 				if (skew._BaseUnits < 0)
 					skew._BaseUnits *= -1;
 				LandingHeadingAlignment.Update(skew);
