@@ -1085,8 +1085,8 @@ namespace lorriRo
 
 				writer.Write( this.ID );
 				// Only ID and Active are stored. Dates are re-derived from Active by
-				// ParseDatesIfNeeded, and BinaryWriter.Write would throw on a null Active.
-				writer.Write( this.Active );
+				// ParseDatesIfNeeded, and a null Active is stored as an empty string.
+				writer.Write( this.Active ?? string.Empty );
 			}
 
 			protected override Object OnDeserialize( ushort serializationFormat, BinaryReader reader )
@@ -1128,9 +1128,9 @@ namespace lorriRo
 					if (!_IsTFRRelevant(tfr, minDate, maxDate))
 					{
 						// The name is remembered so each dropped restriction is logged once per
-						// process. A null Name would throw here, because Dictionary keys cannot be
+						// process. A null Name is not remembered, because Dictionary keys cannot be
 						// null.
-						if (!s_TfrsRemoved.ContainsKey(tfr.Name))
+						if (tfr != null && tfr.Name != null && !s_TfrsRemoved.ContainsKey(tfr.Name))
 						{
 							// don't keep reporting skipped ones
 							if (tfr.Name != null && tfr.Name.Contains("Stadium TFR") == false)
@@ -1144,11 +1144,20 @@ namespace lorriRo
 					}
 				}
 
-				// Live updates are appended after filtering, so they are never date-filtered here,
-				// and one that is also in tfrList appears twice.
+				// Live updates replace any entry with the same ID and are date-filtered like the
+				// base list.
 				foreach (var updatedTfr in TFR.UpdatesDatabase.Instance.UpdatesList)
 				{
-					tfrList.Add(updatedTfr);
+					var update = updatedTfr as TFR;
+					if (update == null)
+					{
+						continue;
+					}
+					tfrList.RemoveAll(s => s is TFR && ((TFR)s).ID == update.ID);
+					if (_IsTFRRelevant(update, minDate, maxDate))
+					{
+						tfrList.Add(updatedTfr);
+					}
 				}
 			}
 
@@ -2537,6 +2546,7 @@ namespace lorriRo
 					if (_areUpdatesOutdated)
 					{
 						_ResetUpdates();
+						_areUpdatesOutdated = false;
 					}
 
 					int index;
