@@ -74,7 +74,8 @@ namespace lorriRo.Alerting
 				if (_wasFlyingInAirportZone)
 				{
 					_wasFlyingInAirportZone = false;
-					CurrentState.App.MessageControl.AddMessage(7, "Alerting ON - leaving airport", 1);
+					if (FlightPhaseManager.Instance.IsInFlight)
+						CurrentState.App.MessageControl.AddMessage(7, "Alerting ON - leaving airport", 1);
 					return AlertSeverity.Ignore;
 				}
 			}
