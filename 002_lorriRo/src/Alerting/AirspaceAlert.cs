@@ -728,6 +728,7 @@ public class AirspaceAlert : Alert
 			var parameters = (AlertParameters)context;
 
 			alert.UpdateETA(parameters, _routeData);
+			alert.GroupOwner?.OnMemberUpdated(alert);
 		}
 
 		Distance GetDistanceToLookAhead()
