@@ -196,7 +196,7 @@ namespace lorriRo.Tests
 
             alert.Priority = new lorriRo.Alerting.AlertPriority(lorriRo.Alerting.AlertSeverity.Inform);
             Assert.Equal(lorriRo.Alerting.AlertSoundResponse.Ding, alert.GetSoundResponse);
-            Assert.Equal(lorriRo.Alerting.WarningMode.Disabled, alert.GetVisualResponse);
+            Assert.Equal(lorriRo.Alerting.WarningMode.ShowButton, alert.GetVisualResponse);
 
             // The strongest response of all alerts wins.
             var sound = lorriRo.Alerting.AlertSoundResponse.Squawk;

@@ -41,6 +41,7 @@ namespace lorriRo.Alerting
         public Time AcknowledgeTime = Time.Zero;
         protected Time _inhibitionExpiration = Time.Zero;
         public Time LastActiveTime = Time.Zero;
+        Time _activationStartTime = Time.Zero;
         bool _isActive = false;
         public int SortIndex;
 
@@ -93,8 +94,8 @@ namespace lorriRo.Alerting
                 if (Severity >= AlertSeverity.Warning)
                     return WarningMode.PopUp;
 
-                // As written, Ignore gives ShowButton, while Inform and Caution give Disabled.
-                if (Severity == AlertSeverity.Ignore)
+                // Inform and Caution give ShowButton, while Ignore gives Disabled.
+                if (Severity > AlertSeverity.Ignore)
                     return WarningMode.ShowButton;
 
                 return WarningMode.Disabled;
@@ -225,14 +226,15 @@ namespace lorriRo.Alerting
             if (!IsActive)
             {
                 // The activation delay is counted from the first call after the alert became
-                // inactive. Any gap of calls is not tracked separately, because OnStale resets
-                // LastActiveTime.
+                // inactive; OnStale clears the start, so a reappearance starts a new delay.
                 if (LastActiveTime.Milliseconds == 0)
                     LastActiveTime = CurrentTime;
+                if (_activationStartTime.Milliseconds == 0)
+                    _activationStartTime = CurrentTime;
 
                 // Activation needs the condition to persist for activationDelay. Returning false
-                // here leaves LastActiveTime at its start value so the delay keeps counting.
-                if ((CurrentTime - LastActiveTime).Milliseconds < activationDelay.Milliseconds)
+                // here leaves the start time as it is so the delay keeps counting.
+                if ((CurrentTime - _activationStartTime).Milliseconds < activationDelay.Milliseconds)
                     return false;
 
                 shouldNotify = true;
@@ -261,6 +263,7 @@ namespace lorriRo.Alerting
             IsStale = true;
             IsActive = false;
             LastActiveTime = CurrentTime;
+            _activationStartTime = Time.Zero;
 
             if (UI.Instance.AlertsForm_ActiveInstance != null)
                 UI.Instance.AlertsForm_ActiveInstance.Invalidate();
