@@ -982,12 +982,12 @@ namespace lorriRo.Alerting
 
             /// <summary>
             /// The geometry of one obstruction alert band. Only negative values count as unset in
-            /// EnsureComplete, so the zero field initializers are kept as they are.
+            /// EnsureComplete, so each field starts at -1 to mark it as unset.
             /// </summary>
             public class ObstructionSubSettings
             {
                 [XmlIgnore]
-                public Distance StartWidth = lorriRo.Distance.Zero;
+                public Distance StartWidth = lorriRo.Distance.FromFeet(-1);
                 [XmlAttribute("startWidthNM")]
                 public double startWidthNM
                 {
@@ -995,7 +995,7 @@ namespace lorriRo.Alerting
                     set { StartWidth.RoundedNauticalMiles = value; }
                 }
                 [XmlIgnore]
-                public Distance EndWidth = lorriRo.Distance.Zero;
+                public Distance EndWidth = lorriRo.Distance.FromFeet(-1);
                 [XmlAttribute("endWidthNM")]
                 public double endWidthNM
                 {
@@ -1003,9 +1003,9 @@ namespace lorriRo.Alerting
                     set { EndWidth.RoundedNauticalMiles = value; }
                 }
                 [XmlAttribute("etaSec")]
-                public int EtaSeconds = 0;
+                public int EtaSeconds = -1;
                 [XmlIgnore]
-                public Altitude Clearance = Altitude.Zero;
+                public Altitude Clearance = Altitude.FromFeet(-1);
                 [XmlAttribute("clearanceFt")]
                 public int clearanceFt
                 {
@@ -1013,7 +1013,7 @@ namespace lorriRo.Alerting
                     set { Clearance.Feet = value; }
                 }
                 [XmlIgnore]
-                public Distance Distance = lorriRo.Distance.Zero;
+                public Distance Distance = lorriRo.Distance.FromFeet(-1);
                 [XmlAttribute("distNM")]
                 public double distanceNM
                 {
@@ -1087,6 +1087,9 @@ namespace lorriRo.Alerting
                     if (settings.StartWidth._QuarterFeet < 0)
                     {
                         settings.StartWidth = Distance.FromNauticalMiles(Defaults.BandWidthsNM[phaseIndex, sevIndex, 0]);
+                    }
+                    if (settings.EndWidth._QuarterFeet < 0)
+                    {
                         settings.EndWidth = Distance.FromNauticalMiles(Defaults.BandWidthsNM[phaseIndex, sevIndex, 1]);
                     }
                     if (settings.Clearance._Feet < 0)
