@@ -286,6 +286,7 @@ namespace lorriRo.Alerting
                     }
 
                     SoundQueue.Dequeue();
+                    CurrentSound = null;
                 }
 
                 // The examination budget is used up; the queue is left as is for the next Update.
