@@ -326,7 +326,7 @@ namespace lorriRo.Alerting
                         }
                         else if ( distanceFromCourseWithError > ObstructionSettings.Warning.StartWidth )
                         {
-                          severity = ( severity >= AlertSeverity.Warning ) ? AlertSeverity.Inform : AlertSeverity.Warning;
+                          severity = ( severity >= AlertSeverity.Warning ) ? AlertSeverity.Inform : severity;
                         }
                         else if ( ( severity == AlertSeverity.Critical ) &&
                                   ( distanceFromCourseWithError > ObstructionSettings.Critical.StartWidth ) )
