@@ -272,10 +272,10 @@ namespace lorriRo.Alerting
                 return;
             }
 
-            // Inside the airport zone, or before any altitude has been set, the terrain projection
+            // Inside the airport zone, or while the aircraft altitude is unknown, the terrain projection
             // is skipped and an active alert is marked stale. Inside the zone, callouts are still
             // evaluated.
-            if (FlightPhaseManager.Instance.Logic.IsInsideCurrentAirportZone || _airplaneAltitude.IsNull)
+            if (FlightPhaseManager.Instance.Logic.IsInsideCurrentAirportZone || RouteData.Airplane.Altitude.IsNull)
             {
                 if (IsActive)
                 {
