@@ -283,6 +283,9 @@ namespace lorriRo.Alerting
                         else
                         {
                             report.AlertState = TrafficReport.AlertStateEnum.NoFactor;
+                            int reportIndex = _FindReportIndex(report.AlertKey);
+                            if (reportIndex >= 0)
+                                Reports.RemoveAt(reportIndex);
                         }
                     }
                     else
@@ -298,18 +301,21 @@ namespace lorriRo.Alerting
                 Reports.Sort(_CompareAlertPriority);
             }, msecTimeout: 300);
 
-            // This second sweep runs outside the lock. It also drops reports kept from earlier
+            // This second sweep also runs under the lock. It also drops reports kept from earlier
             // cycles that no longer appear in the layer and so missed the stale check above.
-            for (int index = Reports.Count - 1; index >= 0; --index)
+            Lock.Execute(ReportsLock, "TrafficAlert.Update", () =>
             {
-                TrafficReport report = Reports[index];
-                report.IsStale = report.DecodedTime < staleThreshold;
-                if (report.IsStale)
+                for (int index = Reports.Count - 1; index >= 0; --index)
                 {
-                    Log.Info("TrafficReport-Stale: {0}", report.CallSign);
-                    Reports.RemoveAt(index);
+                    TrafficReport report = Reports[index];
+                    report.IsStale = report.DecodedTime < staleThreshold;
+                    if (report.IsStale)
+                    {
+                        Log.Info("TrafficReport-Stale: {0}", report.CallSign);
+                        Reports.RemoveAt(index);
+                    }
                 }
-            }
+            }, msecTimeout: 300);
 
             // If Traffic Alerts aren't turned on, the data should still be there but should not be visualized
             if (CurrentState.Settings.TrafficAlertPopupsEnabled)
