@@ -965,8 +965,9 @@ namespace lorriRo
 		}
 		public void CopyFrom(AlphaBitmap sourceMap, int x, int y, int width, int height)
 		{
-			_isNightModeBitmapDirty = true;
 			var bmp = Bitmap;
+			bmp = __bitmap;
+			_isNightModeBitmapDirty = true;
 			if (bmp == null)
 			{
 				Log.CodingError("ABM.CopyFrom() - no local Bitmap: {0}", this.Name);
@@ -980,13 +981,13 @@ namespace lorriRo
 						new Rectangle(x, y, width, height), System.Drawing.GraphicsUnit.Pixel, true);
 				}
 			}
-			// The mask is copied from the source rectangle at (x, y). A new mask is sized width by
-			// height, but an existing one keeps its own size.
+			// The mask is copied from the source rectangle at (x, y). A new mask is sized to the
+			// bitmap and starts fully opaque, and an existing one keeps its own size.
 			if (sourceMap._alphaFactors != null)
 			{
 				if (_alphaFactors == null)
 				{
-					_alphaFactors = new byte[height, width];
+					EnsureAlphaFactorsExist(false, 255);
 				}
 				for (int yy = 0; yy < height; yy++)
 				{
