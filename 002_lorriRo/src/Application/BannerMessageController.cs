@@ -362,7 +362,7 @@ namespace lorriRo.Application
                 // IsMessageDirty forces a rebuild, and the first matching branch returns.
                 msg = Control.Text;
 
-                if (CurrentState.Gps.HasFix)
+                if (CurrentState.Gps.HasFix && CurrentState.Gps.SignalProblem)
                 {
                     if (Control.Text != GPS_WEAK_LOCK_TEXT || IsMessageDirty)
                     {
