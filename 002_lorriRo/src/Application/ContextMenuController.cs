@@ -272,9 +272,8 @@ namespace lorriRo.Application
 				string have = Licensing.License.Instance.IncludesIFR ? "Plates & Diagrams" : "Airport Diagrams";
 				if (platesForCurrentAirportFound.Count == 1)
 				{
-					// The label uses _airportsFound[0], which may not be the one airport in
-					// platesForCurrentAirportFound.
-					menu.AddItem(have + " (" + _airportsFound[0].Airport.AirportCode + ")", Constants.ImagesDir + "SmallMenuPlates.png", platesForCurrentAirportFound, Select_Plates);
+					// The label names the one airport in platesForCurrentAirportFound.
+					menu.AddItem(have + " (" + platesForCurrentAirportFound[0].Airport.AirportCode + ")", Constants.ImagesDir + "SmallMenuPlates.png", platesForCurrentAirportFound, Select_Plates);
 				}
 				else
 				{
