@@ -900,8 +900,14 @@ namespace lorriRo.Application
                     var mountType = reader.ReadLine();
 
                     // Because GetMount falls back to InternalMount, a saved SD card that is no
-                    // longer present resolves to the internal mount here, not to null.
+                    // longer present is turned back into a missing SD card here.
                     var mount = GetMount( mountType, out var type );
+                    if ( ( mountType != null ) && mountType.StartsWith( DiskMountType.SDCard.ToString() ) &&
+                        ( ( mount == null ) || ( mount.Type != DiskMountType.SDCard ) ) )
+                    {
+                        type = DiskMountType.SDCard;
+                        mount = null;
+                    }
                     string error = null;
                     if ( mount != null )
                     {
@@ -983,9 +989,11 @@ namespace lorriRo.Application
                 }
                 // just write the current state out for success file transfer
                 StreamWriter writer = new StreamWriter( new FileStream( statePath, FileMode.CreateNew ) );
-                // Only the type name is written, so a chosen SD card is saved as "SDCard" without
-                // its folder, and GetMount then returns the first SD card in the list.
-                writer.WriteLine( mountType.ToString() );
+                // When the type matches the current mount, its full mount ID is written, so a
+                // chosen SD card keeps its folder and GetMount finds that same card.
+                string mountID = ( ( CurrentDataMount != null ) && ( CurrentDataMount.Type == mountType ) ) ?
+                    _GetMountID( CurrentDataMount ) : mountType.ToString();
+                writer.WriteLine( mountID );
                 writer.Close();
 
             }
