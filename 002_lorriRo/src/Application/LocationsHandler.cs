@@ -133,7 +133,7 @@ namespace lorriRo.Application
                     //when user taps on dialog, allow time for the results.
                     int i = 20;
 
-                    while (MainActivity.HasPermissionToLocationServices == null)
+                    while (MainActivity.HasPermissionToLocationServices == null && i > 0)
                     {
                         Thread.Sleep(1000);
                         i--;
