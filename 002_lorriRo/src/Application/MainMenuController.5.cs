@@ -351,7 +351,7 @@ namespace lorriRo.Application
     {
       var menu = new PopupMenu("Set Red Glide-Ring Visibility", Coordinate.Null, _GetClickPoint(), CurrentState.AppForm);
       var sdr = AirplaneLayer.GlideRange.DefaultShowDangerRing;
-      void dhk(string l, bool? s) => menu.AddItem(l, menu.RadioImage(sdr==s), s).SuppressIrrelevantForms = false;
+      void dhk(string l, bool? s) => menu.AddItem(l, menu.RadioImage(sdr==s), s, (c, p, t) => AirplaneLayer.GlideRange.DefaultShowDangerRing = s).SuppressIrrelevantForms = false;
 
       dhk("Show ALWAYS (AGL > 250')", true);
       dhk("Show only during\nEmergency/Gliding", null);
