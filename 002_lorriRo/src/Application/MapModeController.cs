@@ -143,7 +143,10 @@ namespace lorriRo.Application
                 // The new mode is stored before the view is toggled, so the setup done during the
                 // toggle sees the target mode.
                 CurrentState.PersistentState.CurrentMapModeType = modeType;
-                LastAviationMapMode = oldMode;
+                if ( ! AviationMap.IsPlatesModeType( modeType ) )
+                {
+                    LastAviationMapMode = modeType;
+                }
                 ToggleInstrumentsView();
             }
             else if ( modeType == AviationMap.ModeType.InstrumentsPanel )
