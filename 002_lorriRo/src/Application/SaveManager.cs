@@ -44,7 +44,8 @@ namespace lorriRo.Application
 
             foreach (var item in dir.EnumerateFiles($"{nameStart}*"))
             {
-                yield return item.Name;
+                if (item.Extension == FileExtension)
+                    yield return Paths.GetBaseFileNameFromPath(item.FullName);
             }
         }
 
