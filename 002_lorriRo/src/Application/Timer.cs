@@ -209,7 +209,7 @@ namespace lorriRo.Application
 
                     foreach (Timer timer in s_NewActiveTimers)
                     {
-                        if (s_ActiveTimers.IndexOf(timer) < 0)
+                        if (timer._enabled && s_ActiveTimers.IndexOf(timer) < 0)
                         {
                             // New timer, boot it up.
                             s_ActiveTimers.Add(timer);
