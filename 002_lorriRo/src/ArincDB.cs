@@ -131,7 +131,7 @@ namespace lorriRo
 				Log.Error("Arinc.GetProcsForApt() - exception: {0}, {1}", apt, ex);
 				return (new AirportProcedures
 				{
-					AirportID_ICAO = (String5)apt.MoreInfo.ICAO_Code.ToUpper()
+					AirportID_ICAO = (String5)(apt.MoreInfo.ICAO_Code ?? string.Empty).ToUpper()
 				});
 			}
 		}
@@ -157,7 +157,7 @@ namespace lorriRo
 		{
 			var icaoID = apt.MoreInfo.ICAO_Code;
 			var faaID = apt.AirportCode.StringValue;
-			var len = icaoID.Length;
+			var len = icaoID?.Length ?? 0;
 			// Codes longer than 4 characters can't be packed into the 32-bit ID and are counted as
 			// invalid.
 			if (faaID.Length > 4)
@@ -165,7 +165,7 @@ namespace lorriRo
 				s_InvalidAptCodeCount++;
 				return (-1);
 			}
-			var idCode = NavDB.StaticString.ConvertString4ToUint32(apt.MoreInfo.ICAO_Code);
+			var idCode = NavDB.StaticString.ConvertString4ToUint32(icaoID ?? faaID);
 			var faaCode = NavDB.StaticString.ConvertString4ToUint32(apt.AirportCode.StringValue);
 
 			// The scan runs from the end, so a later header wins when IDs repeat; either the ICAO
@@ -5771,21 +5771,21 @@ namespace lorriRo
 					{
 						continue;
 					}
-					var procaEl = procaPathList[index];
 					if (wp.IsPseudoWaypoint || wp.HasDynamicLocation || wp.IsProceduralRunway)
 					{
 						continue;
 					}
+					if (index >= procaPathList.Count)
+					{
+						return (true);
+					}
+					var procaEl = procaPathList[index];
 					if (wp.ObjectShortName != procaEl.FixID.Value)
 					{
 						return (true);
 					}
 					lastWPID = wp.ObjectShortName;
 					index++;
-					if (index >= procaPathList.Count)
-					{
-						return (true);
-					}
 				}
 				if (index != procaPathList.Count)
 				{
