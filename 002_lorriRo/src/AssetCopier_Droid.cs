@@ -69,12 +69,19 @@ namespace lorriRo
 					// An empty path starts at the asset root. Each subdirectory recurses with
 					// "name/" appended, e.g. "User/".
 					assetCopier.CopyAssets("", files);
+					int failedCopies = assetCopier._failedAssetCopies;
 					assetCopier.Dispose();
                     _KludgeCopyPDF();
 
 					// Runs only after the copy returns without throwing. An exception above skips
 					// it and the method returns false.
 					Constants.ResetSoftwareVersion();
+
+					if (failedCopies > 0)
+					{
+						Log.Error("CopyAssetsIfNeeded() - {0} asset(s) failed to copy", failedCopies);
+						return false;
+					}
 
 				}
 				return true;
