@@ -52,14 +52,15 @@ namespace lorriRo {
             // NOTE: If we don't call 'EndPreparations()', rendering will pause forevermore...!
             if (!Renderer.OnBeginPreparations("RenderAvMap-Begin", out int preparationFrame)) {
                 // Every exit after a successful OnBeginPreparations must reach
-                // OnPreparationsFailed or OnPreparationsComplete. Note the false result of
-                // _RenderAviationMap takes neither path.
+                // OnPreparationsFailed or OnPreparationsComplete. A false result of
+                // _RenderAviationMap takes the failed path.
                 Renderer.OnPreparationsFailed("RenderAvMap-Failed");
                 return false;
             }
 
             // Do the rendering now and notify caller.
             var done = _RenderAviationMap();
+            if (!done) Renderer.OnPreparationsFailed("RenderAvMap-Failed");
             if (done) {
                 _isRefreshingUI = false;
                 // Stores the GL frame to wait for; IsAwaitingRender stays true until
