@@ -350,8 +350,6 @@ namespace lorriRo
                         // Cleared before the build so that a failing build is not retried on every
                         // call; the last image, possibly null, is returned.
                         _isImageDirty = false;
-                        _skAddr = pBits;
-                        _skSize = new SKSizeI(Width, Height);
                         _SKImage?.Dispose();
 
                         var bitmap = GetSKBitmap();
@@ -381,9 +379,9 @@ namespace lorriRo
                         _skSize = new SKSizeI(Width, Height);
 
                         _SKBitmap?.Dispose();
+                        _SKBitmap = null;
 
-                        // The old bitmap was disposed above, so it is passed here only to be
-                        // compared against and is replaced by the result.
+                        // The old bitmap was disposed above, so a new bitmap is created here.
                         _SKBitmap = Bitbank.ConfigureSKBitmap(_SKBitmap, AlphaType);
                     }
                     catch (Exception ex)
