@@ -310,31 +310,29 @@ namespace lorriRo
                     g.Flush();
                 }
 
-                // This assumes rows are packed with no padding. The copy below uses this count,
-                // not Stride*Height.
-                int bitByteCount = bitmap.Width * bitmap.Height * Bitmaps.PixelFormatByteSize;
+                // Set to Stride*Height once the bitmap is locked, so padded rows are included in
+                // the copy below.
+                int bitByteCount = 0;
                 
-                IntPtr start = Platform.MemoryManager.VirtualAllocAndLockWrap(bitByteCount, "Charts.LoadChartImg");
+                IntPtr start = IntPtr.Zero;
 
                 BitmapData originalImageLockBits = null;
                 try
                 {
-                    // This read lock stays open until the finally block. Its Scan0 is the source
-                    // for the final copy, and Result.Pitch comes from its stride.
-                    originalImageLockBits = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
-
                     Bitmaps.Bitbank Result = default(Bitmaps.Bitbank);
                     Result.Height = bitmap.Height;
                     Result.Width = bitmap.Width;
                     Result.BitsPerPixel = Bitmaps.PixelFormatBitSize;
-                    Result.pBits = start;
-                    Result.Pitch = originalImageLockBits.Stride;
 
-                    // A second read-write lock is taken for the in-place pixel edits and released
-                    // before the border is drawn with Graphics.
+                    // A read-write lock is taken for the in-place pixel edits and released
+                    // before the border is drawn with Graphics. Result.Pitch comes from its stride.
                     BitmapData lockBitmap = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
                     try
                     {
+                        bitByteCount = lockBitmap.Stride * lockBitmap.Height;
+                        start = Platform.MemoryManager.VirtualAllocAndLockWrap(bitByteCount, "Charts.LoadChartImg");
+                        Result.pBits = start;
+                        Result.Pitch = lockBitmap.Stride;
                         IntPtr ptr = new IntPtr(lockBitmap.Scan0.ToPointer());
 
                         if (addDatesMethod != null)
@@ -374,6 +372,9 @@ namespace lorriRo
                     }
 
 
+                    // This read lock is taken after all edits and stays open until the finally
+                    // block. Its Scan0 is the source for the final copy.
+                    originalImageLockBits = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
                     // Copied last, so the result includes the dates, the colouring and the border.
                     Platform.Instance.MemoryCopy(start, originalImageLockBits.Scan0, (uint)bitByteCount);
 
