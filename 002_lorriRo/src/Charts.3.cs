@@ -261,10 +261,10 @@ namespace lorriRo
                 // When no image layer is rendering and the map is not in zoomed airport view, a
                 // close-up airport must be in view. Otherwise airport view mode is assumed.
                 bool isAirportViewMode = (!ImageLayer.IsInstanceRendering && !AviationMap.Instance.IsZoomedAirportView) ? AviationMap.Instance.GetCloseupAirportInView().IsValid : true;
-                // If a chart is already trying to show, or an airport diagram is available, the
-                // active layer's own options menu is shown instead of the generic Show Plates
-                // menu. That path dereferences ActiveLayer.
-                if (!UI.Instance.IsFlightPlanFormShown && ((ActiveLayer != null && ActiveLayer.IsTryingToShow) || (isAirportViewMode && ImageLayer.Instance.CurrentAirport.IsValid && ImageLayer.Instance.CurrentAirport.MoreInfo.HasDiagram)))
+                // If an active layer exists and a chart is already trying to show, or an airport
+                // diagram is available, the active layer's own options menu is shown instead of
+                // the generic Show Plates menu. That path dereferences ActiveLayer.
+                if (!UI.Instance.IsFlightPlanFormShown && ActiveLayer != null && (ActiveLayer.IsTryingToShow || (isAirportViewMode && ImageLayer.Instance.CurrentAirport.IsValid && ImageLayer.Instance.CurrentAirport.MoreInfo.HasDiagram)))
                 {
                     if (airport.IsNull && isAirportViewMode)
 						airport = ImageLayer.Instance.CurrentAirport;
@@ -401,7 +401,7 @@ namespace lorriRo
                         return;
                 }
 
-				Charts.Controller.ActiveLayer.Controller.ShowChart(null, false);
+				Charts.Controller.ActiveLayer?.Controller.ShowChart(null, false);
 				CurrentState.App.AlwaysShowPlateOptions = false;
 				CurrentState.App.SetComponentVisibility();
             }
