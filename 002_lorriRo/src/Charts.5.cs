@@ -392,7 +392,7 @@ namespace lorriRo
 				// Removes only the first entry with the same code as the airport the search was
 				// centred on, so the menu lists only the other airports. The break also stops the
 				// foreach, which would fail after the list was modified.
-				if ( excludeAirport.IsValid )
+				if ( excludeAirport.IsValid && results != null )
 					{ 
 					foreach ( Airport.SearchResult sr1 in results )
 						{ 
