@@ -550,13 +550,10 @@ namespace lorriRo {
                             Log.CodingError(
                                 "Charts.Controller.OpacityMask - shared buffer was too small!: {0} > {1} bytes",
                                 count, s_OpacityMaskByteSize);
-                            if (count > (4 << 20)) {
-                                count = 4 << 20;
-                            }
 
                             // New size is 10% over the request plus 8 KB, rounded down to a 16 KB
                             // multiple, e.g. 1,000,000 bytes gives 1,100,000+8,192 >> 14 << 14 =
-                            // 1,114,112. The cap above keeps count at or below 4 MB.
+                            // 1,114,112.
                             s_OpacityMaskByteSize = (int)(count * 1.1) + (8 << 10) >> 14 << 14;
                             System.GC.WaitForFullGCComplete();
                         }
@@ -564,9 +561,9 @@ namespace lorriRo {
                         _opacityMask = (byte*)Platform.MemoryManager.VirtualAllocAndLockWrap(
                             s_OpacityMaskByteSize + ClearByteSize,
                             "Charts.OpMask");
-                        // The zero block is carved from the tail of the first allocation only;
-                        // later reallocations leave s_ClearBytes pointing at that first block.
-                        if ((nint)s_ClearBytes == IntPtr.Zero) {
+                        // The zero block is carved from the tail of the first allocation and is
+                        // moved to the tail of the new block on every reallocation.
+                        if ((nint)s_ClearBytes == IntPtr.Zero || rallocNeeded) {
                             s_ClearBytes = _opacityMask + s_OpacityMaskByteSize;
                             int* pInt = (int*)s_ClearBytes;
                             for (var i = 0; i < (ClearByteSize >> 2); ++i) {
