@@ -289,7 +289,7 @@ namespace lorriRo
 				double coordLat = pt1.Location.Latitude.Degrees + thisYLat;
 
 
-				return Coordinate.FromDegrees(0, 0, true);
+				return Coordinate.FromDegrees(coordLat, coordLon);
 			}
 
 
