@@ -261,14 +261,16 @@ namespace lorriRo
 
 						if(cache.AreDiagramsMissing)
 						{
-							CondoFile.SearchableIndex2.IndexFile indexFile = GetStreamedIndexFile(state, Constants.AptDiagramsDir, "A_", true, ref cache.AreDiagramsMissing);
+							bool isMissing = cache.AreDiagramsMissing;
+							CondoFile.SearchableIndex2.IndexFile indexFile = GetStreamedIndexFile(state, Constants.AptDiagramsDir, "A_", true, ref isMissing);
 							AreDiagramsMissing = indexFile == null;
 							HasDiagram = indexFile != null && indexFile.HasHeader(aptCode);
 						}
 
 						if(cache.ArePlatesMissing)
 						{
-							CondoFile.SearchableIndex2.IndexFile indexFile = GetStreamedIndexFile(state, Constants.PlatesDir, "", true, ref cache.ArePlatesMissing);
+							bool isMissing = cache.ArePlatesMissing;
+							CondoFile.SearchableIndex2.IndexFile indexFile = GetStreamedIndexFile(state, Constants.PlatesDir, "", true, ref isMissing);
 							ArePlatesMissing = indexFile == null;
 							HasPlates = indexFile != null && indexFile.HasHeader(aptCode);
 						}
