@@ -1196,9 +1196,12 @@ public class Checklist
             for (int i = 0; i < itemCount; i++)
             {
                 var item = group.DeserializeItem(reader, formatVersion, nestedLevel);
-                // Items that fail to parse are added anyway: a null from a nested group, or an
-                // empty Item for a bad checked flag.
-                group.Items.Add(item);
+                // An empty Item for a bad checked flag is added anyway; a null from a nested
+                // group is dropped.
+                if (item != null)
+                {
+                    group.Items.Add(item);
+                }
             }
 
             // Files older than 1023 carry no collapse line, so the group stays expanded.
