@@ -1342,6 +1342,7 @@ namespace lorriRo
 				if (region != null)
 				{
 					_lastRegion = region;
+					_lastRegionIndex = -99;
 					_lastRegion.ResetCacheHoursAhead();
 					MetaData = region.MetaData;
 				}
@@ -1398,8 +1399,9 @@ namespace lorriRo
 		
 			public Cloud GetData(IndexResult indices, int hoursAhead)
 			{
-				// This uses _lastRegionIndex, which only this method sets, while FindIndexResult
-				// returns _lastSuccessfulIndex. Both must refer to _regions.
+				// This uses _lastRegionIndex, which this method sets and _SetLastRegion clears,
+				// while FindIndexResult returns _lastSuccessfulIndex, which this method sets with
+				// _lastRegion. Both must refer to _regions.
 				if (indices.RegionIndex == _lastRegionIndex)
 				{
 					return _lastRegion.GetData(hoursAhead, indices.LtIndex, indices.LgIndex);
@@ -1412,6 +1414,7 @@ namespace lorriRo
 				Region lastRegion = _regions[indices.RegionIndex];
 				_lastRegion = lastRegion;
 				_lastRegionIndex = indices.RegionIndex;
+				_lastSuccessfulIndex = indices.RegionIndex;
 
 				return lastRegion.GetData(hoursAhead, indices.LtIndex, indices.LgIndex);
 			}
@@ -3091,7 +3094,7 @@ namespace lorriRo
 					current = metaData;
 				}
 				hoursAhead += 3;
-				while (listIndex < hoursAhead)
+				while (listIndex < hoursAhead && listIndex < MetaDataList.Length)
 				{
 					MetaDataList[listIndex++] = current;
 				}
@@ -3169,8 +3172,12 @@ namespace lorriRo
 					return Cloud.Null;
 				}
 
-				// No range check: indices from FindLatLonIndex can point outside the cache. The
-				// Coordinate overload checks bounds.
+				// Indices from FindLatLonIndex can point outside the grid, so they are checked
+				// first.
+				if (ltIndex < 0 || ltIndex > _maxLtIndex || lgIndex < 0 || lgIndex > _maxLgIndex)
+				{
+					return Cloud.Null;
+				}
 				int cachPos = ((ltIndex * _latMultiplier) + lgIndex) * BytesPerRecord;
 				return new Cloud(_cacheData, cachPos);
 			}
@@ -3190,6 +3197,10 @@ namespace lorriRo
 				}
 
 				FindLatLonIndex(ref loc, out _lastLtIndex, out _lastLgIndex);
+				if (_lastLgIndex < 0 || _lastLgIndex > _maxLgIndex || _lastLtIndex < 0 || _lastLtIndex > _maxLtIndex)
+				{
+					return Cloud.Null;
+				}
 				int cachPos = ((_lastLtIndex * _latMultiplier) + _lastLgIndex) * BytesPerRecord;
 				if (cachPos < 0 || cachPos >= _cacheDataLength)
 				{
