@@ -322,9 +322,9 @@ namespace lorriRo
 				MemoryStream memFile = new MemoryStream( buffer );
 				if( HasMasks ) {
 					if( (_CompressedMaskData == null) || _CompressedMaskData.Length < maskLength ) {
-						// The mask buffer is reallocated at a fixed 20000 bytes, so masks larger
-						// than that do not fit it.
-						_CompressedMaskData = new byte[20000];
+						// The mask buffer is reallocated at no less than 20000 bytes, and larger
+						// when the mask needs it.
+						_CompressedMaskData = new byte[Math.Max( 20000, maskLength )];
 					}
 					compressedMask = _CompressedMaskData;
 					_DatFileStream.Read( _CompressedMaskData, 0, maskLength );
@@ -574,28 +574,30 @@ namespace lorriRo
 				StringBuilder sql = new StringBuilder();
 				sql.Append( "select length, offset from FileInfos where filename=@filename" );
 
-				SqlCeCommand cmd = _fileInfoDb.CreateCommand();
-				cmd.CommandText = sql.ToString();
-				cmd.Parameters.AddWithValue( "@filename", filename );
-				SqlCeDataReader row = cmd.ExecuteReader();
-				if( row.Read() )
-				{
-					PackedFileInfo info = new PackedFileInfo();
-					info.Length = Convert.ToInt32( row["length"] );
-					info.Offset = Convert.ToInt32( row["offset"] );
+				using( SqlCeCommand cmd = _fileInfoDb.CreateCommand() ) {
+					cmd.CommandText = sql.ToString();
+					cmd.Parameters.AddWithValue( "@filename", filename );
+					using( SqlCeDataReader row = cmd.ExecuteReader() ) {
+						if( row.Read() )
+						{
+							PackedFileInfo info = new PackedFileInfo();
+							info.Length = Convert.ToInt32( row["length"] );
+							info.Offset = Convert.ToInt32( row["offset"] );
 
-					// Allocates one byte beyond the data, so the buffer is always longer than the
-					// file.
-					if( (fileBytes == null) || fileBytes.Length <= info.Length ) {
-						fileBytes = Utilities.AllocateBytes( "CondoFile.DBIndex.GetFile()", info.Length + 1 );
+							// Allocates one byte beyond the data, so the buffer is always longer than the
+							// file.
+							if( (fileBytes == null) || fileBytes.Length <= info.Length ) {
+								fileBytes = Utilities.AllocateBytes( "CondoFile.DBIndex.GetFile()", info.Length + 1 );
+							}
+							_DatFileStream.Seek( info.Offset, System.IO.SeekOrigin.Begin );
+							_DatFileStream.Read( fileBytes, 0, info.Length );
+							MemoryStream memFile = new MemoryStream( fileBytes );
+							return memFile;
+						}
+						else {
+							return null;
+						}
 					}
-					_DatFileStream.Seek( info.Offset, System.IO.SeekOrigin.Begin );
-					_DatFileStream.Read( fileBytes, 0, info.Length );
-					MemoryStream memFile = new MemoryStream( fileBytes );
-					return memFile;
-				}
-				else {
-					return null;
 				}
 			}
 
@@ -1183,9 +1185,7 @@ namespace lorriRo
 					byte[] bytes = new byte[256];
 					FileIndexItem fii = new FileIndexItem();
 					// Scans forward from the first prefix match until the full name matches or
-					// sorts past the text. CanRead stays true while the stream is open, so the
-					// loop ends only by one of those two returns, or by a read exception at end of
-					// stream.
+					// sorts past the text, or until the end of the index stream is reached.
 					do {
 						fii.Read( _IndexReader );
 
@@ -1200,7 +1200,7 @@ namespace lorriRo
 								return null;
 							}
 						}
-					} while( _IndexStream.CanRead );
+					} while( _IndexStream.Position < _IndexStream.Length );
 				}
 				return null;
 			}
@@ -2158,8 +2158,8 @@ namespace lorriRo
 
 					if( hdr.CRC.IsValid )
 					{
-						if( LocalVersions == null ) {
-							_GetLocalVersions();
+						if( (LocalVersions == null) && !_GetLocalVersions() ) {
+							return condo;
 						}
 						var versionEntry = LocalVersions.GetEntry( airportCode );
 						if( !versionEntry.IsNull && versionEntry.CRC == hdr.CRC ) {

@@ -212,7 +212,7 @@ namespace System.Drawing
 
 namespace System.Data.SqlServerCe
 {
-    public class SqlCeCommand
+    public class SqlCeCommand : IDisposable
     {
         public string CommandText;
 
@@ -261,7 +261,7 @@ namespace System.Data.SqlServerCe
         }
     }
 
-    public class SqlCeDataReader
+    public class SqlCeDataReader : IDisposable
     {
         public bool Read() { return false; }
         public string this[string fieldName] { get { return "fieldname"; } }
