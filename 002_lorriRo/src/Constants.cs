@@ -172,8 +172,8 @@ namespace lorriRo
 					return true;
 				}
 				// A null info means existence is unknown, so the error and the refresh only happen
-				// when the file is known to be missing and the data update claims to be complete.
-				if ((info != null) && IsDataUpdateComplete())
+				// when the file is known to be missing and the marker file claims the data update is complete.
+				if ((info != null) && Paths.FileExists(DataUpdateCompleteFile))
 				{
 					Log.Error("Hi-Rez Elevations Data not found!");
 					ForceStaticDataRefresh("Elevations");
