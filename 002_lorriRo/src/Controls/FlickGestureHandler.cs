@@ -128,10 +128,10 @@ namespace lorriRo.Controls
 
 			if (elapsed == 0)
 			{
-				// When two move events share a tick, the previous timestamp is used as the divisor
-				// so the division in _FindMouseVelocity never sees zero. The offset is also
-				// carried over so the distance still covers both events.
-				elapsed = _lastMouseMoveTicks;
+				// When two move events share a tick, the previous move's elapsed time (at least
+				// one tick) is used as the divisor so the division in _FindMouseVelocity never
+				// sees zero. The offset is also carried over so the distance still covers both events.
+				elapsed = Math.Max(1, _lastMouseMoveElapsedTicks);
 				offsetY += _lastMouseMoveOffsetY;
 			}
 
@@ -186,6 +186,7 @@ namespace lorriRo.Controls
 					_lastMouseMoveElapsedTicks = -1;
 
 					int ticks = Environment.TickCount;
+					_lastProcessVelocityTicks = ticks;
 
 					// While held, the scroll is watched for a position that stays the same. After
 					// 120 ms without change the velocity is cleared. Setting the tick to
@@ -216,9 +217,11 @@ namespace lorriRo.Controls
 					
 					_hasScrollVelocity = true;
 
-					int elapsed = Environment.TickCount - _lastProcessVelocityTicks;
+					int nowTicks = Environment.TickCount;
+					int elapsed = nowTicks - _lastProcessVelocityTicks;
 					if (elapsed == 0)
 						return;
+					_lastProcessVelocityTicks = nowTicks;
 
 					// Velocity is in pixels per second, so scaling by elapsed/1000 gives the step.
 					// For example, 600 px/s over 50 ms is a 30 px step.
@@ -228,7 +231,7 @@ namespace lorriRo.Controls
 					float xm = (float)Math.Pow(fraction, elapsed / 400.0);
 					_scrollVelocity *= xm;
 
-					int newScroll = _vScrollbar.TargetValue - newPosition;
+					int newScroll = ScrollY - newPosition;
 
 					if (!_isMouseDown)
 					{
