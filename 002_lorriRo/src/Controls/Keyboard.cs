@@ -406,7 +406,7 @@ namespace lorriRo.Controls
 					if (this.Keypressed != null)
 						this.Keypressed(this, c);
 				}
-				else if (! this.IsNumbersOnly || this.TrackTypedText || char.IsDigit(c) || c == '.')
+				else if (! this.IsNumbersOnly || char.IsDigit(c) || c == '.' || (c == ' ' && _focusedTextBox != null && _focusedTextBox.PressSpaceToNext))
 				{
 					if (c == ' ' && _focusedTextBox != null && _focusedTextBox.PressSpaceToNext)
 					{
@@ -650,12 +650,12 @@ namespace lorriRo.Controls
 				{
 					this._focusedTextBox.SetSelected (false);
 
-					if (value == null)
-						this.TypedText = "";
-
 				}
 				
 				this._focusedTextBox = value;
+
+				if (value == null)
+					this.TypedText = "";
 				
 				if (this._focusedTextBox != null)
 				{
