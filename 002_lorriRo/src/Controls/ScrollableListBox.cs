@@ -37,9 +37,8 @@ namespace lorriRo.Controls {
         public int IndexOf(T value) {
             for (int ii = 0; ii < this.Items.Count; ii++) {
                 var item = this.Items[ii];
-                // Tag is set to the ListItem itself in the constructor, so this test matches the
-                // value only when the value is that item object.
-                if (object.ReferenceEquals(item.Control.Tag, value)) {
+                // Values are matched by object reference, not by Equals.
+                if (object.ReferenceEquals(item.Value, value)) {
                     return ii;
                 }
             }
@@ -83,7 +82,7 @@ namespace lorriRo.Controls {
             }
             set {
                 foreach (var item in this.Items) {
-                    if (object.ReferenceEquals(item.Control.Tag, value)) {
+                    if (object.ReferenceEquals(item.Value, value)) {
                         this.SelectedItem = item;
                     }
                 }
