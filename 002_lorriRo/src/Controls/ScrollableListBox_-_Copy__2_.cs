@@ -264,8 +264,9 @@ namespace lorriRo.Controls
                 DisplayText = displayName,
                 Value = itemValue,
                 Style = null,
+                Height = RowHeight,
             };
-            Items.Insert(0, li);
+            Items.Insert(index, li);
             _isDirty = true;
             _selectedIndex = -1;
             return li;
