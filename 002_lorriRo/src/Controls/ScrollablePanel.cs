@@ -104,7 +104,7 @@ namespace lorriRo.Controls
                 return Frame.Height;
             }
             set {
-                SetFrame (Frame.Left, Top, Width, value);
+                SetFrame (Frame.Left, Top, Width + ScrollbarWidth - (ScrollbarWidth > 0 ? 1 : 0), value);
             }
         }
 
@@ -949,9 +949,11 @@ namespace lorriRo.Controls
         {
             if (isOpened) {
                 if (_scrollTimer == null) {
-                    // A 10 ms timer drives flick and target animation. It is created once and only
-                    // disabled on close.
+                    // A 10 ms timer drives flick and target animation. It is created once, disabled
+                    // on close and re-enabled on open.
                     _scrollTimer = OwnerForm.AddTimer (true, 10, this.timer_Tick);
+                } else {
+                    _scrollTimer.Enabled = true;
                 }
 
                 ActiveInstance = this;
