@@ -11,6 +11,8 @@ namespace lorriRo
     {
         Dictionary<Type, UIStyle_Set> ClassStyleSets { get; }
         Dictionary<string, UIStyle_Set> NamedStyleSets { get; }
+        Dictionary<Type, UIStyle_Set> ResolvedClassStyleSets { get; }
+        Dictionary<string, UIStyle_Set> ResolvedNamedStyleSets { get; }
         int ResolvedVersion { get; }
 
         /// <summary>Rebuilds the resolved sets when needed; true when it did.</summary>

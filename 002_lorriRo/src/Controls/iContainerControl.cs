@@ -432,8 +432,8 @@ namespace lorriRo.Controls
 
         /// <summary>
         /// Own entries win over the parent's entries with the same key, and null entries are
-        /// skipped. Only the parent's own ClassStyleSets are read, not its resolved sets, so
-        /// entries from grandparents are not merged in.
+        /// skipped. The parent's resolved sets are read, so entries from grandparents are merged
+        /// in as well.
         /// </summary>
         void _DoResolveClassStyleSets()
         {
@@ -449,7 +449,7 @@ namespace lorriRo.Controls
 
             if (StyleParent != null)
             {
-                foreach (var kvp in StyleParent.ClassStyleSets)
+                foreach (var kvp in StyleParent.ResolvedClassStyleSets)
                 {
                     if (kvp.Value != null && !_ResolvedClassStyleSets.ContainsKey(kvp.Key))
                     {
@@ -477,7 +477,7 @@ namespace lorriRo.Controls
 
             if (StyleParent != null)
             {
-                foreach (var kvp in StyleParent.NamedStyleSets)
+                foreach (var kvp in StyleParent.ResolvedNamedStyleSets)
                 {
                     if (kvp.Value != null && !_ResolvedNamedStyleSets.ContainsKey(kvp.Key))
                     {
