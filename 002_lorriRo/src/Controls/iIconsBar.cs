@@ -146,8 +146,8 @@ namespace lorriRo.Controls
       foreach(IconDef icon in icons)
       {
         Int32 yOfs = (isText ? 10 : 0);
-        Int32 lw = 0;
         String text = icon.Basename;
+        Int32 lw = isText ? LabelStyle.Font.MeasureText(text).Width : 0;
         Int32 right = x0 + 36;
         Int32 xText = 0;
         if(isTextBelow)
