@@ -85,9 +85,9 @@ namespace lorriRo.Controls
       {
         imgToUse = NormalImage;
       }
-      // The image is drawn into Frame, so the x/y offset is not applied to it. Only the outline
-      // uses destRect.
-      g.DrawImage(imgToUse, this.Frame, true);
+      // The image is drawn into destRect, so the x/y offset is applied to it as it is to the
+      // outline.
+      g.DrawImage(imgToUse, destRect, true);
 
       if(this.HasBorder && iImageButton.MouseDownOutline != null)
       {
