@@ -392,7 +392,7 @@ namespace lorriRo.Controls
                     firstTextWidth = textSize.Width;
 
                     iFont.Drawing.DrawText(firstText, Font, bitmap, txtColor, txtRect, IsTextCentered, TextLineSpacing);
-					if (doSecondColor && firstTextWidth > 0)
+					if (doSecondColor && secondText != null)
                     {
                         var t2Rect = txtRect;
                         if (doSecondLine)
