@@ -66,8 +66,8 @@ namespace lorriRo.Controls
 
             _fullBarWidth = rect.Width - 6;
             // This runs before Init, so the rect here is the constructor argument and not Frame.
-            // defaultIndex is passed as a raw pixel value, not scaled by the tick step.
-            SetRawValue(defaultIndex, false);
+            // defaultIndex is scaled by the tick step to a raw pixel value, with rounding.
+            SetRawValue(defaultIndex * _tickXStep_s8 + 128 >> 8, false);
             Init("", null, rect, backgroundBrush, null);
             BarBrush = barBrush;
             IsClickable = true;
