@@ -214,7 +214,7 @@ namespace lorriRo
 			int feet = (6087 * (lgDelta.BaseUnits >> 10)) >> 5;
 			latitudeDistance = Distance.FromFeet(feet);
 
-			Coordinate midpointLatitude = Coordinate.FromBaseUnits(lgDelta.BaseUnits >> 1, ltDelta.BaseUnits >> 1); // Deltas are unsigned by now
+			Coordinate midpointLatitude = Coordinate.FromBaseUnits((coord2.Latitude.BaseUnits - coord1.Latitude.BaseUnits) >> 1, ltDelta.BaseUnits >> 1); // Signed half of the latitude difference
 			double cosLat = MathUtil.TrigMath.CosOf((coord1 + midpointLatitude).Latitude);
 			double lgMeters = ltDelta.Radians * Coordinate.RadiusOfEarthInMeters * cosLat;
 
@@ -618,7 +618,7 @@ namespace lorriRo
 			{ get { return LgMinutes == 0 && LtMinutes == 0; } }
 
 			public int Hash
-			{ get { return (LtMinutes << 16) | LgMinutes; } }
+			{ get { return (LtMinutes << 16) | (ushort)LgMinutes; } }
 
 			public Coordinate GetCoord()
 			{ return Coordinate.FromBaseUnits(LtMinutes << 15, LgMinutes << 15); }
