@@ -319,10 +319,12 @@ namespace Microsoft.VisualBasic
         {
             try
             {
-                if (inputStr == "" || !Char.IsDigit(inputStr[0])) return 0;
-                while (!Char.IsDigit(inputStr[inputStr.Length - 1]))
+                inputStr = inputStr.TrimStart();
+                if (inputStr == "" || !(Char.IsDigit(inputStr[0]) || inputStr[0] == '-' || inputStr[0] == '+' || inputStr[0] == '.')) return 0;
+                while (inputStr.Length > 0 && !Char.IsDigit(inputStr[inputStr.Length - 1]))
                     inputStr = inputStr.Substring(0, inputStr.Length - 1); // strip off all trailing characters until a numeral is found
-                return(double.Parse(inputStr));
+                if (inputStr.Length == 0) return 0;
+                return(double.Parse(inputStr, System.Globalization.CultureInfo.InvariantCulture));
             }
             catch(Exception ex)
             {
