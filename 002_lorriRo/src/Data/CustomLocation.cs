@@ -532,6 +532,11 @@ namespace lorriRo.Data {
                                 TypeOption.Table.Remove(ExistingType.Name);
                                 TypeOption.Table.Add(TypeName, ExistingType);
                                 ExistingType.Name = TypeName;
+                                foreach (var group in Controller.Instance.AllGroups) {
+                                    if (group.Locations.Exists(l => l.IconType == ExistingType)) {
+                                        group.Save();
+                                    }
+                                }
                             }
                         }
 
@@ -1047,7 +1052,7 @@ namespace lorriRo.Data {
             /// holds maxPerQuad or fewer. Empty quadrants stay null.
             /// </summary>
             public void SplitIfNeeded(List<CustomLocation> locations, int maxPerQuad) {
-                if (locations.Count > maxPerQuad) {
+                if (locations.Count > maxPerQuad && !locations.TrueForAll(l => l.Location == locations[0].Location)) {
 
                     // The midpoint is computed in base units. For example, 10 and 20 give 10 +
                     // (10/2) = 15.
@@ -2129,6 +2134,9 @@ namespace lorriRo.Data {
                     var wasVisible = this.IsVisible;
                     CustomLocation.Controller.Instance.RemoveGroup(_name);
                     _name = value;
+                    foreach (var loc in Locations) {
+                        loc.GroupName = _name;
+                    }
                     this.Save();
                     CustomLocation.Controller.Instance.AddGroup(this);
                     if (wasVisible) {
