@@ -170,6 +170,7 @@ namespace lorriRo.Data
                 // We need to remove this just-created, unused instance from the file resource to which it was attached,
                 // or attaching a new instance to the same resource will throw an exception for already having a user.
                 newEmptyFile.File.RemoveUser(newEmptyFile);
+                newEmptyFile.Disable();
 
             }
 
@@ -214,7 +215,17 @@ namespace lorriRo.Data
             var fs = new FileStream(File.Filepath, FileMode.Open, FileAccess.Read);
             Reader = new BinaryReader(fs);
             var cursor = Reader;
-            var formatVersion = cursor.ReadInt32();
+            int formatVersion;
+            try
+            {
+                formatVersion = cursor.ReadInt32();
+            }
+            catch (Exception)
+            {
+                fs.Close();
+                Reader = null;
+                throw;
+            }
             // A mismatch is only rejected when both versions are positive. A zero or negative
             // value on either side accepts whatever version the file holds, and that version is
             // then adopted as FormatVersion.
@@ -449,6 +460,8 @@ namespace lorriRo.Data
                 if (tm < 1)
                     continue;
                 var item = DeserializeItem(hdr);
+                if (item == null)
+                    continue;
                 tm = (int) item.IsTextMatch(text, true);
                 if (tm >= 2)
                     retval.Add(item);
@@ -469,6 +482,8 @@ namespace lorriRo.Data
                 if (tm < 1)
                     continue;
                 var item = DeserializeItem(hdr);
+                if (item == null)
+                    continue;
                 tm = (int) item.IsTextMatch(text, true);
                 if (tm < 2)
                     continue;
@@ -497,6 +512,8 @@ namespace lorriRo.Data
                 if (tm < 1)
                     continue;
                 var item = DeserializeItem(hdr);
+                if (item == null)
+                    continue;
                 tm = (int) item.IsTextMatch(text, true);
                 if (tm < 2)
                     continue;
@@ -531,6 +548,8 @@ namespace lorriRo.Data
                     continue;
 
                 var item = DeserializeItem(hdr);
+                if (item == null)
+                    continue;
                 tm = (int) item.IsTextMatch(text, true);
                 if (tm < 2)
                     continue;
@@ -571,6 +590,8 @@ namespace lorriRo.Data
                 if (tm < 1)
                     continue;
                 var item = DeserializeItem(hdr);
+                if (item == null)
+                    continue;
                 tm = (int) item.IsTextMatch(text, true);
                 if (tm >= 2)
                     return item;
@@ -883,9 +904,11 @@ namespace lorriRo.Data
                     {
                         // If opening fails, the file is deleted and recreated as an empty
                         // database.
+                        Log.Error("DataFile failed to open, so recreating it empty: {0}, {1}", _basePath + "_" + i + ".DB", e);
                         System.IO.File.Delete(_basePath + "_" + i + ".DB");
                         bool createdEmpty;
                         _dataFiles[i] = _GetOrCreateDataFile(i, out createdEmpty);
+                        CreatedEmptyFile |= createdEmpty;
                     }
                 }
             }
