@@ -90,7 +90,7 @@ namespace lorriRo.Data
             _WriteStr(writer, this.Summary);
             writer.Write(this.DestinationType);
             _WriteStr(writer, this.MainImageFilename);
-            _WriteStr(writer, this.Summary);
+            _WriteStr(writer, this.Description);
             _WriteStr(writer, this.Website);
             _WriteStr(writer, this.Phone);
         }
@@ -205,8 +205,8 @@ namespace lorriRo.Data
                 Phone = reader.ReadString(),
             };
             // Every deserialized destination places itself into groups. AddMeToCorrectGroups first
-            // removes it from the groups for its current flags, so reading the same object again
-            // does not add it twice.
+            // removes any instance with the same ID from every group, so reading the same record
+            // again does not add it twice.
             dst.AddMeToCorrectGroups();
             return dst;
         }
@@ -2021,6 +2021,7 @@ namespace lorriRo.Data
                 {
                     var result = new ResultClass() { InitialUpdateVersion = Client.LocalDataVersion };
                     bool thereAreLocalChanges = false;
+                    bool startedSync = false;
                     try
                     {
                         lock (s_ServerSyncLock)
@@ -2036,6 +2037,7 @@ namespace lorriRo.Data
                             }
 
                             _isServerSyncing = true;
+                            startedSync = true;
                             thereAreLocalChanges = (_isUnsyncedLocalChange || isLocalChange);
                             // Pending local changes are taken here, so the flag starts clean for
                             // changes that arrive during this sync.
@@ -2049,17 +2051,20 @@ namespace lorriRo.Data
                         // Callbacks are first drained outside the lock, so they can start another
                         // sync without deadlocking. A second drain under the lock catches
                         // callbacks queued in between, before _isServerSyncing is cleared.
-                        while (_serverSyncCallbacks.Count > 0)
+                        while (startedSync && _serverSyncCallbacks.Count > 0)
                         {
                             _serverSyncCallbacks.Dequeue()(result);
                         }
                         lock (s_ServerSyncLock)
                         {
-                            while (_serverSyncCallbacks.Count > 0)
+                            while (startedSync && _serverSyncCallbacks.Count > 0)
                             {
                                 _serverSyncCallbacks.Dequeue()(result);
                             }
-                            _isServerSyncing = false;
+                            if (startedSync)
+                            {
+                                _isServerSyncing = false;
+                            }
                         }
                     }
                 }
@@ -2434,7 +2439,7 @@ namespace lorriRo.Data
 
                     if (dst != null)
                     {
-                        if (dst.DBUpdateVersion <= Client.LocalDataVersion)
+                        if (dst.DBUpdateVersion > 0 && dst.DBUpdateVersion <= Client.LocalDataVersion)
                         {
                             DeleteDestinationRecord_MarkLocalChange(path, false);
                         }
@@ -2796,6 +2801,10 @@ namespace lorriRo.Data
         public void AddMeToCorrectGroups()
         {
             RemoveMeFromAllGroups();
+            foreach (var oldGrp in Group.AllGroups)
+            {
+                oldGrp.Members.RemoveAll(d => d.DestinationID == this.DestinationID);
+            }
             foreach (var nameFlag in Group.SplitNameFlags(GroupNameFlags))
             {
                 var grp = Group.GetOrCreate(nameFlag, Group.NameFlagAsString(nameFlag));
@@ -2814,13 +2823,13 @@ namespace lorriRo.Data
             grp.Add(this);
         }
 		/// <summary>
-		/// Uses the current GroupNameFlags to find the groups to leave.
+		/// Uses MyGroups to find the groups to leave.
 		/// </summary>
 		public void RemoveMeFromAllGroups()
         {
-            foreach (var nameFlag in Group.SplitNameFlags(GroupNameFlags))
+            foreach (var myGrp in this.MyGroups)
             {
-                var grp = Group.Get(nameFlag);
+                var grp = myGrp;
                 if (grp != null)
 				{
                     grp.Remove(this);
