@@ -230,9 +230,9 @@ namespace lorriRo.Data
 
 			if(CurrentRouteLineCourse.IsValid && CurrentBearing.HasValue)
 			{
-				int diff = Math.Abs(CurrentBearing.Value.Degrees - CurrentRouteLineCourse.Degrees);
-				// A raw degree difference is used, so courses either side of north (for example
-				// 359 and 1) count as 358 degrees apart. Off course needs at least 5 degrees and
+				int diff = CurrentBearing.Value.CalcDegreeDiffAbs(CurrentRouteLineCourse);
+				// The shortest course difference is used, so courses either side of north (for
+				// example 359 and 1) count as 2 degrees apart. Off course needs at least 5 degrees and
 				// more than 1000 ft to the next waypoint.
 				IsOffCourse = diff >= 5 && DistanceToNextWaypoint.Feet > 1000;
 			}
