@@ -344,7 +344,8 @@ namespace lorriRo.Data
                                             return par;
                                         }
 
-                                        return par;
+                                        if (next == '}')
+                                            return par;
                                     }
                                 }
                                 isContinue = true;
