@@ -220,16 +220,16 @@ namespace lorriRo.Data
 			int maxLt = (area.MaxCoordinate.Latitude.BaseUnits >> BitShiftSubSectorIndex) - _minLtIndex;
 			int maxLg = (area.MaxCoordinate.Longitude.BaseUnits >> BitShiftSubSectorIndex) - _minLgIndex;
 
-			// Only one side is clamped per axis, because of the else; an item that overflows on
-			// both sides keeps its max index.
+			// Both sides are clamped per axis, so an item that overflows on both sides stays
+			// within the grid.
 			if (minLt < 0)
 				minLt = 0;
-			else if (maxLt > MaxIndex1)
+			if (maxLt > MaxIndex1)
 				maxLt = MaxIndex1;
 
 			if (minLg < 0)
 				minLg = 0;
-			else if (maxLg > MaxIndex1)
+			if (maxLg > MaxIndex1)
 				maxLg = MaxIndex1;
 
 			minSectorIndex = (minLt << 2) + minLg;
