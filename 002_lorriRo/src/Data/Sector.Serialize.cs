@@ -98,19 +98,12 @@ namespace lorriRo.Data
 		private Sector<T> EnsureSubSectorLoaded(int subContentIndex, HeaderRecord header, SectorTree<T> tree, bool getNestedContent)
 		{
 			var subSectorIndex = new SubSectorIndex((byte)header.SubSectorIndex);
-			// Checks the grid bit, but the lookup below uses a position derived from the loaded
-			// mask, not subContentIndex.
+			// Checks the grid bit; the lookup below uses subContentIndex, the same offset used
+			// for storage.
 			if ((subSectorIndex.SubSectorMask & _subSectorsLoadedMask) == 0)
 				return LoadSubSector(subContentIndex, header, tree, getNestedContent);
 
-			int loadedIndex = 0;
-			for (int bitIndex = 0; bitIndex < header.SubSectorIndex; bitIndex++)
-			{
-				int bit = 1 << bitIndex;
-				if ((_subSectorsLoadedMask & bit) != 0)
-					loadedIndex++;
-			}
-			return _subSectors[loadedIndex];
+			return _subSectors[subContentIndex];
 		}
 
 
