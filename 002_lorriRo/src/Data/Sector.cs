@@ -660,9 +660,9 @@ namespace lorriRo.Data
 						var subSector = subSectors[index];
 						if (subSector != null)
 						{
-							// The nested call creates its own dictionary, so duplicates are not
+							// The nested enumeration shares this dictionary, so duplicates are
 							// shared across sub-Sector boundaries here.
-							foreach (T content in subSector.EnumerateAllContent(_includeSmallItems, _includeLargeItems))
+							foreach (T content in new SectorEnumerable(subSector, _duplicatesFound, _includeSmallItems, _includeLargeItems))
 								yield return content;
 						}
 					}
