@@ -106,9 +106,8 @@ namespace lorriRo.Data {
                 }
             }
             catch(Exception e) {
-                // The Headers getter here calls PrepareForUse again while _headers is still null;
-                // that call returns early because the lock is held by this thread.
-                Log.Error("SectorTree.PrepareForUse() - exception.  Marking as Corrupted: {0}, Dep:{1}, Hdrs:{2}, {3}", this.Name, this.Settings.MaxTreeDepth, Headers.Length, e);
+                // The header field is read directly here, since it may still be null at this point.
+                Log.Error("SectorTree.PrepareForUse() - exception.  Marking as Corrupted: {0}, Dep:{1}, Hdrs:{2}, {3}", this.Name, this.Settings.MaxTreeDepth, this._headers?.Length ?? 0, e);
                 if (e is OverflowException) Log.EncounteredOverflowException = this.Name;
                 if (CurrentState.App.MessageControl != null) CurrentState.App.MessageControl.AddMessage(7d, "SectorTree Corrupted: " + this.Name);
                 this.SetCorrupt("Failed-PrepareForUse");
