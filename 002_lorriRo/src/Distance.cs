@@ -441,9 +441,9 @@ namespace lorriRo
    
       public static Distance operator *(Distance left, int scalar)
       {
-         // Below 20000000 quarter feet and a scalar of at most 100 the product stays under 2^31;
-         // large negative operands do not trigger the checked path.
-         if(left._QuarterFeet > 20000000 || scalar > 100)
+         // Below 20000000 quarter feet and a scalar of at most 100 in magnitude the product stays
+         // under 2^31; operands of larger magnitude take the checked path.
+         if(left._QuarterFeet > 20000000 || left._QuarterFeet < -20000000 || scalar > 100 || scalar < -100)
             return _GetCheckedResult((long)left._QuarterFeet * (long)scalar); // we might overflow/underflow
          return new Distance(left._QuarterFeet * scalar);  // the multiplicand is unchanged or decreased
       }
@@ -459,7 +459,8 @@ namespace lorriRo
    
       public static Distance operator -(Distance left, Distance right)
       {
-         if(left._QuarterFeet >= Distance.MaxFeet * 2 || right._QuarterFeet >= Distance.MaxFeet * 2)
+         if(left._QuarterFeet >= Distance.MaxFeet * 2 || right._QuarterFeet >= Distance.MaxFeet * 2 ||
+            left._QuarterFeet <= -Distance.MaxFeet * 2 || right._QuarterFeet <= -Distance.MaxFeet * 2)
             return _GetCheckedResult((long)left._QuarterFeet - (long)right._QuarterFeet); // we might overflow/underflow
          return new Distance(left._QuarterFeet - right._QuarterFeet);  // we cannot possibly overflow
       }
