@@ -104,9 +104,10 @@ namespace lorriRo
 					if (response.StatusCode == HttpStatusCode.OK)
 					{
 						Int32 length = (Int32) response.ContentLength;
+						bool lengthUnknown = length < 0;
 						
-						// An unknown length (-1) falls back to a 20000-byte buffer, and reading
-						// stops when the buffer is full, so a body longer than that is cut off.
+						// An unknown length (-1) starts with a 20000-byte buffer, which is
+						// enlarged whenever it becomes full.
 						if (length < 0)
 							length = 20000;		// assume content length is at least 20k
 
@@ -119,6 +120,11 @@ namespace lorriRo
 						while ((read = reader.Read(result, readTotal, length - readTotal)) > 0)
 						{
 							readTotal += read;
+							if (lengthUnknown && readTotal == length)
+							{
+								length *= 2;
+								Array.Resize(ref result, length);
+							}
 						}
 
 						// Trims the buffer to the bytes actually read, for example 1234 of 20000.
@@ -172,7 +178,8 @@ namespace lorriRo
 						failedReason = ex;
 						_downloader.StopRetry();
 						
-						s_WorkingThreads.Remove(this);
+						lock (s_WorkingThreads)
+							s_WorkingThreads.Remove(this);
 					}
 				}
 				finally
@@ -189,7 +196,8 @@ namespace lorriRo
 						}
 					}
 					
-					s_WorkingThreads.Remove(this);
+					lock (s_WorkingThreads)
+						s_WorkingThreads.Remove(this);
 				}
 			}
 		}
@@ -280,7 +288,8 @@ namespace lorriRo
 			try
 			{
 				HttpWorkingThread wrkrThread = new HttpWorkingThread(this, ServerUrl, "GET", requestString, paramUserDefined, timeout);
-				s_WorkingThreads.Add(wrkrThread);
+				lock (s_WorkingThreads)
+					s_WorkingThreads.Add(wrkrThread);
 				Thread t = ThreadHandler.CreateThread("DownloadRequest", wrkrThread.ExecuteRequest);
 				t.Start();
 				return t;
@@ -332,9 +341,15 @@ namespace lorriRo
 		/// </summary>
 		public static bool CancelLastDownload(bool ingoreResult)
 		{
-			int count = s_WorkingThreads.Count;
-			if (count > 0)
-				return s_WorkingThreads[count-1].Cancel(ingoreResult);
+			HttpWorkingThread last = null;
+			lock (s_WorkingThreads)
+			{
+				int count = s_WorkingThreads.Count;
+				if (count > 0)
+					last = s_WorkingThreads[count-1];
+			}
+			if (last != null)
+				return last.Cancel(ingoreResult);
 			return false;
 		}
 
@@ -369,6 +384,12 @@ namespace lorriRo
 						break;
 					case '%':
 						builder.Append("%25");
+						break;
+					case '&':
+						builder.Append("%26");
+						break;
+					case '=':
+						builder.Append("%3D");
 						break;
 					case '\'':
 						builder.Append("%27");
