@@ -346,6 +346,7 @@ public partial class ElevationMap : BaseElevationMap, IElevationMap, IFileResour
 
 		_lastLtIndex = ltIndex;
 		_lastLgIndex = lgIndex;
+		_lastAltitude = Altitude.Zero;
 
 		int ltSuperIndex = ltIndex >> _superRegionSampleIndexBitShift;
 		int lgSuperIndex = lgIndex >> _superRegionSampleIndexBitShift;
@@ -1139,7 +1140,7 @@ public partial class ElevationMap : BaseElevationMap, IElevationMap, IFileResour
 		maxAlt = max;
 		// Only max is checked for having moved. An area outside the coverage leaves it at
 		// MinimumAltitude and returns false.
-		if (min == Altitude.MinimumAltitude)
+		if (max == Altitude.MinimumAltitude)
 		{
 			return false;
 		}
@@ -1270,7 +1271,7 @@ public partial class ElevationMap : BaseElevationMap, IElevationMap, IFileResour
 	}
 
 	/// <summary>
-	/// Uses the fixed 8 x 16 super-region limits and does not update the one-entry caches used by
+	/// Uses the per-level super-region grid limits and does not update the one-entry caches used by
 	/// _GetElevation.
 	/// </summary>
 	private Int16 _GetElevationFromIndex(int ltIndex, int lgIndex)
@@ -1280,7 +1281,7 @@ public partial class ElevationMap : BaseElevationMap, IElevationMap, IFileResour
 
 		ElevationSuperRegion superRegion;
 
-		if (ltSuperIndex >= 8 || lgSuperIndex >= 16 || ltSuperIndex < 0 || lgSuperIndex < 0)
+		if (ltSuperIndex >= _superRegionGridLtDimension || lgSuperIndex >= _superRegionGridLgDimension || ltSuperIndex < 0 || lgSuperIndex < 0)
 		{
 			return 0;
 		}
