@@ -563,7 +563,7 @@ namespace lorriRo.Elevations
 
         for (var offset = 0; offset < numRead; ++offset)
         {
-          var elevation = (dataBytes[dataIndex] << 8) + (dataBytes[dataIndex + 1]);
+          var elevation = (short)((dataBytes[dataIndex] << 8) + (dataBytes[dataIndex + 1]));
           short elev;
           if (elevation > WaterKludgeThreshold || elevation < MinElevation)
             elev = 0;
