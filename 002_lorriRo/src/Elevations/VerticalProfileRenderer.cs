@@ -262,8 +262,8 @@ namespace lorriRo.Elevations
 
             this.InverseGraphWidthDistanceNM = 1 / this.GraphWidthDistance.InNauticalMiles;
             // Distance is taken in units of 1024 ft (>> 10) so the Scalar16 division stays within
-            // int; routes shorter than 1024 ft would divide by zero here.
-            _xPixelsPerKFt = new IntegerFloats.Scalar16 { _Units = (this.XMax << 16) / (GraphWidthDistance.Feet >> 10) };
+            // int; routes shorter than 1024 ft are treated as one unit long.
+            _xPixelsPerKFt = new IntegerFloats.Scalar16 { _Units = (this.XMax << 16) / Math.Max(1, GraphWidthDistance.Feet >> 10) };
 
             this._terrainElevations.Clear();
 
