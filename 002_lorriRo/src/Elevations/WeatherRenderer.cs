@@ -218,11 +218,10 @@ namespace lorriRo.Elevations
                         for (int p = 0; p < barbCount; p++)
                         {
                             var sample = this.Route.GetWindSample(dist);
-                            // An empty sample skips the step without advancing dist, so the
-                            // following steps reuse the same distance.
+                            dist += trend;
+                            // An empty sample skips the step; dist has already advanced.
                             if (sample == null)
                                 continue;
-                            dist += trend;
                             var x = s_RendererFindX(dist);
                             if (x > endPixels || x < beginPixels)
                                 continue;
@@ -681,11 +680,8 @@ namespace lorriRo.Elevations
                 {
                     var cloud = sample.Cloud;
 
-                    var visFr = _GetVisFR(cloud._vis);
-                    var cellFR = _GetCeilFR(cloud._cloudCeiling);
-                    // Every mode uses the combined visibility and ceiling rating here; frFn from
-                    // the config is not applied.
-                    var cellFr0 = (byte)(visFr) > (byte)(cellFR) ? visFr : cellFR;
+                    // Each mode uses the rating function frFn from its config.
+                    var cellFr0 = frFn(cloud);
 
                     if (cellFr0 == lastFR)
                         continue;
