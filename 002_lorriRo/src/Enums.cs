@@ -423,11 +423,11 @@ namespace lorriRo
 
             static public DistanceRings     None        = new DistanceRings( "None");
             /// <summary>
-            /// The field names are swapped relative to the registered names; lookups and JSON go by
-            /// the name strings, not by the field names.
+            /// Registration order fixes the indices: Dynamic is 1, Fixed is 2. Lookups and JSON go
+            /// by the name strings, not by the field names.
             /// </summary>
-            static public DistanceRings     FixedRings  = new DistanceRings( "Dynamic");
-            static public DistanceRings     DynamicRing = new DistanceRings( "Fixed");
+            static public DistanceRings     DynamicRing = new DistanceRings( "Dynamic");
+            static public DistanceRings     FixedRings  = new DistanceRings( "Fixed");
 
             public DistanceRings( string name)  {
                 Index = __Def.AddEnumValue( name);
