@@ -24,14 +24,16 @@ namespace ExternalAccessory {
 	public class EAAccessory {
 		/// <summary>
 		/// The order of checks matters. XGPS170 must start the name, while XGPS160 and the generic
-		/// XGPS match anywhere, so the first test that passes decides. The device name must be
-		/// non-null. ProtocolStrings always ends up with exactly one entry.
+		/// XGPS match anywhere, so the first test that passes decides. A device with no name
+		/// counts as Unknown. ProtocolStrings always ends up with exactly one entry.
 		/// </summary>
 		public EAAccessory (BluetoothDevice device) {
 			_device = device;
 			Name = device.Name;
 			var protocolStrings = new List<string>();
-			if (device.Name.StartsWith ("XGPS170")) {
+			if (device.Name == null) {
+				protocolStrings.Add ("Unknown");
+			} else if (device.Name.StartsWith ("XGPS170")) {
 				protocolStrings.Add ("com.dualav.xgps170");
 			} else if (device.Name.Contains("XGPS160")) {
 				protocolStrings.Add ("com.dualav.xgps160");
