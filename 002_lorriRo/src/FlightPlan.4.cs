@@ -402,9 +402,14 @@ namespace lorriRo
 
 			if (prevWP != null)
 			{
+				// If the loop did not advance from the route's first waypoint, there is no leg
+				// before it, so the location is that waypoint itself.
+				if (prevWP == startWP && startWP.PreviousWaypoint == null)
+					return startWP.Location;
+
 				// Restores dist to the offset within the leg that ends at prevWP, then moves
-				// prevWP to that leg's start. This assumes the loop advanced at least once; if
-				// startWP had no next waypoint, prevWP becomes its previous waypoint.
+				// prevWP to that leg's start. If the loop did not advance, this is the leg that
+				// ends at startWP, so a negative dist lands before startWP.
 				dist += prevWP.DistanceFromPreviousWaypoint;
 				prevWP = prevWP.PreviousWaypoint;
 
