@@ -430,9 +430,9 @@ namespace lorriRo {
 					for(int wpInd = 1; wpInd < Plan.Route.Count; ++wpInd) {
 						// This relies on the keys appearing in route order, with the first key at
 						// index 0.
-						KeyWaypoint keyAtIndex = waypoints[keyIdx];
+						KeyWaypoint keyAtIndex = keyIdx < waypoints.Length ? waypoints[keyIdx] : null;
 						Waypoint currWp = Plan.Route[wpInd];
-						if((object)keyAtIndex.Waypoint == (object)currWp) {
+						if(keyAtIndex != null && (object)keyAtIndex.Waypoint == (object)currWp) {
 							aoptsAtIndex = wpAltitudes[keyIdx];
 							keyIdx++;
 							}
@@ -636,8 +636,11 @@ namespace lorriRo {
 				// highest minimum. The index after a takeoff is skipped.
 				while(true) {
 					++idx;
-					if (idx >= waypoints.Length)
+					if (idx >= waypoints.Length) {
+						if (prevKeyIndex < waypoints.Length - 1)
+							result.Add(new LegEntry { KeyIndex = prevKeyIndex, Altitude = _FindBestSingleAltitudeForTakeoff(prevKeyIndex, waypoints.Length - 1, waypoints, wpAltitudes) });
 						return result;
+					}
 
 					if(waypoints[idx].Waypoint.IsTakeOffLocation) {
 						Altitude optimalAltitude = _FindBestSingleAltitudeForTakeoff(prevKeyIndex, idx, waypoints, wpAltitudes);
