@@ -178,7 +178,7 @@ namespace lorriRo {
 					if (desc != null && desc.StartsWith(FullSpecPrefix)) {
 						try {
 							string flightPlanStr = desc.Substring(FullSpecPrefix.Length);
-							using (StreamReader sr = new StreamReader((Stream) new MemoryStream(Encoding.ASCII.GetBytes(flightPlanStr)))) {
+							using (StreamReader sr = new StreamReader((Stream) new MemoryStream(Encoding.UTF8.GetBytes(flightPlanStr)), Encoding.UTF8)) {
 								FlightPlan fp = LoadFromStream(sr);
 								if (fp != null) {
 									WaypointList.CurrentFlightPlanRoute = fp.Route;
