@@ -177,9 +177,22 @@ namespace lorriRo
 				public static string CalcRouteCRC_ForRoute(string route, int crcLength = CRCLength)
 				{
 					// Keeps the last six hex digits of the route's string hash, and a null route
-					// hashes as 0. Under .NET string hashing is randomized per process, so the
-					// same route can give a different checksum after the app restarts.
-					return Utilities.EndN( (route?.GetHashCode() ?? 0).ToString("X"), crcLength, '0' );
+					// hashes as 0. The hash is computed here, so the same route gives the same
+					// checksum after the app restarts.
+					return Utilities.EndN( (route == null ? 0 : _StableStringHash( route )).ToString("X"), crcLength, '0' );
+				}
+				private static int _StableStringHash(string s)
+				{
+					unchecked
+					{
+						uint h = 2166136261;
+						foreach( char c in s )
+						{
+							h ^= c;
+							h *= 16777619;
+						}
+						return (int)h;
+					}
 				}
 				
 				public static string GetFilepathInRecents(FlightPlan fp, out string baseFilename, AircraftProfile acp = null)
