@@ -147,6 +147,8 @@ namespace lorriRo
 								iMessageBox.Buttons.OKCancel );
 							if( result == iDialogResult.OK )
 							{
+								stream?.Dispose();
+								stream = null;
 								DeleteFiledPlan( filepath );
 							}
 						}
