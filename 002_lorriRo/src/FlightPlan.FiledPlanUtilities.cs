@@ -535,9 +535,9 @@ namespace lorriRo
 					{
 						return null;
 					}
-					// The parse uses the current culture. Whitespace-only text returns null, and
+					// The parse uses the invariant culture. Whitespace-only text returns null, and
 					// null text throws.
-					return System.Double.Parse(text);
+					return System.Double.Parse(text, CultureInfo.InvariantCulture);
 				}
 
 				public static int? ParseInt(string text)
