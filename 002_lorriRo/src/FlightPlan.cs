@@ -196,7 +196,7 @@ namespace lorriRo
 			string oldName = this.Name;
 			this.Name = newName;
 			Save();
-			if (newName != oldName)
+			if (newName != oldName && FindByName(newName))
 				DeletePlanByName(oldName);
 		}
 		public void Save()
@@ -265,7 +265,7 @@ namespace lorriRo
 				if (!File.Exists(fpPath))
 					return true;
 
-				string savedFP = new StreamReader(fpPath).ReadToEnd();
+				string savedFP = File.ReadAllText(fpPath);
 				StringBuilder sb = new StringBuilder();
 				StringWriter writer = new StringWriter(sb);
 				// SaveToStream closes the writer, but the StringBuilder behind it stays readable.
