@@ -123,8 +123,8 @@ namespace lorriRo
           }
 
           // Checked again because the skipping above can run off the end of the route and leave
-          // wpNext null.
-          if (wp == plan.Route.LastWaypoint || wpNext == null)
+          // wpNext null, or stop at the first waypoint, which has no bearing.
+          if (wp == plan.Route.LastWaypoint || wpNext == null || wpNext.BearingFromPreviousWaypoint == null)
           {
               return true;
           }
@@ -132,7 +132,7 @@ namespace lorriRo
           // At a high level, we're trying to get the bearing adjusted for ground magentic variation
           //
           Angle variation = Utilities.Geo.Variation(wpNext.Location);
-          // BearingFromPreviousWaypoint is assumed to have a value here; a null bearing throws.
+          // BearingFromPreviousWaypoint has a value here, as checked above.
           Angle bearing = wpNext.BearingFromPreviousWaypoint.Value;
           // Subtracting variation converts a true course to a magnetic course. Example: true 185°
           // with 10° east variation gives magnetic 175°, which counts as north-easterly.
@@ -160,12 +160,11 @@ namespace lorriRo
           FlightPlan plan = wp.Route.Plan;
 
           bool isApproach;
-          // DetermineIfWaypointIsNE returns isNE itself, so a south-westerly course returns
-          // minAltFt unchanged and only north-easterly courses are rounded to a flight-rule
-          // altitude.
+          // DetermineIfWaypointIsNE returns isNE itself, so a south-westerly course is rounded
+          // to the south-westerly flight-rule altitude ladder.
           if (!DetermineIfWaypointIsNE(wp, out isApproach, out isNE))
           {
-              return minAltFt;
+              return GetLowestFRAltitudeFt(minAltFt, wp, isApproach, false);
           }
           return GetLowestFRAltitudeFt(minAltFt, wp, isApproach, isNE);
       }
