@@ -25,6 +25,8 @@ namespace lorriRo {
             // Small screens start one level higher, so AdjustUserSelectedSize cannot go below
             // Small.
             SmallestFontSize = Constants.IsSmallScreen ? FontSizeRating.Small : FontSizeRating.Smallest;
+            InitializeBaseSizeArrays();
+            UpdateNormalPointSize();
         }
 
         private static float _GetScalingFactor(FontSizeRating sizeRating) => sizeRating switch {
