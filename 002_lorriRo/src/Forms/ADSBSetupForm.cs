@@ -17,6 +17,7 @@ namespace lorriRo.Forms
 		private iTextBox _txtTransponder;
 
 		private bool _isBinding = false;
+		private bool _unsupportedShown = false;
 
 		public ADSBSetupForm(IForm owner)
 			: base(owner, true)
@@ -213,8 +214,8 @@ namespace lorriRo.Forms
 				if (ac != null && ac._adsbDevice != null)
 				{
 					// Only this transceiver brand can be configured here; any other device, or
-					// none at all, brings up the error box on each bind, and the timer rebinds
-					// every two seconds.
+					// none at all, brings up the error box once, until a supported device is
+					// seen again.
 					if (ac._adsbDevice.ConnectedAdsbType == Brand.SkyGuardTWX_VisionPro_Transceiver)
 					{
 						isTwx = true;
@@ -223,6 +224,7 @@ namespace lorriRo.Forms
 
 				if (isTwx)
 				{
+					_unsupportedShown = false;
 					if (SkyGuardTWXController.CurrentTransceiverState.TransmitterEnabled)
 					{
 						this._txtTransmitter.Text = "Transmitter is ON";
@@ -237,8 +239,9 @@ namespace lorriRo.Forms
 					this._txtNNumber.Text = "N-Number: " + SkyGuardTWXController.CurrentTransceiverState.NNumber;
 					this._txtTransponder.Text = "Transponder ICAO Code: " + SkyGuardTWXController.CurrentTransceiverState.TransponderCode;
 				}
-				else
+				else if (!_unsupportedShown)
 				{
+					_unsupportedShown = true;
 					iMessageBox.ShowModal(this, "Unable to configure this ADSB device", "Error", iMessageBox.Buttons.OK);
 				}
 			}
