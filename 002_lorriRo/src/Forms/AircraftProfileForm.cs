@@ -1423,6 +1423,16 @@ namespace lorriRo.Forms
                 {   // user choosing to save them!
                     AircraftProfile.SaveProfiles();
                 }
+                else if (_originalProfileData != null)
+                {   // user choosing to lose them: restore the snapshot (a never-saved profile has none)
+                    var previousName = Profile.Name;
+                    var loadedProfile = AircraftProfile.Deserialize(_originalProfileName, 1024, new StringReader(_originalProfileData));
+                    AircraftProfile.Current = loadedProfile;
+                    if (loadedProfile.Name != previousName)
+                    {
+                        loadedProfile.ProcessProfileNameChange(previousName);
+                    }
+                }
             }
         }
 
@@ -1530,6 +1540,7 @@ namespace lorriRo.Forms
             {   // must begin with a letter!
                 iMessageBox.ShowModal(null, "The Tail number must start with a letter ('A' thru 'Z').", "Invalid Tail Number - Rejected", iMessageBox.Buttons.OK);
                 ctrl.Text = "";
+                Profile.AircraftID = "";
             }
         }
 
