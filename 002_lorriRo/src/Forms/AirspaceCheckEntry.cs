@@ -95,6 +95,11 @@ namespace lorriRo.Forms
 
         bool IEquivalence.IsEquivalentTo(IEquivalence otherItem)
         {
+            AirspaceCheckEntry otherEntry = otherItem as AirspaceCheckEntry;
+            if (otherEntry != null)
+            {
+                return ReferenceEquals(otherEntry, this) || otherEntry.Key == this.Key;
+            }
             return (otherItem == null) ? false : otherItem.IsEquivalentTo(this);
         }
     }
