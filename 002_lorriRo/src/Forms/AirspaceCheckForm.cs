@@ -106,6 +106,7 @@ namespace lorriRo.Forms
             if (result)
                 ActiveInstance = this;
 
+            CurrentIndex = 0;
             ShowAirspace();
             return result;
         }
@@ -305,7 +306,9 @@ namespace lorriRo.Forms
                 return;
             }
 
-            var checkPoint = _checkPoints[CurrentIndex];
+            var checkPoint = CurrentCheckpoint;
+            if (checkPoint == null)
+                return;
 
             var sb = new StringBuilder(1000);
             if (checkPoint.Airspace != null && checkPoint.Airspace.MetaDatas.Count > 0)
@@ -343,7 +346,7 @@ namespace lorriRo.Forms
             }
 
             // This fires after the modal returns, and also on the "No information available" path.
-            MoreInfoClicked?.Invoke(_checkPoints[CurrentIndex]);
+            MoreInfoClicked?.Invoke(checkPoint);
         }
     }
 }
