@@ -539,8 +539,8 @@ namespace lorriRo.Forms
 				int numRows = Utilities.DivCeiling(FlightPlan.BriefingOptions.eEnrouteNav.Count, minCols);
 				int numRows2 = Utilities.DivCeiling(FlightPlan.BriefingOptions.eFDCNotams.Count, minCols);
 				// Optional products use double-width checkboxes, so only half as many columns fit;
-				// with minCols = 1 this is 0 and the division below has no columns to share.
-				int numCol2 = (minCols)/2;
+				// with minCols = 1 a single column is still kept.
+				int numCol2 = Math.Max(1, (minCols)/2);
 				int numRows3 = Utilities.DivCeiling(FlightPlan.BriefingOptions.eOptionalProducts.Count, numCol2);
 
 				y = MainScrollPanel.AddControl(new iLabel("Include En Route NAV NOTAMs:", new Rectangle(x, y, w, HeaderLabelHeight), style:LabelStyle)).Bottom;
