@@ -336,7 +336,7 @@ namespace lorriRo.Forms
             _previewCurrentProcedure = true;
             _SyncTempFlightPlan("Init");
 
-            _previousLoadedProc = TempFlightPlan.GetLoadedAirportProcedure(airport, chartType);
+            _previousLoadedProc = CurrentState.FlightPlan.GetLoadedAirportProcedure(airport, chartType);
 
             if (chart != null)
             {
@@ -1238,7 +1238,7 @@ namespace lorriRo.Forms
                 var toloadWP = CurrentState.FlightPlan.FindWaypointToLoadProcedure(CurrentChart);
                 // The target waypoint must be a landing for an approach to attach, so it is
                 // toggled to one first.
-                if (toloadWP != null && !toloadWP.IsAirportLanding)
+                if (toloadWP != null && CurrentChart.ChartType == Charts.Type.Approach && !toloadWP.IsAirportLanding)
                     FlightPlan.Select_ToggleLanding(Coordinate.Null, Platform.Instance.MousePosition, toloadWP);
 
                 // Unload the previous procedure for this type if one has been attached.
