@@ -271,7 +271,7 @@ namespace lorriRo.Forms {
             }
 
             var itemList = chartData.List;
-            _PopulatePanel(itemList);
+            _PopulatePanel(itemList ?? new List<ListItem>(0));
             MainScrollPanel.Draw("PopulateData");
         }
 
@@ -465,9 +465,9 @@ namespace lorriRo.Forms {
                     }
 
                     // An item missing in both preview and main locations falls back to the legacy
-                    // .lic lookup. The resulting item, or null for a null state code, is added
-                    // anyway.
-                    if (li.IsFound) {
+                    // .lic lookup. The resulting item, or the original item for a null state code,
+                    // is added anyway.
+                    if (li.IsFound || li.IsExpired) {
                         list.Add(li);
                     } else {
                         var oldLi = _AddOldLicensedItem(code);
@@ -478,7 +478,7 @@ namespace lorriRo.Forms {
                             oldLi.ExpDate = DateTime.MinValue;
                         }
 
-                        list.Add(oldLi);
+                        list.Add(oldLi ?? li);
                     }
                 }
 
@@ -777,7 +777,7 @@ namespace lorriRo.Forms {
                     // item never shows days left.
                     if (item.IsPublishDateOnly) {
                         exp = "Pub: " + item.ExpDate.ToString("M/d/yyyy", CurrentState.DateTimeFormatter);
-                    } else if (item.ExpDate > DateTime.MinValue) {
+                    } else if (item.ExpDate > DateTime.MinValue || item.IsExpired) {
                         var expired = item.IsExpired;
                         if (expired) {
                             exp = "EXPIRED";
