@@ -1315,8 +1315,8 @@ namespace lorriRo.Forms
 
 			void AddItemToSelection(Coordinate coord, Point mp2, Checklist.IItem item)
 			{
-				// Picking an already-selected item adds it again, so it will be moved twice.
-				items.Add(item);
+				// Picking an already-selected item deselects it.
+				if (!items.Remove(item)) items.Add(item);
 				this._ShowImportExportMenuItems(src, targ, mp, isImport, items);
 			}
 
@@ -1732,6 +1732,7 @@ namespace lorriRo.Forms
 
 		private void _ReorderOneGroup(Checklist.Group group)
 		{
+			_orderedItems.Clear();
 			_ReorderOneGroup_Step(group);
 		}
 
