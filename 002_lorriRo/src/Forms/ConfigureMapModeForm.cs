@@ -1029,9 +1029,12 @@ namespace lorriRo.Forms
         private void _checkWinds_CheckedChanged(iCheckBox cb)
         {
             Winds.Layer.Enabled = cb.Checked;
-            Winds.Database.Instance.SetQueryMinutesAheadToDefault("ToggleWindsLayer");
-            _SetDefaultWindsAltitude();
-            _HideCloudsForm();
+            if (!_isShowingInProgress)
+            {
+                Winds.Database.Instance.SetQueryMinutesAheadToDefault("ToggleWindsLayer");
+                _SetDefaultWindsAltitude();
+                _HideCloudsForm();
+            }
             Weather.AllowWindsToShow = cb.Checked;
             if (cb.Checked == false)
             {
