@@ -1314,7 +1314,7 @@ namespace lorriRo.Forms
                     // While a plate layer is showing, its airport overrides the closest airport,
                     // so the airport tab matches the plate the user is looking at. The distance
                     // computed for the closer airport is kept.
-                    if (glayer != null && glayer.IsShowing && glayer.CurrentChart.Airport.AirportCode != closestChartAirport.AirportCode)
+                    if (glayer != null && glayer.IsShowing && glayer.CurrentChart != null && glayer.CurrentChart.Airport.AirportCode != closestChartAirport.AirportCode)
                         closestChartAirport = glayer.CurrentChart.Airport;
 
                     // The 1,500 ft subtracted here means a tap that lands on the airport symbol,
@@ -3679,12 +3679,12 @@ namespace lorriRo.Forms
             {
                 bool isNavaid = label.Tag is NavDB.NavaidInfo;
                 // The clicked label's tag decides whether to jump to the navaid or the fix.
-                Coordinate coord = isNavaid ? ClosestNavaid.Location : ClosestFix.Location;
+                Coordinate coord = isNavaid ? ClosestNavaid.Location : ((NavDB.FixInfo)label.Tag).Location;
                 AviationMap.Instance.CenterLocation = coord;
                 Form.Coordinate = coord;
 
                 if (!isNavaid)
-                    NavDB.NavaidLayer.HighlightedFix = ClosestFix;
+                    NavDB.NavaidLayer.HighlightedFix = (NavDB.FixInfo)label.Tag;
 
                 _RePopulateContent();
             }
