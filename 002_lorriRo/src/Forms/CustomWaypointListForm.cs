@@ -432,7 +432,7 @@ internal class CustomWaypointListForm : iForm {
 
 	private void _SelectGroup(Coordinate coord, Point mouseLoc, object tag) {
 		_opMethod = _SetGroup;
-		PopupMenu popupMenu = PopupMenu.CreateStringListSelectionMenu(this, "Select Target Group", Controller.Instance.GetGroupDisplayNames(), SelectedWaypoint.GetGroup().GetDisplayName(), Platform.Instance.MousePosition, _OnSelectTargetName, useFormWidthToFit: true);
+		PopupMenu popupMenu = PopupMenu.CreateStringListSelectionMenu(this, "Select Target Group", Controller.Instance.GetGroupDisplayNames(), (SelectedWaypoint?.GetGroup() ?? Group).GetDisplayName(), Platform.Instance.MousePosition, _OnSelectTargetName, useFormWidthToFit: true);
 		popupMenu.AddItem("Create New Group", null, _AddNewGroup);
 		popupMenu.HighlightLastItem();
 		popupMenu.Show();
