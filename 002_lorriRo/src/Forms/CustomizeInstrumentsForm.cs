@@ -68,9 +68,9 @@ namespace lorriRo.Forms
             const int bottomPad = 72;
             int minPadForTouch = Constants.Width < 700 ? 10 : bottomPad;
 
-            // The vertical position uses Owner.Height, so it still needs Owner even when
-            // msgBoxSize falls back to the screen size.
-            var loc = new Point((msgBoxSize.Width - size.Width) / 2, Owner.Height - size.Height - minPadForTouch);
+            // The vertical position uses msgBoxSize.Height, which falls back to the screen size
+            // when there is no Owner.
+            var loc = new Point((msgBoxSize.Width - size.Width) / 2, msgBoxSize.Height - size.Height - minPadForTouch);
 
             ConfigureMoveableDialog(loc.X, loc.Y, _buttonWidth, _buttonHeight, "Instrument Setup");
 
