@@ -1974,7 +1974,7 @@ namespace lorriRo.Forms
 			if (code != _lastSwipeStateCode)
 			{
 				_lastSwipeStateCode = code;
-				StateDef def = _stateManifest.StateDefs[code.Index];
+				StateDef def = code.IsValid ? _stateManifest.StateDefs[code.Index] : null;
 				_SelectStatesByPosition(mouseX, mouseY, !_wasMouseDownStateAlreadySelected, false);
 			}
 		}
@@ -2263,6 +2263,7 @@ namespace lorriRo.Forms
 
 		private void __UpdateDataThread()
 		{
+			bool updateFailed = false;
 			try
 			{
 				s_isUpdateComplete		 = false;
@@ -2312,6 +2313,7 @@ namespace lorriRo.Forms
 			catch (Exception ex)
 			{
 				Log.Error("_UpdateDataThread() - failed with exception: {0}", ex);
+				updateFailed = true;
 				Platform.Instance.ExecuteOnNextTick(() =>
 				{
 					if (iMessageBox.ShowModal(this, "Your data update failed with an exception.  Would you like to report this failure to the Contoso Avionics technical staff?", "Data Update Failed", iMessageBox.Buttons.YesNo) == iDialogResult.Yes)
@@ -2326,7 +2328,7 @@ namespace lorriRo.Forms
 				_updateManager.OnDoneUpdating();
 			}
 
-			if (!_updater.WasCancelRequested)
+			if (!_updater.WasCancelRequested && !updateFailed)
 			{
 				s_isUpdateComplete = true;
 			}
@@ -2343,20 +2345,23 @@ namespace lorriRo.Forms
 			_updater.TicksUpdateStarted = 0;
 			Updater.RaiseMapDataUpdated();
 
-			// Runs on the download thread after the update, restoring the selection controls.
-			_pnlProgress.Visible = false;
-			if (_pnlProgress2 != null)
+			// Runs on the UI thread after the update, restoring the selection controls.
+			Platform.Instance.ExecuteOnNextTick(() =>
 			{
-				_pnlProgress2.Visible = false;
-			}
+				_pnlProgress.Visible = false;
+				if (_pnlProgress2 != null)
+				{
+					_pnlProgress2.Visible = false;
+				}
 
-			_pnlButtons.Visible		 = true;
-			ButtonCancel.Visible	 = true;
-			_btnUpdateNow.Visible	 = true;
-			_btnAdvanced.Visible	 = true;
-			_ToggleUIEnable(true);
-			RefreshMap();
-			DrawnPanel.Draw("UpdateStarted");
+				_pnlButtons.Visible		 = true;
+				ButtonCancel.Visible	 = true;
+				_btnUpdateNow.Visible	 = true;
+				_btnAdvanced.Visible	 = true;
+				_ToggleUIEnable(true);
+				RefreshMap();
+				DrawnPanel.Draw("UpdateStarted");
+			});
 		}
 
 		private void _RecordUpdateNow()
