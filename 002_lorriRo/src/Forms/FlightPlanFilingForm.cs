@@ -110,7 +110,7 @@ namespace lorriRo.Forms
                 // Seeds the plan with now plus one hour, rounded to 15 minutes, as the default
                 // shown in the time picker; for example 14:07 becomes about 15:00 or 15:15,
                 // depending on the rounding.
-                fp.SetDepartureTimeUTC("FixPastDate", Utilities.RoundDateTimeTo15Min("FixPastDate", Time.UtcNow.AddHours(1)));
+                ffp.SetDepartureTimeUTC("FixPastDate", Utilities.RoundDateTimeTo15Min("FixPastDate", Time.UtcNow.AddHours(1)));
                 if (!FlightPlan.Filing.UserSelectDepartureTimeLocal(parentForm, ffp, null, true))
                     return false;
             }
@@ -128,7 +128,7 @@ namespace lorriRo.Forms
             // When the plan and filed plan differ, close matches only take the plan's departure
             // time and the profile's cruise speed, while larger differences copy the whole plan
             // over.
-            if (compat != FlightPlan.FFPCompatibility.Same)
+            if (fp != null && compat != FlightPlan.FFPCompatibility.Same)
             {
                 // The comparison relies on the compatibility levels being ordered from most
                 // similar to least, with everything up to a large time difference counted as
@@ -1498,7 +1498,7 @@ namespace lorriRo.Forms
 
         private void _HandleEditRoute(iControl ctrl, bool isComplete)
         {
-            FFP.Route = ctrl.Text.Trim();
+            FFP.Route = ctrl.Text.Trim().Replace(", ", " ").Replace(',', ' ');
         }
 
         private void _HandleEditAirportCode_Departure(iControl ctrl, bool isComplete)
@@ -1567,7 +1567,7 @@ namespace lorriRo.Forms
         {
             int speed = 0;
             Utilities.TryParse(ctrl.Text.Trim(), ref speed);
-            FFP.AirspeedKnots = speed;
+            FFP.AirspeedKnots = (int)Math.Round(speed / AircraftProfile.GetCruiseSpeedConversionFactor());
         }
 
         /// <summary>
