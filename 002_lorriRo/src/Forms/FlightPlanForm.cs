@@ -4571,9 +4571,9 @@ namespace lorriRo.Forms
 			}
 			void _ExpandProcedure(Waypoint wp)
 			{
-				// The path to expand comes from the first point. A box with no points would fail
-				// here.
-				CurrentState.FlightPlan.ExpandedPath = _waypoints[0].PathOwner;
+				// The path to expand comes from the first point. A box with no points uses its own
+				// path.
+				CurrentState.FlightPlan.ExpandedPath = (_waypoints.Length > 0) ? _waypoints[0].PathOwner : LoadedPath;
 				// Tells _OnPlanChanged which row to keep in place while scrolling after the
 				// expansion.
 				FlightPlanForm.ActiveInstance._ExpandedProcedureControl = this;
