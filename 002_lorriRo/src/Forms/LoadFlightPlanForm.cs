@@ -469,24 +469,25 @@ namespace lorriRo.Forms
 
 				if (IsAlternate)
 				{
+					string planName = _IsImport() ? fp.Name : SelectedFlightPlanName;
 					// Any earlier entry for this name is removed first, so the name ends up listed
 					// once, at the front.
 					for (int i = CurrentState.AlternateFlightPlans.Count - 1; i >= 0; --i)
 					{
-						if (CurrentState.AlternateFlightPlans[i] == SelectedFlightPlanName)
+						if (CurrentState.AlternateFlightPlans[i] == planName)
 							CurrentState.AlternateFlightPlans.RemoveAt(i);
 					}
 
 					// A name equal to the primary plan is rejected after the old entry was
 					// removed, so the list loses that entry in this case.
-					if (SelectedFlightPlanName == CurrentState.FlightPlan.Name)
+					if (planName == CurrentState.FlightPlan.Name)
 					{
 						iMessageBox.ShowModal(this, "An alternate flight plan may not have the same name as the current primary flight plan.", "Alternate Plan Matches Primary - Rejected", iMessageBox.Buttons.OK);
 						return;
 					}
 
 
-					CurrentState.AlternateFlightPlans.Insert(0, SelectedFlightPlanName);
+					CurrentState.AlternateFlightPlans.Insert(0, planName);
 					CurrentState.PersistentState2.Save();
 					CurrentState.RaiseAlternateFlightPlansChanged();
 					this.Close();
