@@ -257,8 +257,11 @@ namespace lorriRo.Forms
         /// </summary>
         private void _OKClicked(iControl btn, Point mousePos)
         {
-            _sentenceTypes = GetCheckedSentenceTypes();
-            _portSettings.CustomSentenceTypes = _sentenceTypes;
+            if (_rdoSentenceCustom.IsSelected)
+            {
+                _sentenceTypes = GetCheckedSentenceTypes();
+                _portSettings.CustomSentenceTypes = _sentenceTypes;
+            }
 
             _portSettings.BaudRate = _baudRate;
             _portSettings.Mode = _mode;
