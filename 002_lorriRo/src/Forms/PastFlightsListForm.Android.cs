@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -539,10 +540,10 @@ namespace lorriRo.Forms
 
                         // Coordinates are written with 8 decimal places, elevation in meters and
                         // speed in meters per second.
-                        sw.WriteLine("      <trkpt lat=\"" + tp.Location.Latitude.Degrees.ToString("0.00000000") + "\" lon=\"" + tp.Location.Longitude.Degrees.ToString("0.00000000") + "\">");
-                        sw.WriteLine("        <ele>" + tp.Altitude.InMeters.ToString("#0.0") + "</ele>");
+                        sw.WriteLine("      <trkpt lat=\"" + tp.Location.Latitude.Degrees.ToString("0.00000000", CultureInfo.InvariantCulture) + "\" lon=\"" + tp.Location.Longitude.Degrees.ToString("0.00000000", CultureInfo.InvariantCulture) + "\">");
+                        sw.WriteLine("        <ele>" + tp.Altitude.InMeters.ToString("#0.0", CultureInfo.InvariantCulture) + "</ele>");
                         sw.WriteLine("        <time>" + szDate + szTime + "</time>");
-                        sw.WriteLine("        <speed>" + tp.Speed.InMetersPerSecond.ToString("#0.0") + "</speed>");
+                        sw.WriteLine("        <speed>" + tp.Speed.InMetersPerSecond.ToString("#0.0", CultureInfo.InvariantCulture) + "</speed>");
                         sw.WriteLine("      </trkpt>");
                     }
 
