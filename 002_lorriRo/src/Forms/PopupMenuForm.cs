@@ -681,7 +681,7 @@ namespace lorriRo.Forms
                 totalColsWidth -= columnsForTotalItems;
             }
 
-            int maxItemsForScreen = itemsCountIncludingExtraStuff;
+            int maxItemsForScreen = Math.Min(itemsCountIncludingExtraStuff, MAX_ITEMS_PER_COL);
             // Shortens the panel until it fits the screen height. Items beyond that still get laid
             // out, but fall outside the panel.
             while ((maxItemsForScreen * itemHeight) + MenuItemY0 > Constants.Height)
