@@ -346,6 +346,7 @@ namespace lorriRo.Forms
             // Clearing the query point makes the search center on the aircraft, which emergency
             // glide needs.
             QueryCoordinate = Coordinate.Null;
+            _lastSearchScopeFlags = -1;
             TxtSearchType.BackgroundBrush = CurrentState.IsNightMode ? iBrushes.Red_Dark : iBrushes.Red_Paler;
             _UpdateSearchResults();
 
