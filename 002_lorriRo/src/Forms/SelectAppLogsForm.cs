@@ -149,10 +149,9 @@ namespace lorriRo.Forms
 
 
                 files.Sort();
-                // Files are sorted by full path, then walked from the second-to-last entry down,
-                // so the last path in sort order never appears and the rest show in descending
-                // order.
-                for( Int32 i = ( files.Count - 2 ); i >= 0; i-- )
+                // Files are sorted by full path, then walked from the last entry down, so they
+                // show in descending order.
+                for( Int32 i = ( files.Count - 1 ); i >= 0; i-- )
                 {
                     String s = files[i];
                     Boolean isDefault = ( s == _defaultFile );
