@@ -265,9 +265,9 @@ namespace lorriRo.Forms
                 DeviceSynch.SyncUpdateEvent += this.DeviceSynch_SyncUpdateEvent;
                 if (this._isDownloading)
                 {
-                    // Saving stays off until the finally block below turns it back on. A
-                    // successful download ends in RestartApplication, so settings kept in memory
-                    // should not be written over the downloaded files before then.
+                    // Saving stays off unless the finally block below turns it back on after a
+                    // failed download. A successful download ends in RestartApplication, so settings
+                    // kept in memory should not be written over the downloaded files before then.
                     Application.Settings.IsSavingDisabled = true;          // temporarily disable save and autoSave, so synching new settings won't be overwritten
 
                     this._isSyncSuccess = DeviceSynch.DownloadDeviceFilesFromServer(this._deviceID, false, this._paths.ToArray());
@@ -285,10 +285,12 @@ namespace lorriRo.Forms
             }
             finally
             {
-                // This runs in the finally block, so saving comes back on after a download even
-                // when DownloadDeviceFilesFromServer throws. On an upload it was never turned off,
-                // and this line leaves it as it was.
-                Application.Settings.IsSavingDisabled = false;                //reenable save and autoSave...
+                // This runs in the finally block, so saving comes back on after a failed download,
+                // also when DownloadDeviceFilesFromServer throws; after a successful one it stays
+                // off until the restart. On an upload it was never turned off, and this line leaves
+                // it as it was.
+                if (!(this._isDownloading && this._isSyncSuccess))
+                    Application.Settings.IsSavingDisabled = false;                //reenable save and autoSave...
 
                 // All three handlers are removed here, whatever the outcome, so that a later sync
                 // run by other code does not call back into a closed form. Removing a handler that
