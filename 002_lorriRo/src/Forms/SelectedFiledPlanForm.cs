@@ -248,8 +248,8 @@ namespace lorriRo.Forms
         bool _isAmendmentNeeded;
         /// <summary>
         /// Rebuilds the list newest first by walking the files from the end. Expired IFR plans are
-        /// handled before the folder is read. Any exception leaves a partly filled list without an
-        /// error.
+        /// handled before the folder is read. Any exception leaves a partly filled list and is
+        /// logged.
         /// </summary>
         private void _PopulateListBox()
         {
@@ -325,8 +325,9 @@ namespace lorriRo.Forms
                     }
                 }
             }
-            catch
+            catch( Exception ex )
             {
+                Log.Error( "SFPF-PopulateListBox() - failed while building list: {0}", ex );
             }
         }
     }
