@@ -26,8 +26,7 @@ namespace lorriRo.Forms
         public System.Drawing.Color MaskColor;
         /// <summary>
         /// Selection lives in the shared StateCode.StateSelections array indexed by Code.Index, not
-        /// in this object. Setting true marks DataState dirty, while setting false clears the dirty
-        /// flag.
+        /// in this object. Setting it either way marks DataState dirty.
         /// </summary>
         public bool IsSelected
         {
@@ -35,7 +34,7 @@ namespace lorriRo.Forms
             set 
             {
                 StateCode.StateSelections[Code.Index] = value; 
-                IsDataStateDirty = value; 
+                IsDataStateDirty = true; 
             }
         }
         public MapDataStates DataState;
