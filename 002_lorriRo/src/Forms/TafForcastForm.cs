@@ -217,13 +217,14 @@ namespace lorriRo.Forms
 		}
 
 		/// <summary>
-		/// Gets the slider text as the local hour of the selected forecast time.
+		/// Gets the slider text as the local hour hrsAhead hours after the current UTC hour.
 		/// </summary>
 		/// <param name="hrsAhead">The HRS ahead.</param>
 		/// <returns></returns>
 		private string _GetTimeSliderText(int hrsAhead)
 		{
-			var dt = _GetSliderTime();
+			var now = Time.UtcNow;
+			var dt = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0) + TimeSpan.FromHours(hrsAhead);
 			dt = dt.ToLocalTime();
 			string text = dt.ToString("h tt");
 			return text;
