@@ -1988,6 +1988,8 @@ namespace lorriRo.Forms
         if (CurrentWaypoint == null)
           CurrentWaypoint = Route.FirstWaypoint;
         _mouseDownWaypoint = CurrentWaypoint;
+        if (_mouseDownWaypoint != null && _mouseDownMapLocation.IsNull)
+          _mouseDownMapLocation = _mouseDownWaypoint.Location;
       }
       else
         _mouseDownMapLocation = _mouseDownWaypoint.Location;
