@@ -502,7 +502,9 @@ namespace lorriRo.Forms {
             // Set Units Name Strings (based on the specified unit formats set for this preset)
             // 
             if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.Kilometers) {
-                _weightUnits = "cm";
+                _distUnits = "cm";
+            } else {
+                _distUnits = "in";
             }
 
             y = 2;
