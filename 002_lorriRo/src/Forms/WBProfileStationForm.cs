@@ -250,12 +250,11 @@ namespace lorriRo.Forms
 				// max weight box, probably no longer focused. Use its typed
 				// text. Don't let it accept garbage - default to <Not
 				// specified>
-				int maxWeightAdv;
+				double maxWeightAdv;
 				// Any box other than max weight taking focus re-checks the max weight text. Text
-				// that is not a whole number greater than 0 and below 99999999 is replaced with
-				// the placeholder, so a fuel capacity like "40.5" also becomes "<Not Specified>"
-				// when focus moves on.
-				if (!int.TryParse(_tbMaxWeight.Text, out maxWeightAdv ) || maxWeightAdv <= 0 || maxWeightAdv >= 99999999)
+				// that is not a number greater than 0 and below 99999999 is replaced with
+				// the placeholder when focus moves on.
+				if (!double.TryParse(_tbMaxWeight.Text, out maxWeightAdv ) || maxWeightAdv <= 0 || maxWeightAdv >= 99999999)
 				{
 					_tbMaxWeight.Text = "<Not Specified>";
 					_tbMaxWeight.DisplayUnits = null;
@@ -559,8 +558,8 @@ namespace lorriRo.Forms
 				}
 			}
 
-			// The result was already set to OK, so closing here still reports success to
-			// EditStation even though nothing was saved.
+			// Nothing was saved, so the result is set to Cancel before closing.
+			iDialogResult = iDialogResult.Cancel;
 			iMessageBox.ShowModal( this, "Something went wrong in parsing your inputs.   Please try again.", "Invalid Input", iMessageBox.Buttons.OK );
 
 			Close();
