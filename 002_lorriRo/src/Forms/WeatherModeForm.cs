@@ -199,9 +199,9 @@ namespace lorriRo.Forms
             var hoursAhead = _cloudRegion?.MaxHoursAhead ?? 0;
             // The skew is added to the range. With MaxHoursAhead 6 and HoursSkew -2, only 4 hours
             // ahead remain selectable.
-            hoursAhead += _cloudRegion.HoursSkew;
+            hoursAhead += _cloudRegion?.HoursSkew ?? 0;
 
-            if (hoursAhead < -1)
+            if (hoursAhead < 0)
             {
                 // When the range lies wholly in the past, a single entry is returned. With
                 // hoursAhead -3 this is 60 * -2 = -120 minutes.
@@ -233,7 +233,7 @@ namespace lorriRo.Forms
         {
             int minsAhead = _sliderBarTime.GetValueOfIndex(nextIndex);
             Database.Instance.GetLocalDateTimeTextFromMinutesAhead(minsAhead, false, out int mins);
-            int m = mins / RadioHeight;
+            int m = mins / 15;
             if (m == 1) // every hour not selectable - jump by 2
             {
                 nextIndex--;
@@ -269,7 +269,7 @@ namespace lorriRo.Forms
             {
                 int minsAhead = _sliderBarTime.GetValueOfIndex(nextIndex);
                 Database.Instance.GetLocalDateTimeTextFromMinutesAhead(minsAhead, false, out int mins);
-                int m = mins / RadioHeight;
+                int m = mins / 15;
 
                 // On the third step only, an odd m is moved one more index in the drag direction,
                 // so the drag settles on an even slot before skipping starts.
