@@ -1176,7 +1176,7 @@ namespace lorriRo.Forms
                                     // way, which is ended here.
                                     if (_isPinchInProgress && MeasureTool.IsActive)
                                     {
-                                        OnScaleEnd(null);
+                                        _OnScaleEnd(default(iScaleGestureDetector));
                                     }
                                 }
                                 catch (System.Exception ex)
