@@ -105,16 +105,16 @@ namespace lorriRo.Forms
         }
 
         /// <summary>
-        /// Both branches run the same blocking wait; the UI-thread branch only adds an error log.
-        /// The value returned is whatever iDialogResult holds once the form has closed.
+        /// On the UI thread the form is shown without waiting and None is returned. Otherwise the
+        /// value returned is whatever iDialogResult holds once the form has closed.
         /// </summary>
         public iDialogResult ShowDialog()
         {
             if (CurrentState.IsUIThread)
             {
                 Log.Error("iForm.ShowDialog() - cannot be called from UI thread on the Droid.");
-                _ShowDialog();
-                return iDialogResult;
+                Show();
+                return iDialogResult.None;
             }
             else
             {
