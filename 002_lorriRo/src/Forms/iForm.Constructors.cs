@@ -37,7 +37,7 @@ namespace lorriRo.Forms
             {
                 if (_dialog == null)
                 {
-                    UI.InvokeFromUI("iForm.Construct", () =>
+                    Action create = () =>
                     {
                         // The main app form gets the GL dialog; every other form gets the Skia
                         // Dialog.
@@ -46,7 +46,29 @@ namespace lorriRo.Forms
                         else
                             _dialog = new _iForm.Dialog(MainActivity.Instance, this);
                         ((Android.App.Dialog)_dialog).Window.SetBackgroundDrawable(new ColorDrawable(Android.Graphics.Color.Transparent));
-                    });
+                    };
+                    if (CurrentState.IsUIThread)
+                    {
+                        create();
+                    }
+                    else
+                    {
+                        var done = new ManualResetEventSlim(false);
+                        UI.InvokeFromUI("iForm.Construct", () =>
+                        {
+                            try
+                            {
+                                create();
+                            }
+                            finally
+                            {
+                                done.Set();
+                            }
+                        });
+                        // Without a UI or an activity the action is dropped and never runs.
+                        if (UI.Instance != null && MainActivity.Instance != null)
+                            done.Wait();
+                    }
                 }
 
                 // Polls up to 7 × 70 ms = 490 ms for the UI-thread lambda to assign _dialog, then
