@@ -104,7 +104,7 @@ namespace lorriRo.Forms
                     else
                     {
                         _titleBar.Text = value;
-                        int w = Width - 4;
+                        int w = ((_titleBarCloseButton != null) && _titleBarCloseButton.Visible) ? Width - _titleBarHeight - 2 : Width - 4;
                         if (_titleBar.Width != w)
                             _titleBar.Width = w;
                     }
@@ -245,7 +245,7 @@ namespace lorriRo.Forms
 
             // The title is set after the frame so the bar width is taken from the new Width.
             TitlebarText = titlebarText;
-            if (showXbutton)
+            if (showXbutton && (_titleBarCloseButton == null))
             {
                 AddCloseButton(iDialogResult.Cancel);
             }
