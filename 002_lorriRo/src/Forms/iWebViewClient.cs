@@ -157,6 +157,13 @@ namespace lorriRo.Forms
         // Used instead of LoadUrlWithCallback.
         public void LoadDataWithCallback(string data, string mimeType, string encoding, ulong runNumber, Action<ulong, bool?> callback, bool secondTime)
         {
+            if (!secondTime && this.AlreadyWaitingForLoadCallback())
+            {
+                DebugWriteLine($"LoadDataWithCallback: already waiting run#{runNumber}");
+                callback?.Invoke(runNumber, null);
+                return;
+            }
+
             this._PrepLoadCallback(runNumber, callback, secondTime);
             OffscreenWV?.LoadData(data, mimeType, encoding);
         }
