@@ -486,9 +486,9 @@ namespace lorriRo
           if (course2 < -1)
             course2 = -1;
           double C2 = Math.Acos(course2);
-          // Here the sign of the raw longitude difference picks the side, not its sine, so
-          // differences wider than π are treated as west.
-          if (diffE < 0)
+          // The sine of the longitude difference picks the side, so differences wider than π
+          // wrap correctly.
+          if (Math.Sin(diffE) < 0)
             C2 = (2 * Math.PI) - C2;
           localCourse = C2;
           // When the cosine term is 0/0, as for antipodal points, the course falls back to 0.
@@ -757,6 +757,7 @@ namespace lorriRo
 
           if (intersect.IsValid)
           {
+            wasTurnDirReversed = turnDirReversed;
             return intersect;
           }
           else
@@ -776,7 +777,7 @@ namespace lorriRo
               }
           }
         }
-        // wasTurnDirReversed is never set true, so it is always false on return.
+        // wasTurnDirReversed is only set when an intersection is found, so it is false here.
         Log.WarnLimited("FindIntersection() - failed to find Intersection: {0}, {1}, {2}, {3}, {4}, {5}", c1, course, c3, invThetaCourse, turnDir, wasTurnDirReversed);
         return Coordinate.Null;
       }
