@@ -450,7 +450,7 @@ namespace lorriRo
 
 			// Pieces that share at least two vertices are merged with Combine, and later pieces
 			// are scanned from the end so RemoveAt does not shift indexes still to be checked.
-			// Combine can return null, and then the next comparison or the debug call throws.
+			// When Combine returns null, the two pieces are left separate.
 			if (foundPolies.Count > 1)
 			{
 				for (int polyIndex = 0; polyIndex < foundPolies.Count; polyIndex++)
@@ -471,9 +471,12 @@ namespace lorriRo
 						}
 						if (pointsTouching >= 2)
 						{
+							GeoPoly merged = Combine(comboPoly, rmPoly);
+							if (merged == null) continue;
+
 							foundPolies.RemoveAt(polyRmIndex);
 
-							comboPoly = Combine(comboPoly, rmPoly);
+							comboPoly = merged;
 
 							foundPolies[polyIndex] = comboPoly;
 
