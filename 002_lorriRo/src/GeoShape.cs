@@ -1109,8 +1109,8 @@ namespace lorriRo
 
             protected override int _AdditionalByteSize()
             {
-                // Part1 is null when the shape has no parts, so this line throws for such a shape.
-                var compressed = Part1.Path3D as CompressedTriangulationData;
+                // Part1 is null when the shape has no parts, so such a shape adds nothing.
+                var compressed = Part1?.Path3D as CompressedTriangulationData;
                 if (compressed != null)
                 {
                     // 16 bytes for the vertex, normal and triangle-position fields, plus the
