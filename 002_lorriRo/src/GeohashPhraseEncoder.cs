@@ -176,27 +176,28 @@ namespace lorriRo
         // Words are split on single spaces, so double spaces give empty words that fail the
         // lookup.
         string[] splits = geohashPhrase.ToUpper().Split(' ');
-        string[] subPaths = new string[LookupCharLen.Count];
+        string[] subPaths = new string[splits.Length];
 
         for (int i = 0; i < splits.Length; i++)
         {
           var s = splits[i];
           string subPath;
-          if (GeohashphraseReverseLookups[i].TryGetValue(s, out subPath))
+          if (i < GeohashphraseReverseLookups.Count && GeohashphraseReverseLookups[i].TryGetValue(s, out subPath))
           {
             subPaths[i] = subPath;
           }
           else
           {
-            // Only the last word may be a bare leftover geohash character, and only if it is one
-            // Base32 character.
-            if (i < splits.Length - 1 || s.Length != 1)
+            // Only the last word after a phrase word may be bare leftover geohash characters, and
+            // only if they are all Base32 characters.
+            if (i == 0 || i < splits.Length - 1 || s.Length == 0)
               return null; // error: split not found, only support if last char. 
-            // Input was uppercased but Base32 is lowercase, so a letter here fails and only a
-            // digit passes.
-            if (!Base32.Contains(s[0].ToString()))
-              return null; // error: last subpath is a single character. Validate whether is contained in Base32 chars.
-            subPaths[i] = s;
+            // Input was uppercased but Base32 is lowercase, so the leftover is lowered before the
+            // check.
+            string raw = s.ToLowerInvariant();
+            if (!raw.All(c => Base32.IndexOf(c) >= 0))
+              return null; // error: last subpath is raw characters. Validate whether they are contained in Base32 chars.
+            subPaths[i] = raw;
           }
         }
         StringBuilder sb = new StringBuilder(100);
