@@ -853,7 +853,7 @@ namespace lorriRo
                 /// <param name="destPointer">Destination to copy memory to</param>
                 /// <param name="srcPointer">Source memory location to copy from</param>
                 /// <param name="bytesToCopy">Length of bytes to copy</param> 
-                [DllImport("Kernel32.dll", CharSet = CharSet.Auto, EntryPoint = "CopyMemory", SetLastError = true)]
+                [DllImport("Kernel32.dll", CharSet = CharSet.Auto, EntryPoint = "RtlMoveMemory", SetLastError = true)]
                 public static extern void MemoryCopy(IntPtr destPointer, IntPtr srcPointer, uint bytesToCopy);
 
 
