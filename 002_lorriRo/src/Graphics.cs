@@ -348,7 +348,7 @@ public class Graphics : IDisposable
             Log.CodingError("SKGpx.DrawImage() - null bitmap");
         }
         lock (_drawImagePaint) {
-            _sgraphics.DrawBitmap(b._sbitmap, srcRect.ToSK(), _drawImagePaint);
+            _sgraphics.DrawBitmap(b._sbitmap, srcRect.ToSK(), iRect.Create(x, y, srcRect.Width, srcRect.Height), _drawImagePaint);
         }
     }
 
