@@ -1531,8 +1531,8 @@ namespace lorriRo
 		{
 			if (_MergedImage != null) { _MergedImage.Dispose(); }
 
-			if (_BaseImage != null) { _BaseImage.Dispose(); }
-			if (BaseImageG != null) { BaseImageG.Dispose(); }
+			if (_BaseImage != null && (PreviousManager == null || _BaseImage != PreviousManager.MergedImage)) { _BaseImage.Dispose(); }
+			if (BaseImageG != null && (PreviousManager == null || BaseImageG != PreviousManager.BaseImageG)) { BaseImageG.Dispose(); }
 			if (_fadingTimer != null)
 			{
 				_fadingTimer.Dispose();
