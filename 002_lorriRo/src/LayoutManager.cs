@@ -56,13 +56,12 @@ namespace lorriRo
 					CurrentX = LeftPad;
 
 					// The first control laid down does not advance the row; later ones start a row
-					// below the previous row starter plus YGap.
+					// below the previous row plus YGap.
 					if( PrevRowStarter != null )
 					{
 						CurrentRow++;
-						// Rows are stacked from the previous row starter's bottom only, so a
-						// taller control later in that row can be overlapped.
-						CurrentY = PrevRowStarter.Bottom + YGap;
+						// Rows are stacked from the lowest bottom of the previous row's controls.
+						CurrentY = RowBottom + YGap;
 					}
 
 					PrevRowStarter = ctrl;
@@ -88,6 +87,10 @@ namespace lorriRo
 			// ctrl.Layout runs after CurrentX, CurrentY, row and column are updated, so the
 			// control can read its position from them.
 			ctrl.Layout( this );
+			if( PrevRowStarter == ctrl )
+				RowBottom = ctrl.Bottom;
+			else if( layAt == LayAt.NextRight && ctrl.Bottom > RowBottom )
+				RowBottom = ctrl.Bottom;
 			Ctrls.Add( ctrl );
 			PrevControlInRow = ctrl;
 		}
@@ -100,6 +103,7 @@ namespace lorriRo
 
 		iControl PrevRowStarter;
 		iControl PrevControlInRow;
+		int RowBottom;
 
 		public void EndLayout()
 		{
