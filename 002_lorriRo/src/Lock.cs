@@ -55,8 +55,9 @@ namespace lorriRo
 
                 public static bool HasLock (object lockObj)
                 {
-                    // The dictionary lookup happens outside _lock, so it can race with threads
-                    // adding or removing record sets.
+                    // The dictionary lookup is made under _lock, since other threads add and
+                    // remove record sets.
+                    lock (_lock)
                     if (s_Locks.TryGetValue (lockObj, out Dictionary<int, LockRecord> recList))
                     {
                         lock (_lock)
@@ -193,15 +194,16 @@ namespace lorriRo
                         long msecApp = Time.ApplicationTime.Milliseconds;
 
                         StringBuilder sb = s_ExpiredLockSB;
-                        sb.Clear();                        
+                        string expiredText = null;
 
                         int count = 0;
 
-                        s_expiredLockSets.Clear();
-                        s_expiredLocks.Clear();
-
                         lock (_lock)
                         {
+                            sb.Clear();
+                            s_expiredLockSets.Clear();
+                            s_expiredLocks.Clear();
+
                             foreach (var kvp in s_Locks)
                             {
                                 Dictionary<int, LockRecord> threadLockList = kvp.Value;
@@ -243,12 +245,17 @@ namespace lorriRo
                                         s_Locks.Remove (n);
                                 s_expiredLockSets.Clear();
                             }
+
+                            if (count > 0)
+                            {
+                                expiredText = sb.ToString ();
+                                sb.Clear ();
+                            }
                         }
 
                         if (count > 0)
                         {
-                            Log.Warn ("Expired old locks = {0}: {1}", count, sb.ToString ());
-                            sb.Clear ();
+                            Log.Warn ("Expired old locks = {0}: {1}", count, expiredText);
                         }
                     }
                     else
@@ -278,6 +285,7 @@ namespace lorriRo
                     }
 
                     bool locked = false;
+                    bool gotLock = false;
                     // The tries are scaled twice: numTries times NUMTRIES, so the default of 4
                     // gives 16 attempts.
                     int remainingTries = numTries * NUMTRIES;
@@ -301,6 +309,7 @@ namespace lorriRo
 
                             remainingTries--;
 
+                            lock (_lock)
                             foreach (var kvp in s_Locks)
                                 if ((object)kvp.Value == lockObj)
                                     Log.Info("Found Match: {0}", kvp.Value);
@@ -316,11 +325,13 @@ namespace lorriRo
                         if (locked == false)
                             Log.Warn("Lock.Execute() - failed to get lock: {0}, {1}, {2}, {3}", numTries, msecTimeout, reason, rec);
 
-                        // The method runs below even when locked is false; the caller then sees a
-                        // true result from this path regardless.
+                        // The method runs below only when the lock was obtained; otherwise the
+                        // caller decides whether to run it without the lock.
                         rec.OnAcquired (locked);
+                        gotLock = locked;
 
-                        method ();
+                        if (locked)
+                            method ();
                     }
                     catch (Exception ex)
                     {
@@ -344,9 +355,9 @@ namespace lorriRo
                         _RemoveLockRecord (rec, recSet);
                     }
 
-                    // This returns true even when the lock was not obtained, so the deadlock
-                    // branch in Execute does not run for that case.
-                    return true;
+                    // This returns false when the lock was not obtained, so the deadlock
+                    // branch in Execute handles that case.
+                    return gotLock;
                 }
 
                 private static bool _GetOrCreateLockRecord (int threadIndex, object lockObj, string reason, int msecTimeout, out Dictionary<int, LockRecord> recSet, out LockRecord rec)
@@ -530,6 +541,19 @@ namespace lorriRo
                             Time time = Time.ApplicationTime;
                             lock (this._requestLock)
                             {
+                                if (locks != this._readLocks)
+                                {
+                                    foreach (var kvp in this._readLocks)
+                                        if (time > kvp.Value)
+                                            this._expiredLockNames.Add(kvp.Key);
+                                    foreach (string lockName in this._expiredLockNames)
+                                    {
+                                        Log.CodingError ("Locker.Lock Expired: {0}, {1}", this.Name, lockName);
+                                        this._readLocks.Remove(lockName);
+                                    }
+                                    this._expiredLockNames.Clear();
+                                }
+
                                 foreach (var kvp in locks)
                                     if (time > kvp.Value)
                                         this._expiredLockNames.Add(kvp.Key);
@@ -554,7 +578,7 @@ namespace lorriRo
                                         // A head request whose wait has run out is given the lock
                                         // anyway; its waiting thread still loops until the lock is
                                         // safe.
-                                        this._OnLockObtained(this._nextRequest, locks);
+                                        this._OnLockObtained(this._nextRequest.Reason, this._nextRequest.WaitMsec, locks);
                                     }
                             }
 
