@@ -160,11 +160,9 @@ namespace lorriRo
 
             // This check runs outside s_Lock and after the message has been written, so the
             // out-of-memory prompt appears even when the line itself was filtered out.
-            if (level == LogLevel.Error && EncounteredOutOfMemoryException == false)
+            if (level == LogLevel.Error && EncounteredOutOfMemoryException == false && args != null)
             {
-                // args is only non-null here because Error() always passes its params array; the
-                // null args from the re-entry path stops at the level check only if that path is
-                // not an Error.
+                // The re-entry path passes null args, so it is skipped by the check above.
                 foreach (object arg in args)
                 {
                     if (arg is OutOfMemoryException)
@@ -1342,12 +1340,15 @@ namespace lorriRo
         public static void InfoLimited(int maxCount, string formattedMessageWithArgs, params object[] args)
         {
             int count;
-            // Unlike the warning and error counters, this dictionary is used without a lock.
-            if (_uniqueInfos.TryGetValue(formattedMessageWithArgs, out count))
-                count++;
-            else
-                count = 1;
-            _uniqueInfos[formattedMessageWithArgs] = count;
+            // Like the warning and error counters, this dictionary is used under a lock.
+            lock (_uniqueInfos)
+            {
+                if (_uniqueInfos.TryGetValue(formattedMessageWithArgs, out count))
+                    count++;
+                else
+                    count = 1;
+                _uniqueInfos[formattedMessageWithArgs] = count;
+            }
 
             // Same limiting as warnings: past maxCount only every 100th repeat, and past 1000 only
             // every 1000th, is logged with the count banner.
@@ -1407,18 +1408,16 @@ namespace lorriRo
                 if (message == s_LastMessageWrittenToLogFile
                     && level == s_LastLogLevelWrittenToLogFile)
                 {
-                    s_DuplicateLines++;
-                    if (s_DuplicateLines == 1)
+                    if (s_DuplicateLines == 0)
                     {
                         s_TimeToReportDuplicateLines = Environment.TickCount + 2000; // 2-seconds of holding back duplicates...
-                        // and message will be logged normally below...
                     }
-                    else
+                    // Repeats inside the window are only counted; the next different line, or
+                    // a repeat after the window, writes them out.
+                    if (Environment.TickCount < s_TimeToReportDuplicateLines)
                     {
-                        // Repeats inside the window are only counted; the next different line, or
-                        // a repeat after the window, writes them out.
-                        if (Environment.TickCount < s_TimeToReportDuplicateLines)
-                            return; // nothing to do.. buffer duplicates folks!
+                        s_DuplicateLines++;
+                        return; // nothing to do.. buffer duplicates folks!
                     }
                 }
                 if (s_DuplicateLines > 0)
