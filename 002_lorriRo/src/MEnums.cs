@@ -134,8 +134,8 @@ namespace lorriRo
             if (val < 0)
             {
                 val = _GetValueForIndex(index);
-                _entriesMask |= val;
             }
+            _entriesMask |= val;
             if (val > AllValue)
                 Log.CodingError($"MEnums - value cannot exceed 'ALL': {val} vs {AllValue}, {TypeName}, {abbrev}");
 
@@ -193,8 +193,12 @@ namespace lorriRo
         /// </summary>
         public string GetAbbreviations(long val)
         {
-            if (LookupAbbrevsByValue.TryGetValue(val, out var retStr))
-                return retStr;
+            string retStr;
+            lock (_abbrevSB)
+            {
+                if (LookupAbbrevsByValue.TryGetValue(val, out retStr))
+                    return retStr;
+            }
 
             long origVal = val;
             // The lock is needed because the StringBuilder is shared by all callers of this
@@ -231,8 +235,11 @@ namespace lorriRo
         {
             // The last write wins. After "Water+Hard" is parsed, GetAbbreviations(9) returns that
             // spelling.
-            LookupAbbrevsByValue[val] = abbrevs;
-            LookupValueFromAbbrevs[abbrevs] = val;
+            lock (_abbrevSB)
+            {
+                LookupAbbrevsByValue[val] = abbrevs;
+                LookupValueFromAbbrevs[abbrevs] = val;
+            }
         }
 
         public string GetSingleAbbreviation(long val) => _TryGetDict(val, Abbreviations);
@@ -276,10 +283,15 @@ namespace lorriRo
             if (abbrevsRaw == null)
                 return 0;
 
-            if (LookupValueFromAbbrevs.TryGetValue(abbrevsRaw, out var retVal))
-                return retVal;
+            long retVal;
+            lock (_abbrevSB)
+            {
+                if (LookupValueFromAbbrevs.TryGetValue(abbrevsRaw, out retVal))
+                    return retVal;
+            }
 
             retVal = 0;
+            bool allKnown = true;
 
             if (abbrevsRaw != "")
             {
@@ -289,6 +301,7 @@ namespace lorriRo
                     if (!LookupIndexByAbbrev.TryGetValue(abbrev, out var index))
                     {
                         Log.CodingError($"MEnum() - encountered abbreviations not in our list.  Skipping: {abbrev}, {this}");
+                        allKnown = false;
                         continue;
                     }
                     if (index >= 0)
@@ -298,8 +311,9 @@ namespace lorriRo
                     }
                 }
             }
-            // The raw string is cached as given, so each different spelling adds its own entry.
-            _AddCacheEntry(retVal, abbrevsRaw);
+            // The raw string is cached as given when every part is known, so each different spelling adds its own entry.
+            if (allKnown)
+                _AddCacheEntry(retVal, abbrevsRaw);
             return retVal;
         }
 
@@ -351,7 +365,7 @@ namespace lorriRo
         /// <summary>
         /// Returns true if the 'val' specified has this particular bit flag set.
         /// </summary>
-        public bool HasFlag(long val, long Value) => (val & Value) == val;
+        public bool HasFlag(long val, long Value) => (val & Value) == Value;
 
         /// <summary>
         /// Returns true if the 'val' has any values combined.
@@ -366,7 +380,7 @@ namespace lorriRo
         /// <summary>
         /// Returns an int value to replace the current 'val' to remove a flag.
         /// </summary>
-        public long ClearFlag(long val, long Value) => Value & ~val;
+        public long ClearFlag(long val, long Value) => val & ~Value;
 
         /// <summary>
         /// Splits a combined value into its single-flag values. Example: 9 gives 1 and 8.
