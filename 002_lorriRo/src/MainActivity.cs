@@ -253,6 +253,15 @@ namespace lorriRo
             {
               ++state;
               System.IO.Stream stream = ContentResolver.OpenInputStream(uri2);
+              // A content stream may not seek, and the loader reads its Length, so it is copied
+              // into memory first.
+              if (!stream.CanSeek)
+              {
+                var buffered = new System.IO.MemoryStream();
+                using (stream) stream.CopyTo(buffered);
+                buffered.Position = 0;
+                stream = buffered;
+              }
               IntentLog.AppendLine("FPL Stream: " + stream.Length);
 
               // The loader returns an action that runs on the first tick after startup, or right
@@ -1043,7 +1052,7 @@ If this happens, to remedy it, you must manually close lorriRo EFB and restart i
           Log.Warn("Screen Area might be skewed: {0}", r);
         }
 
-        s_ScreenArea = r;
+        s_ScreenArea = new Rect(r);
         int top = r.Top; // top of client area.  Corresponds with a difference between total height of screen and the *height* of the client area.
 
         var metrics = Instance.Resources.DisplayMetrics;

@@ -8,6 +8,7 @@ namespace Android.Graphics
 	{
 		public Rect() { }
 		public Rect(int left, int top, int right, int bottom) { Set(left, top, right, bottom); }
+		public Rect(Rect r) { Set(r.Left, r.Top, r.Right, r.Bottom); }
 
 		public int Left { get; set; }
 		public int Top { get; set; }
