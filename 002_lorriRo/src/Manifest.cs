@@ -344,7 +344,7 @@ public class Manifest
 	{
 		System.IO.MemoryStream saveTextStream = new System.IO.MemoryStream();
         _SaveToText(saveTextStream);
-		return saveTextStream;
+		return new System.IO.MemoryStream(saveTextStream.ToArray());
 	}
 	
 	
@@ -473,7 +473,7 @@ public class Manifest
         {
             _ReadUrlOptions();
         }
-        if (s_GlobalUrlOptions.Count == 0)
+        if (s_GlobalUrlOptions == null || s_GlobalUrlOptions.Count == 0)
         {
             Log.Error("SelectGlobalUrl() - no options found: {0}", s_GlobalUrlOptionsFileName);
             return;
