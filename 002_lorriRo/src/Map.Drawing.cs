@@ -22,6 +22,7 @@ public partial class Map
         private static int s_cacheHits;
         private static int s_cacheMisses;
 
+        [ThreadStatic]
         private static SKPoint[][] s_CurrentSKPointsCache;
         private const int PointsCacheSize = 70;
         /// <summary>
@@ -359,7 +360,9 @@ public partial class Map
                         // zero-length arc.
                         if ((point.Latitude.BaseUnits != point2.Latitude.BaseUnits) | (point.Longitude.BaseUnits != point2.Longitude.BaseUnits))
                         {
-                            GreatCirclePointsCreate(points, point, point2, steps, projection);
+                            var leg = new List<Point>();
+                            GreatCirclePointsCreate(leg, point, point2, steps, projection);
+                            points.AddRange(leg);
                             // Drops each leg's end point except on the last leg, because the next
                             // leg starts at the same place.
                             if (i != (geoPoints.Count - 2))
