@@ -287,7 +287,7 @@ namespace lorriRo.MapControls
     private void _StartNextRoll(int currVal, int nextVal)
     {
       _rollingDigits = 0;
-      if (currVal != int.MinValue && _roundInterval > 1)
+      if (currVal != int.MinValue && _roundInterval > 1 && _digitInfos[0].Current != '-')
       {
         if (Math.Abs(nextVal - currVal) <= (_roundInterval * 5) >> 3) // 5/8
         {
