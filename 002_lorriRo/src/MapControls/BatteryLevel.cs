@@ -126,7 +126,7 @@ namespace lorriRo.MapControls
                     try
                     {
                         bmpData = _targetReference.LockBits(new Rectangle(0, 0, _targetReference.Width, _targetReference.Height), ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
-                        bmpChargingData = _chargingBitmap.LockBits(new Rectangle(0, 0, _targetReference.Width, _targetReference.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
+                        bmpChargingData = _chargingBitmap.LockBits(new Rectangle(0, 0, _chargingBitmap.Width, _chargingBitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
 
                         // Magenta in the charging image is treated as transparent and the rest is
                         // blended at alpha 200.
