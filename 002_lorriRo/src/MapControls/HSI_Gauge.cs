@@ -244,7 +244,7 @@ namespace lorriRo.MapControls
                 xDelta = MathUtil.Clamp(xDelta, -_offsets.CrossPixelMax, _offsets.CrossPixelMax);
 
                 RotateImage(_routeBearingCtrImage, _routeCourse.InRadians(),
-                    ScreenPixels, xDelta + 4, _offsets.BearingCtrSrcY, _offsets.BearingCtrDestXY, _offsets.BearingCtrDestXY,
+                    ScreenPixels, xDelta + _offsets.BearingCtrSrcX, _offsets.BearingCtrSrcY, _offsets.BearingCtrDestXY, _offsets.BearingCtrDestXY,
                     Location.X + _offsets.BearingCtrXY, Location.Y + _offsets.BearingCtrXY, _offsets.BearingCtrSize, _offsets.BearingCtrSize, false);
             }
 
