@@ -139,10 +139,10 @@ namespace lorriRo.MapControls
 			info.Size = 2;
 			list.Add(info);
 
-			// Speed and altimeter sit at the top (y 0) of the left and right columns; the bottom
+			// Speed and altimeter sit at the top row of the left and right columns; the bottom
 			// gauges sit at the shared bottom row.
-			list.Add(new InstrumentInfo(InstrumentType.Speedometer, left, 0));
-			list.Add(new InstrumentInfo(InstrumentType.Altimeter, right, 0));
+			list.Add(new InstrumentInfo(InstrumentType.Speedometer, left, top));
+			list.Add(new InstrumentInfo(InstrumentType.Altimeter, right, top));
 			if (withArtificalHorizon)
 				info = new InstrumentInfo(InstrumentType.HSI, left, bottom);
 			else
