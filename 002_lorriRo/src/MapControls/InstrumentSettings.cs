@@ -639,7 +639,11 @@ namespace lorriRo.MapControls
                     // applied again on the next load. For defaults, Save returns early, and the
                     // shifted copy lives only in the static cache.
                     settings._ConfigurePositionsForScreenSize(currentScreenSize, prevScreenSize, isInstrPanel, EFIS.Instance.IsActive);
-                    settings.Save();
+                    string savedName;
+                    if (string.Equals(filepath, GetSavedFilepath(out savedName)))
+                        settings.Save();
+                    else if (!settings.IsDefault)
+                        settings._Save(filepath);
                 }
             }
             return settings;
@@ -777,7 +781,7 @@ namespace lorriRo.MapControls
             // An empty mode means normal map mode. The merge source is always read from the
             // non-panel file.
             bool isEfisActive = (mode != "");
-            string filename = InstrumentSettings.GetSavedFilename(false, isEfisActive);
+            string filename = "instSettings" + mode + InstrumentSettings.GetSavedFilename(false, false).Substring("instSettings".Length);
             string otherFilepath = Constants.UserDir + filename;
             InstrumentSettings other = null;
             // A null local forces a real read. Loading may also re-place and save that other file
