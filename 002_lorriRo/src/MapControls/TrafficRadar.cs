@@ -753,6 +753,8 @@ namespace lorriRo.MapControls
 				}
 
 				this._SetAreReportsInScope(areReportsInScope);
+			} else {
+				this._SetAreReportsInScope(false);
 			}
 			#endregion
 
@@ -1149,9 +1151,9 @@ namespace lorriRo.MapControls
 
 				for (int r = Reports.Count - 1; r >= 0; r--) {
 					TrafficReport report = Reports[r];
-					// Picks the report that is nearer than all earlier candidates and at least as
-					// severe; reports are scanned from the end, so results depend on list order.
-					if (!report.IsAltitudeOutOfRange && report.DecodedTime >= minReportTime && report.GhostDetectCounter <= 0 && report.Distance.Feet < minFeet && report.AlertSeverity >= maxSeverity) {
+					// Picks the most severe report, and the nearest one among reports of equal
+					// severity.
+					if (!report.IsAltitudeOutOfRange && report.DecodedTime >= minReportTime && report.GhostDetectCounter <= 0 && (report.AlertSeverity > maxSeverity || (report.AlertSeverity == maxSeverity && report.Distance.Feet < minFeet))) {
 						minFeet = report.Distance.Feet;
 						maxSeverity = report.AlertSeverity;
 						worstReport = report;
