@@ -13,12 +13,12 @@ namespace lorriRo.MapControls
 
 		public override void GetInstrumentText(ref string text, ref string subText)
 		{
-			// A report the user last selected overrides the radar's worst report, so the readout
-			// keeps following the aircraft picked on the radar.
+			// A report the user last selected overrides the radar's worst report while it is still
+			// alerting, so the readout keeps following the aircraft picked on the radar.
 			_worstReport = (TrafficRadar.Instance != null) ? TrafficRadar.Instance.GetWorstReport() : null;
 
 			var selectedReport = lorriRo.Adsb.Messages.TrafficReport.LastSelectedReport;
-			if (selectedReport != null) {
+			if (selectedReport != null && selectedReport.AlertSeverity > TrafficReport.AlertSeverities.Proximate) {
 				_worstReport = selectedReport;
 			}
 
