@@ -276,7 +276,7 @@ namespace lorriRo.MapLayers
 
         public static string NiceNameFromFilename(string filename)
         {
-            var comboFilename = Path.GetFileNameWithoutExtension(filename);
+            var comboFilename = System.IO.Path.GetFileNameWithoutExtension(filename);
 
             var dividerPos = comboFilename.IndexOf("_");
             // Without an underscore the full input is returned, extension included, not just the
