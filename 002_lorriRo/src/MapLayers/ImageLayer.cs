@@ -448,15 +448,15 @@ namespace lorriRo.MapLayers
                 map.Projection.CoordToScreenXY_Precise(loc, out x, out y);
                 poly[0] = new Point(x, y);
 
-                loc = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(baseEndPoint, halfWidth, crs.AddDegrees(-180));
+                loc = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(baseEndPoint, halfWidth, crs.AddDegrees(-90));
                 map.Projection.CoordToScreenXY_Precise(loc, out x, out y);
                 poly[1] = new Point(x, y);
 
-                loc = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(recipEndPoint, halfWidth, crs);
+                loc = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(recipEndPoint, halfWidth, crs.AddDegrees(-90));
                 map.Projection.CoordToScreenXY_Precise(loc, out x, out y);
                 poly[2] = new Point(x, y);
 
-                loc = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(recipEndPoint, halfWidth, crs.AddDegrees(180));
+                loc = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(recipEndPoint, halfWidth, crs.AddDegrees(90));
                 map.Projection.CoordToScreenXY_Precise(loc, out x, out y);
                 poly[3] = new Point(x, y);
                 poly[4] = poly[0];
