@@ -366,6 +366,9 @@ namespace lorriRo.MapLayers
 
 		private bool _Render(Map map)
 		{
+			// A layer whose initialisation did not finish has no detail levels to draw.
+			if ( _detailLevelScaleThresholds == null )
+				return false;
 			bool isMetSUALayer = LayerType == Map.VectorLayer.Type.AdsbMET || LayerType == Map.VectorLayer.Type.MET;
 			// If any sua layers, figure out if this layer should be shown
 			if ( MET.Suas.ShowOnMap )
@@ -855,7 +858,10 @@ namespace lorriRo.MapLayers
 							foreach ( SKPath path in _mergedPaths )
 							{
 								if ( path.PointCount == 0 )
+								{
+									++paramIndex;
 									continue;
+								}
 
 								linePen = DrawPenConfigurations[paramIndex].Pen;
 								++paramIndex;
@@ -1101,8 +1107,8 @@ namespace lorriRo.MapLayers
 		{
 			dfl.InitializeForFindingIntersections();
 			var results = new List(this);
-			// A disabled tree yields an empty result instead of a search.
-			if ( !_activeSectorTree.TreeData.IsEnabled )
+			// A missing or disabled tree yields an empty result instead of a search.
+			if ( _activeSectorTree == null || !_activeSectorTree.TreeData.IsEnabled )
 				return results;
 
 			Lock.Execute(_itemsFoundInClickableLayer, "LineShapeSL.GetMetaData.DFL", () =>
