@@ -110,7 +110,8 @@ namespace lorriRo.MapLayers
                         {
                             lock (oldBCI.LockObj)
                             {
-                                _loadedCacheLookup.Remove(oldBCI.FilenameKey);
+                                if (_loadedCacheLookup.TryGetValue(oldBCI.FilenameKey, out Item current) && current == oldBCI)
+                                    _loadedCacheLookup.Remove(oldBCI.FilenameKey);
                                 oldBCI.Dispose("Replaced");
                             }
                         }
@@ -1016,7 +1017,10 @@ namespace lorriRo.MapLayers
                         {
                             var bci = rd.BitmapItems[rd_idx];
                             if (!retryItems.Contains(bci) || bci.IsDisposed)
+                            {
                                 rd.BitmapItems.RemoveAt(rd_idx);
+                                rd.SubIndices.RemoveAt(rd_idx);
+                            }
                         }
 
                         StreamingManager.Instance.SubmitRequest(req, "RETRY-callback");
