@@ -214,7 +214,7 @@ namespace lorriRo
             
             CoordToScreenXY(coord, out var x, out var y);
             var p2 = ScreenXYToCoord(x + 100, y);
-            return (int) (p2.FindDeltaSquared(coord) * .01);
+            return (long) (p2.FindDeltaSquared(coord) * .0001);
         }
         
         public Map Map => Map.Instance;
