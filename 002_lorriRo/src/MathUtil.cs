@@ -460,7 +460,10 @@ namespace lorriRo
                 Point p2 = (i == points.Length - 1) ? points[0] : points[i + 1];
                 double x = 0, y = 0;
 
-                if (MathUtil.FindLineIntersect(testPoint, start, points[i], p2, ref x, ref y))
+                if (MathUtil.FindLineIntersect(testPoint, start, points[i], p2, ref x, ref y) &&
+                    x >= testPoint.X && y >= testPoint.Y &&
+                    x >= Math.Min(points[i].X, p2.X) && x <= Math.Max(points[i].X, p2.X) &&
+                    y >= Math.Min(points[i].Y, p2.Y) && y <= Math.Max(points[i].Y, p2.Y))
                 {
                     intersections++;
                 }
@@ -579,12 +582,12 @@ namespace lorriRo
             else if (b == 0)
             {
                 y = Line1Start.Y;
-                x = (a - Line1Start.Y) / c;
+                x = (Line1Start.Y - a) / c;
             }
             else if (c == 0)
             {
                 y = Line2Start.Y;
-                x = (a - Line2Start.Y) / b;
+                x = (Line2Start.Y - d) / b;
             }
             else
             {
@@ -1102,13 +1105,19 @@ namespace lorriRo
                     EndOffset = newEndOffset,
                     IsMajorAxisLatitude = newIsMajorAxisLatitude,
                     MajorAxisStart = newIsMajorAxisLatitude ? newLineEnd.Latitude : newLineEnd.Longitude,
-                    MajorAxisSpan = newIsMajorAxisLatitude ? newEndOffset.Latitude : newEndOffset.Longitude,
+                    MajorAxisSpan = ShiftSpan(newIsMajorAxisLatitude ? newEndOffset.Latitude : newEndOffset.Longitude, inverse.MajorAxisOffsetBitShifts),
                     MajorAxisOffsetBitShifts = inverse.MajorAxisOffsetBitShifts,
                 };
             }
 
             private DistanceFromLineCalculator()
             { }
+
+            private static Coordinate1 ShiftSpan(Coordinate1 span, int bitShifts)
+            {
+                span.BaseUnits >>= bitShifts;
+                return span;
+            }
 
             /// <summary>
             /// Walks the four corners in a loop back to the first. The first call only seeds the
