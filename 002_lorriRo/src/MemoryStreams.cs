@@ -44,7 +44,8 @@ namespace lorriRo
         }
 
         byte[] buffer;
-        // The per-thread dictionary has no lock, so first uses on several threads can race.
+        // The per-thread dictionary is locked, so first uses on several threads do not race.
+        lock (OtherSharedBuffers)
         if (!OtherSharedBuffers.TryGetValue(currentThread, out buffer))
         {
           // Too large a request off the main thread gets the empty buffer, so GetShared allocates
@@ -111,10 +112,17 @@ namespace lorriRo
         {
           // If this file has a really large source stream, such as the Earth vector file, moving it to memory here 
           // prevents running concurrect with other threads...
-          sourceStream.Read(buffer, 0, length);
+          int offset = 0;
+          while (offset < length)
+          {
+            int read = sourceStream.Read(buffer, offset, length - offset);
+            if (read <= 0)
+              break;
+            offset += read;
+          }
 
-          // The MemoryStream spans the whole buffer, so Length is the buffer size, not length.
-          System.IO.MemoryStream result = new System.IO.MemoryStream(buffer);
+          // The MemoryStream spans only the first length bytes of the buffer, so Length is length.
+          System.IO.MemoryStream result = new System.IO.MemoryStream(buffer, 0, length);
           if (buffer == shared)
           {
             // The last stream on the shared buffer is remembered so the next call can detect it
