@@ -66,14 +66,14 @@ namespace lorriRo
 					}
 					else
 					{
-						// Four-digit metric visibility in meters, bounded by spaces. 9999 m times
-						// 0.00062150 gives about 6.2, stored rounded as 6 statute miles.
+						// Four-digit metric visibility in meters, bounded by spaces. The value is
+						// stored in meters, so 9999 stays 9999 m.
 						metma = Regex.Match(rawText, " (?<visibility>\\d\\d\\d\\d)([A-Z]{2,3})? ", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 						if (metma.Success)
 						{
 							var iVisMeters = int.Parse(metma.Groups["visibility"].Value);
-							Visibility = (int)Math.Round(iVisMeters * 0.0006215040397762585);
-							VisibilityUnits = DistanceUnit.Miles;
+							Visibility = iVisMeters;
+							VisibilityUnits = DistanceUnit.Meters;
 							SetFR();
 							// Only the four digits are removed; the leading space stays, and any
 							// letter suffix captured by the match also stays.
@@ -358,6 +358,15 @@ namespace lorriRo
 				public WeatherPhenomenon[] Phenomena;
 				public bool IsCavok = false;
 
+				private static int _FirstIndex(int a, int b)
+				{
+					if (a < 0)
+						return b;
+					if (b < 0)
+						return a;
+					return Math.Min(a, b);
+				}
+
 				public bool Parse(ref string rawText)
 				{
 					WeatherPhenomenon _phenomenon = null;
@@ -370,15 +379,15 @@ namespace lorriRo
 					_EnsureSpace(ref rawText);
 
 					int preTextIdx = 0;
-					// Weather phenomena are looked for only before the last occurrence of any
+					// Weather phenomena are looked for only before the first occurrence of any
 					// trend or cloud keyword. That keeps cloud groups such as "FEW020" from being
 					// read as weather.
 					preTextIdx = rawText.IndexOf("TEMPO");
-					preTextIdx = Math.Max(rawText.IndexOf("BECMG"), preTextIdx);
-					preTextIdx = Math.Max(rawText.IndexOf("FEW"), preTextIdx);
-					preTextIdx = Math.Max(rawText.IndexOf("SCT"), preTextIdx);
-					preTextIdx = Math.Max(rawText.IndexOf("OVC"), preTextIdx);
-					preTextIdx = Math.Max(rawText.IndexOf("BKN"), preTextIdx);
+					preTextIdx = _FirstIndex(rawText.IndexOf("BECMG"), preTextIdx);
+					preTextIdx = _FirstIndex(rawText.IndexOf("FEW"), preTextIdx);
+					preTextIdx = _FirstIndex(rawText.IndexOf("SCT"), preTextIdx);
+					preTextIdx = _FirstIndex(rawText.IndexOf("OVC"), preTextIdx);
+					preTextIdx = _FirstIndex(rawText.IndexOf("BKN"), preTextIdx);
 
 					// An index of 0 or -1 means no usable cut point, so the whole text is
 					// searched.
