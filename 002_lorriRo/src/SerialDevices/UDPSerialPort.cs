@@ -181,13 +181,13 @@ namespace lorriRo.SerialDevices
 							Utilities.ThreadSleep(400);
 						}
 
-						_listenThread = null;
+						if (_listenThread == Thread.CurrentThread) _listenThread = null;
 					}
 					catch
 					{ }
 					finally
 					{
-						_listenThread = null;
+						if (_listenThread == Thread.CurrentThread) _listenThread = null;
 					}
 				});
 
