@@ -431,6 +431,17 @@ namespace lorriRo.Tests
         }
 
         [Fact]
+        public void RadarBlockAboveSixtyDegreesHoldsThePointAskedFor()
+        {
+            // Above 60 degrees (row 900) the bins, and so the blocks, are twice as wide.
+            var point = Coordinate.FromDegrees(65.0, -150.0);
+            var block = new NexradBlock();
+            block.SetIdentifier(false, NexradBlock.GetBlockNumber(false, point, out _));
+            Assert.InRange(point.Latitude.BaseUnits, block.MinCoord.Latitude.BaseUnits, block.MaxCoord.Latitude.BaseUnits);
+            Assert.InRange(point.Longitude.BaseUnits, block.MinCoord.Longitude.BaseUnits, block.MaxCoord.Longitude.BaseUnits);
+        }
+
+        [Fact]
         public void LightningBlockGivesStrikesWithTheirPolarity()
         {
             byte[] frame =

@@ -211,6 +211,41 @@ namespace lorriRo.Tests
             Assert.Equal(lorriRo.Alerting.AlertSoundResponse.Squawk, alert.GetSoundResponse);
         }
 
+        [Fact]
+        public void AlertThatComesBackAfterGoingStaleWaitsTheActivationDelayAgain()
+        {
+            var uiBefore = UI.Instance;
+            var timeBefore = lorriRo.Alerting.Alert.CurrentTime;
+            if (uiBefore == null)   // OnStale repaints the alerts form through UI.Instance
+                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(UI)));
+            try
+            {
+                var alert = new lorriRo.Alerting.AirspeedAlert();
+                var delay = Time.FromSeconds(3);
+                lorriRo.Alerting.Alert.CurrentTime = Time.FromSeconds(100);
+                Assert.False(alert.OnActive(delay));
+                lorriRo.Alerting.Alert.CurrentTime = Time.FromSeconds(103);
+                Assert.True(alert.OnActive(delay));
+
+                lorriRo.Alerting.Alert.CurrentTime = Time.FromSeconds(110);
+                alert.OnStale();
+                // The stale alert stays listed until the drop timeout, counted from going stale.
+                Assert.Equal(110000, alert.LastActiveTime.Milliseconds);
+
+                // Back 10 s later: it must persist for the delay again before it is active.
+                lorriRo.Alerting.Alert.CurrentTime = Time.FromSeconds(120);
+                Assert.False(alert.OnActive(delay));
+                Assert.False(alert.IsActive);
+                lorriRo.Alerting.Alert.CurrentTime = Time.FromSeconds(123);
+                Assert.True(alert.OnActive(delay));
+            }
+            finally
+            {
+                lorriRo.Alerting.Alert.CurrentTime = timeBefore;
+                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, uiBefore);
+            }
+        }
+
         // The log of a start on a fresh device, its GPS at gps while Back closes the first-run prompts and the licence
         // refusals, then the steps after.
         static string _LogOfAFlightFromTheStart(string name, string gps, params string[] after)
