@@ -458,6 +458,26 @@ namespace lorriRo.Tests
             Assert.Single(results, r => !r.IsPositive && r.StrikesIndex == 2);
         }
 
+        // Two strikes one above the other (bins 0 and 32, the first column of rows 0 and 1) share
+        // their longitude, west of Greenwich, but not their latitude: both are kept.
+        [Fact]
+        public void LightningStrikesOfOneLongitudeAreKeptApart()
+        {
+            byte[] frame =
+            {
+                0x00, 0x00, 0x01, 0x9C, 0x3A, 0x30,
+                0x80 | (405123 >> 16), (405123 >> 8) & 0xFF, 405123 & 0xFF,
+                0x09, 0xF0, 0xE0, 0x09, 0xF0,
+            };
+            var data = new LightningImageData();
+            LightningBlock.Deserialize(frame, data, out int hour, out int minute);
+            var results = data.GetResults();
+            Assert.Equal(2, results.Count);
+            Assert.True(results[0].Location.LgMinutes < 0);
+            Assert.Equal(results[0].Location.LgMinutes, results[1].Location.LgMinutes);
+            Assert.NotEqual(results[0].Location.LtMinutes, results[1].Location.LtMinutes);
+        }
+
         [Fact]
         public void WindsAloftBetweenTwoLevelsAreInterpolated()
         {

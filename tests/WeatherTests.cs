@@ -80,6 +80,42 @@ namespace lorriRo.Tests
             }
         }
 
+        // A cloud forecast region whose slices reach 48 hours ahead (the last hour the region's
+        // hour table holds) loads, and its last slice is read at 48 hours.
+        [Fact]
+        public void CloudForecastRegionReachingFortyEightHoursLoads()
+        {
+            string work = Directory.CreateTempSubdirectory("lorriRo-clouds48-").FullName;
+            try
+            {
+                int[] hours = { 0, 24, 48 };
+                var area = new GeoRectangle(Coordinate.FromDegrees(37.0, -123.0), Coordinate.FromDegrees(38.0, -122.0));
+                const int nLt = 5, nLg = 5;
+                string path = Path.Combine(work, "Conus_37N123W1X1.CloudDB");
+                using (var w = new BinaryWriter(File.Create(path)))
+                {
+                    Clouds.Region.SerializeHeader(w, DateTime.UtcNow, hours.Length);
+                    for (int i = 0; i < hours.Length; i++)
+                        new Clouds.MetaData { Coverage = area, CenterCoord = Coordinate.FromDegrees(37.5, -122.5), Resolution = Coordinate1.FromDegrees(0.25), HoursAhead = (byte)hours[i],
+                            DataStartPosition = i * nLt * nLg * Clouds.Cloud.SerializedByteSize }.Serialize(w);
+                    for (int i = 0; i < hours.Length; i++)
+                        for (int cell = 0; cell < nLt * nLg; cell++)
+                            new Clouds.Cloud { VisibilityMeters = i == 2 ? 3200 : 16000, _cloudCeiling = 255, TotalCoverage = 10 }.Serialize(w);
+                }
+                var region = new Clouds.Region(path);
+                Assert.False(region.IsCorrupted);
+                Assert.Equal(48, region.MaxHoursAhead);
+                var center = Coordinate.FromDegrees(37.5, -122.5);
+                Assert.True(region.GetData(0, center).VisibilityMiles >= 9.9);
+                Assert.Equal(2.0, region.GetData(48, center).VisibilityMiles);
+                region.Dispose();
+            }
+            finally
+            {
+                try { Directory.Delete(work, true); } catch (IOException) { }
+            }
+        }
+
         // The forecast's Flight Rule shader (Clouds3.SkiaShaderSource) gives no alpha to values up to
         // Weather.GetMinVis() but keeps the palette colour, which the map then adds under every VFR cell;
         // and _InitPalettes draws this palette over the altitude one: up to there it is opaque black.
