@@ -533,6 +533,7 @@ namespace lorriRo.Tests
         [InlineData("KAUS 121853Z 18008KT 10SM BKN025 25/10 A3001", Weather.FRType.MVFR)]
         [InlineData("KAUS 121853Z 18008KT 10SM SCT004 25/10 A3001", Weather.FRType.VFR)]      // scattered is no ceiling
         [InlineData("KAUS 121853Z 18008KT 1/2SM FG VV002 12/12 A3001", Weather.FRType.LIFR)]
+        [InlineData("EDDF 121850Z 27010KT 1500 BR BKN040 12/11 Q1013", Weather.FRType.LIFR)]          // 1500 m is under a mile
         public void MetarFlightCategoryIsTheWorseOfCeilingAndVisibility(string text, Weather.FRType expected)
         {
             AirportDatabase();

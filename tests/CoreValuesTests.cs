@@ -206,6 +206,18 @@ namespace lorriRo.Tests
         }
 
         [Fact]
+        public void LinesMeetWhereTheyCrossWhenOneIsLevel()
+        {
+            static System.Drawing.Point P(int x, int y) => new System.Drawing.Point(x, y);
+            double x = 0, y = 0;
+            // The rising line y = x crosses the level line y = 5 at (5, 5), in either order.
+            Assert.True(MathUtil.FindLineIntersect(P(0, 0), P(10, 10), P(0, 5), P(10, 5), ref x, ref y));
+            Assert.Equal((5.0, 5.0), (x, y));
+            Assert.True(MathUtil.FindLineIntersect(P(0, 5), P(10, 5), P(0, 0), P(10, 10), ref x, ref y));
+            Assert.Equal((5.0, 5.0), (x, y));
+        }
+
+        [Fact]
         public void SunRisesAndSetsAtTheExpectedHours()
         {
             var (sunrise, sunset) = Forms.SunTimeCalc.CalculateSunriseSunset(C(35.11, -96.48), 0,
