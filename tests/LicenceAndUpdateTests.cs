@@ -239,6 +239,37 @@ namespace lorriRo.Tests
         }
 
         [Fact]
+        public void AirspeedTypedInMilesPerHourIsFiledInKnots()
+        {
+            TestSetup.StartApp();
+            FlightPlan.FiledPlan ffp = _ReadPlan("N123AB");
+            var mode = CurrentState.Settings.DistanceDisplayMode;
+            var uiBefore = UI.Instance;
+            var saved = (CurrentState.MainUIThread, MainActivity.Instance, CurrentState.AppForm);
+            UI.Initialize();
+            CurrentState.MainUIThread = System.Threading.Thread.CurrentThread;     // forms are made on the UI thread
+            MainActivity.Instance ??= new _MainActivity();
+            CurrentState.Settings.DistanceDisplayMode = Distance.DisplayModeEnum.Miles;
+            try
+            {
+                var form = (Forms.FlightPlanFilingForm)typeof(Forms.FlightPlanFilingForm).GetConstructors(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)[0]
+                    .Invoke(new object[] { null, ffp, null });
+                form.TxtAirspeed.Text = "115";      // mph, as the box shows its unit
+                typeof(Forms.FlightPlanFilingForm).GetMethod("_OnModifyAirspeed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(form, new object[] { form.TxtAirspeed, true });
+
+                Assert.Equal(100, ffp.AirspeedKnots);
+                form.Close();
+            }
+            finally
+            {
+                CurrentState.Settings.DistanceDisplayMode = mode;
+                (CurrentState.MainUIThread, MainActivity.Instance, CurrentState.AppForm) = saved;
+                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, uiBefore);
+            }
+        }
+
+        [Fact]
         public void ABriefingComesBackInSectionsForTheRoute()
         {
             SampleData.Write(_dir + "data");   // its wx/metars.txt and wx/tafs.txt: KPAO, KSQL, KHWD
