@@ -107,6 +107,21 @@ namespace lorriRo.Tests
             Assert.True(feet >= Ridge + 1250, feet.ToString());
         }
 
+        // Job 13's flight-rule altitudes: a leg flown west of north (CHL to RNO, a south-westerly magnetic course) takes the
+        // even ladder, as a north-easterly one takes the odd ladder: a 4200 ft minimum rounds up to 4500 ft VFR, 6000 ft IFR.
+        [Fact]
+        public void FlightRuleAltitudeOfALegWestOfNorthIsOnTheEvenLadder()
+        {
+            Setup();
+            WriteNavaids();
+            var plan = CurrentState.FlightPlan = new FlightPlan();
+            plan.ProcessInstructions("AN:CHL;AN:RNO;AN:ALF;");
+
+            int feet = FlightPlan.GetLowestFRAltitudeFt(4200, plan.Route[0], out bool isNE);
+            Assert.False(isNE);
+            Assert.Equal(plan.IsIFR ? 6000 : 4500, feet);
+        }
+
         // Job 24: the profile ahead of the aircraft (the vertical-profile form's renderer) draws the ridge ahead, higher than
         // the aircraft, in the critical colour, and the ground before it, well below, in the safe colour.
         [Fact]
