@@ -46,6 +46,25 @@ namespace lorriRo.Tests
             Assert.Equal(plan.Route[1].Location, back.Route[1].Location);
         }
     
+        // Job 11: renaming a saved plan to a name its file cannot take (a '/' in it) keeps the plan under its old name.
+        [Fact]
+        public void RenameThatCannotBeWrittenKeepsTheSavedPlan()
+        {
+            Setup();
+            WriteNavaids();
+            AppLogic.FlightPlanDir ??= Directory.CreateTempSubdirectory("plans").FullName + "/";
+            var plan = new FlightPlan { Name = "Rename Test", IsSavedToList = true };
+            plan.ProcessInstructions("AN:NRT;AN:STH;");
+            plan.Save();
+            string oldName = plan.Name;
+            Assert.True(FlightPlan.FindByName(oldName));
+
+            plan.SaveAs(oldName + "/KSQL");
+
+            Assert.True(FlightPlan.FindByName(oldName));
+            FlightPlan.DeletePlanByName(oldName);
+        }
+
         // Job 10: direct-to a later waypoint from where the aircraft is drops the legs before it and starts at the aircraft.
         [Fact]
         public void DirectToStartsAtTheAircraftAndDropsTheSkippedLegs()
