@@ -548,6 +548,8 @@ namespace lorriRo.Application
                     {
                         alertForm.Close();
                         _ViewAirspacesOnFlightPlan();
+                        // The index goes to the reopened form, not the closed one.
+                        alertForm = UI.Instance.AirspaceCheck_ActiveInstance ?? alertForm;
                         alertForm.CurrentIndex = checkpointIndex;
                         alertForm.ShowAirspace();
                     });
