@@ -46,6 +46,30 @@ namespace lorriRo.Tests
         }
 
         [Fact]
+        public void PixelBufferGivesItsImageOnTheFirstRequest()
+        {
+            // A buffer of two pixels, as the airport pictures hold theirs: the first request for its
+            // image makes one, with the buffer's pixels.
+            IntPtr pixels = System.Runtime.InteropServices.Marshal.AllocHGlobal(8);
+            try
+            {
+                System.Runtime.InteropServices.Marshal.Copy(new byte[] { 10, 20, 30, 255, 40, 50, 60, 255 }, 0, pixels, 8);
+                var bank = new Bitmaps.Bitbank { pBits = pixels, Width = 2, Height = 1, Pitch = 8, BitsPerPixel = 32 };
+
+                SKImage image = new Bitmaps.BitbankRef(bank).GetSKImage();
+
+                Assert.NotNull(image);
+                Assert.Equal(2, image.Width);
+                using var drawn = SKBitmap.FromImage(image);
+                Assert.Equal(new SKColor(40, 50, 60, 255), drawn.GetPixel(1, 0));
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(pixels);
+            }
+        }
+
+        [Fact]
         public void FontSizeStepsStopAtTheLargestAndSmallestSizes()
         {
             FontSizeRating before = Fonts.UserSelectedSize;
