@@ -1414,7 +1414,7 @@ namespace lorriRo
                     // file while it is being written.
                     destination = new FileStream(item, FileMode.CreateNew, FileAccess.Write, FileShare.None, 0x100000);
                     StreamingManager.s_StreamingActiveTimeout = Time.ApplicationTime + Time.FromMilliseconds(700L);
-                    while (value < contentLength)
+                    while (value < contentLength || contentLength < 0)
                     {
                         // Reads take at most 1 KB at a time into the 16 KB buffer. The buffer is
                         // written out once less than 1 KB of free space remains, or when the last
@@ -1435,6 +1435,8 @@ namespace lorriRo
                                 offset = 0;
                             }
                         }
+                        else if (contentLength < 0)
+                            break;      // without a content length the body ends with the stream
                     }
                     return true;
                 }
