@@ -175,6 +175,23 @@ namespace lorriRo.Tests
             Assert.Equal(group.Locations.Select(l => l.Location), back.Locations.Select(l => l.Location));
         }
 
+        // Job 40: a renamed group keeps its waypoints, so their later edits are saved to it.
+        [Fact]
+        public void RenamedCustomWaypointGroupStillOwnsItsWaypoints()
+        {
+            TestSetup.StartApp();       // the groups' controller loads the waypoint icons and fonts
+            Data.CustomLocation.FolderPath ??= TempDir("cwp");
+            string kml = Data.CustomLocation.FolderPath + "Barns.kml";
+            File.WriteAllText(kml, "<?xml version=\"1.0\"?><kml><Document>" +
+                "<Placemark><name>Red Barn</name><Point><coordinates>-121.5,37.25,0</coordinates></Point></Placemark>" +
+                "</Document></kml>");
+            var group = Data.CustomLocation.Controller.Instance.AddGroup("Barns");
+            new Data.CustomLocation.KmlImporter().Parse(group, kml);
+
+            group.Name = "Old Barns";
+            Assert.Same(group, group.Locations[0].GetGroup());
+        }
+
         // Job 42: user files are not uploaded for an account without a valid licence.
         [Fact]
         public void DeviceSyncRefusesWithoutAValidLicence()
@@ -361,6 +378,22 @@ namespace lorriRo.Tests
             Assert.Equal("Pie Cafe", found.Title);
             Assert.Equal("KHAF", found.ReferenceAirport);
             Assert.Equal(11, found.DestinationID);
+        }
+
+        // Job 8: a destination read back from its data file shows its summary decoded.
+        [Fact]
+        public void DestinationReadBackShowsItsDecodedDescription()
+        {
+            EnsurePlatformAndSettings();
+            var inn = new Data.Destination { DestinationID = 21, Title = "Creek Inn", Summary = "Rooms &amp; breakfast", ReferenceAirport = "KHAF",
+                GroupNameFlags = Data.Destination.Group.NameFlags.Lodging, Location = Coordinate.FromDegrees(37.51, -122.50) };
+            var df = Data.DataFile<Data.Destination.Header, Data.Destination>.CreateFromData(TempDir("dest") + "Destination_2.DB",
+                new Data.Destination.Header.Serializer(), Data.Destination.DataFileFormatVersion, null,
+                new System.Collections.Generic.List<Data.Destination> { inn }, false);
+
+            var back = df.DeserializeItem(Assert.Single(df.Headers));
+            Assert.Equal("Creek Inn", back.Title);
+            Assert.Equal("Rooms & breakfast", back.Description);
         }
     }
 }
