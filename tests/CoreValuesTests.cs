@@ -100,6 +100,17 @@ namespace lorriRo.Tests
             Assert.False(pacific.Encloses(east2));
         }
 
+        // A leg from Attu (173°E) to the Bering Sea at 170°W crosses the date line eastwards, and back westwards: its
+        // course is taken the short way round, not from the sign of the raw longitude difference.
+        [Fact]
+        public void CourseAcrossTheDateLineTakesTheShortWayRound()
+        {
+            Angle course = Utilities.Geo.FindCourse(C(52.8, 173.2), C(60, -170));
+            Assert.InRange(course.Degrees360, 20, 90);
+            course = Utilities.Geo.FindCourse(C(60, -170), C(52.8, 173.2));
+            Assert.InRange(course.Degrees360, 200, 270);
+        }
+
         [Fact]
         public void GeoRectangleGrowsTheShortWayRound()
         {
