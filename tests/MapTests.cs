@@ -102,6 +102,25 @@ namespace lorriRo.Tests
             finally { ha.Free(); hb.Free(); }
         }
 
+        // The map's layer locks (Lock.Locker, the image manager's overlays and fading): a writer kept waiting past its
+        // wait time by a lock that was never released takes the lock once that lock expires, and does not wait for ever.
+        [Fact]
+        public void AWriterWaitingOnAnExpiredLayerLockTakesIt()
+        {
+            var locker = new Lock.Locker("Overlays");
+            Time.UpdateApplicationTime();
+            locker.LockWrite("Stale", 100);
+            var waiter = System.Threading.Tasks.Task.Run(() => locker.LockWrite("Add", 50));
+            DateTime until = DateTime.UtcNow.AddSeconds(10);
+            while (!waiter.IsCompleted && DateTime.UtcNow < until)
+            {
+                Time.UpdateApplicationTime();
+                System.Threading.Thread.Sleep(10);
+            }
+            Assert.True(waiter.IsCompleted, "the writer still waits");
+            Assert.False(locker.IsSafeToWrite("Other"));
+        }
+
         [Fact]
         public void ZoomedBlitRepeatsPixelsAndClipsToTheTarget()
         {
