@@ -32,6 +32,8 @@ namespace lorriRo.Tests
                 // Text Search (main menu) finds PAO, whose airport form shows it on the map: the sample's area.
                 steps.AddRange(new[] { "--shot", "map.png", "--key", "Menu", "--wait", "1500", "--tap", "140,499", "--wait", "2500", "--tap", "1208,602", "--wait", "500",
                     "--tap", "128,657", "--wait", "500", "--tap", "1080,602", "--wait", "2500", "--tap", "400,81", "--wait", "2500", "--tap", "1090,249", "--wait", "3000" });
+                // "Enable Location Access?" comes late when a form was up at its first check (20 s later): Back closes it.
+                steps.AddRange(new[] { "--key", "Back", "--wait", "1500", "--key", "Back", "--wait", "1500" });
                 steps.AddRange(new[] { "--tap", "94,740", "--wait", "2000", "--tap", "240,140", "--wait", "5000", "--shot", "efis.png" });
                 string log = StartTests.Start(host, work, steps.ToArray());
 
