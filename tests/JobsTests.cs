@@ -9,6 +9,7 @@ using Xunit;
 namespace lorriRo.Tests
 {
     /// <summary>One short test for each job no other test file reaches, through the program's own code.</summary>
+    [Collection("ApplicationTime")]    // the timer test and the layer-lock test both move the program's clock
     public class JobsTests
     {
         static string TempDir(string name) => Directory.CreateTempSubdirectory(name).FullName + Path.DirectorySeparatorChar;

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace lorriRo.Tests
 {
+    [Collection("ApplicationTime")]    // the timer test and the layer-lock test both move the program's clock
     public class MapTests
     {
         // The code compares map modes by order ("at or above Raster" means raster charts are
