@@ -73,6 +73,7 @@ namespace lorriRo.Tests
                 Constants.WindsDir ??= root + "wxdata/winds/";
                 Constants.WasInitialized = true;
             }
+            Constants.UserDir ??= Directory.CreateTempSubdirectory("approot").FullName + "/User/";  // put back unset by a test that ran first
             Directory.CreateDirectory(Constants.UserDir);     // the start makes the user folder (settings and logs go there)
             if (Constants.FboDir == null || Constants.StaticDataDir == null)
             {
