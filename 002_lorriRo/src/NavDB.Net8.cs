@@ -808,7 +808,7 @@ namespace lorriRo
 
                 // A code of up to 3 characters typed with a trailing space means "all navaids"
                 // with this code. The flag is read before trimming removes the space.
-                bool searchForAllNavaids = searchText.Length <= 3 && searchText.EndsWith(" ");
+                bool searchForAllNavaids = searchText.Length <= 4 && searchText.EndsWith(" ");
                 if (Char.IsWhiteSpace(searchText[0]) || Char.IsWhiteSpace(searchText[searchText.Length - 1]))
                     searchText = searchText.Trim();
                 // A final single character after a space is dropped, so "ABC D" searches for
@@ -3606,6 +3606,12 @@ namespace lorriRo
                 // characters are copied as whole uints; a 5-character string reads 2 uints and
                 // takes 8 bytes of the buffer.
                 int numberOfBytes = numberOfUints << 2;    // the processor can take up to 2^2 = 4 bytes at a time
+                if (s_NextBufferIndex + numberOfBytes >= CharBufferLength)
+                {
+                    result._AllocateMoreSpace();
+                    endOfString = s_NextBufferIndex;
+                    result._value = (uint)(((uintLength) << 24) + endOfString);
+                }
                 uint* charBuffer = (uint*)(CharBuffer + endOfString);
                 while (numberOfUints > 0)
                 {
