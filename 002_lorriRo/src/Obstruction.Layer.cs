@@ -466,9 +466,9 @@ namespace lorriRo
                         // See SectorTree<>.Search() and SectorTree<>.Pan()
                         ActiveDataSet.Search(_lastQueryRectangle, ref _obstructionsInRenderedArea);
 
-                        // Marks the alert as shown, so the worst report is not added again until a
-                        // render fails to find it.
-                        _wasWorstAlertShown = true;
+                        // Marks the alert as not shown, so the worst report is added to the fresh
+                        // list on the next render.
+                        _wasWorstAlertShown = false;
                     }
                 }
 
