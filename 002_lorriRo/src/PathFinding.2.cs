@@ -533,7 +533,7 @@ public partial class NodeSet {
 										isBlocked = true;
                                     }
                                 }
-								if (isBlocked && altIndex < obstructionData.Length - 1 && node.Stack.LowestAccessibleTerrainIndex < altIndex) {
+								if (isBlocked && altIndex < obstructionData.Length - 1 && node.Stack.LowestAccessibleTerrainIndex <= altIndex) {
 									//  In this context, isBlocked means inside a pure terrain-only obstruction
 									node.Stack.LowestAccessibleTerrainIndex = (byte)(altIndex + 1);
 								}
@@ -641,7 +641,7 @@ public partial class NodeSet {
         Coordinate rightLoc = startLoc + sideOffset;
         Scalar10 rightCtrOffset;
         Coordinate rightFoundLoc = __FindLocationOutside(startLoc, rightLoc, obstr, true, out rightCtrOffset);
-        _MoveNodeToSide(movedNodes, rightFoundLoc, row, node, altIndex, origCtrOffset, rightCtrOffset);
+        _MoveNodeToSide(movedNodes, rightFoundLoc, row, node, altIndex, origCtrOffset, new Scalar10(-rightCtrOffset._Units));
         return movedNodes;
 	}
 
