@@ -1039,7 +1039,7 @@ namespace lorriRo
                         // lowestMSL. Shapes not under the point are always kept.
                         bool addToResult = !isShapeValid | isUpValid;
                         bool onShape = Shape.IsPointInsideShape(loc, sourceShape);
-                        if (onShape && isShapeValid && !sourceShape.IsHydroOnly)
+                        if (onShape && isShapeValid && sourceShape.IsHydroOnly)
                                 matchingWater = sourceShape;
                         if (addToResult || !onShape)
                             _AddUniqueShape(sourceShape, result);
