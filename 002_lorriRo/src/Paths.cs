@@ -204,8 +204,8 @@ namespace lorriRo
         var path = file.DirectoryName;
 
         var index = -1;
-        // Only '/' is searched, so a path using only backslashes logs an error and returns "".
-        index = path.LastIndexOf('/');
+        // Both separators are searched; a path with neither logs an error and returns "".
+        index = path.LastIndexOfAny(DirectorySeparatorChars);
         if (index < 0)
         {
           Log.ErrorLimited("GetDirectoryNameForFile(): {0}", path);
@@ -222,6 +222,10 @@ namespace lorriRo
           return string.Empty;
         }
         int index = filePath.LastIndexOfAny(DirectorySeparatorChars);
+        if (index < 0)
+        {
+          return string.Empty;
+        }
         // A separator at position 0 is not treated as one, so "/file" comes back whole.
         if (index > 0)
         {
@@ -697,8 +701,8 @@ namespace lorriRo
 
       public static bool HasExtension(string path)
       {
-        // True when a dot follows the first separator; with no separator, any dot counts.
-        return path == null ? false : path.IndexOf(Path.DirectorySeparatorChar) < path.IndexOf('.');
+        // True when a dot follows the last separator; with no separator, any dot counts.
+        return path == null ? false : path.LastIndexOf(Path.DirectorySeparatorChar) < path.LastIndexOf('.');
       }
 
       public static string EnsureTrailingSlash(string path)
