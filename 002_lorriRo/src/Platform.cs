@@ -918,6 +918,8 @@ namespace lorriRo
             public void Dispose()
             {
                 DeAllocateMemBlock(_memPointer, (Int32)(_blockSizeBytes * _blockCount));
+                _memPointer = IntPtr.Zero;
+                GC.SuppressFinalize(this);
             }
 
             /// <summary>
