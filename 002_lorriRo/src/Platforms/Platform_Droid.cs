@@ -155,7 +155,7 @@ namespace lorriRo.Platforms
 				foreach (var soundName in _sounds.Values)
 				{
 					float volume = (soundName == _clickPlayer) ? 0.12f * Volume : Volume;
-					soundName.SetVolume (volume, volume);
+					soundName?.SetVolume (volume, volume);
 				}
 			}
 		}
@@ -320,6 +320,8 @@ namespace lorriRo.Platforms
 			AllocationBlock block;
 			if (_ownedMemoryBlocks.TryGetValue (lpAddress, out block))
 			{
+				Marshal.FreeHGlobal (block.BytesPtr);
+				block.BytesPtr = IntPtr.Zero;
 				block.Bytes = default (byte *);
 				_ownedMemoryBlocks.Remove (lpAddress);
 			}
