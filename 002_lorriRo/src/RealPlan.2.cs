@@ -1058,7 +1058,7 @@ namespace lorriRo
                         bool isForwards = hops >= 0;
                         int indexDistanceIfReversed = v.Owner.PointCount - Math.Abs(hops);
 
-                        if (hops > indexDistanceIfReversed)
+                        if (Math.Abs(hops) > indexDistanceIfReversed)
                         {
                             isForwards = !isForwards;
                         }
