@@ -716,7 +716,7 @@ namespace lorriRo
                 private uint _nodeID;
                 public override uint NodeID { get { return _nodeID; } }
                 public const uint NodeIdStart = 1000000;
-                private uint s_NextNodeID;
+                private static uint s_NextNodeID = NodeIdStart;
                 #region Cloning
 
                 public UtilNode2(Coordinate loc, byte altIndex, Altitude altitude, byte maxPrevAltIndex, byte maxNextAltIndex, Angle rayCourse, INode nextNode)
