@@ -154,7 +154,7 @@ namespace lorriRo
                         // add distances
                         double dist = thisWP.DistanceFromStart.InNauticalMiles;
                         string distTotal = dist >= 100 ? dist.ToString("0") : dist.ToString("0.0");
-                        string distAbbrev = Distance.GetUnitsAbbrev();
+                        string distAbbrev = "nm";
                         string distDiff = null;
                         if (!isBaseline)
                         {
@@ -409,14 +409,16 @@ namespace lorriRo
             public void UpdateCount()
             {
                 Waypoint wp = _startWP;
+                Waypoint cursor = _startWP;
                 int count = 0;
                 while (true)
                 {
-                    Waypoint nm = wp.NextRealWaypoint;
+                    Waypoint nm = cursor.NextRealWaypoint;
                     if (nm == null)
                     {
                         break;
                     }
+                    cursor = nm;
                     if (!nm.IsPseudoWaypoint)
                     {
                         if (!nm.IsRealPlanPoint || nm.IsFuelStop)
