@@ -971,9 +971,8 @@ namespace lorriRo
             {
                 if (!string.IsNullOrEmpty(AircraftName))
                 {
-                    // Settings are stashed under AircraftName, yet looked up by AircraftID;
-                    // LoadFromSaveString puts the saved ID into AircraftName, while
-                    // SetDefaultValues puts the profile name there.
+                    // Settings are stashed under AircraftName and looked up by AircraftID;
+                    // LoadFromSaveString and SetDefaultValues both put the aircraft ID there.
                     s_SavedSettingsPerAircraftID[AircraftName] = ToSaveString();
                 }
                 if (s_SavedSettingsPerAircraftID.TryGetValue(acp.AircraftID, out var savedSettings))
@@ -1002,7 +1001,7 @@ namespace lorriRo
                             fuel = tofu;
                         }
                     }
-                    AircraftName = acp.Name;
+                    AircraftName = acp.AircraftID;
                     StartingFuel = fuel;
                     FuelRefillCapacity = fuel;
                     SetDefaultMinFuel(acp);
