@@ -75,7 +75,7 @@ namespace lorriRo
 						// first checked segment by 12288/feet units. A 1200 ft segment gives
 						// 10/1024, about 12 ft; a segment of 12288 ft or more gives 1 and trims at
 						// most one unit.
-						int shortEndpointLimit = 12288 / pt1.Length.Feet;
+						int shortEndpointLimit = pt1.Length.Feet == 0 ? 12288 : 12288 / pt1.Length.Feet;
 						double unit = lerp._Units;
 						// Only the first segment after nextPt gets this end trim, since isAllowed
 						// is cleared after one pass. Its start is nextPt itself, so any hit there
