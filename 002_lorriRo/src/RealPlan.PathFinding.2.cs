@@ -198,11 +198,11 @@ namespace lorriRo
                 // fails, and the finally block always decrements the depth, even on an early
                 // return.
                 _findPathDepth++;
-                if (_findPathDepth > 40)
-                    return false;
-
                 try
                 {
+                    if (_findPathDepth > 40)
+                        return false;
+
                     Coordinate nearLoc = nearNode.Location;
                     Distance distFromOrigin = nearLoc.FindDistance(originLoc);
                     // Near the distance limit, stop early and report success, but only once
@@ -606,6 +606,7 @@ namespace lorriRo
                             while (true)
                             {
                                 ratio = (double)index / (double)lastIndex;
+                                terrainAlt = profile[index];
                                 requiredAGL = MinAbsAGL;
                                 if (isFirstTakeOff)
                                 {
