@@ -60,7 +60,7 @@ namespace lorriRo
 						var fasterRoute = FindFasterRoute(candidateNode.PreviousNode, candidateNode, out var dur, out var hrsA, out var pri);
 						if(fasterRoute != null)
 						{
-							candidateNode.SetHrsAhead(hrsA, hrsA);
+							candidateNode.SetHrsAhead(hrsA, pri);
 							candidateNode.SetPreviousNode(this, fasterRoute);
 							// A direct shortcut from the new parent has no accumulated turn around
 							// the obstacle.
@@ -790,8 +790,6 @@ namespace lorriRo
 					knots = acSpeed;
 					hrs = (double)len.InNauticalMiles / acSpeed;
 					hrs = _GetHrs(hrs, minHrs, allowRampPenalty);
-					priority += hrs * weight;
-					hrsAhead += hrs;
 				}
 				else
 				{
