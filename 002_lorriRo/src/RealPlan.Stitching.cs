@@ -192,12 +192,12 @@ namespace lorriRo
                     s1 = s2;
                     s2 = tmp;
                 }
-                // The search box is latScale base units tall, and its width is scaled by the
+                // The search box is latScale base units tall, and its width is divided by the
                 // cosine of the centre latitude so it covers about the same ground distance in
                 // both directions.
                 double latScale = 2184;
                 var centerLatitude = s1.Bounds.GetCenter().Latitude;
-                int queryLongDelta = (int)(latScale * centerLatitude.CosOf());
+                int queryLongDelta = (int)(latScale / centerLatitude.CosOf());
                 var searchSize = Coordinate.FromBaseUnits((int)latScale, queryLongDelta);
 
                 for (int pi = s1.PointCount - 1; pi >= 0; pi--)
