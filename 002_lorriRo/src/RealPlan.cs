@@ -882,12 +882,12 @@ namespace lorriRo
                             fast2 = ((pair.FastestPath != null) ? pair.FastestPath.Clone() : null);
                             if (fast2 != null)
                             {
-                                fast2.Adjust(hrsOut);
+                                fast2.Adjust(hrsOut + RealPlan.FuelStopIdleTime);
                             }
                             optimal2 = ((pair.CheapestPath != null) ? pair.CheapestPath.Clone() : null);
                             if (optimal2 != null)
                             {
-                                optimal2.Adjust(hrsOut);
+                                optimal2.Adjust(hrsOut + RealPlan.FuelStopIdleTime);
                             }
                         }
                         if (fast2 == null)
