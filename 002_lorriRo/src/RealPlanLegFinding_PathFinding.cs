@@ -213,6 +213,7 @@ namespace lorriRo
             private bool _ExpandScopeForShapes(Coordinate loc, NodeStack stack, ref GeoRectangle scope)
             { 
                 bool changed = false;
+                bool areaStarted = false;
                 var encShapes = stack.EncapsulatingShapes;
                 if (encShapes != null)
                 {
@@ -232,7 +233,11 @@ namespace lorriRo
 
                         if (encNames != null)
                         {
-                            stack.EncapsulationArea = new GeoRectangle(stack.Location, Distance.FromNauticalMiles(3.0));
+                            if (!areaStarted)
+                            {
+                                stack.EncapsulationArea = new GeoRectangle(stack.Location, Distance.FromNauticalMiles(3.0));
+                                areaStarted = true;
+                            }
 
                             foreach (var sourceShape in s.GetSourceObstructions())
                             {
