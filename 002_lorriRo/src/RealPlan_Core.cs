@@ -323,7 +323,9 @@ namespace lorriRo
                     Utilities.ThreadSleep(100);
                     if (s_FindThread == null) break;
                 }
-                s_FindThread?.Abort();
+                // Where Abort is unsupported, the old search is waited for; it stops at the flag.
+                var oldThread = s_FindThread;
+                try { oldThread?.Abort(); } catch (PlatformNotSupportedException) { oldThread.Join(); }
             }
             // The flag is reset only after the old thread is gone. Otherwise the new search would
             // stop at once.
@@ -373,6 +375,7 @@ namespace lorriRo
                 while (true)
                 {
                     Utilities.ThreadSleep(120);
+                    if (s_AbortNow) return;
                     if (StatusForm.ActiveInstance == null)
                     {
                         if (Time.ApplicationTime > Timeout)
