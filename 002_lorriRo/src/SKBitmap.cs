@@ -339,7 +339,7 @@ public class Bitmap : IBitmap, IDisposable
         var ptrDest = __sbitmap.GetPixels();
         // The read uses the same dimensions and row size as the CPU buffer, Width * 4 bytes per
         // row, so the surface is copied one-to-one.
-        var imageInfo = new SkiaSharp.SKImageInfo(Width, Height, SKColorFormat, SkiaSharp.SKAlphaType.Opaque);
+        var imageInfo = new SkiaSharp.SKImageInfo(Width, Height, SKColorFormat, __sbitmap.Info.AlphaType);
         __GLSurface.ReadPixels(imageInfo, ptrDest, __sbitmap.Width * 4, 0, 0);
     }
 
@@ -942,7 +942,8 @@ public class BitmapData
     internal BitmapData AddRef(Rectangle rect)
     {
         // The same rect maps to one node, and repeated locks on it only raise that node's count.
-        return GetOrCreate(rect)._AddRef();
+        var existing = _Find(rect);
+        return existing != null ? existing._AddRef() : GetOrCreate(rect);
     }
 
     private BitmapData _AddRef()
