@@ -301,9 +301,13 @@ namespace lorriRo
 		{
 			lock (LockPhase)
 			{
-				// IdleDirty is accepted as well, so an invalidation that lands after rendering
-				// began still ends in IdleReadyToRender.
-				if (Phase == RenderPhase.Rendering || Phase == RenderPhase.IdleDirty)
+				// An invalidation that lands after rendering began (RenderingDirty) ends in
+				// IdleDirty; IdleDirty is accepted as well and ends in IdleReadyToRender.
+				if (Phase == RenderPhase.RenderingDirty)
+				{
+					_SetPhase("RenderDone", reason, RenderPhase.IdleDirty);
+				}
+				else if (Phase == RenderPhase.Rendering || Phase == RenderPhase.IdleDirty)
 				{
 					_SetPhase("RenderDone", reason, RenderPhase.IdleReadyToRender);
 				}
@@ -336,7 +340,7 @@ namespace lorriRo
 		{
 			// onReady runs while LockPhase is held. The nested calls below take LockPhase again on
 			// the same thread, which C# monitors allow.
-			_AwaitCondition("AddImmediateSoloTask",
+			bool ready = _AwaitCondition("AddImmediateSoloTask",
 				() => IsIdle
 					  && (waitForTrue?.Invoke() ?? true),				
 				() => 
@@ -352,17 +356,17 @@ namespace lorriRo
 					OnBeginPreparations(reason, out int frame);
 					AddOrderedTask(reason, callback, action);
 					OnPreparationsComplete(reason, out int gFrame);
-					if (awaitCompletion)
-					{
-						// This blocks up to 4000 ms for the queue to drain, but only off the GL
-						// thread. On the GL thread it logs and returns without waiting.
-						AwaitAllTasksCompleted();
-					}
-					else
+					if (!awaitCompletion)
 						SetTasksReady(reason);
 
 				}, msecTimeout
 		);
+			if (awaitCompletion && ready)
+			{
+				// This blocks up to 4000 ms for the queue to drain, but only off the GL
+				// thread. On the GL thread it logs and returns without waiting.
+				AwaitAllTasksCompleted();
+			}
 		}
 
 		public bool AddOrderedTask(string reason, Action<bool> callback, System.Action action)
