@@ -428,6 +428,7 @@ namespace lorriRo.SerialDevices
                 else
                 {
                     // Cleared so the generic path on a later call can create a fresh UDP port.
+                    UDPSerialPort.Close();
                     UDPSerialPort = null;
                 }
                 return;
