@@ -205,10 +205,19 @@ namespace lorriRo.SerialDevices
         {
             try
             {
-                // One line is read per DataReceived event. Read and parse failures, including a
+                // Every buffered line is read per DataReceived event. Read and parse failures, including a
                 // bad number, are dropped so the event handler never throws.
-                var line = SerialPort.ReadLine();
-                Parse(line);
+                while (SerialPort.BytesToRead > 0)
+                {
+                    var line = SerialPort.ReadLine();
+                    try
+                    {
+                        Parse(line);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
             }
             catch (Exception)
             {
