@@ -18,7 +18,7 @@ namespace lorriRo.SerialDevices
             var bang = line.IndexOf("!ANG");
             if (bang >= 0)
             {
-                var firstComma = line.IndexOf(",", bang + 1);
+                var firstComma = line.IndexOf(",", Math.Min(bang + 5, line.Length));
                 if (firstComma > bang)
                 {
                     var tail = line.IndexOf(",", firstComma + 1);
