@@ -26,7 +26,7 @@ namespace lorriRo.SerialDevices
             bool hasPitchRoll = true;
             // Reading data[2] assumes at least 3 bytes; a shorter frame throws.
             byte dataType = data[2];
-            if (dataType == 1 && data.Length >= 16) {
+            if (dataType >= 1 && data.Length >= 16) {
                 if (data[4] == 0x7f && data[5] == 0xff) {
                     roll = 0;
                     pitch = 0;
