@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.IO.Ports;
@@ -150,7 +151,14 @@ namespace lorriRo.SerialDevices
 
             // The port is added to the list only after the device is found. If it is not found,
             // only the message is shown and nothing is added.
-            _serialPorts.Add(Bluetooth_RS232);
+            Lock.Execute(this._serialPorts, "NmeaOutputCtrl.OnConfiguredBT",
+            () =>
+            {
+                if (!_serialPorts.Contains(Bluetooth_RS232))
+                {
+                    _serialPorts.Add(Bluetooth_RS232);
+                }
+            }, 300);
             Bluetooth_RS232.Open();
             this._AddAttachedController();
         }
@@ -169,7 +177,14 @@ namespace lorriRo.SerialDevices
         {
             if (string.IsNullOrEmpty(error))
             {
-                _serialPorts.Add(Prop_RS232);
+                Lock.Execute(this._serialPorts, "NmeaOutputCtrl.OnConfiguredPropDevice",
+                () =>
+                {
+                    if (!_serialPorts.Contains(Prop_RS232))
+                    {
+                        _serialPorts.Add(Prop_RS232);
+                    }
+                }, 300);
                 Prop_RS232.Open();
                 this._AddAttachedController();
                 return;
@@ -353,8 +368,9 @@ namespace lorriRo.SerialDevices
                 {
                     // Only the trailing CR/LF is stripped; the checksum stays, so the stored
                     // sentence is forwarded byte-for-byte. Only the latest sentence of each type
-                    // is kept. Each one replaces the previous as a new one-element array, so the
-                    // output thread never sees a half-written array.
+                    // is kept, except that the parts of one GSV group are collected together. Each
+                    // one replaces the previous as a new array, so the output thread never sees a
+                    // half-written array.
                     data = data.TrimEnd("\r\n".ToCharArray());
 
                     var type = _ParseNMEASentenceType(data);
@@ -370,7 +386,11 @@ namespace lorriRo.SerialDevices
                             this._lastGSA = new[] { data };
                             break;
                         case NmeaSentenceType.GPGSV:
-                            this._lastGSV = new[] { data };
+                            var gsvFields = data.Split(',');
+                            var prevGsv = this._lastGSV;
+                            this._lastGSV = gsvFields.Length > 2 && gsvFields[2] != "1" && prevGsv != null
+                                ? prevGsv.Concat(new[] { data }).ToArray()
+                                : new[] { data };
                             break;
                         case NmeaSentenceType.GPGLL:
                             this._lastGLL = new[] { data };
@@ -1125,7 +1145,7 @@ namespace lorriRo.SerialDevices
                 formatstr = formatstr + "." + new string('0', afterDecimal);
             }
 
-            return string.Format("{0:" + formatstr + "}", num);
+            return string.Format(CultureInfo.InvariantCulture, "{0:" + formatstr + "}", num);
         }
 
         #region ISerialDeviceController Members
