@@ -104,7 +104,7 @@ namespace lorriRo.SerialDevices
             // The device path is read from settings on every open, so a change takes effect on the
             // next open.
             var PortName = CurrentPortName;
-            fixed (byte* p = &Encoding.ASCII.GetBytes(PortName)[0])
+            fixed (byte* p = &Encoding.ASCII.GetBytes(PortName + "\0")[0])
             {
                 try
                 {
@@ -154,6 +154,7 @@ namespace lorriRo.SerialDevices
             if(_fileDescriptorIndex >= 0)
             {
                 ImageUtility.DLL.CloseSerialPort(_fileDescriptorIndex);
+                _fileDescriptorIndex = -1;
             }
         }
 
