@@ -60,7 +60,7 @@ namespace lorriRo
 			set
 			{
 				// An early return means a same-value set leaves Current* untouched; the Mode
-				// setter assigns CurrentWidth itself for that reason.
+				// setter assigns the Current* values itself for that reason.
 				if (_penMode == value)
 					return;
 
@@ -144,9 +144,15 @@ namespace lorriRo
 				{
 					PenMode = PenMode.Pen;
 					CurrentWidth = PenWidth;
+					CurrentColorIndex = PenColorIndex;
+					CurrentOpacity = 255;
 				}
 				else
+				{
 					CurrentWidth = HighlighterWidth;
+					CurrentColorIndex = HighlighterColorIndex;
+					CurrentOpacity = 128;
+				}
 			}
 		}
 
