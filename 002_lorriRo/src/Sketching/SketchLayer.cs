@@ -344,7 +344,7 @@ namespace lorriRo.Sketching
 
 			// The pad gets a paper rectangle with an outline, sized from its GeoArea projected to
 			// screen. It is drawn even when the sketch has no commands.
-			if(IsSketchPad)
+			if(IsSketchPad && CurrentSketch != null)
 			{
 				var projection = map.Projection;
 				var chartArea = CurrentSketch.GeoArea;
@@ -621,7 +621,7 @@ namespace lorriRo.Sketching
 
 
 		/// <summary>
-		/// Returns null for an empty name. ':' and ',' become '-' so the name is usable as a file
+		/// Returns null for an empty name. ':', ',', '/' and '\' become '-' so the name is usable as a file
 		/// name.
 		/// </summary>
 		public string GetSavePath(string name)
@@ -632,6 +632,10 @@ namespace lorriRo.Sketching
                 name = name.Replace(":", "-");
             if(name.Contains(","))
                 name = name.Replace(",", "-");
+            if(name.Contains("/"))
+                name = name.Replace("/", "-");
+            if(name.Contains("\\"))
+                name = name.Replace("\\", "-");
             return SaveFolder
                  + name + FileExtension;
         } // GetSavePath()
@@ -960,7 +964,7 @@ namespace lorriRo.Sketching
 
 		/// <summary>
 		/// The plate sketch name is the airport code and chart name joined by '-'. GetSavePath
-		/// replaces ':' and ',' later.
+		/// replaces ':', ',', '/' and '\' later.
 		/// </summary>
 		public static string GetNameForPlateDiagram(Charts.FileSet plate)
 		{
