@@ -124,9 +124,9 @@ namespace lorriRo.Sketching
         static ColorEntry _DarkenColor(ColorEntry ce, int bitShifts)
         {
             var sKColor = ce.Color;
-            var r = sKColor.Red >> bitShifts;
-            var g = sKColor.Green >> bitShifts;
-            var b = sKColor.Blue >> bitShifts;
+            var r = sKColor.Red >> (bitShifts + 3);
+            var g = sKColor.Green >> (bitShifts + 2);
+            var b = sKColor.Blue >> (bitShifts + 3);
             Color565 c2 = Color565.FromRGB565Values(r, g, b);
             return new ColorEntry(ce.Name, c2);
         } // _DarkenColor()
@@ -190,7 +190,7 @@ namespace lorriRo.Sketching
             {
                 while(width >= Pens.Count)
                 {
-                    var pen = new iPen(SDColor, width);
+                    var pen = new iPen(SDColor, Pens.Count);
                     Pens.Add(pen);
                 }
                 return Pens[width];
