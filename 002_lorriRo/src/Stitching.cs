@@ -34,7 +34,7 @@ public partial class RealPlan
 					}
 					if (sharedPoint.SharedPoint != null)
 					{
-						sharedPoint.SharedPoint = null;
+						sharedPoint.SharedPoint.SharedPoint = null;
 					}
 				}
 
@@ -74,12 +74,12 @@ public partial class RealPlan
 		public bool IsExit
 		{
 			get { return (this.SharedType &IntersectionType.Exit) == IntersectionType.Exit;}
-			set { this._SetEntryExit(this.SharedPoint,IntersectionType.Exit);}
+			set { this._SetEntryExit(value ? this.SharedPoint : null,IntersectionType.Exit);}
 		}
 		public bool IsEntry
 		{
 			get { return (this.SharedType &IntersectionType.Entry) == IntersectionType.Entry;}
-			set { this._SetEntryExit(this.SharedPoint,IntersectionType.Entry);}
+			set { this._SetEntryExit(value ? this.SharedPoint : null,IntersectionType.Entry);}
 		}
 		public Vertex EntryPoint
 		{
