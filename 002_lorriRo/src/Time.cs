@@ -564,8 +564,7 @@ namespace lorriRo
 
 			string negativeSign = isRelativeTime ? "+" : "";
 			if( Milliseconds < 0 ) {
-				negativeSign = "-";
-				Milliseconds = -Milliseconds;
+				return "-" + new Time( -Milliseconds ).DisplayHHMMSS( stopAtMinutes, shorten, false );
 			}
 
 			if( ( Milliseconds < MillisecondsPerSecond ) && !stopAtMinutes ) {
