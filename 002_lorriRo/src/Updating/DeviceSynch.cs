@@ -325,9 +325,9 @@ namespace lorriRo.Updating
 
             var success = _UploadFoldersToServer(forceAll, promptToDelete, ref uploadCount, paths);
 
-            // An aborted run keeps the old sync time, so files skipped by the abort stay newer
-            // than it and are retried.
-            if (!RequestSyncAbort)
+            // An aborted or incomplete run keeps the old sync time, so files skipped by it stay
+            // newer than it and are retried.
+            if (!RequestSyncAbort && !s_UploadRunIncomplete)
             {
                 CurrentState.PersistentState2.LastUserFileSyncDateTicks = now.Ticks;
                 CurrentState.PersistentState2.Save();
@@ -348,6 +348,8 @@ namespace lorriRo.Updating
 
         static LRC s_LastGetManifestResponse = LRC.Accepted;
 
+        private static bool s_UploadRunIncomplete = false;
+
         /// <summary>
         /// Uploads each path in order. It returns true if at least one path succeeded, and false at
         /// once if the app is shutting down or the server rejected a manifest request.
@@ -355,15 +357,20 @@ namespace lorriRo.Updating
         private static bool _UploadFoldersToServer(bool forceAll, bool promptToDelete, ref int uploadCount, params ServerPath[] paths)
         {
             var retVal = false;
+            var allOk = true;
+            s_UploadRunIncomplete = true;
             foreach (var srvPath in paths)
             {
-                retVal |= _UploadFolderToServer(srvPath, forceAll, promptToDelete, ref uploadCount);
+                var folderOk = _UploadFolderToServer(srvPath, forceAll, promptToDelete, ref uploadCount);
+                retVal |= folderOk;
+                allOk &= folderOk;
                 // A Rejected manifest response is kept in a static by GetServerManifest. Stopping
                 // here avoids repeating the same rejected request for every remaining path.
                 if (CurrentState.App.IsShuttingDown || s_LastGetManifestResponse == LRC.Rejected)
                     return false;
             }
 
+            s_UploadRunIncomplete = !allOk;
             return retVal;
         }
 
@@ -391,11 +398,13 @@ namespace lorriRo.Updating
                 var lastSyncTime = new DateTime(CurrentState.PersistentState2.LastUserFileSyncDateTicks);
 
                 var filesToUpload = new List<FileInfo>(filenames.Count); 
+                var isArchived = false;
                 switch (srvPath)
                 {
                     case ServerPath.Filed:
                     case ServerPath.FiledHistory:
                     case ServerPath.WBRecords:
+                        isArchived = true;
                         // These are archived files, which are never changed on disk (aside from Undock).
                         // We check the server manifest to see if we need to sync these [issue483]
                         var extraFiles = new List<UserManifest.ManifestFileEntry>();
@@ -414,13 +423,17 @@ namespace lorriRo.Updating
                 // A current time earlier than the stored sync time means the clock moved
                 // backwards. A time comparison would then miss changed files, so the manifest is
                 // used instead.
-                if (s_IsFirstUpload || promptToDelete || Time.Now < lastSyncTime)
+                if (isArchived)
+                {
+                    if (filesToUpload == null)
+                        return false;
+                }
+                else if (s_IsFirstUpload || promptToDelete || Time.Now < lastSyncTime)
                 {
                     // On-device Plans and Checklists can be updated/deleted [#iss395]
                     var localExtraFiles = new List<UserManifest.ManifestFileEntry>();
                     // _FilterFilesToUploadBasedOnManifest removes matched names from filenames.
-                    // After the archived-folder pass above, this call only sees the names that
-                    // were not on the server.
+                    // Archived folders do not reach this call; their manifest pass above is final.
                     filesToUpload = _FilterFilesToUploadBasedOnManifest(srvPath, localPath, forceAll, filenames, localExtraFiles);
                     if (filesToUpload == null)
                         return false;
@@ -739,8 +752,8 @@ namespace lorriRo.Updating
 
                 DeviceSynch.CountUploadFiles++;
 
-                // Errors from the post itself are only logged inside __UploadFile, so this still
-                // returns true.
+                // Errors from the post itself are logged inside __UploadFile and rethrown, so this
+                // returns false for them.
                 __UploadFile(url, filepath);
 
                 return true;
@@ -817,6 +830,7 @@ namespace lorriRo.Updating
             catch (Exception ex)
             {
                 Log.ErrorLimited("DeviceSync.UploadFile() - failed: {0}, {1}", filepath, ex);
+                throw;
             }
             finally
             {
