@@ -261,7 +261,7 @@ namespace lorriRo.Updating
                    
                 Log.Info("Loading BinStateMappings...: {0}", DataPath);
                 //
-                stream              = new FileStream(DataPath, FileMode.Open);
+                stream              = new FileStream(DataPath, FileMode.Open, FileAccess.Read);
                 // The reader is not closed on its own; the finally block closes the underlying
                 // stream.
                 BinaryReader    reader  = new BinaryReader((Stream)stream);
@@ -320,9 +320,12 @@ namespace lorriRo.Updating
             }
             catch (Exception ex)
             {
-                // Any read error is only logged and the method still returns true, leaving Data
-                // and the state tables partly filled.
+                // Any read error is logged, Data and the state tables are cleared, and the method
+                // returns false so a later call can load the file again.
                 Log.Error("StateMappings.ReadBin() - failed: {0}, {1}", DataPath, ex);
+                _ResetData();
+                s_ConfigurationsRead.Remove(DataPath);
+                return false;
             }
             finally
             {
@@ -406,11 +409,11 @@ namespace lorriRo.Updating
 				//
                 Color           plainColor          = _ReadColor(reader);
                 Color           fancyColor          = _ReadColor(reader);
-                // The compact layout takes the fancy color but the plain rectangle, so the two
-                // choices do not follow the same rule.
+                // The compact layout takes the plain color as well as the plain rectangle, so the
+                // two choices follow the same rule.
                 Color           maskColor           = Constants.IsCompactLayout
-                                                        ? fancyColor
-                                                        : plainColor;
+                                                        ? plainColor
+                                                        : fancyColor;
 
                 //
                 ExclusionTypes  exclusions          = (ExclusionTypes)reader.ReadByte();
