@@ -1146,7 +1146,7 @@ namespace lorriRo.Updating
 			
 
 			DownloadCategory = compSet.DisplayName;
-			List<object> failures = null;
+			List<object> failures = new List<object>();
 
 			bool useLoRez = false;
 			IComponentFolder currentFolder = null;
@@ -1205,9 +1205,8 @@ namespace lorriRo.Updating
 					break;
 				}
 
-				// The failures list is passed by value and is null at this point, so the list the
-				// callee creates on failure is never seen here; this method's return value stays
-				// null unless code elsewhere assigns it.
+				// The failures list is created above, so the callee adds failed components to it;
+				// this method returns null when nothing failed.
 				if (_DownloadAndDeployComponent(manifestUsed, entry, /*retries*/5, isPreview, paths, currentRezPath, failures, newResources))
 				{
 					_contiguousFailures = 0;
@@ -1250,7 +1249,7 @@ namespace lorriRo.Updating
 							});
 						}
 						
-						return failures;
+						return failures.Count > 0 ? failures : null;
 					}
 				}
 
@@ -1275,7 +1274,7 @@ namespace lorriRo.Updating
 				compSet.GlobalGroup.OnGlobalGroupDownloadCompleted();
 			}
 
-			return failures;
+			return failures.Count > 0 ? failures : null;
 		}
 
 		private bool _DownloadAndDeployComponent(Manifest manifest, 
