@@ -135,7 +135,7 @@ namespace lorriRo
 					}
 
 					double rankPow;
-					if (worstRank <= 1)
+					if (worstRank <= 1 || highestNode.AltitudeIndex < bestAltIndex)
 					{
 						rankPow = baseRank;
 					}
