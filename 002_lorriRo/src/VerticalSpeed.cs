@@ -78,7 +78,11 @@ namespace lorriRo
 		public Distance ToDistancePerMinute()
 		{
 			// Quarter feet per minute: 500 fpm gives 2000. Values beyond about int.MaxValue / 4
-			// overflow, and Null is not checked.
+			// overflow, and Null gives Distance.Null.
+			if (IsNull)
+			{
+				return Distance.Null;
+			}
 			return Distance.FromQuarterFeet(FPM * 4); // quarter feet
 		}
 
@@ -86,6 +90,10 @@ namespace lorriRo
 		{
 			// Scales by 240 for an hour: 500 fpm gives 120000 quarter feet. Overflow starts near
 			// 8.9 million fpm.
+			if (IsNull)
+			{
+				return Distance.Null;
+			}
 			return Distance.FromQuarterFeet(FPM * 4 * 60); // quarter feet
 		}
 
