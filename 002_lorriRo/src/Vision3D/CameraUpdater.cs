@@ -239,7 +239,7 @@ namespace lorriRo.Vision3D {
 					// Keeps the camera at least 12 ft above the terrain so it never sinks into it.
 					aircraftAlt.Feet = elev.Feet + minAGLFeet;
 				}
-				var facing = GPS.Instance.Course.HasValue ? GPS.Instance.ProjectedCourse.Value : CurrentState.Aircraft.Course;
+				var facing = GPS.Instance.ProjectedCourse.HasValue ? GPS.Instance.ProjectedCourse.Value : CurrentState.Aircraft.Course;
 				// Zero is East. Negative Pi/2 is South - 270 is /\, 0 is <, 90 is \/, 180 is >
 				aircraftFacing = (float)(facing.InRadians() - (Math.PI / 2f));
 				MaintainZoomLevel = Int32.MinValue;
