@@ -13,6 +13,7 @@ namespace lorriRo.Vision3D
     internal class Context3D
     {
         internal static Context3D s_Instance;
+        private static int s_CreationPending;
 
         #region data
 
@@ -66,7 +67,7 @@ namespace lorriRo.Vision3D
         {
             get
             {
-                if (s_Instance == null)
+                if (s_Instance == null && Interlocked.CompareExchange(ref s_CreationPending, 1, 0) == 0)
                 {
                     Log.EnableAlwaysFlush(5);
                     Terrain3D.Initialize();
@@ -74,6 +75,7 @@ namespace lorriRo.Vision3D
                     InvokeFromUI("Show3DTerrain", 7000, () =>
                     {
                         s_Instance = new Context3D();
+                        Interlocked.Exchange(ref s_CreationPending, 0);
 
                         // With no main thread recorded yet, Initialize is deferred one more tick
                         // so the render thread starts after the UI loop is running.
@@ -250,6 +252,11 @@ namespace lorriRo.Vision3D
             if (IsDisposed) return;
             IsDisposed = true;
 
+            if (_view != null)
+            {
+                _view.ViewportBoundsChanged -= _OnSetViewportSize;
+            }
+
             // Make sure we release the EGLContext from our thread
             _IsReadyToRender = false;
 
@@ -257,7 +264,7 @@ namespace lorriRo.Vision3D
             // not touch GL objects that are being torn down.
             _closePendingTimeout = Time.ApplicationTime + Time.FromSeconds(3.0);
 
-            if (_drawTimeout.Milliseconds != 0)
+            while (_drawTimeout.Milliseconds != 0 && Time.ApplicationTime < _drawTimeout)
             {
                 Utilities.ThreadSleep(250); // give it time to timeout
             }
@@ -474,7 +481,7 @@ namespace lorriRo.Vision3D
         public static event Action OnBeforeNextRender;
 
         /// <summary>
-        /// The loop exits only on app shutdown; exceptions in one pass are logged and the loop
+        /// The loop exits on app shutdown or once disposed; exceptions in one pass are logged and the loop
         /// continues.
         /// </summary>
         private void _RenderThread()
@@ -511,6 +518,12 @@ namespace lorriRo.Vision3D
 
                 while (true)
                 {
+                    if (IsDisposed)
+                    {
+                        _isThreadRunning = false;
+                        return;
+                    }
+
                     if (waitingForELE)
                     {
                         if (Terrain3D.ElevationMap != null)
