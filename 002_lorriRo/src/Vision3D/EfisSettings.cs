@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 
 using OpenTK;
@@ -276,7 +277,7 @@ namespace lorriRo.Vision3D
 		{
 			double val = 0.0;
 			Utilities.TryParse(valStr, ref val);
-			return val.ToString("0.00");
+			return val.ToString("0.00", CultureInfo.InvariantCulture);
 		}
 	}
 }
