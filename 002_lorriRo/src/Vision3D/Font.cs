@@ -498,7 +498,7 @@ namespace lorriRo.Vision3D
 					const int iYB = 256-115;
 					const int xStride = 25;
 
-					for (int j = 0; j < 1; j++)
+					for (int j = 0; j < 10; j++)
 					{
 						int x = xLeft + j*xStride;
 						
