@@ -154,12 +154,20 @@ namespace lorriRo.Vision3D
             _vertexOffset = s_VertexCount;
 
             int byteLength = _vertexCount * Vertex.Stride;
+
+            if (s_VertexCount + _vertexCount > MaxVertexCount)
+            {
+                // No room left in the shared buffer; draw nothing and try again on a later Render.
+                _isInitialized = false;
+                _vertexCount = 0;
+                return;
+            }
             
 			unsafe 
 			{
 				fixed (Vector2* vDest = &_vertexData[0])
 				{
-					// Nothing checks that s_VertexCount + _vertexCount stays within
+					// The check above keeps s_VertexCount + _vertexCount within
 					// MaxVertexCount.
 					Platform.Instance.MemoryCopy((IntPtr)s_currentVertexDataPtr, (IntPtr)vDest, (uint)byteLength);
 				}
