@@ -1582,6 +1582,7 @@ namespace lorriRo.Vision3D
                                 // Actually replace it with the closest one
                                 if (_closestRealview != null)
                                     _closestRealview.Recycle();
+                                _closestRealview = null;
 
                                 if (Settings3D.Instance.ShowRealviews)
                                 {
