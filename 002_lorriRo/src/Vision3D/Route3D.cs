@@ -137,8 +137,8 @@ namespace lorriRo.Vision3D
                         continue;
                     }
                     delta = w.Location - prev.Location;
-                    _AddVert(w.Location, w.ExpectedAltitude, delta, list, halfWidthFt);
-                    prevLoc = w.Location;
+                    _AddVert(prev.Location, prev.ExpectedAltitude, delta, list, halfWidthFt);
+                    prevLoc = prev.Location;
                 }
                 prev = w;
             }
@@ -391,9 +391,8 @@ namespace lorriRo.Vision3D
             int iStick = 0;
             for (var i = 0; i < MaxPoints; ++i)
             {
-                // Sticks are spaced VertsPerWaypoint apart, so only every second node gets a drop
-                // line.
-                var ii = (ushort) (i * VertsPerWaypoint);
+                // Sticks are spaced VertsPerNode apart, so every node gets a drop line.
+                var ii = (ushort) (i * VertsPerNode);
                 var ii2 = (ushort)(ii + VertsPerNode - 1);
                 indicesStick[iStick++] = ii;
                 indicesStick[iStick++] = ii2;
