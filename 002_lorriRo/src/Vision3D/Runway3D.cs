@@ -266,7 +266,7 @@ namespace lorriRo.Vision3D
             // 12 indices × 2 bytes = 24 bytes.
             int indByteCount = s_IndicesAry.Count() * sizeof(UInt16);
 
-            // The index buffer is shared by all runways; its data is uploaded in Initialize.
+            // The index buffer is shared by all runways; its data is uploaded here and in Initialize.
             OGL.GenBuffers("RunwayI", 1, out s_IndicesID);
             s_NumIndices = s_IndicesAry.Length;
 
@@ -279,6 +279,10 @@ namespace lorriRo.Vision3D
                     Platform.Instance.MemoryCopy(s_IndicesDataPtr, (IntPtr)pointerToStart, (uint)indByteCount);
                 }
             }
+
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, s_IndicesID);
+            GL.BufferData(BufferTarget.ElementArrayBuffer,
+                new System.IntPtr(indByteCount), s_IndicesDataPtr, BufferUsage.DynamicDraw);
         }
 
         static int s_VertexArrayByteSize;
