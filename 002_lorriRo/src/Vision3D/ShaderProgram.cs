@@ -107,9 +107,11 @@ namespace lorriRo.Vision3D
                     // only a fresh id.
                     if (item.IsCompiled) newone.Compile();
 
-                    // The old object takes the new id so callers holding it keep working; the
-                    // temporary object stays in s_AllPrograms.
+                    // The old object takes the new id so callers holding it keep working, and it
+                    // replaces the temporary object in s_AllPrograms.
                     item._program = newone._program;
+                    s_AllPrograms.Remove(newone);
+                    s_AllPrograms.Add(item);
                 }
             }
             s_AllPrograms.Add(this);
@@ -156,16 +158,23 @@ namespace lorriRo.Vision3D
                 GL.AttachShader(_program, shader);
             }
             GL.LinkProgram(_program);
-            _CheckStatus("Link");
+            if (!_CheckStatus("Link")) return false;
 
             GL.ValidateProgram(_program);
-            _CheckStatus("Validate");
+            if (!_CheckStatus("Validate")) return false;
 
             return true;
         }
         private bool _CheckStatus(string reason)
         {
+            int status;
+            GL.GetProgram(_program, reason == "Link" ? GetProgramParameterName.LinkStatus : GetProgramParameterName.ValidateStatus, out status);
             string shaderInfoLog = GL.GetProgramInfoLog(_program);
+            if (status == 0)
+            {
+                Log.ErrorLimited("Shader.Link() - failed: {0}, {1}, {2}", Name, reason, shaderInfoLog);
+                return false;
+            }
             if (!string.IsNullOrWhiteSpace(shaderInfoLog))
             {
                 Log.Info("Shader.Link() - success2: {0}, {1}, {2}", Name, reason, shaderInfoLog);
