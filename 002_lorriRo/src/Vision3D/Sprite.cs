@@ -199,7 +199,7 @@ namespace lorriRo.Vision3D
                
                 // Corner offsets are scaled by the width ratio on x and span -1..1 on y. With
                 // ratio 0.5 the quad is 1 unit wide and 2 units tall before per-instance scaling.
-                // The shared VertexDef memory is written by whichever batch initializes first.
+                // Each batch keeps its own offsets in _vertexDefAry, which Render sends.
                 if (_vertexDefAry == null)
                 {
                     // mapping from 
@@ -302,7 +302,10 @@ namespace lorriRo.Vision3D
 
                     // The four corner offsets and all UV corners are re-sent every frame, because
                     // uniforms belong to the program and other batches may share it.
-                    OpenTK.Graphics.ES20.GL.Uniform2(s_UniformVertexDefID, (int)4, (float*)s_VertexDefPtr);
+                    fixed (float* pVertDef = &_vertexDefAry[0])
+                    {
+                        OpenTK.Graphics.ES20.GL.Uniform2(s_UniformVertexDefID, (int)4, pVertDef);
+                    }
                     OpenTK.Graphics.ES20.GL.Uniform2(s_UniformUVMapID, (int)UVMaps.Length, (float*)_uvMapDataPtr);
 
                     OGL.UniformMatrix4(s_ProjectionShaderID, false, ref mvp);
