@@ -356,8 +356,8 @@ namespace lorriRo.Vision3D {
 
 			// Sample index counted from the SW corner of the full bounding area. The cast to
 			// ushort assumes the center lies within 65535 samples of that corner.
-			ushort firstLtIndex = (ushort) (ltDiff >> BaseSampleSizeBitShifts);
-			ushort firstLgIndex = (ushort) (lgDiff >> BaseSampleSizeBitShifts);
+			ushort firstLtIndex = (ushort) ((ltDiff >> BaseSampleSizeBitShifts) - center * BaseGridDim);
+			ushort firstLgIndex = (ushort) ((lgDiff >> BaseSampleSizeBitShifts) - center * BaseGridDim);
 			TileID tileID = new TileID(firstLtIndex, firstLgIndex);
 
 			CenterID = tileID;
@@ -1312,6 +1312,7 @@ namespace lorriRo.Vision3D {
 					OGL.DeleteBuffer(ref s_IndicesIDs[pass]);
 					pass++;
 				}
+				s_IsPrepared = false;
 			}
 
 			private TileRenderable(int lod) {
