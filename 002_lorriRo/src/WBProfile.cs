@@ -888,8 +888,9 @@ namespace lorriRo
                 if (_refbitmap == null || _refbitmap.Width != imgSize.Width || _refbitmap.Height != imgSize.Height) {
                     if (_refbitmap != null) _refbitmap.Dispose();
                     _refbitmap = Bitmaps.Create("WBProfile.Limits", imgSize.Width, imgSize.Height);
-                    _maxY = imgSize.Height - 1;
+                    if (isSideArm) _bitmap_side = _refbitmap; else _bitmap = _refbitmap;
                 }
+                _maxY = imgSize.Height - 1;
                 _prof = prof;
                 _DrawingSetup(_refbitmap, isSideArm);
 
