@@ -757,7 +757,7 @@ namespace lorriRo
                     return ElevationAlertType.None;
 
                 if (relativeAltitude > CriticalBuffer)
-                    return ElevationAlertType.None;
+                    return ElevationAlertType.Warning;
 
                 if (relativeAltitude > Altitude.Zero || isTkOffOrLanding)
                     return ElevationAlertType.Critical;
@@ -2080,8 +2080,8 @@ namespace lorriRo
                 return this;
 
             Waypoint result = NextWaypoint;
-            for (Waypoint.AltitudeChangeCalculations ac = AltitudeChange; ac != null && ac.WasPropagatedFromNextWaypoint && (result.NextWaypoint != null);
-                result = result.NextWaypoint)
+            for (Waypoint.AltitudeChangeCalculations ac = result.AltitudeChange; ac != null && ac.WasPropagatedFromNextWaypoint && (result.NextWaypoint != null);
+                result = result.NextWaypoint, ac = result.AltitudeChange)
             {
                 if (result.IsTakeOffLocation || result.IsTakeOffEndPoint)
                     break;
