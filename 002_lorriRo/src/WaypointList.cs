@@ -348,6 +348,7 @@ namespace lorriRo
                 index = IndexOf(wp);
             }
 
+            bool selectionShifted = index >= 0 && index <= SelectedIndex;
             if (index >= 0)
             { // is this waypoint still in the list?
                 BaseRemoveAt(index);
@@ -377,8 +378,12 @@ namespace lorriRo
             }
 
             UpdateRouteData();
-            // Both this check and BaseRemoveAt change the selection, so it can move by more than
-            // one place.
+            // BaseRemoveAt already moved the selection, so that shift is undone before this check
+            // applies it once.
+            if (selectionShifted)
+            {
+                _selectedIndex++;
+            }
             if (SelectedIndex == index)
             {
                 SelectedIndex = -1;
@@ -1020,7 +1025,7 @@ namespace lorriRo
                                     currWP = this[i + forwardsIdx]; // could be null to avoid infinite looping going past the end
                                 }
 
-                                ArincDB.ProcedureElement peNWP = currWP.ProcedureElement;
+                                ArincDB.ProcedureElement peNWP = currWP?.ProcedureElement;
 
                                 if (skipTheProcedure == false && peNWP != null && prevWP.ProcedureOwner == currWP.ProcedureOwner && peNWP.PathAndTermination != ArincDB.PathAndTermination.PI)
                                 {
