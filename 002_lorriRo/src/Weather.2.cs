@@ -1090,22 +1090,22 @@ namespace lorriRo
 
 				/// <summary>
 				/// 255 is the null marker for the byte-backed wind and probability fields, and
-				/// short.MinValue is the null marker for the altimeter. Setting null casts and
-				/// stores whatever the cast yields.
+				/// short.MinValue is the null marker for the altimeter. Setting null stores the
+				/// null marker.
 				/// </summary>
-				public int? WindGusts { get { if (_windGusts != 255) return _windGusts; else return null; } set { _windGusts = (byte)value; } }
+				public int? WindGusts { get { if (_windGusts != 255) return _windGusts; else return null; } set { _windGusts = value.HasValue ? (byte)value.Value : (byte)255; } }
 
-				public int? WindSpeed { get { if (_windSpeed != 255) return _windSpeed; else return null; } set { _windSpeed = (byte)value; } }
+				public int? WindSpeed { get { if (_windSpeed != 255) return _windSpeed; else return null; } set { _windSpeed = value.HasValue ? (byte)value.Value : (byte)255; } }
 
 				/// <summary>
 				/// Stored in 2-degree steps, so odd directions round down. For example, 275 is
 				/// stored as 137 and reads back as 272.
 				/// </summary>
-				public int? WindDirection { get { if (_windDir2 != 255) return 2 * (int)(_windDir2); else return null; } set { _windDir2 = (byte)(value / 2); } }
+				public int? WindDirection { get { if (_windDir2 != 255) return 2 * (int)(_windDir2); else return null; } set { _windDir2 = value.HasValue ? (byte)(value.Value / 2) : (byte)255; } }
 
-				public int? Altimeter { get { if (_altimeter != short.MinValue) return (int)_altimeter; else return null; } set { _altimeter = (short)value; } }
+				public int? Altimeter { get { if (_altimeter != short.MinValue) return (int)_altimeter; else return null; } set { _altimeter = value.HasValue ? (short)value.Value : short.MinValue; } }
 
-				public int? Probability { get { if (_probability != 255) return (int)_probability; else return null; } set { _probability = (byte)value; } }
+				public int? Probability { get { if (_probability != 255) return (int)_probability; else return null; } set { _probability = value.HasValue ? (byte)value.Value : (byte)255; } }
 
 				/// <summary>
 				/// The first broken, overcast or vertical-visibility layer is returned. If there is
