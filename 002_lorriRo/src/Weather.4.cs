@@ -544,14 +544,13 @@ namespace lorriRo
                     iBrush fillBrush = CurrentState.IsNightMode ? iBrushes.Gray_Lighter2 : iBrushes.Black;
 
                     drawData.SetGraphics(pen, outlinePen, fillBrush, LineLength);
-                    // The result is not checked. On calm wind, windDirDeg and the other fields can
-                    // keep values from the previous call, and DrawWindBarb below still runs
-                    // whenever Winds is present.
-                    drawData.Configure_BarbRenderer(metar.ToStub(), barbCenter);
+                    // On calm wind, windDirDeg and the other fields can keep values from the
+                    // previous call, so DrawWindBarb below runs only when a barb was configured.
+                    bool hasBarb = drawData.Configure_BarbRenderer(metar.ToStub(), barbCenter);
 
                     drawData.DrawData.Configure(drawConfig, drawData);
 
-                    if (metar.Winds != null)
+                    if (metar.Winds != null && hasBarb)
                         using (SKPath path = new SKPath())
                             DrawWindBarb(g, drawData, path);
 
