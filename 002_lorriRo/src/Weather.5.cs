@@ -320,14 +320,18 @@ namespace lorriRo
                             // light and variable direction (< 7knots)
                             direction = 0;
                             speed = 0;
+                            if (altitude >= 30000)
+                            {
+                                temperature = -temperature;
+                            }
                         }
                         else
                         {
                             direction = int.Parse(code.Substring(0, 2)) * 10;
                             speed = int.Parse(code.Substring(2, 2));
                             // At 30000 ft and above, the temperature digits have no sign and are
-                            // read as negative. This is skipped for the "9900" calm code, so calm
-                            // levels up there keep the positive value.
+                            // read as negative. The "9900" calm code gets the same handling in its
+                            // own branch above.
                             if (altitude >= 30000)
                             {
                                 temperature = -temperature;
