@@ -227,7 +227,10 @@ namespace lorriRo
           _isCurrentPressureValid = FindNearestPressureReport(CvgMinVis, ref _nearestPressure, ref _nearestMetar);
           if (_nearestPressure != null)
             if (!_nearestPressure.IsValid)
+            {
               _nearestPressure = null;
+              _isCurrentPressureValid = false;
+            }
 
           var delay = _nearestPressure != null ? Time.FromSeconds(30) : Time.FromSeconds(10);
           TimeForNextPressureUpdate = Time.ApplicationTime + delay;
