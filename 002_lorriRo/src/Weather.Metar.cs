@@ -111,7 +111,7 @@ namespace lorriRo
                   date = date.Substring(0, 14) + "59";        // it has been seen that seconds are 75 (??). 
 
                 // parse time func fails if seconds >= 60, which is happening from sim
-                ReportedDate_UTC = new CoarseDate(DateTime.ParseExact(date, "yyyy/MM/dd HH:mm", null));
+                ReportedDate_UTC = new CoarseDate(DateTime.ParseExact(date, "yyyy/MM/dd HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                 
                 // Do a simple sanity check on the TIME from ADSB, if it's incorrect we might as well not even have a clock because all the weather is instantly invalid
                 // When this happens, it can screw test cases and log files as well, so put out a warning...
