@@ -550,9 +550,9 @@ namespace lorriRo
 				{
 					lorriRo.MapLayers.WeatherLayer.Instance.TimeForNextQuery = Time.Zero;
 				}
-				// Runs with _isMetarUpdatesLocked set so MetarUpdate waits before writing
-				// _metarUpdates; the finally block always clears it, including when an exception
-				// is thrown.
+				// MetarUpdate writes _metarUpdates under MetarsLock, which the search holds while it
+				// reads them; the finally block always clears _isMetarUpdatesLocked, including when
+				// an exception is thrown.
 				try
 				{
 					_isMetarUpdatesLocked = true;
@@ -651,7 +651,7 @@ namespace lorriRo
 							Log.WarnLimited(20, "MetarsGeoSearch() - no STR found: {0}", _metarUpdates.Count);
 							// With no stored data, broadcast updates are used only at zoom level
 							// 20 or below. The values are copied to an array, then the flag is
-							// cleared so incoming updates can go on while this list is walked.
+							// cleared; incoming updates wait for MetarsLock until the search ends.
 							if (AviationMap.Instance.ZoomLevel <= 20)
 							{
 								Weather.Metar.Stub[] metarUpdates = _metarUpdates.Values.ToArray();
@@ -777,23 +777,21 @@ namespace lorriRo
 									Weather.Metar.Stub stub = metar.ToStub();
 									stub.Location = loc;
 
-									Weather.Metar.Stub headerStub;
-									if (!_metarUpdates.TryGetValue(key, out headerStub))
+									// Reads and writes the update tables while holding MetarsLock,
+									// the same lock the search uses.
+									lock (MetarsLock)
 									{
-										headerStub = Metar.Data.GetHeader(metar.AirportID);
+										Weather.Metar.Stub headerStub;
+										if (!_metarUpdates.TryGetValue(key, out headerStub))
+										{
+											headerStub = Metar.Data.GetHeader(metar.AirportID);
+										}
+										// Keeps the file position of the earlier update or of the
+										// stored header.
+										stub.FilePosition = headerStub.FilePosition;
+										_metarUpdates[key] = stub;
+										Weather.Metar.Stub.MetarUpdates[key] = metar;
 									}
-									// Keeps the file position of the earlier update or of the
-									// stored header.
-									stub.FilePosition = headerStub.FilePosition;
-									// Clears the search flag and yields until it stays clear
-									// before writing the update tables.
-									while (_isMetarUpdatesLocked)
-									{
-										_isMetarUpdatesLocked = false;
-										Utilities.ThreadSleep(1);
-									}
-									_metarUpdates[key] = stub;
-									Weather.Metar.Stub.MetarUpdates[key] = metar;
 								}
 								return metar;
 							}
@@ -851,25 +849,25 @@ namespace lorriRo
 					lorriRo.MapLayers.WeatherLayer.Instance.TimeForNextQuery = Time.Zero;
 				}
 
-				// This list is shared and filled outside the lock.
+				// This list is shared and filled inside the lock below.
 				bool fromDB = TafsDB != null && TafsDB.IsEnabled && TafsDB.Headers.Count > 0;
-				_allTafsInArea.Clear();
-				if (fromDB)
-				{
-					foreach (var header in TafsDB.Headers)
-					{
-						Coordinate loc = header.Location;
-						if (rect.ContainsCoord(loc))
-						{
-							_allTafsInArea.Add(header);
-						}
-					}
-				}
 
 				List<Weather.Taf.Stub> resultList = new List<Weather.Taf.Stub>();
 				CoarseDate validDate = new CoarseDate(Time.UtcNow.AddHours(-TAF_EXPIRE_HRS));
 				Lock.Execute(_tafUpdates, "TafsGeoSearch", () =>
 				{
+					_allTafsInArea.Clear();
+					if (fromDB)
+					{
+						foreach (var header in TafsDB.Headers)
+						{
+							Coordinate loc = header.Location;
+							if (rect.ContainsCoord(loc))
+							{
+								_allTafsInArea.Add(header);
+							}
+						}
+					}
 					if (fromDB && _allTafsInArea.Count > 0)
 					{
 						foreach (Weather.Taf.Stub header in _allTafsInArea)
