@@ -187,10 +187,15 @@ namespace lorriRo
         // Public interface for string CRC
         public static iCRC GetStringCRC( string strValue )
         {
-            // Strings of BufferSize characters or more, and empty strings, hash to Null.
+            // Strings of BufferSize characters or more, strings whose UTF-8 bytes overflow the
+            // buffer, and empty strings, hash to Null.
             if (string.IsNullOrEmpty(strValue) || strValue.Length >= BufferSize)
                 return Null;
+            if (System.Text.Encoding.UTF8.GetByteCount(strValue) > BufferSize)
+                return Null;
 
+            // Only the first character-count bytes are hashed: stored name hashes (manifests) are
+            // made this way.
             int bytesToRead = strValue.Length;
 
             // start from a value reduced by the character count
