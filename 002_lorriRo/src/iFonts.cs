@@ -309,7 +309,15 @@ namespace lorriRo
 				    }
 
 				case FontStyle.Italic:
-				// Italic and any other unlisted style combination fall through to this table.
+				    // Italic follows the regular size steps, and sizes 6–8 stay regular.
+				    if(size <= 8)
+				        return GetFont(size, FontStyle.Regular);
+				    size = (int)GetFont(size, FontStyle.Regular).Size;
+				    if(size == 10)
+				        return Tahoma10Italic;
+				    return iFont.Loading.GetOrCreate(ref s_TahomaItalic[size], "Tahoma", size, FontStyle.Italic);
+
+				// Any other unlisted style combination falls through to this table.
 				default: // Bold|Underline == 5
 				    switch(size)
 				    {
@@ -413,6 +421,9 @@ namespace lorriRo
 			get { return iFont.Loading.GetOrCreate(ref s_Tahoma10Italic, "Tahoma", 10, FontStyle.Italic); }
 		}
 		private static iFont s_Tahoma10Italic;
+
+		// Italic fonts for the other sizes, indexed by point size and created on first use.
+		private static iFont[] s_TahomaItalic = new iFont[33];
 
 		public static iFont Tahoma11
 		{
