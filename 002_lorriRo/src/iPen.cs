@@ -46,7 +46,13 @@ namespace lorriRo
                 s_ScaledPens[pen.PenID] = scaledPens;
             }
 
-            return scaledPens.GetPen(scale);
+            iPen scaledPen = scaledPens.GetPen(scale);
+            if (isDips && scaledPen._dips == null)
+            {
+                scaledPen._dips = scaledPen;
+            }
+
+            return scaledPen;
         }
 
         // This is a combination of Dictionary<float,Pen> and Pen.BasePen, so that
