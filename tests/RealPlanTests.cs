@@ -232,5 +232,30 @@ namespace lorriRo.Tests
             var centre = Coordinate.FromDegrees(Servers.SampleGeography.AdsbLat, Servers.SampleGeography.AdsbLon);
             _AssertNoLegCrosses(route, (lat, lon) => Coordinate.FromDegrees(lat, lon).FindDistance(centre).InNauticalMiles <= Servers.SampleGeography.AdsbNm * 0.99, "the ADS-B area");
         }
+
+        // Job 12 with kilometres chosen as the distance unit: the approval form's route line gives the plan's distance in
+        // nautical miles, and labels it "nm", not "km".
+        [Fact]
+        public void RealPlanApprovalLabelsItsDistanceInNauticalMiles()
+        {
+            var route = _RunRealPlan("AA:PAO;AA:HWD;", 14000, false, 2500);
+            var saved = Distance.DisplayMode;
+            try
+            {
+                Distance.DisplayMode = Distance.DisplayModeEnum.Kilometers;
+                var texts = new List<string>();
+                AndroidHost.UiLooper.Send(() =>
+                {
+                    int y = 0;
+                    texts.AddRange(RealPlan.ApprovalForm.RealPlanControl.Create(route, RealPlan.RouteType.Fastest, true, true, null, ref y, false).DrawnControls.Select(c => c.Text));
+                });
+                string dist = route.Route.LastWaypoint.DistanceFromStart.InNauticalMiles.ToString("0.0");
+                Assert.Equal("nm", texts[texts.IndexOf(dist) + 1]);
+            }
+            finally
+            {
+                Distance.DisplayMode = saved;
+            }
+        }
     }
 }
