@@ -60,12 +60,22 @@ namespace lorriRo.Tests
                 && RealPlan.Shape.IsPointInsideShape(Coordinate.FromDegrees(lat, lon + margin), b)), "the water");
         }
 
+        // Job 12: Run Real Plan again at once, while the first search still waits for its status form, stops the first search
+        // (this runtime cannot abort its thread) and the second one makes the plan round the ridge.
+        [Fact]
+        public void RealPlanRunAgainAtOnceMakesThePlan()
+        {
+            var route = _RunRealPlan("AA:PAO;AA:HWD;", 4500, false, runTwice: true);
+            Assert.Equal("HWD", route.Route.LastWaypoint.ObjectCodeName.ToString());
+            Assert.True(route.Route.Count > 2, route.ToSaveString(false));
+        }
+
         /// <summary>
         /// Real Plan (the ceiling and Min AGL given, no fuel stops) on the plan the instructions make, over the sample's airports,
         /// terrain, water and ADS-B-required area (Servers --sample, where the seed brings them), run as Go runs it; the new active
         /// plan it makes, the approval form up with it.
         /// </summary>
-        static FlightPlan _RunRealPlan(string instructions, int ceilingFt, bool avoidWater, int minAglFt = 1000, bool adsbEquipped = true)
+        static FlightPlan _RunRealPlan(string instructions, int ceilingFt, bool avoidWater, int minAglFt = 1000, bool adsbEquipped = true, bool runTwice = false)
         {
             Setup();
             string dir = Directory.CreateTempSubdirectory("rpapt").FullName + "/";
@@ -106,6 +116,8 @@ namespace lorriRo.Tests
                     if (CurrentState.App.MessageControl == null)
                         typeof(AppLogic).GetProperty(nameof(AppLogic.MessageControl)).SetValue(CurrentState.App, new MapControls.MessageControl { Size = new System.Drawing.Size(440, 40) });
                     RealPlan.SettingsForm.StartRealPlan();
+                    if (runTwice)
+                        RealPlan.SettingsForm.StartRealPlan();
                 }, () => !RealPlan.IsActive && (RealPlan.Routes[0] == null || RealPlan.ApprovalForm.ActiveInstance != null), 60000);
 
                 var route = RealPlan.Routes[0];
