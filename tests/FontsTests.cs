@@ -43,5 +43,15 @@ namespace lorriRo.Tests
             // label's own style (the flight plan form's underlined bold "VFR Plan:").
             Assert.True(iFont.Loading.LoadFromFile("Tahoma", 8, FontStyle.Bold | FontStyle.Underline)?.IsLoaded == true, "Tahoma_8b");
         }
+
+        [Fact]
+        public void AnItalicLabelFittedToItsWidthStaysItalic()
+        {
+            TestSetup.StartApp();
+            // Text fitting (iControl) steps a label too wide for its box down through iFonts' sizes, in the label's style.
+            iFont smaller = iFonts.GetNextSizeDown(iFonts.GetFont(12, FontStyle.Italic));
+            Assert.Equal(FontStyle.Italic, smaller.Style);
+            Assert.Equal(11f, smaller.Size);
+        }
     }
 }
