@@ -207,15 +207,16 @@ namespace lorriRo.SerialDevices
 		}
 
 		/// <summary>
-		/// Close nulls the client without closing its socket, so this goes false while a blocked
-		/// Receive keeps waiting.
+		/// Close nulls the client, then closes its socket, which ends a blocked Receive.
 		/// </summary>
 		public bool IsOpen { get { return _udpClient != null; } }
 
 		public void Close()
 		{
 			Log.Info("UdpSerialPort.Close() called: {0}", PortName );
+			var udpClient = _udpClient;
 			_udpClient = null;
+			udpClient?.Close();
 			_readerThread = null;
 		}
 
@@ -235,8 +236,7 @@ namespace lorriRo.SerialDevices
 			try
 			{
 				// The loop stops when the client or the thread reference is cleared, or the app
-				// shuts down. Receive blocks, so a stop is noticed only after the next datagram or
-				// exception.
+				// shuts down. Receive blocks; a Close ends it by closing the socket.
 				while( IsOpen && _readerThread != null && !CurrentState.App.IsShuttingDown )
 				{
 					try
@@ -307,6 +307,9 @@ namespace lorriRo.SerialDevices
 					}
 					catch( Exception error )
 					{
+						// The socket was closed under the blocked Receive: a stop, not an error.
+						if( !IsOpen ) break;
+
 						SuccessiveErrors++;
 						ErrorCount++;
 
