@@ -215,6 +215,22 @@ namespace lorriRo.Tests
             }
         }
 
+        // Issue 53: closing a receiver port closes its socket, even while its reader waits for a datagram, so the
+        // port is free again.
+        [Fact]
+        public void ClosedReceiverPortFreesItsSocket()
+        {
+            TestSetup.StartApp();
+            int port;
+            using (var free = new System.Net.Sockets.UdpClient(0))
+                port = ((System.Net.IPEndPoint)free.Client.LocalEndPoint).Port;
+            var receiver = new UDPSerialPort(port);
+            receiver.ReadExistingBytes();     // starts its reader
+            System.Threading.Thread.Sleep(200);
+            receiver.Close();
+            using (new System.Net.Sockets.UdpClient(port)) { }     // binds only once the port's socket is closed
+        }
+
         // Traffic alerts: the severity of a report by its distance from the own ship.
 
         [Fact]
