@@ -656,11 +656,16 @@ namespace lorriRo
 				if (port == null)
 					return;
 
-				string line = port.ReadLine();
-				if (IsDemoModeEnabled)
-					return;
+				// Every buffered line is read per DataReceived event.
+				do
+				{
+					string line = port.ReadLine();
+					if (IsDemoModeEnabled)
+						return;
 
-				Parse(line, false, "Serial");
+					Parse(line, false, "Serial");
+				}
+				while (port.BytesToRead > 0);
 			}
 			catch (Exception ex)
 			{
