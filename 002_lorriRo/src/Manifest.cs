@@ -1676,7 +1676,7 @@ public class Manifest
                 {
                     if (System.IO.File.Exists(path))
                     {
-                        stream = new System.IO.FileStream(path, System.IO.FileMode.Open);
+                        stream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                         result = Deserialize(new System.IO.BinaryReader(stream));
                     }
                 }
