@@ -21,7 +21,7 @@ namespace lorriRo.Tests
     {
         private readonly string _dir;
         private readonly StandInServers _servers;
-        private readonly string _oldUserDir = Constants.UserDir, _oldBaseDataDir = Constants.BaseDataDir;
+        private readonly string _oldUserDir = Constants.UserDir, _oldBaseDataDir = Constants.BaseDataDir, _oldTempDir = Constants.TempDir;
 
         public LicenceAndUpdateTests()
         {
@@ -39,6 +39,7 @@ namespace lorriRo.Tests
         {
             Constants.UserDir = _oldUserDir;
             Constants.BaseDataDir = _oldBaseDataDir;
+            Constants.TempDir = _oldTempDir;
             _servers.Dispose();
             try { Directory.Delete(_dir, true); } catch { }
         }
@@ -188,6 +189,37 @@ namespace lorriRo.Tests
 
             Assert.False(downloaded);
             Assert.False(File.Exists(temp + "OR.zip"));
+        }
+
+        // A component the data server does not have comes back as failed, so the update shows its
+        // "Failed Updates" summary and does not take itself as done.
+        [Fact]
+        public void AComponentThatFailsToDownloadIsReturnedAsAFailure()
+        {
+            Constants.BaseDataDir = _dir + "user/data/";
+            Constants.TempDir = _dir + "temp/";
+            Platform.Instance ??= new lorriRo.Platforms.Platform_Droid();     // the retry yields to it
+            var bytes = new MemoryStream();
+            var w = new BinaryWriter(bytes);
+            w.Write(Manifest.CurrentFormatVersion); w.Write("US"); w.Write(0u); w.Write("rel/"); w.Write("old/");
+            w.Write(0u);                                                    // meta version
+            w.Write(1);                                                     // one group
+            w.Write("Navigation Data"); w.Write(""); w.Write("data");
+            w.Write((byte)Manifest.OptionMode.Optional); w.Write((byte)Manifest.LocalityMode.Regional); w.Write((ushort)LicenseRequirements._None);
+            w.Write(1u); w.Write(0u); w.Write(0u);                          // version
+            w.Write(true);
+            w.Write("*"); w.Write(""); w.Write(1);                          // main folder: any file, one component
+            w.Write((byte)ComponentReleaseState.CurrentReleaseMax);
+            w.Write("airways2.DB"); w.Write(7u);                            // name, CRC
+            w.Write(1); w.Write("airways2.DB"); w.Write(99); w.Write(7u);   // its file (not on the server): size, CRC
+            w.Write(false);                                                 // no sub-folders
+            bytes.Position = 0;
+            var updater = new Updater("test", null) { Manifest = Manifest.Load(bytes, _servers.DataBaseUrl, DateTime.UtcNow) };
+            updater.Manifest.ProcessLocalFiles();                           // not installed yet
+
+            var failures = updater.DownloadAndDeployComponents(updater.Manifest.GetDownloadSets(Coordinate.Null, null, true).Single(), false);
+
+            Assert.Equal("airways2.DB", ((IComponent)Assert.Single(failures)).Name);
         }
 
         [Fact]
