@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using lorriRo.Application;
 using lorriRo.Vision3D;
@@ -35,6 +36,27 @@ namespace lorriRo.Tests
             }
             finally
             {
+                AppLogic.PublicUserDir = old;
+            }
+        }
+
+        [Fact]
+        public void EfisShaderColoursKeepTheirDecimalPointUnderACommaLocale()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "efis-" + Path.GetRandomFileName()) + "/";
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(dir + "EfisSettings.txt", "TerrainColors = 0.1,0.2,0.3\n");
+            string old = AppLogic.PublicUserDir;
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                AppLogic.PublicUserDir = dir;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal(new[] { "0.10,0.20,0.30" }, EfisSettings.Load().TerrainColors);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
                 AppLogic.PublicUserDir = old;
             }
         }
