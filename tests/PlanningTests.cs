@@ -122,6 +122,22 @@ namespace lorriRo.Tests
             Assert.Equal(plan.IsIFR ? 6000 : 4500, feet);
         }
 
+        // Job 13's terrain marks: a plan flown 700 ft over the ridge top (under the 1000 ft inform height, over the 500 ft
+        // warning height) is a terrain Warning over it, the route's worst.
+        [Fact]
+        public void LegFlownAFewHundredFeetOverTheRidgeIsATerrainWarning()
+        {
+            Setup();
+            WriteTerrain();
+            WriteNavaids();
+            var plan = CurrentState.FlightPlan = new FlightPlan();
+            plan.ProcessInstructions("AN:RNO;AN:RMD;AN:RSO;");
+            foreach (var wp in plan.Route)
+                wp.TargetAltitude = Altitude.FromFeet(Ridge + 700);
+            plan.Route.UpdateRouteData();
+            Assert.Equal(Waypoint.ElevationAlertType.Warning, plan.Route.Max(wp => wp.WorstAlertStatus));
+        }
+
         // Job 24: the profile ahead of the aircraft (the vertical-profile form's renderer) draws the ridge ahead, higher than
         // the aircraft, in the critical colour, and the ground before it, well below, in the safe colour.
         [Fact]
