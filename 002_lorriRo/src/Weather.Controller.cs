@@ -26,8 +26,11 @@ namespace lorriRo
             taf.PostedDate_UTC = Time.CoarseUtcNow;
             // Only TAFs with a valid location are stored, in both the local stub table and the
             // shared Taf.Stub table, keyed by the airport argument rather than any ID in the text.
-            _tafUpdates[airport] = taf.ToStub(true);
-            Taf.Stub.TafUpdates[airport] = taf;         // overwrite core file if we got a current one.
+            Lock.Execute(_tafUpdates, "TafUpdate", () =>
+            {
+              _tafUpdates[airport] = taf.ToStub(true);
+              Taf.Stub.TafUpdates[airport] = taf;         // overwrite core file if we got a current one.
+            }, 300);
           }
         }
         catch (Exception ex)
