@@ -556,6 +556,8 @@ namespace lorriRo.Application
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             try
 			{
+				// The kernel replays saved ADS-B weather, which reads airports, so the string buffer comes first.
+				NavDB.StaticString.Initialize();
 				_kernel = new MainModule();
 
 				bootLog.Add("Exec Patches");
