@@ -57,6 +57,7 @@ namespace lorriRo.Tests
             try
             {
                 Assert.Equal("0:02", timer.DisplayText);
+                iTimer.UpdateAll();             // an update now: the next one counts from it, not from an earlier test's last tick
                 timer.Start();
                 Time.ApplicationTime += Time.FromSeconds(1);
                 iTimer.UpdateAll();             // one second later
