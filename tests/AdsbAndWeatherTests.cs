@@ -161,7 +161,7 @@ namespace lorriRo.Tests
             Assert.Equal("METAR KPAO 131753Z 31008KT 10SM FEW030 18/08 A3002", lorriRo.Adsb.Dlac.Decode(frame, 6, frame.Length - 6));
         }
 
-        // Issue 48: the airspeed of the receiver stand-in's AHRS, through a UDP port of the program's and its ADS-B decode
+        // The airspeed of the receiver stand-in's AHRS, through a UDP port of the program's and its ADS-B decode
         // loop, handed to the AHRS as the start joins them, shows on the speed instrument; once it stops coming, "Airspeed
         // Data Lost" is raised and the instrument falls back to the GPS speed.
         [Fact]
@@ -215,7 +215,7 @@ namespace lorriRo.Tests
             }
         }
 
-        // Issue 53: closing a receiver port closes its socket, even while its reader waits for a datagram, so the
+        // Closing a receiver port closes its socket, even while its reader waits for a datagram, so the
         // port is free again.
         [Fact]
         public void ClosedReceiverPortFreesItsSocket()

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace lorriRo.Tests
 {
-	/// <summary>GL bitmaps are made on the GL thread only (issue 23: no failed assertion on the map's paths).</summary>
+	/// <summary>GL bitmaps are made on the GL thread only (no failed assertion on the map's paths).</summary>
 	public class GLThreadTests
 	{
 		// The airport information's map preview (as AirportInfoDisplay makes it, off the GL thread): not GL-only, so its
