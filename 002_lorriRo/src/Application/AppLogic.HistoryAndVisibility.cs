@@ -162,8 +162,8 @@ namespace lorriRo.Application
             // are dropped, and the new one goes to the end as most recent.
             for (var i = HistoryItems.Count - 1; i >= 0; --i)
             {
-                var item2 = HistoryItems[i];
-                if (item2.IsEquivalentTo(item))
+                var existingItem = HistoryItems[i];
+                if (existingItem.IsEquivalentTo(item))
                 {
                     HistoryItems.RemoveAt(i);
                 }
@@ -664,24 +664,24 @@ namespace lorriRo.Application
                     }
                 }
 
-                bool b;
+                bool isVisible;
                 foreach (var picMapButton in _mapButtons)
                 {
-                    b = true;
-                    picMapButton.Visible = b;
+                    isVisible = true;
+                    picMapButton.Visible = isVisible;
                 }
 
                 // Switch Maps
-                b = false;
+                isVisible = false;
                 if (!inPlatesMode && !IsInstrumentPanel)
                 {
                     if (AviationMap.Instance.IsVFRorIFR || (CurrentState.AviationMap.CurrentTileLayer2 != null && AviationMap.Instance.MapModeType != AviationMap.ModeType.Custom))
                     {
-                        b = true;
+                        isVisible = true;
                     }
                 }
 
-                _picSwitchMaps.Visible = b;
+                _picSwitchMaps.Visible = isVisible;
 
                 _SetPicWarningsEnabled(_picWarnings.Enabled);
 
@@ -699,9 +699,9 @@ namespace lorriRo.Application
 
                 if (!_picNorthUp.IsOffScreen && RealPlan.Routes == null)
                 {
-                    var nu = CurrentState.Settings.MapOrientation != Map.OrientationMode.TrackUp;
-                    _picNorthUp.Visible = nu;
-                    _picTrackUp.Visible = !nu;
+                    var isNorthUp = CurrentState.Settings.MapOrientation != Map.OrientationMode.TrackUp;
+                    _picNorthUp.Visible = isNorthUp;
+                    _picTrackUp.Visible = !isNorthUp;
                     _picTrackUp.Enabled = !IsInstrumentPanel && !inNonRefPlatesMode;
                     _picNorthUp.Enabled = _picTrackUp.Enabled;
                 }
@@ -722,8 +722,8 @@ namespace lorriRo.Application
                 {
                     foreach (InstrumentControl inst in CurrentState.ActiveInstruments)
                     {
-                        b = inst.IsRelevant;
-                        inst.Visible = b;
+                        isVisible = inst.IsRelevant;
+                        inst.Visible = isVisible;
                     }
                 }
 
@@ -766,10 +766,10 @@ namespace lorriRo.Application
 
                 Banner.Update();
 
-                b = !IsInstrumentPanel;
+                isVisible = !IsInstrumentPanel;
 
-                _picZoomIn.SetVisibleAndEnabled(b, CurrentState.AviationMap.CanZoomIn);
-                _picZoomOut.SetVisibleAndEnabled(b, CurrentState.AviationMap.CanZoomOut);
+                _picZoomIn.SetVisibleAndEnabled(isVisible, CurrentState.AviationMap.CanZoomIn);
+                _picZoomOut.SetVisibleAndEnabled(isVisible, CurrentState.AviationMap.CanZoomOut);
 
                 if (!UI.Instance.IsPlateBrowserShowing)
                 {

@@ -324,22 +324,22 @@ namespace lorriRo.Application
     {
       var menu = new PopupMenu("Configure Glide Rings", Coordinate.Null, cp, CurrentState.AppForm);
 
-      void dhh(string hdr, string img = null, bool hld = true, Action<Point, bool> a=null)
+      void addOption(string caption, string image = null, bool highlight = true, Action<Point, bool> onClick=null)
       {
         menu.SuppressIrrelevantForms = false;
-        menu.AddItem(hdr, img, /*tag:*/null, (c, cp,_) => a?.Invoke(cp, showBack));
-        if(hld) menu.HighlightLastItem();
+        menu.AddItem(caption, image, /*tag:*/null, (c, cp,_) => onClick?.Invoke(cp, showBack));
+        if(highlight) menu.HighlightLastItem();
       }
-      dhh($"Throb Ring Display", menu.CheckImage(AirplaneLayer.GlideRange.IsThrobbingEnabled), true,(clickpoint,reshow)=>
+      addOption($"Throb Ring Display", menu.CheckImage(AirplaneLayer.GlideRange.IsThrobbingEnabled), true,(clickpoint,reshow)=>
         AirplaneLayer.GlideRange.IsThrobbingEnabled=!AirplaneLayer.GlideRange.IsThrobbingEnabled);
 
-      dhh($"Show Thick Lines", menu.CheckImage(AirplaneLayer.GlideRange.UseThickLines), true, (clickpoint,reshow)=>
+      addOption($"Show Thick Lines", menu.CheckImage(AirplaneLayer.GlideRange.UseThickLines), true, (clickpoint,reshow)=>
         AirplaneLayer.GlideRange.UseThickLines=!AirplaneLayer.GlideRange.UseThickLines);
 
-      var dsr = AirplaneLayer.GlideRange.DefaultShowDangerRing;
-      var inf = dsr is null? "\nDuring Emergency/Gliding": dsr == true? " ALWAYS": " NEVER";
-      dhh($"Show Red Ring:"+inf, null, false, SettingsMenu_SetGlideRedRingVis);
-      dhh($"Help?", ImPath.UI("Information.png"), false,(cp2, reshowMenu2)=>AirplaneLayer.GlideRange.ShowHelp());
+      var showDangerRing = AirplaneLayer.GlideRange.DefaultShowDangerRing;
+      var ringVisibility = showDangerRing is null? "\nDuring Emergency/Gliding": showDangerRing == true? " ALWAYS": " NEVER";
+      addOption($"Show Red Ring:"+ringVisibility, null, false, SettingsMenu_SetGlideRedRingVis);
+      addOption($"Help?", ImPath.UI("Information.png"), false,(cp2, reshowMenu2)=>AirplaneLayer.GlideRange.ShowHelp());
 
       if (showBack)
         menu.Show(SettingsMenu_SelectDistanceCircles);
@@ -350,12 +350,12 @@ namespace lorriRo.Application
     static void SettingsMenu_SetGlideRedRingVis(Point prevClickpoint, bool reshowMenu)
     {
       var menu = new PopupMenu("Set Red Glide-Ring Visibility", Coordinate.Null, _GetClickPoint(), CurrentState.AppForm);
-      var sdr = AirplaneLayer.GlideRange.DefaultShowDangerRing;
-      void dhk(string l, bool? s) => menu.AddItem(l, menu.RadioImage(sdr==s), s, (c, p, t) => AirplaneLayer.GlideRange.DefaultShowDangerRing = s).SuppressIrrelevantForms = false;
+      var showDangerRing = AirplaneLayer.GlideRange.DefaultShowDangerRing;
+      void addVisibilityOption(string label, bool? show) => menu.AddItem(label, menu.RadioImage(showDangerRing==show), show, (c, p, t) => AirplaneLayer.GlideRange.DefaultShowDangerRing = show).SuppressIrrelevantForms = false;
 
-      dhk("Show ALWAYS (AGL > 250')", true);
-      dhk("Show only during\nEmergency/Gliding", null);
-      dhk("Show NEVER", false);
+      addVisibilityOption("Show ALWAYS (AGL > 250')", true);
+      addVisibilityOption("Show only during\nEmergency/Gliding", null);
+      addVisibilityOption("Show NEVER", false);
 
       if(reshowMenu)
         menu.Show(_ConfigureGlideRings);

@@ -554,12 +554,12 @@ namespace lorriRo.Application
             // The enum's integer value indexes the display table, so the order of VisibilityRange
             // must match the entries of the measurements array. A value past the array's end
             // throws.
-            string str1 = measurements[(int)range];
+            string measurement = measurements[(int)range];
             // Unlimited never gets a suffix, and an empty table entry also gets none, so the label
             // stays just the range name. Example: Near with "2 nm" gives "Near (2 nm)".
-            string str2 = (range == VisibilityRange.Unlimited || string.IsNullOrEmpty(str1)) ? "" : " (" + str1 + ")";
+            string suffix = (range == VisibilityRange.Unlimited || string.IsNullOrEmpty(measurement)) ? "" : " (" + measurement + ")";
             bool highlight = isSelected;
-            menu.AddItem<VisibilityRange>(range.ToString() + str2, RadioImage(isSelected), range, callback);
+            menu.AddItem<VisibilityRange>(range.ToString() + suffix, RadioImage(isSelected), range, callback);
             if (highlight)
                 menu.HighlightLastItem();
         }

@@ -118,10 +118,10 @@ namespace lorriRo.Application
         {
             foreach (var fi in _dir.EnumerateFiles(SearchPattern))
             {
-                var relv = Paths.GetBaseFileNameFromPath(fi.FullName);
-                if (!string.IsNullOrEmpty(relv))
+                var baseName = Paths.GetBaseFileNameFromPath(fi.FullName);
+                if (!string.IsNullOrEmpty(baseName))
                 {
-                    yield return relv;
+                    yield return baseName;
                 }
                 else
                 {
@@ -133,14 +133,14 @@ namespace lorriRo.Application
         public int GetFileCount()
         {
             var dir = new DirectoryInfo(SaveFolder);
-            var retv = 0;
+            var count = 0;
 
             foreach (var item in dir.EnumerateFiles(SearchPattern))
             {
-                retv++;
+                count++;
             }
 
-            return retv;
+            return count;
         }
         
         public bool HasExactlyOne()
