@@ -106,7 +106,6 @@ namespace lorriRo.Alerting
             // NEW: Above 42,000 msl, perhaps a high speed airspace demo
             // We changed this from MaximumAltitude because that is too high to display properly without a exceptions 
 
-            // Feat/#1559-hfix/voice-alert-caution-informal
             // Min alert left at 42000 this is for cruiser aircrafts. -4200 will work for both pocket helos and cruisers 
             MinAltitudeFilterWarning = Altitude.FromFeet(-4200);
             // These are the bounds used without a GPS altitude: -4200 to 42000 ft for both bands.
@@ -246,7 +245,6 @@ namespace lorriRo.Alerting
                     report.IsStale = report.DecodedTime < staleThreshold;
                     if (!report.IsStale)
                     {
-                        // NOTE: Bug #1275 found while fixing the general Own Ship not displaying properly
                         if ((report.Altitude.IsNull) ||
                             (report.Altitude >= MinAltitudeFilterCaution && report.Altitude <= MaxAltitudeFilterCaution))
                         {
@@ -366,7 +364,7 @@ namespace lorriRo.Alerting
             // report gets classified even if it is later ignored.
             report.ClassifyRange();
 
-            // Feat#1275 GhostDetectCounter > 0 (not '==0') to allow a minimum advisory of 1
+            // GhostDetectCounter > 0 (not '==0') to allow a minimum advisory of 1
             if (report.GhostDetectCounter > 0 || report.UpdateCounter < 2)
             {
                 if (!DemoController.IsActive)
