@@ -129,7 +129,7 @@ namespace lorriRo.Alerting
             Alert.UpdateAlertStore();
         }
 
-        void Instance_CurrentPhaseChanged(FlightPhase arg1, FlightPhase arg2)
+        void Instance_CurrentPhaseChanged(FlightPhase prev, FlightPhase curr)
         {
             Alert.UpdateAlertStore();
         }

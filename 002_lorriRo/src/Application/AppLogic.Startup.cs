@@ -532,7 +532,7 @@ namespace lorriRo.Application
         }
 
 
-        private void CurrentRouteUpdated(WaypointList obj)
+        private void CurrentRouteUpdated(WaypointList route)
         {
 
             var alertForm = UI.Instance.AirspaceCheck_ActiveInstance;

@@ -298,8 +298,8 @@ namespace lorriRo.Application
                 // Altitude error band in feet: 20 plus 20 per rounded unit of GPS vertical
                 // accuracy, or 50 when the GPS reports no accuracy. For example, a vertical
                 // accuracy of 2.4 rounds to 2 and gives 20 + 40 = 60.
-                var vazb = (va != null) ? 20 + 20 * (int)Math.Round(va.Value) : 50; //20m+20m*va
-                airplane.Altitude_Error = Altitude.FromFeet(vazb);
+                var altitudeErrorFeet = (va != null) ? 20 + 20 * (int)Math.Round(va.Value) : 50; //20m+20m*va
+                airplane.Altitude_Error = Altitude.FromFeet(altitudeErrorFeet);
                 airplane.Altitude_Error.RoundUp(Altitude.FromFeet(10));
                 // AGL error is the altitude error plus 30 ft of extra margin for the terrain
                 // lookup.

@@ -549,13 +549,13 @@ namespace lorriRo.Application
 			popupMenu.Show(SettingsMenu_AutoTrackMode);
 		}
 
-		private static void SetAutoTrackDuration(Coordinate arg1, Point clickpoint, TimeSpan arg3)
+		private static void SetAutoTrackDuration(Coordinate coord, Point clickpoint, TimeSpan duration)
 		{
 			// The live map takes milliseconds. Example: 2 minutes gives 120000. The persisted
 			// setting keeps the TimeSpan.
-			CurrentState.AviationMap.AutoTrackIntervalMsec = (int)arg3.TotalMilliseconds;
+			CurrentState.AviationMap.AutoTrackIntervalMsec = (int)duration.TotalMilliseconds;
 
-			CurrentState.Settings.AutoTrackInterval = arg3;
+			CurrentState.Settings.AutoTrackInterval = duration;
 			CurrentState.Settings.Save();
 
 			clickpoint.X -= 100;
@@ -569,7 +569,7 @@ namespace lorriRo.Application
 		/// Applies the mode to the live map before saving it. It then returns to the map settings
 		/// menu, not to this submenu.
 		/// </summary>
-		private static void SetAutoTrackMode(Coordinate arg1, Point clickpoint, AviationMap.AutoTrackMode autoTrackMode)
+		private static void SetAutoTrackMode(Coordinate coord, Point clickpoint, AviationMap.AutoTrackMode autoTrackMode)
 		{
 			CurrentState.AviationMap.AutoTracking = autoTrackMode;
 			CurrentState.Settings.AutoTrackMode = autoTrackMode;

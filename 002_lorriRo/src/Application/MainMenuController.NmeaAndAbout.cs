@@ -510,10 +510,10 @@ namespace lorriRo.Application
         /// <summary>
         /// Flips the demo traffic flag and reopens the simulation menu so the check mark updates.
         /// </summary>
-        private static void SettingsMenu_IncludeDemoTraffic(Coordinate arg1, Point arg2, Point arg3)
+        private static void SettingsMenu_IncludeDemoTraffic(Coordinate coord, Point point, Point prevClickpoint)
         {
             DemoController.IncludeDemoTraffic = !DemoController.IncludeDemoTraffic;
-            AboutMenu_OpenSimModeMenu(arg1, arg2, arg3);
+            AboutMenu_OpenSimModeMenu(coord, point, prevClickpoint);
         }
 
         private static void AboutMenu_StartPlayback1(Coordinate coord, Point point, object tag)
