@@ -130,8 +130,7 @@ namespace lorriRo.Alerting
 
         public override bool OnActive(Time activationDelay)
         {
-            bool shouldNotify = base.OnActive(activationDelay);
-            return shouldNotify;
+            return base.OnActive(activationDelay);
         }
 
         protected override AlertSeverity OnSeverityChanging(AlertSeverity newSeverity)

@@ -1051,7 +1051,7 @@ namespace lorriRo.Application
                 // The updater thread is created once, lazily, and polls every 3 seconds. This
                 // method only sets _isWeatherUpdateRequested for it to pick up.
                 _weatherUpdater = ThreadLoop.CreateLowPriority("WeatherUpdater", _ConductWeatherUpdates);
-                _weatherUpdater.MillisecondDelay = (int)(1000 * 3);
+                _weatherUpdater.MillisecondDelay = 1000 * 3;
                 _weatherUpdater.Start();
             }
 

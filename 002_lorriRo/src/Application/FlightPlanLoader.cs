@@ -226,8 +226,7 @@ namespace lorriRo.Application
             //Load the airport charts
             aptCharts = Charts.AirportCharts.Create(apt.AirportCode, apt.State);
 
-            Charts.ChartList chartList = aptCharts.GetListByType(chartType);
-            return chartList;
+            return aptCharts.GetListByType(chartType);
         }
 
         private static string _ParseRoute(string strVal)

@@ -434,7 +434,7 @@ namespace lorriRo.Application
         {
             WarningMode mode  = WarningMode.Disabled;
             // When I was using just the AirspaceWarningSettings as the (non)threadsafe Lock target, exception shows up when adding.
-            Lock.Execute((object)AirspaceWarningSettings, "Settings.GetWarningModeForAirspaceType", () => {
+            Lock.Execute(AirspaceWarningSettings, "Settings.GetWarningModeForAirspaceType", () => {
                 if (!AirspaceWarningSettings.TryGetValue (airspaceType, out mode))
                     mode = WarningMode.ShowButton;
                 }, 300);
@@ -445,7 +445,7 @@ namespace lorriRo.Application
         /// </summary>
         public void SetWarningModeForAirspaceType (AirspaceType airspaceType, WarningMode mode)
         {
-            Lock.Execute((object)AirspaceWarningSettings, "Settings.SetWarningModeForAirspaceType", () => {
+            Lock.Execute(AirspaceWarningSettings, "Settings.SetWarningModeForAirspaceType", () => {
                 AirspaceWarningSettings[airspaceType] = mode;
                 }, 300);
         }
