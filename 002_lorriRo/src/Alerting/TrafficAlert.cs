@@ -404,7 +404,7 @@ namespace lorriRo.Alerting
         /// <summary>
         /// This converts NM to feet at 6076 ft per NM. For example, a 5 NM setting gives 30380 ft.
         /// </summary>
-        private static int CautionDistanceFt => CurrentState.Settings.TrafficAlertDistanceNM * 6076;
+        private static int CautionDistanceFt => CurrentState.Settings.TrafficAlertDistanceNM * Distance.FeetPerNauticalMileRounded;
 
         protected override AlertSeverity OnDetermineSeverity(ref int priorityBoost)
         {
