@@ -274,12 +274,12 @@ namespace lorriRo.Alerting
         private bool _FindAlertInList(List<Alert> alertList, IEquivalence activeAlertItem,
             out Alert existingAlert)
         {
-            foreach (var existingAlert2 in alertList)
+            foreach (var candidate in alertList)
             {
                 // Alerts with no item can never be matched and will be recreated.
-                if ((existingAlert2.Item != null) && existingAlert2.Item.IsEquivalentTo(activeAlertItem))
+                if ((candidate.Item != null) && candidate.Item.IsEquivalentTo(activeAlertItem))
                 {
-                    existingAlert = existingAlert2;
+                    existingAlert = candidate;
                     return true;
                 }
             }

@@ -976,14 +976,14 @@ namespace lorriRo.Application
             }
 
 
-            Point r;
+            Point location;
 
             if (CurrentState.PersistentState.CurrentMapModeType == AviationMap.ModeType.InstrumentsPanel)
-                r = s_InstrumentPanelButtonLocations[slotIndex];
+                location = s_InstrumentPanelButtonLocations[slotIndex];
             else
-                r = s_ButtonLocations[slotIndex];
+                location = s_ButtonLocations[slotIndex];
 
-            return r;
+            return location;
         }
 
 

@@ -449,18 +449,18 @@ namespace lorriRo.Application
 
             if (termWaypoint != null)
             {
-                Waypoint termWaypoint2 = airway.FlightPlan.FindWaypointByName(termWaypoint.ObjectShortName);
-                if (termWaypoint2 != null)
+                Waypoint airwayTermWaypoint = airway.FlightPlan.FindWaypointByName(termWaypoint.ObjectShortName);
+                if (airwayTermWaypoint != null)
                 {
                     // Removes the route waypoints between the new airway's copy of the terminal
                     // fix and the original one, which would otherwise appear twice. One fewer is
                     // removed when the copy belongs to a path, so that path is left in place.
-                    int endCount = termWaypoint.Index - termWaypoint2.Index;
-                    if (termWaypoint2.PathOwner != null)
+                    int endCount = termWaypoint.Index - airwayTermWaypoint.Index;
+                    if (airwayTermWaypoint.PathOwner != null)
                         endCount--;
                     if (endCount > 0)
                     {
-                        int endIndex = termWaypoint2.Index;
+                        int endIndex = airwayTermWaypoint.Index;
                         for (int i = 0; i < endCount; i++)
                             airway.FlightPlan.Route.BaseRemoveAt(endIndex);
                         airway.FlightPlan.Route.UpdateRouteData();

@@ -136,10 +136,10 @@ namespace lorriRo.Application
 
 			public static BurninConfig BurninConfigDefault()
 			{
-				var c = new BurninConfig();
-				c.ModeIndexes = new List<int>(new int[]{0,1,2,3});
+				var config = new BurninConfig();
+				config.ModeIndexes = new List<int>(new int[]{0,1,2,3});
 				
-                return c;
+                return config;
 			}
 
 			public void Save()

@@ -564,8 +564,8 @@ namespace lorriRo.Application
 					{
 						string msg = "Tracking for Aircraft '" + firstReport.CallSign + "' is enabled, and alerts for this aircraft are now inhibited.";
 						iMessageBox.HighlightConfirmButton();
-						var result2 = iMessageBox.ShowModal(null, msg, "Aircraft Tracking On", iMessageBox.Buttons.OKCancel);
-						if (result2 == iDialogResult.OK)
+						var confirmResult = iMessageBox.ShowModal(null, msg, "Aircraft Tracking On", iMessageBox.Buttons.OKCancel);
+						if (confirmResult == iDialogResult.OK)
 						{
 							s_hasInformedTracking = true;
 							allowStateChange = true;

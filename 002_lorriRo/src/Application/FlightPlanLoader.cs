@@ -55,12 +55,12 @@ namespace lorriRo.Application
         {
             // Split on '&' only; an entry with no '=' or with '=' first is ignored, and a key seen
             // twice keeps its last value.
-            string[] args2 = args.Split('&');
+            string[] entries = args.Split('&');
 
             string route = null;
             Altitude altitude = Altitude.Null;
 
-            foreach (string kvp in args2)
+            foreach (string kvp in entries)
             {
                 Log.Info("LoadStandardPlan - Entry: '{0}'", kvp);
 

@@ -108,10 +108,10 @@ namespace lorriRo.Application
 			bool cur = (CurrentState.Settings.AutoTaxiExitZoom == zoomLevel);
 			// The label shows the stored level plus one. For example, stored 8 is shown as
 			// "Closest Crop (Zoom 9)".
-			string desc1 = description + " Crop (Zoom " + (zoomLevel + 1) + ")";
+			string caption = description + " Crop (Zoom " + (zoomLevel + 1) + ")";
 			if (zoomLevel <= 0)
-				desc1 = "DEFAULT (Dynamic)";
-			menu.AddItem(desc1, menu.RadioImage(cur), zoomLevel, _SetAutoTaxiMinZoom);
+				caption = "DEFAULT (Dynamic)";
+			menu.AddItem(caption, menu.RadioImage(cur), zoomLevel, _SetAutoTaxiMinZoom);
 
 			if (cur)
 				menu.HighlightLastItem();

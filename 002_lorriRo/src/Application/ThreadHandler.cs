@@ -48,8 +48,8 @@ namespace lorriRo.Application
         /// <returns></returns>
         public static Thread CreateThread(string name, Action action, Func<string> monitorMethod)
         {
-            ThreadHandler h = new ThreadHandler(name, action, monitorMethod);
-            Thread thread = new Thread(h.StartThread);
+            ThreadHandler handler = new ThreadHandler(name, action, monitorMethod);
+            Thread thread = new Thread(handler.StartThread);
             thread.Name = name;
             // A background thread does not keep the process alive at exit.
             thread.IsBackground = true; // Just in case...
@@ -57,7 +57,7 @@ namespace lorriRo.Application
 
             // The handler needs its own Thread so the watchdog entry can record it; this is set
             // before the caller can Start the thread, so StartThread always sees it.
-            h._thread = thread;
+            handler._thread = thread;
             return thread;
         }
 
