@@ -1014,13 +1014,13 @@ namespace lorriRo.Alerting
                     if (inResponseSettings)
                     {
                         AlertSettings.LowSinkThreshold threshold = null;
-                        foreach (var t in Alert.TerrainSettings.LowSinkThresholds)
+                        foreach (var lowSinkThreshold in Alert.TerrainSettings.LowSinkThresholds)
                         {
                             // The first entry whose AGL exceeds the current AGL is used, so the
                             // list is expected in ascending AGL order.
-                            if (agl < t.AGL)
+                            if (agl < lowSinkThreshold.AGL)
                             {
-                                threshold = t;
+                                threshold = lowSinkThreshold;
                                 break;
                             }
                         }

@@ -117,26 +117,26 @@ namespace lorriRo.Application
                     
                     for (int i = WatchList.Count - 1; i >= 0; i--)
                     {
-                        Entry e = WatchList[i];
+                        Entry entry = WatchList[i];
                         try
                         {
-                            string status = e.MonitorMethod();
+                            string status = entry.MonitorMethod();
                             if (!string.IsNullOrEmpty(status))
                             {
-                                e.IssueCount++;
-                                e.LastIssue = status;
+                                entry.IssueCount++;
+                                entry.LastIssue = status;
 
-                                if (e.IssueCount <= 5 || (e.IssueCount <= 100 && e.IssueCount % 10 == 0))
+                                if (entry.IssueCount <= 5 || (entry.IssueCount <= 100 && entry.IssueCount % 10 == 0))
                                 {
-                                    Log.Warn("WatchDog Issue Detected: {0}, {1}, {2}", e.Name, e.IssueCount, e.LastIssue);
+                                    Log.Warn("WatchDog Issue Detected: {0}, {1}, {2}", entry.Name, entry.IssueCount, entry.LastIssue);
                                 }
                             }
                         }
-                        catch(Exception ee)
+                        catch(Exception ex)
                         {
                             WatchList.RemoveAt(i); // prevent lots of errors if a thread ends one way or another, remove it from the list
-                            if (e != null)
-                                Log.Error("WatchDogLoop() - exception on Entry: {0}, {1}, {2}, {3}", e.Name, e.IssueCount, e.LastIssue, ee);
+                            if (entry != null)
+                                Log.Error("WatchDogLoop() - exception on Entry: {0}, {1}, {2}, {3}", entry.Name, entry.IssueCount, entry.LastIssue, ex);
                             else
                                 Log.Error("WatchDogLoop() - null Entry exception on Entry");
                         }

@@ -343,21 +343,21 @@ namespace lorriRo.Application
       if (route.Length > 0) {
         route = route.Replace(' ', '+');
         var parts = route.Split('+');
-        int c = 0;
-        foreach (var p in parts) {
-          c++;
-          string sub = p;
+        int partNumber = 0;
+        foreach (var part in parts) {
+          partNumber++;
+          string sub = part;
           // Segments with a '/' after their first character are left as they are.
-          if (p.IndexOf('/') <= 0) {
-            int dotIdx = p.IndexOf('.');
-            if (dotIdx >= 0 && dotIdx < p.Length - 1) {
-              string lhs = p.Substring(0, dotIdx);
-              string rhs = p.Substring(dotIdx + 1);
-              if (c == 1) {
+          if (part.IndexOf('/') <= 0) {
+            int dotIdx = part.IndexOf('.');
+            if (dotIdx >= 0 && dotIdx < part.Length - 1) {
+              string lhs = part.Substring(0, dotIdx);
+              string rhs = part.Substring(dotIdx + 1);
+              if (partNumber == 1) {
                 departure = new FlightPlanLoader.ProcedureSpec() { ProcedureName = lhs, TransitionName = rhs };
                 sub = rhs;
               }
-              else if (c == parts.Length) {
+              else if (partNumber == parts.Length) {
                 arrival = new FlightPlanLoader.ProcedureSpec() { ProcedureName = rhs, TransitionName = lhs };
                 sub = lhs;
               }
