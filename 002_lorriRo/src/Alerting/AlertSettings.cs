@@ -1372,13 +1372,13 @@ namespace lorriRo.Alerting
         /// </summary>
         protected static int GetFlightModeIndex(FlightPhase flightMode)
         {
-            int n = ((int)flightMode) - ((int)FlightPhase.Cruise);
-            if (n < 0)
+            int rowIndex = ((int)flightMode) - ((int)FlightPhase.Cruise);
+            if (rowIndex < 0)
             {
                 Log.Error("GetFlightModeIndex() - unsupported FlightMode: {0}", flightMode);
                 return GetFlightModeIndex(FlightPhase.Takeoff_Low);
             }
-            return n;
+            return rowIndex;
         }
     }
 }

@@ -888,7 +888,7 @@ namespace lorriRo.Application
 			{
 				// Remove SUA duplicates.  They can be included in this list if a polygon is reported in two different ranges.
 				Dictionary<string, List<Data.MetaDataResult>> uniqueResults = new Dictionary<string, List<Data.MetaDataResult>>();
-				int n = 0;
+				int uniqueCount = 0;
 				foreach (var result in results)
 				{
 					GeoShape gs = result.Shape;
@@ -902,7 +902,7 @@ namespace lorriRo.Application
 						{
 							layers = new List<Data.MetaDataResult>();
 							uniqueResults.Add(key, layers);
-							n++;
+							uniqueCount++;
 						}
 						layers.Add(result);
 					}

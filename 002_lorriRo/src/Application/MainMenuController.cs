@@ -242,18 +242,18 @@ namespace lorriRo.Application
       _SendStratuxCommand("shutdown");
     }
 
-    private static void MainMenu_RuniFlyStreets(Coordinate coord, Point point, object o)
+    private static void MainMenu_RuniFlyStreets(Coordinate coord, Point point, object tag)
     {
       CurrentState.PreviousFlightPlan = null;
       CurrentState.FlightPlan.SaveActive();
 
       Platform.Instance.ExitApplication(Constants.StreetsPath);
     }
-    private static void MainMenu_Close(Coordinate coord, Point point, object o)
+    private static void MainMenu_Close(Coordinate coord, Point point, object tag)
     {
       Platform.Instance.RunExternalProcess(@"\ResidentFlash\Apps\launcher.exe", "");
     }
-    private static void MainMenu_CloseShutdown(Coordinate coord, Point point, object o)
+    private static void MainMenu_CloseShutdown(Coordinate coord, Point point, object tag)
     {
       ShutdownApp();
     }

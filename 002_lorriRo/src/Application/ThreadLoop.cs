@@ -145,19 +145,19 @@ namespace lorriRo.Application
 
           // check for app shutting down while waiting, yet execute the 
           //   _action() every "MillisecondDelay" as set by the client code. 
-          int n = MillisecondDelay;
+          int sleepMsec = MillisecondDelay;
           // The wait is split into chunks of at most 1000 ms so shutdown is noticed quickly. For
           // example, 5000 ms becomes 4 sleeps of 1250 ms, 1250 then being the first value at or
           // under 1000 after halving. Odd delays lose their remainder when halved.
-          int nCount = 1;
-          while (n > 1000)
+          int sleepCount = 1;
+          while (sleepMsec > 1000)
           {
-            n >>= 1;
-            nCount <<= 1;
+            sleepMsec >>= 1;
+            sleepCount <<= 1;
           }
-          for (int i = nCount; i > 0; i--)
+          for (int i = sleepCount; i > 0; i--)
           {
-            Utilities.ThreadSleep(n);
+            Utilities.ThreadSleep(sleepMsec);
             if (app.IsShuttingDown) return;
           }
 
