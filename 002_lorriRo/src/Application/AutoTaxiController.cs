@@ -392,9 +392,9 @@ namespace lorriRo.Application
                     CurrentState.AviationMap.ZoomedAirportInView = null;
                     // A setting of zero or less clamps zoom to the range 9 to 13. A positive
                     // setting fixes both limits, for example 11 forces zoom 11.
-                    int val = CurrentState.Settings.AutoTaxiExitZoom;
-                    int minZoom = val <= 0 ? 9 : val;
-                    int maxZoom = val <= 0 ? 13 : val;
+                    int exitZoom = CurrentState.Settings.AutoTaxiExitZoom;
+                    int minZoom = exitZoom <= 0 ? 9 : exitZoom;
+                    int maxZoom = exitZoom <= 0 ? 13 : exitZoom;
 
                     if (CurrentState.AviationMap.ZoomLevel < minZoom)
                     {
