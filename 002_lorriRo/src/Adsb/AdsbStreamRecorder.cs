@@ -73,7 +73,7 @@ namespace lorriRo.Adsb
             {
                 // 99 stands in as the device when no device is active. Playback falls back to
                 // Stratux if 99 is not a named value.
-                Writer.Write((int)99);
+                Writer.Write(99);
             }
         }
 
@@ -95,7 +95,7 @@ namespace lorriRo.Adsb
                 _comments.Clear();
                 foreach (var c in comments)
                 {
-                    Writer.Write((int)-1);
+                    Writer.Write(-1);
                     Writer.Write(c);
                     Writer.Flush();
                 }
@@ -132,7 +132,7 @@ namespace lorriRo.Adsb
 
         public void Close()
         {
-            Writer.Write((int)Int32.MaxValue);
+            Writer.Write(Int32.MaxValue);
             Writer.Close();
         }
     }

@@ -13,7 +13,7 @@ public static class MessageEncoder
 	/// </summary>
 	private static int GetEncodedLengthOfMessage(byte[] messageBytes, byte crc_lsb, byte crc_msb)
 	{
-		int originalLength = (int)messageBytes.Length;
+		int originalLength = messageBytes.Length;
 		int length = 2; //start delimter '~' and end delimiter '~'
 		length += (crc_lsb == InfoFrame.MessageDelimiter || crc_lsb == InfoFrame.EscapeCharacter) ? 2 : 1;
 		length += (crc_msb == InfoFrame.MessageDelimiter || crc_msb == InfoFrame.EscapeCharacter) ? 2 : 1;

@@ -215,7 +215,7 @@ namespace lorriRo.Adsb
 
             MaxCoord.Latitude = Coordinate1.FromBaseUnits(minLat.BaseUnits + heightBaseUnits);
             MinCoord.Latitude = minLat;
-            Coordinate1 minLongitude = Coordinate1.FromBaseUnits_DontNormalize(lgAddr * (int)width.BaseUnits);
+            Coordinate1 minLongitude = Coordinate1.FromBaseUnits_DontNormalize(lgAddr * width.BaseUnits);
             MinCoord.Longitude = minLongitude;
             MaxCoord.Longitude = Coordinate1.FromBaseUnits_DontNormalize(minLongitude.BaseUnits + blockWidthBaseUnits);
             // Blocks beginning past the half circle are moved into the negative-longitude range.

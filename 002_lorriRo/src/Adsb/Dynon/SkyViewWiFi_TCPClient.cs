@@ -116,10 +116,10 @@ public class SkyViewWiFi_TCPClient
                     if (block_length <= 0 || block_length > reply.PayloadLength - cur_block_off_bytes)
                         throw new InvalidDataException("Invalid payload block length");
 
-                    var next_block_off_bytes = cur_block_off_bytes + (int)block_length;
+                    var next_block_off_bytes = cur_block_off_bytes + block_length;
                     var bytes_count = reply.PayloadLength;
                     var crc = System.Net.IPAddress.NetworkToHostOrder((int)reader.ReadUInt32());
-                    var block_payload = reader.ReadBytes((int)block_length);
+                    var block_payload = reader.ReadBytes(block_length);
                     // ReadBytes returns fewer bytes at end of stream, so a short block means the
                     // connection ended early.
                     if (block_payload.Length != block_length)

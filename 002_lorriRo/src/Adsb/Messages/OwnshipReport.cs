@@ -266,12 +266,12 @@ namespace lorriRo.Adsb.Messages
             Current.DecodedTime = Time.ApplicationTime;
             // Sign-extends the 24-bit two's-complement value; full scale 2^23 maps to 180 degrees.
             uint latuint1 = (
-                ((bytes[5] & 128) == 128 ? (uint)0xFF000000 : (uint)0) |
+                ((bytes[5] & 128) == 128 ? 0xFF000000 : (uint)0) |
                 (uint) ((bytes[5] << 16) | (bytes[6] << 8) | bytes[7]));
             var lat = MathUtil.DegreesToRadians(((int)latuint1 / 8388608.0) * 180.0);
             
             uint lonuint2 = (
-                ((bytes[8] & 128) == 128 ? (uint)0xFF000000 : (uint)0) |
+                ((bytes[8] & 128) == 128 ? 0xFF000000 : (uint)0) |
                 (uint) ((bytes[8] << 16) | (bytes[9] << 8) | bytes[10]));
             var lon = MathUtil.DegreesToRadians(((int)lonuint2 / 8388608.0) * 180.0);
 
