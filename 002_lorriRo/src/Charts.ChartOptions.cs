@@ -153,7 +153,7 @@ namespace lorriRo
 							_surfaceSize = new SKSizeI(_chartSKBitmap.Width, _chartSKBitmap.Height);
 							// Unpremultiplied alpha is used because ApplyOpacityToPlate writes
 							// straight alpha values into the bitmap bits.
-							_chartSKSurface = (SKSurface)Bitmap.CreateSurface("PlateLayer", _surfaceSize.Width, _surfaceSize.Height, alphaType: SKAlphaType.Unpremul);
+							_chartSKSurface = Bitmap.CreateSurface("PlateLayer", _surfaceSize.Width, _surfaceSize.Height, alphaType: SKAlphaType.Unpremul);
 							_chartSKSurface.Canvas.DrawBitmap(_chartSKBitmap, 0, 0);
 							_isGLSurfaceDirty = false;
 						}

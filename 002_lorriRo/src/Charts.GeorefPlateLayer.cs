@@ -460,7 +460,7 @@ namespace lorriRo {
                 // A quarter of the remaining headroom to full alpha; for 153 that is (255-153)>>2
                 // = 25.
                 var onePercentQ = (byte)((255 - onePercent) >> 2);
-                byte one = (byte)(onePercent);
+                byte one = onePercent;
                 // Mask levels step alpha up from the base: with base 153, mask 1 gives 178, mask 2
                 // gives 203 and 3 or more gives 255. Mask 0 keeps the base.
                 byte mid = (byte)(one + onePercentQ);

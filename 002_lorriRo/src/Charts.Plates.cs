@@ -1163,12 +1163,12 @@ namespace lorriRo
 				{
 					AddRenderTask("PlateLayer", null, delegate ()
 					{
-						this._Render(map, (uint)opacity);
+						this._Render(map, opacity);
 					});
 				}
 				else
 				{
-					this._Render(map, (uint)opacity);
+					this._Render(map, opacity);
 				}
 			}
 

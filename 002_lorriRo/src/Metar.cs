@@ -954,7 +954,7 @@ namespace lorriRo
 				get
 				{
 					if (System.IO.File.Exists(MetarsPath) == false)
-						lorriRo.Data.DataFile<Stub, Metar>.CreateFromData(MetarsPath, new Stub.Serializer(), (int)DataFileFormatVersion, null, new List<Metar>(), false);
+						lorriRo.Data.DataFile<Stub, Metar>.CreateFromData(MetarsPath, new Stub.Serializer(), DataFileFormatVersion, null, new List<Metar>(), false);
 					// Double-checked locking: only one thread creates the shared DataFile
 					// instance. The cheap check outside the lock skips locking once it exists.
 					if ((s_MetarData == null) & System.IO.File.Exists(MetarsPath) == true)
@@ -963,7 +963,7 @@ namespace lorriRo
 						{
 							if ((s_MetarData == null) & System.IO.File.Exists(MetarsPath) == true)
 							{
-								s_MetarData = new lorriRo.Data.DataFile<Stub, Metar>(MetarsPath, new Stub.Serializer(), null, (int)DataFileFormatVersion, false, null);
+								s_MetarData = new lorriRo.Data.DataFile<Stub, Metar>(MetarsPath, new Stub.Serializer(), null, DataFileFormatVersion, false, null);
 								// Station IDs are four characters, matching the 4-byte comparison
 								// in IsTextMatch.
 								s_MetarData.Uses4CharacterID = true;

@@ -841,7 +841,7 @@ namespace lorriRo
 
                         // Clamped to keep short.MinValue free for Null. With a signed 16-bit
                         // minute count, the range is about ±22 days from the baseline.
-                        _minutesOffset = (short) MathUtil.Clamp(mins, (int) (short.MinValue + 1),
+                        _minutesOffset = (short) MathUtil.Clamp(mins, short.MinValue + 1,
                             (int) (short.MaxValue));
                     }
                 }
