@@ -40,121 +40,121 @@ namespace lorriRo.Adsb
 
             switch (lat)
             {
-                case var expression when lat < 10.47047130:
+                case var _ when lat < 10.47047130:
                     return 59;
-                case var expression1 when lat < 14.82817437:
+                case var _ when lat < 14.82817437:
                     return 58;
-                case var expression2 when lat < 18.18626357:
+                case var _ when lat < 18.18626357:
                     return 57;
-                case var expression3 when lat < 21.02939493:
+                case var _ when lat < 21.02939493:
                     return 56;
-                case var expression4 when lat < 23.54504487:
+                case var _ when lat < 23.54504487:
                     return 55;
-                case var expression5 when lat < 25.82924707:
+                case var _ when lat < 25.82924707:
                     return 54;
-                case var expression6 when lat < 27.93898710:
+                case var _ when lat < 27.93898710:
                     return 53;
-                case var expression7 when lat < 29.91135686:
+                case var _ when lat < 29.91135686:
                     return 52;
-                case var expression8 when lat < 31.77209708:
+                case var _ when lat < 31.77209708:
                     return 51;
-                case var expression9 when lat < 33.53993436:
+                case var _ when lat < 33.53993436:
                     return 50;
-                case var expression10 when lat < 35.22899598:
+                case var _ when lat < 35.22899598:
                     return 49;
-                case var expression11 when lat < 36.85025108:
+                case var _ when lat < 36.85025108:
                     return 48;
-                case var expression12 when lat < 38.41241892:
+                case var _ when lat < 38.41241892:
                     return 47;
-                case var expression13 when lat < 39.92256684:
+                case var _ when lat < 39.92256684:
                     return 46;
-                case var expression14 when lat < 41.38651832:
+                case var _ when lat < 41.38651832:
                     return 45;
-                case var expression15 when lat < 42.80914012:
+                case var _ when lat < 42.80914012:
                     return 44;
-                case var expression16 when lat < 44.19454951:
+                case var _ when lat < 44.19454951:
                     return 43;
-                case var expression17 when lat < 45.54626723:
+                case var _ when lat < 45.54626723:
                     return 42;
-                case var expression18 when lat < 46.86733252:
+                case var _ when lat < 46.86733252:
                     return 41;
-                case var expression19 when lat < 48.16039128:
+                case var _ when lat < 48.16039128:
                     return 40;
-                case var expression20 when lat < 49.42776439:
+                case var _ when lat < 49.42776439:
                     return 39;
-                case var expression21 when lat < 50.67150166:
+                case var _ when lat < 50.67150166:
                     return 38;
-                case var expression22 when lat < 51.89342469:
+                case var _ when lat < 51.89342469:
                     return 37;
-                case var expression23 when lat < 53.09516153:
+                case var _ when lat < 53.09516153:
                     return 36;
-                case var expression24 when lat < 54.27817472:
+                case var _ when lat < 54.27817472:
                     return 35;
-                case var expression25 when lat < 55.44378444:
+                case var _ when lat < 55.44378444:
                     return 34;
-                case var expression26 when lat < 56.59318756:
+                case var _ when lat < 56.59318756:
                     return 33;
-                case var expression27 when lat < 57.72747354:
+                case var _ when lat < 57.72747354:
                     return 32;
-                case var expression28 when lat < 58.84763776:
+                case var _ when lat < 58.84763776:
                     return 31;
-                case var expression29 when lat < 59.95459277:
+                case var _ when lat < 59.95459277:
                     return 30;
-                case var expression30 when lat < 61.04917774:
+                case var _ when lat < 61.04917774:
                     return 29;
-                case var expression31 when lat < 62.13216659:
+                case var _ when lat < 62.13216659:
                     return 28;
-                case var expression32 when lat < 63.20427479:
+                case var _ when lat < 63.20427479:
                     return 27;
-                case var expression33 when lat < 64.26616523:
+                case var _ when lat < 64.26616523:
                     return 26;
-                case var expression34 when lat < 65.31845310:
+                case var _ when lat < 65.31845310:
                     return 25;
-                case var expression35 when lat < 66.36171008:
+                case var _ when lat < 66.36171008:
                     return 24;
-                case var expression36 when lat < 67.39646774:
+                case var _ when lat < 67.39646774:
                     return 23;
-                case var expression37 when lat < 68.42322022:
+                case var _ when lat < 68.42322022:
                     return 22;
-                case var expression38 when lat < 69.44242631:
+                case var _ when lat < 69.44242631:
                     return 21;
-                case var expression39 when lat < 70.45451075:
+                case var _ when lat < 70.45451075:
                     return 20;
-                case var expression40 when lat < 71.45986473:
+                case var _ when lat < 71.45986473:
                     return 19;
-                case var expression41 when lat < 72.45884545:
+                case var _ when lat < 72.45884545:
                     return 18;
-                case var expression42 when lat < 73.45177442:
+                case var _ when lat < 73.45177442:
                     return 17;
-                case var expression43 when lat < 74.43893416:
+                case var _ when lat < 74.43893416:
                     return 16;
-                case var expression44 when lat < 75.42056257:
+                case var _ when lat < 75.42056257:
                     return 15;
-                case var expression45 when lat < 76.39684391:
+                case var _ when lat < 76.39684391:
                     return 14;
-                case var expression46 when lat < 77.36789461:
+                case var _ when lat < 77.36789461:
                     return 13;
-                case var expression47 when lat < 78.33374083:
+                case var _ when lat < 78.33374083:
                     return 12;
-                case var expression48 when lat < 79.29428225:
+                case var _ when lat < 79.29428225:
                     return 11;
-                case var expression49 when lat < 80.24923213:
+                case var _ when lat < 80.24923213:
                     return 10;
-                case var expression50 when lat < 81.19801349:
+                case var _ when lat < 81.19801349:
                     return 9;
-                case var expression51 when lat < 82.13956981:
+                case var _ when lat < 82.13956981:
                     return 8;
-                case var expression52 when lat < 83.07199445:
+                case var _ when lat < 83.07199445:
                     return 7;
-                case var expression53 when lat < 83.99173563:
+                case var _ when lat < 83.99173563:
                     return 6;
-                case var expression54 when lat < 84.89166191:
+                case var _ when lat < 84.89166191:
                     return 5;
-                case var expression55 when lat < 85.75541621:
+                case var _ when lat < 85.75541621:
                     return 4;
-                case var expression56 when lat < 86.53536998:
+                case var _ when lat < 86.53536998:
                     return 3;
-                case var expression57 when lat < 87.00000000:
+                case var _ when lat < 87.00000000:
                     return 2;
                 default:
                     return 1;
