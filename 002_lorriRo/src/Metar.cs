@@ -199,24 +199,24 @@ namespace lorriRo
 
 				public bool Parse(ref string rawtext)
 				{
-					System.Text.RegularExpressions.Match omma = null;
+					System.Text.RegularExpressions.Match match = null;
 					// The wind must come first. Everything up to the end of this match is dropped
 					// from rawtext, so any text before the wind group is lost as well.
-					omma = System.Text.RegularExpressions.Regex.Match(rawtext, "(?<winddir>\\d\\d\\d|VRB)(?<windspeed>\\d\\d)(G(?<gust>\\d\\d))? *(?<windunit>[A-Z]{2,3})", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Multiline);
-					if (omma != null && omma.Success == true)
+					match = System.Text.RegularExpressions.Regex.Match(rawtext, "(?<winddir>\\d\\d\\d|VRB)(?<windspeed>\\d\\d)(G(?<gust>\\d\\d))? *(?<windunit>[A-Z]{2,3})", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Multiline);
+					if (match != null && match.Success == true)
 					{
-						WindSpeed = int.Parse(omma.Groups["windspeed"].Value);
-						if (omma.Groups["winddir"].Value == "VRB")
+						WindSpeed = int.Parse(match.Groups["windspeed"].Value);
+						if (match.Groups["winddir"].Value == "VRB")
 							Winddir = Angle.Null;
 						else
-							Winddir = Angle.FromDegrees(int.Parse(omma.Groups["winddir"].Value));
+							Winddir = Angle.FromDegrees(int.Parse(match.Groups["winddir"].Value));
 
-						if (omma.Groups["gust"].Value != string.Empty)
-							GustSpeed = int.Parse(omma.Groups["gust"].Value);
+						if (match.Groups["gust"].Value != string.Empty)
+							GustSpeed = int.Parse(match.Groups["gust"].Value);
 
 						// Any unit other than MPS or KMH, including KT, is treated as knots.
 						double knotMultiplier = 1.0f;
-						switch (omma.Groups["windunit"].Value)
+						switch (match.Groups["windunit"].Value)
 						{
 							case "MPS":
 								knotMultiplier = 1.94384; // 1.94384 kts per (m/s)
@@ -233,16 +233,16 @@ namespace lorriRo
 							GustSpeed = (int)Math.Round(knotMultiplier * GustSpeed);
 						}
 
-						rawtext = rawtext.Substring(omma.Index + omma.Length);
+						rawtext = rawtext.Substring(match.Index + match.Length);
 
 						// The variable-direction group is searched only in the text left after the
 						// wind group, so a match can come from anywhere later in the report.
-						omma = System.Text.RegularExpressions.Regex.Match(rawtext, "(?<var1>\\d\\d\\d)V(?<var2>\\d\\d\\d)", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Multiline);
-						if (omma != null && omma.Success == true)
+						match = System.Text.RegularExpressions.Regex.Match(rawtext, "(?<var1>\\d\\d\\d)V(?<var2>\\d\\d\\d)", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Multiline);
+						if (match != null && match.Success == true)
 						{
-							VarWindDir1 = Angle.FromDegrees(int.Parse(omma.Groups["var1"].Value));
-							VarWindDir2 = Angle.FromDegrees(int.Parse(omma.Groups["var2"].Value));
-							rawtext = rawtext.Substring(omma.Index + omma.Length);
+							VarWindDir1 = Angle.FromDegrees(int.Parse(match.Groups["var1"].Value));
+							VarWindDir2 = Angle.FromDegrees(int.Parse(match.Groups["var2"].Value));
+							rawtext = rawtext.Substring(match.Index + match.Length);
 						}
 
 						return true;
