@@ -83,11 +83,11 @@ namespace lorriRo.Adsb
         /// </summary>
         public struct AptNotamHeader : IDataFileHeader<AptNotamHeader, AptNotamList>, IHasBoundingRegion, IHasByteSize
         {
-            uint dlb;
+            uint _filePosition;
             /// <summary>
             /// File Postion for this Airport NOTAMs record
             /// </summary>
-            public int FilePosition { get { return (int)dlb; } set { dlb = (uint)value; } }
+            public int FilePosition { get { return (int)_filePosition; } set { _filePosition = (uint)value; } }
             /// <summary>
             /// Four ASCII characters packed into a uint; AirportID unpacks it.
             /// </summary>
