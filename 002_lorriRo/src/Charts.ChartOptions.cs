@@ -450,7 +450,7 @@ namespace lorriRo
 						if (loadedPinnedPlates.Count + nonLoadedPinnedPlates.Count == 0)
 							return;
 
-						int num = 0;
+						int shownCount = 0;
 						bool showCheckMarkOnLast = false;
 
 						bool thisIsTheActiveChart = chart != null && Charts.Controller.ActiveLayer != null && Charts.Controller.ActiveLayer.IsShowing && Charts.Controller.ActiveLayer.CurrentChart == chart;
@@ -461,7 +461,7 @@ namespace lorriRo
 							// the list.
 							if (!activeDiagramIsTryingToShow || plt != chart)
 							{
-								num++;
+								shownCount++;
 								string pathId = flt.GetPathID(plt);
 								// A path ID that is empty or "---" is omitted from the label.
 								string pID = string.IsNullOrEmpty(pathId) || pathId == "---" ? "" : (" [" + pathId + "]");

@@ -806,15 +806,15 @@ namespace lorriRo
 					ScreenCoverageRatio = intersectArea / mapArea;
 					if (ScreenCoverageRatio > 0.25)
 					{
-						var wrcw = (float)usedRect.GetWidth().BaseUnits / (float)mapRect.GetWidth().BaseUnits;
-						var wrch = (float)usedRect.GetHeight().BaseUnits / (float)mapRect.GetHeight().BaseUnits;
-						if (wrcw < wrch)
+						var widthRatio = (float)usedRect.GetWidth().BaseUnits / (float)mapRect.GetWidth().BaseUnits;
+						var heightRatio = (float)usedRect.GetHeight().BaseUnits / (float)mapRect.GetHeight().BaseUnits;
+						if (widthRatio < heightRatio)
 						{
-							ScreenCoverageRatio = wrcw;
+							ScreenCoverageRatio = widthRatio;
 						}
 						else
 						{
-							ScreenCoverageRatio = wrch;
+							ScreenCoverageRatio = heightRatio;
 						}
 					}
 
