@@ -2293,23 +2293,23 @@ namespace lorriRo
 
 				if (slen != 1)
 				{
-					var results1 = _results.ToArray();
-					var results2 = new Clouds.Cloud[_lgCount * slen];
+					var samples = _results.ToArray();
+					var expandedRow = new Clouds.Cloud[_lgCount * slen];
 					_results.Clear();
 					int i = 0;
 					for (int lt = 0; lt < _ltCount; lt++)
 					{
 						for (int l = 0; l < _lgCount; l++)
 						{
-							var tmp1 = results1[i++];
+							var sample = samples[i++];
 							for (int s = 0; s < slen; s++)
 							{
-								results2[l * slen + s] = tmp1;
+								expandedRow[l * slen + s] = sample;
 							}
 						}
 						for (int s = 0; s < slen; s++)
 						{
-							_results.AddRange(results2);
+							_results.AddRange(expandedRow);
 						}
 					}
 					_ltCount *= slen;

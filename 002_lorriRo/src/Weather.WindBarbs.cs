@@ -967,11 +967,11 @@ namespace lorriRo
                 {
                     get
                     {
-                        FRType[] array = new FRType[80];
+                        FRType[] frTypes = new FRType[80];
 
-                        for (int i = 0; i < 80; i++) array[i] = GetFR(i);
+                        for (int i = 0; i < 80; i++) frTypes[i] = GetFR(i);
 
-                        return array;
+                        return frTypes;
                     }
                 }
 
