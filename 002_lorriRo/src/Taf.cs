@@ -877,8 +877,7 @@ namespace lorriRo {
 								this._currentChange.Visibility = Visibility.Max;
 							} else {
 								// int Meters -> miles
-								var meterMiles = Int32.Parse(token) * 0.00062150403977625851;
-								this._currentChange.VisibilityMiles = meterMiles;
+								this._currentChange.VisibilityMiles = Int32.Parse(token) * 0.00062150403977625851;
 							}
 							return;
 						}
@@ -902,7 +901,7 @@ namespace lorriRo {
 						// read as 6 if it were not caught above.
 						var offset = token[0] == 'P' ? 1 : 0;
 						var str = token.Substring(offset, token.Length - suffixLen - offset);
-						var num = 0.0;
+						var visibilityInUnits = 0.0;
 
 						// Check for fractions 1/4, 1/2, 3/4
 						var slidx = str.IndexOf("/");
@@ -913,7 +912,7 @@ namespace lorriRo {
 							// slash might be second or third character; convert fractional part into decimal
 							var numerator = Int32.Parse(str.Substring(slidx - 1, 1));
 							var denominator = Int32.Parse(str.Substring(slidx + 1, 1));
-							num = (double)numerator / (double)denominator;
+							visibilityInUnits = (double)numerator / (double)denominator;
 
 							// remove from string for getting whole number, if any
 							str = str.Replace(numerator.ToString() + "/" + denominator.ToString(), "");
@@ -921,11 +920,10 @@ namespace lorriRo {
 						if (!String.IsNullOrEmpty(str)) {
 							var inum = 0;
 							if (Utilities.TryParse(str, ref inum)) {
-								num += inum;
+								visibilityInUnits += inum;
 							}
 						}
-						var miles = num * multiplier;
-						this._currentChange.VisibilityMiles = miles;
+						this._currentChange.VisibilityMiles = visibilityInUnits * multiplier;
 
 					} catch (Exception e) {
 						Log.Warn("Taf.ParseVisibility() - failed: {0}, {1}", token, e.Message);
