@@ -521,11 +521,10 @@ namespace lorriRo
 					// sorted nearest first. On failure an empty list is returned and nothing is
 					// thrown.
 					var res = MetarsGeoSearch(new GeoRectangle(centerPoint, radius));
-					var res2 = res.Select(metar => new { metar = metar, distance = centerPoint.FindDistance(metar.Location) });
-					var res3 = res2.Where(a => a.distance < radius);
-					var res4 = res3.OrderBy(a => a.distance.Feet);
-					var res5 = res4.Select(a => a.metar).ToList();
-					return res5;
+					var withDistance = res.Select(metar => new { metar = metar, distance = centerPoint.FindDistance(metar.Location) });
+					var inRange = withDistance.Where(a => a.distance < radius);
+					var nearestFirst = inRange.OrderBy(a => a.distance.Feet);
+					return nearestFirst.Select(a => a.metar).ToList();
 				}
 				catch (Exception ex)
 				{
@@ -832,11 +831,10 @@ namespace lorriRo
 			public List<Weather.Taf.Stub> TafsGeoSearch(Coordinate centerPoint, Distance radius)
 			{
 				var res = TafsGeoSearch(new GeoRectangle(centerPoint, radius));
-				var res2 = res.Select(taf => new { taf = taf, distance = Distance.BetweenCoords(taf.Location, centerPoint) });
-				var res3 = res2.Where(a => a.distance < radius);
-				var res4 = res3.OrderBy(a => a.distance.Feet);
-				var res5 = res4.Select(a => a.taf).ToList();
-				return res5;
+				var withDistance = res.Select(taf => new { taf = taf, distance = Distance.BetweenCoords(taf.Location, centerPoint) });
+				var inRange = withDistance.Where(a => a.distance < radius);
+				var nearestFirst = inRange.OrderBy(a => a.distance.Feet);
+				return nearestFirst.Select(a => a.taf).ToList();
 			}
 
 			bool _isMetarUpdatesLocked;
