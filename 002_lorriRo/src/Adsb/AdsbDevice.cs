@@ -1738,8 +1738,7 @@ namespace lorriRo.Adsb
 
 	string GetAirportId(string text)
 	{
-		string airportId = Tokenize(text)[1];
-		return airportId;
+		return Tokenize(text)[1];
 	}
 
 	static string[] Tokenize(string text)

@@ -45,8 +45,7 @@ namespace lorriRo.Adsb
             {
                 ushort ltIndex = (ushort)(blockNumber / 450u);
                 ushort lgIndex = (ushort)(blockNumber - ltIndex * 450);
-                ID id = new ID(isConus, ltIndex, lgIndex);
-                return id;
+                return new ID(isConus, ltIndex, lgIndex);
             }
         }
 
@@ -66,8 +65,7 @@ namespace lorriRo.Adsb
                     int x = _data[index >> 3];
                     int shift = ((index & 7) << 2); // (index & 0x07) * 4;
                     // Only the low 3 bits of each nibble hold a value, giving 0..7.
-                    byte val = (byte)((x >> shift) & 7);
-                    return val;
+                    return (byte)((x >> shift) & 7);
                 }
                 set
                 {
@@ -187,8 +185,7 @@ namespace lorriRo.Adsb
 
             // Row-major index into the 32-wide bin grid.
             int x = ltAddr * 32 + lgAddr;
-            byte bin = Bins[x];
-            return bin;
+            return Bins[x];
         }
 
         private void SetGeoPoints(bool isConus)

@@ -159,8 +159,7 @@ namespace lorriRo.Adsb.Messages
                 if (pressureAlt.IsValid) {
                     // One inch of mercury is taken as 1000 ft: pressure altitude 5000 ft with
                     // setting 30.12 gives 5200 ft.
-                    var alt = Altitude.FromFeet(pressureAlt.Feet + (int)((AltimeterPressureSetting - 29.92) * 1000));
-                    return alt;
+                    return Altitude.FromFeet(pressureAlt.Feet + (int)((AltimeterPressureSetting - 29.92) * 1000));
                 }
             }
             return Altitude.Null;
