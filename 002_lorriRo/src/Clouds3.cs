@@ -550,8 +550,7 @@ namespace lorriRo
 			{
 				fixed (byte* data = &_layer0)
 				{
-					byte b = data[index];
-					return b;
+					return data[index];
 				}
 			}
 			public void SetLayerValue(int index, CloudLayerEntry layer)
@@ -1972,8 +1971,7 @@ namespace lorriRo
 				int rest = _GetDatePartAtEnd(dateHrs, 100, out hrs);
 				rest = _GetDatePartAtEnd(rest, 100, out day);
 				year = _GetDatePartAtEnd(rest, 100, out month);
-				DateTime retVal = new DateTime(year, month, day, hrs, 0, 0);
-				return retVal;
+				return new DateTime(year, month, day, hrs, 0, 0);
 			}
 
 			private static int _GetDatePartAtEnd(long dateVal, long maxValP1, out int partVal)

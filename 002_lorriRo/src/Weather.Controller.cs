@@ -65,13 +65,12 @@ namespace lorriRo
       {
         // The rectangle search returns a box around the center; this trims the corners to a true
         // circle and sorts nearest first, so index 0 is the closest station.
-        var selectedWindsAloft = WindsAloftGeoSearch(new GeoRectangle(centerPoint, radius))
+        return WindsAloftGeoSearch(new GeoRectangle(centerPoint, radius))
           .Select(wind => new { wind = wind, d = Distance.BetweenCoords(wind.Location, centerPoint) })
           .Where(a => a.d < radius)
           .OrderBy(a => a.d.Feet)
           .Select(a => a.wind)
           .ToList();
-        return selectedWindsAloft;
       }
 
       //--------------------------------------------------------------------------------------------------
@@ -253,8 +252,7 @@ namespace lorriRo
         // measuring it.
         Int32 dLat = (c1.Latitude.BaseUnits - c2.Latitude.BaseUnits) >> 4 >> 8;          // coarse, S12 unit converted to badly rounded S8
         Int32 dLng = (c1.Longitude.BaseUnits - c2.Longitude.BaseUnits) >> 4 >> 8;
-        Int32 dist2 = dLat * dLat + dLng * dLng;
-        return dist2;
+        return dLat * dLat + dLng * dLng;
       }
 
       //--------------------------------------------------------------------------------------------------

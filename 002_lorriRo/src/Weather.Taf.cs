@@ -150,8 +150,7 @@ namespace lorriRo
 
 				public override string ToString()
 				{
-					var rep = "Metar[" + AirportID.Value + ", " + FR.ToString() + ":" + LOD.ToString() + ", " + ReportedDate_UTC.ToString() + "]";
-					return rep;
+					return "Metar[" + AirportID.Value + ", " + FR.ToString() + ":" + LOD.ToString() + ", " + ReportedDate_UTC.ToString() + "]";
 				}
 
 				#endregion
@@ -181,8 +180,7 @@ namespace lorriRo
 					get
 					{
 						// If we're less than the max, we have a valid file position marker.
-						bool hasPos = ((_filePosAndLOD & FilePostionMask) < MaxFilePosition);
-						return hasPos;
+						return ((_filePosAndLOD & FilePostionMask) < MaxFilePosition);
 					}
 				}
 
@@ -218,8 +216,7 @@ namespace lorriRo
 				{
 					get
 					{
-						uint o = _filePosAndLOD >> 28;
-						return o;
+						return _filePosAndLOD >> 28;
 					}
 					set
 					{
@@ -274,8 +271,7 @@ namespace lorriRo
 
 				public GeoRectangle GetBoundingRegion()
 				{
-					var rgn = new GeoRectangle { MinCoordinate = Location, MaxCoordinate = Location };
-					return rgn;
+					return new GeoRectangle { MinCoordinate = Location, MaxCoordinate = Location };
 				}
 
 				/// <summary>
@@ -706,8 +702,7 @@ namespace lorriRo
 
 			public Taf.Stub CreateHeader()
 			{
-				var h = ToStub();
-				return h;
+				return ToStub();
 			}
 
 			public ResultMatchType IsTextMatch(byte[] searchText, bool idOnly, ResultMatchType hdrMatchResult)
