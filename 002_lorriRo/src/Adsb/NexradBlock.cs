@@ -134,7 +134,7 @@ namespace lorriRo.Adsb
             {
                 // Shifts a negative longitude up by the full-circle base-unit count so the
                 // division below never sees a negative value; the shift is undone on maxLg.
-                lg.BaseUnits += 707788800;
+                lg.BaseUnits += Coordinate1.BaseUnitsPer360Degrees;
                 neg = true;
             }
 
@@ -151,7 +151,7 @@ namespace lorriRo.Adsb
             maxLg = Coordinate1.FromBaseUnits_DontNormalize((lgIndex * blockHeightBaseUnits) + blockHeightBaseUnits - 1);
             if(neg)
             {
-                maxLg.BaseUnits -= 707788800;
+                maxLg.BaseUnits -= Coordinate1.BaseUnitsPer360Degrees;
             }
             return id;
         }
@@ -171,7 +171,7 @@ namespace lorriRo.Adsb
 
             if(coord.Longitude.BaseUnits < MinCoord.Longitude.BaseUnits)
             {
-                coord.Longitude.BaseUnits += 707788800;
+                coord.Longitude.BaseUnits += Coordinate1.BaseUnitsPer360Degrees;
             }
 
             // Rows count down from the top edge, 2^15 base units per row; CONUS rows are five
@@ -216,16 +216,16 @@ namespace lorriRo.Adsb
             MinCoord.Longitude = minLongitude;
             MaxCoord.Longitude = Coordinate1.FromBaseUnits_DontNormalize(minLongitude.BaseUnits + blockWidthBaseUnits);
             // Blocks beginning past the half circle are moved into the negative-longitude range.
-            if(minLongitude.BaseUnits > 353894400)
+            if(minLongitude.BaseUnits > Coordinate1.BaseUnitsPer180Degrees)
             {
-                MinCoord.Longitude.BaseUnits -= 707788800;
-                MaxCoord.Longitude.BaseUnits -= 707788800;
+                MinCoord.Longitude.BaseUnits -= Coordinate1.BaseUnitsPer360Degrees;
+                MaxCoord.Longitude.BaseUnits -= Coordinate1.BaseUnitsPer360Degrees;
             }
 
             // A block crossing the wrap point would otherwise end before it starts.
             if(MaxCoord.Longitude.BaseUnits < MinCoord.Longitude.BaseUnits)
             {
-                MaxCoord.Longitude.BaseUnits += 707788800;
+                MaxCoord.Longitude.BaseUnits += Coordinate1.BaseUnitsPer360Degrees;
             }
         }
 
