@@ -2203,8 +2203,8 @@ namespace lorriRo
 
 				// The margin is 1/16 of the view per side, clamped to [983040, 353894400] base
 				// units.
-				delta.BaseUnits = MathUtil.Clamp(delta.BaseUnits, 983040, 353894400);
-				deltaLg.BaseUnits = MathUtil.Clamp(deltaLg.BaseUnits, 983040, 353894400);
+				delta.BaseUnits = MathUtil.Clamp(delta.BaseUnits, 983040, Coordinate1.BaseUnitsPer180Degrees);
+				deltaLg.BaseUnits = MathUtil.Clamp(deltaLg.BaseUnits, 983040, Coordinate1.BaseUnitsPer180Degrees);
 				_lastQueryRectangle = new GeoRectangle(
 					new Coordinate(rect.MinCoordinate.Latitude - delta, rect.MinCoordinate.Longitude - deltaLg),
 					new Coordinate(rect.MaxCoordinate.Latitude + delta, rect.MaxCoordinate.Longitude + deltaLg));
@@ -2278,9 +2278,9 @@ namespace lorriRo
 							curCoord.Longitude.BaseUnits += _rezLgBU;
 							// Wraps past 180° by subtracting 360°. The constant is twice the 180°
 							// limit.
-							if (curCoord.Longitude.BaseUnits > 353894400)
+							if (curCoord.Longitude.BaseUnits > Coordinate1.BaseUnitsPer180Degrees)
 							{
-								curCoord.Longitude.BaseUnits -= 707788800; // make it line up from 180-179 not 180-to360
+								curCoord.Longitude.BaseUnits -= Coordinate1.BaseUnitsPer360Degrees; // make it line up from 180-179 not 180-to360
 							}
 
 
