@@ -248,16 +248,16 @@ namespace lorriRo
 							// Angle base units are 16 per degree, and a full circle is 5760.
 							// Negative angles are wrapped into a single turn first. For example,
 							// 90° is 1440 units, 1440 >> 5 = 45, and that reads back as 90°.
-							int b = value.BaseUnits;
-							while (b < 0)
+							int baseUnits = value.BaseUnits;
+							while (baseUnits < 0)
 							{
-								b += 5760;	// 4 * 360 * 4
+								baseUnits += Angle.BaseUnitsPer360Degrees;
 							}
 
 							// We're storing the wind direction in 2-degree increments
 							// In base units, 2 degrees == 32 units, so we'll just truncate the value
 
-							_windDir2 = (byte)(b >> BaseUnitTo2DegreesBitShifts);
+							_windDir2 = (byte)(baseUnits >> BaseUnitTo2DegreesBitShifts);
 						}
 					}
 				}
