@@ -142,10 +142,10 @@ namespace lorriRo
 							case DistanceUnit.Kilometers:
 								// For example, 8 km gives 8000 / 1609.344, about 4.97 mi, which is
 								// MVFR.
-								dVisStatuteMiles = (1000 * Visibility) / 1609.344; // _M_PER_MI
+								dVisStatuteMiles = (1000 * Visibility) / Utilities.Geo.MetersPerMile;
 								break;
 							case DistanceUnit.Meters:
-								dVisStatuteMiles = Visibility / 1609.344;
+								dVisStatuteMiles = Visibility / Utilities.Geo.MetersPerMile;
 								break;
 							case DistanceUnit.Miles:
 								dVisStatuteMiles = Visibility;

@@ -520,7 +520,7 @@ namespace lorriRo
       private Altitude _CalcAltitudeFromGeoPotentialAltH(double h)
       {
         // Radius of the earth in meters...
-        return Altitude.FromFeet((int)Math.Round(6369000 * h / (6369000 - h) * 3.28083989501312));
+        return Altitude.FromFeet((int)Math.Round(6369000 * h / (6369000 - h) * Distance.FeetPerMeter));
       }
 
       //--------------------------------------------------------------------------------------------------
