@@ -994,7 +994,7 @@ namespace lorriRo {
                         _bb_right.pBits,
                         20, 260,
                         destPoint_right.X, destPoint_right.Y,
-                        _bb_right.Pitch, (-1.5707963267948966), 1.0);
+                        _bb_right.Pitch, (-Utilities.Geo.HalfPi), 1.0);
 
                     var xOffset = -1;
                     var srcPoint_left = new Point(130, 10);
@@ -1012,7 +1012,7 @@ namespace lorriRo {
                         _bb_left.pBits,
                         20, 260,
                         destPoint_left.X, destPoint_left.Y,
-                        _bb_left.Pitch, (1.5707963267948966), 1.0);
+                        _bb_left.Pitch, (Utilities.Geo.HalfPi), 1.0);
                 }
                 catch (Exception ex) {
                     Log.ErrorLimited("CreateDateStamp() - failed: {0}, {1}", dateStr, ex);
