@@ -509,11 +509,11 @@ namespace lorriRo
                     bool foundZoomedDiagram = false;
                     if (AviationMap.Instance.IsZoomedAirportView)
                     {
-                        Airport.Header g = ImageLayer.Instance.CurrentAirport;
-                        if (g.MoreInfo.HasDiagram)
+                        Airport.Header zoomedAirport = ImageLayer.Instance.CurrentAirport;
+                        if (zoomedAirport.MoreInfo.HasDiagram)
                         {
-                            g = ImageLayer.Instance.CurrentAirport;
-                            currentChart = g.MoreInfo.GetAirportDiagram();
+                            zoomedAirport = ImageLayer.Instance.CurrentAirport;
+                            currentChart = zoomedAirport.MoreInfo.GetAirportDiagram();
                             foundZoomedDiagram = true;
                         }
                     }

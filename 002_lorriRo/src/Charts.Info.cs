@@ -403,9 +403,9 @@ public partial class Charts
             {
                 // Without corner lines, the polygon is built from the min and max values in
                 // radians. If those are absent as well, it collapses to the 0,0 point.
-                Coordinate b = Coordinate.FromRadians(minLat, minLon);
-                Coordinate t = Coordinate.FromRadians(maxLat, maxLon);
-                var area = new GeoRectangle(b, t);
+                Coordinate bottomLeft = Coordinate.FromRadians(minLat, minLon);
+                Coordinate topRight = Coordinate.FromRadians(maxLat, maxLon);
+                var area = new GeoRectangle(bottomLeft, topRight);
 
                 // Create poly from mbr
                 var coords = new List<Coordinate>();
