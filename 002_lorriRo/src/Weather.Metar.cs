@@ -527,7 +527,7 @@ namespace lorriRo
       //
       private double _CalcGeoPotentialAltH(Altitude elev)
       {
-        double z = elev.Feet * 0.30480000000000035;
+        double z = elev.Feet * Distance.MetersPerFoot;
         // Geometric elevation in meters to geopotential height. Example: 1000 ft = 304.8 m → about
         // 304.79 m.
         return 6369000 * z / (6369000 + z);
