@@ -558,9 +558,7 @@ namespace lorriRo
 				DateTime baseline2 = new DateTime(2012, 1, 1);	// Start of 2012
 				var ts = baseline1 - baseline2;
 				var rts = (int)Math.Round(ts.TotalMinutes);
-				var b = baseline2.AddMinutes(rts);
-
-				BaselineTime = b;
+				BaselineTime = baseline2.AddMinutes(rts);
 			}
 
 			public static RelativeDateTime Create(DateTime dateTime)
