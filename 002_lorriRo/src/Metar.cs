@@ -14,8 +14,8 @@ namespace lorriRo
 			#endregion
 
 			#region File Members
-			private static Regex _reg1 = LikeOperator.CreateRegex("####/##/## ");
-			private static Regex _reg2 = LikeOperator.CreateRegex("[A-Z0-9][A-Z0-9][A-Z0-9][A-Z0-9]*");
+			private static Regex _dateStampPattern = LikeOperator.CreateRegex("####/##/## ");
+			private static Regex _stationIdPattern = LikeOperator.CreateRegex("[A-Z0-9][A-Z0-9][A-Z0-9][A-Z0-9]*");
 			private static bool LogDateWarning = true;
 			public static int DataFileFormatVersion = 1001;
 			private static object s_DataLock = new object();

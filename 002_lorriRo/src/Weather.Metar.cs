@@ -104,7 +104,7 @@ namespace lorriRo
               string date = line.Substring(0, 16);     // date string - some are 28 chars long, but we don't care about after this space
 
               // A 16-character "yyyy/MM/dd HH:mm" stamp, then a space, then the ID at index 17.
-              if (Microsoft.VisualBasic.CompilerServices.LikeOperator.LikeString(date, _reg1, Microsoft.VisualBasic.CompareMethod.Binary))       // at most, we need 16 chars
+              if (Microsoft.VisualBasic.CompilerServices.LikeOperator.LikeString(date, _dateStampPattern, Microsoft.VisualBasic.CompareMethod.Binary))       // at most, we need 16 chars
               {
                 // The Following worked while we were testing with home sim... who knows if it is correct.
                 if (date[14] > '5')      // seconds exceed 60?
@@ -129,7 +129,7 @@ namespace lorriRo
                 Text = line;
                 ret = true;
               }
-              else if (Microsoft.VisualBasic.CompilerServices.LikeOperator.LikeString(line, _reg2, Microsoft.VisualBasic.CompareMethod.Binary))
+              else if (Microsoft.VisualBasic.CompilerServices.LikeOperator.LikeString(line, _stationIdPattern, Microsoft.VisualBasic.CompareMethod.Binary))
               {
                 // note - Apparently we *always* have a date, and they are *always* accurate to the minute.
                 if (line.StartsWith("\n"))
