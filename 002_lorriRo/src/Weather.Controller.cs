@@ -96,10 +96,10 @@ namespace lorriRo
         Lock.Execute(_windsAloftUpdates, "WindsAloftGeoSearch", () =>
         {
           if (_windsDB != null && _windsDB.IsReadyForUse && allReportsInArea.Count > 0)
-            foreach (var o_w in allReportsInArea)
+            foreach (var storedReport in allReportsInArea)
             {
               // override with network update if there is one
-              WindsAloft w = o_w;
+              WindsAloft w = storedReport;
               WindsAloft update;
               // A live update replaces the stored report only when it has forecasts and is newer.
               // Otherwise the update is stale against the database and is removed so it is not
@@ -109,13 +109,13 @@ namespace lorriRo
                 // remove or replace with winds that we got from ADSB recently.
                 if (update.Forcasts != null && update.DateReported_UTC > w.DateReported_UTC)
                 {
-                  if (o_w.Airport != w.Airport)
-                    w = _windsAloftUpdates[o_w.Airport];
+                  if (storedReport.Airport != w.Airport)
+                    w = _windsAloftUpdates[storedReport.Airport];
                   else
                     w = update;
                 }
                 else
-                  _windsAloftUpdates.Remove(o_w.Airport);
+                  _windsAloftUpdates.Remove(storedReport.Airport);
               }
 
               if (DisableReportExpiration || w.DateReported_UTC > validDate)
