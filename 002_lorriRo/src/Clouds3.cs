@@ -2479,9 +2479,9 @@ namespace lorriRo
 
 					SKRect uvCrop = iRect.Create(0, 0, pixWidth, pixHeight);
 
-					double il0 = 0;
-					double il1 = 0;
-					double il1Last = 0;
+					double latOffsetBu = 0;
+					double heightSoFar = 0;
+					double lastHeightSoFar = 0;
 					// The vertical texture offset differs for cloud modes 7 and above, paired with
 					// the horizontal offset oxDelta.
 					double y = gridSize.Height - ((byte)Weather.CurrentCloudMode >= 7 ? -0.375 : -0.5);
@@ -2490,13 +2490,13 @@ namespace lorriRo
 					double oxDelta = ((byte)Weather.CurrentCloudMode >= 7) ? -2.125 : -1.0;
 					for (int loopA = 0; loopA < latCount; loopA++)
 					{
-						il0 += latBuCalcD;
-						il1 += calcHeight;
-						double tmpY = il1;
-						double deltaY = tmpY - il1Last;
-						il1Last = tmpY;
+						latOffsetBu += latBuCalcD;
+						heightSoFar += calcHeight;
+						double tmpY = heightSoFar;
+						double deltaY = tmpY - lastHeightSoFar;
+						lastHeightSoFar = tmpY;
 						loopCoord.Latitude = listartCoord.Latitude;
-						listartCoord.Latitude.BaseUnits = startLt.BaseUnits + (int)Math.Round(il0);
+						listartCoord.Latitude.BaseUnits = startLt.BaseUnits + (int)Math.Round(latOffsetBu);
 						y -= deltaY;
 						// Strips wholly below the view are skipped, but their height has already
 						// been subtracted from y.
@@ -2510,20 +2510,20 @@ namespace lorriRo
 							break;
 						}
 
-						double il2 = 0;
-						double il3 = 0;
-						double il3Last = 0;
+						double lgOffsetBu = 0;
+						double widthSoFar = 0;
+						double lastWidthSoFar = 0;
 						double x = oxDelta;
 						listartCoord.Longitude = startLg;
 						for (int loopB = 0; loopB < lgCount; loopB++)
 						{
-							il2 += lgBuCalcD;
-							il3 += calcWidth;
-							double tmpX = il3;
-							double deltaX = tmpX - il3Last;
-							il3Last = tmpX;
+							lgOffsetBu += lgBuCalcD;
+							widthSoFar += calcWidth;
+							double tmpX = widthSoFar;
+							double deltaX = tmpX - lastWidthSoFar;
+							lastWidthSoFar = tmpX;
 							loopCoord.Longitude = listartCoord.Longitude;
-							listartCoord.Longitude.BaseUnits = startLg.BaseUnits + (int)Math.Round(il2);
+							listartCoord.Longitude.BaseUnits = startLg.BaseUnits + (int)Math.Round(lgOffsetBu);
 
 							if (listartCoord.Longitude < queryArea.MinCoordinate.Longitude)
 							{
