@@ -1783,8 +1783,8 @@ namespace lorriRo.Adsb
 		// "Online" needs bytes and a non-heartbeat message within 15 seconds. Bytes with only
 		// heartbeats show IDLE. The ground link is "Receiving" under 30 seconds and shows a count
 		// until 300 seconds.
-		var isGood1 = (Time.ApplicationTime - TimeOfLastDataRead).Milliseconds < 15 * 1000;
-		var isGood2 = (Time.ApplicationTime - TimeOfLastNonHeartbeatMsg).Milliseconds < 15 * 1000;
+		var isDataRecent = (Time.ApplicationTime - TimeOfLastDataRead).Milliseconds < 15 * 1000;
+		var isMessageRecent = (Time.ApplicationTime - TimeOfLastNonHeartbeatMsg).Milliseconds < 15 * 1000;
 
 		if (GPS.Instance.IsAdsbNmeaActive)
 		{
@@ -1792,9 +1792,9 @@ namespace lorriRo.Adsb
 		}
 		else
 		{
-			if (isGood1)
+			if (isDataRecent)
 			{
-				if (isGood2) s.AppendLine("Device Status: Online (#Towers = " + TowerCount.ToString() + ")");
+				if (isMessageRecent) s.AppendLine("Device Status: Online (#Towers = " + TowerCount.ToString() + ")");
 				else s.AppendLine("Device Status: IDLE (#Towers = " + TowerCount.ToString() + ")");
 			}
 			else s.AppendLine("Device Status: DISCONNECTED");
@@ -1853,8 +1853,8 @@ namespace lorriRo.Adsb
 		var staleDelta = Time.ApplicationTime - lastTower;
 
 		//we want to know if we are actually blocked from getting new reports...
-		var isGood1 = (Time.ApplicationTime - TimeOfLastDataRead).Milliseconds < 15 * 1000;
-		var isGood2 = (Time.ApplicationTime - TimeOfLastNonHeartbeatMsg).Milliseconds < 15 * 1000;
+		var isDataRecent = (Time.ApplicationTime - TimeOfLastDataRead).Milliseconds < 15 * 1000;
+		var isMessageRecent = (Time.ApplicationTime - TimeOfLastNonHeartbeatMsg).Milliseconds < 15 * 1000;
 
 		if (GPS.Instance.IsAdsbNmeaActive)
 		{
@@ -1862,9 +1862,9 @@ namespace lorriRo.Adsb
 		}
 		else
 		{
-			if (isGood1)
+			if (isDataRecent)
 			{
-				if (isGood2) s.AppendLine("Device Status: Online (#Towers = " + TowerCount.ToString() + ")");
+				if (isMessageRecent) s.AppendLine("Device Status: Online (#Towers = " + TowerCount.ToString() + ")");
 				else s.AppendLine("Device Status: IDLE (#Towers = " + TowerCount.ToString() + ")");
 			}
 			else s.AppendLine("Device Status: DISCONNECTED");
