@@ -1413,16 +1413,16 @@ namespace lorriRo
                             {
                                 if (!localOnly && !File.Exists(filepath))
                                 {
-                                    string filename2 = filename + ".zip";
-                                    string filepath2 = filepath + ".zip";
+                                    string zipFilename = filename + ".zip";
+                                    string zipFilepath = filepath + ".zip";
 
-                                    Stream outStream = Client.DownloadFromZipStreamFromServer(Client.BaseDownloadURL, targetFolder, reg.Prefix + @"/", filename2, 0);
+                                    Stream outStream = Client.DownloadFromZipStreamFromServer(Client.BaseDownloadURL, targetFolder, reg.Prefix + @"/", zipFilename, 0);
                                     if (outStream != null)
                                     {
                                         if (CurrentState.App.IsShuttingDown)
                                             return null;
 
-                                        _UnzipStream(outStream, targetFolder, filename2, percentage);
+                                        _UnzipStream(outStream, targetFolder, zipFilename, percentage);
                                     }
                                 }
 
