@@ -942,12 +942,12 @@ namespace lorriRo.Adsb
 				// Each broadcast address has its last octet replaced with 1, so a.b.c.255 becomes
 				// a.b.c.1. Addresses already ending in ".1" are skipped, and each send is followed
 				// by a 50 ms gap.
-				var defMask = addr.ToString();
-				if (!defMask.EndsWith(".1"))
+				var broadcastAddress = addr.ToString();
+				if (!broadcastAddress.EndsWith(".1"))
 				{
-					var octets = defMask.Split('.');
-					var defMask2 = octets[0] + "." + octets[1] + "." + octets[2] + ".1";
-					UDPSerialPort.BroadcastUdpMessage(bytes, port, IPAddress.Parse(defMask2), text, false);
+					var octets = broadcastAddress.Split('.');
+					var dotOneAddress = octets[0] + "." + octets[1] + "." + octets[2] + ".1";
+					UDPSerialPort.BroadcastUdpMessage(bytes, port, IPAddress.Parse(dotOneAddress), text, false);
 					//and then sleep for 50ms
 					Utilities.ThreadSleep(50);
 				}
