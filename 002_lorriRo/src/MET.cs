@@ -717,7 +717,7 @@ namespace lorriRo
 
                 foreach (ClassTypes c in classes)
                     {
-                    bool isC = (c & ClassesShown) != 0;
+                    bool isClassShown = (c & ClassesShown) != 0;
 
                     foreach (MetShape s in mets)
                         {
@@ -728,7 +728,7 @@ namespace lorriRo
                             if (noAlt || s.MinMSL < maxAlt)
                             {
                                 classSets++;
-                                if (isC)
+                                if (isClassShown)
                                 {
                                     this.GeoShapes.Add(s);
                                 }
