@@ -417,7 +417,7 @@ namespace lorriRo
 				if (s_EntryCodes3 == null)
 					_LoadEntries();
 
-				bool isU = false;
+				bool hasPOrCPrefix = false;
 				char first = '\0';
 
 				// A four-character code is accepted only with a K, P or C prefix. The prefix is
@@ -429,7 +429,7 @@ namespace lorriRo
 
 					if ((first == 'K') || (first == 'P') || (first == 'C'))
 					{
-						isU = (first != 'K');
+						hasPOrCPrefix = (first != 'K');
 
 						code = code.Substring(1, 3);
 					}
@@ -453,7 +453,7 @@ namespace lorriRo
 
 						// For P and C prefixes, a match whose latitude lies in the rejected
 						// base-unit band is returned as Null instead of the three-letter hit.
-						if (isU)
+						if (hasPOrCPrefix)
 						{
 							if (first == 'C')
 							{
