@@ -433,9 +433,9 @@ namespace lorriRo {
 
             public IEnumerable<FileSet> PinnedPlates {
                 get {
-                    var cl = CurrentState.FlightPlan;
-                    if (cl != null) {
-                        foreach (var c in cl.PinnedPlates) {
+                    var flightPlan = CurrentState.FlightPlan;
+                    if (flightPlan != null) {
+                        foreach (var c in flightPlan.PinnedPlates) {
                             yield return c;
                         }
                     }
@@ -821,8 +821,8 @@ namespace lorriRo {
                                             _lastDateStampedKey = key;
                                         }
                                     };
-                                    var tmp = resultChart.CondoFile.CondoFilename.Filepath.Replace(".dat", "");
-                                    var newBB = LoadChartImage(tmp, file.Filename,
+                                    var condoRootFilename = resultChart.CondoFile.CondoFilename.Filepath.Replace(".dat", "");
+                                    var newBB = LoadChartImage(condoRootFilename, file.Filename,
                                         nightMode, resultChart.HasGeorefInfo, Layer.AreColorsInverted, imagePost);
 
                                     Layer._chartImage = newBB;
@@ -854,12 +854,12 @@ namespace lorriRo {
                                     // Non-georef charts get two reference points 0.4 degrees of
                                     // longitude apart around the center; legends scale that by
                                     // image height over 850 pixels.
-                                    var q = 0.4;
+                                    var lonOffsetDeg = 0.4;
                                     if (chart.IsLegend) {
-                                        q *= Layer._chartImage.Height / 850.0;
+                                        lonOffsetDeg *= Layer._chartImage.Height / 850.0;
                                     }
 
-                                    aptLoc.Longitude -= Coordinate1.FromDegrees(q);
+                                    aptLoc.Longitude -= Coordinate1.FromDegrees(lonOffsetDeg);
                                     Layer._georefInfo.RefPoints.Add(new GeoRefPoint(0.5, 0.0, aptLoc));
                                     Layer._georefInfo.RefPoints.Add(new GeoRefPoint(0.5, 0.5,
                                         Layer._georefInfo.CenterLocation));
