@@ -437,26 +437,26 @@ public partial class Charts
                 niceName = niceName.Replace(".tif", "");
                 niceName = niceName.Replace(".TIF", "");
 
-                string s1 = "";
-                int c = 0;
+                string withoutEdition = "";
+                int position = 0;
                 foreach (char cr in niceName)
                 {
-                    c++;
+                    position++;
                     string es = cr.ToString();
                     // Digits from the sixth character onward are dropped, so an edition number
                     // after the name disappears while leading digits stay. For example, "Dallas-Ft
                     // Worth 90 North" becomes "Dallas-Ft Worth  North". The double space left
                     // behind is used below.
-                    if (c >= 6 && (es == "0" || es == "1" || es == "2" || es == "3" || es == "4" || es == "5" || es == "6" || es == "7" || es == "8" || es == "9"))
+                    if (position >= 6 && (es == "0" || es == "1" || es == "2" || es == "3" || es == "4" || es == "5" || es == "6" || es == "7" || es == "8" || es == "9"))
                     {
                         // skip numbers after the first 5 characters
                     }
                     else
                     {
-                        s1 += es;
+                        withoutEdition += es;
                     }
                 }
-                niceName = s1;
+                niceName = withoutEdition;
                 if (niceName.EndsWith(" North") || niceName.EndsWith(" South") || niceName.EndsWith(" East") || niceName.EndsWith(" West"))
                 {
                     // The chart name has every direction word removed, not only the trailing one.
@@ -550,9 +550,9 @@ public partial class Charts
                         bool isPinned = f.IsPinned;
                         bool isLoaded = f.IsPinned && (CurrentState.FlightPlan.GetLoadedPlateProcedure(f) != null);
                         string txt = f.AirportCode + " - " + f.ChartClassName + (isPinned ? (isLoaded ? " (Loaded)" : " (Pinned)") : "") + "\n";
-                        string t2 = f.IsApproach && (f.HasGeorefInfo == false) ? "*" : "";
+                        string noGeorefMark = f.IsApproach && (f.HasGeorefInfo == false) ? "*" : "";
                         var selection = new ChartSelection { Airport = apt, ChartType = chartType, Chart = f };
-                        popup.AddItem(txt + f.NiceName + t2, GetChartMenuIcon(f), selection, mi_action);
+                        popup.AddItem(txt + f.NiceName + noGeorefMark, GetChartMenuIcon(f), selection, mi_action);
                         continue;
                     }
 
@@ -616,8 +616,8 @@ public partial class Charts
                 var entry = "";
                 var f = (FileSet)hist;
                 string txt = f.AirportCode + " - " + f.ChartClassName + "\n";
-                string t2 = f.IsApproach && (f.HasGeorefInfo == false) ? "*" : "";
-                entry = txt + f.NiceName + t2;
+                string noGeorefMark = f.IsApproach && (f.HasGeorefInfo == false) ? "*" : "";
+                entry = txt + f.NiceName + noGeorefMark;
                 popup.AddItem(entry, GetChartMenuIcon(f), f, ShowPlate);
                 aboutToShow = true;
             }
