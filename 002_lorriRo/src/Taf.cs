@@ -865,14 +865,14 @@ namespace lorriRo {
 							return;
 						}
 
-						var bInt = true;
+						var isAllDigits = true;
 						foreach (var c in token) {
 							if (!Char.IsDigit(c)) {
-								bInt = false;
+								isAllDigits = false;
 								break;
 							}
 						}
-						if (bInt) {
+						if (isAllDigits) {
 							if (token == "9999") {
 								this._currentChange.Visibility = Visibility.Max;
 							} else {
