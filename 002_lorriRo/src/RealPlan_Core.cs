@@ -412,15 +412,15 @@ namespace lorriRo
             int complexityLevel = MinComplexity;
             bool succeeded;
             FlightPlan fastestRoute, cheapestRoute;
-            ei einfo;
+            RealPlanFailure failure;
 
             Time startTime = Time.GetUpdatedAppTime();
             while (true)
             {
-                einfo = new ei();
+                failure = new RealPlanFailure();
                 // Each failed attempt is retried at the next complexity level, up to
                 // MaxComplexity.
-                succeeded = __Find(complexityLevel, out fastestRoute, out cheapestRoute, out einfo.errMsg, out var wasBlockedByHydro);
+                succeeded = __Find(complexityLevel, out fastestRoute, out cheapestRoute, out failure.errMsg, out var wasBlockedByHydro);
                 Log.InfoFlush(">>>RealPlan-Find - Completed: {0}", succeeded);
 
                 if (succeeded) break;
@@ -455,7 +455,7 @@ namespace lorriRo
                         complexityLevel = 0;
                         continue;
                     }
-                    Platform.Instance.ExecuteOnNextTick(() => einfo.bfz());
+                    Platform.Instance.ExecuteOnNextTick(() => failure.ShowMessage());
                     break;
                 }
             }
