@@ -1077,7 +1077,7 @@ namespace lorriRo
 				//			the LEG Tool rendering events firing to the event handlers below the 'Target Index Changed' event
 				//			-- so now at least they see the Target Wp (good)
 
-				// Ensure: Bug 250 (view moves to target/2nd wp on DirectTo)
+				// Ensure: the view moves to the target/2nd wp on DirectTo
 				if (TargetIndexChanged != null)
 					TargetIndexChanged(prevWP, _currentTargetWaypoint);
 
@@ -1087,7 +1087,7 @@ namespace lorriRo
 
 		// desiring an auto-set of the course to the next WP if less than 6,000'
 		// we aren't defaulting heading if aircraft speed True > 2.0kts
-		// Bug 870 - port from iFlyGPSv3 (org. WaypointPage.cs / _txtDirectTo ...)
+		// Port from iFlyGPSv3 (org. WaypointPage.cs / _txtDirectTo ...)
 		public bool ShouldDefaultCourseToTargetWaypoint()
 		{
 			if (CurrentTargetWaypoint != null)
