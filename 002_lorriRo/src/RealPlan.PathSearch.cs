@@ -23,7 +23,7 @@ namespace lorriRo
             {
                 var seg = path.FirstNode;
                 Coordinate startCoord = seg.Location;
-                Coordinate coord2;
+                Coordinate searchCoord;
                 long maxCoordUnits = AllNodes.RowSpacing.Feet;
 
                 // Hours of flight left in the tank at the first node, less a 0.1 hour reserve.
@@ -74,7 +74,7 @@ namespace lorriRo
                     if (nextTargetHrs > curSource.HrsAhead)
                     {
                         nextTargetHrs = curSource.HrsAhead;
-                        coord2 = curSource.Location;
+                        searchCoord = curSource.Location;
                     }
                     else
                     if (!GetNodesFromHrsAhead(nextTargetHrs, path, true, ref isCloseToStart,
@@ -84,11 +84,11 @@ namespace lorriRo
                     }
                     else
                     {
-                        coord2 = GetNextSearchPoint(prevNode, curSource, nextTargetHrs);
+                        searchCoord = GetNextSearchPoint(prevNode, curSource, nextTargetHrs);
                     }
                     ////////////////////////////
 
-                    Distance restrictedDist = Utilities.Geo.FindDistance(farthestCoord, coord2, false);
+                    Distance restrictedDist = Utilities.Geo.FindDistance(farthestCoord, searchCoord, false);
                     // minPrice is a threshold factor applied to restrictedDist. A candidate must
                     // earn a penalty at least this fraction of the direct distance to be kept.
                     // Each outer pass multiplies it by 0.8, so later, wider passes accept weaker
@@ -118,7 +118,7 @@ namespace lorriRo
                         sourceCoord = curSource.Location;
                         prevNode = curSource.PreviousNode;
                         lastCoord1 = Coordinate.Null;
-                        List<FBO.DisplayedPrice> searchResults2 = new List<FBO.DisplayedPrice>();
+                        List<FBO.DisplayedPrice> searchResults = new List<FBO.DisplayedPrice>();
                         List<FuelPriceResult> prices = new List<FuelPriceResult>();
                         prices.Clear();
 
@@ -175,16 +175,16 @@ namespace lorriRo
                                 // and one sign flipped, and doubled in latitude. The segment built
                                 // from it through each airport crosses the corridor line, which
                                 // lets the airport be projected onto the route.
-                                Coordinate coord2b = Coordinate.FromBaseUnits((int)(-coordDiff.Longitude.BaseUnits * latScale), 2 * coordDiff.Latitude.BaseUnits);
+                                Coordinate probeOffset = Coordinate.FromBaseUnits((int)(-coordDiff.Longitude.BaseUnits * latScale), 2 * coordDiff.Latitude.BaseUnits);
 
-                                searchResults2.Clear();
+                                searchResults.Clear();
 
-                                GeoRectangle rectA = GeoRectangle.FromCenterAndSize(coordCenter, gridReductionCoord);
+                                GeoRectangle searchRect = GeoRectangle.FromCenterAndSize(coordCenter, gridReductionCoord);
 
-                                fboTree.Search(rectA, ref searchResults2);
+                                fboTree.Search(searchRect, ref searchResults);
 
                                 int sum = 0;
-                                foreach (FBO.DisplayedPrice p in searchResults2)
+                                foreach (FBO.DisplayedPrice p in searchResults)
                                 {
                                     sum += p.Price;
                                 }
@@ -192,25 +192,25 @@ namespace lorriRo
                                 // Dividing by the count gives NaN when the search finds nothing.
                                 // The loop below does not run in that case, so the NaN is never
                                 // used.
-                                double avgPrice = (double)sum / (double)searchResults2.Count;
+                                double avgPrice = (double)sum / (double)searchResults.Count;
 
-                                for (int i = searchResults2.Count - 1; i >= 0; i--)
+                                for (int i = searchResults.Count - 1; i >= 0; i--)
                                 {
-                                    FBO.DisplayedPrice searchPrice = searchResults2[i];
+                                    FBO.DisplayedPrice searchPrice = searchResults[i];
 
                                     if (!RP.Scope.ContainsCoord(searchPrice.Location))
                                     {
                                         continue;
                                     }
 
-                                    Coordinate coord6 = searchPrice.Location - coord2b;
-                                    Coordinate coord7 = searchPrice.Location + coord2b;
+                                    Coordinate probeStart = searchPrice.Location - probeOffset;
+                                    Coordinate probeEnd = searchPrice.Location + probeOffset;
 
-                                    IntegerFloats.Scalar10 sc;
-                                    var value17 = lineCalc.FindIntersectionWithLineSegment(coord6, coord7, out sc);
-                                    Coordinate coord8 = Coordinate.Lerp(nextCoord, sourceCoord, value17.Value);
+                                    IntegerFloats.Scalar10 probeLerp;
+                                    var normFromStart = lineCalc.FindIntersectionWithLineSegment(probeStart, probeEnd, out probeLerp);
+                                    Coordinate projectedCoord = Coordinate.Lerp(nextCoord, sourceCoord, normFromStart.Value);
 
-                                    Distance dist4 = Utilities.Geo.FindDistance(farthestCoord, coord8, false);
+                                    Distance projectedDist = Utilities.Geo.FindDistance(farthestCoord, projectedCoord, false);
 
                                     Distance distA1 = Utilities.Geo.FindDistance(farthestCoord, searchPrice.Location, false);
                                     // At the route start, an airport that coincides with a first
@@ -226,10 +226,10 @@ namespace lorriRo
                                         float priceCost;
                                         float restrictedPenalty;
                                         float efficiencyPenalty;
-                                        float chepeapest;
+                                        float efficiencyWeight;
                                         float efficiencyMult;
                                         float scaledPenalty;
-                                        Distance distB1 = Utilities.Geo.FindDistance(coord2, searchPrice.Location, false);
+                                        Distance distB1 = Utilities.Geo.FindDistance(searchCoord, searchPrice.Location, false);
 
                                         // This is the detour: the distance from the start to the
                                         // airport plus the airport to the search point, minus the
@@ -249,7 +249,7 @@ namespace lorriRo
                                         // distance via the airport, and it is always at most 1.
                                         restrictedPenalty = restrictedDist.Feet - actualFuelMiles.Feet;
                                         efficiencyPenalty = (float)restrictedDist.Feet / (float)(distA1.Feet + distB1.Feet);
-                                        chepeapest = 1;
+                                        efficiencyWeight = 1;
 
                                         if (EfficiencyPower > 1)
                                         {
@@ -258,10 +258,10 @@ namespace lorriRo
                                             // efficient stops. With a ratio of 0.9 and power 2 the
                                             // result is about 0.9 × base, so detours are weighted
                                             // harder.
-                                            chepeapest = (float)Math.Pow(efficiencyPenalty, 1 - EfficiencyPower);
+                                            efficiencyWeight = (float)Math.Pow(efficiencyPenalty, 1 - EfficiencyPower);
                                         }
 
-                                        efficiencyMult =(float) (restrictedPenalty *chepeapest);
+                                        efficiencyMult =(float) (restrictedPenalty *efficiencyWeight);
 
                                         // An airport cheaper than the local average gives
                                         // avgPrice/Price above 1, which raises the score.
@@ -291,9 +291,9 @@ namespace lorriRo
                                         // The duplicate check covers both this pass's candidates
                                         // and stops already chosen in earlier passes. The same
                                         // airport is found again as the windows overlap.
-                                        foreach (FuelPriceResult airportID2 in prices)
+                                        foreach (FuelPriceResult listed in prices)
                                         {
-                                            if (airportID2.AirportCode == airportCode)
+                                            if (listed.AirportCode == airportCode)
                                             {
                                                 isAlreadyInPriceList = true;
                                                 break;
