@@ -7,7 +7,6 @@ using System.Diagnostics.Contracts;
 
 using static lorriRo.Utilities;
 using System.ComponentModel;
-using static lorriRo.Utilities;
 using static lorriRo.ArincDB;
 using System.Collections.Concurrent;
 
@@ -131,12 +130,12 @@ namespace lorriRo {
 							// two minimums.
 							if(prevWp != null && prevWp.ObjectShortName == wp.ObjectShortName && wp.Location == prevWp.Location) 
 							{
-								ArincDB.IPathElement dbElem2 = prevWp.PathElement;
-								if(dbElem2 != null) {
-									Altitude defMin2 = dbElem2.GetMinimumAltitude();
-									if(defMin2.IsValid) {
-										if(defMin.IsNull || defMin < defMin2) {
-											defMin = defMin2;
+								ArincDB.IPathElement prevPathEle = prevWp.PathElement;
+								if(prevPathEle != null) {
+									Altitude prevDefMin = prevPathEle.GetMinimumAltitude();
+									if(prevDefMin.IsValid) {
+										if(defMin.IsNull || defMin < prevDefMin) {
+											defMin = prevDefMin;
 										}
 									}
 								}
@@ -206,19 +205,19 @@ namespace lorriRo {
 
 
 				Logit("Starting4b - " + keywaysList.Length.ToString() + " : " + Plan.Route.Count.ToString());
-				int maxLstColCount = 0;
-				int maxLstColCt2 = 0;
+				int maxLowestOptionFt = 0;
+				int maxHighestOptionFt = 0;
 				// Collects the highest lower bound and the highest upper bound over all keys, to
 				// bound the single-altitude search.
 				foreach(int[] vAlt in wpAltitudes) {
 					if (vAlt == null || vAlt.Length == 0)
 						continue;
 					int vStrt = vAlt[0];
-					if (vStrt > maxLstColCount)
-						maxLstColCount = vStrt;
+					if (vStrt > maxLowestOptionFt)
+						maxLowestOptionFt = vStrt;
 					int vEnd = vAlt[vAlt.Length - 1];
-					if (vEnd > maxLstColCt2)
-						maxLstColCt2 = vEnd;
+					if (vEnd > maxHighestOptionFt)
+						maxHighestOptionFt = vEnd;
 					}
 
 
@@ -228,7 +227,7 @@ namespace lorriRo {
 				Time simpleMinTime = Time.FromHours(200);
 				Altitude bestSimpleAlt = Altitude.Null;
 				if(Plan.Route.GetLandingCount() == 1 && !cannotOptimize) {
-					bestSimpleAlt = _FindOptimizeSingleAltitude(ref simpleMinTime, isIFR, Altitude.FromFeet(maxLstColCount), Altitude.FromFeet(maxLstColCt2));
+					bestSimpleAlt = _FindOptimizeSingleAltitude(ref simpleMinTime, isIFR, Altitude.FromFeet(maxLowestOptionFt), Altitude.FromFeet(maxHighestOptionFt));
 					}
 
 
@@ -312,15 +311,15 @@ namespace lorriRo {
 			/// </summary>
 			private Altitude _GetMaxAltitudeForFlightLength(Distance flightLength, Altitude maxElevation) {
 				var acProfile = AircraftProfile.Current;
-				int c20 = acProfile.DescentRateFPM * 60;
-				int b20 = acProfile.DescendSpeedKnots * 6076;
+				int descentFeetPerHour = acProfile.DescentRateFPM * 60;
+				int descentGroundFeetPerHour = acProfile.DescendSpeedKnots * Distance.FeetPerNauticalMileRounded;
 				// This is the number of feet of route per foot of cruise height, so the route can
 				// climb and descend within its length. Example: 500 fpm at 120 kt gives 7*729120 /
 				// (3*30000), which is about 56 ft of route per foot.
-				int result2 = (7 * b20) / (3 * c20);
-				// Integer division truncates. A zero descent rate makes result2 or this division
+				int routeFeetPerCruiseFoot = (7 * descentGroundFeetPerHour) / (3 * descentFeetPerHour);
+				// Integer division truncates. A zero descent rate makes routeFeetPerCruiseFoot or this division
 				// throw.
-				Altitude result = Altitude.FromFeet(flightLength.Feet / result2);
+				Altitude result = Altitude.FromFeet(flightLength.Feet / routeFeetPerCruiseFoot);
 				// Every flight is allowed at least MinAGL + 1000 ft above the highest terrain,
 				// even when it is very short.
 				int minFromTakeOff = this.MinAGL.Feet + 1000;
@@ -365,19 +364,19 @@ namespace lorriRo {
 				Altitude minAlt = maxElevation + MinAGL;
 				if (minAlt < lowestAlt)
 					minAlt = lowestAlt;
-				Altitude v10 = maxElevation + Altitude.FromFeet(3500);
+				Altitude minCeiling = maxElevation + Altitude.FromFeet(3500);
 				// The ceiling never falls below 3500 ft over the highest terrain, so at least one
 				// candidate usually remains.
-				if (MinMaxCruiseAlt.Feet < v10.Feet)
-					MinMaxCruiseAlt = v10;
+				if (MinMaxCruiseAlt.Feet < minCeiling.Feet)
+					MinMaxCruiseAlt = minCeiling;
 				Altitude testAlt = maxElevation + Altitude.FromFeet(2000);
 				testAlt = Altitude.FromFeet(MathUtil.SnapToIncrement(testAlt.Feet, 1000));
 				Altitude bestSimpleAlt = Altitude.Null;
-				bool p = lorriRo.Utilities.Geo.IsNorthEast(Plan.Route.LastWaypoint.Location, Plan.Route.FirstWaypoint.Location);
+				bool isNorthEast = lorriRo.Utilities.Geo.IsNorthEast(Plan.Route.LastWaypoint.Location, Plan.Route.FirstWaypoint.Location);
 				bool ne = !isIFR;
 				// This overwrites the snapped terrain-based start. The minAlt check inside the
 				// loop skips levels that are too low.
-				if (p)
+				if (isNorthEast)
 					testAlt.Feet = 1000;
 				else testAlt.Feet = 2000;
 				if (ne)
@@ -606,8 +605,8 @@ namespace lorriRo {
 					if(!prevWpAlt.IsValid || !wp.NextWaypoint.TargetAltitude.IsValid || wpAlt == prevWpAlt || prevWpAlt != wp.NextWaypoint.TargetAltitude)
 						continue;
 
-					Altitude maxElevNLNewM200 = wp.MaxElevationToNextWaypoint + MinAGL;
-					if(prevWpAlt < maxElevNLNewM200)
+					Altitude minSafeAlt = wp.MaxElevationToNextWaypoint + MinAGL;
+					if(prevWpAlt < minSafeAlt)
 						continue;
 
 					Time curOrigAprTime = lstWp.TimeOffsetFromStart;
@@ -715,21 +714,21 @@ namespace lorriRo {
 
 			private Time _FindFlightTimeToNextKeyWaypoint(KeyWaypoint wpKey, Altitude alt, Waypoint nextKeyWP) {
 				Waypoint wp = wpKey.Waypoint;
-				KeyWaypoint wpKey2 = wpKey;
+				KeyWaypoint currentKey = wpKey;
 				while(true) {
 					wp.SetOptimizedTargetAltitude(alt);
 					wp = wp.NextRealWaypoint;
 					if(wp == null)
 						break;
 
-					if(wpKey2.NextKeyWaypoint != null && (object)wp == (object)wpKey2.NextKeyWaypoint.Waypoint) {
-						wpKey2 = wpKey2.NextKeyWaypoint;
+					if(currentKey.NextKeyWaypoint != null && (object)wp == (object)currentKey.NextKeyWaypoint.Waypoint) {
+						currentKey = currentKey.NextKeyWaypoint;
 					}
 
-					if (alt < wpKey2.MinAltitude)
-						alt = wpKey2.MinAltitude;
-					if (alt > wpKey2.MaxAltitude)
-						alt = wpKey2.MaxAltitude;
+					if (alt < currentKey.MinAltitude)
+						alt = currentKey.MinAltitude;
+					if (alt > currentKey.MaxAltitude)
+						alt = currentKey.MaxAltitude;
 					}
 
 				Plan.Route.AllowOptimization = true;
@@ -752,22 +751,22 @@ namespace lorriRo {
 				// Time gain is counted in 16384 ms units, about 16.4 s each. Example: 60000 ms
 				// faster gives 60000 >> 14 = 3 units.
 				int minIncrements = (int)(minTime.Milliseconds - flightTime.Milliseconds) >> 14;
-				int v2 = bestAltitude.IsValid ? Math.Abs(alt.Feet - bestAltitude.Feet) : 0;
+				int altChangeFt = bestAltitude.IsValid ? Math.Abs(alt.Feet - bestAltitude.Feet) : 0;
 				// The required gain grows by one unit per 512 ft of altitude change, rounded at
 				// 256. Example: a 1000 ft change needs (256 + 1000) >> 9 = 2 units, about 33 s
 				// saved.
-				int v3 = (256 + v2) >> 9;
+				int requiredGain = (256 + altChangeFt) >> 9;
 				// Any change of 250 ft or more must gain at least minGain units, so small altitude
 				// steps are not taken for marginal time savings.
-				if(v2 >= 250 && v3 < minGain)
-					v3 = minGain;
+				if(altChangeFt >= 250 && requiredGain < minGain)
+					requiredGain = minGain;
 				// With a zero threshold, any candidate that is no slower than minTime replaces the
 				// current best.
 				if (useZeroThreshold)
-					v3 = 0;
+					requiredGain = 0;
 				// A null best always takes the first candidate, so the result is valid whenever at
 				// least one candidate is offered.
-				if (bestAltitude.IsNull || minIncrements >= v3) {
+				if (bestAltitude.IsNull || minIncrements >= requiredGain) {
 					minTime = flightTime;
 					bestAltitude = alt;
 					return true;
