@@ -377,7 +377,7 @@ namespace lorriRo
                     prevMinShape = currentMinShape;
 
                 var intersection = Coordinate.Null;
-                var grndElev2 = Altitude.Zero;
+                var groundElev = Altitude.Zero;
 
                 var nearNodeNextAlt = nearNode.Altitude;
                 // Treats the near node as level with the shelf when it sits no more than 100 ft
@@ -407,8 +407,8 @@ namespace lorriRo
 
                             intersectionLocFarther.FindDistance(newLoc);
                             newLoc = intersectionLocFarther;
-                            grndElev2 = s_elev0.GetElevation(newLoc);
-                            currentMinMSL = currentMinShape.GetMinMSL(grndElev2);
+                            groundElev = s_elev0.GetElevation(newLoc);
+                            currentMinMSL = currentMinShape.GetMinMSL(groundElev);
                         }
                     }
                 }
@@ -430,67 +430,67 @@ namespace lorriRo
 
                 var lowShapeCollision = false;
                 {
-                    var collision1 = __FindCollisionAtMSL(nearNodeAlt, currentMinMSL, nearLoc, newLoc, lowShapes, null);
+                    var blockingCollision = __FindCollisionAtMSL(nearNodeAlt, currentMinMSL, nearLoc, newLoc, lowShapes, null);
                     
-                    if (collision1 != null)
+                    if (blockingCollision != null)
                     {
                         // Terrain-only hits are stepped past toward newLoc. A later hit with a
                         // higher top replaces them, and the loop stops at a hit that does not
                         // start inside its shape.
-                        while (collision1 != null && collision1.Shape.IsTerrainOnly)
+                        while (blockingCollision != null && blockingCollision.Shape.IsTerrainOnly)
                         {
-                            var next = FindCollision(collision1.Intersection, newLoc, lowShapes);
+                            var next = FindCollision(blockingCollision.Intersection, newLoc, lowShapes);
                             if (next != null)
                             {
                                 var nextHighMSL = next.Shape.MSL.High;
-                                if (nextHighMSL.IsValid && next.Shape.MSL.High > collision1.Shape.MSL.High)
+                                if (nextHighMSL.IsValid && next.Shape.MSL.High > blockingCollision.Shape.MSL.High)
                                 {
-                                    collision1 = next;
+                                    blockingCollision = next;
                                     continue;
                                 }
                             }
-                            if (!collision1.IsFromInside)
+                            if (!blockingCollision.IsFromInside)
                                 break;
-                            collision1 = next;
+                            blockingCollision = next;
                         }
-                        lowShapeCollision = collision1 != null;
+                        lowShapeCollision = blockingCollision != null;
                     }
 
-                    var collision2 = __FindCollisionAtMSL(nearNodeAlt, currentMinMSL, nearLoc, newLoc, nearbyShapes, null);
-                    if (collision2 != null)
+                    var nearbyCollision = __FindCollisionAtMSL(nearNodeAlt, currentMinMSL, nearLoc, newLoc, nearbyShapes, null);
+                    if (nearbyCollision != null)
                     {
-                        grndElev2 = s_elev0.GetElevation(collision2.Intersection);
+                        groundElev = s_elev0.GetElevation(nearbyCollision.Intersection);
                         // The nearby-shape hit wins when nothing else was hit, or when its top is
                         // higher than the low-shape hit's top at the same ground elevation.
-                        if (collision1 == null || collision2.Shape.GetMaxMSL(grndElev2) > collision1.Shape.GetMaxMSL(grndElev2))
-                            collision1 = collision2;
+                        if (blockingCollision == null || nearbyCollision.Shape.GetMaxMSL(groundElev) > blockingCollision.Shape.GetMaxMSL(groundElev))
+                            blockingCollision = nearbyCollision;
                     }
 
                     var loweredMSLHoldMin = Altitude.Null;
                     // Terrain is re-checked with the ramp model when nothing was hit, or when the
                     // hit was terrain that is not water. That check may raise rampBoostRatio and
                     // set a hold altitude.
-                    if (collision1 == null || (collision1.Shape.IsTerrainOnly && !collision1.Shape.IsHydroOnly))
+                    if (blockingCollision == null || (blockingCollision.Shape.IsTerrainOnly && !blockingCollision.Shape.IsHydroOnly))
                     {
-                        collision1 = FindTerrainCollision(rampDist, originLoc, nearLoc, newLoc,
+                        blockingCollision = FindTerrainCollision(rampDist, originLoc, nearLoc, newLoc,
                             nearNodeAlt, currentMinMSL, isFirstSuccess, ref loweredMSLHoldMin, ref rampBoostRatio);
                     }
 
                     Shape shapeOnNewLocButLessMin = null;
                     var msl = Altitude.MaximumAltitude;
-                    if (collision1 != null)
+                    if (blockingCollision != null)
                     {
-                        intersection = collision1.Intersection;
-                        grndElev2 = s_elev0.GetElevation(collision1.Intersection);
+                        intersection = blockingCollision.Intersection;
+                        groundElev = s_elev0.GetElevation(blockingCollision.Intersection);
 
                         var collisionMin = Altitude.Zero;
-                        if (collision1.Shape != null)
+                        if (blockingCollision.Shape != null)
                         {
-                            collisionMin = collision1.Shape.GetMinMSL(grndElev2);
+                            collisionMin = blockingCollision.Shape.GetMinMSL(groundElev);
                             // Shapes that reach the ground, or any hit when no shelf is active,
                             // set the hold to the shape's top, since the route must climb over it.
-                            if (collisionMin.IsNull || collisionMin <= grndElev2 || currentMinShape == null)
-                                loweredMSLHoldMin = collision1.Shape.GetMaxMSL(grndElev2);
+                            if (collisionMin.IsNull || collisionMin <= groundElev || currentMinShape == null)
+                                loweredMSLHoldMin = blockingCollision.Shape.GetMaxMSL(groundElev);
                         }
                         if (loweredMSLHoldMin.IsValid)
                         {
@@ -503,8 +503,8 @@ namespace lorriRo
 
                                 if (loweredMSLHoldMin >= currentMinMSL)
                                 {
-                                    var intersectionElev = s_elev0.GetElevation(collision1.Intersection);
-                                    if (!Shape.IsPointInsideShape(collision1.Intersection, currentMinShape))
+                                    var intersectionElev = s_elev0.GetElevation(blockingCollision.Intersection);
+                                    if (!Shape.IsPointInsideShape(blockingCollision.Intersection, currentMinShape))
                                     {
                                         // Steps upward through shelf floors at the intersection
                                         // until one lies above the hold altitude or no higher
@@ -512,7 +512,7 @@ namespace lorriRo
                                         while (true)
                                         {
                                             newMinMSL = _FindNextMinAirspaceShelfAltitude(
-                                                collision1.Intersection, newMinMSL,
+                                                blockingCollision.Intersection, newMinMSL,
                                                 intersectionElev, moreMinShapes, out newMinShape);
 
                                             if (newMinShape == null || newMinMSL > loweredMSLHoldMin)
@@ -521,7 +521,7 @@ namespace lorriRo
                                     }
                                 }
 
-                                newLoc = collision1.Intersection;
+                                newLoc = blockingCollision.Intersection;
                                 if (newMinShape != null)
                                 {
                                     currentMinShape = newMinShape;
@@ -566,11 +566,11 @@ namespace lorriRo
 
                     if (shapeOnNewLocButLessMin == null)
                     {
-                        grndElev2 = s_elev0.GetElevation(newLoc);
+                        groundElev = s_elev0.GetElevation(newLoc);
                         if (currentMinShape != null && Shape.IsPointInsideShape(newLoc, currentMinShape))
                         {
                             shapeOnNewLocButLessMin = currentMinShape;
-                            msl = shapeOnNewLocButLessMin.GetMinMSL(grndElev2);
+                            msl = shapeOnNewLocButLessMin.GetMinMSL(groundElev);
 
                             // The shelf floor is capped at the next altitude step up, so the node
                             // never plans above that step.
@@ -593,8 +593,8 @@ namespace lorriRo
                                 bool approxHit;
                                 if (Shape.IsPointInsideOrTooNearShape(newLoc, shapeOnNewLocGoingUp, out approxHit))
                                 {
-                                    var msl2 = shapeOnNewLocGoingUp.GetMinMSL(grndElev2);
-                                    var isNextBest = msl2 <= msl && msl2 >= currentMinMSL && shapeOnNewLocGoingUp != currentMinShape;
+                                    var shelfMinMSL = shapeOnNewLocGoingUp.GetMinMSL(groundElev);
+                                    var isNextBest = shelfMinMSL <= msl && shelfMinMSL >= currentMinMSL && shapeOnNewLocGoingUp != currentMinShape;
                                     if (!isNextBest)
                                     {
                                         if (!approxHit && alwaysLower)
@@ -615,7 +615,7 @@ namespace lorriRo
                                     {
                                         alwaysLower = approxHit;
                                         shapeOnNewLocButLessMin = shapeOnNewLocGoingUp;
-                                        msl = msl2;
+                                        msl = shelfMinMSL;
                                     }
                                 }
                             }
@@ -658,7 +658,7 @@ namespace lorriRo
                     {
                         if (currentMinShape != null)
                         {
-                            var currentShapeMSL = currentMinShape.GetMinMSL(grndElev2);
+                            var currentShapeMSL = currentMinShape.GetMinMSL(groundElev);
                             if (currentMinMSLPrev == currentShapeMSL)
                             {
                                 // Moving the stored altitude 50 ft under an exact shelf floor
@@ -668,7 +668,7 @@ namespace lorriRo
                         }
                         if (shapeOnNewLocButLessMin != null)
                         {
-                            var nextShapeMSL = shapeOnNewLocButLessMin.GetMinMSL(grndElev2);
+                            var nextShapeMSL = shapeOnNewLocButLessMin.GetMinMSL(groundElev);
                             if (currentMinMSLPrev == nextShapeMSL)
                             {
                                 currentMinMSLPrev.Feet -= 50; //offset dist so that Shape.MSL.High is effective
@@ -708,10 +708,10 @@ namespace lorriRo
                             shapeSnapped = currentMinMSL == _altitudes[nextAltIndex];
                             if (currentMinMSL > _altitudes[nextAltIndex])
                             {
-                                var nextAltIndex1 = nextAltIndex + 1;
-                                if (nextAltIndex1 < _altitudes.Length)
+                                var nextUpAltIndex = nextAltIndex + 1;
+                                if (nextUpAltIndex < _altitudes.Length)
                                 {
-                                    nextAlt = _altitudes[nextAltIndex1];
+                                    nextAlt = _altitudes[nextUpAltIndex];
                                 }
 
                                 msl = nextAlt;
@@ -741,27 +741,27 @@ namespace lorriRo
                         }
                         // The extended leg is traced again. A hit more than 700 ft out pulls the
                         // point back 400 ft before the hit; a closer hit rejects the step.
-                        collision1 = __FindCollisionAtMSL(nearNodeAlt, currentMinMSL, iloc, newLoc, nearbyShapes, null);
-                        if (collision1 == null)
+                        blockingCollision = __FindCollisionAtMSL(nearNodeAlt, currentMinMSL, iloc, newLoc, nearbyShapes, null);
+                        if (blockingCollision == null)
                         {
-                            collision1 = FindCollision(iloc, newLoc, lowShapes);
-                            if (collision1 == null)
-                                collision1 = FindCollision(iloc, newLoc, nearbyObstructions[nextAltIndex]);
+                            blockingCollision = FindCollision(iloc, newLoc, lowShapes);
+                            if (blockingCollision == null)
+                                blockingCollision = FindCollision(iloc, newLoc, nearbyObstructions[nextAltIndex]);
                         }
-                        if (collision1 != null)
+                        if (blockingCollision != null)
                         {
-                            var dist1 = iloc.FindDistance(collision1.Intersection);
-                            if (dist1.Feet > 700)
+                            var hitDist = iloc.FindDistance(blockingCollision.Intersection);
+                            if (hitDist.Feet > 700)
                             {
-                                var awayCourse2 = awayCourse;
-                                awayCourse2.AddDegrees(180);
+                                var backCourse = awayCourse;
+                                backCourse.AddDegrees(180);
                                 newLoc = Utilities.Geo.FindCoordinateAtDistanceAndBearing(
-                                    collision1.Intersection, Distance.FromFeet(400), awayCourse2);
+                                    blockingCollision.Intersection, Distance.FromFeet(400), backCourse);
 
                                 var newNearNode = nearNode as UtilNode2;
                                 // Beyond 1200 ft, a below-shelf near node is re-anchored at the
                                 // pre-extension point so that the climb starts there.
-                                if (dist1.Feet > 1200
+                                if (hitDist.Feet > 1200
                                     && newNearNode != null && newNearNode.IsBelowShelf)
                                 {
                                     nearNode = new UtilNode2(iloc, nearNode.AltitudeIndex, nearNode.Altitude,
@@ -820,7 +820,7 @@ namespace lorriRo
                     Shape newShapeWithMSL = (isDeparture || !isWithinNewMinShape) ? shapeOnNewLocButLessMin : currentMinShape;
                     if (newShapeWithMSL != null)
                     {
-                        var shelfMSL = newShapeWithMSL.GetMinMSL(grndElev2);
+                        var shelfMSL = newShapeWithMSL.GetMinMSL(groundElev);
                         if (shelfMSL.IsValid && shelfMSL.Feet > 0)
                             newNode.ShelfAltitude = shelfMSL;
                     }
@@ -855,14 +855,14 @@ namespace lorriRo
 
                     List<Shape> nextLowerShapeList = null;
                     var curMinMSL = msl;
-                    var grnd2 = s_elev3.GetElevation(newLoc);
+                    var newLocGround = s_elev3.GetElevation(newLoc);
 
                     // Low shapes whose tops sit below the current floor are taken out for the
                     // recursion and put back afterwards; the shape lists are shared and must be
                     // left as they were on return.
                     foreach (var shape in lowShapes)
                     {
-                        var maxMSL = shape.GetMaxMSL(grnd2);
+                        var maxMSL = shape.GetMaxMSL(newLocGround);
                         if (maxMSL.IsValid && maxMSL < curMinMSL)
                         {
                             if (nextLowerShapeList == null)
