@@ -265,14 +265,14 @@ namespace lorriRo
 					{
 						return null;
 					}
-					var node3 = vertex.GetCollisionNode(targetNode.AltitudeIndex);
-					if (node3 != null)
+					var existingNode = vertex.GetCollisionNode(targetNode.AltitudeIndex);
+					if (existingNode != null)
 					{
 						// An existing node at this vertex already reached sooner takes over the
 						// target, so this walk stops.
-						if (node3.HrsAhead < hrsAhead)
+						if (existingNode.HrsAhead < hrsAhead)
 						{
-							AllNodes.InsertLeafNode(node3, targetNode, isClockwise, isPrevClockwise, parentTarget);
+							AllNodes.InsertLeafNode(existingNode, targetNode, isClockwise, isPrevClockwise, parentTarget);
 							return null;
 						}
 					}
@@ -795,18 +795,18 @@ namespace lorriRo
 				{
 					//--Calc tail or head wind
 
-					var xx = 2 + len.Feet / 60000;
-					var xx1 = xx - 1;
+					var sampleCount = 2 + len.Feet / 60000;
+					var stepCount = sampleCount - 1;
 					var coordDelta = nextLoc - startLoc;
-					coordDelta.Longitude.BaseUnits /= xx1;
-					coordDelta.Latitude.BaseUnits /= xx1;
-					var qf = Distance.FromQuarterFeet(len.QuarterFeet / xx);
+					coordDelta.Longitude.BaseUnits /= stepCount;
+					coordDelta.Latitude.BaseUnits /= stepCount;
+					var sampleDist = Distance.FromQuarterFeet(len.QuarterFeet / sampleCount);
 
 					var loc = startLoc;
 					var stdAlt = false;
 					lock (Winds.Database.DataLock)
 					{
-						for (int i = 0; i < xx; i += 1)
+						for (int i = 0; i < sampleCount; i += 1)
 						{
 							var dith = (int)Math.Round(hrsAhead);
 							var wind = s_WindsDB.GetData(dith, alt, loc);
@@ -845,7 +845,7 @@ namespace lorriRo
 								// A zero or negative groundspeed makes the leg impassable.
 								return 99999;
 							}
-							var hrsi = qf.InNauticalMiles / knots;
+							var hrsi = sampleDist.InNauticalMiles / knots;
 							loc += coordDelta;
 							hrs += hrsi;
 						}
