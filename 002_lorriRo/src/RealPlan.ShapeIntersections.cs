@@ -568,19 +568,18 @@ namespace lorriRo
 				LineDistanceCalc ldc = null;
 				foreach (Vertex vtx in s1.Points)
 				{
-					var vtx2 = vtx.Next;
+					var nextVtx = vtx.Next;
 					// With no group levels an empty rectangle is passed, since GetPoints is then
 					// expected to return all the points.
-					GeoRectangle area = s2.BoundsLevels != 0 ? GeoRectangle.FromPoints(vtx.Location, vtx2.Location) : new GeoRectangle();
+					GeoRectangle area = s2.BoundsLevels != 0 ? GeoRectangle.FromPoints(vtx.Location, nextVtx.Location) : new GeoRectangle();
 					ldc = null;
 					foreach (Vertex n in s2.GetPoints(area))
 					{
 						// The edge calculator is built lazily, only once some candidate edge is
 						// found.
 						if (ldc == null)
-							ldc = vtx.GetLDC(vtx2);
-						var n2 = n;
-						if (_IsLineIntersectionOrClose(n.Prev, n2, ldc, ref lerp))
+							ldc = vtx.GetLDC(nextVtx);
+						if (_IsLineIntersectionOrClose(n.Prev, n, ldc, ref lerp))
 							return true;
 					}
 				}
@@ -683,28 +682,28 @@ namespace lorriRo
 				// Bar width is 480 - 280 - 5 = 195.
 				progressBarWidth = (width - progressBarLeft) - mgn1thru5;
 				int rowHeight = 42, gap = 5;
-				var rect1 = new Rectangle(mgn1thru5, _titleBar.Bottom + 2, width - 2 * mgn1thru5, rowHeight);
-				_txtStatusMsg = AddControl(new iTextBox("(status...)", rect1));
+				var rowRect = new Rectangle(mgn1thru5, _titleBar.Bottom + 2, width - 2 * mgn1thru5, rowHeight);
+				_txtStatusMsg = AddControl(new iTextBox("(status...)", rowRect));
 				#region Row 1
-				rect1.Y = rect1.Bottom + gap;
-				var rect3 = new Rectangle(gapMegnLeft, rect1.Top, progressBarLeft - gapMegnLeft - 2 * mgn1thru5, rowHeight);
-				var rect5 = new Rectangle(progressBarLeft, rect1.Top, progressBarWidth, rowHeight);
-				AddControl(new iLabel("Elapsed:", rect1, 0, iFonts.Tahoma12, null, null));
-				_txtTimeElapsed = AddControl(new iTextBox("---", rect3));
-				_progressBar = AddControl(new iProgressBar(rect5, iFonts.Tahoma12Bold, backgroundBrush: iBrushes.Gray_Lighter2, textColor: iColors.Black, barBrush: iBrushes.Orange, startingPercent: 0, gradient: 0.5f));
+				rowRect.Y = rowRect.Bottom + gap;
+				var valueRect = new Rectangle(gapMegnLeft, rowRect.Top, progressBarLeft - gapMegnLeft - 2 * mgn1thru5, rowHeight);
+				var rightRect = new Rectangle(progressBarLeft, rowRect.Top, progressBarWidth, rowHeight);
+				AddControl(new iLabel("Elapsed:", rowRect, 0, iFonts.Tahoma12, null, null));
+				_txtTimeElapsed = AddControl(new iTextBox("---", valueRect));
+				_progressBar = AddControl(new iProgressBar(rightRect, iFonts.Tahoma12Bold, backgroundBrush: iBrushes.Gray_Lighter2, textColor: iColors.Black, barBrush: iBrushes.Orange, startingPercent: 0, gradient: 0.5f));
 				#endregion Row 1
 				#region Row 2
-				rect1.Y = rect1.Bottom +gap;
-				rect3.Y = rect1.Y;
-				rect5.Y = rect1.Y;
-				AddControl(new iLabel("Remaining:",rect1));
-				_txtTimeLeft = AddControl(new iTextBox("???", rect3));
-				_btnAbort = AddControl((new iButton("Abort", rect5)));
+				rowRect.Y = rowRect.Bottom +gap;
+				valueRect.Y = rowRect.Y;
+				rightRect.Y = rowRect.Y;
+				AddControl(new iLabel("Remaining:",rowRect));
+				_txtTimeLeft = AddControl(new iTextBox("???", valueRect));
+				_btnAbort = AddControl((new iButton("Abort", rightRect)));
 				_btnAbort.Highlighted = true;
 				_btnAbort.Click += btnAbort_Click;
 				#endregion Row 2
 				// The frame is cut down to the bottom of the last row plus 6.
-				SetFrame(Left, Top, Width, rect1.Bottom + 6);
+				SetFrame(Left, Top, Width, rowRect.Bottom + 6);
 				_OnConstruct();
 			}
 			protected override bool _OnShowing()
@@ -792,27 +791,27 @@ namespace lorriRo
 
 			public override string ToString()
 			{
-				string def1 = IsParallelIntersection ? "||" : "";
+				string prefix = IsParallelIntersection ? "||" : "";
 				if (this.Length.Feet == 0)
-					def1 = "<ZERO>" + def1;
+					prefix = "<ZERO>" + prefix;
 				string s2 = "";
-				string def2 = IsConcave ? "***" : "";
+				string flags = IsConcave ? "***" : "";
 				if (IsShared)
 				{
 					s2 = ", Shared#" + SharedPoint.Index.ToString() + "=";
 					if (IsEntry)
-						def2 += "O";
+						flags += "O";
 					if (IsExit)
-						def2 += "X";
-					def2 += ":";
+						flags += "X";
+					flags += ":";
 				}
 				if(Location!=OriginalCoordinate)
-					def2 += "<MOVED>";
+					flags += "<MOVED>";
 				if(WasInserted)
-					def2 += "(+"+InsertSequence+"+)";
+					flags += "(+"+InsertSequence+"+)";
 				if (IsHydro)
-					def2 = "<HYDRO>" + def2;
-				return def1 + "Pt#" + Index + "[" + def2 + Location + ", Dir:" + this.Course.Degrees.ToString("0") + ", N:" + this.Normal.Degrees.ToString("#") + ", Nxt:" + this.NextAngle.Degrees.ToString("0.0") + ", L:" + this.Length + s2 + "]-" + ID;
+					flags = "<HYDRO>" + flags;
+				return prefix + "Pt#" + Index + "[" + flags + Location + ", Dir:" + this.Course.Degrees.ToString("0") + ", N:" + this.Normal.Degrees.ToString("#") + ", Nxt:" + this.NextAngle.Degrees.ToString("0.0") + ", L:" + this.Length + s2 + "]-" + ID;
 			}
 			public Vertex Next
 			{
