@@ -919,24 +919,24 @@ namespace lorriRo
                         {
                             // Latitude index +1 is the north neighbour, and the top row always has
                             // an open north side.
-                            bool s1 = (ltIndex >= _maxLtIndex || _edgeData[ltIndex + 1, lgIndex] == Edges._None);
-                            bool s2 = (lgIndex <= 0 || _edgeData[ltIndex, lgIndex - 1] == Edges._None);
-                            bool s3 = (ltIndex <= 0 || _edgeData[ltIndex - 1, lgIndex] == Edges._None);
-                            bool s4 = (lgIndex >= _maxLgIndex || _edgeData[ltIndex, lgIndex + 1] == Edges._None);
+                            bool isNorthOpen = (ltIndex >= _maxLtIndex || _edgeData[ltIndex + 1, lgIndex] == Edges._None);
+                            bool isWestOpen = (lgIndex <= 0 || _edgeData[ltIndex, lgIndex - 1] == Edges._None);
+                            bool isSouthOpen = (ltIndex <= 0 || _edgeData[ltIndex - 1, lgIndex] == Edges._None);
+                            bool isEastOpen = (lgIndex >= _maxLgIndex || _edgeData[ltIndex, lgIndex + 1] == Edges._None);
                             eData = Edges.UnsafeUnprocessed;
-                            if (s1)
+                            if (isNorthOpen)
                             {
                                 eData |= Edges.North;
                             }
-                            if (s2)
+                            if (isWestOpen)
                             {
                                 eData |= Edges.West;
                             }
-                            if (s3)
+                            if (isSouthOpen)
                             {
                                 eData |= Edges.South;
                             }
-                            if (s4)
+                            if (isEastOpen)
                             {
                                 eData |= Edges.East;
                             }
