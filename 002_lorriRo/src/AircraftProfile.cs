@@ -961,25 +961,25 @@ namespace lorriRo
 								iMessageBox.ShowModal(parentForm, "Something went wrong.   New Profile cannot be created.  Please try it another way.", "Create Profile - Exception");
 								return false;
 							}
-							string alias2 = allAliases[0];
+							string otherAlias = allAliases[0];
 							// GetAllAliases returns a placeholder, not "", for a profile with no
 							// alias, so the "no alias" text appears only if the list gives an
 							// empty entry.
-							if (string.IsNullOrEmpty(alias2)) {
+							if (string.IsNullOrEmpty(otherAlias)) {
 								prompt.AppendLine("Currently you have only one other Aircraft that matches, and it does NOT have an alias.  ");
 								prompt.Append("Therefore for this new profile, you must choose a non-blank alias to differentiate it from the existing profile with no alias.");
 							} else {
-								prompt.AppendLine($"Currently you have only one other Aircraft that matches, and it's alias is: '{alias2}'");
+								prompt.AppendLine($"Currently you have only one other Aircraft that matches, and it's alias is: '{otherAlias}'");
 								prompt.AppendLine();
 								prompt.AppendLine("Next, when you are prompted to type an 'alias', please create something new to differentiate it with the existing profile.");
 							}
 						} else {
 							prompt.AppendLine("Here are a list of the existing aliases: ");
-							int num = 0;
-							foreach (string alias3 in GetAllAliases(acp.AircraftID, acp.AircraftType)) {
-								if (oldAlias!=null && alias3 == oldAlias) continue;
-								++num;
-								prompt.AppendLine($"    [{num}] '{alias3}'");
+							int listNumber = 0;
+							foreach (string existingAlias in GetAllAliases(acp.AircraftID, acp.AircraftType)) {
+								if (oldAlias!=null && existingAlias == oldAlias) continue;
+								++listNumber;
+								prompt.AppendLine($"    [{listNumber}] '{existingAlias}'");
 							}
 							prompt.AppendLine();
 							prompt.Append("Next, when you are prompted to type an 'alias', please create one that is not already in the above list.");
