@@ -85,7 +85,7 @@ namespace lorriRo
 			// Slope = vertical feet per minute over horizontal feet per minute. A climb speed of
 			// zero gives zero here, and the division then returns infinity or NaN instead of
 			// throwing.
-			int horizFtPerMin = (int) Speed.FromKnots(ClimbSpeedKnots).ToDistancePerMinute().Feet;
+			int horizFtPerMin = Speed.FromKnots(ClimbSpeedKnots).ToDistancePerMinute().Feet;
 			int vertFtPerMin = (wp!=null) ? wp.ClimbRateFPM : ClimbRateFPM;
 			// A procedure's steeper required climb rate overrides the waypoint's rate.
 			if (wp!=null && wp.ProcedureOwner!=null && wp.ProcedureOwner.VerticalRateFPM > vertFtPerMin)
@@ -98,7 +98,7 @@ namespace lorriRo
 		/// </summary>
 		public float			GetDescentSlope(Waypoint wp)
 		{
-			int horizFtPerMin = (int) Speed.FromKnots(DescendSpeedKnots).ToDistancePerMinute().Feet;
+			int horizFtPerMin = Speed.FromKnots(DescendSpeedKnots).ToDistancePerMinute().Feet;
 			int vertFtPerMin = (wp!=null) ? wp.DescentRateFPM : DescentRateFPM;
 			return (((float)vertFtPerMin)/((float)horizFtPerMin));
 		}
@@ -174,11 +174,11 @@ namespace lorriRo
 			DescentRateFPM = _SetDefaultIfOutsideRange (DescentRateFPM, 10, 9999, 500, bDefault);
 
 			// Make sure the climb rate is at least probable per climb speed
-			int climbFtMin = (int) Speed.FromKnots(ClimbSpeedKnots).ToDistancePerMinute().Feet / 100;
+			int climbFtMin = Speed.FromKnots(ClimbSpeedKnots).ToDistancePerMinute().Feet / 100;
 			if (ClimbRateFPM < climbFtMin)
 				ClimbRateFPM = climbFtMin;
 
-			int descendFtMin = (int) Speed.FromKnots(DescendSpeedKnots).ToDistancePerMinute().Feet / 100;
+			int descendFtMin = Speed.FromKnots(DescendSpeedKnots).ToDistancePerMinute().Feet / 100;
 			if (DescentRateFPM < descendFtMin)
 				DescentRateFPM = descendFtMin;
 

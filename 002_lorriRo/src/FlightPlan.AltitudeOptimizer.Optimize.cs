@@ -346,7 +346,7 @@ namespace lorriRo {
 			private Altitude _FindOptimizeSingleAltitude(ref Time minTime, bool isIFR, Altitude lowestAlt, Altitude highestAlt) 		// all times in milliseconds
 				{
 				Waypoint lastWp = Plan.Route.LastWaypoint;
-				Altitude MinMaxCruiseAlt = Altitude.FromFeet((int)AircraftProfile.Current.ServiceCeiling);
+				Altitude MinMaxCruiseAlt = Altitude.FromFeet(AircraftProfile.Current.ServiceCeiling);
 				Distance remainingDist = Plan.Route.TotalDistance;
 				foreach (Waypoint wp in Plan.Route) {
 					if (wp.IsTakeOffLocation && wp.PreviousTakeOffLocation != null) {
@@ -676,7 +676,7 @@ namespace lorriRo {
 					}
 
 				Time minTime = Time.FromHours(200);
-				Altitude lastAlt = Altitude.FromFeet((int)altOptions[0]);
+				Altitude lastAlt = Altitude.FromFeet(altOptions[0]);
 				// The carried-over altitude is the starting best when it is within this leg's
 				// options range, which favours keeping the altitude.
 				if(prevAlt.IsValid && prevAlt.Feet >= altOptions[0]) {
@@ -685,7 +685,7 @@ namespace lorriRo {
 				}
 				Logit("findAltitude-LEG2: " + key.Waypoint.Index.ToString() + ", " + key.Waypoint.DistanceFromPreviousWaypoint.ToString() + ", " + key.Waypoint.DisplayName);
 				for(int ind = 0; ind < optsLen; ++ind) {
-					Altitude newAlt = Altitude.FromFeet((int)altOptions[ind]);
+					Altitude newAlt = Altitude.FromFeet(altOptions[ind]);
 					Time newMinTime = _FindFlightTimeToNextKeyWaypoint(key, newAlt, nextKey.Waypoint);
 					_AccessBestFlightAltitude(newAlt, newMinTime, ref lastAlt, ref minTime, false);
 				}

@@ -575,7 +575,7 @@ namespace lorriRo
           {
               if (wp.IsTakeOffLocation || wp == Route.LastWaypoint)
               {
-                  Waypoint.WaypointTypeInfo.AirportWaypointInfo type = wp.AirportTypeInfo as Waypoint.WaypointTypeInfo.AirportWaypointInfo;
+                  Waypoint.WaypointTypeInfo.AirportWaypointInfo type = wp.AirportTypeInfo;
                   if (type != null)
                   {
                       foreach (ArincDB.ILoadedProcedure proc in type.LoadedProcedures)

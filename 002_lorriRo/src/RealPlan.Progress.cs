@@ -1008,7 +1008,7 @@ namespace lorriRo
                     // The ceiling is only lowered to the service ceiling, never raised.
                     if (CeilingAltitude.Feet > acp.ServiceCeiling)
                     {
-                        CeilingAltitude = Altitude.FromFeet((int)acp.ServiceCeiling);
+                        CeilingAltitude = Altitude.FromFeet(acp.ServiceCeiling);
                     }
 
                     this._SetBaseValues();
