@@ -312,8 +312,7 @@ namespace lorriRo
 
 			// The arc length is multiplied by 2/π. Example: 120 kt and 90° gives 120 * 90/10800 *
 			// 0.6366 ≈ 0.64 NM.
-			var ret = Distance.FromNauticalMiles(CruiseSpeedKnots * deg * (2.0/Math.PI));
-			return ret;
+			return Distance.FromNauticalMiles(CruiseSpeedKnots * deg * (2.0/Math.PI));
 		}
 
 		#endregion

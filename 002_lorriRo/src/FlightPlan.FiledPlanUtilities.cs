@@ -141,8 +141,7 @@ namespace lorriRo
 				{
 					DateTime dt = FlightPlan.FiledPlan.Timing.ParseFilenameDateStamp(filename1);
 					var nuke = FlightPlan.FiledPlan.Timing.ParseFilenameDateStamp(filename2);
-					var delta = nuke - dt;
-					return delta;
+					return nuke - dt;
 				}
 
 				/// <summary>

@@ -1010,8 +1010,7 @@ namespace lorriRo
 
 			public TimeSpan AmountPastDepartureTime()
 			{
-				var dt = Time.UtcNow.Subtract(DepartureTimeUTC);
-				return dt;
+				return Time.UtcNow.Subtract(DepartureTimeUTC);
 			}
 
 			public FlightPlan AssociatedPlan => _associatedPlan;

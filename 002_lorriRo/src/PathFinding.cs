@@ -303,16 +303,14 @@ namespace lorriRo
                 {
                     get
                     {
-                        var nodes = Rows[0];
-                        return nodes;
+                        return Rows[0];
                     }
                 }
                 public NodeRow LastRow
                 {
                     get
                     {
-                        var nodes = Rows[Rows.Count - 1];
-                        return nodes;
+                        return Rows[Rows.Count - 1];
                     }
                 }
 

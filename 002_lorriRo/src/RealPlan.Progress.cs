@@ -367,8 +367,7 @@ namespace lorriRo
 
                 var normalizedDistanceFromStart = this.FindIntersectionWithLineSegment(p1, p2, out var lerp);
                 // Check for intersections only happening on a visible line segment, not a theoretical line extension
-                var result = normalizedDistanceFromStart >= 0 && normalizedDistanceFromStart <= 1;
-                return result;
+                return normalizedDistanceFromStart >= 0 && normalizedDistanceFromStart <= 1;
             }
 
             /// <summary>
@@ -465,8 +464,7 @@ namespace lorriRo
                 // distances: distances 3 and 1 give 3 / 4 = 0.75.
                 lerp = distS / distT;
                 var invLerp = 1.0 - lerp;
-                var normalizedDistanceFromStart = lerp * normalizedDistB + invLerp * normalizedDistA;
-                return normalizedDistanceFromStart;
+                return lerp * normalizedDistB + invLerp * normalizedDistA;
             }
         }
         #endregion
@@ -1070,8 +1068,7 @@ namespace lorriRo
                 }
                 // The argument order here is the field order LoadFromSaveString reads back; adding
                 // or moving a field has to change both, and the 12-13 count check.
-                var s = _ToSaveString(AircraftProfile.Current.AircraftID, StartingFuel, FuelRefillCapacity, FuelMinimumMinutes, AvoidWater, WaterAvoidanceSetting, AdsbEquipped, FindFuelStops, CeilingAltitude.Feet, MinAGL.Feet, MaintCostCentsHr, ignoredAirspaces, CurrentVisualMode);
-                return s;
+                return _ToSaveString(AircraftProfile.Current.AircraftID, StartingFuel, FuelRefillCapacity, FuelMinimumMinutes, AvoidWater, WaterAvoidanceSetting, AdsbEquipped, FindFuelStops, CeilingAltitude.Feet, MinAGL.Feet, MaintCostCentsHr, ignoredAirspaces, CurrentVisualMode);
             }
 
             public void LoadFromSaveString(string saveString)
@@ -1206,8 +1203,7 @@ namespace lorriRo
 
                     b.Append(item.ToString());
                 }
-                var s = b.ToString();
-                return s;
+                return b.ToString();
 
             }
         }

@@ -1262,8 +1262,7 @@ namespace lorriRo
                     s_DbgDrawCount++;
                     try
                     {
-                        string name = _SaveToImage(DebugDrawName);
-                        return name;
+                        return _SaveToImage(DebugDrawName);
                     }
                     catch
                     {

@@ -138,8 +138,7 @@ namespace lorriRo
                     if (st.IsFuelTank) wt += st.GetContentsWeight();
                 }
                 float f1unit = GetWeightOfFuelUnit(Aircraft.FuelType == AircraftProfile.FuelTypeOption.JetA);
-                double u = wt / f1unit;
-                return u;
+                return wt / f1unit;
             }
             catch (Exception ex) {
                 Log.Error("WBProfile.GetTOFU() - failed: {0}", ex);
