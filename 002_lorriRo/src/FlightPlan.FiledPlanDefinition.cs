@@ -830,7 +830,7 @@ namespace lorriRo
                 {
                     if (FlightDurationMsec == 0)
                     {
-                        FlightDurationMsec = 3600000;
+                        FlightDurationMsec = Time.MillisecondsPerHour;
                     }
                     else
                     {

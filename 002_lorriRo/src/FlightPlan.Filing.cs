@@ -55,8 +55,8 @@ namespace lorriRo
 				_Add(sb, "CruiseAltitudeFeet", fp.CruiseAltitudeFeet.ToString());
 				_Add(sb, "Route", fp.Route);
 				_Add(sb, "Destination", fp.Destination);
-				_Add(sb, "FlightDurationMinutes", (fp.FlightDurationMsec / 60000).ToString());
-				_Add(sb, "FuelOnBoardMinutes", (fp.FuelOnBoardMsec / 60000).ToString());
+				_Add(sb, "FlightDurationMinutes", (fp.FlightDurationMsec / Time.MillisecondsPerMinute).ToString());
+				_Add(sb, "FuelOnBoardMinutes", (fp.FuelOnBoardMsec / Time.MillisecondsPerMinute).ToString());
 				_Add(sb, "Alternate1", fp.AlternateAirport1);
 				_Add(sb, "Alternate2", fp.AlternateAirport2);
 				_Add(sb, "Remarks", fp.Remarks);

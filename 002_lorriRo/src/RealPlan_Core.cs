@@ -275,10 +275,9 @@ namespace lorriRo
             // climb.
             ClimbHrsPerFt = (1.0/60.0) / acp.ClimbRate.FPM;
             DescendHrsPerFt = (1.0/60.0) / acp.DescentRate.FPM;
-            // 6076.11549 is feet per nautical mile. At 80 kt and 2.78e-5 h/ft, this gives about
-            // 13.5 ft of ground covered per foot climbed.
-            RampFtPerClimbFt = acp.ClimbSpeedKnots * ClimbHrsPerFt * 6076.11549;
-            RampFtPerDescentFt = acp.DescendSpeedKnots * DescendHrsPerFt * 6076.11549;
+            // At 80 kt and 2.78e-5 h/ft, this gives about 13.5 ft of ground covered per foot climbed.
+            RampFtPerClimbFt = acp.ClimbSpeedKnots * ClimbHrsPerFt * Distance.FeetPerNauticalMile;
+            RampFtPerDescentFt = acp.DescendSpeedKnots * DescendHrsPerFt * Distance.FeetPerNauticalMile;
 
             // This is the fraction of time lost per knot of speed below cruise. At 120 kt cruise,
             // each knot slower costs 1/120 of the time.
@@ -743,7 +742,7 @@ namespace lorriRo
 
                 // Identical routes are collapsed into one.
                 if (cheapestRoute.ToSaveString(false) == fastestRoute.ToSaveString(false)) cheapestRoute = null;
-                else if (cheapestRoute.Route.LastWaypoint.TimeOffsetFromStart.Milliseconds <= fastestRoute.Route.LastWaypoint.TimeOffsetFromStart.Milliseconds + 60000) // diff is minimal
+                else if (cheapestRoute.Route.LastWaypoint.TimeOffsetFromStart.Milliseconds <= fastestRoute.Route.LastWaypoint.TimeOffsetFromStart.Milliseconds + Time.MillisecondsPerMinute) // diff is minimal
                 {
                     fastestRoute = cheapestRoute;
                     cheapestRoute = null;

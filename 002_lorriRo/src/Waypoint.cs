@@ -237,7 +237,7 @@ namespace lorriRo
                 }
 
                 return Distance.FromFeet((int)(airspeed.Knots * timeRequired.ToHours()
-                    * 6076.0));
+                    * Distance.FeetPerNauticalMileRounded));
             }
 
             public static Distance CalculateDistanceRequiredToChangeAltitude_NoWind(Waypoint waypoint, Altitude changeInAltitude
@@ -253,10 +253,10 @@ namespace lorriRo
 
                 bool isClimbing = changeInAltitude.Feet > 0;
                 vertSpd = VerticalSpeed.FromFPM(isClimbing ? waypoint.ClimbRateFPM : -waypoint.DescentRateFPM);
-                timeRequired = vertSpd.FPM == 0 ? Time.Zero : Time.FromMilliseconds(60000L * changeInAltitude.Feet / vertSpd.FPM);
+                timeRequired = vertSpd.FPM == 0 ? Time.Zero : Time.FromMilliseconds(Time.MillisecondsPerMinute * changeInAltitude.Feet / vertSpd.FPM);
                 airspeed = Speed.FromKnots(Waypoint.ForwardSpeedKnots(isClimbing));
                 return Distance.FromFeet((int)(airspeed.Knots * timeRequired.ToHours()
-                    * 6076.0));
+                    * Distance.FeetPerNauticalMileRounded));
             }
 
             public static Distance CalculateDistanceRequiredToChangeAltitude(Waypoint waypoint, Altitude startAltitude, Altitude changeInAltitude, bool rampForward, out VerticalSpeed vertSpd)
@@ -592,7 +592,7 @@ namespace lorriRo
                     }
 
                     if (ExpectedDuration.Milliseconds > 1000)
-                        AltitudeRiseFPM.Feet = (int)(seg_AltitudeDist.Feet * 60000L / ExpectedDuration.Milliseconds);
+                        AltitudeRiseFPM.Feet = (int)(seg_AltitudeDist.Feet * Time.MillisecondsPerMinute / ExpectedDuration.Milliseconds);
                     else
                         AltitudeRiseFPM = Altitude.Null;
                 }
@@ -3062,7 +3062,7 @@ namespace lorriRo
             var initWindDist = this.DistanceFromStart;
             var initCldPos = Distance.FromFeet(initWindDist.Feet + (int)(incrDist.Feet * oldLerp));
             int altFtsCount = mdWind.AltitudesFeet.Count;
-            double hrsInitSpeed = deltaSecs / (acft.CruiseSpeedKnots * 6076);
+            double hrsInitSpeed = deltaSecs / (acft.CruiseSpeedKnots * Distance.FeetPerNauticalMileRounded);
             double hrsRampSpeed = hrsInitSpeed;
             Distance rampAccelDistance = Distance.MaxValue;
             int aircraftAirspeedKnots = takeOffRampDistanceLeft._QuarterFeet > 0? acft.ClimbSpeedKnots: acft.CruiseSpeedKnots;
@@ -3075,7 +3075,7 @@ namespace lorriRo
                 {
                     int fpm = chgInAlt.Feet > 0? end.ClimbRateFPM: end.DescentRateFPM;
                     Distance rampDist = Distance.FromNauticalMiles(chgInAlt.Feet / (fpm * 60.0) * aircraftAirspeedKnots);
-                    hrsInitSpeed = deltaSecs / (aircraftAirspeedKnots * 6076);
+                    hrsInitSpeed = deltaSecs / (aircraftAirspeedKnots * Distance.FeetPerNauticalMileRounded);
                     rampAccelDistance = this.DistanceFromStart + end.DistanceFromPreviousWaypoint - rampDist;
                     if (chgInAlt.Feet == 1) // Special case.
                         rampAccelDistance = Distance.MaxValue;
