@@ -340,14 +340,14 @@ namespace lorriRo
                 Settings.WaterAvoidanceSetting = (RealPlan.Settings.WaterAvoidance)cmbo.SelectedIndex;
             }
 
-            private void _cbChooseFuelStops_CheckedChanged(iCheckBox obj)
+            private void _cbChooseFuelStops_CheckedChanged(iCheckBox cb)
             {
-                Settings.FindFuelStops = obj.Checked;
+                Settings.FindFuelStops = cb.Checked;
                 _RefreshForm();
             }
-            private void _cbShowVisuals_CheckedChanged(iCheckBox obj)
+            private void _cbShowVisuals_CheckedChanged(iCheckBox cb)
             {
-                _2cbShowVisuals_CheckedChanged(obj);
+                _CycleVisualMode(cb);
                 _RefreshForm();
             }
             private String _lastVisText = null;
@@ -357,27 +357,27 @@ namespace lorriRo
             /// which fires this handler again and moves to the next mode. The cycle runs from None
             /// to Highlights, then back to ALL.
             /// </summary>
-            private void _2cbShowVisuals_CheckedChanged(iCheckBox obj)
+            private void _CycleVisualMode(iCheckBox cb)
             {
                 if (_isFirstVisualModeToggle)
                 {
                     _isFirstVisualModeToggle = false;
-                    _SetVisualCBText(obj);
+                    _SetVisualCBText(cb);
                     return;
                 }
 
-                if (_visMode == Settings.VisualMode.ALL && !obj.Checked)
+                if (_visMode == Settings.VisualMode.ALL && !cb.Checked)
                 {
                     Settings.CurrentVisualMode = Settings.VisualMode.DISABLED;
-                    _SetVisualCBText(obj);
+                    _SetVisualCBText(cb);
                     return;
                 }
 
-                if (!obj.Checked)
+                if (!cb.Checked)
                 {
                     // Setting Checked re-enters this method with Checked = true, which then
                     // advances the mode.
-                    obj.Checked = true;
+                    cb.Checked = true;
                     return;
                 }
 
@@ -392,37 +392,37 @@ namespace lorriRo
                 }
 
                 Settings.CurrentVisualMode = _visMode;
-                _SetVisualCBText(obj);
+                _SetVisualCBText(cb);
             }
 
-            private void _SetVisualCBText(iCheckBox obj)
+            private void _SetVisualCBText(iCheckBox cb)
             {
                 if (Settings.CurrentVisualMode == Settings.VisualMode.DISABLED)
                 {
-                    obj.Text = "Show Visuals";
+                    cb.Text = "Show Visuals";
                 }
                 else
                 {
-                    obj.Text = "Show: " + _visMode.ToString();
+                    cb.Text = "Show: " + _visMode.ToString();
                 }
 
                 // Logs only when the label text actually changes.
-                if (obj.Text != _lastVisText)
+                if (cb.Text != _lastVisText)
                 {
-                    _lastVisText = obj.Text;
+                    _lastVisText = cb.Text;
                     Log.Warn("RealPlan-ShowVisuals: {0}, '{1}'", _visMode, _lastVisText);
                 }
             }
 
-            private void _cbAvoidWater_CheckedChanged(iCheckBox obj)
+            private void _cbAvoidWater_CheckedChanged(iCheckBox cb)
             {
-                Settings.AvoidWater = obj.Checked;
+                Settings.AvoidWater = cb.Checked;
                 _RefreshForm();
             }
 
-            private void _cbAdsbEquipped_CheckedChanged(iCheckBox obj)
+            private void _cbAdsbEquipped_CheckedChanged(iCheckBox cb)
             {
-                Settings.AdsbEquipped = obj.Checked;
+                Settings.AdsbEquipped = cb.Checked;
             }
 
             private void AcSelect_Click(iControl arg1, Point arg2)
