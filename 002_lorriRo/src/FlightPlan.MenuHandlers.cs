@@ -709,7 +709,7 @@ namespace lorriRo
                 // The forecast offset is the route's start offset plus the time to reach the
                 // edited waypoint, in hours.
                 double hoursAhead = (Route.StartTimeOffsetFromWindsForecast + _realPlanEditedWaypoint.TimeOffsetFromStart).ToHours();
-                RealPlan.FindAsync(_realPlanEditedWaypoint, nextWP, true, hoursAhead, _OnRealPlanCompleted2);
+                RealPlan.FindAsync(_realPlanEditedWaypoint, nextWP, true, hoursAhead, _OnRealPlanLastLegCompleted);
                 AviationMap.Instance.SetMapChanged("RealPlanRefigured");
             });
         }
@@ -723,7 +723,7 @@ namespace lorriRo
             RealPlan.CurrentSelectedRouteType = RealPlan.RouteType.Custom;
         }
 
-        private void _OnRealPlanCompleted1(bool success, FlightPlan fastestRoute, FlightPlan cheapestRoute, Time stitchTime, int complexityLevel, Time elapsed)
+        private void _OnRealPlanLegCompleted(bool success, FlightPlan fastestRoute, FlightPlan cheapestRoute, Time stitchTime, int complexityLevel, Time elapsed)
         {
             if (!success)
                 return;
@@ -736,10 +736,10 @@ namespace lorriRo
                 _FigureRealPlanAfter();
                 return;
             }
-            _OnRealPlanCompleted2(success, fastestRoute, cheapestRoute, stitchTime, complexityLevel, elapsed);
+            _OnRealPlanLastLegCompleted(success, fastestRoute, cheapestRoute, stitchTime, complexityLevel, elapsed);
         }
 
-        private void _OnRealPlanCompleted2(bool success, FlightPlan fastestRoute, FlightPlan cheapestRoute, Time stitchTime, int complexityLevel, Time elapsed)
+        private void _OnRealPlanLastLegCompleted(bool success, FlightPlan fastestRoute, FlightPlan cheapestRoute, Time stitchTime, int complexityLevel, Time elapsed)
         {
             if (!success)
                 return;
