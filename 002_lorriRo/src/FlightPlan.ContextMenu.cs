@@ -503,12 +503,12 @@ namespace lorriRo {
 
             if (airport.IsValid & isQuickMenu) {
                 var showingExtRwys = CurrentState.AviationMap.ExtendedRunwayLayer.AirportsWithExtendedRunways();
-                bool shown2 = false;
+                bool hasExtendedRunways = false;
                 var testApt = airport.AirportCode.StringValue;
                 foreach (string s in showingExtRwys) {
-                    shown2 |= testApt == s;
+                    hasExtendedRunways |= testApt == s;
                 }
-                if (shown2) {
+                if (hasExtendedRunways) {
                     menu.AddItem($"Hide Extnded Rwys: {airportCodeInQuotes}", "Hide",
                                                             testApt, ExtendRunway_HideAllRunways);
                     if (!viewPlatesCoveringRouteShownAsItems) {
