@@ -1898,7 +1898,7 @@ namespace lorriRo
                     commInfos = FindFreqsByType(this.Communications, s_CommNames2);
                     if (commInfos.Count > 0)
                     {
-                        CommFreqType type = (commInfos[0].Name as string).Contains("CTAF") ? CommFreqType.CTAF : CommFreqType.Unicom;
+                        CommFreqType type = commInfos[0].Name.Contains("CTAF") ? CommFreqType.CTAF : CommFreqType.Unicom;
                         yield return new CommFrequency(type, commInfos[0].TextFrequencies(CurrentState.Settings.IncludeMilitaryFreqs, true, ", "));
                     }
                 }
@@ -1908,7 +1908,7 @@ namespace lorriRo
                     string lastFreqText = null;
                     foreach (var comm in commInfos)
                     {
-                        CommFreqType type = (comm.Name as string).Contains("ATIS") ? CommFreqType.ATIS : (comm.Name as string).Contains("ASOS") ? CommFreqType.ASOS : CommFreqType.AWOS;
+                        CommFreqType type = comm.Name.Contains("ATIS") ? CommFreqType.ATIS : comm.Name.Contains("ASOS") ? CommFreqType.ASOS : CommFreqType.AWOS;
                         
                         string freqText = comm.TextFrequencies(CurrentState.Settings.IncludeMilitaryFreqs, true, ", ");
                         if (!String.IsNullOrEmpty(freqText) && freqText != lastFreqText)
@@ -1931,7 +1931,7 @@ namespace lorriRo
                 {
                     foreach (var ci in commInfos)
                     {
-                        if ((ci.Name as string).Contains(pattern))
+                        if (ci.Name.Contains(pattern))
                         {
                             list.Add(ci);
                         }
@@ -2220,7 +2220,7 @@ namespace lorriRo
                 writer.Write((Int32)this.HasAtc);
                 writer.Write(this.IsPublic);
                 writer.Write((int)this.OwnershipType);
-                writer.Write((int)this.MaxRunwayLength.Feet);
+                writer.Write(this.MaxRunwayLength.Feet);
                 writer.Write(this.AirportCode);
                 writer.Write(this.HasHardSurface);
 

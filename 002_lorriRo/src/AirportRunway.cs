@@ -1186,7 +1186,7 @@ namespace lorriRo
 
 				// The ratio of projected to straight-line distance is expressed in Scalar14 units.
 				// This uses _projectedDistFromThreshold, so _UpateProximityResult must run first.
-				IntegerFloats.Scalar14 alignment = new IntegerFloats.Scalar14 { _Units = (Int32)((Int32)_projectedDistFromThreshold.Feet * IntegerFloats.Scalar14._UnitsPerOne / Proximity.DistanceFromThreshold.Feet) };
+				IntegerFloats.Scalar14 alignment = new IntegerFloats.Scalar14 { _Units = _projectedDistFromThreshold.Feet * IntegerFloats.Scalar14._UnitsPerOne / Proximity.DistanceFromThreshold.Feet };
 
 				BearingAlignment.Update(alignment, _airplane.Location, Runway.ExtendedAngleApex, Runway.TrueAngle);
 

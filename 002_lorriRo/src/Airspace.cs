@@ -619,9 +619,9 @@ namespace lorriRo
 
 				// else neither are low on the botton
 
-				if (((Altitude)firstShape.LowAltitude).IsValid && ((Altitude)secondShape.LowAltitude).IsValid)
+				if (firstShape.LowAltitude.IsValid && secondShape.LowAltitude.IsValid)
 				{
-					return ((Altitude)firstShape.LowAltitude)._Feet.CompareTo(secondShape.LowAltitude._Feet);
+					return firstShape.LowAltitude._Feet.CompareTo(secondShape.LowAltitude._Feet);
 				}
 				else
 				{
@@ -952,7 +952,7 @@ namespace lorriRo
 				// the last hour still counts as active. Example: 2024-03-05 00:30 UTC rolls back
 				// to 24030423.
 				hOfTFREnd = hNow - 1;
-				lDayOfTFREnd = (int)dayNow;
+				lDayOfTFREnd = dayNow;
 				if (hOfTFREnd < 0)
 				{
 					hOfTFREnd += 24;
@@ -2394,8 +2394,8 @@ namespace lorriRo
 
 				private double CalcDistance(TFRPolygon.Vertex v1, TFRPolygon.Vertex v2)
 				{
-					Coordinate1 dx = (Coordinate1)(v1.GPoint.Longitude - v2.GPoint.Longitude);
-					Coordinate1 dy = (Coordinate1)(v1.GPoint.Latitude - v2.GPoint.Latitude);
+					Coordinate1 dx = v1.GPoint.Longitude - v2.GPoint.Longitude;
+					Coordinate1 dy = v1.GPoint.Latitude - v2.GPoint.Latitude;
 
 					return Math.Sqrt(Math.Pow(dx.Radians, 2) + Math.Pow(dy.Radians, 2));
 				}

@@ -3669,7 +3669,7 @@ namespace lorriRo
 				{
 					var prefix = (Code[0] == 'R') ? ArincWaypointUsage.Rnav : ArincWaypointUsage.TerminalUse;
 					var suffix = this.DescriptionSuffix;
-					return ((ArincWaypointUsage)(prefix | suffix));
+					return (prefix | suffix);
 				}
 			}
 
@@ -5225,7 +5225,7 @@ namespace lorriRo
 			{ get {
 				if (this._alt2 >= HasMaxAltMask)
 				{
-					return (this._alt2 & ~(ushort)HasMaxAltMask);
+					return (this._alt2 & ~HasMaxAltMask);
 				}
 				return (0);
 			}}

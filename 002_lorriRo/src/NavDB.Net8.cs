@@ -774,7 +774,7 @@ namespace lorriRo
                         {
                             Platform.Instance.ExecuteOnNextTick(() =>
                             {
-                                UI.Instance.ShowContextOptions(geoLoc, (object)"nav", false);
+                                UI.Instance.ShowContextOptions(geoLoc, "nav", false);
                             });
                         }
                     }
@@ -1195,7 +1195,7 @@ namespace lorriRo
                             UI.Instance.DisplayAirportInfo(apt.Airport);
                             return;
                         }
-                        UI.Instance.ShowContextOptions(result.ObjectLocation, (object)result, false);
+                        UI.Instance.ShowContextOptions(result.ObjectLocation, result, false);
                         return;
                     }
                 }

@@ -438,7 +438,7 @@ namespace lorriRo.Data
             foreach (var hdr in Headers)
             {
                 var tm = (int) hdr.IsTextMatch(text);
-                if ((int) tm < 1)
+                if (tm < 1)
                     continue;
 
                 if (matchIndex <= 0)

@@ -3502,7 +3502,7 @@ namespace lorriRo.Data
 			/// Unique only while there are fewer than 10 data files. For example, header 7 in file
 			/// 2 gives 72.
 			/// </summary>
-			public int CombinedIndex { get { return (10 * (int)this.HIndex) + DFIndex; } }
+			public int CombinedIndex { get { return (10 * this.HIndex) + DFIndex; } }
 			#region ---------------- IHasBoundingRegion -------------------
 			public Coordinate Location
 			{

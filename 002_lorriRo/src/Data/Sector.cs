@@ -506,7 +506,7 @@ namespace lorriRo.Data
 			{
 				// Both parts are masked, so out-of-range inputs are silently truncated instead of
 				// rejected.
-				_rawValue = (uint) ((subSectorIndex & 15) << BitShiftsSectorIndex) + (uint) (dataPosition & MaskDataPosition);
+				_rawValue = (uint) ((subSectorIndex & 15) << BitShiftsSectorIndex) + (dataPosition & MaskDataPosition);
 			}
 
 			public override string ToString()

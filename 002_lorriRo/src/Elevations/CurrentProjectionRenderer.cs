@@ -202,7 +202,7 @@ namespace lorriRo.Elevations
                 int labelPad = 2;
 
                 //Calc the total label width. xText is made relative when drawing to offset the iFont rendering borders.
-                int w = labelPad + labelPad + (int)size.Width;
+                int w = labelPad + labelPad + size.Width;
 
                 int h = iFonts.IsLayoutEnlarged ? 23 : 20;
                 int labelTop = showText ? h : 0;

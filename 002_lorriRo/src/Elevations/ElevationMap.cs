@@ -640,7 +640,7 @@ public partial class ElevationMap : BaseElevationMap, IElevationMap, IFileResour
 		// _GetElevationRowFromSector.
 		if (sector == null)
 		{	// Add ocean data
-			for (int i = 0; i < (Int32)count; i++)
+			for (int i = 0; i < count; i++)
 			{
 				elevPtr[i] = -2000;
 			}
@@ -651,7 +651,7 @@ public partial class ElevationMap : BaseElevationMap, IElevationMap, IFileResour
 			// The sector reads from _lastRegion's bytes, so _lastRegion must be the region holding
 			// this sector before the call.
 			Byte[] regionData = _lastRegion.DataBytes;
-			sector.GetElevationRowP2000(ltOffset, lgOffset, (Int32)count, regionData, ref elevPtr);
+			sector.GetElevationRowP2000(ltOffset, lgOffset, count, regionData, ref elevPtr);
 		}
 
 		// Bind values to this row and reset for the next if needed.
@@ -659,7 +659,7 @@ public partial class ElevationMap : BaseElevationMap, IElevationMap, IFileResour
 
 		maxRead -= count;
 
-		return (Int32)count;
+		return count;
 	}
 
 
@@ -914,7 +914,7 @@ public partial class ElevationMap : BaseElevationMap, IElevationMap, IFileResour
 		// profile.
 		if (sector == null)
 		{   // Add ocean data
-			for (int i = 0; i < (Int32)count; i++)
+			for (int i = 0; i < count; i++)
 			{
 				elevPtr[i] = 0;
 			}
@@ -927,7 +927,7 @@ public partial class ElevationMap : BaseElevationMap, IElevationMap, IFileResour
 			Byte[] regionData = _lastRegion.DataBytes;
 			// The sector updates minElev and maxElev for the values it writes; ocean fill leaves
 			// them unchanged.
-			sector.GetElevationRow(ltOffset, lgOffset, (Int32)count, regionData, ref elevPtr, ref minElev, ref maxElev);
+			sector.GetElevationRow(ltOffset, lgOffset, count, regionData, ref elevPtr, ref minElev, ref maxElev);
 		}
 
 		// Bind values to this row and reset for the next if needed.
@@ -935,7 +935,7 @@ public partial class ElevationMap : BaseElevationMap, IElevationMap, IFileResour
 
 		maxRead -= count;
 
-		return (Int32)count;
+		return count;
 	}
 
 

@@ -568,7 +568,7 @@ namespace lorriRo.Elevations
           if (elevation > WaterKludgeThreshold || elevation < MinElevation)
             elev = 0;
           else
-            elev = (short)elevation;
+            elev = elevation;
           elevPtr[offset] = elev;
 
           // Update min and max elevations
