@@ -40,7 +40,7 @@ namespace lorriRo.Data
 		public Coordinate1 SubSectorSize
 		{
 			// The degrees per base unit multiplied by the span of one cell in base units.
-			get { return Coordinate1.FromDegrees((1 << BitShiftSubSectorIndex) * 5.086263020833333e-07); }
+			get { return Coordinate1.FromDegrees((1 << BitShiftSubSectorIndex) * Coordinate1.DegreesPerBaseUnit); }
 		}
 
 		public Coordinate1 Size

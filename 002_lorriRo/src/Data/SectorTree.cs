@@ -885,7 +885,7 @@ namespace lorriRo.Data {
             // The base-2 log of maxSize divided by this constant gives the shift count, so this
             // constant is the size in degrees of one base unit; the shift is the smallest power of
             // two whose base units cover the larger side of the area.
-            double lnBase = Math.Log(5.086263020833333e-07);
+            double lnBase = Math.Log(Coordinate1.DegreesPerBaseUnit);
             double lnVal = Math.Log(maxSize);
             // A divisor a hair above ln 2 makes exact powers of two land just below the integer,
             // so rounding to six places then taking the ceiling yields that power rather than one
