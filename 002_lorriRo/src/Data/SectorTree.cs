@@ -181,7 +181,6 @@ namespace lorriRo.Data {
         }
 
         //	The search methods will then recursively search down from the sector. Finally, all the spatial data stored in the sectors is returned. 
-        // fixes #21602
         public void Search(MathUtil.DistanceFromLineCalculator dfl, ref  List<T> bpItemsFound) {
             Coordinate lsLS = dfl.LineStart;
             Coordinate lsLE = dfl.LineEnd;
@@ -189,7 +188,7 @@ namespace lorriRo.Data {
             // The tolerance is widened by about 0.71 of a leaf side (sqrt(2)/2), the distance from
             // a leaf's corner to its center, so a leaf whose center is off the line but whose
             // corner is within range is still searched.
-            int lsLeafTolerance = dfl.MaxDistanceFromLine.BaseUnits + (int)(0.71 * this.LeafSize.Latitude.BaseUnits); // sqrt(2)/2: corner to center distance of a sector. // #32293
+            int lsLeafTolerance = dfl.MaxDistanceFromLine.BaseUnits + (int)(0.71 * this.LeafSize.Latitude.BaseUnits); // sqrt(2)/2: corner to center distance of a sector.
             int minCoordLat = this.Settings.MinCoordinate.Latitude.BaseUnits;
             int minCoordLon = this.Settings.MinCoordinate.Longitude.BaseUnits;
 
@@ -203,7 +202,7 @@ namespace lorriRo.Data {
             // This is the same widening as above but uses the power-of-two leaf size; it is
             // multiplied by the line's denominator so it can be compared with the unnormalized
             // distance from _IsSectorCloseEnoughToLine without a division or square root.
-            long leafTolerance = dfl.MaxDistanceFromLine.BaseUnits + (int)(0.71 * (1 << LeafSizeBaseUnitBitShifts)); // sqrt(2)/2: corner to center distance of a sector. // #32293
+            long leafTolerance = dfl.MaxDistanceFromLine.BaseUnits + (int)(0.71 * (1 << LeafSizeBaseUnitBitShifts)); // sqrt(2)/2: corner to center distance of a sector.
             long maxLeafSectorUnitsFromLine = (long)(leafTolerance * dfl.Denominator);
 
             // The box around the line's two ends is grown by the tolerance on all sides, so
@@ -617,7 +616,7 @@ namespace lorriRo.Data {
                                 Dictionary<ushort, T> removeFromCache = new Dictionary<ushort, T>();
                                 this.TopSector.UnloadExpiredSectors(removeFromCache);
                                 if (removeFromCache.Count > 0) {
-                                    // #28594 - removal of duplicates should happen within locked time frame
+                                    // Removal of duplicates should happen within locked time frame
                                     this.TopSector.RemoveLoadedDuplicatesFromList(removeFromCache);
                                     // With no sub-sectors left, no kept duplicate can still be
                                     // referenced.
@@ -896,7 +895,7 @@ namespace lorriRo.Data {
             // Rounding to six places first absorbs floating noise, so a value like 11.9999999
             // becomes 12 and is not raised to 13 by the ceiling.
             int fullSizeBaseUnitBitShifts = (int)fsbubs;
-            if (fsbubs != fullSizeBaseUnitBitShifts) { // fix #28342
+            if (fsbubs != fullSizeBaseUnitBitShifts) {
                 fullSizeBaseUnitBitShifts = (int)Math.Ceiling(fsbubs);
             }
 
