@@ -65,13 +65,13 @@ namespace lorriRo.Elevations
                         // run off the image.
                         var climbYPlane = Owner.FindY_NotClamped(planeAlt + Data.ClimbAmountPerSampleCount);
                         var dx = SampleCount * Owner._pixelsPerSample._Units >> 8;
-                        iPen peen;
+                        iPen pen;
                         if (isBig)
-                            peen = iPens.DarkMagenta_Width3;
+                            pen = iPens.DarkMagenta_Width3;
                         else
-                            peen = iPens.DarkMagenta_Width2;
+                            pen = iPens.DarkMagenta_Width2;
 
-                        Owner.FinalG.DrawLine(peen, _xPlaneEnd, _yPlane, _xPlaneEnd + dx, climbYPlane);
+                        Owner.FinalG.DrawLine(pen, _xPlaneEnd, _yPlane, _xPlaneEnd + dx, climbYPlane);
                     }
                     // The blue level line is only drawn while the aircraft is climbing or
                     // descending.
@@ -208,11 +208,11 @@ namespace lorriRo.Elevations
                 int labelTop = showText ? h : 0;
 
                 xText = x - (w / 2);
-                int w3 = Owner.Size.Width;
+                int imageWidth = Owner.Size.Width;
                 // The label is moved left if it would run past the right edge of the image.
-                int wan = xText + w - w3;
-                if (wan > 0)
-                    xText -= wan;
+                int overflow = xText + w - imageWidth;
+                if (overflow > 0)
+                    xText -= overflow;
 
                 //draw the text and the vertical line.
                 Owner.FinalG.DrawLine(iPens.Blue_Width1, x, labelTop, x, Owner.Size.Height);
