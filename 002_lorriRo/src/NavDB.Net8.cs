@@ -2557,38 +2557,38 @@ namespace lorriRo
             /// </summary>
             static public NavaidInfo Deserialize(Header header, BinaryReader reader)
             {
-                NavaidInfo obj = new NavaidInfo();
-                obj.FacilityId = header.FacilityId;
-                obj.LocationID = header.LocationID;
-                obj.Name = header.Name;
-                obj.City = header.City;
-                obj.Location = header.Location;
+                NavaidInfo navaid = new NavaidInfo();
+                navaid.FacilityId = header.FacilityId;
+                navaid.LocationID = header.LocationID;
+                navaid.Name = header.Name;
+                navaid.City = header.City;
+                navaid.Location = header.Location;
 
-                obj.uniqueId = reader.ReadString();
-                obj.TypeCodeStr = reader.ReadString();
-                obj.EffectiveDate = Time.CreateDateTime(reader.ReadInt64(), "Navaid.Deserialize");
-                obj.State = reader.ReadString();
-                obj.ClassCode = reader.ReadString();
-                obj.Hours = reader.ReadString();
-                obj.Elevation = reader.ReadInt32();
-                obj.MagneticVariation = reader.ReadString();
-                obj.RadioCallName = reader.ReadString();
-                obj.SimulVoiceFeature = reader.ReadBoolean();
-                obj.AutomaticVoiceId = reader.ReadBoolean();
-                obj.MonitoringCategory = reader.ReadString();
-                obj.TACANChannel = reader.ReadString();
-                obj.Frequency = reader.ReadString();
-                obj.FanMarkerType = reader.ReadString();
-                obj.FanMarkerBearing = reader.ReadString();
-                obj.ProtectedFreqAltitude = reader.ReadString();
-                obj.ZmarkerAvail = reader.ReadBoolean();
-                obj.WeatherPhoneNumber = reader.ReadString();
-                obj.FssIdent = reader.ReadString();
-                obj.FssName = reader.ReadString();
-                obj.FssHours = reader.ReadString();
+                navaid.uniqueId = reader.ReadString();
+                navaid.TypeCodeStr = reader.ReadString();
+                navaid.EffectiveDate = Time.CreateDateTime(reader.ReadInt64(), "Navaid.Deserialize");
+                navaid.State = reader.ReadString();
+                navaid.ClassCode = reader.ReadString();
+                navaid.Hours = reader.ReadString();
+                navaid.Elevation = reader.ReadInt32();
+                navaid.MagneticVariation = reader.ReadString();
+                navaid.RadioCallName = reader.ReadString();
+                navaid.SimulVoiceFeature = reader.ReadBoolean();
+                navaid.AutomaticVoiceId = reader.ReadBoolean();
+                navaid.MonitoringCategory = reader.ReadString();
+                navaid.TACANChannel = reader.ReadString();
+                navaid.Frequency = reader.ReadString();
+                navaid.FanMarkerType = reader.ReadString();
+                navaid.FanMarkerBearing = reader.ReadString();
+                navaid.ProtectedFreqAltitude = reader.ReadString();
+                navaid.ZmarkerAvail = reader.ReadBoolean();
+                navaid.WeatherPhoneNumber = reader.ReadString();
+                navaid.FssIdent = reader.ReadString();
+                navaid.FssName = reader.ReadString();
+                navaid.FssHours = reader.ReadString();
                 // LocationID is assigned again at the end; the value is the same header field.
-                obj.LocationID = header.LocationID;
-                return obj;
+                navaid.LocationID = header.LocationID;
+                return navaid;
             }
 
             public void Serialize(BinaryWriter writer)
@@ -4575,10 +4575,10 @@ namespace lorriRo
 
                 static public Header Deserialize(BinaryReader reader)
                 {
-                    Header obj = new Header();
-                    obj.FixName.EncodedValue = reader.ReadUInt32();
-                    obj.Location = Coordinate.FromDeserialization(reader);
-                    return obj;
+                    Header header = new Header();
+                    header.FixName.EncodedValue = reader.ReadUInt32();
+                    header.Location = Coordinate.FromDeserialization(reader);
+                    return header;
                 }
 
                 #endregion
