@@ -106,14 +106,14 @@ namespace lorriRo.Data
         }
         static private bool _ValidateJSON2(JsonObject obj, string jsonString)
         {
-            var obj2 = JsonObject.CreateFromJsonString(jsonString, true);
-            if (obj.Count != obj2.Count)
+            var reparsed = JsonObject.CreateFromJsonString(jsonString, true);
+            if (obj.Count != reparsed.Count)
                 return false;
 
             foreach (var kv in obj.Items)
             {
                 string v;
-                if (!obj2.TryGetValue(kv.Key, out v))
+                if (!reparsed.TryGetValue(kv.Key, out v))
                     return false;
                 if (kv.Value != v)
                     return false;
