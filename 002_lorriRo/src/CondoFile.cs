@@ -429,25 +429,25 @@ namespace lorriRo
 				// The first Int32 is either the format version, which means a count follows and
 				// masks are present, or directly the entry count. This only works while no count
 				// ever equals FileFormatVersion.
-				int num = reader.ReadInt32();	// This version switcheroo works because we never had 0 or 1 files
-				hasMasks = num == FileFormatVersion;
+				int entryCount = reader.ReadInt32();	// This version switcheroo works because we never had 0 or 1 files
+				hasMasks = entryCount == FileFormatVersion;
 				if( hasMasks ) {
-					num = reader.ReadInt32();
+					entryCount = reader.ReadInt32();
 				}
 
-				PackedFileInfoIndex[] array = new PackedFileInfoIndex[num];
-				for( int i = 0; i < num; i++ )
+				PackedFileInfoIndex[] indices = new PackedFileInfoIndex[entryCount];
+				for( int i = 0; i < entryCount; i++ )
 				{
 					PackedFileInfoIndex info = new PackedFileInfoIndex();
 					info.Key = reader.ReadUInt32();
 					info.Offset = reader.ReadInt32();
-					array[i] = info;
+					indices[i] = info;
 				}
 
 				reader.Close();
 				memStream.Dispose();
 				data = null;
-				return array;
+				return indices;
 			}
 			public BinFileIndex()
 			{
@@ -842,13 +842,13 @@ namespace lorriRo
 				StreamReader reader = new StreamReader( fileStrm );
 
 				string line = null;
-				int num = 0;
+				int lineNumber = 0;
 				string[] parts = null;
 				Dictionary<string, MapLegend> mapEntries = new Dictionary<string, MapLegend>();
 				while( !reader.EndOfStream )
 				{
 					try {
-						num++;
+						lineNumber++;
 						line = reader.ReadLine();
 						parts = line.Split( ',' );
 
@@ -869,7 +869,7 @@ namespace lorriRo
 						legend.Infos.Add( info );
 					}
 					catch( System.Exception ex ) {
-						Log.Error( "CondoFileIndex.ReadLegendIndex() - failed: {0}, {1}, {2}", num, line, ex.Message );
+						Log.Error( "CondoFileIndex.ReadLegendIndex() - failed: {0}, {1}, {2}", lineNumber, line, ex.Message );
 					}
 				}
 				reader.Close();
@@ -1270,8 +1270,7 @@ namespace lorriRo
 				_IndexStream.Seek( offset, SeekOrigin.Begin );
 				// Only searchLength chars are read from the record start, i.e. the NamePart field.
 				// Searches on fewer than 6 chars therefore compare a shorter prefix.
-				string temp = new string( _IndexReader.ReadChars( searchLength ) );
-				int compareResult = StringComparer.Ordinal.Compare( searchString, temp );
+				int compareResult = StringComparer.Ordinal.Compare( searchString, new string( _IndexReader.ReadChars( searchLength ) ) );
 
 				if( compareResult == 0 ) {
 					foundOffset = offset;
@@ -1713,9 +1712,9 @@ namespace lorriRo
 						}
 						Header = version;
 
-						int num = _reader.ReadInt32();
-						AirportHeaders = new AirportHeaderItem[num];
-						for( int i = 0; i < num; i++ ) {
+						int headerCount = _reader.ReadInt32();
+						AirportHeaders = new AirportHeaderItem[headerCount];
+						for( int i = 0; i < headerCount; i++ ) {
 							var header = new AirportHeaderItem();
 							header.Deserialize( _reader );
 							AirportHeaders[i] = header;
