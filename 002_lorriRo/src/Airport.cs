@@ -1368,10 +1368,10 @@ namespace lorriRo
             {
                 // The estimate is a fixed factor per based aircraft with a floor of 25. Example:
                 // 10 based aircraft gives round(61.16 * 10) = 612.
-                var num = Convert.ToInt32(91.738434f / 1.5f * NumPrivateBased_Calc);
-                if (num < 25)
-                    num = 25;
-                return num;
+                var numFlights = Convert.ToInt32(91.738434f / 1.5f * NumPrivateBased_Calc);
+                if (numFlights < 25)
+                    numFlights = 25;
+                return numFlights;
             }
 
             public int NumOperations_Calc
@@ -1414,9 +1414,7 @@ namespace lorriRo
 
             public override string ToString()
             {
-                var siz = this.AirportTypeName + "[#" + this._instanceNumber + ":" + this.AirportName + "]";
-
-                return siz;
+                return this.AirportTypeName + "[#" + this._instanceNumber + ":" + this.AirportName + "]";
             }
 
 
