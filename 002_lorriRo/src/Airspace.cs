@@ -2224,9 +2224,9 @@ namespace lorriRo
 				{
 					TFRPolygon.Vertex currV = null;
 
-					foreach (TFRPolygon.Vertex currvLoopVariable in Vertices)
+					foreach (TFRPolygon.Vertex vertex in Vertices)
 					{
-						currV = currvLoopVariable;
+						currV = vertex;
 						if (IsInside(poly2, currV) == false)
 						{
 							return currV;
