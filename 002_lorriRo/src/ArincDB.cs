@@ -2386,15 +2386,15 @@ namespace lorriRo
 					else if ((_refPointARINC.TypeCode == ArincDB.ArincWaypoint.ArincWaypointTypeCode.NDBNavaid)
 						|| (_refPointARINC.TypeCode == ArincDB.ArincWaypoint.ArincWaypointTypeCode.VHFNavaid))
 					{
-						var na = new NavDB.NavaidInfo();
-						na.Name = _refPointARINC.Name;
-						na.TypeCodeStr = _refPointARINC.TypeCode.ToString();
-						var typeCode0 = na.TypeCode;
-						na.Location = _refPointARINC.Location;
-						na.FacilityId = _refPointARINC.ID;
-						na.LocationID = _refPointARINC.ID;
-						na.MagneticVariation = (string)_refPointARINC.DynamicMagneticVariation;
-						_refPointCache = na;
+						var navaid = new NavDB.NavaidInfo();
+						navaid.Name = _refPointARINC.Name;
+						navaid.TypeCodeStr = _refPointARINC.TypeCode.ToString();
+						var typeCode0 = navaid.TypeCode;
+						navaid.Location = _refPointARINC.Location;
+						navaid.FacilityId = _refPointARINC.ID;
+						navaid.LocationID = _refPointARINC.ID;
+						navaid.MagneticVariation = (string)_refPointARINC.DynamicMagneticVariation;
+						_refPointCache = navaid;
 					}
 				}
 				return(_refPointCache);
@@ -4840,9 +4840,9 @@ namespace lorriRo
 					int stl = (100 * stlFactor) / lenNM;
 					int stl2 = (stl * stl) / 100;
 					int stl4 = (stl2 * stl2) / 100;
-					int relevernce101 = 10*pathLen / (12 + entryNM + exitNM);
+					int pathRelevance10 = 10*pathLen / (12 + entryNM + exitNM);
 					int startEntryRelevance = startLoc.IsNull ? 0 : (1200/(entryNM+12));
-					relevance = relevance10 * stl4 * relevernce101 + startEntryRelevance;
+					relevance = relevance10 * stl4 * pathRelevance10 + startEntryRelevance;
 					if (amplifyDirectPath)
 					{
 						// A path within about 1% of direct (129/128) and with little detour is
