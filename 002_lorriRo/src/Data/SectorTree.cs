@@ -730,9 +730,9 @@ namespace lorriRo.Data {
                         // so one set cannot stretch over a long path.
                         if (result.GetWidth().BaseUnits < 1.2 * mergeFrom.GetWidth().BaseUnits && result.GetHeight().BaseUnits < 1.2 * mergeFrom.GetHeight().BaseUnits) {
                             this.Result = new QueryEntry(result);
-                            QueryEntry newQ = new QueryEntry(newArea);
+                            QueryEntry newEntry = new QueryEntry(newArea);
                             lock (Entries) { //IOS perf: lock (this)
-                                this.Entries.Enqueue(newQ);
+                                this.Entries.Enqueue(newEntry);
                             }
 
                             this._Purge();
@@ -904,11 +904,10 @@ namespace lorriRo.Data {
             // The bounds are widened to a square of 2^shift base units from the minimum corner, so
             // every halving down the tree splits on whole base units.
             int szBaseUnits = 1 << fullSizeBaseUnitBitShifts;
-            Coordinate1 ld1 = Coordinate1.FromBaseUnits(targetBoundingArea.MinCoordinate.Latitude.BaseUnits + szBaseUnits);
-            Coordinate1 lo1 = Coordinate1.FromBaseUnits(targetBoundingArea.MinCoordinate.Longitude.BaseUnits + szBaseUnits);
-            Coordinate fullSizeCoord = new Coordinate(ld1, lo1);
-            GeoRectangle bb = new GeoRectangle(targetBoundingArea.MinCoordinate, fullSizeCoord);
-            this.BoundingArea = bb;
+            Coordinate1 fullSizeLat = Coordinate1.FromBaseUnits(targetBoundingArea.MinCoordinate.Latitude.BaseUnits + szBaseUnits);
+            Coordinate1 fullSizeLon = Coordinate1.FromBaseUnits(targetBoundingArea.MinCoordinate.Longitude.BaseUnits + szBaseUnits);
+            Coordinate fullSizeCoord = new Coordinate(fullSizeLat, fullSizeLon);
+            this.BoundingArea = new GeoRectangle(targetBoundingArea.MinCoordinate, fullSizeCoord);
 
             // Calculate sector deltas at LowestDepth
             int halfTreeDepthBits = 2 * this.Settings.MaxTreeDepth;
