@@ -186,7 +186,7 @@ namespace lorriRo.Elevations
                 var h = sz.Height - 40;
 
                 var wdb = Winds.Database.Instance;
-                int snsz = wdb.MetaData.AltitudesFeet.Count;
+                int altitudeCount = wdb.MetaData.AltitudesFeet.Count;
 
                 short[] srtm = s_Renderer.Data.Elevations.MaxElevations;
                 double ppSample = (double)sz.Width / srtm.Length;
@@ -196,7 +196,7 @@ namespace lorriRo.Elevations
                 _barbData.DrawData.g = s_RendererG;
                 using (var path = new SKPath())
                 {
-                    for (int i = 0; i < snsz; i++)
+                    for (int i = 0; i < altitudeCount; i++)
                     {
                         var alt = Altitude.FromFeet( wdb.MetaData.AltitudesFeet[i]);
                         var y = s_RendererFindY(alt);
