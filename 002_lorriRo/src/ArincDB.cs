@@ -1289,8 +1289,7 @@ namespace lorriRo
 				{
 					prevPoint.NextElement = finalNextElement;
 				}
-				var path = _pathConstructor(id, proc, points);
-				return (path);
+				return (_pathConstructor(id, proc, points));
 			}
 
 			public Func<String5, Procedure<T>, List<T>, ProcedurePath<T>>	_pathConstructor;
@@ -1405,8 +1404,7 @@ namespace lorriRo
 					Log.Warn("Can't load Approach for 1st waypoint in Route: {0}", aptWP);
 					return (-1);
 				}
-				var approachInsertIndex = aptWP.Index - 1;
-				return (approachInsertIndex);
+				return (aptWP.Index - 1);
 			}
 
 			public static Procedure<ApproachElement> Create()
@@ -2045,13 +2043,11 @@ namespace lorriRo
 			}
 			public ProcedureElement FirstWaypoint
 			{ get {
-				var result = (this.Waypoints.Count > 0) ? this.Waypoints[0] : default(T);
-				return (result);
+				return ((this.Waypoints.Count > 0) ? this.Waypoints[0] : default(T));
 			}}
 			public ProcedureElement LastWaypoint
 			{ get {
-				var result = (this.Waypoints.Count > 0) ? this.Waypoints[this.Waypoints.Count - 1] : default(T);
-				return (result);
+				return ((this.Waypoints.Count > 0) ? this.Waypoints[this.Waypoints.Count - 1] : default(T));
 			}}
 			public Distance CalculateLength(FlightPlan fp, ref Waypoint prevWP)
 			{
@@ -2524,8 +2520,7 @@ namespace lorriRo
 			}
 			public bool IsSupported(Waypoint wp)
 			{
-				var result = true;
-				return (result);
+				return (true);
 			}
 			public bool SetWaypointTargetAltitude(Waypoint wp, ProcedureElement prevEl)
 			{
@@ -3382,8 +3377,7 @@ namespace lorriRo
 				}
 				distFromPrevWP = distInAlt;
 				
-				var result = Utilities.Geo.FindCoordinateAtDistanceAndBearing(prevWP.Location, distInAlt, distCoord);
-				return (result);
+				return (Utilities.Geo.FindCoordinateAtDistanceAndBearing(prevWP.Location, distInAlt, distCoord));
 			}
 
 			public override string ToString()
@@ -4756,8 +4750,7 @@ namespace lorriRo
 
 				public byte GetPathOffset(int index)
 				{
-					var result = s_PathBuffer[this._pathStartIndex + index];
-					return (result);
+					return (s_PathBuffer[this._pathStartIndex + index]);
 				}
 				public byte[] GetPathOffsets()
 				{
