@@ -591,8 +591,7 @@ namespace lorriRo
 							}
 							_DatFileStream.Seek( info.Offset, System.IO.SeekOrigin.Begin );
 							_DatFileStream.Read( fileBytes, 0, info.Length );
-							MemoryStream memFile = new MemoryStream( fileBytes );
-							return memFile;
+							return new MemoryStream( fileBytes );
 						}
 						else {
 							return null;
@@ -784,8 +783,7 @@ namespace lorriRo
 						}
 						_DatFileStream.Seek( info.Offset, SeekOrigin.Begin );
 						_DatFileStream.Read( buffer, 0, info.Length );
-						MemoryStream memFile = new MemoryStream( buffer );
-						return memFile;
+						return new MemoryStream( buffer );
 					}
 				}
 				buffer = null;
@@ -1028,8 +1026,7 @@ namespace lorriRo
 						fileBytes = Utilities.AllocateBytes( "SearchIndex", indexItem.DataLength + 1 );
 					}
 					_DatFileStream.Read( fileBytes, 0, indexItem.DataLength );
-					MemoryStream memFile = new MemoryStream( fileBytes );
-					return memFile;
+					return new MemoryStream( fileBytes );
 				}
 				else {
 					return null;
@@ -2428,8 +2425,7 @@ namespace lorriRo
 						fileBytes = Utilities.AllocateBytes( "SearchIndex", indexItem.DataLength + 1 );
 					}
 					_dataStream.Read( fileBytes, 0, indexItem.DataLength );
-					MemoryStream memFile = new MemoryStream( fileBytes );
-					return memFile;
+					return new MemoryStream( fileBytes );
 				}
 				else {
 					return null;
