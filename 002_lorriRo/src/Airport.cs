@@ -267,8 +267,7 @@ namespace lorriRo
                     // + "NV" is stored as "RenoNV", so City is "Reno" and State is "NV". A
                     // CityState shorter than 2 characters would throw here.
                     var difference = this.CityState.Length - 2;
-                    var c = this.CityState.Substring(0, difference);
-                    return c;
+                    return this.CityState.Substring(0, difference);
                 }
             }
             public string State
@@ -276,8 +275,7 @@ namespace lorriRo
                 get
                 {
                     var difference = this.CityState.Length - 2;
-                    var st = this.CityState.Substring(difference);
-                    return st;
+                    return this.CityState.Substring(difference);
                 }
             }
 

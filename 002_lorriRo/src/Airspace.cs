@@ -328,8 +328,7 @@ namespace lorriRo
 				var buffer = new StringBuilder();
 				// includeHeaderLine is not passed on; the text always includes the header.
 				AppendText( meta, buffer, true );
-				var s = buffer.ToString();
-				return s;
+				return buffer.ToString();
 			}
 
 			public static void AppendText( MetaDataResult meta, StringBuilder text, bool includeHeaderLine )
@@ -1110,8 +1109,7 @@ namespace lorriRo
 				int month = dt.Month;
 				int day = dt.Day;
 				int hour = dt.Hour;
-				int dateValue = year * 1000000 + month * 10000 + day * 100 + hour;
-				return dateValue;
+				return year * 1000000 + month * 10000 + day * 100 + hour;
 			}
 
 			public static void FilterTFRDates(List<GeoShape> tfrList)
