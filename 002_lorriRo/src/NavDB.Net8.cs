@@ -4459,8 +4459,7 @@ namespace lorriRo
             {
                 // Nothing is read from the stream; the name and location come from the header, so
                 // the usage arrives through the latitude bits.
-                var item = new FixInfo(header);
-                return item;
+                return new FixInfo(header);
             }
 
             public void Serialize(BinaryWriter writer)

@@ -1976,8 +1976,7 @@ namespace lorriRo.Data {
                     return null;
                 }
 
-                var custType = new TypeOption(parts[0], parts[1]);
-                return custType; 
+                return new TypeOption(parts[0], parts[1]);
             }
 
             public static void SaveList() {

@@ -106,9 +106,7 @@ namespace lorriRo.Data
             if (!DataFileHelpers<H, D>.CreateDFFileFromData(dataVersion, filepath, serializer, formatVersion, customData, items, areHeaderSearchResultsAlwaysAccurate, resetMethod))
                 return null;
 
-            var dataFile = new DataFile<H, D>(filepath, serializer, null, formatVersion, areHeaderSearchResultsAlwaysAccurate, null, null, dataVersion >= 0);
-
-            return dataFile;
+            return new DataFile<H, D>(filepath, serializer, null, formatVersion, areHeaderSearchResultsAlwaysAccurate, null, null, dataVersion >= 0);
         }
 
 

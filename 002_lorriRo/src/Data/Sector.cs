@@ -140,8 +140,7 @@ namespace lorriRo.Data
 				var pos = reader.ReadUInt32();
 				var area = GeoRectangle.Deserialize(reader);
 
-				var item = new LargeItemEntry {SubSectorMask = msk, DuplicateID = did, DataPosition = pos, BoundingArea = area};
-				return item;
+				return new LargeItemEntry {SubSectorMask = msk, DuplicateID = did, DataPosition = pos, BoundingArea = area};
 			}
 
 			internal void Serialize(BinaryWriter writer)

@@ -304,8 +304,7 @@ namespace lorriRo.Data {
             Coordinate sectorCenter = sector.GetCenter(this.BoundingArea.MinCoordinate);
             long unitsFromLine = (long)(dfl.A * sectorCenter.Longitude.BaseUnits) - sectorCenter.Latitude.BaseUnits + dfl.C; // FAST:  Since this is on an edge loop
             if (unitsFromLine < 0) unitsFromLine = -unitsFromLine;
-            bool result = unitsFromLine <= maxUnitsFromLine;
-            return result;
+            return unitsFromLine <= maxUnitsFromLine;
         }
 
         public void Search(Coordinate point, ref List<T> itemsFound) {

@@ -628,14 +628,12 @@ namespace lorriRo.Elevations
             // This uses the same 1024 ft units as _xPixelsPerKFt, so any distance under 1024 ft
             // maps to the left margin.
             var f = distFromStart.Feet >> 10;
-            var pixels = LeftMarginPixels + ((f * _xPixelsPerKFt._Units) >> 16);
-            return pixels;
+            return LeftMarginPixels + ((f * _xPixelsPerKFt._Units) >> 16);
         }
 
         public int FindX(int sampleNumber)
         {
-            var ret = LeftMarginPixels + ((sampleNumber * _pixelsPerSample._Units) >> 8);
-            return ret;
+            return LeftMarginPixels + ((sampleNumber * _pixelsPerSample._Units) >> 8);
         }
 
         /// <summary>
@@ -643,8 +641,7 @@ namespace lorriRo.Elevations
         /// </summary>
         public int FindX(IntegerFloats.Scalar10 normalizedDistFromStart)
         {
-            var ret =  LeftMarginPixels + ((XMax * normalizedDistFromStart._Units) >> 10);
-            return ret;
+            return LeftMarginPixels + ((XMax * normalizedDistFromStart._Units) >> 10);
         }
 
 
@@ -690,8 +687,7 @@ namespace lorriRo.Elevations
 
             var height = this.Size.Height;
             var elevPx = ((elevation.Feet - MinElevation.Feet) * this._yPixelsPerFoot._Units) >> 16;
-            var pixel = height - elevPx;
-            return pixel;
+            return height - elevPx;
         }
 
         //----------------------------- Altitude Labels
