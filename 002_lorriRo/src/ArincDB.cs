@@ -1204,12 +1204,12 @@ namespace lorriRo
 					Log.WarnLimited("NON-NULL Transitions while deserializing procedure: {0}, {1}, {2}",
 						this.ID, this.PlateName, this.PlateType);
 				}
-				var n = reader.ReadInt32();
-				if (n > 0)
+				var transitionCount = reader.ReadInt32();
+				if (transitionCount > 0)
 				{
-					// Capacity n + 1 leaves room for the IAF entry added after deserialization.
-					transitions = new Dictionary<String5, ProcedurePath<T>>(n + 1);
-					for (int i = 0; i < n; i++)
+					// Capacity transitionCount + 1 leaves room for the IAF entry added after deserialization.
+					transitions = new Dictionary<String5, ProcedurePath<T>>(transitionCount + 1);
+					for (int i = 0; i < transitionCount; i++)
 					{
 						var id = new String5(reader.ReadUInt32());
 						var path = _DeserializeProcedurePath(id, this, reader, elementConstructor, finalNextElement);
