@@ -817,12 +817,12 @@ namespace lorriRo.Data
         private List<SR> _SortAndTrimResults<SR>(List<SR> results, int maxResults) where SR : NavDB.GeoSearchable
         {
             results.Sort(NavDB.GeoSearchable.DefaultComparer<SR>.Instance);
-            // When maxResults exceeds the count, n is 0 or less and nothing is removed. A negative
-            // maxResults would make RemoveRange throw.
-            var n = results.Count - maxResults;
+            // When maxResults exceeds the count, excessCount is 0 or less and nothing is removed. A
+            // negative maxResults would make RemoveRange throw.
+            var excessCount = results.Count - maxResults;
 
-            if (n > 0)
-                results.RemoveRange(maxResults, n);
+            if (excessCount > 0)
+                results.RemoveRange(maxResults, excessCount);
 
             return results;
         }
