@@ -281,10 +281,10 @@ namespace lorriRo
 
             public bool MatchState(string stateCode)
             {
-                var d = this.CityState.Length - 2;
+                var difference = this.CityState.Length - 2;
                 // stateCode must have at least 2 characters. Only the last two characters of
                 // CityState are compared.
-                if (stateCode[0] == this.CityState[d] && stateCode[1] == this.CityState[d + 1])
+                if (stateCode[0] == this.CityState[difference] && stateCode[1] == this.CityState[difference + 1])
                     return true;
                 return false;
             }
