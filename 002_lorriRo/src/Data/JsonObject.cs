@@ -54,9 +54,9 @@ namespace lorriRo.Data
         public static JsonObject CreateDefinedObject(string errorKey,
             string errorMessage)
         {
-            var d = new JsonObject();
-            d.Add(errorKey, errorMessage);
-            return d;
+            var errorObject = new JsonObject();
+            errorObject.Add(errorKey, errorMessage);
+            return errorObject;
         }
         public static JsonObject CreateFromJsonString(string jsonString, bool validateCRC)
         {
@@ -79,11 +79,11 @@ namespace lorriRo.Data
         {
             Log.Warn("JsonObject.CreateErrorObject() - error: {0}", error);
 
-            var d = new JsonObject();
-            d.Add(ErrorCodeKey, errorCode);
-            d.Add(ErrorKey, error);
+            var errorObject = new JsonObject();
+            errorObject.Add(ErrorCodeKey, errorCode);
+            errorObject.Add(ErrorKey, error);
 
-            return d;
+            return errorObject;
         }
         public string ToJsonString(bool addCRC)
         {
