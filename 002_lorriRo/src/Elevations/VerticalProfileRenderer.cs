@@ -338,10 +338,10 @@ namespace lorriRo.Elevations
             var criticalColorBlack = _ScaleColor(criticalColor, 0.8);
 
             //Terrain thresholds are precalculated for the 0.. Here, we need to add the inform threshid to that.
-            var f = RouteData.AltitudeBufferInform - RouteData.AltitudeBufferWarn;
+            var bufferGap = RouteData.AltitudeBufferInform - RouteData.AltitudeBufferWarn;
             // Per-sample safeMax is based on the warn buffer; this adds the gap up to the inform
             // buffer, in pixels and rounded.
-            int safeThreshold = (int)((_yPixelsPerFoot.Value * f.Feet) + 0.5);
+            int safeThreshold = (int)((_yPixelsPerFoot.Value * bufferGap.Feet) + 0.5);
 
             ImageUtility.VertProf.DrawVerticalProfileLines(this.FinalImage,
                 safeColorBlack, safeColor, warningColor,
