@@ -33,7 +33,7 @@ namespace lorriRo.Data
 		{
 			// An area crossing the date line is shifted by a full circle (360 degrees in base units):
 			if (area.MinCoordinate.Longitude.BaseUnits > area.MaxCoordinate.Longitude.BaseUnits)
-				area.MinCoordinate.Longitude.BaseUnits -= 707788800;
+				area.MinCoordinate.Longitude.BaseUnits -= Coordinate1.BaseUnitsPer360Degrees;
 
 			// Shifting by the sub-Sector size turns coordinates into global grid cells, and
 			// subtracting the sector origin makes them 0..3 when inside. Cells outside the range

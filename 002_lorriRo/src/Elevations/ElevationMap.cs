@@ -1236,7 +1236,7 @@ public partial class ElevationMap : BaseElevationMap, IElevationMap, IFileResour
 			elevLongRadiansDelta = (coord.Longitude.Radians - DatabaseCoverageArea.MinCoordinate.Longitude - _halfHeightSampleSpacing.Longitude) * _heightSampleSpacingInverseLongitude;
 
 		IntegerFloats.Scalar8 ltBaseUnitsReconstituted = new IntegerFloats.Scalar8(((coord.Latitude.BaseUnits - (1 << 12)) >> 5));
-		IntegerFloats.Scalar8 lgBaseUnitsReconstituted = new IntegerFloats.Scalar8(((coord.Longitude.BaseUnits - (-353894400) - (1 << 12)) >> 5));
+		IntegerFloats.Scalar8 lgBaseUnitsReconstituted = new IntegerFloats.Scalar8(((coord.Longitude.BaseUnits - (-Coordinate1.BaseUnitsPer180Degrees) - (1 << 12)) >> 5));
 
 		double
 			latDifference = System.Math.Abs(elevLatRadiansDelta - ltBaseUnitsReconstituted.Value),
