@@ -15,10 +15,10 @@ namespace lorriRo.Data {
             get { return _boundingArea; }
             private set {
                 Coordinate size = value.GetSize();
-                // A negative size means min and max are swapped, and a longitude span over 90
+                // A negative size means min and max are swapped, and a longitude span over 180
                 // degrees is treated as damaged data; either marks the tree corrupt, but the value
                 // is still stored below.
-                if (size.Latitude.BaseUnits < 0 || size.Longitude.BaseUnits < 0 || size.Longitude.BaseUnits > 353894400) { // 353,894,400:  90 degrees
+                if (size.Latitude.BaseUnits < 0 || size.Longitude.BaseUnits < 0 || size.Longitude.BaseUnits > Coordinate1.BaseUnitsPer180Degrees) {
                     Log.Error("SectorTree.BoundingArea.Set() - invalid value, setting as corrupt: {0} => {1}, {2}", this._boundingArea, value, this);
                     this.SetCorrupt("InvalidBounds");
                 }
