@@ -84,8 +84,7 @@ namespace lorriRo.Data
             writer.Write(this.CreatedDate.Ticks);
             // The reference airport is stored as one 32-bit code. Deserialize reads it back with
             // ReadUInt32.
-            var iav = new String5(this.ReferenceAirport);
-            writer.Write(iav.EncodedValue);
+            writer.Write(new String5(this.ReferenceAirport).EncodedValue);
             _WriteStr(writer, this.Title);
             _WriteStr(writer, this.Summary);
             writer.Write(this.DestinationType);
