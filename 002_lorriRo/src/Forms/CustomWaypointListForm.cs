@@ -70,23 +70,23 @@ internal class CustomWaypointListForm : iForm {
 		ConfigureMoveableDialog(x, y, 480, 480, _GetTitleBarText());
 		// Reserves two button rows of standard height plus 6 pixels spacing at the bottom. The
 		// list ends 5 pixels above them.
-		int num = base.Height - 2 * (lorriRo.Controls.iButton.StandardHeight + 6);
-		int num2 = num - 5;
-		int num3 = 10;
-		int num4 = 9;
+		int buttonTop = base.Height - 2 * (lorriRo.Controls.iButton.StandardHeight + 6);
+		int listBottom = buttonTop - 5;
+		int buttonLeft = 10;
+		int buttonGap = 9;
 		// Two columns with three 9-pixel gaps across 480: (480 - 27) / 2 = 226 pixels each.
-		int width = (480 - num4 * 3) / 2;
-		BtnAdd = AddButton("Add", num3, num, width, BtnAdd_Click);
-		num3 = BtnAdd.Right + num4;
-		BtnEdit = AddButton("Edit", num3, num, width, BtnEdit_Click);
-		num3 = BtnAdd.Left;
-		num = BtnAdd.Bottom + 6;
-		BtnManage = AddButton("Options", num3, num, width, BtnManage_Click);
-		num3 = BtnManage.Right + num4;
-		iButton iButton = AddButton("Close", num3, num, width, BtnClose_Click);
-		iButton.Highlighted = true;
-		iControl.SetFontDependencies(iButton, BtnManage, BtnAdd, BtnEdit);
-		LstWaypoints = new ScrollableListBox<CustomLocation>(this, 5, _titleBar.Bottom + 2, base.Width - 10, num2 - _titleBar.Bottom - 2);
+		int width = (480 - buttonGap * 3) / 2;
+		BtnAdd = AddButton("Add", buttonLeft, buttonTop, width, BtnAdd_Click);
+		buttonLeft = BtnAdd.Right + buttonGap;
+		BtnEdit = AddButton("Edit", buttonLeft, buttonTop, width, BtnEdit_Click);
+		buttonLeft = BtnAdd.Left;
+		buttonTop = BtnAdd.Bottom + 6;
+		BtnManage = AddButton("Options", buttonLeft, buttonTop, width, BtnManage_Click);
+		buttonLeft = BtnManage.Right + buttonGap;
+		iButton btnClose = AddButton("Close", buttonLeft, buttonTop, width, BtnClose_Click);
+		btnClose.Highlighted = true;
+		iControl.SetFontDependencies(btnClose, BtnManage, BtnAdd, BtnEdit);
+		LstWaypoints = new ScrollableListBox<CustomLocation>(this, 5, _titleBar.Bottom + 2, base.Width - 10, listBottom - _titleBar.Bottom - 2);
 		LstWaypoints.HighlightOutline = SelectionPen;
 		LstWaypoints.SelectedIndexChanged += LstWaypoints_SelectedIndexChanged;
 		LstWaypoints.SelectedItemConfirmed += LstWaypoints_SelectedItemConfirmed;
@@ -196,19 +196,19 @@ internal class CustomWaypointListForm : iForm {
 		Bitmap bitmap = (ctrl.Tag as ScrollableListBox<CustomLocation>.ListItem).Value.IconType.Icon.Image.Bitmap;
 		// Centres the icon vertically, and uses the same gap as its left inset. The row's text is
 		// indented by the row height to leave room for it.
-		int num = ctrl.Height - bitmap.Height >> 1;
-		int x = ctrl.Left + loc.X + num;
-		int y = ctrl.Top + loc.Y + num;
+		int inset = ctrl.Height - bitmap.Height >> 1;
+		int x = ctrl.Left + loc.X + inset;
+		int y = ctrl.Top + loc.Y + inset;
 		Rectangle destRect = new Rectangle(x, y, bitmap.Width, bitmap.Height);
 		g.DrawImage(bitmap, destRect, true);
 	}
 
 	private void _SetButtonEnables() {
-		bool flag = SelectedWaypoint != null;
+		bool hasSelection = SelectedWaypoint != null;
 		// Redraws only when either highlight actually changes, which avoids a panel redraw on
 		// every selection.
-		if (flag != BtnEdit.Highlighted || BtnAdd.Highlighted != _isEmpty) {
-			BtnEdit.Highlighted = flag;
+		if (hasSelection != BtnEdit.Highlighted || BtnAdd.Highlighted != _isEmpty) {
+			BtnEdit.Highlighted = hasSelection;
 			// Add is highlighted only when the list is empty, to point the user at the one useful
 			// action.
 			BtnAdd.Highlighted = _isEmpty;
@@ -216,7 +216,7 @@ internal class CustomWaypointListForm : iForm {
 		}
 	}
 
-	private void LstWaypoints_SelectedItemConfirmed(ScrollableListBox<CustomLocation> obj) {
+	private void LstWaypoints_SelectedItemConfirmed(ScrollableListBox<CustomLocation> listbox) {
 		_HandleEdit();
 	}
 
@@ -237,14 +237,14 @@ internal class CustomWaypointListForm : iForm {
 					_SetMapPosition(selectedWaypoint);
 					_lastSelectedIndex = LstWaypoints.SelectedIndex;
 					string text = (string.IsNullOrEmpty(selectedWaypoint.Description) ? null : ("\n  " + selectedWaypoint.Description));
-					string text2 = selectedWaypoint.GetDisplayText() + text;
-					LstWaypoints.SelectedItem.Text = text2;
-					Size size = LstWaypoints.SelectedControl.Font.MeasureText(text2, LstWaypoints.SelectedControl.Width);
+					string displayText = selectedWaypoint.GetDisplayText() + text;
+					LstWaypoints.SelectedItem.Text = displayText;
+					Size size = LstWaypoints.SelectedControl.Font.MeasureText(displayText, LstWaypoints.SelectedControl.Width);
 					// Row height fits the measured description plus 10 pixels of padding, but is
 					// never less than one row or more than 300. For example, text measuring 48
 					// high gives 58.
-					int num = MathUtil.Clamp(size.Height + 10, LstWaypoints.RowHeight, 300);
-					LstWaypoints.SelectedItem.Height = num;
+					int rowHeight = MathUtil.Clamp(size.Height + 10, LstWaypoints.RowHeight, 300);
+					LstWaypoints.SelectedItem.Height = rowHeight;
 					LstWaypoints.RefreshLayout();
 					// Only scrolls up when the expanded row's top is above the view; a row already
 					// in view keeps its scroll position.
@@ -297,10 +297,10 @@ internal class CustomWaypointListForm : iForm {
 
 	private void _SelectDisplayMode(Coordinate coord, Point mouseLoc, object tag) {
 		PopupMenu popupMenu = new PopupMenu("Select Group Display Mode", Coordinate.Null, mouseLoc, this);
-		char val = Group.DisplayMode;
-		popupMenu.AddItem("Icon & Text", popupMenu.RadioImage(val == 'B'), 'B', _SetDisplayMode);
-		popupMenu.AddItem("Icon Only", popupMenu.RadioImage(val == 'I'), 'I', _SetDisplayMode);
-		popupMenu.AddItem("Text Only", popupMenu.RadioImage(val == 'T'), 'T', _SetDisplayMode);
+		char displayMode = Group.DisplayMode;
+		popupMenu.AddItem("Icon & Text", popupMenu.RadioImage(displayMode == 'B'), 'B', _SetDisplayMode);
+		popupMenu.AddItem("Icon Only", popupMenu.RadioImage(displayMode == 'I'), 'I', _SetDisplayMode);
+		popupMenu.AddItem("Text Only", popupMenu.RadioImage(displayMode == 'T'), 'T', _SetDisplayMode);
 		popupMenu.Show();
 	}
 
@@ -322,26 +322,25 @@ internal class CustomWaypointListForm : iForm {
 
 	private void _ChangeMultipleWaypoints(Coordinate coord, Point mouseLoc, object tag) {
 		string[] captions = new string[LstWaypoints.Items.Count];
-		bool[] array = new bool[LstWaypoints.Items.Count];
-		int num = 0;
+		bool[] selected = new bool[LstWaypoints.Items.Count];
+		int index = 0;
 		foreach (ScrollableListBox<CustomLocation>.ListItem item in LstWaypoints.Items) {
-			captions[num] = item.Text;
+			captions[index] = item.Text;
 			// Waypoints chosen in the previous multi-edit stay pre-checked.
 			if (_multiCwpList.Contains(item.Value)) {
-				array[num] = true;
+				selected[index] = true;
 			}
-			num++;
+			index++;
 		}
 		// The checkbox form fills the array in place while the dialog is modal. The selection is
 		// read back from it after the dialog returns.
-		_selectionFrm = new CheckBoxListForm(this, "Select Waypoints to Modify", "Next", allowSelectAll: true, captions, array, "Select Type", _SelectWaypointsByType);
+		_selectionFrm = new CheckBoxListForm(this, "Select Waypoints to Modify", "Next", allowSelectAll: true, captions, selected, "Select Type", _SelectWaypointsByType);
 		_selectionFrm.ShowDialog();
 		// The list is rebuilt from the array, so anything unchecked is dropped.
 		_multiCwpList.Clear();
-		for (int i = 0; i < array.Length; i++) {
-			if (array[i]) {
-				CustomLocation value = LstWaypoints.Items[i].Value;
-				_multiCwpList.Add(value);
+		for (int i = 0; i < selected.Length; i++) {
+			if (selected[i]) {
+				_multiCwpList.Add(LstWaypoints.Items[i].Value);
 			}
 		}
 		if (0 < _multiCwpList.Count) {
@@ -467,15 +466,15 @@ internal class CustomWaypointListForm : iForm {
 	}
 
 	private void _OnSelectWaypointsByType(Coordinate coord, Point mouseLoc, string typeName) {
-		int num = 0;
+		int index = 0;
 		foreach (ScrollableListBox<CustomLocation>.ListItem item in LstWaypoints.Items) {
 			// The indices match the checkbox rows because both were built from the same Items
 			// order.
 			if (item.Value.IconType.Name == typeName) {
-				_selectionFrm.SelectionList[num] = true;
-				_selectionFrm.CheckBoxes[num].Checked = true;
+				_selectionFrm.SelectionList[index] = true;
+				_selectionFrm.CheckBoxes[index].Checked = true;
 			}
-			num++;
+			index++;
 		}
 		_selectionFrm.MainScrollPanel.Draw("SelectionChanged");
 	}
