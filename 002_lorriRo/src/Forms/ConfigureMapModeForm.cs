@@ -107,7 +107,7 @@ namespace lorriRo.Forms
         /// Repaints only while the current instance is visible, so chart changes behind a hidden
         /// form cost nothing.
         /// </summary>
-        private static void PlateOverlay_ChartChanged(GeorefPlateLayer obj)
+        private static void PlateOverlay_ChartChanged(GeorefPlateLayer layer)
         {
             if (Instance != null && Instance.Visible == true)
             {

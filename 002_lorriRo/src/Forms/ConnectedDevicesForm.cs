@@ -272,7 +272,7 @@ namespace lorriRo.Forms
 			_txtSelectedDeviceInfo.Text = controller.GetStatusText();
 		}
 
-		private void _lstConnectedDevices_SelectedItemChanged(ScrollableListBox<ISerialDeviceController> obj)
+		private void _lstConnectedDevices_SelectedItemChanged(ScrollableListBox<ISerialDeviceController> listbox)
 		{
 			UpdateStatusText();
 			DrawnPanel.Draw(DrawReasons.DeviceSelected);

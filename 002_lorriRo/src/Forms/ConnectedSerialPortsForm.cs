@@ -109,7 +109,7 @@ namespace lorriRo.Forms
 			}
 		}
 
-		private void _listBoxPorts_SelectedIndexChanged(ScrollableListBox<string> obj)
+		private void _listBoxPorts_SelectedIndexChanged(ScrollableListBox<string> listbox)
 		{
 			BindRadioBoxes();
 		}

@@ -1873,7 +1873,7 @@ namespace lorriRo.Forms
         /// Refreshes and scrolls to the bottom so the last rows stay in view after the keyboard
         /// closes.
         /// </summary>
-        private void _keyboardControl_OnDoneKey(Keyboard obj)
+        private void _keyboardControl_OnDoneKey(Keyboard keyboard)
         {
             _RefreshForm();
             MainScrollPanel.ScrollY = MainScrollPanel.Scrollbar.MaxValue;

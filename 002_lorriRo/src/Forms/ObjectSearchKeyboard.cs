@@ -445,7 +445,7 @@ namespace lorriRo.Forms
             _wasMultiEntrySearchText = isMultiEntryWords;
         }
 
-        private void PnlText_TextChanged(iControl obj)
+        private void PnlText_TextChanged(iControl ctrl)
         {
             // With the cursor past the start, the cached results are dropped, so DoSearch cannot
             // reuse earlier multi-entry matches and looks up every word again.

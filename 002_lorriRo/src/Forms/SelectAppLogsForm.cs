@@ -258,7 +258,7 @@ namespace lorriRo.Forms
             }
         }
 
-        private void LstFlights_SelectedItemConfirmed( ScrollableListBox<ListItem> obj )
+        private void LstFlights_SelectedItemConfirmed( ScrollableListBox<ListItem> listbox )
         {
             _HandleLoad();
         }

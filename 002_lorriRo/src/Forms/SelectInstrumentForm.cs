@@ -159,7 +159,7 @@ namespace lorriRo.Forms
 			return base._OnShowing();
 		}
 
-		private void lstInstruments_SelectedItemConfirmed( ScrollableListBox<InstrumentInfo> obj )
+		private void lstInstruments_SelectedItemConfirmed( ScrollableListBox<InstrumentInfo> listbox )
 		{
 			_HandleAdd();
 		}

@@ -222,7 +222,7 @@ namespace lorriRo.Forms
         }
 
 
-        private void WaypointList_SelectedWaypointFocusChanged(WaypointList obj)
+        private void WaypointList_SelectedWaypointFocusChanged(WaypointList waypointList)
         {
             _EnableIncrementButtons();
         }

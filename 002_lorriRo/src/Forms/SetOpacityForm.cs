@@ -225,7 +225,7 @@ namespace lorriRo.Forms {
             DrawnPanel.Draw("OpacityMouseDown");
         }
 
-        private void _sliderBar_RawValueChanged(int obj) {
+        private void _sliderBar_RawValueChanged(int rawValue) {
             TitlebarText = _GetTitleBarText(_sliderBar.RoundedValue);
             DrawnPanel.Draw("OpacityChanged");
         }

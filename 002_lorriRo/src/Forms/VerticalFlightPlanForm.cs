@@ -1924,7 +1924,7 @@ namespace lorriRo.Forms
       // The pending click on the display is cancelled once the waypoint is removed.
       this.MainDisplayBox.HandleMouseUp(0, 0); // Cancels the pending click action
     }
-    private void PopupMenu_NextClosed(iForm obj)
+    private void PopupMenu_NextClosed(iForm form)
     {
       if (this.Visible)
         Platform.Instance.ExecuteOnNextTick(()=> _DrawForm("PopupMenuClosed"));

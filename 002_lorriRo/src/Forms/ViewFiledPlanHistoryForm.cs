@@ -113,7 +113,7 @@ namespace lorriRo.Forms
         }
         private string _lastSelectedRecordSet;
 
-        private void ListBox_SelectedItemConfirmed(ScrollableListBox<string> obj)
+        private void ListBox_SelectedItemConfirmed(ScrollableListBox<string> listbox)
         {
             _lastSelectedRecordSet = SelectedRecord;
             _OnRecordSetSelected();

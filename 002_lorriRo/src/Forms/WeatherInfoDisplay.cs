@@ -133,11 +133,11 @@ namespace lorriRo.Forms
 
 		//----------------------------------------------------------------------
         private bool _wasForcastMode;
-		void ReportTypeSelection_SelectionChanged(iRadioButton obj)
+		void ReportTypeSelection_SelectionChanged(iRadioButton radioButton)
 		{
-			LastSelectedWxType = obj.Text;
+			LastSelectedWxType = radioButton.Text;
 
-			LblName.Text = "Weather [" + obj.Text + "]";
+			LblName.Text = "Weather [" + radioButton.Text + "]";
 
 			LblDownloadStatus.Text = GetDownloadAgeText();
 
