@@ -937,7 +937,7 @@ namespace lorriRo.Forms
             TxtRunwayTypes_ShowOptions();
         }
 
-        private void TxtRunwayTypes_Focused(iTextBox obj)
+        private void TxtRunwayTypes_Focused(iTextBox textBox)
         {
             TxtRunwayTypes_ShowOptions();
         }
@@ -1003,7 +1003,7 @@ namespace lorriRo.Forms
             TxtClass_ShowOptions();
         }
 
-        private void TxtIsHelo_Focused(iTextBox obj)
+        private void TxtIsHelo_Focused(iTextBox textBox)
         {
             TxtClass_ShowOptions();
         }
@@ -1147,7 +1147,7 @@ namespace lorriRo.Forms
             TxtFuelType_ShowMenu();
         }
 
-        private void TxtFuelType_Focused(iTextBox obj)
+        private void TxtFuelType_Focused(iTextBox textBox)
         {
             TxtFuelType_ShowMenu();
         }
@@ -1174,7 +1174,7 @@ namespace lorriRo.Forms
             TxtSelfServiceOK_ShowOptions();
         }
 
-        private void TxtSelfServiceOK_Focused(iTextBox obj)
+        private void TxtSelfServiceOK_Focused(iTextBox textBox)
         {
             TxtSelfServiceOK_ShowOptions();
         }
@@ -1199,7 +1199,7 @@ namespace lorriRo.Forms
             TxtWakeTurb_ShowOptions();
         }
 
-        private void TxtWakeTurb_Focused(iTextBox obj)
+        private void TxtWakeTurb_Focused(iTextBox textBox)
         {
             TxtWakeTurb_ShowOptions();
         }
@@ -1909,8 +1909,7 @@ namespace lorriRo.Forms
         string _GetCruiseSpeedText(int speedUnits)
         {
             // prepare display text
-            string val = speedUnits.ToString("#0");
-            return val;
+            return speedUnits.ToString("#0");
         }
         #endregion Data Display
         #region Data Field Definitions ===================================================================================

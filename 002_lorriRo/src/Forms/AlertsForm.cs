@@ -582,8 +582,8 @@ namespace lorriRo.Forms
                     vertSpeed = ", Descent " + fpm + " fpm";
             }
 
-            string str2 = "Course: " + report.Heading.Degrees + "°" + speedInKnots + vertSpeed;
-            var lbl2 = MainScrollPanel.AddControl(new iLabel(str2, new Rectangle(x, y, width, lblHeight), font: iFonts.Tahoma13Bold));
+            string courseText = "Course: " + report.Heading.Degrees + "°" + speedInKnots + vertSpeed;
+            var lbl2 = MainScrollPanel.AddControl(new iLabel(courseText, new Rectangle(x, y, width, lblHeight), font: iFonts.Tahoma13Bold));
             y = lbl2.Bottom + 7;
         }
         /// <summary>

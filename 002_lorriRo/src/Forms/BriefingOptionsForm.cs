@@ -550,8 +550,8 @@ namespace lorriRo.Forms
 					int ry = _RowY(r, rowHeight, y);
 					int cx = _ColumnX(col0, checkWidth, x2);
 
-					var val = CurrentOpts.EnrouteNav.HasFlag(item);
-					var _ = _AddCheckbox(MainScrollPanel, item.DisplayName, cx, ry, checkWidth, cb => EnRouteNav_Clicked(cb, item), val);
+					var isChecked = CurrentOpts.EnrouteNav.HasFlag(item);
+					var _ = _AddCheckbox(MainScrollPanel, item.DisplayName, cx, ry, checkWidth, cb => EnRouteNav_Clicked(cb, item), isChecked);
 					++col;
 					// Wrap returns the row to 0 once it reaches the row count, and that is when
 					// the column index advances.
@@ -571,8 +571,8 @@ namespace lorriRo.Forms
 					int ry = _RowY(r, rowHeight, y);
 					int cx = _ColumnX(col0, checkWidth, x2);
 
-					var val = CurrentOpts.FDCNotams.HasFlag(item);
-					var _ = _AddCheckbox(MainScrollPanel, item.DisplayName, cx, ry, checkWidth, cb => FDCNOTAM_Clicked(cb, item), val);
+					var isChecked = CurrentOpts.FDCNotams.HasFlag(item);
+					var _ = _AddCheckbox(MainScrollPanel, item.DisplayName, cx, ry, checkWidth, cb => FDCNOTAM_Clicked(cb, item), isChecked);
 					++col;
 					r = Utilities.Wrap(r + 1, numRows2);
 					if (r == 0) ++col0;
@@ -588,8 +588,8 @@ namespace lorriRo.Forms
 					int ry = _RowY(r, rowHeight, y);
 					int cx = _ColumnX(col0, checkWidth2, x2);
 
-					var val = CurrentOpts.OptionalProducts.HasFlag(item);
-					var _ = _AddCheckbox(MainScrollPanel, item.DisplayName, cx, ry, checkWidth2, cb => OptionalProduct_Clicked(cb, item), val);
+					var isChecked = CurrentOpts.OptionalProducts.HasFlag(item);
+					var _ = _AddCheckbox(MainScrollPanel, item.DisplayName, cx, ry, checkWidth2, cb => OptionalProduct_Clicked(cb, item), isChecked);
 					++col;
 					r = Utilities.Wrap(r + 1, numRows3);
 					if (r == 0) ++col0;

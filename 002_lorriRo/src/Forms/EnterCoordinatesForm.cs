@@ -79,8 +79,7 @@ namespace lorriRo.Forms
         {
             if (string.IsNullOrEmpty(numStr)) numStr = "0";
             try {
-                double num = double.Parse(numStr, CurrentState.Culture);
-                return num;
+                return double.Parse(numStr, CurrentState.Culture);
             }
             catch {
                 return defaultValue;

@@ -228,7 +228,7 @@ namespace lorriRo.Forms
 		/// Subscribed in _OnShown and unsubscribed in _OnClosed, so this fires only while the form
 		/// is open.
 		/// </summary>
-		private void Database_QueryMinutesChanged(int obj)
+		private void Database_QueryMinutesChanged(int minutes)
 		{
 			RefreshScrollPanelContent();
 		}
@@ -4117,12 +4117,12 @@ namespace lorriRo.Forms
 				// Rounds to the nearest minute. Example: 3 690 000 ms = 3690 s gives 61 min 30 s,
 				// rounded to 62, shown as "1:02".
 				int sum = (int)(duration.Milliseconds / 1000);
-				int num = sum / 60;
-				if (sum - (num * 60) >= 30)
-					num++;
-				int num2 = num / 60;
-				num -= (num2 * 60);
-				timeVal = num2.ToString() + ":" + num.ToString("00");
+				int minutes = sum / 60;
+				if (sum - (minutes * 60) >= 30)
+					minutes++;
+				int hours = minutes / 60;
+				minutes -= (hours * 60);
+				timeVal = hours.ToString() + ":" + minutes.ToString("00");
 				timeUnits = "min";
 			}
 			void SetAltBtn_Click(iControl arg1, System.Drawing.Point mouseLoc)

@@ -328,7 +328,7 @@ namespace lorriRo.Forms
         #endregion
 
         #region Events
-        void LstFlights_SelectedItemConfirmed(ScrollableListBox<ListItem> obj)
+        void LstFlights_SelectedItemConfirmed(ScrollableListBox<ListItem> listbox)
         {
             _HandleLoad();
         }
@@ -411,9 +411,9 @@ namespace lorriRo.Forms
         void LstFlights_SelectedIndexChanged(ScrollableListBox<ListItem> listbox)
         {
             _SetButtonEnables();
-            ScrollableListBox<ListItem>.ListItem obj = listbox.SelectedItem;
-            if (obj != null)
-                obj.Text = _AppendFlightTime(listbox.SelectedItemValue, obj.Text);
+            ScrollableListBox<ListItem>.ListItem selectedItem = listbox.SelectedItem;
+            if (selectedItem != null)
+                selectedItem.Text = _AppendFlightTime(listbox.SelectedItemValue, selectedItem.Text);
         }
 
         void BtnStopShowing_Click(iControl button, Point mousePos)

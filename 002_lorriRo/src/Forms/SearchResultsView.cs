@@ -1551,8 +1551,8 @@ namespace lorriRo.Forms
 
         private void _ToggleFilter(Coordinate coord, Point mouseLoc, int index)
         {
-            bool flag = Find.Filter.GetFlag(index);
-            Find.Filter.SetFlag(index, !flag);
+            bool isSet = Find.Filter.GetFlag(index);
+            Find.Filter.SetFlag(index, !isSet);
             _UpdateSearchResults();
         }
 
@@ -2373,12 +2373,12 @@ namespace lorriRo.Forms
 
             private void _SetAircraftID()
             {
-                string str1 = "my Aircraft";
+                string aircraftName = "my Aircraft";
                 if (AircraftProfile.Current != null && !string.IsNullOrEmpty(AircraftProfile.Current.AircraftID))
                 {
-                    str1 = "'" + AircraftProfile.Current.AircraftID + "'";
+                    aircraftName = "'" + AircraftProfile.Current.AircraftID + "'";
                 }
-                _chkFilterRunwaysOK.Text = "Runways OK for " + str1;
+                _chkFilterRunwaysOK.Text = "Runways OK for " + aircraftName;
             }
 
 

@@ -367,13 +367,13 @@ namespace lorriRo.Forms {
         private int[] _GetTimeOptions() {
             var mins = new List<int>(_metaData.RelativeHoursAhead.Count);
             int hour = 0;
-            foreach (int val in _metaData.RelativeHoursAhead) {
+            foreach (int hoursAhead in _metaData.RelativeHoursAhead) {
                 // Negative hours of -2 or later are accepted, but the hour counter starts at 0 and
                 // only climbs, so only whole hours from 0 up to each listed value are added, each
                 // once. For hours {-3, -1, 2} the result is 0, 60, 120 minutes, then the hide
                 // entry.
-                if (val >= -2) {
-                    while (val >= hour) {
+                if (hoursAhead >= -2) {
+                    while (hoursAhead >= hour) {
                         mins.Add(hour * 60);
                         hour++;
                     }

@@ -177,10 +177,10 @@ namespace lorriRo.Forms
 
             for (int i=0; i< _sizeNames.Length; i++)
             {
-                int     val = i + greenArcW20;
-                bool    isSelected = size == val;
+                int     entrySize = i + greenArcW20;
+                bool    isSelected = size == entrySize;
 
-                m.AddItem(_sizeNames[i], m.RadioImage(isSelected), val, _SetInstrSize);
+                m.AddItem(_sizeNames[i], m.RadioImage(isSelected), entrySize, _SetInstrSize);
 
                 if (isSelected)
                     m.HighlightLastItem();

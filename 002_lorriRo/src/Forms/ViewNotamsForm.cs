@@ -60,15 +60,15 @@ namespace lorriRo.Forms
             int mainPanelHeight = Height - top - 20 - lorriRo.Controls.iButton.StandardHeight;
             MainScrollPanel = new ScrollablePanel(this, margin, top, Width - 2 * margin, mainPanelHeight, false, true);
 
-            int num = 0;
+            int notamNumber = 0;
             int y = 0;
 
             foreach (lorriRo.Adsb.AirportNOTAM.AptNotam notam in _notams.Notams)
             {
-                num = num + 1;
+                notamNumber = notamNumber + 1;
                 // Entries are numbered from 1 in list order, with the NOTAM ID on the first line
                 // and the text below it.
-                _AddDataLine("[" + num.ToString() + "] " + notam.NotamID + Environment.NewLine + notam.NotamText, ref y);
+                _AddDataLine("[" + notamNumber.ToString() + "] " + notam.NotamID + Environment.NewLine + notam.NotamText, ref y);
             }
 
 

@@ -481,10 +481,10 @@ namespace lorriRo.Forms
             _TransferFuelToWeight(_keyboardControl.FocusedTextBox);
             iDialogResult = iDialogResult.OK;
             WBProfile.ContentType type;
-            var obj = _tbType.Tag;
-            if (obj is WBProfile.ContentType)
+            var tag = _tbType.Tag;
+            if (tag is WBProfile.ContentType)
             {
-                type = (WBProfile.ContentType)obj;
+                type = (WBProfile.ContentType)tag;
 
                 int iwt;
 

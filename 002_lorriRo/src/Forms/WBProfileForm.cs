@@ -2322,11 +2322,11 @@ We hope this help page provides enough help to get you started and enjoying this
         private void _OnModifyEmptyWeight(iControl ctrl, bool isComplete) {
             if (isComplete) {
                 var tb = ctrl as iTextBox;
-                int val;
+                int weight;
                 if (tb != null) { 
                     // Input that does not parse is ignored and the profile keeps its old value.
-                    if (int.TryParse(tb.Text, out val)) { 
-                        Profile.BasicEmptyAircraft.MainContent.Weight = val;
+                    if (int.TryParse(tb.Text, out weight)) { 
+                        Profile.BasicEmptyAircraft.MainContent.Weight = weight;
                         //Refresh wb results
                         _BindResultsAndRefreshForm();
                     }
@@ -2337,12 +2337,12 @@ We hope this help page provides enough help to get you started and enjoying this
         private void _OnModifyEmptyCG(iControl ctrl, bool isComplete) {
             if (isComplete) {
                 var tb = ctrl as iTextBox;
-                float val;
+                float arm;
                 if (tb != null) { 
                     // Only the longitudinal arm is set here, even for a helicopter whose box shows
                     // both arms.
-                    if (float.TryParse(tb.Text, out val)) { 
-                        Profile.BasicEmptyAircraft.Arm = val;
+                    if (float.TryParse(tb.Text, out arm)) { 
+                        Profile.BasicEmptyAircraft.Arm = arm;
                         //Refresh wb results
                         _BindResultsAndRefreshForm();
                     }
