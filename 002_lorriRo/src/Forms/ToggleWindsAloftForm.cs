@@ -126,7 +126,7 @@ namespace lorriRo.Forms {
             base._OnShown();
             Winds.Layer.Enabled = true;
             Weather.IsWeatherMode = false;
-            Weather.AllowCloudsToShow = false; // #107738: to disable WX-map clouds when weather is turned off
+            Weather.AllowCloudsToShow = false; // to disable WX-map clouds when weather is turned off
             Weather.AllowWindsToShow = true;
         }
 
