@@ -222,7 +222,7 @@ namespace lorriRo.Forms
 
 
             // Add a timer to refresh stuff.
-            AddTimer(true, 250, (EventHandler)_timer_RefreshForm);
+            AddTimer(true, 250, _timer_RefreshForm);
 
 
 
@@ -310,7 +310,7 @@ namespace lorriRo.Forms
             {
                 // When ExceptionCount is at least 2 and MessagesReceived is 0, the division gives
                 // infinity, which is above 0.05 and so fails.
-                double percent =  (AdsbDevice.S.ExceptionCount>0) ? ((double)AdsbDevice.S.ExceptionCount / (double)AdsbDevice.S.MessagesReceived) : 0;
+                double percent =  (AdsbDevice.S.ExceptionCount>0) ? ((double)AdsbDevice.S.ExceptionCount / AdsbDevice.S.MessagesReceived) : 0;
 
                     if(percent > 0.05)
                     pass =  TestResultENUM.Fail;

@@ -376,7 +376,7 @@ namespace lorriRo.Forms
                 }
             BtnWhatsNew.Left = halfWidth;
             halfWidth = BtnWhatsNew.Right + 20;
-            BtnClose.Left = (Int32)halfWidth;
+            BtnClose.Left = halfWidth;
             }
         private void _SetButtonText(iButton btn, String text)
             {

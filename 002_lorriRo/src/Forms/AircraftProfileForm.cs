@@ -467,7 +467,7 @@ namespace lorriRo.Forms
             // of its height. A forced-tall box only grows if its text still exceeds the width.
             if (forcedTall || textWidth > availWidth)
             {   //_rowHeight = 38
-                double widthFactor = (double)textWidth / (double)availWidth;
+                double widthFactor = (double)textWidth / availWidth;
                 int heightAdjustment = (int)((Math.Pow(widthFactor, 0.7d) - 1) * tb.Height);
                 if (heightAdjustment > 0)
                 {
@@ -1656,7 +1656,7 @@ namespace lorriRo.Forms
                         // would divide by zero.
                         if (selectedResult.MaxRangeNm.HasValue && selectedResult.FuelCapacity.HasValue && selectedResult.OptimumSpeedKt.HasValue)
                         {   // calc burn rate from range, fuel cap and speed
-                            double hours = (double)selectedResult.MaxRangeNm.Value / (double)selectedResult.OptimumSpeedKt.Value;
+                            double hours = (double)selectedResult.MaxRangeNm.Value / selectedResult.OptimumSpeedKt.Value;
                             double rate = selectedResult.FuelCapacity.Value / hours;
                             acp.FuelBurnRate = rate;
                         }

@@ -238,7 +238,7 @@ namespace lorriRo.Forms
                 int excessForOtherSpace   = picDim - spaceNeededForButtons;
                 // Half of the diagram width that the buttons do not need goes to each button. With
                 // two columns this makes the button area match the diagram width.
-                int btnWIDER = (int)(excessForOtherSpace / 2);
+                int btnWIDER = excessForOtherSpace / 2;
                 _btnWidth += btnWIDER;
             }
             else 
@@ -878,7 +878,7 @@ namespace lorriRo.Forms
 
                 AlphaBitmap wxBanner    = WeatherInfoDisplay.BannerImages[(byte)_metar.FR];
                 int         imgWidth    = wxBanner.Width;
-                int         imgX        = (int)((wxData.Width - imgWidth) / 2);
+                int         imgX        = (wxData.Width - imgWidth) / 2;
                 int         imgY        = wxData.Top + 28;
                 var         statusPic   = new lorriRo.Controls.iPictureBox(new System.Drawing.Rectangle(imgX, imgY, imgWidth, wxBanner.Height), null, null, null);
 
@@ -1479,9 +1479,9 @@ namespace lorriRo.Forms
 
         private void AddRunwayDataRow(string label, string data1, string data2, bool allowTextShrinkage, int startX1, int startX2, int startY, int labelAreaWidth, int dataAreaWidth1, int dataAreaWidth2)
         {
-            System.Drawing.Size mLblA = _scaledLabelFont.MeasureText(label, (int)(labelAreaWidth - 2));
-            System.Drawing.Size mLblB = _scaledInfoFont.MeasureText(data1, (int)(dataAreaWidth1 - 2));
-            System.Drawing.Size mLblC = _scaledInfoFont.MeasureText(data2, (int)(dataAreaWidth2 - 2));
+            System.Drawing.Size mLblA = _scaledLabelFont.MeasureText(label, labelAreaWidth - 2);
+            System.Drawing.Size mLblB = _scaledInfoFont.MeasureText(data1, dataAreaWidth1 - 2);
+            System.Drawing.Size mLblC = _scaledInfoFont.MeasureText(data2, dataAreaWidth2 - 2);
 
             // The row height is the tallest of the three wrapped texts plus 4 px of padding.
             int width = Math.Max(Math.Max(mLblA.Height, mLblB.Height), mLblC.Height) + 4;

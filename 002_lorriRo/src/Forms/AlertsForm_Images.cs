@@ -47,7 +47,7 @@ namespace lorriRo.Forms
         {
             string group = (isAcknowledged) ? "Ack" : "New";
 
-            return _LoadImage(((AlertSeverity)severity).ToString() + "-" + group);
+            return _LoadImage(severity.ToString() + "-" + group);
         }
 
         /// <summary>

@@ -1628,8 +1628,8 @@ namespace lorriRo.Forms
                 return;
             }
 
-            var loaded = CurrentState.FlightPlan.GetLoadedPlateProcedure(CurrentChart) as ArincDB.ILoadedProcedure;
-            var proc = ArincDB.Instance.GetProcedureForChart(CurrentChart) as ArincDB.IProcedure;
+            var loaded = CurrentState.FlightPlan.GetLoadedPlateProcedure(CurrentChart);
+            var proc = ArincDB.Instance.GetProcedureForChart(CurrentChart);
             // Map mode needs both procedure data and a plate the active flight plan can load;
             // otherwise the toggle is disabled and reads "Plate Mode".
             var canProgBeLoaded = (proc != null && CurrentState.FlightPlan.CanProcedureBeLoaded(CurrentChart));
@@ -1765,7 +1765,7 @@ namespace lorriRo.Forms
         {
             TempFlightPlan.SetCustomProcPath(proc.Plate, "");
 
-            var path = proc.GetPath(pathID) as ArincDB.IProcedurePathSet;
+            var path = proc.GetPath(pathID);
             _selectedPath = path;
             _selectedProcedure = path == null ? null : path.Procedure;
             if (path != null)

@@ -835,7 +835,7 @@ namespace lorriRo.Forms
 			// is capped at the first label's width minus 5.
 			if (isTwoLines)
 			{
-				int lineH = (int)(tb.Height / 2);
+				int lineH = tb.Height / 2;
 				clickToDisplayDecodesEx.Frame = new Rectangle(5, 0, (tb.Width - 5), lineH);
 
 				int txtW = Math.Min(GroupLineGap + tb.ScaledFont.MeasureText(text2).Width, clickToDisplayDecodesEx.Width - 5);

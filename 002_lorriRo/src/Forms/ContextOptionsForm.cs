@@ -169,7 +169,7 @@ namespace lorriRo.Forms
                     Instance.Close();
                 else
                 {
-                    UI.InvokeFromUI("CloseQV", (Action)Instance.Close);
+                    UI.InvokeFromUI("CloseQV", Instance.Close);
                 }
 
                 return true;
@@ -2994,7 +2994,7 @@ namespace lorriRo.Forms
                 Weather.Taf.Change change = this.SelectedTAF.ActiveChange;
                 if(change == null)
                 {
-                    AddDataRow("TAF Error", Weather.ReportColorBrushes[(byte)1], HeaderIdStyle.TextColor, ValueStyle.Font, ref y);
+                    AddDataRow("TAF Error", Weather.ReportColorBrushes[1], HeaderIdStyle.TextColor, ValueStyle.Font, ref y);
                     return;
                 }
 
@@ -3756,7 +3756,7 @@ namespace lorriRo.Forms
             {
                 Coordinate coord = form.Waypoint != null ? form.Waypoint.Location : form.Coordinate;
                 FlightPlan.ShowFlightPlanningOptions(new Point(mouseLoc.X + form.Location.X, mouseLoc.Y + form.Location.Y),
-                    form.Waypoint, ContextOptionsForm.IsOnRouteLine, coord, airport, (Marker)null, false, false);
+                    form.Waypoint, ContextOptionsForm.IsOnRouteLine, coord, airport, null, false, false);
             }
 
             private void _btnClick_MoreOptions(iControl btn, Point mouseLoc)
@@ -4611,7 +4611,7 @@ namespace lorriRo.Forms
                         shouldToggle = false;
                         string msg = "Tracking for Aircraft '" + report.CallSign + "' is enabled, and alerts for this aircraft are now inhibited.";
                         iMessageBox.HighlightConfirmButton();
-                        if (iMessageBox.ShowModal((IForm)null, msg, "Aircraft Tracking On", iMessageBox.Buttons.OKCancel) == iDialogResult.OK)
+                        if (iMessageBox.ShowModal(null, msg, "Aircraft Tracking On", iMessageBox.Buttons.OKCancel) == iDialogResult.OK)
                         {
                             s_hasInformedTracking = true;
                             shouldToggle = true;

@@ -1164,7 +1164,7 @@ namespace lorriRo.Forms
 			_pnlMap					 = AddControl(new iPanel(_mapRect, null));
 
 			// Background..
-			_picMap					 = _pnlMap.AddControl(new iPictureBox(new Rectangle(0, 0, (int)_mapRect.Width, (int)_mapRect.Height), iBrushes.Blue));
+			_picMap					 = _pnlMap.AddControl(new iPictureBox(new Rectangle(0, 0, _mapRect.Width, _mapRect.Height), iBrushes.Blue));
 
 			_legendCover			 = _pnlMap.AddControl(new iPanel(new Rectangle(120, 45, 540, 36), _mapBackground));
 			AddControl(new iLabel("(ver " + Constants.InitializeSoftwareVersion() + ")", new Rectangle(Width - 130, 5, 125, 30), 0, iFonts.Tahoma13, null, iColors.Gray_Darker2));

@@ -38,10 +38,10 @@ internal class DestinationsForm: iForm
     static readonly iBrush GroupNameBackground = null;
     static UIStyle GroupNameStyle = new UIStyle(iFonts.Tahoma10, GroupTextColor, GroupNameBackground);
 
-    static readonly iColor AirportCodeBackground = new iColor((Color)Color.White, iColors.Gray_Light);
+    static readonly iColor AirportCodeBackground = new iColor(Color.White, iColors.Gray_Light);
     static UIStyle AirportCodeStyle = new UIStyle(iFonts.Tahoma10, iColors.UI.InfoForms.LabelText, iBrush.Create(AirportCodeBackground));
 
-    static readonly iColor DistanceBackground = new iColor((Color)Color.White, iColors.Gray_Light);
+    static readonly iColor DistanceBackground = new iColor(Color.White, iColors.Gray_Light);
     static UIStyle DistanceStyle = new UIStyle(iFonts.Tahoma10, iColors.UI.InfoForms.LabelText, iBrush.Create(DistanceBackground));
 
     static UIStyle NameStyle = new UIStyle(iFonts.Tahoma10Bold, iColors.Black, ResultRow.BackBrush);
@@ -830,7 +830,7 @@ internal class DestinationsForm: iForm
         if (minScale <= 0)
         {
             // Without a given minimum, the current scale is clamped between zoom levels 12 and 19.
-            minScale = (int)MathUtil.Clamp(AviationMap.Instance.Scale, AviationMap.ScalesPerZoomLevel[12], AviationMap.ScalesPerZoomLevel[19]);
+            minScale = MathUtil.Clamp(AviationMap.Instance.Scale, AviationMap.ScalesPerZoomLevel[12], AviationMap.ScalesPerZoomLevel[19]);
         }
         Coordinate c1 = CurrentState.PersistentState.CurrentLocation;
         var distC1C2 = Utilities.Geo.FindDistance(c1, c2);

@@ -2342,7 +2342,7 @@ namespace lorriRo.Forms
 
 				if (loadedPath != null && !(loadedPath is Airway))
 				{
-					menu.AddItem<ILoadedRoutePath>("View/Edit " + loadedPath.PathType.ToString(), Charts.Menu.GetChartMenuIcon((IRoutePath)loadedPath), loadedPath, Charts.Menu.SelectChartEdit);
+					menu.AddItem<ILoadedRoutePath>("View/Edit " + loadedPath.PathType.ToString(), Charts.Menu.GetChartMenuIcon(loadedPath), loadedPath, Charts.Menu.SelectChartEdit);
 					menu.HighlightLastItem();
 				}
 				menu.AddItem<IRoutePath>("Remove " + path.PathType.ToString(), ImPath.UI("Close.png"), path, MenuOption_UnloadProcedure);
@@ -3981,7 +3981,7 @@ namespace lorriRo.Forms
 						Angle brng = nextWaypoint.BearingFromPreviousWaypoint.Value;
 						if (isProcControl)
 							brng = Utilities.Geo.FindCourse(startWaypoint.Location, nextWaypoint.Location);
-						string courseUnits = (string)null;
+						string courseUnits = null;
 						if (CurrentState.Settings.MagneticBearings)
 						{
 							brng = Utilities.Geo.ConvertTrueToMagnetic(brng, startWaypoint.Location);

@@ -282,7 +282,7 @@ namespace lorriRo.Forms
             int contentButtonGap = 7;
             int buttonPanelHeight = iButton.StandardHeight + contentButtonGap;
 
-            MainScrollPanel = new ScrollablePanel((IForm)this, x - 1, y, textAreaWidth, panelHeight, true, true);
+            MainScrollPanel = new ScrollablePanel(this, x - 1, y, textAreaWidth, panelHeight, true, true);
             iControl textLabel = MainScrollPanel.AddDrawnControl(new iLabel(MessageText, new Rectangle(5, 5, width: textAreaWidth - 9 - textIndent, textSize.Height), 0, font, null, iColors.UI.MessageBoxText));
 
             textLabel.TextLineSpacing = textLeading;

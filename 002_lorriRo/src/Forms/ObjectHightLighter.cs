@@ -294,9 +294,9 @@ namespace lorriRo.Forms
                     // The outline pen is drawn first so the main pen is painted on top of it.
                     if (PenOutline != null)
                         {
-                        g.DrawLine((iPen._Pen)(PenOutline), lineX, lineY, (Single)cirX, (Single)cirY);
+                        g.DrawLine((iPen._Pen)(PenOutline), lineX, lineY, cirX, cirY);
                         }
-                    g.DrawLine((iPen._Pen)(Pen), lineX, lineY, (Single)cirX, (Single)cirY);
+                    g.DrawLine((iPen._Pen)(Pen), lineX, lineY, cirX, cirY);
                     DidDrawLine = true;
                     }
                 }

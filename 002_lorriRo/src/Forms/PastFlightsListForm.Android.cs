@@ -629,7 +629,7 @@ namespace lorriRo.Forms
                     string mimeType = "application/gpx+xml";
 
                     intent.SetDataAndType(fileUri, mimeType);
-                    intent.PutExtra(Intent.ExtraStream, (IParcelable)fileUri);
+                    intent.PutExtra(Intent.ExtraStream, fileUri);
                     intent.PutExtra(Intent.ExtraSubject, filepath);
                     intent.PutExtra(Intent.ExtraTitle, filepath);
                     intent.AddFlags(ActivityFlags.GrantReadUriPermission);

@@ -386,7 +386,7 @@ namespace lorriRo.Forms
 					}
 
 				// Root/Alt Plates -> Other
-				else if(!_otherAttachedPlates.TryGetValue((string)plate.AirportCode, out attached))
+				else if(!_otherAttachedPlates.TryGetValue(plate.AirportCode, out attached))
 					{
 					// angle is always null on this branch, so both flags come out false unless the
 					// route's LastWaypoint is also null.
@@ -399,7 +399,7 @@ namespace lorriRo.Forms
 						IsLandingAirportInPlan = isLandingAngle,
 						IsFirstWaypointInRoute = isFirstWaypointInRoute,
 						IsFinalWaypointInRoute = isFinalWaypointInRoute };
-					_otherAttachedPlates.Add((string)plate.AirportCode, attached);
+					_otherAttachedPlates.Add(plate.AirportCode, attached);
 					}
 
 				// Update cached chart data
@@ -611,7 +611,7 @@ namespace lorriRo.Forms
 				$"{(string)apt.AirportCode} - {aptName}",
 				new Rectangle(x, y, pnl.Width - x - 10, 45),
 				HAlignment.Left, iFonts.Tahoma16BoldUnderlined,
-				null, iColors.UI.TextLink)) as iLabel;
+				null, iColors.UI.TextLink));
 			lbl.IsClickable = true;
 			lbl.Tag = apt;
 			lbl.Click += aptLabel_Click;

@@ -671,7 +671,7 @@ namespace lorriRo.Forms
 
             // Rounds up to the number of columns needed. For example, 11 items at 5 per column
             // gives 3 columns.
-            int columnsForTotalItems = Convert.ToInt32(Math.Ceiling((double)itemsCountIncludingExtraStuff / (double)MAX_ITEMS_PER_COL));
+            int columnsForTotalItems = Convert.ToInt32(Math.Ceiling((double)itemsCountIncludingExtraStuff / MAX_ITEMS_PER_COL));
             int totalColsWidth = horzTextPad + ((colWidth + horzTextPad) * columnsForTotalItems);
             // Each step narrows every column by 1 pixel, so the total drops by the column count.
             // This repeats until the menu fits the screen width.

@@ -1732,7 +1732,7 @@ namespace lorriRo.Forms
 
             public bool IsHeliport => AirportType == Airport.Type.HELIPORT;
 
-            public Altitude Elevation => Altitude.FromFeet((int)_elevationFt10K - 10000);
+            public Altitude Elevation => Altitude.FromFeet(_elevationFt10K - 10000);
 
             public Altitude PatternAltitude => Altitude.FromFeet(_patternAltFt10K);
 
@@ -3211,7 +3211,7 @@ namespace lorriRo.Forms
                         var metar2 = metar1;
                         if (geoMbr.ContainsCoord(metar2.Location))
                         {
-                            if (!SearchResultsView.s_ParsedMetars.TryGetValue((ulong)metar2.AirportID.EncodedValue, out Weather.Metar newMetar))
+                            if (!SearchResultsView.s_ParsedMetars.TryGetValue(metar2.AirportID.EncodedValue, out Weather.Metar newMetar))
                             {
                                 newMetar = Weather.Metar.DeserializeItem(metar2);
                                 // Location is restored on the parsed METAR because the parsed form
@@ -3219,7 +3219,7 @@ namespace lorriRo.Forms
                                 newMetar.Location = metar2.Location; // add location back in, for sake of wind estimates;
                                 newMetar.Parse(newMetar.Text);
                                 newMetar.ParseDetails();
-                                SearchResultsView.s_ParsedMetars.Add((ulong)metar2.AirportID.EncodedValue, newMetar);
+                                SearchResultsView.s_ParsedMetars.Add(metar2.AirportID.EncodedValue, newMetar);
                             }
                             _imgWeather.Metar = newMetar;
                             break;

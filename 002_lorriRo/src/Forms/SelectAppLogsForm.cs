@@ -44,7 +44,7 @@ namespace lorriRo.Forms
             var f = LstLogFiles.Frame;
             // The border panel is one pixel larger on every side so its outline surrounds the
             // list.
-            Rectangle r = new Rectangle( (Int32)f.X, (Int32)f.Y, (Int32)f.Width, (Int32)f.Height );
+            Rectangle r = new Rectangle( f.X, f.Y, f.Width, f.Height );
             r.X--;
             r.Y--;
             r.Width = width + 2;

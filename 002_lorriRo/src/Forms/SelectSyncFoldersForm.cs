@@ -533,7 +533,7 @@ namespace lorriRo.Forms
                         // This is an estimate shown only for 30 or more files: 5 seconds plus 5
                         // for every full 15 files. For example, 30 files gives 5 + 5*2 = 15
                         // seconds, and 44 files also gives 15.
-                        int timeInSecs = 5 + (5 * (int)(extraFiles.Count / 15));
+                        int timeInSecs = 5 + (5 * (extraFiles.Count / 15));
                         lorriRo.iMessageBox.ShowModal(null, "This operation will take approximately '" +
                             timeInSecs.ToString() + "' seconds to complete.  Please wait patiently while the deletions occur.",
                             "Please Wait for Deletions to Complete", lorriRo.iMessageBox.Buttons.OK, "Proceed");

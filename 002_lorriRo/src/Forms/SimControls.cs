@@ -399,7 +399,7 @@ namespace lorriRo.Forms {
             if(crs != _lastCourse) _UpdateCourse(crs);
         }
 
-        private float    _GetSpeed() {return (float)DemoController.DemoSpeed.Knots;}
+        private float    _GetSpeed() {return DemoController.DemoSpeed.Knots;}
 
         private float _ChangeSpeed(float newValue) {
             Obstruction.Layer.Instance.IsQueryDirty = true;

@@ -74,7 +74,7 @@ namespace lorriRo.Forms
             // distance along the graph width. For example, 100 px into a 400 px graph spanning 40
             // NM gives 10 NM ahead.
             var distTP = Distance.FromNauticalMiles((double)(clickPoint.X - RendererBox.Left - s_Renderer.LeftMarginPixels_ZeroDistance)
-                / (double)s_Renderer.Size.Width * s_Renderer.GraphWidthDistance.InNauticalMiles);
+                / s_Renderer.Size.Width * s_Renderer.GraphWidthDistance.InNauticalMiles);
             // The tapped point is projected from the current location along the current course, so
             // it matches the straight-ahead track drawn in the profile.
             var coordTP = CurrentState.PersistentState.CurrentLocation.FindCoordinateAtDistanceAndBearing(distTP, CurrentState.PersistentState.CurrentCourse);

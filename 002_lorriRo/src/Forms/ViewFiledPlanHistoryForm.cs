@@ -73,7 +73,7 @@ namespace lorriRo.Forms
             // The list fills everything between the title bar and a bottom strip one button high
             // plus 15 pixels of padding.
             int listBoxHeight = Height - y - buttonPanelHeight;
-            ListBox = new lorriRo.Controls.ScrollableListBox<string>(this, 2, y, (int)(Width - 4), (int)(listBoxHeight));
+            ListBox = new lorriRo.Controls.ScrollableListBox<string>(this, 2, y, Width - 4, listBoxHeight);
             // Re-confirmation lets the user open the same record again after returning from the
             // viewer without picking another row first.
             ListBox.AllowReConfirmation = true;

@@ -108,7 +108,7 @@ namespace lorriRo.Forms
 
 			int buttonPanelHeight = 15 + buttonHeight;
 			int listBoxHeight = Height - y - buttonPanelHeight;
-            ListBox = new lorriRo.Controls.ScrollableListBox<FlightPlan.Briefing.Section>(this, 2, y, (int)(Width - 4), (int)(listBoxHeight));
+            ListBox = new lorriRo.Controls.ScrollableListBox<FlightPlan.Briefing.Section>(this, 2, y, Width - 4, listBoxHeight);
 			ListBox.SelectedIndexChanged += new Action<lorriRo.Controls.ScrollableListBox<FlightPlan.Briefing.Section>>(ListBox_SelectedIndexChanged);
 			MainScrollPanel = ListBox;
 

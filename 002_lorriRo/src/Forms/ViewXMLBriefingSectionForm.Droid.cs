@@ -276,7 +276,7 @@ namespace lorriRo.Forms
 					var bmpContainer = MainScrollPanel.AddControl(new iPictureBox(new Rectangle(left, top, imgW, imgH)));
 					_picBoxes.Add(bmpContainer);
 					bmpContainer.Image = img;
-					top += imgH + (int)(12);
+					top += imgH + 12;
 				}
 				else
 				{

@@ -795,7 +795,7 @@ namespace lorriRo.Forms {
                 7, iFonts.Tahoma16Bold, bgBrush, iColors.UI.FormTitleBarText);
 
             _panel.AddControl(headerLabel);
-            y += (int)(headerLabel.Height) + 5;
+            y += headerLabel.Height + 5;
 
             return headerLabel;
         }

@@ -773,7 +773,7 @@ namespace lorriRo.Forms
 						{
 							// BannerImages is indexed directly by the flight-rule value, in the
 							// order the static constructor builds: Unknown, VFR, MVFR, IFR, LIFR.
-							AddTafHeader(tafChg.Change.FR.ToString(), tafChg.HeaderText, BannerImages[(int)(byte)tafChg.Change.FR], rpt.Location, tafChg.IsActive);
+							AddTafHeader(tafChg.Change.FR.ToString(), tafChg.HeaderText, BannerImages[(byte)tafChg.Change.FR], rpt.Location, tafChg.IsActive);
 
 							AddTafChangeDataRow (tafChg.Change);
 						}
@@ -943,7 +943,7 @@ namespace lorriRo.Forms
 					int bannerY = hdrLabel.Bottom + 4;
 					var img = new iPictureBox(new Rectangle(bannerX, bannerY, bnrWidth, bnrHgt));
 
-					img.AlphaBitmap = BannerImages[(int)(byte)rpt.Metar.FR];
+					img.AlphaBitmap = BannerImages[(byte)rpt.Metar.FR];
 					img.BorderPen = null;
 					MainScrollPanel.AddControl(img);
 

@@ -609,8 +609,8 @@ namespace lorriRo.Forms
                         layoutParams.Width = (int)(f.Width * scaleX);
                         layoutParams.Height = (int)(f.Height * scaleY);
 
-                        layoutParams.LeftMargin = (int)(x);
-                        layoutParams.TopMargin = (int)(y);
+                        layoutParams.LeftMargin = x;
+                        layoutParams.TopMargin = y;
 
                         // A view that already has a parent is not added again, but it still gets
                         // the translation below.
