@@ -552,9 +552,9 @@ namespace lorriRo.Forms
                 bool isSelectedOption = AircraftProfile.Current.IsSpecialEquipSelected(option);
                 isSelected[i++] = isSelectedOption;
             }
-            CheckBoxListForm sq7000_form = new CheckBoxListForm(this, "Select Special Equipment Options", options, isSelected);
-            sq7000_form.SelectionToggled = _EnsureUniqueFirstCharacter;
-            sq7000_form.ShowDialog();
+            CheckBoxListForm optionsForm = new CheckBoxListForm(this, "Select Special Equipment Options", options, isSelected);
+            optionsForm.SelectionToggled = _EnsureUniqueFirstCharacter;
+            optionsForm.ShowDialog();
 
             // construct string for field
             bool needsPBN = false;
@@ -611,9 +611,9 @@ namespace lorriRo.Forms
                 bool isSelectedOption = AircraftProfile.Current.IsSpecialEquipPBN_Selected(option);
                 isSelected[i++] = isSelectedOption;
             }
-            CheckBoxListForm sq7000_form = new CheckBoxListForm(this, "Select PBN Options", options, isSelected);
-            sq7000_form.SelectionToggled = _EnsureUniqueFirstCharacter;
-            sq7000_form.ShowDialog();
+            CheckBoxListForm optionsForm = new CheckBoxListForm(this, "Select PBN Options", options, isSelected);
+            optionsForm.SelectionToggled = _EnsureUniqueFirstCharacter;
+            optionsForm.ShowDialog();
 
             // construct string for field
             string PBN = "";
@@ -1078,9 +1078,9 @@ namespace lorriRo.Forms
                 bool isSelected2 = AircraftProfile.Current.IsColorSelected(color);
                 isSelected[i++] = isSelected2;
             }
-            CheckBoxListForm sq7000_form = new CheckBoxListForm(this, _GetAircraftColorFrmText(), s_AircraftColors, isSelected);
+            CheckBoxListForm optionsForm = new CheckBoxListForm(this, _GetAircraftColorFrmText(), s_AircraftColors, isSelected);
             var acpColors = AircraftProfile.Current.AircraftColors;
-            sq7000_form.SelectionToggled = (CheckBoxListForm form, int optionIndex, string text, bool isSelected2) =>
+            optionsForm.SelectionToggled = (CheckBoxListForm form, int optionIndex, string text, bool isSelected2) =>
             {
                 // The color code is the text before the first space, for example "BK" from "BK -
                 // Black".
@@ -1114,9 +1114,9 @@ namespace lorriRo.Forms
                 form.TitlebarText = _GetAircraftColorFrmText();
                 form.DrawnPanel.Draw("ColorToggled");
             };
-            sq7000_form.AllSelectionsCleared = () =>
+            optionsForm.AllSelectionsCleared = () =>
             {   // clear them all
-                foreach (iCheckBox cb in sq7000_form.CheckBoxes)
+                foreach (iCheckBox cb in optionsForm.CheckBoxes)
                 {
                     if (cb.Checked)
                     {
@@ -1125,7 +1125,7 @@ namespace lorriRo.Forms
                 }
                 acpColors.Clear();
             };
-            sq7000_form.ShowDialog();
+            optionsForm.ShowDialog();
             _BindAircraftColor();
             _RefreshForm();
         }

@@ -89,7 +89,7 @@ namespace lorriRo.Forms
         private TabOption _tabNav;
         private TabOption _tabTraffic;
         private RunwayInfoPanel _runwaysPanel;
-        private int _closeCountRRRRR;
+        private int _closeCount;
 
         protected lorriRo.Controls.iPictureBox BtnClose;
         private Point _initialLocation;
@@ -784,11 +784,11 @@ namespace lorriRo.Forms
         protected override void _OnClosed()
         {
             // Repeat closes after the second are logged through the rate-limited warning.
-            this._closeCountRRRRR++;
-            if (_closeCountRRRRR <= 2)
+            this._closeCount++;
+            if (_closeCount <= 2)
                 Log.Info("ContextOptions.Closed...");
             else
-                Log.WarnLimited("ContextOptions.Closed multiple times...: {0}", this._closeCountRRRRR);
+                Log.WarnLimited("ContextOptions.Closed multiple times...: {0}", this._closeCount);
 
             // Route altitudes stay visible after closing only while an approval form is active.
             RouteLayer.ShowRouteAltitudes = RealPlan.ApprovalForm.ActiveInstance != null;

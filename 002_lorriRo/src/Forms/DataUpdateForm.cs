@@ -859,10 +859,10 @@ namespace lorriRo.Forms
 			_pnlLoading		 = AddControl(new iPanel(new Rectangle(pt.X, pt.Y, sz.Width, sz.Height), iBrushes.PanelBackground));
 			_pnlLoading.Name = @"DownloadingManifest";
 
-			int hDLCNB		 = 125;
+			int buttonsPanelHeight = 125;
 			int tsy			 = 2;
 			int w			 = Constants.Width - 2 * xMargin;
-			_pnlButtons		 = AddControl(new iPanel(new Rectangle(xMargin, _pnlMap.Bottom + tsy, w, hDLCNB), null));
+			_pnlButtons		 = AddControl(new iPanel(new Rectangle(xMargin, _pnlMap.Bottom + tsy, w, buttonsPanelHeight), null));
 			_pnlButtons.Name = @"SizeInformation";
 
 			_pnlButtons.Visible = true;
@@ -1179,10 +1179,10 @@ namespace lorriRo.Forms
 			_pnlLoading.Name		 = @"DownloadingManifest";
 
 			// ... Selected Data -----------
-			int hDLCNB				 = isTinyScreen ? 125 : 170;
+			int buttonsPanelHeight = isTinyScreen ? 125 : 170;
 			int tsy					 = isTinyScreen ? 2 : 10;
 			int w2					 = _pnlMap.Width - 2 * xCore;
-			_pnlButtons				 = AddControl(new iPanel(new Rectangle(tx, _pnlMap.Bottom + tsy, w2, hDLCNB), null));
+			_pnlButtons				 = AddControl(new iPanel(new Rectangle(tx, _pnlMap.Bottom + tsy, w2, buttonsPanelHeight), null));
 			_pnlButtons.Name		 = @"SizeInformation";
 
 			_pnlButtons.Visible		 = true;

@@ -179,12 +179,12 @@ namespace lorriRo.Forms
                     }
                 }
             }
-            catch (Exception XcptWhoCares)
+            catch (Exception ex)
             {
                 // The exception is logged and swallowed. The caller still receives the current
                 // iDialogResult, which is None unless something set it.
                 Log.Warn("An unhandled Form error has occurred for iForm.ShowDialog(): " + Environment.NewLine +
-                         "Exception: " + XcptWhoCares.Message);
+                         "Exception: " + ex.Message);
             }
             finally
             {
