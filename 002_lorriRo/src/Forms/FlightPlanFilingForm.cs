@@ -1922,7 +1922,7 @@ namespace lorriRo.Forms
             else if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.Miles)
                 factor = 1.15077945;
             else
-                factor = 1.852;
+                factor = Utilities.Geo.KilometerPerNautical;
             return factor;
         }
 
