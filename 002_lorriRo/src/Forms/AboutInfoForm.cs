@@ -132,12 +132,12 @@ namespace lorriRo.Forms
             _OnConstruct();
             }
 
-        private void BtnClose_Click(iControl arg1, Point arg2)
+        private void BtnClose_Click(iControl ctrl, Point mouseLoc)
             {
             Close();
             }
 
-        private void BtnWhatsNew_Click(iControl arg1, Point arg2)
+        private void BtnWhatsNew_Click(iControl ctrl, Point mouseLoc)
             {
             Close();
             WhatsNewHandler.ShowWhatsNew(true);
@@ -170,22 +170,22 @@ namespace lorriRo.Forms
             seedStr = prefix.ToString() + seedInt.ToString() + suffix.ToString();
             return pc;
             }
-        private void websiteLink_Click(iControl arg1, Point arg2)
+        private void websiteLink_Click(iControl ctrl, Point mouseLoc)
             {
             Close();
             iBrowser.OpenBrowser("https://www.flight-planner.example");
             }
-        private void forumsLink_Click(iControl arg1, Point arg2)
+        private void forumsLink_Click(iControl ctrl, Point mouseLoc)
             {
             Close();
             iBrowser.OpenBrowser("https://mellenor.community.forum/");
             }
-        private void facebookLink_Click(iControl arg1, Point arg2)
+        private void facebookLink_Click(iControl ctrl, Point mouseLoc)
             {
             Close();
             iBrowser.OpenBrowser("https://www.facebook.com/groups/mellenor");
             }
-        private void supportEmailLink_Click(iControl arg1, Point arg2)
+        private void supportEmailLink_Click(iControl ctrl, Point mouseLoc)
             {
             Boolean isCanceled;
             // A null return is handled only through isCanceled. The dialog closes only when the
@@ -221,7 +221,7 @@ namespace lorriRo.Forms
                 iMessageBox.Buttons.OK);
             }
 
-        private void supportPanelLink_Click(iControl arg1, Point arg2)
+        private void supportPanelLink_Click(iControl ctrl, Point mouseLoc)
             {
             lorriRo.iDialogResult dr = iMessageBox.ShowModal(null, "The Support Panel allows iFly support staff to better assist you.  If you have been requested to open this panel, iFly's support representative will provide you with the unlock code.",
                 "Support Panel - Unlock Code",

@@ -377,7 +377,7 @@ namespace lorriRo.Forms
             _OnConstruct();
         }
 
-        private void TxtAlias_Click(iControl arg1, Point arg2)
+        private void TxtAlias_Click(iControl ctrl, Point mouseLoc)
         {
             // blow away error accumulated
             if (false == Profile.ProcessProfileNameChange(null))
@@ -764,9 +764,9 @@ namespace lorriRo.Forms
             }
         }
 
-        private void btnOptions_Click(iControl arg1, Point arg2)
+        private void btnOptions_Click(iControl ctrl, Point mouseLoc)
         {
-            PopupMenu optionsMenu = new PopupMenu("Aircraft Profile Options", Coordinate.Null, arg2, this);
+            PopupMenu optionsMenu = new PopupMenu("Aircraft Profile Options", Coordinate.Null, mouseLoc, this);
             optionsMenu.AddItem("Create New Profile", optionsMenu.ForwardImgPath, _AddNewProfile);
             if (AircraftProfile.HasMoreThanOneProfile())
             {
@@ -806,7 +806,7 @@ namespace lorriRo.Forms
         {
         }
 
-        private void btnCancel_Click(iControl arg1, Point arg2)
+        private void btnCancel_Click(iControl ctrl, Point mouseLoc)
         {
             // A null snapshot means the profile was never saved, so this button offers Abort,
             // which deletes the profile, instead of Revert.
@@ -879,7 +879,7 @@ namespace lorriRo.Forms
             }
         }
 
-        private void btnDone_Click(iControl arg1, Point arg2)
+        private void btnDone_Click(iControl ctrl, Point mouseLoc)
         {
             // The length check runs before anything else, so a profile without a usable ID is
             // never saved through Done.
@@ -932,7 +932,7 @@ namespace lorriRo.Forms
             _RefreshForm();
         }
 
-        private void TxtRunwayTypes_Click(iControl arg1, Point arg2)
+        private void TxtRunwayTypes_Click(iControl ctrl, Point mouseLoc)
         {
             TxtRunwayTypes_ShowOptions();
         }
@@ -998,7 +998,7 @@ namespace lorriRo.Forms
             TxtRunwayTypes_ShowOptions(PopupMenu.LastClickPoint);
         }
 
-        private void TxtIsHelo_Click(iControl arg1, Point arg2)
+        private void TxtIsHelo_Click(iControl ctrl, Point mouseLoc)
         {
             TxtClass_ShowOptions();
         }
@@ -1142,7 +1142,7 @@ namespace lorriRo.Forms
             }
         }
 
-        private void TxtFuelType_Click(iControl arg1, Point arg2)
+        private void TxtFuelType_Click(iControl ctrl, Point mouseLoc)
         {
             TxtFuelType_ShowMenu();
         }
@@ -1169,7 +1169,7 @@ namespace lorriRo.Forms
             _RefreshForm();
         }
 
-        private void TxtSelfServiceOK_Click(iControl arg1, Point arg2)
+        private void TxtSelfServiceOK_Click(iControl ctrl, Point mouseLoc)
         {
             TxtSelfServiceOK_ShowOptions();
         }
@@ -1194,7 +1194,7 @@ namespace lorriRo.Forms
             _RefreshForm();
         }
 
-        private void TxtWakeTurb_Click(iControl arg1, Point arg2)
+        private void TxtWakeTurb_Click(iControl ctrl, Point mouseLoc)
         {
             TxtWakeTurb_ShowOptions();
         }

@@ -102,14 +102,14 @@ namespace lorriRo.Forms
       _keyboardControl.TypedText = ctrl.Text;
     }
 
-    void BtnClear_Click(iControl arg1, Point arg2)
+    void BtnClear_Click(iControl ctrl, Point mouseLoc)
     {
       _keyboardControl.TypedText = "";
       TxtMainField.Text = "";
       DrawnPanel.Draw( "SearchTextCleared");
     }
 
-    void BtnCancel_Click(iControl arg1, Point arg2)
+    void BtnCancel_Click(iControl ctrl, Point mouseLoc)
     {
       // Both the keyboard and the text box are reset, so SearchText also reads back the original
       // value after Cancel.
@@ -119,7 +119,7 @@ namespace lorriRo.Forms
       this.Close();
     }
 
-    void BtnSearch_Click(iControl arg1, Point arg2)
+    void BtnSearch_Click(iControl ctrl, Point mouseLoc)
     {
       _DoSearch();
     }

@@ -118,7 +118,7 @@ namespace lorriRo.Forms
 
     }
 
-    void BtnModifySearch_Click(iControl arg1, Point arg2)
+    void BtnModifySearch_Click(iControl ctrl, Point mouseLoc)
     {
       this.iDialogResult = iDialogResult.Retry;
       // The static selection is cleared so a stale row from this list is not reported as selected
@@ -127,14 +127,14 @@ namespace lorriRo.Forms
       this.Close();
     }
 
-    void BtnCancel_Click(iControl arg1, Point arg2)
+    void BtnCancel_Click(iControl ctrl, Point mouseLoc)
     {
       this.iDialogResult = iDialogResult.Cancel;
       ResultRow.SelectedRow = null;
       this.Close();
     }
 
-   void BtnSelect_Click(iControl arg1, Point arg2)
+   void BtnSelect_Click(iControl ctrl, Point mouseLoc)
     {
       _OnSelectRow();
     }

@@ -341,7 +341,7 @@ namespace lorriRo.Forms
             return false;
         }
 
-        private void ContextPictureBox_MouseDown(lorriRo.Controls.iControl arg1, System.Drawing.Point mouseLoc)
+        private void ContextPictureBox_MouseDown(lorriRo.Controls.iControl ctrl, System.Drawing.Point mouseLoc)
         {
             int clickY = mouseLoc.Y - ContextPictureBox.Top;
             int clickX = mouseLoc.X - ContextPictureBox.Left;
@@ -370,7 +370,7 @@ namespace lorriRo.Forms
             }
         }
 
-        private void ContextPictureBox_MouseUp(lorriRo.Controls.iControl arg1, System.Drawing.Point mouseLoc)
+        private void ContextPictureBox_MouseUp(lorriRo.Controls.iControl ctrl, System.Drawing.Point mouseLoc)
         {
             // Redrawing on release clears the pressed colours even when the finger moves off the
             // picture before letting go.
@@ -378,7 +378,7 @@ namespace lorriRo.Forms
             DrawnPanel.QuickDraw(new lorriRo.Controls.iControl[] {ContextPictureBox});
         }
 
-        private void ContextPictureBox_Click(lorriRo.Controls.iControl arg1, System.Drawing.Point mouseLoc)
+        private void ContextPictureBox_Click(lorriRo.Controls.iControl ctrl, System.Drawing.Point mouseLoc)
         {
             UI.Instance.HideContextOptions();
             SearchResultsView.CloseInstance();
@@ -1062,7 +1062,7 @@ namespace lorriRo.Forms
         {
         }
 
-        public static void DialPhoneButton_Clicked(lorriRo.Controls.iControl btn, System.Drawing.Point arg2)
+        public static void DialPhoneButton_Clicked(lorriRo.Controls.iControl btn, System.Drawing.Point mouseLoc)
         {
             // The number to dial comes from the button's own text with the "Call: " prefix
             // removed, so the label format and this Replace must stay the same.
@@ -1074,7 +1074,7 @@ namespace lorriRo.Forms
             iMessageBox.ShowModal(btn.Tag as IForm, "Phone dialing is only supported on smart phone devices.  This device does not support phone dialing.", "Phone Dialing Not Supported", iMessageBox.Buttons.OK);
         }
 
-        private void moreInfo_Click(lorriRo.Controls.iControl btn, System.Drawing.Point arg2)
+        private void moreInfo_Click(lorriRo.Controls.iControl btn, System.Drawing.Point mouseLoc)
         {
             FBO.Info fbo = btn.Tag as FBO.Info;
             if (fbo != null)

@@ -612,7 +612,7 @@ namespace lorriRo.Forms
         /// The click may come from the label itself or from the arrow box, whose Tag is the label.
         /// The previous selection's border is cleared before the new one is set.
         /// </summary>
-        private  void trafficReport_click(iControl ctrl, Point arg2)
+        private  void trafficReport_click(iControl ctrl, Point mouseLoc)
         {
             var lbl = (ctrl as iLabel);
             if (lbl == null)

@@ -59,7 +59,7 @@ namespace lorriRo.Forms
             _OnConstruct();
         } // void OnConstruct()
 
-        private void BtnSettings_Click(iControl arg1, System.Drawing.Point arg2)
+        private void BtnSettings_Click(iControl ctrl, System.Drawing.Point mouseLoc)
         {
             MainMenuController.SettingsMenu_AHRSAlerts(Platform.Instance.MousePosition);
         }

@@ -294,7 +294,7 @@ namespace lorriRo.Forms
 			return;
 		}
 		//-------------------------------------------------------------
-		void btnFiledPlan_Click (iControl arg1, Point arg2)
+		void btnFiledPlan_Click (iControl ctrl, Point mouseLoc)
 		{
 			// Closes this form before the filing screen opens, so the two are never shown
 			// together.

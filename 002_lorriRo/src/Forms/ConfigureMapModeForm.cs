@@ -497,13 +497,13 @@ namespace lorriRo.Forms
             _OnConstruct();
         }
 
-        void EditBtn_Click(iControl arg1, Point arg2)
+        void EditBtn_Click(iControl ctrl, Point mouseLoc)
         {
             Close();
             MapModeController.StartSketchMode(SketchMode.Map, null);
         }
 
-        void _radioCustom_Click(iControl arg1, Point arg2)
+        void _radioCustom_Click(iControl ctrl, Point mouseLoc)
         {
             if (_hasCustomMaps)
                 _SelectCustomName();
@@ -514,7 +514,7 @@ namespace lorriRo.Forms
         /// Low and High. From any other mode, it falls through to the popup path in
         /// radioSet_SelectionChanged.
         /// </summary>
-        void _radioIFRLow_Click(iControl ctrl, Point arg2)
+        void _radioIFRLow_Click(iControl ctrl, Point mouseLoc)
         {
             if (_hasCustomMaps)
             {

@@ -666,12 +666,12 @@ namespace lorriRo.Forms
             this.AddTimer(true, 1000, this._UpdateContentTick);
         }
 
-        private void BtnClose_MouseUp(iControl arg1, Point arg2)
+        private void BtnClose_MouseUp(iControl ctrl, Point mouseLoc)
         {
             BtnClose.AlphaBitmap = _closeImg;
         }
 
-        private void BtnClose_MouseDown(iControl arg1, Point arg2)
+        private void BtnClose_MouseDown(iControl ctrl, Point mouseLoc)
         {
             BtnClose.AlphaBitmap = _closeDownImg;
         }
@@ -2639,7 +2639,7 @@ namespace lorriRo.Forms
             }
 
 
-            private void RunwyInfo_Click(iControl arg1, System.Drawing.Point arg2)
+            private void RunwyInfo_Click(iControl ctrl, System.Drawing.Point mouseLoc)
             {
                 // The runway view is requested for the next popup, and a new popup is then opened
                 // with this METAR as focus, where the constructor picks it up.
@@ -2714,7 +2714,7 @@ namespace lorriRo.Forms
                 }
             }
 
-            private void _lastHdrLabel_Click(iControl arg1, Point arg2)
+            private void _lastHdrLabel_Click(iControl ctrl, Point mouseLoc)
             {
                 if (SearchResultsView.Instance != null)
                     Form.Close();
@@ -2933,7 +2933,7 @@ namespace lorriRo.Forms
                 }
             }
 
-            private void btnMoreReports_Click(iControl arg1, Point arg2)
+            private void btnMoreReports_Click(iControl ctrl, Point mouseLoc)
             {
                 Coordinate coord = Form.Coordinate;
                 if (this.SelectedMetar.IsValid)
@@ -2950,7 +2950,7 @@ namespace lorriRo.Forms
                 UI.Instance.ShowWeatherInfo(null, Application.MainModule.Instance.AdsbDevice, coord);
             }
 
-            private void btnAnimateNexrad_Click(iControl arg1, Point arg2)
+            private void btnAnimateNexrad_Click(iControl ctrl, Point mouseLoc)
             {
                 CurrentState.App.ToggleNexradAnimation();
                 this._UpdateAnimateRadarButton(true);
@@ -4005,7 +4005,7 @@ namespace lorriRo.Forms
                 return iBrushes.Gray_Lighter2;
             }
 
-            private void CloseBtn_Click(iControl arg1, Point arg2)
+            private void CloseBtn_Click(iControl ctrl, Point mouseLoc)
             {
                 UI.Instance.HideContextOptions();
             }
@@ -4083,7 +4083,7 @@ namespace lorriRo.Forms
                 picArea = new Rectangle(px - 3, py, contentWidth + 2, picHeight - 6);
             }
 
-            private void AptDiagramPicBox_MouseDown(iControl arg1, Point mouseLoc)
+            private void AptDiagramPicBox_MouseDown(iControl ctrl, Point mouseLoc)
             {
                 int y = mouseLoc.Y - _aptDiagramPicBox.Top;
                 int x = mouseLoc.X - _aptDiagramPicBox.Left;
@@ -4107,13 +4107,13 @@ namespace lorriRo.Forms
                 }
             }
 
-            private void AptDiagramPicBox_MouseUp(iControl arg1, Point mouseLoc)
+            private void AptDiagramPicBox_MouseUp(iControl ctrl, Point mouseLoc)
             {
                 AirportInfoDisplay.DrawAirportImageText(_aptDiagramPicBox.Image.GetCanvas(), _aptDiagramPicBox, this.Airport, _isMouseDownZoomView, false, ref _zoomViewArea);
                 Form.DrawnPanel.QuickDraw(new iControl[] { _aptDiagramPicBox });
             }
 
-            private void AptDiagramPicBox_Click(iControl arg1, Point mouseLoc)
+            private void AptDiagramPicBox_Click(iControl ctrl, Point mouseLoc)
             {
                 Airport.Header airport = this.Airport;
                 try

@@ -122,7 +122,7 @@ internal class CustomWaypointListForm : iForm {
 		AviationMap.Instance.SetMapChanged("CloseCWPListForm");
 	}
 
-	private void BtnAdd_Click(iControl arg1, Point arg2) {
+	private void BtnAdd_Click(iControl ctrl, Point mouseLoc) {
 		// Closes before opening the add form on the next tick, so the two dialogs are never shown
 		// together.
 		Close();
@@ -131,11 +131,11 @@ internal class CustomWaypointListForm : iForm {
 		});
 	}
 
-	private void BtnEdit_Click(iControl arg1, Point arg2) {
+	private void BtnEdit_Click(iControl ctrl, Point mouseLoc) {
 		_HandleEdit();
 	}
 
-	private void BtnClose_Click(iControl arg1, Point arg2) {
+	private void BtnClose_Click(iControl ctrl, Point mouseLoc) {
 		iDialogResult = iDialogResult.Cancel;
 		Close();
 	}

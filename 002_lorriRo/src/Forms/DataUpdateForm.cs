@@ -3497,12 +3497,12 @@ namespace lorriRo.Forms
 				BtnApply.Enabled = (m != DiskMountManager.CurrentDataMount);
 			}
 
-			private void BtnSelect_Click(iControl arg1, Point arg2)
+			private void BtnSelect_Click(iControl ctrl, Point mouseLoc)
 			{
 				_HandleSelect();
 			}
 
-			private void BtnCancel_Click(iControl arg1, Point arg2)
+			private void BtnCancel_Click(iControl ctrl, Point mouseLoc)
 			{
 				iDialogResult = iDialogResult.Cancel;
 				Close();

@@ -299,15 +299,15 @@ namespace lorriRo.Forms
       MainScrollPanel.Draw("_UpdateMSP");
     }
 
-    private void PhoneNumber_Click(iControl btn, Point arg2)
+    private void PhoneNumber_Click(iControl btn, Point mouseLoc)
     {
       if (MessageBox.ShowModal(this, "Call this phone number?", "", iMessageBox.Buttons.YesNo) == iDialogResult.Yes)
-        AirportInfoDisplay.DialPhoneButton_Clicked(btn, arg2);
+        AirportInfoDisplay.DialPhoneButton_Clicked(btn, mouseLoc);
     }
 
     int _LeftXOfPrevNextButtons(int rightPad, int buttonGap) => MainScrollPanel.Width - (2 * _nextButtonWidth + buttonGap + rightPad);
 
-    private void WebUrl_Click(iControl arg1, Point arg2)
+    private void WebUrl_Click(iControl ctrl, Point mouseLoc)
     {
       iBrowser.OpenBrowser(_Destination.Website);
     }
@@ -452,7 +452,7 @@ namespace lorriRo.Forms
       Platform.Instance.ExecuteOnNextTick(() => Reopen(isExpanded: true));
     }
 
-    void _HandleButton_ShowLess(iControl arg1, Point arg2)
+    void _HandleButton_ShowLess(iControl ctrl, Point mouseLoc)
     {
       Platform.Instance.ExecuteOnNextTick(() => Reopen(isExpanded: false));
     }

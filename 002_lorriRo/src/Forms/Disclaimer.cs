@@ -175,7 +175,7 @@ namespace lorriRo.Forms
             return string.IsNullOrEmpty(lic.User.ValidEmail);
         }
 
-        static void PrivacyStatement_Click(iControl arg1, Point arg2)
+        static void PrivacyStatement_Click(iControl ctrl, Point mouseLoc)
         {
             PrivacyStatementForm.Create().ShowDialog();
         }

@@ -60,7 +60,7 @@ namespace lorriRo.Forms
         }
 
 
-        void closeBtn_Click(iControl arg1, System.Drawing.Point arg2)
+        void closeBtn_Click(iControl ctrl, System.Drawing.Point mouseLoc)
         {
             Close();
         }

@@ -270,7 +270,7 @@ namespace lorriRo.Forms
 
 		#region Properties
 
-		private void BtnSize_Click(iControl arg1, Point arg2)
+		private void BtnSize_Click(iControl ctrl, Point mouseLoc)
 		{
 			PopupMenu.CreateStringListSelectionMenu(this, "Select Waypoint Size", CustomLocation.Settings.SizeOptionTable.Keys,
 				BtnSize.Text, Platform.Instance.MousePosition, _SetSize).Show();
@@ -282,7 +282,7 @@ namespace lorriRo.Forms
 			_OnEdited("SizeChanged");
 		}
 
-		private void BtnColor_Click(iControl arg1, Point arg2)
+		private void BtnColor_Click(iControl ctrl, Point mouseLoc)
 		{
 			PopupMenu.CreateStringListSelectionMenu(this, "Select Waypoint Color", CustomLocation.Settings.ColorOptionTable.Keys,
 				BtnColor.Text, Platform.Instance.MousePosition, _SetColor).Show();
@@ -305,7 +305,7 @@ namespace lorriRo.Forms
 			AviationMap.Instance.SetMapChanged(reason);
 		}
 
-		private void BtnType_Click(iControl arg1, Point arg2)
+		private void BtnType_Click(iControl ctrl, Point mouseLoc)
 		{
 			var menu = PopupMenu.CreateStringListSelectionMenu(this, "Select Waypoint Type", CustomLocation.TypeOption.Table.Keys,
 				BtnType.Text, Platform.Instance.MousePosition, _SetType);

@@ -191,20 +191,20 @@ namespace lorriRo.Forms
 
 
 
-    private void BtnClear_Click(iControl arg1, System.Drawing.Point arg2)
+    private void BtnClear_Click(iControl ctrl, System.Drawing.Point mouseLoc)
     {
       this._keyboardControl.TypedText = "";
       this.TxtMainField.Text = "";
       this.DrawnPanel.Draw("TextCleared");
     }
 
-    private void BtnUndo_Click(iControl arg1, Point arg2)
+    private void BtnUndo_Click(iControl ctrl, Point mouseLoc)
     {
       this._keyboardControl.TypedText = _originalText;
       this.TxtMainField.Text = _originalText;
     }
 
-    private void BtnDone_Click(iControl arg1, Point arg2)
+    private void BtnDone_Click(iControl ctrl, Point mouseLoc)
     {
       iDialogResult = iDialogResult.OK;
       this.Close();

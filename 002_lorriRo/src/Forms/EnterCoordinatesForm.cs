@@ -336,7 +336,7 @@ namespace lorriRo.Forms
         }
         #endregion Init
         #region User Input
-        private void BtnToggleDefault_Click(iControl arg1, Point mouseLoc)
+        private void BtnToggleDefault_Click(iControl ctrl, Point mouseLoc)
         {
             mouseLoc.X += Location.X;
             mouseLoc.Y += Location.Y;
@@ -360,13 +360,13 @@ namespace lorriRo.Forms
             DrawnPanel.Draw("ToggleDefaultLocation");
         }
 
-        private void BtnDone_Click(iControl arg1, Point arg2)
+        private void BtnDone_Click(iControl ctrl, Point mouseLoc)
         {
             iDialogResult = iDialogResult.OK;
             Close();
         }
 
-        private void BtnCancel_Click(iControl arg1, Point arg2)
+        private void BtnCancel_Click(iControl ctrl, Point mouseLoc)
         {
             iDialogResult = iDialogResult.Cancel;
             this.Close();

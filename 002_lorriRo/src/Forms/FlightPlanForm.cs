@@ -289,7 +289,7 @@ namespace lorriRo.Forms
 			BtnReverse.Enabled = flightPlan.Route.Count > 1;
 		}
 
-		void TxtFlightPlanName_Click(iControl arg1, Point mouseLoc)
+		void TxtFlightPlanName_Click(iControl ctrl, Point mouseLoc)
 		{
 			var flightPlan = CurrentState.FlightPlan;
 
@@ -333,12 +333,12 @@ namespace lorriRo.Forms
 			DrawnPanel.Draw("UseAutoName");
 		}
 
-		void btnReverse_Click(iControl arg1, Point arg2)
+		void btnReverse_Click(iControl ctrl, Point mouseLoc)
 		{
 			_ReverseRoute();
 		}
 
-		void btnClear_Click(iControl arg1, Point arg2)
+		void btnClear_Click(iControl ctrl, Point mouseLoc)
 		{
 			// Restore takes priority: when an original exists, the button restores it and does not
 			// clear.
@@ -392,7 +392,7 @@ namespace lorriRo.Forms
 
 		int _panelMouseDownCount = 0;
 		Time _timeOfFirstPanelMouseDown;
-		void MainScrollPanel_ControlMouseDown(iControl ctrl, int arg2, int arg3)
+		void MainScrollPanel_ControlMouseDown(iControl ctrl, int mouseX, int mouseY)
 		{
 			// Only taps on the small top-right panel count.
 			if (ctrl != _secretPanel)
@@ -2011,7 +2011,7 @@ namespace lorriRo.Forms
 
 		#endregion
 
-		private void lblACP_Click(iControl arg1, Point arg2)
+		private void lblACP_Click(iControl ctrl, Point mouseLoc)
 		{
 			AircraftProfile.UI.SelectProfile(this, delegate() { Route.UpdateRouteData(true); _OnPlanChanged("ChangedAircraft"); }, 
 				true, true);
@@ -4125,7 +4125,7 @@ namespace lorriRo.Forms
 				timeVal = hours.ToString() + ":" + minutes.ToString("00");
 				timeUnits = "min";
 			}
-			void SetAltBtn_Click(iControl arg1, System.Drawing.Point mouseLoc)
+			void SetAltBtn_Click(iControl ctrl, System.Drawing.Point mouseLoc)
 			{
 				_SetAlt(mouseLoc);
 			}

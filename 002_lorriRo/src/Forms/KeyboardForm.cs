@@ -291,7 +291,7 @@ namespace lorriRo.Forms
 		}
 		
 		// Clicking the paste the text into the Keyboard (and therefore the TextBox)
-		private void BtnPasteText_Click( iControl arg1, Point arg2 )
+		private void BtnPasteText_Click( iControl ctrl, Point mouseLoc )
 		{
             lorriRo.Application.iClipboard.GetText( _gotText );
 		}
@@ -302,7 +302,7 @@ namespace lorriRo.Forms
                 _keyboardControl.TypedText = text;
         }
 		
-		private void BtnClearText_Click( iControl arg1, Point arg2 )
+		private void BtnClearText_Click( iControl ctrl, Point mouseLoc )
 		{
 			_keyboardControl.TypedText = "";
 		}

@@ -165,7 +165,7 @@ namespace lorriRo.Forms
 			BtnDone.Enabled = _keyboardControl.TypedText.Length == 0 || _keyboardControl.TypedText.Length >= MinDigits;
 		}
 
-		private void BtnClearText_Click( iControl arg1, Point arg2 )
+		private void BtnClearText_Click( iControl ctrl, Point mouseLoc )
 		{
 			_keyboardControl.TypedText = "";
 		}

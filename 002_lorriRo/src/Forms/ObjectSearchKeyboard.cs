@@ -958,7 +958,7 @@ namespace lorriRo.Forms
             MainScrollPanel.Draw("PreviousSearchText");
         }
 
-        private void BtnPasteText_Click(iControl arg1, Point arg2)
+        private void BtnPasteText_Click(iControl ctrl, Point mouseLoc)
         {
             iClipboard.GetText(_gotText);
         }
@@ -975,7 +975,7 @@ namespace lorriRo.Forms
         }
 
 
-        private void BtnClearText_Click(iControl arg1, Point arg2)
+        private void BtnClearText_Click(iControl ctrl, Point mouseLoc)
         {
             _keyboardControl.TypedText = "";
         }
@@ -1008,12 +1008,12 @@ namespace lorriRo.Forms
             return false;
         }
 
-        private void BtnCancel_Click(iControl arg1, Point arg2)
+        private void BtnCancel_Click(iControl ctrl, Point mouseLoc)
         {
             UserCloseForm(true);
         }
 
-        private void BtnDone_Click(iControl arg1, Point arg2)
+        private void BtnDone_Click(iControl ctrl, Point mouseLoc)
         {
             UserCloseForm(false);
         }

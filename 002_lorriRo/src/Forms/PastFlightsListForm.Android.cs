@@ -133,7 +133,7 @@ namespace lorriRo.Forms
             _OnConstruct();
         }
 
-        private void _titleBar_Click(iControl arg1, Point arg2)
+        private void _titleBar_Click(iControl ctrl, Point mouseLoc)
         {
             // The first two title taps do nothing. From the third tap on, each tap moves to the
             // next debug mode.
@@ -166,12 +166,12 @@ namespace lorriRo.Forms
             }
         }
 
-        private void BtnLoad_Click(iControl arg1, Point arg2)
+        private void BtnLoad_Click(iControl ctrl, Point mouseLoc)
         {
             _HandleLoad();
         }
 
-        private void BtnClose_Click(iControl arg1, Point arg2)
+        private void BtnClose_Click(iControl ctrl, Point mouseLoc)
         {
             iDialogResult = iDialogResult.Cancel;
             Close();
@@ -584,12 +584,12 @@ namespace lorriRo.Forms
             return true;
         }
 
-        private void _androidShareFileSelected(Coordinate arg1, Point arg2, string filepath)
+        private void _androidShareFileSelected(Coordinate coord, Point mouseLoc, string filepath)
         {
             _ShareFile(filepath, "application/gpx+xml");
         }
 
-        private void _androidOpenFileSelected(Coordinate arg1, Point arg2, string filepath)
+        private void _androidOpenFileSelected(Coordinate coord, Point mouseLoc, string filepath)
         {
             _OpenFileInAnotherApp(filepath);
         }

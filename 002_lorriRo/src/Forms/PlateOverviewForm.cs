@@ -748,7 +748,7 @@ namespace lorriRo.Forms
 			MainScrollPanel.Invalidate();
 			}
 
-		private void lbl_Click(iControl arg1, Point arg2)
+		private void lbl_Click(iControl ctrl, Point mouseLoc)
 			{
 			Close();
 			MainMenuController.Select_CheckForUpdates(Coordinate.Null, Platform.Instance.MousePosition, null);

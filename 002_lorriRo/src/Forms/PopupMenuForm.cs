@@ -762,7 +762,7 @@ namespace lorriRo.Forms
 
         #region HandleDrawnPanelMouseUp
 
-        private void DrawnPanel_MouseUp(lorriRo.Controls.FormPanel arg1, Point arg2)
+        private void DrawnPanel_MouseUp(lorriRo.Controls.FormPanel formPanel, Point mouseLoc)
         {
             // Every mouse up on the panel clears this map flag, even when no item is selected.
             lorriRo.AviationMap.Instance.IgnoreNextPopupDeactivate = false;

@@ -338,7 +338,7 @@ namespace lorriRo.Forms
             BtnCancel.Highlighted = true;
         }
 
-        private void BtnEmergency_Click(iControl arg1, Point arg2)
+        private void BtnEmergency_Click(iControl ctrl, Point mouseLoc)
         {
             Find.Filter.ResultsType = NavDB.Find.ResultsType.AllAirports;
             IsEmergencyMode = true;
@@ -358,14 +358,14 @@ namespace lorriRo.Forms
             }
         }
 
-        private void BtnChangeResultsType2_Click(iControl arg1, Point mouseLoc)
+        private void BtnChangeResultsType2_Click(iControl ctrl, Point mouseLoc)
         {
             if (IsDestinationSearch)
             {
                 SelectDestinationsSearchType(mouseLoc);
                 return;
             }
-            BtnChangeResultsType_Click(arg1, mouseLoc);
+            BtnChangeResultsType_Click(ctrl, mouseLoc);
         }
 
         private static bool IsDestinationSearch
@@ -376,7 +376,7 @@ namespace lorriRo.Forms
             }
         }
 
-        private void BtnChangeResultsType_Click(iControl arg1, Point mouseLoc)
+        private void BtnChangeResultsType_Click(iControl ctrl, Point mouseLoc)
         {
             // The order of this list is the order of the menu. Each value indexes s_ResultsTypes,
             // so the enum and that array must stay aligned.
@@ -509,7 +509,7 @@ namespace lorriRo.Forms
             Platform.Instance.ExecuteOnNextTick(() => SelectDestinationsSearchType(PopupMenu.LastClickPoint));
         }
 
-        private static void _editFilterOptions_Click(iControl arg1, Point arg2)
+        private static void _editFilterOptions_Click(iControl ctrl, Point mouseLoc)
         {
             if (Instance != null)
             {
@@ -686,14 +686,14 @@ namespace lorriRo.Forms
         /// Retry tells the FormClosed handler to open the text search. Closing waits until the next
         /// tick so this click handler finishes first.
         /// </summary>
-        private void BtnSearch_Click(iControl arg1, Point arg2)
+        private void BtnSearch_Click(iControl ctrl, Point mouseLoc)
         {
             iDialogResult = iDialogResult.Retry;
             ResultRow.SelectedRow = null;
             Platform.Instance.ExecuteOnNextTick(Close);
         }
 
-        private void Destinations_Click(iControl arg1, Point arg2)
+        private void Destinations_Click(iControl ctrl, Point mouseLoc)
         {
             Coordinate searchLocation = Coordinate.Null;
             if (SelectedObject != null)
@@ -711,7 +711,7 @@ namespace lorriRo.Forms
 
 
 
-        private void BtnCancel_Click(iControl arg1, Point arg2)
+        private void BtnCancel_Click(iControl ctrl, Point mouseLoc)
         {
             iDialogResult = iDialogResult.Cancel;
             ResultRow.SelectedRow = null;
@@ -1091,7 +1091,7 @@ namespace lorriRo.Forms
         /// The first _maxRows entries of SearchResults are skipped by position, and rows are then
         /// added until 60 rows exist in total.
         /// </summary>
-        private void btnShowMore_Click(iControl arg1, Point arg2)
+        private void btnShowMore_Click(iControl ctrl, Point mouseLoc)
         {
             MainScrollPanel.DrawnControls.Remove(_btnShowMore);
             ResultRow resultRow = null;
@@ -2392,13 +2392,13 @@ namespace lorriRo.Forms
                 return ret;
             }
 
-            private void btnCancel_Click(iControl arg1, Point arg2)
+            private void btnCancel_Click(iControl ctrl, Point mouseLoc)
             {
                 iDialogResult = iDialogResult.Cancel;
                 Close();
             }
 
-            private void btnDone_Click(iControl arg1, Point arg2)
+            private void btnDone_Click(iControl ctrl, Point mouseLoc)
             {
                 iDialogResult = _SaveApplySettings() ? iDialogResult.OK : iDialogResult.Cancel;
                 Close();
@@ -2428,7 +2428,7 @@ namespace lorriRo.Forms
             }
 
 
-            private void configureAircraft_Click(iControl arg1, Point arg2)
+            private void configureAircraft_Click(iControl ctrl, Point mouseLoc)
             {
                 AircraftProfileForm.EditAircraftProfile(this, false);
                 _SetAircraftID();
@@ -2659,7 +2659,7 @@ namespace lorriRo.Forms
                 }
             }
 
-            private void weatherImg_Click(iControl arg1, Point arg2)
+            private void weatherImg_Click(iControl ctrl, Point mouseLoc)
             {
                 if (IsSelected)
                 {
@@ -2672,7 +2672,7 @@ namespace lorriRo.Forms
             /// <summary>
             /// The first tap on an unselected row only selects it. Later taps act.
             /// </summary>
-            private void _airportDirectionClick(iControl arg1, Point arg2)
+            private void _airportDirectionClick(iControl ctrl, Point mouseLoc)
             {
                 if (IsSelected)
                 {
@@ -2709,7 +2709,7 @@ namespace lorriRo.Forms
                 IsSelected = true;
             }
 
-            private void d2Btn_Click(iControl arg1, Point arg2)
+            private void d2Btn_Click(iControl ctrl, Point mouseLoc)
             {
                 IsSelected = true;
                 if (IsAirport)
@@ -2730,7 +2730,7 @@ namespace lorriRo.Forms
                 }
             }
 
-            private void acBtn_Click(iControl arg1, Point arg2)
+            private void acBtn_Click(iControl ctrl, Point mouseLoc)
             {
                 if (IsSelected)
                 {

@@ -83,12 +83,12 @@ namespace lorriRo.Forms
             }
         }
 
-        private void BtnSelect_Click( iControl arg1, Point arg2 )
+        private void BtnSelect_Click( iControl ctrl, Point mouseLoc )
         {
             _HandleLoad();
         }
 
-        private void BtnClose_Click( iControl arg1, Point arg2 )
+        private void BtnClose_Click( iControl ctrl, Point mouseLoc )
         {
             this.iDialogResult = iDialogResult.Cancel;
             Close();

@@ -49,12 +49,12 @@ namespace lorriRo.Forms
 			_OnConstruct();
 		}
 
-		private void BtnAdd_Click( iControl arg1, Point arg2 )
+		private void BtnAdd_Click( iControl ctrl, Point mouseLoc )
 		{
 			_HandleAdd();
 		}
 
-		private void BtnCancel_Click( iControl arg1, Point arg2 )
+		private void BtnCancel_Click( iControl ctrl, Point mouseLoc )
 		{
 			this.iDialogResult = iDialogResult.Cancel;
 			Close();

@@ -200,7 +200,7 @@ namespace lorriRo.Forms {
         /// The button stays disabled for 200 ms after a tap, so repeated taps cannot toggle the
         /// colours several times in quick succession.
         /// </summary>
-        private void btn_Click(iControl arg1, System.Drawing.Point arg2) {
+        private void btn_Click(iControl ctrl, System.Drawing.Point mouseLoc) {
             _btnInvert.Enabled      = false;
             _btnInvert.Highlighted  = false;
 
@@ -220,7 +220,7 @@ namespace lorriRo.Forms {
         /// While the slider is held, the title shows the live percentage. Releasing it restores the
         /// caption.
         /// </summary>
-        private void _sliderBar_MouseDown(iControl arg1, Point arg2) {
+        private void _sliderBar_MouseDown(iControl ctrl, Point mouseLoc) {
             TitlebarText = _GetTitleBarText(_sliderBar.RoundedValue);
             DrawnPanel.Draw("OpacityMouseDown");
         }
@@ -230,7 +230,7 @@ namespace lorriRo.Forms {
             DrawnPanel.Draw("OpacityChanged");
         }
 
-        private void _sliderBar_MouseUp(iControl arg1, Point arg2) {
+        private void _sliderBar_MouseUp(iControl ctrl, Point mouseLoc) {
             TitlebarText = CaptionText;
         }
 

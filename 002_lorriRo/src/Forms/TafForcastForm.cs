@@ -162,7 +162,7 @@ namespace lorriRo.Forms
 			WeatherLayer.InvalidateTafs();
 		}
 
-		private void _sliderTime_MouseDown(iControl arg1, Point arg2)
+		private void _sliderTime_MouseDown(iControl ctrl, Point mouseLoc)
 		{
 			// While the slider is held, the title bar shows the selected local time and day, then
 			// reverts on mouse up.
@@ -170,7 +170,7 @@ namespace lorriRo.Forms
 			DrawnPanel.QuickDraw(_titleBar);
 		}
 
-		private void _sliderBar_MouseUp(iControl arg1, Point arg2)
+		private void _sliderBar_MouseUp(iControl ctrl, Point mouseLoc)
 		{
 			_SetDefaultTitlebarText();
 			DrawnPanel.Draw("SliderMouseUp");

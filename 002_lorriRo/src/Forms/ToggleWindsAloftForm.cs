@@ -234,11 +234,11 @@ namespace lorriRo.Forms {
             }
         }
 
-        private void _sliderTime_MouseDown(iControl arg1, Point arg2) {
+        private void _sliderTime_MouseDown(iControl ctrl, Point mouseLoc) {
             this._SetTitlebarText(_GetTitleBarText_Time(), null, true);
         }
 
-        private void _sliderAlt_MouseDown(iControl arg1, Point arg2) {
+        private void _sliderAlt_MouseDown(iControl ctrl, Point mouseLoc) {
             this._SetTitlebarText(_GetTitleBarText_Alt(), null, true);
         }
 
@@ -246,7 +246,7 @@ namespace lorriRo.Forms {
         /// When the slider is released, the caption or the hidden warning comes back and the whole
         /// panel is redrawn.
         /// </summary>
-        private void _sliderBar_MouseUp(iControl arg1, Point arg2) {
+        private void _sliderBar_MouseUp(iControl ctrl, Point mouseLoc) {
             this._SetDefaultTitlebarText();
             DrawnPanel.Draw("SliderMouseUp");
         }

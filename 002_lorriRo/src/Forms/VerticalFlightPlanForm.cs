@@ -410,16 +410,16 @@ namespace lorriRo.Forms
       this._OnConstruct();
     }
 
-    private void _sliderTime_MouseDown(iControl arg1, Point arg2)
+    private void _sliderTime_MouseDown(iControl ctrl, Point mouseLoc)
     {
       _RefreshTakeoffTime();
     }
-    private void _sliderTime_MouseUp(iControl arg1, Point arg2)
+    private void _sliderTime_MouseUp(iControl ctrl, Point mouseLoc)
     {
       _QueueRouteUpdate(0);
     }
 
-    void _sliderBarTime_MouseUp(iControl arg1, Point arg2)
+    void _sliderBarTime_MouseUp(iControl ctrl, Point mouseLoc)
     {
       _slowTimeDragCount = 0;
     }
@@ -1347,7 +1347,7 @@ namespace lorriRo.Forms
     #region MouseHandling Methods
     #region MouseHandling - Mouse Action Start
 
-    void MainDisplayBox_MouseDown(iControl arg1, Point mouseLoc)
+    void MainDisplayBox_MouseDown(iControl ctrl, Point mouseLoc)
     {
       // Don't run if another popup context menu is open - will instead cancel the popup menu
       if (iForm.CurrentActiveForm is PopupMenuForm)
@@ -1462,7 +1462,7 @@ namespace lorriRo.Forms
       _DrawForm("FindMouseDownWaypoint");
     }
 
-    void MainDisplayBox_MouseUp(iControl arg1, Point mouseLoc)
+    void MainDisplayBox_MouseUp(iControl ctrl, Point mouseLoc)
     {
       if (_wpStart != null)
       {
@@ -1666,7 +1666,7 @@ namespace lorriRo.Forms
 
     #region MouseHandling - Mouse Move or Up
 
-    void MainDisplayBox_MouseMove(iControl arg1, Point mouseLoc)
+    void MainDisplayBox_MouseMove(iControl ctrl, Point mouseLoc)
     {
       mouseLoc = _GetMouseLoc(mouseLoc);
       this._lastMouseMove = mouseLoc;
@@ -1850,7 +1850,7 @@ namespace lorriRo.Forms
 
     #region Main_Display_Click_Handler Methods
 
-    void MainDisplayBox_Click(iControl arg1, Point mouseLoc)
+    void MainDisplayBox_Click(iControl ctrl, Point mouseLoc)
     {
       // No menu opens when the press lasted more than 500 ms, or when it started with the altitude
       // text showing but not over the route.

@@ -68,7 +68,7 @@ namespace lorriRo.Forms
             iControl.SetFontDependencies(ZoomInButton, ZoomOutButton, SettingsButton, CloseButton);
         }
 
-        void RendererBox_Click(iControl arg1, Point clickPoint)
+        void RendererBox_Click(iControl ctrl, Point clickPoint)
         {
             // Converts the tap's x offset inside the graph (past the zero-distance margin) into a
             // distance along the graph width. For example, 100 px into a 400 px graph spanning 40

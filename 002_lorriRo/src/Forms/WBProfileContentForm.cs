@@ -468,7 +468,7 @@ namespace lorriRo.Forms
         }
 
 
-        private void BtnDone_Click(iControl arg1, System.Drawing.Point arg2)
+        private void BtnDone_Click(iControl ctrl, System.Drawing.Point mouseLoc)
         {
             _OnDone();
         }
@@ -524,13 +524,13 @@ namespace lorriRo.Forms
             Close();
         }
 
-        private void BtnCancel_Click(iControl arg1, System.Drawing.Point arg2)
+        private void BtnCancel_Click(iControl ctrl, System.Drawing.Point mouseLoc)
         {
             iDialogResult = iDialogResult.Cancel;
             Close();
         }
 
-        private void BtnDelete_Click(iControl arg1, System.Drawing.Point arg2)
+        private void BtnDelete_Click(iControl ctrl, System.Drawing.Point mouseLoc)
         {
             _SetEmptyAndClose();
         }

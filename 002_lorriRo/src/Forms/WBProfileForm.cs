@@ -1968,7 +1968,7 @@ We hope this help page provides enough help to get you started and enjoying this
             }
         }
 
-        private void HandleCenterBtn_Click(iControl arg1, Point arg2) {
+        private void HandleCenterBtn_Click(iControl ctrl, Point mouseLoc) {
         }
 
         private iCheckBox _AddCheckbox(iPanel pnl, string text, int x, int y, int width,

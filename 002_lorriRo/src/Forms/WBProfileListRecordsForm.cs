@@ -102,12 +102,12 @@ namespace lorriRo.Forms
          _HandleShowRecord ();
       }
 
-      private void BtnView_Click (iControl arg1, Point arg2)
+      private void BtnView_Click (iControl ctrl, Point mouseLoc)
       {
          _HandleShowRecord ();
       }
 
-      private void BtnClose_Click (iControl arg1, Point arg2)
+      private void BtnClose_Click (iControl ctrl, Point mouseLoc)
       {
          iDialogResult = iDialogResult.Cancel;
          this.Close ();

@@ -206,7 +206,7 @@ namespace lorriRo.Forms
          return tb;
       }
 
-      private void BtnDone_Click(iControl arg1, Point arg2)
+      private void BtnDone_Click(iControl ctrl, Point mouseLoc)
       {
          // The first press of "Next" while on weight only moves focus to the arm field.
          if (BtnDone.Text == "Next" && _keyboardControl.FocusedTextBox == this._tbWeight)
@@ -248,13 +248,13 @@ namespace lorriRo.Forms
          Close();
       }
 
-      private void BtnCancel_Click(iControl arg1, Point arg2)
+      private void BtnCancel_Click(iControl ctrl, Point mouseLoc)
       {
          this.iDialogResult = iDialogResult.Cancel;
          this.Close();
       }
 
-      private void BtnDelete_Click(iControl arg1, Point arg2)
+      private void BtnDelete_Click(iControl ctrl, Point mouseLoc)
       {
          this.iDialogResult = iDialogResult.Abort;
          this.Close();

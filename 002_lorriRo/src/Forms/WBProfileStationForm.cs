@@ -475,7 +475,7 @@ namespace lorriRo.Forms
 		}
 
 
-		void BtnDone_Click( iControl arg1, System.Drawing.Point arg2 )
+		void BtnDone_Click( iControl ctrl, System.Drawing.Point mouseLoc )
 		{
 			// While the entry is incomplete, Done acts as "Next" and moves through name, arm, max
 			// weight and then non-usable fuel.
@@ -567,14 +567,14 @@ namespace lorriRo.Forms
 
 
 
-		void BtnCancel_Click( iControl arg1, System.Drawing.Point arg2 )
+		void BtnCancel_Click( iControl ctrl, System.Drawing.Point mouseLoc )
 		{
 			iDialogResult = iDialogResult.Cancel;
 			Close();
 		}
 
 
-		void BtnDelete_Click( iControl arg1, System.Drawing.Point arg2 )
+		void BtnDelete_Click( iControl ctrl, System.Drawing.Point mouseLoc )
 		{
 			_DoDelete();
 		}

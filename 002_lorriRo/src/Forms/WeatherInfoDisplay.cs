@@ -1103,7 +1103,7 @@ namespace lorriRo.Forms
 			}
 		}
 		//----------------------------------------------------------------------
-		void pb_Click(iControl arg1, Point arg2)
+		void pb_Click(iControl ctrl, Point mouseLoc)
 		{
 			iMessageBox.ShowModal(this, "This forecast is currently active, based upon local device time.", "Active TAF Forecast", iMessageBox.Buttons.OK );
 		}

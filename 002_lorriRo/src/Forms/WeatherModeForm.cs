@@ -499,7 +499,7 @@ namespace lorriRo.Forms
             _OnConstruct();
         }
 
-        private void _sliderBarTime_MouseUp(iControl arg1, Point arg2)
+        private void _sliderBarTime_MouseUp(iControl ctrl, Point mouseLoc)
         {
             // A new drag always starts the slow-movement count again from zero.
             _slowTimeDragCount = 0;
@@ -568,7 +568,7 @@ namespace lorriRo.Forms
             return rect.Top;
         }
 
-        private void GearBtn_Click(iControl arg1, System.Drawing.Point arg2)
+        private void GearBtn_Click(iControl ctrl, System.Drawing.Point mouseLoc)
         {
             UI.Instance.ShowOpacityForm(Layer.Instance);
         }
@@ -773,9 +773,9 @@ namespace lorriRo.Forms
             }
         }
 
-        private void _sliderTime_MouseDown(iControl arg1, Point arg2) => _SetTitlebarText(_GetTitleBarText_Time());
+        private void _sliderTime_MouseDown(iControl ctrl, Point mouseLoc) => _SetTitlebarText(_GetTitleBarText_Time());
 
-        private void _sliderBar_MouseUp(iControl arg1, Point arg2)
+        private void _sliderBar_MouseUp(iControl ctrl, Point mouseLoc)
         {
             _SetDefaultTitlebarText();
             DrawnPanel.Draw("SliderMouseUp");

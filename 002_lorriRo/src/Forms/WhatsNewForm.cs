@@ -90,7 +90,7 @@ namespace lorriRo.Forms
             _OnConstruct();
         }
 
-        void BtnOK_Click(iControl arg1, Point arg2)
+        void BtnOK_Click(iControl ctrl, Point mouseLoc)
         {
             // The accepted version is stored and saved only for a new version. "Read this Later"
             // closes without changing it.
@@ -102,7 +102,7 @@ namespace lorriRo.Forms
             Close();
         }
 
-        void BtnReadLater_Click(iControl arg1, Point arg2)
+        void BtnReadLater_Click(iControl ctrl, Point mouseLoc)
         {
             Close();
         }
