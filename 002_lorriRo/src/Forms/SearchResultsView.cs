@@ -2553,7 +2553,7 @@ namespace lorriRo.Forms
                 int iconHt = RowHeight - 6;
                 int rowHt = RowHeight;
                 int rowWidth = 380;
-                Init((string)null, (iFont)null, new Rectangle(1, 1, rowWidth, rowHt), (iBrush)null, (iColor)null);
+                Init(null, null, new Rectangle(1, 1, rowWidth, rowHt), null, null);
 
                 int x = 4;
                 int y = 4;

@@ -99,7 +99,7 @@ namespace lorriRo.Forms
 			int controlY = _titleBar.Bottom;
 			int buttonX = X_SPACING + LABEL_WIDTH;
 
-			var lbl = AddControl(new iLabel("Time", new Rectangle(X_SPACING, controlY, LABEL_WIDTH, CONTROL_HEIGHT), 0, iFonts.Tahoma13Bold, (iBrush)null, (iColor)null));
+			var lbl = AddControl(new iLabel("Time", new Rectangle(X_SPACING, controlY, LABEL_WIDTH, CONTROL_HEIGHT), 0, iFonts.Tahoma13Bold, null, null));
 			lbl.BackgroundBrush_MouseDown = null; // Not needed
 			lbl.IsTextCentered = true;
 

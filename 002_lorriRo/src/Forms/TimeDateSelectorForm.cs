@@ -191,7 +191,7 @@ namespace lorriRo.Forms
 			const int HEIGHT = 43;
 			const int X_SPACING = 10;
 			Rectangle bounds = new Rectangle(_keyboardControl.Right + X_SPACING, y, 70, HEIGHT);
-			var textBox = AddControl(new iTextBox("", bounds, 5, iFonts.Tahoma13Bold, (iBrush)null, (iColor)null));
+			var textBox = AddControl(new iTextBox("", bounds, 5, iFonts.Tahoma13Bold, null, null));
 			textBox.IsClickable = true;
 			textBox.MaxCharacters = 2;
 			textBox.KeyboardMode = KeyboardMode.NumericOnly;
