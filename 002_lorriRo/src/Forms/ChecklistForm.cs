@@ -787,8 +787,7 @@ namespace lorriRo.Forms
 		bool _DoesItemTextRequireTwoLines(string text)
 		{
 			var txtWidth = lorriRo.iFonts.GetSizedFont(s_ValueFont).MeasureText(text).Width;
-			bool hvLongText = (txtWidth >= this._maxItemTextWidth_SingleLine);
-			return hvLongText;
+			return (txtWidth >= this._maxItemTextWidth_SingleLine);
 		}
 
 		/// <summary>
@@ -2161,8 +2160,7 @@ namespace lorriRo.Forms
 			if (string.IsNullOrEmpty(basename))
 				basename = TempChecklistBaseName;
 
-			var tempFPath = FlightPlanForm.PrepTempPath(FlightPlan.ImportExportDir, basename + TempChecklistDotExtension, false);
-			return tempFPath;
+			return FlightPlanForm.PrepTempPath(FlightPlan.ImportExportDir, basename + TempChecklistDotExtension, false);
 		}
 
 		/// <summary>

@@ -217,8 +217,7 @@ namespace lorriRo.Forms
         private InstrumentGroup GetAssociatedDefaultGroup()
         {
             var defSettings = InstrumentSettings.GetDefault();
-            var defGroup = defSettings.GetGroup(ActiveLayout.Name);
-            return defGroup;
+            return defSettings.GetGroup(ActiveLayout.Name);
         }
 
         /// <summary>

@@ -314,8 +314,7 @@ namespace lorriRo.Forms
 
     public static Bitmap LoadBitmap(int picW, int picH)
     {
-      Bitmap bm = null;
-      return bm;
+      return null;
     }
 
     public static void AddMainBackgroundGradient(ScrollablePanel mainPanel)

@@ -331,8 +331,7 @@ namespace lorriRo.Forms
                 new Rectangle(5, y, 115, hgt - 10), 0, iFonts.Tahoma14Bold);
             panel.AddControl<iLabel>(lbl);
             x = lbl.Right + 5;
-            var RObj = createHandler(this, panel, isLatitude, new Point(x, y));
-            return RObj;
+            return createHandler(this, panel, isLatitude, new Point(x, y));
         }
         #endregion Init
         #region User Input

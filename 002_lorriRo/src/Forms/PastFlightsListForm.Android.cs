@@ -488,8 +488,7 @@ namespace lorriRo.Forms
         {
             // We'll put it directly in the cache dir and use an absolute filepath.
             string fileName = Utilities.Paths.GetFileNameFromPath(srcFilepath).Replace(".log", ".gpx");
-            string exportFilepath = System.IO.Path.Combine(iEssentials.FileSystem_CacheDir(), fileName);
-            return exportFilepath;
+            return System.IO.Path.Combine(iEssentials.FileSystem_CacheDir(), fileName);
         }
 
         private bool _ExportFlightTrail(List<TrackPoint> trackPoints, string srcFilepath)

@@ -1413,8 +1413,7 @@ namespace lorriRo.Forms
             Angle ofs = Angle.Zero;
             // With a zero angle, the rotation leaves (veeX, veeY) unchanged.
             Point pt = MathUtil.Rotate(veeX, veeY, ofs);
-            Point focalPoint = new Point((Constants.Width >> 1) + pt.X, (Constants.Height >> 1) + pt.Y);
-            return focalPoint;
+            return new Point((Constants.Width >> 1) + pt.X, (Constants.Height >> 1) + pt.Y);
         }
 
         /// <summary>

@@ -226,8 +226,7 @@ namespace lorriRo.Forms
 			var now = Time.UtcNow;
 			var dt = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0) + TimeSpan.FromHours(hrsAhead);
 			dt = dt.ToLocalTime();
-			string text = dt.ToString("h tt");
-			return text;
+			return dt.ToString("h tt");
 		}
 
 		/// <summary>
@@ -254,8 +253,7 @@ namespace lorriRo.Forms
 			// Truncates the current UTC time to the top of the hour, so 14:37 UTC with 3 hours
 			// ahead gives 17:00 UTC.
 			var midnight = new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, 0, 0);
-			var time = midnight + TimeSpan.FromHours(hrsAhead);
-			return time;
+			return midnight + TimeSpan.FromHours(hrsAhead);
 		}
 		#endregion Private Methods
 	}

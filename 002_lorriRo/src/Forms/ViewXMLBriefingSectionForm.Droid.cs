@@ -407,8 +407,7 @@ namespace lorriRo.Forms
 						_successiveImageDownloadFailures = 0;
 						// startForNextSection is always 0 at this point, so the text before the
 						// link is returned and the picture stands in for the link itself.
-						string rtn = text.Substring(startForNextSection, httpIdx - startForNextSection);
-						return rtn;
+						return text.Substring(startForNextSection, httpIdx - startForNextSection);
 						}
 					else {
 						++_successiveImageDownloadFailures;
@@ -416,8 +415,7 @@ namespace lorriRo.Forms
 						// Downloaded", because _DownloadImage stops trying once the count reaches
 						// 2.
 						string failMsg = (_successiveImageDownloadFailures <= 2) ? "\n(Image Download FAILED)\n\n" : "\n(Image Not Downloaded)\n\n";
-						string rtn = text.Substring(startForNextSection) + failMsg;
-						return rtn;
+						return text.Substring(startForNextSection) + failMsg;
 						}
 					}
 
