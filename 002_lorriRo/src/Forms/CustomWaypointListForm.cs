@@ -170,21 +170,21 @@ internal class CustomWaypointListForm : iForm {
 	private void BindList() {
 		LstWaypoints.ClearControls();
 		// Sorts a copy so the group's own location order is left unchanged.
-		List<CustomLocation> list = new List<CustomLocation>(Group.Locations);
-		list.Sort();
-		foreach (CustomLocation item in list) {
-			ScrollableListBox<CustomLocation>.ListItem listItem = LstWaypoints.AddItem(item.GetDisplayText(), item);
+		List<CustomLocation> sortedLocations = new List<CustomLocation>(Group.Locations);
+		sortedLocations.Sort();
+		foreach (CustomLocation location in sortedLocations) {
+			ScrollableListBox<CustomLocation>.ListItem listItem = LstWaypoints.AddItem(location.GetDisplayText(), location);
 			listItem.Style = new StyleModifier {
-				BackgroundBrush = item.Color.BackgroundBrush,
-				TextColor = item.Color.TextColor,
-				BorderPen = item.Color.OutlinePen
+				BackgroundBrush = location.Color.BackgroundBrush,
+				TextColor = location.Color.TextColor,
+				BorderPen = location.Color.OutlinePen
 			};
 			listItem.TextIndent = listItem.Height;
 			listItem.OnDrawn = LstBoxControl_OnDrawn;
 		}
 		// When the group is empty, a single placeholder row with a null value is added. Code that
 		// reads item values must allow for this null.
-		_isEmpty = list.Count == 0;
+		_isEmpty = sortedLocations.Count == 0;
 		if (_isEmpty) {
 			LstWaypoints.AddItem("(none added)", null);
 		}
@@ -192,7 +192,7 @@ internal class CustomWaypointListForm : iForm {
 		_SetButtonEnables();
 	}
 
-	private void LstBoxControl_OnDrawn(iControl ctrl, Graphics g, Bitmap b, Point loc) {
+	private void LstBoxControl_OnDrawn(iControl ctrl, Graphics g, Bitmap targetBitmap, Point loc) {
 		Bitmap bitmap = (ctrl.Tag as ScrollableListBox<CustomLocation>.ListItem).Value.IconType.Icon.Image.Bitmap;
 		// Centres the icon vertically, and uses the same gap as its left inset. The row's text is
 		// indented by the row height to leave room for it.
@@ -236,8 +236,8 @@ internal class CustomWaypointListForm : iForm {
 				if (selectedWaypoint != null) {
 					_SetMapPosition(selectedWaypoint);
 					_lastSelectedIndex = LstWaypoints.SelectedIndex;
-					string text = (string.IsNullOrEmpty(selectedWaypoint.Description) ? null : ("\n  " + selectedWaypoint.Description));
-					string displayText = selectedWaypoint.GetDisplayText() + text;
+					string descriptionLine = (string.IsNullOrEmpty(selectedWaypoint.Description) ? null : ("\n  " + selectedWaypoint.Description));
+					string displayText = selectedWaypoint.GetDisplayText() + descriptionLine;
 					LstWaypoints.SelectedItem.Text = displayText;
 					Size size = LstWaypoints.SelectedControl.Font.MeasureText(displayText, LstWaypoints.SelectedControl.Width);
 					// Row height fits the measured description plus 10 pixels of padding, but is
@@ -401,8 +401,8 @@ internal class CustomWaypointListForm : iForm {
 
 	private void _SetColor(CustomLocation cl) {
 		// An unknown target name leaves the waypoint unchanged.
-		if (Settings.ColorOptionTable.TryGetValue(_opTarget, out var value)) {
-			cl.Color = value;
+		if (Settings.ColorOptionTable.TryGetValue(_opTarget, out var color)) {
+			cl.Color = color;
 		}
 	}
 
@@ -413,8 +413,8 @@ internal class CustomWaypointListForm : iForm {
 	}
 
 	private void _SetType(CustomLocation cl) {
-		if (TypeOption.Table.TryGetValue(_opTarget, out var value)) {
-			cl.IconType = value;
+		if (TypeOption.Table.TryGetValue(_opTarget, out var iconType)) {
+			cl.IconType = iconType;
 		}
 	}
 
@@ -424,8 +424,8 @@ internal class CustomWaypointListForm : iForm {
 	}
 
 	private void _SetSize(CustomLocation cl) {
-		if (Settings.SizeOptionTable.TryGetValue(_opTarget, out var value)) {
-			cl.Size = value;
+		if (Settings.SizeOptionTable.TryGetValue(_opTarget, out var size)) {
+			cl.Size = size;
 		}
 	}
 
