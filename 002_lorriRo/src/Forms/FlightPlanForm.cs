@@ -946,9 +946,9 @@ namespace lorriRo.Forms
 			if (fpl == null)
 			{
 				// At most 100 characters of the text go into the log and the message box.
-				string txt2 = (text == null) ? "" : Utilities.LimitLengthWithDots(text, 100);
-				Log.Warn("_ImportFromClipboard_Callback() - clipboard text does not parse as an FPL - \n", txt2);
-				iMessageBox.ShowModal(null, "Clipboard text is not readable as an FPL Flight Plan" + ":" + "\n"+txt2, "Failed to import FPL");
+				string shortText = (text == null) ? "" : Utilities.LimitLengthWithDots(text, 100);
+				Log.Warn("_ImportFromClipboard_Callback() - clipboard text does not parse as an FPL - \n", shortText);
+				iMessageBox.ShowModal(null, "Clipboard text is not readable as an FPL Flight Plan" + ":" + "\n"+shortText, "Failed to import FPL");
 				return;
 			}
 			_ConvertFPLAndLoadAsCurrentFlightPlan(fpl);

@@ -600,14 +600,14 @@ namespace lorriRo.Forms
                 text = retVal;
             }
 
-            var retVal2 = new MenuItem(this);
-            retVal2.Text = text;
-            retVal2.IconFilename = iconFilename;
-            retVal2.Icon2 = icon2;
-            retVal2.Tag = tag;
-            retVal2.ClickHandler = clickHandler;
-            _lastItem = retVal2;
-            return retVal2;
+            var menuItem = new MenuItem(this);
+            menuItem.Text = text;
+            menuItem.IconFilename = iconFilename;
+            menuItem.Icon2 = icon2;
+            menuItem.Tag = tag;
+            menuItem.ClickHandler = clickHandler;
+            _lastItem = menuItem;
+            return menuItem;
         }
 
         private void ShowBackMenu(Coordinate clickCoord, Point clickPoint, object tag)

@@ -99,12 +99,12 @@ namespace lorriRo.Forms
             // A negative brightness means the system default, shown as "Default" rather than a
             // percentage.
             string  txt = (UI.Instance.ScreenBrightness >= 0) ? UI.Instance.ScreenBrightness + "%" : "Default";
-            string  txt2 = "Screen Brightness (" + txt + ")";
+            string  titleText = "Screen Brightness (" + txt + ")";
 
             // The title is rewritten only when its text has changed.
-            if (txt2 != _titleBar.Text)
+            if (titleText != _titleBar.Text)
             {
-                _titleBar.Text = txt2;
+                _titleBar.Text = titleText;
             }
 
             if (forceRefresh)

@@ -172,12 +172,12 @@ namespace lorriRo.Forms
             PopupMenu   m = new PopupMenu("Set Radar Instrument Size", Coordinate.Null, mouseLoc, this);
             // When the radar is not always visible, sizes start at 2, so menu entry i maps to size
             // i + 2; otherwise entry i is size i.
-            int         greenArcW20 = RadarInstr.IsAlwaysVisible ? 0 : 2;
+            int         sizeOffset = RadarInstr.IsAlwaysVisible ? 0 : 2;
             int         size = RadarInstr.Info.Size;
 
             for (int i=0; i< _sizeNames.Length; i++)
             {
-                int     entrySize = i + greenArcW20;
+                int     entrySize = i + sizeOffset;
                 bool    isSelected = size == entrySize;
 
                 m.AddItem(_sizeNames[i], m.RadioImage(isSelected), entrySize, _SetInstrSize);
@@ -206,10 +206,10 @@ namespace lorriRo.Forms
 
             _btnAltRange.Text = arr[(int)RadarInstr.AltitudeRange] + " (Clearance)";
 
-           int greenArcW20 = RadarInstr.IsAlwaysVisible ? 0 : 2;
+           int sizeOffset = RadarInstr.IsAlwaysVisible ? 0 : 2;
             // Inverse of the mapping in the size menu: the stored size minus the same offset gives
             // the index into _sizeNames.
-            string size = _sizeNames[RadarInstr.Info.Size - greenArcW20];
+            string size = _sizeNames[RadarInstr.Info.Size - sizeOffset];
             _btnScreenSize.Text = size + " (Size)";
         }
 
