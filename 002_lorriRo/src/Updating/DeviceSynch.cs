@@ -406,7 +406,7 @@ namespace lorriRo.Updating
                     case ServerPath.WBRecords:
                         isArchived = true;
                         // These are archived files, which are never changed on disk (aside from Undock).
-                        // We check the server manifest to see if we need to sync these [issue483]
+                        // We check the server manifest to see if we need to sync these
                         var extraFiles = new List<UserManifest.ManifestFileEntry>();
                         // Files listed on the server but no longer present locally are deleted
                         // from the server for these folders without asking.
