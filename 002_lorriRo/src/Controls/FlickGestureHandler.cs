@@ -281,8 +281,7 @@ namespace lorriRo.Controls
 		{
 			int distance = currentValue - previousValue;
 			// Returns pixels per second. The caller must pass a non-zero ticksElapsed.
-			int velocity = 1000 * distance / ticksElapsed;
-			return velocity;
+			return 1000 * distance / ticksElapsed;
 		}
 
 		#endregion

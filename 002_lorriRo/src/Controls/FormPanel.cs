@@ -689,8 +689,7 @@ namespace lorriRo.Controls
             int margin = DisableClickMargin ? 0 : Constants.ClickMargin; // add a margin so close touches still select something
             // A square of side 2*margin+1 is centred on the touch. With margin 5, touch (100,100)
             // gives (95,95,11,11).
-            Rectangle rect = new Rectangle(x - margin, y - margin, 2 * margin + 1, 2 * margin + 1);
-            return rect;
+            return new Rectangle(x - margin, y - margin, 2 * margin + 1, 2 * margin + 1);
         }
 
         internal static iControl _FindClickableControlAtPoint(iControl c, Rectangle rect, bool positionsAreStatic)

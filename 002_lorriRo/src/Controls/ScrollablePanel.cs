@@ -896,7 +896,7 @@ namespace lorriRo.Controls
                         // keeps 0.42 of itself per 400 ms. Beyond the bounds it keeps 0.012, so
                         // the overshoot stops quickly.
                         float timeComp = (float)Math.Pow(decay, te / 400.0);
-                        _scrollVelocity = (float)(_scrollVelocity * timeComp);
+                        _scrollVelocity = _scrollVelocity * timeComp;
                         int newScroll = _vScrollbar.TargetValue - deltY;
                         if (!_isMouseDown) {
                             // Past the end, the overshoot is shrunk by the same factor each tick,

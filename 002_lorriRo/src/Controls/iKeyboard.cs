@@ -292,7 +292,7 @@ namespace lorriRo.Controls
 
 			// This 5-pixel inset plus the indent must match where the text is drawn, or taps land
 			// one character off.
-			var textStartX = (int)(this.Left + 5) + TextIndent;
+			var textStartX = this.Left + 5 + TextIndent;
 			int x = mouseX - textStartX;
             return FindCursorPositionAtX(x, text, this.ScaledFont);
 		}

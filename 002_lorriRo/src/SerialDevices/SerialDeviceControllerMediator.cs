@@ -485,8 +485,7 @@ namespace lorriRo.SerialDevices
             var list = this.Bytes.ToList();
             list.AddRange(bytes);
 
-            var newBytes = list.GetRange(startIndex, destSize).ToArray();
-            return newBytes;
+            return list.GetRange(startIndex, destSize).ToArray();
         }
     }
 }

@@ -317,8 +317,7 @@ namespace lorriRo.Sketching
 		public static string GetSketchPath(string name, SketchMode mode)
 		{
 			string ext				= SketchLayer.GetSketchModeFileExtension(mode);
-			string fname			= $@"{SketchModeManager.DataFolder}{name}{ext}";
-			return fname;
+			return $@"{SketchModeManager.DataFolder}{name}{ext}";
 		}
 
 		#endregion
@@ -766,7 +765,7 @@ namespace lorriRo.Sketching
 			}
 
 			Coordinate center		= map.MapInfo.CenterLocation;
-			int mapScale			= (int)map.MapInfo.Scale;
+			int mapScale			= map.MapInfo.Scale;
 			if (!sketchArea.IsNull)
 			{
 				//	Figure out scale to fit the bounds
