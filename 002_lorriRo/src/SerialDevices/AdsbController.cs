@@ -171,9 +171,9 @@ namespace lorriRo.SerialDevices
             {
                 AdsbDevice._SendStratusSwitchOutOfFFCommand();
 
-                _detectors.Add(new AdsbPortDetector(8384, _ListenOnceDynonSkyview, new DynonController.DynonSerialPort()));
+                _detectors.Add(new AdsbPortDetector(DynonController.DynonUdpPort, _ListenOnceDynonSkyview, new DynonController.DynonSerialPort()));
                 var xc = new XPlaneController();
-                _detectors.Add(new AdsbPortDetector(49002, xc.ListenOnce, xc.udpPort, xc));
+                _detectors.Add(new AdsbPortDetector(XPlaneController.XplaneUdpPortNumber, xc.ListenOnce, xc.udpPort, xc));
                 // Delay count 3 makes the polling loop skip this detector for its first three
                 // passes, about 1.5 s at the 500 ms sleep, so the other ports are tried first.
                 _detectors.Add(new AdsbPortDetector(4000, 3));
@@ -380,7 +380,7 @@ namespace lorriRo.SerialDevices
             // Several of the radios use "holepunch" to establish two way communications
             if (brand == Wifi.Brand.Dynon_SkyView)
             {
-                HolePuncher.PunchHole(8384);
+                HolePuncher.PunchHole(DynonController.DynonUdpPort);
 
                 // Send messages from Dynon port
                 firstBytes = DynonController.ListenOnceRaw();

@@ -879,7 +879,7 @@ namespace lorriRo.SerialDevices
             int speedKnots = GPS.Instance.Speed.Value.Knots;
             // Speed in knots is an integer, so km/h is rounded from whole knots. For example, 100
             // kn × 1.852 = 185.2, which gives "185.0,K".
-            int speedKmh = (int)Math.Round(speedKnots * 1.852);
+            int speedKmh = (int)Math.Round(speedKnots * Utilities.Geo.KilometerPerNautical);
 
             try
             {

@@ -737,7 +737,7 @@ namespace lorriRo.Sketching
 			map.MapInfo.Scale		= IconScale;
 
 			MapProjection proj		= s_RequestProj;
-			proj.PreCompute(17, SketchModeManager.CenterCoord, 4000000, Angle.Zero);
+			proj.PreCompute(17, SketchModeManager.CenterCoord, IconScale, Angle.Zero);
 
 			//	Set the sketch layer to draw the icon's sketch
 			//	This sketch layer is never actually to be drawn - it's just a container
