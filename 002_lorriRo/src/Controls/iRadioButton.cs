@@ -18,7 +18,7 @@ namespace lorriRo.Controls
         /// Set to keep the pressed look off this button, so its icon always shows the real
         /// selection, also while another button of the set is pressed.
         /// </summary>
-        public bool ami = false;
+        public bool IsImmunedFromMouseDown = false;
 		static public AlphaBitmap SelectedIcon;
 		static public AlphaBitmap UnSelectedIcon;
 		private AlphaBitmap _currentIcon;
@@ -121,11 +121,11 @@ namespace lorriRo.Controls
 			this._SetCurrentIcon();
 
 			var y = (this.Height - _currentIcon.Height) / 2;
-			var isMouseDown = (this.IsMouseDown && (!this.ami));
+			var isMouseDown = (this.IsMouseDown && (!this.IsImmunedFromMouseDown));
 			var icon = isMouseDown ? SelectedIcon : this._currentIcon;
 			// While another button in the set is pressed, the currently selected button shows as
 			// unselected to preview the change.
-			if (((this.IsSelected) && (this.Set.MouseDownButton != null)) && ((this.Set.MouseDownButton != this) && (!this.Set.MouseDownButton.ami)))
+			if (((this.IsSelected) && (this.Set.MouseDownButton != null)) && ((this.Set.MouseDownButton != this) && (!this.Set.MouseDownButton.IsImmunedFromMouseDown)))
 				icon = UnSelectedIcon;
 			// Size comes from _currentIcon even when a different icon is drawn, which assumes both
 			// icons are the same size.
