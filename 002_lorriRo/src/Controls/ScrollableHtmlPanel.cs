@@ -13,14 +13,14 @@ namespace lorriRo.Controls
 		{
 		}
 
-		int _2maxYValue = -1;
+		int _contentMaxYValue = -1;
 		bool _isFirstDraw = true;
 		public ScrollableHtmlPanel(IForm owner, int x, int y, int width, int height, iColor backColor, bool useSlimVscroll = false, bool isScrollbarVis = true) :
 			base (owner, x, y, width, height, backColor, useSlimVscroll, isScrollbarVis)
 		{
 		}
 
-		protected override int _maxYValue => _2maxYValue;
+		protected override int _maxYValue => _contentMaxYValue;
 
 		public void SetWebFilePath(string webFilePath)
 		{
@@ -56,13 +56,13 @@ namespace lorriRo.Controls
 
 		void Scrollbar_ValueChanged(object sender, EventArgs e)
 		{
-			int value2 = Scrollbar.Value;
+			int scrollValue = Scrollbar.Value;
 		}
 
 		void _OnContentHeightSet(int contentHeight)
 		{
 			Scrollbar.Maximum = contentHeight;
-			_2maxYValue = Scrollbar.Maximum;
+			_contentMaxYValue = Scrollbar.Maximum;
 		}
 
 		void _OnFirstDraw()

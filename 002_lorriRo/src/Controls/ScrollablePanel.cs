@@ -1088,12 +1088,12 @@ namespace lorriRo.Controls
 
             // The scroll delta since the last draw drives the quick-draw shift. _lastDrawnScrollY
             // starts at -9999 so the first draw always sees movement.
-            int sd = y - _lastDrawnScrollY;
+            int scrollDelta = y - _lastDrawnScrollY;
             _lastDrawnScrollY = y;
 
             // A quick draw reuses the shifted bitmap. It needs an existing bitmap and no pending
             // presentation refresh, otherwise the whole view is repainted.
-            bool isQuickDraw = (sd != 0 || _scrollVelocity != 0)
+            bool isQuickDraw = (scrollDelta != 0 || _scrollVelocity != 0)
                 && !PresentationNeedsRefreshed && _bitmap != null;
 
             OnDrawing (isQuickDraw);
@@ -1104,7 +1104,7 @@ namespace lorriRo.Controls
 
             // Begin drawing the content into the bitmap
             DebugTimer.StartEvent ("_ScrollPanelDraw");
-            _DrawContent (y, isQuickDraw, sd);
+            _DrawContent (y, isQuickDraw, scrollDelta);
             // A re-render requested during drawing causes one more full draw. Draw resets the flag
             // on entry, so this recurses only while controls keep requesting it.
             return !ReRenderRequested || Draw ("ReRenderRequested");
