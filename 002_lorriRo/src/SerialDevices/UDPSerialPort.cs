@@ -622,22 +622,22 @@ namespace lorriRo.SerialDevices
 					return ("null");
 				}
 
-				var a = new StringBuilder();
+				var sb = new StringBuilder();
 
 				foreach (IPAddress addr in Addresses)
 				{
 					try
 					{
-						a.Append( addr.ToString() );
-						a.Append( "~" );
+						sb.Append( addr.ToString() );
+						sb.Append( "~" );
 					}
 					catch( Exception e )
 					{
-						Log.WarnLimited( "NetworkSendList.ToString() - exception: {0}, {1}", a.ToString(), e );
+						Log.WarnLimited( "NetworkSendList.ToString() - exception: {0}, {1}", sb.ToString(), e );
 					}
 				}
 
-				return ( a.ToString() );
+				return ( sb.ToString() );
 			}
 		};
 	}

@@ -563,13 +563,13 @@ namespace lorriRo.Sketching
                     var start = fn.IndexOf('-');
                     var len = fn.IndexOf('.') - start - 1;
                     var str = fn.Substring(start + 1, len);
-                    int num = -1;
+                    int suffixNumber = -1;
                     bool isDigits = true;
                     foreach(var c in str)
                         if(!char.IsDigit(c))
                             isDigits = false;
-                    if(isDigits && Utilities.TryParse(str, ref num) && num >= max)
-                        max = num + 1;
+                    if(isDigits && Utilities.TryParse(str, ref suffixNumber) && suffixNumber >= max)
+                        max = suffixNumber + 1;
                 } // foreach file exists
                 defaultName = prefix + "-" + max;
                 defaultPath = GetPathForName(defaultName);
