@@ -56,8 +56,7 @@ namespace lorriRo.SerialDevices
 
         void SetAndLogLastError( string error, params Object [] args)
         {
-            var msg     = string.Format( error, args);
-            LastErrorMsg = msg;
+            LastErrorMsg = string.Format( error, args);
             Log.WarnLimited( error, args);
         }
 

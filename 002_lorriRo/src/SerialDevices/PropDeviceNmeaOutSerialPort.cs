@@ -64,8 +64,7 @@ namespace lorriRo.SerialDevices
         /// </summary>
         private void SetAndLogLastError(string error, params object[] args)
         {
-            var friendlyMsg = string.Format(error, args);
-            LastErrorMsg = friendlyMsg;
+            LastErrorMsg = string.Format(error, args);
             Log.WarnLimited(error, args);
         }
 
