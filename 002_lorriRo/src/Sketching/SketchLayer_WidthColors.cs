@@ -127,8 +127,7 @@ namespace lorriRo.Sketching
             var r = sKColor.Red >> (bitShifts + 3);
             var g = sKColor.Green >> (bitShifts + 2);
             var b = sKColor.Blue >> (bitShifts + 3);
-            Color565 c2 = Color565.FromRGB565Values(r, g, b);
-            return new ColorEntry(ce.Name, c2);
+            return new ColorEntry(ce.Name, Color565.FromRGB565Values(r, g, b));
         } // _DarkenColor()
 
         /// <summary>
