@@ -1045,9 +1045,9 @@ namespace lorriRo.Updating
 					{
 						foreach (var cmp in grp.Components)
 						{
-							// Only components whose status byte is below 5 count toward the
+							// Only components whose status byte is below Current (5) count toward the
 							// mandatory total; that ordering of status values is assumed here.
-							if ((byte)(cmp.Status) < 5)
+							if ((byte)(cmp.Status) < (byte)ComponentStatus.Current)
 								MandatoryBytesExpected += cmp.Size;
 						}
 					}
