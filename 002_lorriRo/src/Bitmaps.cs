@@ -566,13 +566,13 @@ namespace lorriRo
                 public uint ulNewColor;
                 public byte ucPattern;
                 public byte ucTranslucency;
-                public ais usTemp;
+                public ScratchBuffer usTemp;
 
                 /// <summary>
                 /// Fixed 2048-byte scratch block laid out in line in the struct.
                 /// </summary>
                 [StructLayout(LayoutKind.Sequential, Size = 2048), UnsafeValueType]
-                public struct ais
+                public struct ScratchBuffer
                 {
                     public ushort FixedElementField;
                 }
