@@ -243,9 +243,9 @@ namespace lorriRo
                 {
                     s_BitmapsFromFile.Add(filename, result);
 
-                    int num = result.Height * result.Width;
+                    int pixelCount = result.Height * result.Width;
                     // Adds pixels, not bytes: a 100 by 50 image adds 5000.
-                    FilebasedCacheSize += num;
+                    FilebasedCacheSize += pixelCount;
                 }
             }
             return result;
@@ -508,15 +508,15 @@ namespace lorriRo
             {
                 Deallocate();
 
-                int num = (Bitmaps.PixelFormatByteSize * Width) * Height;
+                int byteCount = (Bitmaps.PixelFormatByteSize * Width) * Height;
                 try
                 {
-                    pBits = Platform.MemoryManager.VirtualAllocAndLockWrap(num, reason);
+                    pBits = Platform.MemoryManager.VirtualAllocAndLockWrap(byteCount, reason);
                     return true;
                 }
                 catch (Exception ex)
                 {
-                    Log.WarnLimited("Bitbank.Allocate() - failed: {0} x {1} = {2}, {3}", Width, Height, num, ex.Message);
+                    Log.WarnLimited("Bitbank.Allocate() - failed: {0} x {1} = {2}, {3}", Width, Height, byteCount, ex.Message);
                     return false;
                 }
             }
