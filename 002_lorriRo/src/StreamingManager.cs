@@ -102,11 +102,11 @@ namespace lorriRo
             int seconds = (_timeToRetryGTJ.Milliseconds == 0L) ? 3 : 7;
             _timeToRetryGTJ = Time.ApplicationTime + Time.FromSeconds(seconds);
             string name = iCRC.BinName;
-            string str2 = "_gtj/";
-            string str3 = StreamingReleasePath + str2 + name;
-            string url = Manifest.ConvertToGetAspxUrl(BaseStreamingURL, str3);
-            string str6 = Constants.TempDir + name;
-            if (!Downloader.DownloadFile(url, str6, null))
+            string gtjFolder = "_gtj/";
+            string serverPath = StreamingReleasePath + gtjFolder + name;
+            string url = Manifest.ConvertToGetAspxUrl(BaseStreamingURL, serverPath);
+            string tempCrcPath = Constants.TempDir + name;
+            if (!Downloader.DownloadFile(url, tempCrcPath, null))
             {
                 Log.WarnLimited("RefreshGTJ() - failed to download CRC from server...", new object[0]);
                 return false;
@@ -120,51 +120,51 @@ namespace lorriRo
                 Log.ErrorLimited("RefreshGTJ() - failed to get valid CRC from server", new object[0]);
                 return false;
             }
-            string pathInfo = BaseCachePath + str2;
+            string pathInfo = BaseCachePath + gtjFolder;
             // The GTJ zip is downloaded and unpacked only when the server CRC differs from the
             // cached one. If the CRCs match, the refresh simply counts as done.
             if (iCRC.DeserializeFromPath(pathInfo).Value != crc.Value)
             {
                 Utilities.Paths.EnsureDirectoryExists(pathInfo);
-                string str8 = "gtj.zip";
-                string str9 = pathInfo + str8;
-                string str10 = Constants.TempDir + str8;
-                str3 = StreamingReleasePath + str2 + str8;
-                if (!Downloader.DownloadFile(Manifest.ConvertToGetAspxUrl(BaseStreamingURL, str3), str10, null))
+                string zipName = "gtj.zip";
+                string zipPath = pathInfo + zipName;
+                string tempZipPath = Constants.TempDir + zipName;
+                serverPath = StreamingReleasePath + gtjFolder + zipName;
+                if (!Downloader.DownloadFile(Manifest.ConvertToGetAspxUrl(BaseStreamingURL, serverPath), tempZipPath, null))
                 {
                     return false;
                 }
                 // The old GTJ contents are cleared only after the new zip reached temp. A failed
                 // download therefore leaves the previous set usable.
                 Utilities.Paths.TryDeleteDirectoryContents(pathInfo);
-                Utilities.Paths.TryDeleteFile(str9);
+                Utilities.Paths.TryDeleteFile(zipPath);
                 object gtjLock = TileLayer2.GtjLock;
                 // The move and unzip happen under TileLayer2.GtjLock, so tile code holding that
                 // lock does not read the folder while it is half replaced.
                 lock (gtjLock)
                 {
-                    if (!Utilities.Paths.FileExists(str10))
+                    if (!Utilities.Paths.FileExists(tempZipPath))
                     {
-                        Log.WarnLimited("RefreshGTJs() - failed to download zip file to temp: {0}", new object[] { str10 });
+                        Log.WarnLimited("RefreshGTJs() - failed to download zip file to temp: {0}", new object[] { tempZipPath });
                         return false;
                     }
                     try
                     {
-                        File.Move(str10, str9);
+                        File.Move(tempZipPath, zipPath);
                     }
                     catch (Exception exception)
                     {
-                        Log.ErrorLimited("RefreshGTJs() - exception copying zip file from temp: {0} => {1}, {2}", new object[] { str10, str9, exception });
+                        Log.ErrorLimited("RefreshGTJs() - exception copying zip file from temp: {0} => {1}, {2}", new object[] { tempZipPath, zipPath, exception });
                         return false;
                     }
-                    if (!File.Exists(str9))
+                    if (!File.Exists(zipPath))
                     {
-                        Log.WarnLimited("RefreshGTJs() - failed to move zip file from temp: {0} => {1}", new object[] { str10, str9 });
+                        Log.WarnLimited("RefreshGTJs() - failed to move zip file from temp: {0} => {1}", new object[] { tempZipPath, zipPath });
                         return false;
                     }
-                    if (!Updater.UnzipToFolder(str9, pathInfo, null))
+                    if (!Updater.UnzipToFolder(zipPath, pathInfo, null))
                     {
-                        Log.WarnLimited("RefreshGtjs() - failed to unzip: {0} => {1}", new object[] { str9, pathInfo });
+                        Log.WarnLimited("RefreshGtjs() - failed to unzip: {0} => {1}", new object[] { zipPath, pathInfo });
                         return false;
                     }
                 }
@@ -241,8 +241,8 @@ namespace lorriRo
                     }
                     if (this.Requests.Count > 0)
                     {
-                        int num2 = _inactiveDownloadThreads.Count;
-                        if (num2 == 0)
+                        int idleThreadCount = _inactiveDownloadThreads.Count;
+                        if (idleThreadCount == 0)
                         {
                             Utilities.ThreadSleep(20);
                             // With no idle download thread, Requests is left as it is and checked
@@ -256,11 +256,11 @@ namespace lorriRo
                             // a fresh empty Requests while this thread works through the batch
                             // without holding the lock.
                             _nextRequests.Clear();
-                            List<DownloadRequest> list4 = this.Requests;
+                            List<DownloadRequest> previousRequests = this.Requests;
                             this.Requests = _nextRequests;
-                            _nextRequests = list4;
+                            _nextRequests = previousRequests;
                         }
-                        if (_nextRequests.Count > num2)
+                        if (_nextRequests.Count > idleThreadCount)
                         {
                             listLock = ListLock;
                             lock (listLock)
@@ -269,33 +269,33 @@ namespace lorriRo
                                 // the order they were queued, before sorting. Those entries get
                                 // IsLoading cleared, so the loop below passes over them and they
                                 // are discarded when _nextRequests is cleared. Example: 410
-                                // queued, 3 idle threads: num3 = 10, count = 407; ten are marked
+                                // queued, 3 idle threads: droppedCount = 10, count = 407; ten are marked
                                 // not loading, sorted indexes 10 to 406 go back to Requests, and
                                 // the last 3 stay for dispatch.
-                                int num3 = _nextRequests.Count - MaxRequestTotal;
-                                int count = _nextRequests.Count - num2;
-                                if (num3 > 0)
+                                int droppedCount = _nextRequests.Count - MaxRequestTotal;
+                                int count = _nextRequests.Count - idleThreadCount;
+                                if (droppedCount > 0)
                                 {
-                                    for (int j = 0; j < num3; j++)
+                                    for (int j = 0; j < droppedCount; j++)
                                     {
                                         _nextRequests[j].Data.IsLoading = false;
                                     }
                                 }
                                 else
                                 {
-                                    num3 = 0;
+                                    droppedCount = 0;
                                 }
                                 // CompareTo orders by ascending Priority, then by SequenceNumber,
                                 // so after sorting the highest-priority requests sit at the end of
                                 // the list. Only those are kept for this pass, one per idle
                                 // thread.
                                 _nextRequests.Sort();
-                                for (int i = num3; i < count; i++)
+                                for (int i = droppedCount; i < count; i++)
                                 {
                                     _AddRequest(_nextRequests[i]);
                                 }
                                 // This removes the dropped and re-queued entries together, leaving
-                                // exactly num2 requests, one for each idle download thread.
+                                // exactly idleThreadCount requests, one for each idle download thread.
                                 _nextRequests.RemoveRange(0, count);
                             }
                         }
@@ -312,16 +312,16 @@ namespace lorriRo
                             }
                             else
                             {
-                                bool flag = false;
+                                bool anyStillWanted = false;
                                 foreach (DownloadRequest request in AllRequests())
                                 {
                                     if (request.Data.Priority >= _highestPriority)
                                     {
-                                        flag = true;
+                                        anyStillWanted = true;
                                         break;
                                     }
                                 }
-                                if (!flag)
+                                if (!anyStillWanted)
                                 {
                                     _highestPriority = priority;
                                 }
@@ -467,7 +467,7 @@ namespace lorriRo
             {
                 return;
             }
-            bool flag = false;
+            bool needsRedraw = false;
             try
             {
                 // _SubmitRequest removes the entry at index, so the index is recalculated from the
@@ -481,7 +481,7 @@ namespace lorriRo
                     // highest wanted priority. Lower-priority arrivals do not trigger a repaint.
                     if (req.IsCached && (req.Data.Priority >= _highestPriority))
                     {
-                        flag = true;
+                        needsRedraw = true;
                     }
                     _SubmitRequest(req, "Resubmit", _readyRequests, index);
 
@@ -492,7 +492,7 @@ namespace lorriRo
             {
                 Log.Error("Error on Resubmitting Streaming Requests: {0}, {1}", new object[] { _readyRequests.Count, exception });
             }
-            if (flag)
+            if (needsRedraw)
             {
                 _OnDirty();
 
@@ -594,19 +594,19 @@ namespace lorriRo
 
         private int _FindFolderContentsSize(DirectoryInfo dirInfo)
         {
-            int num = 0;
+            int totalSize = 0;
             if (dirInfo.Exists)
             {
-                foreach (DirectoryInfo info in dirInfo.GetDirectories())
+                foreach (DirectoryInfo subdirectory in dirInfo.GetDirectories())
                 {
-                    num += this._FindFolderContentsSize(info);
+                    totalSize += this._FindFolderContentsSize(subdirectory);
                 }
-                foreach (FileInfo info2 in Utilities.EnumerateFiles(dirInfo))
+                foreach (FileInfo file in Utilities.EnumerateFiles(dirInfo))
                 {
-                    num += (int)info2.Length;
+                    totalSize += (int)file.Length;
                 }
             }
-            return num;
+            return totalSize;
         }
 
         /// <summary>
@@ -1122,7 +1122,7 @@ namespace lorriRo
                 WebClient = new _WebClient();
                 while (!CurrentState.App.IsShuttingDown)
                 {
-                    int num = -1;
+                    int loadingId = -1;
                     try
                     {
                         // After more than 40 failures in a row, each loop pass pauses 3 s. This
@@ -1138,14 +1138,14 @@ namespace lorriRo
                         }
                         else
                         {
-                            bool flag = false;
-                            bool flag2 = false;
+                            bool downloaded = false;
+                            bool notFound = false;
                             DownloadRequest request = Request;
                             string url = StreamingURL + Request.Filepath;
                             string destFilePath = Request.CachePath;
                             try
                             {
-                                num = LoadingBar.OnLoadingStarted(300, Request);
+                                loadingId = LoadingBar.OnLoadingStarted(300, Request);
                                 if (Request.Duplicate != null)
                                 {
                                     // A duplicate waits for the original request instead of
@@ -1160,23 +1160,23 @@ namespace lorriRo
                                         CurrentState.App.Banner.SetStreamingMessage(type);
                                         Utilities.ThreadSleep(500);
                                     }
-                                    flag = Request.Duplicate.IsCompleted && Request.Duplicate.IsCached;
+                                    downloaded = Request.Duplicate.IsCompleted && Request.Duplicate.IsCached;
                                 }
                                 else if (!File.Exists(destFilePath) && Instance.IsInternetConnected)
                                 {
                                     if (s_PathsNotFound.ContainsKey(url))
                                     {
-                                        flag = true;
-                                        flag2 = true;
+                                        downloaded = true;
+                                        notFound = true;
                                     }
                                     else
                                     {
-                                        flag = WebClient.DownloadFile(url, destFilePath, out flag2);
+                                        downloaded = WebClient.DownloadFile(url, destFilePath, out notFound);
                                         string msg = "Connecting";
-                                        if (flag)
+                                        if (downloaded)
                                         {
-                                            int num3 = Instance.GetTotalPendingRequestCount();
-                                            msg = (num3 < 1) ? "Streaming" : "Streaming " + num3.ToString();
+                                            int pendingCount = Instance.GetTotalPendingRequestCount();
+                                            msg = (pendingCount < 1) ? "Streaming" : "Streaming " + pendingCount.ToString();
                                         }
                                         CurrentState.App.Banner.SetStreamingMessage(msg);
                                         s_TimeToExpiredStreamingMsg = Time.ApplicationTime + Time.FromMilliseconds(700L);
@@ -1185,11 +1185,11 @@ namespace lorriRo
                             }
                             finally
                             {
-                                LoadingBar.OnLoadingCompleted(num);
+                                LoadingBar.OnLoadingCompleted(loadingId);
                             }
-                            Request.IsCached = flag;
-                            Request.IsNotFound = flag2;
-                            if (flag && Request.Data.IsLoading)
+                            Request.IsCached = downloaded;
+                            Request.IsNotFound = notFound;
+                            if (downloaded && Request.Data.IsLoading)
                             {
                                 // .six and .dat files get their callback right away on this
                                 // download thread. Other files go to _downloadsCompleted, which
@@ -1225,7 +1225,7 @@ namespace lorriRo
                                 // URLs the server reported as missing are remembered for the rest
                                 // of the process. Later requests for them count as done and not
                                 // found, with no network call.
-                                if (flag2)
+                                if (notFound)
                                 {
                                     s_PathsNotFound[url] = true;
                                 }
@@ -1233,7 +1233,7 @@ namespace lorriRo
                             _OnRequestDone();
                             // A failed original download is resubmitted and its tries counted.
                             // Duplicates are not resubmitted, because the original owns the retry.
-                            if (!flag && (request.Duplicate == null))
+                            if (!downloaded && (request.Duplicate == null))
                             {
                                 _successiveFailures++;
                                 request.IncrementTries();
@@ -1353,13 +1353,13 @@ namespace lorriRo
                 // Each transfer pushes the active window 700 ms ahead. IsStreamingActive stays
                 // true while downloads keep starting.
                 StreamingManager.s_StreamingActiveTimeout = Time.ApplicationTime + Time.FromMilliseconds(700L);
-                string item = fullFilename + ".stream";
+                string streamPath = fullFilename + ".stream";
                 // Another caller is already writing this file. This call waits up to 12 s,
                 // checking every 70 ms, and counts as success only if the final file then exists.
-                if (_streamFiles.Contains(item))
+                if (_streamFiles.Contains(streamPath))
                 {
                     Time time = Time.ApplicationTime + Time.FromSeconds(12);
-                    while (_streamFiles.Contains(item))
+                    while (_streamFiles.Contains(streamPath))
                     {
                         if (Time.ApplicationTime > time)
                         {
@@ -1373,8 +1373,8 @@ namespace lorriRo
                     }
                     return false;
                 }
-                _streamFiles.Add(item);
-                long value = 0L;
+                _streamFiles.Add(streamPath);
+                long bytesReceived = 0L;
 
                 try
                 {
@@ -1397,38 +1397,38 @@ namespace lorriRo
                     {
                         return false;
                     }
-                    if (File.Exists(item))
+                    if (File.Exists(streamPath))
                     {
                         try
                         {
-                            File.Delete(item);
+                            File.Delete(streamPath);
                         }
                         catch
                         {
-                            Log.Warn("DownloadFile() - failed to overwrite: {0}", new object[] { item });
+                            Log.Warn("DownloadFile() - failed to overwrite: {0}", new object[] { streamPath });
                             return false;
                         }
                     }
                     // The download goes first to a ".stream" file. The finally block moves it over
                     // the real cache path, so readers of the cache path do not see a half-written
                     // file while it is being written.
-                    destination = new FileStream(item, FileMode.CreateNew, FileAccess.Write, FileShare.None, 0x100000);
+                    destination = new FileStream(streamPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 0x100000);
                     StreamingManager.s_StreamingActiveTimeout = Time.ApplicationTime + Time.FromMilliseconds(700L);
-                    while (value < contentLength || contentLength < 0)
+                    while (bytesReceived < contentLength || contentLength < 0)
                     {
                         // Reads take at most 1 KB at a time into the 16 KB buffer. The buffer is
                         // written out once less than 1 KB of free space remains, or when the last
                         // byte arrives. This keeps every read inside the buffer.
-                        int num4 = responseStream.Read(buffer, offset, 0x400);
+                        int bytesRead = responseStream.Read(buffer, offset, 0x400);
                         if (CurrentState.App.IsShuttingDown)
                         {
                             return false;
                         }
-                        if (num4 > 0)
+                        if (bytesRead > 0)
                         {
-                            value += num4;
-                            offset += num4;
-                            if ((offset > (buffer.Length - 0x400)) || (value >= contentLength))
+                            bytesReceived += bytesRead;
+                            offset += bytesRead;
+                            if ((offset > (buffer.Length - 0x400)) || (bytesReceived >= contentLength))
                             {
                                 destination.Write(buffer, 0, offset);
                                 destination.Flush();
@@ -1465,9 +1465,9 @@ namespace lorriRo
                         destination.Close();
                         destination.Dispose();
                     }
-                    if (item != null)
+                    if (streamPath != null)
                     {
-                        if (File.Exists(item))
+                        if (File.Exists(streamPath))
                         {
                             try
                             {
@@ -1482,14 +1482,14 @@ namespace lorriRo
                                         Log.Warn("DownloadFile() - failed to overwrite: {0}", new object[] { fullFilename });
                                     }
                                 }
-                                Utilities.Paths.TryMoveFile(item, fullFilename);
+                                Utilities.Paths.TryMoveFile(streamPath, fullFilename);
                             }
                             catch (Exception)
                             {
-                                Log.Warn("DownloadFile() - failed to process stream path: {0}", new object[] { item });
+                                Log.Warn("DownloadFile() - failed to process stream path: {0}", new object[] { streamPath });
                             }
                         }
-                        _streamFiles.Remove(item);
+                        _streamFiles.Remove(streamPath);
                     }
                     if (responseStream != null)
                     {
@@ -1558,12 +1558,12 @@ namespace lorriRo
             {
                 // Ties in priority fall back to creation order, so the sort order is stable and
                 // complete.
-                int num = this.Data.Priority.CompareTo(other.Data.Priority);
-                if (num == 0)
+                int comparison = this.Data.Priority.CompareTo(other.Data.Priority);
+                if (comparison == 0)
                 {
                     return this.SequenceNumber.CompareTo(other.SequenceNumber);
                 }
-                return num;
+                return comparison;
             }
         }
 
