@@ -310,26 +310,26 @@ namespace lorriRo
       {
          if(IsValid)
          {
-            double num;
+            double valueInUnits;
             // Under 1000 ft the value is always shown as whole feet, whatever the display mode.
             if(allowFeet && Math.Abs(Feet) < 1000)
             { // approximately 1000
-               num = Feet;
+               valueInUnits = Feet;
                type = "ft";
             }
             else if(DisplayMode == DisplayModeEnum.Kilometers)
             {
-               num = InMeters * .001;
+               valueInUnits = InMeters * .001;
                type = "km";
             }
             else if(DisplayMode == DisplayModeEnum.Miles)
             {
-               num = InMiles;
+               valueInUnits = InMiles;
                type = "mi";
             }
             else
             {
-               num = InNauticalMiles;
+               valueInUnits = InNauticalMiles;
                type = "nm";
             }
 
@@ -337,21 +337,21 @@ namespace lorriRo
             // 0.995 two decimals; the thresholds sit at rounding edges so 99.96 prints as "100"
             // rather than "100.0".
             if(type != "ft")
-               if (Math.Abs(num) < 99.95 ||
-                    (showTenthsPrecision && Math.Abs(num) < 999.5))
+               if (Math.Abs(valueInUnits) < 99.95 ||
+                    (showTenthsPrecision && Math.Abs(valueInUnits) < 999.5))
                {  // approximately 100.0
-                  if (Math.Abs(num) < 0.995)
+                  if (Math.Abs(valueInUnits) < 0.995)
                   { // approximately 1.0
-                     text = num.ToString("#0.00");
+                     text = valueInUnits.ToString("#0.00");
                   }
                   else
                   {
-                     text = num.ToString("#0.0");
+                     text = valueInUnits.ToString("#0.0");
                   }
                   return;
                }
 
-            text = num.ToString("#,##0");
+            text = valueInUnits.ToString("#,##0");
          }
          else
          {
