@@ -342,8 +342,8 @@ namespace lorriRo
 		/// </summary>
 		public static Coordinate FromDeserialization(BinaryReader reader)
 		{
-			Coordinate1 lt = Coordinate1.FromBaseUnits((int)reader.ReadInt32());
-			Coordinate1 lg = Coordinate1.FromBaseUnits((int)reader.ReadInt32());
+			Coordinate1 lt = Coordinate1.FromBaseUnits(reader.ReadInt32());
+			Coordinate1 lg = Coordinate1.FromBaseUnits(reader.ReadInt32());
 			return new Coordinate(lt, lg);
 		}
 

@@ -70,7 +70,7 @@ namespace lorriRo
 
         public static void SetDemoMode_FPPlayback(int knots)
         {
-            DemoSpeed = Speed.FromKnots((int)knots);
+            DemoSpeed = Speed.FromKnots(knots);
 
             // Create the track points for the flight plan
             _demoMode = DemoModeEnum.playbackFP;

@@ -343,11 +343,11 @@ namespace lorriRo
 			{
 				// A count of -1 stands for null coords. Loading a count of zero or less leaves
 				// Coords and GeoMbr unchanged.
-				writer.Write((int)-1);
+				writer.Write(-1);
 				return;
 			}
 
-			writer.Write((int)Coords.Length);
+			writer.Write(Coords.Length);
 
 			foreach (var p in Coords)
 			{

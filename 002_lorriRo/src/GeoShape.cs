@@ -1115,7 +1115,7 @@ namespace lorriRo
                 {
                     // 16 bytes for the vertex, normal and triangle-position fields, plus the
                     // compressed bytes.
-                    return (int) (16 /*Vertices/Normals/TriPos*/ + compressed.Data.Length);
+                    return 16 /*Vertices/Normals/TriPos*/ + compressed.Data.Length;
                 }
                 else
                 {

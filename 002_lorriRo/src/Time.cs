@@ -971,9 +971,9 @@ namespace lorriRo
 		public const long MillisecondsPerMinute = 60000L;
 		public const long MillisecondsPerHour = 3600000L;
 
-		public const double SecondsPerMillisecond = (double)0.001;
-		public const double MinutesPerMillisecond = (double)1.0/ 60000.00;
-		public const double HoursPerMillisecond =(double)1.0 / 3600000.0;
+		public const double SecondsPerMillisecond = 0.001;
+		public const double MinutesPerMillisecond = 1.0/ 60000.00;
+		public const double HoursPerMillisecond =1.0 / 3600000.0;
 		// *************
 		// fields
 

@@ -61,7 +61,7 @@ namespace lorriRo
 					int i = ((course.Degrees360 % 360) / 6);
 					UtilNodeRay ray = null;
 
-					long iBits = (((long)1L << i));
+					long iBits = ((1L << i));
 					bool hadA = (_raysTried & iBits) != 0;
 					if (hadA)
 					{

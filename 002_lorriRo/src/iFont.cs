@@ -554,7 +554,7 @@ namespace lorriRo
 					charsMeasured	= iLine + 1;	// skip line break char(s)
 					if	 (iLine > 0)
 					{
-						if (textSpan.Span [(int) iLine - 1] == '\r')
+						if (textSpan.Span [iLine - 1] == '\r')
 							iLine--;
 					}
 					partial			= partial.Slice (0, iLine);
@@ -1026,7 +1026,7 @@ namespace lorriRo
 			public int		GetPixelIntensity_2bpp(int x, int y, iFont font)
 			{
 				int		offset		= y * Width + x;
-				int		index		= (int) (offset >> 4);
+				int		index		= offset >> 4;
 				int		subIndex	= offset - (index << 4);
 				index						+= PixelDataOffset;
 				int		shift				= subIndex * 2;
@@ -1045,7 +1045,7 @@ namespace lorriRo
 				int		offset		= y * Width + x;
 				// Four bits per pixel, eight pixels per word. Offset 23 gives word 2 past
 				// PixelDataOffset and shift 28.
-				int		index		= (int) (offset >> 3);
+				int		index		= offset >> 3;
 				int		subIndex	= offset - (index << 3);
 				index						+= PixelDataOffset;
 				int		shift				= subIndex * 4;

@@ -315,7 +315,7 @@ namespace lorriRo.Vision3D {
 			}
 			_lastAltitude = aircraftAlt;
 			// Despite the name, this is height above ground, floored at zero.
-			Altitude aircraftASL = Altitude.FromFeet(Math.Max(0, aircraftAlt.Feet - (int)elev.Feet));
+			Altitude aircraftASL = Altitude.FromFeet(Math.Max(0, aircraftAlt.Feet - elev.Feet));
 			currentCamera.AGL = aircraftASL.Feet;
 			currentCamera.Location = aircraftLoc;
 

@@ -66,7 +66,7 @@ namespace lorriRo.Vision3D
                 // Two triangles per quad over corners 0..3: (0,1,2) and (3,2,1).
                 ushort[] indicesSubset = {0, 1, 2, 3, 2, 1};
 
-                s_IndicesAry = new ushort[(int)(MaxShaderInstances * 6)];
+                s_IndicesAry = new ushort[MaxShaderInstances * 6];
                 int srcIndex = 0;
                 int offset = 0;
                 for (int i = 0; i < MaxShaderInstances; i++)
@@ -106,7 +106,7 @@ namespace lorriRo.Vision3D
                 );
 
                 s_VerticesAryByteSize = s_VerticesAry.Length * 2 * sizeof(float);
-                s_VertexDefByteSize = (int)(s_VertexDefAry.Length * sizeof(float));
+                s_VertexDefByteSize = s_VertexDefAry.Length * sizeof(float);
                 s_IndicesAryByteSize = s_IndicesAry.Length * sizeof(ushort);
                 // Both per-batch buffers hold 2 floats per sprite: 1024 * 8 = 8192 bytes each.
                 s_MaxInstancesPosByteSize = MaxInstances * 2*sizeof(float);
@@ -295,9 +295,9 @@ namespace lorriRo.Vision3D
 
                 OGL.Uniform2(s_UniformScaleID, Scale);
                 // Uploads all four quad corners as vec2 values.
-                GL.Uniform2(s_UniformVertexDefID, (int)4, (float*)s_VertexDefPtr);
+                GL.Uniform2(s_UniformVertexDefID, 4, (float*)s_VertexDefPtr);
                 // One vec2 per entry: four UV corners per glyph, in the order AddUVMap adds them.
-                GL.Uniform2(s_UniformUVMapID, (int)UVMaps.Length, (float*)_uvMapDataPtr);
+                GL.Uniform2(s_UniformUVMapID, UVMaps.Length, (float*)_uvMapDataPtr);
                 
                 GL.BindTexture(TextureTarget.Texture2D, _texture.ID);
                 GL.BindBuffer(BufferTarget.ElementArrayBuffer, s_IndicesBufferID);

@@ -90,7 +90,7 @@ namespace lorriRo.Vision3D
             var settings = EfisSettings.Instance;
             if (settings.FileExists)
             {
-                if (settings.TerrainArraySize != 0) TerrainArraySize = (int)settings.TerrainArraySize;
+                if (settings.TerrainArraySize != 0) TerrainArraySize = settings.TerrainArraySize;
             }
             //
             //  9 x 9 is the Default choice (iniFly Default resolution)
@@ -1306,17 +1306,17 @@ namespace lorriRo.Vision3D
                     viewMslFt = viewAglFt + Terrain3D.GetElevation(middle);
                 }
 
-                var viewNearestMsl = (int)viewMslFt.Feet - 1500;
+                var viewNearestMsl = viewMslFt.Feet - 1500;
 
                 // BASED ON THE CAMERA'S DISTANCE ABOVE TERRAIN USE THINNER OBSTRUCTION BATCHES,
                 // LARGER AT THE HIGHER ALTITUDES.
-                int viewObsAglFt = MathUtil.Clamp((int)viewAglFt.Feet >> 4, 0, 325);
+                int viewObsAglFt = MathUtil.Clamp(viewAglFt.Feet >> 4, 0, 325);
 
-                int diff2 = Math.Abs(_obstructionMSLft - (int)viewMslFt.Feet);
+                int diff2 = Math.Abs(_obstructionMSLft - viewMslFt.Feet);
                 if (diff2 >= 100 && diff2 > (viewAglFt.Feet >> 4))
                 {
                     resetObstructions = true;
-                    _obstructionMSLft = (int)viewMslFt.Feet;
+                    _obstructionMSLft = viewMslFt.Feet;
                 }
                 bool refilterObs = resetObstructions || !_obstructionBounds.ContainsCoord(middle);
 

@@ -304,9 +304,9 @@ namespace lorriRo.Vision3D
                     // uniforms belong to the program and other batches may share it.
                     fixed (float* pVertDef = &_vertexDefAry[0])
                     {
-                        OpenTK.Graphics.ES20.GL.Uniform2(s_UniformVertexDefID, (int)4, pVertDef);
+                        OpenTK.Graphics.ES20.GL.Uniform2(s_UniformVertexDefID, 4, pVertDef);
                     }
-                    OpenTK.Graphics.ES20.GL.Uniform2(s_UniformUVMapID, (int)UVMaps.Length, (float*)_uvMapDataPtr);
+                    OpenTK.Graphics.ES20.GL.Uniform2(s_UniformUVMapID, UVMaps.Length, (float*)_uvMapDataPtr);
 
                     OGL.UniformMatrix4(s_ProjectionShaderID, false, ref mvp);
 

@@ -13,7 +13,7 @@ namespace lorriRo.Vision3D {
 	public class Terrain3D {
 		public static ElevationMap ElevationMap;                // For EFIS content loading
 		public static ElevationMap[] ElevationMaps = new ElevationMap[3];  // For terrain feature loading
-		public int ArraySize = (int) Renderer3D.TerrainArraySize;
+		public int ArraySize = Renderer3D.TerrainArraySize;
 		private static bool s_HasInitialized = false;
 		public const int BaseGridDim = 28;
 		public const int BaseGridSampleStep = 1;         // How many of our 125s do we sample?

@@ -135,7 +135,7 @@ namespace lorriRo.Vision3D
 			for (int i = 0; i < MaxInstances; ++i)
 			{
 				float u = 2 * (i & 7);
-				float v = (int)(i >> 3); // 8 per row
+				float v = i >> 3; // 8 per row
 
 				int iuv = i * 2;
 				s_InstancesUV[iuv++] = u;
