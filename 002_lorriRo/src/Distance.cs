@@ -117,7 +117,7 @@ namespace lorriRo
       public double InMiles {
          get {return Feet * MilesPerFoot;}                      // Mile (official, 5280 ft)
          set {
-            Distance result = FromFeet(value * 5280);
+            Distance result = FromFeet(value * FeetPerMile);
             Feet = result.Feet;
          }
       }

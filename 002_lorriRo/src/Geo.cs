@@ -240,7 +240,7 @@ namespace lorriRo
         Angle diff = Flight_Course_From_A - Flight_Course_From_A_To_B;
 
         // Same formula in feet; 20888147 is the earth radius in feet and 4.787e-8 its reciprocal.
-        return Distance.FromFeet(Math.Asin(Math.Sin(d13.Feet * 4.7874042082389982e-8) * diff.SinOf()) * 20888147.0);
+        return Distance.FromFeet(Math.Asin(Math.Sin(d13.Feet * 4.7874042082389982e-8) * diff.SinOf()) * Distance.FeetPerRadian);
       }
 
       /// <summary>
@@ -260,7 +260,7 @@ namespace lorriRo
               diff.Longitude.BaseUnits < -1966080)
           {
             Coordinate1 offset = from.Longitude - to.Longitude;
-            return Distance.FromFeet(20888147.0 *
+            return Distance.FromFeet(Distance.FeetPerRadian *
                       System.Math.Acos(
                       System.Math.Min(1, (from.Latitude.SinOf() * to.Latitude.SinOf()) +
                       (from.Latitude.CosOf() * to.Latitude.CosOf() * offset.CosOf()))));
@@ -520,7 +520,7 @@ namespace lorriRo
               (fromPoint.Latitude.CosOf() * toPoint.Latitude.CosOf() * diffE.CosOf()));
         // Uses the spherical law of cosines; Acos can return NaN if rounding pushes its argument
         // above 1.
-        distance = Distance.FromFeet(C * 20888147.0);
+        distance = Distance.FromFeet(C * Distance.FeetPerRadian);
 
         if (diffE.SinOf() < 0d)
         {

@@ -1698,16 +1698,16 @@ namespace lorriRo
                 // gives "[2:05.500]"; before that it is seconds, for example "[07.250 sec]".
                 if (now.Milliseconds > 120000)
                 {
-                    long minutes = now.Milliseconds / 60000;
-                    long sec = now.Milliseconds - (minutes * 60000);
-                    long secs = sec / 1000;
-                    sec = sec - (secs * 1000);
+                    long minutes = now.Milliseconds / Time.MillisecondsPerMinute;
+                    long sec = now.Milliseconds - (minutes * Time.MillisecondsPerMinute);
+                    long secs = sec / Time.MillisecondsPerSecond;
+                    sec = sec - (secs * Time.MillisecondsPerSecond);
                     msg = "[" + minutes + ":" + secs.ToString("00") + "." + sec.ToString("000") + endBrace;
                 }
                 else
                 {
-                    long secs = now.Milliseconds / 1000;
-                    long sec = now.Milliseconds - (secs * 1000);
+                    long secs = now.Milliseconds / Time.MillisecondsPerSecond;
+                    long sec = now.Milliseconds - (secs * Time.MillisecondsPerSecond);
                     msg = "[" + secs.ToString("00") + "." + sec.ToString("000") + " sec" + endBrace;
                 }
 
