@@ -138,10 +138,9 @@ namespace lorriRo
                 // download therefore leaves the previous set usable.
                 Utilities.Paths.TryDeleteDirectoryContents(pathInfo);
                 Utilities.Paths.TryDeleteFile(zipPath);
-                object gtjLock = TileLayer2.GtjLock;
                 // The move and unzip happen under TileLayer2.GtjLock, so tile code holding that
                 // lock does not read the folder while it is half replaced.
-                lock (gtjLock)
+                lock (TileLayer2.GtjLock)
                 {
                     if (!Utilities.Paths.FileExists(tempZipPath))
                     {
@@ -249,8 +248,7 @@ namespace lorriRo
                             // again after 20 ms.
                             continue;
                         }
-                        object listLock = ListLock;
-                        lock (listLock)
+                        lock (ListLock)
                         {
                             // The two lists are swapped under ListLock. Submitters keep adding to
                             // a fresh empty Requests while this thread works through the batch
@@ -262,8 +260,7 @@ namespace lorriRo
                         }
                         if (_nextRequests.Count > idleThreadCount)
                         {
-                            listLock = ListLock;
-                            lock (listLock)
+                            lock (ListLock)
                             {
                                 // Requests beyond MaxRequestTotal are dropped from the front in
                                 // the order they were queued, before sorting. Those entries get
@@ -375,8 +372,7 @@ namespace lorriRo
                                         }
                                         if (thread != null)
                                         {
-                                            listLock = ListLock;
-                                            lock (listLock)
+                                            lock (ListLock)
                                             {
                                                 // The request moves to _downloadsInProgress under
                                                 // ListLock before the thread receives it. This way
@@ -422,8 +418,7 @@ namespace lorriRo
                     }
                     if (_downloadsCompleted.Count > 0)
                     {
-                        object listLock = ListLock;
-                        lock (listLock)
+                        lock (ListLock)
                         {
                             _readyRequests.AddRange(_downloadsCompleted);
                             _downloadsCompleted.Clear();
@@ -948,8 +943,7 @@ namespace lorriRo
             {
                 if (nextReq != null)
                 {
-                    object listLock = ListLock;
-                    lock (listLock)
+                    lock (ListLock)
                     {
                         nextReq.RemoveAt(nextReqIndex);
                     }
@@ -958,8 +952,7 @@ namespace lorriRo
             }
             else
             {
-                object listLock = ListLock;
-                lock (listLock)
+                lock (ListLock)
                 {
                     if (nextReq != null)
                     {
@@ -1197,8 +1190,7 @@ namespace lorriRo
                                 // the next map render.
                                 if (Request.Filepath.EndsWith(".six") || Request.Filepath.EndsWith(".dat"))
                                 {
-                                    object listLock = ListLock;
-                                    lock (listLock)
+                                    lock (ListLock)
                                     {
                                         _downloadsInProgress.Remove(Request);
                                     }
@@ -1206,8 +1198,7 @@ namespace lorriRo
                                 }
                                 else
                                 {
-                                    object listLock = ListLock;
-                                    lock (listLock)
+                                    lock (ListLock)
                                     {
                                         _downloadsInProgress.Remove(Request);
                                         _downloadsCompleted.Add(Request);
@@ -1216,8 +1207,7 @@ namespace lorriRo
                             }
                             else
                             {
-                                object listLock = ListLock;
-                                lock (listLock)
+                                lock (ListLock)
                                 {
                                     _downloadsInProgress.Remove(Request);
                                     Log.WarnLimited("Tile Request Cancelled - No Longer Needed: {0}", new object[] { url });
