@@ -240,8 +240,7 @@ namespace lorriRo
           i += len;
           lookupNum++;
         }
-        string result = sb.ToString();
-        return result;
+        return sb.ToString();
       }
 
       ////////////////////////////////////////////////////////////////////

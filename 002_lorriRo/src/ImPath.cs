@@ -19,8 +19,7 @@ namespace lorriRo
 			{
 				if(!name.EndsWith(".png", StringComparison.InvariantCultureIgnoreCase))
 					name += ".png";
-				string path = Constants.ImagesDir + name;
-				return path;
+				return Constants.ImagesDir + name;
 			}
 			catch(Exception ex)
 			{

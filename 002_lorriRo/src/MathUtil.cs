@@ -1753,8 +1753,7 @@ namespace lorriRo
 
                 // The table values are in 1/16 degree. Adding 8 and shifting right by 4 rounds to
                 // the nearest whole degree.
-                int result = (multiplier) * ((arcSinIndex + (1 << 3)) >> 4);
-                return result;
+                return (multiplier) * ((arcSinIndex + (1 << 3)) >> 4);
             }
 
             private static TrigMath[] SinCache;

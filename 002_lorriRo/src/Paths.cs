@@ -41,8 +41,7 @@ namespace lorriRo
       /// </summary>
       public static string TimeStampToFileName(DateTime timeStamp)
       {
-        var txt = timeStamp.ToString("yyyyMMddHHmmss", lorriRo.CurrentState.DateTimeFormatter);
-        return txt;
+        return timeStamp.ToString("yyyyMMddHHmmss", lorriRo.CurrentState.DateTimeFormatter);
       }
 
 

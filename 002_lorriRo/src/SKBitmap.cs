@@ -607,14 +607,12 @@ public class Bitmap : IBitmap, IDisposable
 
     internal static SkiaSharp.SKBitmap _CreateSKBitmap(int width, int height, SkiaSharp.SKAlphaType alphaType)
     {
-        var sb = new SkiaSharp.SKBitmap(width, height, SKColorFormat, alphaType);
-        return sb;
+        return new SkiaSharp.SKBitmap(width, height, SKColorFormat, alphaType);
     }
 
     internal static SkiaSharp.SKBitmap _CreateDestSKBitmap(int width, int height, bool isOpaque = false)
     {
-        var sb = new SkiaSharp.SKBitmap(width, height, SKColorFormat, isOpaque ? SkiaSharp.SKAlphaType.Opaque : DstAlphaType);
-        return sb;
+        return new SkiaSharp.SKBitmap(width, height, SKColorFormat, isOpaque ? SkiaSharp.SKAlphaType.Opaque : DstAlphaType);
     }
 
     ~Bitmap()

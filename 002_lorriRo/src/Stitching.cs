@@ -94,8 +94,7 @@ public partial class RealPlan
 		private Vertex _GetEntryExit(IntersectionType iType)
 		{
 			if ((this.SharedType & iType) == 0) return null;
-			var p = this.SharedPoint;
-			return p;
+			return this.SharedPoint;
 		}
 		private void _SetEntryExit(Vertex point, IntersectionType iType)
 		{

@@ -978,8 +978,7 @@ namespace lorriRo
 	
 		public AviationMapControl AviationMapPresentation_Create(IForm parent, AviationMap controller)
 		{
-			var result = new AviationMapControl(parent, controller);
-			return result;
+			return new AviationMapControl(parent, controller);
 		}
 
 
@@ -990,8 +989,7 @@ namespace lorriRo
 
 		public IAirspaceCheckForm AirspaceCheck_Create(IForm parent)
 		{
-			var form = new AirspaceCheckForm(parent);
-			return form;
+			return new AirspaceCheckForm(parent);
 		}
 
 		public bool IsFlightPlanFormShown
@@ -1095,8 +1093,7 @@ namespace lorriRo
 
 		public Coordinate GetLatLon_FromForm(string prompt, Coordinate defaultLocation)
 		{
-			var coord = EnterCoordinatesForm.GetLatLon(prompt, defaultLocation);
-			return coord;
+			return EnterCoordinatesForm.GetLatLon(prompt, defaultLocation);
 		}
 
 
@@ -1177,15 +1174,13 @@ namespace lorriRo
 		//=================================================================================
 		public IForm DebugTimings_Create(IForm owner)
 		{
-			var form = new DebugTimingsForm(owner);
-			return form;
+			return new DebugTimingsForm(owner);
 		}
 
 		//=================================================================================
 		public string Keyboard_GetInput(IForm parentForm, string msg, string doneButtonText, string initialValue)
 		{
-			var result = KeyboardForm.GetInput(parentForm, msg, doneButtonText, initialValue, 1);
-			return result;
+			return KeyboardForm.GetInput(parentForm, msg, doneButtonText, initialValue, 1);
 		}
 
 		//=================================================================================
@@ -1220,8 +1215,7 @@ namespace lorriRo
 		public IForm NmeaSentenceTypeSelectionForm_Create(IForm parent, NmeaOutputPortSettings portSetting,
 			bool udpMode)
 		{
-			var frm = new NmeaSentenceTypeSelectionForm(parent, portSetting, udpMode);
-			return frm;
+			return new NmeaSentenceTypeSelectionForm(parent, portSetting, udpMode);
 		}
 
 		//=================================================================================
@@ -1234,15 +1228,13 @@ namespace lorriRo
 		//=================================================================================
 		public IForm LoadPastFlightsForm_Create(IForm parent, bool startSim)
 		{
-			var frm = new PastFlightsListForm(parent, startSim);
-			return frm;
+			return new PastFlightsListForm(parent, startSim);
 		}
 
 		//=================================================================================
 		public IForm FlightPlanListForm_Create(IForm parent, bool isAlternate)
 		{
-			var frm = new LoadFlightPlanForm(parent, isAlternate);
-			return frm;
+			return new LoadFlightPlanForm(parent, isAlternate);
 		}
 
 		//=================================================================================
@@ -1274,8 +1266,7 @@ namespace lorriRo
 		//=================================================================================
 		public IEmergencyArtificialHorizonForm EmergencyArtificialHorizonForm_Create()
 		{
-			var form = new ArtificialHorizonEmergencyForm();
-			return form;
+			return new ArtificialHorizonEmergencyForm();
 		}
 
 		//=================================================================================
@@ -1410,16 +1401,14 @@ namespace lorriRo
 		public iDialogResult MessageBox_ShowModal(IForm parent, string msg, string caption,
 			iMessageBox.Buttons buttons)
 		{
-			var result = MessageBox.ShowModal(parent, msg, caption, buttons);
-			return result;
+			return MessageBox.ShowModal(parent, msg, caption, buttons);
 		}
 
 		//=================================================================================
 		public iDialogResult MessageBox_ShowModal(IForm parent, string text, string caption, iMessageBox.Buttons buttons,
 			iMessageBox.Location loc)
 		{
-			var result = MessageBox.ShowModal(parent, text, caption, buttons, loc);
-			return result;
+			return MessageBox.ShowModal(parent, text, caption, buttons, loc);
 		}
 
 		//=================================================================================
@@ -1427,8 +1416,7 @@ namespace lorriRo
 			iMessageBox.Location loc,
 			string button1Text, string button2Text, string button0text = null)
 		{
-			var result = MessageBox.ShowModal(parent, text, caption, buttons, loc, button1Text, button2Text, button0text);
-			return result;
+			return MessageBox.ShowModal(parent, text, caption, buttons, loc, button1Text, button2Text, button0text);
 		}
 
 		//=================================================================================
@@ -1490,8 +1478,7 @@ namespace lorriRo
 		//=================================================================================
 		public ITimer CreateTimer(string name, int msecInterval, EventHandler tickHandler)
 		{
-			var result = new lorriRo.Application.Timer(name, msecInterval, tickHandler);
-			return result;
+			return new lorriRo.Application.Timer(name, msecInterval, tickHandler);
 		}
 
 		//=================================================================================

@@ -16,8 +16,7 @@ namespace lorriRo
 		}
 		public static UIStyle_Set GetStyleSetImplied(this IStyleContext context, Type theClass)
 		{
-			var style = context.GetStyleSet(theClass);
-			return style;
+			return context.GetStyleSet(theClass);
 		}
 		public static UIStyle_Set GetOrCreateStyleSet(this IStyleContext context, Type theClass)
 		{

@@ -123,8 +123,7 @@ namespace lorriRo
             if (this.IsNull)
                 return "<NULL>";
 
-            string disp = this.Value.ToString();
-            return disp;
+            return this.Value.ToString();
         }
         public iCRC SerializeToText( string folder )
         {

@@ -201,15 +201,13 @@ namespace lorriRo
         {
             var dayColor = System.Drawing.Color.FromArgb(day, day, day);
             var nightColor = System.Drawing.Color.FromArgb(night, night, night);
-            var rc = new iColor(dayColor, nightColor);
-            return rc;
+            return new iColor(dayColor, nightColor);
         }
 
         public static iColor FromArgb(int r, int g, int b, int a = 255)
         {
             var temp = System.Drawing.Color.FromArgb(a, r, g, b);
-            var rc = new iColor(temp);
-            return rc;
+            return new iColor(temp);
         }
 
         /// <summary>
@@ -220,14 +218,12 @@ namespace lorriRo
         {
             var t1 = RgbPale(r, g, b, pale, a);
             var t2 = RgbMulI(t1.R, t1.G, t1.B, dark, a);
-            var rc = new iColor(t1, t2);
-            return rc;
+            return new iColor(t1, t2);
         }
 
         public static iColor ApplyPale(iColor c, float pale)
         {
-            var rc = new iColor(RgbPale1(c.DayColor, pale), RgbPale1(c.NightColor, pale));
-            return rc;
+            return new iColor(RgbPale1(c.DayColor, pale), RgbPale1(c.NightColor, pale));
         }
 
         public static System.Drawing.Color RgbPale1(System.Drawing.Color c, float pale)
@@ -243,8 +239,7 @@ namespace lorriRo
         private static int MulI(int r, float darkFrac)
         {
             // No clamping: a factor above 1 can exceed 255 and make Color.FromArgb throw.
-            var rc = (int)Math.Round((r * darkFrac));
-            return rc;
+            return (int)Math.Round((r * darkFrac));
         }
 
         /// <summary>
@@ -258,8 +253,7 @@ namespace lorriRo
         {
             // Linear mix toward white, e.g. 100 with pale 0.25 gives 100 times 0.75 plus 63.75,
             // which is 138.75 and rounds to 139.
-            var rc = (int)Math.Round((double)(r * (1f - pale) + (float)WhiteI * pale));
-            return rc;
+            return (int)Math.Round((double)(r * (1f - pale) + (float)WhiteI * pale));
         }
 
         private static Dictionary<System.Drawing.Color, iColor> s_Colors = new Dictionary<System.Drawing.Color, iColor>();

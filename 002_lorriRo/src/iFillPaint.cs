@@ -32,8 +32,7 @@ namespace lorriRo
 
         private SKPaint _CreatePaint(SKColor color)
         {
-            var rc = new SKPaint() { Color = color, IsStroke = false, IsAntialias = true };
-            return rc;
+            return new SKPaint() { Color = color, IsStroke = false, IsAntialias = true };
         }
     }
 }

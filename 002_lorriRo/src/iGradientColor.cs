@@ -33,8 +33,7 @@ namespace lorriRo
 
         public override string ToString()
         {
-            var str = $"Gradient['{Name}', Top={TopColor}, Bottom={BottomColor}]";
-            return str;
+            return $"Gradient['{Name}', Top={TopColor}, Bottom={BottomColor}]";
         }
     }
 }

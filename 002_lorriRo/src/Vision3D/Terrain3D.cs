@@ -313,8 +313,7 @@ namespace lorriRo.Vision3D {
 
 		public Terrain3D.Tile GetCenterTile() {
 			int center = ArraySize / 2;
-			Terrain3D.Tile tile = Tiles.Columns[center].Tiles[center];
-			return tile;
+			return Tiles.Columns[center].Tiles[center];
 		}
 		// Move the tile array around to surround the camera of the 3D and let the render loop catch up.
 		public void Load(Coordinate ctrLoc) {
