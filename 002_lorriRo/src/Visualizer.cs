@@ -132,11 +132,11 @@ public partial class RealPlan
       /// </summary>
       private static List<Coordinate> _GetPrevCoordsForNode(PathFinding.INode prevNode, PathFinding.INodeTarget target)
       {
-         var p1 = new PathFinding.Pathway(prevNode);
-         var arr2 = new List<PathFinding.INodeTarget>(target.GetTargetChain());
-         var final = new List<Coordinate>(p1.Nodes.Count + arr2.Count);
+         var pathway = new PathFinding.Pathway(prevNode);
+         var targetChain = new List<PathFinding.INodeTarget>(target.GetTargetChain());
+         var final = new List<Coordinate>(pathway.Nodes.Count + targetChain.Count);
 
-         foreach (var pn in p1.Nodes)
+         foreach (var pn in pathway.Nodes)
             final.Add(pn.Location);
 
          return final;
@@ -147,12 +147,12 @@ public partial class RealPlan
       /// </summary>
       private static List<Coordinate> _GetTargetCoords(PathFinding.INode prevNode, PathFinding.INodeTarget target)
       {
-         var p1 = new PathFinding.Pathway(prevNode);
-         var arr2 = new List<PathFinding.INodeTarget>(target.GetTargetChain());
-         var final = new List<Coordinate>(p1.Nodes.Count + arr2.Count);
+         var pathway = new PathFinding.Pathway(prevNode);
+         var targetChain = new List<PathFinding.INodeTarget>(target.GetTargetChain());
+         var final = new List<Coordinate>(pathway.Nodes.Count + targetChain.Count);
 
-         final.Add(p1.Nodes[p1.Nodes.Count-1].Location);
-         foreach (var item in arr2)
+         final.Add(pathway.Nodes[pathway.Nodes.Count-1].Location);
+         foreach (var item in targetChain)
             final.Add(item.TargetNode.Location);
 
          return final;

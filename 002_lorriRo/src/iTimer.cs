@@ -527,9 +527,9 @@ namespace lorriRo {
           _sb.Append(timerStr);
         }
 
-        var tmsr = _sb.ToString();
-        if (SerializedTimers != tmsr) {
-          SerializedTimers = tmsr;
+        var serializedTimers = _sb.ToString();
+        if (SerializedTimers != serializedTimers) {
+          SerializedTimers = serializedTimers;
           CurrentState.Settings.Save();
         }
       }

@@ -1269,11 +1269,11 @@ namespace lorriRo.Vision3D
 
                     for (int i = _lastBottomSliderIndex; i <= _lastTopSliderIndex; i++)
                     {
-                        var num = _pitchNumbersLeft[i];
+                        var pitchNumber = _pitchNumbersLeft[i];
                         // Number slots exist only for every 10° step, so 5° and 0° slots are null.
-                        if(num !=null)
+                        if(pitchNumber !=null)
                         {
-                            num.Render();
+                            pitchNumber.Render();
                             _pitchNumbersRight[i].Render();
                         }
                     }

@@ -298,10 +298,10 @@ namespace lorriRo.Vision3D
 			{
 				int lineWidth = 2;
 
-                var color3 = ImageUtility.Color565.Black;
+                var outlineColor = ImageUtility.Color565.Black;
                 if (IsSelected)
                 {
-                    color3 = ImageUtility.Color565.Red;
+                    outlineColor = ImageUtility.Color565.Red;
                     lineWidth = 2;
                 }
 
@@ -312,7 +312,7 @@ namespace lorriRo.Vision3D
                 int top = Location.Y + 1;
                 int bottom = ViewportBounds.Bottom - 1;
 
-                _paintOutline.Color = color3.ToSKColor();
+                _paintOutline.Color = outlineColor.ToSKColor();
                 _paintOutline.StrokeWidth = lineWidth;
                 var rect = iRect.CreateLTRB(left, top, right, bottom);
 				canvas.DrawRect(rect, _paintOutline);
