@@ -185,9 +185,9 @@ namespace lorriRo
 			_alphaFactors = LoadImageMaskFromBitmap(maskBitmap);
 			_OnLoadImageMask();
 		}
-		private void _SetBitmap(string reason, Bitmap b, bool? wasLoadedFromFilename = null)
+		private void _SetBitmap(string reason, Bitmap bitmap, bool? wasLoadedFromFilename = null)
 		{
-			if (b == null && __bitmap == null)
+			if (bitmap == null && __bitmap == null)
 			{
 				Log.InfoLimited("ABM.Bitmap.Set() - to null: {0}, {1}, {2}", reason, ownsBitmap, Name);
 			}
@@ -195,7 +195,7 @@ namespace lorriRo
 			{
 				this.wasLoadedFromFilename = wasLoadedFromFilename.Value;
 			}
-			__bitmap = b;
+			__bitmap = bitmap;
 		}
 
 		private bool wasLoadedFromFilename;
@@ -420,18 +420,18 @@ namespace lorriRo
 		private static Dictionary<Bitmap, AlphaBitmap> Bitmaps = new Dictionary<Bitmap, AlphaBitmap>();
 		private static int s_NextID = 1;
 
-		private void OnConstruct(string name, bool forceNoBitmapOwnership, Bitmap b = null, Color? transColor = null)
+		private void OnConstruct(string name, bool forceNoBitmapOwnership, Bitmap bitmap = null, Color? transColor = null)
 		{
 			if (transColor != null) { TransparentColor = transColor.Value; }
 
-			bool needLoad = (b == null);
+			bool needLoad = (bitmap == null);
 			if (needLoad)
 			{
 				Filename = name;
-				b = lorriRo.Bitmaps.LoadFromFile(name);
+				bitmap = lorriRo.Bitmaps.LoadFromFile(name);
 			}
 
-			_SetBitmap("OnConstruct" + name, b, needLoad);
+			_SetBitmap("OnConstruct" + name, bitmap, needLoad);
 
 			Paths.FixPath(ref name);
 
@@ -835,14 +835,14 @@ namespace lorriRo
 			}
 
 
-			public static BitmapPixels CreateDataFromBitmap(Bitmap b)
+			public static BitmapPixels CreateDataFromBitmap(Bitmap bitmap)
 			{
 				BitmapData bmpData = null;
-				int size = BytesPerPixel * b.Height * b.Width;
+				int size = BytesPerPixel * bitmap.Height * bitmap.Width;
 
 				try
 				{
-					bmpData = b.LockBits(new Rectangle(0, 0, b.Width, b.Height),
+					bmpData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height),
 						ImageLockMode.ReadOnly,
 						lorriRo.Bitmaps.PixelFormat
 						);
@@ -856,7 +856,7 @@ namespace lorriRo
 						// A single bulk copy is only valid when the rows have no padding and the
 						// format matches; otherwise rows are copied one by one and the source
 						// padding is skipped.
-						if ((xImageWidth == (b.Width * BytesPerPixel)) && (b.PixelFormat == lorriRo.Bitmaps.PixelFormat))
+						if ((xImageWidth == (bitmap.Width * BytesPerPixel)) && (bitmap.PixelFormat == lorriRo.Bitmaps.PixelFormat))
 						{
 							Platform.Instance.MemoryCopy(dptr, sptr, (uint)size);
 						}
@@ -864,13 +864,13 @@ namespace lorriRo
 						{
 							// The padding is converted from bytes to uint pixels. Example: Stride
 							// 408 for 100 pixels of 4 bytes gives (408-400)/4 = 2.
-							int sNextRowOffset = (xImageWidth - (BytesPerPixel * b.Width)) / BytesPerPixel;
+							int sNextRowOffset = (xImageWidth - (BytesPerPixel * bitmap.Width)) / BytesPerPixel;
 
 							uint* src = (uint*)sptr;
 							uint* dest = (uint*)dptr;
-							for (int y = 0; y < b.Height; ++y)
+							for (int y = 0; y < bitmap.Height; ++y)
 							{
-								for (int x = 0; x < b.Width; ++x)
+								for (int x = 0; x < bitmap.Width; ++x)
 								{
 									uint pixel = *src;
 									*dest = pixel;
@@ -886,21 +886,21 @@ namespace lorriRo
 						// that buffer is not released.
 						return new BitmapPixels
 						{
-							Height = b.Height,
-							Width = b.Width,
+							Height = bitmap.Height,
+							Width = bitmap.Width,
 							PixelsPtr = dptr
 						};
 					}
 				}
 				catch (Exception ex)
 				{
-					Log.Error("CreateDataFromBitmap() - exception: {0}, {1}", b, ex);
+					Log.Error("CreateDataFromBitmap() - exception: {0}, {1}", bitmap, ex);
 					return null;
 				}
 				finally
 				{
 					// The bits are unlocked on both the success and the failure path.
-					if (bmpData != null) { b.UnlockBits(bmpData); }
+					if (bmpData != null) { bitmap.UnlockBits(bmpData); }
 				}
 			}
 			public static uint ConvertColorToRgb565(Color c)
