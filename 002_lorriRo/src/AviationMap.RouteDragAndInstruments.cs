@@ -47,9 +47,9 @@ public partial class AviationMap
 				if (_buttonBlock == null)
 				{
 					_buttonBlock = new Bitmap(76, 76, Bitmaps.PixelFormat, false);
-					using (Graphics val = Graphics.FromImage(_buttonBlock))
+					using (Graphics graphics = Graphics.FromImage(_buttonBlock))
 					{
-						val.Clear(iColors.Black);
+						graphics.Clear(iColors.Black);
 					}
 				}
 			}
@@ -112,40 +112,40 @@ public partial class AviationMap
 	private void DetermineRotation(bool forceRotationToCurrentCourse)
 	{
 		Speed? speed = GPS.Instance.Speed;
-		bool flag = _orientation == Map.OrientationMode.TrackUp;
+		bool isTrackUp = _orientation == Map.OrientationMode.TrackUp;
 		// At 0 or 1 knot on the ground the current rotation is kept, so a drifting GPS course
 		// cannot spin a parked map.
-		if (forceRotationToCurrentCourse || (flag && (EfisTrackUpAngle.IsValid || (_trackingAirplane && (FlightPhaseManager.Instance.IsInFlight || (speed.HasValue && speed.Value.Knots >= 2))))))
+		if (forceRotationToCurrentCourse || (isTrackUp && (EfisTrackUpAngle.IsValid || (_trackingAirplane && (FlightPhaseManager.Instance.IsInFlight || (speed.HasValue && speed.Value.Knots >= 2))))))
 		{
-			Angle val;
+			Angle targetCourse;
 			if (FixedTrackUpAngle.IsValid)
 			{
-				val = FixedTrackUpAngle;
+				targetCourse = FixedTrackUpAngle;
 			}
 			else
 			{
-				val = _airplaneCourse;
+				targetCourse = _airplaneCourse;
 			}
 			// An EFIS angle replaces the fixed or airplane course and is stored negated. The next
 			// line negates it again, so the map rotation equals the EFIS angle.
 			if (EfisTrackUpAngle.IsValid)
 			{
-				val.BaseUnits = -EfisTrackUpAngle.BaseUnits;
+				targetCourse.BaseUnits = -EfisTrackUpAngle.BaseUnits;
 			}
-			Angle val2 = Angle.FromBaseUnits(-val.BaseUnits);
-			if (val.IsValid && val2.IsValid)
+			Angle targetRotation = Angle.FromBaseUnits(-targetCourse.BaseUnits);
+			if (targetCourse.IsValid && targetRotation.IsValid)
 			{
 				// Changes smaller than 8 base units are ignored to stop jitter from tiny course
 				// changes. A target of exactly zero is always applied so the map can settle on
 				// north.
-				if (Math.Abs((Rotation - val2)._BaseUnits) >= 8 || val2._BaseUnits == 0)
+				if (Math.Abs((Rotation - targetRotation)._BaseUnits) >= 8 || targetRotation._BaseUnits == 0)
 				{
-					Rotation = val2;
+					Rotation = targetRotation;
 				}
 			}
 			else
 			{
-				Log.WarnLimited("AviationMap.DetermineRotation() - invalid airplane Course: {0}, {1}", _airplaneCourse, val2);
+				Log.WarnLimited("AviationMap.DetermineRotation() - invalid airplane Course: {0}, {1}", _airplaneCourse, targetRotation);
 			}
 		}
 		else if (_orientation == Map.OrientationMode.NorthUp)
@@ -208,11 +208,11 @@ public partial class AviationMap
 	public MetaDataResult.ListSet GetMetaData(Coordinate lineStart, Coordinate lineEnd, List<IClickableLayer> layers)
 	{
 		int baseUnits = 29491;
-		Coordinate1 val = new Coordinate1
+		Coordinate1 maxDistanceFromLine = new Coordinate1
 		{
 			BaseUnits = baseUnits
 		};
-		MathUtil.DistanceFromLineCalculator dfl = new MathUtil.DistanceFromLineCalculator(lineStart, lineEnd, val, false);
+		MathUtil.DistanceFromLineCalculator dfl = new MathUtil.DistanceFromLineCalculator(lineStart, lineEnd, maxDistanceFromLine, false);
 		return GetMetaData(dfl, layers);
 	}
 
@@ -303,9 +303,9 @@ public partial class AviationMap
 			// Walks from the end of the list because later controls are drawn on top, so the
 			// front-most control gets the hit first. This matches BringMapControlToFront, which
 			// moves a control to the end.
-			for (int num = MapControls.Count - 1; num >= 0; num += -1)
+			for (int i = MapControls.Count - 1; i >= 0; i += -1)
 			{
-				MapControl mapControl = MapControls[num];
+				MapControl mapControl = MapControls[i];
 				if (mapControl != null && mapControl.Clickable && mapControl.Visible && mapControl.IsClickArea(e.X, e.Y))
 				{
 					// In instrument config mode the front-most control lets the tap through to the
@@ -475,13 +475,13 @@ public partial class AviationMap
 			}
 			else
 			{
-				Waypoint val = new Waypoint(MouseDownClosestWaypoint.Route, MouseDownClosestPointOnRoute);
+				Waypoint insertedWaypoint = new Waypoint(MouseDownClosestWaypoint.Route, MouseDownClosestPointOnRoute);
 				Altitude actualWaypointAltitude = MouseDownClosestWaypoint.Route.GetActualWaypointAltitude(MouseDownClosestWaypoint);
 				if (actualWaypointAltitude.IsValid)
 				{
 					CurrentState.App.MessageControl.AddMessage(5.0, MouseDownClosestPointOnRoute.ToSmallString() + " @ " + actualWaypointAltitude.ToString());
 				}
-				MouseDownClosestWaypoint.Route.Edited.OnStarted(val, MouseDownClosestWaypoint.Index, Platform.Instance.MousePosition);
+				MouseDownClosestWaypoint.Route.Edited.OnStarted(insertedWaypoint, MouseDownClosestWaypoint.Index, Platform.Instance.MousePosition);
 			}
 			SetMapChanged("InitiateDragRouteifNeeded");
 		}
@@ -503,8 +503,8 @@ public partial class AviationMap
 	/// </summary>
 	public static bool DetectMouseOverRoute(Map _map, List<Waypoint> route, Coordinate coord, ref Waypoint mouseDownClosestWaypoint, ref Coordinate mouseDownClosestPointOnRoute, bool includeRouteLine, int maxPixels)
 	{
-		double num = 1.0 / _map.ApproxDistancePerPixelX(Instance.CenterLocation, false).Feet;
-		int num2 = maxPixels;
+		double pixelsPerFoot = 1.0 / _map.ApproxDistancePerPixelX(Instance.CenterLocation, false).Feet;
+		int minDistanceP = maxPixels;
 		bool result = false;
 		foreach (Waypoint item in route)
 		{
@@ -519,16 +519,16 @@ public partial class AviationMap
 			{
 				waypoint = waypoint.NextWaypoint;
 			}
-			Distance val = Distance.BetweenCoords(item.Location, coord);
-			Distance val2 = Distance.BetweenCoords(waypoint.Location, coord);
-			int num3 = (int)(val.Feet * num);
-			int num4 = (int)(val2.Feet * num);
-			if (num3 <= num2 || num4 <= num2)
+			Distance fromDistance = Distance.BetweenCoords(item.Location, coord);
+			Distance toDistance = Distance.BetweenCoords(waypoint.Location, coord);
+			int fromDistanceP = (int)(fromDistance.Feet * pixelsPerFoot);
+			int toDistanceP = (int)(toDistance.Feet * pixelsPerFoot);
+			if (fromDistanceP <= minDistanceP || toDistanceP <= minDistanceP)
 			{
-				_CompareMouseOverWaypoint(num3, item, ref num2, ref mouseDownClosestWaypoint, ref mouseDownClosestPointOnRoute, ref result);
-				_CompareMouseOverWaypoint(num4, waypoint, ref num2, ref mouseDownClosestWaypoint, ref mouseDownClosestPointOnRoute, ref result);
+				_CompareMouseOverWaypoint(fromDistanceP, item, ref minDistanceP, ref mouseDownClosestWaypoint, ref mouseDownClosestPointOnRoute, ref result);
+				_CompareMouseOverWaypoint(toDistanceP, waypoint, ref minDistanceP, ref mouseDownClosestWaypoint, ref mouseDownClosestPointOnRoute, ref result);
 			}
-			if (!result && includeRouteLine && _FindClosestRouteLine_OnMouseDown(item, coord, num, ref mouseDownClosestWaypoint, ref mouseDownClosestPointOnRoute, ref num2))
+			if (!result && includeRouteLine && _FindClosestRouteLine_OnMouseDown(item, coord, pixelsPerFoot, ref mouseDownClosestWaypoint, ref mouseDownClosestPointOnRoute, ref minDistanceP))
 			{
 				result = true;
 			}
@@ -569,50 +569,50 @@ public partial class AviationMap
 			return false;
 		}
 		Waypoint nextWaypoint = startRoute.NextWaypoint;
-		Distance val = Geo.DistanceFromRoute(startRoute.Location, nextWaypoint.Location, coord);
+		Distance legDistance = Geo.DistanceFromRoute(startRoute.Location, nextWaypoint.Location, coord);
 		// Quick reject: the point is more than twice the standard touch size from the whole leg.
-		if ((int)(val.Feet * pixelsPerFoot) > 2 * PixelCount.Standard.Value)
+		if ((int)(legDistance.Feet * pixelsPerFoot) > 2 * PixelCount.Standard.Value)
 		{
 			return false;
 		}
 		WaypointList.RouteLine routeLine = null;
-		long num = long.MaxValue;
+		long minLineDistance = long.MaxValue;
 		Coordinate closestPtOnLine = Coordinate.Null;
-		int num2 = -1;
-		int num3 = 2 * pixelsDist;
+		int lineIndex = -1;
+		int maxLinePixels = 2 * pixelsDist;
 		foreach (WaypointList.RouteLine routeLine2 in startRoute.RouteLines)
 		{
-			num2++;
-			long num4 = routeLine2.DFL.FindDistanceToLine(coord);
-			if (num4 >= num)
+			lineIndex++;
+			long lineDistance = routeLine2.DFL.FindDistanceToLine(coord);
+			if (lineDistance >= minLineDistance)
 			{
 				continue;
 			}
-			Coordinate val2;
-			IntegerFloats.Scalar10 val3 = routeLine2.DFL.FindNormalizedDistanceFromStartLocation(coord, out val2);
+			Coordinate pointOnLine;
+			IntegerFloats.Scalar10 positionAlongLine = routeLine2.DFL.FindNormalizedDistanceFromStartLocation(coord, out pointOnLine);
 			// The normalized position must lie between 0 and 1024, that is, between the start and
 			// end of the segment. Points that only touch the line beyond its ends are skipped.
-			if (val3._Units < 0 || val3._Units > 1024)
+			if (positionAlongLine._Units < 0 || positionAlongLine._Units > 1024)
 			{
 				continue;
 			}
-			num = num4;
-			closestPtOnLine = val2;
+			minLineDistance = lineDistance;
+			closestPtOnLine = pointOnLine;
 			routeLine = routeLine2;
 		}
-		if (num < long.MaxValue)
+		if (minLineDistance < long.MaxValue)
 		{
-			Distance val4 = Geo.FindDistance(coord, closestPtOnLine, false);
-			int num5 = (int)(pixelsPerFoot * val4.Feet);
+			Distance distanceToLine = Geo.FindDistance(coord, closestPtOnLine, false);
+			int linePixels = (int)(pixelsPerFoot * distanceToLine.Feet);
 			// The line may be up to twice the current best distance away. A line hit then sets the
 			// limit to twice its own pixel distance, so a later waypoint still needs to beat that
 			// doubled value.
-			if (num5 <= num3)
+			if (linePixels <= maxLinePixels)
 			{
 				mouseDownClosestPointOnRoute = closestPtOnLine;
 				mouseDownClosestWaypoint = startRoute;
 				Instance.MouseDownClosestLineOnRoute = routeLine;
-				pixelsDist = 2 * num5;
+				pixelsDist = 2 * linePixels;
 				return true;
 			}
 		}
@@ -684,8 +684,7 @@ public partial class AviationMap
 		ImageLayerManager imageManager = ImageManager;
 		if (point.X != 0 || point.Y != 0)
 		{
-			Coordinate val = proj.ScreenXYToCoord(imageManager.Size.Width / 2 - point.X, imageManager.Size.Height / 2 - point.Y);
-			SetCenterLocation(val, true, "PosMaptoPoint");
+			SetCenterLocation(proj.ScreenXYToCoord(imageManager.Size.Width / 2 - point.X, imageManager.Size.Height / 2 - point.Y), true, "PosMaptoPoint");
 		}
 	}
 
@@ -708,12 +707,11 @@ public partial class AviationMap
 		int rX;
 		int rY;
 		proj.CoordToScreenXY_Precise(location, out rX, out rY);
-		PointF val = new PointF(x - rX, y - rY);
+		PointF offset = new PointF(x - rX, y - rY);
 		ImageLayerManager imageManager = ImageManager;
-		if (val.X != 0f || val.Y != 0f)
+		if (offset.X != 0f || offset.Y != 0f)
 		{
-			Coordinate val2 = proj.ScreenXYToCoord(imageManager.Size.Width / 2 - val.X, imageManager.Size.Height / 2 - val.Y);
-			SetCenterLocation(val2, true, "PosMaptoPoint");
+			SetCenterLocation(proj.ScreenXYToCoord(imageManager.Size.Width / 2 - offset.X, imageManager.Size.Height / 2 - offset.Y), true, "PosMaptoPoint");
 		}
 	}
 
@@ -730,14 +728,14 @@ public partial class AviationMap
 
 	public void BringMapControlToFront(MapControl control)
 	{
-		int num = MapControls.IndexOf(control);
+		int index = MapControls.IndexOf(control);
 		// The end of the list is the front. A control already there is left alone, and no
 		// front-change callback or dirty flag is raised.
-		if (num >= 0 && num != MapControls.Count - 1)
+		if (index >= 0 && index != MapControls.Count - 1)
 		{
 			lock (MapControlsLock)
 			{
-				MapControls.RemoveAt(num);
+				MapControls.RemoveAt(index);
 				MapControls.Add(control);
 			}
 			control.OnBringToFront();
@@ -844,7 +842,7 @@ public partial class AviationMap
 		mc.RenderIfNeeded();
 		// Starts at int.MinValue so the first overlay always sets the paint colour. After that the
 		// shared paint changes only when the alpha differs.
-		int num = int.MinValue;
+		int lastAlpha = int.MinValue;
 		iSKCanvas screenPixels = ScreenPixels;
 		foreach (ImageLayerManager.ImageLayer item in mc.Overlays)
 		{
@@ -854,13 +852,12 @@ public partial class AviationMap
 				continue;
 			}
 			int effectiveAlpha = item.EffectiveAlpha;
-			if (effectiveAlpha != num)
+			if (effectiveAlpha != lastAlpha)
 			{
-				num = effectiveAlpha;
+				lastAlpha = effectiveAlpha;
 				s_overlayPaint.Color = new SKColor(0, 0, 0, (byte)effectiveAlpha);
 			}
-			Bitmap bitmap = alphaBitmap.Bitmap;
-			screenPixels.DrawBitmap(bitmap, item.X, item.Y, s_overlayPaint);
+			screenPixels.DrawBitmap(alphaBitmap.Bitmap, item.X, item.Y, s_overlayPaint);
 		}
 	}
 
