@@ -446,12 +446,12 @@ namespace lorriRo
             {
                 // Screen width in nm is the distance per pixel times the width in pixels times the
                 // ratio. For example, 0.05 nm/px over 1080 px at ratio 1.0 gives 54 nm.
-                double num = this.CurrentApproxDistancePerPixelX().InNauticalMiles * (double)this.Presentation.Size.Width * scaleRatio;
-                this.ApproximateScreenWidthDistance = Distance.FromNauticalMiles(num);
+                double screenWidthNm = this.CurrentApproxDistancePerPixelX().InNauticalMiles * this.Presentation.Size.Width * scaleRatio;
+                this.ApproximateScreenWidthDistance = Distance.FromNauticalMiles(screenWidthNm);
                 // The format narrows with size: 54.3 shows as "54", 3.46 as "3.5", and 1.234 as
                 // "1.23".
-                string text = (num >= 10.0) ? "#" : ((num >= 2.0) ? "#.#" : "#.##");
-                this.LastScreenWidthSuffix = (" [width " + num.ToString(text) + " nm]");
+                string widthFormat = (screenWidthNm >= 10.0) ? "#" : ((screenWidthNm >= 2.0) ? "#.#" : "#.##");
+                this.LastScreenWidthSuffix = (" [width " + screenWidthNm.ToString(widthFormat) + " nm]");
                 Charts.GeorefPlateLayer gpLayer = Charts.Controller.ActiveLayer;
                 Charts.FileSet gpChart = (gpLayer != null && gpLayer.IsShowing) ? gpLayer.CurrentChart : null;
                 // A georeferenced plate only names the view if its last rendered area overlaps the
@@ -485,13 +485,13 @@ namespace lorriRo
                         // The legend title is the text after the first "- ", with ".png" removed,
                         // and the page is shown 1-based. Without that separator, the whole name is
                         // used.
-                        int num2 = gpChart.NiceName.IndexOf("- ");
-                        if (num2 > 0)
+                        int separatorIndex = gpChart.NiceName.IndexOf("- ");
+                        if (separatorIndex > 0)
                         {
                             infoText = string.Concat(new string[]
                             {
                                 "Legend: ",
-                                gpChart.NiceName.Substring(num2 + 2).Replace(".png", ""),
+                                gpChart.NiceName.Substring(separatorIndex + 2).Replace(".png", ""),
                                 "  [",
                                 (gpChart.Page + 1).ToString(),
                                 "]"
@@ -893,7 +893,7 @@ namespace lorriRo
                     coord,
                     marker
                 });
-                bool flag = true;
+                bool searchNavDb = true;
                 Charts.GeorefPlateLayer gpLayer = Charts.Controller.ActiveLayer;
                 // A tap-hold inside a non-diagram plate that covers more than 15 percent of the
                 // screen skips the nav database lookup, so the options refer to the plate area
@@ -906,14 +906,14 @@ namespace lorriRo
                         GeoRectangle? lastRenderedGeoArea = gpChart.LastRenderedGeoArea;
                         if (lastRenderedGeoArea != null && gpChart.LastRenderedGeoArea.Value.ContainsCoord(coord))
                         {
-                            flag = false;
+                            searchNavDb = false;
                         }
                     }
                 }
-                bool flag2 = false;
-                object obj = null;
+                bool isCoordOnly = false;
+                object item = null;
                 Airport.Header header = Airport.Header.Null;
-                if (flag)
+                if (searchNavDb)
                 {
                     List<Airport.SearchResult> list = new List<Airport.SearchResult>(0);
                     // Above zoom level 10, airports are searched first. At level 13 or lower, a
@@ -927,7 +927,7 @@ namespace lorriRo
                         {
                             // The search radius in feet is the standard pixel count times the feet
                             // per pixel. For example, 20 px at 50 ft/px gives 1000 ft.
-                            Distance distance = Distance.FromFeet((double)PixelCount.Standard.Value * this.CurrentApproxDistancePerPixelX().Feet);
+                            Distance distance = Distance.FromFeet(PixelCount.Standard.Value * this.CurrentApproxDistancePerPixelX().Feet);
                             if (Data.CustomLocation.Controller.Instance.FindClosestInRangeVisible(coord, distance) != null)
                             {
                                 header = Airport.Header.Null;
@@ -939,7 +939,7 @@ namespace lorriRo
                         NavDB.GeoSearchable.ResultsList resultsList = NavDB.Find.ObjectsByLocation(coord, PixelCount.Standard, 6, false, true, true, false);
                         if (resultsList.Count > 0)
                         {
-                            obj = resultsList[0];
+                            item = resultsList[0];
                         }
                         else if (this.ZoomLevel <= 10)
                         {
@@ -948,10 +948,10 @@ namespace lorriRo
                         }
                         // This flag is true only when neither an object nor an airport was found
                         // at the point.
-                        flag2 = ((resultsList == null || resultsList.Count == 0) && header.IsNull);
+                        isCoordOnly = ((resultsList == null || resultsList.Count == 0) && header.IsNull);
                     }
                 }
-                FlightPlan.ShowFlightPlanningOptions(Platform.Instance.MousePosition, obj, false, coord, header, marker, flag2, true, screenFocalLoc);
+                FlightPlan.ShowFlightPlanningOptions(Platform.Instance.MousePosition, item, false, coord, header, marker, isCoordOnly, true, screenFocalLoc);
                 return;
             }
             Log.Info("AvMap.RightClicked: {0}, {1}", new object[]
