@@ -371,15 +371,15 @@ namespace lorriRo.MapControls
 			if (isOverride)
 			{
 				// The keyboard starts from the last saved manual setting.
-				string val = UI.Instance.GetKeyboardNumericInput(null, "Altimeter Setting", "Done", CurrentState.Settings.AltSetting, true, false, 2, 5, false);
+				string input = UI.Instance.GetKeyboardNumericInput(null, "Altimeter Setting", "Done", CurrentState.Settings.AltSetting, true, false, 2, 5, false);
 				bool isValid = false;
-				if (!string.IsNullOrEmpty(val))
+				if (!string.IsNullOrEmpty(input))
 				{
 					double dbl = report.AltimeterPressureSetting;
 					//Numeric input doesn't send decimal points, put one in there...
-					if (val.IndexOf('.') < 0 && val.Length > 2)
-						val = val.Substring(0, 2) + "." + val.Substring(2);
-					if (Utilities.TryParse(val, ref dbl))
+					if (input.IndexOf('.') < 0 && input.Length > 2)
+						input = input.Substring(0, 2) + "." + input.Substring(2);
+					if (Utilities.TryParse(input, ref dbl))
 					{
 						// Parsed values are kept within 28.0 to 32.0 inHg, so "35.00" is stored as
 						// 32.00.

@@ -56,8 +56,8 @@ namespace lorriRo.MapControls
             Altitude? alt = _isIndicatedAltitude ? indAlt : (CurrentState.Gps.Altitude ?? CurrentState.PersistentState.CurrentAltitude);
 
             // alt.Value is read before alt.HasValue is passed on to _Render.
-            var val = alt.Value.Feet;
-            return _Render(val, alt.HasValue);
+            var feet = alt.Value.Feet;
+            return _Render(feet, alt.HasValue);
         }
 
         public override string InstrumentName

@@ -245,12 +245,12 @@ namespace lorriRo.MapControls
                             _lastCourse = course;
                             _wasBallVisible = isBallVisible;
 
-                            int num = this._gridImage.Width / 2;
+                            int gridCenterX = this._gridImage.Width / 2;
                             // The grid centre stands for 180 degrees, so the source x is centre
                             // plus (course-180)*ppd minus half the width. At 5 px/deg, course 190
                             // gives centre+50-250.
-                            int num2 = System.Convert.ToInt32((double)num + (course.Degrees360D - 180) * this._pixelsPerDegree) - (this.Size.Width / 2);
-                            System.Drawing.Rectangle rectangle = new System.Drawing.Rectangle(num2, 0, this.Size.Width, this.Size.Height);
+                            int srcX = System.Convert.ToInt32(gridCenterX + (course.Degrees360D - 180) * this._pixelsPerDegree) - (this.Size.Width / 2);
+                            System.Drawing.Rectangle srcRect = new System.Drawing.Rectangle(srcX, 0, this.Size.Width, this.Size.Height);
                             System.Drawing.Rectangle destRect = new System.Drawing.Rectangle(0, 0, this.Size.Width, this.Size.Height);
                             if (this._isTransparent)
                             {
@@ -260,21 +260,21 @@ namespace lorriRo.MapControls
                             {
                                 e.Clear(Color.White);
                             }
-                            e.DrawImage(_gridImage.Bitmap, destRect, rectangle, GraphicsUnit.Pixel, true);
+                            e.DrawImage(_gridImage.Bitmap, destRect, srcRect, GraphicsUnit.Pixel, true);
                             e.DrawRectangle(iPens.Orange, 0, 0, this.Size.Width - 1, this.Size.Height - 1);
                             if (isBallVisible)
                             {
                                 // Ball x = centre - turn*ppd. At 5 px/deg on a 500 wide tape, a
                                 // turn of -10 gives x 300.
-                                int num3 = System.Convert.ToInt32(((double)(-turn.Degrees) * (double)this._pixelsPerDegree) + (this.Size.Width / 2));
+                                int ballX = System.Convert.ToInt32(((double)(-turn.Degrees) * (double)this._pixelsPerDegree) + (this.Size.Width / 2));
                                 // Hidden when it would fall on or beyond either edge of the tape.
-                                if (num3 <= 0 || num3 >= this.Size.Width)
+                                if (ballX <= 0 || ballX >= this.Size.Width)
                                 {
                                     this._bearingBallOverlay.Visible = false;
                                 }
                                 else
                                 {
-                                    this._bearingBallOverlay.X = this.Location.X + num3 - this._bearingBallOverlay.AlphaBitmap.Width / 2;
+                                    this._bearingBallOverlay.X = this.Location.X + ballX - this._bearingBallOverlay.AlphaBitmap.Width / 2;
                                     // Placed just under the top marker, overlapping it by one
                                     // pixel.
                                     this._bearingBallOverlay.Y = this.Location.Y + this._topMarkerOverlay.AlphaBitmap.Height - 1;

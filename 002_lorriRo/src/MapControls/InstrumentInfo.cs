@@ -585,12 +585,12 @@ namespace lorriRo.MapControls
 			// Relies on Timer1 through Timer5 having consecutive enum values; Timer3 gives index 2
 			// and shows as "Timer #3".
 			var index = (int) instType - (int) InstrumentType.Timer1;
-			var num = index + 1;
+			var timerNumber = index + 1;
 			var timer = iTimer.Instrument.StaticBindings[index];
 
 			return timer != null ?
-				"Timer #" + num + " (" + timer.Name + ")" :
-				"Timer #" + num;
+				"Timer #" + timerNumber + " (" + timer.Name + ")" :
+				"Timer #" + timerNumber;
 		}
 
 		public override string ToString()

@@ -388,12 +388,12 @@ namespace lorriRo.MapControls
                     // the spacing is 130 - 8 = 122, giving X = 122, 244, 366, 488. Column 0 stays
                     // where it is.
                     float diffToMax = (780 - Constants.Width) * 0.2f;
-                    float val = 130 - diffToMax;
-                    float tx = val;
+                    float spacing = 130 - diffToMax;
+                    float tx = spacing;
                     for (int indx = 1; indx <= 4; indx++)
                     {
                         instList[indx].X = (int)(Math.Round(tx));
-                        tx += val;
+                        tx += spacing;
                     }
                 }
             }

@@ -58,25 +58,25 @@ namespace lorriRo.MapControls
       }
 
       // A missing speed renders as 0 but is flagged invalid, so "---" is shown.
-      int val = spd.HasValue ? spd.Value.Knots : 0;
+      int knots = spd.HasValue ? spd.Value.Knots : 0;
 
       if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.NauticalMiles)
       {
         _labelText1 = "KNOTS";
-        return _Render(val, spd.HasValue);
+        return _Render(knots, spd.HasValue);
       }
       else if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.Miles)
       {
         _labelText1 = "MPH";
         // Knots to mph; 100 kt gives 115 mph.
-        int scaled = (int)Math.Round(val * 1.15077945);
+        int scaled = (int)Math.Round(knots * 1.15077945);
         return _Render(scaled, spd.HasValue);
       }
       else
       {
         _labelText1 = "KPH";
         // Knots to km/h; 100 kt gives 185 km/h.
-        int scaled = (int)Math.Round(val * 1.852);
+        int scaled = (int)Math.Round(knots * 1.852);
         return _Render(scaled, spd.HasValue);
       }
     }
