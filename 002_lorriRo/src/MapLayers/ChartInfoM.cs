@@ -176,7 +176,7 @@ namespace lorriRo.MapLayers
             string comboFilename = System.IO.Path.GetFileNameWithoutExtension(chartFilename);
             var comboName = comboFilename.ToLower();
 
-            int num;
+            int chartNumber;
 
             // The specific Alaska and L03/L35 prefixes must come before the generic "enrhigh_" and
             // "enrlow_" branches, or the numeric parse would take them instead.
@@ -222,33 +222,33 @@ namespace lorriRo.MapLayers
             }
             else if (comboName.StartsWith("enrhigh_"))
             {
-                num = -1;
+                chartNumber = -1;
                 // The two digits right after "enrhigh_" are read as the chart number. The paired
                 // sheet is the next number when the chart number is odd and the previous one when
                 // it is even. Example: H05 pairs with H06, and H06 pairs with H05. A name shorter
                 // than 11 characters throws in Substring.
-                if (Utilities.TryParse(comboName.Substring(9, 2), ref num))
+                if (Utilities.TryParse(comboName.Substring(9, 2), ref chartNumber))
                 {
-                    list.Add("EnrHigh_H" + num.ToString("00"));
+                    list.Add("EnrHigh_H" + chartNumber.ToString("00"));
 
-                    if ((num % 2) == 0)
-                        list.Add("EnrHigh_H" + (num - 1).ToString("00"));
+                    if ((chartNumber % 2) == 0)
+                        list.Add("EnrHigh_H" + (chartNumber - 1).ToString("00"));
                     else
-                        list.Add("EnrHigh_H" + (num + 1).ToString("00"));
+                        list.Add("EnrHigh_H" + (chartNumber + 1).ToString("00"));
                 }
             }
             else if (comboName.StartsWith("enrlow_"))
             {
-                num = -1;
+                chartNumber = -1;
                 // The same odd/even pairing applies after "enrlow_". Example: L35 pairs with L36.
-                if (Utilities.TryParse(comboName.Substring(8, 2), ref num))
+                if (Utilities.TryParse(comboName.Substring(8, 2), ref chartNumber))
                 {
-                    list.Add("EnrLow_L" + num.ToString("00"));
+                    list.Add("EnrLow_L" + chartNumber.ToString("00"));
 
-                    if ((num % 2) == 0)
-                        list.Add("EnrLow_L" + (num - 1).ToString("00"));
+                    if ((chartNumber % 2) == 0)
+                        list.Add("EnrLow_L" + (chartNumber - 1).ToString("00"));
                     else
-                        list.Add("EnrLow_L" + (num + 1).ToString("00"));
+                        list.Add("EnrLow_L" + (chartNumber + 1).ToString("00"));
                 }
             }
             else

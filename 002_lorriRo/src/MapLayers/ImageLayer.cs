@@ -1069,15 +1069,15 @@ namespace lorriRo.MapLayers
     {
       // A leading '0' means negative. The next character is the integer degree digit and the rest
       // are decimals, so "112345678" gives 1.2345678. The result is passed on as radians.
-      string val = "";
+      string degreesText = "";
       if (p.Substring(0, 1) == "0")
-        val = "-";
+        degreesText = "-";
 
-      val += p.Substring(1, 1);
-      val += ".";
-      val += p.Substring(2);
+      degreesText += p.Substring(1, 1);
+      degreesText += ".";
+      degreesText += p.Substring(2);
 
-      return Double.Parse(val, CurrentState.Culture);
+      return Double.Parse(degreesText, CurrentState.Culture);
     }//----------------------------------------------------------------
 
     private double GetZoomAmt(Map map)

@@ -300,13 +300,13 @@ namespace lorriRo.MapLayers
 						filler.FillRectangle(fill, _textAreaRect);
 
 						var elevation = lorriRo.Elevations.ElevationService.Instance.GetElevation(0, false, m.Location);
-						string val;
+						string distanceText;
 						string decor;
-						m.DDToMarker.Distance.GetText(out val, out decor);
+						m.DDToMarker.Distance.GetText(out distanceText, out decor);
 						string bottom = "";
 						int buttonMargin = _isSmallScreen ? 10 : 7;
 						string nl = Environment.NewLine;
-						bottom += val + " " + decor;
+						bottom += distanceText + " " + decor;
 						bottom += nl + Utilities.Geo.NiceDirection(m.DDToMarker.Bearing, _map.MapInfo.GpsLocation, DistanceBearing.MagneticBearings);
 						bottom += (DistanceBearing.MagneticBearings ? " mag" : " true");
 						bottom += nl + elevation.DisplayString(20);

@@ -35,7 +35,7 @@ namespace lorriRo.MapLayers
 
             // A helicopter mode change only sets a flag; the next _Render sees it and rebuilds the
             // chart tables through _PrepareToRender.
-            AircraftProfile.IsCurrentHeloModeChanged += delegate (bool flag)
+            AircraftProfile.IsCurrentHeloModeChanged += delegate (bool isHeloMode)
             {
                 this._wasHeloChanged = true;
             };
