@@ -61,7 +61,7 @@ namespace lorriRo.MapControls
                 }
                 else
                 {
-                    speed = (int)Math.Round(speed * 1.852);
+                    speed = (int)Math.Round(speed * Utilities.Geo.KilometerPerNautical);
                 }
             }
 

@@ -483,7 +483,7 @@ namespace lorriRo.MapControls
                 else if (CurrentState.Settings.DistanceDisplayMode == Distance.DisplayModeEnum.Kilometers)
                 {
                     // 1 knot = 1.852 km/h, so 100 kt shows as "185".
-                    text = (speed.Value.Knots * 1.852).ToString("#0");
+                    text = (speed.Value.Knots * Utilities.Geo.KilometerPerNautical).ToString("#0");
                     type = "kph";
                 }
                 else

@@ -76,7 +76,7 @@ namespace lorriRo.MapControls
       {
         _labelText1 = "KPH";
         // Knots to km/h; 100 kt gives 185 km/h.
-        int scaled = (int)Math.Round(knots * 1.852);
+        int scaled = (int)Math.Round(knots * Utilities.Geo.KilometerPerNautical);
         return _Render(scaled, spd.HasValue);
       }
     }
