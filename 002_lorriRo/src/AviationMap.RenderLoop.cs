@@ -393,7 +393,7 @@ namespace lorriRo {
                     Utilities.ThreadSleep(70);
                 }
                 else if (!Presentation.IsRendering) {
-                    Utilities.ThreadSleep((int)PerfIntervals.SleepOnPaused);
+                    Utilities.ThreadSleep(PerfIntervals.SleepOnPaused);
                 }
                 else if (!UI.HasUserAcceptedDisclaimer) {
                     Utilities.ThreadSleep(40);

@@ -438,7 +438,7 @@ public partial class Map : IDisposable
                 var dist = coord.FindDistance(mapCtr);
                 // Moves only when the shift counts for at least one unit at this scale: feet * 6 /
                 // (pixel inches + 1) must reach 1.
-                var result = (int)((dist.Feet * 6) / (((MapInfo.PixelSize_Inches + 1))));
+                var result = (dist.Feet * 6) / (((MapInfo.PixelSize_Inches + 1)));
                 if (result >= 1)
                 {
                     return coord;

@@ -408,7 +408,7 @@ namespace lorriRo
                 // steps from the top row, using that row's rates.
                 if (lgIndex >= SampleCount)
                 {
-                    axisIndex = (int) (SampleCount - 1);
+                    axisIndex = SampleCount - 1;
                     ltMinPt = _ltAxis[axisIndex];
                     var extra = (lgIndex - axisIndex);
                     ltMinPt.Y._Units += extra * BlockSpanNorth.Y._Units;

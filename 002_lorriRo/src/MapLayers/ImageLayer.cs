@@ -617,7 +617,7 @@ namespace lorriRo.MapLayers
         public bool LoadBitmapFromBytes(byte[] _fileBytes, int dataLength)
         {
           int width = 0, height = 0, pitch = 0;
-          if (ImageUtility.JpegDecode(_fileBytes, (int)dataLength, BBitmap.pBits,
+          if (ImageUtility.JpegDecode(_fileBytes, dataLength, BBitmap.pBits,
               ref width, ref height, ref pitch) == 0)
           {
             BBitmap.Width = width;

@@ -390,8 +390,8 @@ namespace lorriRo.MapLayers
         public int _maxMode = 3;
         RasterMode MapMode = RasterMode._None;
         string MapModeName = "";
-        int _currentMode = (int)1;
-        int _naturalMode = (int)1;
+        int _currentMode = 1;
+        int _naturalMode = 1;
         int _forcedMode = -1;
         public int PreferredForcedMode = -1;
         public int NaturalModeWhenForced = -1;

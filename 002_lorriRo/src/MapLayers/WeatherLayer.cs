@@ -308,7 +308,7 @@ namespace lorriRo.MapLayers
 
 				// Quick draw uses a single pen fill with no outline or overlay copy.
 				if (_isQuickDraw)
-					_canvas.DrawOval(rect, (SKPaint) pen.Paint);
+					_canvas.DrawOval(rect, pen.Paint);
 					
 				else // normal (non quick-draw) mode, Double Stamp, Draw the full points, draw a black outline, then draw the actual METAR color
 				{
@@ -389,7 +389,7 @@ namespace lorriRo.MapLayers
 				SKRect rect = iRect.Create(x - csDelta, y - csDelta, csDeltaTwice, csDeltaTwice);
 
 				if (isQuickDraw)
-					_canvas.DrawOval(rect, (SKPaint) pen.Paint);
+					_canvas.DrawOval(rect, pen.Paint);
 				else
 				{
 					_canvas.DrawOval(rect, _metarPaint);
