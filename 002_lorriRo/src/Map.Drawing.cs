@@ -558,8 +558,7 @@ public partial class Map
             screenX += XYoffset.X;
             screenY += XYoffset.Y;
 
-            var result = projection.ScreenXYToCoord(screenX, screenY);
-            return result;
+            return projection.ScreenXYToCoord(screenX, screenY);
         }
         #endregion
 

@@ -517,8 +517,7 @@ public partial class Map : IDisposable
         var coord2 = Projection.ScreenXYToCoord_PreciseD(screenX + 200, screenY);
 
         var d = Distance.BetweenCoords(coord, coord2);
-        var result = 0.005 * d.FeetDouble;
-        return result;
+        return 0.005 * d.FeetDouble;
     }
 
     public Distance ApproxDistancePerPixelX(Coordinate coord, bool useCachedValue = false)

@@ -96,8 +96,7 @@ namespace lorriRo.MapControls
         {
             int xOfs = x - (int)_centerpoint.X;
             int yOfs = y - (int)_centerpoint.Y;            
-            bool isClick = ((xOfs * xOfs) + (yOfs * yOfs)) < _radiusSquared;
-            return isClick;
+            return ((xOfs * xOfs) + (yOfs * yOfs)) < _radiusSquared;
         }
 
         public override void OnMouseDown(MapControl mapControl, int X, int Y)

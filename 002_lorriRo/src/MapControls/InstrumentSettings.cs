@@ -64,8 +64,7 @@ namespace lorriRo.MapControls
                 if (Constants.IsPortraitMode && Constants.IsShortScreen)
                     compactStr = "-CS";
             }
-            string filename = "instSettings" + panelStr + efisStr + compactStr + portraitStr + ".xml";
-            return filename;
+            return "instSettings" + panelStr + efisStr + compactStr + portraitStr + ".xml";
         }
 
         public override string ToString()

@@ -24,8 +24,7 @@ namespace lorriRo.MapLayers
                 var dirGather = TileMaskFolder + cf.CondoFilename.Filename + "/";
                 // Creates the per-condo folder even when only reading.
                 Utilities.Paths.EnsureDirectoryExists(dirGather);
-                var filepath = dirGather + filename + "_M.bin";
-                return filepath;
+                return dirGather + filename + "_M.bin";
             }
 
             /// <summary>

@@ -462,8 +462,7 @@ namespace lorriRo.MapLayers
 
 		public override string ToString()
 		{
-			string s = "Marker '" + UniqueName + "'(" + Location.ToString() + (Waypoint != null ? ", " + Waypoint?.ToString() : "") + ")";
-			return s;
+			return "Marker '" + UniqueName + "'(" + Location.ToString() + (Waypoint != null ? ", " + Waypoint?.ToString() : "") + ")";
 		}
 
 		~Marker()

@@ -80,8 +80,7 @@ namespace lorriRo.MapLayers
             public static ThrobbingService CreateAndStart(ScreenManager sm, string name,
                 Time transitionTime, Time pauseTime)
             {
-                ThrobbingService s = new ThrobbingService(name, transitionTime, pauseTime);
-                return s;
+                return new ThrobbingService(name, transitionTime, pauseTime);
             }
 
             public class Listener
@@ -935,8 +934,7 @@ namespace lorriRo.MapLayers
 
             public override string ToString()
             {
-                var msg = $"Tile[{this.LOD}, {this.ID} : {this.MinCoord} -> {this.MaxCoord}]";
-                return msg;
+                return $"Tile[{this.LOD}, {this.ID} : {this.MinCoord} -> {this.MaxCoord}]";
             }
 
             /// <summary>
@@ -1244,8 +1242,7 @@ namespace lorriRo.MapLayers
             #region Methods
             public override string ToString()
             {
-                var msg = $"Tiles[{this.LOD}, {this.Size}, {this.IsSizeDirty}]";
-                return msg;
+                return $"Tiles[{this.LOD}, {this.Size}, {this.IsSizeDirty}]";
             }
 
             public IEnumerable<Terrain2D.TileRenderable> GetAllRenderables()
@@ -2071,8 +2068,7 @@ namespace lorriRo.MapLayers
 
             public override string ToString()
             {
-                var msg = $"Tile[{this.LOD}: {this.TileIndexLt}, {this.TileIndexLg} : {this.MinCoord}]: {this.Guid.ToString("X")}";
-                return msg;
+                return $"Tile[{this.LOD}: {this.TileIndexLt}, {this.TileIndexLg} : {this.MinCoord}]: {this.Guid.ToString("X")}";
             }
 
             public static TileID FromID(int id, int lod)
