@@ -162,24 +162,20 @@ public partial class AviationMap
 	private void CustomLocationLayerLoad()
 	{
 		_bootLog.Add(".Load Dynamic Label Layer");
-		CustomLocationsLayer customLocationsLayer = new CustomLocationsLayer(VectorLayer.Type.DynamicLabels);
-		_AddVectorLayer(VectorLayerType.DynamicLabels, customLocationsLayer);
+		_AddVectorLayer(VectorLayerType.DynamicLabels, new CustomLocationsLayer(VectorLayer.Type.DynamicLabels));
 	}
 
 	private void DestinationsLayerLoad()
 	{
 		_bootLog.Add(".Load Destinations Layer");
-		DestinationsLayer destinationsLayer = new DestinationsLayer(VectorLayer.Type.Destinations);
-		_AddVectorLayer(VectorLayerType.Destinations, destinationsLayer);
+		_AddVectorLayer(VectorLayerType.Destinations, new DestinationsLayer(VectorLayer.Type.Destinations));
 	}
 
 	private void FlightHistoryLoad()
 	{
 		_bootLog.Add(".Setup Flight History Layer");
-		LinesLayer linesLayer = new LinesLayer(VectorLayer.Type.FlightHistory, iPens.Green_Brighter_Width2, iPens.Black_Width4);
-		_AddVectorLayer(VectorLayerType.ActiveFlightHistory, linesLayer);
-		LinesLayer linesLayer2 = new LinesLayer(VectorLayer.Type.SavedFlightHistory, iPens.SkyBlue_Width2, iPens.Black_Width4);
-		_AddVectorLayer(VectorLayerType.SavedFlightHistory, linesLayer2);
+		_AddVectorLayer(VectorLayerType.ActiveFlightHistory, new LinesLayer(VectorLayer.Type.FlightHistory, iPens.Green_Brighter_Width2, iPens.Black_Width4));
+		_AddVectorLayer(VectorLayerType.SavedFlightHistory, new LinesLayer(VectorLayer.Type.SavedFlightHistory, iPens.SkyBlue_Width2, iPens.Black_Width4));
 	}
 
 	public Point GetPointFromGeoPoint(Coordinate geoPoint)
@@ -212,8 +208,7 @@ public partial class AviationMap
 		{
 			BaseUnits = baseUnits
 		};
-		MathUtil.DistanceFromLineCalculator dfl = new MathUtil.DistanceFromLineCalculator(lineStart, lineEnd, maxDistanceFromLine, false);
-		return GetMetaData(dfl, layers);
+		return GetMetaData(new MathUtil.DistanceFromLineCalculator(lineStart, lineEnd, maxDistanceFromLine, false), layers);
 	}
 
 	public MetaDataResult.ListSet GetMetaData(MathUtil.DistanceFromLineCalculator dfl)
@@ -411,8 +406,7 @@ public partial class AviationMap
 		// render thread.
 		if (!Constants.IsUpdateOnlyMode)
 		{
-			string tileName = sectionalsDir.Replace("vfrsec/", "");
-			TilesLayerLoad(tileName);
+			TilesLayerLoad(sectionalsDir.Replace("vfrsec/", ""));
 			CreateVectorLayers(dataDir, metarController, airplaneIconBaseFilename);
 			SetMapChanged("Initialize");
 			_bootLog.Add(".Start Render Thread");
@@ -621,8 +615,7 @@ public partial class AviationMap
 
 	public void ManualScroll(int xPixels, int yPixels)
 	{
-		Point point = new Point(xPixels, yPixels);
-		CenterLocation = Map.Drawing.FindOffsetLatLon(CenterLocation, point, _projection);
+		CenterLocation = Map.Drawing.FindOffsetLatLon(CenterLocation, new Point(xPixels, yPixels), _projection);
 		SetMapChanged("ManualScroll");
 	}
 
@@ -638,15 +631,13 @@ public partial class AviationMap
 	private void WindLayerLoad()
 	{
 		_bootLog.Add(".Load Winds Layer");
-		Winds.Layer layer = new Winds.Layer(Constants.WindsDir);
-		_AddVectorLayer(VectorLayerType.WindsAloft, layer);
+		_AddVectorLayer(VectorLayerType.WindsAloft, new Winds.Layer(Constants.WindsDir));
 	}
 
 	private void CloudLayerLoad()
 	{
 		_bootLog.Add(".Load Clouds Layer");
-		Clouds.Layer layer = new Clouds.Layer(Constants.CloudsDir);
-		_AddVectorLayer(VectorLayerType.Clouds, layer);
+		_AddVectorLayer(VectorLayerType.Clouds, new Clouds.Layer(Constants.CloudsDir));
 	}
 
 	private void TrafficLayerLoad()
