@@ -788,8 +788,8 @@ namespace lorriRo.MapLayers
 
         if (showNotSurvyedWarning)
         {
-          Bitmap b = GetWarningTextImage();
-          new SKCanvas(bci.SKBitmap).DrawBitmap(b._sbitmap, new SKPoint(img.Width / 2 - b.Width / 2, 0), null);
+          Bitmap warningImage = GetWarningTextImage();
+          new SKCanvas(bci.SKBitmap).DrawBitmap(warningImage._sbitmap, new SKPoint(img.Width / 2 - warningImage.Width / 2, 0), null);
         }
 
         double LatR, LonR, metersPerPixel;
@@ -836,19 +836,19 @@ namespace lorriRo.MapLayers
           }
 
           BitmapData data = null;
-          Bitmap b = s_LoadingBitmap;
+          Bitmap loadingBitmap = s_LoadingBitmap;
           try
           {
             // The copy size assumes Stride equals Width * PixelFormatByteSize. A block holds at
             // most 2500 x 2500 pixels.
-            int size = b.Height * b.Width * Bitmaps.PixelFormatByteSize;
-            data = b.LockBits(new Rectangle(0, 0, b.Width, b.Height),
+            int size = loadingBitmap.Height * loadingBitmap.Width * Bitmaps.PixelFormatByteSize;
+            data = loadingBitmap.LockBits(new Rectangle(0, 0, loadingBitmap.Width, loadingBitmap.Height),
                                          ImageLockMode.ReadOnly,
                                          Bitmaps.PixelFormat);
 
             Platform.Instance.MemoryCopy(memoryPtr, data.Scan0, (uint)size);
-            bb.Height = b.Height;
-            bb.Width = b.Width;
+            bb.Height = loadingBitmap.Height;
+            bb.Width = loadingBitmap.Width;
             bb.BitsPerPixel = Bitmaps.PixelFormatBitSize;
             bb.pBits = memoryPtr;
             bb.Pitch = data.Stride;
@@ -860,7 +860,7 @@ namespace lorriRo.MapLayers
           {
             if (data != null)
             {
-              b.UnlockBits(data);
+              loadingBitmap.UnlockBits(data);
             }
           }
 
@@ -978,27 +978,27 @@ namespace lorriRo.MapLayers
 
       private Bitmaps.Bitbank LoadBBBitmap(string name, Bitmap newB, int bitmapBlockNum)
       {
-        Bitmap b = null;
-        b = Bitmaps.Create(name, newB.Width, newB.Height, Bitmaps.PixelFormat, false);
+        Bitmap converted = null;
+        converted = Bitmaps.Create(name, newB.Width, newB.Height, Bitmaps.PixelFormat, false);
 
-        using (Graphics g = Graphics.FromImage(b))
+        using (Graphics g = Graphics.FromImage(converted))
         {
           g.DrawImage(newB, 0, 0, newB.Width, newB.Height, true);
           g.Flush();
         }
 
-        var data = b.LockBits(
-          new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
+        var data = converted.LockBits(
+          new Rectangle(0, 0, converted.Width, converted.Height), ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
 
         var bb = new Bitmaps.Bitbank();
-        bb.Width = b.Width;
-        bb.Height = b.Height;
+        bb.Width = converted.Width;
+        bb.Height = converted.Height;
         bb.Pitch = data.Stride;
         bb.BitsPerPixel = 16;
         bb.pBits = _memoryManager.CopyToBlock(data.Scan0, bitmapBlockNum, bb.Pitch * bb.Height);
 
-        b.UnlockBits(data);
-        b.Dispose();
+        converted.UnlockBits(data);
+        converted.Dispose();
 
         return bb;
       }//---------------------------------------------------------------

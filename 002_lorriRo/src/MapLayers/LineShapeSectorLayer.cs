@@ -284,13 +284,13 @@ namespace lorriRo.MapLayers
 			for ( int n = _mergedPaths.Length - 1; n >= 0; n-- )
 				_mergedPaths[n] = new SKPath();
 
-			var a = Brush.DayBrush.Color;
-			var b = Brush.NightBrush.Color;
+			var dayColor = Brush.DayBrush.Color;
+			var nightColor = Brush.NightBrush.Color;
 
 			// Washed-out colors are biased toward white. Day red and green are averaged with 256,
 			// and night values are quartered after adding 256, so night stays darker.
-			System.Drawing.Color washedOutDay = System.Drawing.Color.FromArgb((a.R + 256) >> 1, (a.G + 256) >> 1, (a.B * 8 + 2048) >> 4);
-			System.Drawing.Color washedOutNight = System.Drawing.Color.FromArgb((b.R + 256) >> 2, (b.G + 256) >> 2, (b.B * 8 + 2048) >> 5);
+			System.Drawing.Color washedOutDay = System.Drawing.Color.FromArgb((dayColor.R + 256) >> 1, (dayColor.G + 256) >> 1, (dayColor.B * 8 + 2048) >> 4);
+			System.Drawing.Color washedOutNight = System.Drawing.Color.FromArgb((nightColor.R + 256) >> 2, (nightColor.G + 256) >> 2, (nightColor.B * 8 + 2048) >> 5);
 			WashedOutBrush = iBrush.Create(new iColor(washedOutDay, washedOutNight));
 
 			if ( database != null )

@@ -1291,24 +1291,24 @@ namespace lorriRo.MapLayers
 											{
 												int x, y;
 												map.Projection.CoordToScreenXY(rteSeg.StartLocation, out x, out y);
-												iBrush b = _waypointCircleBrush;
-												iPen c;
+												iBrush circleBrush = _waypointCircleBrush;
+												iPen ringPen;
 												if (calcs.ChangeInAltitude.Feet > 0)
 												{
-													c = CurrentState.IsNightMode ? iPens.Blue_Width2 : iPens.SkyBlue_Width2;
+													ringPen = CurrentState.IsNightMode ? iPens.Blue_Width2 : iPens.SkyBlue_Width2;
 												}
 												else
 												{
-													c = CurrentState.IsNightMode ? iPens.Green_Width2 : iPens.Green_Brighter_Width2;
+													ringPen = CurrentState.IsNightMode ? iPens.Green_Width2 : iPens.Green_Brighter_Width2;
 												}
 
-												gpx.FillEllipse(b, x - 2, y - 2, 4, 4);
-												gpx.DrawEllipse(c, x - 4, y - 4, 8, 8);
+												gpx.FillEllipse(circleBrush, x - 2, y - 2, 4, 4);
+												gpx.DrawEllipse(ringPen, x - 4, y - 4, 8, 8);
 
 												if (_doubleStampLines)
 												{
-													gpxT.FillEllipse(b, x - 2, y - 2, 4, 4);
-													gpxT.DrawEllipse(c, x - 4, y - 4, 8, 8);
+													gpxT.FillEllipse(circleBrush, x - 2, y - 2, 4, 4);
+													gpxT.DrawEllipse(ringPen, x - 4, y - 4, 8, 8);
 												}
 											}
 										}

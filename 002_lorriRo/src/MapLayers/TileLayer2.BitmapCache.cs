@@ -1270,26 +1270,26 @@ namespace lorriRo.MapLayers
 
             private static Bitmaps.Bitbank LoadBBBitmap(string name, Bitmap newB, int bitmapBlockNum)
             {
-                Bitmap b = Bitmaps.Create(name, newB.Width, newB.Height, Bitmaps.PixelFormat, false);
+                Bitmap converted = Bitmaps.Create(name, newB.Width, newB.Height, Bitmaps.PixelFormat, false);
 
-                using (var g = Graphics.FromImage(b))
+                using (var g = Graphics.FromImage(converted))
                 {
                     g.DrawImage(newB, 0, 0, newB.Width, newB.Height, true);
                     g.Flush();
                 }
 
-                BitmapData imgData = b.LockBits(new System.Drawing.Rectangle(0, 0, b.Width, b.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
+                BitmapData imgData = converted.LockBits(new System.Drawing.Rectangle(0, 0, converted.Width, converted.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
 
                 Bitmaps.Bitbank bb = default(Bitmaps.Bitbank);
-                bb.Width = b.Width;
-                bb.Height = b.Height;
+                bb.Width = converted.Width;
+                bb.Height = converted.Height;
                 bb.Pitch = imgData.Stride;
                 bb.BitsPerPixel = Bitmaps.PixelFormatBitSize;
                 bb.pBits = _memoryManager.CopyToBlock(imgData.Scan0, bitmapBlockNum, bb.Pitch * bb.Height);
-                b.UnlockBits(imgData);
+                converted.UnlockBits(imgData);
 
                 // The pixels were copied into the memory block, so the bitmap is no longer needed.
-                b.Dispose(); // no longer needed, the pixels were copied to the memory block
+                converted.Dispose(); // no longer needed, the pixels were copied to the memory block
                 return bb;
             }
 
