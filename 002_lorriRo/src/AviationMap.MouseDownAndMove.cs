@@ -379,26 +379,18 @@ namespace lorriRo
         {
             _bootLog.Add(".Load GeorefPlate Layer");
 
-            Charts.GeorefPlateLayer _airportDiagramLayer = new Charts.GeorefPlateLayer(VectorLayerType.AirportDiagrams, Constants.Width, Constants.Height);
-            _AddVectorLayer(VectorLayerType.AirportDiagrams, _airportDiagramLayer);
+            _AddVectorLayer(VectorLayerType.AirportDiagrams, new Charts.GeorefPlateLayer(VectorLayerType.AirportDiagrams, Constants.Width, Constants.Height));
 
-            Charts.GeorefPlateLayer _plateOverlayLayer = new Charts.GeorefPlateLayer(VectorLayerType.PlateOverlay, Constants.Width, Constants.Height);
-            _AddVectorLayer(VectorLayerType.PlateOverlay, _plateOverlayLayer);
+            _AddVectorLayer(VectorLayerType.PlateOverlay, new Charts.GeorefPlateLayer(VectorLayerType.PlateOverlay, Constants.Width, Constants.Height));
 
 
-            SketchLayer layer = new SketchLayer(Map.VectorLayer.Type.SketchPad);
-
-            _AddVectorLayer(VectorLayerType.SketchPad, layer);
+            _AddVectorLayer(VectorLayerType.SketchPad, new SketchLayer(Map.VectorLayer.Type.SketchPad));
 
 
-            SketchLayer layer2 = new SketchLayer(Map.VectorLayer.Type.SketchPlate);
-
-            _AddVectorLayer(VectorLayerType.SketchPlate, layer2);
+            _AddVectorLayer(VectorLayerType.SketchPlate, new SketchLayer(Map.VectorLayer.Type.SketchPlate));
 
 
-            SketchLayer layer3 = new SketchLayer(Map.VectorLayer.Type.SketchMap);
-
-            _AddVectorLayer(VectorLayerType.SketchMap, layer3);
+            _AddVectorLayer(VectorLayerType.SketchMap, new SketchLayer(Map.VectorLayer.Type.SketchMap));
         }
 
         private void NexradLayerLoad()
