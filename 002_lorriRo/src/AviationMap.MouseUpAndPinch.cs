@@ -316,11 +316,11 @@ namespace lorriRo
 
 			wp.ProcedureOwner = proc;
 			if (proc.PlateType == Charts.Type.Approach) {
-				int index2 = fp.DetermineWaypointInsertionIndex(wp, wp.Location);
+				int insertionIndex = fp.DetermineWaypointInsertionIndex(wp, wp.Location);
 				// For approaches a better index is taken only if it lies after the first leg and
 				// no later than the airport.
-				if (index2 > index && index2 <= loc)
-					index = index2;
+				if (insertionIndex > index && insertionIndex <= loc)
+					index = insertionIndex;
 			}
 
 			// The waypoint always becomes the procedure's first waypoint, even when no route index

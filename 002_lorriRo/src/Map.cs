@@ -122,12 +122,12 @@ public partial class Map : IDisposable
         Projection.CoordToScreenXY(center, out screenX, out screenY);
 
         // These are corners of Upper Right, Upper Left, Lower Right, Lower Left
-        Coordinate coordinate1 = ScreenXYToCoord(screenX + halfSpan.X, screenY - halfSpan.Y);
-        Coordinate coordinate2 = ScreenXYToCoord(screenX - halfSpan.X, screenY - halfSpan.Y);
-        Coordinate coordinate3 = ScreenXYToCoord(screenX + halfSpan.X, screenY + halfSpan.Y);
-        Coordinate coordinate4 = ScreenXYToCoord(screenX - halfSpan.X, screenY + halfSpan.Y);
+        Coordinate upperRight = ScreenXYToCoord(screenX + halfSpan.X, screenY - halfSpan.Y);
+        Coordinate upperLeft = ScreenXYToCoord(screenX - halfSpan.X, screenY - halfSpan.Y);
+        Coordinate lowerRight = ScreenXYToCoord(screenX + halfSpan.X, screenY + halfSpan.Y);
+        Coordinate lowerLeft = ScreenXYToCoord(screenX - halfSpan.X, screenY + halfSpan.Y);
 
-        return new GeoRectangle(new Coordinate[] { coordinate1, coordinate2, coordinate3, coordinate4 });
+        return new GeoRectangle(new Coordinate[] { upperRight, upperLeft, lowerRight, lowerLeft });
     }
     private Coordinate ScreenXYToCoord(int x, int y)
     {
