@@ -236,10 +236,10 @@ public partial class Map : IDisposable
             double acos = theta.CosOf();
             // Rotated bounding width |w cos| + |h sin|, rounded to nearest; for 800x480 at 90
             // degrees that is 480.
-            int abs = (int)(0.5 + Math.Abs(width * acos) + Math.Abs(height * asin));
-            int abs2 = (int)(0.5 + Math.Abs(width * asin) + Math.Abs(height * acos));
+            int rotatedWidth = (int)(0.5 + Math.Abs(width * acos) + Math.Abs(height * asin));
+            int rotatedHeight = (int)(0.5 + Math.Abs(width * asin) + Math.Abs(height * acos));
 
-            _ScreenMbrByAngle.Add(deg, new Size(abs, abs2));
+            _ScreenMbrByAngle.Add(deg, new Size(rotatedWidth, rotatedHeight));
         }
 
     }

@@ -206,10 +206,10 @@ namespace lorriRo.MapLayers
                     }
                 }
 
-                string name2 = _GetNameForMapMode(type);
+                string modeName = _GetNameForMapMode(type);
                 // Dictionary.Add throws on a duplicate key, so each mode must be loaded only once
                 // per reload; _ReloadTileIndices clears the table first.
-                DataIndexTable.Add(name2, lists);
+                DataIndexTable.Add(modeName, lists);
             }
             finally
             {
