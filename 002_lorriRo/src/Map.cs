@@ -460,8 +460,8 @@ public partial class Map : IDisposable
     public void FindTrueNorth()
     {
         Point gpsScreenXY;
-        var ta = FindTrueNorthOffset(out gpsScreenXY);
-        MapInfo.TrueNorthOffset = ta + Projection.Rotation;
+        var trueNorthOffset = FindTrueNorthOffset(out gpsScreenXY);
+        MapInfo.TrueNorthOffset = trueNorthOffset + Projection.Rotation;
         MapInfo.GpsLocationXY = gpsScreenXY;
     }
 
@@ -493,10 +493,10 @@ public partial class Map : IDisposable
         {
             angle = Math.Atan2(screenX - screenX2, screenY - screenY2);
         }
-        var ta = Angle.FromRadians(angle);
-        ta.Normalize();
+        var trueNorth = Angle.FromRadians(angle);
+        trueNorth.Normalize();
         gpsScreenXY = new Point(screenX, screenY);
-        return ta;
+        return trueNorth;
     }
     #endregion
 

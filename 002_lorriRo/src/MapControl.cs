@@ -121,15 +121,15 @@ namespace lorriRo
 
 		protected ImageLayerManager.ImageLayer AddOverlay(string name, AlphaBitmap alphaBitmap, int alphaFactor, int x, int y)
 		{
-			ImageLayerManager.ImageLayer oe = _FindOverlay(name);
-			if (oe == null) {
-				oe = Container.ImageManager.CreateOverlay(name, alphaBitmap, alphaFactor, x, y);
+			ImageLayerManager.ImageLayer overlay = _FindOverlay(name);
+			if (overlay == null) {
+				overlay = Container.ImageManager.CreateOverlay(name, alphaBitmap, alphaFactor, x, y);
 			}
 			// The image manager receives the overlay even when an overlay with the same name
 			// already existed, and the local list skips duplicates.
-			Container.ImageManager.AddOverlay(oe, true);
-			AddOverlay(oe);
-			return oe;
+			Container.ImageManager.AddOverlay(overlay, true);
+			AddOverlay(overlay);
+			return overlay;
 		}
 
 		protected void AddOverlay(ImageLayerManager.ImageLayer overlay)
