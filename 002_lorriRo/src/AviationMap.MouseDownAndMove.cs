@@ -371,8 +371,7 @@ namespace lorriRo
             _AddVectorLayer(VectorLayerType.Airport, airportLayer);
 
             _bootLog.Add(".Load Airport Image Layer");
-            ImageLayer imageLayer = new ImageLayer(Airport.DataFile);
-            _AddVectorLayer(VectorLayerType.AirportImages, imageLayer);
+            _AddVectorLayer(VectorLayerType.AirportImages, new ImageLayer(Airport.DataFile));
         }
 
         private void GeorefPlateLayerLoad()

@@ -862,8 +862,7 @@ namespace lorriRo
 		{
 			_bootLog.Add(".Load Tiles Layers");
 
-			TileLayer2 tileLayer = new TileLayer2(rootDir);
-			_AddVectorLayer(VectorLayerType.RasterMap, tileLayer);
+			_AddVectorLayer(VectorLayerType.RasterMap, new TileLayer2(rootDir));
 		}
 		#endregion
 		#endregion

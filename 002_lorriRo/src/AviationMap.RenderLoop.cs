@@ -795,13 +795,11 @@ namespace lorriRo {
         }
 
         private void SetupObstructionLayer() {
-            var layer = new Obstruction.Layer(null, null, Constants.Width, Constants.Height);
-            _AddVectorLayer(VectorLayerType.Obstructions, layer);
+            _AddVectorLayer(VectorLayerType.Obstructions, new Obstruction.Layer(null, null, Constants.Width, Constants.Height));
         }
 
         private void SetupFuelPricesLayer() {
-            var layer = new FuelPriceLayer(null, null, Constants.Width, Constants.Height);
-            _AddVectorLayer(VectorLayerType.FuelPrices, layer);
+            _AddVectorLayer(VectorLayerType.FuelPrices, new FuelPriceLayer(null, null, Constants.Width, Constants.Height));
         }
 
         private void SetupStates(string dataDir) {
