@@ -5,7 +5,7 @@ using Xunit;
 
 namespace lorriRo.Tests
 {
-    // The data and settings files the program reads from its assets (001_lorriRo/Assets, copied
+    // The data and settings files the program reads from its assets (lorriRo/Assets, copied
     // beside the tests by the build), read through the program's own readers.
     public class AssetsTests
     {

@@ -76,7 +76,7 @@ static class Program
 		var activityType = System.Reflection.Assembly.Load("lorriRo").GetType("lorriRo._MainActivity");
 		if (activityType == null)
 		{
-			Console.Error.WriteLine("[host] lorriRo._MainActivity is not in the build yet (see 001_lorriRo/NotBuilt.props)");
+			Console.Error.WriteLine("[host] lorriRo._MainActivity is not in the build yet (see lorriRo/NotBuilt.props)");
 			return 3;
 		}
 		HostApp.Start(activityType, intent);

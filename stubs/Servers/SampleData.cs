@@ -6,7 +6,7 @@
 //   rel/_manifest/Manifest.bin      the manifest (also ifrManifest.bin): one mandatory group "data"
 //   rel/data/*.DB                   a few airports (runways, frequencies; also as the hi-rez airports), navaids, fixes, an airway
 //   rel/data, staticdata, meta      the geographic data of the airports' area (SampleGeography.cs); the seed
-//                                   001_lorriRo/Assets/Resources/Required is a copy of these three folders
+//                                   lorriRo/Assets/Resources/Required is a copy of these three folders
 //   geocode/addresses.txt           the addresses the geocoding stand-in answers (GeocodingService)
 // The console writes it with: Servers --sample <folder>.
 using System;

@@ -20,7 +20,7 @@
 //   staticdata/States/States.str           the state boundaries: California's, one coarse line
 //   meta/resources/StatesConfig.bin        the state table (California); the seed copies meta/ to _meta/
 //   data/ADSBRequired.str                  Real Plan's ADS-B-required areas: one circle between the ridge and HWD
-// The seed (001_lorriRo/Assets/Resources/Required) is a copy of rel/data, rel/staticdata and rel/meta.
+// The seed (lorriRo/Assets/Resources/Required) is a copy of rel/data, rel/staticdata and rel/meta.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,6 @@
 // Stand-in for the resource designer base that .NET for Android generates from res/
 // (_Microsoft.Android.Resource.Designer): the ids of the layouts, views and drawables in
-// 001_lorriRo/Resources. The main layouts keep the numbers the app head names (2131296264-2131296269).
+// lorriRo/Resources. The main layouts keep the numbers the app head names (2131296264-2131296269).
 namespace _Microsoft.Android.Resource.Designer
 {
 	public class ResourceConstant
