@@ -116,6 +116,20 @@ namespace lorriRo.Tests
             Assert.False(DemoController.IsActive);
         }
 
+        // Job 35: a simulation stopped within its start delay leaves the GPS to the real fixes from then on.
+        [Fact]
+        public void DemoStoppedAtOnceLeavesTheGpsToTheRealFixes()
+        {
+            Setup();
+            DemoController.DemoModeControl ??= new MapControls.SimulationControl();
+            DemoController.BeginDemoMode(Coordinate.FromDegrees(37.5, -122.0));
+            DemoController.TerminateDemoMode();
+            var real = Coordinate.FromDegrees(38.0, -121.0);
+            CurrentState.Gps.RegisterUpdate(real, Altitude.FromFeet(100), Speed.Zero, null, false, "test");
+            System.Threading.Thread.Sleep(3000);    // past the loop's 2200 ms start delay
+            Assert.True(CurrentState.Gps.Location.IsEqualTo(real), CurrentState.Gps.Location.ToString());
+        }
+
         static Airspace _Square(string name, double south, double west, double north, double east)
         {
             var a = new Airspace

@@ -338,14 +338,14 @@ namespace lorriRo
         }
         static void DemoLoop()
         {
-            // The counter and the stop flag are reset only after this sleep, so a stop requested
-            // during the first 2200 ms is overwritten.
+            // The counter and the stop flag are reset only after this sleep, but a stop or a new
+            // start during it still ends this loop: it runs only while it is the current demoThread.
             Utilities.ThreadSleep(2200); // Allow for the iFly restart
             _demoIncrements = 0;
             _stopDemoLoop = false;
             int lastEnv = Environment.TickCount;
             
-            while (!_stopDemoLoop)
+            while (!_stopDemoLoop && demoThread == Thread.CurrentThread)
             {
                 _demoIncrements++;
                 int newEnv = Environment.TickCount;
