@@ -70,6 +70,18 @@ namespace lorriRo.Tests
             Assert.True(gps.SignalProblem);
         }
 
+        // A platform fix off the earth's grid after a real one is no position: the ownship stays at the real fix.
+        [Fact]
+        public void PlatformFixOffTheGridKeepsTheLastRealFix()
+        {
+            var gps = NewGps();
+            CurrentState.Gps ??= gps;
+            var handler = new Application.LocationsHandler { _EarliestTimeForStandardPositionUpdate = Time.ApplicationTime };
+            handler.ProcessLocationChanged(new Android.Locations.Location("gps") { Latitude = 37.46, Longitude = -122.12 });
+            handler.ProcessLocationChanged(new Android.Locations.Location("gps") { Latitude = 95, Longitude = -122.12 });
+            Assert.Equal(37.46, gps.Location.Latitude.Degrees, 4);
+        }
+
         [Fact]
         public void GsaDilutionGivesTheSignalBarsUnlessIgnored()
         {

@@ -189,16 +189,16 @@ namespace lorriRo.Application
 
             var newPosition = Coordinate.FromDegrees(location.Latitude, location.Longitude);
 
-            // Fixes outside the full bounding area are dropped until the tracker has received a
-            // real update. After that they are replaced by a fixed coordinate.
+            // Fixes outside the full bounding area are dropped, before and after the tracker has
+            // received a real update.
             if (!GeoRectangle.FullBoundingArea.ContainsCoord(newPosition))
             {
                 //just after app starts, we've seen some location updates that broke the Map and ESE...
                 if (!GPS.Instance.HasReceivedGpsUpdate)
                     return;
 
-                //fix-up for simulation program that doesn't update location properly in emulator.
-                newPosition = Coordinate.FromDegrees(33.2, -96.6);
+                //a later one is no position either; the last real fix stays.
+                return;
             }
 
             // This check comes after accuracy and bounds handling. While ADS-B or demo data drives
