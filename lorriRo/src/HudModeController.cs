@@ -131,14 +131,13 @@ namespace lorriRo
 						return;
 					}
 					_earliestTimeForNextUpdate = Time.ApplicationTime + Time.FromMilliseconds(10);
+					_isSyncQueued = false; // cleared before the send, so a send that throws doesn't stop later updates
 
 					GpsUpdateData updateData = _nextUpdate;
 
 					_outStream.Position = 0;
 					updateData.Serialize(_streamWriter);
 					UDPSerialPort.BroadcastUdpMessage(_updatePacket, NetSync.PortNumber, "SyncUpdate", logThis: true);
-
-					_isSyncQueued = false;
 				}
 			}
 
