@@ -223,6 +223,21 @@ namespace lorriRo.Tests
             Assert.Equal(lorriRo.Alerting.AlertSoundResponse.Squawk, alert.GetSoundResponse);
         }
 
+        // The alert settings of the takeoff-low phase as the baseline makes them (terrain alerts off, no terrain thresholds)
+        // write to the binary settings form and read back.
+        [Fact]
+        public void NewTakeoffLowAlertSettingsWriteAndReadBackInBinary()
+        {
+            lorriRo.Alerting.AlertSettings settings = null;
+            lorriRo.Alerting.AlertSettings.EnsureComplete(ref settings, lorriRo.Alerting.BaselineMode.Moderate, FlightPhase.Takeoff_Low);
+            var stream = new MemoryStream();
+            settings.Serialize(new BinaryWriter(stream));
+            stream.Position = 0;
+            var back = lorriRo.Alerting.AlertSettings.Deserialize(new BinaryReader(stream));
+            Assert.False(back.Terrain.IsEnabled);
+            Assert.Equal(stream.Length, stream.Position);
+        }
+
         [Fact]
         public void AlertThatComesBackAfterGoingStaleWaitsTheActivationDelayAgain()
         {

@@ -339,8 +339,8 @@ namespace lorriRo.Alerting
 
             public void Serialize(BinaryWriter writer)
             {
-                // A null Table gives null tableData, so Table must be set before this is written.
-                string[] rows = tableData;
+                // A null Table gives null tableData, which is written as no rows.
+                string[] rows = tableData ?? new string[0];
                 writer.Write(rows.Length);
                 foreach (string row in rows)
                     writer.Write(row);
@@ -610,12 +610,12 @@ namespace lorriRo.Alerting
                 bool hasPDA = PDA != null;
                 writer.Write(hasPDA);
                 if (hasPDA) PDA.Serialize(writer);
-                // These three blocks have no presence flag, so they must be non-null before
-                // writing. EnsureComplete leaves them null for new Takeoff_Low and Landing_Low
-                // settings.
-                EtaThresholds.Serialize(writer);
-                ClearanceThresholds.Serialize(writer);
-                Severities.Serialize(writer);
+                // These three blocks have no presence flag. EnsureComplete leaves them null for
+                // new Takeoff_Low and Landing_Low settings, so a null one is written empty and
+                // filled with defaults again when the settings are loaded.
+                (EtaThresholds ?? new TimeThresholds()).Serialize(writer);
+                (ClearanceThresholds ?? new AltitudeThresholds()).Serialize(writer);
+                (Severities ?? new SeverityTable()).Serialize(writer);
                 bool hasLowSinks = LowSinkThresholds != null;
                 writer.Write(hasLowSinks);
                 if (hasLowSinks)
