@@ -130,6 +130,26 @@ namespace lorriRo.Tests
             }
         }
 
+        // Job 22: a 16-bit terrain sector's row for the risk analysis keeps a stored elevation below sea level, as the
+        // sector's own lookup gives it.
+        [Fact]
+        public unsafe void SixteenBitSectorRowForTheRiskAnalysisKeepsAnElevationBelowSeaLevel()
+        {
+            var samples = new short[16, 16];
+            samples[0, 0] = -100;
+            var bytes = new byte[ElevationSector.Sector_16_Bits.ByteCount];
+            int offset = 0;
+            var sector = new ElevationSector.Sector_16_Bits(0, 0, Altitude.FromFeet(-100), Altitude.Zero, samples, bytes, ref offset);
+            var row = new short[2];
+            fixed (short* start = row)
+            {
+                short* next = start;
+                sector.GetElevationRowP2000(0, 0, 2, bytes, ref next);
+            }
+            Assert.Equal(sector.GetElevation(0, 0, bytes), row[0]);
+            Assert.Equal(new short[] { -100, 0 }, row);
+        }
+
         // Job 22: the glide ring reaches as far as the glide carries over low ground and stops at high ground, and a place is
         // judged against the ring in its own direction (as the nearest-airports list colours them in an emergency).
         [Fact]

@@ -544,9 +544,8 @@ namespace lorriRo.Elevations
 
         for (var offset = 0; offset < numRead; ++offset)
         {
-          // The bytes are combined without the short cast, so a stored negative value reads as
-          // 32768 or more here. It exceeds WaterKludgeThreshold and becomes 0.
-          var elevation = (dataBytes[dataIndex] << 8) + (dataBytes[dataIndex + 1]);
+          // The cast to short restores negative elevations, as in GetElevation.
+          var elevation = (short)((dataBytes[dataIndex] << 8) + (dataBytes[dataIndex + 1]));
           if (elevation > WaterKludgeThreshold || elevation < MinElevation)
             elevPtr[offset] = 0;
           else
