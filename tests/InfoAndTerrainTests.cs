@@ -150,6 +150,34 @@ namespace lorriRo.Tests
             Assert.Equal(new short[] { -100, 0 }, row);
         }
 
+        // Job 22: as the map draws, terrain loaded past the cleaning threshold is let go sooner (regions unused for over a
+        // minute), not only once they are five minutes old.
+        [Fact]
+        public void TerrainLoadedPastTheCleaningThresholdIsLetGoAfterAMinute()
+        {
+            Setup();
+            TestSetup.WriteTerrain();
+            var service = ElevationService.Instance;
+            var saved = (Time.ApplicationTime, service.AggressiveThresholdKB, service.AdjustedAggressiveThresholdBytes);
+            try
+            {
+                var start = saved.ApplicationTime + Time.FromSeconds(10);          // past the gap after any earlier cleaning
+                Time.ApplicationTime = start;
+                service.AggressiveThresholdKB = ByteCount.FromKB(1);
+                service.AdjustedAggressiveThresholdBytes = null;
+                var coord = Coordinate.FromDegrees(Servers.SampleGeography.CentreLat, Servers.SampleGeography.CentreLon);
+                Assert.Equal(6000, service.GetElevation(0, false, coord).Feet);     // the ridge's region is loaded
+                Time.ApplicationTime = start + Time.FromSeconds(120);               // two minutes on
+                service.CleanCaches();
+                Assert.Equal(0, service.TotalBytesLoaded.Bytes);
+            }
+            finally
+            {
+                (Time.ApplicationTime, service.AggressiveThresholdKB, service.AdjustedAggressiveThresholdBytes) = saved;
+                TestSetup.RemoveTerrain();
+            }
+        }
+
         // Job 22: the glide ring reaches as far as the glide carries over low ground and stops at high ground, and a place is
         // judged against the ring in its own direction (as the nearest-airports list colours them in an emergency).
         [Fact]

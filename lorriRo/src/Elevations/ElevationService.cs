@@ -127,7 +127,13 @@ namespace lorriRo.Elevations
     {
       // The tier depends on the threshold T. Below T, cleaning is normal and throttled. From T up
       // to 2T, it is aggressive. At 2T or more, it is aggressive and forced. With T = 1 MB and 1.5
-      // MB loaded, the aggressive path runs.
+      // MB loaded, the aggressive path runs. The maps' counts grow as regions load, so the total
+      // is summed afresh here.
+      var loadedByteCount = ByteCount.Zero;
+      foreach (var map in _mapArray)
+        if (map != null)
+          loadedByteCount += map.TotalBytesLoaded;
+      TotalBytesLoaded = loadedByteCount;
       var adjustedThreshold = AdjustedAggressiveThresholdBytes ?? AggressiveThresholdKB;
       var wasCleaned = false;
       if (TotalBytesLoaded < adjustedThreshold)
@@ -140,8 +146,8 @@ namespace lorriRo.Elevations
         // We are really tight on memory: get rid of everything we can
         wasCleaned = _CleanCaches(isAggressive:true, isForced:true);
 
-      // TotalBytesLoaded is only refreshed when a pass actually ran, so the adjustment is skipped
-      // when cleaning was throttled.
+      // TotalBytesLoaded only drops when a pass actually ran, so the adjustment is skipped when
+      // cleaning was throttled.
       if (wasCleaned)
       {
         // If there is an Override threshold, Double what we were getting rid of after CleanCaches() . If there's still more than the threshold, get rid of it.
