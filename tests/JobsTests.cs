@@ -360,6 +360,27 @@ namespace lorriRo.Tests
             Assert.Null(MapControls.InstrumentSettings.LoadSettingsFromFile(path, true, false, ref bad, false));
             Assert.False(File.Exists(path));    // the next start falls back to the defaults
         }
+            // Job 25: the course tape showing 170 eases toward a real course of 190 (-170 as the GPS gives it) the short way, up through south.
+        [Fact]
+        public void CourseTapeEasesTheShortWayRoundThroughSouth()
+        {
+            TestSetup.StartApp();
+            var saved = CurrentState.PersistentState.CurrentCourse;
+            var tape = new MapControls.CourseTapeControl2();
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var shown = typeof(MapControls.CourseTapeControl2).GetField("_currentRenderCourse", flags);
+            shown.SetValue(tape, Angle.FromDegrees(170));
+            try
+            {
+                CurrentState.PersistentState.CurrentCourse = Angle.FromDegrees(190);
+                typeof(MapControls.CourseTapeControl2).GetMethod("_updateRenderTiming", flags).Invoke(tape, null);
+            }
+            finally
+            {
+                CurrentState.PersistentState.CurrentCourse = saved;
+            }
+            Assert.InRange(((Angle)shown.GetValue(tape)).DegreesD, 170.1, 180);
+        }
             // Job 8: fly-in destinations are kept in the program's data file and found near a point by category.
         [Fact]
         public void DestinationsNearAPointAreFoundByCategory()

@@ -238,10 +238,10 @@ namespace lorriRo.MapControls
                     _millisSinceRenderUpdate -= _renderUpdateSpeed;
                     double diff = CurrentState.PersistentState.CurrentCourse.Degrees - _currentRenderCourse.Degrees;
                     int turnChange = 1;
-                    // A gap of 180 degrees or more is reduced by 360 to choose the turn direction.
+                    // A gap of 180 degrees or more is taken 360 toward zero to choose the turn direction.
                     if (Math.Abs(diff) >= 180)
                     {
-                        diff -= 360;
+                        diff -= 360 * Math.Sign(diff);
                     }
                     if (diff < 0)
                     {
