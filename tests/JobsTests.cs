@@ -381,6 +381,34 @@ namespace lorriRo.Tests
             }
             Assert.InRange(((Angle)shown.GetValue(tape)).DegreesD, 170.1, 180);
         }
+            // Job 25: the vertical speed gauge's needle for a steep descent is not where it is for a steep climb.
+        [Fact]
+        public void VerticalSpeedGaugeTellsASteepDescentFromASteepClimb()
+        {
+            TestSetup.StartApp();
+            var saved = (CurrentState.Aircraft.VerticalSpeed, CurrentState.AviationMap.ImageManager);
+            var manager = typeof(AviationMap).GetProperty(nameof(AviationMap.ImageManager));
+            manager.SetValue(CurrentState.AviationMap, new ImageLayerManager("Panel", 400, 400, false, false));    // a screen to draw on
+            var gauge = MapControls.VerticalSpeedGauge.Instance;
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            gauge.InitializeControl();
+            double NeedleAt(int fpm)
+            {
+                CurrentState.Aircraft.VerticalSpeed = VerticalSpeed.FromFPM(fpm);
+                typeof(MapControls.VerticalSpeedGauge).GetMethod("OnRender", flags).Invoke(gauge, null);
+                return ((MapControls.AnalogValue)typeof(MapControls.VerticalSpeedGauge).GetField("_needleAngle", flags).GetValue(gauge)).TargetValue;
+            }
+            try
+            {
+                double turn = NeedleAt(3000) - NeedleAt(-3000);
+                Assert.True(Math.Abs(Math.IEEERemainder(turn, 2 * Math.PI)) > 0.1, $"the needles are {turn} radians apart");
+            }
+            finally
+            {
+                CurrentState.Aircraft.VerticalSpeed = saved.VerticalSpeed;
+                manager.SetValue(CurrentState.AviationMap, saved.ImageManager);
+            }
+        }
             // Job 8: fly-in destinations are kept in the program's data file and found near a point by category.
         [Fact]
         public void DestinationsNearAPointAreFoundByCategory()

@@ -55,9 +55,9 @@ namespace lorriRo.MapControls
 		protected override void OnRender()
 		{
 			int fpm = CurrentState.Aircraft.VerticalSpeed.FPM;
-			// With the clamp at ±2500 fpm the needle turns from -270 to +90 degrees, so the ends
+			// With the clamp at ±2400 fpm the needle turns from -262.8 to +82.8 degrees, so the ends
 			// of the scale never overlap.
-			fpm = MathUtil.Clamp(fpm, -2500, 2500);
+			fpm = MathUtil.Clamp(fpm, -2400, 2400);
 			if (fpm != _fpmNow)
 			{
 				_fpmNow = fpm;
