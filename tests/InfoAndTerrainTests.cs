@@ -95,6 +95,21 @@ namespace lorriRo.Tests
             }
         }
 
+        // Job 6: an FBO's detail screen shows the fuels it prices and no row for a fuel it does not offer.
+        [Fact]
+        public void FboDetailShowsOnlyTheFuelsItPrices()
+        {
+            Setup();
+            var fbo = new FBO.Info { AirportID = "PAO", FBOCompanyName = "Palo Alto Self Serve", FBOManager = "", FBOPhoneNumber = "650-555-0145",
+                Prices = new FBO.FuelPrice { TypesAvailable = FBO.FuelType.Self100LL, Self100LL = 699 } };
+            ViewFBOForm form = null;
+            OnUiThread(() => form = new ViewFBOForm(CurrentState.AppForm, fbo, default(Airport.Header)));
+
+            var rows = form.MainScrollPanel.DrawnControls.Select(c => c.Text).ToList();
+            Assert.Equal("$6.99", rows[rows.IndexOf("100LL(Self)") + 1]);
+            Assert.DoesNotContain("8087(Self)", rows);
+        }
+
         // Jobs 7 and 2, from the start as stubs/Host runs it: a tap on PAO on the map opens the popup, whose View Diagram
         // opens PAO's streamed diagram; zoomed in on PAO, the airport images layer streams PAO's RealView image and draws it.
         [Fact]

@@ -493,8 +493,7 @@ namespace lorriRo.Forms
             _AddFuelPrice("JETA(Full)", prices.FullJETA, ref locY);
             _AddFuelPrice("JETA-P(Self)", prices.SelfJETAPRIST, ref locY);
             _AddFuelPrice("JETA-P(Full)", prices.FullJETAPRIST, ref locY);
-            // The 8087 self-serve row reads prices.Self100LL.
-            _AddFuelPrice("8087(Self)", prices.Self100LL, ref locY);
+            _AddFuelPrice("8087(Self)", prices.Self8087, ref locY);
             _AddFuelPrice("8087(Full)", prices.Full8087, ref locY);
             _AddFuelPrice("MOGAS(Self)", prices.SelfMOGAS, ref locY);
             _AddFuelPrice("MOGAS(Full)", prices.FullMOGAS, ref locY);
