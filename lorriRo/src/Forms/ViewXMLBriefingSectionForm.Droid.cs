@@ -191,6 +191,9 @@ namespace lorriRo.Forms
 			StringReader rdr = new StringReader(briefText);
 			s_HasImagesToRotate = false;
 			bool isFirstImage = true;
+			// The failure counter starts again on every populate and carries over from one line to
+			// the next, so after two failures in a row _DownloadImage stops trying.
+			_successiveImageDownloadFailures = 0;
 
 			while (true)
 			{
@@ -200,9 +203,6 @@ namespace lorriRo.Forms
 
 				iFont font = iFonts.GetSizedFont(iFonts.Tahoma14);
 
-				// The failure counter is reset for every line, so the limit of two failures that
-				// _DownloadImage checks never carries over from one line to the next.
-				_successiveImageDownloadFailures = 0;
 				Bitmap img;
 				string parsedText = this._ParseText(currentText, out img);
 
