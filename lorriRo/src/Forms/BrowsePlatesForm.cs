@@ -1509,8 +1509,7 @@ namespace lorriRo.Forms
                 if (wp != null)
                 {
                     var customPath = _selectedPath != null ? _selectedPath.FullID : null;
-                    // No path is picked when the form was opened without an airport waypoint.
-                    _selectedPath = AirportWP == null ? null : _selectedProcedure.FindShortestPath(TempFlightPlan, wp, customPath);
+                    _selectedPath = _selectedProcedure.FindShortestPath(TempFlightPlan, wp, customPath);
                 }
             }
 
