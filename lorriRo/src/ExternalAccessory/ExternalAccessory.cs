@@ -46,7 +46,7 @@ namespace ExternalAccessory {
 		}
 
 		public EAAccessoryDelegate Delegate { get; set; }
-		private BluetoothSocket _socket;
+		internal BluetoothSocket _socket;
 		internal BluetoothDevice _device;
 		public string FirmwareRevision;
 		public string Name = "DualXGPS170";
@@ -118,7 +118,7 @@ namespace ExternalAccessory {
 			try {
 				socket.Connect ();
 
-				_socket = socket;
+				_socket = Accessory._socket = socket;
 				InputStream = new NSInputStream (socket.InputStream);
 				OutputStream = new NSOutputStream(socket.OutputStream);
 				result = true;
