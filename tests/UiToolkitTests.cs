@@ -69,6 +69,26 @@ namespace lorriRo.Tests
             }
         }
 
+        // A box without a limit of its own, focused after a limited one, takes typing past the old limit.
+        [Fact]
+        public void KeyboardDropsTheLimitOfTheBoxFocusedBefore()
+        {
+            TestSetup.StartApp();
+            var uiBefore = UI.Instance;
+            UI.Initialize();
+            try
+            {
+                var keyboard = Controls.Keyboard.Create(new Rectangle(0, 0, 245, 100), 4);
+                keyboard.FocusedTextBox = new Controls.iTextBox("", new Rectangle(0, 0, 100, 30), 5, iFonts.Tahoma16) { MaxCharacters = 2 };
+                keyboard.FocusedTextBox = new Controls.iTextBox("", new Rectangle(0, 0, 100, 30), 5, iFonts.Tahoma16) { MaxCharacters = 0 };
+                Assert.Equal("abc", keyboard.ApplyKeypress("ab", 'c'));
+            }
+            finally
+            {
+                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, uiBefore);
+            }
+        }
+
         [Fact]
         public void FontSizeStepsStopAtTheLargestAndSmallestSizes()
         {

@@ -667,8 +667,7 @@ namespace lorriRo.Controls
 					this._focusedTextBox.HighlightedText_StartIndex = 0;
 					this._focusedTextBox.HighlightedText_Count = TypedText.Length;
 
-					if (this._focusedTextBox.MaxCharacters > 0)
-						this.MaxLength = this._focusedTextBox.MaxCharacters;
+					this.MaxLength = this._focusedTextBox.MaxCharacters > 0 ? this._focusedTextBox.MaxCharacters : int.MaxValue;
 
 					this.ShowSymbols = SymbolMode.Off;
 					if (this._shiftState != ShiftState.Off)
