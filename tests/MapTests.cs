@@ -182,6 +182,15 @@ namespace lorriRo.Tests
             }
         }
 
+        // Job 1: an aircraft icon whose file is missing (a setting from another device) gives way to the plain airplane.
+        [Fact]
+        public void MissingAircraftIconFallsBackToTheAirplane()
+        {
+            TestSetup.StartApp();
+            new MapLayers.AirplaneLayer(Constants.ImagesDir + "PositionIcons/", "NoSuchIcon", new Dictionary<int, int[]>());
+            Assert.Contains("AircraftIcon-Airplane#", MapLayers.AirplaneLayer.Icon.Name);
+        }
+
         #region The map's screen, through the start (stubs/Host in its own process)
 
         // Job 1: over the sample airports (a plan opened from a file puts them on the map, a pan

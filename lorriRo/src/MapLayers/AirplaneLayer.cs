@@ -2155,6 +2155,8 @@ namespace lorriRo.MapLayers
             bool _LoadIcon(string iconFolder, string iconBaseFilename)
             {
                 Bitmap bmp = LoadBitmapFromFile(Utilities.Paths.PathCombine(iconFolder, iconBaseFilename + ".png"));
+                if (bmp == null)
+                    return false;
 
                 Bitmap bmpMask = LoadBitmapFromFile(Utilities.Paths.PathCombine(iconFolder, iconBaseFilename + "_mask.png"));
 
