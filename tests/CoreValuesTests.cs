@@ -153,6 +153,16 @@ namespace lorriRo.Tests
         }
 
         [Fact]
+        public void CombiningSeparatePolygonsDropsNeither()
+        {
+            var west = new GeoPoly(new List<Coordinate> { C(34, -99), C(34, -98), C(35, -98), C(35, -99) });
+            var east = new GeoPoly(new List<Coordinate> { C(34, -96), C(34, -95), C(35, -95), C(35, -96) });
+            var round = new GeoPoly(new List<Coordinate> { C(33, -100), C(33, -97), C(36, -97), C(36, -100) });
+            Assert.Null(GeoPoly.Combine(west, east));
+            Assert.Equal(round.Coords, GeoPoly.Combine(west, round).Coords);
+        }
+
+        [Fact]
         public void GeoRectangleSerializesAsSixteenBytesOfBaseUnits()
         {
             var area = new GeoRectangle(C(10, 170), C(20, -170));

@@ -762,7 +762,7 @@ namespace lorriRo
 		}
 
 		/// <summary>
-		/// Combines the two polys when they share points or are otherwise disjoint
+		/// Combines the two polys when they share points or one holds the other; null when they are otherwise disjoint
 		/// </summary>
 		/// <param name="poly1"></param>
 		/// <param name="poly2"></param>
@@ -772,6 +772,7 @@ namespace lorriRo
 			List<Vertex> combined = new List<Vertex>();
 
 			var lastMatch = false;
+			var anyMatch = false;
 
 			// Copies poly1 in order. At each vertex that matches a poly2 vertex, it appends the
 			// poly2 vertices that follow the match, up to the next match in poly2.
@@ -786,9 +787,14 @@ namespace lorriRo
 					if (t.GPoint == v2.GPoint)
 					{
 						lastMatch = !lastMatch;
+						anyMatch = true;
 					}
 				}
 			}
+
+			// With no shared point, one poly holds the other, or the two cannot be combined.
+			if (!anyMatch && poly2.Count > 0 && !IsInside(poly1, poly2[0]))
+				return poly1.Count > 0 && IsInside(poly2, poly1[0]) ? poly2 : null;
 
 			if (combined.Count > 1)
 			{
