@@ -70,6 +70,17 @@ namespace lorriRo.Tests
             Assert.True(route.Route.Count > 2, route.ToSaveString(false));
         }
 
+        // Job 12: Remove on a Real Plan path that runs to the plan's end (nothing after its points) takes its points out.
+        [Fact]
+        public void RealPlanPathAtThePlansEndIsRemoved()
+        {
+            Setup();
+            var plan = new FlightPlan();
+            plan.ProcessInstructions("AG:37.46,-122.12;RP:37.55,-122.1;RP:37.6,-122.08;");
+            plan.Route[0].PathOwner.UnAssign("Test", true);
+            Assert.False(Assert.Single(plan.Route).IsRealPlanPoint);
+        }
+
         /// <summary>
         /// Real Plan (the ceiling and Min AGL given, no fuel stops) on the plan the instructions make, over the sample's airports,
         /// terrain, water and ADS-B-required area (Servers --sample, where the seed brings them), run as Go runs it; the new active

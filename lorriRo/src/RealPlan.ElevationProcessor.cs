@@ -435,7 +435,7 @@ namespace lorriRo
 
             /// <summary>
             /// Removes the planner-inserted legs following _startWP, up to the next waypoint that
-            /// is a fuel stop or not a RealPlan point. When updateRoute is false the route is left
+            /// is a fuel stop or not a RealPlan point, or to the route's end. When updateRoute is false the route is left
             /// unchanged. Take-off end points are removed before the indices are read, so that
             /// startIndex and endIndex describe the route after that removal.
             /// </summary>
@@ -452,7 +452,7 @@ namespace lorriRo
                 {
                     wp = wp.NextRealWaypoint;
                 } while (wp != null && wp.IsRealPlanPoint && !wp.IsFuelStop);
-                int endIndex = wp.Index - 2;
+                int endIndex = wp == null ? -1 : wp.Index - 2;
 
                 _startWP.Route.Plan.RemoveRealPlanInsertions(startIndex, endIndex);
             }
