@@ -191,6 +191,32 @@ namespace lorriRo.Tests
             Assert.False(File.Exists(temp + "OR.zip"));
         }
 
+        // A streamed file whose download breaks off midway is not put in the cache, where it would be read as whole.
+        [Fact]
+        public void AStreamedFileCutOffMidwayIsNotCached()
+        {
+            TestSetup.StartApp();                   // the download looks at the app for a shutdown
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            var served = System.Threading.Tasks.Task.Run(() =>
+            {
+                for (int i = 0; i < 3; i++)         // each of the three tries gets half its body
+                    using (var c = l.AcceptTcpClient())
+                    {
+                        c.GetStream().Read(new byte[4096]);
+                        c.GetStream().Write(System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 40000\r\n\r\n" + new string('x', 20000)));
+                    }
+            });
+            string url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)l.LocalEndpoint).Port + "/tile.png", path = _dir + "user/tile.png";
+
+            bool downloaded = new StreamingManager._WebClient().DownloadFile(url, path, out _);
+            served.Wait(5000);
+            l.Stop();
+
+            Assert.False(downloaded);
+            Assert.False(File.Exists(path));
+        }
+
         // A component the data server does not have comes back as failed, so the update shows its
         // "Failed Updates" summary and does not take itself as done.
         [Fact]

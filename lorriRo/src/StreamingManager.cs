@@ -1365,6 +1365,7 @@ namespace lorriRo
                 }
                 _streamFiles.Add(streamPath);
                 long bytesReceived = 0L;
+                bool completed = false;
 
                 try
                 {
@@ -1399,9 +1400,9 @@ namespace lorriRo
                             return false;
                         }
                     }
-                    // The download goes first to a ".stream" file. The finally block moves it over
-                    // the real cache path, so readers of the cache path do not see a half-written
-                    // file while it is being written.
+                    // The download goes first to a ".stream" file. Once it is complete, the finally
+                    // block moves it over the real cache path, so readers of the cache path never see
+                    // a half-written file.
                     destination = new FileStream(streamPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 0x100000);
                     StreamingManager.s_StreamingActiveTimeout = Time.ApplicationTime + Time.FromMilliseconds(700L);
                     while (bytesReceived < contentLength || contentLength < 0)
@@ -1428,6 +1429,7 @@ namespace lorriRo
                         else if (contentLength < 0)
                             break;      // without a content length the body ends with the stream
                     }
+                    completed = true;
                     return true;
                 }
                 catch (Exception exception)
@@ -1457,7 +1459,7 @@ namespace lorriRo
                     }
                     if (streamPath != null)
                     {
-                        if (File.Exists(streamPath))
+                        if (completed && File.Exists(streamPath))
                         {
                             try
                             {
