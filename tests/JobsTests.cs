@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using lorriRo.Application;
 using lorriRo.SerialDevices;
@@ -107,6 +108,33 @@ namespace lorriRo.Tests
             // An item before any group header cannot be placed: the import fails.
             Assert.Null(Checklist.Import(new StringReader("Mixture: RICH\n> Group\n"), "bad"));
         }
+
+        // Job 36: the checklist form's relayout (after a check, expand or collapse) puts back its title-row and bottom buttons.
+        static List<string> ChecklistButtonsAfterTwoRelayouts()
+        {
+            TestSetup.StartApp();
+            Constants.ChecklistDir ??= TempDir("checklists");
+            var saved = (CurrentState.MainUIThread, MainActivity.Instance, UI.Instance);
+            UI.Initialize();
+            CurrentState.MainUIThread = System.Threading.Thread.CurrentThread;     // forms are made on the UI thread
+            MainActivity.Instance ??= new _MainActivity();
+            try
+            {
+                var form = new Forms.ChecklistForm(null, Checklist.Templates.CreateNamedTemplate(Checklist.Templates.EmergencyName, "Relayout"), false);
+                var relayout = typeof(Forms.ChecklistForm).GetMethod("_RedoLayout", BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes);
+                relayout.Invoke(form, null);
+                relayout.Invoke(form, null);
+                return form.DrawnPanel.DrawnControls.OfType<Controls.iButton>().Select(b => b.Text).ToList();
+            }
+            finally
+            {
+                (CurrentState.MainUIThread, MainActivity.Instance) = (saved.Item1, saved.Item2);
+                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, saved.Item3);
+            }
+        }
+
+        [Fact]
+        public void ChecklistRelayoutLeavesOneTitleRow() => Assert.Single(ChecklistButtonsAfterTwoRelayouts(), t => t == "OPTIONS");
 
         // Job 37: the preset's loading gives take-off weight and CG, checked against the envelope.
         [Fact]

@@ -258,6 +258,7 @@ namespace lorriRo.Forms
 		private List<Checklist.IItem> _orderedItems = new List<Checklist.IItem>();
 		private List<Checklist.Group> _orderedSections = new List<Checklist.Group>();
 		private lorriRo.Controls.iButton _btnEditTemplate;
+		private lorriRo.Controls.iButton _btnTopRowExpandCollapse, _btnTopRowSecond;
 		private List<lorriRo.Controls.iControl> _linkedLabels = new List<lorriRo.Controls.iControl>();
 
 
@@ -384,6 +385,11 @@ namespace lorriRo.Forms
 		/// </summary>
 		private void CreateTopRow(bool removeOld)
 		{
+			if (removeOld)
+			{
+				DrawnPanel.RemoveControl(_btnTopRowExpandCollapse);
+				DrawnPanel.RemoveControl(_btnTopRowSecond);
+			}
 			var currentListName = CurrentChecklist.Name;
 			var headerText = "Checklist";
 			if (IsTemplateMode)
@@ -452,6 +458,8 @@ namespace lorriRo.Forms
 
 			btnSecond.Height = TitlebarHeight - 4; // just make button a little simaller than its normal title row height.
 			iControl.SetFontDependencies(btnExpandCollapseAll, btnSecond);
+			_btnTopRowExpandCollapse = btnExpandCollapseAll;
+			_btnTopRowSecond = btnSecond;
 		}
 
 		private void _Options1Menu(Point pt)
