@@ -136,6 +136,9 @@ namespace lorriRo.Tests
         [Fact]
         public void ChecklistRelayoutLeavesOneTitleRow() => Assert.Single(ChecklistButtonsAfterTwoRelayouts(), t => t == "OPTIONS");
 
+        [Fact]
+        public void ChecklistRelayoutLeavesOneRowOfBottomButtons() => Assert.Single(ChecklistButtonsAfterTwoRelayouts(), t => t == "Close");
+
         // Job 37: the preset's loading gives take-off weight and CG, checked against the envelope.
         [Fact]
         public void WeightAndBalanceSumsMomentsAndChecksTheEnvelope()

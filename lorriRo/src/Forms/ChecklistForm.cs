@@ -980,14 +980,15 @@ namespace lorriRo.Forms
 		}
 
 		/// <summary>
-		/// Clears all panel rows and the button lists. The dictionaries that map groups and items
-		/// to controls are overwritten rather than cleared, so entries for deleted items can
-		/// remain.
+		/// Clears all panel rows, the bottom buttons (which sit on the form, not the panel) and the
+		/// button lists. The dictionaries that map groups and items to controls are overwritten
+		/// rather than cleared, so entries for deleted items can remain.
 		/// </summary>
 		private void RemoveOldControls()
 		{
 			_panel.DrawnControls?.Clear();
 			_buttons.Clear();
+			_bottomButtons.ForEach(DrawnPanel.RemoveControl);
 			_bottomButtons.Clear();
 		}
 
