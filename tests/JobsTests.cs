@@ -109,22 +109,17 @@ namespace lorriRo.Tests
             Assert.Null(Checklist.Import(new StringReader("Mixture: RICH\n> Group\n"), "bad"));
         }
 
-        // Job 36: the checklist form's relayout (after a check, expand or collapse) puts back its title-row and bottom buttons.
-        static List<string> ChecklistButtonsAfterTwoRelayouts()
+        /// <summary>Runs the body as the program's UI thread, where forms are made and their message boxes shown.</summary>
+        static T OnUiThread<T>(Func<T> body)
         {
             TestSetup.StartApp();
-            Constants.ChecklistDir ??= TempDir("checklists");
             var saved = (CurrentState.MainUIThread, MainActivity.Instance, UI.Instance);
             UI.Initialize();
-            CurrentState.MainUIThread = System.Threading.Thread.CurrentThread;     // forms are made on the UI thread
+            CurrentState.MainUIThread = System.Threading.Thread.CurrentThread;
             MainActivity.Instance ??= new _MainActivity();
             try
             {
-                var form = new Forms.ChecklistForm(null, Checklist.Templates.CreateNamedTemplate(Checklist.Templates.EmergencyName, "Relayout"), false);
-                var relayout = typeof(Forms.ChecklistForm).GetMethod("_RedoLayout", BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes);
-                relayout.Invoke(form, null);
-                relayout.Invoke(form, null);
-                return form.DrawnPanel.DrawnControls.OfType<Controls.iButton>().Select(b => b.Text).ToList();
+                return body();
             }
             finally
             {
@@ -132,6 +127,17 @@ namespace lorriRo.Tests
                 typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, saved.Item3);
             }
         }
+
+        // Job 36: the checklist form's relayout (after a check, expand or collapse) puts back its title-row and bottom buttons.
+        static List<string> ChecklistButtonsAfterTwoRelayouts() => OnUiThread(() =>
+        {
+            Constants.ChecklistDir ??= TempDir("checklists");
+            var form = new Forms.ChecklistForm(null, Checklist.Templates.CreateNamedTemplate(Checklist.Templates.EmergencyName, "Relayout"), false);
+            var relayout = typeof(Forms.ChecklistForm).GetMethod("_RedoLayout", BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes);
+            relayout.Invoke(form, null);
+            relayout.Invoke(form, null);
+            return form.DrawnPanel.DrawnControls.OfType<Controls.iButton>().Select(b => b.Text).ToList();
+        });
 
         [Fact]
         public void ChecklistRelayoutLeavesOneTitleRow() => Assert.Single(ChecklistButtonsAfterTwoRelayouts(), t => t == "OPTIONS");
@@ -155,6 +161,27 @@ namespace lorriRo.Tests
             Assert.False(wb.IsCgWeightSafe(88f, 2600, out int max));
             Assert.Equal(2450, max);
             Assert.False(wb.IsCgWeightSafe(95f, 2000, out _));
+        }
+
+        // Job 37: a CG limit whose arm does not parse is not taken as edited: the keypad stays open for another try.
+        [Fact]
+        public void MomentKeypadStaysOpenWhenTheArmDoesNotParse()
+        {
+            var moment = new WBProfile.Moment(2000, 85f);
+            var form = OnUiThread(() =>
+            {
+                var f = (Forms.WBProfileMomentForm)typeof(Forms.WBProfileMomentForm).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)[0]
+                    .Invoke(new object[] { null, null, moment, false, false });
+                T Field<T>(string name) => (T)typeof(Forms.WBProfileMomentForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                Field<Controls.iTextBox>("_tbWeight").Text = "2100";
+                Field<Controls.iTextBox>("_tbArmCG").Text = "";
+                Field<Controls.iButton>("BtnDone").Text = "Done";
+                typeof(Forms.WBProfileMomentForm).GetMethod("BtnDone_Click", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(f, new object[] { null, System.Drawing.Point.Empty });
+                return f;
+            });
+            Assert.False(form._wasClosed);
+            Assert.Equal(2000, moment.Weight);
         }
 
         // Job 38: an aircraft profile saves to the profile folder and loads back by name, with its W&B.

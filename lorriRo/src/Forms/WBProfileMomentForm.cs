@@ -242,10 +242,9 @@ namespace lorriRo.Forms
             }
          }
 
-         // Any parse failure still closes with OK set, after the message, leaving the moment
-         // unchanged.
+         // Any parse failure leaves the dialog open after the message, with the moment
+         // unchanged, so the user can correct the input.
          iMessageBox.ShowModal(this, "Something went wrong in parsing your inputs.   Please try again.", "Invalid Input", iMessageBox.Buttons.OK);
-         Close();
       }
 
       private void BtnCancel_Click(iControl ctrl, Point mouseLoc)
