@@ -21,34 +21,6 @@ namespace lorriRo.Tests
             CurrentState.FlightPlan ??= new FlightPlan();
         }
 
-        /// <summary>Runs the action as the program's UI thread (the activity and the UI in place), where forms are built.</summary>
-        static void OnUiThread(Action action)
-        {
-            Exception failure = null;
-            var ui = new System.Threading.Thread(() =>
-            {
-                var savedUiThread = CurrentState.MainUIThread;
-                var savedActivity = MainActivity.Instance;
-                bool hadUi = UI.Instance != null;
-                CurrentState.MainUIThread = System.Threading.Thread.CurrentThread;
-                MainActivity.Instance ??= new _MainActivity();
-                UI.Initialize();
-                try { action(); }
-                catch (Exception ex) { failure = ex; }
-                finally
-                {
-                    CurrentState.MainUIThread = savedUiThread;
-                    MainActivity.Instance = savedActivity;
-                    if (!hadUi)
-                        typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, null);
-                }
-            });
-            ui.Start();
-            ui.Join();
-            if (failure != null)
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
-        }
-
         // Job 6: the airport information form lists the sample airport's runways and frequencies, offers to call a number
         // among them, and its charts button reads "View Diagram" on a device without an IFR licence.
         [Fact]
@@ -67,7 +39,7 @@ namespace lorriRo.Tests
                 pao.MoreInfo.Communications.Add(new Airport.CommInfo { Name = "CD", Frequencies = { "PHONE 650-555-0142 (WHEN TWR CLSD)" } });
 
                 AirportInfoDisplay form = null;
-                OnUiThread(() =>
+                TestSetup.OnUiThread(() =>
                 {
                     // Built as UI.DisplayAirportInfo builds it, then laid out as showing it does.
                     form = (AirportInfoDisplay)Activator.CreateInstance(typeof(AirportInfoDisplay), BindingFlags.Instance | BindingFlags.NonPublic, null,
@@ -103,7 +75,7 @@ namespace lorriRo.Tests
             var fbo = new FBO.Info { AirportID = "PAO", FBOCompanyName = "Palo Alto Self Serve", FBOManager = "", FBOPhoneNumber = "650-555-0145",
                 Prices = new FBO.FuelPrice { TypesAvailable = FBO.FuelType.Self100LL, Self100LL = 699 } };
             ViewFBOForm form = null;
-            OnUiThread(() => form = new ViewFBOForm(CurrentState.AppForm, fbo, default(Airport.Header)));
+            TestSetup.OnUiThread(() => form = new ViewFBOForm(CurrentState.AppForm, fbo, default(Airport.Header)));
 
             var rows = form.MainScrollPanel.DrawnControls.Select(c => c.Text).ToList();
             Assert.Equal("$6.99", rows[rows.IndexOf("100LL(Self)") + 1]);

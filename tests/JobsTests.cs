@@ -109,35 +109,21 @@ namespace lorriRo.Tests
             Assert.Null(Checklist.Import(new StringReader("Mixture: RICH\n> Group\n"), "bad"));
         }
 
-        /// <summary>Runs the body as the program's UI thread, where forms are made and their message boxes shown.</summary>
-        static T OnUiThread<T>(Func<T> body)
+        // Job 36: the checklist form's relayout (after a check, expand or collapse) puts back its title-row and bottom buttons.
+        static List<string> ChecklistButtonsAfterTwoRelayouts()
         {
             TestSetup.StartApp();
-            var saved = (CurrentState.MainUIThread, MainActivity.Instance, UI.Instance);
-            UI.Initialize();
-            CurrentState.MainUIThread = System.Threading.Thread.CurrentThread;
-            MainActivity.Instance ??= new _MainActivity();
-            try
-            {
-                return body();
-            }
-            finally
-            {
-                (CurrentState.MainUIThread, MainActivity.Instance) = (saved.Item1, saved.Item2);
-                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, saved.Item3);
-            }
-        }
-
-        // Job 36: the checklist form's relayout (after a check, expand or collapse) puts back its title-row and bottom buttons.
-        static List<string> ChecklistButtonsAfterTwoRelayouts() => OnUiThread(() =>
-        {
             Constants.ChecklistDir ??= TempDir("checklists");
-            var form = new Forms.ChecklistForm(null, Checklist.Templates.CreateNamedTemplate(Checklist.Templates.EmergencyName, "Relayout"), false);
-            var relayout = typeof(Forms.ChecklistForm).GetMethod("_RedoLayout", BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes);
-            relayout.Invoke(form, null);
-            relayout.Invoke(form, null);
+            Forms.ChecklistForm form = null;
+            TestSetup.OnUiThread(() =>
+            {
+                form = new Forms.ChecklistForm(null, Checklist.Templates.CreateNamedTemplate(Checklist.Templates.EmergencyName, "Relayout"), false);
+                var relayout = typeof(Forms.ChecklistForm).GetMethod("_RedoLayout", BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes);
+                relayout.Invoke(form, null);
+                relayout.Invoke(form, null);
+            });
             return form.DrawnPanel.DrawnControls.OfType<Controls.iButton>().Select(b => b.Text).ToList();
-        });
+        }
 
         [Fact]
         public void ChecklistRelayoutLeavesOneTitleRow() => Assert.Single(ChecklistButtonsAfterTwoRelayouts(), t => t == "OPTIONS");
@@ -167,10 +153,12 @@ namespace lorriRo.Tests
         [Fact]
         public void MomentKeypadStaysOpenWhenTheArmDoesNotParse()
         {
+            TestSetup.StartApp();
             var moment = new WBProfile.Moment(2000, 85f);
-            var form = OnUiThread(() =>
+            Forms.WBProfileMomentForm form = null;
+            TestSetup.OnUiThread(() =>
             {
-                var f = (Forms.WBProfileMomentForm)typeof(Forms.WBProfileMomentForm).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)[0]
+                var f = form = (Forms.WBProfileMomentForm)typeof(Forms.WBProfileMomentForm).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)[0]
                     .Invoke(new object[] { null, null, moment, false, false });
                 T Field<T>(string name) => (T)typeof(Forms.WBProfileMomentForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
                 Field<Controls.iTextBox>("_tbWeight").Text = "2100";
@@ -178,7 +166,6 @@ namespace lorriRo.Tests
                 Field<Controls.iButton>("BtnDone").Text = "Done";
                 typeof(Forms.WBProfileMomentForm).GetMethod("BtnDone_Click", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(f, new object[] { null, System.Drawing.Point.Empty });
-                return f;
             });
             Assert.False(form._wasClosed);
             Assert.Equal(2000, moment.Weight);
@@ -418,14 +405,15 @@ namespace lorriRo.Tests
             Assert.Null(MapControls.InstrumentSettings.LoadSettingsFromFile(path, true, false, ref bad, false));
             Assert.False(File.Exists(path));    // the next start falls back to the defaults
         }
-            // Job 25: the course tape showing 170 eases toward a real course of 190 (-170 as the GPS gives it) the short way, up through south.
+
+        // Job 25: the course tape showing 170 eases toward a real course of 190 (-170 as the GPS gives it) the short way, up through south.
         [Fact]
         public void CourseTapeEasesTheShortWayRoundThroughSouth()
         {
             TestSetup.StartApp();
             var saved = CurrentState.PersistentState.CurrentCourse;
             var tape = new MapControls.CourseTapeControl2();
-            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
             var shown = typeof(MapControls.CourseTapeControl2).GetField("_currentRenderCourse", flags);
             shown.SetValue(tape, Angle.FromDegrees(170));
             try
@@ -439,7 +427,8 @@ namespace lorriRo.Tests
             }
             Assert.InRange(((Angle)shown.GetValue(tape)).DegreesD, 170.1, 180);
         }
-            // Job 25: the vertical speed gauge's needle for a steep descent is not where it is for a steep climb.
+
+        // Job 25: the vertical speed gauge's needle for a steep descent is not where it is for a steep climb.
         [Fact]
         public void VerticalSpeedGaugeTellsASteepDescentFromASteepClimb()
         {
@@ -448,7 +437,7 @@ namespace lorriRo.Tests
             var manager = typeof(AviationMap).GetProperty(nameof(AviationMap.ImageManager));
             manager.SetValue(CurrentState.AviationMap, new ImageLayerManager("Panel", 400, 400, false, false));    // a screen to draw on
             var gauge = MapControls.VerticalSpeedGauge.Instance;
-            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
             gauge.InitializeControl();
             double NeedleAt(int fpm)
             {

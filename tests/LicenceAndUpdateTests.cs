@@ -355,27 +355,23 @@ namespace lorriRo.Tests
             string url = "http://127.0.0.1:" + _servers.Port + "/data/none";      // the server answers these with not found
             var section = new FlightPlan.Briefing.Section { Caption = "Charts", Text = "A " + url + "1.png\nB " + url + "2.png\nC " + url + "3.png" };
             var showImages = typeof(Forms.ViewXMLBriefingSectionForm).GetField("s_ShowImages", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            var uiBefore = UI.Instance;
-            var saved = (CurrentState.MainUIThread, MainActivity.Instance, CurrentState.AppForm);
-            UI.Initialize();
-            CurrentState.MainUIThread = System.Threading.Thread.CurrentThread;     // forms are made on the UI thread
-            MainActivity.Instance ??= new _MainActivity();
+            var texts = new List<string>();
             showImages.SetValue(null, true);
             try
             {
-                var form = new Forms.ViewXMLBriefingSectionForm(null, section);
-                var texts = form.MainScrollPanel.DrawnControls.Select(c => c.Text).ToList();
-
-                Assert.Contains(texts, t => t.StartsWith("B ") && t.Contains("(Image Download FAILED)"));
-                Assert.Contains(texts, t => t.StartsWith("C ") && t.Contains("(Image Not Downloaded)"));
-                form.Close();
+                TestSetup.OnUiThread(() =>
+                {
+                    var form = new Forms.ViewXMLBriefingSectionForm(null, section);
+                    texts = form.MainScrollPanel.DrawnControls.Select(c => c.Text).ToList();
+                    form.Close();
+                });
             }
             finally
             {
                 showImages.SetValue(null, false);
-                (CurrentState.MainUIThread, MainActivity.Instance, CurrentState.AppForm) = saved;
-                typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, uiBefore);
             }
+            Assert.Contains(texts, t => t.StartsWith("B ") && t.Contains("(Image Download FAILED)"));
+            Assert.Contains(texts, t => t.StartsWith("C ") && t.Contains("(Image Not Downloaded)"));
         }
 
         [Fact]

@@ -56,6 +56,34 @@ namespace lorriRo.Tests
                 "</waypoint-identifier></route-point></route></flight-plan>");
         }
 
+        /// <summary>Runs the action as the program's UI thread (the activity and the UI in place), where forms are built.</summary>
+        internal static void OnUiThread(Action action)
+        {
+            Exception failure = null;
+            var ui = new System.Threading.Thread(() =>
+            {
+                var savedUiThread = CurrentState.MainUIThread;
+                var savedActivity = MainActivity.Instance;
+                bool hadUi = UI.Instance != null;
+                CurrentState.MainUIThread = System.Threading.Thread.CurrentThread;
+                MainActivity.Instance ??= new _MainActivity();
+                UI.Initialize();
+                try { action(); }
+                catch (Exception ex) { failure = ex; }
+                finally
+                {
+                    CurrentState.MainUIThread = savedUiThread;
+                    MainActivity.Instance = savedActivity;
+                    if (!hadUi)
+                        typeof(UI).GetProperty(nameof(UI.Instance)).SetValue(null, null);
+                }
+            });
+            ui.Start();
+            ui.Join();
+            if (failure != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
         /// <summary>What the app's start sets up that the in-process tests reach, in this process (nothing is drawn).</summary>
         internal static void StartApp()
         {
