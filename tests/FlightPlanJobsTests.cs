@@ -116,6 +116,27 @@ namespace lorriRo.Tests
             Assert.False(DemoController.IsActive);
         }
 
+        // Job 35: a plan of one waypoint has no leg to fly: the demo starts at that waypoint.
+        [Fact]
+        public void DemoPlaybackOfAOneWaypointPlanStartsAtTheWaypoint()
+        {
+            Setup();
+            WriteNavaids();
+            var plan = CurrentState.FlightPlan = new FlightPlan();
+            plan.ProcessInstructions("AN:NRT;");
+            DemoController.DemoModeControl ??= new MapControls.SimulationControl();
+            try
+            {
+                DemoController.SetDemoMode_FPPlayback(100);
+                Assert.True(DemoController.IsActive);
+                Assert.Equal(plan.Route[0].Location, DemoController._demoLocation);
+            }
+            finally
+            {
+                DemoController.TerminateDemoMode();
+            }
+        }
+
         // Job 35: a simulation stopped within its start delay leaves the GPS to the real fixes from then on.
         [Fact]
         public void DemoStoppedAtOnceLeavesTheGpsToTheRealFixes()

@@ -122,9 +122,9 @@ namespace lorriRo
                 points_.Add(new TrackPoint() { Altitude = lastLine.EndAltitude, Location = lastLine.EndLocation, MsecOffset = offsetMsec, Course = lastLine.Course, Speed = DemoSpeed });
 
             CurrentState.Gps.Playback.Start(points_, true);
-            // Demo mode starts at the first track point. This needs at least one route line, or
-            // points_[0] throws.
-            BeginDemoMode(points_[0].Location);
+            // Demo mode starts at the first track point. A route of one waypoint has no route
+            // line and so no track point: it starts at that waypoint.
+            BeginDemoMode(points_.Count > 0 ? points_[0].Location : wps[0].Location);
         }
 
         public static void StartSimulation()
