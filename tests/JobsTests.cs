@@ -428,6 +428,42 @@ namespace lorriRo.Tests
             Assert.InRange(((Angle)shown.GetValue(tape)).DegreesD, 170.1, 180);
         }
 
+        // Job 25: on a course of 200 (-160 as the GPS gives it), a target bearing 120 lies 80 degrees left, off the tape: the left edge arrow shows.
+        [Fact]
+        public void CourseTapeMarksATargetAcrossSouthOnItsSide()
+        {
+            TestSetup.StartApp();
+            CurrentState.FlightData ??= Data.FlightData.Instance;
+            var saved = (CurrentState.PersistentState.CurrentCourse, CurrentState.FlightData.CurrentBearing, CurrentState.AviationMap.ImageManager);
+            var manager = typeof(AviationMap).GetProperty(nameof(AviationMap.ImageManager));
+            manager.SetValue(CurrentState.AviationMap, new ImageLayerManager("Panel", 500, 40, false, false));    // a screen to draw on
+            SkiaSharp.SKColor[] BottomRow(int course, int bearing)
+            {
+                var tape = new MapControls.CourseTapeControl2 { Info = new MapControls.InstrumentInfo(MapControls.InstrumentType.NewCourseTape, 0, 0) };
+                tape.Initialize("instNewCourseTape", CurrentState.AviationMap);
+                CurrentState.PersistentState.CurrentCourse = Angle.FromDegrees(course);
+                CurrentState.FlightData.EnsureUpdated();
+                CurrentState.FlightData.CurrentBearing = Angle.FromDegrees(bearing);
+                tape.IsDirty = true;
+                tape.Render();
+                var shot = CurrentState.AviationMap.ImageManager.MergedImage.SKBitmap;
+                return Enumerable.Range(0, 500).Select(x => shot.GetPixel(x, 37)).ToArray();
+            }
+            SkiaSharp.SKColor Marker(string name) => SkiaSharp.SKBitmap.Decode(Constants.ImagesDir + "CourseTapeControl/" + name).GetPixel(6, 10);
+            try
+            {
+                var row = BottomRow(200, 120);
+                Assert.Equal(Marker("LeftMarker.png"), row[6]);
+                Assert.NotEqual(Marker("RightMarker.png"), row[493]);
+            }
+            finally
+            {
+                CurrentState.PersistentState.CurrentCourse = saved.CurrentCourse;
+                CurrentState.FlightData.CurrentBearing = saved.CurrentBearing;
+                manager.SetValue(CurrentState.AviationMap, saved.ImageManager);
+            }
+        }
+
         // Job 25: the vertical speed gauge's needle for a steep descent is not where it is for a steep climb.
         [Fact]
         public void VerticalSpeedGaugeTellsASteepDescentFromASteepClimb()

@@ -337,7 +337,7 @@ namespace lorriRo.MapControls
             gImage.DrawBitmap(_topArrowImage.Bitmap, centerX - _topArrowImage.Width / 2, cy, _tickPaint);
             double diff = bearingToTarget.Degrees - course.Degrees;
             if (Math.Abs(diff) >= 180)
-                diff = 360 - diff;
+                diff -= 360 * Math.Sign(diff);
             // The target arrow is drawn on the tape only within dx degrees of the course, and
             // otherwise a left or right edge arrow is shown.
             if (Math.Abs(bearingToTarget.Degrees - course.Degrees) <= dx)
