@@ -428,7 +428,8 @@ namespace lorriRo.Tests
             Assert.InRange(((Angle)shown.GetValue(tape)).DegreesD, 170.1, 180);
         }
 
-        // Job 25: on a course of 200 (-160 as the GPS gives it), a target bearing 120 lies 80 degrees left, off the tape: the left edge arrow shows.
+        // Job 25: on a course of 200 (-160 as the GPS gives it), a target bearing 120 lies 80 degrees left, off the tape: the left edge arrow shows;
+        // on a course of 185, one bearing 175 is marked on the tape.
         [Fact]
         public void CourseTapeMarksATargetAcrossSouthOnItsSide()
         {
@@ -455,6 +456,8 @@ namespace lorriRo.Tests
                 var row = BottomRow(200, 120);
                 Assert.Equal(Marker("LeftMarker.png"), row[6]);
                 Assert.NotEqual(Marker("RightMarker.png"), row[493]);
+                row = BottomRow(185, 175);      // 10 degrees left, on the tape: the marker 80 px left of the centre
+                Assert.Equal(Marker("BottomMarker.png"), row[170]);
             }
             finally
             {

@@ -340,7 +340,7 @@ namespace lorriRo.MapControls
                 diff -= 360 * Math.Sign(diff);
             // The target arrow is drawn on the tape only within dx degrees of the course, and
             // otherwise a left or right edge arrow is shown.
-            if (Math.Abs(bearingToTarget.Degrees - course.Degrees) <= dx)
+            if (Math.Abs(diff) <= dx)
             {
                 int iOffset = (int)(Location.X + diff * pixelsPerTick + Size.Width / 2 - _bottomArrowImage.Width / 2);
                 gImage.DrawBitmap(_bottomArrowImage.Bitmap, iOffset, Location.Y + Size.Height - _bottomArrowImage.Height - 1, _tickPaint);
