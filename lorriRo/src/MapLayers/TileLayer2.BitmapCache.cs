@@ -1066,7 +1066,7 @@ namespace lorriRo.MapLayers
 
             /// <summary>
             /// Maps a tile name to the cache file holding a 2 by 2 block of tiles. For example
-            /// "1030b" becomes "1030a" with sub index 1 (odd row), and "1031a" also becomes "1030a"
+            /// "1020b" becomes "1020a" with sub index 1 (odd row), and "1030a" also becomes "1020a"
             /// with sub index 2 (odd column).
             /// </summary>
             public static string GetCacheFilename(string filename, out UInt16 subIndex)
