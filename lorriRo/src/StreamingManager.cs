@@ -1266,7 +1266,10 @@ namespace lorriRo
                 Request = null;
                 // An idle thread goes back into the pool that the manager thread takes from to
                 // assign new downloads.
-                _inactiveDownloadThreads.Enqueue(this);
+                lock (_inactiveDownloadThreads)
+                {
+                    _inactiveDownloadThreads.Enqueue(this);
+                }
             }
 
             public void Download(DownloadRequest req)
