@@ -217,6 +217,54 @@ namespace lorriRo.Tests
             Assert.False(File.Exists(path));
         }
 
+        // Downloads of the same streamed file that start together (download threads, the cache check) fetch it once: the
+        // others wait for it, and each finds the whole file when it returns.
+        [Fact]
+        public void AStreamedFileAskedForTogetherIsFetchedOnce()
+        {
+            TestSetup.StartApp();                   // the download looks at the app for a shutdown
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start(100);
+            int requests = 0, bad = 0;
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                while (true)                        // until the listener stops
+                {
+                    var c = l.AcceptTcpClient();
+                    System.Threading.Interlocked.Increment(ref requests);
+                    System.Threading.Tasks.Task.Run(() =>
+                    {
+                        using (c)                   // the body in two halves, 300 ms apart
+                        {
+                            c.GetStream().Read(new byte[4096]);
+                            c.GetStream().Write(System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 20000\r\n\r\n" + new string('x', 10000)));
+                            System.Threading.Thread.Sleep(300);
+                            c.GetStream().Write(System.Text.Encoding.ASCII.GetBytes(new string('x', 10000)));
+                        }
+                    });
+                }
+            });
+            string url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)l.LocalEndpoint).Port + "/tile.png";
+
+            for (int round = 0; round < 20; round++)
+            {
+                string path = _dir + "user/tile" + round + ".png";
+                var start = new System.Threading.Barrier(8);
+                var threads = Enumerable.Range(0, 8).Select(n => new System.Threading.Thread(() =>
+                {
+                    start.SignalAndWait();
+                    if (!new StreamingManager._WebClient().DownloadFile(url, path, out _) || !(new FileInfo(path) is { Exists: true, Length: 20000 }))
+                        System.Threading.Interlocked.Increment(ref bad);
+                })).ToList();
+                threads.ForEach(t => t.Start());
+                threads.ForEach(t => t.Join());
+            }
+            l.Stop();
+
+            Assert.Equal(0, bad);
+            Assert.Equal(20, requests);
+        }
+
         // A component the data server does not have comes back as failed, so the update shows its
         // "Failed Updates" summary and does not take itself as done.
         [Fact]

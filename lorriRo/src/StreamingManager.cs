@@ -1349,24 +1349,28 @@ namespace lorriRo
                 string streamPath = fullFilename + ".stream";
                 // Another caller is already writing this file. This call waits up to 12 s,
                 // checking every 70 ms, and counts as success only if the final file then exists.
-                if (_streamFiles.Contains(streamPath))
+                // The check and the add are one step under the list's lock; the wait releases it.
+                lock (_streamFiles)
                 {
-                    Time time = Time.ApplicationTime + Time.FromSeconds(12);
-                    while (_streamFiles.Contains(streamPath))
+                    if (_streamFiles.Contains(streamPath))
                     {
-                        if (Time.ApplicationTime > time)
+                        Time time = Time.ApplicationTime + Time.FromSeconds(12);
+                        while (_streamFiles.Contains(streamPath))
                         {
-                            break;
+                            if (Time.ApplicationTime > time)
+                            {
+                                break;
+                            }
+                            Monitor.Wait(_streamFiles, 70);
                         }
-                        Utilities.ThreadSleep(70);
+                        if (File.Exists(fullFilename))
+                        {
+                            return true;
+                        }
+                        return false;
                     }
-                    if (File.Exists(fullFilename))
-                    {
-                        return true;
-                    }
-                    return false;
+                    _streamFiles.Add(streamPath);
                 }
-                _streamFiles.Add(streamPath);
                 long bytesReceived = 0L;
                 bool completed = false;
 
@@ -1484,7 +1488,10 @@ namespace lorriRo
                                 Log.Warn("DownloadFile() - failed to process stream path: {0}", new object[] { streamPath });
                             }
                         }
-                        _streamFiles.Remove(streamPath);
+                        lock (_streamFiles)
+                        {
+                            _streamFiles.Remove(streamPath);
+                        }
                     }
                     if (responseStream != null)
                     {
