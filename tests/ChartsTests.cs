@@ -78,6 +78,37 @@ namespace lorriRo.Tests
             }
         }
 
+        // PAO's diagram, loaded from the sample's condo as the diagram job loads it (Charts.Controller.LoadChartImage), with a
+        // step after its buffer is taken that fails: the failed load returns no image and frees the buffer it took.
+        [Fact]
+        public void AChartImageLoadThatFailsAfterTakingItsBufferFreesIt()
+        {
+            TestSetup.StartApp();
+            if (Charts.GeorefPlateLayer.PlateOverlay == null)
+                new Charts.GeorefPlateLayer(AviationMap.VectorLayerType.PlateOverlay, Constants.Width, Constants.Height);
+            string servers = Directory.CreateTempSubdirectory("lorriRo-chartimage-").FullName;
+            // The chart folders the app's start sets (Constants.Initialize), which the condo files are sorted by.
+            Constants.PlatesDir ??= servers + "/plates/";
+            Constants.AptDiagramsDir ??= servers + "/diagrams/";
+            Constants.AptImagesDir ??= servers + "/realviews/";
+            try
+            {
+                Servers.SampleData.Write(servers);
+                const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+                var owned = (System.Collections.IDictionary)typeof(lorriRo.Platforms.Platform_Droid).GetField("_ownedMemoryBlocks", flags).GetValue(Platform.Instance);
+                int blocks = owned.Count;
+                Action<IntPtr, System.Drawing.Size, Bitmaps.Bitbank> failing = (pBits, size, bb) => throw new InvalidOperationException("a failing step");
+                var image = (Bitmaps.Bitbank)typeof(Charts.Controller).GetMethod("LoadChartImage", flags).Invoke(Charts.GeorefPlateLayer.PlateOverlay.Controller,
+                    new object[] { Path.Combine(servers, "rel", "__stream", "diagrams", "CA", "A_CA-PAO"), "pao_apd_n_00375ad_airport diagram.pdf", false, false, false, failing });
+                Assert.Equal(IntPtr.Zero, image.pBits);
+                Assert.Equal(blocks, owned.Count);
+            }
+            finally
+            {
+                try { Directory.Delete(servers, true); } catch (IOException) { }
+            }
+        }
+
         [Fact]
         public void FromTheStartTheVfrMapZoomedOutPastTheSectionalDrawsTheComposite()
         {

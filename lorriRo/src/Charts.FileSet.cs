@@ -383,6 +383,12 @@ namespace lorriRo
                 catch (Exception ex)
                 {
                     Log.Error("GeorefPlateLayer.LoadChartImage() - failed: {0}, {1}, {2}", condoRootFilename, filename, ex);
+                    // The failed load's buffer is freed, and a date-stamped copy kept of it is dropped.
+                    Platform.MemoryManager.DeAllocateMemBlock(start, bitByteCount);
+                    if (_lastDateStampedChart.pBits == start)
+                    {
+                        _lastDateStampedKey = null;
+                    }
                 }
                 finally
                 {
