@@ -296,6 +296,51 @@ namespace lorriRo.Tests
             Assert.Equal("airways2.DB", ((IComponent)Assert.Single(failures)).Name);
         }
 
+        // An installed file that cannot be deleted keeps its old data, so its component is not taken as updated.
+        [Fact]
+        public void AComponentWhoseFileCannotBeReplacedIsNotMarkedCurrent()
+        {
+            Constants.BaseDataDir = _dir + "user/data/";
+            Constants.TempDir = _dir + "temp/";
+            Platform.Instance ??= new lorriRo.Platforms.Platform_Droid();     // the retry yields to it
+            Directory.CreateDirectory(_dir + "data/rel/data");
+            Directory.CreateDirectory(_dir + "user/data/data");
+            string served = _dir + "data/rel/data/airways2.DB", installed = _dir + "user/data/data/airways2.DB";
+            File.WriteAllText(served, "new airways");
+            File.WriteAllText(installed, "old airways");
+            uint crc = iCRC.GetFileCRC(served).Value;
+            var bytes = new MemoryStream();
+            var w = new BinaryWriter(bytes);
+            w.Write(Manifest.CurrentFormatVersion); w.Write("US"); w.Write(0u); w.Write("rel/"); w.Write("old/");
+            w.Write(0u);                                                    // meta version
+            w.Write(1);                                                     // one group
+            w.Write("Navigation Data"); w.Write(""); w.Write("data");
+            w.Write((byte)Manifest.OptionMode.Optional); w.Write((byte)Manifest.LocalityMode.Regional); w.Write((ushort)LicenseRequirements._None);
+            w.Write(1u); w.Write(0u); w.Write(0u);                          // version
+            w.Write(true);
+            w.Write("*"); w.Write(""); w.Write(1);                          // main folder: any file, one component
+            w.Write((byte)ComponentReleaseState.CurrentReleaseMax);
+            w.Write("airways2.DB"); w.Write(crc);                           // name, CRC
+            w.Write(1); w.Write("airways2.DB"); w.Write((int)new FileInfo(served).Length); w.Write(crc);   // its file: size, CRC
+            w.Write(false);                                                 // no sub-folders
+            bytes.Position = 0;
+            var updater = new Updater("test", null) { Manifest = Manifest.Load(bytes, _servers.DataBaseUrl, DateTime.UtcNow) };
+            IComponent airways = updater.Manifest.ComponentGroups.Single().MainFolder.GetComponents().Single();
+            updater.Manifest.ProcessLocalFiles();                           // installed, but not the served one
+            System.Diagnostics.Process.Start("chattr", "+i " + installed).WaitForExit();     // the installed file cannot be deleted
+            try
+            {
+                updater.DownloadAndDeployComponents(updater.Manifest.GetDownloadSets(Coordinate.Null, null, true).Single(), false);
+            }
+            finally
+            {
+                System.Diagnostics.Process.Start("chattr", "-i " + installed).WaitForExit();
+            }
+
+            Assert.Equal("old airways", File.ReadAllText(installed));
+            Assert.NotEqual(ComponentStatus.Current, airways.Status);
+        }
+
         [Fact]
         public void ACorruptZipIsRefusedAndLeavesNothing()
         {

@@ -1488,6 +1488,7 @@ namespace lorriRo.Updating
 			SendUserMessage( "Deploying Component: " + entry.Component.Name, false );
 
 			bool succeeded = false;
+			bool targetKept = false;
 
 			foreach( ComponentFile file in entry.Folder.GetFiles( entry.Component ) )
 			{
@@ -1505,10 +1506,12 @@ namespace lorriRo.Updating
 					bool enabled;
 
 					string targetFilePath = entry.Folder.FullPath + file.FileName;
-					if (_DeployFile(sourceFilePath, targetFilePath, out tmpResource, out enabled) == null)
+					string deployError = _DeployFile(sourceFilePath, targetFilePath, out tmpResource, out enabled);
+					if (deployError == null)
 					{
 						succeeded = true;
 					}
+					targetKept |= deployError == "TargetNotDeleted";
 
 					if (resources != null && tmpResource != null && enabled)
 					{
@@ -1517,17 +1520,18 @@ namespace lorriRo.Updating
 				}
 			}
 
-			// Note: We need to keep this protection against a zero status as long as non-zipped components can not fail (which is
+			// Note: We need to keep this protection against a zero status as long as non-zipped components can not otherwise fail (which is
 			//       the current situation, and a likely outcome for many future releases).  This quirk could be an issue, since
 			//       the logic surrounding it is simply fixing it if it gets set otherwise wrong elsewhere.
+			//       A target file that could not be replaced still fails the component, as it keeps its old data.
 
-			if( !succeeded && !entry.Folder.AreComponentsZipped )
+			if( !succeeded && !entry.Folder.AreComponentsZipped && !targetKept )
 			{ 
 				Log.WarnLimited("DeployComponent() - non-zipped component not permitted to fail: {0}", entry.Folder);
 				succeeded = true;
 			}
 
-			return succeeded;
+			return succeeded && !targetKept;
 		}
 
 
@@ -1790,7 +1794,7 @@ namespace lorriRo.Updating
 			try
 			{
 				// If the delete above failed, the target is still there; the source is then
-				// discarded rather than overwriting the file in use.
+				// discarded rather than overwriting the file in use, and the deploy fails.
 				if (false == Utilities.Paths.FileExists( targetFilePath ))
 				{
 					File.Move(sourceFilePath, targetFilePath);
@@ -1799,6 +1803,7 @@ namespace lorriRo.Updating
 				{
 					Log.Error("_DeployFile() failed to delete target file: {0}, {1}", targetFilePath, activeResource);
 					Utilities.Paths.TryDeleteFile(sourceFilePath);
+					return "TargetNotDeleted";
 				}
 			}
 			catch (Exception)
