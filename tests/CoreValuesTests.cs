@@ -200,6 +200,12 @@ namespace lorriRo.Tests
         }
 
         [Fact]
+        public void RunwaySurfacesDefaultIsHard()
+        {
+            Assert.Equal("Hard", MEnums.RunwaySurfaces._DEFAULT.Abbreviations);
+        }
+
+        [Fact]
         public void CoarseDateCountsMinutesInOrder()
         {
             var morning = new CoarseDate(new DateTime(2024, 5, 6, 7, 8, 30, DateTimeKind.Utc));

@@ -463,9 +463,10 @@ namespace lorriRo
             public static MEnums.RunwaySurfaces _NULL;
             public static MEnums.RunwaySurfaces _DEFAULT;
             /// <summary>
-            /// Declaration order sets the bits: Hard=1, Soft=2, Frozen=4, Water=8.
+            /// Declaration order sets the bits: Hard=1, Soft=2, Frozen=4, Water=8. Hard is also set as
+            /// _DEFAULT here, since with no data _DefineEnums leaves it at _NULL.
             /// </summary>
-            public static MEnums.RunwaySurfaces Hard = new RunwaySurfaces(name: "Hard");
+            public static MEnums.RunwaySurfaces Hard = _DEFAULT = new RunwaySurfaces(name: "Hard");
             public static MEnums.RunwaySurfaces Soft = new RunwaySurfaces(name: "Soft");
             public static MEnums.RunwaySurfaces Frozen = new RunwaySurfaces(name: "Frozen");
             public static MEnums.RunwaySurfaces Water = new RunwaySurfaces(name: "Water");
