@@ -265,6 +265,41 @@ namespace lorriRo.Tests
             Assert.Equal(20, requests);
         }
 
+        // Past the 400 requests the streaming keeps, the lowest priorities are the ones dropped and let go; the most wanted go on.
+        [Fact]
+        public void PastItsLimitTheStreamingDropsAndLetsGoTheLowestPriorities()
+        {
+            var sm = _Streaming();
+            var wanted = Enumerable.Range(0, 410).Select(i => new _Wanted { Path = "t" + i, Priority = 410 - i, IsLoading = true }).ToList();
+            lock (StreamingManager.ListLock)                    // one batch, the oldest the most wanted
+                wanted.ForEach(w => sm.SubmitRequest(w.Path, null, _dir + "user/", _ => { }, w));
+            for (int i = 0; i < 300 && wanted[409].IsLoading; i++)
+                System.Threading.Thread.Sleep(100);
+            bool leastLetGo = !wanted[409].IsLoading, mostGoOn = wanted[0].IsLoading;
+            wanted.ForEach(w => w.IsLoading = false);           // the rest are no longer wanted
+
+            Assert.True(leastLetGo);
+            Assert.True(mostGoOn);
+        }
+
+        /// <summary>The streaming manager at work in this process as after a start whose chart descriptions are current
+        /// (no data server is reached here, so every download fails).</summary>
+        private static StreamingManager _Streaming()
+        {
+            TestSetup.StartApp();
+            foreach (string field in new[] { "_baseURLRefreshed", "_gtjRefreshed" })
+                typeof(StreamingManager).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(StreamingManager.Instance, true);
+            return StreamingManager.Instance;
+        }
+
+        private class _Wanted : StreamingManager.IIsLoading
+        {
+            public string Contents => Path;
+            public string Path { get; set; }
+            public bool IsLoading { get; set; }
+            public int Priority { get; set; }
+        }
+
         // A component the data server does not have comes back as failed, so the update shows its
         // "Failed Updates" summary and does not take itself as done.
         [Fact]

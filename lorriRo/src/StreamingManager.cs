@@ -262,13 +262,17 @@ namespace lorriRo
                         {
                             lock (ListLock)
                             {
-                                // Requests beyond MaxRequestTotal are dropped from the front in
-                                // the order they were queued, before sorting. Those entries get
-                                // IsLoading cleared, so the loop below passes over them and they
-                                // are discarded when _nextRequests is cleared. Example: 410
-                                // queued, 3 idle threads: droppedCount = 10, count = 407; ten are marked
-                                // not loading, sorted indexes 10 to 406 go back to Requests, and
-                                // the last 3 stay for dispatch.
+                                // CompareTo orders by ascending Priority, then by SequenceNumber,
+                                // so after sorting the highest-priority requests sit at the end of
+                                // the list. Only those are kept for this pass, one per idle
+                                // thread.
+                                _nextRequests.Sort();
+                                // Requests beyond MaxRequestTotal are dropped from the front of
+                                // the sorted list, the lowest priorities. Those entries get
+                                // IsLoading cleared, so their owners no longer count them as
+                                // loading. Example: 410 queued, 3 idle threads: droppedCount = 10,
+                                // count = 407; sorted indexes 0 to 9 are marked not loading, 10 to
+                                // 406 go back to Requests, and the last 3 stay for dispatch.
                                 int droppedCount = _nextRequests.Count - MaxRequestTotal;
                                 int count = _nextRequests.Count - idleThreadCount;
                                 if (droppedCount > 0)
@@ -282,11 +286,6 @@ namespace lorriRo
                                 {
                                     droppedCount = 0;
                                 }
-                                // CompareTo orders by ascending Priority, then by SequenceNumber,
-                                // so after sorting the highest-priority requests sit at the end of
-                                // the list. Only those are kept for this pass, one per idle
-                                // thread.
-                                _nextRequests.Sort();
                                 for (int i = droppedCount; i < count; i++)
                                 {
                                     _AddRequest(_nextRequests[i]);
