@@ -282,6 +282,20 @@ namespace lorriRo.Tests
             Assert.True(mostGoOn);
         }
 
+        // A streamed file that keeps failing is given up once its tries are used, not asked for again without end.
+        [Fact]
+        public void AStreamedFileThatKeepsFailingIsGivenUp()
+        {
+            var sm = _Streaming();
+            var req = sm.SubmitRequest("vfrsec/gone/1030a", null, _dir + "user/", _ => { }, new _Wanted { Path = "vfrsec/gone/1030a", IsLoading = true });
+            for (int i = 0; i < 300 && (req.Tries < 4 || sm.AllRequests().Contains(req)); i++)
+                System.Threading.Thread.Sleep(100);
+            System.Threading.Thread.Sleep(1000);
+
+            Assert.DoesNotContain(req, sm.AllRequests());
+            Assert.Equal(4, req.Tries);
+        }
+
         /// <summary>The streaming manager at work in this process as after a start whose chart descriptions are current
         /// (no data server is reached here, so every download fails).</summary>
         private static StreamingManager _Streaming()

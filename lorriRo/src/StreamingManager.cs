@@ -1220,13 +1220,16 @@ namespace lorriRo
                                 }
                             }
                             _OnRequestDone();
-                            // A failed original download is resubmitted and its tries counted.
+                            // A failed original download is resubmitted and its tries counted,
+                            // until IncrementTries reports them used up; then it is dropped.
                             // Duplicates are not resubmitted, because the original owns the retry.
                             if (!downloaded && (request.Duplicate == null))
                             {
                                 _successiveFailures++;
-                                request.IncrementTries();
-                                Instance.SubmitRequest(request, "DownloadFailed-Retry");
+                                if (request.IncrementTries())
+                                {
+                                    Instance.SubmitRequest(request, "DownloadFailed-Retry");
+                                }
                             }
                             else
                             {
