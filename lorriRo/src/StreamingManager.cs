@@ -1279,7 +1279,7 @@ namespace lorriRo
                 Request = req;
             }
 
-            private static Dictionary<string, bool> s_PathsNotFound = new Dictionary<string, bool>();
+            private static System.Collections.Concurrent.ConcurrentDictionary<string, bool> s_PathsNotFound = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>();
         }
 
         public class _WebClient
