@@ -322,22 +322,7 @@ namespace lorriRo.Tests
             Constants.BaseDataDir = _dir + "user/data/";
             Constants.TempDir = _dir + "temp/";
             Platform.Instance ??= new lorriRo.Platforms.Platform_Droid();     // the retry yields to it
-            var bytes = new MemoryStream();
-            var w = new BinaryWriter(bytes);
-            w.Write(Manifest.CurrentFormatVersion); w.Write("US"); w.Write(0u); w.Write("rel/"); w.Write("old/");
-            w.Write(0u);                                                    // meta version
-            w.Write(1);                                                     // one group
-            w.Write("Navigation Data"); w.Write(""); w.Write("data");
-            w.Write((byte)Manifest.OptionMode.Optional); w.Write((byte)Manifest.LocalityMode.Regional); w.Write((ushort)LicenseRequirements._None);
-            w.Write(1u); w.Write(0u); w.Write(0u);                          // version
-            w.Write(true);
-            w.Write("*"); w.Write(""); w.Write(1);                          // main folder: any file, one component
-            w.Write((byte)ComponentReleaseState.CurrentReleaseMax);
-            w.Write("airways2.DB"); w.Write(7u);                            // name, CRC
-            w.Write(1); w.Write("airways2.DB"); w.Write(99); w.Write(7u);   // its file (not on the server): size, CRC
-            w.Write(false);                                                 // no sub-folders
-            bytes.Position = 0;
-            var updater = new Updater("test", null) { Manifest = Manifest.Load(bytes, _servers.DataBaseUrl, DateTime.UtcNow) };
+            var updater = _AirwaysUpdater(99, 7u);                          // its file is not on the server
             updater.Manifest.ProcessLocalFiles();                           // not installed yet
 
             var failures = updater.DownloadAndDeployComponents(updater.Manifest.GetDownloadSets(Coordinate.Null, null, true).Single(), false);
@@ -357,23 +342,7 @@ namespace lorriRo.Tests
             string served = _dir + "data/rel/data/airways2.DB", installed = _dir + "user/data/data/airways2.DB";
             File.WriteAllText(served, "new airways");
             File.WriteAllText(installed, "old airways");
-            uint crc = iCRC.GetFileCRC(served).Value;
-            var bytes = new MemoryStream();
-            var w = new BinaryWriter(bytes);
-            w.Write(Manifest.CurrentFormatVersion); w.Write("US"); w.Write(0u); w.Write("rel/"); w.Write("old/");
-            w.Write(0u);                                                    // meta version
-            w.Write(1);                                                     // one group
-            w.Write("Navigation Data"); w.Write(""); w.Write("data");
-            w.Write((byte)Manifest.OptionMode.Optional); w.Write((byte)Manifest.LocalityMode.Regional); w.Write((ushort)LicenseRequirements._None);
-            w.Write(1u); w.Write(0u); w.Write(0u);                          // version
-            w.Write(true);
-            w.Write("*"); w.Write(""); w.Write(1);                          // main folder: any file, one component
-            w.Write((byte)ComponentReleaseState.CurrentReleaseMax);
-            w.Write("airways2.DB"); w.Write(crc);                           // name, CRC
-            w.Write(1); w.Write("airways2.DB"); w.Write((int)new FileInfo(served).Length); w.Write(crc);   // its file: size, CRC
-            w.Write(false);                                                 // no sub-folders
-            bytes.Position = 0;
-            var updater = new Updater("test", null) { Manifest = Manifest.Load(bytes, _servers.DataBaseUrl, DateTime.UtcNow) };
+            var updater = _AirwaysUpdater((int)new FileInfo(served).Length, iCRC.GetFileCRC(served).Value);
             IComponent airways = updater.Manifest.ComponentGroups.Single().MainFolder.GetComponents().Single();
             updater.Manifest.ProcessLocalFiles();                           // installed, but not the served one
             System.Diagnostics.Process.Start("chattr", "+i " + installed).WaitForExit();     // the installed file cannot be deleted
@@ -388,6 +357,27 @@ namespace lorriRo.Tests
 
             Assert.Equal("old airways", File.ReadAllText(installed));
             Assert.NotEqual(ComponentStatus.Current, airways.Status);
+        }
+
+        /// <summary>An updater whose manifest holds one optional group with one component, airways2.DB, of the given size and CRC.</summary>
+        private Updater _AirwaysUpdater(int size, uint crc)
+        {
+            var bytes = new MemoryStream();
+            var w = new BinaryWriter(bytes);
+            w.Write(Manifest.CurrentFormatVersion); w.Write("US"); w.Write(0u); w.Write("rel/"); w.Write("old/");
+            w.Write(0u);                                                    // meta version
+            w.Write(1);                                                     // one group
+            w.Write("Navigation Data"); w.Write(""); w.Write("data");
+            w.Write((byte)Manifest.OptionMode.Optional); w.Write((byte)Manifest.LocalityMode.Regional); w.Write((ushort)LicenseRequirements._None);
+            w.Write(1u); w.Write(0u); w.Write(0u);                          // version
+            w.Write(true);
+            w.Write("*"); w.Write(""); w.Write(1);                          // main folder: any file, one component
+            w.Write((byte)ComponentReleaseState.CurrentReleaseMax);
+            w.Write("airways2.DB"); w.Write(crc);                           // name, CRC
+            w.Write(1); w.Write("airways2.DB"); w.Write(size); w.Write(crc);   // its file: size, CRC
+            w.Write(false);                                                 // no sub-folders
+            bytes.Position = 0;
+            return new Updater("test", null) { Manifest = Manifest.Load(bytes, _servers.DataBaseUrl, DateTime.UtcNow) };
         }
 
         [Fact]
